@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Media.Imaging;
+using AIVideoStudio.Core.Services;
+
+namespace AIVideoStudio.Mac;
+
+public sealed partial class MainWindow : Window
+{
+    private sealed partial class StyleLibraryView
+    {
+        internal sealed partial class StyleDetailView
+        {
+            internal async Task PublicAsync()
+            {
+                // No publish toggle runs while another toggle, a preparation or this style's cover
+                // job is in progress.
+                if (mutating | preparing || owner.coverWork.GetValueOrDefault(style.StyleId)?.Running == true) return;
+                // When the form is cancelled, the buttons are not rendered again after the finally
+                // block.
+                mutating = true; RenderButtons();
+                try
+                {
+                    if (owner.publicStyles.Any(x => x.SourceStyleId == style.StyleId && x.WithdrawnAt == 0))
+                    {
+                        await owner.client.UnpublishAsync(style.StyleId, form.Cancellation.Token); form.Check();
+                        // After withdrawing, the list is reloaded from the server so the withdrawn
+                        // state comes from the server rather than being edited locally.
+                        owner.publicStyles = await owner.client.PublicManageAsync(form.Cancellation.Token); form.Check();
+                    }
+                    else
+                    {
+                        PublicStyle published = await owner.client.PublishAsync(style.StyleId, form.Cancellation.Token); form.Check();
+                        // Any earlier entry for this style, including a withdrawn one, is removed
+                        // first, so the list holds one entry per source style without a refetch.
+                        owner.publicStyles.RemoveAll(x => x.SourceStyleId == style.StyleId); owner.publicStyles.Add(published);
+                    }
+                }
+                finally { mutating = false; if (!form.Cancellation.IsCancellationRequested) RenderButtons(); }
+            }
+
+            internal async Task LoadModelsAsync()
+            {
+                publicModels = await models.ListAsync(form.Cancellation.Token, true); form.Check();
+                modelSelect.ItemsSource = publicModels;
+                // If the matcher finds nothing, the first model is selected; an empty list leaves
+                // the selection null.
+                modelSelect.SelectedItem = PublicModelMatcher.Pick(publicModels, style.Name, style.StyleId) ?? publicModels.FirstOrDefault();
+                RenderButtons(); await PrepareAsync();
+            }
+
+            internal async Task CoverAsync()
+            {
+                form.Check();
+                StyleLibraryStyle initial = current;
+                caption.Text = initial.Cover == null ? "当前没有公共封面" : "当前封面 · 双击放大预览";
+                preview.Source = null;
+                if (initial.Cover == null) return;
+                string path = await owner.client.CoverAsync(initial.StyleId, initial.Cover, form.Cancellation.Token); form.Check();
+                // The cover can change while the download is awaited, so a stale download is
+                // dropped and never replaces the preview of the newer cover.
+                if (current.Cover != initial.Cover) return;
+                using var stream = File.OpenRead(path);
+                // The cover is decoded at 360 pixels wide rather than at full size.
+                var bitmap = Bitmap.DecodeToWidth(stream, 360); form.Own(preview, bitmap); preview.Source = bitmap;
+            }
+        }
+
+        internal sealed partial class BatchView
+        {
+            public StyleLibraryStyle style;
+            public string initial;
+            public List<JsonElement> batches;
+            public ComboBox picker;
+            public int revision;
+            public bool writing;
+            public Button query;
+            public bool loading;
+            public Button previous;
+            public int page;
+            public Button next;
+            public JsonElement snapshot;
+            public Button approve;
+            public HashSet<string> displayed;
+            public Button retry;
+            public Button stop;
+            public string? armed;
+            public StackPanel review;
+            public List<(CheckBox, string)> selected;
+            public Button confirmRetry;
+            public StyleLibraryView owner;
+            public StackPanel rows;
+            public List<(Image, Bitmap)> sampleBitmaps;
+            public StackPanel samples;
+            public TextBlock summary;
+            public JsonElement continuation;
+
+            /// <summary>
+            /// A batch belongs to this view only when its style id matches the shown style.
+            /// </summary>
+            internal bool BatchIs(JsonElement batch) => BatchIsStyle(batch, style.StyleId);
+
+            internal bool ForStyle(StylingBatchConfirmation confirmation) => confirmation.SourceStyleId == style.StyleId;
+
+            internal bool Same(JsonElement batch) => BatchText(batch, "batch_id") == initial;
+
+            internal string ActiveId() => BatchText(batches[picker.SelectedIndex], "batch_id");
+
+            internal bool Current(int version, string id) => operation.Current && form.Window.IsVisible && !form.Cancellation.IsCancellationRequested && revision == version && ActiveId() == id;
+
+            internal void Begin(int version, string id)
+            {
+                form.Check(); operation.Check();
+                // Work started under an older revision or a different selected batch is stopped by
+                // cancellation, so it cannot overwrite the current view.
+                if (!Current(version, id)) throw new OperationCanceledException();
+            }
+
+            internal void RenderButtons()
+            {
+                picker.IsEnabled = !writing;
+                // Pages hold 50 items. With 120 items, page 1 enables Next because 100 < 120, and
+                // page 2 disables it because 150 ≥ 120.
+                query.IsEnabled = !loading; previous.IsEnabled = !loading && page > 0; next.IsEnabled = !loading && (page + 1) * 50 < StylingBatchWorkbench.From(snapshot).Items.Length;
+                var work = StylingBatchWorkbench.From(snapshot); approve.IsEnabled = !loading && StylingBatchReview.CanApprove(snapshot, displayed); retry.IsEnabled = !loading && work.CanRetry; stop.IsEnabled = !loading && work.CanStop;
+            }
+
+            /// <summary>
+            /// Clearing one armed action also clears the other action's label and the retry review,
+            /// so only one confirmation is ever pending.
+            /// </summary>
+            internal void Disarm() { armed = null; approve.Content = "放行剩余搭配"; stop.Content = "停止排队与待放行项"; review.Children.Clear(); selected.Clear(); confirmRetry.IsVisible = false; }
+
+            internal async void Continue(object? s, RoutedEventArgs? e) => await form.Run(ContinueAsync);
+
+            internal Task ContinueAsync() => LoadAsync(true);
+
+            internal async Task ApproveAsync()
+            {
+                if (!approve.IsEnabled) return;
+                // The first click only arms the action and shows the cost; a second click
+                // approves. The cost is in cents, so 1250 shows as ¥12.50.
+                if (armed != "approve") { Disarm(); armed = "approve"; approve.Content = $"确认放行 · ¥{BatchNumber(snapshot, "remaining_cost_cent") / 100m:0.00}"; return; }
+                // Approval is checked again because the snapshot or the displayed items may have
+                // changed between the two clicks.
+                if (!StylingBatchReview.CanApprove(snapshot, displayed)) return;
+                await ActionAsync((id, ct) => owner.client.ApproveRecipeBatchAsync(id, BatchText(snapshot, "sample_fingerprint"), ct));
+            }
+
+            /// <summary>
+            /// The key hashes the fingerprint together with the ordinally sorted ids, so the same
+            /// selection always yields the same key whatever order the boxes were checked in.
+            /// </summary>
+            internal async Task ConfirmAsync() { if (loading || !confirmRetry.IsVisible) return; string[] ids = selected.Where(x => x.Item1.IsChecked == true).Select(x => x.Item2).Order(StringComparer.Ordinal).ToArray(); StylingBatchReview.ValidateSelection(ids); string fingerprint = BatchText(continuation, "fingerprint"); string key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(fingerprint + JsonSerializer.Serialize(ids)))); await ActionAsync((id, ct) => owner.client.ContinueRecipeBatchAsync(id, key, fingerprint, ids, ct)); }
+
+            internal async Task PreviousAsync() { if (!loading) { page--; await LoadAsync(); } }
+
+            internal async Task NextAsync() { if (!loading) { page++; await LoadAsync(); } }
+
+            internal Task ReloadAsync() => LoadAsync();
+        }
+    }
+}

@@ -1,0 +1,485 @@
+using System.Buffers;
+using System.Threading;
+using System.ComponentModel;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using AIVideoStudio.App.ViewModels;
+using AIVideoStudio.Core.Adapters;
+using AIVideoStudio.Core.Models;
+using AIVideoStudio.Core.Services;
+using AIVideoStudio.Mac.Platform;
+using System.IO;
+using System.IO.Compression;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System;
+
+namespace AIVideoStudio.Mac;
+
+public sealed partial class MainWindow : Window
+{
+    private void WireReferenceVideoPreparation(Control owner)
+    {
+        var c = vm.Composer;
+        var attached = false; var mode = Session();
+        owner.AttachedToVisualTree += Attach;
+        owner.DetachedFromVisualTree += Detach;
+        void Update() { if (attached) SetReferencePreparing(c.ReferenceVideoPreparing); }
+        // The handler is subscribed only while the control is attached, so a detached control
+        // neither leaks it nor updates.
+        void Attach(object? s, VisualTreeAttachmentEventArgs e) { attached = true; c.PropertyChanged += Changed; Update(); }
+        void Detach(object? s, VisualTreeAttachmentEventArgs e) { attached = false; c.PropertyChanged -= Changed; Reset(); }
+        // Changes can come from any thread, so the update is posted to the UI thread.
+        void Changed(object? s, System.ComponentModel.PropertyChangedEventArgs e) { if (e.PropertyName == nameof(ComposerViewModel.ReferenceVideoPreparing)) Dispatcher.UIThread.Post(Update); }
+    }
+
+    private async Task SelectCreationReferenceAsync(string path, Func<bool> owns, CancellationToken token)
+    {
+        await Session().SelectPreparedReferenceAsync(path, vm.Composer, SessionIsCurrent, owns, token);
+    }
+
+    private static string StudioShotStateFile(string ownerKey)
+    {
+        // The owner key is hashed with SHA-256 and hex-encoded, so each owner gets a fixed
+        // 64-character folder name whatever characters the key contains.
+        return Path.Combine(AppPaths.RootDirectory, "studio-state", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(ownerKey))), "last-shot.json");
+    }
+
+    private void RememberStudioShot(AIVideoStudio.Core.Models.JobRecord record)
+    {
+        if (!AIVideoStudio.Core.Services.CloudIdentity.IsSignedIn(AIVideoStudio.App.Services.Settings)) return;
+        var owner = vm.ClientBoardOwnerKey;
+        // Only image jobs with an id that belong to the signed-in board owner are remembered. Any
+        // other record leaves the stored file unchanged.
+        if (string.IsNullOrWhiteSpace(owner) || record.CloudOwnerKey != owner || record.TaskKind != AIVideoStudio.Core.Models.JobTaskKind.Image || string.IsNullOrWhiteSpace(record.Id)) return;
+        // The temporary name gets a fresh GUID on every call, so two writes running at once never
+        // share a temporary file.
+        var path = StudioShotStateFile(owner); var temp = path + "." + Guid.NewGuid().ToString("N") + ".new";
+        try {
+            // If the file already holds this job id, nothing is written. A file that fails to
+            // parse is ignored here and gets overwritten below.
+            if (File.Exists(path)) { try { using var doc = JsonDocument.Parse(File.ReadAllText(path)); if (doc.RootElement.TryGetProperty("jobId", out var old) && old.ValueKind == JsonValueKind.String && old.GetString() == record.Id) return; } catch (JsonException) { } }
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            // The JSON is written to the temporary file first and then moved over the target with
+            // overwrite, so a reader sees either the old file or the new one, never a half-written
+            // one.
+            File.WriteAllText(temp, JsonSerializer.Serialize(new { jobId = record.Id })); File.Move(temp, path, true);
+        } catch (Exception ex) { AIVideoStudio.App.Services.Logger.Write("风格拍摄场：保存上次任务失败：" + ex.Message); }
+        finally { if (File.Exists(temp)) { try { File.Delete(temp); } catch { } } }
+    }
+    private AIVideoStudio.App.ViewModels.JobItemViewModel? RestoreStudioShot()
+    {
+        if (!AIVideoStudio.Core.Services.CloudIdentity.IsSignedIn(AIVideoStudio.App.Services.Settings)) return null;
+        var principal = vm.ClientBoardOwnerKey; if (string.IsNullOrWhiteSpace(principal)) return null;
+        try { var path = StudioShotStateFile(principal); if (!File.Exists(path)) return null;
+          using var doc = JsonDocument.Parse(File.ReadAllText(path)); if (!doc.RootElement.TryGetProperty("jobId", out var id) || id.ValueKind != JsonValueKind.String) return null;
+          // The job must still be in the list, be an image task and belong to the same owner. A
+          // job id left over from another owner is never restored.
+          var job = vm.Jobs.FirstOrDefault(x => x.Id == id.GetString() && x.IsImageTask && x.Record.CloudOwnerKey == principal); if (job == null) return null;
+          // Photos are restored only into an empty composer, so photos the user has already picked
+          // are never replaced.
+          if (vm.Composer.AllImagePaths.Count == 0) {
+              var restored = ClientShootTargetRecovery.Resolve(job.Record, vm.Jobs.Select(x => x.Record), principal, 6, 4);
+              // The target kind is restored only when at least one recovered path was accepted.
+              // Otherwise the composer stays as it was.
+              if (restored.Paths.Count > 0 && vm.Composer.SetImagePathsDetailed(restored.Paths).Accepted > 0) vm.Composer.RestoreTargetKind(restored.CompleteOutfit, restored.LookBoard);
+          }
+          return job;
+        } catch (Exception ex) { AIVideoStudio.App.Services.Logger.Write("风格拍摄场：恢复上次任务失败：" + ex.Message); return null; }
+    }
+
+    private Control StyleStudioPage()
+    {
+        // Opening the page always resets the composer to single-photo image mode and turns off
+        // pose replication.
+        var c = vm.Composer; c.TaskKind = JobTaskKind.Image; c.PhotoCaptureModeIndex = 0; c.ClearPhotoBatch(); c.ImageReplicatePose = false;
+        // An aspect-ratio index of 0 is replaced with index 2 when the page opens.
+        if (c.ImageAspectRatioIndex == 0) c.ImageAspectRatioIndex = 2;
+        var studio = new QuickStudioSession(this);
+        var root = new Grid { Name = "StyleStudioPageLayout", RowDefinitions = RowDefinitions.Parse("Auto,*,Auto"), RowSpacing = 14 };
+        var head = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("*,Auto"), ColumnSpacing = 16 };
+        var stageBar = SharedStageBar("StyleStudioStageBar", Text("1 选素材  ›  2 选风格  ›  3 确认拍摄", 12, "#B7A6F9"), null);
+        var subtitle = Text("一张图，一个风格，一次快门。", 13, "#B2B9C9");
+        var titleColumn = Column(Text("风格拍摄场", 26, "#F2F3F5"), subtitle, stageBar);
+        titleColumn.Spacing = 5;
+        head.Children.Add(titleColumn);
+        var advanced = Button("高级模式", () => StudioAdvanced());
+        advanced.Name = "StyleStudioAdvanced"; advanced.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(advanced, 1); head.Children.Add(advanced);
+        root.Children.Add(head);
+        var status = Text("正在加载风格…", 11, "#B2B9C9"); status.Name = "StyleStudioStatus";
+        var count = Text("", 11, "#B2B9C9"); count.Name = "StyleStudioStyleCount"; count.VerticalAlignment = VerticalAlignment.Center;
+        var cards = new WrapPanel { Name = "StyleStudioCards", ItemWidth = 122, ItemHeight = 270, ItemSpacing = 8, LineSpacing = 10 };
+        var cardScroll = new ScrollViewer { Name = "StyleStudioCardsScroll", Content = cards, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };
+        var byKey = new Dictionary<string, (StyleStudioCard Data, Button Button)>();
+        const double cardWidth = 122, gap = 8;
+        // This fits as many 122-pixel cards plus 8-pixel gaps as the width allows, keeping 12
+        // pixels spare, with at least one column. It then shares the full width between them and
+        // clamps each card to 112–137. Example: width 400 gives (388+8)/130 = 3 columns, and
+        // (400−16)/3 = 128 pixels per card.
+        void LayoutCards() { var columns = Math.Max(1, (int)Math.Floor((Math.Max(0, cardScroll.Bounds.Width - 12) + gap) / (cardWidth + gap))); cards.ItemWidth = Math.Max(112, Math.Min(137, (cardScroll.Bounds.Width - gap * Math.Max(0, columns - 1)) / columns)); }
+        cardScroll.SizeChanged += (_, _) => LayoutCards();
+        root.SizeChanged += (_, _) => { studio.Refresh(); LayoutCards(); };
+        // The semaphore lets at most three style previews load at the same time.
+        var previewGate = new SemaphoreSlim(3); var loading = false; var offset = 0; var hasMore = false; IReadOnlyList<PublicStyle> visiblePublicStyles = Array.Empty<PublicStyle>();
+        var header = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("*,Auto,Auto"), ColumnSpacing = 8 };
+        header.Children.Add(Text("风格", 15, "#F2F3F5"));
+        Grid.SetColumn(count, 1); header.Children.Add(count);
+        var refresh = Button("", () => Task.CompletedTask);
+        refresh.Name = "StyleStudioRefresh"; refresh.Content = OutlineIcon("刷新余额"); refresh.Width = 30; refresh.Height = 30; refresh.MinWidth = 30; refresh.Padding = new Thickness(6);
+        Avalonia.Automation.AutomationProperties.SetName(refresh, "刷新风格"); ToolTip.SetTip(refresh, "刷新风格");
+        Grid.SetColumn(refresh, 2); header.Children.Add(refresh);
+        var more = Button("更多", () => Task.CompletedTask);
+        more.Name = "StyleStudioLoadMore"; more.HorizontalAlignment = HorizontalAlignment.Stretch; more.IsVisible = false;
+        var openLibrary = Button("风格库", () => GoStudio(AppSection.Library));
+        openLibrary.Name = "StyleStudioOpenLibrary"; openLibrary.HorizontalAlignment = HorizontalAlignment.Stretch;
+        var panelGrid = new Grid { RowDefinitions = RowDefinitions.Parse("Auto,Auto,*,Auto"), RowSpacing = 8 };
+        panelGrid.Children.Add(header); Grid.SetRow(status, 1); panelGrid.Children.Add(status);
+        Grid.SetRow(cardScroll, 2); panelGrid.Children.Add(cardScroll);
+        var commandGrid = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("*,*"), ColumnSpacing = 6 };
+        ToolTip.SetTip(more, "加载更多风格"); ToolTip.SetTip(openLibrary, "打开完整风格库"); more.MinWidth = openLibrary.MinWidth = 0;
+        more.Padding = openLibrary.Padding = new Thickness(6);
+        commandGrid.Children.Add(more); Grid.SetColumn(openLibrary, 1); commandGrid.Children.Add(openLibrary);
+        Grid.SetRow(commandGrid, 3); panelGrid.Children.Add(commandGrid);
+        var panel = new Border { Name = "StyleStudioStylePanel", Padding = new Thickness(14), Background = Avalonia.Media.Brush.Parse("#1F232C"), BorderBrush = Avalonia.Media.Brush.Parse("#343A48"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Child = panelGrid };
+        var backgroundChoice = Button("选背景", async () => await InvokeCreationBackgroundLibraryAsync(new Control[] { stageBar }, root, (_, _) => null));
+        backgroundChoice.Name = "StyleStudioBackgroundsOpen"; backgroundChoice.MinWidth = 0; backgroundChoice.Padding = new Thickness(6); backgroundChoice.FontSize = 12;
+        commandGrid.ColumnDefinitions = ColumnDefinitions.Parse("*,*,*"); Grid.SetColumn(backgroundChoice, 2); commandGrid.Children.Add(backgroundChoice);
+        studio.Changed += () =>
+        {
+            more.IsVisible = hasMore; refresh.IsEnabled = more.IsEnabled = studio.Feature == QuickStudioOperation.None && !loading;
+            status.Text = loading && byKey.Count == 0 ? "正在加载风格…" : AIVideoStudio.Core.Services.ProviderDisplayNames.Sanitize(studio.Status);
+            count.Text = loading ? string.Empty : FormatCreationCountsText(byKey.Count, AIVideoStudio.Core.Services.PublicStylePreferences.TotalCount(visiblePublicStyles, hasMore));
+        };
+        StyleStudioCard Data() => new StyleStudioCard(byKey.Count, byKey.Keys.ToArray(), selectableKeys.ToArray(), selectableTitles.ToArray(), studio.Image?.Image == null ? string.Empty : "#" + art.OutputSubjectFullHash(studio.Image.Image));
+        var photoStage = CreationQuickStyleWorkspace(panel, studio, Data);
+        Grid.SetRow(photoStage, 1); root.Children.Add(photoStage);
+        var footer = CreationQuickFooter(studio); Grid.SetRow(footer, 2); root.Children.Add(footer);
+        root.AddHandler(KeyDownEvent, (_, e) => { if (e.Key == Avalonia.Input.Key.Escape && !IsTyping(e.Source as Visual) && studio.Feature == QuickStudioOperation.None) GoStudio(AppSection.Photo); }, Avalonia.Interactivity.RoutingStrategies.Bubble);
+        void ShowState()
+        {
+            refresh.IsEnabled = more.IsEnabled = studio.Feature == QuickStudioOperation.None && !loading;
+            more.IsVisible = hasMore; status.Text = loading && byKey.Count == 0 ? "正在加载风格…" : ((AIVideoStudio.Core.Services.ProviderDisplayNames.Sanitize(studio.Status)));
+            count.Text = loading ? string.Empty : FormatCreationCountsText(byKey.Count, AIVideoStudio.Core.Services.PublicStylePreferences.TotalCount(visiblePublicStyles, hasMore));
+        }
+        studio.Changed += ShowState;
+        bool infoOpen = false;
+        refresh.Click += async (_, __) => await LoadAsync();
+        more.Click += async (_, __) => await LoadAsync();
+        // Each time the page attaches, it clears the flag and starts a load. Detaching sets the
+        // flag again.
+        root.AttachedToVisualTree += (_, __) => { Disposed = false; _ = LoadAsync(); };
+        root.DetachedFromVisualTree += (_, __) => Disposed = true;
+        ShowState();
+        return root;
+    }
+    public Func<Task<string?>>? CreationVideoPicker { get; set; }
+    public Func<CancellationToken, Task>? CreationVideoBatchImportCheckpoint { get; set; }
+    private static (string Provider, string Model, string Resolution, string Analysis) VideoBatchPricing()
+    {
+        var s = AIVideoStudio.App.Services.Settings;
+        return (s.ActiveProviderId, AIVideoStudio.App.Services.ResolveModelId(s.ActiveProviderId), s.DefaultVideoResolution, s.AnalysisOptionId);
+    }
+
+    private void CancelVideoBatchPreparation()
+    {
+        // The source may already have been disposed by the finally block of the submit, so that
+        // exception is ignored.
+        try { videoBatchOperation?.Cancel(); } catch (ObjectDisposedException) { }
+    }
+
+    private void InitializeVideoBatch()
+    {
+        videoBatchPricing = VideoBatchPricing();
+        videoBatchCallback = SubmitVideoBatchAsync;
+        vm.Composer.VideoBatchSubmitRequested = videoBatchCallback;
+    }
+
+    private void VideoBatchSettingsChanged()
+    {
+        var current = VideoBatchPricing();
+        if (videoBatchPricing.Provider != current.Provider || videoBatchPricing.Model != current.Model ||
+            videoBatchPricing.Resolution != current.Resolution || videoBatchPricing.Analysis != current.Analysis)
+        {
+            videoBatchPricing = VideoBatchPricing();
+            // Bumping the epoch makes Check() in a running submit throw, because that submit
+            // captured the old epoch. A submit priced under the old settings therefore cannot
+            // reach the queue.
+            Interlocked.Increment(ref videoBatchProviderEpoch);
+            CancelVideoBatchPreparation();
+        }
+        var session = PhotoBatchSession();
+        if (photoBatchSession.Provider != session.Provider || photoBatchSession.Credential != session.Credential ||
+            photoBatchSession.Directory != session.Directory || photoBatchSession.Limit != session.Limit)
+            CancelVideoBatchPreparation();
+    }
+
+    private void CloseVideoBatch()
+    {
+        CancelVideoBatchPreparation();
+        // The callback is cleared only if it is still the one this window set, so a handler
+        // installed by someone else is left alone.
+        if (vm.Composer.VideoBatchSubmitRequested == videoBatchCallback) vm.Composer.VideoBatchSubmitRequested = null;
+        // The loops walk a copy, because closing a window removes it from videoBatchWindows
+        // through its Closed handler.
+        foreach (var player in videoBatchPlayers.ToArray()) player.Dispose();
+        videoBatchPlayers.Clear();
+        foreach (var window in videoBatchWindows.ToArray()) window.Close();
+    }
+
+    private Control VideoSourceEntry(Control owner)
+    {
+        var folder = Button("导入素材", () => { });
+        folder.Name = "VideoSourceAddButton";
+        var pictures = new MenuItem { Header = "选择照片", Name = "VideoPickPhotos" };
+        pictures.Click += async (_, __) => await VideoOwnedAsync(owner, async (owns, token) =>
+        {
+            if (!vm.Composer.IsVideoSingle) return; IReadOnlyList<string>? files;
+            try { files = await picker.PickImagesAsync(true).WaitAsync(token); }
+            catch (PickFolderUnsupportedException) { vm.StatusBar = "当前系统不支持拖入素材目录，请改选照片。"; return; }
+            // After the picker returns, ownership and video-single mode are checked again, since
+            // either may have changed while the picker was open.
+            if (!owns() || !vm.Composer.IsVideoSingle || files == null || files.Count == 0) return;
+            var items = await PhotoBatchSession().Unrestricted.PrepareReferenceVideoGroupsAsync(new AIVideoStudio.Core.Batch.PhotoBatchSource(AIVideoStudio.Core.Batch.PhotoBatchSourceKind.Photos, Label: "所选照片", Files: files), token);
+            if (!owns()) return;
+            vm.Composer.SetVideoBatch(items); vm.StatusBar = $"已准备 {items.Count} 套搭配，请逐套选择参考视频。";
+        });
+        var directory = new MenuItem { Header = "选择目录（批量）", Name = "VideoPickDirectory" };
+        directory.Click += async (_, __) => await PickVideoDirectoryAsync(owner);
+        var menu = new MenuFlyout { ItemsSource = new[] { pictures, directory } }; folder.Flyout = menu;
+        FileInputBehavior.Attach(folder, FileInputKind.Image | FileInputKind.Folder, async files =>
+        {
+            if (!vm.Composer.IsVideoSingle || videoDirectoryPicking) return;
+            try
+            {
+                var refs = files.Where(FileInputBehavior.IsVideo).ToArray();
+                // A single drop with no video in it is first tried as a wrapped directory drop,
+                // then as a plain folder.
+                if (files.Count == 1 && refs.Length == 0 && ClientDirectoryDrop.TryUnwrap(files[0], out var dropped, out var encodedRoster)) await PickVideoDirectoryAsync(owner, dropped);
+                else if (files.Count == 1 && refs.Length == 0 && Directory.Exists(files[0])) await PickVideoDirectoryAsync(owner, files[0]);
+                else if (refs.Length > 0)
+                {
+                    // A single video file becomes the reference for the current single job, and
+                    // any reference audio is cleared.
+                    if (files.Count == 1) await VideoOwnedAsync(owner, (owns, _) => {
+                        if (!vm.Composer.IsVideoSingle) return Task.CompletedTask;
+                        vm.Composer.SetReferenceVideo(refs[0]); vm.Composer.SetReferenceAudio(null); return Task.CompletedTask;
+                    });
+                    else await VideoOwnedAsync(owner, async (owns, token) => {
+                        if (!vm.Composer.IsVideoSingle) return; var items = await PhotoBatchSession().Unrestricted.PrepareReferenceVideoGroupsAsync(new AIVideoStudio.Core.Batch.PhotoBatchSource(AIVideoStudio.Core.Batch.PhotoBatchSourceKind.Photos, Label: "所选照片", Files: files), token);
+                        if (!owns()) return; vm.Composer.SetVideoBatch(items); vm.StatusBar = $"已准备 {items.Count} 套搭配，请逐套选择参考视频。";
+                    });
+                }
+                else if (files.Count > 1)
+                    await VideoOwnedAsync(owner, async (owns, token) => {
+                        // Several dropped files with no video are grouped into outfit sets. The
+                        // label shows how many were dropped.
+                        if (!vm.Composer.IsVideoSingle) return; var items = await PhotoBatchSession().Unrestricted.PrepareReferenceVideoGroupsAsync(new AIVideoStudio.Core.Batch.PhotoBatchSource(AIVideoStudio.Core.Batch.PhotoBatchSourceKind.Photos, Label: files.Count + " 张拖入照片", Files: files), token);
+                        if (!owns()) return; vm.Composer.SetVideoBatch(items); vm.StatusBar = $"已准备 {items.Count} 套搭配，请逐套选择参考视频。";
+                    });
+                else vm.StatusBar = ClientDirectoryDrop.Failure(files[0]) ?? "请拖入单个文件夹，别拖压缩包。";
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception ex) { vm.StatusBar = WorkspaceText.Display(ex.Message); }
+        }, message => vm.StatusBar = message, () => vm.Composer.IsVideoSingle && !videoDirectoryPicking, () => PhotoBatchSession(), false, true);
+        void Sync()
+        {
+            var hide = vm.Composer.IsVideoSingle || vm.Composer.ImageTaskBlocked;
+            if (folder.IsVisible != hide) folder.IsVisible = hide;
+        }
+        PropertyChangedEventHandler changed = (_, e) =>
+        {
+            // Only mode, provider, model, resolution and analysis changes matter here. Any other
+            // property is ignored.
+            if (e.PropertyName is not (nameof(ComposerViewModel.IsVideoSingle) or nameof(ComposerViewModel.ImageTaskBlocked) or nameof(ComposerViewModel.SelectedProvider) or nameof(ComposerViewModel.EffectiveModelLabel) or nameof(ComposerViewModel.SelectedVideoResolution) or nameof(ComposerViewModel.SelectedAnalysisOption))) return;
+            VideoBatchSettingsChanged(); Sync();
+        };
+        vm.Composer.PropertyChanged += changed;
+        // The handler is removed on detach, so a discarded page no longer reacts to composer
+        // changes.
+        owner.DetachedFromVisualTree += (_, __) => vm.Composer.PropertyChanged -= changed;
+        Sync();
+        return folder;
+    }
+
+    private Task PickVideoDirectoryAsync(Control owner, string? suppliedDirectory = null)
+    {
+        return VideoOwnedAsync(owner, async (owns, token) =>
+        {
+            var c = vm.Composer; if (!c.IsVideoSingle || videoDirectoryPicking) return;
+            // This flag blocks a second directory pick or drop while one is running. The drop
+            // handler checks it too, and it is always reset in finally.
+            videoDirectoryPicking = true;
+            try
+            {
+                var directory = suppliedDirectory ?? await (CreationDirectoryPicker ?? picker.PickFolderAsync)().WaitAsync(token);
+                if (!owns() || directory == null) return;
+                // The scan runs off the UI thread. Cancellation is checked both before and after
+                // it, so a cancelled scan never yields results.
+                var units = await Task.Run(() => { token.ThrowIfCancellationRequested(); var value = AIVideoStudio.Core.Batch.PhotoBatchDirectory.Scan(directory, false); token.ThrowIfCancellationRequested(); return value; }, token);
+                if (!owns()) return;
+                // A folder with no outfit subfolders is reported as an error rather than producing
+                // an empty batch.
+                if (units.Count == 0) throw new InvalidOperationException("没有子文件夹，请按每套一个文件夹整理图片。");
+                c.SetVideoBatch(units); vm.StatusBar = $"已列出 {units.Count} 套搭配，请选择每套参考视频并核对费用。";
+            }
+            finally { videoDirectoryPicking = false; }
+        });
+    }
+
+    private Task PickVideoBatchReferenceAsync(Control owner, PhotoBatchSelection item, string? suppliedPath = null)
+    {
+        return VideoOwnedAsync(owner, async (owns, token) =>
+        {
+            var seed = item.Seed; var path = suppliedPath ?? await picker.PickFileAsync(ImageRefKind.Video); if (!owns() || path == null) return;
+            // A new attempt counts as "created" when the item has no reference yet or the selected
+            // path differs from the current one.
+            var selection = item.ReferenceSelection(path); var created = item.Reference == null || item.Reference.Path != selection.Path; Task<ValidationResult>? validation = null;
+            if (created)
+            {
+                // Validation is started before the media is added, and the seed is captured first,
+                // so both calls see the same seed.
+                var current = seed; validation = seed.Media.ValidateImagesAsync(new[] { selection.Path }, path != selection.Path ? path : null, tier: CloudMediaValidationTier.FreeLocal, cancellationToken: token);
+                seed.AddReferenceMedia(selection, current); vm.Composer.NotifyVideoBatchChanged(item);
+            }
+            Task<ValidationResult> check = validation ?? item.Media.ValidateImagesAsync(new[] { selection.Path }, path != selection.Path ? path : null, tier: CloudMediaValidationTier.FreeLocal, cancellationToken: token); string error;
+            try
+            {
+                // Once validation passes for a new reference, this polls every 50 ms until the
+                // item reports the selection as ready, and stops when the token is cancelled.
+                var result = await check.WaitAsync(token); while (created && result.Ok && !item.ReferenceReady(selection)) { token.ThrowIfCancellationRequested(); await Task.Delay(50, token); }
+                if (!owns()) return;
+                // An empty error means success. Otherwise it holds the validation failure, or a
+                // note that cropping is still being prepared.
+                error = result.Ok && item.ReferenceReady(selection) ? string.Empty : !result.Ok ? result.FailureSummary : "框选裁剪还在准备，请稍候。";
+            }
+            catch (OperationCanceledException ex) { if (token.IsCancellationRequested || !owns()) throw; error = ex.Message; }
+            catch (Exception ex) { if (!owns()) return; error = AIVideoStudio.Core.Services.ResultText.Presentation(ex.Message ?? "参考视频检查未完成。"); }
+            var failedAttempt = error.Length > 0;
+            // The batch is redrawn only when finishing the attempt actually changed the item.
+            if (item.FinishReferenceAttempt(selection, error)) vm.Composer.NotifyVideoBatchChanged(item);
+            if (failedAttempt) vm.StatusBar = error;
+        });
+    }
+
+    private async Task SubmitVideoBatchAsync()
+    {
+        var work = SubmitVideoBatchCoreAsync();
+        // The submit stays registered in photoScreenWork until it ends, even if it fails.
+        photoScreenWork.Add(work);
+        try { await work; } finally { photoScreenWork.Remove(work); }
+    }
+
+    private async Task SubmitVideoBatchCoreAsync()
+    {
+        var c = vm.Composer;
+        // Nothing starts unless the composer is in video-single mode, no background work is busy,
+        // the batch can start and no preview carries a warning.
+        if (!c.IsVideoSingle || c.BackgroundCapawBusy || !c.VideoBatchCanStart(PhotoBatchSession().Directory) || c.VideoBatchPreviews(PhotoBatchSession().Directory).Any(x => x.WarningLabel != null)) return;
+        // The quota is checked only for limited sessions. An empty summary counts as a failure,
+        // and the submit stops.
+        if (PhotoBatchSession().Limit.HasValue) {
+            var status = await vm.LoadQuotaSummaryAsync();
+            if (status.Count == 0 || CloudQuotaBalance.IsLow(status[0], AIVideoStudio.App.Services.Settings.VideoEngine)) { vm.StatusBar = status.Count == 0 ? "无法刷新额度，请稍后重试。" : CloudQuotaBalance.LowMessage(AIVideoStudio.App.Services.Settings.VideoEngine); return; }
+        }
+        // A null ticket means background work could not begin, so nothing else is touched.
+        var ticket = c.BeginBackgroundCapawWork("正在打开视频队列"); if (ticket == null) return;
+        var owner = c.VideoBatchOwnerKey; var baseline = c.BackgroundCapawStateForCancellation();
+        var source = new CancellationTokenSource(); if (videoBatchOperation != null) throw new InvalidOperationException("视频批量导入正在处理。");
+        videoBatchOperation = source; bool switched = false, confirming = true; var epoch = Interlocked.Read(ref videoBatchProviderEpoch);
+        // Check() throws once the token is cancelled, the session is replaced, the ticket is lost,
+        // the batch owner changes or the pricing epoch moves.
+        void Check() { source.Token.ThrowIfCancellationRequested(); if (!SessionIsCurrent() || !c.OwnsBackgroundCapawWork(ticket.Value) || c.VideoBatchOwnerKey != owner || Interlocked.Read(ref videoBatchProviderEpoch) != epoch) throw new OperationCanceledException(); }
+        try {
+            await PhotoBatchSession().Unrestricted.WaitForJobsAsync(source.Token);
+            Check();
+            // The cancel action for the background work is pointed at this source, so cancelling
+            // from the UI cancels this submit.
+            if (!c.BeginCustomBackgroundCapawCancellation(ticket.Value, baseline, source.Cancel)) throw new InvalidOperationException("取消规划未能生效，视频队列已停止。");
+            // The drafts and previews are frozen here, so edits made while the dialog is open
+            // cannot change what gets submitted.
+            var tasks = c.VideoBatchDrafts(PhotoBatchSession().Credential); var total = tasks.Count; var frozen = new FrozenVideoBatch(tasks, c.VideoBatchPreviews(PhotoBatchSession().Directory), PhotoBatchSession().Directory); Check();
+            // When the user declines, confirming is cleared before returning, and finally still
+            // ends the background work.
+            if (!await ConfirmVideoBatchAsync(frozen, total, source.Token, Check)) { confirming = false; return; }
+            confirming = false;
+            if (c.VideoBatchOwnerKey != owner) throw new OperationCanceledException();
+            Check();
+            // Background work is suppressed for two seconds, and the view moves to the queue
+            // before the batch windows and players are closed.
+            switched = true; vm.Composer.SuppressBackgroundCapawFor(TimeSpan.FromSeconds(2)); GoStudio(AppSection.Queue);
+            CloseVideoBatch();
+            var result = await PhotoBatchSession().Unrestricted.SubmitFrozenVideoBatchAsync(frozen.Tasks, source.Token);
+            vm.StatusBar = $"视频队列：已接收 {result.Accepted} 套，暂停 {result.Paused} 套" + (result.Invalid > 0 ? $"，未排队 {result.Invalid} 套" : string.Empty) + ".";
+            // If any set was paused, the second tab of CreateTask is selected so the paused sets
+            // are visible.
+            if (result.Paused > 0 && FindControl<Avalonia.Controls.Primitives.SelectingItemsControl>("CreateTask") is { } tabs) tabs.SelectedIndex = 1;
+        }
+        catch (OperationCanceledException) when (source.IsCancellationRequested || ticket.Value.IsCancellationRequested) { }
+        catch (Exception ex) {
+            // The error is shown only if the session and batch owner are unchanged, so a stale
+            // submit does not overwrite the status.
+            if (SessionIsCurrent() && c.VideoBatchOwnerKey == owner)
+            {
+                vm.StatusBar = WorkspaceText.HumanError(ex.Message);
+                // The tab switches only after confirmation has passed, not for errors raised while
+                // the dialog was open.
+                if (!confirming && FindControl<Avalonia.Controls.Primitives.SelectingItemsControl>("CreateTask") is { } tabs) tabs.SelectedIndex = 1;
+            }
+        }
+        finally {
+            var stop = c.EndBackgroundCapawWork(ticket.Value); if (stop != null) _ = stop();
+            // The field is cleared and the source disposed only if the field still holds this
+            // source.
+            if (ReferenceEquals(videoBatchOperation, source)) { videoBatchOperation = null; source.Dispose(); }
+        }
+    }
+
+    private async Task<bool> ConfirmVideoBatchAsync(FrozenVideoBatch frozen, int total, CancellationToken token, Action check)
+    {
+        // Every way of closing resolves this source once. TrySetResult makes any later calls do
+        // nothing.
+        var done = new TaskCompletionSource<bool>();
+        var p = new WorkspacePanel { Spacing = 16 };
+        var heading = Text("确认视频批量", variant: "SectionTitle"); ApplyWorkspaceTextLayout(heading);
+        var scroll = new ScrollViewer { VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, MaxHeight = 520, Content = p };
+        var document = new Grid { RowDefinitions = RowDefinitions.Parse("Auto,*"), RowSpacing = 16 };
+        document.Children.Add(heading);
+        Grid.SetRow(scroll, 1); document.Children.Add(scroll);
+        var shell = new Border { Width = 980, MaxHeight = 620, Padding = new Thickness(24), Background = WorkspaceBrush.Color("#1E242F", "#FFFFFF"), BorderBrush = WorkspaceBrush.Color("#2B3344", "#D8DEE9"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8) };
+        Avalonia.Automation.AutomationProperties.SetName(heading, "确认视频批量"); Avalonia.Automation.AutomationProperties.SetHeadingLevel(heading, 1);
+        shell.Child = document; var window = new Window { Title = "确认视频批量", CanResize = false, SizeToContent = SizeToContent.WidthAndHeight, Background = WorkspaceBrush.Color("#11161D", "#F6F8FC"), Content = shell }; window.RequestedThemeVariant = ActualThemeVariant;
+        void Close(bool value) { done.TrySetResult(value); window.Close(); }
+        Func<Task> confirm = async () =>
+        {
+            // The state is checked again at the moment of confirming. If the check throws, the
+            // result is false.
+            try { check(); Close(true); }
+            catch { done.TrySetResult(false); window.Close(); }
+        };
+        var footer = new Grid { ColumnSpacing = 8, ColumnDefinitions = ColumnDefinitions.Parse("*,Auto,Auto") };
+        var ok = ProminentSolidButton($"确认并加入队列（{total} 个）", async () => await confirm()); ok.Name = "VideoConfirmSubmit";
+        ok.MinWidth = WorkspacePrimitives.MinimumTarget; ok.Height = WorkspacePrimitives.ControlHeight; var cancel = Button("取消", () => { done.TrySetResult(false); window.Close(); }); ApplyWorkspaceCompactButtonLayout(cancel);
+        cancel.Name = "VideoConfirmCancel"; cancel.MinWidth = WorkspacePrimitives.MinimumTarget; cancel.Height = WorkspacePrimitives.ControlHeight;
+        footer.Children.Add(new Border()); Grid.SetColumn(cancel, 1); footer.Children.Add(cancel); Grid.SetColumn(ok, 2); footer.Children.Add(ok); document.Children.Add(footer);
+        // Closing the window by any route resolves the result as false, unless it was already set.
+        videoBatchWindows.Add(window); window.Closed += (_, _) => { videoBatchWindows.Remove(window); done.TrySetResult(false); };
+        await window.ShowDialog(this); AttachWorkspaceThemeRedraw(window);
+        return await done.Task;
+    }
+
+    private void PauseVideoBatchPlayers()
+    {
+        foreach (var player in videoBatchPlayers) player.Pause();
+        // Items showing the pause action are the ones playing, so they are marked as stopped to
+        // match the paused players.
+        foreach (var item in vm.Composer.VideoBatchItems) if (item.ReferencePreviewAction == "暂停") item.SetReferencePreviewPlaying(false);
+    }
+}

@@ -1,0 +1,466 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using AIVideoStudio.App;
+using AIVideoStudio.App.ViewModels;
+using AIVideoStudio.Core.Models;
+using AIVideoStudio.Core.Services;
+using AIVideoStudio.Mac.Platform;
+using CommunityToolkit.Mvvm.ComponentModel;
+using SkiaSharp;
+
+namespace AIVideoStudio.Mac;
+
+public sealed partial class MainWindow : Window
+{
+    private sealed partial class bdc
+    {
+        internal void qgw()
+        {
+            b.IsImageBatch = false;
+        }
+
+        internal void qgx()
+        {
+            b.IsImageBatch = true;
+        }
+
+        internal Task qgy(IReadOnlyList<string> paths)
+        {
+            // paths[0] requires the picker to return at least one path.
+            if (b.IsImageBatch || b.ShowImageDirectory) b.SetImageDirectory(paths[0]);
+            else if (b.ShowGroupPick) b.SetGroupImagePaths(paths);
+            else b.AppendSingleImagePaths(paths);
+            return Task.CompletedTask;
+        }
+
+        internal void qgz(string message)
+        {
+            qgm.vm.StatusBar = message;
+        }
+
+        internal bool qha() => !disposed && !b.IsRunning;
+
+        internal Task qhb(IReadOnlyList<string> paths)
+        {
+            if (b.IsImageBatch) b.SetReferenceDirectory(paths[0]);
+            else if (b.ShowSingleVideo) b.SetSingleVideoPath(paths[0]);
+            else b.SetVideoDirectory(paths[0]);
+            return Task.CompletedTask;
+        }
+
+        internal void qhc(string message)
+        {
+            qgm.vm.StatusBar = message;
+        }
+
+        internal bool qhd() => !disposed && !b.IsRunning;
+
+        internal void qhe(int index)
+        {
+            b.ImageIdentityModeIndex = index;
+        }
+
+        internal void qhf(int index)
+        {
+            b.VideoIdentityIndex = index;
+        }
+
+        internal Task qhg(IReadOnlyList<string> paths)
+        {
+            b.SetAppearanceImagePath(paths[0]);
+            return Task.CompletedTask;
+        }
+
+        internal void qhh(string message)
+        {
+            qgm.vm.StatusBar = message;
+        }
+
+        internal Task qhi(IReadOnlyList<string> paths)
+        {
+            // Distinct keeps the first occurrence, so existing paths keep their order and new ones
+            // are appended.
+            b.SetProductImagePaths([.. b.ProductImagePaths.Concat(paths).Distinct()]);
+            return Task.CompletedTask;
+        }
+
+        internal void qhj(string message)
+        {
+            qgm.vm.StatusBar = message;
+        }
+
+        internal bool qhk() => !disposed && !b.IsRunning;
+
+        internal void qhl(int index)
+        {
+            b.VideoPresentationIndex = index;
+        }
+
+        internal void qhm(int value)
+        {
+            b.ImageShotsPerModel = value;
+        }
+
+        internal void qhn(int index)
+        {
+            // Index 1 selects 4K; any other index selects 2K.
+            qgu(true, index == 1 ? "4K" : "2K");
+        }
+
+        internal void qho(int index)
+        {
+            b.ImageAccessorySourceIndex = index;
+        }
+
+        internal void qhp(int index)
+        {
+            b.ImageAspectIndex = index;
+        }
+
+        internal void qhq(int value)
+        {
+            b.GroupSize = value;
+        }
+
+        internal void qhr(int value)
+        {
+            b.GroupCount = value;
+        }
+
+        internal void qhs(int index)
+        {
+            b.VideoCaptureIndex = index;
+        }
+
+        internal void qht(int index)
+        {
+            // Index 1 selects 1080P; any other index selects 720P.
+            qgu(false, index == 1 ? "1080P" : "720P");
+        }
+
+        internal void qhu()
+        {
+            // The pending flag merges a burst of property changes into one posted qgv call;
+            // disposed stops any new post once the view is detached.
+            if (pending || disposed) return;
+            pending = true;
+            Dispatcher.UIThread.Post(() =>
+            {
+                // pending is cleared before qgv runs, so a change raised during the render
+                // schedules one more pass instead of being lost.
+                pending = false;
+                qgv();
+            });
+        }
+
+        internal void qhw(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            var propertyName = e.PropertyName;
+            // Only these properties change the rendered options, so other changes do not trigger a
+            // re-render.
+            if (propertyName is "PairPreview" or "IsImageBatch" or "IsCompilation" or "ImageShotsPerModel" or "ImageReplicatePose"
+                or "VideoIdentityIndex" or "IsRunning" or "ImageAspectIndex" or "VideoLibraryPath" or "ImageIdentityModeIndex"
+                or "VideoPresentationIndex" or "AppearanceImagePath" or "VideoCaptureIndex" or "PreserveReferenceOutfit")
+            {
+                qhu();
+            }
+        }
+
+        internal void qhx()
+        {
+            // Bounds width is 0 before the first layout pass, so the requested Width is used
+            // instead.
+            var width = qgm.Bounds.Width > 0 ? qgm.Bounds.Width : qgm.Width;
+            // Below 1280 the rail moves from a 340-wide second column to a second row under the
+            // main area.
+            var narrow = width < 1280;
+            split.ColumnDefinitions = new(narrow ? "*" : "*,340");
+            split.RowDefinitions = new(narrow ? "Auto,Auto" : "Auto");
+            Grid.SetColumn(rail, narrow ? 0 : 1);
+            Grid.SetRow(rail, narrow ? 1 : 0);
+        }
+
+        internal void qhy(object? sender, SizeChangedEventArgs e)
+        {
+            qhx();
+        }
+
+        internal void qhz(object? sender, VisualTreeAttachmentEventArgs e)
+        {
+            // disposed is set before unhooking so the qha/qhd guards and qhu refuse work from this
+            // point on.
+            disposed = true;
+            b.PropertyChanged -= qhw;
+            Services.SettingsChanged -= qhu;
+            qgm.SizeChanged -= fit;
+        }
+    }
+
+    private sealed class bdg
+    {
+        public int version;
+        public bool photoIdentity;
+        public bdc qim;
+
+        /// <summary>
+        /// Control callbacks act only while the view is live, no batch is running and this
+        /// builder's version still matches renderVersion; controls from a superseded render are
+        /// ignored.
+        /// </summary>
+        internal bool qin() => qim.qgo() && !qim.b.IsRunning && version == qim.renderVersion;
+
+        internal ComboBox qio(string name, IReadOnlyList<string> choices, int index, Action<int> changed, bool enabled = true)
+        {
+            var input = new ComboBox { Name = name, ItemsSource = choices, SelectedIndex = index, IsEnabled = enabled, HorizontalAlignment = HorizontalAlignment.Stretch };
+            // SelectedIndex is -1 while the selection is cleared, which is ignored.
+            input.SelectionChanged += (_, _) => { if (qin() && input.SelectedIndex >= 0) changed(input.SelectedIndex); };
+            return input;
+        }
+
+        internal NumericUpDown qip(string name, int value, int maximum, Action<int> changed)
+        {
+            var input = new NumericUpDown { Name = name, Minimum = 1, Maximum = maximum, Increment = 1, FormatString = "0", Value = value, Width = 120 };
+            // The value is cast to int, truncating any fraction; the minimum is 1.
+            input.ValueChanged += (_, _) => { if (qin() && input.Value is decimal current) changed((int)current); };
+            return input;
+        }
+
+        internal Task qiq() => qin() ? qim.qgp(photoIdentity) : Task.CompletedTask;
+
+        internal async Task qir()
+        {
+            if (!qin()) return;
+            var picked = await qim.qgm.picker.PickImageAsync();
+            // Rechecked after the await because the view may be re-rendered, a batch may start or
+            // the mode may change while the picker is open.
+            if (qin() && qim.b.IsImageBatch && qim.b.ShowImageAppearancePick && picked is not null) qim.b.SetAppearanceImagePath(picked);
+        }
+
+        internal void qis()
+        {
+            if (qin()) qim.b.ClearAppearanceImage();
+        }
+
+        internal bool qit() => qin() && qim.b.IsImageBatch && qim.b.ShowImageAppearancePick;
+    }
+
+    private sealed class bdk
+    {
+        public CheckBox? replicate;
+        public bdg qjc;
+
+        internal void qjd(object? sender, RoutedEventArgs e)
+        {
+            if (qjc.qin()) qjc.qim.b.ImageReplicatePose = replicate!.IsChecked == true;
+        }
+    }
+
+    private sealed class bdl
+    {
+        public CheckBox? preserve;
+        public bdg qje;
+
+        internal void qjf(object? sender, RoutedEventArgs e)
+        {
+            if (qje.qin()) qje.qim.b.PreserveReferenceOutfit = preserve!.IsChecked == true;
+        }
+    }
+
+    private sealed class bdm
+    {
+        public bool revoked;
+        public MainWindow qjg;
+        public ComposerViewModel c;
+        public (string baseUrl, string providerId, string modelId, int? revision) session;
+        public MacMediaPlayer player;
+
+        /// <summary>
+        /// The preview stays valid only while the photo batch window is open, the task is a video
+        /// task and the captured session still equals a freshly read one; any field change revokes
+        /// it.
+        /// </summary>
+        internal bool qjh()
+        {
+            if (revoked || qjg.photoBatchWindowClosed || c.IsImageTask) return false;
+            var r = session; var fresh = MainWindow.PhotoBatchSession();
+            return r.baseUrl == fresh.Item1 && r.providerId == fresh.Item2 && r.modelId == fresh.Item3 && r.revision == fresh.Item4;
+        }
+
+        internal void qji(object? sender, string path)
+        {
+            if (!qjh()) { qjj(); return; }
+            // Opens only when the clicked path is still both the player's source and the
+            // composer's video, so a late event cannot open a different file.
+            if (path == player.CurrentSource && path == c.Video.Path) (qjg.CreationVideoOriginalOpener ?? MacShell.Open)(path);
+        }
+
+        internal void qjj()
+        {
+            // revoked is set first, making this idempotent: Closed, detach and settings changes
+            // can all call it, but the player is disposed once.
+            if (revoked) return;
+            revoked = true;
+            c.PropertyChanged -= qjl;
+            c.Video.PropertyChanged -= qjm;
+            Services.SettingsChanged -= qjn;
+            qjg.Closed -= qjp;
+            player.Dispose();
+        }
+
+        internal void qjk()
+        {
+            if (!qjh()) { qjj(); return; }
+            player.SetSource(c.Video.Path);
+        }
+
+        internal void qjl(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName is nameof(ComposerViewModel.TaskKind) or nameof(ComposerViewModel.PhotoCaptureModeIndex)) qjk();
+        }
+
+        internal void qjm(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "Path") qjk();
+        }
+
+        internal void qjn()
+        {
+            // SettingsChanged may fire off the UI thread, so the validity check and teardown are
+            // marshalled onto it.
+            if (Dispatcher.UIThread.CheckAccess()) { if (!qjh()) qjj(); }
+            else Dispatcher.UIThread.Post(() => { if (!qjh()) qjj(); });
+        }
+
+        internal void qjo()
+        {
+            if (!qjh()) qjj();
+        }
+
+        internal void qjp(object? sender, EventArgs e)
+        {
+            qjj();
+        }
+
+        internal void qjq(object? sender, VisualTreeAttachmentEventArgs e)
+        {
+            qjj();
+        }
+    }
+
+    private sealed class bdn
+    {
+        public MainWindow qjr;
+        public string initialMode;
+        public Func<string, int, double?, double?, Control> qjs;
+        public Action<string> qjt;
+
+        internal async Task qju(Action check, CancellationToken ct, Func<Task> closeOwner, Action<Action> registerClose)
+        {
+            var session = MainWindow.PhotoBatchSession();
+            var sessionKey = JsonSerializer.Serialize(new { baseUrl = session.Item1, providerId = session.Item2, modelId = session.Item3, revision = session.Item4 });
+            // The billing attempt is keyed by session plus a hash of the source file; a missing or
+            // absent file adds an empty part, so such sources share one attempt per session.
+            var sourceKey = sessionKey + "|" + (qjr.vm.Composer.Video.Path is string sceneSource && File.Exists(sceneSource) ? VideoSceneEdit.Hash(sceneSource) : "");
+            if (!qjr.sceneBillingAttempts.TryGetValue(sourceKey, out var sceneBilling))
+            {
+                // A cloned settings snapshot pinned to the session's base URL keeps billing calls
+                // on that URL even if settings change later.
+                var frozen = Services.CloneCurrentSettings();
+                frozen.CloudBaseUrl = session.Item1;
+                var http = new CloudBillingClient(Services.HttpClient, () => frozen, Services.Logger.Write);
+                sceneBilling = new SceneBillingAttempt(http);
+                qjr.sceneBillingAttempts[sourceKey] = sceneBilling;
+            }
+            var settingsKey = JsonSerializer.Serialize(new { baseUrl = session.Item1, providerId = session.Item2, modelId = session.Item3, revision = session.Item4, chat = Services.Settings.ActiveProviderId, resolution = Services.Settings.DefaultVideoResolution, analysis = Services.Settings.AnalysisOptionId });
+            // The talking key is the SHA-256 hex (64 characters) of the session, chat provider,
+            // resolution, analysis option and composer input signature, so any of these changing
+            // starts a new attempt.
+            var talkingKey = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(settingsKey + "|" + TalkingWorkflowEditor.InputSignature(qjr.vm.Composer))));
+            TalkingWorkflowEditor.Attempt Attempt(bool replica)
+            {
+                // Replica and creative attempts are kept apart under the same key with a different
+                // suffix.
+                var key = talkingKey + (replica ? "|replica" : "|creative");
+                // Attempts are created on first use and reused on later opens of the dialog.
+                if (!qjr.talkingWorkflowAttempts.TryGetValue(key, out var attempt)) qjr.talkingWorkflowAttempts[key] = attempt = new();
+                return attempt;
+            }
+            // The model id is shown when present, otherwise the provider id, otherwise an empty
+            // string.
+            var dialog = new OriginalContentDialog(qjr, qjr.vm.Composer, session.Item1, !string.IsNullOrWhiteSpace(session.Item3) ? session.Item3! : session.Item2 ?? "", check, ct, qjs ??= qjv, qjt ??= qjw, closeOwner, sceneBilling, Attempt, initialMode);
+            // Registered before showing so the owner can close the dialog while it is open.
+            registerClose(dialog.RequestClose);
+            await dialog.ShowOwnedAsync();
+        }
+
+        internal Control qjv(string path, int bound, double? width, double? height)
+        {
+            return qjr.PhotoPreview(path, bound, width, height, true, false, false);
+        }
+
+        internal void qjw(string path)
+        {
+            // Extension matching is case-insensitive; video files go to the external opener and
+            // everything else to the image preview.
+            if ((Path.GetExtension(path).ToLowerInvariant() is ".mp4" or ".mov" or ".m4v" or ".webm" or ".mkv")) (qjr.CreationFileOpener ?? MacShell.Open)(path);
+            else qjr.OpenImagePreview(path, null, null, null);
+        }
+    }
+
+    private sealed partial class bdr
+    {
+        public HashSet<VideoAccessory> selected;
+        public Grid grid;
+        public Action check;
+        public (VideoAccessory key, CheckBox input)[] checks;
+        public TextBox custom;
+        public Window window;
+        public TextBlock error;
+        public Func<Task> closeOwner;
+        public MainWindow qke;
+
+        internal (VideoAccessory key, CheckBox input) qkf((VideoAccessory key, string label) choice, int index)
+        {
+            var input = new CheckBox { Name = "RemoveAccessory" + choice.key, Content = choice.label, IsChecked = selected.Contains(choice.key), MinWidth = 0 };
+            // Two columns filled row by row: index 5 lands in column 1, row 2.
+            Grid.SetColumn(input, index % 2);
+            Grid.SetRow(input, index / 2);
+            grid.Children.Add(input);
+            return (choice.key, input);
+        }
+
+        internal void qkg()
+        {
+            try
+            {
+                // check may throw OperationCanceledException, which closes the window without
+                // saving anything.
+                check();
+                var values = checks.Where(x => x.input.IsChecked == true).Select(x => x.key).ToList();
+                var settings = Services.CloneCurrentSettings();
+                settings.RemovedVideoAccessories = [.. values];
+                var parsed = VideoAccessoryRemoval.ParseCustom(custom.Text);
+                settings.RemovedVideoAccessoriesCustom = parsed;
+                // Settings are saved before the composer is updated, so a save failure leaves the
+                // composer unchanged and the window open with the error shown.
+                Services.SaveSettings(settings);
+                qke.vm.Composer.RestoreVideoAccessoryRemoval(values, parsed);
+                window.Close();
+            }
+            catch (OperationCanceledException) { window.Close(); }
+            catch (Exception e) { error.Text = "配置保存失败：" + e.Message; }
+        }
+    }
+}

@@ -1,0 +1,180 @@
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Animation.Easings;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
+using Avalonia.Data;
+using Avalonia.Media;
+using Avalonia.Layout;
+using Avalonia.LogicalTree;
+using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using Avalonia.Threading;
+using AIVideoStudio.App.ViewModels;
+
+namespace AIVideoStudio.Mac;
+
+public sealed partial class MainWindow : Window {
+    private Border CreationSubmissionLayer() {
+        var c = vm.Composer;
+        var taskTitle = BoundText(c, "SubmissionLayerTaskTitle", 12, "#8EF7FF"); taskTitle.Name = "SubmissionLayerTaskTitle"; taskTitle.MaxLines = 2;
+        var title = BoundText(c, "SubmissionLayerTitle", 15, "#FFFFFF"); title.FontWeight = FontWeight.SemiBold; title.Name = "SubmissionLayerTitle";
+        var message = BoundText(c, "SubmissionLayerMessage", 13, "#C8F7FB"); message.Name = "SubmissionLayerMessage";
+        var progress = new ProgressBar { Name = "SubmissionLayerProgress", IsIndeterminate = true, Height = 3, MinHeight = 3 };
+        progress.Bind(IsVisibleProperty, new Binding("HasSubmissionLayerProgress") { Source = c });
+        // Navigation happens before the notice is dismissed. Both actions close the layer.
+        var view = Button("查看任务进度", () => { Navigate("任务历史"); c.DismissSubmissionLayer(); }); view.Name = "SubmissionLayerViewTask";
+        var close = Button("关闭提示", c.DismissSubmissionLayer); close.Name = "SubmissionLayerDismiss";
+        var actions = new WrapPanel { ItemSpacing = 8, LineSpacing = 6, Children = { view, close } };
+        var result = new Border {
+            Name = "SubmissionLayer", DataContext = c, MaxWidth = 420, MinWidth = 0,
+            HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(16, 80, 16, 16), Padding = new Thickness(16), ZIndex = 1000,
+            Background = Brush.Parse("#101827"), BorderBrush = Brush.Parse("#58D6F7"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12),
+            Child = Column(taskTitle, title, new ScrollViewer { MaxHeight = 100, Content = message, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled }, progress, actions)
+        };
+        // The whole notice is shown or hidden by HasSubmissionLayer. ZIndex 1000 keeps it above
+        // the page content.
+        result.Bind(IsVisibleProperty, new Binding("HasSubmissionLayer") { Source = c });
+        return result;
+    }
+
+    public System.Func<System.Threading.Tasks.Task<string>?>? CreationOwnVoicePicker { get; set; }
+
+
+    private Border CreationFooter() {
+        // This wraps a control under a small label. It clears MinWidth and stretches the control
+        // so the star-sized grid columns can shrink it.
+        StackPanel Field(string label, Control control) {
+            var p = Column(Text(label, 12, "#A2A7B0"), control);
+            p.Spacing = 0;
+            control.MinWidth = 0;
+            control.HorizontalAlignment = HorizontalAlignment.Stretch;
+            return p;
+        }
+        var c = vm.Composer;
+        // The live-video mode has no footer, so a zero-height hidden border is returned to keep a
+        // named placeholder in the tree.
+        if (c.IsLiveVideo) {
+            return new Border { Name = "CreationLiveFooter", IsVisible = false, Height = 0 };
+        }
+        // Any composer that is neither live video nor an image task falls through to the video
+        // footer. Everything below is the photo footer.
+        if (!c.IsImageTask) return CreationVideoFooter();
+        var layout = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto"), ColumnSpacing = 16 };
+        var fields = new Grid { ColumnDefinitions = new ColumnDefinitions("1.55*,0.8*,0.9*,1.15*,1.7*"), ColumnSpacing = 10, RowSpacing = 8 };
+        var title = Input(c, nameof(ComposerViewModel.Title)); title.Name = "CreationTitle"; title.MinWidth = 0; title.MaxLength = 50;
+        var titleField = Field("名称", title); fields.Children.Add(titleField);
+        var quality = Choice(c, nameof(ComposerViewModel.ImageResolutionChoice), nameof(ComposerViewModel.ImageResolutionIndex), "2K", "4K");
+        // The count is limited to 1–30. Setting Width to NaN makes the width automatic so the
+        // field follows its column.
+        var count = Number(c, nameof(ComposerViewModel.ImageGenerationCount), 1, 30); count.Name = "ImageCountChoice"; count.Width = double.NaN; count.MinWidth = 0;
+        var aspectRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 6 };
+        aspectRow.Children.Add(Choice(c, nameof(ComposerViewModel.ImageAspectChoice), nameof(ComposerViewModel.ImageAspectRatioIndex), "跟随参考", "3:4", "9:16", "16:9", "1:1"));
+        var aspectBox = new Border { BorderBrush = Brush.Parse("#B39C8DF6"), Background = Brush.Parse("#339C8DF6"), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(3) };
+        aspectBox.Bind(Layoutable.WidthProperty, new Binding("ImageAspectPreviewWidth") { Source = c });
+        aspectBox.Bind(Layoutable.HeightProperty, new Binding("ImageAspectPreviewHeight") { Source = c });
+        var aspect = new Viewbox { Name = "ImageAspectPreview", Child = aspectBox, Width = 42, Height = 32, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Bottom };
+        aspect.Bind(IsVisibleProperty, new Binding("ShowImageAspectPreview") { Source = c });
+        Grid.SetColumn(aspect, 1); aspectRow.Children.Add(aspect);
+        // The style index is read from settings and written straight back on change, so the choice
+        // persists across footers.
+        var style = new ComboBox { Name = "PhotoFooterLineSet", ItemsSource = new[] { "偏风格化", "偏写实" }, HorizontalAlignment = HorizontalAlignment.Stretch, MinHeight = 36, SelectedIndex = vm.Settings.PhotoLineSetIndex };
+        style.SelectionChanged += (_, __) => vm.Settings.PhotoLineSetIndex = style.SelectedIndex;
+        var qualityField = Field("清晰度", quality); Grid.SetColumn(qualityField, 1); fields.Children.Add(qualityField);
+        var countField = Field("张数", count); Grid.SetColumn(countField, 2); fields.Children.Add(countField);
+        var style_field = Field("风格", style); Grid.SetColumn(style_field, 3); fields.Children.Add(style_field);
+        var aspectField = Field("比例", aspectRow); Grid.SetColumn(aspectField, 4); fields.Children.Add(aspectField);
+        layout.Children.Add(fields);
+        var height = PhotoFramingSettings(c);
+        // Each flyout caps its content height and scrolls, so a long framing or shot-script editor
+        // stays on screen.
+        var framing = new Button { Name = "PhotoFramingSummary", Height = 36, MinHeight = 36, Padding = new Thickness(8, 2), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Content = Summary("ImageFramingMixSummary"), Flyout = new Flyout { Content = new ScrollViewer { Content = height, MaxHeight = 560 } } };
+        ToolTip.SetTip(framing, "景别分配");
+        var shotScript = PhotoShotScriptSettings(c);
+        var shotScriptButton = new Button { Name = "PhotoFooterShotScript", Height = 36, MinHeight = 36, Padding = new Thickness(8, 2), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Content = Summary("PhotoShotScriptSummary"), Flyout = new Flyout { Content = new ScrollViewer { Content = shotScript, MaxHeight = 600 } } };
+        ToolTip.SetTip(shotScriptButton, "镜头脚本：机位角度、机位高度和走位");
+        var secondary = new Grid { Name = "PhotoFooterMixRow", ColumnDefinitions = new ColumnDefinitions("1*,1.4*"), ColumnSpacing = 10, Margin = new Thickness(0, 8, 0, 0) };
+        secondary.Children.Add(Field("景别", framing)); { var shotScriptField = Field("镜头脚本", shotScriptButton); Grid.SetColumn(shotScriptField, 1); secondary.Children.Add(shotScriptField); }
+        // The framing and shot-script row spans both columns and is hidden whenever
+        // ShowPhotoPhotographyParams is false.
+        secondary.Bind(IsVisibleProperty, new Binding("ShowPhotoPhotographyParams") { Source = c }); Grid.SetRow(secondary, 1); Grid.SetColumnSpan(secondary, 2); layout.Children.Add(secondary);
+        var actions = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto"), ColumnSpacing = 12, VerticalAlignment = VerticalAlignment.Bottom };
+        var totalStack = Column(Text("预计合计", 12, "#A2A7B0"), BoundText(c, nameof(ComposerViewModel.CostTotalAmount), 18, "#F2F3F5")); totalStack.Spacing = 0;
+        ToolTip.SetTip(totalStack, BoundText(c, nameof(ComposerViewModel.CostStatusText), 12, "#A2A7B0"));
+        actions.Children.Add(totalStack);
+        var submit = new Button { Name="CreationSubmit", Command=c.RunCommand, Height=36, MinHeight=36, MinWidth=132, Padding=new Thickness(16,4), VerticalAlignment = VerticalAlignment.Bottom }; submit.Bind(ContentControl.ContentProperty, new Binding("SubmitButtonText") { Source = c }); submit.Classes.Add("primary"); ToolTip.SetTip(submit, BoundText(c, nameof(ComposerViewModel.ReadinessMessage), 12, "#A2A7B0")); Grid.SetColumn(submit, 1); actions.Children.Add(submit);
+        Grid.SetColumn(actions, 1); layout.Children.Add(actions);
+        var warning = BoundText(c, nameof(ComposerViewModel.CostWarning), 12, "#D9A641"); Grid.SetRow(warning, 2); Grid.SetColumnSpan(warning, 2); layout.Children.Add(warning);
+        // The warning line only takes space when CostWarning is non-empty. Null and "" both hide
+        // it.
+        warning.Bind(IsVisibleProperty, new Binding("CostWarning") { Source = c, Converter = new Avalonia.Data.Converters.FuncValueConverter<string, bool>(v => !string.IsNullOrEmpty(v)) });
+        var error = BoundText(c, nameof(ComposerViewModel.SubmitError), 13, "#F1706F"); error.Name = "CreationSubmitError"; error.Bind(IsVisibleProperty, new Binding("HasSubmitError") { Source = c }); Grid.SetRow(error, 3); Grid.SetColumnSpan(error, 2); layout.Children.Add(error);
+        // Every footer resize re-runs SyncTwoColumnSubmitActions so the fields and the
+        // total/submit block are re-arranged for the new width.
+        var geo = Card(layout); geo.Name="CreationFixedFooter"; geo.Padding = new Thickness(16, 8); geo.Margin = new Thickness(0); geo.SizeChanged += (_, __) => { SyncTwoColumnSubmitActions(geo, fields, actions, totalStack, submit); }; return geo;
+    }
+
+
+    private Control CreationLiveVideoWorkspace() {
+        // The LiveVideoViewModel is created fresh each time this workspace is built, so its
+        // references do not outlive the view.
+        var c = vm.Composer; var live = new LiveVideoViewModel(); var galleryHost = new Grid();
+        var sources = new Grid { Name="LiveVideoWorkspaceColumns", ColumnDefinitions=new ColumnDefinitions("*,176,.85*"), ColumnSpacing=14 };
+        var product = ShootingPanel("LiveVideoProductPanel", new StackPanel { Spacing=8, Children={ Text("01 目标商品 / 穿搭",18,"#F2F3F5"), Text("沿用拍视频的商品与搭配入口；LIVE 只把它们用于复刻静帧。",12,"#F2F3F5"), VideoGallery(galleryHost) } });
+        var identity = ShootingPanel("LiveVideoIdentityPanel", new StackPanel { Spacing=8, Children={ CreationVideoIdentity(galleryHost) } });
+        var livePanel = LiveReferencePanel(c, live);
+        sources.Children.Add(product); Grid.SetColumn(identity,1); sources.Children.Add(identity);
+        Grid.SetColumn(livePanel,2); sources.Children.Add(livePanel);
+        // Below 1012 px the margins switch to a stacked look with bottom gaps. Only the margins
+        // change; the three column definitions stay as they are.
+        sources.SizeChanged += (_,__) => { var single=sources.Bounds.Width<1012; product.Margin=new Thickness(0,0,single?0:10,single?12:0); identity.Margin=new Thickness(single?0:8,0,single?0:8,single?12:0); livePanel.Margin=new Thickness(single?0:10,0,0,0); };
+        return new ScrollViewer { Name="LiveVideoWorkspaceViewport", HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled, VerticalScrollBarVisibility=ScrollBarVisibility.Auto, Content=sources };
+    }
+
+    private Control LiveReferencePanel(ComposerViewModel c, LiveVideoViewModel live) {
+        var title = new TextBlock { Text="03 参考图片", FontSize=18, FontWeight=FontWeight.SemiBold };
+        var hint = new TextBlock { Text="优先使用真实手机竖版照片；每张参考图生成 1 条 3 秒实况图。", FontSize=12, Foreground=Brush.Parse("#A9AFBD"), TextWrapping=Avalonia.Media.TextWrapping.Wrap };
+        var count = new TextBlock { FontSize=12, Foreground=Brush.Parse("#C9B8FF") };
+        var preview = new Image { Height=300, Stretch=Avalonia.Media.Stretch.Uniform };
+        var pick = new Button { Content="从文件夹选择参考图", MinHeight=38 };
+        var submit = new Button { Content="生成 LIVE", MinHeight = 38, HorizontalAlignment=HorizontalAlignment.Stretch };
+        var thumbs = new WrapPanel { ItemSpacing=6, LineSpacing=6 };
+        // A missing picker or a cancelled pick both yield null, which is stored as an empty path,
+        // so the composer's reference image is cleared rather than left unchanged.
+        pick.Click += async (_,__) => { var path=CreationOwnVoicePicker is null ? null : await CreationOwnVoicePicker(); c.ReferenceImagePath=path ?? ""; };
+        // The live job is started without awaiting it, so the click handler returns at once. Its
+        // completion and any exception are not observed here.
+        submit.Click += async (_,__) => { _ = vm.StartLiveVideoAsync(live, live.SelectedReferencePath); await Task.Yield(); };
+        void Refresh() {
+            // File.Exists is false for a null or empty path, so the preview is cleared instead of
+            // the Bitmap constructor being given a bad path.
+            preview.Source = File.Exists(live.SelectedReferencePath) ? new Avalonia.Media.Imaging.Bitmap(live.SelectedReferencePath) : null;
+            // The figure shown is EstimatedCost times 10. For example, 3 images with an
+            // EstimatedCost of 3 display "30 个点".
+            count.Text = live.ReferenceImages.Count == 0 ? "当前没有参考图" : $"已选择 {live.ReferenceImages.Count} 张，将生成 {live.EstimatedCost * 10} 个点（每张 10 个点）";
+            submit.Content = live.ReferenceImages.Count == 0 ? "生成 LIVE" : $"生成 {live.ReferenceImages.Count} 条 LIVE";
+            thumbs.Children.Clear();
+            // Only the first 8 references get thumbnails. Every Refresh rebuilds them and decodes
+            // each file again into a new Bitmap.
+            foreach (var path in live.ReferenceImages.Take(8)) thumbs.Children.Add(new Image { Width=52, Height=52, Source=new Avalonia.Media.Imaging.Bitmap(path), Stretch=Avalonia.Media.Stretch.UniformToFill });
+        }
+        // "Item[]" is the indexer name that collections raise on item changes, so edits inside
+        // ReferenceImages also trigger a refresh. Other property changes are ignored.
+        live.PropertyChanged += (_,e) => { if (e.PropertyName is nameof(LiveVideoViewModel.SelectedReferencePath) or "Item[]" or nameof(LiveVideoViewModel.ReferenceImages) or nameof(LiveVideoViewModel.EstimatedCost)) Refresh(); };
+        // The enabled state is only re-read when some composer property changes. Until then the
+        // button keeps its default enabled state.
+        c.PropertyChanged += (_,_) => submit.IsEnabled=c.CanRun;
+        // This first call fills the count, the button text and the thumbnails before any change
+        // event has fired.
+        Refresh();
+        return new Border { Name="LiveReferencePanel", Padding=new Thickness(14), Background=Brush.Parse("#14202A35"), CornerRadius=new CornerRadius(14),
+            Child=new StackPanel { Spacing=10, Children={ title, hint, count, pick, preview, thumbs, submit } } };
+    }
+
+}

@@ -1,0 +1,587 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Threading;
+using AIVideoStudio.App.ViewModels;
+using AIVideoStudio.Core;
+using AIVideoStudio.Core.ApiGateway;
+using AIVideoStudio.Core.Infrastructure;
+using AIVideoStudio.Core.Models;
+using AIVideoStudio.Core.Services;
+using AIVideoStudio.Mac.Platform;
+using AIVideoStudio.Mac.Updates;
+
+namespace AIVideoStudio.Mac;
+
+public sealed partial class MainWindow : Window
+{
+    private Window? accountAccessWindow;
+    private Flyout? accountFlyout;
+    private Window? topUpWindow;
+    private (string Session, long EmployeeId, string LibraryIdentity)? batchPhotoLibraryIdentity;
+    private (string Session, long EmployeeId, string LibraryIdentity)? batchVideoLibraryIdentity;
+    private (string Session, long EmployeeId)? batchWorkspaceOwner;
+    private readonly List<BuyerShowTemplate> buyerShowTemplates = [];
+    private WrapPanel? buyerShowGrid;
+    private TextBlock? buyerShowStatus;
+    private bool buyerShowSyncing;
+    private readonly CancellationTokenSource clientBoardWindowLifetime = new();
+    private readonly Dictionary<string, (string EmployeeId, long EventID)> clientBoardOwners = [];
+    private Window? contactWindow;
+    private CancellationTokenSource? accessoryPreparation;
+    private AccessoryPickerController? accessoryPicker;
+    private CatalogImagePickerController? catalogPicker;
+    private CancellationTokenSource? catalogPreparation;
+    private readonly object catalogOwnershipLock = new();
+    private bool ownVoiceOpen;
+    private bool choosingPhotoBackgrounds;
+    private bool photoDirectoryPicking;
+    private bool photoBatchWindowClosed;
+    private long photoBatchSessionEpoch;
+    private (string Session, string EmployeeID, string Prefix, int? ExistingCount) photoBatchSession;
+    private CancellationTokenSource? photoBatchOperation;
+    private Func<Task>? photoBatchCallback;
+    private readonly SemaphoreSlim photoBatchThumbnailGate = new(2, 2);
+    private readonly HashSet<CancellationTokenSource> photoShootPreparations = [];
+    private PhotoFinishEditorWindow? photoFinishEditor;
+    private bool photoFinishOwnerClosing, photoFinishOwnerRequest;
+    private readonly SemaphoreSlim photoPreviewGate = new(1, 1);
+    private readonly HashSet<Task> photoPreviewWork = [];
+    private readonly HashSet<Task> photoScreenWork = [];
+    private CancellationTokenSource? photoScreenLifetime;
+    private readonly HashSet<Action> photoPreviewStops = [];
+    private readonly HashSet<Action> photoPreviewStarts = [];
+    private bool photoPreviewClosing, photoPreviewClosed;
+    private CancellationTokenSource? photoStylePreparation;
+    private PhotoStylePickerController? photoStylePicker;
+    private WhiteModelWork whiteModelWork;
+    private bool whiteModelManagerOpen;
+    private string? quickStudioSession, quickStudioJobId, quickStudioStyleKey;
+    private long quickStudioEpoch;
+    private SubmissionFeedbackViewModel? quickStudioFeedback;
+    private string? quickStudioIdentity, quickStudioAutoModelPath, quickStudioModelId;
+    private int quickStudioCount, quickStudioResolution, quickStudioAspect, quickStudioResultIndex = -1;
+    private string? quickStudioQuote;
+    private string? quickStudioFaceFingerprint, quickStudioConfirmedFaceFingerprint;
+    private bool? quickStudioMaterialsHaveFace;
+    private int referenceSelectionVersion;
+    private CancellationTokenSource? videoBatchOperation;
+    private Func<Task>? videoBatchCallback;
+    private long videoBatchProviderEpoch;
+    private (string Model, string Resolution, string Ratio, string Audio) videoBatchPricing;
+    private bool videoDirectoryPicking;
+    private CancellationTokenSource? batchReferenceSelection;
+    private readonly Dictionary<string, PreparedReferenceVideo> preparedBatchVideos = [];
+    private readonly HashSet<MacMediaPlayer> videoBatchPlayers = [];
+    private readonly HashSet<Window> videoBatchWindows = [];
+    private bool originalContentOpen;
+    private bool accessoryRemovalOpen;
+    private readonly Dictionary<string, SceneBillingAttempt> sceneBillingAttempts = [];
+    private readonly Dictionary<string, TalkingWorkflowEditor.Attempt> talkingWorkflowAttempts = [];
+    private DetailProductionView? detailProduction;
+    private GarmentLibraryView? garmentView;
+    private SupplierImportActivity? supplierImportActivity;
+    private SupplierImportPlan? supplierImportPlan;
+    private string? supplierImportDirectory, supplierImportTargetProduct, supplierImportTargetName, supplierImportScope, supplierImportLoginStamp;
+    private CancellationTokenSource? supplierImportLifetime;
+    private long garmentAccountGeneration;
+    private string? observedGarmentSession;
+    private readonly GuidedTourProgressStore guideStore;
+    private GuidedTourDocument? guideDocument;
+    private string? guideScope;
+    private GuidedTourSession? guideSession;
+    private Window? guideWindow;
+    private ContentControl? guideHost;
+    private readonly DispatcherTimer guideTimer;
+    private string? guideRenderKey, guideError;
+    private Canvas? guideHighlight;
+    private EventHandler? guideHighlightLayout;
+    private int guideLocateGeneration;
+    private bool guideRehearsal;
+    private int guideRehearsalStep;
+    private readonly bool[] guideRehearsalChoices;
+    private Avalonia.Media.Imaging.Bitmap? guideExample;
+    private Border? guideInvitation;
+    private TextBlock? guideInvitationTitle, guideInvitationMessage;
+
+    private HistoryTaskLogController historyTaskLog = null!;
+    private long historyLogGeneration;
+    private Action<string> revealHistoryDebugPackage = static _ => { };
+
+    private HistoryWorkspace historyWorkspace = null!;
+    private Action<string> openHistoryFile = static _ => { };
+    private Action<string> revealHistoryFile = static _ => { };
+    private ImagePreviewWindow? imagePreviewWindow;
+
+    private readonly LongVideoWorkspaceViewModel longVideo = new();
+    private LongVideoGenerationSession? longVideoSession;
+    private CancellationTokenSource? longVideoAnalysisCts, longVideoPriceCts;
+    private int longVideoAnalysisVersion;
+    private bool longVideoHooked;
+    private WrapPanel? lvImageTiles;
+    private StackPanel? lvSegments;
+    private TextBlock? lvReferenceLabel, lvReferenceMeta, lvIdentityLabel, lvBackgroundLabel, lvAccessoriesLabel, lvImageCount;
+    private TextBlock? lvAnalysisBadge, lvAnalysisSummary, lvPlanSummary, lvWarning, lvGenerationStatus, lvFinalOutput, lvSelectedImageRole;
+    private Button? lvAnalyzeButton, lvGenerateButton, lvOpenFinalButton;
+    private string? lvImageSignature, lvSegmentSignature;
+
+    private readonly AIVideoStudio.App.ViewModels.MainViewModel vm;
+    private readonly MacPicker picker;
+    private readonly MacUpdater updater;
+    private readonly Grid rootLayout;
+    private readonly DockPanel sidebar;
+    private readonly Grid sidebarHeader;
+    private readonly ContentControl sidebarBrand;
+    private readonly Button sidebarToggle;
+    private readonly ScrollViewer sidebarNavigationScroll;
+    private readonly ContentControl page;
+    private readonly StackPanel sidebarFooter;
+    private Button? guideCenterEntry;
+    private Button? outputDirectoryButton;
+    private Control? businessStatus, businessRunning;
+    private readonly ContentControl accountArea;
+    private readonly StackPanel navigation;
+    private readonly DispatcherTimer timer;
+    private readonly DispatcherTimer submissionFeedbackTimer;
+    private long creationOperationGeneration;
+    private string route = "creation";
+    private SubaccountManagementViewModel? management;
+    private StackPanel? managementDetail;
+    private readonly Dictionary<string, string> managedPreviews = [];
+    private bool navigating, closingConfirmed, askingToClose, sessionExpiredPromptOpen, sidebarCollapsed;
+    private bool lastCreationLiveMode, lastCreationScriptMode;
+    private readonly TextBlock notification;
+    private (JobTaskKind Kind, int Modality, int Count) creationOwnershipMode;
+    private CancellationTokenSource? previewSession;
+    private readonly SemaphoreSlim previewSlots = new(2, 2);
+    private readonly Dictionary<string, Task<string>> previewDownloads = [];
+    private bool showAccountJobs;
+    private readonly HashSet<ModelLibraryView> modelLibraryViews = [];
+    private PrintCenterView? printCenter;
+    private string? libraryIdentityPath, libraryIdentitySession, libraryIdentityModelId;
+    private LibraryModel? libraryIdentityModel;
+    private string? observedModelSession;
+    private long modelSessionGeneration, libraryIdentityGeneration;
+
+    private const int OotdMaxAssets = 4;
+    private readonly List<OotdAssetItem> ootdAssets = [];
+    private readonly List<OotdSceneCard> ootdScenes = [];
+    private List<OotdPlan>? ootdPlans;
+    private System.Text.Json.Nodes.JsonObject? ootdRecipe;
+    private OotdNovelty? ootdNovelty;
+    private string? ootdSelectedAsset, ootdIdentityPath, ootdIdentityLabel, ootdSceneDirectory, ootdTaskName;
+    private int ootdInputMode;
+    private int ootdDuration = 15, ootdLookCount = 3, ootdResolution = 2;
+    private bool ootdKeepOriginal, ootdPlanning, ootdSceneGenerating, ootdVideoGenerating, ootdRestored, ootdAttached, ootdPendingSceneGeneration;
+    private CancellationTokenSource? ootdPlanCts, ootdSceneCts, ootdVideoCts;
+    private JobRecord? ootdHistoryJob, ootdVideoHistoryJob;
+    private List<OotdSceneCard>? ootdVideoRunCards;
+    private HashSet<string>? ootdVideoBaseline;
+    private List<OotdMusicPlanner.Track>? ootdMusicTracks;
+    private bool ootdMusicEnabled;
+    private string? ootdMusicTrackId;
+    private RadioButton? ootdMode0, ootdMode1, ootdMode2, ootdMode3, ootdKeepOriginalRadio, ootdSpecifiedRadio;
+    private Image? ootdAssetPreview, ootdIdentityPreview;
+    private WrapPanel? ootdAssetStrip;
+    private TextBlock? ootdAssetCount, ootdIdentityLabelText, ootdStatus, ootdQuote, ootdSummary;
+    private ProgressBar? ootdProgress;
+    private StackPanel? ootdResultHost;
+    private TextBox? ootdTitleBox;
+    private ComboBox? ootdResolutionBox, ootdDurationBox, ootdCountBox, ootdMusicBox;
+    private CheckBox? ootdMusicCheck;
+    private TextBlock? ootdMusicHint;
+    private Button? ootdPrimary, ootdMissingButton;
+
+    private ProductVideoViewModel productVideo = null!;
+    private CancellationTokenSource? productVideoLifetime;
+    private DispatcherTimer? productVideoPoller;
+
+    private bool qianchuanAllowed;
+    private (string Session, string EmployeeId, string? DisplayName, int? PositionRank)? qianchuanAccessScope;
+    private readonly SemaphoreSlim qianchuanAccessGate = new(1, 1);
+    private long qianchuanAccessEpoch;
+    private QianchuanView qianchuanView = null!;
+
+    private ReleaseHighlightsWindow? releaseHighlightsWindow;
+    private MacStartupUpdateCheck? startupUpdateCheck;
+    private Window? releaseFeatureInstructions;
+    private bool ordinaryStartupStarted;
+    private Control? settingsPageOwner;
+    private long settingsPageGeneration;
+    private bool settingsDataBusy;
+    private readonly CancellationTokenSource settingsLifetime = new();
+    private Func<Task<string?>>? settingsFolderPicker;
+    private Window? settingsMigrationDialog;
+    private Func<string, CancellationToken, Task<bool>>? settingsOpen;
+    private Action<string> settingsOpenPath = static _ => { };
+    private Func<bool> settingsUpdateRequestOwner = static () => false;
+    private const string SettingsGuideUrl = "https://portal.example:18444/cloud/guide";
+    private const string ShootingIntroKey = "1.5.2";
+    private const string LegacyShootingIntroKey = "shooting-system-1.4.1";
+    private ShootingIntroWindow? shootingIntroWindow;
+    private bool shootingIntroScheduled;
+
+    private StyleLibraryView? styleLibrary;
+    private VideoDownloadView? videoDownload;
+
+    /// <summary>
+    /// Opens the account-access dialog, at most one at a time, for the signed-in administrator.
+    /// Each row has two toggles that grant or withdraw the "image2" and "video" rights for one team
+    /// account. Every change is saved on the server first, then mirrored into the local settings.
+    /// </summary>
+    private async Task ShowAccountAccessAsync()
+    {
+        // Non-administrators get nothing: no window opens and no request is made.
+        if (!CloudAdmin.IsSignedInAsAdmin(AIVideoStudio.App.Services.Settings))
+        {
+            return;
+        }
+        // A second request only brings the open dialog to the front, so two dialogs never edit the
+        // same accounts at once.
+        if (accountAccessWindow is not null)
+        {
+            accountAccessWindow.Activate();
+            return;
+        }
+        var session = PhotoBatchSession();
+        var settings = AIVideoStudio.App.Services.CloneCurrentSettings();
+
+        // Linked to the settings lifetime so pending list or save calls stop either when this
+        // dialog closes or when that wider lifetime is cancelled.
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(settingsLifetime.Token);
+        var dialog = accountAccessWindow = ModelDialog("账号权限 · 千川素材", new Border(), 640, 720);
+        dialog.Name = "AccountAccessWindow";
+        var client = new CloudEntitlementsClient(AIVideoStudio.App.Services.HttpClient,
+            Environment.GetEnvironmentVariable("AIVIDEO_CLOUD_BASE_URL") ?? settings.CloudBaseUrl,
+            settings.CloudAccountToken ?? "",
+            AIVideoStudio.App.Services.Logger.Write);
+        var search = new TextBox { Name = "AccountAccessSearch", Watermark = "搜索账号邮箱或名称", MaxLength = 120 };
+        var list = new StackPanel { Spacing = 8 };
+        var message = Text("正在读取账号…", 13, "#F2F3F5");
+        var accounts = new List<CloudAccountAccess>();
+        // Shared by the load, the toggles and the settings listener. While true, toggle events are
+        // ignored and outside settings changes do not rebuild the list, so only one save runs at a
+        // time and rows are not replaced under it.
+        bool busy = false;
+        // Rebuilds every row from the accounts list. It runs after each search edit, each save and
+        // each settings change, so checkbox state always comes from the accounts list rather than
+        // from old controls.
+        void Render()
+        {
+            list.Children.Clear();
+            string query = search.Text?.Trim() ?? "";
+            // The query is matched case-insensitively against email, name and order number joined
+            // by spaces. An empty or whitespace-only query shows every account.
+            var visible = (from account in accounts
+                           where query.Length == 0
+                                 || (account.Email + " " + account.Name + " " + account.OrderNumber).Contains(query, StringComparison.OrdinalIgnoreCase)
+                           select account).ToList();
+            // The "no match" line appears only when accounts exist. With no accounts at all, the
+            // list stays empty and the status line carries the message.
+            if (visible.Count == 0 && accounts.Count > 0)
+            {
+                list.Children.Add(Muted("没有匹配的账号。"));
+                return;
+            }
+            foreach (var account in visible)
+            {
+                bool grantLocked = AIVideoStudio.App.Services.GrantLockedForRuntime(account);
+                // Marks the row for the signed-in user's own account. The email is trimmed and
+                // lowercased, the session employee ID is lowercased, and the two are compared
+                // ordinally.
+                bool selfLocked = string.Equals(account.Email?.Trim().ToLowerInvariant(),
+                    session.EmployeeID.ToLowerInvariant(), StringComparison.Ordinal);
+                // Both locks are lifted when the account already holds either right. So on a
+                // locked row or the user's own row, toggles stay usable only while something is
+                // granted.
+                bool grantSelf = account.KlingImage2Enabled || account.KlingVideoEnabled;
+                var image2Toggle = new CheckBox
+                {
+                    IsChecked = account.KlingImage2Enabled, IsEnabled = !busy &&
+                        (!grantLocked || grantSelf) && (!selfLocked || grantSelf)
+                };
+                var videoToggle = new CheckBox
+                {
+                    IsChecked = account.KlingVideoEnabled, IsEnabled = !busy &&
+                        (!grantLocked || grantSelf) && (!selfLocked || grantSelf)
+                };
+                var row = new Border { Padding = new Thickness(12), Background = Brush("#171B24") };
+                // Saves one right for this row's account. The team and account IDs are URL-encoded
+                // because they go into the request path. busy stays true for the whole call.
+                async Task TryAsync(string unit, bool enabled, CheckBox checkbox)
+                {
+                    busy = true;
+                    checkbox.IsEnabled = false;
+                    message.Text = "正在保存权限…";
+                    try
+                    {
+                        // AccessSession is assumed non-null here. Values come from the server
+                        // reply, not from the checkbox, so the local state follows what was
+                        // actually stored.
+                        var saved = await client.SetModelToolAccessAsync(session.AccessSession!,
+                            Url.Encode(account.TeamID), Url.Encode(account.AccountID), unit, enabled, cancellation.Token);
+                        // The settings are updated to match the server reply. Because busy is
+                        // still true, the SettingsChanged this raises does not rebuild the list
+                        // mid-save.
+                        await AIVideoStudio.App.Services.UpdateAndPersistSettingsAsync(current =>
+                        {
+                            current.CloudAccountChecked = true;
+                            current.CloudAccountActive = true;
+                            current.CloudCanCreateGeneration = saved.CanCreateGeneration;
+                            current.CloudKlingImage2Enabled = saved.KlingImage2Enabled;
+                            current.CloudKlingVideoEnabled = saved.KlingVideoEnabled;
+                        });
+                        // The account entry is updated in place, so the Render in finally draws
+                        // the saved values.
+                        account.KlingImage2Enabled = saved.KlingImage2Enabled;
+                        account.KlingVideoEnabled = saved.KlingVideoEnabled;
+                        message.Text = "千川素材权限已保存。";
+                    }
+                    catch (Exception exception)
+                    {
+                        // Undoes the click on failure. This raises IsCheckedChanged again, but
+                        // busy is still true, so the handler returns instead of sending a second
+                        // save.
+                        checkbox.IsChecked = !enabled;
+                        message.Text = exception.Message;
+                    }
+                    finally
+                    {
+                        // Cleared before Render so the rebuilt toggles come back enabled, subject
+                        // to the lock rules.
+                        busy = false;
+                        Render();
+                    }
+                }
+                image2Toggle.IsCheckedChanged += async (_, _) =>
+                {
+                    // Drops events fired while a load or save is running, including the
+                    // programmatic rollback in the catch block.
+                    if (busy) return;
+                    await TryAsync("image2", image2Toggle.IsChecked == true, image2Toggle);
+                };
+                videoToggle.IsCheckedChanged += async (_, _) =>
+                {
+                    if (busy) return;
+                    await TryAsync("video", videoToggle.IsChecked == true, videoToggle);
+                };
+                // Column 0 holds the name and email and stretches. Columns 1 and 2 hold the image
+                // and video toggles in that order.
+                var grid = new Grid { ColumnDefinitions = new("*,Auto,Auto"), ColumnSpacing = 12 };
+                var name = Text(account.Name, 14, "#F2F3F5", bold: true);
+                name.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis;
+                var details = new StackPanel { Spacing = 2 };
+                details.Children.Add(name);
+                details.Children.Add(Text(account.Email, 12, "#9AA1B2"));
+                grid.Children.Add(details);
+                grid.Children.Add(AccountAccessToggle("生图", account.Email, image2Toggle));
+                grid.Children.Add(AccountAccessToggle("视频", account.Email, videoToggle));
+                (grid.Children[1] as Control)!.Margin = new Thickness(0, 0, 16, 0);
+                grid.Children[1].SetValue(Grid.ColumnProperty, 1);
+                grid.Children[2].SetValue(Grid.ColumnProperty, 2);
+                row.Child = grid;
+                list.Children.Add(row);
+            }
+        }
+        // Posted to the UI thread because SettingsChanged may be raised from another thread. A
+        // change that arrives during a save is skipped, and the Render at the end of the save
+        // covers it.
+        void OnSettingsChanged() => Dispatcher.UIThread.Post(() =>
+        {
+            if (!busy)
+            {
+                Render();
+            }
+        });
+        search.TextChanged += (_, _) => Render();
+        var close = new Button { Content = "关闭", Name = "AccountAccessClose", MinHeight = 36 };
+        close.Click += (_, _) => dialog.Close();
+        var scroll = Scroll(list);
+        dialog.Content = new Grid
+        {
+            RowDefinitions = new("Auto,Auto,*,Auto"),
+            RowSpacing = 12,
+            Margin = new Thickness(20),
+            Children = { search, message, scroll, close },
+        };
+        Grid.SetRow(message, 1);
+        Grid.SetRow(scroll, 2);
+        Grid.SetRow(close, 3);
+        // Subscribed only after the dialog is built. The finally block removes it when the dialog
+        // closes, so the closed dialog is not rendered again.
+        AIVideoStudio.App.Services.SettingsChanged += OnSettingsChanged;
+        // Cancels the load or save still in flight once the window is gone.
+        dialog.Closed += (_, _) => cancellation.Cancel();
+        // The list loads on open, one page of up to 500 accounts. The total count shown may be
+        // larger than the number of rows listed.
+        dialog.Opened += async (_, _) =>
+        {
+            // Search is disabled during the load, so Render cannot run on the still-empty list.
+            busy = true;
+            search.IsEnabled = false;
+            try
+            {
+                var response = await client.ListModelToolAccessAsync(session.AccessSession!, 1, 500, cancellation.Token);
+                accounts = response.Accounts;
+                busy = false;
+                search.IsEnabled = true;
+                message.Text = accounts.Count == 0 ? "当前公司还没有可授权的账号。" : $"共 {response.TotalCount} 个账号";
+                Render();
+            }
+            catch (Exception exception)
+            {
+                // On a load error the dialog stays open with the message and an empty list.
+                busy = false;
+                search.IsEnabled = true;
+                message.Text = exception.Message;
+            }
+        };
+        try
+        {
+            await dialog.ShowDialog(this);
+        }
+        finally
+        {
+            AIVideoStudio.App.Services.SettingsChanged -= OnSettingsChanged;
+            // Cleared only if the field still points at this dialog, so a newer dialog's reference
+            // is never erased.
+            if (ReferenceEquals(accountAccessWindow, dialog)) accountAccessWindow = null;
+        }
+    }
+
+    /// <summary>
+    /// Sidebar entry for the signed-out state. When collapsed it shows just the avatar, and the
+    /// tooltip gives the hint.
+    /// </summary>
+    private Button BuildSignedOutAccountSummary()
+    {
+        var summary = AccountSummaryButton("打开登录与注册菜单");
+        if (sidebarCollapsed)
+        {
+            summary.Content = AccountAvatar("登");
+            summary.HorizontalContentAlignment = HorizontalAlignment.Center;
+        }
+        else
+        {
+            var copy = Column([
+                Text("未登录", 14, "#F2F3F5"),
+                Text("登录或注册新用户", 11, "#929AB0"),
+            ]);
+            copy.Spacing = 3;
+            summary.Content = AccountSummaryLayout(AccountAvatar("登"), copy);
+        }
+        // The flyout is stored in the field so the click handler and other code reach the current
+        // menu.
+        accountFlyout = BuildSignedOutAccountFlyout();
+        summary.Flyout = accountFlyout;
+        // Reads the field at click time, so the flyout shown is always the one most recently
+        // built.
+        summary.Click += (_, _) => Dispatcher.UIThread.Post(() => accountFlyout?.ShowAt(summary));
+        ToolTip.SetTip(summary, "登录或注册冒泡AI");
+        return summary;
+    }
+
+    /// <summary>
+    /// Sidebar entry for the signed-in state. Expanded, the name is bound to the view model so it
+    /// updates without a rebuild. Collapsed, only the initial is shown, with the name in the
+    /// tooltip.
+    /// </summary>
+    private Button BuildSignedInAccountSummary()
+    {
+        // Read once when built. It drives the avatar initial and the tooltip, which stay fixed
+        // until the entry is rebuilt.
+        var title = CloudIdentity.SignedInDisplay(AIVideoStudio.App.Services.Settings);
+        var summary = AccountSummaryButton("打开账户菜单");
+        if (sidebarCollapsed)
+        {
+            summary.Content = AccountAvatar(AccountInitial(title), true);
+            summary.HorizontalContentAlignment = HorizontalAlignment.Center;
+        }
+        else
+        {
+            var titleText = BoundText(vm, "SignedInDisplay", 14, "#F4F5FA");
+            // One line with an ellipsis keeps long names from pushing the balance text or the menu
+            // icon out of place.
+            titleText.TextWrapping = Avalonia.Media.TextWrapping.NoWrap;
+            titleText.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis;
+            var copy = Column([titleText, AccountBalanceText("余额加载中…", 11, "#AEB5C8")]);
+            copy.Spacing = 3;
+            summary.Content = AccountSummaryLayout(AccountAvatar(AccountInitial(title), true), copy, CompactIcon("账户菜单"));
+        }
+        accountFlyout = BuildSignedInAccountFlyout();
+        summary.Flyout = accountFlyout;
+        summary.Click += (_, _) => Dispatcher.UIThread.Post(() => accountFlyout?.ShowAt(summary));
+        ToolTip.SetTip(summary, sidebarCollapsed ? $"{title} · 点击查看账户与余额" : "查看账户信息");
+        return summary;
+    }
+
+    /// <summary>
+    /// Shared button for both account states. Both states use the same element name, and only the
+    /// automation name tells them apart. The collapsed sidebar gets no padding, a 40 minimum height
+    /// and the "compact" class. The expanded one gets 10 padding and a 62 minimum height.
+    /// </summary>
+    private Button AccountSummaryButton(string automationName)
+    {
+        var button = new Button
+        {
+            Name = "AccountSummaryButton",
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            Padding = sidebarCollapsed ? new(0) : new(10),
+            Margin = new(0, 12, 0, 0),
+            MinHeight = sidebarCollapsed ? 40 : 62,
+        };
+        button.Classes.Add("account-summary");
+        if (sidebarCollapsed) button.Classes.Add("compact");
+        AutomationProperties.SetName(button, automationName);
+        return button;
+    }
+
+    /// <summary>
+    /// Three columns: avatar, text that takes the remaining width, and an optional trailing
+    /// control. With no trailing control the third column stays empty and takes no width.
+    /// </summary>
+    private static Grid AccountSummaryLayout(Control avatar, Control copy, Control? trailing = null)
+    {
+        var grid = new Grid { ColumnDefinitions = new("Auto,*,Auto"), ColumnSpacing = 10 };
+        avatar.VerticalAlignment = VerticalAlignment.Center;
+        grid.Children.Add(avatar);
+        copy.VerticalAlignment = VerticalAlignment.Center;
+        Grid.SetColumn(copy, 1);
+        grid.Children.Add(copy);
+        if (trailing is not null)
+        {
+            trailing.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(trailing, 2);
+            grid.Children.Add(trailing);
+        }
+        return grid;
+    }
+
+    /// <summary>
+    /// Menu for signed-out users: a greeting header, then the login and register actions.
+    /// </summary>
+    private Flyout BuildSignedOutAccountFlyout()
+    {
+        var heading = Column([
+            Text("欢迎使用冒泡AI", 16, "#F2F3F5"),
+            Text("登录后同步余额与任务权限", 11, "#929AB0"),
+        ]);
+        heading.Spacing = 4;
+        var switcher = new Grid { ColumnDefinitions = new("Auto,*"), ColumnSpacing = 10 };
+        switcher.Children.Add(AccountAvatar("新"));
+        Grid.SetColumn(heading, 1);
+        switcher.Children.Add(heading);
+        var content = Column([
+            switcher,
+            AccountSeparator(),
+            AccountMenuItem("登录", "登录", "LoginMenuItem", Login),
+            AccountMenuItem("注册", "注册新用户", "RegisterMenuItem", Register),
+        ]);
+        content.Spacing = 4;
+        return AccountFlyout(content);
+    }
+
+}

@@ -1,0 +1,2 @@
+using AIVideoStudio.Core.Models;
+namespace AIVideoStudio.Core.Services;public sealed record DetailProductionAnalysisResult(string JournalId,DetailProductionFacts Facts,int ChargedCent,bool SettlementPending,bool SourceChangedAfterAnalysis);

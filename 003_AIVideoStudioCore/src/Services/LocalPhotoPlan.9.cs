@@ -1,0 +1,5 @@
+namespace AIVideoStudio.Core.Services;
+
+public static partial class LocalPhotoPlan
+{
+}

@@ -1,0 +1,11 @@
+namespace AIVideoStudio.Core.Services;
+
+public enum TargetSetMode
+{
+    SingleProduct,
+    ProductSet,
+    CompleteLook,
+    ProductPlusLook,
+    AnglesOfOneProduct,
+    Ambiguous
+}
