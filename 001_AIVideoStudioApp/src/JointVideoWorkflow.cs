@@ -154,25 +154,25 @@ internal static class JointVideoWorkflow
                         status?.Invoke(flatLay
                             ? "平铺商品已命中快速规则，跳过全量分析。"
                             : "完整 look 已命中快速规则，跳过全量分析。");
-                        // Fast-path outcome: nothing is charged to the ledger here and analysis
-                        // time is reported as zero.
+                        // Fast-path outcome: nothing is charged to the ledger here, and the compact
+                        // look prompt uses no execution contract.
                         return new PromptAnalysisOutcome(
                             Success: true,
                             Prompt: lookFast.Prompt,
-                            Status: flatLay
+                            Message: flatLay
                                 ? "平铺商品快速判断完成，已跳过全量分析。"
                                 : "完整 look 快速判断完成，已跳过全量分析。",
                             SettleFailed: false,
-                            Intent: null,
-                            ImageKinds: Array.Empty<string>(),
-                            ImagesAnnotated: 0,
-                            RawAnalysisJson: intent.ToJsonString(),
+                            ReferenceIntent: null,
+                            SubjectImageKinds: Array.Empty<string>(),
+                            OurPersonCount: 0,
+                            JointVideoAnalysisJson: intent.ToJsonString(),
                             AuthoredPrompt: lookFast.Prompt,
-                            SourceHashes: hashes,
-                            PromptVersion: 1,
-                            AnalysisSeconds: 0,
-                            AppliedToInput: true,
-                            InputContract: ReviewedVideoExecution.InputContract(request.IsCompilation, request.Mode,
+                            JointVideoSourceHashes: hashes,
+                            VideoContractVersion: 1,
+                            VideoExecutionContractVersion: 0,
+                            VideoExecutionPrepared: true,
+                            VideoExecutionInputContract: ReviewedVideoExecution.InputContract(request.IsCompilation, request.Mode,
                                 request.VideoPresentation, request.IsSelfDirectedVideo, request.SelfDirectedSeconds,
                                 !request.IsSelfDirectedVideo && request.SendFirstFrame,
                                 !request.IsSelfDirectedVideo && request.SendKeyframes, request.SendSubjectPhotos,
@@ -180,7 +180,7 @@ internal static class JointVideoWorkflow
                                 request.ImagePaths.Count, request.ProductImagePaths?.Count ?? 0,
                                 !string.IsNullOrWhiteSpace(request.AppearanceImagePath), request.FirstFrameBaseSeconds,
                                 request.SelectedAccessoryProductIndices, request.UseLookbookReferenceVideo),
-                            PromptConstraintSnapshot: VideoConstraintPrompts.CaptureNew(Services.Settings.CloudBaseUrl));
+                            VideoPromptSnapshot: VideoConstraintPrompts.CaptureNew(Services.Settings.CloudBaseUrl));
                     }
                 }
             }
@@ -289,7 +289,7 @@ internal static class JointVideoWorkflow
                     request.ImagePaths.Count, request.ProductImagePaths?.Count ?? 0,
                     !string.IsNullOrWhiteSpace(request.AppearanceImagePath), request.FirstFrameBaseSeconds,
                     request.SelectedAccessoryProductIndices, request.UseLookbookReferenceVideo),
-                PromptConstraintSnapshot: VideoConstraintPrompts.CaptureNew(Services.Settings.CloudBaseUrl));
+                VideoPromptSnapshot: VideoConstraintPrompts.CaptureNew(Services.Settings.CloudBaseUrl));
         }
         catch (VideoStudioException e)
         {

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
 using System.Collections.Concurrent;
-using AIVideoStudio.App.Services;
 
 namespace AIVideoStudio.App.ViewModels;
 
@@ -1736,7 +1735,7 @@ public sealed partial class BatchViewModel : ObservableObject
                     ReplacementScopeOther = record.ReplacementScopeOther,
                     PreserveVideoIdentity = record.PreserveVideoIdentity,
                     UseLookbookReferenceVideo = record.UseLookbookReferenceVideo
-                }, text => ProgressText = step + "：" + text, ct: _cts.Token, ledger: _promptLedger).ConfigureAwait(true);
+                }, text => ProgressText = step + "：" + text, token: _cts.Token, ledger: _promptLedger).ConfigureAwait(true);
                 // A failed prompt still has a record created by this point. It is handed to
                 // _recordFailed and kept in _batchRecords so any prompt charge is reported, but it
                 // is never enqueued.

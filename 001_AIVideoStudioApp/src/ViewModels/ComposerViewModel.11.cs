@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using AIVideoStudio.Core;
 using AIVideoStudio.Core.Batch;
-using AIVideoStudio.Core.Catalog;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Providers;
 using AIVideoStudio.Core.Providers.Generic;

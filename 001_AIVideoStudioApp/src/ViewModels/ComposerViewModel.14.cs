@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core;
 using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Core.Models;

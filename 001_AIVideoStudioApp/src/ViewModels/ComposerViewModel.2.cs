@@ -3,7 +3,6 @@ using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Providers;
 using AIVideoStudio.Core.Providers.Generic;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Core.Utilities;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -8,8 +8,6 @@ using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Providers.Generic;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.App.Services;
-using AIVideoStudio.App.Workflow;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -1,5 +1,3 @@
-using AIVideoStudio.App.Services;
-using AIVideoStudio.Core.Logic;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Core.Providers;

@@ -1,21 +1,11 @@
 using System.IO;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
-using AIVideoStudio.App.Localization;
-using AIVideoStudio.App.Services.Settings;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Core.Batch;
-using AIVideoStudio.Core.Utilities;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BackgroundGenerationStore = AIVideoStudio.Core.Services.BackgroundGenerationStore;
-using MainPoseMotionProfile = AIVideoStudio.Core.Services.MainPoseMotionProfile;
-using BackgroundGeneratedItem = AIVideoStudio.Core.Models.BackgroundGeneratedItem;
-using BackgroundGenerationDefaults = AIVideoStudio.Core.Models.BackgroundGenerationDefaults;
-using BackgroundGenerationKind = AIVideoStudio.Core.Models.BackgroundGenerationKind;
-using BackgroundGenerationLocation = AIVideoStudio.Core.Models.BackgroundGenerationLocation;
-using BackgroundGenerationPreset = AIVideoStudio.Core.Models.BackgroundGenerationPreset;
 
 namespace AIVideoStudio.App.ViewModels;
 

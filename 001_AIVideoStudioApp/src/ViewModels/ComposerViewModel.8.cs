@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using AIVideoStudio.App.Models;
 using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Providers;

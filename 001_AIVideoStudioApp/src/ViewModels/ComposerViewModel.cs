@@ -69,8 +69,6 @@ public sealed partial class ComposerViewModel : ObservableObject
     private const int EstimateDebounceMs = 350;
     private CancellationTokenSource? _estimateCts;
 
-    private bool _submissionLayerVisible;
-    private DateTimeOffset _submissionLayerExpiresAt;
     private SubmissionFeedbackViewModel? _latestSubmissionFeedback;
 
     [ObservableProperty] private bool _isSubmitting;
@@ -91,9 +89,7 @@ public sealed partial class ComposerViewModel : ObservableObject
     private int _imageIdentityModeIndex;
     private string _imageIdentityName = string.Empty;
     private int _imageOutfitIdentityIndex;
-    private string? _outfitIdentityReadKey;
     private int _outfitIdentityChoiceRevision;
-    private Task? _outfitIdentityRead;
     private IReadOnlyList<ModelPhotoIdentityChoice> _imageOutfitIdentityChoices = Array.Empty<ModelPhotoIdentityChoice>();
     private int _randomIdentityGenderIndex;
     private int _imageAspectRatioIndex;

@@ -1,6 +1,5 @@
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.WinUI.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

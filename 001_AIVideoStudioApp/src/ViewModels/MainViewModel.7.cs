@@ -1,9 +1,6 @@
 using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Win32;
-using AIVideoStudio.App.Services;
-using AIVideoStudio.Core.Runtime;
-using AIVideoStudio.Core.Jobs;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using CommunityToolkit.Mvvm.Input;

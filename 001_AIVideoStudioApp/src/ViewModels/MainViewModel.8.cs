@@ -4,7 +4,6 @@ using System.Net.Mail;
 
 using System.Threading;
 using System.Threading.Tasks;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Providers;
 using AIVideoStudio.Core.Services;

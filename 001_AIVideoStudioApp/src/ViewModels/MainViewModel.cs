@@ -8,7 +8,6 @@ using AIVideoStudio.Core.Services;
 using AIVideoStudio.Core.Video;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using AIVideoStudio.App.Services;
 
 /// <summary>
 /// Owns tasks, sequential submission, masking, persistence, and template application.
@@ -33,9 +32,6 @@ public sealed partial class MainViewModel : ObservableObject
     private readonly Dictionary<string, int> _staleRecheckAttempts = [];
     private readonly Dictionary<string, string> _frozenSubmissionOwners = [];
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, Func<bool>> _historyOperationOwners = [];
-    private readonly Dictionary<string, ShootRecoveryScope> _photoAuthorizationWatches = [];
-    private readonly Dictionary<string, ShootRecoveryScope> _photoAuthorizationChecks = [];
-    private Func<CancellationToken, Task>? _photoAuthorizationDelay;
     private Timer? _staleRecheckTimer;
     private readonly JobSnapshotReporter _jobSnapshots;
     private readonly CoalescedRefresh _progressSave;

@@ -1,6 +1,5 @@
 using System.IO;
 using AIVideoStudio.Core;
-using AIVideoStudio.Core.Compose;
 using AIVideoStudio.Core.Providers;
 using CommunityToolkit.Mvvm.ComponentModel;
 

@@ -1,5 +1,4 @@
 using System.IO;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core;
 using AIVideoStudio.Core.Batch;
 

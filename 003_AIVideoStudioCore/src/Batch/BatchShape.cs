@@ -14,5 +14,12 @@ public enum BatchShape
     ManyImagesOneVideo,
 
     /// <summary>N 张图 ↔ N 段视频 —— 按序配对，短的一侧从头循环。</summary>
-    ManyImagesManyVideos
+    ManyImagesManyVideos,
+
+    /// <summary>Names the batch page uses for the same shapes.</summary>
+    SingleImageManyVideos = OneImageManyVideos,
+    OneImageManyDubbing = OneImageManyVideos,
+    ManyImagesSingleVideo = ManyImagesOneVideo,
+    ManyFromOne = ManyImagesOneVideo,
+    ManyPairs = ManyImagesManyVideos
 }

@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Json = AIVideoStudio.Core.Services.JsonHelpers;
 using System.Text.Json.Serialization;
 
     public sealed class ModelPhotoGenerationSpec

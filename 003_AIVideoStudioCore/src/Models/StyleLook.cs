@@ -68,4 +68,6 @@ public enum StyleCompanionSource
     Generated,
     /// <summary>The user named a specific product; its image anchors the visual.</summary>
     SelectedProduct,
+    /// <summary>The piece follows what the style's own photos show.</summary>
+    StyleEvidence,
 }

@@ -8,7 +8,12 @@ public enum VideoTimestampRepairMode
 {
     Automatic = 0,
     Repair = 1,
-    KeepOriginal = 2
+    KeepOriginal = 2,
+    NotRequired = 3,
+    Prepared = 4,
+    /// <summary>Names the callers use for the unset, automatic handling.</summary>
+    None = Automatic,
+    Auto = Automatic
 }
 
 /// <summary>

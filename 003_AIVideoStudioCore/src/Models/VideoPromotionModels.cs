@@ -15,7 +15,25 @@ public enum VideoReplacementScope
     Footwear = 16,
     Bag = 32,
     Accessories = 64,
-    Other = 128
+    Other = 128,
+    SelectedItemsOnly = 256,
+    MatchingCategory = 512,
+    CoverageFirstOutfitShot = 1024,
+    /// <summary>Names the callers use for Auto and for the full look.</summary>
+    Default = Auto,
+    WholeLook = FullLook,
+    EntireOutfit = FullLook,
+    WholeFigure = FullLook,
+    /// <summary>Names the composer uses for the same scopes.</summary>
+    None = Auto,
+    NotSpecified = Auto,
+    TimelineOnly = Auto,
+    ReplacementAll = FullLook,
+    VisibleBody = FullLook,
+    Top = Upper,
+    Bottom = Lower,
+    Accessory = Accessories,
+    VideoOtherTag = Other
 }
 
 /// <summary>

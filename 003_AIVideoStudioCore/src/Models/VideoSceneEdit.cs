@@ -108,8 +108,8 @@ public sealed class VideoSceneEdit
         Validate(edit);
         // Any change to task kind, mode or video since the scene was chosen invalidates it,
         // because OriginalScene describes that specific video.
-        if (job.TaskKind != VideoTaskKind.Imitation
-            || job.GenerationMode != VideoGenerationMode.ReferenceVideo
+        if (job.TaskKind != JobTaskKind.Imitation
+            || job.GenerationMode != GenerationMode.ReferenceVideo
             || job.IsSelfDirectedVideo
             || !job.SendReferenceVideo
             || string.IsNullOrWhiteSpace(job.VideoPath)

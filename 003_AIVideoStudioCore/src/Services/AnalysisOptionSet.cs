@@ -87,7 +87,7 @@ public sealed record AnalysisOptionSet(IReadOnlyList<AnalysisOption> Options)
     }
 
     /// <summary>Resolves the normal route from the batch kind's task setting.</summary>
-    public AnalysisOption ResolveForUsage(bool isCompilation, string preferredOptionId)
+    public AnalysisOption ResolveForUsage(bool isCompilation, string preferredOptionId = null)
     {
         // Compilation batches ignore the preferred id and always take the whole-video route.
         return isCompilation ? ResolveWholeVideo() : Resolve(preferredOptionId);
@@ -146,9 +146,9 @@ public sealed record AnalysisOptionSet(IReadOnlyList<AnalysisOption> Options)
             PaidRetryProvider,
             fast ? "qwen3.8-flash" : "qwen3.8-max",
             baseUrl,
-            hasApiKey: true,
-            supportsWholeVideo: primary.SupportsWholeVideo,
-            extraBody: primary.ExtraBody);
+            HasApiKey: true,
+            SupportsWholeVideo: primary.SupportsWholeVideo,
+            ExtraBody: primary.ExtraBody);
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ public sealed record AnalysisOptionSet(IReadOnlyList<AnalysisOption> Options)
     /// needs first.
     /// </summary>
     public IReadOnlyList<AnalysisOption> FailoverCandidates(
-        AnalysisOption primary, bool needsWholeVideo, Func<string, bool> providerHasApiKey = null)
+        AnalysisOption primary, bool needsWholeVideo = false, Func<string, bool> providerHasApiKey = null)
     {
         var chain = new List<AnalysisOption>();
         if (primary is not null) chain.Add(primary);
@@ -199,8 +199,8 @@ public sealed record AnalysisOptionSet(IReadOnlyList<AnalysisOption> Options)
                     provider,
                     provider == "deepseek" ? "DeepSeek 截图解析（备选）" : "Ark 整段视频解析（备选）",
                     provider, model, FallbackBaseUrl(provider),
-                    hasApiKey: true, supportsWholeVideo: supportsWholeVideo,
-                    extraBody: provider == "ark"
+                    HasApiKey: true, SupportsWholeVideo: supportsWholeVideo,
+                    ExtraBody: provider == "ark"
                         ? new Dictionary<string, object>
                         {
                             ["thinking"] = new Dictionary<string, object> { ["type"] = "disabled" },

@@ -34,4 +34,7 @@ public sealed record BillingAuthorizeRequest(
     /// is dropped whenever the request is sent or stored as JSON.
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore] public Action? OnReservationUnconfirmed { get; init; }
+
+    /// <summary>Sent with the authorization so a retried request refers to the same reservation.</summary>
+    public string? IdempotencyKey { get; init; }
 }

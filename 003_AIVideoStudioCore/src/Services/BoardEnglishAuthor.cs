@@ -102,7 +102,7 @@ public static class BoardEnglishAuthor
         {
             throw new VideoStudioException("英文搭配提示词 author 线路没有 API Key，无法提交。", "BoardEnglishAuthorUnavailable");
         }
-        // The authorization is for one call at per-call pricing. ClientModelAction is set only for
+        // The authorization is for one call at per-call pricing. PlatformPurpose is set only for
         // platform-paid runs. The reference ID has one-second resolution in local time, so two
         // calls in the same second share it.
         var authorization = await billing.AuthorizeAsync(new BillingAuthorizeRequest(
@@ -111,9 +111,7 @@ public static class BoardEnglishAuthor
             1,
             "board-english-author-" + DateTime.Now.ToString("yyyyMMddHHmmss"),
             BillingMode.PerCall,
-            ReferenceModel: "",
-            ClientModelAction: platformPaid ? "board-english" : null,
-            FreeEtasVcentAmount: 0), cancellationToken).ConfigureAwait(false);
+            PlatformPurpose: platformPaid ? "board-english" : null), cancellationToken).ConfigureAwait(false);
         log?.Invoke($"搭配图英文 author：{candidate.ProviderId}/{candidate.ModelId}，usage={authorization.UsageId}，" + (platformPaid ? "平台承担，不向客户单独收费。" : $"{authorization.PricePerCallCent} 分。"));
         string raw;
         try

@@ -1,4 +1,3 @@
-using AIVideoStudio.Core.AI;
 using AIVideoStudio.Core.Models;
 
 namespace AIVideoStudio.Core.Services;

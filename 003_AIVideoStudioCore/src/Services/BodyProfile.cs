@@ -1,20 +1,5 @@
 namespace AIVideoStudio.Core.Services;
 
-/// <summary>Where a body-profile field came from. MEASURED means the value was derived
-/// from image evidence by a face-verified pipeline; RANKED means ordinal evidence ranked
-/// the prior's candidates (never a continuous measurement); PRIOR means the
-/// official-reference stratum prior — an estimate about the population, not this person.</summary>
-public enum BodyProfileSource
-{
-    /// <summary>
-    /// Order of members is significant if persisted as integers; append new sources rather than
-    /// inserting.
-    /// </summary>
-    Measured,
-    Ranked,
-    Prior,
-}
-
 /// <summary>
 /// No check enforces Min &lt;= Max.
 /// </summary>

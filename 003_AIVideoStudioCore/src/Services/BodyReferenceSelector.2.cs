@@ -102,7 +102,7 @@ public static class BodyReferenceSelector
                 photo.PhotoId, photo.Sha256, ContainsPerson: !personless,
                 FullBody: full, FeetVisible: feet, HeadAndShouldersVisible: !personless && !headless && !multiPerson,
                 Confidence: confidence,
-                Signals: full ? (feet ? "full_body_with_feet" : "full_body_without_feet") : "crop_or_unclassified",
+                Notes: full ? (feet ? "full_body_with_feet" : "full_body_without_feet") : "crop_or_unclassified",
                 Source: BodyReferenceSource.StylePhoto));
         }
         return candidates;

@@ -28,4 +28,10 @@ public sealed record CloudSubaccountInfo(
     long CreatedAt = 0,
     bool Qianchuan = false,
     bool GarmentManageAll = false
-);
+)
+{
+    /// <summary>One line for the account bar: name, spent and what is left of the quota.</summary>
+    public string Display() =>
+        $"{Name} · 已用 {SpentCent / 100.0:F2} 元" +
+        (RemainingCent is { } remaining ? $" · 剩余额度 {remaining / 100.0:F2} 元" : QuotaCent > 0 ? $" · 额度 {QuotaCent / 100.0:F2} 元" : "");
+}

@@ -821,8 +821,8 @@ public sealed class CloudGarmentClient
         var colorRefs=string.Concat(image.Color.Split('/',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries).Distinct().Select(c=>"&source_color_names="+Escape(c)));
         var legacyDigest="supplier-v1:"+image.Sha256;
         var durableDigest="supplier-v2:"+image.UploadOperationId;
-        var key=$"idempotency_key={Escape(image.UseLegacyUploadKey?legacyDigest:durableDigest)}";
-        var path=$"garments/{Escape(garment)}/assets?asset_type={Escape(type)}&{key}&source_material_type={Escape(image.Kind)}&source_view={Escape(image.View)}{colorRefs}";
+        var idempotency=$"idempotency_key={Escape(image.UseLegacyUploadKey?legacyDigest:durableDigest)}";
+        var path=$"garments/{Escape(garment)}/assets?asset_type={Escape(type)}&{idempotency}&source_material_type={Escape(image.Kind)}&source_view={Escape(image.View)}{colorRefs}";
         var direct=await PrepareDirectUploadAsync(garment,prepared.Path,type,ct);
         if(direct!=null)return await SendAsync(HttpMethod.Post,path,null,ct,request=>request.Headers.TryAddWithoutValidation("X-Direct-Upload-Id",direct));
         await using var input=File.OpenRead(prepared.Path);

@@ -60,7 +60,7 @@ public sealed partial class DetailProductionAnalysisService
         string? skillPath = null,
         string? templateDirectory = null,
         Func<string, DetailProductionTemplate?>? templateResolver = null)
-        : this(currentSettings, journalRoot, settings => new CloudDetailProductionBillingSession(
+        : this(currentSettings, journalRoot, settings => new CloudBillingClient(
             http,
             () => settings,
             log), modelCaller ?? new VisionDetailProductionModelCaller(http, log), log, skillPath, templateDirectory, templateResolver)

@@ -268,7 +268,7 @@ public sealed class DetailProductionAutomaticBatchCoordinator
         DetailProductionJournalSummary? voidPending = pending.FirstOrDefault(entry => entry.Status == "VOID_PENDING");
         if (voidPending is not null)
         {
-            _ = await analysisService.ResumeVoidAsync(item.Quote.AccountScope, voidPending.JournalId, token).ConfigureAwait(false);
+            await analysisService.ResumeVoidAsync(item.Quote.AccountScope, voidPending.JournalId, token).ConfigureAwait(false);
             throw new InvalidOperationException("原usage作废记录 " + voidPending.JournalId
                 + " 已续处理；本次没有重新计费或调用模型。请再次点击生成。");
         }

@@ -184,7 +184,7 @@ public sealed class DetailProductionFolderReader(IDetailProductionImagePreparer 
                         ValidatePreparedImage(prepared, fullCacheDirectory);
                         if (new FileInfo(prepared).Length > MaxPreparedImageBytes)
                             throw new InvalidDataException($"PDF 页面压缩后仍超过图片上传上限。");
-                        images.Add(new DetailProductionImage(imageId, fileId, item.FullPath, prepared, hash, SourceImageIndex: pageIndex + 1));
+                        images.Add(new DetailProductionImage(imageId, fileId, item.FullPath, prepared, hash, PageNumber: pageIndex + 1));
                         imageIds.Add(imageId);
                     }
                     results.Add(NewFile(fileId, item.RelativePath, info.Length, "pdf", "READ", null, hash, imageIds, true, item.FullPath));

@@ -26,7 +26,7 @@ public sealed record DetailProductionBatch(
             string.Empty,
             false,
             false,
-            [new DetailProductionMediaSlot(1, image.ImageId)]))
+            [new DetailProductionMediaSlot(1, image.ImageId, null, null)]))
         .ToArray();
 }
 /// <summary>

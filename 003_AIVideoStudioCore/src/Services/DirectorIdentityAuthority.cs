@@ -1,5 +1,5 @@
 using System.Globalization;
-using ImagePromptMaster;
+using static AIVideoStudio.Core.Services.ImagePromptMaster;
 using AIVideoStudio.Core.Models;
 using System.Text.Json.Nodes;
 

@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
-using ImagePromptMaster;
+using static AIVideoStudio.Core.Services.ImagePromptMaster;
 using AIVideoStudio.Core.Models;
 using System.Text.Json.Nodes;
 

@@ -1,7 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using AIVideoStudio.Core.Models;
-using ImagePromptMaster;
+using static AIVideoStudio.Core.Services.ImagePromptMaster;
 
 namespace AIVideoStudio.Core.Services;
 

@@ -99,7 +99,7 @@ change only hair_makeup. Return only the JSON object, with no markdown or commen
         var authorization = await billing.AuthorizeAsync(new BillingAuthorizeRequest(
             ProviderId: candidate.ProviderId,
             ModelId: candidate.ModelId,
-            OutputCount: 1,
+            EstimatedSeconds: 1,
             JobId: jobPrefix + DateTime.Now.ToString("yyyyMMddHHmmssfff"),
             Mode: BillingMode.PerCall,
             "", null, 0, null, false, null, "english-repair"), cancellationToken).ConfigureAwait(false);

@@ -110,12 +110,12 @@ public class FallbackVideoFrames : IVideoFrameSource
             var onlyName = HasBundled ? "随包解码器" : "系统解码器";
             try
             {
-                var frames = await _system.ExtractAsync(
+                var onlyFrames = await _system.ExtractAsync(
                     videoPath, outputDirectory, seconds, cancellationToken).ConfigureAwait(false);
                 // An empty result is returned here without an exception. This differs from the
                 // two-decoder path, where zero frames count as a failure.
-                LastDecodePath = frames.Count > 0 ? onlyName : null;
-                return frames;
+                LastDecodePath = onlyFrames.Count > 0 ? onlyName : null;
+                return onlyFrames;
             }
             catch (VideoStudioException) when (HasBundled)
             {

@@ -63,7 +63,7 @@ public static class FastPhotoAuthor
                     authorization = await billing.AuthorizeAsync(new BillingAuthorizeRequest(
                         ProviderId: route.ProviderId,
                         ModelId: route.ModelId,
-                        OutputCount: 1,
+                        EstimatedSeconds: 1,
                         JobId: "fast-photo-" + Guid.NewGuid().ToString("N"),
                         Mode: BillingMode.PerCall,
                         "", null, 0, null, false, null, "fast-photo"), cancellationToken).ConfigureAwait(false);

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.Core.Services.Compatibility;
 
 namespace AIVideoStudio.Core.Services;
 

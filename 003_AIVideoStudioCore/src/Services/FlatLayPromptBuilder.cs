@@ -401,6 +401,10 @@ public static partial class FlatLayPromptBuilder
         return inner.Length > 0 ? inner : outer;
     }
 
+    /// <summary>Whole-word match of any noun, plural allowed, ignoring case.</summary>
+    private static bool Mentions(string name, string[] nouns) =>
+        nouns.Any(noun => Regex.IsMatch(name, @"\b" + Regex.Escape(noun) + @"s?\b", RegexOptions.IgnoreCase));
+
     private static string Join(IEnumerable<string> values) => string.Join(", ", values);
 
     /// <summary>

@@ -1,18 +1,5 @@
 namespace AIVideoStudio.Core.Services;
 
-public enum ReferencePrepAction
-{
-    /// <summary>Hand the file over exactly as it is.</summary>
-    AsIs,
-
-    /// <summary>
-    /// Split and Trim change the file before it is handed over, unlike AsIs.
-    /// </summary>
-    Split,
-
-    Trim
-}
-
 /// <summary>
 /// This text is sent with video-replication prompts and overrides earlier instructions that
 /// conflict with it. The number in REPLICATION_FIDELITY_VERSION=1 must match

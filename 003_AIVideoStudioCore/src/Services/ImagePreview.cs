@@ -2,7 +2,7 @@ namespace AIVideoStudio.Core.Services;
 
 /// <summary>预览缩略图的解码结果。</summary>
 /// <param name="Failure">
-/// 解码失败原因；<c>UnsupportedFormat</c>/<c>TooLarge</c>/<c>DecodeFailed</c> 是硬失败。
+/// 解码失败原因；<c>NotAnImage</c>/<c>TooLarge</c> 是硬失败。
 /// </param>
 /// <param name="Message">用户可读的说明。</param>
 /// <param name="Bgra8888">BGRA8888 像素。</param>
@@ -29,8 +29,8 @@ public sealed record ImagePreview(
     public bool Succeeded => Failure == PreviewFailure.None && Bgra8888 is not null && Width > 0 && Height > 0;
 
     /// <summary>是否是硬失败。</summary>
-    public bool IsHardFailure => Failure is PreviewFailure.UnsupportedFormat
-        or PreviewFailure.TooLarge or PreviewFailure.DecodeFailed;
+    public bool IsHardFailure => Failure is PreviewFailure.NotAnImage
+        or PreviewFailure.TooLarge;
 
     /// <summary>
     /// Pixels are always null and the thumbnail size 0, so Succeeded is false for every result

@@ -418,7 +418,7 @@ public static class ImagePreviewFactory
             return WithSystemFallback(path, format, diagnostics,
                 ImagePreview.Failed(PreviewFailure.NoDecoder,
                     DecoderMessage(path, format, bytes.LongLength, ex.Message, srcWidth, srcHeight),
-                    diagnostics, format, srcWidth, srcHeight, needsSystemDecoder: SystemDecoderMightHelp(format)));
+                    diagnostics, format, srcWidth, srcHeight, systemDecoderMayDecode: SystemDecoderMightHelp(format)));
         }
 
         if (source is null)
@@ -427,7 +427,7 @@ public static class ImagePreviewFactory
             return WithSystemFallback(path, format, diagnostics,
                 ImagePreview.Failed(PreviewFailure.NoDecoder,
                     DecoderMessage(path, format, bytes.LongLength, null, srcWidth, srcHeight),
-                    diagnostics, format, srcWidth, srcHeight, needsSystemDecoder: SystemDecoderMightHelp(format)));
+                    diagnostics, format, srcWidth, srcHeight, systemDecoderMayDecode: SystemDecoderMightHelp(format)));
         }
 
         try
@@ -466,7 +466,7 @@ public static class ImagePreviewFactory
             diagnostics += $"；自带解码=缩放失败 {ex.GetType().Name}";
             return ImagePreview.Failed(PreviewFailure.NoDecoder,
                 DecoderMessage(path, format, bytes.LongLength, ex.Message, srcWidth, srcHeight),
-                diagnostics, format, srcWidth, srcHeight, needsSystemDecoder: SystemDecoderMightHelp(format));
+                diagnostics, format, srcWidth, srcHeight, systemDecoderMayDecode: SystemDecoderMightHelp(format));
         }
         finally
         {

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using AIVideoStudio.Core.Emulation;
-using AIVideoStudio.Core.Framework;
 using AIVideoStudio.Core.Models;
 
 namespace AIVideoStudio.Core.Services;

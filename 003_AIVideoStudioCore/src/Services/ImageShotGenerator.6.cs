@@ -3,8 +3,7 @@ using AIVideoStudio.Core.Models;
 
 namespace AIVideoStudio.Core.Services;
 
-public sealed class ImageShotGenerator {
-    private readonly Action<string> _log;
+public sealed partial class ImageShotGenerator {
 
     /// <summary>
     /// Runs the vision checks that fix garment, identity and scene contracts on the spec, and

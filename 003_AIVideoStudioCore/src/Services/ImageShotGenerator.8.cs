@@ -1,5 +1,4 @@
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.Core.Tools;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 

@@ -229,7 +229,7 @@ public sealed partial class JobRunner
         var authorization = await _billing.AuthorizeAsync(
             new BillingAuthorizeRequest(
                 providerId, ResolveModelId(job, providerId), estimatedSeconds, job.Id,
-                BillingMode.Strict, QualityTiers.NormalizeVideo(settings.DefaultVideoResolution),
+                BillingMode.PerSecond, QualityTiers.NormalizeVideo(settings.DefaultVideoResolution),
                 avoidLineId, promptChars, null, false, null, null, preferredLineId,
                 selfDirected ? "lookbook" : null,
                 selfDirected ? ReviewedVideoExecution.SubmittedImages(job).Count : 0,
@@ -278,7 +278,7 @@ public sealed partial class JobRunner
         // credentials for the original task rather than pricing a new one.
         var authorization = await _billing.AuthorizeAsync(new BillingAuthorizeRequest(
             providerId, ResolveModelId(job, providerId), 1, job.Id,
-            BillingMode.Strict, QualityTiers.NormalizeVideo(settings.DefaultVideoResolution),
+            BillingMode.PerSecond, QualityTiers.NormalizeVideo(settings.DefaultVideoResolution),
             null, 0, job.RemoteTaskId, false, null, null, null, null, 0, false, false, null, null),
             cancellationToken).ConfigureAwait(false);
         _logger.Write($"任务 {job.Id} 已读取原任务查询凭据，未新建费用预留" + (authorization.UsesCloudRelay ? "；经云端中转" : string.Empty));

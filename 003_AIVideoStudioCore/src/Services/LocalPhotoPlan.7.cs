@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using AIVideoStudio.Core.Models;
 using static AIVideoStudio.Core.Services.ReferenceComposition;
-using static AIVideoStudio.Core.Services.StyleOutfitIntegrity;
 using static AIVideoStudio.Core.Services.PhotoEnglish;
 
 namespace AIVideoStudio.Core.Services;

@@ -95,7 +95,7 @@ public static class LongVideoNarrationScript
         var candidate = options.Options.FirstOrDefault(option =>
                             option.HasApiKey &&
                             option.ModelId.Contains("qwen3.8", StringComparison.OrdinalIgnoreCase)) ??
-                        options.ResolveForUsage(preferThinking: false) ??
+                        options.ResolveForUsage(isCompilation: false) ??
                         throw new InvalidOperationException("云端还没有可用的文案生成线路，请先在后台配置分析模型。");
         if (!candidate.HasApiKey)
         {

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.Core.Workflows;
 
 namespace AIVideoStudio.Core.Services;
 

@@ -24,5 +24,8 @@ public enum BodyProfileSource
     Image,
     ImageAndPrior,
     Prior,
-    Fallback
+    Fallback,
+    PriorFemale,
+    PriorMale,
+    BuiltIn
 }

@@ -1,6 +1,6 @@
 using System.Text.Json;
 using AIVideoStudio.Core.Models;
-using static ImagePromptMaster;
+using static AIVideoStudio.Core.Services.ImagePromptMaster;
 
 namespace AIVideoStudio.Core.Services;
 

@@ -1,6 +1,6 @@
 using AIVideoStudio.Core.Models;
 using System.Text.Json;
-using static ImagePromptMaster;
+using static AIVideoStudio.Core.Services.ImagePromptMaster;
 
 namespace AIVideoStudio.Core.Services;
 

@@ -26,6 +26,29 @@ public sealed class PreviewDiskCache
         // 键里有 JSON / 路径字符，文件名统一成固定长度的十六进制。
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key))) + ".thumb");
 
+    /// <summary>Reads back what Write stored, or null when there is no usable entry.</summary>
+    public ImagePreview? Read(string key)
+    {
+        try
+        {
+            var path = FileFor(key);
+            if (!File.Exists(path)) return null;
+            using var r = new BinaryReader(File.OpenRead(path), Encoding.UTF8);
+            if (r.ReadInt32() != 1) return null;
+            int width = r.ReadInt32(), height = r.ReadInt32(), sourceWidth = r.ReadInt32(), sourceHeight = r.ReadInt32();
+            var format = (ImageFormatKind)r.ReadInt32();
+            if (width <= 0 || height <= 0 || width > 320 || height > 320) return null;
+            var pixels = r.ReadBytes(width * height * 4);
+            if (pixels.Length != width * height * 4) return null;
+            return new ImagePreview(PreviewFailure.None, string.Empty, pixels, width, height, sourceWidth, sourceHeight,
+                format, false, "磁盘缓存");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or EndOfStreamException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>写一份。只给**事先缩过的**图（宽高都不超过 320）落地，更大的直接忽略。</summary>
     public void Write(string key, ImagePreview preview)
     {

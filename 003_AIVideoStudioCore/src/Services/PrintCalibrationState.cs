@@ -45,7 +45,7 @@ public sealed class LPrintCalibrationState
         Height = height;
         // Any supplied value starts unapproved. The default is a box covering the whole image,
         // centred horizontally.
-        Value = (value ?? new PrintCalibrationValue(width/2,0,0,0,width,height)) with { Approved = false };
+        Value = (value ?? new PrintCalibrationValue(width/2,0,0,0,width,height,0,false)) with { Approved = false };
     }
     private readonly Stack<(PrintCalibrationValue, LPrintReference, LPrintReference)> undo=new();
     private readonly Stack<(PrintCalibrationValue, LPrintReference, LPrintReference)> redo=new();

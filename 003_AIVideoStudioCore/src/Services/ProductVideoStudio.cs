@@ -227,6 +227,20 @@ public sealed partial class ProductVideoSessionStore
     /// </summary>
     private string ProjectPath(string projectId) => Path.Combine(_directory, "projects", projectId.ToLowerInvariant() + ".json");
 
+    /// <summary>读一份存档；文件不在、读不了或内容坏了都返回 null。</summary>
+    private static ProductVideoSessionState? Read(string path)
+    {
+        try
+        {
+            if (!File.Exists(path)) return null;
+            return JsonSerializer.Deserialize<ProductVideoSessionState>(File.ReadAllText(path), Options);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
+        }
+    }
+
     private static bool IsProjectId(string? projectId) => !string.IsNullOrWhiteSpace(projectId) && projectId.All(Uri.IsHexDigit);
 }
 

@@ -2,13 +2,6 @@ using System.Collections.Generic;
 
 namespace AIVideoStudio.Core.Services;
 
-public enum BodyProfileGender
-{
-    Male,
-    Female,
-    Unknown
-}
-
 /// <summary>
 /// Sizes default to null rather than zero, so an unmeasured value stays distinct from a zero
 /// reading. Pose flags assume front-facing and standing, visibility flags start false, and Evidence

@@ -52,8 +52,8 @@ public static class ShotConstraintResolver
         var resolvedScale = StyleCompositionPolicy.NormalizeScale(subjectScale);
         // The phone full-body text uses the crown-visible range and the camera full-body text uses
         // the other one; both come from the same scale tier.
-        var crownedFull = StyleCompositionPolicy.SubjectHeightRange(resolvedScale, crownVisible: true);
-        var crownedPoint = StyleCompositionPolicy.SubjectHeightRange(resolvedScale, crownVisible: false);
+        var crownedFull = StyleCompositionPolicy.SubjectHeightRange(resolvedScale, phoneCapture: true);
+        var crownedPoint = StyleCompositionPolicy.SubjectHeightRange(resolvedScale, phoneCapture: false);
         var crownedBoundPhrase =
             resolvedScale == "large"
                 ? "4–8%"
@@ -134,7 +134,7 @@ public static class ShotConstraintResolver
         if (includeProportionGuard)
         {
             // A measured profile overrides the generic template with this body's numbers.
-            var metricRatios = BodyProportionPolicy.NumericRatios(bodyMetrics);
+            var metricRatios = BodyProportionPolicy.NumericRatios(bodyMetrics, includeHeadCount: false);
             // The order of authority is numeric metrics, then the bound body image, then the
             // person in the style reference, then the generic ratio template.
             var primaryAuthority = metricRatios.Length > 0

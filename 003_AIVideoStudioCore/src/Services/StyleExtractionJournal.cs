@@ -49,6 +49,25 @@ public sealed partial class StyleExtractionJournal
         return identifier;
     }
 
+    /// <summary>
+    /// A submission needs UUID style id and key, one to the journal's photo limit of distinct,
+    /// non-blank photo ids, a non-negative expected price and a non-blank retry job id when given.
+    /// </summary>
+    private void Validate(StyleExtractionSubmission submission)
+    {
+        Identifier(submission.StyleId);
+        Identifier(submission.Key);
+        var photos = submission.PhotoIds ?? [];
+        if (photos.Length == 0 || photos.Length > _maxPhotos)
+            throw new InvalidOperationException($"提取任务照片数量须为 1–{_maxPhotos} 张。");
+        if (photos.Any(string.IsNullOrWhiteSpace) || photos.Distinct(StringComparer.Ordinal).Count() != photos.Length)
+            throw new InvalidOperationException("提取任务照片标识无效或重复。");
+        if (submission.DepthVersion < 1 || submission.ExpectedPriceCent is < 0)
+            throw new InvalidOperationException("提取任务参数无效。");
+        if (submission.RetryFromJobId is { } retry && string.IsNullOrWhiteSpace(retry))
+            throw new InvalidOperationException("重试任务标识无效。");
+    }
+
     private string RecordPath(string styleId) => Path.Combine(_folder, Identifier(styleId).ToString("D") + ".json");
 
     /// <summary>

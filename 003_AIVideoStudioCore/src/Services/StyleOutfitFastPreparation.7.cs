@@ -352,7 +352,7 @@ public static partial class StyleOutfitFastPreparation
         }
     }
 
-    private sealed class StyleOutfitFastBatchShotCallbacks
+    private sealed partial class StyleOutfitFastBatchShotCallbacks
     {
         public StyleOutfitBatchShotContext batch = null!;
         public JsonObject data = null!;

@@ -9,7 +9,7 @@ namespace AIVideoStudio.Core.Services;
 
 public static partial class StyleOutfitFastPreparation
 {
-    private sealed partial class BatchUnitAuthoring
+    private sealed partial class StyleOutfitFastBatchShotCallbacks
     {
         /// <summary>
         /// Asks the author for one shot plan per frame and merges it into a copy of the shared

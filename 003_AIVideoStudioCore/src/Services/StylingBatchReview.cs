@@ -17,10 +17,3 @@ public sealed record StylingBatchQuote(
     public int RemainingPlanningCostCent => checked((Total - Samples) * PlanningPriceCent);
     public int RemainingImageCostCent => checked((Total - Samples) * ImagePriceCent);
 }
-
-public sealed record StylingBatchConfirmation(
-    string BatchId,
-    string SampleBatchId,
-    string SampleConfirmation,
-    StylingProductionRequest Request,
-    StylingBatchQuote? Quote = null);

@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using AIVideoStudio.Core.Domain;
 
 namespace AIVideoStudio.Core.Services;
 

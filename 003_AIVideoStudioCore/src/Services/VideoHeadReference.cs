@@ -141,9 +141,9 @@ public static class VideoHeadReference
     public static string? AnalysisAppearance(JobRecord job, string directory,
         Action<string>? log = null, IFaceBoxLocator? faces = null)
     {
-        if (job.TaskKind != VideoTaskKind.ReferenceVideoRedo) return job.AppearanceImagePath;
+        if (job.TaskKind != JobTaskKind.ReferenceVideoRedo) return job.AppearanceImagePath;
         Ensure(job, directory, log, faces);
-        if (job.GenerationMode == VideoGenerationMode.OmniReference &&
+        if (job.GenerationMode == GenerationMode.OmniReference &&
             !job.IsCompilation &&
             !job.PreserveVideoIdentity && job.SendSubjectPhotos && job.OutfitImagePaths.Count == 1 &&
             job.VideoPresentation is not (VideoPresentationMode.RealPerson or VideoPresentationMode.Generic) &&
@@ -164,7 +164,7 @@ public static class VideoHeadReference
     public static bool Ensure(JobRecord job, string directory,
         Action<string>? log = null, IFaceBoxLocator? faces = null)
     {
-        if (job.TaskKind != VideoTaskKind.ReferenceVideoRedo || !job.SendSubjectPhotos ||
+        if (job.TaskKind != JobTaskKind.ReferenceVideoRedo || !job.SendSubjectPhotos ||
             job.IsCompilation ||
             job.OutfitImagePaths.Count != 1 || job.VideoPresentation is VideoPresentationMode.RealPerson or VideoPresentationMode.Generic ||
             job.SelectedLibraryModel is not null)
@@ -174,7 +174,7 @@ public static class VideoHeadReference
         var hasAppearance = !string.IsNullOrWhiteSpace(job.AppearanceImagePath) && File.Exists(job.AppearanceImagePath);
         // A job with its own appearance image is cropped only in omni-reference mode. Other modes
         // keep the full photo as sent.
-        if (hasAppearance && job.GenerationMode != VideoGenerationMode.OmniReference) return false;
+        if (hasAppearance && job.GenerationMode != GenerationMode.OmniReference) return false;
         // Old queued jobs without the current execution contract keep their image
         // roles unchanged. Jobs with an appearance anchor are self-contained.
         if (job.VideoExecutionContractVersion != 1 && !hasAppearance) return false;

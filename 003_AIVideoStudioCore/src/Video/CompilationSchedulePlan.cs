@@ -1,11 +1,4 @@
-using AIVideoStudio.Core.AI;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.Core.Music.Enhancement;
-using AIVideoStudio.Core.Pipelines;
-using AIVideoStudio.Core.Safety;
-using AIVideoStudio.Core.Text;
-using AIVideoStudio.Core.Utils;
-using AIVideoStudio.Core.Video.Compilation;
 using SkiaSharp;
 
 namespace AIVideoStudio.Core.Video;

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using AIVideoStudio.Core.Images;
 
 namespace AIVideoStudio.Core.Video;
 

@@ -17,7 +17,17 @@ public enum VideoIdentityAuthority
     /// Unlike its neighbours this member has no documented rule, and identity is left to the
     /// author.
     /// </summary>
-    AuthorDecided
+    AuthorDecided,
+
+    None,
+    GeneratedIdentity,
+    InferredOutfitModel,
+    PersonLikenessLock,
+
+    /// <summary>Names the composer uses for the same authorities.</summary>
+    PortraitImage = SelectedPortrait,
+    Selected = SelectedPortrait,
+    ReferenceImage = SourceFace
 }
 
 public enum VideoItemMode
@@ -25,7 +35,9 @@ public enum VideoItemMode
     ReplaceSameRole,
     Add,
     Preserve,
-    Remove
+    Remove,
+    /// <summary>Name the composer uses for ReplaceSameRole.</summary>
+    Replace = ReplaceSameRole
 }
 
 public enum VideoProductFamily

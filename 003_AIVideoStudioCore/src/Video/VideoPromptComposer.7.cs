@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using AIVideoStudio.Core.Assets;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Providers;
 

@@ -15,7 +15,9 @@ public enum AssetProvisionKind
     MultipartUpload = 1,
     PolicyUpload = 2,
     BodyUpload = 3,
-    DataUrl = 4
+    DataUrl = 4,
+    /// <summary>Name the validation uses for Manual: the file is handed on as it is (「不处理」).</summary>
+    None = Manual
 }
 
 /// <summary>
@@ -32,5 +34,9 @@ public enum ResultKind
     VideoUrl = 0,
     FileId = 1,
     Base64 = 2,
-    Response = 3
+    Response = 3,
+    CreateVisionRedirect = 4,
+    /// <summary>Names the validation uses for VideoUrl and Base64.</summary>
+    DirectUrl = VideoUrl,
+    InlineBase64 = Base64
 }

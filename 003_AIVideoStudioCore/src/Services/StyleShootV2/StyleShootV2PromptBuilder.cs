@@ -1,6 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using AIVideoStudio.Core.Services.PhotoEnglish;
+using static AIVideoStudio.Core.Services.PhotoEnglish;
 
 namespace AIVideoStudio.Core.Services.StyleShootV2;
 

@@ -33,7 +33,7 @@ public sealed record ItemPlan(
     IReadOnlyList<string> Placements,
     IReadOnlyList<string> ColorVariants);
 
-public sealed record EventAnchor(AnchorKind Kind, string Detail);
+public sealed record EventAnchor(AnchorKind Kind, string Detail = "");
 
 /// <summary>
 /// From and To are anchors that mark when the item's state begins and ends.

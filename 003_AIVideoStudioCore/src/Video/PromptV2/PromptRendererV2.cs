@@ -1,5 +1,5 @@
-using AIVideoStudio.Providers;
 using System.Text;
+using AIVideoStudio.Core.Models;
 
 namespace AIVideoStudio.Core.Video.PromptV2;
 

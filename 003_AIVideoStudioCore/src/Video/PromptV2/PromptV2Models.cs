@@ -23,7 +23,10 @@ public enum HeldItemKind
 {
     HeldCopyOfSupplied,
 
-    HeldReferenceItem
+    HeldReferenceItem,
+
+    /// <summary>Name the classifier uses for HeldCopyOfSupplied.</summary>
+    SuppliedItem = HeldCopyOfSupplied
 }
 
 public enum ItemStateKind
@@ -37,7 +40,12 @@ public enum ItemStateKind
     Opened,
     Stored,
     Presented,
-    None
+    None,
+    /// <summary>Names the plan builder uses for the same states.</summary>
+    PlacedObject = Placed,
+    Opening = Opened,
+    StoreInside = Stored,
+    Presenting = Presented
 }
 
 public enum PositionRole
@@ -53,7 +61,8 @@ public enum PositionRole
     Product,
     Packaging,
     SceneProp,
-    Other
+    Other,
+    Accessory
 }
 
 public enum ViewKind
@@ -64,7 +73,10 @@ public enum ViewKind
 
     Detail,
 
-    Unknown
+    Unknown,
+
+    /// <summary>Name the view binder uses for the front (main) view.</summary>
+    Main = Front
 }
 
 public enum ViewAppliesTo
@@ -72,7 +84,11 @@ public enum ViewAppliesTo
     WornBody,
     HeldCopy,
     PlacedInstance,
-    Both
+    Both,
+    /// <summary>Names the view binder uses for the same scopes.</summary>
+    WornOnly = WornBody,
+    HeldOnly = HeldCopy,
+    PlacedOnly = PlacedInstance
 }
 
 public enum AnchorKind
