@@ -68,39 +68,6 @@ public sealed partial class MainWindow
                 // after Sources changes, without keeping a separate reference.
                 pictures.Tag = (Action)DrawSources;
             }
-            Image Thumbnail(JsonElement record, string name, double height, double width = double.NaN)
-            {
-                var image = new Image { Name = name, Height = height, Width = width, Stretch = Stretch.Uniform };
-                // The image is tracked in photos and counted in operations until loading ends; the
-                // finally block always posts the removal and decrement back to the UI thread, even
-                // if the load throws.
-                AutomationProperties.SetName(image, view.SourceDescription(record)); photos[image] = null; operations++;
-                var worker = LoadPhoto(); workers.Add(worker); return image;
-                async Task LoadPhoto()
-                {
-                    try { await view.LoadPhoto(record, image); }
-                    finally { Dispatcher.UIThread.Post(() => { photos.Remove(image); ReleaseBitmap(image); operations--; }); }
-                }
-            }
-            void PreviewOriginal(JsonElement record)
-            {
-                // Previewing is ignored while the editor is no longer current or while an
-                // operation is running.
-                if (!Current || working) return;
-                operations++; var worker = Preview(); workers.Add(worker);
-                async Task Preview()
-                {
-                    try
-                    {
-                        var path = await view.Download(record, ImageName(record));
-                        // The window must be created on the UI thread; the download itself may
-                        // finish on another thread.
-                        await Dispatcher.UIThread.InvokeAsync(() => new PreviewWindow(view.paths, path).Show());
-                    }
-                    catch (Exception exception) { if (Current) Notice(BriefError(exception), "#FF453A"); }
-                    finally { Dispatcher.UIThread.Post(() => operations--); }
-                }
-            }
 
             void OpenColorPicker(ColorField color)
             {

@@ -1,4 +1,3 @@
-using AIVideoStudio.Mac.Theme;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -7,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using SkiaSharp;
 using Avalonia.Platform;
 using System.Net.Http;

@@ -141,19 +141,6 @@ public sealed partial class MainWindow : Window {
         /// </summary>
         private void Revoke(){if(closed)return;closed=true;lifetime.Cancel();foreach(var child in childWindows.ToArray())child.Close();foreach(var(control,bitmap)in photos){control.Source=null;bitmap?.Dispose();}photos.Clear();fields.IsEnabled=false;save.IsEnabled=false;recognize.IsEnabled=false;apply.IsEnabled=false;}
         /// <summary>
-        /// Only one action runs at a time: a second call while working returns without starting
-        /// anything. The fields and save stay disabled until the operation count drops back to
-        /// zero.
-        /// </summary>
-        private void Start(Func<Task>action){if(!Current||working)return;working=true;operations++;fields.IsEnabled=false;save.IsEnabled=false;
-            Task worker=RunAsync();
-            // The inner finally decrements the counter even on failure. The outer finally
-            // re-enables controls only if the editor is still current, so a closed or stale dialog
-            // stays disabled. HTTP failures get a fixed message saying nothing was saved; other
-            // errors show their own message.
-            workers.Add(worker);async Task RunAsync(){try{try{await action();}catch(OperationCanceledException){}catch(Exception ex){Log.Write("GarmentAttributesAction",ex);notice.Text=ex.GetType()==typeof(HttpRequestException)?"服务暂不可用，属性没有保存。":ex.Message;}finally{Interlocked.Decrement(ref operations);}}finally{if(Current){working=operations!=0;fields.IsEnabled=!working;save.IsEnabled=!working;}}}
-        }
-        /// <summary>
         /// Applies confirmed color/category details from an AI draft without writing the profile.
         /// </summary>
         private bool FillRecognized(JsonElement report){

@@ -10,7 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using AIVideoStudio.App.Services;
 using System.Security.Cryptography;
 using System.Text.Json;
 using AIVideoStudio.App.ViewModels;

@@ -5,16 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using System.Text.Json;
-using AIVideoStudio.Core.History;
-using AIVideoStudio.Core.IntelligentStudio;
-using AIVideoStudio.Core.Network;
-using AIVideoStudio.Core.Platform;
-using AIVideoStudio.Core.Presets;
-using AIVideoStudio.Core.Profiles;
-using AIVideoStudio.Core.ReferenceVideo;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Core.State;
-using AIVideoStudio.Core.VolcanoEngine;
 namespace AIVideoStudio.Mac;
 // Centralized resources for Windows-equivalent interactions.
 internal static class MacDesignTokens

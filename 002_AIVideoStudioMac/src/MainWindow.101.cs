@@ -1,6 +1,5 @@
 using System.Text.Json;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;

@@ -13,7 +13,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
-using AIVideoStudio.App.Services;
 
 namespace AIVideoStudio.Mac;
 

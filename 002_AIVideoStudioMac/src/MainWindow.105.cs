@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using AIVideoStudio.Platform;
 using AIVideoStudio.Core.Services;
 namespace AIVideoStudio.Mac;
 

@@ -12,8 +12,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Core.ViewModels;
-using AIVideoStudio.Core.Workflow;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using System.Net.Http;
@@ -171,7 +169,6 @@ public sealed partial class MainWindow : Window
         private readonly CancellationTokenSource lifetime;
         private readonly SemaphoreSlim images;
         private readonly HashSet<Task> work;
-        private readonly HashSet<Window> dialogs;
         private readonly HashSet<Bitmap> bitmaps;
         private readonly HashSet<Action> releases;
         private readonly Dictionary<string, Button> tabButtons;

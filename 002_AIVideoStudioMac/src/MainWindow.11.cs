@@ -39,5 +39,4 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException) { return null; }
     }
-    public Func<Task<IReadOnlyList<string>>>? CreationClipboardPicker { get; set; }
 }

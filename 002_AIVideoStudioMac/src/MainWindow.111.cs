@@ -12,7 +12,6 @@ using Avalonia.Media.Transformation;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using AIVideoStudio.App;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
@@ -26,7 +25,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Linq;
-using AIVideoStudio.Shared;
 
 namespace AIVideoStudio.Mac;
 

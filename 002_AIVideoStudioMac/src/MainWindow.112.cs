@@ -9,8 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using AIVideoStudio.Platform.Mac;
-using AIVideoStudio.Shared;
 using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using AIVideoStudio.Core.Services;

@@ -23,7 +23,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 
 namespace AIVideoStudio.Mac;
 

@@ -27,10 +27,6 @@ public sealed partial class MainWindow : Window
     private sealed partial class StyleLibraryView
     {
         private readonly HashSet<Window> dialogs = new();
-        private bool busy;
-        private bool trackingBusy;
-        private List<StyleLibraryStyle> styles = new();
-        private StyleLibraryStyle selected;
         private void ApiInput_Changed(object? _, SelectionChangedEventArgs? __)
         {
             if (selected is null)
@@ -234,6 +230,14 @@ public sealed partial class MainWindow : Window
                 // Disposes any bitmaps added without an Image through Own.
                 foreach (var bitmap in Bitmaps.ToArray()) bitmap.Dispose();
                 Bitmaps.Clear();
+            }
+
+            // Ends a `using` dialog scope: stops listening to the parent token and releases what
+            // the form still owns.
+            public void Dispose()
+            {
+                parentCancellation.Dispose();
+                Release();
             }
 
             internal void Check()

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.App.Services;
 
 namespace AIVideoStudio.Mac;
 

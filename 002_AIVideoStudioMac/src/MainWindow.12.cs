@@ -14,7 +14,6 @@ using Avalonia.Media.Transformation;
 using Avalonia.Rendering.Composition;
 using Avalonia.Threading;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.App.Infrastructure;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Services;
 using System;

@@ -9,7 +9,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using System.Security.Cryptography;
 
 namespace AIVideoStudio.Mac;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media.Imaging;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using static AIVideoStudio.App.Services.NativePanels;
@@ -106,7 +105,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal sealed partial class MakeupEditor
+        private sealed partial class MakeupEditor
         {
             public AppSettings account;
             public StyleLibraryView view;

@@ -9,7 +9,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AIVideoStudio.App.ViewModels;
-using AIVideoStudio.Core.Adapters;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Mac.Platform;

@@ -278,7 +278,7 @@ public sealed partial class MainWindow : Window
             internal void OnListSizeChanged(object? sender, SizeChangedEventArgs e) => Relayout();
         }
 
-        private sealed class MatchCard
+        private sealed class MatchPreviewCard
         {
             public JsonElement item;
             public Border card;

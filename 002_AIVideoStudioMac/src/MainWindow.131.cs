@@ -14,8 +14,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Core.Drafts;
-using AIVideoStudio.Shared;
 
 namespace AIVideoStudio.Mac;
 

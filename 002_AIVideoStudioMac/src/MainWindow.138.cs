@@ -11,7 +11,6 @@ using Avalonia.Threading;
 using System.IO;
 using System.Linq;
 using AIVideoStudio.App;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;

@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using AIVideoStudio.Shared;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using static AIVideoStudio.App.Services;

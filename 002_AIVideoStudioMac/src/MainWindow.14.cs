@@ -18,7 +18,6 @@ using Avalonia.VisualTree;
 using AIVideoStudio.App.ViewModels;
 using Avalonia;
 using Avalonia.Interactivity;
-using AIVideoStudio.App.Models;
 using static AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;

@@ -22,7 +22,6 @@ using Avalonia.Rendering;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AIVideoStudio.App;
-using AIVideoStudio.App.Views;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.App.ViewModels;

@@ -11,7 +11,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.App;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using Avalonia;

@@ -3,7 +3,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Core.Models;

@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using AIVideoStudio.App;
 using AIVideoStudio.App.ViewModels;
-using AIVideoStudio.App.Views;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using System;

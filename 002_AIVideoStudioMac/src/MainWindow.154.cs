@@ -7,12 +7,6 @@ using Avalonia.Threading;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media.Transformation;
-using AIVideoStudio.App.Assets;
-using AIVideoStudio.App.Models;
-using AIVideoStudio.App.Preview;
-using AIVideoStudio.App.Services;
-using AIVideoStudio.App.Services.Providers;
-using AIVideoStudio.App.Utilities;
 using AIVideoStudio.App.ViewModels;
 namespace AIVideoStudio.Mac;
 

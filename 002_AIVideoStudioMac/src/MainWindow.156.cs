@@ -8,11 +8,9 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Mac.Platform;
-using AIVideoStudio.Shared.Threading;
 using Avalonia.Media.Imaging;
 using SkiaSharp;
 

@@ -13,7 +13,6 @@ using Avalonia.VisualTree;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 
 namespace AIVideoStudio.Mac;
 

@@ -9,7 +9,6 @@ using AIVideoStudio.App;
 using AIVideoStudio.Core;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Mac.Platform;
-using AIVideoStudio.Shared;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using VM = AIVideoStudio.App.ViewModels.MainViewModel;

@@ -1,13 +1,8 @@
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Providers;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.App.Navigation;
-using AIVideoStudio.App.Text;
-using AIVideoStudio.App.AppCommands;
 using AIVideoStudio.App.ViewModels;
-using AIVideoStudio.App.Pages;
 using AIVideoStudio.Core.Batch;
-using AIVideoStudio.Core.Photography;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;

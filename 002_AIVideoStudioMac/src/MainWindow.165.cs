@@ -10,7 +10,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AIVideoStudio.Core;
-using AIVideoStudio.Core.Media.Edit;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.App;
 using AIVideoStudio.App.ViewModels;

@@ -7,8 +7,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using AIVideoStudio.App;
 using AIVideoStudio.App.ViewModels;
-using AIVideoStudio.App.Workspaces;
-using AIVideoStudio.Core.Config;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Core.Video;
 using AIVideoStudio.Mac.Platform;

@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using AIVideoStudio.App;
 using AIVideoStudio.Core.Batch;
-using AIVideoStudio.Core.Pipeline;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using System.Linq;

@@ -16,7 +16,6 @@ using static AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.Mac.Controls;
 
 namespace AIVideoStudio.Mac;
 

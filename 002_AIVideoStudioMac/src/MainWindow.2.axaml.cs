@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.App.Platform;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Mac.Platform;

@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using AIVideoStudio.Core;
-using AIVideoStudio.Core.Domain;
 using AIVideoStudio.Mac.Platform;
 
 namespace AIVideoStudio.Mac;

@@ -21,7 +21,6 @@ using Avalonia.Threading;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using Av = Avalonia.Controls;
 using Input = Avalonia.Input;
 using Media = Avalonia.Media;

@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
     private readonly SemaphoreSlim photoPreviewGate = new(3);
     private readonly HashSet<Task> photoPreviewWork = [];
     private readonly HashSet<Task> photoScreenWork = [];
-    private readonly CancellationTokenSource photoScreenLifetime = new();
+    private CancellationTokenSource photoScreenLifetime = new();
     private readonly HashSet<Action> photoPreviewStops = [];
     private readonly HashSet<Action> photoPreviewStarts = [];
     private string quickStudioIdentity = "auto";

@@ -15,8 +15,6 @@ using CommunityToolkit.Mvvm.Input;
 using AIVideoStudio.App;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Domain;
-using AIVideoStudio.Shared;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Platform.Storage;
@@ -149,43 +147,6 @@ public sealed partial class MainWindow : Window
             }
             tile.AttachedToVisualTree+=attached;
             return tile;
-        }
-        async Task<string> ManagedPreviewPath(SubaccountManagementViewModel m,CloudManagedJob job,CloudJobAsset asset,CancellationToken ct)
-        {
-            if(!m.Authorized||ct.IsCancellationRequested)return null;
-            // The key includes the URL and byte count, so an asset whose URL or size changes gets
-            // a new cache entry instead of a stale file.
-            var key=job.AccountId+":"+job.JobId+":"+asset.Id+":"+asset.Url+":"+asset.Bytes;
-            // A cached path is reused only while the file still exists on disk. Otherwise it is
-            // fetched again.
-            if(managedPreviews.TryGetValue(key,out string path)&&File.Exists(path))return path;
-            async Task<string> fetch()
-            {
-                var client=PreviewClient();if(client==null)return null;
-                var dir=Path.Combine(AppPaths.CacheDirectory,"subaccount-preview");
-                var file=await CloudRetry.RunAsync(attempt =>
-                    new CloudSubaccountClient(client,n => Dispatcher.UIThread.Post(n), () => m.DisableToken(m.Api)).DownloadReadyAssetAsync(job,asset,dir,ct, attempt));
-                // Only a non-null file is cached, so a failed or empty download is retried on the
-                // next request.
-                if(file!=null)managedPreviews[key]=file;
-                return file;
-            }
-            if(!previewDownloads.TryGetValue(key,out Task<string> download))
-            {
-                download=fetch();
-                previewDownloads[key]=download;
-            }
-            try
-            {
-                return await download;
-            }
-            finally
-            {
-                // Only the same task, once completed, is removed from previewDownloads. Tiles that
-                // ask for the same key while a download is running share one download. A newer
-                // task stored under the key is never evicted by an older caller.
-                if(previewDownloads.TryGetValue(key,out Task<string> finished)&&finished==download&&download.IsCompleted)previewDownloads.Remove(key);
-            }
         }
         public Func<Task<string>> ModelImagePicker { get; set; }
         public HttpClient ModelLibraryHttpClient { get; set; }

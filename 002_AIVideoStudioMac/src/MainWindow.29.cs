@@ -21,7 +21,6 @@ using AIVideoStudio.Core.Services;
 using AIVideoStudio.Mac.Platform;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.App.Services;
 using SkiaSharp;
 
 namespace AIVideoStudio.Mac;

@@ -1,11 +1,9 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using AIVideoStudio.Batch;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Mac.Platform;
-using AIVideoStudio.Shared;
 using AIConfigService = AIVideoStudio.App.Services.AIService;
 using AppPaths = AIVideoStudio.Core.Services.AppPaths;
 using FileService = AIVideoStudio.App.Services.FileService;

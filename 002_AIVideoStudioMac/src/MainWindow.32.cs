@@ -8,7 +8,6 @@ using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Mac.Platform;
-using AIVideoStudio.Shared.Models;
 using Avalonia;
 using Avalonia.Controls;
 using Grid = Avalonia.Controls.Grid;
@@ -442,9 +441,6 @@ public sealed partial class MainWindow : Window
         await dialog.ShowDialog(this);
         return result;
     }
-
-    private static StackPanel Field(string title, Control control)
-        => Column(Text(title, 12, "#AAB2C3"), control);
 
     /// <summary>
     /// The cover is tried first. Any other failure falls back to the background image when the

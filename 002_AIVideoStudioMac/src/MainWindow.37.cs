@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared.Models;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;

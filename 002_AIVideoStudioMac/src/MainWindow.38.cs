@@ -7,8 +7,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using AIVideoStudio.Core;
-using AIVideoStudio.Core.Contracts;
-using AIVideoStudio.Core.Paths;
 using AIVideoStudio.Core.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SkiaSharp;

@@ -17,13 +17,9 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using SkiaSharp;
 using AIVideoStudio.Core.Batch;
-using AIVideoStudio.Core.Media;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.Core.Rendering;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Core;
-using AIVideoStudio.Core.Scripting;
-using AIVideoStudio.Shared;
 using Path = System.IO.Path;
 
 namespace AIVideoStudio.Mac;

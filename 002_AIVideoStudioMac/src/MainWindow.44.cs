@@ -11,19 +11,12 @@ using Avalonia.Platform.Storage;
 using AIVideoStudio.Core;
 using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Core.ViewModels;
 using SkiaSharp;
 
 namespace AIVideoStudio.Mac;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial record ReferenceBatchJob
-    {
-        public bool Replicate { get; init; }
-        public int Count { get; init; }
-    }
-
     private sealed record ReferenceHead(string IdentityPath, bool FaceMayBeCovered);
     private sealed record PhotoStyleChoice(string Id, string Name, string Summary, StyleLibraryStyle? Private, PublicStyle? Public, string? SourceStyleName = null)
     {

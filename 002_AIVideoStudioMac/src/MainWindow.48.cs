@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using static AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
-using AIVideoStudio.App.Views;
 using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;

@@ -247,24 +247,6 @@ public sealed partial class MainWindow : Window
             });
         }
 
-        private async Task MainImages(Product row)
-        {
-            await Owned(async (version, token) =>
-            {
-                if (scope == "local") throw new InvalidOperationException("请先登录原账号，再接单生成商品主图。");
-                // Every acknowledgement, a non-blank specification and an aspect ratio of exactly
-                // "1:1" or "3:4" are required before any reading or cloud call.
-                if (!row.AckHigh || !row.AckCommercial || !row.AckRights || !row.AckNoWatermark || string.IsNullOrWhiteSpace(row.Specification) || row.AspectRatio is not ("1:1" or "3:4"))
-                    throw new InvalidOperationException("请确认商品、平台、规格、画幅、水印和权利声明后生成主图。");
-                // Input and facts are loaded and analysed on demand when either is missing, so
-                // main images can be made without running detail production first.
-                if (row.Input is null || row.Facts is null) { row.Input = await reader.ReadAsync(row.Folder, Path.Combine(row.Work, "input"), token, row.Input); var supplemental = Path.Combine(row.Work, "supplemental"); if (Directory.Exists(supplemental) && Directory.EnumerateFiles(supplemental).Any()) row.Input = DetailProductionInputCombiner.Combine(row.Input, await reader.ReadAsync(supplemental, Path.Combine(row.Work, "supplemental-input"), token)); Check(version, token); row.Facts = await Service().AnalyzeAsync(scope, row.Input, Path.Combine(row.Work, "facts.json"), Guid.NewGuid().ToString("N"), token); }
-                row.Input = row.Input.WithoutUnusedRoleEvidence(row.Facts.ImageRoles); Check(version, token);
-                var output = Path.Combine(owner.MainImagePaths().output, "商品主图");
-                var result = await DetailProductionMainResultRunner.GenerateAsync(Service(), scope, row.Input, row.Facts, output, new DetailProductionAdvertisingOptions(row.HeroCopy, row.Specification, row.Platform, row.AspectRatio, row.IsAppRecommendation, row.Promotion, row.NoCanonicalTitle, row.CategoryIntent, row.DisplayedColors), result => row.Facts = result, p => status.Text = p, token); Check(version, token);
-                status.Text = $"{result.Recipe.Name}已生成 · {result.Specification}{(result.MainImagePassed == true ? " · 主图合规通过" : " · 主图合规待复核")}";
-            });
-        }
         private Control BuildProductContent(Product row)
         {
             // A control can have only one parent, so the reused checkbox is detached from its

@@ -1,7 +1,6 @@
 using AIVideoStudio.Core;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared.Contracts;
 using System.Security.Cryptography;
 using Avalonia;
 using Avalonia.Controls;
@@ -12,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
-using AIVideoStudio.Core.Observability;
 using Avalonia.Threading;
 
 namespace AIVideoStudio.Mac;

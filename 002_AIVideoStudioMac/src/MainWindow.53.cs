@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using AIVideoStudio.Core;
-using AIVideoStudio.Core.Services.Video;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -15,8 +14,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.ComponentModel;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Mac.ViewModels;
-using AIVideoStudio.Shared;
 
 namespace AIVideoStudio.Mac;
 

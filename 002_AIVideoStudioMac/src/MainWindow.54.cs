@@ -12,7 +12,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 namespace AIVideoStudio.Mac;
 public sealed partial class MainWindow:Window{ 
 private sealed partial class DetailProductionView

@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using AIVideoStudio.Core;
-using AIVideoStudio.Core.Native;
 using AIVideoStudio.Core.Services;
 
 namespace AIVideoStudio.Mac;

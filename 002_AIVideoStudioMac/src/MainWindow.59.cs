@@ -17,7 +17,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using System.Net.Http;
 namespace AIVideoStudio.Mac
 {

@@ -19,7 +19,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared.Models;
 
 namespace AIVideoStudio.Mac;
 

@@ -1,9 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using AIVideoStudio;
-using AIVideoStudio.Core.Constants;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.Core.Models.Enums;
 using AIVideoStudio.Core.Services;
 using Avalonia;
 using Avalonia.Controls;
@@ -23,29 +21,6 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class GarmentLibraryView
     {
-        private readonly CancellationTokenSource lifetime;
-        private readonly CloudGarmentClient client;
-        private readonly StackPanel generatedPanel;
-        private readonly Dictionary<string, Border> styleChoiceCards = new();
-        private readonly HashSet<string> expandedStyleDetails = [];
-        private readonly List<Flyout> styleChoiceMenus = [];
-        private string? styleChoicesProduct;
-        private string styleChoicesSignature = "";
-        private readonly HashSet<string> selectedStyles;
-        private readonly ComboBox styleBatch;
-        private readonly StackPanel styleChoices;
-        private readonly TextBlock styleResultStatus;
-        private readonly List<Bitmap> thumbnailsOwned;
-        private readonly List<JsonElement> records;
-        private readonly Grid detail;
-        private string generatedTab = "LOOK_BOARD";
-        private bool materialsActive;
-        private bool lookTrash;
-        private long detailRevision;
-        private long generatedRevision;
-        private string? garment;
-
-        public bool Active { get; } = true;
 
         private void RenderStyleChoices()
         {

@@ -54,37 +54,6 @@ public sealed partial class MainWindow : Window {
       CheckOwnership(id, version);
       await ReloadGeneratedRecords(id);
     }
-    private async Task RecoverGenerationRequest(PendingRequest request,string id,long version,bool manual)
-    {
-      var manualQuery=manual||request.ExplicitQuery;
-      var refreshed=await owner.RetryGenerationOperationQuery(()=>client.GetGarmentOperationAsync(request.Garment,request.Operation!,lifetime.Token,enterpriseTeamClient:request.EnterpriseTeamClient,workflowAttemptId:request.WorkflowAttemptId,workflowNodeAttemptId:request.WorkflowNodeAttemptId));
-      CheckOwnership(id,version);
-      var state=ProtectedState(request,JsonValue(refreshed,"state","UNKNOWN"));
-      var operation=await owner.ApplyGenerationOperationState(state,request.State,request.WorkflowRunId,refreshed);
-      var pausedPolling=request.PollingPaused||AutomaticControlRefresh(refreshed);
-      var errorElement=ErrorElement(refreshed);
-      var error=AIVideoStudio.Core.Services.GenerationQueryFailureClassifier.Normalize(state,JsonText(errorElement,"message")??JsonText(refreshed,"error"));
-      // The server operation is cloned and its "error" field is replaced by the normalized
-      // message, so the stored copy never keeps the raw server text while every other property is
-      // copied unchanged.
-      var remote=operation!=null?operation.Value.Clone():(System.Text.Json.JsonElement?)null;if(remote?.TryGetProperty("error", out var sanitizedError)==true){var builder=new System.Text.Json.Nodes.JsonObject();foreach(var property in remote.Value.EnumerateObject())builder[property.Name]=property.NameEquals("error")?System.Text.Json.Nodes.JsonValue.Create(error):System.Text.Json.Nodes.JsonNode.Parse(property.Value.GetRawText());remote=System.Text.Json.JsonSerializer.SerializeToElement(builder);}
-      var current=pending.FirstOrDefault(x=>x.Key==request.Key);
-      // A local record that has left the pending or submitted states, or was cancelled while the
-      // server has not yet reported it deleted or cancelled, still needs the refreshed state
-      // applied; otherwise only the query error is stored and polling stops.
-      var unanswered=current.State is not("PENDING_SUBMISSION" or "SUBMITTED")||current.Cancelled&&state is not("DELETED" or "CANCELLED");
-      if(!unanswered)
-      {
-        StoreGenerationQueryError(request,error);
-        if(Active&&garment==request.Garment)status.Text=AIVideoStudio.Core.Services.GarmentGenerationProgress.ErrorDetail(error);
-        return;
-      }
-      ReplacePending(current=current with{State=state,PollingPaused=pausedPolling,Error=error,WorkflowRunId=operation!=null?AIVideoStudio.Core.Services.GenerationWorkflowJournal.RunId(operation.Value):null,ServerOperation=remote,ProgressObservation=null});
-      try{SavePending();}
-      catch(System.Exception error2){ReplacePending(current with{WorkflowRunId=null}with{WorkflowRunId=request.WorkflowRunId});journalError="任务记录保存失败，已暂停新提交："+error2.Message;return;}
-      await owner.SafeGenerationWorkCleanup(state,request.ClientTaskId,request.WorkflowRunId);
-      if(Active&&garment==id)await RefreshGenerationRecords(id,version);
-    }
     private void StoreGenerationQueryError(PendingRequest request,string error)
     {
       var current=pending.FirstOrDefault(x=>x.Key==request.Key);

@@ -12,18 +12,9 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.Core.Models.Compose;
-using AIVideoStudio.Core.Models.Image;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Core.Services.Timeline;
-using AIVideoStudio.Core.Services.Image;
-using AIVideoStudio.Core.Services.Video;
-using AIVideoStudio.Core.Services.Ending;
-using AIVideoStudio.Core.Services.Export;
-using AIVideoStudio.Core.Services.Editing;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
@@ -35,8 +26,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SkiaSharp;
 using AIVideoStudio.Mac.Platform;
-using AIVideoStudio.App.Services.AdsLibrary;
-using AIVideoStudio.Core.Services.Infrastructure;
 
 namespace AIVideoStudio.Mac
 {

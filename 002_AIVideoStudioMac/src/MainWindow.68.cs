@@ -15,7 +15,6 @@ using Avalonia.Themes.Fluent;
 using Avalonia.VisualTree;
 using AIVideoStudio.Core;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using Microsoft.Win32;
 
 namespace AIVideoStudio.Mac;

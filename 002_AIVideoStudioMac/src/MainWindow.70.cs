@@ -18,7 +18,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Services;
 
 namespace AIVideoStudio.Mac;

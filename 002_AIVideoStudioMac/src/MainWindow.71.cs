@@ -8,7 +8,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Services;
 
 namespace AIVideoStudio.Mac;

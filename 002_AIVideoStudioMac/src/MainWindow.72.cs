@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
                 if (missing > 0) selection.Children.Add(MainWindow.Text($"{missing}张历史图片不可用", 12, "#ADB4C7"));
             }
 
-            private Image Thumbnail(JsonElement record, string name, double width, double height)
+            private Image Thumbnail(JsonElement record, string name, double width, double height = double.NaN)
             {
                 var image = new Image { Name = name, Width = width, Height = height };
                 // Registering the image with a null bitmap marks it live; ReleaseImages removing

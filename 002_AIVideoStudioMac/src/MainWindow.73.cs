@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
                 Bitmap = null;
             }
         }
-        private sealed partial record PendingRequest(
+        internal sealed partial record PendingRequest(
             string Garment, string Kind, string Key, string[] Sources, int Count,
             string Style, string Operation = null, string State = "READY",
             string Target = "AUTO", string Error = null, string Gender = "FEMALE",

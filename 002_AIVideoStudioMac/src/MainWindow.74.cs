@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using AIVideoStudio.Core;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 
 namespace AIVideoStudio.Mac;
 

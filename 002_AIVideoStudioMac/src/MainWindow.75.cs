@@ -5,8 +5,6 @@ using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Mac.Platform;
-using AIVideoStudio.Mac.Views;
-using AIVideoStudio.Mac.Services;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;

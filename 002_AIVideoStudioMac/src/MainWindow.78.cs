@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Net.Http.Json;
-using AIVideoStudio.Shared;
 using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;

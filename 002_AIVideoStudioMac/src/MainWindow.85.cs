@@ -14,9 +14,6 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using AIVideoStudio.Shared.Media;
-using AIVideoStudio.Shared.Branding;
-using AIVideoStudio.Shared.Ai;
 
 namespace AIVideoStudio.Mac;
 

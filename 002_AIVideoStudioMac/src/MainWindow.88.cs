@@ -9,7 +9,6 @@ using AIVideoStudio.App;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;

@@ -12,12 +12,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.Mac.Design;
-using AIVideoStudio.Mac.Settings;
 using AIVideoStudio.Mac.Updates;
-using AIVideoStudio.Mac.ViewModels;
-using AIVideoStudio.Mac.ViewModels.Rows;
-using AIVideoStudio.Shared.Launch;
 using System.Collections.Specialized;
 using System.ComponentModel;
 

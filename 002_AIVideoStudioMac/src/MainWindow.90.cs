@@ -9,7 +9,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using AIVideoStudio.App;
-using AIVideoStudio.Core.ApiLibrary;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Core.Video;
 using System;

@@ -8,7 +8,6 @@ using Avalonia.Controls;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 
 namespace AIVideoStudio.Mac;
 
@@ -168,11 +167,6 @@ public sealed partial class MainWindow : Window
                 generationActivity.Complete(request.Key);
             }
         }
-        /// <summary>
-        /// Ids are escaped because they go into URL path segments.
-        /// </summary>
-        static string E(string v) =>
-            Uri.EscapeDataString(v);
         async Task EditGroupAsync()
         {
             string id = (group.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "";

@@ -213,13 +213,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
 
     private sealed partial class HistoryWorkspace
     {
-        private readonly System.Collections.Generic.Dictionary<string,
-            System.Collections.Generic.List<(string Path, string Caption)>> workflowMaterials = [];
         private System.Threading.CancellationTokenSource? workflowMaterialsOperation;
-        private readonly System.Collections.Generic.HashSet<Avalonia.Controls.StackPanel>
-            workflowMaterialsLoading = [];
-        private System.Func<string[], System.Threading.CancellationToken,
-            System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, string>>>? hashOriginalsAsync;
         private readonly MainWindow owner;
         private readonly Avalonia.Controls.Grid layout;
         private readonly Avalonia.Controls.Grid tools;
@@ -464,21 +458,6 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             .HasUnconfirmedImageSubmission(job.Record) ||
             AIVideoStudio.Core.Services.JobRetryFactory.HasUnconfirmedImageAuthorization(job.Record));
 
-        private async System.Threading.Tasks.Task ContinueFinishAsync(
-            AIVideoStudio.App.ViewModels.JobItemViewModel job)
-        {
-            await Model.ContinueTaskAsync(job);
-            // Follow up only if the continued job became the latest task. The check is repeated
-            // after the await, because the latest task can change meanwhile.
-            if (Model.LatestTask == job && Model.LatestTask is { } latest)
-            {
-                await HandleReturnedLatestAsync(latest, false);
-                if (Model.LatestTask == latest && latest.HasMaterializedResults &&
-                    System.IO.Directory.Exists(latest.Record.OutputDirectory))
-                    OpenResultAndOpenOnce(latest);
-            }
-        }
-
         private async System.Threading.Tasks.Task ExecuteAsync(AIVideoStudio.App.ViewModels.JobItemViewModel job,
             System.Func<System.Threading.Tasks.Task> action)
         {
@@ -494,27 +473,6 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                     Model.StatusBar = "任务操作未完成，请重试：" + ex.Message;
             }
             finally { if (Owns()) Refresh(); }
-        }
-
-        private async System.Threading.Tasks.Task<bool> ConfirmAsync(string title, string content, string accept,
-            System.Func<bool> valid)
-        {
-            if (!Owns() || busy) return false;
-            // busy blocks other confirmations and actions while the dialog is open. The finally
-            // block always clears it.
-            busy = true; Avalonia.Controls.Window? dialog = null;
-            try
-            {
-                dialog = standard.Window(title, content, accept: accept, cancel: "取消");
-                confirmation = dialog;
-                // valid is checked before showing the dialog and again after it closes, so an
-                // action that became invalid while the dialog was open is not accepted.
-                if (!Owns() || !valid()) return false;
-                await standard.ShowOwnedAsync(dialog);
-                return Owns() && valid() && standard.TakeAccepted(dialog);
-            }
-            catch (System.Exception ex) { Model.StatusBar = "确认未能打开，未执行任何操作：" + ex.UserMessage(); return false; }
-            finally { if (ReferenceEquals(confirmation, dialog)) confirmation = null; busy = false; }
         }
 
         private async System.Threading.Tasks.Task RunDraftsAsync()

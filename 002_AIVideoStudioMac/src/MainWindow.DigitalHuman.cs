@@ -10,65 +10,15 @@ public sealed partial class MainWindow
 {
     private sealed partial class DigitalHumanPanel
     {
-        private readonly MainWindow owner;
-        private readonly Func<bool> owns;
-        private readonly CloudModelLibraryClient library;
-        private readonly CloudModelPortraitClient client;
-        private readonly Action<ModelPortraitJob> observe;
-        private readonly Func<Task> saved;
-        private readonly string session;
-        private readonly CancellationTokenSource lifetime;
-        private readonly Window window;
         private Window confirmation;
-        private readonly List<Control> inputs;
-        private readonly Dictionary<string, Source> sources;
-        private readonly Dictionary<string, SourceSlot> slots;
-        private readonly Dictionary<string, Slider> sliders;
-        private readonly TextBlock status;
-        private readonly TextBlock quoteText;
-        private readonly TextBlock measurements;
-        private readonly ContentControl figure;
-        private readonly ContentControl head;
-        private readonly ContentControl body;
-        private readonly ComboBox gender;
-        private readonly ComboBox scope;
-        private readonly ComboBox identity;
-        private readonly ComboBox preset;
-        private readonly ComboBox makeup;
-        private readonly ComboBox hairstyle;
-        private readonly ComboBox hairColor;
-        private readonly NumericUpDown height;
-        private readonly TextBox name;
-        private readonly TextBox notes;
-        private readonly CheckBox authorized;
-        private readonly CheckBox oneGo;
-        private readonly Button generate;
-        private readonly Button continueBody;
-        private readonly Button save;
-        private readonly Button saveHead;
-        private readonly Button refresh;
-        private readonly Button reloadQuote;
-        private readonly Button restore;
-        private readonly Button close;
-        private ModelPortraitJob job;
         private DigitalHumanCapabilities quote;
-        private LibraryModel sourceModel;
-        private LibraryModel editTarget;
-        private LibraryModel generatedEditTarget;
         private Dictionary<string, Source> generatedSources;
-        private string generatedScope;
         private string referenceModelId;
-        private string headPath;
-        private string bodyPath;
         private Task tracking;
         private CancellationTokenSource previewCancellation;
-        private readonly string previewFolder;
         private string previewPath;
-        private bool stopped;
         private bool working;
         private bool restored;
-        private bool applying;
-        private bool headSaved;
         private int previewRevision;
 
         private void CheckCurrent() { if (!Active) throw new OperationCanceledException(lifetime.Token); }

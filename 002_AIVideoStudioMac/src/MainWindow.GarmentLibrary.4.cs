@@ -302,17 +302,6 @@ namespace AIVideoStudio.Mac
                 UpdateCatalogVisibility();
             }
             /// <summary>
-            /// Each background read scope is checked against the current ownership, catalogue
-            /// generation and customer; a mismatch throws OperationCanceledException so a late
-            /// result is dropped.
-            /// </summary>
-            private void CheckCatalogRead(ref GarmentLibraryView.CatalogReadScope scope)
-            {
-                scope.readToken.ThrowIfCancellationRequested();
-                CheckOwnership(scope.id, scope.version);
-                if (scope.catalog != catalogGeneration || scope.customer != CurrentStylingCustomer) throw new OperationCanceledException();
-            }
-            /// <summary>
             /// A window viewport is measured by its client size and only counts when visible and
             /// the control is in its visual tree; other viewports must have a valid arrange. Any
             /// overlap of the rectangles counts as visible.
@@ -349,23 +338,11 @@ namespace AIVideoStudio.Mac
                            && point.Y + frame.Bounds.Height > 0;
                 return false;
             }
-            private void CheckCompanionPhoto(ref GarmentLibraryView.CompanionPhotoScope scope)
-            {
-                scope.token.ThrowIfCancellationRequested();
-                CheckCatalog(scope.id, scope.version, scope.selection);
-                if (scope.ticket != catalogCompanionPhotoTicket || S(companion, "garment_id") != scope.foreign || Id(companionPrimary) != Id(scope.record)) throw new OperationCanceledException();
-            }
             private ImagePreviewEntry CreateSampleBoardPreview(JsonElement s) => new(S(s, "name"), ct =>
             {
                 JsonElement board = s.GetProperty("sample_board");
                 return Original(S(board, "garment_id"), board, ct);
             });
-            private void CheckMaterialRead(ref GarmentLibraryView.MaterialReadScope scope)
-            {
-                scope.ct.ThrowIfCancellationRequested();
-                CheckOwnership(scope.id, scope.version);
-                if (!materialsActive || materialRevision != scope.materialVersion || selectedPackage != scope.packageId) throw new OperationCanceledException(scope.ct);
-            }
             /// <summary>
             /// Ownership is checked after every await and every step that can change state, so a
             /// superseded mutation stops before it writes records or redraws the gallery.
@@ -417,19 +394,6 @@ namespace AIVideoStudio.Mac
             /// </summary>
             private async void ViewAttached(object a, VisualTreeAttachmentEventArgs b) { try { if (Active) await Refresh(); } catch (OperationCanceledException) { } }
             private void ViewDetached(object a, VisualTreeAttachmentEventArgs b) { Stop(false); }
-            /// <summary>
-            /// A photo read is stale if the photo set changed, or, when it targets the selected or
-            /// primary image, if that selection has moved to another source.
-            /// </summary>
-            private void CheckSourcePhotoRead(ref GarmentLibraryView.SourcePhotoScope scope)
-            {
-                scope.ct.ThrowIfCancellationRequested();
-                CheckOwnership(scope.id, scope.version);
-                if (scope.photoVersion != sourcePhotoVersion
-                    || scope.selected && (scope.selection != selectedPhotoVersion || Id(scope.r) != selectedSource)
-                    || ReferenceEquals(scope.image, catalogPrimaryImage) && (scope.selection != selectedPhotoVersion || Id(scope.r) != CurrentPrimarySourceId()))
-                    throw new OperationCanceledException(scope.ct);
-            }
             /// <summary>
             /// Unlike the checks above, this uses the viewport's own bounds and requires nonzero
             /// frame width, not height.

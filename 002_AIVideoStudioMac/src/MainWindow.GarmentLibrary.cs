@@ -3,8 +3,6 @@ namespace AIVideoStudio.Mac;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using AIVideoStudio.App.Services;
-using AIVideoStudio.Core.Contracts;
 using AIVideoStudio.Core.Services;
 using Avalonia;
 using Avalonia.Automation;

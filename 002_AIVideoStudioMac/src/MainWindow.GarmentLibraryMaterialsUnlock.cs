@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using System.Text.Json;
 using PictureBox = Avalonia.Controls.Image;
 using SkiaSharp;

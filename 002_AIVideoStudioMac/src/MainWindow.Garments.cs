@@ -1,7 +1,6 @@
 using System.Text.Json;
 
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 
 using Avalonia;
 using Avalonia.Controls;

@@ -1,4 +1,3 @@
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using Avalonia.Controls;

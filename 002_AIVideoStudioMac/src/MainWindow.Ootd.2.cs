@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using AIVideoStudio.App.Platform;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Services;
 
 namespace AIVideoStudio.Mac;

@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.Shared.Models;
 using System.Text.Json;
 using Avalonia.Data;
 

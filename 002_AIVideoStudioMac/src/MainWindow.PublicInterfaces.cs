@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using Avalonia.Controls;
 using Avalonia.Input;
-using AIVideoStudio.Core.MediaCatalog;
 using Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia.Media;

@@ -1,5 +1,4 @@
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;

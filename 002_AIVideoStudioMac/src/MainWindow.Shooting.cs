@@ -1,7 +1,6 @@
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core;
 using AIVideoStudio.Mac.Platform;
-using AIVideoStudio.Shared;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;

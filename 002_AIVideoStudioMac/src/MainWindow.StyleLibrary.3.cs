@@ -1,9 +1,5 @@
-using AIVideoStudio.Compatibility;
-using AIVideoStudio.Core.Framework;
-using AIVideoStudio.Core.Generation;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared.Models;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;

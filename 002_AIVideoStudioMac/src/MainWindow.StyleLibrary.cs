@@ -1,6 +1,5 @@
 using System.Text.Json;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Layout;

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Core.Services.CloudModels;
 using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Input;

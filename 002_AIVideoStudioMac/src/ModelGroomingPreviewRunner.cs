@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 

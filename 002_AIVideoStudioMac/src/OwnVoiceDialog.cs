@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Mac.Platform;

@@ -15,7 +15,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 namespace AIVideoStudio.Mac;
 
 /// <summary>印花 tab：≥800px 左右双栏，&lt;800px 嵌套 TabControl。</summary>

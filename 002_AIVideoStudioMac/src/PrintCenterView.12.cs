@@ -15,9 +15,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using AIVideoStudio.Core;
-using AIVideoStudio.Core.Persistence;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 
 namespace AIVideoStudio.Mac;
 

@@ -9,7 +9,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.VisualTree;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 namespace AIVideoStudio.Mac;
 internal sealed partial class PrintCenterView:UserControl {
  private sealed partial class cev{

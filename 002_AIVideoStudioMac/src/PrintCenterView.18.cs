@@ -2,7 +2,6 @@ using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using Avalonia.Platform.Storage;
 using System.Diagnostics;
-using AIVideoStudio.Core.Tools;
 using System.Text.Json; using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;

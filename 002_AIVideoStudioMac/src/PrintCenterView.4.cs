@@ -4,7 +4,6 @@ using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using AIVideoStudio.Core.IO;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using System;

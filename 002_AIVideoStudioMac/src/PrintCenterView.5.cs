@@ -7,7 +7,6 @@ using SkiaSharp;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using G = Avalonia.Controls.Grid;
 namespace AIVideoStudio.Mac;
 internal sealed partial class PrintCenterView : UserControl

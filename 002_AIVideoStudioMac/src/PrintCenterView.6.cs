@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Controls.ApplicationLifetimes;

@@ -1,6 +1,5 @@
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.Shared.Localization;
 using Avalonia;
 using Avalonia.Controls;
 using static Avalonia.Controls.Primitives.SelectingItemsControl;

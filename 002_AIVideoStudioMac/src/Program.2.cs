@@ -7,7 +7,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Mac;
-using AIVideoStudio.Shared;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Services;
 
 namespace AIVideoStudio.Mac;
