@@ -7,7 +7,6 @@ using Avalonia.Media.Imaging;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Mac.Platform;
 using System.IO;
-using static AIVideoStudio.Mac.ViewFactory;
 using SkiaSharp;
 
 namespace AIVideoStudio.Mac;

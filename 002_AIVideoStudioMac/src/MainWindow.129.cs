@@ -8,8 +8,6 @@ using Avalonia.Input;
 using Avalonia.Media.Imaging;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using static AIVideoStudio.App.Services.NativePanels;
-using static AIVideoStudio.App.Services.NativeWindows;
 
 namespace AIVideoStudio.Mac;
 

@@ -1,6 +1,6 @@
 using Avalonia; using Avalonia.Automation; using Avalonia.Automation.Peers; using Avalonia.Controls; using Avalonia.Controls.ApplicationLifetimes; using Avalonia.Controls.Primitives; using Avalonia.Input; using Avalonia.Interactivity; using Avalonia.Layout; using Avalonia.Media; using Avalonia.Platform.Storage; using Avalonia.Threading;
 using AIVideoStudio.Core.Models;
-using AIVideoStudio.Core.Services; using System.Diagnostics; using System.Globalization; using System.Net.Http; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Text.Json; using AIVideoStudio.Shared.Kernel; using Microsoft.Win32.SafeHandles;
+using AIVideoStudio.Core.Services; using System.Diagnostics; using System.Globalization; using System.Net.Http; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Text.Json; using Microsoft.Win32.SafeHandles;
 using System; using System.Collections.Generic; using System.Linq; using System.Threading.Tasks;
 namespace AIVideoStudio.Mac;
 public sealed partial class MainWindow : Window

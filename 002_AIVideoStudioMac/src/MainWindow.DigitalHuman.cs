@@ -2,7 +2,6 @@ using AIVideoStudio.Core.Services;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using static AIVideoStudio.Mac.ViewFactory;
 
 namespace AIVideoStudio.Mac;
 

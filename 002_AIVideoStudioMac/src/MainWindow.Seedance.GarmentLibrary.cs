@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using AIVideoStudio.Core.Services;
 using static AIVideoStudio.Core.Services.CloudGarmentClient;
-using static AIVideoStudio.Core.Services.StyleLibrary;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Security.Cryptography;

@@ -1,4 +1,4 @@
-using Avalonia; using Avalonia.Controls; using Avalonia.Layout; using Avalonia.Media; using AIVideoStudio.Core.Media;
+using Avalonia; using Avalonia.Controls; using Avalonia.Layout; using Avalonia.Media;
 using System.Net.Http; using System.Net.Http.Json; using System.Text.Json; using System.Text.RegularExpressions;
 using System.Runtime.CompilerServices; using System.Runtime.ExceptionServices; using System.Text.Json.Nodes; using AIVideoStudio.Core.Services;
 namespace AIVideoStudio.Mac;

@@ -2,7 +2,7 @@ using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text; using System.Text.Json; using System.Text.Json.Nodes;
 using AIVideoStudio.Core.Models; using AIVideoStudio.Core.Services; using AIVideoStudio.Mac.Platform;
-using AIVideoStudio.Shared.Contracts; using Avalonia; using Avalonia.Animation; using Avalonia.Controls; using Avalonia.Layout; using Avalonia.Media; using Avalonia.Media.Imaging; using Avalonia.Platform; using Avalonia.Threading;
+using Avalonia; using Avalonia.Animation; using Avalonia.Controls; using Avalonia.Layout; using Avalonia.Media; using Avalonia.Media.Imaging; using Avalonia.Platform; using Avalonia.Threading;
 namespace AIVideoStudio.Mac;
 internal sealed partial class PrintCenterView : UserControl
 {
