@@ -1,0 +1,21 @@
+using AIVideoStudio.App.ViewModels;
+
+namespace AIVideoStudio.Mac;
+
+public sealed partial class MainWindow
+{
+    private sealed partial class HistoryWorkspace
+    {
+        /// <summary>
+        /// A job as it was when an action started: the row, its id and cloud owner, and its
+        /// membership version, so StillMember can tell whether the same row is still listed.
+        /// </summary>
+        private sealed record FrozenJob(JobItemViewModel Item, string Id, string Owner, long Membership);
+
+        /// <summary>One entry of a task's action list: its label and the work it starts.</summary>
+        private sealed record TaskAction(string Label, Func<Task> Run)
+        {
+            public TaskAction(string label, Action run) : this(label, () => { run(); return Task.CompletedTask; }) { }
+        }
+    }
+}
