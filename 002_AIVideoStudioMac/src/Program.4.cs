@@ -12,7 +12,6 @@ using Avalonia.Themes.Fluent;
 using Avalonia.Markup.Xaml.Styling;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using AIVideoStudio.UI;
 using AIVideoStudio.Mac.Platform;
 
 namespace AIVideoStudio.Mac;

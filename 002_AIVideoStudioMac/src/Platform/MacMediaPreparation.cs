@@ -21,14 +21,16 @@ public sealed class MacMediaPreparation
 
     /// <summary>
     /// Resolves a bundled tool inside the running .app's Contents/Resources/Media; only Arm64 and
-    /// X64 processes are accepted, and a missing file or non-.app bundle fails rather than falling
-    /// back to a tool on PATH.
+    /// X64 processes are accepted. An ffmpeg named by AIVIDEO_FFMPEG is used with the tools beside
+    /// it; otherwise a missing file or non-.app bundle fails rather than falling back to a tool on PATH.
     /// </summary>
     private static string Tool(string name)
     {
         var architecture = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture;
         if (architecture is not System.Runtime.InteropServices.Architecture.Arm64 and not System.Runtime.InteropServices.Architecture.X64)
             throw new PlatformNotSupportedException("媒体准备组件不支持当前处理器架构。");
+        // An ffmpeg named by AIVIDEO_FFMPEG (or found by the shared bundle search) brings its tools beside it.
+        if (BundledFfmpeg.Locate(null, "ffmpeg") is { } located && File.Exists(Path.Combine(Path.GetDirectoryName(located)!, name))) return Path.Combine(Path.GetDirectoryName(located)!, name);
         var bundle = NSBundle.MainBundle.BundlePath;
         var path = Path.Combine(bundle, "Contents", "Resources", "Media", name);
         if (!bundle.EndsWith(".app", StringComparison.OrdinalIgnoreCase) || !File.Exists(path))
@@ -152,7 +154,7 @@ public sealed class MacMediaPreparation
             if (tail) args.Add("-an");
             else args.AddRange(["-map", "0:a:0?", "-c:a", "aac", "-ar", "48000", "-b:a", "128k", "-af", "atrim=duration=" + Number(Math.Max(0.001, length - 1024.0 / 48000))]);
             // Baseline profile、无 B 帧、GOP=30。
-            args.AddRange(["-r", "30", "-c:v", "h264_videotoolbox", "-allow_sw", "1", "-profile:v", "baseline", "-bf", "0", "-g", "30", "-keyint_min", "30",
+            args.AddRange(["-r", "30", "-c:v", FfmpegPlatformEncoder.Video, .. FfmpegPlatformEncoder.IsMacOS ? ["-allow_sw", "1"] : Array.Empty<string>(), "-profile:v", "baseline", "-bf", "0", "-g", "30", "-keyint_min", "30",
                            "-pix_fmt", "yuv420p", "-b:v", "4000k", "-movflags", "+faststart", output]);
             await ExecuteAsync("ffmpeg", args, ct).ConfigureAwait(false);
             var outputProbe = await ProbeAsync(output, ct).ConfigureAwait(false);
