@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 
 namespace AIVideoStudio.Mac.Platform;
@@ -39,7 +40,7 @@ public static class MacShell
         catch (Exception) { return null; }
     }
 
-    private static Avalonia.Platform.Storage.ILauncher? Launcher()
+    private static ILauncher? Launcher()
         => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow is { } window
             ? TopLevel.GetTopLevel(window)?.Launcher
             : null;
