@@ -28,8 +28,15 @@ public readonly record struct CGRect(double X, double Y, double Width, double He
 /// <summary>A decoded image (the ImageIO stand-in decodes with SkiaSharp).</summary>
 public sealed class CGImage : IDisposable
 {
-    internal CGImage(SKBitmap bitmap) => Bitmap = bitmap;
+    internal CGImage(SKBitmap bitmap, string? sourcePath = null)
+    {
+        Bitmap = bitmap;
+        SourcePath = sourcePath;
+    }
+
     internal SKBitmap Bitmap { get; }
+    /// <summary>The file the image was read from, when it came from one.</summary>
+    internal string? SourcePath { get; }
     public long Width => Bitmap.Width;
     public long Height => Bitmap.Height;
     public void Dispose() => Bitmap.Dispose();

@@ -21,7 +21,7 @@ public sealed class CGImageSource : IDisposable
     {
         if (index != 0) return null;
         var bitmap = SKBitmap.Decode(path);
-        return bitmap is null ? null : new CGImage(bitmap);
+        return bitmap is null ? null : new CGImage(bitmap, path);
     }
 
     public void Dispose() { }
