@@ -1,0 +1,282 @@
+// Stands in for the cloud backend's sign-in service (a plain stand-in): accounts registered with
+// email, password and an invite code (codes listed in <data>/invite-codes.txt, each usable once),
+// sign-in, "me", password change and sub-accounts. Tokens are JWT-shaped
+// (header.payload.signature, base64url, HMAC-SHA256 with a key kept in <data>/token-key) and carry
+// the claims the program reads: kind (account|subaccount), role, canDownload, sub.
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace CloudStandIn;
+
+public static partial class StandInServer
+{
+    const string Sys = "sys";
+
+    static byte[] TokenKey(State state)
+    {
+        var file = Path.Combine(state.Root, "token-key");
+        lock (state.Gate)
+        {
+            if (!File.Exists(file)) File.WriteAllBytes(file, RandomNumberGenerator.GetBytes(32));
+            return File.ReadAllBytes(file);
+        }
+    }
+
+    static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    static byte[] FromBase64Url(string text)
+    {
+        var s = text.Replace('-', '+').Replace('_', '/');
+        return Convert.FromBase64String(s + new string('=', (4 - s.Length % 4) % 4));
+    }
+
+    public static string IssueToken(State state, JsonObject account, JsonObject? subaccount)
+    {
+        var payload = new JsonObject
+        {
+            ["kind"] = subaccount is null ? "account" : "subaccount",
+            ["role"] = subaccount is null ? account["role"]!.GetValue<string>() : "user",
+            ["canDownload"] = subaccount is null ? account["canDownload"]?.GetValue<bool>() ?? false : subaccount["canDownload"]?.GetValue<bool>() ?? false,
+            ["sub"] = subaccount is null ? account["id"]!.GetValue<int>().ToString() : subaccount["id"]!.GetValue<int>().ToString(),
+            ["aid"] = account["id"]!.GetValue<int>(),
+            ["ver"] = (subaccount ?? account)["tokenVersion"]?.GetValue<int>() ?? 0,
+            ["iat"] = NowSeconds(),
+        };
+        var head = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"));
+        var body = Base64Url(Encoding.UTF8.GetBytes(payload.ToJsonString()));
+        var signature = Base64Url(HMACSHA256.HashData(TokenKey(state), Encoding.ASCII.GetBytes(head + "." + body)));
+        return head + "." + body + "." + signature;
+    }
+
+    /// <summary>The signed-in principal of a request, or null (a 401) for a missing, forged or outdated token.</summary>
+    static Principal? Authenticate(State state, HttpContext context)
+    {
+        var header = context.Request.Headers.Authorization.ToString();
+        if (!header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return null;
+        return Verify(state, header["Bearer ".Length..].Trim());
+    }
+
+    public static Principal? Verify(State state, string token)
+    {
+        var parts = token.Split('.');
+        if (parts.Length != 3) return null;
+        try
+        {
+            var expected = HMACSHA256.HashData(TokenKey(state), Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]));
+            if (!CryptographicOperations.FixedTimeEquals(expected, FromBase64Url(parts[2]))) return null;
+            var payload = JsonNode.Parse(FromBase64Url(parts[1]))!.AsObject();
+            var accountId = payload["aid"]!.GetValue<int>();
+            var account = state.Store.Get(Sys, "accounts/" + accountId);
+            if (account is null || account["enabled"]?.GetValue<bool>() == false) return null;
+            if (payload["kind"]!.GetValue<string>() == "subaccount")
+            {
+                var sub = state.Store.Get(Sys, $"accounts/{accountId}/subaccounts/{payload["sub"]!.GetValue<string>()}");
+                if (sub is null || sub["enabled"]?.GetValue<bool>() == false || (sub["tokenVersion"]?.GetValue<int>() ?? 0) != payload["ver"]!.GetValue<int>()) return null;
+                return new(accountId, sub["id"]!.GetValue<int>(), "subaccount", "user", sub["canDownload"]?.GetValue<bool>() ?? false, sub["email"]?.GetValue<string>() ?? "");
+            }
+            if ((account["tokenVersion"]?.GetValue<int>() ?? 0) != payload["ver"]!.GetValue<int>()) return null;
+            return new(accountId, null, "account", account["role"]!.GetValue<string>(), account["canDownload"]?.GetValue<bool>() ?? false, account["email"]!.GetValue<string>());
+        }
+        catch (Exception e) when (e is FormatException or System.Text.Json.JsonException or NullReferenceException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
+    static string HashPassword(string password, string salt)
+        => Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromHexString(salt), 100_000, HashAlgorithmName.SHA256, 32));
+
+    static void SetPassword(JsonObject holder, string password)
+    {
+        var salt = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+        holder["salt"] = salt;
+        holder["passwordHash"] = HashPassword(password, salt);
+    }
+
+    static bool PasswordMatches(JsonObject holder, string password)
+        => holder["salt"] is { } salt && holder["passwordHash"] is { } hash
+           && CryptographicOperations.FixedTimeEquals(Convert.FromHexString(HashPassword(password, salt.GetValue<string>())), Convert.FromHexString(hash.GetValue<string>()));
+
+    static IEnumerable<JsonObject> AllAccounts(State state) => state.Store.Children(Sys, "accounts").Select(x => x.Document);
+
+    static JsonObject? AccountByEmail(State state, string email)
+        => AllAccounts(state).FirstOrDefault(a => string.Equals(a["email"]!.GetValue<string>(), email.Trim(), StringComparison.OrdinalIgnoreCase));
+
+    static JsonObject? SubaccountByLogin(State state, string login)
+        => AllAccounts(state).SelectMany(a => state.Store.Children(Sys, $"accounts/{a["id"]}/subaccounts").Select(x => x.Document))
+            .FirstOrDefault(s => string.Equals(s["email"]?.GetValue<string>(), login.Trim(), StringComparison.OrdinalIgnoreCase)
+                                 || string.Equals(s["name"]?.GetValue<string>(), login.Trim(), StringComparison.Ordinal));
+
+    /// <summary>Invite codes the operator listed; at first start one random code is written there.</summary>
+    static HashSet<string> InviteCodes(State state)
+    {
+        lock (state.Gate)
+        {
+            if (!File.Exists(state.InviteFile))
+                File.WriteAllText(state.InviteFile, Convert.ToHexString(RandomNumberGenerator.GetBytes(4)) + "\n");
+            return File.ReadAllLines(state.InviteFile).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith('#')).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        }
+    }
+
+    public static JsonObject AccountInfo(JsonObject account, State state) => new()
+    {
+        ["id"] = account["id"]!.GetValue<int>(),
+        ["email"] = account["email"]!.GetValue<string>(),
+        ["displayName"] = account["displayName"]?.GetValue<string>() ?? "",
+        ["role"] = account["role"]!.GetValue<string>(),
+        ["balanceCent"] = Balance(state, account["id"]!.GetValue<int>()),
+        ["balanceDisplay"] = Yuan(Balance(state, account["id"]!.GetValue<int>())),
+        ["canDownload"] = account["canDownload"]?.GetValue<bool>() ?? false,
+        ["qianchuan"] = account["qianchuan"]?.GetValue<bool>() ?? false,
+        ["enabled"] = account["enabled"]?.GetValue<bool>() ?? true,
+        ["createdAt"] = account["createdAt"]?.GetValue<long>() ?? 0,
+    };
+
+    public static JsonObject SubaccountInfo(JsonObject sub, State state)
+    {
+        var quota = sub["quotaCent"]?.GetValue<int>() ?? 0;
+        var spent = Spent(state, sub["accountId"]!.GetValue<int>(), sub["id"]!.GetValue<int>());
+        return new()
+        {
+            ["id"] = sub["id"]!.GetValue<int>(),
+            ["name"] = sub["name"]?.GetValue<string>() ?? "",
+            ["email"] = sub["email"]?.GetValue<string>() ?? "",
+            ["hasPassword"] = sub["passwordHash"] is not null,
+            ["quotaCent"] = quota,
+            ["spentCent"] = spent,
+            ["reservedCent"] = 0,
+            ["remainingCent"] = quota > 0 ? Math.Max(0, quota - spent) : null,
+            ["enabled"] = sub["enabled"]?.GetValue<bool>() ?? true,
+            ["createdAt"] = sub["createdAt"]?.GetValue<long>() ?? 0,
+            ["qianchuan"] = sub["qianchuan"]?.GetValue<bool>() ?? false,
+            ["garmentManageAll"] = sub["garmentManageAll"]?.GetValue<bool>() ?? false,
+            ["canDownload"] = sub["canDownload"]?.GetValue<bool>() ?? false,
+        };
+    }
+
+    static JsonObject LoginAnswer(State state, JsonObject account, JsonObject? sub) => new()
+    {
+        ["token"] = IssueToken(state, account, sub),
+        ["kind"] = sub is null ? "account" : "subaccount",
+        ["account"] = sub is null ? AccountInfo(account, state) : null,
+        ["subaccount"] = sub is null ? null : SubaccountInfo(sub, state),
+    };
+
+    static void AccountRoutes(List<Route> list, State state)
+    {
+        Add(list, "POST", "/cloud/auth/register", false, async c =>
+        {
+            var body = await c.JsonAsync();
+            var email = (Text(body, "email") ?? "").Trim();
+            var password = Text(body, "password") ?? "";
+            var invite = (Text(body, "inviteCode") ?? Text(body, "invite_code") ?? Text(body, "invite") ?? "").Trim();
+            if (!email.Contains('@') || email.Length > 200) return Detail(400, "请输入有效的邮箱。");
+            if (password.Length < 6) return Detail(400, "密码至少 6 位。");
+            lock (state.Gate)
+            {
+                if (!InviteCodes(state).Contains(invite)) return Detail(400, "邀请码无效。");
+                if (state.Store.Get(Sys, "invites/" + invite.ToUpperInvariant()) is not null) return Detail(400, "邀请码已被使用。");
+                if (AccountByEmail(state, email) is not null) return Detail(409, "该邮箱已注册，请直接登录。");
+                var id = AllAccounts(state).Select(a => a["id"]!.GetValue<int>()).DefaultIfEmpty(0).Max() + 1;
+                var account = new JsonObject
+                {
+                    ["id"] = id, ["email"] = email, ["displayName"] = Text(body, "displayName") ?? Text(body, "display_name") ?? email.Split('@')[0],
+                    ["role"] = "user", ["canDownload"] = false, ["qianchuan"] = false, ["enabled"] = true,
+                    ["createdAt"] = NowSeconds(), ["inviteCode"] = invite, ["tokenVersion"] = 0,
+                };
+                SetPassword(account, password);
+                state.Store.Put(Sys, "accounts/" + id, account);
+                state.Store.Put(Sys, "invites/" + invite.ToUpperInvariant(), new JsonObject { ["usedBy"] = id, ["at"] = NowSeconds() });
+                return Json(LoginAnswer(state, account, null));
+            }
+        });
+        Add(list, "POST", "/cloud/auth/login", false, async c =>
+        {
+            var body = await c.JsonAsync();
+            var login = (Text(body, "email") ?? Text(body, "login") ?? Text(body, "username") ?? "").Trim();
+            var password = Text(body, "password") ?? "";
+            if (AccountByEmail(state, login) is { } account && PasswordMatches(account, password))
+                return account["enabled"]?.GetValue<bool>() == false ? Detail(403, "账号已停用。") : Json(LoginAnswer(state, account, null));
+            if (SubaccountByLogin(state, login) is { } sub && PasswordMatches(sub, password))
+            {
+                if (sub["enabled"]?.GetValue<bool>() == false) return Detail(403, "子账号已停用。");
+                return Json(LoginAnswer(state, state.Store.Get(Sys, "accounts/" + sub["accountId"])!, sub));
+            }
+            return Detail(401, "邮箱或密码不正确。");
+        });
+        Add(list, "GET", "/cloud/auth/me", true, c =>
+        {
+            var u = c.User!;
+            var account = state.Store.Get(Sys, "accounts/" + u.AccountId)!;
+            if (u.SubaccountId is { } sid)
+                return Task.FromResult(Json(new JsonObject { ["kind"] = "subaccount", ["subaccount"] = SubaccountInfo(state.Store.Get(Sys, $"accounts/{u.AccountId}/subaccounts/{sid}")!, state), ["account"] = null }));
+            return Task.FromResult(Json(new JsonObject { ["kind"] = "account", ["account"] = AccountInfo(account, state), ["subaccount"] = null }));
+        });
+        Add(list, "POST", "/cloud/auth/change-password", true, async c =>
+        {
+            var body = await c.JsonAsync();
+            var u = c.User!;
+            var path = u.SubaccountId is { } sid ? $"accounts/{u.AccountId}/subaccounts/{sid}" : "accounts/" + u.AccountId;
+            var holder = state.Store.Get(Sys, path)!;
+            if (!PasswordMatches(holder, Text(body, "oldPassword") ?? Text(body, "old_password") ?? "")) return Detail(400, "原密码不正确。");
+            var next = Text(body, "newPassword") ?? Text(body, "new_password") ?? "";
+            if (next.Length < 6) return Detail(400, "新密码至少 6 位。");
+            SetPassword(holder, next);
+            holder["tokenVersion"] = (holder["tokenVersion"]?.GetValue<int>() ?? 0) + 1;
+            state.Store.Put(Sys, path, holder);
+            var account = state.Store.Get(Sys, "accounts/" + u.AccountId)!;
+            return Json(new JsonObject { ["ok"] = true, ["token"] = IssueToken(state, account, u.SubaccountId is null ? null : holder) });
+        });
+
+        // Sub-accounts: only the main account (kind account) manages them.
+        Add(list, "GET", "/cloud/subaccounts", true, c =>
+        {
+            if (c.User!.Kind != "account") return Task.FromResult(Detail(403, "只有主账号可以管理子账号。"));
+            var items = state.Store.Children(Sys, $"accounts/{c.User.AccountId}/subaccounts").Select(x => (JsonNode)SubaccountInfo(x.Document, state)).ToArray();
+            return Task.FromResult(Json(new JsonObject { ["items"] = new JsonArray(items), ["total"] = items.Length }));
+        });
+        Add(list, "POST", "/cloud/subaccounts", true, async c =>
+        {
+            if (c.User!.Kind != "account") return Detail(403, "只有主账号可以管理子账号。");
+            var body = await c.JsonAsync();
+            var name = (Text(body, "name") ?? "").Trim();
+            if (name.Length == 0) return Detail(400, "请填写子账号名称。");
+            lock (state.Gate)
+            {
+                var email = Text(body, "email")?.Trim();
+                if (email is not null && (AccountByEmail(state, email) is not null || SubaccountByLogin(state, email) is not null)) return Detail(409, "该邮箱已被使用。");
+                var id = AllAccounts(state).SelectMany(a => state.Store.Children(Sys, $"accounts/{a["id"]}/subaccounts"))
+                    .Select(x => x.Document["id"]!.GetValue<int>()).DefaultIfEmpty(0).Max() + 1;
+                var sub = new JsonObject
+                {
+                    ["id"] = id, ["accountId"] = c.User.AccountId, ["name"] = name, ["email"] = email ?? "",
+                    ["quotaCent"] = body["quotaCent"]?.GetValue<int>() ?? 0, ["enabled"] = true, ["createdAt"] = NowSeconds(),
+                    ["qianchuan"] = body["qianchuan"]?.GetValue<bool>() ?? false, ["garmentManageAll"] = body["garmentManageAll"]?.GetValue<bool>() ?? false,
+                    ["tokenVersion"] = 0,
+                };
+                if (Text(body, "password") is { } password) SetPassword(sub, password);
+                state.Store.Put(Sys, $"accounts/{c.User.AccountId}/subaccounts/{id}", sub);
+                return Json(SubaccountInfo(sub, state));
+            }
+        });
+        Add(list, "PATCH", "/cloud/subaccounts/{id}", true, async c =>
+        {
+            if (c.User!.Kind != "account") return Detail(403, "只有主账号可以管理子账号。");
+            var path = $"accounts/{c.User.AccountId}/subaccounts/{c["id"]}";
+            if (state.Store.Get(Sys, path) is not { } sub) return Detail(404, "子账号不存在。");
+            var body = await c.JsonAsync();
+            foreach (var key in new[] { "name", "email", "quotaCent", "enabled", "qianchuan", "garmentManageAll" })
+                if (body[key] is { } value) sub[key] = value.DeepClone();
+            if (Text(body, "password") is { } password) { SetPassword(sub, password); sub["tokenVersion"] = (sub["tokenVersion"]?.GetValue<int>() ?? 0) + 1; }
+            if (body["enabled"]?.GetValue<bool>() == false) sub["tokenVersion"] = (sub["tokenVersion"]?.GetValue<int>() ?? 0) + 1;
+            state.Store.Put(Sys, path, sub);
+            return Json(SubaccountInfo(sub, state));
+        });
+        Add(list, "DELETE", "/cloud/subaccounts/{id}", true, c =>
+        {
+            if (c.User!.Kind != "account") return Task.FromResult(Detail(403, "只有主账号可以管理子账号。"));
+            return Task.FromResult(state.Store.Delete(Sys, $"accounts/{c.User.AccountId}/subaccounts/{c["id"]}")
+                ? Json(new JsonObject { ["ok"] = true }) : Detail(404, "子账号不存在。"));
+        });
+    }
+}

@@ -1,0 +1,97 @@
+// Stands in for the cloud's AI relay (the RelayBaseUrl that Authorize hands out: image, video and
+// chat models), which cannot be had here. Reached only with a relay key from an Authorize, so only
+// where a test has given the account a balance. Images: a plain picture of the asked size, its
+// colour taken from the prompt; chat and video models are not offered (an error says so).
+// Also the cloud's own settings documents: bootstrap, update manifest, contact.
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+using SkiaSharp;
+
+namespace CloudStandIn;
+
+public static partial class StandInServer
+{
+    static JsonObject? RelayKey(State state, HttpContext http)
+    {
+        var header = http.Request.Headers.Authorization.ToString();
+        var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : "";
+        return token.Length == 0 ? null : state.Store.Get(Sys, "relay-keys/" + token);
+    }
+
+    static IResult RelayError(int status, string message) => Results.Json(new { error = new { message, type = "stand_in" } }, statusCode: status);
+
+    static byte[] PlainImage(string prompt, int width, int height)
+    {
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(prompt));
+        var info = new SKImageInfo(Math.Clamp(width, 64, 4096), Math.Clamp(height, 64, 4096));
+        using var surface = SKSurface.Create(info);
+        surface.Canvas.Clear(new SKColor(hash[0], hash[1], hash[2]));
+        using var image = surface.Snapshot();
+        using var png = image.Encode(SKEncodedImageFormat.Png, 100);
+        return png.ToArray();
+    }
+
+    static void RelayRoutes(List<Route> list, State state)
+    {
+        foreach (var prefix in new[] { "/relay/v1/images/generations", "/relay/v1/images/edits" })
+            Add(list, "POST", prefix, false, async c =>
+            {
+                if (RelayKey(state, c.Http) is not { } key) return RelayError(401, "invalid relay key");
+                var (body, _, _) = await ReadAsync(state, c);
+                var prompt = Text(body, "prompt") ?? "";
+                var size = (Text(body, "size") ?? "1024x1024").Split('x');
+                var (w, h) = size.Length == 2 && int.TryParse(size[0], out var sw) && int.TryParse(size[1], out var sh) ? (sw, sh) : (1024, 1024);
+                var taskId = "img-" + Guid.NewGuid().ToString("N");
+                var png = PlainImage(prompt, w, h);
+                var sha = state.Store.SaveBlob(png);
+                var answer = new JsonObject
+                {
+                    ["id"] = taskId, ["task_id"] = taskId, ["status"] = "succeeded", ["created"] = NowSeconds(),
+                    ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(png) }),
+                };
+                var accountId = key["accountId"]!.GetValue<int>();
+                state.Store.Put(Sys, $"accounts/{accountId}/usage/{key["usageId"]}/relay-tasks/{taskId}", new JsonObject
+                {
+                    ["usageId"] = key["usageId"]!.GetValue<long>(), ["taskId"] = taskId, ["status"] = "succeeded", ["jobId"] = "", ["createdAtUnix"] = NowSeconds(), ["_blob"] = sha,
+                });
+                return Json(answer);
+            });
+        Add(list, "GET", "/relay/v1/images/generations/{task}", false, c =>
+        {
+            if (RelayKey(state, c.Http) is not { } key) return Task.FromResult(RelayError(401, "invalid relay key"));
+            var task = state.Store.Get(Sys, $"accounts/{key["accountId"]}/usage/{key["usageId"]}/relay-tasks/{c["task"]}");
+            if (task is null || state.Store.ReadBlob(Text(task, "_blob")) is not { } png) return Task.FromResult(RelayError(404, "task not found"));
+            return Task.FromResult(Json(new JsonObject
+            {
+                ["id"] = c["task"], ["task_id"] = c["task"], ["status"] = "succeeded",
+                ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(png) }),
+            }));
+        });
+        foreach (var path in new[] { "/relay/v1/chat/completions", "/relay/chat/completions", "/relay/v1/videos" })
+            Add(list, "POST", path, false, c =>
+                Task.FromResult(RelayKey(state, c.Http) is null ? RelayError(401, "invalid relay key")
+                    : RelayError(501, "本机云端替身不提供这个模型。")));
+    }
+
+    // ------------------------------------------------------------------
+    // Settings documents kept in the data folder
+    // ------------------------------------------------------------------
+
+    static JsonObject? DataFile(State state, string name)
+    {
+        var file = Path.Combine(state.Root, name);
+        return File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file)) as JsonObject : null;
+    }
+
+    static void ConfigRoutes(List<Route> list, State state)
+    {
+        // The client accepts a returned base only for the product's own https hosts; this one
+        // names itself, which the client ignores, so it keeps the base it was given.
+        Add(list, "GET", "/cloud/bootstrap", false, c => Task.FromResult(Json(DataFile(state, "bootstrap.json")
+            ?? new JsonObject { ["cloudBaseUrl"] = Origin(c) + "/cloud", ["guideUrl"] = null, ["minVersion"] = null })));
+        // The published release, if the operator put one in update-manifest.json ({"latest": {...}}).
+        Add(list, "GET", "/cloud/update/manifest", false, c => Task.FromResult(Json(DataFile(state, "update-manifest.json") ?? new JsonObject { ["latest"] = null })));
+        Add(list, "GET", "/cloud/contact", false, c => Task.FromResult(DataFile(state, "contact.json") is { } contact ? Json(contact) : Detail(404, "Not Found")));
+    }
+}
