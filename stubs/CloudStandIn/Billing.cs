@@ -19,21 +19,29 @@ public static partial class StandInServer
     static IEnumerable<JsonObject> Ledger(State state, int accountId) => state.Store.Children(Sys, $"accounts/{accountId}/ledger").Select(x => x.Document);
     static IEnumerable<JsonObject> Usage(State state, int accountId) => state.Store.Children(Sys, $"accounts/{accountId}/usage").Select(x => x.Document);
 
+    static int Reserved(State state, int accountId)
+        => Usage(state, accountId).Where(u => u["status"]!.GetValue<string>() == "pending").Sum(u => u["authorizedCent"]!.GetValue<int>());
+
     /// <summary>The sum of the account's ledger less what open authorizations hold.</summary>
     public static int Balance(State state, int accountId)
-        => Ledger(state, accountId).Sum(e => e["amountCent"]!.GetValue<int>())
-           - Usage(state, accountId).Where(u => u["status"]!.GetValue<string>() == "authorized").Sum(u => u["authorizedCent"]!.GetValue<int>());
+        => Ledger(state, accountId).Sum(e => e["deltaCent"]!.GetValue<int>()) - Reserved(state, accountId);
 
     static int Spent(State state, int accountId, int subaccountId)
         => Usage(state, accountId).Where(u => u["subaccountId"]?.GetValue<int>() == subaccountId && u["status"]!.GetValue<string>() == "settled").Sum(u => u["amountCent"]!.GetValue<int>());
 
-    static void AddLedger(State state, int accountId, int amountCent, string kind, string note)
+    static readonly Dictionary<string, string> ReasonLabels = new()
+    {
+        ["registration"] = "注册", ["topup"] = "充值", ["adjust"] = "调整", ["rollback"] = "退回", ["charge"] = "扣费", ["opening"] = "期初",
+    };
+
+    static void AddLedger(State state, int accountId, int deltaCent, string reason, string who)
     {
         var id = Ledger(state, accountId).Count() + 1;
-        var balance = Balance(state, accountId) + amountCent;
+        var after = Ledger(state, accountId).Sum(e => e["deltaCent"]!.GetValue<int>()) + deltaCent;
         state.Store.Put(Sys, $"accounts/{accountId}/ledger/{id}", new JsonObject
         {
-            ["id"] = id, ["kind"] = kind, ["amountCent"] = amountCent, ["balanceCent"] = balance, ["note"] = note, ["createdAt"] = NowSeconds(),
+            ["entryId"] = id, ["deltaCent"] = deltaCent, ["balanceAfterCent"] = after, ["reason"] = reason,
+            ["reasonLabel"] = ReasonLabels.GetValueOrDefault(reason, reason), ["operator"] = who, ["createdAt"] = NowSeconds(),
         });
     }
 
@@ -53,124 +61,215 @@ public static partial class StandInServer
         }
     }
 
+    /// <summary>A line of prices.json: "provider/model/tier", "provider/model", else "default".</summary>
     static JsonObject UnitPrice(State state, string provider, string model, string tier)
     {
         var prices = Prices(state);
-        var line = prices["models"]?[$"{provider}/{model}/{tier}"] ?? prices["models"]?[$"{provider}/{model}"] ?? prices["default"]!;
+        var (key, line) = prices["models"]?[$"{provider}/{model}/{tier}"] is { } exact ? ($"{provider}/{model}", exact)
+            : prices["models"]?[$"{provider}/{model}"] is { } byModel ? ($"{provider}/{model}", byModel) : (null, prices["default"]!);
         return new JsonObject
         {
-            ["providerId"] = provider, ["modelId"] = model, ["tier"] = tier,
             ["mode"] = line["mode"]?.GetValue<string>() ?? "per_call",
             ["pricePerCallCent"] = line["pricePerCallCent"]?.GetValue<int>() ?? 0,
             ["pricePerSecondCent"] = line["pricePerSecondCent"]?.GetValue<int>() ?? 0,
+            ["matchedProviderId"] = key is null ? null : provider, ["matchedModelId"] = key is null ? null : model,
+            ["requestedTier"] = tier, ["tier"] = tier,
         };
     }
 
-    static IResult Page(IEnumerable<JsonObject> rows, Call c)
+    static (int Page, int Size) Paging(Call c)
+        => (Math.Max(1, int.TryParse(c.Q("page"), out var p) ? p : 1), Math.Clamp(int.TryParse(c.Q("pageSize"), out var s) ? s : 20, 1, 100));
+
+    static JsonObject UsageItem(JsonObject u) => new()
     {
-        var all = rows.Reverse().ToList();
-        var page = Math.Max(1, int.TryParse(c.Q("page"), out var p) ? p : 1);
-        var size = Math.Clamp(int.TryParse(c.Q("pageSize") ?? c.Q("page_size") ?? c.Q("limit"), out var s) ? s : 20, 1, 100);
-        var offset = int.TryParse(c.Q("offset"), out var o) ? Math.Max(0, o) : (page - 1) * size;
-        var items = all.Skip(offset).Take(size).Select(d => (JsonNode)DocumentStore.Public(d)).ToArray();
-        return Json(new JsonObject { ["items"] = new JsonArray(items), ["total"] = all.Count, ["page"] = page, ["pageSize"] = size });
+        ["id"] = u["usageId"]!.GetValue<long>(), ["status"] = u["status"]!.GetValue<string>(), ["mode"] = u["mode"]!.GetValue<string>(),
+        ["units"] = u["actualSeconds"]?.GetValue<int>() ?? u["estimatedSeconds"]!.GetValue<int>(), ["amountCent"] = u["amountCent"]!.GetValue<int>(),
+        ["jobId"] = u["jobId"]?.GetValue<string>() ?? "", ["createdAt"] = u["createdAt"]!.GetValue<long>(),
+        ["providerId"] = u["providerId"]?.GetValue<string>(), ["modelId"] = u["modelId"]?.GetValue<string>(),
+    };
+
+    static JsonObject ByJob(JsonObject u) => new()
+    {
+        ["usageId"] = u["usageId"]!.GetValue<long>(), ["jobId"] = u["jobId"]?.GetValue<string>() ?? "", ["providerId"] = u["providerId"]?.GetValue<string>() ?? "",
+        ["modelId"] = u["modelId"]?.GetValue<string>() ?? "", ["status"] = u["status"]!.GetValue<string>(), ["amountCent"] = u["amountCent"]!.GetValue<int>(),
+        ["authorizedCent"] = u["authorizedCent"]!.GetValue<int>(), ["tier"] = u["tier"]?.GetValue<string>() ?? "", ["mode"] = u["mode"]!.GetValue<string>(),
+    };
+
+    /// <summary>A sub-account sees its own usage; the main account sees all.</summary>
+    static IEnumerable<JsonObject> VisibleUsage(State state, Principal user)
+        => Usage(state, user.AccountId).Where(u => user.SubaccountId is null || u["subaccountId"]?.GetValue<int>() == user.SubaccountId);
+
+    static IEnumerable<JsonObject> RelayTasks(State state, Principal user)
+        => VisibleUsage(state, user).SelectMany(u => state.Store.Children(Sys, $"accounts/{user.AccountId}/usage/{u["usageId"]}/relay-tasks").Select(x => x.Document));
+
+    static IResult Paged(IEnumerable<JsonNode> rows, Call c)
+    {
+        var all = rows.ToList();
+        var limit = int.TryParse(c.Q("limit"), out var l) ? Math.Clamp(l, 1, 100) : 100;
+        var offset = int.TryParse(c.Q("offset"), out var o) ? Math.Max(0, o) : 0;
+        return Json(new JsonObject { ["items"] = new JsonArray(all.Skip(offset).Take(limit).ToArray()), ["total"] = all.Count });
     }
 
     static void BillingRoutes(List<Route> list, State state)
     {
         Add(list, "GET", "/cloud/billing/balance", true, c =>
         {
-            var balance = Balance(state, c.User!.AccountId);
-            return Task.FromResult(Json(new JsonObject { ["balanceCent"] = balance, ["balanceDisplay"] = Yuan(balance) }));
+            var u = c.User!;
+            var answer = new JsonObject { ["balanceCent"] = Balance(state, u.AccountId), ["reservedCent"] = Reserved(state, u.AccountId) };
+            if (u.SubaccountId is { } sid && state.Store.Get(Sys, $"accounts/{u.AccountId}/subaccounts/{sid}") is { } sub)
+            {
+                answer["quotaCent"] = sub["quotaCent"]?.GetValue<int>() ?? 0;
+                answer["spentCent"] = Spent(state, u.AccountId, sid);
+            }
+            return Task.FromResult(Json(answer));
         });
         Add(list, "GET", "/cloud/billing/unit-price", true, c =>
-            Task.FromResult(Json(UnitPrice(state, c.Q("providerId") ?? c.Q("provider_id") ?? "", c.Q("modelId") ?? c.Q("model_id") ?? "", c.Q("tier") ?? ""))));
-        Add(list, "GET", "/cloud/billing/usage", true, c => Task.FromResult(Page(Usage(state, c.User!.AccountId), c)));
-        Add(list, "GET", "/cloud/billing/ledger", true, c => Task.FromResult(Page(Ledger(state, c.User!.AccountId), c)));
+            Task.FromResult(Json(UnitPrice(state, c.Q("providerId") ?? "", c.Q("modelId") ?? "", c.Q("tier") ?? ""))));
         Add(list, "POST", "/cloud/billing/authorize", true, async c =>
         {
             var body = await c.JsonAsync();
             var provider = Text(body, "providerId") ?? ""; var model = Text(body, "modelId") ?? ""; var tier = Text(body, "tier") ?? "";
             var price = UnitPrice(state, provider, model, tier);
-            var perCall = price["mode"]!.GetValue<string>() == "per_call" || Text(body, "mode") is "per_call" or "PerCall";
-            var units = Math.Max(1, body["estimatedSeconds"]?.GetValue<int>() ?? body["units"]?.GetValue<int>() ?? 1);
-            var estimated = perCall ? price["pricePerCallCent"]!.GetValue<int>() * units : price["pricePerSecondCent"]!.GetValue<int>() * units;
+            var perCall = price["mode"]!.GetValue<string>() == "per_call";
+            var units = Math.Max(1, body["estimatedSeconds"]?.GetValue<int>() ?? 1);
+            var estimated = perCall ? price["pricePerCallCent"]!.GetValue<int>() : price["pricePerSecondCent"]!.GetValue<int>() * units;
             lock (state.Gate)
             {
-                var balance = Balance(state, c.User!.AccountId);
+                var u = c.User!;
+                var idempotency = Text(body, "idempotencyKey");
+                if (idempotency is not null && VisibleUsage(state, u).FirstOrDefault(x => Text(x, "idempotencyKey") == idempotency && Text(x, "status") == "pending") is { } again)
+                    return Json(Authorization(state, c, again, price));
+                var balance = Balance(state, u.AccountId);
                 if (balance <= 0 || balance < estimated) return Detail(402, RefusedForBalance);
-                if (c.User.SubaccountId is { } sid && state.Store.Get(Sys, $"accounts/{c.User.AccountId}/subaccounts/{sid}") is { } sub
-                    && sub["quotaCent"]?.GetValue<int>() is > 0 and var quota && Spent(state, c.User.AccountId, sid) + estimated > quota)
+                if (u.SubaccountId is { } sid && state.Store.Get(Sys, $"accounts/{u.AccountId}/subaccounts/{sid}") is { } sub
+                    && sub["quotaCent"]?.GetValue<int>() is > 0 and var quota && Spent(state, u.AccountId, sid) + estimated > quota)
                     return Detail(402, "子账号额度不足，请联系主账号。");
-                var usageId = Usage(state, c.User.AccountId).Count() + 1 + c.User.AccountId * 1_000_000L;
+                var usageId = u.AccountId * 1_000_000L + Usage(state, u.AccountId).Count() + 1;
                 var key = "rk-" + Guid.NewGuid().ToString("N");
                 var usage = new JsonObject
                 {
                     ["usageId"] = usageId, ["providerId"] = provider, ["modelId"] = model, ["tier"] = tier,
                     ["mode"] = perCall ? "per_call" : "per_second", ["estimatedSeconds"] = units, ["authorizedCent"] = estimated,
-                    ["amountCent"] = 0, ["status"] = "authorized", ["jobId"] = Text(body, "jobId") ?? "", ["subaccountId"] = c.User.SubaccountId,
-                    ["createdAt"] = NowSeconds(), ["_relayKey"] = key,
+                    ["amountCent"] = 0, ["status"] = "pending", ["jobId"] = Text(body, "jobId") ?? "", ["subaccountId"] = u.SubaccountId,
+                    ["idempotencyKey"] = idempotency, ["createdAt"] = NowSeconds(), ["relayKey"] = key,
                 };
-                state.Store.Put(Sys, $"accounts/{c.User.AccountId}/usage/{usageId}", usage);
-                state.Store.Put(Sys, "relay-keys/" + key, new JsonObject { ["accountId"] = c.User.AccountId, ["usageId"] = usageId });
-                var origin = $"{c.Http.Request.Scheme}://{c.Http.Request.Host}";
-                return Json(new JsonObject
-                {
-                    ["usageId"] = usageId, ["providerId"] = provider, ["modelId"] = model, ["mode"] = usage["mode"]!.GetValue<string>(), ["tier"] = tier,
-                    ["pricePerSecondCent"] = price["pricePerSecondCent"]!.GetValue<int>(), ["pricePerCallCent"] = price["pricePerCallCent"]!.GetValue<int>(),
-                    ["estimatedSeconds"] = units, ["estimatedCent"] = estimated, ["authorizedCent"] = estimated,
-                    ["balanceCent"] = Balance(state, c.User.AccountId), ["providerApiKey"] = key, ["relayBaseUrl"] = origin + "/relay",
-                });
+                state.Store.Put(Sys, $"accounts/{u.AccountId}/usage/{usageId}", usage);
+                state.Store.Put(Sys, "relay-keys/" + key, new JsonObject { ["accountId"] = u.AccountId, ["usageId"] = usageId });
+                return Json(Authorization(state, c, usage, price));
             }
         });
-        Add(list, "POST", "/cloud/billing/usage/{id}/settle", true, async c =>
+        Add(list, "POST", "/cloud/billing/photo-reservations/inspect", true, async c =>
         {
             var body = await c.JsonAsync();
-            var path = $"accounts/{c.User!.AccountId}/usage/{c["id"]}";
+            var job = Text(body, "jobId");
+            var usage = VisibleUsage(state, c.User!).LastOrDefault(u => job is not null && Text(u, "jobId") == job && Text(u, "providerId") == Text(body, "providerId"));
+            var stateText = usage is null ? "unknown" : Text(usage, "status") == "pending" ? "ready" : Text(usage, "status") == "void" ? "released" : "unknown";
+            return Json(new JsonObject { ["state"] = stateText });
+        });
+        Add(list, "POST", "/cloud/billing/settle", true, async c =>
+        {
+            var body = await c.JsonAsync();
+            var u = c.User!;
+            var path = $"accounts/{u.AccountId}/usage/{body["usageId"]?.GetValue<long>()}";
             lock (state.Gate)
             {
-                if (state.Store.Get(Sys, path) is not { } usage) return Detail(404, "预授权不存在。");
-                if (usage["status"]!.GetValue<string>() != "authorized") return Detail(409, "这笔预授权已结算或作废。");
-                var seconds = Math.Max(1, body["actualSeconds"]?.GetValue<int>() ?? 1);
-                var price = UnitPrice(state, Text(usage, "providerId") ?? "", Text(usage, "modelId") ?? "", Text(usage, "tier") ?? "");
+                if (state.Store.Get(Sys, path) is not { } usage) return Detail(404, "费用授权不存在。");
+                if (usage["status"]!.GetValue<string>() == "settled")
+                    return Json(new JsonObject { ["usageId"] = usage["usageId"]!.GetValue<long>(), ["actualSeconds"] = usage["actualSeconds"]!.GetValue<int>(), ["amountCent"] = usage["amountCent"]!.GetValue<int>(), ["balanceCent"] = Balance(state, u.AccountId), ["status"] = "settled" });
+                if (usage["status"]!.GetValue<string>() != "pending") return Detail(409, "这笔费用授权已作废。");
+                var seconds = Math.Max(0, body["actualSeconds"]?.GetValue<int>() ?? 0);
                 var amount = usage["mode"]!.GetValue<string>() == "per_call" ? usage["authorizedCent"]!.GetValue<int>()
-                    : Math.Min(usage["authorizedCent"]!.GetValue<int>(), seconds * price["pricePerSecondCent"]!.GetValue<int>());
+                    : Math.Min(usage["authorizedCent"]!.GetValue<int>(), seconds * UnitPrice(state, Text(usage, "providerId") ?? "", Text(usage, "modelId") ?? "", Text(usage, "tier") ?? "")["pricePerSecondCent"]!.GetValue<int>());
                 usage["status"] = "settled"; usage["amountCent"] = amount; usage["actualSeconds"] = seconds; usage["settledAt"] = NowSeconds();
                 state.Store.Put(Sys, path, usage);
-                AddLedger(state, c.User.AccountId, -amount, "charge", $"{usage["providerId"]}/{usage["modelId"]} #{c["id"]}");
-                return Json(new JsonObject { ["usageId"] = usage["usageId"]!.GetValue<long>(), ["actualSeconds"] = seconds, ["amountCent"] = amount, ["balanceCent"] = Balance(state, c.User.AccountId), ["status"] = "settled" });
+                AddLedger(state, u.AccountId, -amount, "charge", u.Email);
+                return Json(new JsonObject { ["usageId"] = usage["usageId"]!.GetValue<long>(), ["actualSeconds"] = seconds, ["amountCent"] = amount, ["balanceCent"] = Balance(state, u.AccountId), ["status"] = "settled" });
             }
         });
-        foreach (var verb in new[] { "void", "release" })
-            Add(list, "POST", $"/cloud/billing/usage/{{id}}/{verb}", true, c =>
+        Add(list, "POST", "/cloud/billing/void", true, async c =>
+        {
+            var body = await c.JsonAsync();
+            var path = $"accounts/{c.User!.AccountId}/usage/{body["usageId"]?.GetValue<long>()}";
+            lock (state.Gate)
             {
-                var path = $"accounts/{c.User!.AccountId}/usage/{c["id"]}";
-                lock (state.Gate)
-                {
-                    if (state.Store.Get(Sys, path) is not { } usage) return Task.FromResult(Detail(404, "预授权不存在。"));
-                    if (usage["status"]!.GetValue<string>() == "authorized") { usage["status"] = "voided"; state.Store.Put(Sys, path, usage); }
-                    return Task.FromResult(Json(new JsonObject { ["usageId"] = usage["usageId"]!.GetValue<long>(), ["status"] = usage["status"]!.GetValue<string>(), ["balanceCent"] = Balance(state, c.User.AccountId) }));
-                }
-            });
+                if (state.Store.Get(Sys, path) is not { } usage) return Detail(404, "费用授权不存在。");
+                if (usage["status"]!.GetValue<string>() == "settled") return Detail(409, "这笔费用已结算。");
+                usage["status"] = "void"; state.Store.Put(Sys, path, usage);
+                return Json(new JsonObject());
+            }
+        });
         Add(list, "POST", "/cloud/billing/void-abandoned", true, c =>
         {
             var count = 0;
             lock (state.Gate)
                 foreach (var (path, usage) in state.Store.Children(Sys, $"accounts/{c.User!.AccountId}/usage"))
-                    if (usage["status"]!.GetValue<string>() == "authorized" && (c.User.SubaccountId is null || usage["subaccountId"]?.GetValue<int>() == c.User.SubaccountId))
-                    { usage["status"] = "voided"; state.Store.Put(Sys, path, usage); count++; }
+                    if (usage["status"]!.GetValue<string>() == "pending" && (c.User.SubaccountId is null || usage["subaccountId"]?.GetValue<int>() == c.User.SubaccountId)
+                        && NowSeconds() - usage["createdAt"]!.GetValue<long>() > 6 * 3600)
+                    { usage["status"] = "void"; state.Store.Put(Sys, path, usage); count++; }
             return Task.FromResult(Json(new JsonObject { ["voided"] = count }));
         });
+        Add(list, "GET", "/cloud/billing/usage", true, c =>
+        {
+            var (page, size) = Paging(c);
+            var all = VisibleUsage(state, c.User!).Reverse().ToList();
+            var settled = all.Where(u => Text(u, "status") == "settled").ToList();
+            return Task.FromResult(Json(new JsonObject
+            {
+                ["items"] = new JsonArray(all.Skip((page - 1) * size).Take(size).Select(u => (JsonNode)UsageItem(u)).ToArray()),
+                ["summary"] = new JsonObject
+                {
+                    ["jobs"] = settled.Count, ["spentCent"] = settled.Sum(u => u["amountCent"]!.GetValue<int>()),
+                    ["seconds"] = settled.Sum(u => u["actualSeconds"]?.GetValue<int>() ?? 0), ["reservedCent"] = all.Where(u => Text(u, "status") == "pending").Sum(u => u["authorizedCent"]!.GetValue<int>()),
+                },
+                ["page"] = page, ["pageSize"] = size, ["total"] = all.Count, ["totalPages"] = Math.Max(1, (all.Count + size - 1) / size),
+            }));
+        });
+        Add(list, "GET", "/cloud/billing/ledger", true, c =>
+        {
+            var (page, size) = Paging(c);
+            var all = Ledger(state, c.User!.AccountId).Reverse().ToList();
+            int Sum(string reason) => all.Where(e => Text(e, "reason") == reason).Sum(e => e["deltaCent"]!.GetValue<int>());
+            return Task.FromResult(Json(new JsonObject
+            {
+                ["items"] = new JsonArray(all.Skip((page - 1) * size).Take(size).Select(e => (JsonNode)DocumentStore.Public(e)).ToArray()),
+                ["incomeCent"] = all.Where(e => e["deltaCent"]!.GetValue<int>() > 0).Sum(e => e["deltaCent"]!.GetValue<int>()),
+                ["topupCent"] = Sum("topup"), ["adjustCent"] = Sum("adjust"),
+                ["page"] = page, ["pageSize"] = size, ["total"] = all.Count, ["totalPages"] = Math.Max(1, (all.Count + size - 1) / size),
+            }));
+        });
+        Add(list, "GET", "/cloud/billing/usage/by-job/{job}", true, c =>
+            Task.FromResult(VisibleUsage(state, c.User!).LastOrDefault(u => Text(u, "jobId") == c["job"]) is { } u ? Json(ByJob(u)) : Detail(404, "没有这个任务的费用记录。")));
+        // Analysis lines the operator lists in analysis-options.json ({"options":[…],"prompts":{…},"keyedProviders":[…]});
+        // their keys come with each Authorize, so they are reached only with a balance.
+        Add(list, "GET", "/cloud/billing/analysis-options", true, c =>
+        {
+            var answer = DataFile(state, "analysis-options.json") ?? new JsonObject();
+            answer["options"] ??= new JsonArray();
+            answer["prompts"] ??= new JsonObject();
+            answer["keyedProviders"] ??= new JsonArray();
+            answer["relayBaseUrl"] = Origin(c) + "/relay";
+            answer["familyClassifier"] ??= false;
+            return Task.FromResult(Json(answer));
+        });
+        Add(list, "GET", "/cloud/billing/asset-upload-config", true, c =>
+        {
+            var token = "ut-" + Guid.NewGuid().ToString("N");
+            state.Store.Put(Sys, "asset-upload-tokens/" + token, new JsonObject { ["accountId"] = c.User!.AccountId, ["createdAt"] = NowSeconds() });
+            return Task.FromResult(Json(new JsonObject { ["uploadUrl"] = Origin(c) + "/cloud/assets/upload", ["uploadToken"] = token }));
+        });
         Add(list, "GET", "/cloud/billing/usage/{id}/relay-tasks", true, c =>
-        {
-            var items = state.Store.Children(Sys, $"accounts/{c.User!.AccountId}/usage/{c["id"]}/relay-tasks").Select(x => (JsonNode)DocumentStore.Public(x.Document)).ToArray();
-            return Task.FromResult(Json(new JsonObject { ["items"] = new JsonArray(items), ["total"] = items.Length }));
-        });
+            Task.FromResult(Paged(RelayTasks(state, c.User!).Where(t => Text(t, "usageId") == c["id"]).Select(t => (JsonNode)DocumentStore.Public(t)), c)));
+        Add(list, "GET", "/cloud/billing/image-tasks", true, c =>
+            Task.FromResult(Paged(RelayTasks(state, c.User!).Where(t => Text(t, "kind") == "image" && (c.Q("jobId") is not { } job || (Text(t, "jobId") ?? "").StartsWith(job, StringComparison.Ordinal)))
+                .Select(t => (JsonNode)new JsonObject
+                {
+                    ["taskId"] = Text(t, "taskId"), ["providerId"] = Text(t, "providerId") ?? "", ["jobId"] = Text(t, "jobId") ?? "",
+                    ["shot"] = ShotOf(Text(t, "jobId")), ["usageId"] = t["usageId"]!.GetValue<long>(), ["status"] = Text(t, "status"), ["createdAt"] = t["createdAt"]!.GetValue<long>(),
+                }), c)));
+        // Classifying a product family needs an AI model, which this stand-in does not run: "auto" is the client's own "cannot tell".
+        Add(list, "POST", "/cloud/billing/classify-product-family", true, c => Task.FromResult(Json(new JsonObject { ["family"] = "auto" })));
         Add(list, "POST", "/cloud/billing/free-trial", true, c =>
-        {
-            var balance = Balance(state, c.User!.AccountId);
-            return Task.FromResult(Json(new JsonObject { ["granted"] = false, ["grantedCent"] = 0, ["balanceCent"] = balance, ["detail"] = "当前没有可领取的试用额度。" }));
-        });
+            Task.FromResult(Json(new JsonObject { ["granted"] = false, ["grantedCent"] = 0, ["balanceCent"] = Balance(state, c.User!.AccountId) })));
 
         // Test-only: gives an account a balance. Answers 404 unless started with --test-grants.
         Add(list, "POST", "/test/grant", false, async c =>
@@ -179,10 +278,23 @@ public static partial class StandInServer
             var body = await c.JsonAsync();
             if (AccountByEmail(state, Text(body, "email") ?? "") is not { } account) return Detail(404, "账号不存在。");
             var id = account["id"]!.GetValue<int>();
-            lock (state.Gate) AddLedger(state, id, body["amountCent"]!.GetValue<int>(), "grant", "test grant");
+            lock (state.Gate) AddLedger(state, id, body["amountCent"]!.GetValue<int>(), "adjust", "test");
             return Json(new JsonObject { ["balanceCent"] = Balance(state, id) });
         });
     }
+
+    static int ShotOf(string? job)
+        => job is not null && job.LastIndexOf("-shot", StringComparison.Ordinal) is var at and >= 0 && int.TryParse(job[(at + 5)..], out var shot) ? shot : 0;
+
+    static JsonObject Authorization(State state, Call c, JsonObject usage, JsonObject price) => new()
+    {
+        ["usageId"] = usage["usageId"]!.GetValue<long>(), ["providerId"] = Text(usage, "providerId") ?? "", ["modelId"] = Text(usage, "modelId") ?? "",
+        ["mode"] = Text(usage, "mode"), ["tier"] = Text(usage, "tier") ?? "",
+        ["pricePerSecondCent"] = price["pricePerSecondCent"]!.GetValue<int>(), ["pricePerCallCent"] = price["pricePerCallCent"]!.GetValue<int>(),
+        ["estimatedSeconds"] = usage["estimatedSeconds"]!.GetValue<int>(), ["estimatedCent"] = usage["authorizedCent"]!.GetValue<int>(),
+        ["authorizedCent"] = usage["authorizedCent"]!.GetValue<int>(), ["balanceCent"] = Balance(state, c.User!.AccountId),
+        ["providerApiKey"] = Text(usage, "relayKey"), ["relayBaseUrl"] = Origin(c) + "/relay",
+    };
 
     // ------------------------------------------------------------------
     // Payment orders: created and left unpaid.

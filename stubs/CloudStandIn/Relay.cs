@@ -38,6 +38,8 @@ public static partial class StandInServer
             Add(list, "POST", prefix, false, async c =>
             {
                 if (RelayKey(state, c.Http) is not { } key) return RelayError(401, "invalid relay key");
+                if (state.Store.Get(Sys, $"accounts/{key["accountId"]}/usage/{key["usageId"]}") is not { } open || Text(open, "status") != "pending")
+                    return RelayError(402, "费用授权已结算或作废。");
                 var (body, _, _) = await ReadAsync(state, c);
                 var prompt = Text(body, "prompt") ?? "";
                 var size = (Text(body, "size") ?? "1024x1024").Split('x');
@@ -51,9 +53,11 @@ public static partial class StandInServer
                     ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(png) }),
                 };
                 var accountId = key["accountId"]!.GetValue<int>();
+                var usage = state.Store.Get(Sys, $"accounts/{accountId}/usage/{key["usageId"]}")!;
                 state.Store.Put(Sys, $"accounts/{accountId}/usage/{key["usageId"]}/relay-tasks/{taskId}", new JsonObject
                 {
-                    ["usageId"] = key["usageId"]!.GetValue<long>(), ["taskId"] = taskId, ["status"] = "succeeded", ["jobId"] = "", ["createdAtUnix"] = NowSeconds(), ["_blob"] = sha,
+                    ["usageId"] = key["usageId"]!.GetValue<long>(), ["taskId"] = taskId, ["providerId"] = Text(usage, "providerId") ?? "", ["status"] = "succeeded",
+                    ["jobId"] = Text(usage, "jobId") ?? "", ["kind"] = "image", ["createdAt"] = NowSeconds(), ["_blob"] = sha,
                 });
                 return Json(answer);
             });
