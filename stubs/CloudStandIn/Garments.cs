@@ -23,6 +23,9 @@ public static partial class StandInServer
         new(@"^style-library/[^/]+/(match-batches|generated-outfits)$"),
         new(@"^video-workflows/(narrations|bgm/separate|jobs)$"),
         new(@"^model-portraits$"),
+        new(@"^video-workflows/[^/]+/produce$"),
+        new(@"^video-workflows/my-voices/[^/]+/preview$"),
+        new(@"^print-center/calibration/analyze$"),
     ];
 
     static bool IsBilled(string method, string path) => method == "POST" && BilledOperations.Any(r => r.IsMatch(path));

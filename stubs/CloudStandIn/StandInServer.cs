@@ -145,7 +145,7 @@ public static partial class StandInServer
 
     /// <summary>Verbs posted to an existing document: recorded on it.</summary>
     static readonly HashSet<string> Verbs = ["resume", "restore", "retry", "continue", "complete", "apply", "default", "dismiss-failed",
-        "sync", "cancel", "confirm", "publish", "unpublish", "archive", "unarchive", "stop", "start", "approve", "reject", "enable", "disable", "favorite", "unfavorite"];
+        "sync", "cancel", "confirm", "publish", "unpublish", "archive", "unarchive", "stop", "start", "approve", "reject", "enable", "disable", "favorite", "unfavorite", "recover"];
 
     /// <summary>A path segment that names a collection or a view (letters and dashes), rather than an id.</summary>
     public static bool IsName(string segment) => Regex.IsMatch(segment, @"^[a-z]+(-[a-z]+)*(\.[a-z]+)?$");
