@@ -96,6 +96,12 @@ public static partial class StandInServer
             ?? new JsonObject { ["cloudBaseUrl"] = Origin(c) + "/cloud", ["guideUrl"] = null, ["minVersion"] = null })));
         // The published release, if the operator put one in update-manifest.json ({"latest": {...}}).
         Add(list, "GET", "/cloud/update/manifest", false, c => Task.FromResult(Json(DataFile(state, "update-manifest.json") ?? new JsonObject { ["latest"] = null })));
+        // The contact card the operator put in contact.json ({title, subtitle, qrUrl, hasQr}); its QR picture in contact-qr.png.
         Add(list, "GET", "/cloud/contact", false, c => Task.FromResult(DataFile(state, "contact.json") is { } contact ? Json(contact) : Detail(404, "Not Found")));
+        Add(list, "GET", "/cloud/contact/qr.png", false, c =>
+        {
+            var file = Path.Combine(state.Root, "contact-qr.png");
+            return Task.FromResult(File.Exists(file) ? Results.Bytes(File.ReadAllBytes(file), "image/png") : Detail(404, "Not Found"));
+        });
     }
 }
