@@ -94,6 +94,7 @@ public static partial class StandInServer
         UploadRoutes(list, state);
         GarmentRoutes(list, state);
         ModelLibraryRoutes(list, state);
+        StyleLibraryRoutes(list, state);
         RelayRoutes(list, state);
         ConfigRoutes(list, state);
         // Everything else the clients call: the generic document store (see Generic).
