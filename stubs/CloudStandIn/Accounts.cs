@@ -97,6 +97,19 @@ public static partial class StandInServer
         => holder["salt"] is { } salt && holder["passwordHash"] is { } hash
            && CryptographicOperations.FixedTimeEquals(Convert.FromHexString(HashPassword(password, salt.GetValue<string>())), Convert.FromHexString(hash.GetValue<string>()));
 
+    /// <summary>
+    /// The operator's grants in roles.json: {"email": "owner"|"admin"|"vip"} or {"email": {"role", "canDownload", "qianchuan"}};
+    /// an account not named there is an ordinary user. Read at registration and at each sign-in.
+    /// </summary>
+    static JsonObject ApplyRoles(State state, JsonObject account)
+    {
+        var grant = DataFile(state, "roles.json")?.FirstOrDefault(p => string.Equals(p.Key, Text(account, "email"), StringComparison.OrdinalIgnoreCase)).Value;
+        account["role"] = grant is JsonObject o ? Text(o, "role") ?? "user" : grant is JsonValue v ? v.ToString() : "user";
+        account["canDownload"] = grant is JsonObject d && d["canDownload"]?.GetValue<bool>() == true;
+        account["qianchuan"] = grant is JsonObject q && q["qianchuan"]?.GetValue<bool>() == true;
+        return account;
+    }
+
     static IEnumerable<JsonObject> AllAccounts(State state) => state.Store.Children(Sys, "accounts").Select(x => x.Document);
 
     static JsonObject? AccountByEmail(State state, string email)
@@ -185,6 +198,7 @@ public static partial class StandInServer
                     ["createdAt"] = NowSeconds(), ["inviteCode"] = invite, ["tokenVersion"] = 0,
                 };
                 SetPassword(account, password);
+                ApplyRoles(state, account);
                 state.Store.Put(Sys, "accounts/" + id, account);
                 state.Store.Put(Sys, "invites/" + invite.ToUpperInvariant(), new JsonObject { ["usedBy"] = id, ["at"] = NowSeconds() });
                 return Json(LoginAnswer(state, account, null));
@@ -196,7 +210,11 @@ public static partial class StandInServer
             var login = (Text(body, "email") ?? Text(body, "login") ?? Text(body, "username") ?? "").Trim();
             var password = Text(body, "password") ?? "";
             if (AccountByEmail(state, login) is { } account && PasswordMatches(account, password))
-                return account["enabled"]?.GetValue<bool>() == false ? Detail(403, "账号已停用。") : Json(LoginAnswer(state, account, null));
+            {
+                if (account["enabled"]?.GetValue<bool>() == false) return Detail(403, "账号已停用。");
+                state.Store.Put(Sys, "accounts/" + account["id"], ApplyRoles(state, account));
+                return Json(LoginAnswer(state, account, null));
+            }
             if (SubaccountByLogin(state, login) is { } sub && PasswordMatches(sub, password))
             {
                 if (sub["enabled"]?.GetValue<bool>() == false) return Detail(403, "子账号已停用。");

@@ -1,7 +1,8 @@
 // Stands in for the cloud backend's product (garment) library, which cannot be had here: products,
 // their records (kind ASSET for uploaded files, other kinds as posted), asset files and previews,
 // cover choices and soft deletion; plus the gate in front of the server-side AI operations, which
-// the cloud bills: refused for want of balance like every billed job.
+// the cloud bills: refused for want of balance like every billed job; with a balance (a test's)
+// the stand-in says it runs no AI model (501), as it does not.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -26,6 +27,7 @@ public static partial class StandInServer
         new(@"^video-workflows/[^/]+/produce$"),
         new(@"^video-workflows/my-voices/[^/]+/preview$"),
         new(@"^print-center/calibration/analyze$"),
+        new(@"^live-video/jobs$"),
     ];
 
     static bool IsBilled(string method, string path) => method == "POST" && BilledOperations.Any(r => r.IsMatch(path));

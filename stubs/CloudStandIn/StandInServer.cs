@@ -95,6 +95,7 @@ public static partial class StandInServer
         GarmentRoutes(list, state);
         ModelLibraryRoutes(list, state);
         StyleLibraryRoutes(list, state);
+        ManagementRoutes(list, state);
         RelayRoutes(list, state);
         ConfigRoutes(list, state);
         // Everything else the clients call: the generic document store (see Generic).
@@ -164,8 +165,8 @@ public static partial class StandInServer
         var method = c.Http.Request.Method;
         if (scope == "public" && method is not ("GET" or "HEAD") && !c.User!.IsAdmin)
             return Detail(403, "只有管理员可以修改公共资料。");
-        if (IsBilled(method, path) && Balance(state, c.User!.AccountId) <= 0)
-            return Detail(402, RefusedForBalance);
+        if (IsBilled(method, path))
+            return Balance(state, c.User!.AccountId) <= 0 ? Detail(402, RefusedForBalance) : Detail(501, "本机云端替身不运行云端 AI 任务。");
         if (method is "GET" or "HEAD")
         {
             if (store.Get(scope, path) is { } document) return Json(DocumentStore.Public(document));
