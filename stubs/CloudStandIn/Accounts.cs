@@ -71,7 +71,7 @@ public static partial class StandInServer
             if (payload["kind"]!.GetValue<string>() == "subaccount")
             {
                 var sub = state.Store.Get(Sys, $"accounts/{accountId}/subaccounts/{payload["sub"]!.GetValue<string>()}");
-                if (sub is null || sub["enabled"]?.GetValue<bool>() == false || (sub["tokenVersion"]?.GetValue<int>() ?? 0) != payload["ver"]!.GetValue<int>()) return null;
+                if (sub is null || sub["enabled"]?.GetValue<bool>() == false || sub["deleted"]?.GetValue<bool>() == true || (sub["tokenVersion"]?.GetValue<int>() ?? 0) != payload["ver"]!.GetValue<int>()) return null;
                 return new(accountId, sub["id"]!.GetValue<int>(), "subaccount", "user", sub["canDownload"]?.GetValue<bool>() ?? false, sub["email"]?.GetValue<string>() ?? "");
             }
             if ((account["tokenVersion"]?.GetValue<int>() ?? 0) != payload["ver"]!.GetValue<int>()) return null;
@@ -171,7 +171,7 @@ public static partial class StandInServer
     {
         ["token"] = IssueToken(state, account, sub),
         ["kind"] = sub is null ? "account" : "subaccount",
-        ["account"] = sub is null ? AccountInfo(account, state) : null,
+        ["account"] = AccountInfo(account, state),
         ["subaccount"] = sub is null ? null : SubaccountInfo(sub, state),
     };
 
@@ -217,7 +217,7 @@ public static partial class StandInServer
             }
             if (SubaccountByLogin(state, login) is { } sub && PasswordMatches(sub, password))
             {
-                if (sub["enabled"]?.GetValue<bool>() == false) return Detail(403, "子账号已停用。");
+                if (sub["enabled"]?.GetValue<bool>() == false || sub["deleted"]?.GetValue<bool>() == true) return Detail(403, "子账号已停用。");
                 return Json(LoginAnswer(state, state.Store.Get(Sys, "accounts/" + sub["accountId"])!, sub));
             }
             return Detail(401, "邮箱或密码不正确。");
@@ -226,33 +226,44 @@ public static partial class StandInServer
         {
             var u = c.User!;
             var account = state.Store.Get(Sys, "accounts/" + u.AccountId)!;
-            if (u.SubaccountId is { } sid)
-                return Task.FromResult(Json(new JsonObject { ["kind"] = "subaccount", ["subaccount"] = SubaccountInfo(state.Store.Get(Sys, $"accounts/{u.AccountId}/subaccounts/{sid}")!, state), ["account"] = null }));
-            return Task.FromResult(Json(new JsonObject { ["kind"] = "account", ["account"] = AccountInfo(account, state), ["subaccount"] = null }));
+            var sub = u.SubaccountId is { } sid ? SubaccountInfo(state.Store.Get(Sys, $"accounts/{u.AccountId}/subaccounts/{sid}")!, state) : null;
+            return Task.FromResult(Json(new JsonObject { ["account"] = AccountInfo(account, state), ["subaccount"] = sub }));
         });
-        Add(list, "POST", "/cloud/auth/change-password", true, async c =>
+        // The signed-in principal in sub-account shape (a main account as itself, quota 0), its email and the balance.
+        Add(list, "GET", "/cloud/auth/verify", true, c =>
+        {
+            var u = c.User!;
+            var account = state.Store.Get(Sys, "accounts/" + u.AccountId)!;
+            JsonObject sub;
+            if (u.SubaccountId is { } sid) sub = SubaccountInfo(state.Store.Get(Sys, $"accounts/{u.AccountId}/subaccounts/{sid}")!, state);
+            else
+            {
+                sub = SubaccountInfo(new JsonObject
+                {
+                    ["id"] = u.AccountId, ["accountId"] = u.AccountId, ["name"] = Text(account, "displayName") ?? "", ["email"] = u.Email, ["passwordHash"] = "x",
+                    ["quotaCent"] = 0, ["enabled"] = true, ["createdAt"] = account["createdAt"]?.GetValue<long>() ?? 0,
+                    ["qianchuan"] = account["qianchuan"]?.GetValue<bool>() ?? false, ["garmentManageAll"] = true,
+                }, state);
+                sub["spentCent"] = Usage(state, u.AccountId).Where(x => Text(x, "status") == "settled").Sum(x => x["amountCent"]!.GetValue<int>());
+            }
+            return Task.FromResult(Json(new JsonObject { ["subaccount"] = sub, ["email"] = u.Email, ["balanceCent"] = Balance(state, u.AccountId) }));
+        });
+        Add(list, "POST", "/cloud/auth/password", true, async c =>
         {
             var body = await c.JsonAsync();
             var u = c.User!;
             var path = u.SubaccountId is { } sid ? $"accounts/{u.AccountId}/subaccounts/{sid}" : "accounts/" + u.AccountId;
             var holder = state.Store.Get(Sys, path)!;
-            if (!PasswordMatches(holder, Text(body, "oldPassword") ?? Text(body, "old_password") ?? "")) return Detail(400, "原密码不正确。");
-            var next = Text(body, "newPassword") ?? Text(body, "new_password") ?? "";
+            if (!PasswordMatches(holder, Text(body, "oldPassword") ?? "")) return Detail(400, "原密码不正确。");
+            var next = Text(body, "newPassword") ?? "";
             if (next.Length < 6) return Detail(400, "新密码至少 6 位。");
             SetPassword(holder, next);
-            holder["tokenVersion"] = (holder["tokenVersion"]?.GetValue<int>() ?? 0) + 1;
             state.Store.Put(Sys, path, holder);
-            var account = state.Store.Get(Sys, "accounts/" + u.AccountId)!;
-            return Json(new JsonObject { ["ok"] = true, ["token"] = IssueToken(state, account, u.SubaccountId is null ? null : holder) });
+            if (u.SubaccountId is { } own) Audit(state, u.AccountId, own, "修改密码");
+            return Json(new JsonObject());
         });
 
-        // Sub-accounts: only the main account (kind account) manages them.
-        Add(list, "GET", "/cloud/subaccounts", true, c =>
-        {
-            if (c.User!.Kind != "account") return Task.FromResult(Detail(403, "只有主账号可以管理子账号。"));
-            var items = state.Store.Children(Sys, $"accounts/{c.User.AccountId}/subaccounts").Select(x => (JsonNode)SubaccountInfo(x.Document, state)).ToArray();
-            return Task.FromResult(Json(new JsonObject { ["items"] = new JsonArray(items), ["total"] = items.Length }));
-        });
+        // Sub-accounts: only the main account (kind account) manages them; deletion is undone by restore.
         Add(list, "POST", "/cloud/subaccounts", true, async c =>
         {
             if (c.User!.Kind != "account") return Detail(403, "只有主账号可以管理子账号。");
@@ -268,33 +279,58 @@ public static partial class StandInServer
                 var sub = new JsonObject
                 {
                     ["id"] = id, ["accountId"] = c.User.AccountId, ["name"] = name, ["email"] = email ?? "",
-                    ["quotaCent"] = body["quotaCent"]?.GetValue<int>() ?? 0, ["enabled"] = true, ["createdAt"] = NowSeconds(),
-                    ["qianchuan"] = body["qianchuan"]?.GetValue<bool>() ?? false, ["garmentManageAll"] = body["garmentManageAll"]?.GetValue<bool>() ?? false,
-                    ["tokenVersion"] = 0,
+                    ["quotaCent"] = body["quotaCent"]?.GetValue<int>() ?? 0, ["enabled"] = true, ["deleted"] = false, ["createdAt"] = NowSeconds(),
+                    ["qianchuan"] = false, ["garmentManageAll"] = false, ["tokenVersion"] = 0,
                 };
                 if (Text(body, "password") is { } password) SetPassword(sub, password);
                 state.Store.Put(Sys, $"accounts/{c.User.AccountId}/subaccounts/{id}", sub);
-                return Json(SubaccountInfo(sub, state));
+                Audit(state, c.User.AccountId, id, "创建子账号");
+                return Json(new JsonObject { ["subaccount"] = SubaccountInfo(sub, state) });
             }
         });
         Add(list, "PATCH", "/cloud/subaccounts/{id}", true, async c =>
         {
-            if (c.User!.Kind != "account") return Detail(403, "只有主账号可以管理子账号。");
-            var path = $"accounts/{c.User.AccountId}/subaccounts/{c["id"]}";
-            if (state.Store.Get(Sys, path) is not { } sub) return Detail(404, "子账号不存在。");
+            if (OwnSubaccount(state, c) is not { } sub) return Detail(404, "子账号不存在。");
             var body = await c.JsonAsync();
-            foreach (var key in new[] { "name", "email", "quotaCent", "enabled", "qianchuan", "garmentManageAll" })
-                if (body[key] is { } value) sub[key] = value.DeepClone();
-            if (Text(body, "password") is { } password) { SetPassword(sub, password); sub["tokenVersion"] = (sub["tokenVersion"]?.GetValue<int>() ?? 0) + 1; }
+            foreach (var key in new[] { "name", "quotaCent", "enabled", "garmentManageAll" })
+                if (body[key] is { } value) { sub[key] = value.DeepClone(); Audit(state, c.User!.AccountId, sub["id"]!.GetValue<int>(), $"修改 {key}：{value.ToJsonString()}"); }
             if (body["enabled"]?.GetValue<bool>() == false) sub["tokenVersion"] = (sub["tokenVersion"]?.GetValue<int>() ?? 0) + 1;
-            state.Store.Put(Sys, path, sub);
-            return Json(SubaccountInfo(sub, state));
+            state.Store.Put(Sys, $"accounts/{c.User!.AccountId}/subaccounts/{c["id"]}", sub);
+            return Json(new JsonObject { ["subaccount"] = SubaccountInfo(sub, state) });
         });
-        Add(list, "DELETE", "/cloud/subaccounts/{id}", true, c =>
+        Add(list, "POST", "/cloud/subaccounts/{id}/credentials", true, async c =>
         {
-            if (c.User!.Kind != "account") return Task.FromResult(Detail(403, "只有主账号可以管理子账号。"));
-            return Task.FromResult(state.Store.Delete(Sys, $"accounts/{c.User.AccountId}/subaccounts/{c["id"]}")
-                ? Json(new JsonObject { ["ok"] = true }) : Detail(404, "子账号不存在。"));
+            if (OwnSubaccount(state, c) is not { } sub) return Detail(404, "子账号不存在。");
+            var body = await c.JsonAsync();
+            var email = Text(body, "email")?.Trim() ?? "";
+            lock (state.Gate)
+            {
+                if (email.Length > 0 && !string.Equals(email, Text(sub, "email"), StringComparison.OrdinalIgnoreCase)
+                    && (AccountByEmail(state, email) is not null || SubaccountByLogin(state, email) is not null)) return Detail(409, "该邮箱已被使用。");
+                sub["email"] = email;
+                if (Text(body, "password") is { Length: > 0 } password)
+                {
+                    if (password.Length < 6) return Detail(400, "密码至少 6 位。");
+                    SetPassword(sub, password);
+                    sub["tokenVersion"] = (sub["tokenVersion"]?.GetValue<int>() ?? 0) + 1;
+                }
+                state.Store.Put(Sys, $"accounts/{c.User!.AccountId}/subaccounts/{c["id"]}", sub);
+                Audit(state, c.User.AccountId, sub["id"]!.GetValue<int>(), "修改登录信息");
+                return Json(new JsonObject());
+            }
         });
+        foreach (var (method, pattern, deleted) in new[] { ("DELETE", "/cloud/subaccounts/{id}", true), ("POST", "/cloud/subaccounts/{id}/restore", false) })
+        {
+            var d = deleted;
+            Add(list, method, pattern, true, c =>
+            {
+                if (OwnSubaccount(state, c) is not { } sub) return Task.FromResult(Detail(404, "子账号不存在。"));
+                sub["deleted"] = d;
+                sub["tokenVersion"] = (sub["tokenVersion"]?.GetValue<int>() ?? 0) + 1;
+                state.Store.Put(Sys, $"accounts/{c.User!.AccountId}/subaccounts/{c["id"]}", sub);
+                Audit(state, c.User.AccountId, sub["id"]!.GetValue<int>(), d ? "删除子账号" : "恢复子账号");
+                return Task.FromResult(Json(new JsonObject()));
+            });
+        }
     }
 }
