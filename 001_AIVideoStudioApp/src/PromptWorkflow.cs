@@ -1,3 +1,4 @@
+using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 
 namespace AIVideoStudio.App;

@@ -26,7 +26,7 @@ public static partial class Services
         try
         {
             handoff?.Invoke("正在登录…");
-            var result = await AccountClient().LoginAsync(Settings.CloudBaseUrl, login, password).ConfigureAwait(false);
+            var result = await AccountClient().LoginAsync(Settings.CloudBaseUrl, login, password);
             var settings = CloneCurrentSettings();
             // Sign-in uses the sub-account identity only when the result is a sub-account and
             // carries its details.
@@ -58,7 +58,7 @@ public static partial class Services
         try
         {
             var result = await AccountClient().RegisterAsync(Settings.CloudBaseUrl, login, request.Password,
-                request.InviteCode.Trim(), request.Name?.Trim() ?? "").ConfigureAwait(false);
+                request.InviteCode.Trim(), request.Name?.Trim() ?? "");
             var settings = CloneCurrentSettings();
             // A new registration always becomes the main account.
             CloudIdentity.ApplyMainAccount(settings, result.Token, result.Account?.Email);
@@ -70,6 +70,28 @@ public static partial class Services
         {
             Logger.Write("注册失败：" + ex.Message);
             return new AuthResult(false, "注册失败：" + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Asks the cloud for a free-trial account and signs it in. What the trial grants is the
+    /// cloud's answer alone; the hub only saves the identity it returns.
+    /// </summary>
+    public static async Task<AuthResult> ProvisionFreeTrialAsync()
+    {
+        try
+        {
+            var result = await AccountClient().ProvisionFreeTrialAsync(Settings.CloudBaseUrl);
+            var settings = CloneCurrentSettings();
+            CloudIdentity.ApplyMainAccount(settings, result.Token, result.Account?.Email);
+            settings.CloudMainAccountId = result.Account?.Id;
+            SaveSettings(settings);
+            return new AuthResult(true, $"已以试用账号 {result.Account?.Email} 登录。");
+        }
+        catch (Exception ex)
+        {
+            Logger.Write("开通试用失败：" + ex.Message);
+            return new AuthResult(false, "开通试用失败：" + ex.Message);
         }
     }
 }

@@ -88,7 +88,8 @@ public static partial class Services
 
     public static bool ActiveProviderReady => CanUseCloudBilling && ActiveDefinition is not null;
 
-    public static InputLimits? ActiveInputLimits => ActiveDefinition?.InputLimits;
+    /// <summary>The input limits of the active connection; none without one.</summary>
+    public static InputLimits ActiveInputLimits => ActiveDefinition?.InputLimits ?? new InputLimits();
 
     public static int ActiveMaxReferenceImages => ActiveDefinition?.Assets.MaxImages ?? 1;
 

@@ -476,8 +476,8 @@ public sealed partial class ComposerViewModel : ObservableObject
                 : Math.Min(15, Services.ActiveInputLimits.VideoMaxSeconds > 0
                     ? Services.ActiveInputLimits.VideoMaxSeconds
                     : 15);
-            var originalDuration = await Task.Run(() => new ModelReferenceMediaImporter()
-                .DetectVideoDurationSeconds(path)).ConfigureAwait(true);
+            var originalDuration = await Task.Run(() => MediaProbe.Probe(path)
+                .DurationSeconds).ConfigureAwait(true);
             if (!SelectionCurrent()) { return false; }
 
             // The small tolerance stops a clip of exactly the limit from triggering the prompt

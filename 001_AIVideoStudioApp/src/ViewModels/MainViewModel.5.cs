@@ -124,56 +124,19 @@ public sealed partial class MainViewModel : ObservableObject
             // whichever comes first.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             using var operation = CancellationTokenSource.CreateLinkedTokenSource(scope.Cancellation.Token, timeout.Token);
-            var outcome = await Runner.CheckPhotoShootAuthorizationAsync(
-                item.Record, automatic, operation.Token);
+            // The runner asks the cloud about the original reservations and saves what it learns
+            // on the record; it never reserves again or resubmits.
+            await Services.Runner.RecheckPhotoAuthorizationAsync(item.Record, operation.Token);
             // If the item was superseded or released during the probe, the outcome is dropped
             // rather than applied to a stale item.
             if (!scope.Current()) return;
-
-            switch (outcome.Kind)
-            {
-                case PhotoAuthorizationProbeKind.ContinueCurrentPhoto: break;
-                case PhotoAuthorizationProbeKind.NewQueued:
-                    Queue(outcome.NewItemId!, outcome.NewPreset!, outcome.NewInputPath, outcome.NewTaskSlot); return;
-                case PhotoAuthorizationProbeKind.Failed: item.Examine(outcome.FailedMessage!); return;
-                default: return;
-            }
-
-            // Applying is passed CancellationToken.None, so once started it is not abandoned
-            // halfway when the scope is cancelled.
-            switch (await Services.ApplyPhotoAuthorizationAsync(item, outcome, CancellationToken.None))
-            {
-                case PhotoAuthorizationApplyKind.AlreadyProcessing:
-                    StatusBar = AppText("市场概况"); break;
-                case PhotoAuthorizationApplyKind.InsufficientBalance:
-                    MessageBoxScope.Information(AppText("余额不足"), AppText("余额不足")); break;
-                case PhotoAuthorizationApplyKind.ServerChanged:
-                    item.Examine(AppText("服务已经变化")); break;
-                case PhotoAuthorizationApplyKind.PermissionChanged:
-                    item.Examine(AppText("这次照片后期已经改变，请回到本机照片重新选择。")); break;
-                case PhotoAuthorizationApplyKind.RecoveryChanged:
-                    item.Examine(AppText("这次照片后期已经改变，请回到本机照片重新选择。")); break;
-                case PhotoAuthorizationApplyKind.RetryCreateWhenVerified:
-                    item.Examine(AppText("余额不足")); break;
-                // For either authoritative result the background watch is stopped before the item
-                // is queued again, so automatic rechecks do not re-queue it a second time.
-                case PhotoAuthorizationApplyKind.AuthoritativeRetry:
-                    StopPhotoAuthorizationWatch(item.Id);
-                    Queue(item.Id, Service.PhotoFinishPreset, item.Record.SourcePath);
-                    break;
-                case PhotoAuthorizationApplyKind.AuthoritativeCreate:
-                    StopPhotoAuthorizationWatch(item.Id);
-                    Queue(item.Id, Service.PhotoFinishPreset, item.Record.SourcePath);
-                    break;
-                case PhotoAuthorizationApplyKind.SafelyIncomplete:
-                    item.Examine(AppText("网络似乎不稳定。当前照片没有重新下载或计费，请回到本机照片重新选择。")); break;
-            }
+            item.Refresh();
         }
         catch (OperationCanceledException) { }
         catch (Exception exception)
         {
             if (scope.Current())
-                item.Examine(AppText("网络似乎不稳定。当前照片没有更改计划，请稍后刷新。", exception.Message));
+                StatusBar = "网络似乎不稳定。当前照片没有更改计划，请稍后刷新：" + exception.Message;
         }
         finally
         {

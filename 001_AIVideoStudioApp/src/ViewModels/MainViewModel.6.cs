@@ -110,38 +110,4 @@ public sealed partial class MainViewModel : ObservableObject
             });
         }
     }
-
-    private void ScheduleClientRecoveryIfNeeded(string id)
-    {
-        if (!_index.TryGetValue(id, out var item) || item.Record.FinalizedAt is not null || item.Record.Phase == JobPhase.ClientReady || string.IsNullOrWhiteSpace(item.Record.CloudJobId)) { return; }
-        // The upload-permission message is matched by exact ordinal text, so any change to that
-        // wording stops the reauthorize prompt from appearing.
-        if (LastError?.Contains("无照片上传权限", StringComparison.Ordinal) == true && IsCurrentClientAccountRecord(item.Record))
-        {
-            PersistJobs();
-            PublishClientBoardState(ClientBoardState.ReauthorizeUpload);
-        }
-        if (_clientRecoverWatches.ContainsKey(id)) { return; }
-        var watch = new CancellationTokenSource();
-        _clientRecoverWatches[id] = watch;
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                while (!watch.IsCancellationRequested)
-                {
-                    // Client jobs are polled every two minutes and given up after two hours from
-                    // creation.
-                    await Task.Delay(TimeSpan.FromMinutes(2), watch.Token).ConfigureAwait(false);
-                    if (FindRecord(id) is null || watch.Token.IsCancellationRequested) { break; }
-                    if (item.Record.Phase == JobPhase.ClientReady || item.Record.FinalizedAt is not null) { break; }
-                    if (DateTimeOffset.Now - item.Record.CreatedAt > TimeSpan.FromHours(2)) { item.Record.Note = "路径待确认：超过2小时，请关闭弹窗后点「刷新费用明细」。"; _dispatcher.Post(() => { item.Refresh(); PersistJobs(); }); break; }
-                    // 续查是后台行为：只在同账号下继续。
-                    if (CloudIdentity.AreSame(item, Services.Settings)) { _dispatcher.Post(() => _ = RecoverClientShootAsync(item, true)); }
-                    else { break; }
-                }
-            } catch (OperationCanceledException) { } catch (Exception ex) { Services.Logger.Write("客户端后台续查异常退出（任务 " + id + "）：" + ex.Message); }
-            finally { _clientRecoverWatches.Remove(id); watch.Dispose(); }
-        });
-    }
 }

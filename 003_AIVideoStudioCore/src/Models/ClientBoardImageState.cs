@@ -2,4 +2,4 @@ namespace AIVideoStudio.Core.Models;
 /// <summary>
 /// Unknown is the default value of the enum.
 /// </summary>
-public enum ClientBoardImageState { Unknown, Running, Failed, Cancelled, Succeeded, Unverified, Completed = Succeeded }
+public enum ClientBoardImageState { Unknown, Running, Failed, Cancelled, Succeeded, Unverified, PreservedWithoutLocalImage, Completed = Succeeded }

@@ -20,6 +20,15 @@ public sealed class ClientBoardJobSpec
     public string StyleId { get; set; } = "";
     public string StyleName { get; set; } = "";
     public string[] SourceIds { get; set; } = Array.Empty<string>();
+    /// <summary>The batch selection this board was made for; null for a board made on its own.</summary>
+    public AIVideoStudio.Core.Services.ClientBoardBatchItem? Batch { get; set; }
+    public string? SelectedColor { get; set; }
+    public int VariantIndex { get; set; }
+    public int VariantCount { get; set; }
+    /// <summary>Set once the image request has been sent, so a later failure may still hold an image.</summary>
+    public bool ImageSubmissionStarted { get; set; }
+    public ClientBoardImageState ImageState { get; set; }
+    public string? AttemptToken { get; set; }
 }
 
 public sealed class ClientShootJobSpec

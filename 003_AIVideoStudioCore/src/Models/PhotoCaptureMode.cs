@@ -13,6 +13,7 @@ public enum PhotoCaptureMode
     ModelScene,
     EditWhenAvailable,
     FormedSingleImageBatch,
+    StyleRestyle,
     /// <summary>Names the callers use for the same modes.</summary>
     ModelStill = Model,
     Person = Model,

@@ -189,5 +189,5 @@ using System.Text.Json.Serialization;
         string SourceHash,
         string Status,
         int FaceCount,
-        FaceBox? Face,
-        ModelPhotoAsset? Crop);
+        FaceBox? Face = null,
+        ModelPhotoAsset? Crop = null);

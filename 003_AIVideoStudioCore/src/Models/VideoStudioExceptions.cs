@@ -6,8 +6,8 @@ namespace AIVideoStudio.Core.Models;
 /// </summary>
 public sealed class VideoStudioException : Exception
 {
-    public VideoStudioException(string message, string? errorCode = null, Exception? inner = null)
-        : base(message, inner) => ErrorCode = errorCode;
+    public VideoStudioException(string message, string? code = null, Exception? inner = null)
+        : base(message, inner) => ErrorCode = code;
 
     public string? ErrorCode { get; }
     public VideoFailureStage FailureStage { get; set; }

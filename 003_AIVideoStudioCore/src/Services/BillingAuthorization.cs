@@ -21,6 +21,8 @@ public sealed record BillingAuthorization
     /// <summary>经云端中转时的中转地址；直连上游时为空。</summary>
     public string? RelayBaseUrl { get; init; }
     public string? TargetLineId { get; init; }
+    /// <summary>The cloud returned an earlier reservation of the same job whose generation was already submitted.</summary>
+    public bool ReusedGeneration { get; init; }
 
     public bool UsesCloudRelay => !string.IsNullOrWhiteSpace(RelayBaseUrl);
 

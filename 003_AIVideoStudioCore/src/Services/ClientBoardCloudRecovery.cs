@@ -43,13 +43,13 @@ public static class ClientBoardCloudRecovery
         }
 
         var authorization = await cloud.AuthorizeAsync(new BillingAuthorizeRequest(
-            ServiceId: "aiimage-shot",
+            ProviderId: "aiimage-shot",
             ModelId: "image-2.5-sunburst",
-            UnitsRequested: 1,
-            MachineTaskId: spec.CloudJobId,
+            EstimatedSeconds: 1,
+            JobId: spec.CloudJobId,
             Mode: BillingMode.PerCall,
             Tier: QualityTiers.NormalizeImage("4K"),
-            CloudTaskId: taskId), cancellationToken).ConfigureAwait(false);
+            RecoveryTaskId: taskId), cancellationToken).ConfigureAwait(false);
         if (string.IsNullOrWhiteSpace(authorization.RelayBaseUrl))
             throw new InvalidOperationException("云端没有给出取图线路，无法取回这张搭配图。");
 

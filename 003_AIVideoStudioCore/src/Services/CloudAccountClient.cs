@@ -36,6 +36,15 @@ public sealed class CloudAccountClient
         return result;
     }
 
+    /// <summary>开通试用账号并登录。试用给什么（余额、期限）只由云端决定。</summary>
+    public async Task<CloudLoginResult> ProvisionFreeTrialAsync(string baseUrl, CancellationToken ct = default)
+    {
+        var json = await Anonymous(baseUrl, "/auth/free-trial", new { }, ct).ConfigureAwait(false);
+        var result = ReadLogin(json);
+        _log?.Invoke($"已开通试用账号：{result.Account?.Email}");
+        return result;
+    }
+
     /// <summary>令牌对应的主账号，以及（子账号登录时）子账号。</summary>
     public async Task<(CloudAccountInfo Account, CloudSubaccountInfo? Subaccount)> MeAsync(string baseUrl, string token, CancellationToken ct = default)
     {

@@ -268,6 +268,10 @@ public sealed class CloudBillingClient : IBillingGateway, IDetailProductionBilli
             CloudRequest.Long(item, "createdAt"))).ToArray();
     }
 
+    /// <summary>云端按本机任务号记下、但没有张序号的图片任务（如单张搭配图）。</summary>
+    public async Task<IReadOnlyList<CloudImageTask>> ListUnnumberedImageTasksAsync(string jobId, CancellationToken token = default) =>
+        (await ListImageTasksAsync(jobId, token).ConfigureAwait(false)).Where(task => task.Shot <= 0).ToArray();
+
     /// <summary>某本机任务下每一张已记下的上游任务号（按张序号）。</summary>
     public async Task<IReadOnlyList<(int Index, string TaskId)>> GetCloudTaskIdsAsync(string jobId, string providerId, CancellationToken token)
     {
@@ -341,5 +345,6 @@ public sealed class CloudBillingClient : IBillingGateway, IDetailProductionBilli
         ProviderApiKey = CloudRequest.Text(json, "providerApiKey"),
         RelayBaseUrl = CloudRequest.OptionalText(json, "relayBaseUrl"),
         TargetLineId = CloudRequest.OptionalText(json, "targetLineId"),
+        ReusedGeneration = CloudRequest.Bool(json, "reusedGeneration"),
     };
 }

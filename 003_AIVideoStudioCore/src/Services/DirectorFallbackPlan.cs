@@ -54,7 +54,7 @@ public static partial class DirectorFallbackPlan
             // A contract with a non-empty lock, whether salvaged or set earlier, always wins over
             // the generic default below.
             if (spec.IdentityContracts.TryGetValue(index, out var existing) && !string.IsNullOrWhiteSpace(existing.Lock)) continue;
-            bool absent = spec.IdentitySource == RoleAssignment.Photography && spec.OutfitHasPerson == false;
+            bool absent = spec.IdentitySource == ModelPhotoIdentitySource.Photography && spec.OutfitHasPerson == false;
             spec.IdentityContracts[index] = absent
                 ? new PhotoIdentityContract("absent", $"@source{index + 1} No person is visible; use one shared persona with a natural face and short dark hair.")
                 { AnalysisVersion = 11, Gender = "unknown" }

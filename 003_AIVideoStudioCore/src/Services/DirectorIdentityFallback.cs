@@ -15,7 +15,7 @@ internal static class DirectorIdentityFallback
     /// </summary>
     internal static bool Applies(ModelPhotoGenerationSpec spec, Roles roles) =>
         spec.DirectorSinglePassVersion == 1 && spec.DirectorIdentityFallbackVersion is >= 1 and <= DirectorIdentityAuthority.CurrentVersion
-        && spec.IdentitySource == PhotoIdentitySource.None && roles.IdentitySource == PhotoIdentitySource.None
+        && spec.IdentitySource == ModelPhotoIdentitySource.None && roles.IdentitySource == ModelPhotoIdentitySource.None
         && roles.IdentityCount == 0 && !spec.Assets.Any(a => a.Role == "identity");
 
     /// <summary>

@@ -101,7 +101,7 @@ public static class ImagePosePlan
             .Select(_ => new ImagePose(
                 "", "", "", "", "",
                 Source: "replicate",
-                ReplicatePreserveView: true, ReplicateUserPrompt: ""))
+                Replicate: true, ReplicationDescription: ""))
             .ToArray();
     }
 

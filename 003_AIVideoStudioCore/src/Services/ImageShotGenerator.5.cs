@@ -82,7 +82,7 @@ public sealed partial class ImageShotGenerator
             renderSelected = [.. renderSelected];
             if (recordedHead is { } sourceHead && !renderSelected.Contains(sourceHead))
                 renderSelected.Add(sourceHead);
-            var recordedPaths = renderSelected.Where(item => item != scene).Select(spec.SourcePath).ToArray();
+            var recordedPaths = renderSelected.Where(item => item != scene).Select(item => spec.SourceAsset(item).Path).ToArray();
             var recordedSource = recordedHead is { } recordedHeadIndex ? spec.SourceAsset(recordedHeadIndex).Path : null;
             ModelPhotoPromptRenderer.Rendered rendered;
             try
@@ -102,7 +102,7 @@ public sealed partial class ImageShotGenerator
                 rendered = new ModelPhotoPromptRenderer.Rendered(source ?? spec.Template,
                     recordedPaths,
                     [.. Enumerable.Range(0, recordedPaths.Length)],
-                    renderSelected.Take(recordedPaths.Length).Select(spec.TypedRole).ToArray());
+                    renderSelected.Take(recordedPaths.Length).Select(spec.GenerationRole).ToArray());
             }
             var replicateClause = plan.ReplicateReferencePose
                 ? "【复刻 — 动作与景别原样保持】本张是对摄影参考动作的精确复刻，不是在相近站姿里重新设计。以下五类逐项照原样：动作/姿态（身体朝向、肩胯线、重心、腿部线条、每只可见手的画面位置与接触对象）、景别/构图（人物占比、位置、头顶留白、画面四边裁切、入画或裁掉的身体部位与鞋）、机位高度与镜头方向、头部朝向与视线、表情。如果摄影参考的脸是打码/隐私遮罩，只照原样保留头部外轮廓的位置、大小和发型剪影；不得复制遮罩，也不得从遮罩读取或复刻视线和表情。身份图的完整脸必须渲染在该头部轮廓内。不得改成大致手势、相近站姿或“差不多”的版本；不得自行发挥、近似或交换两只手的分工。如果参考的手接触商品已有但状态不同的结构（拉链开/合、门襟敞开/扣合、领口立/翻），属于结构存在、只是状态不同：手保持原坐标，接触闭合的门襟、拉链头或扣合处，只允许手腕和手指角度微调；不得把手移到口袋、腰、胯或身体其他位置，也不得为了贴合接触改变开合或层次。参考里可见的口袋、肩带、袖口、道具或支撑如果确实不在服装和现场提供范围内，手臂和手保持最接近的空间位置，但不新造该物件；不得为了完成动作新造口袋、肩带、道具、包或衣物，也不得改变目标商品来迁就动作。参考的景别和裁切是唯一权威：画面下缘必须与参考裁切一致，商品可以只露出一部分；不得把半身参考扩成全身服装展示照——参考切在大腿中部，成片也必须切在大腿中部，不得出现膝盖、小腿、脚踝、鞋或地面；不得补参考画面外的鞋、腿或身体，不得改变商品衣长和下摆位置。本张只输出一张完整照片、一个人物。"

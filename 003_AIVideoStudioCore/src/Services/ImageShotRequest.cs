@@ -103,7 +103,7 @@ public sealed class ImageShotRequest
                                                     cloudTemplate,
                                                     accessoryBlock,
                                                     identity,
-                                                    styleAndIdentityCount: styleCount,
+                                                    originalStyleCount: styleCount,
                                                     sceneBlock: sceneBlock);
         return new ImageShotRequest(model,
                                     prompt,

@@ -1,4 +1,4 @@
-using ImagePromptMaster;
+using static AIVideoStudio.Core.Services.ImagePromptMaster;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Providers;
 using SkiaSharp;
@@ -66,7 +66,7 @@ public sealed partial class JobRunner
         try
         {
             if (!HasUsableOutput(job))
-                ResolveVideoOutputDirectory(job, requireCloudSync: false);
+                ResolveVideoOutputDirectory(job, false);
             var originalUsageId = job.CloudUsageId;
             var authorization = await AuthorizeForResumeAsync(job, cancellationToken)
                 .ConfigureAwait(false);
@@ -650,7 +650,7 @@ public sealed partial class JobRunner
     {
         try
         {
-            var dir = ResolveVideoOutputDirectory(job, requireCloudSync: true);
+            var dir = ResolveVideoOutputDirectory(job, true);
             var fileName = MediaOutputDirectories.LiveFileName(job, index, total);
             var destination = Path.Combine(dir, fileName);
             // Copying a file onto itself would fail, so the copy is skipped when work and

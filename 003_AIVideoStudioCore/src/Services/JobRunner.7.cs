@@ -6,15 +6,13 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using AIVideoStudio.Core.Emulators;
-using AIVideoStudio.Core.Input;
 using AIVideoStudio.Core.Models;
 
 namespace AIVideoStudio.Core.Services;
 
 public sealed partial class JobRunner
 {
-    private async Task<string?> DeriveLookCardMakeupAnchorAsync(GenerationJob job, ClientShootPlan shoot, string outputDirectory, CancellationToken cancellationToken)
+    private async Task<string?> DeriveLookCardMakeupAnchorAsync(JobRecord job, ClientShootJobSpec shoot, string outputDirectory, CancellationToken cancellationToken)
     {
         // An existing card file is reused, so a rerun never pays for a second card.
         if (!string.IsNullOrWhiteSpace(shoot.LookCardPath) && File.Exists(shoot.LookCardPath))
@@ -53,8 +51,7 @@ public sealed partial class JobRunner
                 ClientShootAspect.ForShot(null, shoot.LookCardAspectRatio ?? "3:4"),
                 $"{job.Id}-lookcard",
                 cancellationToken,
-                ratioLocked: false,
-                onTask: (taskId, usageId) => _billing.BindCurrentUsageToJob(usageId, $"{job.Id}-lookcard")).ConfigureAwait(false);
+                onSubmitted: (taskId, usageId) => _billing.BindCurrentUsageToJob(usageId, $"{job.Id}-lookcard")).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(generated) || !File.Exists(generated))
             {
                 throw new VideoStudioException("妆容 look card 已提交但没有找到本地文件。", "LookCardMissing");
@@ -83,8 +80,8 @@ public sealed partial class JobRunner
     }
 
     private async Task InjectLookCardMakeupAnchorAsync(
-        GenerationJob job,
-        ClientShootPlan shoot,
+        JobRecord job,
+        ClientShootJobSpec shoot,
         int count,
         string outputDirectory,
         CancellationToken cancellationToken)
@@ -141,7 +138,7 @@ public sealed partial class JobRunner
     /// no upstream task exists for it, the pre-authorization is voided so the
     /// shot can be generated again.
     /// </summary>
-    private async Task RecoverIfSubmittedAsync(GenerationJob job, ClientShootShot shot, int number, object stateGate, CancellationToken cancellationToken)
+    private async Task RecoverIfSubmittedAsync(JobRecord job, ClientShootShot shot, int number, object stateGate, CancellationToken cancellationToken)
     {
         // Nothing to recover unless the shot carries a usage id and either no task id or only a
         // "relay_accept_" placeholder. A real upstream task id means the shot is resumed by
@@ -192,7 +189,7 @@ public sealed partial class JobRunner
         }
     }
 
-    private async Task GenerateClientShootOnceAsync(GenerationJob job, ClientShootPlan shoot, int index, string outputDirectory,
+    private async Task GenerateClientShootOnceAsync(JobRecord job, ClientShootJobSpec shoot, int index, string outputDirectory,
         string?[] outputs, Exception?[] errors, SemaphoreSlim gate,
         StrongBox<int> completed, object stateGate, Action notifyProgress, bool frozenOutfit, CancellationToken cancellationToken)
     {
@@ -275,8 +272,8 @@ public sealed partial class JobRunner
             // transport, so the submitted media matches what was bound rather than the shot's
             // current reference list.
             var produced = await generator.GenerateAsync(prompt, references, expectedOutput,
-                aspect, $"{job.Id}-shot{index + 1}", cancellationToken, ratioLocked: false,
-                onTask: (taskId, usageId) =>
+                aspect, $"{job.Id}-shot{index + 1}", cancellationToken,
+                onSubmitted: (taskId, usageId) =>
                 {
                     // Persist the upstream identity before status polling.
                     if (usageId > 0)
@@ -290,7 +287,7 @@ public sealed partial class JobRunner
                     }
                     Persist();
                 },
-                submittedReferenceHashes: submittedHashes,
+                expectedReferenceHashes: submittedHashes,
                 onAttemptComplete: attemptReferences => StyleOutfitSubmission.AssertAttemptIsolation(shoot, index, attemptReferences)).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(produced) || !File.Exists(produced))
             {

@@ -202,13 +202,14 @@ public sealed partial class JobRunner
             !string.IsNullOrWhiteSpace(appearance) ? 1 : 0,
             job.ProductImagePaths.Count,
             job.IdentityFromModelImage);
-        roles.PreserveReferencePortrait = job.ImagePreserveReferencePortrait;
-        roles.ContractVersion = contractV2 ? 2 : 0;
-        roles.CaptureMode = job.PhotoCaptureMode;
-        roles.IdentitySource = job.ImageIdentitySource;
-        roles.OutfitIdentityIndex = job.ImageOutfitIdentityIndex;
-        roles.OutfitProductIndex = contractV2 ? job.ImageOutfitProductIndex ?? -1 : -1;
-        roles.AccessoryProductIndices = job.SelectedAccessoryProductIndices;
+        roles = roles with {
+        PreserveReferencePortrait = job.ImagePreserveReferencePortrait,
+        ContractVersion = contractV2 ? 2 : 0,
+        CaptureMode = job.PhotoCaptureMode,
+        IdentitySource = job.ImageIdentitySource ?? roles.IdentitySource,
+        OutfitIdentityIndex = job.ImageOutfitIdentityIndex,
+        OutfitProductIndex = contractV2 ? job.ImageOutfitProductIndex ?? -1 : -1,
+        AccessoryProductIndices = job.SelectedAccessoryProductIndices };
 
         // Use the send paths only when they line up one-to-one with the style references;
         // otherwise fall back to the plain identity paths.
@@ -414,17 +415,17 @@ public sealed partial class JobRunner
         };
         // Shots whose authorization was never confirmed in an earlier run are handed to the
         // generator for recovery; otherwise the list is empty.
-        plan.UnconfirmedAuthorizationShots = JobRetryFactory.HasUnconfirmedImageAuthorization(job)
+        plan = plan with { UnconfirmedAuthorizationShots = JobRetryFactory.HasUnconfirmedImageAuthorization(job)
             ? PhotoAuthorizationRecovery.PendingShots(job)
-            : Array.Empty<int>();
-        plan.OnAuthorizationUnconfirmed = shotNo =>
+            : Array.Empty<int>(),
+        OnAuthorizationUnconfirmed = shotNo =>
         {
             lock (recordGate)
             {
                 job.ImageAuthorizationUnconfirmed = true;
                 Persist();
             }
-        };
+        } };
 
         var result = await generator.GenerateAsync(plan, cancellationToken).ConfigureAwait(false);
 

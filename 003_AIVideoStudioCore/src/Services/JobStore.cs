@@ -322,7 +322,7 @@ public sealed partial class JobStore
             {
                 // Normalizing may change size and duration, so the file is probed again
                 // afterwards.
-                ReferenceVideoNormalizer.NormalizeInPlaceAsync(videoPath, log).GetAwaiter().GetResult();
+                ReferenceVideoNormalizer.NormalizeInPlaceAsync(videoPath, log, CancellationToken.None).GetAwaiter().GetResult();
                 var normalized = ProbeReference(videoPath);
                 if (normalized.DurationSeconds > 0) probedDuration = normalized.DurationSeconds;
                 if (normalized.Width > 0) job.ReferenceWidth = normalized.Width;
@@ -345,14 +345,14 @@ public sealed partial class JobStore
                 // re-encoded.
                 if (!job.ReferenceVideoTimestampRepairApplied)
                 {
-                    VideoTimestampRepair.ReencodeInPlaceAsync(videoPath, log).GetAwaiter().GetResult();
+                    VideoTimestampRepair.ReencodeInPlaceAsync(videoPath, log, CancellationToken.None).GetAwaiter().GetResult();
                     job.ReferenceVideoTimestampRepairApplied = true;
                 }
             }
             else if (timestampRepairMode != VideoTimestampRepairMode.KeepOriginal)
             {
                 // 自动修复只在判定为异常时就地重混复。
-                VideoTimestampRepair.RepairInPlaceAsync(videoPath, log).GetAwaiter().GetResult();
+                VideoTimestampRepair.RepairInPlaceAsync(videoPath, log, CancellationToken.None).GetAwaiter().GetResult();
             }
             var duration = probedDuration;
             // The 1e-6 tolerance keeps a video that is exactly at the limit, apart from rounding,
@@ -665,6 +665,31 @@ public sealed partial class JobStore
         catch (Exception exception)
         {
             _log?.Invoke("任务 " + job.Id + " 进度日志写入失败：" + exception.Message);
+        }
+    }
+
+    /// <summary>
+    /// Removes progress files the saved list now covers: those whose revision is not newer than the
+    /// revision the list holds for that job. Newer ones (written during the save) stay.
+    /// </summary>
+    private void CleanupProgress(IReadOnlyDictionary<string, long> savedRevisions)
+    {
+        if (!Directory.Exists(ProgressDirectory)) return;
+        try
+        {
+            lock (SettingsStore.GetFileWriteGate(ProgressDirectory))
+            {
+                foreach (var path in Directory.EnumerateFiles(ProgressDirectory, "*.json"))
+                {
+                    if (!TryParseProgressFile(path, out var key, out var revision)
+                        || !savedRevisions.TryGetValue(key, out var saved) || revision > saved) continue;
+                    try { File.Delete(path); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+                }
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            _log?.Invoke("任务进度日志清理未完成：" + exception.Message);
         }
     }
 

@@ -73,6 +73,12 @@ public static partial class LocalPhotoPlan
         public bool ContainsAnyWord(string[] words) => words.Any(word => text.Contains(word, StringComparison.Ordinal));
     }
 
+    /// <summary>The shots PickHeightShot may lock to a high or low camera.</summary>
+    private struct HeightShotScope
+    {
+        public int[] usableHeightShots;
+    }
+
     private sealed partial class AuthorContext
     {
         public StyleOutfitAuthorRequest request;

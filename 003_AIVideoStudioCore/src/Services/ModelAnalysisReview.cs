@@ -169,6 +169,27 @@ public static partial class ModelAnalysisReview
         // recognises this error code.
         throw new VideoStudioException("模型分析复核未通过，请补充素材或更换模型后重新启动。", "ModelAnalysisReviewFailed");
     }
+    /// <summary>
+    /// Parses one review envelope and returns its corrected result. The result must pass the
+    /// task's execution check, and an approval counts only from the minimum review call on; either
+    /// failure is an invalid response that RunAsync retries. A truthful negative verdict still
+    /// returns its result.
+    /// </summary>
+    private static string ParseProcessChecked(string raw, int calls, int minimumReviewCalls, Func<string, string>? executionCheck)
+    {
+        var verdict = Parse(raw);
+        var checkError = executionCheck?.Invoke(verdict.Result);
+        if (checkError is not null)
+            throw new VideoStudioException(
+                "The corrected result failed the program's execution check: " + checkError + " Repair result so that it passes.",
+                "ModelAnalysisReviewInvalid");
+        if (verdict.Approved && calls < minimumReviewCalls)
+            throw new VideoStudioException(
+                $"At least {minimumReviewCalls} review passes are required: check the corrected result again against the original media before approving it.",
+                "ModelAnalysisReviewInvalid");
+        return verdict.Result;
+    }
+
     public sealed record Verdict(
         bool Approved,
         string[] Issues,

@@ -72,7 +72,7 @@ public static class ModelPhotoIdentityCrop
             // The JPEG is written before its metadata, so an existing .json always has its image
             // beside it.
             AtomicWrite(path, jpeg);
-            AtomicWrite(path + ".json", Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(new { v = 1, sourcePath = Path.GetFullPath(sourcePath), sourceHash = currentHash, jpegHash, review = refinedReview, crop.Width, crop.Height }, new() { WriteIndented = true })));
+            AtomicWrite(path + ".json", Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(new { v = 1, sourcePath = Path.GetFullPath(sourcePath), sourceHash = currentHash, jpegHash, review = refinedReview, crop.Width, crop.Height }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true })));
             return new(IdentityCropStatus.Created, path, "已从核验的人物原图提取独立身份引用。");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)

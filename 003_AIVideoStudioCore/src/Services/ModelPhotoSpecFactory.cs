@@ -235,7 +235,7 @@ public static class ModelPhotoSpecFactory
         var spec = new ModelPhotoGenerationSpec
         {
             CaptureMode = job.PhotoCaptureMode,
-            IdentitySource = job.ImageIdentitySource,
+            IdentitySource = job.ImageIdentitySource.GetValueOrDefault(),
             ReferenceStyle = job.PhotoStyleReference,
             RandomIdentityEnglish = job.RandomIdentityEnglish,
             RandomIdentitySummary = job.RandomIdentitySummary,
@@ -276,7 +276,7 @@ public static class ModelPhotoSpecFactory
                 && job.ImageOutputPaths.Count == 0 ? 1 : 0,
             TemplateHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(template))),
             AspectRatio = aspect,
-            Framing = job.ImageFraming,
+            Framing = job.ImageFraming.GetValueOrDefault(),
             FramingPlan = [.. job.ImageFramingPlan],
             Resolution = job.ImageResolution,
             Model = model

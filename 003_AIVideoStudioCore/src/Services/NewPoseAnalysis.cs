@@ -94,7 +94,7 @@ public static class NewPoseAnalysis
     /// </summary>
     private static bool SingleStyleScene(ModelPhotoGenerationSpec spec) =>
         spec.NewPoseAnalysisVersion >= 5 && spec.ReferenceStyle is not null &&
-        spec.CaptureMode == ModelPhotoCaptureMode.StyleRestyle && !spec.Replicate &&
+        spec.CaptureMode == PhotoCaptureMode.StyleRestyle && !spec.Replicate &&
         spec.Assets.Count(a => a.Role == "photography") == 1;
 
     public static string PromptFor(ModelPhotoGenerationSpec spec)
@@ -148,7 +148,7 @@ public static class NewPoseAnalysis
         shotContract += PhotoSourceContracts.MissingLowerInstructionsFor(spec);
         shotContract += PhotoSourceContracts.GarmentInstructionsFor(spec);
         // The body-proportion rule is added only for non-replicate style restyle.
-        if (spec.CaptureMode == ModelPhotoCaptureMode.StyleRestyle && !spec.Replicate)
+        if (spec.CaptureMode == PhotoCaptureMode.StyleRestyle && !spec.Replicate)
         {
             shotContract += "\n" + PhotoEnglish.BodyProportionPlanningRuleFor(spec, PhotoEnglish.Applies(spec));
         }

@@ -71,7 +71,7 @@ internal static class PhotoClothingDetails
     }
     private static string? AnalysisPath(string path)
     {
-        var analysis = ImageCompressor.PrepareForAnalysis(path, System.IO.Path.ChangeExtension(path, null) + "-analysis", maximum: 1280);
+        var analysis = ImageCompressor.PrepareForAnalysis(path, System.IO.Path.ChangeExtension(path, null) + "-analysis", maximumLongEdge: 1280);
         // Analysis files over 8 MiB (8388608 bytes) are silently left out rather than failing the
         // batch.
         return new FileInfo(analysis).Length <= 8388608 ? analysis : null;

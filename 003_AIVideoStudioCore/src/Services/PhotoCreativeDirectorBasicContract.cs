@@ -129,7 +129,7 @@ public static class PhotoDirectorBasicCompiler
         };
         // The brief is rebuilt from the returned JSON, but SetDesigner always comes from the
         // skeleton.
-        result.Brief=new PhotoCreativeBrief{
+        result=result with{Brief=new PhotoCreativeBrief{
             Goal=Text(Get(briefJson,"Goal")),Aesthetic=Text(Get(briefJson,"Aesthetic")),Photographer=Text(Get(briefJson,"Photographer")),
             Wardrobe=Text(Get(briefJson,"Wardrobe")),Stylist=Text(Get(briefJson,"Stylist")),
             Lighting=spec.DirectorSinglePassVersion==1&&Get(briefJson,"Lighting").ValueKind is not (JsonValueKind.Undefined or JsonValueKind.Null)
@@ -142,7 +142,7 @@ public static class PhotoDirectorBasicCompiler
                 SceneRelationship=Text(Get(director,"SceneRelationship")),Sequence=sequence,
                 ShotAssignments=assignments,SceneAnchors=anchors
             }
-        };
+        }};
         // All checks against the fixed reference binding run on the finished plan, so a compile
         // that gets this far still throws on a bad binding.
         PhotoCreativeValidator.Validate(result,spec,roles);

@@ -40,24 +40,24 @@ public static class PhotoCreativeProposalCompiler
         {
             if (spec.StyleExecutionVersion == 1)
             {
-                foreach (var remove in new[] { nameof(plan.Shots[0].StyleApplication.MainSource), nameof(plan.Shots[0].StyleApplication.PhotoId), nameof(plan.Shots[0].StyleApplication.PhotoHash) })
+                foreach (var remove in new[] { nameof(PhotoStyleApplication.MainSource), nameof(PhotoStyleApplication.PhotoId), nameof(PhotoStyleApplication.PhotoHash) })
                     shotNode!["StyleApplication"]!.AsObject().Remove(remove);
-                if (PhotoShootStylingPolicy.Applies(spec)) shotNode!.AsObject().Remove(nameof(plan.Shots[0].WearingPlan));
+                if (PhotoShootStylingPolicy.Applies(spec)) shotNode!.AsObject().Remove(nameof(PhotoCreativeShot.WearingPlan));
             }
             // These fields are always bound by the program in Compile from the director
             // assignments and the reference selection, so the team never sees them.
-            foreach (var remove in new[] { nameof(plan.Shots[0].SceneSource), nameof(plan.Shots[0].IdentitySource), nameof(plan.Shots[0].StyleSources),
-                nameof(plan.Shots[0].SourceIndices), nameof(plan.Shots[0].NarrativeBeat), nameof(plan.Shots[0].ActionFamily),
-                nameof(plan.Shots[0].FramingScale), nameof(plan.Shots[0].GazeDecision), nameof(plan.Shots[0].Gaze),
-                nameof(plan.Shots[0].AccessoryAction), nameof(plan.Shots[0].ExistingElements) }) shotNode!.AsObject().Remove(remove);
-            if (spec.CreativeOptions.Wearing == PhotoWearingMode.Preserve) shotNode!.AsObject().Remove(nameof(plan.Shots[0].Wearing));
+            foreach (var remove in new[] { nameof(PhotoCreativeShot.SceneSource), nameof(PhotoCreativeShot.IdentitySource), nameof(PhotoCreativeShot.StyleSources),
+                nameof(PhotoCreativeShot.SourceIndices), nameof(PhotoCreativeShot.NarrativeBeat), nameof(PhotoCreativeShot.ActionFamily),
+                nameof(PhotoCreativeShot.FramingScale), nameof(PhotoCreativeShot.GazeDecision), nameof(PhotoCreativeShot.Gaze),
+                nameof(PhotoCreativeShot.AccessoryAction), nameof(PhotoCreativeShot.ExistingElements) }) shotNode!.AsObject().Remove(remove);
+            if (spec.CreativeOptions.Wearing == PhotoWearingMode.Preserve) shotNode!.AsObject().Remove(nameof(PhotoCreativeShot.Wearing));
             if (spec.CreativeOptions.Lighting == PhotoLightingMode.Preserve)
-                foreach (var remove in new[] { nameof(plan.Shots[0].Relight), nameof(plan.Shots[0].Lighting) }) shotNode!.AsObject().Remove(remove);
+                foreach (var remove in new[] { nameof(PhotoCreativeShot.Relight), nameof(PhotoCreativeShot.Lighting) }) shotNode!.AsObject().Remove(remove);
             if (spec.CreativeOptions.Set == PhotoSetMode.Preserve)
-                foreach (var remove in new[] { nameof(plan.Shots[0].SetChange), nameof(plan.Shots[0].SetDescription), nameof(plan.Shots[0].NewProps) }) shotNode!.AsObject().Remove(remove);
+                foreach (var remove in new[] { nameof(PhotoCreativeShot.SetChange), nameof(PhotoCreativeShot.SetDescription), nameof(PhotoCreativeShot.NewProps) }) shotNode!.AsObject().Remove(remove);
             // AccessoryPlan stays only for an explicit Restyle source or when the styling policy
             // applies.
-            if (spec.AccessorySource != ModelPhotoAccessorySource.Restyle && !PhotoShootStylingPolicy.Applies(spec)) shotNode!.AsObject().Remove(nameof(plan.Shots[0].AccessoryPlan));
+            if (spec.AccessorySource != ModelPhotoAccessorySource.Restyle && !PhotoShootStylingPolicy.Applies(spec)) shotNode!.AsObject().Remove(nameof(PhotoCreativeShot.AccessoryPlan));
         }
         return full.ToJsonString();
     }
@@ -93,7 +93,7 @@ public static class PhotoCreativeProposalCompiler
                 // values in merged.
                 if (spec.StyleExecutionVersion == 1 && property.Key == nameof(PhotoCreativeShot.StyleApplication)) {
                     Keys(property.Value!, template["Shots"]![i]![property.Key], nameof(PhotoCreativeShot.StyleApplication));
-                    foreach (var department in new[] { nameof(PhotoCreativeStyleApplication.Photographer), nameof(PhotoCreativeStyleApplication.Wardrobe), nameof(PhotoCreativeStyleApplication.Performance) }) {
+                    foreach (var department in new[] { nameof(PhotoStyleApplication.Photographer), nameof(PhotoStyleApplication.Wardrobe), nameof(PhotoStyleApplication.Performance) }) {
                         Keys(property.Value![department]!, template["Shots"]![i]![property.Key]![department], $"StyleApplication.{department}");
                         shot[property.Key]![department] = property.Value[department]!.DeepClone();
                     }

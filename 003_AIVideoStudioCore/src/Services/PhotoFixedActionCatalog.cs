@@ -46,12 +46,12 @@ public static class PhotoFixedActionCatalog
     };
 
     public static ActionDirection FixedActionDirection(string? id) => new(
-        ActionId: "fixed_action:" + (string.IsNullOrWhiteSpace(id) ? "reference" : id.Trim()),
-        Orientation: OrientationText(id),
-        Arms: "match the visible hand and arm placement in the fixed action reference",
-        Legs: "match the visible leg line in the fixed action reference",
+        Label: "fixed_action:" + (string.IsNullOrWhiteSpace(id) ? "reference" : id.Trim()),
+        StanceWeight: OrientationText(id),
+        HandsArms: "match the visible hand and arm placement in the fixed action reference",
+        LegLine: "match the visible leg line in the fixed action reference",
         Torso: "match the visible torso orientation in the fixed action reference",
-        Head: "match the visible head direction in the fixed action reference",
+        HeadGaze: "match the visible head direction in the fixed action reference",
         Expression: "keep a natural expression consistent with the shot");
 
     public static IReadOnlyList<ShootActionReference> PrepareReferences(IReadOnlyList<PhotoFixedActionSource> sources, string outputDirectory, int count, Action<string>? log = null)

@@ -746,7 +746,7 @@ public static class PhotoSourceContracts
                     ? "[SHARED LOOK PLAN — use exactly this look in every shot]\nThe target product is the main product, is locked, and is the outermost garment/layer. Every other piece, layer and accessory comes from this plan; keep the same pieces, colors, materials, layers and placement in every shot. Only pose, expression, camera angle and framing vary. The style reference supplies scene, light, body proportions and the style's pose/body-language vocabulary, not its crop, camera distance, body placement or framing; keep its pose family, but the exact per-shot action and framing come from this shot's assigned plan. It is not the identity, and its exact outfit/face are not sources to copy. The plan must translate that style into concrete pieces around the target product.\n"
                     : "【本任务共用搭配方案 — 每张完全一致】目标商品是主单品并锁定；其余每一件单品、层次和配饰全部来自这份方案；每张保持同样的单品、颜色、材质、层次和位置，只变化姿势、表情、机位角度和景别。摄影/风格参考提供现场、光线、身体比例和风格的动作/身体语言词汇，不提供它的裁切、机位距离、身体位置或景别；保持它的动作家族，但每张的具体动作和景别按本张方案。它不是身份，不能照搬它的整套衣服或脸。方案必须把这种风格落实到目标商品周围的具体单品。\n")
                     + styling);
-            var silhouette = styleBrief.SilhouetteChecklist(english, protectTarget: false);
+            var silhouette = styleBrief.SilhouetteChecklist(english);
             if (!string.IsNullOrWhiteSpace(silhouette)) parts.Add(silhouette);
         }
         if (hasStyle)

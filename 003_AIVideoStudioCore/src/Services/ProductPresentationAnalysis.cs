@@ -75,6 +75,58 @@ public static partial class ProductPresentationAnalysis
     /// </summary>
     public static string Id(int index, ModelPhotoAsset asset) => $"{Role(asset)}-{index + 1}-{asset.Hash[..12]}";
 
+    private static readonly string[] ProductFields = ["target", "design", "exclude", "uncertainty", "shape_proportions", "shape_locks", "volume_adaptation"];
+    private static readonly string[] ReferenceFields = ["display_mode", "presentation", "volume", "background", "lighting"];
+    private static readonly string[] DisplayModes = ["worn", "flat_lay", "supported_volume", "hanging", "floating", "uncertain"];
+
+    /// <summary>
+    /// Checks an analysis answer against <see cref="SystemPrompt"/>'s contract and returns it as
+    /// plain JSON (a fenced reply is unwrapped): one row per asset with its exact photo_id and role,
+    /// every required field a non-blank string of at most 800 characters, a known display_mode, and
+    /// no @image numbers. Any fault throws VideoStudioException.
+    /// </summary>
+    public static string Validate(string json, IReadOnlyList<ModelPhotoAsset> assets)
+    {
+        static VideoStudioException Invalid(string detail) => new("商品展示分析不符合要求：" + detail, "ProductPresentationInvalid");
+        var text = (json ?? "").Trim();
+        if (text.StartsWith("```")) text = string.Join("\n", text.Split('\n').Skip(1).SkipLast(1)).Trim();
+        if (text.Contains("@image", StringComparison.OrdinalIgnoreCase)) throw Invalid("含有@image编号");
+        JsonDocument doc;
+        try { doc = JsonDocument.Parse(text); }
+        catch (JsonException ex) { throw new VideoStudioException("商品展示分析不是有效JSON：" + ex.Message, "ProductPresentationInvalid", ex); }
+        using (doc)
+        {
+            if (doc.RootElement.ValueKind != JsonValueKind.Object
+                || !doc.RootElement.TryGetProperty("photos", out var photos) || photos.ValueKind != JsonValueKind.Array)
+                throw Invalid("缺少photos数组");
+            var rows = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
+            foreach (var row in photos.EnumerateArray())
+            {
+                if (row.ValueKind != JsonValueKind.Object || !row.TryGetProperty("photo_id", out var id) || id.ValueKind != JsonValueKind.String)
+                    throw Invalid("存在缺少photo_id的项");
+                if (!rows.TryAdd(id.GetString()!, row)) throw Invalid("photo_id重复：" + id.GetString());
+            }
+            if (rows.Count != assets.Count) throw Invalid($"应为{assets.Count}项，实际{rows.Count}项");
+            for (int i = 0; i < assets.Count; i++)
+            {
+                var id = Id(i, assets[i]);
+                var role = Role(assets[i]);
+                if (!rows.TryGetValue(id, out var row)) throw Invalid("缺少photo_id " + id);
+                if (!row.TryGetProperty("role", out var rowRole) || rowRole.ValueKind != JsonValueKind.String || rowRole.GetString() != role)
+                    throw Invalid(id + "的role应为" + role);
+                foreach (var field in role == "reference" ? ReferenceFields : ProductFields)
+                {
+                    if (!row.TryGetProperty(field, out var value) || value.ValueKind != JsonValueKind.String
+                        || string.IsNullOrWhiteSpace(value.GetString()) || value.GetString()!.Length > 800)
+                        throw Invalid(id + "的" + field + "缺失、为空或超过800字");
+                }
+                if (role == "reference" && !DisplayModes.Contains(row.GetProperty("display_mode").GetString()))
+                    throw Invalid(id + "的display_mode无效");
+            }
+            return doc.RootElement.GetRawText();
+        }
+    }
+
     /// <summary>
     /// Lists every asset with its one-based image number, e.g. the third asset gets image 3, so the
     /// model can tie each attachment to its photo_id and role.

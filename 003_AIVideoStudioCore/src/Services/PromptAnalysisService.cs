@@ -504,8 +504,7 @@ public sealed class PromptAnalysisService
                     : userTextOverride,
                 overrideMedia,
                 videoContentType,
-                cancellationToken,
-                allowImageMaterial: false).ConfigureAwait(false);
+                cancellationToken).ConfigureAwait(false);
             return new PromptAnalysisResult(
                 overrideResult,
                 overrideMedia.Select(m => m.Path).ToList(),
@@ -580,7 +579,7 @@ public sealed class PromptAnalysisService
             {
                 // ⚠ SENT UNCHANGED: the video goes through EXACTLY as it is — no brightening /
                 // sharpening / denoising / upscaling.
-                media.Add(AnalysisMedia.Video(videoPath));
+                media.Add(AnalysisMedia.Video(videoPath, "reference video", durationSeconds));
                 usedWholeVideo = true;
             }
             else if (frameCount > 0)
@@ -658,8 +657,7 @@ public sealed class PromptAnalysisService
                 userNotes, durationSeconds, usedWholeVideo, usedFrames, imagePaths.Count, hasAppearance),
             media,
             videoContentType,
-            cancellationToken,
-            allowImageMaterial: false).ConfigureAwait(false);
+            cancellationToken).ConfigureAwait(false);
         return new PromptAnalysisResult(
             result,
             media.Select(m => m.Path).ToList(),
@@ -983,8 +981,7 @@ public sealed class PromptAnalysisService
                     imagePaths.Count, timelineSeconds, shotTable, userNotes, maxSeconds, hasAppearance),
             media,
             videoContentType,
-            cancellationToken,
-            allowImageMaterial: false).ConfigureAwait(false);
+            cancellationToken).ConfigureAwait(false);
         // usedFrames is always 0 for the compilation mode.
         return new PromptAnalysisResult(result, media.Select(m => m.Path).ToList(), 0, sendWholeVideo);
     }

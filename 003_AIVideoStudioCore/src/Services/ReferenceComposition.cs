@@ -152,8 +152,8 @@ public static class ReferenceComposition
                 // masks get the tighter limits of 45% wide and 30% tall.
                 var looseHeightBound = facemask ? 45.0 : 60.0;
                 var looseAreaBound = facemask ? 30.0 : 45.0;
-                var headLike = widthPercent is >= 3.0 and <= looseHeightBound
-                    && heightPercent is >= 3.0 and <= looseAreaBound
+                var headLike = widthPercent >= 3.0 && widthPercent <= looseHeightBound
+                    && heightPercent >= 3.0 && heightPercent <= looseAreaBound
                     && fill >= 0.35
                     && ratio is >= 0.5 and <= 2.8
                     && count * (double)sample * sample * 1000.0 >= width * height * 0.10

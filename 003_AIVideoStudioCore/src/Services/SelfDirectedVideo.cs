@@ -51,7 +51,7 @@ public static partial class SelfDirectedVideo
         ValidateSeconds(job.SelfDirectedSeconds);
         // Self-directed jobs are limited to single-outfit image tasks. Compilations and
         // multi-person presentations are rejected.
-        if (job.TaskKind != TaskKind.Image || job.IsCompilation ||
+        if (job.TaskKind != JobTaskKind.Image || job.IsCompilation ||
             job.VideoPresentation != VideoPresentationMode.SingleOutfit)
             throw new VideoStudioException("多套合集和多人同框必须提供参考视频，不能使用自导原创。", "SelfDirectedConflict");
         if (job.OutfitImagePaths.Count == 0)

@@ -117,9 +117,9 @@ public static class ShootPromptRenderer
         // stops at the knee. Every other role gets no lower-half crop.
         var lowerHalfCrop = targetRole switch
         {
-            "FOOTWEAR" => PhotoEnglish.LowerHalfCrop.FeetOnly,
-            "LOWER" when HasFootwearCompanion(author) => PhotoEnglish.LowerHalfCrop.ThighToFeet,
-            "LOWER" => PhotoEnglish.LowerHalfCrop.WaistToKnee,
+            "FOOTWEAR" => PhotoEnglish.LowerHalfCrop.Footwear,
+            "LOWER" when HasFootwearCompanion(author) => PhotoEnglish.LowerHalfCrop.LowerBodyToFeet,
+            "LOWER" => PhotoEnglish.LowerHalfCrop.LowerBody,
             _ => PhotoEnglish.LowerHalfCrop.None
         };
         // A lower-half crop applies only to cropped framings, or to a headless full-body shot. An
@@ -241,7 +241,7 @@ public static class ShootPromptRenderer
                 ? "BODY PROPORTIONS (headless)\r\nNo head, face, hair, ears or chin is shown. Use a natural adult body for the visible body region and keep the same body proportions in every output of this batch. When the frame includes the upper torso, keep a natural neck and shoulders above the collar; the head is just outside the top edge, so never crop at the collar, never leave a hollow/empty neckline and never produce a decapitated stump. Do not invent a face or head, and do not use the identity image's head size or crop scale.\r\nKeep the visible shoulders/waist/hips/legs/feet proportionate; do not enlarge the head (it is out of frame) or shorten the legs."
                 : framing is PhotoFraming.ThreeQuarter or PhotoFraming.HalfBody or PhotoFraming.UpperBody or PhotoFraming.CloseUp
                 ? BodyProportionPolicy.ForCrop(framing, bodyAuthority, hasBodyReferenceImage, hasModel, metrics)
-                : bodyAuthority != BodyAuthority.Fallback
+                : bodyAuthority != BodyAuthority.None
                 ? BodyProportionPolicy.ForFullBody(bodyAuthority, hasBodyReferenceImage, hasModel, metrics)
                 : framing == PhotoFraming.Auto
                 ? "BODY PROPORTIONS (fallback — default adult body; composition follows the framing)\nNo separate body reference is bound. Use one natural adult body for this task and batch: read as a consistent seven-and-a-half-head adult figure, with the head about one seventh to one eighth of the standing height, the head width about 0.36–0.42 of the shoulder width and the head height about 0.52–0.62 of the shoulder width, the eyes near the vertical midpoint, the shoulders at their natural width and the hands reaching mid-thigh. Do not enlarge the head or shorten the legs. Camera perspective may foreshorten the torso or enlarge the near head; that perspective is allowed, but it must not be used to redraw a larger head or narrower shoulders.\nThe framing below controls which part of this same body is visible. If that framing crops the legs or feet, do not pull back to show them and do not change the head-to-body ratio.\nUse the same body proportions in every output of this batch."
@@ -557,7 +557,7 @@ public static class ShootPromptRenderer
             : "";
         // A body reference image counts in the order only when it is supplied and the authority is
         // not the fallback.
-        var hasBodyReferenceOrder = hasBodyReferenceImage && bodyAuthority != BodyAuthority.Fallback;
+        var hasBodyReferenceOrder = hasBodyReferenceImage && bodyAuthority != BodyAuthority.None;
         var bodyReferenceOrderText = hasBodyReferenceOrder
             ? " The next reference is the selected body reference: use only its height, build, absolute head size, head-to-shoulder ratio, shoulder/waist/hip proportions, torso-to-leg ratio, limb lengths and visible proportions; never its face, hair, skin tone, age, ethnicity, clothing, background, logo or text."
             : "";
@@ -592,7 +592,7 @@ public static class ShootPromptRenderer
         }
         // A body authority can exist without an image. This line keeps the generator from looking
         // for an image that is not there.
-        if (bodyAuthority != BodyAuthority.Fallback && !hasBodyReferenceImage)
+        if (bodyAuthority != BodyAuthority.None && !hasBodyReferenceImage)
             sb.AppendLine(bodyAuthority == BodyAuthority.NumericProfile
                 ? "No separate body reference image is supplied: the numeric body profile above is the only body authority; do not look for a body reference among the images."
                 : "No separate body reference image is supplied: the person visible in the style reference is the body authority; do not look for a separate body-reference image.");
@@ -628,7 +628,7 @@ public static class ShootPromptRenderer
 
         // The lower-half crop is passed on only when the crop is active, so an inactive crop never
         // reaches the final constraints.
-        var constraints = ShotConstraintResolver.Resolve(framing, cameraAngle, action, author.Capture, completeOutfitTarget, hasBackgroundPlate, headless, headroomPercent, author.SubjectScale, backgroundPlateIsSeamlessWhite, bodyAuthority != BodyAuthority.Fallback, metrics, hasBodyReferenceImage, active ? lowerHalfCrop : PhotoEnglish.LowerHalfCrop.None);
+        var constraints = ShotConstraintResolver.Resolve(framing, cameraAngle, action, author.Capture, completeOutfitTarget, hasBackgroundPlate, headless, headroomPercent, author.SubjectScale, backgroundPlateIsSeamlessWhite, bodyAuthority != BodyAuthority.None, metrics, hasBodyReferenceImage, active ? lowerHalfCrop : PhotoEnglish.LowerHalfCrop.None);
         sb.AppendLine(constraints.FinalLock);
         if (!string.IsNullOrWhiteSpace(author.TargetConstruction))
         {

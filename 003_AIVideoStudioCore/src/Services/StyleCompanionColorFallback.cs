@@ -17,7 +17,7 @@ public static class StyleCompanionColorFallback
         StyleCompanionRecolorDecision decision,
         IReadOnlyCollection<string> candidateProductIds)
         => !piece.IsTarget
-            && piece.Source == StyleLookPlanPieceSource.Saved
+            && piece.Source == StyleCompanionSource.SelectedProduct
             && decision.PieceId == piece.Id
             && !string.IsNullOrWhiteSpace(piece.ProductId)
             && !string.IsNullOrWhiteSpace(decision.Reason)

@@ -19,7 +19,7 @@ public static class StyleGroomingAuthor
         // millisecond get the same id.
         string requestId = "style-makeup-describe-" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
         BillingAuthorization authorization = await billing.AuthorizeAsync(new BillingAuthorizeRequest(
-            candidate.ProviderId, candidate.ModelId, 1, requestId, BillingMode.PerCall, usageKind: "style-grooming"), cancellationToken).ConfigureAwait(false);
+            candidate.ProviderId, candidate.ModelId, 1, requestId, BillingMode.PerCall, PlatformPurpose: "style-grooming"), cancellationToken).ConfigureAwait(false);
         try
         {
             // The options ExtraBody is copied over the default temperature key by key, so a

@@ -104,7 +104,7 @@ public sealed class StyleOutfitCatalogIndex
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     lock (sync)
-                        failures.Add(new StyleOutfitCatalogFailure(id, Text(product, "name").NullIfEmpty() ?? "未命名商品", ex.Message));
+                        failures.Add(new StyleOutfitCatalogFailure(id, (Text(product, "name") is { Length: > 0 } name ? name : "未命名商品") + "：" + ex.Message));
                 }
             }).ConfigureAwait(false);
             // Parallel.ForEachAsync can finish after cancellation without throwing, so this check
@@ -202,7 +202,7 @@ public sealed class StyleOutfitCatalogIndex
             .DistinctBy(r => Text(r, "record_id"))
             .OrderBy(r => Text(r, "record_id"), StringComparer.Ordinal)
             .ToArray();
-        var skuRecords = CatalogSkuSelection.Prepare(product, records, attributes);
+        var skuRecords = CatalogSkuSelection.Prepare(product, records, attributes, styleFiltered: false);
         // Lines joined with newlines: e.g. product JSON, attributes JSON, then each record's JSON,
         // hashed to one 64-character hex value.
         var productRevision = Hash(product.GetRawText() + "\n" + response.GetRawText() + "\n"

@@ -265,7 +265,7 @@ public static class TargetSetIntentAnalyzer
             return await billing.AuthorizeAsync(new BillingAuthorizeRequest(
                 route.ProviderId, route.ModelId, 1,
                 "target-intent-" + Guid.NewGuid().ToString("N"),
-                BillingMode.PerCall, FeatureCode: "target-set"), ct).ConfigureAwait(false);
+                BillingMode.PerCall, PlatformPurpose: "target-set"), ct).ConfigureAwait(false);
         }
         catch (VideoStudioException)
         {
@@ -273,7 +273,7 @@ public static class TargetSetIntentAnalyzer
             return await billing.AuthorizeAsync(new BillingAuthorizeRequest(
                 route.ProviderId, route.ModelId, 1,
                 "target-intent-" + Guid.NewGuid().ToString("N"),
-                BillingMode.PerCall, FeatureCode: "fast-photo"), ct).ConfigureAwait(false);
+                BillingMode.PerCall, PlatformPurpose: "fast-photo"), ct).ConfigureAwait(false);
         }
     }
 

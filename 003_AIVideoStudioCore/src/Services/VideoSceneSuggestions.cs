@@ -120,7 +120,7 @@ rather than claiming they are in the source. Do not add narration, voice or audi
                 new List<AnalysisMedia> {
                     AnalysisMedia.Video(evidenceVideo ?? video, "reference environment and support evidence only; no identity/product analysis"),
                 }.Concat(single ? new[] { AnalysisMedia.Image(backgroundImage!, "user-selected target background; environment only; ignore any people/products/text/logos in it") } : Array.Empty<AnalysisMedia>()).ToList(),
-                videoContentType, token, includeOutputFormat: false).ConfigureAwait(false);
+                videoContentType, token).ConfigureAwait(false);
             // Parsing happens before settlement, so a malformed reply throws and the authorization
             // is voided instead of charged.
             var choices = Parse(text, mode, hash, expectedOptions);

@@ -1,3 +1,5 @@
+using AIVideoStudio.Core.Models;
+
 namespace AIVideoStudio.Core.Services;
 public static class VideoTimestampRepair
 {

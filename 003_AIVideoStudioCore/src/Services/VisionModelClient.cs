@@ -88,7 +88,7 @@ public sealed class VisionModelClient
     public Task<string> WritePromptAsync(VisionModelOptions options, string systemPrompt,
         string userText, IReadOnlyList<AnalysisMedia> media,
         string videoContentType = "video_url", CancellationToken cancellationToken = default,
-        bool allowEmptyMedia = false)
+        bool allowEmptyMedia = false, bool? reviewOutput = null)
     {
         // 每一条素材带上它的传输位置与角色；传输位置不是 @Image 下标。
         string labeledUser = userText
@@ -101,9 +101,9 @@ public sealed class VisionModelClient
         int callNumber = 0;
         // The review rounds are skipped either when reviewing is turned off or when an image
         // validation log is active. In that case exactly one model call is made.
-        if (!ReviewOutput || ImageValidationLog.Current is not null)
+        if (!(reviewOutput ?? ReviewOutput) || ImageValidationLog.Current is not null)
             return WriteSingleAsync();
-        return Review.ModelAnalysisReview.RunAsync(systemPrompt, labeledUser,
+        return ModelAnalysisReview.RunAsync(systemPrompt, labeledUser,
             WriteProducerReviewerAsync, ExecutionCheck,
             WriteRoundAsync, cancellationToken, PreviousReviewResult ?? options.PreviousReviewResult,
             PreviousReviewFeedback ?? options.PreviousReviewFeedback, ReviewInstructions,
@@ -217,7 +217,7 @@ public sealed class VisionModelClient
                 catch (Exception ex)
                 {
                     string detail = $"model={options.Model} round={attempt}/3 stage={(attempt == 1 ? "analysis" : "review")} endpoint={endpoint}\n"
-                        + Review.AnalysisFailureDiagnostics.Describe(ex, options.ApiKey);
+                        + AnalysisFailureDiagnostics.Describe(ex, options.ApiKey);
                     _log?.Invoke("分析请求失败：" + detail);
                     try
                     {
@@ -718,7 +718,7 @@ public sealed class VisionModelClient
         if (info.Length > limit && kind == AnalysisMediaKind.Video)
         {
             VideoCompressor.Result result = await VideoCompressor.FitForAnalysisAsync(path, limit,
-                durationSeconds, _log, cancellationToken, maxLongEdge: 1000).ConfigureAwait(false);
+                durationSeconds, _log, cancellationToken).ConfigureAwait(false);
             if (!result.Fits)
                 throw new VideoStudioException(
                     $"视频太大（{info.Length / 1024.0 / 1024:F1} MB，上限 {limit / 1024.0 / 1024:F0} MB），" +

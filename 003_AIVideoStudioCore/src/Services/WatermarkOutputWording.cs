@@ -23,6 +23,6 @@ public static class WatermarkOutputWording
         {
             value += "\nPreserve genuine product logos, prints and embroidery from the assigned product sources.";
         }
-        return FinalGenerationPrompt.Apply(value, withEnglish: true);
+        return FinalGenerationPrompt.Apply(value, appendOutputRule: true);
     }
 }

@@ -111,7 +111,6 @@ public sealed class GenericHttpProvider : IPersonReplacementProvider, IResumable
             var duration = Duration(root);
             progress.Report(new ProviderProgress(90, "下载成片", JobStatus.Running, taskId, requestJson));
             var (url, localPath) = await ResolveResultAsync(root, values, request.OutputVideoPath, request.AutoDownload, cancellationToken).ConfigureAwait(false);
-            progress.Report(new ProviderProgress(100, "完成", JobStatus.Succeeded, taskId, requestJson));
             return new ReplacementResult(taskId, url ?? "", localPath ?? "", duration, requestJson, DownloadSkipped: localPath is null);
         }
         finally
@@ -140,9 +139,10 @@ public sealed class GenericHttpProvider : IPersonReplacementProvider, IResumable
             JsonPath.TryGetMany(root, _definition.Result.Paths, out url);
         else if (_definition.Result.Kind == ResultKind.FileId)
             url = await ExchangeFileIdAsync(root, values, cancellationToken).ConfigureAwait(false);
-        if (string.IsNullOrWhiteSpace(url) && _definition.Result.Download is { } download)
-            url = ResolveUrl(new TemplateRenderer(values).Substitute(download.Url));
-        return new ResumeOutcome(url, Duration(root));
+        var downloadUrl = _definition.Result.Download is { } download
+            ? ResolveUrl(new TemplateRenderer(values).Substitute(download.Url))
+            : null;
+        return new ResumeOutcome(string.IsNullOrWhiteSpace(url) ? downloadUrl : url, Duration(root), downloadUrl);
     }
 
     public async Task DownloadAsync(string url, string targetPath, IProgress<double> progress, CancellationToken cancellationToken)
@@ -429,8 +429,26 @@ public sealed class GenericHttpProvider : IPersonReplacementProvider, IResumable
         foreach (var name in renderer.UnresolvedPlaceholders)
             _log?.Invoke($"[{_definition.Id}] 请求里的占位符 {{{{{name}}}}} 没有取值，已按空值发送。");
 
-        using var response = await _http.SendAsync(message, ct).ConfigureAwait(false);
-        var text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+        HttpResponseMessage response;
+        string text;
+        try
+        {
+            response = await _http.SendAsync(message, ct).ConfigureAwait(false);
+            text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+        }
+        // Once the request may have left, whether the service took the task is unknown: the runner
+        // keeps the reservation for these codes instead of releasing it.
+        catch (HttpRequestException ex)
+        {
+            throw new VideoStudioException($"提交时网络中断，远端可能已收到任务：{ex.Message}", "NetworkError", ex)
+                { FailureStage = VideoFailureStage.Submit };
+        }
+        catch (TaskCanceledException ex) when (!ct.IsCancellationRequested)
+        {
+            throw new VideoStudioException("提交等待响应超时，远端可能已收到任务。", "Timeout", ex)
+                { FailureStage = VideoFailureStage.Submit };
+        }
+        using var _ = response;
         var document = ParseOrEmpty(text);
         if (!response.IsSuccessStatusCode)
         {

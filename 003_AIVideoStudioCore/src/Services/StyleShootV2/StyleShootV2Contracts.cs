@@ -2,7 +2,7 @@ using AIVideoStudio.Core.Models;
 
 namespace AIVideoStudio.Core.Services.StyleShootV2;
 
-/// <summary>Resolves the persistent window state into a request. Walkin is the default; LookBoard,
+/// <summary>Resolves the persistent window state into a request. SingleProduct is the default; LookBoard,
 /// a white-board request, a completed outfit or an imported outfit select their dedicated modes.</summary>
 public static class StyleShootV2RequestFactory
 {
@@ -12,8 +12,8 @@ public static class StyleShootV2RequestFactory
         var target = parameters.IsLookBoardTarget
             ? StyleShootV2TargetMode.LookBoard
             : (parameters.IsWhiteBoardTarget || parameters.IsCompleteOutfitTarget || parameters.HasImportedOutfit)
-                ? StyleShootV2TargetMode.Whiteboard
-                : StyleShootV2TargetMode.Walkin;
+                ? StyleShootV2TargetMode.WhiteBoard
+                : StyleShootV2TargetMode.SingleProduct;
 
         // Index 1 and any index outside 0 to 3 select SpecifiedModel.
         var identityMode = parameters.IdentityModeIndex switch
@@ -30,7 +30,7 @@ public static class StyleShootV2RequestFactory
         return new StyleShootV2Request(
             target,
             identityMode,
-            parameters.ReplicatePose ? StyleShootV2ActionMode.Replicate : StyleShootV2ActionMode.Create,
+            parameters.ReplicatePose ? StyleShootV2ActionMode.Replicate : StyleShootV2ActionMode.Design,
             parameters.BackgroundSource,
             parameters.Count,
             parameters.AspectRatio ?? "",

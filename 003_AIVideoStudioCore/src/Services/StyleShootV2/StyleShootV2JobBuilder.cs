@@ -43,7 +43,7 @@ public static class StyleShootV2JobBuilder
         }
         // Full, LookBoard and WhiteBoard targets all count as a complete outfit; LookBoard and
         // WhiteBoard also set their own flags.
-        bool completeOutfitTarget = request.TargetMode is StyleShootV2TargetMode.Full or StyleShootV2TargetMode.LookBoard
+        bool completeOutfitTarget = request.TargetMode is StyleShootV2TargetMode.CompleteOutfit or StyleShootV2TargetMode.LookBoard
             or StyleShootV2TargetMode.WhiteBoard;
         // FindIndex returns -1 when the plan has no background slot, and then the background group
         // stays empty.

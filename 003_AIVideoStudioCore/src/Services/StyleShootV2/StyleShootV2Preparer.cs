@@ -33,8 +33,8 @@ public static class StyleShootV2Preparer
                 null);
         }
 
-        var target = request.TargetMode is StyleShootV2TargetMode.ProductWithModel or
-            StyleShootV2TargetMode.FlatLay or StyleShootV2TargetMode.Detail8K;
+        var target = request.TargetMode is StyleShootV2TargetMode.CompleteOutfit or
+            StyleShootV2TargetMode.LookBoard or StyleShootV2TargetMode.WhiteBoard;
         var hasSheet = Exists(outfit?.SheetPath);
         var hasLook = Exists(lookPath);
         // Single-product modes need an outfit source, either the sheet or a full look image.
@@ -183,7 +183,7 @@ public static class StyleShootV2Preparer
         // path is not checked here, because readiness has already been evaluated above.
         if (backgrounds.Length == 0) backgrounds = [assets.BackgroundPath];
         // 适用 crop：裁切镜头用去掉鞋子的搭配拼图。
-        var cropSheet = recipe.LowerHalfCrop == StyleShootV2LowerHalfCrop.TopOnly
+        var cropSheet = recipe.LowerHalfCrop == PhotoEnglish.LowerHalfCrop.LowerBody
             ? CropSheetWithoutShoes(outfit, log)
             : null;
         var shotPlans = new List<StyleShootV2ReferencePlan>(shots.Count);
@@ -218,7 +218,7 @@ public static class StyleShootV2Preparer
         // Validation runs against the base plan, not the per-shot plans. Any issue throws here,
         // after all prompts have been built.
         var consistencyIssues = StyleShootV2ConsistencyValidator.Validate(
-            plan, promptSet, requireRandomHardLocked: !randomIdentity);
+            plan, promptSet, requireIdentity: !randomIdentity);
         if (consistencyIssues.Count > 0)
         {
             throw new InvalidOperationException(

@@ -16,14 +16,15 @@ public static class StyleShootV2PromptBuilder
         + "Companion pieces complete the outfit around the target and are never a requirement to be visible. "
         + "This overrides any style, pose or companion wording that asks for a shorter, cropped or fitted target.";
 
+    /// <summary>The shared overlay rule appended after each prompt; counted into the worst-case length.</summary>
+    public const string OutputCleanupRule =
+        "[Final image: remove scene overlays]\n"
+        + "Remove every visible text, caption, title, logo, account label, timestamp, platform badge, QR code, decorative typography and similar overlay that is not physically part of the supplied customer product design, including any such item listed in a scene analysis or visible scene elements. "
+        + "Add none. Preserve genuine prints, embroidery and trademarks only where physically part of the supplied product; never treat a reference image's background logo or overlay as product design.";
+
     public static StyleShootV2PromptSet Build(
         StyleShootV2Recipe recipe, StyleShootV2ReferencePlan plan, IReadOnlyList<StyleShootV2Shot> shots)
     {
-        // The shared overlay rule appended after each prompt; counted into the worst-case length.
-        const string overlayRule =
-            "[Final image: remove scene overlays]\n"
-            + "Remove every visible text, caption, title, logo, account label, timestamp, platform badge, QR code, decorative typography and similar overlay that is not physically part of the supplied customer product design, including any such item listed in a scene analysis or visible scene elements. "
-            + "Add none. Preserve genuine prints, embroidery and trademarks only where physically part of the supplied product; never treat a reference image's background logo or overlay as product design.";
         // Without this guard, an empty shot list would make Max throw. Failing here gives a
         // clearer message instead.
         if (shots.Count == 0) throw new InvalidOperationException("至少需要一个 shot。");
@@ -35,7 +36,7 @@ public static class StyleShootV2PromptBuilder
         // The worst case assumes the overlay rule is joined after the prompt with one separator
         // character; the 1 is that separator. For example, a 3000-character prompt gives 3000 + 1
         // + the rule's length.
-        var total = prompts.Max(prompt => prompt.Length + 1 + overlayRule.Length);
+        var total = prompts.Max(prompt => prompt.Length + 1 + OutputCleanupRule.Length);
         return new StyleShootV2PromptSet(prompts, base_, total);
     }
 
@@ -258,11 +259,11 @@ public static class StyleShootV2PromptBuilder
         text.Append("- ").Append(background.ImageTag).Append(": ").Append(background.Authority).Append(' ')
             .Append(StartSentence(recipe.BackgroundDescription))
             .Append(". It is the sole environment and light authority; match its ")
-            .Append(recipe.BackgroundKind == PhotoBackgroundKind.Lifestyle
+            .Append(recipe.BackgroundKind == StyleShootV2BackgroundKind.RealScene
                 ? "tone, gradient and light"
                 : "architecture, materials, light direction and colour temperature")
             .Append(" exactly. ")
-            .Append(recipe.BackgroundKind == PhotoBackgroundKind.Lifestyle
+            .Append(recipe.BackgroundKind == StyleShootV2BackgroundKind.RealScene
                 ? "No new props, no colour cast, no text; do not add a wall/floor seam or horizon line, keep the plate's existing transition as shown."
                 : "No new props, no colour cast, no text; keep the plate's existing wall/floor junction and horizon exactly as shown.")
             .AppendLine();
@@ -423,7 +424,7 @@ public static class StyleShootV2PromptBuilder
             text.AppendLine("OUTFIT CONTINUITY — the companion pieces not named in this shot are still worn; they are continuity for the look, not a requirement to be visible, and never a reason to change the frame, the pose or the target's length.");
         text.Append("BACKGROUND LOCK — ").Append(background.ImageTag).Append(" is the sole environment and light authority. ")
             .Append("Keep its exact tone, gradient and light; ")
-            .AppendLine(recipe.BackgroundKind == PhotoBackgroundKind.Lifestyle
+            .AppendLine(recipe.BackgroundKind == StyleShootV2BackgroundKind.RealScene
                 ? "no new props, no colour cast; do not add a wall/floor seam or horizon line; keep the plate's existing transition as shown."
                 : "no new props, no colour cast; keep the plate's existing wall/floor junction and horizon exactly.");
         // The identity lock mirrors the reference-role branches: lower-body first, then random
@@ -481,7 +482,7 @@ public static class StyleShootV2PromptBuilder
             text.Append("no headwear, ");
         else if (!fullBody)
             text.Append("no feet, no shoes, no boots, no floor, no full body, ");
-        text.Append(recipe.BackgroundKind == PhotoBackgroundKind.Lifestyle ? "no extra person" : "no added person");
+        text.Append(recipe.BackgroundKind == StyleShootV2BackgroundKind.RealScene ? "no extra person" : "no added person");
         text.AppendLine(", no extra garment, no collage.");
         // Only trailing whitespace and the final newline are removed; internal blank lines are
         // kept.

@@ -38,11 +38,11 @@ public static class StyleShootV2ReadinessEvaluator
         // fails.
         var normalizedLine = (request.Line ?? "").Trim().ToUpperInvariant();
         if (normalizedLine is not ("A" or "B" or "C")) blockers.Add("line_unsupported");
-        var completeTarget = request.TargetMode is StyleShootV2TargetMode.CompleteSet
-            or StyleShootV2TargetMode.Top
-            or StyleShootV2TargetMode.Bottom;
-        // Outfit resolution only matters when the target is a single worn item; CompleteSet, Top
-        // and Bottom targets skip the role and outfit checks entirely.
+        var completeTarget = request.TargetMode is StyleShootV2TargetMode.CompleteOutfit
+            or StyleShootV2TargetMode.LookBoard
+            or StyleShootV2TargetMode.WhiteBoard;
+        // Outfit resolution only matters when the target is a single worn item; CompleteOutfit, LookBoard
+        // and WhiteBoard targets skip the role and outfit checks entirely.
         if (!completeTarget)
         {
             if (TargetWearingRole.Normalize(request.TargetRole) == "UNKNOWN")

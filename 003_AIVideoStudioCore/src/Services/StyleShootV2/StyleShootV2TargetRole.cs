@@ -7,7 +7,7 @@ namespace AIVideoStudio.Core.Services.StyleShootV2;
 
 public static class StyleShootV2TargetRole
 {
-    public static string Normalize(string? authoredRole, string? category)
+    public static string Normalize(string? authoredRole, string? category = null)
     {
         var role = TargetWearingRole.Normalize(authoredRole);
         // An authored role always wins over anything the category says.
