@@ -12,6 +12,7 @@ using Avalonia.Media.Transformation;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using AIVideoStudio.App;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using AIVideoStudio.Core.Services;
+using static AIVideoStudio.App.Services;
 
 namespace AIVideoStudio.Mac;
 

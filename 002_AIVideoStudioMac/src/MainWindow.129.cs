@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media.Imaging;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 

@@ -11,6 +11,7 @@ using Avalonia.Threading;
 using System.IO;
 using System.Linq;
 using AIVideoStudio.App;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;

@@ -11,6 +11,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.App;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;

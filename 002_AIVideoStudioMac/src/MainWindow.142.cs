@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.Http.Headers;
 using System.Text.Json;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using Avalonia;

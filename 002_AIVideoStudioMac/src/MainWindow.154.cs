@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media.Transformation;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 namespace AIVideoStudio.Mac;
 

@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
         finally { lifetime.Dispose(); }
     }
 
-    private async Task ShowImagePreviewAsync(Func<bool>? owns, IReadOnlyList<ImagePreviewEntry> images, Window? modalOwner, int index)
+    private async Task ShowImagePreviewAsync(IReadOnlyList<ImagePreviewEntry> images, int index, Func<bool>? owns, Window? modalOwner = null)
     {
         // An empty list, a hidden main window or a caller that has lost ownership means nothing is
         // shown.

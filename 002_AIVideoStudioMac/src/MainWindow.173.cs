@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using AIVideoStudio.App;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Core.Models;

@@ -11,6 +11,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
@@ -18,7 +19,6 @@ using AIVideoStudio.Mac.Platform;
 using SkiaSharp;
 using AIVideoStudio.App;
 using AIVideoStudio.Core;
-using MacLogger = AIVideoStudio.App.Services.Logger;
 
 namespace AIVideoStudio.Mac
 {
@@ -318,7 +318,7 @@ namespace AIVideoStudio.Mac
                 return Task.CompletedTask;
 
             var root = AppPaths.RootDirectory;
-            var logPath = MacLogger.FilePath;
+            var logPath = App.Services.Logger.FilePath;
             var appVersion = AIVideoStudio.Core.Services.UpdateService.CurrentVersion;
             var snapshot = TaskDiagnostics.Snapshot(job);
             // The current secrets are captured once here. Later settings changes are compared

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using AIVideoStudio.Core.Services;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.App.Platform;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Mac.Platform;

@@ -21,6 +21,7 @@ using AIVideoStudio.Core.Services;
 using AIVideoStudio.Mac.Platform;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
+using static AIVideoStudio.App.Services;
 using SkiaSharp;
 
 namespace AIVideoStudio.Mac;

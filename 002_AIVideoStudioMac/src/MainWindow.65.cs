@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using AIVideoStudio.Core.Services;
-using App = AIVideoStudio.App.Services.Settings;
 namespace AIVideoStudio.Mac;
 public sealed partial class MainWindow:Window
 {
@@ -68,7 +67,7 @@ public sealed partial class MainWindow:Window
             CheckProductGeneration();
             CheckOwnership();
             if(journalError!=null)throw new InvalidOperationException(journalError);
-            var output=App.OutputDirectory??AppPaths.DefaultOutputDirectory;
+            var output=App.Services.Settings.OutputDirectory??AppPaths.DefaultOutputDirectory;
             // A price already set is kept; otherwise ANALYSIS is 20 and other kinds are 50, while
             // VIDEO without a price fails the whole batch before anything is recorded.
             drafts=drafts.Select(x=>x with{OutputDirectory=output,

@@ -12,6 +12,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Services;

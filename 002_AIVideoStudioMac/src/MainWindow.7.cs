@@ -12,7 +12,6 @@ using SkiaSharp;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using CoreBackendClient = AIVideoStudio.Core.Services.BackendClient;
 using System.Text.Json;
 
 namespace AIVideoStudio.Mac;
@@ -328,7 +327,8 @@ public sealed partial class MainWindow : Window
         host.DoubleTapped += async (_, _) =>
         {
             // The status message is set only when the preview could not be started.
-            if (await CoreBackendClient.ShowPrivateGalleryPreviewAsync(path)) return;
+            try { await ShowImagePreviewAsync([ImagePreviewEntry.Local(path)], 0, null, this); return; }
+            catch (Exception) { }
             vm.Composer.Status = "无法启动实时预览。";
         };
         return host;

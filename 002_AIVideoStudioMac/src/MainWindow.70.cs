@@ -18,6 +18,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Services;
 
 namespace AIVideoStudio.Mac;

@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
         /// stops the run before any new image is uploaded.
         /// </summary>
         private async Task ImportSupplierPlanAsync(CloudGarmentClient client, SupplierImportPlan plan,
-            CloudGarment? targetProduct, Action refresh, Action updateButtons)
+            string? targetProduct, Action refresh, Action updateButtons)
         {
             // Cancels when either the session token or the activity's token fires. Every await
             // below is followed by a token check and CheckOwnership, so stale work stops before it

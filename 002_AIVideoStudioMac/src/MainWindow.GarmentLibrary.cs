@@ -3,6 +3,7 @@ namespace AIVideoStudio.Mac;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Services;
 using Avalonia;
 using Avalonia.Automation;

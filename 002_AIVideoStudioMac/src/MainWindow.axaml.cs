@@ -21,6 +21,7 @@ using AIVideoStudio.Core.Batch;
 using AIVideoStudio.Mac.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Collections.Concurrent;
+using static AIVideoStudio.App.Services;
 using SkiaSharp;
 using System.ComponentModel;
 using System.Collections.Specialized;

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Threading;
+using AIVideoStudio.App.Platform;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core;
 using AIVideoStudio.Core.Models;

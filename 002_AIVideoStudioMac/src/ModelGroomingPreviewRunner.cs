@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 

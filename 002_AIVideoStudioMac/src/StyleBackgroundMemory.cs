@@ -1,4 +1,5 @@
 using System.Text.Json;
+using static AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Services;
 
 namespace AIVideoStudio.Mac;
