@@ -12,6 +12,9 @@ public sealed partial class MainWindow
         /// </summary>
         private sealed record FrozenJob(JobItemViewModel Item, string Id, string Owner, long Membership);
 
+        /// <summary>The ticked jobs in list order; ticks of jobs no longer listed are left out.</summary>
+        private JobItemViewModel[] SelectedJobs() => Model.Jobs.Where(checkedJobs.Contains).ToArray();
+
         /// <summary>One entry of a task's action list: its label and the work it starts.</summary>
         private sealed record TaskAction(string Label, Func<Task> Run)
         {

@@ -180,7 +180,7 @@ public sealed partial class MainWindow
             // The 70 ms timer is one-shot: it stops itself before refreshing, so a burst of
             // changes produces a single refresh.
             render.Tick += (_, _) => { render.Stop(); Refresh(); };
-            SettingsChanged += SettingsChanged;
+            App.Services.SettingsChanged += SettingsChanged;
             View.DetachedFromVisualTree += (_, _) => Stop();
             View.AttachedToVisualTree += (_, _) => Resize();
             Refresh();

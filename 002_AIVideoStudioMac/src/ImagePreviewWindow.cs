@@ -150,7 +150,7 @@ internal sealed class ImagePreviewWindow : Window
         // Width and Height.
         var parent = owner.Screens.ScreenFromWindow(owner) ?? owner.Screens.Primary;
         if (parent is null) { DialogLayout.Fit(this, owner); return; }
-        SystemDecorations = SystemDecorations.None;
+        SystemDecorations = WindowDecorations.None;
         WindowStartupLocation = WindowStartupLocation.Manual;
         Position = parent.WorkingArea.Position;
         Width = parent.WorkingArea.Width / parent.Scaling;

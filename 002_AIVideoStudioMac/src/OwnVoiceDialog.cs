@@ -40,7 +40,7 @@ internal sealed class OwnVoiceDialog
         CancellationToken parentToken, Func<Func<Task<string?>>?> testPicker, Func<Task> closeOwner)
     {
         this.owner = owner; this.composer = composer; this.checkOwner = checkOwner; this.testPicker = testPicker;
-        client = new(HttpClient.Shared, endpoint, token); lifetime = CancellationTokenSource.CreateLinkedTokenSource(parentToken);
+        client = new(AIVideoStudio.App.Services.HttpClient, endpoint, token); lifetime = CancellationTokenSource.CreateLinkedTokenSource(parentToken);
         window = new Window { Name = "OwnVoiceDialog", Title = "我的音色", Width = Math.Min(710, Math.Max(320, owner.Bounds.Width - 40)), MaxWidth = 800, Height = Math.Min(790, Math.Max(420, owner.Bounds.Height - 40)), MinWidth = 320, MinHeight = 360, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brush.Parse("#202026"), RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark };
         panel.Children.Add(Label("上传自己的清晰独白。推荐10–20秒，支持5–60秒。视频先在本地提取音轨，只上传音频。"));
         Add("已保存的音色", list); panel.Children.Add(state); Add("音色名称", name);

@@ -374,7 +374,7 @@ internal sealed class TalkingWorkflowEditor : IOriginalWorkflowEditor
         workspace.ColumnDefinitions = new(compact ? "*" : "260,*");
         workspace.RowDefinitions = new(compact ? "Auto,Auto" : "Auto");
         Grid.SetColumn(right, compact ? 0 : 1); Grid.SetRow(right, compact ? 1 : 0);
-        choices.IsVisible = !compact; picker.Parent!.IsVisible = compact;
+        choices.IsVisible = !compact; ((Control)picker.Parent!).IsVisible = compact;
         // The materials fold is taken out of both parents before being re-added, since a control
         // can have only one parent.
         left.Children.Remove(materials); root.Children.Remove(materials);
@@ -448,7 +448,7 @@ internal sealed class TalkingWorkflowEditor : IOriginalWorkflowEditor
         analyze.Content = (replica ? "解析参考讲解 · " : "分析三套方案 · ") + Price("analysisCent");
         audioSource.IsEnabled = editable;
         theme.IsEnabled = editable && Id.Length == 0;
-        choices.IsVisible = !replica && !compact; picker.Parent!.IsVisible = !replica && compact;
+        choices.IsVisible = !replica && !compact; ((Control)picker.Parent!).IsVisible = !replica && compact;
         empty.IsVisible = !replica && choices.Children.Count == 0;
         right.IsVisible = !OriginalAudio;
         var textBox = text.Parent as Control;
