@@ -111,7 +111,7 @@ public sealed partial class MainWindow : Window {
         /// to a visual root, and either no action is running or the button opts in with allowBusy.
         /// Cancel uses allowBusy so it can still close or dismiss a picker mid-operation.
         /// </summary>
-        private Button Button(string name,string label,Action action,bool allowBusy = false){Button b=new(){Name=name,Content=label};GarmentLibraryView.AttributeActionTokens(b);b.Click+=(_,_)=>{if(Current&&(allowBusy||!working)&&b.IsEffectivelyEnabled&&b.IsEffectivelyVisible&&VisualExtensions.GetVisualRoot(b)!=null)action();};return b;}
+        private Button Button(string name,string label,Action action,bool allowBusy = false){Button b=new(){Name=name,Content=label};GarmentLibraryView.AttributeActionTokens(b);b.Click+=(_,_)=>{if(Current&&(allowBusy||!working)&&b.IsEffectivelyEnabled&&b.IsEffectivelyVisible&&TopLevel.GetTopLevel(b)!=null)action();};return b;}
         private TextBox Input(string name,string label,string value,int maximum,bool multiline=false){TextBox x=DraftInput(name,label,value,maximum,multiline);fields.Children.Add(Column(Text(label,13,"#F2F3F5"),x));return x;}
         private static TextBox DraftInput(string name,string label,string value,int maximum,bool multiline=false){
             TextBox x=new(){Name=name,Text=value,Watermark=label,MaxLength=maximum,AcceptsReturn=multiline,TextWrapping=TextWrapping.Wrap,FontSize=14,MinHeight=multiline?80:40,MinWidth=0,Padding=new(12,8),CornerRadius=new(8),HorizontalAlignment=HorizontalAlignment.Stretch};

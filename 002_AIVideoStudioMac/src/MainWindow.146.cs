@@ -198,7 +198,7 @@ public sealed partial class MainWindow : Window
         Control Field(string label, Control input, int row) { var g = new Grid { ColumnDefinitions = new ColumnDefinitions("80,*"), ColumnSpacing = 12 }; g.Children.Add(Text(label, 12, "#F2F3F5")); Grid.SetColumn(input, 1); g.Children.Add(input); Grid.SetRow(g, row); fields.Children.Add(g); return input; }
         // The picker binds SelectedIndex two-way to the composer, so a choice made here and one
         // made elsewhere stay the same.
-        ComboBox Picker(string name, string property, string[] labels) { var select = new ComboBox { Name = name, ItemsSource = labels, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch }; select.Bind(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedIndexProperty, new Avalonia.Data.Binding(property, Avalonia.Data.BindingMode.TwoWay) { Source = c }); return select; }
+        ComboBox Picker(string name, string property, string[] labels) { var select = new ComboBox { Name = name, ItemsSource = labels, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch }; select.Bind(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedIndexProperty, new Avalonia.Data.Binding(property) { Mode = Avalonia.Data.BindingMode.TwoWay, Source = c }); return select; }
         // While a shoot is running the count shows the studio's own figure instead of the
         // composer's, and the flyout is closed when editing stops so settings cannot change
         // mid-shoot.

@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
             radio.Classes.Add("photo-segment");
             // The binding is one-way. The IsCheckedChanged handler below writes the value back
             // only when it differs, which avoids a feedback loop with the view model.
-            radio.Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("VideoCaptureIndex", Avalonia.Data.BindingMode.Default)
+            radio.Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("VideoCaptureIndex")
             {
                 Source = c, Mode = Avalonia.Data.BindingMode.OneWay,
                 Converter = new Avalonia.Data.Converters.FuncValueConverter<int, bool>(x => x == index)

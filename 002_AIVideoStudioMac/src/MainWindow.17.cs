@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
         var gallery = VideoGallery(form);
         Grid.SetRow(gallery, 3);
         clothing.Children.Add(gallery);
-        gallery.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.ShowSingleVideoInputs), Avalonia.Data.BindingMode.Default) { Source = vm.Composer });
+        gallery.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.ShowSingleVideoInputs)) { Mode = Avalonia.Data.BindingMode.Default, Source = vm.Composer });
         var storyControls = Column(CreationVideoReplacementScope(vm.Composer), CreationAccessoryEntry(form));
         Grid.SetRow(storyControls, 4);
         clothing.Children.Add(storyControls);
@@ -118,8 +118,8 @@ public sealed partial class MainWindow : Window
         catalogSource.Name = "CreationPickVideoCatalog";
         var details = Button("添加细节图", () => AddDetailReference());
         details.Name = "VideoDetailsButton";
-        details.Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.IsVideoSingle), Avalonia.Data.BindingMode.Default) { Source = vm.Composer });
-        details.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.ShowSingleVideoInputs), Avalonia.Data.BindingMode.Default) { Source = vm.Composer });
+        details.Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.IsVideoSingle)) { Mode = Avalonia.Data.BindingMode.Default, Source = vm.Composer });
+        details.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.ShowSingleVideoInputs)) { Mode = Avalonia.Data.BindingMode.Default, Source = vm.Composer });
         foreach (var source in new Control[] { imageSource, catalogSource, details })
         {
             source.Height = 36; source.Margin = new(); source.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -169,9 +169,9 @@ public sealed partial class MainWindow : Window
             boxes.Add(box); panel.Children.Add(box);
         }
         var expander = new Expander { Name = "VideoReplacementScope", HorizontalAlignment = HorizontalAlignment.Stretch, Content = panel };
-        expander.Bind(HeaderedContentControl.HeaderProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.ReplacementScopeSummary), Avalonia.Data.BindingMode.Default) { Source = composer });
+        expander.Bind(HeaderedContentControl.HeaderProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.ReplacementScopeSummary)) { Mode = Avalonia.Data.BindingMode.Default, Source = composer });
         var other = new TextBox { Name = "VideoReplacementOther", MaxLength = 200, Watermark = "描述要补充或替换的物品", TextWrapping = TextWrapping.Wrap };
-        other.Bind(TextBox.TextProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.ReplacementScopeOther), Avalonia.Data.BindingMode.TwoWay) { Source = composer });
+        other.Bind(TextBox.TextProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.ReplacementScopeOther)) { Mode = Avalonia.Data.BindingMode.TwoWay, Source = composer });
         var body = Column(Text("替换范围", 12, "#F2F3F5"), expander, other);
         void Render()
         {

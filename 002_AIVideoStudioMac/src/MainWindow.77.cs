@@ -116,7 +116,7 @@ public sealed partial class MainWindow:Window
    CheckOwnership(id,version);
    // A detached card counts as cancellation, so a tab switch mid-request ends quietly instead of
    // reporting an error.
-   if(generation!=generatedRevision||generatedTab!="LOOK_BOARD"||lookTrash||VisualExtensions.GetVisualRoot(card.Main)==null)throw new OperationCanceledException();
+   if(generation!=generatedRevision||generatedTab!="LOOK_BOARD"||lookTrash||TopLevel.GetTopLevel(card.Main)==null)throw new OperationCanceledException();
    var source=records.FirstOrDefault(x=>Id(x)==card.Selected&&!Deleted(x));
    if(source.ValueKind!=JsonValueKind.Object)throw new InvalidOperationException("请先选择一张已完成搭配。");
    await AddVariant(source);
@@ -129,7 +129,7 @@ public sealed partial class MainWindow:Window
   {
    // The click is honoured only if this button is still attached and is still the thumbnail
    // registered for the item; otherwise it came from a rebuilt rail.
-   if(VisualExtensions.GetVisualRoot(button)!=null&&state.Thumbnails.TryGetValue(item.Id,out var current)&&current.Item2==button)
+   if(TopLevel.GetTopLevel(button)!=null&&state.Thumbnails.TryGetValue(item.Id,out var current)&&current.Item2==button)
     ShowBoard(GarmentStyleGallery.Select(state.Items,item.Id,item.Slot,null),id,version,generation,grouped);
    return Task.CompletedTask;
   }

@@ -244,7 +244,7 @@ public sealed partial class MainWindow : Window
                     // The visual-root check makes sure the accept button still belongs to this
                     // dialog before anything is downloaded.
                     if (!Active() || busy || !dialog.IsVisible
-                        || VisualExtensions.GetVisualRoot(accept) != dialog
+                        || TopLevel.GetTopLevel(accept) != dialog
                         || selected.Count == 0)
                     {
                         return;
