@@ -17,6 +17,7 @@ using System.ComponentModel;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
+using JobComposerVm = AIVideoStudio.App.ViewModels.ComposerViewModel;
 
 namespace AIVideoStudio.Mac;
 

@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
     private StackPanel? managementDetail;
     private bool navigating, closingConfirmed, askingToClose, sessionExpiredPromptOpen, sidebarCollapsed;
     private bool lastCreationLiveMode, lastCreationScriptMode;
-    private (JobTaskKind Kind, int Modality, int Count) creationOwnershipMode;
+    private (JobTaskKind TaskKind, int PhotoCaptureModeIndex, int VideoPresentationIndex) creationOwnershipMode;
     private bool showAccountJobs;
     private PrintCenterView? printCenter;
     private string? libraryIdentityPath, libraryIdentitySession, libraryIdentityModelId;
