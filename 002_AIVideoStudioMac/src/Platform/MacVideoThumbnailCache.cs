@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 
 namespace AIVideoStudio.Mac.Platform;
