@@ -273,7 +273,7 @@ public static partial class StandInServer
             lock (state.Gate)
             {
                 var email = Text(body, "email")?.Trim();
-                if (email is not null && (AccountByEmail(state, email) is not null || SubaccountByLogin(state, email) is not null)) return Detail(409, "该邮箱已被使用。");
+                if (!string.IsNullOrEmpty(email) && (AccountByEmail(state, email) is not null || SubaccountByLogin(state, email) is not null)) return Detail(409, "该邮箱已被使用。");
                 var id = AllAccounts(state).SelectMany(a => state.Store.Children(Sys, $"accounts/{a["id"]}/subaccounts"))
                     .Select(x => x.Document["id"]!.GetValue<int>()).DefaultIfEmpty(0).Max() + 1;
                 var sub = new JsonObject
