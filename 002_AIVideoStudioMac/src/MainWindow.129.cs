@@ -6,11 +6,8 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media.Imaging;
-using AIVideoStudio.App.Services;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
-using static AIVideoStudio.App.Services.NativePanels;
-using static AIVideoStudio.App.Services.NativeWindows;
 
 namespace AIVideoStudio.Mac;
 
@@ -106,7 +103,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal sealed partial class MakeupEditor
+        private sealed partial class MakeupEditor
         {
             public AppSettings account;
             public StyleLibraryView view;
