@@ -106,7 +106,7 @@ public static partial class StandInServer
         var grant = DataFile(state, "roles.json")?.FirstOrDefault(p => string.Equals(p.Key, Text(account, "email"), StringComparison.OrdinalIgnoreCase)).Value;
         account["role"] = grant is JsonObject o ? Text(o, "role") ?? "user" : grant is JsonValue v ? v.ToString() : "user";
         account["canDownload"] = grant is JsonObject d && d["canDownload"]?.GetValue<bool>() == true;
-        account["qianchuan"] = grant is JsonObject q && q["qianchuan"]?.GetValue<bool>() == true;
+        if (grant is JsonObject q && q["qianchuan"] is { } qianchuan) account["qianchuan"] = qianchuan.GetValue<bool>();
         return account;
     }
 

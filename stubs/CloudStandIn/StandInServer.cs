@@ -96,6 +96,7 @@ public static partial class StandInServer
         ModelLibraryRoutes(list, state);
         StyleLibraryRoutes(list, state);
         ManagementRoutes(list, state);
+        EntitlementRoutes(list, state);
         RelayRoutes(list, state);
         ConfigRoutes(list, state);
         // Everything else the clients call: the generic document store (see Generic).
