@@ -97,6 +97,8 @@ public static partial class StandInServer
         StyleLibraryRoutes(list, state);
         ManagementRoutes(list, state);
         EntitlementRoutes(list, state);
+        VideoWorkflowRoutes(list, state);
+        PackRoutes(list, state);
         RelayRoutes(list, state);
         ConfigRoutes(list, state);
         // Everything else the clients call: the generic document store (see Generic).
