@@ -204,10 +204,12 @@ public static partial class StandInServer
                 foreach (var (_, sibling) in store.Children(scope, path))
                     if ((Text(sibling, "idempotency_key") ?? Text(sibling, "idempotencyKey") ?? Text(sibling, "key")) == key)
                         return Json(DocumentStore.Public(sibling));
-            var id = Text(body, "id") ?? Text(body, "packId") ?? Text(body, "pack_id") ?? Guid.NewGuid().ToString("N");
+            var id = Text(body, "id") ?? Text(body, "workflowId") ?? Guid.NewGuid().ToString("N");
             if (!IsName(id) && store.Get(scope, path + "/" + id) is { } existing && Text(body, "id") is null)
                 id = Guid.NewGuid().ToString("N");
             body["id"] = id;
+            // The collections whose members the program names by another id field.
+            if (path == "video-workflows") body["workflowId"] = id;
             body["created_at"] ??= now;
             body["updated_at"] = now;
             return Json(DocumentStore.Public(store.Put(scope, path + "/" + id, body)));
