@@ -136,6 +136,27 @@ public static partial class StandInServer
             record["payload"]!["is_model_cover"] = body["selected"]?.GetValue<bool>() ?? true; record["updated_at"] = Now();
             return Json(DocumentStore.Public(state.Store.Put(c.User.Scope, path, record)));
         });
+        // A product's group-style activity: the batches that ran for it (none can without a balance) and the failures dismissed.
+        Add(list, "GET", "/cloud/group-style-batches/garment-activity/{g}", true, c =>
+        {
+            var scope = c.User!.Scope;
+            var items = state.Store.Children(scope, "group-style-batches").Select(x => x.Document)
+                .Where(b => (b["selectedGarmentIds"] as JsonArray)?.Any(x => x?.ToString() == c["g"]) == true || Text(b, "sourceGarment") == c["g"])
+                .Select(b => (JsonNode)DocumentStore.Public(b)).ToArray();
+            var dismissed = state.Store.Get(scope, $"group-style-batches/garment-activity/{c["g"]}")?["dismissed_operation_ids"]?.DeepClone() ?? new JsonArray();
+            return Task.FromResult(Json(new JsonObject { ["items"] = new JsonArray(items), ["dismissed_operation_ids"] = dismissed }));
+        });
+        Add(list, "POST", "/cloud/group-style-batches/garment-activity/{g}/dismiss-failed", true, async c =>
+        {
+            var body = await c.JsonAsync();
+            var path = $"group-style-batches/garment-activity/{c["g"]}";
+            var doc = state.Store.Get(c.User!.Scope, path) ?? new JsonObject { ["dismissed_operation_ids"] = new JsonArray() };
+            var ids = (JsonArray)doc["dismissed_operation_ids"]!;
+            foreach (var id in (body["operations"] as JsonArray)?.Select(x => x?.ToString()) ?? [])
+                if (id is not null && !ids.Any(x => x?.ToString() == id)) ids.Add(id);
+            state.Store.Put(c.User.Scope, path, doc);
+            return Json(new JsonObject { ["dismissed_operation_ids"] = ids.DeepClone() });
+        });
         Add(list, "GET", "/cloud/garments/{g}/operation-requests/{key}", true, c =>
         {
             var scope = c.User!.Scope;
