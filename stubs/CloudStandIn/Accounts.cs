@@ -220,7 +220,7 @@ public static partial class StandInServer
                 if (sub["enabled"]?.GetValue<bool>() == false || sub["deleted"]?.GetValue<bool>() == true) return Detail(403, "子账号已停用。");
                 return Json(LoginAnswer(state, state.Store.Get(Sys, "accounts/" + sub["accountId"])!, sub));
             }
-            return Detail(401, "邮箱或密码不正确。");
+            return Detail(400, "邮箱或密码不正确。");  // not 401: that would end the session (CloudSessionHandler)
         });
         Add(list, "GET", "/cloud/auth/me", true, c =>
         {
