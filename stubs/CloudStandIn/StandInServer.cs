@@ -99,6 +99,7 @@ public static partial class StandInServer
         EntitlementRoutes(list, state);
         VideoWorkflowRoutes(list, state);
         PackRoutes(list, state);
+        ProductVideoRoutes(list, state);
         RelayRoutes(list, state);
         ConfigRoutes(list, state);
         // Everything else the clients call: the generic document store (see Generic).
