@@ -1,6 +1,8 @@
 // Stands in for the cloud backend's model library (private "model-library" and the shared
 // "public-model-library"), which cannot be had here: model photos, single avatars, previews,
-// model-scoped grooming boards and grooming looks, stored and served back by SHA-256.
+// model-scoped grooming boards and grooming looks, stored and served back by SHA-256; and the AI
+// model-portrait jobs, which the cloud bills: none is started without a balance (and the stand-in
+// runs no model), so the current job stays empty.
 using System.Text.Json.Nodes;
 
 namespace CloudStandIn;
@@ -135,6 +137,23 @@ public static partial class StandInServer
             Add(list, "GET", $"/cloud/{coll}/{{id}}/looks/{{p}}/thumbnail", true, c =>
                 Task.FromResult(state.Store.Get(LibraryScope(c, coll), $"{coll}/{c["id"]}/looks/{c["p"]}") is { } l ? Bytes(state, l, Thumbnails.Edge(c)) : Detail(404, "妆发图不存在。")));
         }
+
+        // AI model portraits: the account's current job (none can start here).
+        Add(list, "GET", "/cloud/model-portraits/current", true, c => Task.FromResult(Json(new JsonObject { ["job"] = state.Store.Get(c.User!.Scope, "model-portraits/current") is { } j ? DocumentStore.Public(j) : null })));
+        foreach (var verb in new[] { "refresh", "abandon" })
+        {
+            var v = verb;
+            Add(list, "POST", $"/cloud/model-portraits/current/{v}", true, c =>
+            {
+                var job = state.Store.Get(c.User!.Scope, "model-portraits/current");
+                if (job is not null && v == "abandon") { job["status"] = "CANCELLED"; state.Store.Put(c.User.Scope, "model-portraits/current", job); }
+                return Task.FromResult(Json(new JsonObject { ["job"] = job is null ? null : DocumentStore.Public(job) }));
+            });
+        }
+        Add(list, "POST", "/cloud/model-portraits", true, c =>
+            Task.FromResult(Balance(state, c.User!.AccountId) <= 0 ? Detail(402, RefusedForBalance) : Detail(501, "本机云端替身不提供 AI 模特生成。")));
+        Add(list, "POST", "/cloud/model-portraits/current/save", true, c => Task.FromResult(Detail(409, "没有可保存的 AI 模特。")));
+        Add(list, "GET", "/cloud/model-portraits/{job}/result", true, c => Task.FromResult(Detail(404, "没有这个 AI 模特任务。")));
 
         // Model-scoped grooming boards (private library only).
         Add(list, "GET", "/cloud/model-library/{id}/grooming", true, c => Task.FromResult(List(state, c.User!.Scope, $"model-library/{c["id"]}/grooming", c)));
