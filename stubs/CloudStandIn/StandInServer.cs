@@ -100,6 +100,7 @@ public static partial class StandInServer
         VideoWorkflowRoutes(list, state);
         PackRoutes(list, state);
         ProductVideoRoutes(list, state);
+        PublishedRoutes(list, state);
         RelayRoutes(list, state);
         ConfigRoutes(list, state);
         // Everything else the clients call: the generic document store (see Generic).
