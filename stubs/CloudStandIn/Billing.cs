@@ -55,7 +55,12 @@ public static partial class StandInServer
                 File.WriteAllText(file, new JsonObject
                 {
                     ["default"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 100, ["pricePerSecondCent"] = 10 },
-                    ["models"] = new JsonObject(),
+                    // Prices the program itself checks a quote against (CloudStyleMatchClient.Quote, MainWindow.StyleLibrary BatchUnit).
+                    ["models"] = new JsonObject
+                    {
+                        ["cloud/group-style-batch"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 50 },
+                        ["cloud/style-match"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 50 },
+                    },
                 }.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             return JsonNode.Parse(File.ReadAllText(file))!.AsObject();
         }

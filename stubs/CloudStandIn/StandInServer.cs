@@ -101,6 +101,7 @@ public static partial class StandInServer
         PackRoutes(list, state);
         ProductVideoRoutes(list, state);
         PublishedRoutes(list, state);
+        QuoteRoutes(list, state);
         RelayRoutes(list, state);
         ConfigRoutes(list, state);
         // Everything else the clients call: the generic document store (see Generic).
