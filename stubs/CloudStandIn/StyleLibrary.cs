@@ -219,6 +219,57 @@ public static partial class StandInServer
             return null;
         }));
 
+        Add(list, "GET", "/cloud/style-library/batches/{b}/continue-preview", true, c =>
+            Task.FromResult(state.Store.Get(c.User!.Scope, "style-library/batches/" + c["b"]) is null ? Detail(404, "批次不存在。") : Detail(409, "这个批次没有可继续的项目。")));
+        // A product's look board becomes a photo of a (new or given) style.
+        Add(list, "POST", "/cloud/style-library/styles/import-board", true, async c =>
+        {
+            var body = await c.JsonAsync();
+            var scope = c.User!.Scope;
+            if (state.Store.Get(scope, $"garments/{Text(body, "garment_id")}/records/{Text(body, "board_id")}") is not { } board || Text(board, "_blob") is not { } sha)
+                return Detail(404, "搭配图不存在。");
+            lock (state.Gate)
+            {
+                var id = Text(body, "style_id") ?? Guid.NewGuid().ToString("N");
+                var style = state.Store.Get(scope, "style-library/styles/" + id) ?? NewStyle(id, Text(body, "name") ?? "");
+                var photoId = "board-" + Text(body, "board_id");
+                if (Photo(style, photoId) is null)
+                    ((JsonArray)style["photos"]!).Add(new JsonObject
+                    {
+                        ["photo_id"] = photoId, ["sha256"] = sha, ["mime"] = Text(board, "_mime"), ["status"] = "UPLOADED", ["kind"] = "library",
+                        ["summary"] = null, ["error"] = null, ["items"] = new JsonArray(),
+                    });
+                return Json(StyleView(state.Store.Put(scope, "style-library/styles/" + id, style)));
+            }
+        });
+        // Applying a style to a product records it among the product's records (kind STYLE).
+        foreach (var (pattern, isPublic) in new[] { ("/cloud/style-library/styles/{s}/apply-to-garment", false), ("/cloud/style-library/public/{s}/apply-to-garment", true) })
+        {
+            var pub = isPublic;
+            Add(list, "POST", pattern, true, async c =>
+            {
+                var body = await c.JsonAsync();
+                var scope = c.User!.Scope;
+                var style = pub ? state.Store.Get("public", "style-library/public/" + c["s"]) : state.Store.Get(scope, StylePath(c));
+                if (style is null) return Detail(404, "风格不存在。");
+                var garment = Text(body, "garment_id") ?? "";
+                if (state.Store.Get(scope, "garments/" + garment) is null) return Detail(404, "商品不存在。");
+                var id = Guid.NewGuid().ToString("N");
+                var now = Now();
+                var record = new JsonObject
+                {
+                    ["id"] = id, ["record_id"] = id, ["garment_id"] = garment, ["kind"] = "STYLE",
+                    ["payload"] = new JsonObject
+                    {
+                        ["text"] = Text(style, "summary") ?? "", ["name"] = Text(style, "name") ?? "", ["gender"] = Text(body, "gender"),
+                        [pub ? "public_style_id" : "style_id"] = c["s"], ["source"] = pub ? "PUBLIC_STYLE" : "STYLE_LIBRARY",
+                    },
+                    ["parent_id"] = null, ["source_ids"] = body["sources"]?.DeepClone() ?? new JsonArray(), ["deleted"] = false, ["created_at"] = now, ["updated_at"] = now,
+                };
+                return Json(DocumentStore.Public(state.Store.Put(scope, $"garments/{garment}/records/{id}", record)));
+            });
+        }
+
         Add(list, "GET", "/cloud/style-library/accessories", true, c => Task.FromResult(List(state, c.User!.Scope, "style-library/accessories", c)));
         Add(list, "GET", "/cloud/style-library/accessories/{i}/image", true, c =>
             Task.FromResult(state.Store.Get(c.User!.Scope, "style-library/accessories/" + c["i"]) is { } item ? Picture(state, c, item) : Detail(404, "配饰不存在。")));
