@@ -106,7 +106,7 @@ public static partial class StandInServer
         var grant = DataFile(state, "roles.json")?.FirstOrDefault(p => string.Equals(p.Key, Text(account, "email"), StringComparison.OrdinalIgnoreCase)).Value;
         account["role"] = grant is JsonObject o ? Text(o, "role") ?? "user" : grant is JsonValue v ? v.ToString() : "user";
         account["canDownload"] = grant is JsonObject d && d["canDownload"]?.GetValue<bool>() == true;
-        account["qianchuan"] = grant is JsonObject q && q["qianchuan"]?.GetValue<bool>() == true;
+        if (grant is JsonObject q && q["qianchuan"] is { } qianchuan) account["qianchuan"] = qianchuan.GetValue<bool>();
         return account;
     }
 
@@ -220,7 +220,7 @@ public static partial class StandInServer
                 if (sub["enabled"]?.GetValue<bool>() == false || sub["deleted"]?.GetValue<bool>() == true) return Detail(403, "子账号已停用。");
                 return Json(LoginAnswer(state, state.Store.Get(Sys, "accounts/" + sub["accountId"])!, sub));
             }
-            return Detail(401, "邮箱或密码不正确。");
+            return Detail(400, "邮箱或密码不正确。");  // not 401: that would end the session (CloudSessionHandler)
         });
         Add(list, "GET", "/cloud/auth/me", true, c =>
         {
@@ -273,7 +273,7 @@ public static partial class StandInServer
             lock (state.Gate)
             {
                 var email = Text(body, "email")?.Trim();
-                if (email is not null && (AccountByEmail(state, email) is not null || SubaccountByLogin(state, email) is not null)) return Detail(409, "该邮箱已被使用。");
+                if (!string.IsNullOrEmpty(email) && (AccountByEmail(state, email) is not null || SubaccountByLogin(state, email) is not null)) return Detail(409, "该邮箱已被使用。");
                 var id = AllAccounts(state).SelectMany(a => state.Store.Children(Sys, $"accounts/{a["id"]}/subaccounts"))
                     .Select(x => x.Document["id"]!.GetValue<int>()).DefaultIfEmpty(0).Max() + 1;
                 var sub = new JsonObject
