@@ -111,7 +111,7 @@ public sealed class CloudAccountClient
         try
         {
             response = await _http.PostAsync(root + path,
-                System.Net.Http.Json.JsonContent.Create(payload, payload.GetType(), options: CloudRequest.JsonOptions), ct).ConfigureAwait(false);
+                new StringContent(JsonSerializer.Serialize(payload, payload.GetType(), CloudRequest.JsonOptions), System.Text.Encoding.UTF8, "application/json"), ct).ConfigureAwait(false);
         }
         catch (HttpRequestException ex)
         {

@@ -72,6 +72,84 @@ public sealed partial class JobRunner
     }
 
     /// <summary>
+    /// Takes back the shots of a client shoot that were already submitted, by their upstream task
+    /// ids only: nothing is submitted or reserved again. Shots without a task id are counted as
+    /// missing; shots still rendering as pending.
+    /// </summary>
+    public async Task<ClientShootRecoveryResult> RecoverClientShootAsync(JobRecord job, CancellationToken cancellationToken)
+    {
+        using var persistScope = BeginPersistScope(job);
+        var shoot = job.ClientShoot ?? throw new InvalidOperationException("这不是客户端拍摄任务。");
+        if (_billing is null) return new ClientShootRecoveryResult(false, 0, 0, shoot.Shots.Count, "续查需要登录云端账号（线路与凭据由云端下发）。");
+        var outputDirectory = ResolveImageOutputDirectory(job);
+        int recovered = 0, pending = 0, missing = 0, failed = 0;
+        var errors = new List<string>();
+        for (var index = 0; index < shoot.Shots.Count; index++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var shot = shoot.Shots[index];
+            if (!string.IsNullOrWhiteSpace(shot.OutputPath) && File.Exists(shot.OutputPath)) continue;
+            if (string.IsNullOrWhiteSpace(shot.TaskId) || shot.TaskId.StartsWith("relay_accept_", StringComparison.OrdinalIgnoreCase))
+            {
+                missing++;
+                continue;
+            }
+            var expectedOutput = ImageShotFiles.PathInOutputDirectory(outputDirectory, index + 1, job.Id) + ".jpg";
+            try
+            {
+                var path = await RecoverSubmittedShotAsync(job, shot, index + 1, expectedOutput, cancellationToken).ConfigureAwait(false);
+                if (path is null) failed++;
+                else recovered++;
+            }
+            catch (VideoStudioException error) when (error.ErrorCode == "ImageTaskPending")
+            {
+                pending++;
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                failed++;
+                errors.Add($"第 {index + 1} 张：{error.Message}");
+            }
+        }
+        job.ImageOutputPaths = shoot.Shots.Select(shot => shot.OutputPath)
+            .Where(path => !string.IsNullOrWhiteSpace(path) && File.Exists(path)).Select(path => path!).ToList();
+        var complete = job.ImageOutputPaths.Count == shoot.Shots.Count;
+        if (complete)
+        {
+            job.Status = JobStatus.Succeeded;
+            job.CompletedAt = DateTimeOffset.Now;
+            job.Progress = 100;
+        }
+        var message = complete
+            ? $"已取回全部 {shoot.Shots.Count} 张（按原任务号查询，未重新提交）"
+            : $"已取回 {job.ImageOutputPaths.Count}/{shoot.Shots.Count} 张" + (errors.Count > 0 ? "；" + string.Join("；", errors) : "");
+        job.StatusDetail = message;
+        Notify(job); Persist();
+        return new ClientShootRecoveryResult(complete, recovered, pending, missing, message, failed);
+    }
+
+    /// <summary>
+    /// Photo finishing on the originals the user confirmed: each must still hash as confirmed
+    /// (else nothing is charged), the confirmed settings are used, and finished photos keep their
+    /// receipts so none is charged twice.
+    /// </summary>
+    public async Task ContinueExistingPhotoFinishAsync(JobRecord job, IReadOnlyDictionary<string, string> originalHashes,
+        PhotoFinishSettings frozenSettings, CancellationToken cancellationToken)
+    {
+        using var persistScope = BeginPersistScope(job);
+        foreach (var (path, hash) in originalHashes)
+        {
+            if (!File.Exists(path) || !FileSha256(path).Equals(hash, StringComparison.OrdinalIgnoreCase))
+                throw new VideoStudioException("原图已变化，请刷新后重新确认费用；没有进行后期或扣费。", "PhotoFinishOriginalsChanged");
+        }
+        job.PhotoFinish = frozenSettings;
+        Persist();
+        await FinishPhotosAsync(job, cancellationToken).ConfigureAwait(false);
+        job.StatusDetail = "原照片已保留" + FinishSummary(job);
+        Notify(job); Persist();
+    }
+
+    /// <summary>
     /// Takes back a shot whose upstream task was already submitted: a one-call recovery
     /// authorization carries the task id (no new charge) and the task is queried on that line.
     /// Null only when the upstream says the task failed, so the shot may be rendered again;

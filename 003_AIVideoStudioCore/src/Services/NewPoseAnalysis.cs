@@ -381,6 +381,96 @@ public static class NewPoseAnalysis
     }
 
     /// <summary>
+    /// Reads a shot plan answered under <see cref="PromptFor"/> (a bare plan or the result of a
+    /// review envelope) into one shot per requested image, in index order. Every shot needs its
+    /// 1-based index exactly once and a pose; the rest of the pose fields, the scene binding and
+    /// the model-written prompt are optional unless <paramref name="strict"/> asks for every field
+    /// of the schema. A model-written prompt cites @sourceN input numbers, which are turned into
+    /// the shot's own @imageN numbers; a cited source the shot does not bind is rejected when
+    /// <paramref name="protectInputIdentity"/> is on. Without a written prompt the shot's prompt is
+    /// rendered from the pose by the routing template. Unless
+    /// <paramref name="ignoreIdentityAndBackground"/>, identity_source must name the shot's
+    /// selected identity and scene_source a photography input. Any fault throws
+    /// NewPoseAnalysisInvalid.
+    /// </summary>
+    public static IReadOnlyList<Shot> Parse(string json, ModelPhotoGenerationSpec spec, ImagePromptMaster.Roles roles,
+        Action<string>? log = null, bool strict = false, bool ignoreIdentityAndBackground = true, bool protectInputIdentity = true)
+    {
+        JsonDocument document;
+        var text = (json ?? "").Trim();
+        if (text.StartsWith("```")) text = string.Join("\n", text.Split('\n').Skip(1).SkipLast(1));
+        try { document = JsonDocument.Parse(text); }
+        catch (JsonException ex) { throw Invalid("JSON无效：" + ex.Message); }
+        using (document)
+        {
+            var root = document.RootElement;
+            if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("result", out var wrapped) && wrapped.ValueKind == JsonValueKind.Object)
+                root = wrapped;
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("shots", out var shotsElement) || shotsElement.ValueKind != JsonValueKind.Array)
+                throw Invalid("缺少shots数组");
+            var rows = shotsElement.EnumerateArray().ToArray();
+            if (rows.Length != spec.Count) throw Invalid($"shots应为{spec.Count}项，实际{rows.Length}项");
+            string Field(JsonElement row, string name) =>
+                row.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()!.Trim() : "";
+            var photography = spec.Assets.Select((asset, i) => (asset, i)).Where(x => x.asset.Role == "photography")
+                .Select(x => $"@source{x.i + 1}").ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var result = new Shot[spec.Count];
+            foreach (var row in rows)
+            {
+                if (row.ValueKind != JsonValueKind.Object || !row.TryGetProperty("index", out var indexValue) || !indexValue.TryGetInt32(out var index)
+                    || index < 1 || index > spec.Count || result[index - 1] is not null)
+                    throw Invalid("shots.index必须从1连续到" + spec.Count + "且不重复");
+                var pose = Field(row, "pose");
+                var variation = Field(row, "pose_variation");
+                if (pose.Length == 0 && !spec.Replicate) throw Invalid($"第{index}张缺少pose");
+                if (strict)
+                {
+                    var required = spec.Replicate ? new[] { "identity_source" }
+                        : PhotoPlanProtocol.Applies(spec) ? new[] { "identity_source", "scene_source", "pose", "framing", "camera", "gaze", "expression" }
+                        : new[] { "pose", "framing", "camera", "gaze", "expression" };
+                    foreach (var name in required)
+                        if (Field(row, name) is var value && (value.Length == 0 || value.Length > 1000))
+                            throw Invalid($"第{index}张的{name}为空或超过1000字");
+                    if (variation.Length > 1000) throw Invalid($"第{index}张的pose_variation超过1000字");
+                }
+                if (!ignoreIdentityAndBackground)
+                {
+                    var selectedIdentity = $"@source{ModelPhotoSpecFactory.SelectShotIdentityIndex(spec, roles, index) + 1}";
+                    var identitySource = Field(row, "identity_source");
+                    if (identitySource.Length > 0 && !string.Equals(identitySource, selectedIdentity, StringComparison.OrdinalIgnoreCase))
+                        throw Invalid($"第{index}张identity_source应为{selectedIdentity}");
+                    var sceneSource = Field(row, "scene_source");
+                    if ((sceneSource.Length > 0 || (LockScene(spec) && !spec.Replicate && strict)) && !photography.Contains(sceneSource))
+                        throw Invalid($"第{index}张scene_source必须是摄影输入编号");
+                }
+                var imagePose = new ImagePose(
+                    spec.Replicate && pose.Length == 0 ? "复刻摄影参考的动作" : pose,
+                    Field(row, "framing"), Field(row, "camera"), Field(row, "gaze"), Field(row, "expression"),
+                    "analysis", spec.Replicate, variation);
+                var mapping = Mapping(spec, roles, index, imagePose);
+                var selected = ModelPhotoSpecFactory.SelectShotGenerationIndices(spec, roles, index);
+                var sources = mapping.SourceIndices.Select(j => j >= 0 && j < selected.Count ? selected[j] : -1).ToList();
+                if (sources.Any(source => source < 0)) throw Invalid($"第{index}张的来源绑定无效");
+                var written = Field(row, "prompt");
+                if (written.Length > 5000) throw Invalid($"第{index}张prompt超过5000字");
+                var prompt = written.Length == 0
+                    ? mapping.Prompt
+                    : System.Text.RegularExpressions.Regex.Replace(written, @"@source([0-9]+)", match =>
+                    {
+                        var source = int.Parse(match.Groups[1].Value) - 1;
+                        var position = sources.IndexOf(source);
+                        if (position >= 0) return $"@image{position + 1}";
+                        if (protectInputIdentity) throw Invalid($"第{index}张prompt引用了未绑定的{match.Value}");
+                        return match.Value;
+                    }, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                result[index - 1] = new Shot(index, imagePose, prompt, sources, mapping.Roles.ToList());
+            }
+            log?.Invoke($"完整拍摄分析：{result.Length} 张方案已通过程序校验。");
+            return result;
+        }
+    }
+
+    /// <summary>
     /// The error code string identifies this failure to callers. The detail is appended only when
     /// supplied.
     /// </summary>

@@ -353,7 +353,7 @@ For each Performance author a meaningful moment in the same activity, credible B
                 child["description"] = type == typeof(StyleOutfitView)
                     ? "Interpret by the corresponding LookPlan piece Source: SelectedProduct uses only exact IDs from that exact selected product variant's Inputs.Products[].Images, even for inferred views; StyleEvidence uses its EvidencePhotoIds from Brief.ClusterPhotoIds; Generated uses an empty array and InferredGeometry=true. Never invent IDs or use @Image aliases."
                     : "Cite at least one exact image ID from this candidate's Inputs.Products[].Images; supplied cluster style photo IDs may additionally be cited.";
-            if (property.Name == nameof(StyleOutfitCandidateAssessment.RecolorAllowed))
+            if (property.Name == nameof(StyleLookPlanPiece.RecolorAllowed))
                 child["description"] = "False for targets and original-colour companions. True only for a documented virtual recolour with RecolorDecisions, never together with KeepOriginalColor=true.";
             if (property.Name == "HowWorn")
                 child["description"] = "Target piece only. \"over\" for outerwear made to be worn over another top — coat, jacket, puffer, parka, cardigan, gilet, vest — so the wearer keeps their own top underneath and the torso is never bare; \"replace\" for everything else, including pullover hoodies and sweaters. Copy the product observation's value for the product. Empty for non-target pieces.";

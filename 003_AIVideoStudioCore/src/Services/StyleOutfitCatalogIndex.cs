@@ -330,7 +330,7 @@ public sealed class StyleOutfitCatalogIndex
            && property.ValueKind == JsonValueKind.Object
             ? property : Empty;
 
-    private static string Hash(string value)
+    internal static string Hash(string value)
         => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
 
     private sealed record CachedSnapshot(int FormatVersion, StyleOutfitCatalogSnapshot Snapshot);

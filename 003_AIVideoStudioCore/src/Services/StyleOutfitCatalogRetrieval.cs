@@ -55,7 +55,7 @@ public sealed class StyleOutfitCatalogRetrieval {
     /// hashes.
     /// </summary>
     public async Task<IReadOnlyList<StyleOutfitCatalogEntry>> RetrieveAsync(StyleOutfitCatalogSnapshot snapshot, IReadOnlyCollection<string> excludedProductIds, int maxCandidates, string styleEvidence, IReadOnlyList<StyleOutfitImage> targetAndStyleImages, string cacheDirectory, string accountScope, Func<StyleOutfitAuthorRequest, int, CancellationToken, Task<StyleOutfitAuthorResponse>> author, CancellationToken ct = default) {
-        string scope = StyleOutfitCatalogStore.NormalizeScope(accountScope);
+        string scope = StyleOutfitCatalogIndex.Hash(accountScope);
         // Every entry must carry the normalized scope. A single foreign entry rejects the whole
         // snapshot rather than filtering it out.
         if (snapshot.Entries.Any(e => e.ScopeKey != scope)) {

@@ -160,6 +160,100 @@ public static partial class SupplierImportRunner
             progress is null ? null : p => progress(p.Message), persist, ct, 1, 1);
     }
 
+    /// <summary>
+    /// 导入一款：新建（或确认已建的）商品，上传选中的云端源图，再保存商品资料。每一步的标识
+    /// 立即落盘，中断后重试从第一个缺失的步骤继续，不会重复建商品或重复上传。已有商品的资料
+    /// 只补充缺失内容，云端已确认的字段保留。
+    /// </summary>
+    public static async Task ImportWithProgressAsync(CloudGarmentClient client, SupplierImportPlan plan,
+        SupplierImportStyle style, Action<SupplierImportProgress>? progress, Action persist, CancellationToken ct,
+        int styleIndex, int styleCount)
+    {
+        if (style.Completed) return;
+        SupplierImportProgress Step(SupplierImportProgressPhase phase, int current, int total, string file, string message) =>
+            new(phase, style.StyleNo, styleIndex, styleCount, current, total, file, message);
+
+        var existing = style.ImportMode == "EXISTING";
+        if (style.ProductId.Length == 0)
+        {
+            if (existing) throw new InvalidOperationException("未关联要导入的已有商品，请重新选择商品后继续。");
+            if (style.CreateAttempted && style.NewProductId.Length > 0)
+            {
+                // An earlier attempt may have created the product; only the same id is looked up.
+                await RecoverCreatedProductAsync(client, style, ct);
+            }
+            else
+            {
+                if (style.NewProductId.Length == 0) style.NewProductId = SupplierImportPlan.ProductId(plan.Supplier, style.StyleNo);
+                style.CreateAttempted = true;
+                persist();
+                progress?.Invoke(Step(SupplierImportProgressPhase.Saving, 0, 0, "", $"正在新建商品 · {style.StyleNo}"));
+                var name = style.Name.Trim().Length > 0 ? style.Name.Trim() : (plan.Prefix + style.StyleNo).Trim();
+                var created = plan.GroupId.Length > 0
+                    ? await client.CreateAsync(name, style.NewProductId, style.TargetScope, plan.GroupId, ct)
+                    : await client.CreateAsync(name, style.NewProductId, style.TargetScope, ct);
+                if (Text(created, "garment_id") != style.NewProductId)
+                    await RecoverCreatedProductAsync(client, style, ct);
+                else
+                    style.ProductId = style.NewProductId;
+            }
+            persist();
+        }
+
+        var queue = style.Images.Where(i => i.Selected && i.UploadedId.Length == 0 && SupplierImportPolicy.IsCloud(i)).ToArray();
+        for (var index = 0; index < queue.Length; index++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var image = queue[index];
+            var file = Path.GetFileName(image.Path);
+            progress?.Invoke(Step(SupplierImportProgressPhase.Uploading, index, queue.Length, file,
+                $"正在上传 {style.StyleNo} · {index + 1}/{queue.Length} 张"));
+            var uploaded = await client.UploadSupplierAsync(style.ProductId, image, ct, persist,
+                message => progress?.Invoke(Step(SupplierImportProgressPhase.Uploading, index, queue.Length, file, message)));
+            var assetId = Text(uploaded, "asset_id");
+            if (assetId.Length == 0) throw new InvalidOperationException($"{style.StyleNo} · {file}：服务器未返回图片标识，请保留草稿后重试。");
+            image.UploadedId = assetId;
+            image.Error = "";
+            persist();
+        }
+
+        progress?.Invoke(Step(SupplierImportProgressPhase.Saving, queue.Length, queue.Length, "", $"正在保存商品资料 · {style.StyleNo}"));
+        var values = new Dictionary<string, string>
+        {
+            ["category"] = style.Category, ["fit"] = style.Fit, ["length"] = style.Length,
+            ["features"] = style.Features, ["summary"] = style.Summary, ["composition"] = style.Composition,
+        };
+        if (existing)
+        {
+            // Confirmed cloud values are kept; the import only fills what is missing.
+            var remote = await client.GetAttributesAsync(style.ProductId, ct);
+            var attributesElement = remote.TryGetProperty("attributes", out var inner) ? inner : remote;
+            foreach (var key in values.Keys.ToArray())
+            {
+                var cloud = Text(attributesElement, key).Trim();
+                if (cloud.Length > 0 && cloud != "待确认") values[key] = cloud;
+            }
+        }
+        var colors = style.Images
+            .Where(i => i.UploadedId.Length > 0 && i.Color.Length > 0)
+            .SelectMany(i => i.Color.Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Select(color => (color, i.UploadedId)))
+            .GroupBy(pair => pair.color, StringComparer.Ordinal)
+            .Select(group => new ImportColor(group.Key, group.Select(pair => pair.UploadedId).Distinct().ToArray()))
+            .ToArray();
+        await client.SaveAttributesAsync(style.ProductId, new
+        {
+            category = values["category"], fit = values["fit"], length = values["length"],
+            features = values["features"], summary = values["summary"], composition = values["composition"],
+            colors,
+        }, style.RecognitionReport, ct);
+        style.Completed = true;
+        style.Error = "";
+        persist();
+        progress?.Invoke(new SupplierImportProgress(SupplierImportProgressPhase.Completed,
+            style.StyleNo, styleIndex, styleCount, queue.Length, queue.Length, "", $"导入完成 · {style.StyleNo}", true));
+    }
+
     private static async Task RecoverCreatedProductAsync(CloudGarmentClient client, SupplierImportStyle style, CancellationToken ct)
     {
         try
