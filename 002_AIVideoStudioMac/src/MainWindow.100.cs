@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
             var version = selectionRevision;
             var historyRevision = revision;
             var dialog = AppDialogs.Create(owner, new AppDialogRequest(title, content,
-                accept.Contains("删除") ? AppDialogKind.Destructive : AppDialogKind.Confirmation,
+                accept.Contains("删除") ? AppDialogKind.Danger : AppDialogKind.Confirmation,
                 accept, null, "取消", null, null,
                 "HistoryConfirmation", "HistoryConfirmAccept", "HistoryConfirmCancel"), null);
             confirmation = dialog;

@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
                 await thumbnails.WaitAsync(lifetime.Token);
                 try
                 {
-                    string file = await QianchuanThumbnails.GetAsync(HttpClient, url, Path.Combine(Cache, "thumbnails"), lifetime.Token);
+                    string file = await QianchuanThumbnails.GetAsync(AIVideoStudio.App.Services.HttpClient, url, Path.Combine(Cache, "thumbnails"), lifetime.Token);
                     // A result that arrives after the user has moved on belongs to a panel already
                     // cleared; renderEpoch shows that, and the bitmap is dropped instead of being
                     // set on a stale image.
@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Window
             {
                 // The number 1 is the position index passed for a single preview download; Send
                 // passes i + 1 per image.
-                QianchuanImageFile file = await QianchuanImages.DownloadAsync(HttpClient, Path.Combine(Cache, "originals"), url, 1, lifetime.Token);
+                QianchuanImageFile file = await QianchuanImages.DownloadAsync(AIVideoStudio.App.Services.HttpClient, Path.Combine(Cache, "originals"), url, 1, lifetime.Token);
                 Check();
                 if (file is not null && selected?.Id == sessionProductId)
                     owner.OpenImagePreview(file.Path, [file.Path], null, () => CanUse && selected?.Id == sessionProductId);
@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
             string acceptedSession = selected?.Id;
             try
             {
-                authorized = await owner.RefreshQianchuanAccessAsync();
+                authorized = await owner.QianchuanAllowedAsync();
                 Check();
                 // Keeps the product's own image order rather than the order of clicks, and drops
                 // picked URLs that the product no longer lists.
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
                 for (int i = 0; i < urls.Length; i++)
                 {
                         status.Text = $"正在下载原图 {i+1}/{urls.Length}…";
-                        var original = await QianchuanImages.DownloadAsync(HttpClient, Path.Combine(Cache, "originals"), urls[i], i + 1, lifetime.Token);
+                        var original = await QianchuanImages.DownloadAsync(AIVideoStudio.App.Services.HttpClient, Path.Combine(Cache, "originals"), urls[i], i + 1, lifetime.Token);
                         Check();
                         if (original is not null) files.Add(original.Path);
                 }

@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
             UpdateActions();
             try
             {
-                authorized = await owner.RefreshQianchuanAccessAsync();
+                authorized = await owner.QianchuanAllowedAsync();
                 if (!Active) return;
                 if (!authorized)
                 {

@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window
                 pick.IsEnabled = false;
                 try
                 {
-                    var text = await StyleGroomingAuthor.DescribeAsync(HttpClient, billing, crop, Logger.Write, form.Cancellation.Token);
+                    var text = await StyleGroomingAuthor.DescribeAsync(AIVideoStudio.App.Services.HttpClient, billing, crop, Logger.Write, form.Cancellation.Token);
                     Check();
                     // A null result keeps whatever text is already in the box, so a manual entry
                     // survives.

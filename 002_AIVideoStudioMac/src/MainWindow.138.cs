@@ -21,6 +21,7 @@ using Avalonia.Input;
 using Avalonia.Media.Transformation;
 using Avalonia.VisualTree;
 using AIVideoStudio.Mac.Platform;
+using AppServices = AIVideoStudio.App.Services;
 
 namespace AIVideoStudio.Mac;
 

@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
                     status.Text = $"正在下载视频… {Math.Round(value * 100)}% — 窗口保持在视频学习区后台最小化；完成后返回配音。";
                 });
 
-                var downloader = new DouyinDownloader(HttpClient, Logger.Write);
+                var downloader = new DouyinDownloader(AIVideoStudio.App.Services.HttpClient, Logger.Write);
                 var path = await downloader.DownloadAsync(best.Url, AppPaths.DownloadsDirectory, stem, headers, progressValue, token);
                 Check(token);
                 // A newer run owns the result area now, so a late finish returns here without

@@ -1,6 +1,7 @@
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
+using AIVideoStudio.App;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;

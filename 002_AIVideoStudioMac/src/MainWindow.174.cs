@@ -105,11 +105,11 @@ public sealed partial class MainWindow : Window
                             record.ReferenceSeconds = ready.DurationSeconds; record.ReferenceWidth = media.Width; record.ReferenceHeight = media.Height;
                         }
                         vm.FreezeSubmissionOwner(record, frozen.Owner);
-                        record.WorkDirectory = JobStore.GetWorkDirectory(record.Id);
+                        record.WorkDirectory = AIVideoStudio.App.Services.JobStore.GetWorkDirectory(record.Id);
                         // Settings, save and enqueue mirror run off the UI thread; the session is
                         // checked again afterwards because the page may have changed during the
                         // await.
-                        await Task.Run(() => { composer.ApplySettings(record); JobStore.Save(record); JobStore.RecordEnqueueMirror(record); }, operation.Token);
+                        await Task.Run(() => { composer.ApplySettings(record); AIVideoStudio.App.Services.JobStore.Save(record); AIVideoStudio.App.Services.JobStore.RecordEnqueueMirror(record); }, operation.Token);
                         AssertPhotoSession(generation, epoch, operation);
                         // From here a failure has touched a queued record, so a failed record is
                         // inserted into the job list to stay visible.
@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
             // A null contract means identity selection was abandoned and is handled as a
             // cancellation.
             if (contract is null) throw new OperationCanceledException(operation.Token);
-            prepared = contract.Template; prepared.Status = JobStatus.Queued; prepared.StatusDetail = "正在分析人物和服装…"; prepared.WorkDirectory = JobStore.GetWorkDirectory(prepared.Id);
+            prepared = contract.Template; prepared.Status = JobStatus.Queued; prepared.StatusDetail = "正在分析人物和服装…"; prepared.WorkDirectory = AIVideoStudio.App.Services.JobStore.GetWorkDirectory(prepared.Id);
             prepared.ClientShoot = new ClientShootJobSpec { TargetPaths = contract.Targets.ToList(), CompleteOutfitTarget = contract.CompleteOutfit || contract.LookBoard,
                 LookBoardTarget = contract.LookBoard,
                 HidePrivateStyleInputs = contract.Template.PhotoStyleReference?.IsPublic == true && !CloudAdmin.IsSignedInAsAdmin(Settings),

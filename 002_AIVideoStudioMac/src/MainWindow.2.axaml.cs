@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using AIVideoStudio.Core.Services;
 using static AIVideoStudio.App.Services;
+using AppServices = AIVideoStudio.App.Services;
 using AIVideoStudio.App.Platform;
 using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Mac.Platform;

@@ -232,9 +232,9 @@ public sealed partial class MainWindow : Window
         {
             // Escape inside a text box belongs to that editor and must not collapse the sidebar.
             if (IsEditingText()) return;
-            if (e.Key == Avalonia.Input.Key.Escape && sidebarManuallyExpanded)
+            if (e.Key == Avalonia.Input.Key.Escape && !sidebarCollapsed)
             {
-                sidebarManuallyExpanded = false;
+                sidebarCollapsed = true;
                 ApplySidebarState();
                 e.Handled = true;
             }
@@ -431,4 +431,7 @@ public sealed partial class MainWindow : Window
             UpdateClientBoardActiveCount();
         });
     }
+
+    // True while keyboard focus is in a text box, whose own keys (Escape) belong to that editor.
+    private bool IsEditingText() => FocusManager?.GetFocusedElement() is TextBox;
 }

@@ -78,6 +78,22 @@ public sealed partial class MainWindow : Window
         RenderGuideInvitation();
     }
 
+    // A sidebar footer button: collapsed, it shows only its outline icon with the label as tip;
+    // the guidance pair (compact) shares one row, so it takes less padding.
+    private Button CfgBtn(string label, string name, Func<Task> action, bool compact)
+    {
+        var button = Button(label, action);
+        button.Name = name;
+        button.Margin = new Thickness(0);
+        button.HorizontalAlignment = HorizontalAlignment.Stretch;
+        button.HorizontalContentAlignment = HorizontalAlignment.Center;
+        if (compact) button.Padding = new Thickness(6, 7);
+        if (sidebarCollapsed) button.Content = CompactIcon(label);
+        AutomationProperties.SetName(button, label);
+        ToolTip.SetTip(button, label);
+        return button;
+    }
+
     private void ToggleSidebar()
     {
         sidebarCollapsed = !sidebarCollapsed;

@@ -291,7 +291,7 @@ public sealed partial class MainWindow : Window
         var session = ModelSession;
         var result = await AppDialogs.ShowAsync(CurrentDialogOwner(), new AppDialogRequest(
             title, message,
-            title.Contains("删除") || title.Contains("清空") ? AppDialogKind.Destructive : AppDialogKind.Confirmation,
+            title.Contains("删除") || title.Contains("清空") ? AppDialogKind.Danger : AppDialogKind.Confirmation,
             "继续", null, "取消"), () => session == ModelSession);
         return result == AppDialogResult.Primary;
     }
@@ -360,10 +360,10 @@ public sealed partial class MainWindow : Window
     {
         var (foreground, background) = job.StatusTone switch
         {
-            JobStatusTone.Success => ("#64D5A0", "#203F35"),
-            JobStatusTone.Failure => ("#F18487", "#462B34"),
-            JobStatusTone.Warning => ("#F4BD77", "#443925"),
-            JobStatusTone.Active => ("#B7A2FF", "#393058"),
+            JobStatusTone.Ok => ("#64D5A0", "#203F35"),
+            JobStatusTone.Danger => ("#F18487", "#462B34"),
+            JobStatusTone.Warn => ("#F4BD77", "#443925"),
+            JobStatusTone.Busy => ("#B7A2FF", "#393058"),
             _ => ("#B3BDD0", "#303749")
         };
         return new Border

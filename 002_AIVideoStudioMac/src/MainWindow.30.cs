@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
         var scope = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(baseUrl + "\n" + token))).Substring(0, 24);
         var root = Path.Combine(AppPaths.RootDirectory, "ootd-catalog", scope);
         Directory.CreateDirectory(root);
-        var client = new CloudGarmentClient(HttpClient, baseUrl, token, root);
+        var client = new CloudGarmentClient(AIVideoStudio.App.Services.HttpClient, baseUrl, token, root);
         var products = new List<JsonElement>();
         var assets = new List<(CheckBox CheckBox, JsonElement Source)>();
         var offset = 0; var garment = "";

@@ -54,7 +54,7 @@ public sealed partial class MainWindow
         AIVideoStudio.Core.Services.CloudSessionNotice.Enabled = true;
         _ = AIVideoStudio.App.Services.RefreshCloudEndpointAsync(settingsLifetime.Token);
         _ = ShowShootingIntroAtStartupAsync();
-        _ = RefreshQianchuanAccessAsync();
+        _ = QianchuanAllowedAsync();
         startupUpdateCheck = new AIVideoStudio.Mac.Updates.MacStartupUpdateCheck();
         // Session and epoch are captured now so the update prompt is suppressed if the user
         // session changes before the check completes.

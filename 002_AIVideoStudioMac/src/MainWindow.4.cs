@@ -300,7 +300,7 @@ public sealed partial class MainWindow : Window
         {
             Id = id, Title = "搭配图 · " + styleName + (batch is null ? "" : " · " + batch.ProductName + (batch.Color.Length > 0 ? " / " + batch.Color : "")),
             TaskKind = JobTaskKind.Image, ImageGenerationCount = 1,
-            WorkDirectory = JobStore.GetWorkDirectory(id), ImageOutputDirectory = folder,
+            WorkDirectory = AIVideoStudio.App.Services.JobStore.GetWorkDirectory(id), ImageOutputDirectory = folder,
             Status = JobStatus.Queued, StatusDetail = "等待生成搭配图",
             ClientBoard = new ClientBoardJobSpec
             {

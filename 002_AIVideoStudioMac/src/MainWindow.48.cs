@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
                 PhotoTextCompanions = textCompanions,
                 PhotoShotScript = shotScript,
                 ImageOutputDirectory = "",
-                WorkDirectory = JobStore.GetWorkDirectory(id),
+                WorkDirectory = AIVideoStudio.App.Services.JobStore.GetWorkDirectory(id),
                 Status = JobStatus.Preparing,
                 StatusDetail = "正在准备拍摄方案…",
                 ImageGenerationContractVersion = 2,
@@ -266,7 +266,7 @@ public sealed partial class MainWindow : Window
                 task.ImageGenerationCount = prepared.Shots.Count;
                 task.Status = JobStatus.Queued; task.StatusDetail = "等待拍摄";
                 // The job is saved as Queued before it is handed to the view model's queue.
-                JobStore.Save([task]);
+                AIVideoStudio.App.Services.JobStore.Save([task]);
                 owner.quickStudioFeedback.IsBusy = false;
                 owner.quickStudioFeedback.Message = $"已提交 {prepared.Shots.Count} 张，可在任务历史查看。";
                 owner.quickStudioFeedback.StatusTitle = "已提交拍摄";
@@ -281,7 +281,7 @@ public sealed partial class MainWindow : Window
                 // A cancellation that arrives after the job was saved as Queued and handed to the
                 // queue must not overwrite that state, so the Cancelled status is written only
                 // while nothing has been enqueued.
-                if (!enqueued) { task.Status = JobStatus.Cancelled; task.StatusDetail = "已取消"; JobStore.Save([task]); }
+                if (!enqueued) { task.Status = JobStatus.Cancelled; task.StatusDetail = "已取消"; AIVideoStudio.App.Services.JobStore.Save([task]); }
                 // Cancellation and failure both return true, because the job was created and its
                 // final state recorded. False is reserved for early refusals before any job
                 // exists.
@@ -291,7 +291,7 @@ public sealed partial class MainWindow : Window
             {
                 Logger.Write("Mac 客户端拍摄准备失败：" + ex);
                 task.Status = JobStatus.Failed; task.StatusDetail = "准备失败"; task.ErrorMessage = ex.Message;
-                JobStore.Save([task]);
+                AIVideoStudio.App.Services.JobStore.Save([task]);
                 owner.quickStudioFeedback.IsBusy = false;
                 owner.quickStudioFeedback.Fail("拍摄准备失败：" + ex.Message);
                 Message = "拍摄准备失败：" + ex.Message; Notify(); return true;

@@ -73,7 +73,7 @@ public sealed partial class MainWindow
                 billing = new CloudBillingClient(App.Services.HttpClient, () => settings, App.Services.Logger.Write);
                 // Access is refreshed before any charge so a revoked account fails here, before
                 // authorization.
-                authorized = await owner.RefreshQianchuanAccessAsync();
+                authorized = await owner.QianchuanAllowedAsync();
                 Check();
                 var options = await billing.GetAnalysisOptionsAsync(lifetime.Token);
                 Check();

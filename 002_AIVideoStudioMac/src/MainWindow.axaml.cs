@@ -143,7 +143,7 @@ public sealed partial class MainWindow : Window
             if (record!.IsSelfDirectedVideo)
                 SelfDirectedVideo.ImportAssets(record, record.WorkDirectory);
             else
-                JobStore.ImportAssets(record, pair.Unit.Paths, pair.VideoPath, null, bootstrap.MaxVideoSeconds, bootstrap.Frozen.Appearance,
+                AIVideoStudio.App.Services.JobStore.ImportAssets(record, pair.Unit.Paths, pair.VideoPath, null, bootstrap.MaxVideoSeconds, bootstrap.Frozen.Appearance,
                         timestampRepairMode: VideoTimestampRepairMode.None);
             bootstrap.Context.Validate();
             bootstrap.Context.Operation.Token.ThrowIfCancellationRequested();

@@ -1095,7 +1095,7 @@ internal sealed partial class VideoWorkflowEditor : IOriginalWorkflowEditor
             AppPaths.JobsDirectory,
             "workflow-results",
             service,
-            JobStore.SanitizeFileName(id),
+            AIVideoStudio.Core.Services.JobStore.SanitizeFileName(id),
             stage + (stage == "audio" ? ".mp3" : ".mp4"));
     }
 
