@@ -194,6 +194,14 @@ public static partial class OotdPlanner
             : id;
     }
 
+    /// <summary>条目名及其关键子串：名称按常见分隔符拆开，两个字以上的片段各算一个。</summary>
+    internal static IEnumerable<string> MatchTokens(string id)
+    {
+        if (!Library.Value.ById.TryGetValue(id, out var entry) || entry.Name.Length == 0) return [];
+        var parts = entry.Name.Split(['/', '／', '·', '、', '，', ',', ' ', '（', '）', '(', ')', '+', '-', '—'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        return parts.Where(part => part.Length >= 2).Prepend(entry.Name).Distinct(StringComparer.Ordinal).ToArray();
+    }
+
     /// <summary>只取某条编号对应条目的 prompt 一列。</summary>
     internal static string PromptOf(string id) =>
         Library.Value.ById.TryGetValue(id, out var entry) ? entry.Prompt : "";
