@@ -167,7 +167,7 @@ internal sealed partial class PrintCenterView : UserControl
             var owner = dialogs.LastOrDefault(d => d.IsVisible) ?? this.owner;
             // A title containing 删除 is shown as a destructive action; any other title is shown as
             // a plain confirmation.
-            var result = await AppDialogs.ShowAsync(owner, new(title, message, title.Contains("删除") ? AppDialogKind.Destructive : AppDialogKind.Confirmation, "确认", null, "取消"), () => !life.IsCancellationRequested && Session == session, life.Token);
+            var result = await AppDialogs.ShowAsync(owner, new(title, message, title.Contains("删除") ? AppDialogKind.Danger : AppDialogKind.Confirmation, "确认", null, "取消"), () => !life.IsCancellationRequested && Session == session, life.Token);
             Check();
             // Any result other than the primary button, including dismissal, counts as declining.
             return result == AppDialogResult.Primary;
