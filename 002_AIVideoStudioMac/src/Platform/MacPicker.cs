@@ -7,8 +7,11 @@ namespace AIVideoStudio.Mac.Platform;
 /// <summary>File and folder pickers over the window's storage provider; a cancelled pick is null or empty.</summary>
 public sealed class MacPicker
 {
-    private static readonly FilePickerFileType Images = new("图片") { Patterns = ["*.jpg", "*.jpeg", "*.png", "*.webp", "*.heic", "*.bmp", "*.gif", "*.JPG", "*.JPEG", "*.PNG", "*.WEBP", "*.HEIC"] };
-    private static readonly FilePickerFileType Videos = new("视频") { Patterns = ["*.mp4", "*.mov", "*.m4v", "*.webm", "*.mkv", "*.avi", "*.MP4", "*.MOV", "*.M4V", "*.WEBM", "*.MKV", "*.AVI"] };
+    // The extensions the program's drop regions accept (FileInputBehavior).
+    private static readonly FilePickerFileType Images = Type("图片", "jpg", "jpeg", "png", "webp", "bmp", "gif");
+    private static readonly FilePickerFileType Videos = Type("视频", "mp4", "mov", "m4v", "webm", "mkv");
+    private static readonly FilePickerFileType Audio = Type("音频", "wav", "mp3", "m4a", "aac", "flac", "ogg");
+    private static readonly FilePickerFileType Zip = Type("ZIP 压缩包", "zip");
     private readonly Visual owner;
 
     public MacPicker(Visual owner) => this.owner = owner;
@@ -32,9 +35,18 @@ public sealed class MacPicker
     public async Task<string?> PickVideoAsync() => (await PickAsync("选择视频", [Videos], false)).FirstOrDefault();
 
     public async Task<string?> PickFileAsync(string title, IReadOnlyList<string> extensions)
+        => (await PickAsync(title, [Type(title, [.. extensions])], false)).FirstOrDefault();
+
+    /// <summary>One file of the given kinds; a kind of only Folder picks a folder.</summary>
+    internal async Task<string?> PickFileAsync(FileInputKind kind)
     {
-        var type = new FilePickerFileType(title) { Patterns = extensions.SelectMany(e => new[] { "*." + e.ToLowerInvariant(), "*." + e.ToUpperInvariant() }).Distinct().ToArray() };
-        return (await PickAsync(title, [type], false)).FirstOrDefault();
+        if (kind == FileInputKind.Folder) return await PickFolderAsync();
+        var types = new List<FilePickerFileType>();
+        if (kind.HasFlag(FileInputKind.Image)) types.Add(Images);
+        if (kind.HasFlag(FileInputKind.Video)) types.Add(Videos);
+        if (kind.HasFlag(FileInputKind.Audio)) types.Add(Audio);
+        if (kind.HasFlag(FileInputKind.Zip)) types.Add(Zip);
+        return (await PickAsync(kind.HasFlag(FileInputKind.Video) ? "选择视频" : "选择文件", types, false)).FirstOrDefault();
     }
 
     public async Task<string?> PickFolderAsync()
@@ -44,6 +56,9 @@ public sealed class MacPicker
         var folders = await storage.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = "选择文件夹", AllowMultiple = false });
         return folders.Select(f => f.TryGetLocalPath()).FirstOrDefault(p => !string.IsNullOrEmpty(p));
     }
+
+    private static FilePickerFileType Type(string name, params string[] extensions)
+        => new(name) { Patterns = extensions.SelectMany(e => new[] { "*." + e.ToLowerInvariant(), "*." + e.ToUpperInvariant() }).Distinct().ToArray() };
 
     private async Task<IReadOnlyList<string>> PickAsync(string title, IReadOnlyList<FilePickerFileType> types, bool multiple)
     {
