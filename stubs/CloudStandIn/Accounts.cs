@@ -2,7 +2,8 @@
 // email, password and an invite code (codes listed in <data>/invite-codes.txt, each usable once),
 // sign-in, "me", password change and sub-accounts. Tokens are JWT-shaped
 // (header.payload.signature, base64url, HMAC-SHA256 with a key kept in <data>/token-key) and carry
-// the claims the program reads: kind (account|subaccount), role, canDownload, sub.
+// the claims the program reads: kind (account|subaccount), role, canDownload, sub. The free trial
+// grants nothing (no account, no balance).
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -222,6 +223,8 @@ public static partial class StandInServer
             }
             return Detail(400, "邮箱或密码不正确。");  // not 401: that would end the session (CloudSessionHandler)
         });
+        // The free trial grants nothing here: no account, no balance (sign up with an invite code).
+        Add(list, "POST", "/cloud/auth/free-trial", false, c => Task.FromResult(Detail(403, "当前没有开放试用，请使用邀请码注册。")));
         Add(list, "GET", "/cloud/auth/me", true, c =>
         {
             var u = c.User!;

@@ -273,9 +273,6 @@ public static partial class StandInServer
                 }), c)));
         // Classifying a product family needs an AI model, which this stand-in does not run: "auto" is the client's own "cannot tell".
         Add(list, "POST", "/cloud/billing/classify-product-family", true, c => Task.FromResult(Json(new JsonObject { ["family"] = "auto" })));
-        Add(list, "POST", "/cloud/billing/free-trial", true, c =>
-            Task.FromResult(Json(new JsonObject { ["granted"] = false, ["grantedCent"] = 0, ["balanceCent"] = Balance(state, c.User!.AccountId) })));
-
         // Test-only: gives an account a balance. Answers 404 unless started with --test-grants.
         Add(list, "POST", "/test/grant", false, async c =>
         {
