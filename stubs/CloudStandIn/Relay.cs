@@ -1,7 +1,9 @@
 // Stands in for the cloud's AI relay (the RelayBaseUrl that Authorize hands out: image, video and
 // chat models), which cannot be had here. Reached only with a relay key from an Authorize, so only
 // where a test has given the account a balance. Images: a plain picture of the asked size, its
-// colour taken from the prompt; chat and video models are not offered (an error says so).
+// colour taken from the prompt; videos (/v1/videos): a plain clip of the asked length made by the
+// machine's ffmpeg (AIVIDEO_FFMPEG or ffmpeg on PATH), its colour taken from the prompt; chat
+// models are not offered (an error says so).
 // Also the cloud's own settings documents: bootstrap, update manifest, contact.
 using System.Security.Cryptography;
 using System.Text;
@@ -30,6 +32,36 @@ public static partial class StandInServer
         using var image = surface.Snapshot();
         using var png = image.Encode(SKEncodedImageFormat.Png, 100);
         return png.ToArray();
+    }
+
+    static JsonObject? RelayTask(State state, Call c)
+        => RelayKey(state, c.Http) is { } key ? state.Store.Get(Sys, $"accounts/{key["accountId"]}/usage/{key["usageId"]}/relay-tasks/{c["task"]}") : null;
+
+    static JsonObject VideoTask(Call c, string taskId, int seconds) => new()
+    {
+        ["id"] = taskId, ["task_id"] = taskId, ["status"] = "completed", ["progress"] = 100, ["duration"] = seconds,
+        ["url"] = $"{Origin(c)}/relay/v1/videos/{taskId}/content",
+    };
+
+    /// <summary>A plain H.264 clip from the machine's ffmpeg; null when there is none.</summary>
+    static async Task<byte[]?> PlainVideo(string prompt, int width, int height, int seconds)
+    {
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(prompt));
+        var output = Path.Combine(Path.GetTempPath(), "cloud-stand-in-" + Guid.NewGuid().ToString("N") + ".mp4");
+        var ffmpeg = Environment.GetEnvironmentVariable("AIVIDEO_FFMPEG") is { Length: > 0 } configured ? configured : "ffmpeg";
+        try
+        {
+            var start = new System.Diagnostics.ProcessStartInfo(ffmpeg) { RedirectStandardError = true, RedirectStandardOutput = true };
+            foreach (var arg in new[] { "-v", "error", "-y", "-f", "lavfi", "-i", $"color=c=0x{hash[0]:x2}{hash[1]:x2}{hash[2]:x2}:s={width}x{height}:d={seconds}:r=24",
+                         "-pix_fmt", "yuv420p", "-c:v", "libx264", "-movflags", "+faststart", output })
+                start.ArgumentList.Add(arg);
+            using var process = System.Diagnostics.Process.Start(start)!;
+            await process.StandardError.ReadToEndAsync();
+            await process.WaitForExitAsync();
+            return process.ExitCode == 0 && File.Exists(output) ? await File.ReadAllBytesAsync(output) : null;
+        }
+        catch (System.ComponentModel.Win32Exception) { return null; }
+        finally { if (File.Exists(output)) File.Delete(output); }
     }
 
     static void RelayRoutes(List<Route> list, State state)
@@ -72,7 +104,29 @@ public static partial class StandInServer
                 ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(png) }),
             }));
         });
-        foreach (var path in new[] { "/relay/v1/chat/completions", "/relay/chat/completions", "/relay/v1/videos" })
+        Add(list, "POST", "/relay/v1/videos", false, async c =>
+        {
+            if (RelayKey(state, c.Http) is not { } key) return RelayError(401, "invalid relay key");
+            if (state.Store.Get(Sys, $"accounts/{key["accountId"]}/usage/{key["usageId"]}") is not { } open || Text(open, "status") != "pending")
+                return RelayError(402, "费用授权已结算或作废。");
+            var body = await c.JsonAsync();
+            var seconds = Math.Clamp(int.TryParse(Text(body, "duration"), out var d) ? d : 5, 1, 60);
+            var (w, h) = (Text(body, "aspect_ratio") ?? "9:16") switch { "16:9" => (1280, 720), "1:1" => (720, 720), _ => (720, 1280) };
+            if (await PlainVideo(Text(body, "prompt") ?? "", w, h, seconds) is not { } mp4) return RelayError(501, "本机没有 ffmpeg，云端替身做不出视频。");
+            var taskId = "vid-" + Guid.NewGuid().ToString("N");
+            var sha = state.Store.SaveBlob(mp4);
+            state.Store.Put(Sys, $"accounts/{key["accountId"]}/usage/{key["usageId"]}/relay-tasks/{taskId}", new JsonObject
+            {
+                ["usageId"] = key["usageId"]!.GetValue<long>(), ["taskId"] = taskId, ["providerId"] = Text(open, "providerId") ?? "", ["status"] = "completed",
+                ["jobId"] = Text(open, "jobId") ?? "", ["kind"] = "video", ["createdAt"] = NowSeconds(), ["duration"] = seconds, ["_blob"] = sha,
+            });
+            return Json(VideoTask(c, taskId, seconds));
+        });
+        Add(list, "GET", "/relay/v1/videos/{task}", false, c =>
+            Task.FromResult(RelayTask(state, c) is { } task ? Json(VideoTask(c, c["task"], task["duration"]?.GetValue<int>() ?? 0)) : RelayError(404, "task not found")));
+        Add(list, "GET", "/relay/v1/videos/{task}/content", false, c =>
+            Task.FromResult(RelayTask(state, c) is { } task && state.Store.ReadBlob(Text(task, "_blob")) is { } mp4 ? Results.Bytes(mp4, "video/mp4") : RelayError(404, "task not found")));
+        foreach (var path in new[] { "/relay/v1/chat/completions", "/relay/chat/completions" })
             Add(list, "POST", path, false, c =>
                 Task.FromResult(RelayKey(state, c.Http) is null ? RelayError(401, "invalid relay key")
                     : RelayError(501, "本机云端替身不提供这个模型。")));
