@@ -171,11 +171,14 @@ public static partial class StandInServer
         var method = c.Http.Request.Method;
         if (scope == "public" && method is not ("GET" or "HEAD") && !c.User!.IsAdmin)
             return Detail(403, "只有管理员可以修改公共资料。");
+        if (path.StartsWith("print-center/", StringComparison.Ordinal) && c.User!.Role is not ("vip" or "admin" or "owner"))
+            return Detail(403, "印花中心仅对 VIP 开放。");
         if (IsBilled(method, path))
             return Balance(state, c.User!.AccountId) <= 0 ? Detail(402, RefusedForBalance) : Detail(501, "本机云端替身不运行云端 AI 任务。");
         if (method is "GET" or "HEAD")
         {
-            if (store.Get(scope, path) is { } document) return Json(DocumentStore.Public(document));
+            if (store.Get(scope, path) is { } document)
+                return document["_raw"] is not null ? Bytes(state, document, null) : Json(DocumentStore.Public(document));
             if (parentPath is not null && store.Get(scope, parentPath) is { } parent && parent["_blob"] is not null
                 && (ByteViews.Contains(last) || long.TryParse(last, out _)))
                 return Bytes(state, parent, last == "thumbnail" ? Thumbnails.Edge(c) : null);
@@ -185,6 +188,8 @@ public static partial class StandInServer
         if (method == "DELETE")
             return store.Delete(scope, path) ? Json(new JsonObject { ["ok"] = true, ["id"] = last }) : Detail(404, "Not Found");
         var (body, blob, mime) = await ReadAsync(state, c);
+        // A file sent as the whole body (no fields) is served back as bytes from its own address.
+        var raw = blob is not null && body.Count == 0 && !c.IsForm && !c.Http.Request.Headers.ContainsKey("X-Direct-Upload-Id");
         if (blob is not null) { body["_blob"] = blob; body["_mime"] = mime; body["sha256"] = blob; body["mime"] = mime; body["size"] = store.ReadBlob(blob)!.LongLength; }
         foreach (var (key, value) in c.Query)
             if (key is not ("limit" or "offset") && !body.ContainsKey(key)) body[key] = value.ToString();
@@ -207,6 +212,10 @@ public static partial class StandInServer
                 foreach (var (_, sibling) in store.Children(scope, path))
                     if ((Text(sibling, "idempotency_key") ?? Text(sibling, "idempotencyKey") ?? Text(sibling, "key")) == key)
                         return Json(DocumentStore.Public(sibling));
+            if (raw)
+                foreach (var (_, sibling) in store.Children(scope, path))
+                    if (sibling["_raw"] is not null && Text(sibling, "_blob") == blob) return Json(DocumentStore.Public(sibling));
+            if (raw) body["_raw"] = true;
             var id = Text(body, "id") ?? Text(body, "workflowId") ?? Guid.NewGuid().ToString("N");
             if (!IsName(id) && store.Get(scope, path + "/" + id) is { } existing && Text(body, "id") is null)
                 id = Guid.NewGuid().ToString("N");
@@ -231,6 +240,7 @@ public static partial class StandInServer
             next = current;
             foreach (var (key, value) in body) next[key] = value?.DeepClone();
         }
+        if (raw) next["_raw"] = true;
         next["updated_at"] = now;
         next["revision"] = (current?["revision"]?.GetValue<int>() ?? 0) + 1;
         return Json(DocumentStore.Public(store.Put(scope, path, next)));
