@@ -133,6 +133,10 @@ public static partial class StandInServer
                 try { result = await route.r.Handler(call); }
                 catch (JsonException) { result = Detail(400, "请求内容不是有效的 JSON。"); }
                 catch (Microsoft.AspNetCore.Http.BadHttpRequestException e) { result = Detail(e.StatusCode, e.Message); }
+                catch (Exception e) when (e is InvalidOperationException or FormatException or NullReferenceException or KeyNotFoundException)
+                {
+                    result = Detail(400, "请求内容不完整或格式不对：" + e.Message);
+                }
             }
         }
         await result.ExecuteAsync(context);
