@@ -504,16 +504,13 @@ public sealed partial class ComposerViewModel : ObservableObject
             var stageRoot = Path.Combine(
                 AppPaths.RootDirectory,
                 "selected-reference-videos");
-            var prepared = await Task.Run(() => new ReferenceVideoPreparation().PrepareAsync(
+            var prepared = await Task.Run(() => ReferenceVideoPreparation.PrepareAsync(
                     path,
                     stageRoot,
+                    0,
+                    VideoTimestampRepairMode.Repair,
                     null,
-                    new ReferenceVideoPreparationOptions
-                    {
-                        RequireTimestampRepair = true,
-                        CopyEvenWhenValid = true,
-                        MaximumSeconds = 0
-                    }))
+                    CancellationToken.None))
                 .ConfigureAwait(true);
             // The selection changed while the copy was being made, so the staged copy is removed.
             // Cleanup errors are swallowed because this is best effort, and the method still

@@ -315,7 +315,7 @@ public sealed partial class ComposerViewModel
                 ImageAspectRatioIndex == 0 ? null : ImageRatios[ImageAspectRatioIndex],
                 ImageReplicatePose ? SelectedImageAccessorySource : ModelPhotoAccessorySource.None,
                 (Services.Settings.PhotoFinish ?? new PhotoFinishSettings()).Snapshot(),
-                UseImageDirectorMode ? PhotoEngineTrack.Contract : PhotoEngineTrack.Legacy,
+                UseImageDirectorMode ? 1 : 0,
                 CaptureDirectorOptions(),
                 CaptureFixedActions()),
             ImageAspectRatioIndex,

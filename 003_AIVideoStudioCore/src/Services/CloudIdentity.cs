@@ -12,6 +12,9 @@ public static class CloudIdentity
     public static bool IsSignedIn(AppSettings settings) =>
         !string.IsNullOrWhiteSpace(settings.CloudSubaccountToken);
 
+    /// <summary>当前身份（主账号或子账号）的令牌，云端按它识别调用者。</summary>
+    public static string? UserApiKey(AppSettings settings) => settings.CloudSubaccountToken;
+
     public static bool IsUsingMainAccount(AppSettings settings) =>
         IsSignedIn(settings) && settings.CloudSubaccountId is null;
 

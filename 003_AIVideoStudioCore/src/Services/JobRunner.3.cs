@@ -91,7 +91,7 @@ public sealed partial class JobRunner
                                 var frozenHashes = frozen.RootElement.GetProperty("source_hashes").EnumerateArray().Select(x => x.GetString()).ToArray();
                                 if (!hashes.SequenceEqual(frozenHashes) || frozen.RootElement.GetProperty("draft").GetString() != beat.Prompt)
                                     imageChecks.Record("storyboard_sources", "冻结分镜执行来源或编排已变化。");
-                                return ReviewedFirstFrameExecution.Parse(frozen.RootElement.GetProperty("analysis").GetString()!, actualReferences.Count).Prompt;
+                                return ReviewedFirstFrameExecution.Parse(frozen.RootElement.GetProperty("analysis").GetString()!, actualReferences.Count, 0, 0).Prompt;
                             }
                             var keyframeCloudBilling = new CloudBillingClient(_http, _currentSettings, _logger.Write);
                             var analysisOptions = await keyframeCloudBilling.GetAnalysisOptionsAsync(token).ConfigureAwait(false);
@@ -316,7 +316,7 @@ public sealed partial class JobRunner
                 job.WhiteBoardTarget, job.WhiteBoardStyling),
             executionParticipants, job.SendReferenceVideo,
             ReviewedVideoExecution.SourceRolesForAllImages(job), ReviewedVideoExecution.ExecutionRoles(job),
-            (raw, imageCount, seconds, attempt) => ReviewedVideoExecution.Parse(job, raw, imageCount, seconds, attempt),
+            (raw, imageCount, seconds, attempt) => VideoHeadReference.ParseExecution(job, raw, imageCount, seconds, attempt),
             actualVideos is null ? null : executionVideos, trimmedLongReference,
             job.RemovedVideoAccessories, job.RemovedVideoAccessoriesCustom, VideoReplacementScope.Auto,
             job.IsCompilation, job.IsCompilation ? job.OutfitImagePaths.Count(File.Exists) : 0, true, job.VideoPresentation).ConfigureAwait(false);

@@ -170,7 +170,7 @@ public sealed partial class JobRunner
                         job.Prompt, DescribeImagesForPrompt(job),
                         job.ReferenceIntent, job.GenerationMode, job.SendReferenceVideo,
                         job.OurPersonCount, job.VideoPresentation,
-                        job.IsCompilation, outpaintCall: true), job), job), job), job);
+                        job.IsCompilation, preserveFullText: true), job), job), job));
     }
 
     /// <summary>
@@ -331,7 +331,7 @@ public sealed partial class JobRunner
                         ? $"another view of the SAME {kind} - the product itself, not a different item; its own background is not the scene."
                         : $"our {kind} - the product itself, shown on its own; its own background is not the scene.",
                 kind,
-                ProductPhoto: true));
+                FromProductSlot: true));
         }
 
         // Additional subjects (pets, objects, any future kind) are appended
@@ -442,8 +442,8 @@ public sealed partial class JobRunner
 
             try
             {
-                var outcome = OutfitImageMasker.MaskPersonOrRecordFailure(
-                    path, maskDirectory, _logger);
+                var outcome = new { Path = StyleReferenceFaceBlur.PrepareHeadSafe(
+                    path, maskDirectory, _logger.Write) };
                 // Only a changed path counts as masked. An unchanged path means nothing was
                 // masked, so it is not recorded in the map.
                 if (!string.Equals(path, outcome.Path, StringComparison.Ordinal))

@@ -288,7 +288,7 @@ public sealed partial class JobRunner
                     Persist();
                 },
                 expectedReferenceHashes: submittedHashes,
-                onAttemptComplete: attemptReferences => StyleOutfitSubmission.AssertAttemptIsolation(shoot, index, attemptReferences)).ConfigureAwait(false);
+                onMaterialsUploaded: attemptReferences => StyleOutfitSubmission.AssertAttemptIsolation(shoot, index, attemptReferences)).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(produced) || !File.Exists(produced))
             {
                 throw new InvalidOperationException($"第 {index + 1} 张拍摄已提交但没有找到本地文件。");

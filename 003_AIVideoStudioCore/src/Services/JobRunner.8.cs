@@ -385,15 +385,12 @@ public sealed partial class JobRunner
             textCompanions,
             sharedIdentity,
             outfitProductPath,
-            (validationPrompts, requestPrompts) =>
+            // OnMaterialsUploaded hands over the uploaded URLs and paths; the generator records the
+            // validation prompts on the spec itself (OnSpecChanged below persists them).
+            (uploadedUrls, uploadedPaths) =>
             {
                 lock (recordGate)
                 {
-                    if (generationSpec != null)
-                    {
-                        generationSpec.RecordedValidationPrompts = validationPrompts.ToList();
-                        generationSpec.RecordedRequestPrompts = requestPrompts.ToList();
-                    }
                     Persist();
                 }
             },

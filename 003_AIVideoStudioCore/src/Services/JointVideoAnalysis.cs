@@ -117,6 +117,21 @@ public static partial class JointVideoAnalysis
         }
     }
 
+    /// <summary>
+    /// target_inventory (FINAL_PROMPT_OUTFIT_REVIEW) binds each evidenced customer item to an
+    /// actual input image; entries may share image_index. An answer without it is left to the
+    /// other checks.
+    /// </summary>
+    private static void ValidateWardrobe(JsonElement root, JsonElement[] roles)
+    {
+        if (!root.TryGetProperty("target_inventory", out var inventory)) return;
+        Require(inventory.ValueKind == JsonValueKind.Array, "target_inventory must be an array");
+        foreach (var entry in inventory.EnumerateArray())
+            Require(entry.ValueKind == JsonValueKind.Object && entry.TryGetProperty("image_index", out var value)
+                && value.TryGetInt32(out var index) && index >= 1 && index <= roles.Length,
+                "target_inventory image_index is out of range");
+    }
+
     private static void ValidateProductStructure(JsonElement[] targets, string prompt, bool scoped)
     {
         static string Normalize(string value) => Regex.Replace(value.Trim(), "\\s+", " ");

@@ -404,4 +404,22 @@ public static partial class LocalPhotoPlan
         // A leg style unknown on either side does not block the match.
         return firstLeg is null || productLeg is null || firstLeg == productLeg;
     }
+
+    /// <summary>The leg shape a description names (wide, straight, slim, flared or tapered), or null when it names none.</summary>
+    private static string? LegStyle(string text)
+    {
+        var value = text.ToLowerInvariant();
+        foreach (var (style, words) in LegStyles)
+            if (words.Any(word => value.Contains(word, StringComparison.Ordinal))) return style;
+        return null;
+    }
+
+    private static readonly (string Style, string[] Words)[] LegStyles =
+    [
+        ("wide", ["wide-leg", "wide leg", "palazzo"]),
+        ("straight", ["straight-leg", "straight leg"]),
+        ("slim", ["skinny", "slim-fit", "slim fit", "slim-leg", "slim leg"]),
+        ("flared", ["flared", "flare", "bootcut", "boot-cut"]),
+        ("tapered", ["tapered", "jogger", "carrot"]),
+    ];
 }

@@ -47,7 +47,7 @@ public static partial class LocalPhotoPlan
         var assessments = items
             .Where(x => !x.item.Required)
             .OrderBy(x => Ordinal(x.row["Rank"], int.MaxValue))
-            .Select(x => Translate(x.item, x.row))
+            .Select(x => new CompanionRanking { referenceId = referenceId }.AssessRow((x.item, x.row)))
             .ToArray();
         var requiredText = (targetDescriptions ?? [])
             .Where(text => !string.IsNullOrWhiteSpace(text))

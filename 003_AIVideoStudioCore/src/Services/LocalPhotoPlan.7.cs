@@ -10,6 +10,12 @@ public static partial class LocalPhotoPlan
 {
     private sealed partial class CompanionRanking
     {
+        public string referenceId = "";
+        public HashSet<string> requiredRoles = new(StringComparer.Ordinal);
+        public HashSet<string> lockedFamilies = new(StringComparer.Ordinal);
+        public StyleOutfitCandidateAssessment[] assessments = [];
+        public (StyleOutfitProduct, JsonObject)[] items = [];
+
         internal StyleOutfitCandidateAssessment AssessRow(
      (StyleOutfitProduct Product, JsonObject Row) x) {
             var data = x.Row;

@@ -118,7 +118,7 @@ public static class PhotoCreativeConsistency
         // When every shot is relit, no scene lighting needs preserving and the brief-level
         // lighting checks are skipped.
         if (preserved.Length == 0) return;
-        if (spec.CreativeOptions.Reference == PhotoCreativeReferenceMode.Full &&
+        if (spec.CreativeOptions.Reference == PhotoReferenceMode.PerReference &&
             plan.Brief.Lighting != PerSceneLighting)
         {
             throw PhotoCreativeValidator.Invalid(

@@ -103,11 +103,10 @@ public static class PhotoCreativeProposalCompiler
                 // rebuilt here from the proposal's StyleApplication.Wardrobe; the copy must run
                 // after the property loop has filled StyleApplication.
                 var assignment = direction.ShotAssignments[i]; if (PhotoShootStylingPolicy.Applies(spec) && spec.StyleExecutionVersion == 1) shot[nameof(PhotoCreativeShot.WearingPlan)] = shot["StyleApplication"]!["Wardrobe"]!.DeepClone();
-                // The enum fields are written as integers because the merged node is later
-                // deserialized into PhotoCreativePlan; the lowercase strings the team authors are
-                // parsed into the assignment record through Strict first.
-                shot[nameof(PhotoCreativeShot.NarrativeBeat)] = direction.Sequence[i]; shot[nameof(PhotoCreativeShot.ActionFamily)] = (int)assignment.ActionFamily;
-                shot[nameof(PhotoCreativeShot.FramingScale)] = (int)assignment.FramingScale;
+                // The lowercase strings the team authors are parsed into the assignment record
+                // through Strict first and copied as strings into PhotoCreativePlan.
+                shot[nameof(PhotoCreativeShot.NarrativeBeat)] = direction.Sequence[i]; shot[nameof(PhotoCreativeShot.ActionFamily)] = assignment.ActionFamily;
+                shot[nameof(PhotoCreativeShot.FramingScale)] = assignment.FramingScale;
                 shot[nameof(PhotoCreativeShot.GazeDecision)] = System.Text.Json.JsonSerializer.SerializeToNode(assignment.GazeDecision);
                 shot[nameof(PhotoCreativeShot.Gaze)] = PhotoCreativeConsistency.GazeText(
                     assignment.GazeDecision, spec, shot[nameof(PhotoCreativeShot.SceneSource)]!.GetValue<int>());

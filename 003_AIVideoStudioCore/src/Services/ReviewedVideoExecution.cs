@@ -418,6 +418,26 @@ public static class ReviewedVideoExecution
         return expected;
     }
 
+    /// <summary>
+    /// One note line for execution photo index+1 of count: prepared frames and the head crop are
+    /// told by the names the pipeline gives them; any other photo is a customer source, whose
+    /// identity counts only when the reference person is replaced.
+    /// </summary>
+    public static string SourceRoleDescription(GenerationMode mode, bool replaceIdentity, string fileName,
+        int index, int count)
+    {
+        var role = fileName.StartsWith("first-frame", StringComparison.OrdinalIgnoreCase)
+            ? "approved opening first frame at 0s"
+            : fileName.StartsWith("keyframe-", StringComparison.OrdinalIgnoreCase)
+                ? "prepared chronological storyboard still"
+                : fileName.StartsWith("video-head-", StringComparison.OrdinalIgnoreCase)
+                    ? "dedicated identity and hair crop of the customer person"
+                    : replaceIdentity || mode == GenerationMode.Original
+                        ? "customer source (person identity, outfit or product)"
+                        : "customer source (outfit or product only; the reference person is kept)";
+        return $"{role} [{fileName}, {index + 1} of {count}]";
+    }
+
     public static string Instructions(bool compilation, GenerationMode mode,
         VideoPresentationMode? presentation, bool selfDirected, int seconds,
         int outfits, int products, bool identity,

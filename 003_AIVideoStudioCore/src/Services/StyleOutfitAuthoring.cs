@@ -171,6 +171,33 @@ For each Performance author a meaningful moment in the same activity, credible B
         };
     }
 
+    /// <summary>
+    /// Lists, per prompt of the rejected answer, the @Image citations no bound media carries and a
+    /// prompt that cites none of the style evidence images. An answer that does not parse gives no
+    /// binding failures; its JSON error is already among the validator findings.
+    /// </summary>
+    private static IReadOnlyList<string> BindingFailures(JsonElement previousPayload, string previousResponse, IReadOnlyList<StyleOutfitMediaBinding> media)
+    {
+        StyleOutfitSession? session;
+        try { session = JsonSerializer.Deserialize<StyleOutfitSession>(previousResponse, JsonOptions); }
+        catch (JsonException) { return []; }
+        if (session?.Shots == null) return [];
+        var valid = media.Select(binding => binding.Index).ToHashSet();
+        var style = media.Where(binding => (binding.Authority ?? "").StartsWith("style evidence", StringComparison.OrdinalIgnoreCase))
+            .Select(binding => binding.Index).ToHashSet();
+        var failures = new List<string>();
+        foreach (var (prompt, owner) in session.Shots.Select(shot => (shot.PromptEnglish, shot.Id)).Prepend((session.BoardPromptEnglish, "BoardPromptEnglish")))
+        {
+            var cited = System.Text.RegularExpressions.Regex.Matches(prompt ?? "", @"@Image(\d+)")
+                .Select(m => int.TryParse(m.Groups[1].Value, out var number) ? number : 0).ToHashSet();
+            foreach (var unknown in cited.Where(i => !valid.Contains(i)).Order())
+                failures.Add($"{owner} cites @Image{unknown}, which is not one of the {media.Count} supplied images.");
+            if (style.Count > 0 && !cited.Overlaps(style))
+                failures.Add($"{owner} omits the style image binding {string.Join("/", style.Order().Select(i => "@Image" + i))}.");
+        }
+        return failures;
+    }
+
     /// <summary>Replaces citations absent from this exact package: an index below one is redirected to the first bound product image, any other unknown index to the last style evidence image.</summary>
     public static StyleOutfitSession RepairInvalidImageCitations(StyleOutfitInputs inputs, StyleOutfitSession session,
         StyleOutfitAuthorRequest request, Action<string>? log = null)

@@ -587,19 +587,4 @@ public sealed partial class StyleOutfitSessionPreparation
         file.Write(bytes);
         file.Flush(true);
     }
-    /// <summary>
-    /// The digest depends on JsonOptions and property order. Changing either changes every request
-    /// hash and orphans retained folders.
-    /// </summary>
-    internal static string Digest<T>(T value)
-    {
-        return TextDigest(JsonSerializer.Serialize(value, StyleOutfitAuthoring.JsonOptions));
-    }
-    /// <summary>
-    /// Example: any text gives 64 uppercase hex characters of SHA-256 over its UTF-8 bytes.
-    /// </summary>
-    internal static string TextDigest(string value)
-    {
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
-    }
 }

@@ -107,6 +107,18 @@ public static class StyleOutfitSubmission
                 "StyleOutfitRecoveryRequired");
     }
 
+    /// <summary>
+    /// Checks what one generation attempt actually uploaded for a frozen shot: exactly one upload
+    /// per frozen source of that shot, so no other shot's source rode along.
+    /// </summary>
+    public static void AssertAttemptIsolation(ClientShootJobSpec shoot, int index, IReadOnlyList<string> attemptReferences)
+    {
+        if (shoot.OutfitSubmission is null) return;
+        if (index < 0 || index >= shoot.OutfitSubmission.Shots.Count) throw new ArgumentOutOfRangeException(nameof(index));
+        if (attemptReferences.Count != shoot.OutfitSubmission.Shots[index].Media.Count)
+            Invalid("The attempt sent a source transport other than this shot's frozen sources.");
+    }
+
     /// <summary>Return immutable send-time copies after proving the prompt and exact source bytes are paired.</summary>
     public static StyleOutfitBoundPrompt BindShot(ClientShootJobSpec shoot, int index)
     {

@@ -518,7 +518,7 @@ public static partial class VideoPromptComposer
                 "If @Video1 covers the face (mask, blur, hand, hair or object), preserve that covering in every frame; never reconstruct features or invent a face.");
         if (prompt.Length > budget)
             prompt = ReplaceClauseBody(prompt, HeadAccessoryMarker,
-                contract.Identity.Authority == VideoIdentityMode.PortraitPriority
+                contract.Identity.Authority == VideoIdentityAuthority.SelectedPortrait
                     ? "Portrait decides eyewear/earrings: keep what it shows, remove the reference's sunglasses/glasses/earrings it does not show. Other worn head/face items from @Video1 stay as shown."
                     : "Keep every worn head or face item from @Video1 as shown.");
         if (prompt.Length > budget)
