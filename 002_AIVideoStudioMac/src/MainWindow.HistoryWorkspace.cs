@@ -21,8 +21,87 @@ public sealed partial class MainWindow
 {
     private sealed partial class HistoryWorkspace
     {
+        // A result or material thumbnail; double-click opens it: images in the preview window
+        // (moving across previewPaths), videos with the system player.
+        internal Button ResultTile(JobItemViewModel job, string path, double width, double height, IReadOnlyList<string>? previewPaths = null)
+        {
+            var tile = new Button { Name = "HistoryResultTile", Content = owner.Preview(path, width - 8, height - 8), Width = width, Height = height, Padding = new Thickness(0), DataContext = job };
+            ToolTip.SetTip(tile, Path.GetFileName(path) + " · 双击查看");
+            tile.DoubleTapped += (_, _) =>
+            {
+                if (!Owns()) return;
+                if (new[] { ".mp4", ".mov", ".m4v" }.Contains(Path.GetExtension(path).ToLowerInvariant())) MacShell.Open(path);
+                else owner.OpenImagePreview(path, previewPaths ?? [path], owns: Owns);
+            };
+            return tile;
+        }
+
         private sealed partial class HistoryRow
         {
+            private readonly HistoryWorkspace workspace;
+            private readonly ContentControl cover = new() { Name = "HistoryRowCover" };
+            private readonly TextBlock title = Text("", 15, "#F2F3F5");
+            private readonly TextBlock summary = Text("", 12, "#ADB4C7");
+            private readonly TextBlock storage = Text("", 11, "#ADB4C7");
+            private readonly StackPanel results = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
+            private readonly ScrollViewer resultsScroll;
+            private readonly ProgressBar progress = new() { Minimum = 0, Maximum = 1, Height = 4 };
+            private readonly TextBlock stage = Text("", 12, "#F2F3F5");
+            private readonly TextBlock cost = Text("", 12, "#F2F3F5");
+            private readonly ContentControl badge = new() { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            private readonly Control status;
+            private readonly Button actions = new() { Name = "HistoryRowActions", Content = "任务操作", VerticalAlignment = VerticalAlignment.Center };
+            private readonly ContextMenu menu = new();
+            private long membership;
+            private string resultKey = "", coverKey = "";
+
+            internal JobItemViewModel Job { get; }
+            internal Grid Grid { get; } = RowGrid();
+            internal CheckBox Check { get; } = new() { Name = "HistoryRowCheck", VerticalAlignment = VerticalAlignment.Center };
+
+            // One list row in the columns of RowGrid and the header: check, cover, task info,
+            // result strip, progress, cost, status and the task menu.
+            internal HistoryRow(HistoryWorkspace workspace, JobItemViewModel job)
+            {
+                this.workspace = workspace;
+                Job = job;
+                Grid.Name = "HistoryRow";
+                Check.IsChecked = workspace.checkedJobs.Contains(job);
+                Check.IsCheckedChanged += (_, _) =>
+                {
+                    if (Check.IsChecked == true) workspace.checkedJobs.Add(job); else workspace.checkedJobs.Remove(job);
+                    workspace.UpdateChecks();
+                };
+                Grid.Children.Add(Check);
+                Grid.SetColumn(cover, 1); Grid.Children.Add(cover);
+                title.TextWrapping = TextWrapping.NoWrap; title.TextTrimming = TextTrimming.CharacterEllipsis;
+                var info = Column(title, summary, storage); info.VerticalAlignment = VerticalAlignment.Center;
+                Grid.SetColumn(info, 2); Grid.Children.Add(info);
+                resultsScroll = new ScrollViewer { Content = results, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
+                Grid.SetColumn(resultsScroll, 3); Grid.Children.Add(resultsScroll);
+                var state = Column(stage, progress); state.VerticalAlignment = VerticalAlignment.Center;
+                Grid.SetColumn(state, 4); Grid.Children.Add(state);
+                cost.HorizontalAlignment = HorizontalAlignment.Right; cost.VerticalAlignment = VerticalAlignment.Center;
+                Grid.SetColumn(cost, 5); Grid.Children.Add(cost);
+                status = badge;
+                Grid.SetColumn(badge, 6); Grid.Children.Add(badge);
+                actions.Click += (_, _) =>
+                {
+                    if (!workspace.Owns()) return;
+                    // The menu is built from the job's current actions each time it opens.
+                    menu.Items.Clear();
+                    foreach (var action in workspace.TaskActions(Job))
+                    {
+                        var item = new MenuItem { Header = action.Label };
+                        item.Click += async (_, _) => await workspace.ExecuteAsync(Job, action.Run);
+                        menu.Items.Add(item);
+                    }
+                    menu.Open(actions);
+                };
+                Grid.SetColumn(actions, 7); Grid.Children.Add(actions);
+                Update();
+            }
+
             internal void Update()
             {
                 // A change in the job's membership version invalidates every cached tile, so both
