@@ -27,6 +27,22 @@ public sealed partial class MainWindow : Window
     {
         var c = vm.Composer;
         var form = new Grid();
+        // The page's controls and handlers, read again by the layout, detach and restore code below.
+        Grid photographySection = null!, poseGroup = null!, columns = null!, clothingSection = null!;
+        Control normal = null!, referenceGallery = null!, fixedActions = null!, batch = null!;
+        ComboBox outfit = null!, accessory = null!;
+        RadioButton replicate = null!, fresh = null!;
+        ScrollViewer viewport = null!, identityScroll = null!, photographyScroll = null!, clothingScroll = null!;
+        Border identityFrame = null!, clothingPanel = null!, photographyPanel = null!, identityPanel = null!;
+        StackPanel pose = null!, detailTiles = null!;
+        Button clearIdentity = null!;
+        TextBlock referenceHelp = null!;
+        Dictionary<LocalImageItem, Control> detailCards = null!;
+        int detailOrdinal = 0;
+        bool refreshing = false;
+        string? identityPath = null;
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler? detailChanged = null;
+        System.ComponentModel.PropertyChangedEventHandler? changes = null, appearanceChanged = null;
         var first = Column(Text("01  拍什么", 18, "#F2F3F5"));
         var middle = Column(Text("02  人物是谁", 16, "#F2F3F5"));
         middle.Name = "CreationIdentityColumn";
