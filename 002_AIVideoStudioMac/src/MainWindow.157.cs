@@ -176,8 +176,8 @@ public sealed partial class MainWindow : Window
         public MainWindow window;
         public AIVideoStudio.Core.Services.GuidedTourSession session;
         internal void StartCurrentTour() { window.StartGuidedTour(window.CurrentGuideTour()); }
-        internal async Task SignInAsync() { await window.ShowAuthentication(); window.ApplyClientAccess(); }
-        internal async Task RegisterAsync() { await window.ShowAuthentication(register: true); window.ApplyClientAccess(); }
+        internal async Task SignInAsync() { await window.ShowAuthentication(false); window.ApplyClientAccess(); }
+        internal async Task RegisterAsync() { await window.ShowAuthentication(true); window.ApplyClientAccess(); }
         internal void Locate() { window.LocateGuidedStep(); window.RenderGuidedHelp(); }
         /// <summary>
         /// Progress is saved and the step relocated only when Advance accepts the current

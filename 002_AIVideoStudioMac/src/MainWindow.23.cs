@@ -289,7 +289,7 @@ public sealed partial class MainWindow : Window
             CancelCreationCatalog();
             ClosePhotoBatch();
             CloseVideoBatch();
-            StopGarmentLibrary(closeVisibleWindow: false);
+            StopGarmentLibrary(false);
             StopModelLibraryViews();
             // Bumping the generation makes any creation work still in flight treat its result as
             // stale after the window is gone.
@@ -352,7 +352,7 @@ public sealed partial class MainWindow : Window
                 // Sign-in is offered only if the user chose to sign in again and the window is
                 // still open after the dialog.
                 if (result == AppDialogResult.Primary && IsVisible)
-                    await ShowAuthentication(closeWhenAuthorized: false);
+                    await ShowAuthentication(false);
             }
             catch (Exception ex) { AIVideoStudio.App.Services.Logger.Write("显示登录过期提醒失败：" + ex); }
             finally { sessionExpiredPromptOpen = false; }

@@ -296,6 +296,7 @@ public sealed partial class MainWindow : Window
             }, true);
             b.Name = name; b.Classes.Add("photo-segment");
             AddTaskToneTrigger(name, b);
+            Grid.SetColumn(b, index);
             menu.Children.Add(b);
         }
         tab("单套", "VideoToolSingle", 0); tab("多套合集", "VideoToolCollection", 1); tab("多人同框", "VideoToolGroup", 2); tab("剧本拍片", "VideoToolScript", 3); tab("LIVE 视频", "VideoToolLive", 4);
@@ -307,6 +308,15 @@ public sealed partial class MainWindow : Window
         longSegment.Click += (_, _) => OpenLongVideo();
         Grid.SetColumn(longSegment, 5); menu.Children.Add(longSegment);
         return menu;
+    }
+
+    // The long video segment opens the long video workspace of the video page once.
+    private void OpenLongVideo()
+    {
+        var composer = vm.Composer;
+        if (composer.IsLongVideoWorkspace) return;
+        composer.IsLongVideoWorkspace = true;
+        Navigate("拍视频");
     }
 
     private Border CreationContextStrip()

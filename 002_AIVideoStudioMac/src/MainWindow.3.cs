@@ -155,6 +155,11 @@ public sealed partial class MainWindow
         SizeChanged += fit; root.DetachedFromVisualTree += (_, _) => { vm.PropertyChanged -= changed; AIVideoStudio.App.Services.SettingsChanged -= BatchLibrarySettingsChanged; SizeChanged -= fit; };
         BatchModes(); Align(); return Scroll(root);
     }
+    // The batch page's handlers act only while the session and generation its page was built
+    // for still own the batch workspace.
+    private bool BatchWorkspaceEpochCurrent(string session, long generation) =>
+        batchWorkspaceOwner == (session, generation) && session == ModelSession
+        && generation == Interlocked.Read(ref modelSessionGeneration);
     private Control BatchGallery(IEnumerable<string> paths, double width = 72, double height = 104)
     {
         var panel = new WrapPanel();
