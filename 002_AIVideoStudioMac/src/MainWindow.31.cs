@@ -438,4 +438,8 @@ public sealed partial class MainWindow : Window
         };
         return page;
     }
+
+    // Runs a view model command and waits for its work, so the button that started it stays
+    // disabled until the command has finished.
+    private static Task AwaitFireAndForgetAsync(CommunityToolkit.Mvvm.Input.IAsyncRelayCommand command) => command.ExecuteAsync(null);
 }

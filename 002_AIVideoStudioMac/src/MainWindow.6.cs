@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
         button.Padding = new Thickness(6, 6);
         button.FontSize = 12;
         AutomationProperties.SetName(button, "管理我的音色");
-        var summary = BoundText(vm.Composer, nameof(ContentComposerViewModel.OwnVoiceSummary), 11, "#A2A7B0");
+        var summary = BoundText(vm.Composer, nameof(ComposerViewModel.OwnVoiceSummary), 11, "#A2A7B0");
         summary.Name = "OwnVoiceSummary";
         summary.TextWrapping = TextWrapping.Wrap;
         return new Border
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
             Children =
             {
                 Column(Text("背景参考（可选）", 13, "#F2F3F5"),
-                    BoundText(c, nameof(ContentComposerViewModel.PhotoBackgroundHelpText), 11, "#AAB2C3"))
+                    BoundText(c, nameof(ComposerViewModel.PhotoBackgroundHelpText), 11, "#AAB2C3"))
             }
         };
         var actions = new WrapPanel { ItemSpacing = 8, LineSpacing = 6 };
@@ -117,14 +117,14 @@ public sealed partial class MainWindow : Window
         pick.Name = "PhotoBackgroundPick"; pick.Height = 30; pick.FontSize = 11;
         var clear = Button("清除", () => c.ClearPhotoBackgrounds());
         clear.Name = "PhotoBackgroundClear"; clear.Height = 30; clear.FontSize = 11;
-        clear.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(ContentComposerViewModel.HasPhotoBackground)) { Source = c });
+        clear.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.HasPhotoBackground)) { Source = c });
         actions.Children.Add(pick); actions.Children.Add(clear);
         background.Children.Add(actions);
         var tiles = new WrapPanel { Name = "PhotoBackgroundTiles", ItemSpacing = 6, LineSpacing = 6 };
-        var styleLabel = BoundText(c, nameof(ContentComposerViewModel.PhotoStyleBackgroundLabel), 11, "#AAB2C3");
+        var styleLabel = BoundText(c, nameof(ComposerViewModel.PhotoStyleBackgroundLabel), 11, "#AAB2C3");
         var styleTiles = new WrapPanel { ItemSpacing = 6, LineSpacing = 6 };
         var styleHint = Text("风格自带背景；选择上面的背景图会覆盖。", 10, "#8F96A8");
-        styleHint.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(ContentComposerViewModel.HasPhotoStyleBackgrounds)) { Source = c });
+        styleHint.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.HasPhotoStyleBackgrounds)) { Source = c });
 
         // Sample backgrounds must occupy the same visual footprint as user uploads. Their enlarged/
         // order badges are therefore top-right overlays and the caption becomes a tighter tooltip,
@@ -163,7 +163,7 @@ public sealed partial class MainWindow : Window
         {
             // A whole collection being replaced raises only PropertyChanged, so the tiles are also
             // rebuilt on that event.
-            if (e.PropertyName is nameof(ContentComposerViewModel.PhotoBackgrounds) or nameof(ContentComposerViewModel.PhotoStyleBackgrounds)) Rebuild();
+            if (e.PropertyName is nameof(ComposerViewModel.PhotoBackgrounds) or nameof(ComposerViewModel.PhotoStyleBackgrounds)) Rebuild();
         };
         c.PhotoBackgrounds.CollectionChanged += backgroundsChanged;
         c.PropertyChanged += propertiesChanged;
@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window
         background.Children.Add(styleHint);
         // 生图页根据"是否需要素材"立刻切换背景区是否可见。
         background.Bind(IsVisibleProperty, new Avalonia.Data.Binding(
-            nameof(ContentComposerViewModel.ShowPhotoBackgroundInput)) { Source = c });
+            nameof(ComposerViewModel.ShowPhotoBackgroundInput)) { Source = c });
         // The first build runs after the handlers are attached, so a change made between build and
         // attach is not missed.
         Rebuild();
