@@ -21,6 +21,7 @@ using Avalonia.Input;
 using Avalonia.Media.Transformation;
 using Avalonia.VisualTree;
 using AIVideoStudio.Mac.Platform;
+using Avalonia.Input.Platform;
 using AppServices = AIVideoStudio.App.Services;
 
 namespace AIVideoStudio.Mac;
@@ -46,7 +47,7 @@ public sealed partial class MainWindow
             };
             browser = new(m => Logger.Write(m));
             link.TextChanged += (_, _) => linkEditVersion++;
-            download = Action("开始下载", "VideoDownloadStart", StartAsync);
+            download = Action("开始下载", "VideoDownloadStart", RunAsync);
             download.Classes.Add("primary");
             cancel = Action("取消", "VideoDownloadCancel", () =>
             {
@@ -147,7 +148,7 @@ public sealed partial class MainWindow
             {
                 string? text = owner.VideoDownloadClipboardReader is { } reader
                     ? await reader()
-                    : await (TopLevel.GetTopLevel(this)?.Clipboard?.GetTextAsync() ?? Task.FromResult<string?>(null));
+                    : await (TopLevel.GetTopLevel(this)?.Clipboard?.TryGetTextAsync() ?? Task.FromResult<string?>(null));
                 if (!Current()) return;
                 if (string.IsNullOrWhiteSpace(text))
                 {
@@ -172,7 +173,7 @@ public sealed partial class MainWindow
             {
                 string? text = owner.VideoDownloadClipboardReader is { } reader
                     ? await reader()
-                    : await (TopLevel.GetTopLevel(this)?.Clipboard?.GetTextAsync() ?? Task.FromResult<string?>(null));
+                    : await (TopLevel.GetTopLevel(this)?.Clipboard?.TryGetTextAsync() ?? Task.FromResult<string?>(null));
                 if (OwnsSession && clipboardRequestVersion == 0 && edit == linkEditVersion
                     && string.IsNullOrWhiteSpace(link.Text) && DouyinLink.TryNormalize(text, out _, out _)) link.Text = text!.Trim();
             }

@@ -349,7 +349,7 @@ public sealed partial class MainWindow : Window
         // a dialog with no visible owner.
         if (!IsVisible) return;
         await AppDialogs.ShowAsync(CurrentDialogOwner(), new AppDialogRequest(title, message,
-            AppDialogKind.Warning, PrimaryText: "知道了"));
+            AppDialogKind.Warning, Primary: "知道了"));
     }
 
     private async Task RegenerateLongVideoSegmentAsync(LongVideoSegmentItem segment)
@@ -363,6 +363,6 @@ public sealed partial class MainWindow : Window
         // already has output.
         segment.IsSubmitted = false;
         segment.Status = "待生成";
-        await StartLongVideoGenerationAsync(regenerateCompleted: true, surePayDuringAnalysis: true);
+        await StartLongVideoGenerationAsync(regenerate: true, skipConfirmation: true);
     }
 }

@@ -196,4 +196,9 @@ public sealed partial class MainWindow : Window
         /// warn against submitting again, because the job may already be running.
         /// </summary>
         static string PortraitMessage(ModelPortraitJob job)=>job.IsDigitalHuman?job.Status switch{"AWAITING_BODY"=>"数字人头肩已完成，可打开工作区核对并继续全身。","SUCCEEDED"=>job.Saved?"数字人已保存到我的模特。":"数字人制作完成，打开工作区核对原图并保存。","FAILED"=>"数字人制作未完成："+job.Error,_=>"数字人原任务正在确认或制作中，请勿重复提交。"}:job.Status switch{"SUCCEEDED"=>job.Saved?"模特已保存到我的模特。":"AI 模特制作完成，打开“制作 AI 模特”预览并保存。","FAILED"=>"制作失败："+(job.Error??"可重新制作。"),"QUEUED"=>"AI 模特已提交，正在排队。关闭面板后仍会继续制作。","GENERATING"=>"正在制作 AI 模特，关闭面板后仍会继续制作。",_=>"正在确认已提交的 AI 模特任务，请勿重复提交。"+(string.IsNullOrWhiteSpace(job.Error)?"":" "+job.Error)};
+
+    // Reports a failed management action in an error dialog over the current window, without
+    // holding up the caller.
+    private void ErrorDialog(string title, string message) =>
+        _ = AppDialogs.ShowAsync(CurrentDialogOwner(), new AppDialogRequest(title, message, AppDialogKind.Error), () => IsVisible);
 }

@@ -651,5 +651,12 @@ public sealed partial class MainWindow : Window
                 finally { work.Remove(task); }
             }
         }
+
+        // Releases the decoded preview of an image tile that left the view or failed to load.
+        private void UnloadPreview(Image image)
+        {
+            if (previewBitmaps.Remove(image, out var bitmap)) bitmap.Dispose();
+            image.Source = null;
+        }
     }
 }

@@ -387,5 +387,17 @@ public sealed partial class MainWindow : Window
         {
             var button = new Button { Name = name, Content = label }; button.Click += (_, _) => action(); return button;
         }
+
+        // A style reference is shown only when its first bytes carry the PNG or JPEG signature.
+        private static bool IsPngOrJpeg(Stream stream)
+        {
+            Span<byte> head = stackalloc byte[8];
+            var read = stream.ReadAtLeast(head, head.Length, throwOnEndOfStream: false);
+            return read >= 8 && head.SequenceEqual(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A })
+                || read >= 3 && head[0] == 0xFF && head[1] == 0xD8 && head[2] == 0xFF;
+        }
+
+        // Runs the callback on the UI thread and completes when it has run there.
+        private static async Task OnUiAsync(Action action) => await Dispatcher.UIThread.InvokeAsync(action);
     }
 }
