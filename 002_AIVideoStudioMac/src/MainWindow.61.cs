@@ -129,6 +129,64 @@ public sealed partial class MainWindow : Window
             Path.Combine(cache, "browsing-thumbnails"), id, Id(asset), S(P(asset), "sha256"),
             token => client.DownloadThumbnailAsync(id, Id(asset), token), ct);
 
+        // A modal confirmation over the library: the body, an error line and the primary and
+        // cancel buttons. The primary action runs first; true only when it finished. A failure
+        // stays in the dialog so it can be corrected and tried again.
+        internal async Task<bool> Dialog(string title, Control body, string name, string label, Func<Task>? primary = null)
+        {
+            var window = new Window
+            {
+                Title = title, Width = Math.Min(760, Math.Max(420, owner.Bounds.Width - 80)), SizeToContent = SizeToContent.Height,
+                MaxHeight = Math.Max(320, owner.Bounds.Height - 80), CanResize = true,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brush.Parse("#181B20")
+            };
+            var error = MainWindow.Text("", 12, "#F1706F"); error.IsVisible = false;
+            var yes = new Button { Name = name, Content = label, Padding = new Thickness(14, 8) }; yes.Classes.Add("primary");
+            var no = new Button { Content = "取消", Padding = new Thickness(14, 8) };
+            var running = false;
+            yes.Click += async (_, _) =>
+            {
+                if (running) return;
+                running = true; yes.IsEnabled = false; error.IsVisible = false;
+                try { if (primary is not null) await primary(); window.Close(true); }
+                catch (OperationCanceledException) { window.Close(false); }
+                catch (Exception failure) { error.Text = failure.Message; error.IsVisible = true; }
+                finally { running = false; yes.IsEnabled = true; }
+            };
+            no.Click += (_, _) => { if (!running) window.Close(false); };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { no, yes } };
+            window.Content = new ScrollViewer { Content = new StackPanel { Margin = new Thickness(18), Spacing = 14, Children = { body, error, buttons } } };
+            dialogs.Add(window);
+            try { return await window.ShowDialog<bool?>(owner) == true; }
+            finally { dialogs.Remove(window); }
+        }
+
+        // The original of an asset record as a local file. Originals are kept by the source hash
+        // their record carries, so reading one again returns the saved copy and a changed source
+        // is downloaded anew.
+        internal async Task<string> Original(string id, JsonElement asset, CancellationToken ct)
+        {
+            var sha = S(P(asset), "sha256");
+            var store = new GarmentReferenceCache(Path.Combine(cache, "originals"));
+            var known = sha.Length == 64 && sha.All(Uri.IsHexDigit);
+            if (known && await store.FindAsync(sha, ct) is { } cached) return cached;
+            var bytes = await client.DownloadAsync(id, Id(asset), ct);
+            if (bytes.Length == 0) throw new InvalidOperationException("素材原图为空，请刷新商品后重试。");
+            var directory = Path.Combine(cache, "originals");
+            Directory.CreateDirectory(directory);
+            var name = known ? sha.ToLowerInvariant() : Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant();
+            var temporary = Path.Combine(directory, name + "-" + Guid.NewGuid().ToString("N") + ModelOriginalExtension(asset));
+            try
+            {
+                await File.WriteAllBytesAsync(temporary, bytes, ct);
+                if (known) return await store.SaveAsync(sha, temporary, ct);
+                var file = Path.Combine(directory, name + ModelOriginalExtension(asset));
+                File.Move(temporary, file, overwrite: true);
+                return file;
+            }
+            finally { if (File.Exists(temporary)) File.Delete(temporary); }
+        }
+
         private void AttachBrowsingImage(Image image, Func<CancellationToken, Task<string>> read, Func<bool> current)
         {
             // Loading happens only while attached and visible; the epoch bump on detach makes any
