@@ -19,8 +19,7 @@ internal sealed partial class PrintCenterView : UserControl
     private Control Develop()
     {
         if (blank.ValueKind != JsonValueKind.Object)
-            return Stack(Label("先选择一件真实胚衫并核对可印区域。", 20), Action("选择胚衫", async () =>
-                    { Select(0); await Form("选择胚衫", List(blanks, Row, b => S(b, "name")), "选择", () => { Select(Convert.ToInt32(boxes[0].Tag)); return Task.CompletedTask; }); }, true));
+            return Stack(Label("先选择一件真实胚衫并核对可印区域。", 20), Action("选择胚衫", CreateStyleFromBlank, true));
         ResetDevelopmentHistory();
         SaveFace();
         ColorOption[] options = ColorOptions(P(blank));
@@ -32,12 +31,11 @@ internal sealed partial class PrintCenterView : UserControl
             previewColor = options.FirstOrDefault()?.Color ?? "";
         if (styleName.Length == 0) styleName = S(P(blank), "name") + " · 印花款";
         if (styleCode.Length == 0) styleCode = S(P(blank), "code");
-        StackPanel left = Stack(Label("当前胚衫 · " + S(P(blank), "name"), 17), Action("更换胚衫", async () =>
-                { Select(0); await Form("选择胚衫", List(blanks, Row, b => S(b, "name")), "选择", () => { Select(Convert.ToInt32(boxes[0].Tag)); return Task.CompletedTask; }); }, true));
+        StackPanel left = Stack(Label("当前胚衫 · " + S(P(blank), "name"), 17), Action("更换胚衫", CreateStyleFromBlank, true));
         ComboBox colorSelect = Select(options.Select(x => x.Color).ToArray());
         colorSelect.Name = "PrintPreviewColor";
         colorSelect.SelectedIndex = Array.FindIndex(options, o => o.Color == previewColor);
-        colorSelect.SelectionChanged += (_, _) => { SaveFace(); if (boxes[0].SelectedIndex >= 0) Select(Convert.ToInt32(boxes[0].Tag)); Render(); };
+        colorSelect.SelectionChanged += (_, _) => { SaveFace(); if (colorSelect.SelectedIndex >= 0) previewColor = options[colorSelect.SelectedIndex].Color; Render(); };
         left.Children.Add(Label("预览颜色", 14)); left.Children.Add(colorSelect);
         WrapPanel colorsPanel = new();
         int colorIndex = 0;
@@ -64,7 +62,6 @@ internal sealed partial class PrintCenterView : UserControl
                 {
                     previewColor = colors.First();
                     colorSelect.SelectedIndex = Array.FindIndex(options, o => o.Color == previewColor);
-                    if (boxes[0].SelectedIndex >= 0) Select(Convert.ToInt32(boxes[0].Tag));
                 }
                 Render();
             };
@@ -116,7 +113,7 @@ internal sealed partial class PrintCenterView : UserControl
                         || Math.Abs(draft.Center - center) > .0001);
                 if (draft != null)
                 {
-                    draft.Width = layoutWidth; draft.Offset = layoutOffset; draft.Center = center;
+                    faces[face] = draft = draft with { Width = layoutWidth, Offset = layoutOffset, Center = center };
                     if (face == side)
                     {
                         // Echo the dragged values into the inputs and clear any invalid-value
@@ -135,7 +132,7 @@ internal sealed partial class PrintCenterView : UserControl
                 }
             };
             _ = LoadPlacement(canvas, face, draft, generation);
-            var card = Card(Stack([ Row(Label(face == "front" ? "正面" : "背面", 17), Action(side == face ? "正在编辑" : "编辑此面", () => { RememberEdit(); side = face; process = faces.GetValueOrDefault(face)?.Process ?? process; Select(boxes[0].SelectedIndex); Render(); return Task.CompletedTask; }, true)), canvas,
+            var card = Card(Stack([ Row(Label(face == "front" ? "正面" : "背面", 17), Action(side == face ? "正在编辑" : "编辑此面", () => { RememberEdit(); side = face; process = faces.GetValueOrDefault(face)?.Process ?? process; Render(); return Task.CompletedTask; }, true)), canvas,
             Label(F(Variant(P(blank), previewColor), face) is { ValueKind: JsonValueKind.Object } ? "拖动定位；右下角缩放；双击查看布局。" : "当前颜色未提供此面的底图。", 12) ]));
             Grid.SetColumn(card, face == "front" ? 0 : 1); stage.Children.Add(card);
         }
@@ -146,8 +143,8 @@ internal sealed partial class PrintCenterView : UserControl
         o.ValueChanged += (_, e) => { RememberEdit(); invalidLayoutInput = !e.NewValue.HasValue || !double.IsFinite((double)e.NewValue.Value) || e.NewValue.Value < 0 || e.NewValue.Value > 100; if (!invalidLayoutInput) offset = (double)e.NewValue!; if (surfaces.TryGetValue(side, out var placement)) placement.Parameters(width, offset, horizontal, true); JobInput(); };
         cbox.ValueChanged += (_, e) => { RememberEdit(); invalidLayoutInput = !e.NewValue.HasValue || !double.IsFinite((double)e.NewValue.Value) || e.NewValue.Value < -100 || e.NewValue.Value > 100; if (!invalidLayoutInput) horizontal = (double)e.NewValue!; if (surfaces.TryGetValue(side, out var placement)) placement.Parameters(width, offset, horizontal, true); JobInput(-1); };
         // The process applies to every face draft, not only the one being edited.
-        craft.SelectionChanged += (_, _) => { RememberEdit(); process = craft.SelectedIndex == 0 ? "light" : "dark"; foreach (var draft in faces.Values) draft.Process = process; SaveFace(); Render(); JobInput(); };
-        undoDevelopment = Action("撤销", UndoDevelopment, true);
+        craft.SelectionChanged += (_, _) => { RememberEdit(); process = craft.SelectedIndex == 0 ? "light" : "dark"; foreach (var key in faces.Keys.ToArray()) faces[key] = faces[key] with { Process = process }; SaveFace(); Render(); JobInput(); };
+        undoDevelopment = Action("撤销", () => UndoDevelopment(), true);
         undoDevelopment.Name = "PrintUndo";
         redoDevelopment = Action("重做", RedoDevelopment, true);
         redoDevelopment.Name = "PrintRedo";
@@ -167,6 +164,23 @@ internal sealed partial class PrintCenterView : UserControl
         ContentControl host = new ContentControl();
         bool? compact = null;
         foreach (ScrollViewer viewer in wide.Children.OfType<ScrollViewer>()) viewer.Content = null;
+        void Lay(double available)
+        {
+            // Below 1050 the three panels move into tabs; otherwise they sit side by side in the
+            // wide columns. Returning when the mode is unchanged avoids rebuilding on every size change.
+            var narrow = available < 1050d;
+            if (compact == narrow) return;
+            compact = narrow;
+            // Every panel is detached from both the tabs and the wide columns first, because an
+            // Avalonia control can have only one parent at a time.
+            host.Content = null;
+            foreach (var column in wide.Children.OfType<ScrollViewer>()) column.Content = null;
+            foreach (var item in tab.ItemsSource!.Cast<TabItem>()) if (item.Content is ScrollViewer viewer) viewer.Content = null;
+            var panels = new Control[] { left, stage, props };
+            var hosts = narrow ? tab.ItemsSource!.Cast<TabItem>().Select(t => (ScrollViewer)t.Content!).ToArray() : wide.Children.OfType<ScrollViewer>().ToArray();
+            for (var i = 0; i < panels.Length; i++) hosts[i].Content = panels[i];
+            host.Content = narrow ? tab : wide;
+        }
         // Layout never works below 600 wide, even when the control is narrower.
         host.SizeChanged += (_, _) => Lay(Math.Max(600, Bounds.Width));
         Lay(Math.Max(600, Bounds.Width));

@@ -86,7 +86,7 @@ internal sealed partial class PrintCenterView : UserControl
         var active = importSession;
         // A finished session is not reopened; it is disposed and cleared so the next folder pick
         // starts a new batch.
-        if (active.Phase == BlankImportPhase.Finished)
+        if (active.Phase == BlankImportPhase.Completed)
         { active.Dispose(); importSession = null; importIdentity = ""; savedImportStyles.Clear(); uncertainImportCodes.Clear(); await Reload(); Render(); notice.Text = "上一批胚衫已导入完成。可重新选择文件夹开始下一批。"; return; }
         await ImportConsole(active);
     }
@@ -144,7 +144,7 @@ internal sealed partial class PrintCenterView : UserControl
         }
         // Only a finished batch reloads the library; a stopped or paused session stays for later
         // resumption.
-        if (active.Phase == BlankImportPhase.Finished)
+        if (active.Phase == BlankImportPhase.Completed)
         {
             await Reload(); Render(); notice.Text="胚衫导入完成；请逐颜色、逐面确认标定后开发印花。";
         }
@@ -160,7 +160,7 @@ internal sealed partial class PrintCenterView : UserControl
             list.Children.Clear(); var library="garments"+(includeTrash.IsChecked==true?"?include_trashed=1":"");
             // The key differs with the trash filter, so a newer load of the same view replaces an
             // older one rather than both filling the list.
-            List<JsonElement> garments=await KeepNewestAsync("garments-"+(includeTrash.IsChecked==true?"with-trash":"active-only"),r=>new CloudGarmentClient(AIVideoStudio.App.Services.HttpClient,Endpoint,Token,session,r).ListAsync(library,life.Token),life.Token);
+            List<JsonElement> garments=await KeepNewestAsync("garments-"+(includeTrash.IsChecked==true?"with-trash":"active-only"),r=>new CloudGarmentClient(AIVideoStudio.App.Services.HttpClient,Endpoint,Token,null,r).ListAsync(library,life.Token),life.Token);
             Check();
             foreach (var garment in garments)
                 list.Children.Add(Action($"{S(garment,"name")}（{S(garment,"code")}）\n胚衫/底图", () => OpenGarment(garment), canDevelop));
@@ -234,7 +234,7 @@ internal sealed partial class PrintCenterView : UserControl
         long exportGeneration=renderGeneration; string exportStyle=S(style,"id");
         Button export = Action("下载生产 PNG 与参数单（ZIP）", () => Task.CompletedTask, true);
         FileInput(export, FileInputKind.Folder,
-            async folder => { if (exportGeneration!=renderGeneration || exportStyle!=S(style,"id")) { notice.Text="当前款已切换，请回到原款式后重新下载。"; return; } await ExportBinary($"styles/{exportStyle}/export",Path.Combine(folder[0],Safe(name.Text??"")+".zip")); },
+            async folder => { if (exportGeneration!=renderGeneration || exportStyle!=S(style,"id")) { notice.Text="当前款已切换，请回到原款式后重新下载。"; return; } await ExportBinary(exportStyle,Path.Combine(folder[0],Safe(name.Text??"")+".zip")); },
             null, () => $"{Safe(name.Text??"")} 生产 ZIP.zip", true);
         right.Children.Add(export);
         if (exporting)

@@ -96,7 +96,7 @@ internal sealed partial class PrintCenterView : UserControl
     internal static string[] RenderFileIds(JsonElement payload)=>A(payload,"variants")
         .SelectMany(v=>new[]{S(F(v,"front"),"file_id"),S(F(v,"back"),"file_id")})
         .Where(id=>id.Length>0).OrderBy(id=>id).ToArray();
-    sealed record PendingPrintJob(string Id,string Body,string Endpoint="jobs",string[]? JobIds=null,string[]? TerminalIds=null);
+    sealed record PendingPrintJob(string Id,string Action,string Endpoint,string Body,DateTimeOffset Created);
     sealed record ColorOption(string Color,string ServerColor,JsonElement Variant);
     sealed record FaceDraft(JsonElement Design,double Width,double Offset,double Center,string Process);
     sealed partial record EditSnapshot(JsonElement Design,string Side,string Process,double Width,double Offset,

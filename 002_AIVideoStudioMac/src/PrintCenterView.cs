@@ -65,7 +65,7 @@ internal sealed partial class PrintCenterView : UserControl
                 invalidLayoutInput = false;
                 if (!dialogOpen || generation != Interlocked.Read(ref briefGeneration)) throw new InvalidOperationException("上传参考图期间开发价格或请求内容已更新；本张图已丢弃，请重新获取报价后再上传。");
                 references.Add(S(uploaded, "id")); tiles.Children.Add(Photo(S(uploaded, "id"), 92)); Render();
-            } finally { Interlocked.Decrement(ref uploading); ResetFileInput(); Busy(false); }
+            } finally { Interlocked.Decrement(ref uploading); Busy(false); }
         }, () => references.Count < 6 && uploading == 0);
         Func<IReadOnlyList<string>, Task> uploadPaths = async paths => { if (Interlocked.Increment(ref uploading) != 1) throw new InvalidOperationException("参考图正在上传，请稍后重试。"); var generation = Interlocked.Increment(ref briefGeneration); try { var token = Token; Busy(true, null); foreach (var p in paths) { if (!dialogOpen || references.Count >= 6 || generation != Interlocked.Read(ref briefGeneration)) throw new InvalidOperationException("参考图或开发价格已更新；请重新选择参考图后获取报价。"); var uploaded = await Upload("print-reference", p, token); invalidLayoutInput = false; if (!dialogOpen || generation != Interlocked.Read(ref briefGeneration)) throw new InvalidOperationException("上传参考图期间开发价格或请求内容已更新；本张图已丢弃，请重新获取报价后再上传。"); references.Add(S(uploaded, "id")); tiles.Children.Add(Photo(S(uploaded, "id"), 92)); Render(); } } finally { Interlocked.Decrement(ref uploading); Busy(false); } };
         Func<bool> canUpload = () => dialogOpen && references.Count < 6 && uploading == 0;
@@ -132,7 +132,7 @@ internal sealed partial class PrintCenterView : UserControl
                 // response means the job exists, so reconciliation stops and the user is told to
                 // query it instead.
                 try { await Api("jobs", original, E(j.Action, J(j.Action, id, S(original, "name"), S(original, "quote_id")), HttpMethod.Get.Method)); throw new InvalidOperationException("后台返回现有任务；请点击“查询原任务”。"); }
-                catch (ArtApiException ex) when (notFound = ex.Missing()) { }
+                catch (CloudPrintRequestException ex) when (notFound = ex.Missing()) { }
                 // The record is removed only after the server has explicitly reported the job as
                 // missing.
                 if (!notFound) throw new InvalidOperationException("未能明确确认原任务不存在，请稍后再试。");
@@ -194,7 +194,7 @@ internal sealed partial class PrintCenterView : UserControl
                 if (!open || generation != Interlocked.Read(ref revision)) throw new InvalidOperationException("上传期间内容已变化；本张参考图已丢弃，请重新添加。");
                 references.Add(S(uploaded, "id")); refs.Children.Add(Photo(S(uploaded, "id"), 92)); Invalidate();
             }
-            finally { uploading = false; ResetFileInput(); }
+            finally { uploading = false; }
         });
         upload.Name = "PrintAiUploadReference";
         Func<IReadOnlyList<string>, Task> uploadPaths = async paths =>
@@ -375,7 +375,7 @@ internal sealed partial class PrintCenterView : UserControl
         {
             EnsureBrowseStateGuard(); Busy(true, "正在按原批次编号与原报价核对提交结果…");
             try { await Api("jobs/batch", request, E(original.Action, J(original.Action, original.Id, S(request, "name"), S(request, "quote_id")), HttpMethod.Get.Method)); Busy(false, "后台确认原批次存在；请点击刷新批次进度。"); }
-            catch (ArtApiException ex) when (ex.Missing()) { ClearPending(original.Id); Busy(false, "后台确认原批次不存在，恢复记录已由用户显式清除；请重新提交。"); await Task.Delay(200); open = false; return; }
+            catch (CloudPrintRequestException ex) when (ex.Missing()) { ClearPending(original.Id); Busy(false, "后台确认原批次不存在，恢复记录已由用户显式清除；请重新提交。"); await Task.Delay(200); open = false; return; }
         });
         reconcile.Name = "PrintAiBatchReconcile";
         await Load();
