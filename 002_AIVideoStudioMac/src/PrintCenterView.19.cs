@@ -22,6 +22,13 @@ sealed partial class PrintCenterView : UserControl
     /// Imports styles in order and remembers per style whether a save succeeded or is unconfirmed,
     /// so rerunning after a failure or cancel skips saved styles and never posts one twice blindly.
     /// </summary>
+    /// <summary>
+    /// A listed blank is the one an unconfirmed save stored when its code, name and exact colour
+    /// order match the recorded request.
+    /// </summary>
+    static bool SameReservation(JsonElement item, JsonElement expected) =>
+        S(P(item), "code") == S(expected, "code") && S(P(item), "name") == S(expected, "name")
+        && A(P(item), "variants").Select(v => S(v, "color")).SequenceEqual(A(expected, "variants").Select(v => S(v, "color")));
     async Task RunStyleImportAsync(
         IReadOnlyList<SupplierImportStyle> styles,
         CloudPrintCenterClient client,
@@ -40,7 +47,7 @@ sealed partial class PrintCenterView : UserControl
             // matches stop the whole run instead of risking a duplicate.
             if (uncertainImportCodes.TryGetValue(style, out var uncertainSnapshot))
             {
-                var response = await client.SendAsync("blanks", cancellationToken: ct);
+                var response = await client.SendAsync("blanks", ct: ct);
                 var items = A(response, "items");
                 own();
                 var expected = JsonSerializer.Deserialize<JsonElement>(uncertainSnapshot);
@@ -60,23 +67,20 @@ sealed partial class PrintCenterView : UserControl
             var total = colors.Sum(v => v.Back is null ? 1 : 2);
             foreach (var option in colors)
             {
-                async Task<JsonObject> Side(SupplierProductImage image, string label)
+                // Each face is uploaded as it is (the upload of UploadFace, PrintCenterView.10.cs) and
+                // starts at 10 px per cm with the whole photo as printable box, unapproved.
+                async Task<JsonObject> Side(SupplierImportImage image, string label)
                 {
                     own();
+                    ct.ThrowIfCancellationRequested();
                     // The step value is read before it is incremented, so the label is 1-based:
                     // with step 0 and total 5 it reads 1 / 5.
                     active.Update(new BlankImportProgress(style.StyleNo, index + 1, styles.Count, step, total,
-                        option.Color, "正在处理 " + option.Color + "（第 " + (step + 1) + " / " + total + " 张）"));
-                    var marked = await Task.Run(() => BlankImageWatermark.Apply(image.Bytes, image.MediaType,
-                        new BlankImageWatermarkProfile(style.StyleNo, option.Color, "M", BlankImageWatermark.NowStamp())), ct);
+                        Path.GetFileName(image.Path), "正在上传 " + option.Color + label + "（第 " + (step + 1) + " / " + total + " 张）"));
+                    var r = await UploadBlank(client, image.Path, ct);
+                    own();
                     step++;
-                    return new JsonObject
-                    {
-                        ["data_url"] = "data:" + marked.MediaType + ";base64," + Convert.ToBase64String(marked.Bytes),
-                        ["file_name"] = Path.GetFileNameWithoutExtension(image.FileName) + " - " + label + ".jpg",
-                        ["width"] = marked.Width,
-                        ["height"] = marked.Height
-                    };
+                    return new JsonObject { ["file_id"] = S(r, "id"), ["image_width"] = D(r, "width"), ["image_height"] = D(r, "height"), ["center_x"] = D(r, "width") / 2, ["neck_y"] = 0, ["px_per_cm"] = 10, ["printable_box"] = new JsonArray(0, 0, D(r, "width"), D(r, "height")), ["approved"] = false };
                 }
                 var entry = new JsonObject
                 {

@@ -278,7 +278,7 @@ internal sealed partial class PrintCenterView : UserControl
         // Snapshot each face's design id before the refresh. If the refresh removes or swaps a
         // design, the comparison below catches it and stops the save.
         var selectedFaces = faces.ToDictionary(f => f.Key, f => S(f.Value.Design, "id"));
-        await RefreshDraftDesignStatus();
+        await ForgetMissingTrashedDesigns();
         if (selectedFaces.Count != faces.Count || selectedFaces.Any(f => !faces.TryGetValue(f.Key, out var d) || S(d.Design, "id") != f.Value))
         {
             Render();

@@ -100,6 +100,140 @@ internal sealed partial class PrintCenterView : UserControl
         SupplierImportStyle? current = null; bool running = false;
         // The timer below compares against this to redraw only when the phase actually changes.
         BlankImportPhase previousPhase = active.Phase;
+        // The three steps of the console below are those of ImportWorkbench (PrintCenterView.9.cs,
+        // another build's closure class): RenderBatch its ShowStyle, RenderActivePhase its
+        // RefreshStatus, RunImportAnalysis its OnCommand, on this build's BlankImportPhase.
+        bool Editable() => !active.Running && active.Phase is BlankImportPhase.Selecting or BlankImportPhase.ReadyToSave;
+        void UpdateSummary() => summary.Text = $"已选 {active.Plan.Styles.Count(s => s.Selected)} 款 · {active.Plan.Styles.Where(s => s.Selected).Sum(s => s.Images.Count(i => i.Selected))} 张图片。关闭核对窗口后，已启动任务继续在后台运行。";
+        void RenderBatch(SupplierImportStyle s)
+        {
+            current = s;
+            images.Children.Clear();
+            // Release the previous style's decoded previews before rebuilding.
+            foreach (Bitmap bitmap in previewBitmaps) bitmap.Dispose();
+            previewBitmaps.Clear();
+            detail.Children.Clear();
+            bool editable = Editable();
+            TextBox name = Field("胚衫名称", s.Name.Length == 0 ? s.StyleNo : s.Name); WatchText(name, () => s.Name = name.Text ?? "");
+            TextBox composition = Field("面料成分", s.Composition); WatchText(composition, () => s.Composition = composition.Text ?? "");
+            TextBox sizes = Field("尺码资料", s.Length); WatchText(sizes, () => s.Length = sizes.Text ?? "");
+            ComboBox scope = Select("上装", "下装", "连身服装", "套装");
+            string[] scopes = ["UPPER", "LOWER", "FULL_BODY", "SET"];
+            scope.SelectedIndex = Math.Max(0, Array.IndexOf(scopes, s.TargetScope));
+            scope.SelectionChanged += (_, _) => s.TargetScope = scopes[Math.Max(0, scope.SelectedIndex)];
+            detail.Children.Add(Stack(Label(s.StyleNo, 18), name, composition, sizes, scope));
+            foreach (SupplierImportImage image in s.Images)
+            {
+                Image preview = new() { Height = 110, Stretch = Avalonia.Media.Stretch.Uniform };
+                try
+                {
+                    if (SupplierImportPolicy.IsImage(image.Path))
+                    {
+                        using FileStream stream = File.OpenRead(image.Path);
+                        // Decoded at 220 pixels wide, keeping memory small for large supplier photos.
+                        Bitmap bitmap = Bitmap.DecodeToWidth(stream, 220, BitmapInterpolationMode.HighQuality);
+                        previewBitmaps.Add(bitmap);
+                        preview.Source = bitmap;
+                    }
+                }
+                catch (Exception caught) when (caught is IOException or ArgumentException or NotSupportedException) { ToolTip.SetTip(preview, caught.Message); }
+                AttachPreview(preview, () => SupplierImportPolicy.IsImage(image.Path) ? [ImagePreviewEntry.Local(image.Path)] : [], () => !ReferenceEquals(current, s));
+                CheckBox check = new() { Content = "使用此文件", IsChecked = image.Selected, IsEnabled = editable && SupplierImportPolicy.IsAnalyzable(image) };
+                check.IsCheckedChanged += (_, _) => { image.Selected = check.IsChecked == true; UpdateSummary(); };
+                ComboBox usage = Select("按资料用途判断", "正面图", "背面图", "尺码表", "面料/成分");
+                usage.SelectedIndex = image.View == "FRONT" ? 1 : image.View == "BACK" ? 2 : image.Kind == "SIZE_CHART" ? 3 : image.Kind == "COMPOSITION_LABEL" ? 4 : 0;
+                usage.IsEnabled = editable && SupplierImportPolicy.IsImage(image.Path);
+                usage.SelectionChanged += (_, _) =>
+                {
+                    image.View = usage.SelectedIndex == 1 ? "FRONT" : usage.SelectedIndex == 2 ? "BACK" : "UNKNOWN";
+                    image.Kind = usage.SelectedIndex is 1 or 2 ? "PRODUCT_SOURCE" : usage.SelectedIndex == 3 ? "SIZE_CHART" : usage.SelectedIndex == 4 ? "COMPOSITION_LABEL" : "OTHER";
+                    // Any explicit choice forces cloud storage; going back to index 0 returns the image to AUTO.
+                    image.StorageDisposition = usage.SelectedIndex > 0 ? "CLOUD" : "AUTO";
+                    check.IsEnabled = editable && SupplierImportPolicy.IsAnalyzable(image);
+                    if (!check.IsEnabled) { image.Selected = false; check.IsChecked = false; }
+                    UpdateSummary();
+                };
+                TextBox color = Field("独立颜色；可用 / 分隔", image.Color);
+                color.IsEnabled = editable;
+                WatchText(color, () => image.Color = color.Text?.Trim() ?? "");
+                Border card = Card(Stack(preview, Label(Path.GetFileName(image.Path), 12), check, usage, color, Label(image.Description, 12)));
+                card.Width = 185; card.Margin = new(0, 0, 10, 10);
+                images.Children.Add(card);
+            }
+            detail.Children.Add(Row(
+                LocalAction("全选当前款", () => { foreach (SupplierImportImage item in s.Images) item.Selected = SupplierImportPolicy.IsAnalyzable(item); s.Selected = true; RenderBatch(s); return Task.CompletedTask; }),
+                LocalAction("清空当前款", () => { foreach (SupplierImportImage item in s.Images) item.Selected = false; RenderBatch(s); return Task.CompletedTask; })));
+            detail.Children.Add(images);
+            detail.IsEnabled = editable;
+            UpdateSummary();
+        }
+        void RenderActivePhase()
+        {
+            BlankImportProgress state = active.Progress;
+            BlankImportPhase phase = active.Phase;
+            status.Text = $"{phase} · 第 {state.StyleIndex}/{state.StyleCount} 款 {state.StyleNo} · {state.Message} · {state.CurrentFile}" + (active.Error.Length == 0 ? "" : "\n" + active.Error);
+            progress.Maximum = Math.Max(1, state.StyleCount);
+            progress.Value = Math.Clamp(state.StyleIndex - 1 + (state.Total <= 0 ? 0d : (double)state.Current / state.Total), 0d, progress.Maximum);
+            // Ready to save, or a failed or stopped save, offers saving (again).
+            bool saving = phase == BlankImportPhase.ReadyToSave || phase is BlankImportPhase.Failed or BlankImportPhase.Stopped && active.LastRunPhase == BlankImportPhase.Saving;
+            command.Content = saving ? "确认保存胚衫" : phase == BlankImportPhase.Completed ? "导入完成" : "开始 AI 分析";
+            command.IsEnabled = !active.Running && phase != BlankImportPhase.Completed;
+            stop.IsEnabled = active.Running;
+            styleChoices.IsEnabled = !active.Running;
+            detail.IsEnabled = !active.Running && phase != BlankImportPhase.Completed && active.LastRunPhase != BlankImportPhase.Saving || phase == BlankImportPhase.ReadyToSave;
+            if (current is not null && !active.Running) RenderBatch(current);
+        }
+        async Task RunImportAnalysis(BlankImportSession session, Func<SupplierImportStyle?> reviewed)
+        {
+            // running covers the gap before StartAsync marks the session running, so a double click can't start two runs.
+            if (session.Running || running || reviewed() is null) return;
+            running = true;
+            try
+            {
+                // Identity, endpoint and token are captured at click time; Own stops the work once the account or import session changes.
+                string identity = importIdentity, endpoint = Endpoint, token = Token;
+                void Own()
+                {
+                    if (identity != Session || importIdentity != identity || !ReferenceEquals(importSession, session))
+                        throw new OperationCanceledException("账号已切换，后台导入已停止。");
+                }
+                Own();
+                if (session.Phase == BlankImportPhase.ReadyToSave || session.Phase is BlankImportPhase.Failed or BlankImportPhase.Stopped && session.LastRunPhase == BlankImportPhase.Saving)
+                {
+                    SupplierImportStyle[] selected = session.SelectedStyles.Where(s => s.Selected && s.Images.Any(i => i.Selected)).ToArray();
+                    if (selected.Length == 0) throw new InvalidOperationException("请至少保留一个款式和一张图片。");
+                    foreach (SupplierImportStyle style in selected) BlankImportWorkflow.ColorVariants(style);
+                    CloudPrintCenterClient frozen = new(AIVideoStudio.App.Services.HttpClient, endpoint, token);
+                    _ = Observe(session.StartAsync(BlankImportPhase.Saving, BlankImportPhase.Completed, ct => RunStyleImportAsync(selected, frozen, session, Own, ct)));
+                }
+                else
+                {
+                    SupplierImportStyle[] selected = BlankImportWorkflow.SelectedStyles(session.Plan).ToArray();
+                    if (selected.Length == 0) throw new InvalidOperationException("请至少勾选一个款式和一张图片。");
+                    foreach (SupplierImportStyle style in selected) style.Images = BlankImportWorkflow.SelectedImages(style).ToList();
+                    session.SetSelection(selected);
+                    CloudGarmentClient garmentClient = new(AIVideoStudio.App.Services.HttpClient, endpoint, token, null, null);
+                    _ = Observe(session.StartAsync(BlankImportPhase.Analyzing, BlankImportPhase.ReadyToSave, async ct =>
+                    {
+                        for (int index = 0; index < selected.Length; index++)
+                        {
+                            Own();
+                            ct.ThrowIfCancellationRequested();
+                            SupplierImportStyle style = selected[index];
+                            await SupplierImportRunner.AnalyzeWithProgressAsync(garmentClient, style,
+                                p => session.Update(new BlankImportProgress(style.StyleNo, index + 1, selected.Length, p.Current, p.Total, p.CurrentFile, p.Message)),
+                                Own, ct, index + 1, selected.Length, false);
+                            Own();
+                            // Front and back images that can be analysed are selected for review.
+                            foreach (SupplierImportImage image in style.Images)
+                                if (image.View is "FRONT" or "BACK" && SupplierImportPolicy.IsAnalyzable(image)) image.Selected = true;
+                        }
+                    }));
+                }
+            }
+            catch (Exception caught) { Dispatcher.UIThread.Post(() => consoleError.Text = caught.Message); }
+            finally { running = false; }
+        }
 
         foreach (SupplierImportStyle candidate in active.Plan.Styles)
         {
