@@ -41,6 +41,7 @@ internal sealed partial class PrintCenterView : UserControl
         Grid.SetRow(body, 2); root.Children.Add(body);
         Grid.SetRow(footer, 3); root.Children.Add(footer);
         Content = root;
+        NormalDesignView.Thumbnail = id => Photo(id, 160);
         _ = Start();
     }
 
@@ -64,6 +65,7 @@ internal sealed partial class PrintCenterView : UserControl
     {
         if (life.IsCancellationRequested) return;
         life.Cancel();
+        NormalDesignView.Thumbnail = null;
         foreach (var dialog in dialogs.ToArray()) dialog.Close();
         foreach (var image in images.Values) image.Dispose();
         images.Clear();
@@ -166,7 +168,7 @@ internal sealed partial class PrintCenterView : UserControl
     private static StackPanel Row(params Control[] children) { var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }; foreach (var child in children) panel.Children.Add(child); return panel; }
     private static Border Card(Control child) => new() { Child = child, Padding = new Thickness(14), CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), BorderBrush = Brush.Parse("#343B46"), Background = Brush.Parse("#20252D") };
     private static ScrollViewer Scroll(Control child) => new() { Content = child, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
-    private static TextBox Field(string watermark, string text) => new() { Watermark = watermark, Text = text, TextWrapping = TextWrapping.Wrap, MinWidth = 180 };
+    private static TextBox Field(string watermark, string text) => new() { PlaceholderText = watermark, Text = text, TextWrapping = TextWrapping.Wrap, MinWidth = 180 };
     private static ComboBox Select(params string[] items) => new() { ItemsSource = items, SelectedIndex = items.Length > 0 ? 0 : -1, HorizontalAlignment = HorizontalAlignment.Stretch };
     private static NumericUpDown Number(double value, double minimum, double maximum) =>
         new() { Value = (decimal)value, Minimum = (decimal)minimum, Maximum = (decimal)maximum, Increment = 0.5m, FormatString = "0.##", HorizontalAlignment = HorizontalAlignment.Stretch };
