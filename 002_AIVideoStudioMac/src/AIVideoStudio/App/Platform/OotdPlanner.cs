@@ -1251,7 +1251,7 @@ public static partial class OotdPlanner
                     // separate pre-authorization that has to be voided on its own.
                     authorization = await billing.AuthorizeAsync(new BillingAuthorizeRequest(
                     selected.ProviderId, selected.ModelId, 1,
-                    $"ootd-recipe-{Guid.NewGuid():N}", BillingMode.Credits, purpose: AuthorPurpose), ct)
+                    $"ootd-recipe-{Guid.NewGuid():N}", BillingMode.PerCall, PlatformPurpose: AuthorPurpose), ct)
                         .ConfigureAwait(false);
                     log($"OOTD 分析：usage={authorization.UsageId}，线路={selected.ProviderId}/{selected.ModelId}。");
                     var extra = selected.ExtraBody?.ToDictionary(pair => pair.Key, pair => pair.Value)
