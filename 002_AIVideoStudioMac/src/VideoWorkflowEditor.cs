@@ -441,6 +441,51 @@ internal sealed partial class VideoWorkflowEditor : IOriginalWorkflowEditor
         choices.Children.Clear(); resultLinks.Children.Clear();
         resultsPlayer.Clear(); resultsPlayer.IsVisible = false;
     }
+    /// <summary>
+    /// Brings the buttons, hints and prices in line with the workflow, its quote and what is
+    /// running: each action is offered only when the checks it makes itself would pass (written
+    /// from Analyze, Apply, Recover and LoadVoices, which hold those checks).
+    /// </summary>
+    private void Update()
+    {
+        if (!Owns()) return;
+        var idle = !busy && !voicesLoading;
+        var state = S(current, "state");
+        // Inputs stay editable until a workflow has been analysed; nothing changes while an
+        // outcome awaits recovery.
+        var editable = idle && !needsRecovery && (Id.Length == 0 || state == "draft");
+        seconds.IsEnabled = editable;
+        theme.IsEnabled = editable && recommendationEditing;
+        saved.IsEnabled = idle && !needsRecovery;
+        reloadVoices.IsEnabled = idle;
+        refreshQuote.IsEnabled = idle && !needsRecovery;
+        analyze.IsEnabled = idle && !needsRecovery && v2Available && File.Exists(video) && N(CurrentQuote, "analysisCent") is >= 0
+            && (Id.Length == 0 || state == "draft" || VideoWorkflowPresentation.CanRetryAnalysis(current));
+        analyze.Content = "分析并推荐拍法 · " + Price("analysisCent");
+        var canSelect = VideoWorkflowPresentation.CanSelect(current);
+        foreach (var radio in choices.Children.OfType<RadioButton>()) radio.IsEnabled = idle && !needsRecovery && canSelect;
+        planEditor.Enable(idle && !needsRecovery && recommendationEditing && canSelect);
+        speech.IsEnabled = idle && !needsRecovery && !Talking;
+        voices.IsEnabled = idle && !needsRecovery && SpeechMode != "none";
+        var audio = AdditionalAudioCent();
+        apply.IsEnabled = idle && !needsRecovery && !planEditor.Dirty && VideoWorkflowPresentation.CanGenerate(current)
+            && N(CurrentQuote, "videoCent") is >= 0 && audio is >= 0 && (SpeechMode == "none" || voices.SelectedItem is Voice);
+        apply.Content = "引用到视频 · " + Price("videoCent") + (audio is > 0 ? $" + 配音 ¥{audio.Value / 100m:0.00}" : "");
+        recover.IsEnabled = !busy && (needsRecovery || Id.Length > 0);
+        cancel.IsEnabled = idle && !needsRecovery && Id.Length > 0 && state is not ("cancelled" or "succeeded" or "failed")
+            && S(F(current, "video"), "state") is "" or "not_started";
+        audioHint.Text = SpeechMode == "none" ? "不加讲解，不收配音费。"
+            : voices.ItemCount == 0 && !voicesLoading ? audioUnavailable
+            : audio == 0 ? "已付费的配音与所选音色一致，生成时复用。"
+            : "配音 " + Price("audioCent");
+        var roles = new List<string>();
+        if (outfits.Length > 0) roles.Add("outfit");
+        if (products.Length > 0) roles.Add("product");
+        if (File.Exists(video)) roles.AddRange(activeMode == "extend" ? ["prefix_video", "end_frame"] : ["reference_video"]);
+        materialSummary.Text = $"服装图 {outfits.Length} 张 · 商品图 {products.Length} 张 · {(identity is null ? "不指定模特" : "指定模特")} · 参考视频 {referenceSeconds:0.#} 秒 · 成片 {SelectedSeconds} 秒"
+            + (VideoWorkflowPresentation.MissingMaterial(activeMode, roles) is { } missing ? "\n" + missing : "");
+    }
+
     private string Readable(string text)
     {
         var materials = F(current, "materials");
