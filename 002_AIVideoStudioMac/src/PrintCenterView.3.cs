@@ -70,7 +70,7 @@ internal sealed partial class PrintCenterView : UserControl
         left.Children.Add(Label("用于此款式的颜色", 14)); left.Children.Add(colorsPanel);
         left.Children.Add(Action("标定当前胚衫 / L码尺寸", Calibrate, canManage));
         Button upload = Action("上传印花", async () => await UploadDesign(), canDevelop);
-        FileInput(upload, FileInputKind.Image, async paths => { if (paths.Count > 0) await UploadDesign(paths[0]); }, () => !upload.IsEffectivelyEnabled);
+        FileInput(upload, FileInputKind.Image, async paths => { if (paths.Count > 0) await UploadDesign(paths[0]); }, () => upload.IsEffectivelyEnabled);
         left.Children.Add(Row(upload, Action("AI 开发", AiDevelopment, canDevelop), Action("已有 AI 任务 / 候选", Jobs, true)));
         WrapPanel designs = new();
         foreach (JsonElement d in this.designs.Where(x => S(x, "status") == "ready"))
