@@ -54,6 +54,40 @@ public static partial class ModelGroomingPreviewRunner
 
     private sealed record Lease(ModelGroomingContext Context, ModelGroomingPreviewJob Job);
 
+    /// <summary>
+    /// Carries a job on from wherever it stopped: a release-pending job only releases its earlier
+    /// authorization; an image already generated is archived; a job with a cloud task or a
+    /// reservation resumes that task and never submits again; anything else is a new submission.
+    /// A failure is recorded on the job, which keeps its state for the next resume.
+    /// </summary>
+    private static async Task<ModelGroomingPreviewJob> RunCoreAsync(
+        ModelGroomingPreviewJob job,
+        LibraryModel model,
+        CloudModelLibraryClient? modelClient,
+        Action<string>? stage)
+    {
+        if (job.State == "done") return job;
+        try
+        {
+            if (job.State is "price-release-pending" or "failure-release-pending")
+            {
+                stage?.Invoke("正在释放上次授权…");
+                await ReleaseFailedAsync(job, job.Error ?? "上次授权已释放，可重新制作。").ConfigureAwait(false);
+                return ModelGroomingPreviewJobStore.Get(job.JobId) ?? job;
+            }
+            if (!string.IsNullOrWhiteSpace(job.ResultPath) && File.Exists(job.ResultPath))
+                return await ArchiveAsync(job, model, modelClient, job.ResultPath, stage).ConfigureAwait(false);
+            return job.HasRemoteTask
+                ? await ResumeCloudTaskAsync(job, model, modelClient, stage).ConfigureAwait(false)
+                : await GenerateNewAsync(job, model, modelClient, stage).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            ModelGroomingPreviewJobStore.Update(job.JobId, item => item.Error = ex.Message);
+            throw;
+        }
+    }
+
     private static async Task ReleaseFailedAsync(ModelGroomingPreviewJob job, string error)
     {
         // The intermediate state is persisted before voiding, so if the void call throws the job
@@ -100,8 +134,9 @@ public static partial class ModelGroomingPreviewRunner
             new[] { job.IdentityPath, job.BoardPath },
             job.OutputPath,
             aspectRatio: "3:4",
-            localPreviewId: job.JobId,
-            onBillingAuthorized: (taskId, usageId) =>
+            jobId: job.JobId,
+            cancellationToken: CancellationToken.None,
+            onSubmitted: (taskId, usageId) =>
             {
                 try
                 {
@@ -160,12 +195,11 @@ public static partial class ModelGroomingPreviewRunner
         var authorization = await cloud.AuthorizeAsync(new BillingAuthorizeRequest(
             ProviderId: "aiimage-shot",
             ModelId: "image-2.5-sunburst",
-            Action: 1,
-            LocalVideoId: job.JobId,
-            BillingMode: BillingMode.Upstream,
-            Quality: QualityTiers.NormalizeImage("4K"),
-            DurationSec: 0,
-            TaskId: taskId),
+            EstimatedSeconds: 1,
+            JobId: job.JobId,
+            Mode: BillingMode.PerCall,
+            Tier: QualityTiers.NormalizeImage("4K"),
+            RecoveryTaskId: taskId),
             CancellationToken.None).ConfigureAwait(false);
         var relay = authorization.RelayBaseUrl?.TrimEnd('/');
         if (string.IsNullOrWhiteSpace(relay))
