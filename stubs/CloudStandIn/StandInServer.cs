@@ -70,6 +70,7 @@ public static partial class StandInServer
         var state = new State(Path.GetFullPath(data), testGrants);
         var routes = Routes(state);
         InviteCodes(state);
+        Prices(state);
         app.Run(context => Dispatch(context, state, routes));
         app.Lifetime.ApplicationStarted.Register(() =>
             Console.WriteLine($"cloud stand-in on {string.Join(", ", app.Urls)}/cloud, data {state.Root}, invite codes in {state.InviteFile}"));
