@@ -92,6 +92,13 @@ public static partial class StandInServer
             garment["updated_at"] = Now();
             return Json(DocumentStore.Public(state.Store.Put(c.User.Scope, "garments/" + c["g"], garment)));
         });
+        // A product's attributes: what was saved, else none yet.
+        Add(list, "GET", "/cloud/garments/{g}/attributes", true, c =>
+        {
+            if (state.Store.Get(c.User!.Scope, "garments/" + c["g"]) is null) return Task.FromResult(Detail(404, "商品不存在。"));
+            var saved = state.Store.Get(c.User.Scope, $"garments/{c["g"]}/attributes");
+            return Task.FromResult(Json(saved is null ? new JsonObject { ["attributes"] = new JsonObject(), ["report"] = null } : DocumentStore.Public(saved)));
+        });
         Add(list, "POST", "/cloud/garments/{g}/assets/presign", true, async c =>
         {
             if (state.Store.Get(c.User!.Scope, "garments/" + c["g"]) is null) return Detail(404, "商品不存在。");
