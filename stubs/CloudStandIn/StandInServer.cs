@@ -103,6 +103,7 @@ public static partial class StandInServer
         ProductVideoRoutes(list, state);
         PublishedRoutes(list, state);
         QuoteRoutes(list, state);
+        BrandRoutes(list, state);
         RelayRoutes(list, state);
         ConfigRoutes(list, state);
         // Everything else the clients call: the generic document store (see Generic).
