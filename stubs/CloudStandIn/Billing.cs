@@ -321,15 +321,24 @@ public static partial class StandInServer
             var body = await c.JsonAsync();
             var amount = body["amountCent"]?.GetValue<int>() ?? 0;
             if (amount <= 0) return Detail(400, "充值金额无效。");
+            var key = Text(body, "idempotencyKey");
             lock (state.Gate)
             {
+                // The same idempotency key answers the order it made before.
+                if (key is not null && state.Store.Children(Sys, "orders").Select(x => x.Document)
+                        .FirstOrDefault(o => o["accountId"]!.GetValue<int>() == c.User!.AccountId && Text(o, "idempotencyKey") == key) is { } again)
+                    return Json(new JsonObject
+                    {
+                        ["order"] = OrderView(again), ["payUrl"] = Text(again, "payUrl"), ["qrCode"] = Text(again, "payUrl"),
+                        ["sandbox"] = true, ["timeoutExpress"] = "15m", ["channel"] = "native",
+                    });
                 var id = state.Store.Children(Sys, "orders").Count + 1L;
                 var origin = $"{c.Http.Request.Scheme}://{c.Http.Request.Host}";
                 var order = new JsonObject
                 {
                     ["orderId"] = id, ["accountId"] = c.User!.AccountId, ["subaccountId"] = c.User.SubaccountId,
                     ["outTradeNo"] = $"SI{DateTime.UtcNow:yyyyMMddHHmmss}{id:D6}", ["amountCent"] = amount, ["status"] = "pending",
-                    ["createdAt"] = NowSeconds(), ["payUrl"] = $"{origin}/cloud/pay/{id}/page",
+                    ["createdAt"] = NowSeconds(), ["payUrl"] = $"{origin}/cloud/pay/{id}/page", ["idempotencyKey"] = key,
                 };
                 state.Store.Put(Sys, "orders/" + id, order);
                 return Json(new JsonObject
@@ -338,6 +347,17 @@ public static partial class StandInServer
                     ["sandbox"] = true, ["timeoutExpress"] = "15m", ["channel"] = "native",
                 });
             }
+        });
+        // The caller's unpaid orders are closed: their QR can no longer be paid.
+        Add(list, "POST", "/cloud/pay/intents/reset", true, c =>
+        {
+            var cleared = 0;
+            lock (state.Gate)
+                foreach (var (path, order) in state.Store.Children(Sys, "orders"))
+                    if (order["accountId"]!.GetValue<int>() == c.User!.AccountId && Text(order, "status") == "pending"
+                        && (c.User.SubaccountId is null || order["subaccountId"]?.GetValue<int>() == c.User.SubaccountId))
+                    { order["status"] = "closed"; state.Store.Put(Sys, path, order); cleared++; }
+            return Task.FromResult(Json(new JsonObject { ["cleared"] = cleared }));
         });
         Add(list, "GET", "/cloud/pay/orders", true, c =>
         {
