@@ -1699,7 +1699,7 @@ public sealed partial class BatchViewModel : ObservableObject
                     // import that has started runs to completion.
                     await Task.Run(() => Services.JobStore.ImportAssets(record, item.ImagePaths,
                                                    item.VideoPath, maxVideoSeconds: Services.ActiveInputLimits.VideoMaxSeconds,
-                                                   personalizationImagePath: videoSettings.AppearancePath, productImagePaths: videoSettings.ProductPaths))
+                                                   appearanceImagePath: videoSettings.AppearancePath, productImagePaths: videoSettings.ProductPaths))
                         .ConfigureAwait(true);
                 }
                 catch (Exception ex)
@@ -1835,7 +1835,7 @@ public sealed partial class BatchViewModel : ObservableObject
             record.WorkDirectory = Services.JobStore.GetWorkDirectory(record.Id);
             var stylePaths = item.References;
             var productPaths = settings.ProductPaths;
-            await Task.Run(() => ImageTaskAssets.Import(record, item.ImagePaths, stylePaths, productPaths, settings.AppearancePath, count: settings.Count, log: Services.Logger.Write, imageResolution: settings.Resolution)).ConfigureAwait(true);
+            await Task.Run(() => ImageTaskAssets.Import(record, item.ImagePaths, stylePaths, productPaths, settings.AppearancePath, preparedHeadCrop: null, count: settings.Count, log: Services.Logger.Write, resolution: settings.Resolution)).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

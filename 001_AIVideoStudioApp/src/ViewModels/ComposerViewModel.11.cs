@@ -275,7 +275,7 @@ public sealed partial class ComposerViewModel
         // The one image must be accepted, or the selection is rejected before batch state is
         // cleared.
         if (SetImagePathsDetailed(unit.Paths).Accepted != 1) throw new InvalidOperationException("搭配图读取失败，请重新选择。");
-        ClearVideoBatch(); SetCatalogSource(unit.CatalogSource, unit.Paths[0], notify: false);
+        ClearVideoBatch(); SetCatalogSource(unit.CatalogSource, unit.Paths[0], video: false);
     }
 
     public void SetVideoBatchVideos(IEnumerable<string> paths)
@@ -407,7 +407,7 @@ public sealed partial class ComposerViewModel
           return selfDirected ? seconds : BatchCostEstimator.SecondsForReference(media.DurationSeconds); }).ToArray(), token);
         // Pricing always uses Standard presentation here, whatever presentation is selected.
         var pricing = await PricingWorkflow.FetchAsync(false, generation, token, selfDirected, presentation: VideoPresentationMode.Standard,
-            modelId: EffectiveVideoModelId);
+            videoModelId: EffectiveVideoModelId);
         return BatchCostEstimator.Estimate(durations, pricing.PromptPrice, pricing.GenerationPrice, pricing.BalanceCent, pricing.Notes,
             pricing.SourceNote, pricing.PromptCallsPerTask, pricing.PromptCallNote);
     }

@@ -10,12 +10,14 @@ using System.Threading.Tasks;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace AIVideoStudio.App.ViewModels;
 
 public sealed partial class ComposerViewModel : ObservableObject
 {
     /// <summary>按传入任务的配置快照分析提示词；没有任务时按当前输入分析并写回。</summary>
+    [RelayCommand(CanExecute = nameof(CanAnalyze))]
     private async Task AnalyzeAsync(JobRecord? record)
     {
         if (Image.Path is null)
@@ -315,7 +317,7 @@ public sealed partial class ComposerViewModel : ObservableObject
                 AnalysisStatus = analysisFailure + "\n（本次没有开始生成，请按上述建议处理后重新提交。）";
                 HasAnalysisStatus = true;
                 SubmitError = analysisFailure;
-                JobStore.DiscardWorkDirectory(record.Id);
+                Services.JobStore.DiscardWorkDirectory(record.Id);
                 return;
             }
         }

@@ -299,7 +299,7 @@ public sealed partial class ComposerViewModel : ObservableObject
         RaiseImageCountChanged();
     }
 
-    public MediaAssetViewModel Video { get; } = new();
+    public MediaAssetViewModel Video { get; }
     public bool IsImageMode
     {
         get => IsImageTask;

@@ -237,18 +237,18 @@ namespace AIVideoStudio.App.ViewModels
 			// imports all of them. Otherwise only the single Image.Path goes in.
 			if (allImagePaths.Count > 1 || requiredProductImagePaths.Count > 0)
 				Services.JobStore.ImportAssets(record, allImagePaths, Video.Path,
-					videoMaxSeconds: preparedVideo is not null ? 0 : Services.ActiveInputLimits.VideoMaxSeconds,
+					maxVideoSeconds: preparedVideo is not null ? 0 : Services.ActiveInputLimits.VideoMaxSeconds,
 					appearanceImagePath: identityImagePath,
-					requiredProductImagePaths: requiredProductImagePaths,
-					videoTimestampRepairMode: preparedVideo is not null
+					productImagePaths: requiredProductImagePaths,
+					timestampRepairMode: preparedVideo is not null
 						? VideoTimestampRepairMode.NotRequired
 						: timestampRepairMode);
 			else
 				Services.JobStore.ImportAssets(record, Image.Path, Video.Path,
-					videoMaxSeconds: preparedVideo is not null ? 0 : Services.ActiveInputLimits.VideoMaxSeconds,
+					maxVideoSeconds: preparedVideo is not null ? 0 : Services.ActiveInputLimits.VideoMaxSeconds,
 					appearanceImagePath: identityImagePath,
-					requiredProductImagePaths: requiredProductImagePaths,
-					videoTimestampRepairMode: preparedVideo is not null
+					productImagePaths: requiredProductImagePaths,
+					timestampRepairMode: preparedVideo is not null
 						? VideoTimestampRepairMode.NotRequired
 						: timestampRepairMode);
 			// 临时裁出的身份图若未被任务引用，导入后即删除。
@@ -299,11 +299,11 @@ namespace AIVideoStudio.App.ViewModels
 			ImageTaskAssets.Import(record, AllImagePaths,
 				StyleReferenceImages.Select(i => i.Path).Where(p => !string.IsNullOrWhiteSpace(p)).ToList(), ProductImagePaths.ToList(),
 				record.ImageIdentityPerReference ? null : UsesAppearanceImage ? AppearanceImage.Path : null,
-				sharedRequirement: null,
+				preparedHeadCrop: null,
 				count: ImageGenerationCount,
 				log: Services.Logger.Write,
 				resolution: SelectedImageResolution,
-				styleReferenceDisplayPaths: record.StyleReferenceDisplayPaths);
+				styleDisplayPaths: record.StyleReferenceDisplayPaths);
 		}
 		/// <summary>
 		/// Blank paths are skipped without using up a number. For example, ["a.png", "", "b.JPG"]

@@ -25,8 +25,8 @@ public sealed partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel
             new CloudJobClient(Services.HttpClient, Services.Logger.Write),
             () => Services.Settings,
             Services.Logger.Write,
-            mirrorRecord: null,
-            persistArchiveUrls: static record =>
+            queuePath: null,
+            persist: static record =>
             {
                 // A failed save of archive URLs is only logged, so a disk error cannot break
                 // snapshot reporting.
@@ -39,11 +39,11 @@ public sealed partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel
                     Services.Logger.Write($"任务 {record.Id} 归档地址落盘失败：{exception.Message}");
                 }
             },
-            hasActiveTask: () => RunningCount > 0);
+            labMirrorBusy: () => RunningCount > 0);
         Composer = new ComposerViewModel(
-            enqueue: Enqueue,
-            registerPreparingRecord: RegisterPreparingJob,
-            recordChanged: OnJobUpdated);
+            submit: Enqueue,
+            registerPreparing: RegisterPreparingJob,
+            preparationUpdated: OnJobUpdated);
         Batch = new BatchViewModel(Enqueue, RecordFailedJob, filePicker);
         Settings = new SettingsViewModel();
 
@@ -436,7 +436,7 @@ public sealed partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel
                 {
                     // Client shoot recovery is awaited with no follow-up watch, unlike the board
                     // and image paths, which start a watch when the job is still incomplete.
-                    await RecoverClientShootAsync(item, abortOnConsumedProduct: false).ConfigureAwait(true);
+                    await RecoverClientShootAsync(item).ConfigureAwait(true);
                     continue;
                 }
 

@@ -48,7 +48,7 @@ public sealed class VideoBatchIdentity : IDisposable
         }
         catch (Exception ex)
         {
-            Logger.Write($"清理批量视频头像缓存失败：{ex.Message}");
+            Services.Logger.Write($"清理批量视频头像缓存失败：{ex.Message}");
         }
     }
 }

@@ -93,25 +93,31 @@ public static partial class ImageExecutionPrompt
     /// Expands a draft into executable prompts: each shot row is assembled from its contract refs
     /// (PhotoSourceContracts.NormalizeRow, contract version 2 and above), then the four fixed
     /// placeholders are replaced by the locks the manifest names for that shot. With strict false
-    /// an answer that is not JSON is returned as given, so the plan check reports it.
+    /// (the output normalizer) a draft that fails expansion is returned as given, so the execution
+    /// check reports the failure as feedback; with strict true the failure is thrown.
     /// </summary>
     public static string ExpandContracts(string json, ModelPhotoGenerationSpec spec, ImagePromptMaster.Roles roles, bool strict)
     {
-        JsonNode? root;
-        try { root = JsonNode.Parse(PhotoSourceContracts.JsonBody(json)); }
-        catch (JsonException) when (!strict) { return json; }
-        if (root?["shots"] is not JsonArray shots) return strict ? throw new FormatException("方案缺少shots") : json;
-        foreach (var row in shots)
+        try
         {
-            PhotoSourceContracts.NormalizeRow(row, spec, roles, root);
-            if (row?["prompt"]?.GetValue<string>() is not { } prompt || row["index"]?.GetValue<int>() is not { } index) continue;
-            if (prompt.Contains("{{clothing_lock}}")) prompt = prompt.Replace("{{clothing_lock}}", spec.ClothingLock);
-            if (prompt.Contains("{{identity_lock}}")) prompt = prompt.Replace("{{identity_lock}}", spec.SourceContractVersion > 0 ? PhotoSourceContracts.Identity(spec, roles, index).Lock : "");
-            if (prompt.Contains("{{pose_lock}}")) prompt = prompt.Replace("{{pose_lock}}", PoseLock(spec, roles, index));
-            if (prompt.Contains("{{photography_lock}}")) prompt = prompt.Replace("{{photography_lock}}", PhotographyLock(spec, roles, index));
-            row["prompt"] = prompt;
+            var root = JsonNode.Parse(PhotoSourceContracts.JsonBody(json));
+            if (root?["shots"] is not JsonArray shots) throw new FormatException("方案缺少shots");
+            foreach (var row in shots)
+            {
+                PhotoSourceContracts.NormalizeRow(row, spec, roles, root);
+                if (row?["prompt"]?.GetValue<string>() is not { } prompt || row["index"]?.GetValue<int>() is not { } index) continue;
+                if (prompt.Contains("{{clothing_lock}}")) prompt = prompt.Replace("{{clothing_lock}}", spec.ClothingLock);
+                if (prompt.Contains("{{identity_lock}}")) prompt = prompt.Replace("{{identity_lock}}", spec.SourceContractVersion > 0 ? PhotoSourceContracts.Identity(spec, roles, index).Lock : "");
+                if (prompt.Contains("{{pose_lock}}")) prompt = prompt.Replace("{{pose_lock}}", PoseLock(spec, roles, index));
+                if (prompt.Contains("{{photography_lock}}")) prompt = prompt.Replace("{{photography_lock}}", PhotographyLock(spec, roles, index));
+                row["prompt"] = prompt;
+            }
+            return root.ToJsonString(new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         }
-        return root.ToJsonString(new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+        catch (Exception error) when (!strict && ImageValidationLog.IsCheckFailure(error))
+        {
+            return json;
+        }
     }
 
     public static string NormalizeLegacyImageRefs(string value, ModelPhotoGenerationSpec spec, ImagePromptMaster.Roles roles)

@@ -28,6 +28,10 @@ public sealed record StyleLibraryPhoto(
     [JsonPropertyName("items")]
     public IReadOnlyList<StyleLibraryItem> Items { get; init; } = Items ?? [];
 
+    /// <summary>The photo's image type as the server lists it ("image/jpeg", "image/png", ...).</summary>
+    [JsonPropertyName("mime")]
+    public string Mime { get; init; } = "";
+
     /// <summary>
     /// The roles this photo may be used for. Only a version 1 reference scope grants roles; a missing
     /// or unknown scope grants nothing.

@@ -53,6 +53,16 @@ public static class TaskDiagnostics {
         }
     }
 
+    /// <summary>
+    /// The secrets the settings hold now: every provider API key and the cloud account and
+    /// subaccount tokens, in plain and protected form, for Redact and Export.
+    /// </summary>
+    public static IReadOnlyList<string> CurrentSecrets(AppSettings settings) =>
+        settings.ProviderApiKeys.Values
+            .Concat([settings.ProtectedProviderApiKeys, settings.CloudAccountToken, settings.ProtectedCloudAccountToken,
+                settings.CloudSubaccountToken, settings.ProtectedCloudSubaccountToken])
+            .Where(secret => !string.IsNullOrWhiteSpace(secret)).Select(secret => secret!).Distinct().ToArray();
+
     public static bool Append(string root, string jobId, string message) {
         try {
             var file = Path.Combine(DirectoryFor(root, jobId), "task.log");

@@ -233,13 +233,3 @@ public sealed class VideoWorkflowTaskRunner(HttpClient http,
 
   private static string SaveNote(JobRecord job) => string.IsNullOrEmpty(job.VideoOutputSaveError) ? "" : "；成片保留在工作目录，保存到设置目录失败：" + job.VideoOutputSaveError;
 }
-
-public sealed record VisionModelOptions(
-    string BaseUrl,
-    string Model,
-    string ApiKey,
-    IReadOnlyDictionary<string, object?>? ExtraBody = null) {
-  public string? PreviousReviewResult { get; init; }
-  public string? PreviousReviewFeedback { get; init; }
-  public bool JsonObject { get; init; }
-}

@@ -169,6 +169,37 @@ public static class CompilationSchedule
         return true;
     }
 
+    /// <summary>
+    /// Schedules a multi-look compilation onto the analysed reference phases: reads the phases,
+    /// deals the looks over them (Plan), writes the schedule beside the analysis (read back by
+    /// Summary and UnusedLookImages) and replaces the prompt with the phase-anchored one. A result
+    /// without readable phases comes back unchanged.
+    /// </summary>
+    public static AIVideoStudio.Core.Services.JointVideoResult Apply(AIVideoStudio.Core.Services.JointVideoResult result,
+        int lookCount, double durationSeconds, Action<string>? log)
+    {
+        JsonObject? root;
+        try { root = JsonNode.Parse(result.RawJson) as JsonObject; }
+        catch (JsonException) { return result; }
+        if (root is null || !TryReadPhases(root, durationSeconds, out var phases))
+        {
+            log?.Invoke("多套合集：分析里没有可用的换装阶段，保留原方案。");
+            return result;
+        }
+        var plan = Plan(phases, lookCount);
+        log?.Invoke("多套合集：" + plan.Describe());
+        var looks = ReadLookOutfits(root, IntentObject(root));
+        var prompt = BuildPrompt(plan, phase =>
+            looks.TryGetValue(plan.PhaseLookImages[phase.Index - 1], out var look) ? look.Prose : "");
+        root[ScheduleProperty] = new JsonObject
+        {
+            ["look_count"] = Math.Max(1, lookCount),
+            ["phase_count"] = phases.Count,
+            ["unused_looks"] = new JsonArray(plan.UnusedLookImages.Select(index => (JsonNode)index).ToArray()),
+        };
+        return result with { RawJson = root.ToJsonString(), Prompt = prompt };
+    }
+
     public static CompilationSchedulePlan Plan(IReadOnlyList<CompilationPhase> phases, int lookCount)
     {
         // A lookCount of zero or less is treated as one look, so the modulo below never divides by
