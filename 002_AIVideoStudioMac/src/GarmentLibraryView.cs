@@ -79,6 +79,66 @@ public sealed partial class MainWindow
             RenderSourceGrid();
         }
 
+        // A source record's colour names in the shape AvailableColors reads (payload
+        // source_color_names), from the product attributes and the record's own names.
+        private JsonElement ColorValue(JsonElement r) =>
+            JsonSerializer.SerializeToElement(new { payload = new { source_color_names = SourceColors(Id(r)) } });
+
+        // Lists the source records that match the type and colour filters as tiles, the first
+        // sourceVisibleLimit of them, with a button for the next twelve; a click selects a tile
+        // for the large preview.
+        private void RenderSourceGrid()
+        {
+            if (!Active || garment == null) return;
+            var type = (sourceTypeFilter.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "";
+            var color = (sourceColorFilter.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "";
+            var covers = type == "__covers" ? SourceColorCovers() : null;
+            var filtered = sourceLibraryRecords.Where(r =>
+                    (covers != null ? covers.Contains(Id(r)) : type.Length == 0 || SourceDisplayType(r) == type)
+                    && (color.Length == 0 || (color == "__unassigned" ? SourceColors(Id(r)).Length == 0 : SourceColors(Id(r)).Contains(color))))
+                .ToArray();
+            // Tiles of the previous render are released and their pending reads stopped.
+            sourcePhotoVersion++;
+            sourcePhotoReads?.Cancel();
+            sourcePhotoReads?.Dispose();
+            sourcePhotoReads = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+            foreach (var image in sourcePhotos.Keys.Where(image => !ReferenceEquals(image, sourceImage)).ToArray())
+            {
+                image.Source = null;
+                if (sourcePhotos.Remove(image, out var bitmap)) bitmap.Dispose();
+            }
+            sourceTiles.Children.Clear();
+            if (selectedSource == null || filtered.All(r => Id(r) != selectedSource)) selectedSource = filtered.Length > 0 ? Id(filtered[0]) : null;
+            sourceCount.Text = $"{filtered.Length} 张";
+            var row = new WrapPanel();
+            foreach (var r in filtered.Take(sourceVisibleLimit))
+            {
+                var image = new Image { Width = 96, Height = 128, Stretch = Stretch.Uniform };
+                var id = Id(r);
+                var tile = new Button { Name = "GarmentSourceTile", Content = image, Padding = new Thickness(2), Margin = new Thickness(0, 0, 6, 6) };
+                if (id == selectedSource) tile.Classes.Add("selected");
+                ToolTip.SetTip(tile, SourceDescription(r));
+                tile.Click += (_, _) =>
+                {
+                    if (!Active || selectedSource == id) return;
+                    selectedSource = id;
+                    foreach (var other in row.Children.OfType<Button>()) other.Classes.Remove("selected");
+                    tile.Classes.Add("selected");
+                    RefreshSourcePreview(filtered);
+                };
+                row.Children.Add(tile);
+                _ = LoadSourcePhoto(image, r, sourcePhotoVersion, false);
+            }
+            sourceTiles.Children.Add(row);
+            if (filtered.Length > sourceVisibleLimit)
+            {
+                var more = new Button { Name = "GarmentSourceMore", Content = $"再显示 {Math.Min(12, filtered.Length - sourceVisibleLimit)} 张" };
+                more.Click += (_, _) => { if (!Active) return; sourceVisibleLimit += 12; RenderSourceGrid(); };
+                sourceTiles.Children.Add(more);
+            }
+            RefreshSourcePreview(filtered);
+        }
+
         private void RefreshSourcePreview(JsonElement[] filtered)
         {
             selectedPhotoVersion++;
@@ -101,6 +161,15 @@ public sealed partial class MainWindow
             var isCover = hasSelection && S(selected, "is_product_cover") is "true" or "True";
             ((ContentControl)sourceCoverButton).Content = isCover ? "当前商品封面" : "设为商品封面";
             sourceCoverButton.IsEnabled = hasSelection && !Archived(product) && !isCover && !sourceCoverWorking && SourceDisplayType(selected) == "PRODUCT_FRONT";
+        }
+
+        // A source photo read stays current while the product and detail revision, the source
+        // grid's version and, for the large preview, the selection version are unchanged.
+        private void CheckPhoto(string id, long version, long photoVersion, long selection, bool selected)
+        {
+            CheckOwnership(id, version);
+            if (photoVersion != sourcePhotoVersion || selected && selection != selectedPhotoVersion)
+                throw new OperationCanceledException();
         }
 
         private async Task LoadSourcePhoto(Image image, JsonElement r, long photoVersion, bool selected)

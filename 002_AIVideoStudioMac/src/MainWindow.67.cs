@@ -100,6 +100,13 @@ namespace AIVideoStudio.Mac
                 return button;
             }
 
+            // A material export stays current while the materials view is open and no newer
+            // material load replaced the one it started from.
+            private void CheckMaterialSession(long materialVersion)
+            {
+                if (!materialsActive || materialRevision != materialVersion) throw new OperationCanceledException();
+            }
+
             private async Task DownloadMaterials(string id, JsonElement p, string? only, string? suppliedDirectory = null)
             {
                 long version = detailRevision; long materialVersion = materialRevision;

@@ -36,6 +36,14 @@ public sealed partial class MainWindow : Window
         static string[] StringArray(JsonElement value, string key) =>
             ArrayValue(value, key).Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!)
             .Where(x => x.Length > 0).ToArray();
+        /// <summary>
+        /// A missing or non-string value reads as null.
+        /// </summary>
+        static string? StringValue(JsonElement value, string key)
+        {
+            var element = AttributeValue(value, key);
+            return element.ValueKind == JsonValueKind.String ? element.GetString() : null;
+        }
         JsonElement PresentationAttributes => JsonSerializer.SerializeToElement(new
         {
             colors = ArrayValue(basicAttributes, "colors").Where(x => x.ValueKind == JsonValueKind.Object && AttributeValue(x, "name").ValueKind == JsonValueKind.String)
