@@ -178,6 +178,76 @@ public sealed partial class MainWindow : Window
     /// created so later previews get a live token. The download map is cleared along with it, and
     /// the account-job view is turned off.
     /// </summary>
+    // A photo decoded at most decodeWidth pixels wide, upright by its EXIF orientation unless
+    // ignoreRotation; fill crops to the given box, fillParent stretches over the parent. The
+    // bitmap is decoded off the UI thread when the control is shown and released when it leaves.
+    internal Control PhotoPreview(string path, int decodeWidth, double? width = null, double? height = null,
+        bool fill = false, bool ignoreRotation = false, bool fillParent = false)
+    {
+        var image = new Image { Stretch = fill ? Stretch.UniformToFill : Stretch.Uniform };
+        if (width is { } w) image.Width = w;
+        if (height is { } h) image.Height = h;
+        var host = new Border { Child = image, ClipToBounds = true, CornerRadius = new CornerRadius(6), Background = Brush.Parse("#17191E") };
+        if (fillParent) { host.HorizontalAlignment = HorizontalAlignment.Stretch; host.VerticalAlignment = VerticalAlignment.Stretch; }
+        Avalonia.Media.Imaging.Bitmap? bitmap = null;
+        var attached = false;
+        host.AttachedToVisualTree += async (_, _) =>
+        {
+            attached = true;
+            if (bitmap is not null) return;
+            try
+            {
+                var decoded = await Task.Run(() => DecodePhotoPreview(path, decodeWidth, ignoreRotation));
+                if (!attached || bitmap is not null) { decoded?.Dispose(); return; }
+                bitmap = decoded;
+                image.Source = bitmap;
+            }
+            catch
+            {
+                // An unreadable file leaves the dark tile empty.
+            }
+        };
+        host.DetachedFromVisualTree += (_, _) =>
+        {
+            attached = false;
+            image.Source = null;
+            bitmap?.Dispose();
+            bitmap = null;
+        };
+        return host;
+    }
+
+    private static Avalonia.Media.Imaging.Bitmap? DecodePhotoPreview(string path, int decodeWidth, bool ignoreRotation)
+    {
+        using var codec = SKCodec.Create(path);
+        if (codec is null) return null;
+        using var source = SKBitmap.Decode(codec);
+        if (source is null) return null;
+        var scale = Math.Min(1d, decodeWidth / (double)Math.Max(1, source.Width));
+        var info = new SKImageInfo(Math.Max(1, (int)Math.Round(source.Width * scale)), Math.Max(1, (int)Math.Round(source.Height * scale)));
+        using var scaled = source.Resize(info, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear)) ?? source.Copy();
+        var origin = ignoreRotation ? SKEncodedOrigin.TopLeft : codec.EncodedOrigin;
+        var turned = origin is SKEncodedOrigin.RightTop or SKEncodedOrigin.LeftBottom or SKEncodedOrigin.LeftTop or SKEncodedOrigin.RightBottom;
+        using var upright = new SKBitmap(turned ? scaled.Height : scaled.Width, turned ? scaled.Width : scaled.Height);
+        using (var canvas = new SKCanvas(upright))
+        {
+            switch (origin)
+            {
+                case SKEncodedOrigin.TopRight: canvas.Scale(-1, 1, upright.Width / 2f, 0); break;
+                case SKEncodedOrigin.BottomRight: canvas.RotateDegrees(180, upright.Width / 2f, upright.Height / 2f); break;
+                case SKEncodedOrigin.BottomLeft: canvas.Scale(1, -1, 0, upright.Height / 2f); break;
+                case SKEncodedOrigin.LeftTop: canvas.SetMatrix(new SKMatrix(0, 1, 0, 1, 0, 0, 0, 0, 1)); break;
+                case SKEncodedOrigin.RightTop: canvas.Translate(upright.Width, 0); canvas.RotateDegrees(90); break;
+                case SKEncodedOrigin.RightBottom: canvas.SetMatrix(new SKMatrix(0, -1, upright.Width, -1, 0, upright.Height, 0, 0, 1)); break;
+                case SKEncodedOrigin.LeftBottom: canvas.Translate(0, upright.Height); canvas.RotateDegrees(270); break;
+            }
+            canvas.DrawBitmap(scaled, 0, 0);
+        }
+        using var data = upright.Encode(SKEncodedImageFormat.Png, 100);
+        using var stream = new MemoryStream(data.ToArray());
+        return new Avalonia.Media.Imaging.Bitmap(stream);
+    }
+
     private void CancelManagedPreviews()
     {
         previewSession.Cancel();
