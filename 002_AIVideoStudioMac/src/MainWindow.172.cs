@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
         whiteModelManagerOpen = true;
         var c = vm.Composer;
         // 资料库 ZIP 可能需要较久；场景销毁、会话切换或用户关闭 Overlay 时统一取消。
-        var session = PhotoBatchSession();
+        (string Base, string Account, string Sub, int? Id)? session = PhotoBatchSession();
         // Session, epoch and creation generation are captured once; every await below compares
         // them again so that work started here is dropped if the session changes underneath it.
         var epoch = Interlocked.Read(ref photoBatchSessionEpoch);

@@ -250,7 +250,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed record GuideDiagram(string Asset, string Icon, string From, string To, string[] Actions);
+    private sealed record GuideDiagram(string Asset, string Icon, string From, string To, params string[] Actions);
 
     private sealed partial class HistoryTaskLogController : IAsyncDisposable
     {
