@@ -214,7 +214,7 @@ public sealed partial class MainWindow : Window
                     "-i", reference,
                     "-vn", "-ac", "2", "-ar", "48000", "-c:a", "pcm_s16le",
                     target
-                ]);
+                ], CancellationToken.None);
                 // Each ffmpeg run counts as successful only if it started, exited with 0 and
                 // produced the file. Any other outcome returns null, and the caller falls back to
                 // a silent video.
@@ -236,7 +236,7 @@ public sealed partial class MainWindow : Window
                     "-i", reference,
                     "-vn", "-ac", "2", "-ar", "48000", "-c:a", "pcm_s16le",
                     part
-                ]);
+                ], CancellationToken.None);
                 if (!extract.Started || extract.ExitCode != 0 || !File.Exists(part))
                 {
                     return null;
@@ -254,7 +254,7 @@ public sealed partial class MainWindow : Window
                 "-f", "concat", "-safe", "0", "-i", listPath,
                 "-vn", "-ac", "2", "-ar", "48000", "-c:a", "pcm_s16le",
                 target
-            ]);
+            ], CancellationToken.None);
             return concat.Started && concat.ExitCode == 0 && File.Exists(target) ? target : null;
         }
         catch
@@ -341,7 +341,7 @@ public sealed partial class MainWindow : Window
                     "-movflags", "+faststart",
                     destination
                 ]);
-                var run = await BundledFfmpeg.RunAsync(ffmpeg, args);
+                var run = await BundledFfmpeg.RunAsync(ffmpeg, args, CancellationToken.None);
                 if (!run.Started || run.ExitCode != 0 || !File.Exists(destination))
                 {
                     throw new InvalidOperationException($"第 {plan.Index:000} 段规范化为拼接格式失败：{TrimFfmpeg(run.Output)}");
@@ -360,7 +360,7 @@ public sealed partial class MainWindow : Window
                 "-i", concatPath,
                 "-c", "copy", "-movflags", "+faststart",
                 silentVideo
-            ]);
+            ], CancellationToken.None);
             if (!concat.Started || concat.ExitCode != 0 || !File.Exists(silentVideo))
             {
                 throw new InvalidOperationException("分段视频拼接失败：" + TrimFfmpeg(concat.Output));
@@ -404,7 +404,7 @@ public sealed partial class MainWindow : Window
                     "-c:v", "copy", "-c:a", "aac", "-b:a", "192k",
                     "-shortest", "-movflags", "+faststart",
                     final
-                ]);
+                ], CancellationToken.None);
                 if (!mux.Started || mux.ExitCode != 0 || !File.Exists(final))
                 {
                     throw new InvalidOperationException("长视频音轨合成失败：" + TrimFfmpeg(mux.Output));
