@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
             AccountBalanceText("余额加载中…", 12, "#B9C1D2"), error);
         copy.Spacing = 4;
         Grid header = new() { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 11 };
-        header.Children.Add(AccountAvatar(AccountInitial(CloudIdentity.SignedInDisplay(Settings)), large: true));
+        header.Children.Add(AccountAvatar(AccountInitial(CloudIdentity.SignedInDisplay(Settings)), true));
         Grid.SetColumn(copy, 1);
         header.Children.Add(copy);
         StackPanel menu = Column(header, AccountSeparator(),

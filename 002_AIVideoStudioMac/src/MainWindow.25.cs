@@ -397,7 +397,7 @@ public sealed partial class MainWindow : Window
         return p;
     }
 
-    private static Border AccountAvatar(string text, bool online)
+    private static Border AccountAvatar(string text, bool online = false)
     {
         var label = Text(text, 13, online ? "#EDE9FF" : "#FFFFFF");
         label.HorizontalAlignment = HorizontalAlignment.Stretch;
