@@ -338,12 +338,15 @@ public sealed partial class MainWindow : Window
         // The ownership stamp hashes base URL, account token, subaccount token and subaccount id,
         // so signing out, switching subaccount or pointing at another server all count as a
         // different owner.
-        bool OwnershipCurrent() => CurrentClientBoardStamp() == captured.OwnershipStamp;
+        bool OwnershipCurrent() => CurrentClientBoardStamp() == captured.Owner;
 
         void AuthoritativeSettingsChanged()
         {
-            if (CurrentClientBoardStamp() != captured.OwnershipStamp) lifetime.Cancel();
+            if (CurrentClientBoardStamp() != captured.Owner) lifetime.Cancel();
         }
+
+        // Shows the record's new state in the task list, from the UI thread.
+        void NotifyJobChanged() => Dispatcher.UIThread.Post(() => vm.RefreshClientBoardJob(record));
 
         // Subscribing before the first ownership check means a settings change that lands between
         // registration and the gate wait still cancels the wait instead of being missed.
@@ -353,7 +356,7 @@ public sealed partial class MainWindow : Window
         {
             void ThrowIfOwnershipChanged()
             {
-                if (CurrentClientBoardStamp() != captured.OwnershipStamp)
+                if (CurrentClientBoardStamp() != captured.Owner)
                     throw new OperationCanceledException("账号已变化，停止搭配图任务。");
             }
             // Ownership is checked before and after waiting on the shared gate because the wait
@@ -695,6 +698,21 @@ public sealed partial class MainWindow : Window
         form.DetachedFromVisualTree += ClearDetachedPicker;
         RefreshButton();
         return button;
+    }
+
+    private void CancelCreationPhotoStyle()
+    {
+        CancellationTokenSource? pickerPreparation;
+        PhotoStylePickerController? owner;
+        lock (catalogOwnershipLock)
+        {
+            pickerPreparation = photoStylePreparation;
+            owner = photoStylePicker;
+        }
+        try { pickerPreparation?.Cancel(); }
+        catch (ObjectDisposedException) { }
+        if (Dispatcher.UIThread.CheckAccess()) owner?.Stop();
+        else Dispatcher.UIThread.Post(() => owner?.Stop());
     }
 
     private void CancelCreationCatalog()
