@@ -87,7 +87,7 @@ internal sealed partial class PrintCenterView : UserControl
     /// <summary>Reads the permissions and the blank, design and style lists from the server.</summary>
     private async Task Reload()
     {
-        var me = await Api("me");
+        var me = await Api("capabilities");
         canDevelop = Yes(me, "can_develop"); canManage = Yes(me, "can_manage"); canDesignTrash = Yes(me, "design_trash");
         canPrintBrands = Yes(me, "brands"); canReferenceAnalysis = Yes(me, "reference_analysis");
         blanks = A(await Api("blanks"), "items").ToList();
