@@ -24,7 +24,7 @@ internal sealed partial class PrintCenterView : UserControl
     private readonly Dictionary<string, FaceDraft> faces = new(StringComparer.Ordinal);
     private readonly HashSet<string> colors = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<EditSnapshot> editUndo = [], editRedo = [];
-    private List<JsonElement> blanks = [], designs = [], styles = [];
+    private List<JsonElement> blanks = [], designs = [];
     private string screen = "blanks", side = "front", process = "light", previewColor = "", styleName = "", styleCode = "", historyBlank = "";
     private double width = 24, offset = 8;
 
@@ -84,7 +84,7 @@ internal sealed partial class PrintCenterView : UserControl
         catch (Exception error) { if (!life.IsCancellationRequested) notice.Text = error.Message; }
     }
 
-    /// <summary>Reads the permissions and the blank, design and style lists from the server.</summary>
+    /// <summary>Reads the permissions and the blank and design lists from the server.</summary>
     private async Task Reload()
     {
         var me = await Api("capabilities");
@@ -92,7 +92,6 @@ internal sealed partial class PrintCenterView : UserControl
         canPrintBrands = Yes(me, "brands"); canReferenceAnalysis = Yes(me, "reference_analysis");
         blanks = A(await Api("blanks"), "items").ToList();
         designs = A(await Api("designs?status=active&limit=100&offset=0"), "designs").ToList();
-        styles = A(await Api("styles"), "items").ToList();
         // A selection that the server no longer lists is replaced by its current row.
         if (blank.ValueKind == JsonValueKind.Object) blank = blanks.FirstOrDefault(b => S(b, "id") == S(blank, "id"));
     }
