@@ -54,7 +54,7 @@ public static class OotdSceneGenerator
         // The price is held in cents, so 50 logs as ¥0.50.
         log?.Invoke($"场景图 {lookIndex}：提交 C 线 2K（¥{(decimal)PricePerImageCent / 100m:0.00}），拍摄介质={ResolveCapture(look, look["video_plan"] is JsonObject plan ? Text(plan, "scene_id") : "")}。");
         var result = await generator.GenerateAsync(prompt, new[] { identityPath }, filePath,
-            "3:4", generationKey, cancellationToken, skuPaths, preferImagesEndpoint: true).ConfigureAwait(false);
+            "3:4", generationKey, cancellationToken, skuPaths).ConfigureAwait(false);
         log?.Invoke($"场景图 {lookIndex}：完成 → {result}");
         return new OotdSceneResult(lookIndex, result, Text(look, "persona"));
     }
