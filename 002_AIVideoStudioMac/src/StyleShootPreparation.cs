@@ -424,7 +424,7 @@ public sealed class StyleShootPreparation
                 var bodyCandidate = bodySelection.Kind == BodyReferenceKind.FullBody ? bodySelection.Candidate : null;
                 var publicBodyCandidate = bodyCandidate is null ? null
                     : sourceStyle.Photos.FirstOrDefault(item => item.PhotoId == bodyCandidate.PhotoId);
-                if (bodySelection.Kind == BodyReferenceKind.NoPerson)
+                if (bodySelection.Kind == BodyReferenceKind.None)
                 {
                     bodyReferencePath = null;
                     Logger.Write($"风格拍摄：公共风格参考没有人物（{bodySelection.Reason}），身体使用默认成人兜底。");
@@ -544,7 +544,7 @@ public sealed class StyleShootPreparation
             var bodyCandidate = bodySelection.Kind == BodyReferenceKind.FullBody ? bodySelection.Candidate : null;
             var privateBodyPhoto = bodyCandidate is null ? null
                 : privateStyle.Photos.FirstOrDefault(item => item.PhotoId == bodyCandidate.PhotoId);
-            if (bodySelection.Kind == BodyReferenceKind.NoPerson)
+            if (bodySelection.Kind == BodyReferenceKind.None)
             {
                 Logger.Write($"风格拍摄：参考图没有人物（{bodySelection.Reason}），身体使用默认成人兜底。");
             }
