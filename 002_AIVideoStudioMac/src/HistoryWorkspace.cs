@@ -120,7 +120,7 @@ public sealed partial class MainWindow
             clear = ActionButton("HistoryClearSelection", "取消选择", () => { checkedJobs.Clear(); UpdateChecks(); return Task.CompletedTask; });
             continueSelected = ActionButton("HistoryContinueSelected", "继续所选任务", () => ContinueAsync(SelectedJobs()));
             deleteSelected = ActionButton("HistoryDeleteSelected", "删除所选记录", () => DeleteAsync(SelectedJobs()));
-            drafts = ActionButton("HistoryRunDrafts", "批量执行当前筛选的草稿", RunDraftsAsync);
+            drafts = ActionButton("HistoryRunDrafts", "批量执行当前筛选的草稿", QueueBatch);
             var bottom = new StackPanel { Spacing = 8 };
             var selection = new WrapPanel { Orientation = Orientation.Horizontal };
             foreach (var x in new Control[] { selectPage, clear, selectionText, continueSelected, deleteSelected }) selection.Children.Add(x);

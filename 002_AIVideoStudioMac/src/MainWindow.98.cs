@@ -147,7 +147,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                 var text = AIVideoStudio.Core.Services.TaskDiagnostics.Redact(content,
                     AIVideoStudio.Core.Services.TaskDiagnostics.CurrentSecrets(AIVideoStudio.App.Services.Settings));
                 if (!Owns()) return;
-                await clipboard.SetTextAsync(text);
+                await Avalonia.Input.Platform.ClipboardExtensions.SetTextAsync(clipboard, text);
                 if (Owns()) status.Text = "日志已复制。可能含业务描述，请仅手动发送给可信管理员。";
             }
             catch (System.Exception) { if (Owns()) status.Text = "复制失败，请检查系统剪贴板后重试。"; }
@@ -336,8 +336,8 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                         "workflow-history-materials"));
                 var materials = await client.GetAsync(workflowId, operation.Token);
                 if (!Owns() || !RecoveryOwner(job) || !Member(job) ||
-                    !SameSelectedSession(selection) || member != MembershipVersion(job) ||
-                    !MainWindow.SameSession(captured) || !ReferenceEquals(message.Parent, host))
+                    selection != selectionRevision || member != MembershipVersion(job) ||
+                    MainWindow.PhotoBatchSession() != captured || !ReferenceEquals(message.Parent, host))
                     return;
 
                 var rows = new System.Collections.Generic.List<(string Path, string Caption)>();
@@ -347,8 +347,8 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                     // so a cancelled or outdated load stops before it renders a partial list.
                     var path = await client.DownloadAsync(material, operation.Token);
                     if (!Owns() || !RecoveryOwner(job) || !Member(job) ||
-                        !SameSelectedSession(selection) || member != MembershipVersion(job) ||
-                        !MainWindow.SameSession(captured) || !ReferenceEquals(message.Parent, host))
+                        selection != selectionRevision || member != MembershipVersion(job) ||
+                        MainWindow.PhotoBatchSession() != captured || !ReferenceEquals(message.Parent, host))
                         return;
                     rows.Add((path, material.Caption));
                 }
@@ -360,8 +360,8 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             catch (System.OperationCanceledException) { }
             catch (System.Exception ex)
             {
-                if (Owns() && RecoveryOwner(job) && Member(job) && SameSelectedSession(selection) &&
-                    member == MembershipVersion(job) && MainWindow.SameSession(captured) &&
+                if (Owns() && RecoveryOwner(job) && Member(job) && selection == selectionRevision &&
+                    member == MembershipVersion(job) && MainWindow.PhotoBatchSession() == captured &&
                     ReferenceEquals(message.Parent, host))
                     message.Text = "原任务素材暂未载入，请重新读取：" + ex.Message;
             }
@@ -392,39 +392,35 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
         private System.Collections.Generic.IEnumerable<TaskAction> TaskActions(
             AIVideoStudio.App.ViewModels.JobItemViewModel job)
         {
-            yield return new TaskAction("任务详情", job.SelectCommand);
+            yield return new TaskAction("任务详情", () => Select(job));
             // A task that is neither active nor complete offers a rerun with edited parameters.
             // Only other tasks can offer Continue.
             if (!job.IsActive && !job.IsComplete)
-                yield return new TaskAction("修改参数重生成", () => { job.SelectCommand(); restoreDetailParameters(); });
-            else if (CanContinue(job)) yield return new TaskAction("继续生成", () => ContinueAsync(job));
-            if (CanRefreshDetail(job)) yield return new TaskAction("刷新最新状态", () => RefreshDetailAsync(job));
+                yield return new TaskAction("修改参数重生成", () => { Select(job); return RerunAsync(job); });
+            else if (Model.CanContinueHistory(job)) yield return new TaskAction("继续生成", () => ContinueAsync([job]));
+            if (RecoveryOwner(job) && Model.CanQueryHistoryVideo(job)) yield return new TaskAction("刷新最新状态", () => QueryResults(job, false));
             if (job.IsClientShootPreparationIncomplete)
-                yield return new TaskAction("清除准备记录", () => DeletePreparationRecordAsync(job));
-            if (job.CanRecoverClientShoot) yield return new TaskAction("重新开始相片批量", () => RecoverAsync(job));
-            if (CanQueryImages(job)) yield return new TaskAction("查询外部生成", () => QueryAsync(job));
+                yield return new TaskAction("清除准备记录", () => DeleteAsync([job]));
+            if (job.CanRecoverClientShoot) yield return new TaskAction("重新开始相片批量", () => Model.RecoverClientShootAsync(job));
+            if (CanQueryImages(job)) yield return new TaskAction("查询外部生成", () => QueryResults(job, true));
             if (CanRerun(job)) yield return new TaskAction("取消旧任务并重开", () => RerunAsync(job));
-            if (job.HasMaterializedResults)
+            if (job.HasOutput)
             {
-                yield return new TaskAction("打开结果目录", () => OpenResultAndRevealIfChanged(job));
-                var paths = job.AllResultVideoPaths.Where(System.IO.File.Exists).ToArray();
+                yield return new TaskAction("打开结果目录", () => AIVideoStudio.Mac.Platform.MacShell.Reveal(AIVideoStudio.Core.Services.HistoryResultFiles.LocalOutputs(job.Record)[0]));
+                var paths = ResultVideoPaths(job);
                 // The label gains an ellipsis when there is more than one existing video, which
                 // hints that the user will choose one.
                 yield return new TaskAction(paths.Length <= 1 ? "导出视频" : "导出视频…", () => ExportAsync(job));
             }
-            if (job.HasMaterializedResults && System.IO.File.Exists(job.Record.CoverImagePath))
-                yield return new TaskAction("设为封面", () => UseCoverAsync(job));
-            if (System.IO.File.Exists(job.Record.ThumbnailPath))
-                yield return new TaskAction("用此缩略图放视频", () => UseThumbnailAsync(job));
             // Both labels open the same log. The wording changes only for tasks that are waiting
             // for recovery or have an unconfirmed submission.
-            yield return new TaskAction(job.IsWaitingRecovery || job.IsUnconfirmedSubmission ? "查看日志" : "本地日志",
-                () => OpenTaskLogAsync(job));
-            if (job.Record.OriginalVideoWorkflow?.Id is { Length: > 0 } workflowId)
+            yield return new TaskAction(AIVideoStudio.Core.Services.JobRetryFactory.HasUnconfirmedVideoSubmission(job.Record) || AIVideoStudio.Core.Services.JobRetryFactory.HasUnconfirmedImageSubmission(job.Record) ? "查看日志" : "本地日志",
+                () => owner.ShowHistoryTaskLogAsync(job));
+            if (job.Record.OriginalVideoWorkflow?.WorkflowId is { Length: > 0 } workflowId)
             {
                 yield return new TaskAction("查看原任务素材", async () =>
                 {
-                    await OpenTaskLogAsync(job);
+                    await owner.ShowHistoryTaskLogAsync(job);
                     // If opening the log left the diagnostics area empty, there is no host to
                     // render materials into.
                     if (diagnosticRoot.Children.Count == 0) return;
@@ -434,7 +430,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                 });
             }
             // Active tasks are never offered for deletion.
-            if (!job.IsActive && DeleteCandidates([job]).Count > 0)
+            if (!job.IsActive && Model.CanRemoveHistory(job))
                 yield return new TaskAction("删除记录", () => DeleteAsync([job]));
         }
 
@@ -473,29 +469,6 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                     Model.StatusBar = "任务操作未完成，请重试：" + ex.Message;
             }
             finally { if (Owns()) Refresh(); }
-        }
-
-        private async System.Threading.Tasks.Task RunDraftsAsync()
-        {
-            if (!Owns() || busy) return;
-            busy = true;
-            try
-            {
-                await Model.ContinueDraftsAsync();
-                if (Model.AutomaticVideoStart is { } current)
-                {
-                    var retained = new System.Collections.Generic.HashSet<AIVideoStudio.App.ViewModels.JobItemViewModel>(
-                        System.Linq.Enumerable.Where(Model.Jobs, current.Keeps));
-                    // After drafts continue, delete candidates except those the automatic start
-                    // keeps and the latest task.
-                    await DeleteCandidatesAsync(snapshot => retained.Contains(snapshot) ||
-                        ReferenceEquals(snapshot, Model.LatestTask));
-                }
-            }
-            catch (System.Exception ex) { Model.StatusBar = "草稿未开始处理，请检查网络或本机工具后重试：" + ex.UserMessage(); }
-            // busy is cleared only while the workspace still owns the view. After it is revoked,
-            // busy stays set and later actions stay blocked.
-            if (Owns()) { busy = false; Refresh(); }
         }
     }
 }

@@ -60,55 +60,5 @@ public sealed partial class MainWindow
             // The refresh is skipped if the workspace lost ownership during the confirmation.
             if (Owns()) Refresh();
         }
-
-        private IEnumerable<TaskAction> ActionMetadata(JobItemViewModel job)
-        {
-            // A job no longer in the list gets no actions at all, not even the log.
-            if (!Member(job)) yield break;
-            var frozen = Freeze(new JobItemViewModel[] { job }).Single();
-            // Only the first local output is offered for viewing and opening its folder.
-            var local = HistoryResultFiles.LocalOutputs(job.Record).FirstOrDefault();
-            if (local != null) yield return Action(job.IsImageTask ? "查看图片" : "查看成片", () => Model.OpenPath(local));
-            if (local != null) yield return Action("打开所在文件夹", () => Model.OpenContainingAsync(local));
-            // Query, check and photo-finish actions are offered only to the recovery owner.
-            if (RecoveryOwner(job))
-            {
-                if (Model.CanQueryHistoryVideo(job)) yield return Action("查询已有结果", () => QueryResults(job, false));
-                if (CanQueryImages(job)) yield return Action(job.HasPendingImageAuthorization ? "核对原费用" : "查询已有图片", () => QueryResults(job, true));
-                if (!job.IsActive && job.HasPendingPhotoFinish) yield return Action("继续照片后期（0.05元/张）", async () =>
-                {
-                    // The conditions are re-checked at click time, since the menu can be stale by
-                    // then.
-                    if (!Owns() || !Member(job) || !RecoveryOwner(job) || job.IsActive || !job.HasPendingPhotoFinish
-                        || await model.ResumePendingPhotoFinishAsync(job)) return;
-                });
-            }
-            if (job.CanCancelLocally) yield return Action("取消任务", () => CancelAsync(job));
-            var board = job.Record.ClientBoard;
-            // Archiving is offered only when no asset id exists yet and a saved local board or
-            // image output is still on disk.
-            if (board != null && string.IsNullOrWhiteSpace(board.AssetId) && !job.IsActive
-                && (File.Exists(board.LocalPath ?? "") || job.Record.ImageOutputPaths.Any(File.Exists)))
-                yield return Action("继续归档搭配图（不再扣费）",
-                    () => ConfirmAndRun("继续归档云端资产", "将使用已保存的本地搭配图提交一次归档入账。", "归档", () => model.ResumeAsync(job)));
-            var shoot = job.Record.ClientShoot;
-            // An empty shot list on a canceled job means preparation stopped before any shot was
-            // made.
-            if (shoot?.Shots is { Count: 0 } && job.Status == JobStatus.Canceled)
-                yield return Action("准备被中断，带回素材重新开始", () => ResumeClientShot(job));
-            if (!job.IsActive && job.IsImageTask && shoot?.Shots is { Count: > 0 })
-                yield return Action("带回素材重新拍摄", () => ResumeClientShot(job));
-            // A pending authorization continues the original image task; without one, the missing
-            // images are generated as new billed work.
-            if (Model.CanContinueHistory(job))
-                yield return Action(job.HasPendingImageAuthorization ? "继续原任务生成缺失图片" : "生成缺失图片（产生新费用）",
-                    () => ConfirmAndRun(job.HasPendingImageAuthorization ? "继续等待原图片任务" : "补生成缺失图片", job.HasPendingImageAuthorization ? "保留原 authorization 与 content hash；图片按成功结果计费，新的文字理解会重新计费。" : $"补 {job.MissingShotCount} 张缺失图片；已有图片保留。图片按成功结果计费，文字理解会重新计费。", job.HasPendingImageAuthorization ? "继续原图片" : "生成缺失", () => model.ResumeAsync(job)));
-            if (Model.CanRemoveHistory(job))
-                yield return Action("删除记录", () => ConfirmAndRun("删除历史记录", "观片证据将转入隔离。输出文件会完整收集到便签“视频_yyyyMMdd”，且文件夹无需本地目录授权。", "收集并删除", () => model.RemoveHistoryAsync(job)));
-            if (CanRerun(job))
-                yield return Action("重新生成（新任务）", () => Rerun(job));
-            // The local log action is always last and does not depend on the job state.
-            yield return Action("本地日志", () => model.OpenPath(job.ErrorLogPath));
-        }
     }
 }
