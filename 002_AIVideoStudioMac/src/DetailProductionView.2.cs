@@ -26,7 +26,7 @@ public sealed partial class MainWindow
             // replaced it, so stale results never reach the row.
             await Owned(async (version, token) =>
             {
-                string[] files;
+                IReadOnlyList<MainImageFile> files;
                 MainImageSet result;
                 if (row.Input is null || row.Facts is null)
                     throw new InvalidOperationException("请先识别资料并确认图片用途。");

@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         private readonly List<Product> products = [];
         private readonly ListBox cards = new() { SelectionMode = SelectionMode.Single };
         private readonly TextBlock status = Text("选择产品文件夹后读取参考图并自动校准字段。");
-        private readonly ComboBox template = Combo([]);
+        private readonly ComboBox template = new();
         private IReadOnlyList<DetailProductionTemplate> privateTemplates = [];
         private DetailProductionTemplate? huTemplate;
         private readonly List<Button> actions = [];
@@ -53,39 +53,8 @@ public sealed partial class MainWindow : Window
         private readonly Dictionary<Product, ProductCard> realized = [];
 
         public Control Root { get; }
-        private Task BrandSettings() => Owned(async (version, token) => await BrandStoreGate.Transaction(async (store, gateToken) =>
-        {
-            var account = await store.GetRelatedAccount(gateToken);
-            var remote = await new CloudBrandSyncService(
-                new VideoCloudClient(App.ConfigProvider)).EnsureCurrentOrNull(account, gateToken);
-            // An account without a current remote configuration stops here with a status message;
-            // with no account at all the dialog still opens with a null configuration.
-            if (account is not null && remote is null)
-            {
-                status.Text = "尚无云端工作账号配置";
-                App.LogError(new VideoJob(
-                    VideoJobKind.DetailHelper, "", "", "", "", []),
-                    "云端品牌配置未返回在线可用个人配置");
-                return;
-            }
-
-            // Cancellation is checked after the remote calls so a superseded operation does not
-            // open the dialog.
-            if (token.IsCancellationRequested)
-            {
-                return;
-            }
-
-            // The dialog's owner is a fresh unshown window sized for the dialog, not the main
-            // window.
-            await new BrandSettingsWindow(remote).ShowDialog(new Window
-            {
-                Width = 520,
-                Height = 420,
-                WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                CanResize = false
-            });
-        }, token));
+        // The brand and main-image settings dialog (DetailBrandSettingsSync).
+        private Task BrandSettings() => Owned(OpenMediaAsync);
 
         private Control FactsEditor(Product row)
         {
@@ -185,9 +154,7 @@ public sealed partial class MainWindow : Window
             }
 
             var addSize = new Button { Content = "添加尺码行" };
-            addSize.Click += (_, _) => Row(
-                new DetailProductionSizeRow("", []),
-                null);
+            addSize.Click += (_, _) => Row(null, null);
             sizes.Children.Add(addSize);
             body.Children.Add(sizes);
             var saleSizes = new TextBox
@@ -290,21 +257,8 @@ public sealed partial class MainWindow : Window
                               (image.PageNumber is { } page ? $" · 第 {page} 页" : ""),
                     HorizontalAlignment = HorizontalAlignment.Stretch
                 };
-                filePreview.Click += async (_, _) =>
-                {
-                    try
-                    {
-                        await ImagePreviewWindow.ShowAsync(
-                            this.owner,
-                            image.SourcePath,
-                            (image.SourceType == "image" ? "产品参考图" : "PDF参考页") + " · " + Path.GetFileName(image.SourcePath),
-                            image.SourceType == "pdf" && image.PageNumber is { } selectedPage ? selectedPage : -1);
-                    }
-                    catch (ImageRenderCaptureException error)
-                    {
-                        await ImagePreviewWindow.ShowUnavailableAsync(this.owner, error.Message);
-                    }
-                };
+                // A PDF page is previewed through the page image rendered for analysis.
+                filePreview.Click += (_, _) => this.owner.OpenImagePreview(image.PageNumber.HasValue ? image.AnalysisPath : image.SourcePath);
                 var line = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 8 };
                 line.Children.Add(filePreview);
                 Grid.SetColumn(selector, 1);
@@ -402,6 +356,102 @@ public sealed partial class MainWindow : Window
             // survive collapsing, rebuilding or scrolling the card away.
             body.DetachedFromVisualTree += (_, _) => row.EditorDraft = Snapshot();
             return body;
+
+            // One size line: the size and a box per measurement column, from saved facts or a draft.
+            void Row(DetailProductionSizeRow? saved, SizeDraft? raw)
+            {
+                var line = new WrapPanel { ItemSpacing = 6, LineSpacing = 6 };
+                var size = new TextBox { Text = raw is not null ? raw.Size : saved?.Size.Value, Name = "DetailSize-" + sizeRows.Count, Width = 74, Watermark = "M" };
+                line.Children.Add(Column(Text("尺码", 12, "#F2F3F5"), size));
+                var values = new Dictionary<string, TextBox>();
+                foreach (var key in keys)
+                {
+                    var value = new TextBox { Text = raw is null ? saved?.Measurements.GetValueOrDefault(key)?.Value : raw.Values.GetValueOrDefault(key), Width = 84, Watermark = "cm" };
+                    values[key] = value;
+                    line.Children.Add(Column(Text(key, 12, "#F2F3F5"), value));
+                }
+                // New lines go below the earlier ones, above the add button.
+                sizes.Children.Insert(1 + sizeRows.Count, line);
+                sizeRows.Add((size, values));
+            }
+
+            // One colour line: its name, the image that shows it and whether the template uses it.
+            void AddColor(DetailProductionColor? saved, ColorDraft? raw)
+            {
+                var name = new TextBox { Text = raw is null ? saved?.Name.Value : raw.Name, Watermark = "颜色名称", Width = 110 };
+                var image = new ComboBox
+                {
+                    ItemsSource = imageList.Select(x => Path.GetFileName(x.SourcePath) + (x.PageNumber is { } page ? $" · 第 {page} 页" : "")).ToArray(),
+                    SelectedIndex = raw?.Image ?? Math.Max(0, Array.FindIndex(imageList, x => x.ImageId == saved?.ImageId)),
+                    MinWidth = 140,
+                    MaxWidth = 230
+                };
+                var use = new CheckBox { Content = "用于详情模板", IsChecked = raw is null ? saved?.SelectedForTemplate ?? false : raw.Selected };
+                colorInputs.Add((name, image, use));
+                colors.Children.Add(new WrapPanel { ItemSpacing = 6, LineSpacing = 6, Children = { name, image, use } });
+            }
+
+            // The main-image orders as saved: the user flag marks a size whose order differs from
+            // the automatic one.
+            DetailProductionMainImageOrder SavedOrder(KeyValuePair<string, List<string>> x) =>
+                new(x.Key, x.Value.ToArray(), !x.Value.SequenceEqual(automaticOrders[x.Key], StringComparer.OrdinalIgnoreCase));
+
+            async Task Store(DetailProductionFacts next, string message)
+            {
+                row.SavedFacts = next;
+                row.Facts = next;
+                row.MainImageEdited = next.MainImageOrders?.Any(x => x.UserConfirmed) == true;
+                await reader.SaveCorrection(row.Input, next);
+                CloseEditor();
+                status.Text = message;
+                await ShowProduct(row);
+            }
+
+            Task SaveOrders() => Store(facts with { MainImageOrders = orders.Select(SavedOrder).ToArray() }, "已保存主图顺序");
+
+            // Everything in the editor becomes user-confirmed facts; blank sizes, attributes and
+            // incomplete colours are left out.
+            Task SaveFacts()
+            {
+                DetailProductionValue Confirmed(string? text, string note) => new((text ?? "").Trim(), [new DetailProductionEvidence("USER", note)], true);
+                var values = facts.Fields.ToDictionary(x => x.Key, x => x.Value);
+                foreach (var (key, box) in fields) values[key] = Confirmed(box.Text, "用户确认资料");
+                var table = sizeRows.Where(x => !string.IsNullOrWhiteSpace(x.Size.Text)).Select(x => new DetailProductionSizeRow(Confirmed(x.Size.Text, "用户确认尺码"),
+                    x.Values.Where(v => !string.IsNullOrWhiteSpace(v.Value.Text)).ToDictionary(v => v.Key, v => Confirmed(v.Value.Text, "用户确认尺码")))).ToArray();
+                var sale = (saleSizes.Text ?? "").Split(['、', ',', '，', ' ', '/'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(x => Confirmed(x, "用户确认尺码")).ToArray();
+                var attributeList = attributeInputs.Where(x => !string.IsNullOrWhiteSpace(x.Name.Text)).Select(x => new DetailProductionAttribute(x.Name.Text!.Trim(), Confirmed(x.Value.Text, "用户确认属性"))).ToArray();
+                var colorList = colorInputs.Where(x => !string.IsNullOrWhiteSpace(x.Name.Text) && x.Image.SelectedIndex >= 0 && x.Image.SelectedIndex < imageList.Length)
+                    .Select(x => new DetailProductionColor(Confirmed(x.Name.Text, "用户确认颜色"), imageList[x.Image.SelectedIndex].ImageId, x.ProductColor.IsChecked == true)).ToArray();
+                var roleList = row.Input.Images.Select((image, index) =>
+                {
+                    var previous = facts.ImageRoles.FirstOrDefault(x => x.ImageId == image.ImageId);
+                    return new DetailProductionImageRole(image.ImageId, roles[roleInputs[image.ImageId].SelectedIndex], DetailProductionImageRole.ResolveEditorOrder(previous, index + 1),
+                        previous?.ColorName ?? "", string.IsNullOrWhiteSpace(previous?.Evidence) ? "用户确认图片用途" : previous.Evidence, true);
+                }).ToArray();
+                return Store(facts with { Fields = values, SizeTable = table, SaleSizes = sale, Attributes = attributeList, Colors = colorList, ImageRoles = roleList, MainImageOrders = orders.Select(SavedOrder).ToArray() },
+                    "资料已确认保存");
+            }
+
+            void CloseEditor()
+            {
+                row.EditorExpanded = false;
+                row.EditorDraft = null;
+            }
+
+            Task ShowProduct(Product product)
+            {
+                Render();
+                return Task.CompletedTask;
+            }
+
+            // Every input of the editor, with raw selected indexes and the open sections, so a
+            // rebuilt editor shows the unsaved state again.
+            FactsDraft Snapshot() => new(context, fields.ToDictionary(x => x.Key, x => x.Value.Text ?? ""),
+                sizeRows.Select(x => new SizeDraft(x.Size.Text ?? "", x.Values.ToDictionary(v => v.Key, v => v.Value.Text ?? ""))).ToList(), saleSizes.Text ?? "",
+                attributeInputs.Select(x => (x.Name.Text ?? "", x.Value.Text ?? "")).ToList(),
+                colorInputs.Select(x => new ColorDraft(x.Name.Text ?? "", x.Image.SelectedIndex, x.ProductColor.IsChecked == true)).ToList(),
+                roleInputs.ToDictionary(x => x.Key, x => x.Value.SelectedIndex), orders.ToDictionary(x => x.Key, x => x.Value.ToList()),
+                body.Children.OfType<Expander>().Where(x => x.IsExpanded).Select(x => x.Header?.ToString() ?? "").ToHashSet(StringComparer.Ordinal));
         }
     }
 }

@@ -228,20 +228,13 @@ namespace AIVideoStudio.Mac
                 }
                 async Task Import()
                 {
-                    var dialog = new OpenFileDialog
+                    var picked = await fittedWindow.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
                     {
                         Title = "选择详情模板包",
                         AllowMultiple = false,
-                        Filters = new List<FileDialogFilter>
-                        {
-                            new()
-                            {
-                                Name = "详情模板包",
-                                Extensions = new List<string> { "airsdetail" }
-                            }
-                        }
-                    };
-                    string[]? files = await dialog.ShowAsync(fittedWindow);
+                        FileTypeFilter = [new FilePickerFileType("详情模板包") { Patterns = ["*.airsdetail"] }]
+                    });
+                    string[]? files = picked.Select(file => file.TryGetLocalPath()).OfType<string>().ToArray();
                     // A cancelled file dialog returns null or no files; nothing is imported.
                     if (files is null || files.Length == 0)
                         return;
@@ -271,16 +264,15 @@ namespace AIVideoStudio.Mac
                 var applyButton = new Button { Name = "DetailTemplateApply", Content = "应用到选中商品", Padding = new Thickness(10, 6) };
                 applyButton.Click += Handler(Apply);
                 var delete = new Button { Name = "DetailTemplateDelete", Content = "删除选中", Padding = new Thickness(10, 6) };
-                delete.Click += Handler(() =>
+                delete.Click += Handler(async () =>
                 {
                     int index = list.SelectedIndex;
-                    if (index < 0 || index >= privateTemplates.Count) return Task.CompletedTask;
+                    if (index < 0 || index >= privateTemplates.Count) return;
                     // Deleting removes only the local copy; template snapshots already recorded on
                     // the server ledger are kept.
-                    if (!MainWindow.Confirm("删除私有详情模板", "服务器账本中已使用的模板快照会保留。")) return Task.CompletedTask;
+                    if (!await owner.Confirm("删除私有详情模板", "服务器账本中已使用的模板快照会保留。")) return;
                     PrivateDetailTemplateStore.Delete(scope, SignedInEmail, privateTemplates[index].Id);
                     Reload();
-                    return Task.CompletedTask;
                 });
                 var close = new Button { Name = "DetailTemplateClose", Content = "关闭", Padding = new Thickness(10, 6) };
                 close.Click += (_, _) => fittedWindow.Close();
@@ -369,12 +361,12 @@ namespace AIVideoStudio.Mac
                     observedScope = nextScope;
                     ticket = Interlocked.Increment(ref epoch);
                 }
-                // ClearForAccount touches controls, so it must run on the UI thread; when already
+                // ChangeScope touches controls, so it must run on the UI thread; when already
                 // there it runs at once so no stale state is visible in between.
                 if (Dispatcher.UIThread.CheckAccess())
-                    ClearForAccount();
+                    ChangeScope(ticket, nextScope);
                 else
-                    Dispatcher.UIThread.Post(ClearForAccount);
+                    Dispatcher.UIThread.Post(() => ChangeScope(ticket, nextScope));
             }
 
             /// <summary>

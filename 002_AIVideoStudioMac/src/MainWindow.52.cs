@@ -36,6 +36,11 @@ public sealed partial class MainWindow : Window
             public bool EditorExpanded;
             public FactsDraft? EditorDraft;
             public IReadOnlyList<MainImageFile> MainImageFiles = Array.Empty<MainImageFile>();
+            // The facts as last saved by the user, whether the main-image order was edited by
+            // hand, and the run counter bumped to supersede earlier work for the row.
+            public DetailProductionFacts? SavedFacts;
+            public bool MainImageEdited;
+            public long RunId;
         }
         private sealed class ProductCard(Border border)
         {
