@@ -126,10 +126,10 @@ public static partial class StandInServer
             Task.FromResult(RelayTask(state, c) is { } task ? Json(VideoTask(c, c["task"], task["duration"]?.GetValue<int>() ?? 0)) : RelayError(404, "task not found")));
         Add(list, "GET", "/relay/v1/videos/{task}/content", false, c =>
             Task.FromResult(RelayTask(state, c) is { } task && state.Store.ReadBlob(Text(task, "_blob")) is { } mp4 ? Results.Bytes(mp4, "video/mp4") : RelayError(404, "task not found")));
-        foreach (var path in new[] { "/relay/v1/chat/completions", "/relay/chat/completions" })
-            Add(list, "POST", path, false, c =>
-                Task.FromResult(RelayKey(state, c.Http) is null ? RelayError(401, "invalid relay key")
-                    : RelayError(501, "本机云端替身不提供这个模型。")));
+        // Chat models under any provider prefix ({relay}/v1, {relay}/{provider}, …): not offered.
+        list.Add(new("POST", new System.Text.RegularExpressions.Regex("^relay/(.+/)?chat/completions$"), false, c =>
+            Task.FromResult(RelayKey(state, c.Http) is null ? RelayError(401, "invalid relay key") : RelayError(501, "本机云端替身不提供对话模型。")),
+            "POST /relay/{provider…}/chat/completions"));
     }
 
     // ------------------------------------------------------------------
