@@ -50,7 +50,7 @@ public sealed class JobSnapshotReporter : IDisposable
             () => GeneratedArchiveUploader.AssetUploadToken,
             () => _settings().CloudMainAccountId,
             _labMirrorBusy,
-            onUploaded: OnLabMaterialUploaded,
+            uploaded: OnLabMaterialUploaded,
             log: _log);
         _path = queuePath ?? Path.Combine(AppPaths.RootDirectory, "cloud-snapshot-queue.json");
         try

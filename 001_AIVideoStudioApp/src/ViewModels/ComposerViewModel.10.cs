@@ -293,13 +293,13 @@ public sealed partial class ComposerViewModel : ObservableObject
                 try
                 {
                     // Each item is made the current video before submitting, because
-                    // SubmitOnceCoreAsync works from the current selection, as Video, the prepared
+                    // SubmitSnapshotAsync works from the current selection, as Video, the prepared
                     // result and the aspect ratio are applied on select.
                     SelectReferenceVideo(video);
                     Title = $"{DefaultTitle()} · {index + 1}/{videos.Length}";
                     // ConfigureAwait(true) keeps the continuation on the UI context, since the
                     // loop updates bound properties after each await.
-                    await SubmitOnceCoreAsync(feedback, yieldToTaskQueue: true, registerActiveJob: id => _referenceVideoListActiveJobId = id)
+                    await SubmitSnapshotAsync(feedback, onRecordCreated: id => _referenceVideoListActiveJobId = id, awaitPreparation: true)
                         .ConfigureAwait(true);
                     // A cancelled feedback ends the whole loop, the same as a stop request; the
                     // item is marked stopped and is neither a failure nor a success.

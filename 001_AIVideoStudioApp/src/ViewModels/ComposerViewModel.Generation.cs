@@ -397,7 +397,7 @@ namespace AIVideoStudio.App.ViewModels
 		/// unused.
 		/// </summary>
 		private Task SubmitOnceAsync(SubmissionFeedbackViewModel? feedback) =>
-			SubmitOnceCoreAsync(feedback, false, null);
+			SubmitSnapshotAsync(feedback, null, false);
 
 		private void PublishSubmittedNotice(JobRecord record)
 		{

@@ -178,14 +178,14 @@ public sealed partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel
                             "image-2.5-sunburst",
                             1,
                             $"{record.Id}-shot{shot}",
-                            BillingMode.Api,
+                            BillingMode.PerCall,
                             Core.Services.QualityTiers.NormalizeImage(record.ImageGenerationSpec?.Resolution ?? record.ImageResolution)),
                         probe.Token).ConfigureAwait(true);
                     // 原文件不存在并不自动代表零扣费：已有 UsageId 的预约必须作为
                     // reserved 处理，否则补生成会在用户核对完费用后悄悄再提交一套。
-                    if (state == PhotoReservationState.Inactive)
+                    if (state == PhotoReservationState.Released)
                     {
-                        // The reservation is cleared only after the server reports it Inactive, so
+                        // The reservation is cleared only after the server reports it Released, so
                         // a retry of this shot cannot reuse a reservation that no longer holds.
                         ClearMissingShotReservation(record, shot);
                         free.Add(shot);

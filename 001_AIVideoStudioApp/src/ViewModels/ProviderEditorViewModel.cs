@@ -24,13 +24,13 @@ public sealed partial class ProviderEditorViewModel : ObservableObject
     {
         _registry = registry;
         AuthKinds = new ObservableCollection<AuthKindChoice>(
-            ProviderDefinitionTemplates.AuthKindChoices.Select(c => new AuthKindChoice(c.Id, c.Label)));
+            ProviderDefinitionTemplates.AuthKindChoices.Select(c => new AuthKindChoice(c.Kind, c.Label)));
         ResultKinds = new ObservableCollection<ResultKindChoice>(
-            ProviderDefinitionTemplates.ResultKindChoices.Select(c => new ResultKindChoice(c.Id, c.Label)));
+            ProviderDefinitionTemplates.ResultKindChoices.Select(c => new ResultKindChoice(c.Kind, c.Label)));
         AssetProvisionKinds = new ObservableCollection<AssetProvisionChoice>(
-            ProviderDefinitionTemplates.AssetProvisionChoices.Select(c => new AssetProvisionChoice(c.Id, c.Label)));
+            ProviderDefinitionTemplates.AssetProvisionChoices.Select(c => new AssetProvisionChoice(c.Kind, c.Label)));
         Placeholders = new ObservableCollection<PlaceholderHint>(
-            ProviderDefinitionTemplates.KnownPlaceholders.Select(p => new PlaceholderHint(p.Placeholder, p.Description)));
+            ProviderDefinitionTemplates.KnownPlaceholders.Select(p => new PlaceholderHint(p.Name, p.Description)));
         Presets = new ObservableCollection<PresetItem>(BuildPresetItems());
         Reload();
     }
@@ -156,7 +156,7 @@ public sealed partial class ProviderEditorViewModel : ObservableObject
         _suppressJsonSync = true;
         if (value != null)
         {
-            EditorJson = ProviderDefinitionSerializer.Serialize(value.Definition, pretty: true);
+            EditorJson = ProviderDefinitionSerializer.Serialize(value.Definition);
             // A key stored through Services for this id wins over a key carried inside the
             // definition; with neither, the box shows empty rather than null.
             ApiKeyInput = Services.GetProviderApiKey(value.Id) ?? value.Definition.ApiKey ?? string.Empty;
@@ -325,7 +325,7 @@ public sealed partial class ProviderEditorViewModel : ObservableObject
     private void FormatJson()
     {
         if (Selected == null) return;
-        EditorJson = ProviderDefinitionSerializer.Serialize(Selected.Definition, pretty: true);
+        EditorJson = ProviderDefinitionSerializer.Serialize(Selected.Definition);
         SetStatus("已按当前配置重新格式化 JSON。", false);
     }
 
@@ -394,7 +394,7 @@ public sealed partial class ProviderEditorViewModel : ObservableObject
     private void ShowShareableJson()
     {
         if (Selected == null) return;
-        EditorJson = ProviderDefinitionSerializer.Serialize(Selected.Definition, pretty: false);
+        EditorJson = ProviderDefinitionSerializer.Serialize(Selected.Definition);
         SetStatus("编辑框已切换为「可分享版本」（不含密钥）。", false);
     }
 

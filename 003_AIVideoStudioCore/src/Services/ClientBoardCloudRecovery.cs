@@ -7,7 +7,11 @@ namespace AIVideoStudio.Core.Services;
 /// 本助手不重新提交生成，只查询已有的 AIImage 任务。</summary>
 public static class ClientBoardCloudRecovery
 {
-    public sealed record Outcome(bool Complete, bool StillRunning, string Message);
+    public sealed record Outcome(bool Complete, bool StillRunning, string Message)
+    {
+        /// <summary>Neither saved nor still being generated: there is nothing more to fetch.</summary>
+        public bool Failed => !Complete && !StillRunning;
+    }
 
     public static async Task<Outcome> TryResumeAsync(
         JobRecord record,

@@ -27,7 +27,7 @@ public sealed class FfmpegVideoTranscoder : IVideoTranscoder
             "-i", sourcePath,
             "-vf", $"fps={maxFrameRate},scale=trunc(iw/2)*2:trunc(ih/2)*2",
             "-an",                                   // no audio track
-            "-c:v", "h264_mf", "-b:v", $"{videoKbps}k", "-pix_fmt", "yuv420p", // Media Foundation H.264 encoder
+            "-c:v", FfmpegPlatformEncoder.Video, "-b:v", $"{videoKbps}k", "-pix_fmt", "yuv420p", // the platform's H.264 encoder
             "-movflags", "+faststart",
             destinationPath,
         };

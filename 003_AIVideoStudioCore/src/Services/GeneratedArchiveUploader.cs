@@ -9,6 +9,9 @@ namespace AIVideoStudio.Core.Services;
 
 public static class GeneratedArchiveUploader
 {
+    /// <summary>Token for the generated-archive upload; archiving and lab mirroring are skipped while it is blank.</summary>
+    public static string? AssetUploadToken { get; set; }
+
     public const string UploadUrl = "https://archive.example:18444/generated-upload";
     private static readonly HashSet<string> ImageExtensions = new(StringComparer.OrdinalIgnoreCase)
     {

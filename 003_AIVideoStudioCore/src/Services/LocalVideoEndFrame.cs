@@ -28,7 +28,7 @@ public static class LocalVideoEndFrame
             var ffmpeg = BundledFfmpeg.Locate() ?? throw new InvalidOperationException("客户端缺少随包解码器。");
             // Fallback re-encode stops at 14.98 s so the result stays under the 15 s limit; the
             // audio map ends in "?" so video-only sources still succeed.
-            var encoded = await BundledFfmpeg.RunAsync(ffmpeg, ["-hide_banner", "-loglevel", "error", "-nostdin", "-y", "-i", videoPath, "-t", "14.98", "-map", "0:v:0", "-map", "0:a:0?", "-c:v", "h264_mf", "-b:v", "4000000", "-pix_fmt", "yuv420p", "-c:a", "aac", "-b:a", "128000", "-movflags", "+faststart", target], timeout.Token);
+            var encoded = await BundledFfmpeg.RunAsync(ffmpeg, ["-hide_banner", "-loglevel", "error", "-nostdin", "-y", "-i", videoPath, "-t", "14.98", "-map", "0:v:0", "-map", "0:a:0?", "-c:v", FfmpegPlatformEncoder.Video, "-b:v", "4000000", "-pix_fmt", "yuv420p", "-c:a", "aac", "-b:a", "128000", "-movflags", "+faststart", target], timeout.Token);
             var failed = encoded.ExitCode != 0 || !File.Exists(target);
             if (!failed) { length = MediaProbe.Probe(target).DurationSeconds; failed = length <= 0 || length > 15.000001; }
             if (failed) throw new InvalidOperationException("前 15 秒视频副本准备失败，原视频已保留。");
@@ -60,7 +60,7 @@ public static class LocalVideoEndFrame
             var arguments = new List<string> { "-hide_banner", "-loglevel", "error", "-nostdin", "-y" };
             // -sseof seeks relative to end of file, so the output starts 5 s before the end.
             if (!short5) arguments.AddRange(["-sseof", "-5"]);
-            arguments.AddRange(["-i", videoPath, "-map", "0:v:0", "-an", .. short5 ? (IEnumerable<string>)["-c:v", "copy"] : ["-c:v", "h264_mf", "-b:v", "4000000", "-pix_fmt", "yuv420p"], "-movflags", "+faststart", target]);
+            arguments.AddRange(["-i", videoPath, "-map", "0:v:0", "-an", .. short5 ? (IEnumerable<string>)["-c:v", "copy"] : ["-c:v", FfmpegPlatformEncoder.Video, "-b:v", "4000000", "-pix_fmt", "yuv420p"], "-movflags", "+faststart", target]);
             var result = await BundledFfmpeg.RunAsync(ffmpeg, arguments, timeout.Token);
             // Outputs under 100 bytes are treated as empty encodes even when the exit code is
             // zero.

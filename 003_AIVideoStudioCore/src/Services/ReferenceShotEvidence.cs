@@ -81,9 +81,9 @@ public static class ReferenceSegmentCutter
         {
             "-i", source,
             "-t", Seconds(lengthSeconds),
-            "-c:v", "h264_mf", "-b:v", "8M", "-pix_fmt", "yuv420p",
+            "-c:v", FfmpegPlatformEncoder.Video, "-b:v", "8M", "-pix_fmt", "yuv420p",
             // The reference's own audio is re-encoded to AAC with its channel layout kept.
-            "-c:a", "aac_mf", "-b:a", "128k",
+            "-c:a", FfmpegPlatformEncoder.Audio, "-b:a", "128k",
             "-movflags", "+faststart", "-video_track_timescale", "15360", "-g", "30", "-keyint_min", "30", "-bf", "0", output
         });
         // Falls back to "ffmpeg" on PATH when no bundled binary is found.

@@ -154,13 +154,13 @@ public static class ReferenceVideoNormalizer
             args.AddRange(new[]
             {
                 "-vf", scale + ",fps=30", "-fps_mode", "cfr", "-r", "30",
-                "-c:v", "h264_mf", "-profile:v", "100",
+                "-c:v", FfmpegPlatformEncoder.Video, "-profile:v", FfmpegPlatformEncoder.HighProfile,
                 "-b:v", $"{videoKbps}k", "-pix_fmt", "yuv420p",
                 "-bf", "0", "-g", "30", "-keyint_min", "30"
             });
             if (hasAudio)
             {
-                args.AddRange(new[] { "-c:a", "aac_mf", "-b:a", "128k", "-ar", "44100", "-ac", "2" });
+                args.AddRange(new[] { "-c:a", FfmpegPlatformEncoder.Audio, "-b:a", "128k", "-ar", "44100", "-ac", "2" });
             }
             args.AddRange(new[]
             {
@@ -218,7 +218,7 @@ public static class ReferenceVideoNormalizer
                 "-i", videoPath,
                 "-map", "0:v:0", "-map", "0:a:0?",
                 "-c:v", "copy",
-                "-c:a", "aac_mf", "-b:a", "128k", "-ar", "44100", "-ac", "2",
+                "-c:a", FfmpegPlatformEncoder.Audio, "-b:a", "128k", "-ar", "44100", "-ac", "2",
                 "-movflags", "+faststart", "-video_track_timescale", "15360", "-f", "mp4", temp
             };
             var run = await BundledFfmpeg.RunAsync(executable, args, cancellationToken).ConfigureAwait(false);

@@ -80,7 +80,7 @@ public static class VideoTimestampRepair
         log?.Invoke("参考视频时间轴存在异常，正在生成 CFR/无 B 帧修复副本…");
         var ffmpeg = string.IsNullOrWhiteSpace(FfmpegPathOverride) ? BundledFfmpeg.Locate() ?? "ffmpeg" : FfmpegPathOverride;
         var args = new List<string> { "-y", "-hide_banner", "-loglevel", "error", "-nostdin", "-i", videoPath,
-            "-vf", "fps=30", "-fps_mode", "cfr", "-c:v", "h264_mf", "-b:v", "4M", "-bf", "0", "-g", "30", "-keyint_min", "30",
+            "-vf", "fps=30", "-fps_mode", "cfr", "-c:v", FfmpegPlatformEncoder.Video, "-b:v", "4M", "-bf", "0", "-g", "30", "-keyint_min", "30",
             "-pix_fmt", "yuv420p", "-c:a", "copy", "-movflags", "+faststart", "-f", "mp4", temp };
         var result = await BundledFfmpeg.RunAsync(ffmpeg, args, cancellationToken).ConfigureAwait(false);
         if (!result.Started || result.ExitCode != 0 || !File.Exists(temp)) { TryDelete(temp); throw new VideoStudioException($"参考视频时间轴修复失败（退出码 {result.ExitCode}）：{Trim(result.Output)}", "VideoTimestampRepairFailed"); }
