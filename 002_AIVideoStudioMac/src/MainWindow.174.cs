@@ -252,4 +252,19 @@ public sealed partial class MainWindow : Window
         return true;
     }
 
+    // The video batch started under this page generation and session epoch is still the one
+    // running; otherwise its remaining steps stop as cancelled.
+    private void AssertPhotoSession(long generation, long epoch, CancellationTokenSource operation)
+    {
+        if (operation.IsCancellationRequested || !ReferenceEquals(videoBatchOperation, operation)
+            || generation != Interlocked.Read(ref creationOperationGeneration)
+            || epoch != Interlocked.Read(ref photoBatchSessionEpoch))
+            throw new OperationCanceledException(operation.Token);
+    }
+
+    // A photo submission may write to the composer only while its account session and epoch are
+    // current, the batch window is open and no other submission has started since.
+    private bool PhotoSubmissionOwnsCurrentWorkspace((string Base, string Account, string Sub, int? Id) session, long epoch, CancellationTokenSource operation) =>
+        !photoBatchWindowClosed && session == PhotoBatchSession() && epoch == Interlocked.Read(ref photoBatchSessionEpoch)
+        && photoShootPreparations.All(other => ReferenceEquals(other, operation));
 }
