@@ -1,4 +1,5 @@
 using System.Linq;
+using Avalonia.Input.Platform;
 
 namespace AIVideoStudio.Mac;
 
@@ -397,12 +398,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             // Only other tasks can offer Continue.
             if (!job.IsActive && !job.IsComplete)
                 yield return new TaskAction("修改参数重生成", () => { job.SelectCommand(); restoreDetailParameters(); });
-            else if (CanContinue(job)) yield return new TaskAction("继续生成", () => ContinueAsync(job));
+            else if (Model.CanContinueHistory(job)) yield return new TaskAction("继续生成", () => ContinueAsync([job]));
             if (CanRefreshDetail(job)) yield return new TaskAction("刷新最新状态", () => RefreshDetailAsync(job));
             if (job.IsClientShootPreparationIncomplete)
                 yield return new TaskAction("清除准备记录", () => DeletePreparationRecordAsync(job));
             if (job.CanRecoverClientShoot) yield return new TaskAction("重新开始相片批量", () => RecoverAsync(job));
-            if (CanQueryImages(job)) yield return new TaskAction("查询外部生成", () => QueryAsync(job));
+            if (CanQueryImages(job)) yield return new TaskAction("查询外部生成", () => QueryResults(job, true));
             if (CanRerun(job)) yield return new TaskAction("取消旧任务并重开", () => RerunAsync(job));
             if (job.HasMaterializedResults)
             {
@@ -419,12 +420,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             // Both labels open the same log. The wording changes only for tasks that are waiting
             // for recovery or have an unconfirmed submission.
             yield return new TaskAction(job.IsWaitingRecovery || job.IsUnconfirmedSubmission ? "查看日志" : "本地日志",
-                () => OpenTaskLogAsync(job));
+                () => owner.ShowHistoryTaskLogAsync(job));
             if (job.Record.OriginalVideoWorkflow?.Id is { Length: > 0 } workflowId)
             {
                 yield return new TaskAction("查看原任务素材", async () =>
                 {
-                    await OpenTaskLogAsync(job);
+                    await owner.ShowHistoryTaskLogAsync(job);
                     // If opening the log left the diagnostics area empty, there is no host to
                     // render materials into.
                     if (diagnosticRoot.Children.Count == 0) return;
