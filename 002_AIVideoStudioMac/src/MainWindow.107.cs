@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
                 // Ignores clicks while another action runs, after the view is inactive, or when
                 // the button has been moved out of this window, so a stale button cannot act on a
                 // closed session.
-                if (!Active || busy || !button.IsEnabled || VisualExtensions.GetVisualRoot(button) != owner) return;
+                if (!Active || busy || !button.IsEnabled || button.GetVisualRoot() != owner) return;
                 try { await action(); }
                 catch (OperationCanceledException) { /* 登出、切页或关闭后的旧回调 */ }
                 catch (Exception ex) { if (Active) status.Text = ex.Message; }

@@ -4,6 +4,7 @@ using AIVideoStudio.Core.Services;
 using AIVideoStudio.App.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -156,7 +157,7 @@ public sealed partial class MainWindow : Window
                             // nested inside the picker; otherwise the fallback guide window stays
                             // where it is.
                             if (current == null || ReferenceEquals(current, direct) ||
-                                !Avalonia.VisualTree.VisualExtensions.IsVisualDescendantOf(current, direct))
+                                !Avalonia.VisualTree.VisualExtensions.IsVisualAncestorOf(direct, current))
                                 return;
                             ShowGuideWindow(step, current);
                         }
@@ -222,7 +223,7 @@ public sealed partial class MainWindow : Window
             .FirstOrDefault(x => x.IsEffectivelyVisible && x.Name == "LoginGateSignIn") ??
             Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(this).OfType<Button>()
             .FirstOrDefault(x => x.IsEffectivelyVisible && x.Name == "AccountSummaryButton"),
-        "ModelActionsButton" or "ModelGroomingButton" => modelLibraryViews.LastOrDefault(x => x.Active && Avalonia.VisualTree.VisualExtensions.GetVisualRoot(x.Root) == this)?.GuidanceActionsTarget(),
+        "ModelActionsButton" or "ModelGroomingButton" => modelLibraryViews.LastOrDefault(x => x.Active && x.Root.GetVisualRoot() == this)?.GuidanceActionsTarget(),
         _ => GuideTargetNames(target)
             .Select(name => Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(page)
                 .OfType<Control>().Where(x => x.IsEffectivelyVisible).FirstOrDefault(x => x.Name == name))

@@ -90,10 +90,10 @@ public sealed partial class MainWindow
             var dialog = owner.ModelDialog("模特妆发 Look", content, 760, 640); Track(dialog);
             // Creating a look is only offered outside picker mode; the flag is acted on after the
             // dialog closes.
-            var close = Action("ModelGroomingClose", "关闭", async () => await dialog.CloseAsync());
+            var close = Action("ModelGroomingClose", "关闭", () => { dialog.Close(); return Task.CompletedTask; });
             WrapPanel footer = new() { ItemSpacing = 8, LineSpacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
             if (!pickerMode) footer.Children.Add(Action("ModelGroomingCreate", "制作妆发", async () =>
-            { createRequested = true; await dialog.CloseAsync(); }));
+            { createRequested = true; dialog.Close(); await Task.CompletedTask; }));
             footer.Children.Add(close); Grid.SetRow(footer, 3); content.Children.Add(footer);
             dialog.Closed += (_, _) =>
             {
