@@ -107,6 +107,17 @@ public sealed partial class MainWindow : Window
         // These mode buttons are kept in the tree but take no height, are invisible and ignore the
         // pointer, so they can be found by name without showing a second mode switch.
         var modeAliases = new Grid { Name = "VideoPresentationSegments", Height = 0, Opacity = 0, IsHitTestVisible = false, ColumnDefinitions = new("*,*,*,*,*") };
+        // One hidden presentation option: checked while the composer shows that presentation, a
+        // click selects it.
+        void CreationModeButton(string name, string label, int index)
+        {
+            var option = new RadioButton { Name = name, Content = label, GroupName = "VideoPresentationAliases" };
+            option.Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.VideoPresentationIndex))
+            { Source = vm.Composer, Mode = Avalonia.Data.BindingMode.OneWay, Converter = new Avalonia.Data.Converters.FuncValueConverter<int, bool>(value => value == index) });
+            option.Click += (_, _) => vm.Composer.VideoPresentationIndex = index;
+            Grid.SetColumn(option, index);
+            modeAliases.Children.Add(option);
+        }
         CreationModeButton("VideoOutfitsChoice", "单套", 0);
         CreationModeButton("VideoCollectionChoice", "多套合集", 1);
         CreationModeButton("VideoGroupChoice", "多人同框", 2);
