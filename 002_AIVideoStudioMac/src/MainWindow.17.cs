@@ -126,6 +126,10 @@ public sealed partial class MainWindow : Window
         clothing.Children.Add(modeAliases);
         var sources = new Grid { Name = "VideoSourceRow", ColumnDefinitions = new("*,*,104"), ColumnSpacing = 8, RowSpacing = 8 };
         var imageSource = VideoSourceEntry(form);
+        // The product library fills the video's reference photos; detail images are added as on
+        // the photo page.
+        Task AddVideoCatalogPick() => PickCreationCatalogAsync(form, CatalogPickerTarget.VideoSources);
+        Task AddDetailReference() => vm.PickProductImagesAsync();
         var catalogSource = Button("从商品库选择", () => AddVideoCatalogPick());
         catalogSource.Name = "CreationPickVideoCatalog";
         var details = Button("添加细节图", () => AddDetailReference());
@@ -163,10 +167,24 @@ public sealed partial class MainWindow : Window
         form.Children.Add(viewport);
         return form;
     }
+    // Runs update now and again whenever one of the named composer properties changes, until
+    // target leaves the visual tree.
+    private void Watch(Control target, Action update, params string[] properties)
+    {
+        var composer = vm.Composer;
+        void Changed(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (properties.Length == 0 || properties.Contains(e.PropertyName)) Dispatcher.UIThread.Post(update);
+        }
+        composer.PropertyChanged += Changed;
+        target.DetachedFromVisualTree += (_, _) => composer.PropertyChanged -= Changed;
+        update();
+    }
+
     private Control CreationVideoReplacementScope(ComposerViewModel composer)
     {
         string[] labels = { "自动识别", "整套", "上装", "下装", "内搭", "鞋", "包", "配饰", "其他" };
-        var values = new[] { VideoReplacementScope.Auto, VideoReplacementScope.Outfit, VideoReplacementScope.Top, VideoReplacementScope.Bottom, VideoReplacementScope.Layer, VideoReplacementScope.Shoes, VideoReplacementScope.Bag, VideoReplacementScope.Accessory, VideoReplacementScope.Other };
+        var values = new[] { VideoReplacementScope.Auto, VideoReplacementScope.FullLook, VideoReplacementScope.Top, VideoReplacementScope.Bottom, VideoReplacementScope.Inner, VideoReplacementScope.Footwear, VideoReplacementScope.Bag, VideoReplacementScope.Accessory, VideoReplacementScope.Other };
         var panel = new WrapPanel { ItemSpacing = 12, LineSpacing = 8 };
         // While Render writes the boxes, "updating" is true so the IsCheckedChanged handlers do
         // not push those programmatic changes back into the composer.
