@@ -282,7 +282,7 @@ public sealed partial class MainWindow:Window
                 if(actionSignature==signature)return;
                 actionSignature=signature;var buttons=new System.Collections.Generic.List<Control>();
                 if(current.Any(x=>x.State=="FAILED"))buttons.Add(Action("GarmentClearFailed",
-                    "清理全部异常占位",async()=>{await DeleteFailed();Refresh();}));
+                    "清理全部异常占位",async()=>{await RemoveGenerationPlaceholders(null);Refresh();}));
                 // At most eight unconfirmed or succeeded jobs get their own buttons, which keeps
                 // the dialog bounded.
                 foreach(var request in current.Where(x=>x.State is "UNKNOWN" or "SUCCEEDED")
@@ -295,8 +295,8 @@ public sealed partial class MainWindow:Window
                             async()=>{await DeleteLocalRequest(request.Key);Refresh();})));
                 }
                 buttons.Add(Action("GarmentQueryOriginal","查询原任务（不重新生成）",async()=>{
-                    await RecoverPendingBatches();if(Active)await LoadGarments();}));
-                buttons.Add(Action("GarmentRetryFailed","重新生成明确失败项",RetryFailed));
+                    await RecoverGeneration(true);if(Active)await RefreshCurrent();}));
+                buttons.Add(Action("GarmentRetryFailed","重新生成明确失败项",RetryAsync));
                 actions.Children.Clear();foreach(var button in buttons)actions.Children.Add(button);
             }
             Refresh();var timer=new Avalonia.Threading.DispatcherTimer{Interval=System.TimeSpan.FromSeconds(1)};
@@ -304,10 +304,10 @@ public sealed partial class MainWindow:Window
             try
             {
                 await Dialog("生成进度",Column(text,actions,
-                    Action("GarmentClearFailed","清理全部异常占位",DeleteFailed),
+                    Action("GarmentClearFailed","清理全部异常占位",()=>RemoveGenerationPlaceholders(null)),
                     Action("GarmentQueryOriginal","查询原任务（不重新生成）",async()=>{
-                        await RecoverPendingBatches();await LoadGarments();}),
-                    Action("GarmentRetryFailed","重新生成明确失败项",RetryFailed)),"GarmentProgressClose","关闭");
+                        await RecoverGeneration(true);await RefreshCurrent();}),
+                    Action("GarmentRetryFailed","重新生成明确失败项",RetryAsync)),"GarmentProgressClose","关闭");
                 CheckOwnership(id,version);
             }
             finally{timer.Stop();}
