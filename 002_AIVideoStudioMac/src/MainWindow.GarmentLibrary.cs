@@ -24,7 +24,7 @@ public sealed partial class MainWindow
             var image = new Image { Name = "GarmentLookImage-" + aid, Height = 430, Stretch = Avalonia.Media.Stretch.Uniform };
             // Images load only while this garment and this gallery generation are still current,
             // so cards from an older rebuild never receive late images.
-            AttachBrowsingImage(image, _ => MediaFile(id, asset), () => Active && garment == id && generation == galleryGeneration);
+            AttachBrowsingImage(image, token => Original(id, asset, token), () => Active && garment == id && generation == generatedRevision);
             var parent = records.FirstOrDefault(x => Id(x) == Id(asset));
             var style = S(P(parent), "style_id");
             var title = S(P(records.FirstOrDefault(x => Id(x) == style)), "name");
