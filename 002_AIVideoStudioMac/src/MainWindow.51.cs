@@ -258,11 +258,11 @@ public sealed partial class MainWindow : Window
             var actions = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
             // The automation name includes the row's current index. Names shift whenever rows are
             // removed.
-            if (row.TemplateId != "blank-detail-v1") actions.Children.Add(B(row.Facts is null ? "识别资料" : "重新识别", $"DetailReanalyze-{products.IndexOf(row)}", async () => await Owned(async (version, token) => { await Analyze(row, version, token); Render(); })));
+            if (row.TemplateId != "blank-detail-v1") actions.Children.Add(B(row.Facts is null ? "识别资料" : "重新识别", $"DetailReanalyze-{products.IndexOf(row)}", () => Run(true, row)));
             actions.Children.Add(B("补充资料", $"DetailSupplement-{products.IndexOf(row)}", async () => await Supplemental(row)));
             actions.Children.Add(B("生成主图", $"DetailMainImages-{products.IndexOf(row)}", async () => await MainImages(row)));
             var output = row.OutputDirectory;
-            if (output is not null) { actions.Children.Add(B("打开成品文件夹", $"DetailOpenOutput-{products.IndexOf(row)}", async () => Process.Start(new ProcessStartInfo(output) { UseShellExecute = true }))); actions.Children.Add(B("预览切片", $"DetailPreviewOutput-{products.IndexOf(row)}", async () => await owner.PreviewPath(output))); }
+            if (output is not null) { actions.Children.Add(B("打开成品文件夹", $"DetailOpenOutput-{products.IndexOf(row)}", async () => Process.Start(new ProcessStartInfo(output) { UseShellExecute = true }))); actions.Children.Add(B("预览切片", $"DetailPreviewOutput-{products.IndexOf(row)}", () => { var slices = Directory.EnumerateFiles(output, "*", SearchOption.AllDirectories).Where(path => Path.GetExtension(path).ToLowerInvariant() is ".png" or ".jpg" or ".jpeg").Order(StringComparer.Ordinal).ToArray(); if (slices.Length > 0) owner.OpenImagePreview(slices[0], slices); return Task.CompletedTask; })); }
             // Removal bumps RunId and saves the session. If the row had unreadable or pending
             // files, or its folder is gone, a restore from the session is requested afterwards.
             actions.Children.Add(B("移除", $"DetailRemove-{products.IndexOf(row)}", async () => await Owned(async (version, _) => { row.RunId++; var recovering = row.Input is null || row.Input.Files.Any(f => f.State is DetailProductionFileState.Error or DetailProductionFileState.Pending) || !Directory.Exists(row.Folder); products.Remove(row); SaveSession(); Render(); if (recovering) Restore(); })));

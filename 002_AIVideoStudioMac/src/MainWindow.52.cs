@@ -61,11 +61,11 @@ public sealed partial class MainWindow : Window
             string logo = current.LogoPath;
             var footer = new TextBox { Name = "DetailBrandFooter", Text = current.FooterText, Watermark = "例如：我的品牌 · 冬日出品", AcceptsReturn = true, MinHeight = 64 };
             var background = new TextBox { Name = "DetailMainBackground", Text = current.MainBackground, Width = 120 };
-            var x = SettingSlider("DetailLogoX", current.LogoX, 0, 1);
-            var y = SettingSlider("DetailLogoY", current.LogoY, 0, 1);
+            var x = CreateSlider("DetailLogoX", current.LogoX, 0, 1);
+            var y = CreateSlider("DetailLogoY", current.LogoY, 0, 1);
             // Logo height is in source-image pixels, from 20 to 300, while X and Y are fractions
             // of the frame from 0 to 1.
-            var height = SettingSlider("DetailLogoHeight", current.LogoHeight, 20, 300);
+            var height = CreateSlider("DetailLogoHeight", current.LogoHeight, 20, 300);
             var pick = new Button { Name = "DetailPickColor", Content = "吸色" };
             var upload = new Button { Name = "DetailBrandUploadLogo", Content = "上传 / 替换 Logo" };
             var remove = new Button { Name = "DetailBrandRemoveLogo", Content = "移除 Logo" };
@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
                     var target = Path.Combine(temporary, Guid.NewGuid().ToString("N") + ".png");
                     File.Copy(source, target, true);
                     message.Text = "正在多角度隔离浅色背景…";
-                    await LocalBackgroundCutoutService.RemoveLightBackgroundLocallyAsync(target);
+                    await (processing = Task.Run(() => LogoTransparency.RemoveLightBackground(source, target), token));
                     // Each await is followed by a check, so a dialog whose version has gone stale
                     // or whose token was cancelled stops before it updates the Logo or saves.
                     Check(version, token);
@@ -118,10 +118,16 @@ public sealed partial class MainWindow : Window
                     await SaveCurrentAsync();
                     Check(version, token);
                 }
+                // Writes the dialog's current values to the local settings under this edit.
+                Task SaveCurrentAsync()
+                {
+                    DetailBrandSettingsSync.SaveLocal(new DetailProductionMediaSettings(logo, x.Value, y.Value, (int)Math.Round(height.Value), footer.Text, background.Text, 0, null), edit);
+                    return Task.CompletedTask;
+                }
                 Task? refreshTask = null;
                 async Task RefreshPreviewAsync(CancellationToken refreshToken)
                 {
-                    try { await preview.RefreshAsync(logo, background.Text, x.Value, y.Value, height.Value, ratio.SelectedIndex == 1, footer.Text, refreshToken); }
+                    try { refreshToken.ThrowIfCancellationRequested(); preview.Set(string.IsNullOrEmpty(logo) ? null : logo, x.Value, y.Value, (int)Math.Round(height.Value), background.Text ?? "", ratio.SelectedIndex == 0); await Task.CompletedTask; }
                     catch (OperationCanceledException) { throw; }
                     catch (Exception caught) { message.Text = caught.Message; }
                 }
@@ -139,7 +145,7 @@ public sealed partial class MainWindow : Window
                 ratio.SelectionChanged += (_, _) => RequestPreviewRefresh();
                 preview.Moved = (nextX, nextY) => { x.Value = nextX; y.Value = nextY; };
                 preview.Picked = selected => background.Text = selected;
-                pick.Click += async (_, _) => message.Text = (await preview.PickAsync()).Message;
+                pick.Click += (_, _) => { preview.Picking = true; message.Text = "点击预览中的位置吸取背景颜色。"; };
                 upload.Click += async (_, _) => { var file = (await dialog.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { AllowMultiple = false, FileTypeFilter = new[] { new FilePickerFileType("PNG 图片") { Patterns = new[] { "*.png" } } } })).FirstOrDefault(); if (file?.TryGetLocalPath() is { } path) await DetectAsync(path); };
                 // Removal is written to local settings immediately, not on Save, so Cancel relies
                 // on CancelEdit to bring the old Logo back.
@@ -152,9 +158,9 @@ public sealed partial class MainWindow : Window
                 // Logo removal and the automatic save that DetectAsync does. The short delay lets
                 // the restoring message and preview show, and the closed check covers the user
                 // closing the window during the wait.
-                cancel.Click += async (_, _) => { message.Text = "正在恢复打开前的品牌与主图设置…"; DetailBrandSettingsSync.CancelEdit(edit); _ = RefreshPreviewAsync(token); await Task.Delay(650); if (!closed) dialog.Close(false); };
+                cancel.Click += async (_, _) => { message.Text = "正在恢复打开前的品牌与主图设置…"; DetailBrandSettingsSync.SaveLocal(current, edit); _ = RefreshPreviewAsync(token); await Task.Delay(650); if (!closed) dialog.Close(false); };
                 var section = new Expander { Name = "DetailBrandSection", Header = "品牌 Logo 与结尾语", Content = Column(new WrapPanel { ItemSpacing = 8, LineSpacing = 8, Children = { upload, remove } }, message, Text("结尾品牌语（可选）", 14, "#F2F3F5"), footer) };
-                var form = Column(ratio, Text("背景颜色", 12, "#F2F3F5"), new WrapPanel { ItemSpacing = 8, LineSpacing = 8, Children = { background, pick } }, SliderPanel("Logo 水平位置", x), SliderPanel("Logo 垂直位置", y), SliderPanel("Logo 高度（原图像素）", height)); form.Spacing = 6;
+                var form = Column(ratio, Text("背景颜色", 12, "#F2F3F5"), new WrapPanel { ItemSpacing = 8, LineSpacing = 8, Children = { background, pick } }, LabeledSlider("Logo 水平位置", x), LabeledSlider("Logo 垂直位置", y), LabeledSlider("Logo 高度（原图像素）", height)); form.Spacing = 6;
                 Grid.SetColumn(form, 1);
                 dialog.Content = DialogLayout.WithFooter(Column(Text("品牌与主图设置", 23, "#F2F3F5"), Text("本机处理免费 · 品牌设置随当前账号同步", 12, "#ADB4C7"), section, new Grid { ColumnDefinitions = new("Auto,*"), ColumnSpacing = 20, Children = { preview, form } }, error), DialogLayout.Actions(reset, cancel, save), new Thickness(20), 16);
                 RequestPreviewRefresh();
