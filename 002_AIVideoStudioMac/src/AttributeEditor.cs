@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
@@ -201,6 +202,69 @@ public sealed partial class MainWindow
             /// longer matches it; unlike Edited, a missing snapshot counts.
             /// </summary>
             bool Pending(GarmentSourceReview r) => !acknowledgedReviews.TryGetValue(r.SourceId, out var saved) || saved != JsonSerializer.Serialize<object>(r.Request());
+            /// <summary>The selected sources are recognized in the cloud; the result is a draft shown beside the form and applied only through the apply button.</summary>
+            async Task Recognize()
+            {
+                var sources = originals.Select(Id).Where(selectedSources.Contains).ToArray();
+                if (sources.Length == 0) throw new InvalidOperationException("请先选择要识别的资料。");
+                Notice("正在综合识别资料…", "#F2F3F5");
+                var result = await view.client.RecognizeAttributesAsync(id, sources, lifetime.Token);
+                Guard();
+                var report = AttributeValue(result, "report") is { ValueKind: JsonValueKind.Object } found ? found.Clone() : result.Clone();
+                draftReport = report;
+                ShowReport(report);
+                apply.IsVisible = true;
+                if (notice.Text is not { Length: > 0 }) Notice("识别完成，请核对识别依据后点击「采用识别草稿」。", "#F2F3F5");
+            }
+
+            /// <summary>
+            /// The changed image classifications are saved first, then the attributes with the
+            /// recognition report; the product's attributes are read again before the editor closes.
+            /// </summary>
+            async Task Save()
+            {
+                var invalid = reviews.Select(r => r.ValidationError()).FirstOrDefault(e => e is not null);
+                if (invalid is not null) throw new InvalidOperationException(invalid);
+                Limit(category.Text ?? "", 80, "品类"); Limit(features.Text ?? "", 1000, "关键特征"); Limit(summary.Text ?? "", 1500, "版型简述");
+                var named = colors.Select(Data).Where(c => HasText(c.Name)).ToArray();
+                if (named.Length == 0) throw new InvalidOperationException("请至少填写一个颜色。");
+                var changed = reviews.Where(Edited).ToArray();
+                if (changed.Length > 0)
+                {
+                    await view.client.SaveSourceReviewsAsync(id, changed, lifetime.Token);
+                    Guard();
+                    foreach (var review in changed) acknowledgedReviews[review.SourceId] = JsonSerializer.Serialize<object>(review.Request());
+                    metadataSaved = true;
+                }
+                var attributes = new
+                {
+                    category = (category.Text ?? "").Trim(),
+                    colors = named.Select(Object).ToArray(),
+                    fit = Selection(fit),
+                    length = Selection(length),
+                    features = (features.Text ?? "").Trim(),
+                    summary = (summary.Text ?? "").Trim()
+                };
+                await view.client.SaveAttributesAsync(id, attributes, draftReport, lifetime.Token);
+                Guard();
+                attributesSaved = true;
+                await view.LoadBasicAttributes(id, version);
+                Guard();
+                Close();
+            }
+
+            /// <summary>Images under the control stop loading and give back their bitmaps.</summary>
+            void ReleaseImages(Control root)
+            {
+                foreach (var image in root.GetLogicalDescendants().OfType<Image>().ToArray())
+                    if (photos.Remove(image, out var bitmap)) { image.Source = null; bitmap?.Dispose(); }
+            }
+
+            void Notice(string text, string color)
+            {
+                notice.Text = text;
+                notice.Foreground = Brush.Parse(color);
+            }
         }
     }
 }

@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window {
         private bool FillRecognized(JsonElement report){
             Guard();
             JsonElement found=AttributeValue(report,"attributes");if(found.ValueKind!=JsonValueKind.Object)return false;
-            (string Label,string[] Sources)[]remote=[.. colors.Select(c=>(c.Name.Text??"",c.Sources.Where(s=>!originals.Any(r=>Id(r)==s)).ToArray())).Where(c=>c.Sources.Length!=0)];
+            (string Label,string[] Sources)[]remote=[.. colors.Select(c=>(c.Name.Text??"",Sources:c.Sources.Where(s=>!originals.Any(r=>Id(r)==s)).ToArray())).Where(c=>c.Sources.Length!=0)];
             List<(string Label,HashSet<string>Sources)>recognized=[.. ArrayValue(found,"colors").Select(c=>(S(c,"name"),StringArray(c,"source_ids").ToHashSet(StringComparer.Ordinal)))];
             // Remote sources are merged into a recognized colour with the same exact label, or
             // added as a new colour. For example, draft red with sources a,b plus an existing red

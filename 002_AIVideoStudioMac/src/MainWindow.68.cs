@@ -167,7 +167,7 @@ public sealed partial class MainWindow : Window
             {
                 session, accountGeneration, principalEpoch, garment, detailRevision, page = HistoryPagination.Slice(ModelPhotoAssets(), modelPhotoPage, ModelPhotoPageSize).Index, preview = modelPreviewSize, coverOnly = modelCoverOnly, lookTrash,
                 records = records.Where(r => S(r, "kind") is "STYLE" or "LOOK" or "ASSET" && (S(r, "kind") != "ASSET" || S(P(r), "asset_type") == "MODEL_PHOTO")).ToArray(),
-                pending = pending.Where(p => p.Garment == garment && p.Kind == "MATERIAL_REUSE").Select(p => new { Pending = p, Order = boardOrder.Position(p.Key) }).ToArray()
+                pending = pending.Where(p => p.Garment == garment && p.Kind == "MATERIAL_REUSE").Select(p => new { Pending = p, Order = boardOrder.Position(p.Key, false) }).ToArray()
             });
         private bool CanReuseModelPhotoGallery() =>
             modelPhotoSignature != null &&
@@ -248,7 +248,7 @@ public sealed partial class MainWindow : Window
             // placeholder cards, in board order.
             var pendingCards = pending
                 .Where(p => p.Garment == garment && p.Kind == "MATERIAL_REUSE")
-                .OrderBy(p => boardOrder.Position(p.Key))
+                .OrderBy(p => boardOrder.Position(p.Key, false))
                 .ToArray();
             foreach (var item in pendingCards)
                 generatedPanel.Children.Add(new ContentControl { Name = "GarmentMediaSlot-" + item.Key, Content = PendingCard(item) });

@@ -361,13 +361,13 @@ namespace AIVideoStudio.Mac
                 lookTrash = !current.Trash;
                 modelPhotoPage = 0;
                 modelPhotoSignature = null;
-                current.Trash = lookTrash;
+                current = current with { Trash = lookTrash };
                 CheckModelMutation(current);
                 RenderGeneratedGallery();
-                current.Trash = lookTrash;
+                current = current with { Trash = lookTrash };
                 CheckModelMutation(current);
             }
-            private Task OpenProductEditor() => EditProduct();
+            private Task OpenProductEditor() => EditProduct(null);
             private Task ShowMoreProducts()
             {
                 // Paging raises the limit by 30; changes to search, category and group reset it to
