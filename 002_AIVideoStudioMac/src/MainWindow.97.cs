@@ -19,6 +19,22 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class GarmentLibraryView
     {
+        // Renames the chosen group in the cloud, then reloads the library so the picker and the
+        // products show the new name.
+        private async Task RenameGroup()
+        {
+            string groupId = (group.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "";
+            if (groupId.Length == 0 || dialogs.Count != 0 || editorSaving) return;
+            var name = new TextBox { Name = "GarmentGroupName", Text = S(groups.FirstOrDefault(item => S(item, "id") == groupId), "name"), Watermark = "分组名称" };
+            if (!await Dialog("修改分组", name, "GarmentGroupRenameConfirm", "保存", async () =>
+                {
+                    ValidateName(name.Text ?? "", 100);
+                    await client.RenameGroupAsync(groupId, name.Text!.Trim(), lifetime.Token);
+                    CheckOwnership();
+                })) return;
+            await Refresh();
+        }
+
         private async Task DeleteGroupStylesAsync()
         {
             string groupId = (group.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "";
@@ -174,7 +190,7 @@ public sealed partial class MainWindow : Window
             {
                 // Uses the window lifetime token, because operation is already cancelled by the
                 // time this dialog is shown.
-                await client.TrashGroupStylesAsync(groupId, keys, fingerprint, lifetime.Token);
+                await client.TrashGroupStyleAsync(groupId, keys, fingerprint, lifetime.Token);
             }
 
             Button selectAll = Action("GarmentGroupStyleSelectAll", "全选可删除风格", SelectAll);

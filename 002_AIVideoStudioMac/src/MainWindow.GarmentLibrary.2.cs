@@ -31,7 +31,7 @@ public sealed partial class MainWindow
             FileInputBehavior.Attach(modelUploadPhotos, FileInputKind.Image,
                 selection => UploadModelPhotos(selection),
                 message => status.Text = message, () => Live(),
-                () => workspaceResults, externalHandled: false);
+                () => workspaceResults);
             FileInputBehavior.Attach(modelZip, FileInputKind.Folder,
                 selection => ExportModelPhotos(selection.Single()),
                 message => status.Text = message, () => Live(), () => contentActions, true);
@@ -96,7 +96,7 @@ public sealed partial class MainWindow
                         // never sent does not trigger the list reload below.
                         attempted++;
                         var asset = await client.UploadAssetAsync(current.Garment, path,
-                            "custom-model:" + sha, "MODEL_PHOTO", cancellationToken: current.Token);
+                            "custom-model:" + sha, "MODEL_PHOTO", null, current.Token);
                         CheckModelMutation(current);
                         // The returned asset is accepted only if it is a live MODEL_PHOTO with an
                         // id, belongs to this garment or to none, and carries the same hash that
@@ -311,13 +311,13 @@ public sealed partial class MainWindow
                 MinHeight = 168, MaxWidth = 500, MaxHeight = 168,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brushes.White
             };
-            var yes = Button(label, async () =>
+            var yes = owner.Button(label, async () =>
             {
                 CheckModelMutation(current);
                 confirmation.Close(true);
             });
             yes.Background = Brushes.Firebrick; yes.Foreground = Brushes.White; yes.Name = name;
-            var no = Button("取消", () => { confirmation.Close(false); return Task.CompletedTask; });
+            var no = owner.Button("取消", () => { confirmation.Close(false); return Task.CompletedTask; });
             confirmation.Content = new StackPanel
             {
                 Margin = new Thickness(18), Spacing = 16,
@@ -382,7 +382,7 @@ public sealed partial class MainWindow
                     if (!OwnsModelMutation(current) || !Root.IsEnabled) return;
                     foreach (var card in lookGalleryCards.Values)
                         if (card.Selected == nextLook && card.Thumbnails.TryGetValue(nextLook, out var thumbnail))
-                            thumbnail.Button.Focus();
+                            thumbnail.Host.Focus();
                 }, DispatcherPriority.Loaded);
             status.Text = failure is null ? (action == "restore" ? "已恢复"
                 : action == "purge" ? "已永久删除" : "已移入回收站")

@@ -282,7 +282,7 @@ productColorChoice = new ComboBox
             });
             groupStyleTrashButton = Action(
                 "GarmentGroupStyleTrash", "按风格删除搭配",
-                TrashGroupStyles);
+                DeleteGroupStylesAsync);
             groupStyleTrashButton.IsEnabled = false;
             library = Column(Row(search, state, sort),
                 Row(group, renameGroup, groupStyleTrashButton),
