@@ -266,7 +266,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed record GuideDiagram(string Asset, string Icon, string From, string To, string[] Actions);
+    private sealed record GuideDiagram(string Asset, string Icon, string From, string To, params string[] Actions);
 
     private sealed partial class HistoryTaskLogController : IAsyncDisposable
     {
