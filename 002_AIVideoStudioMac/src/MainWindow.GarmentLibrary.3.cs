@@ -376,8 +376,6 @@ private static string S(JsonElement x, string key) =>
             x.ValueKind == JsonValueKind.Object &&
             x.TryGetProperty("payload", out var p) ? p : default;
         private static string Id(JsonElement x) => S(x, "record_id");
-        /// <summary>Like S, but null for a missing or empty value, so alternatives chain with ??.</summary>
-        private static string? StringValue(JsonElement x, string key) => S(x, key) is { Length: > 0 } value ? value : null;
         /// <summary>
         /// Accepts both boolean spellings and the numeric codes 1 and 2 as deleted; any other
         /// value, including missing, counts as not deleted.
