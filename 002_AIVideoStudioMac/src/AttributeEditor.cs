@@ -56,7 +56,7 @@ public sealed partial class MainWindow
                     foreach (var source in selected)
                     {
                         var thumbnail = Thumbnail(source, $"GarmentAttributesColorSourceThumbnail-{index}-{Id(source)}", 70);
-                        var chip = new WrapPanel { Width = 82, ItemSpacing = 5, LineSpacing = 4 }; chip.Children.Add(thumbnail); chip.Children.Add(Text(view.SourceDescription(source), 10, "#F2F3F5", false, 68));
+                        var chip = new WrapPanel { Width = 82, ItemSpacing = 5, LineSpacing = 4 }; chip.Children.Add(thumbnail); chip.Children.Add(new TextBlock { Text = view.SourceDescription(source), FontSize = 10, Foreground = Brush.Parse("#F2F3F5"), TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 68 });
                         sourceLine.Children.Add(chip); thumbnail.DoubleTapped += (_, __) => PreviewOriginal(source);
                     }
                     // Counts linked ids with no matching current source, such as ids kept from an
@@ -116,7 +116,7 @@ public sealed partial class MainWindow
                     grid.ColumnDefinitions = new ColumnDefinitions(); grid.RowDefinitions = new RowDefinitions();
                     // PRODUCT_UNKNOWN is matched through SourceKind rather than the asset_type
                     // property; an empty type string is the "all" entry and keeps every source.
-                    var type = types[filter.SelectedIndex]; var visible = originals.Where(r => type.Length == 0 || (type == "PRODUCT_UNKNOWN" ? SourceKind(r) == type : S(P(r), "asset_type") == type)).ToArray();
+                    var type = types[filter.SelectedIndex]; var visible = originals.Where(r => type.Length == 0 || (type == "PRODUCT_UNKNOWN" ? view.SourceDisplayType(r) == type : S(P(r), "asset_type") == type)).ToArray();
                     // Never more columns than visible cards, and at least one, so an empty filter
                     // result still gets a column and i / actualColumns never divides by zero.
                     int actualColumns = Math.Min(columns, Math.Max(1, visible.Length));
@@ -131,7 +131,7 @@ public sealed partial class MainWindow
                         var card = new StackPanel { Spacing = 6 }; var thumbnail = Thumbnail(source, $"GarmentAttributeColorOption-{Id(source)}", 132);
                         var check = Button($"GarmentAttributeColorOptionSelect-{Id(source)}", selected ? "已选 · 图 " + number : "选择图 " + number, () => { if (assigned.Contains(Id(source))) assigned.Remove(Id(source)); else assigned.Add(Id(source)); Redraw(); }, selected);
                         AutomationProperties.SetName(check, view.SourceDescription(source)); card.Children.Add(thumbnail); card.Children.Add(check);
-                        card.Children.Add(Text($"{SourceLabel(S(P(source), "asset_type"), S(P(source), "provenance"))} · {S(P(source), "view_direction")}", 12, "#9CA3AF"));
+                        card.Children.Add(Text($"{SourceLabel(view.SourceDisplayType(source))} · {S(P(source), "view_direction")}", 12, "#9CA3AF"));
                         Grid.SetColumn(card, i % actualColumns); Grid.SetRow(card, row); grid.Children.Add(card);
                     }
                 }
@@ -140,8 +140,8 @@ public sealed partial class MainWindow
             {
                 var grid = new Grid { Name = "GarmentAttributeReviewGrid", ColumnSpacing = 12, RowSpacing = 12 };
                 Action renderPage = () => { };
-                var previous = Button("GarmentAttributeReviewPrevious", "上一页", () => { reviewPage--; renderPage(); });
-                var next = Button("GarmentAttributeReviewNext", "下一页", () => { reviewPage++; renderPage(); });
+                var previous = Button("GarmentAttributeReviewPrevious", "上一页", () => { sourcePage--; renderPage(); });
+                var next = Button("GarmentAttributeReviewNext", "下一页", () => { sourcePage++; renderPage(); });
                 var label = Text("", 13, "#F2F3F5"); label.Name = "GarmentAttributeReviewPage";
                 int columns = 2;
                 string[] kinds = { "PRODUCT_SOURCE", "COLOR_COLLECTION", "DETAIL", "DETAIL_COLLECTION", "SIZE_CHART", "COMPOSITION_LABEL", "WORN", "OTHER" };
@@ -265,6 +265,19 @@ public sealed partial class MainWindow
                 notice.Text = text;
                 notice.Foreground = Brush.Parse(color);
             }
+            /// <summary>Renders the current page of the source reviews through the panel's pager (ReviewPage), which keeps the render version for its handlers.</summary>
+            void RenderReviewPage(Grid grid, Button previous, Button next, TextBlock label, int columns, string[] kinds, string[] labels, string[] directions, Func<bool> current)
+            {
+                if (!current()) return;
+                if (!reviewPages.TryGetValue(grid, out var page))
+                    reviewPages[grid] = page = new ReviewPage { editor = this, grid = grid, previous = previous, next = next, label = label, kinds = kinds, labels = labels, directions = directions, renderPage = () => { } };
+                page.columns = columns;
+                page.render();
+            }
+            readonly Dictionary<Grid, ReviewPage> reviewPages = [];
+
+            /// <summary>Columns for a width: wide, medium or narrow.</summary>
+            static int Responsive(double width, int wide, int medium, int narrow) => width >= 720 ? wide : width >= 480 ? medium : narrow;
         }
     }
 }
