@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window
                 var card = ModelPhotoCard(asset, generation, lookLife);
                 // Assets with a pending request of the same media key are wrapped in a named slot,
                 // so the pending entry can find its card by name.
-                var item = pending.FirstOrDefault(p => p.Key == MediaKey(asset));
+                var item = ModelReuseRequests(pending, garment, asset).FirstOrDefault();
                 if (item != null) card = new ContentControl { Name = "GarmentMediaSlot-" + item.Key, Content = card };
                 grid.Children.Add(card);
             }
@@ -282,6 +282,17 @@ public sealed partial class MainWindow : Window
             zoom.Height = owner.Bounds.Height <= 700 && detail.Bounds.Width < 1000 && modelPreviewSize != 2
                 ? Math.Min(aspect, viewport) : aspect;
         }
+        // Opens the model photos of the gallery in the preview window at the tapped one; each
+        // original is read through the cache of asset originals.
+        private void OpenModelPhotoViewer(JsonElement asset)
+        {
+            if (!Active || garment is not { } id) return;
+            var assets = ModelPhotoAssets();
+            var index = Math.Max(0, Array.FindIndex(assets, a => Id(a) == Id(asset)));
+            _ = owner.ShowImagePreviewAsync(assets.Select(a => new ImagePreviewEntry(S(P(a), "name") is { Length: > 0 } name ? name : "模特图", ct => Original(id, a, ct))).ToArray(),
+                index, () => Active && garment == id);
+        }
+
         private void LayoutModelPhotoPreviews()
         {
             if (generatedTab != "MODEL_PHOTO" || materialsActive) return;

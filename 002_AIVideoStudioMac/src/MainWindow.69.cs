@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
                     id,
                     Id(asset),
                     S(P(asset), "sha256"),
-                    token => client.DownloadModelPhotoAsync(id, Id(asset), token),
+                    token => client.DownloadThumbnailAsync(id, Id(asset), token),
                     ct);
                 if (!Current()) return;
                 using var stream = File.OpenRead(path);

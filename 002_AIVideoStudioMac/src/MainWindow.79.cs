@@ -30,37 +30,38 @@ public sealed partial class MainWindow : Window
             // ChangeModelPhotoPage can tell when a tap is stale.
             previousPage.Click += (a, b) => _ = owner.Safe(() => ChangeModelPhotoPage(-1, id, version, generation));
             nextPage.Click += (a, b) => _ = owner.Safe(() => ChangeModelPhotoPage(1, id, version, generation));
-            void LayoutGrid(double width)
+            grid.SizeChanged += (a, e) => LayoutModelPhotoGrid(grid, e.NewSize.Width);
+        }
+        // Lays the model photo cards out in as many columns of the preview cell size as fit.
+        private void LayoutModelPhotoGrid(Grid grid, double width)
+        {
+            // The smaller cell sizes are used only when the window is at most 700 high and the
+            // detail pane is under 1000 wide.
+            bool compact = owner.Bounds.Height <= 700 && detail.Bounds.Width < 1000;
+            int cell = compact
+                ? modelPreviewSize switch { 0 => 140, 2 => 280, _ => 180 }
+                : modelPreviewSize switch { 0 => 180, 2 => 420, _ => 280 };
+            // Columns = floor((width + 16) / cell), kept between 1 and 6; the 16 lets one more
+            // cell fit when the width falls just short. At width 584 with cell 200 this gives
+            // 3 columns, and a width under one cell still gives 1.
+            int columns = Math.Clamp((int)((width + 16) / cell), 1, 6);
+            // Rows are the ceiling of the child count over columns, so 7 photos in 3 columns
+            // need 3 rows; with no children there are 0 rows.
+            int rows = (grid.Children.Count + columns - 1) / columns;
+            // Rebuilding the grid changes layout and can raise SizeChanged again, so skip the
+            // rebuild when the column and row counts already match.
+            if (grid.ColumnDefinitions.Count == columns && grid.RowDefinitions.Count == rows) return;
+            grid.ColumnDefinitions.Clear();
+            grid.RowDefinitions.Clear();
+            for (int column = 0; column < columns; column++)
+                grid.ColumnDefinitions.Add(new ColumnDefinition());
+            for (int row = 0; row < rows; row++)
+                grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            for (int index = 0; index < grid.Children.Count; index++)
             {
-                // The smaller cell sizes are used only when the window is at most 700 high and the
-                // detail pane is under 1000 wide.
-                bool compact = owner.Bounds.Height <= 700 && detail.Bounds.Width < 1000;
-                int cell = compact
-                    ? modelPreviewSize switch { 0 => 140, 2 => 280, _ => 180 }
-                    : modelPreviewSize switch { 0 => 180, 2 => 420, _ => 280 };
-                // Columns = floor((width + 16) / cell), kept between 1 and 6; the 16 lets one more
-                // cell fit when the width falls just short. At width 584 with cell 200 this gives
-                // 3 columns, and a width under one cell still gives 1.
-                int columns = Math.Clamp((int)((width + 16) / cell), 1, 6);
-                // Rows are the ceiling of the child count over columns, so 7 photos in 3 columns
-                // need 3 rows; with no children there are 0 rows.
-                int rows = (grid.Children.Count + columns - 1) / columns;
-                // Rebuilding the grid changes layout and can raise SizeChanged again, so skip the
-                // rebuild when the column and row counts already match.
-                if (grid.ColumnDefinitions.Count == columns && grid.RowDefinitions.Count == rows) return;
-                grid.ColumnDefinitions.Clear();
-                grid.RowDefinitions.Clear();
-                for (int column = 0; column < columns; column++)
-                    grid.ColumnDefinitions.Add(new ColumnDefinition());
-                for (int row = 0; row < rows; row++)
-                    grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-                for (int index = 0; index < grid.Children.Count; index++)
-                {
-                    Grid.SetColumn(grid.Children[index], index % columns);
-                    Grid.SetRow(grid.Children[index], index / columns);
-                }
+                Grid.SetColumn(grid.Children[index], index % columns);
+                Grid.SetRow(grid.Children[index], index / columns);
             }
-            grid.SizeChanged += (a, e) => LayoutGrid(e.NewSize.Width);
         }
         private IEnumerable<PendingRequest> OrphanModelReuseRequests(IEnumerable<PendingRequest> requests,
             string id, JsonElement[] assets) =>

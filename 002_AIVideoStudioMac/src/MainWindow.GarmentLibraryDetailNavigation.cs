@@ -115,7 +115,7 @@ public sealed partial class MainWindow
             }
 
             internal bool IsCurrentTarget(string targetId, long targetVersion, object? expectedOperation)
-                => view.Active && view.navigationOperation == expectedOperation
+                => view.Active && Equals(view.navigationOperation, expectedOperation)
                     && view.garment == targetId && view.detailRevision == targetVersion;
 
             /// <summary>
