@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window
                 if (!productCards.TryGetValue(id, out var cached) || cached.Item1 != raw)
                 {
                     var image = new Image { Name="GarmentProductCover-"+id, Width=200, Height=180, Stretch=Stretch.Uniform };
-                    AttachBrowsingImage(image, ct => client.GetThumbnailPathAsync(id, ct), () => Active && garment is null);
+                    AttachBrowsingImage(image, async ct => await GarmentThumbnailCache.GetAsync(Path.Combine(cache, "browsing-thumbnails"), id, "cover", S(item, "updated_at"), token => client.DownloadThumbnailAsync(id, null, token), ct) ?? "", () => Active && garment is null);
                     // The product is looked up by id when clicked, not captured, so the click
                     // opens whatever record for that id is current then.
                     var cover = Action("GarmentProductImageOpen-"+id, "", () => OpenProduct(products.FirstOrDefault(x => S(x,"garment_id") == id), id));
