@@ -323,6 +323,31 @@ public sealed partial class MainWindow
             _ = OpenGeneratedPreviewAsync(id, asset, photo, detailVersion, materialVersion, () => materialsActive);
         }
 
+        // Opens the original of a material asset in the preview window.
+        private void OpenVisualPreview(string asset, string label)
+        {
+            if (garment is not { } id) return;
+            var record = records.FirstOrDefault(r => Id(r) == asset);
+            if (record.ValueKind != JsonValueKind.Object) throw new InvalidOperationException("素材已不在当前商品中，请刷新后重试。");
+            _ = owner.ShowImagePreviewAsync([new ImagePreviewEntry(label, ct => Original(id, record, ct))], 0, () => Active && garment == id);
+        }
+
+        // Loads the asset's thumbnail into the preview box; the result is dropped once the
+        // product, its revision, the materials view or the caller's predicate has moved on.
+        private async Task OpenGeneratedPreviewAsync(string id, string asset, ContentControl photo, long detailVersion, long materialVersion, Func<bool> current)
+        {
+            bool Live() => Active && garment == id && detailRevision == detailVersion && materialRevision == materialVersion && current();
+            try
+            {
+                var path = await GarmentThumbnailCache.GetAsync(Path.Combine(cache, "browsing-thumbnails"), id, asset,
+                    S(P(records.FirstOrDefault(r => Id(r) == asset)), "sha256"), token => client.DownloadThumbnailAsync(id, asset, token), lifetime.Token);
+                if (!Live() || path is null) return;
+                photo.Content = new Image { Source = new Bitmap(path), Stretch = Stretch.Uniform };
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception error) { if (Live()) photo.Content = Text("预览暂不可用：" + error.Message, 12, "#F1706F"); }
+        }
+
         private async Task PatchMaterial(string id, JsonElement p, JsonElement? item, object payload)
         {
             long version = detailRevision;
