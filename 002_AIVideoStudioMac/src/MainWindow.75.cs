@@ -17,6 +17,7 @@ using Avalonia.Styling;
 using System.IO.Compression;
 using Avalonia.Animation;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 
 namespace AIVideoStudio.Mac;
 
