@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
@@ -55,7 +56,7 @@ public sealed partial class MainWindow
                     foreach (var source in selected)
                     {
                         var thumbnail = Thumbnail(source, $"GarmentAttributesColorSourceThumbnail-{index}-{Id(source)}", 70);
-                        var chip = new WrapPanel { Width = 82, ItemSpacing = 5, LineSpacing = 4 }; chip.Children.Add(thumbnail); chip.Children.Add(Text(view.SourceDescription(source), 10, "#F2F3F5", false, 68));
+                        var chip = new WrapPanel { Width = 82, ItemSpacing = 5, LineSpacing = 4 }; chip.Children.Add(thumbnail); chip.Children.Add(new TextBlock { Text = view.SourceDescription(source), FontSize = 10, Foreground = Brush.Parse("#F2F3F5"), TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 68 });
                         sourceLine.Children.Add(chip); thumbnail.DoubleTapped += (_, __) => PreviewOriginal(source);
                     }
                     // Counts linked ids with no matching current source, such as ids kept from an
@@ -115,7 +116,7 @@ public sealed partial class MainWindow
                     grid.ColumnDefinitions = new ColumnDefinitions(); grid.RowDefinitions = new RowDefinitions();
                     // PRODUCT_UNKNOWN is matched through SourceKind rather than the asset_type
                     // property; an empty type string is the "all" entry and keeps every source.
-                    var type = types[filter.SelectedIndex]; var visible = originals.Where(r => type.Length == 0 || (type == "PRODUCT_UNKNOWN" ? SourceKind(r) == type : S(P(r), "asset_type") == type)).ToArray();
+                    var type = types[filter.SelectedIndex]; var visible = originals.Where(r => type.Length == 0 || (type == "PRODUCT_UNKNOWN" ? view.SourceDisplayType(r) == type : S(P(r), "asset_type") == type)).ToArray();
                     // Never more columns than visible cards, and at least one, so an empty filter
                     // result still gets a column and i / actualColumns never divides by zero.
                     int actualColumns = Math.Min(columns, Math.Max(1, visible.Length));
@@ -130,7 +131,7 @@ public sealed partial class MainWindow
                         var card = new StackPanel { Spacing = 6 }; var thumbnail = Thumbnail(source, $"GarmentAttributeColorOption-{Id(source)}", 132);
                         var check = Button($"GarmentAttributeColorOptionSelect-{Id(source)}", selected ? "已选 · 图 " + number : "选择图 " + number, () => { if (assigned.Contains(Id(source))) assigned.Remove(Id(source)); else assigned.Add(Id(source)); Redraw(); }, selected);
                         AutomationProperties.SetName(check, view.SourceDescription(source)); card.Children.Add(thumbnail); card.Children.Add(check);
-                        card.Children.Add(Text($"{SourceLabel(S(P(source), "asset_type"), S(P(source), "provenance"))} · {S(P(source), "view_direction")}", 12, "#9CA3AF"));
+                        card.Children.Add(Text($"{SourceLabel(view.SourceDisplayType(source))} · {S(P(source), "view_direction")}", 12, "#9CA3AF"));
                         Grid.SetColumn(card, i % actualColumns); Grid.SetRow(card, row); grid.Children.Add(card);
                     }
                 }
@@ -139,8 +140,8 @@ public sealed partial class MainWindow
             {
                 var grid = new Grid { Name = "GarmentAttributeReviewGrid", ColumnSpacing = 12, RowSpacing = 12 };
                 Action renderPage = () => { };
-                var previous = Button("GarmentAttributeReviewPrevious", "上一页", () => { reviewPage--; renderPage(); });
-                var next = Button("GarmentAttributeReviewNext", "下一页", () => { reviewPage++; renderPage(); });
+                var previous = Button("GarmentAttributeReviewPrevious", "上一页", () => { sourcePage--; renderPage(); });
+                var next = Button("GarmentAttributeReviewNext", "下一页", () => { sourcePage++; renderPage(); });
                 var label = Text("", 13, "#F2F3F5"); label.Name = "GarmentAttributeReviewPage";
                 int columns = 2;
                 string[] kinds = { "PRODUCT_SOURCE", "COLOR_COLLECTION", "DETAIL", "DETAIL_COLLECTION", "SIZE_CHART", "COMPOSITION_LABEL", "WORN", "OTHER" };
@@ -201,6 +202,82 @@ public sealed partial class MainWindow
             /// longer matches it; unlike Edited, a missing snapshot counts.
             /// </summary>
             bool Pending(GarmentSourceReview r) => !acknowledgedReviews.TryGetValue(r.SourceId, out var saved) || saved != JsonSerializer.Serialize<object>(r.Request());
+            /// <summary>The selected sources are recognized in the cloud; the result is a draft shown beside the form and applied only through the apply button.</summary>
+            async Task Recognize()
+            {
+                var sources = originals.Select(Id).Where(selectedSources.Contains).ToArray();
+                if (sources.Length == 0) throw new InvalidOperationException("请先选择要识别的资料。");
+                Notice("正在综合识别资料…", "#F2F3F5");
+                var result = await view.client.RecognizeAttributesAsync(id, sources, lifetime.Token);
+                Guard();
+                var report = AttributeValue(result, "report") is { ValueKind: JsonValueKind.Object } found ? found.Clone() : result.Clone();
+                draftReport = report;
+                ShowReport(report);
+                apply.IsVisible = true;
+                if (notice.Text is not { Length: > 0 }) Notice("识别完成，请核对识别依据后点击「采用识别草稿」。", "#F2F3F5");
+            }
+
+            /// <summary>
+            /// The changed image classifications are saved first, then the attributes with the
+            /// recognition report; the product's attributes are read again before the editor closes.
+            /// </summary>
+            async Task Save()
+            {
+                var invalid = reviews.Select(r => r.ValidationError()).FirstOrDefault(e => e is not null);
+                if (invalid is not null) throw new InvalidOperationException(invalid);
+                Limit(category.Text ?? "", 80, "品类"); Limit(features.Text ?? "", 1000, "关键特征"); Limit(summary.Text ?? "", 1500, "版型简述");
+                var named = colors.Select(Data).Where(c => HasText(c.Name)).ToArray();
+                if (named.Length == 0) throw new InvalidOperationException("请至少填写一个颜色。");
+                var changed = reviews.Where(Edited).ToArray();
+                if (changed.Length > 0)
+                {
+                    await view.client.SaveSourceReviewsAsync(id, changed, lifetime.Token);
+                    Guard();
+                    foreach (var review in changed) acknowledgedReviews[review.SourceId] = JsonSerializer.Serialize<object>(review.Request());
+                    metadataSaved = true;
+                }
+                var attributes = new
+                {
+                    category = (category.Text ?? "").Trim(),
+                    colors = named.Select(Object).ToArray(),
+                    fit = Selection(fit),
+                    length = Selection(length),
+                    features = (features.Text ?? "").Trim(),
+                    summary = (summary.Text ?? "").Trim()
+                };
+                await view.client.SaveAttributesAsync(id, attributes, draftReport, lifetime.Token);
+                Guard();
+                attributesSaved = true;
+                await view.LoadBasicAttributes(id, version);
+                Guard();
+                Close();
+            }
+
+            /// <summary>Images under the control stop loading and give back their bitmaps.</summary>
+            void ReleaseImages(Control root)
+            {
+                foreach (var image in root.GetLogicalDescendants().OfType<Image>().ToArray())
+                    if (photos.Remove(image, out var bitmap)) { image.Source = null; bitmap?.Dispose(); }
+            }
+
+            void Notice(string text, string color)
+            {
+                notice.Text = text;
+                notice.Foreground = Brush.Parse(color);
+            }
+            /// <summary>Renders the current page of the source reviews through the panel's pager (ReviewPage), which keeps the render version for its handlers.</summary>
+            void RenderReviewPage(Grid grid, Button previous, Button next, TextBlock label, int columns, string[] kinds, string[] labels, string[] directions, Func<bool> current)
+            {
+                if (!current()) return;
+                if (!reviewPages.TryGetValue(grid, out var page))
+                    reviewPages[grid] = page = new ReviewPage { editor = this, grid = grid, previous = previous, next = next, label = label, kinds = kinds, labels = labels, directions = directions, renderPage = () => { } };
+                page.columns = columns;
+                page.render();
+            }
+            readonly Dictionary<Grid, ReviewPage> reviewPages = [];
+
+            /// <summary>Columns for a width: wide, medium or narrow.</summary>
+            static int Responsive(double width, int wide, int medium, int narrow) => width >= 720 ? wide : width >= 480 ? medium : narrow;
         }
     }
 }

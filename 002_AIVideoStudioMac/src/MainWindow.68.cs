@@ -167,7 +167,7 @@ public sealed partial class MainWindow : Window
             {
                 session, accountGeneration, principalEpoch, garment, detailRevision, page = HistoryPagination.Slice(ModelPhotoAssets(), modelPhotoPage, ModelPhotoPageSize).Index, preview = modelPreviewSize, coverOnly = modelCoverOnly, lookTrash,
                 records = records.Where(r => S(r, "kind") is "STYLE" or "LOOK" or "ASSET" && (S(r, "kind") != "ASSET" || S(P(r), "asset_type") == "MODEL_PHOTO")).ToArray(),
-                pending = pending.Where(p => p.Garment == garment && p.Kind == "MATERIAL_REUSE").Select(p => new { Pending = p, Order = boardOrder.Position(p.Key) }).ToArray()
+                pending = pending.Where(p => p.Garment == garment && p.Kind == "MATERIAL_REUSE").Select(p => new { Pending = p, Order = boardOrder.Position(p.Key, false) }).ToArray()
             });
         private bool CanReuseModelPhotoGallery() =>
             modelPhotoSignature != null &&
@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window
                 var card = ModelPhotoCard(asset, generation, lookLife);
                 // Assets with a pending request of the same media key are wrapped in a named slot,
                 // so the pending entry can find its card by name.
-                var item = pending.FirstOrDefault(p => p.Key == MediaKey(asset));
+                var item = ModelReuseRequests(pending, garment, asset).FirstOrDefault();
                 if (item != null) card = new ContentControl { Name = "GarmentMediaSlot-" + item.Key, Content = card };
                 grid.Children.Add(card);
             }
@@ -248,7 +248,7 @@ public sealed partial class MainWindow : Window
             // placeholder cards, in board order.
             var pendingCards = pending
                 .Where(p => p.Garment == garment && p.Kind == "MATERIAL_REUSE")
-                .OrderBy(p => boardOrder.Position(p.Key))
+                .OrderBy(p => boardOrder.Position(p.Key, false))
                 .ToArray();
             foreach (var item in pendingCards)
                 generatedPanel.Children.Add(new ContentControl { Name = "GarmentMediaSlot-" + item.Key, Content = PendingCard(item) });
@@ -282,6 +282,17 @@ public sealed partial class MainWindow : Window
             zoom.Height = owner.Bounds.Height <= 700 && detail.Bounds.Width < 1000 && modelPreviewSize != 2
                 ? Math.Min(aspect, viewport) : aspect;
         }
+        // Opens the model photos of the gallery in the preview window at the tapped one; each
+        // original is read through the cache of asset originals.
+        private void OpenModelPhotoViewer(JsonElement asset)
+        {
+            if (!Active || garment is not { } id) return;
+            var assets = ModelPhotoAssets();
+            var index = Math.Max(0, Array.FindIndex(assets, a => Id(a) == Id(asset)));
+            _ = owner.ShowImagePreviewAsync(assets.Select(a => new ImagePreviewEntry(S(P(a), "name") is { Length: > 0 } name ? name : "模特图", ct => Original(id, a, ct))).ToArray(),
+                index, () => Active && garment == id);
+        }
+
         private void LayoutModelPhotoPreviews()
         {
             if (generatedTab != "MODEL_PHOTO" || materialsActive) return;

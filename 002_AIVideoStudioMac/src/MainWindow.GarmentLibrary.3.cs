@@ -269,7 +269,7 @@ productColorChoice = new ComboBox
             InitializeGeneration();
             InitializeProductNavigation();
             status.Name = "GarmentStatus";
-            create = Action("GarmentCreate", "新建商品", () => EditProduct());
+            create = Action("GarmentCreate", "新建商品", () => EditProduct(null));
             create.Classes.Add("primary");
             renameGroup = Action("GarmentRenameGroup", "修改分组", RenameGroup);
             more = Action("GarmentMore", "加载更多", () =>
@@ -282,7 +282,7 @@ productColorChoice = new ComboBox
             });
             groupStyleTrashButton = Action(
                 "GarmentGroupStyleTrash", "按风格删除搭配",
-                TrashGroupStyles);
+                DeleteGroupStylesAsync);
             groupStyleTrashButton.IsEnabled = false;
             library = Column(Row(search, state, sort),
                 Row(group, renameGroup, groupStyleTrashButton),
