@@ -99,15 +99,14 @@ public static partial class StandInServer
            && CryptographicOperations.FixedTimeEquals(Convert.FromHexString(HashPassword(password, salt.GetValue<string>())), Convert.FromHexString(hash.GetValue<string>()));
 
     /// <summary>
-    /// The operator's grants in roles.json: {"email": "owner"|"admin"|"vip"} or {"email": {"role", "canDownload", "qianchuan"}};
-    /// an account not named there is an ordinary user. Read at registration and at each sign-in.
+    /// The site's administrators, named by the operator in roles.json ({"email": "owner"|"admin"});
+    /// every other account is an ordinary user. No role that is sold (vip) or download right is
+    /// granted here. Read at registration and at each sign-in.
     /// </summary>
     static JsonObject ApplyRoles(State state, JsonObject account)
     {
         var grant = DataFile(state, "roles.json")?.FirstOrDefault(p => string.Equals(p.Key, Text(account, "email"), StringComparison.OrdinalIgnoreCase)).Value;
-        account["role"] = grant is JsonObject o ? Text(o, "role") ?? "user" : grant is JsonValue v ? v.ToString() : "user";
-        account["canDownload"] = grant is JsonObject d && d["canDownload"]?.GetValue<bool>() == true;
-        if (grant is JsonObject q && q["qianchuan"] is { } qianchuan) account["qianchuan"] = qianchuan.GetValue<bool>();
+        account["role"] = grant is JsonValue v && v.ToString() is "owner" or "admin" ? v.ToString() : "user";
         return account;
     }
 

@@ -1,5 +1,5 @@
 // Stands in for the cloud backend's entitlements service (the Qianchuan switch), which cannot be
-// had here: off unless an admin or owner turned it on for an account (or roles.json grants it),
+// had here: off unless an admin or owner turned it on for an account,
 // and for a sub-account also its main account.
 using System.Text.Json.Nodes;
 
