@@ -60,6 +60,7 @@ public static partial class StandInServer
                     {
                         ["cloud/group-style-batch"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 50 },
                         ["cloud/style-match"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 50 },
+                        ["cloud/style-analysis"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 20 },
                     },
                 }.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             return JsonNode.Parse(File.ReadAllText(file))!.AsObject();

@@ -188,7 +188,7 @@ public static partial class StandInServer
             if (parentPath is not null && store.Get(scope, parentPath) is { } parent && parent["_blob"] is not null
                 && (ByteViews.Contains(last) || long.TryParse(last, out _)))
                 return Bytes(state, parent, last == "thumbnail" ? Thumbnails.Edge(c) : null);
-            if (IsName(last)) return List(state, scope, path, c);
+            if (IsName(last) && !ByteViews.Contains(last)) return List(state, scope, path, c);
             return Detail(404, "Not Found");
         }
         if (method == "DELETE")

@@ -19,13 +19,21 @@ public static partial class StandInServer
     {
         ["style_id"] = id, ["name"] = name, ["summary"] = "", ["created_at"] = NowSeconds(), ["photos"] = new JsonArray(),
         ["linked_items"] = new JsonArray(), ["deleted_at"] = 0, ["analysis"] = null, ["analysis_price_cent"] = 20,
-        ["item_policy"] = new JsonObject { ["name"] = "AUTO" }, ["backgrounds"] = new JsonArray(), ["background"] = null, ["grooming"] = null,
+        ["item_policy"] = new JsonObject { ["name"] = "AUTO" }, ["analysis_v4_price_cent"] = null, ["lightweight_analysis_price_cent"] = null, ["backgrounds"] = new JsonArray(), ["background"] = null, ["grooming"] = null,
         ["cover"] = null, ["hero_photo_id"] = null, ["half_body_hero_photo_id"] = null,
     };
 
-    static JsonObject StyleView(JsonObject style)
+    /// <summary>The style analysis price, from prices.json ("cloud/style-analysis").</summary>
+    static int AnalysisPrice(State state) => UnitPrice(state, "cloud", "style-analysis", "")["pricePerCallCent"]!.GetValue<int>();
+
+    static JsonObject StyleView(JsonObject style, State? state)
     {
         var view = DocumentStore.Public(style);
+        if (state is not null)
+        {
+            var price = AnalysisPrice(state);
+            view["analysis_price_cent"] = price; view["analysis_v4_price_cent"] = price; view["lightweight_analysis_price_cent"] = price;
+        }
         view["photo_count"] = (style["photos"] as JsonArray)?.Count ?? 0;
         return view;
     }
@@ -64,22 +72,22 @@ public static partial class StandInServer
             if (state.Store.Get(c.User!.Scope, StylePath(c)) is not { } style) return Detail(404, "风格不存在。");
             if (change(c, style, body) is { } refusal) return refusal;
             var saved = state.Store.Put(c.User.Scope, StylePath(c), style);
-            return c.Http.Items["answer"] is JsonObject answer ? Json(answer) : Json(StyleView(saved));
+            return c.Http.Items["answer"] is JsonObject answer ? Json(answer) : Json(StyleView(saved, state));
         }
     };
 
     static void StyleLibraryRoutes(List<Route> list, State state)
     {
-        Add(list, "GET", "/cloud/style-library/styles", true, c => Task.FromResult(List(state, c.User!.Scope, "style-library/styles", c, shape: StyleView)));
+        Add(list, "GET", "/cloud/style-library/styles", true, c => Task.FromResult(List(state, c.User!.Scope, "style-library/styles", c, shape: d => StyleView(d, state))));
         Add(list, "POST", "/cloud/style-library/styles", true, async c =>
         {
             var body = await c.JsonAsync();
             var id = Text(body, "style_id") ?? Guid.NewGuid().ToString("N");
-            if (state.Store.Get(c.User!.Scope, "style-library/styles/" + id) is { } existing) return Json(StyleView(existing));
-            return Json(StyleView(state.Store.Put(c.User.Scope, "style-library/styles/" + id, NewStyle(id, Text(body, "name") ?? ""))));
+            if (state.Store.Get(c.User!.Scope, "style-library/styles/" + id) is { } existing) return Json(StyleView(existing, state));
+            return Json(StyleView(state.Store.Put(c.User.Scope, "style-library/styles/" + id, NewStyle(id, Text(body, "name") ?? "")), state));
         });
         Add(list, "GET", "/cloud/style-library/styles/{s}", true, c =>
-            Task.FromResult(state.Store.Get(c.User!.Scope, StylePath(c)) is { } s ? Json(StyleView(s)) : Detail(404, "风格不存在。")));
+            Task.FromResult(state.Store.Get(c.User!.Scope, StylePath(c)) is { } s ? Json(StyleView(s, state)) : Detail(404, "风格不存在。")));
         Add(list, "PATCH", "/cloud/style-library/styles/{s}", true, OnStyle(state, (c, style, body) =>
         {
             if (Text(body, "name") is { } name) style["name"] = name;
@@ -219,6 +227,37 @@ public static partial class StandInServer
             return null;
         }));
 
+        // What the cloud offers for style work; every extraction and analysis is billed.
+        Add(list, "GET", "/cloud/style-library/capabilities", true, c => Task.FromResult(Json(new JsonObject { ["accessory_extraction"] = true })));
+        Add(list, "GET", "/cloud/style-library/analysis/v4/capabilities", true, c =>
+        {
+            var price = AnalysisPrice(state);
+            return Task.FromResult(Json(new JsonObject
+            {
+                ["depth_version"] = 4, ["max_photos"] = 9, ["price_cent"] = price, ["single_call"] = true, ["max_available"] = false, ["max_calls"] = 1,
+                ["lightweight"] = new JsonObject
+                {
+                    ["depth_version"] = 5, ["single_call"] = true, ["max_calls"] = 1, ["max_photos"] = 9, ["photos_per_page"] = 9, ["price_cent"] = price, ["execution_profile"] = "standard",
+                },
+            }));
+        });
+        Add(list, "POST", "/cloud/style-library/styles/{s}/analysis/retry-preview", true, c =>
+            Task.FromResult(state.Store.Get(c.User!.Scope, StylePath(c)) is null ? Detail(404, "风格不存在。")
+                : Json(new JsonObject { ["retry_from_job_id"] = null, ["facts_saved"] = false, ["remaining_calls"] = 0 })));
+        Add(list, "POST", "/cloud/style-library/styles/{s}/analysis", true, async c =>
+        {
+            var body = await c.JsonAsync();
+            if (state.Store.Get(c.User!.Scope, StylePath(c)) is null) return Detail(404, "风格不存在。");
+            var price = AnalysisPrice(state);
+            if (body["expected_price_cent"] is JsonValue expected && expected.ToString() != price.ToString())
+                return Detail(409, $"STYLE_ANALYSIS_QUOTE_CHANGED:{price}");
+            return Balance(state, c.User.AccountId) <= 0 ? Detail(402, RefusedForBalance) : Detail(501, "本机云端替身不提供风格分析。");
+        });
+        foreach (var path in new[] { "/cloud/style-library/styles/{s}/extract", "/cloud/style-library/styles/{s}/accessories/extract" })
+            Add(list, "POST", path, true, c =>
+                Task.FromResult(state.Store.Get(c.User!.Scope, StylePath(c)) is null ? Detail(404, "风格不存在。")
+                    : Balance(state, c.User.AccountId) <= 0 ? Detail(402, RefusedForBalance) : Detail(501, "本机云端替身不提供搭配品提取。")));
+        Add(list, "POST", "/cloud/style-library/styles/{s}/jobs/{j}/recover", true, c => Task.FromResult(Detail(404, "没有这个分析任务。")));
         Add(list, "GET", "/cloud/style-library/batches/{b}/continue-preview", true, c =>
             Task.FromResult(state.Store.Get(c.User!.Scope, "style-library/batches/" + c["b"]) is null ? Detail(404, "批次不存在。") : Detail(409, "这个批次没有可继续的项目。")));
         // A product's look board becomes a photo of a (new or given) style.
@@ -239,7 +278,7 @@ public static partial class StandInServer
                         ["photo_id"] = photoId, ["sha256"] = sha, ["mime"] = Text(board, "_mime"), ["status"] = "UPLOADED", ["kind"] = "library",
                         ["summary"] = null, ["error"] = null, ["items"] = new JsonArray(),
                     });
-                return Json(StyleView(state.Store.Put(scope, "style-library/styles/" + id, style)));
+                return Json(StyleView(state.Store.Put(scope, "style-library/styles/" + id, style), state));
             }
         });
         // Applying a style to a product records it among the product's records (kind STYLE).
