@@ -25,24 +25,25 @@ public sealed partial class MainWindow : Window
 {
     Control CreationPhotoWorkspace()
     {
-        var c = vm.Composer;
-        var form = new Grid();
+        var f = new PhotoCreationForm { c = vm.Composer, owner = this, form = new Grid() };
+        var c = f.c;
+        ref var form = ref f.form;
         // The page's controls and handlers, read again by the layout, detach and restore code below.
-        Grid photographySection = null!, poseGroup = null!, columns = null!, clothingSection = null!;
-        Control normal = null!, referenceGallery = null!, fixedActions = null!, batch = null!;
-        ComboBox outfit = null!, accessory = null!;
-        RadioButton replicate = null!, fresh = null!;
-        ScrollViewer viewport = null!, identityScroll = null!, photographyScroll = null!, clothingScroll = null!;
-        Border identityFrame = null!, clothingPanel = null!, photographyPanel = null!, identityPanel = null!;
-        StackPanel pose = null!, detailTiles = null!;
-        Button clearIdentity = null!;
-        TextBlock referenceHelp = null!;
-        Dictionary<LocalImageItem, Control> detailCards = null!;
-        int detailOrdinal = 0;
-        bool refreshing = false;
-        string? identityPath = null;
-        System.Collections.Specialized.NotifyCollectionChangedEventHandler? detailChanged = null;
-        System.ComponentModel.PropertyChangedEventHandler? changes = null, appearanceChanged = null;
+        ref Grid photographySection = ref f.photographySection, poseGroup = ref f.poseGroup, columns = ref f.columns, clothingSection = ref f.clothingSection;
+        ref Control normal = ref f.normal, referenceGallery = ref f.referenceGallery, fixedActions = ref f.fixedActions, batch = ref f.batch;
+        ref ComboBox outfit = ref f.outfit, accessory = ref f.accessory;
+        ref RadioButton replicate = ref f.replicate, fresh = ref f.fresh;
+        ref ScrollViewer viewport = ref f.viewport, identityScroll = ref f.identityScroll, photographyScroll = ref f.photographyScroll, clothingScroll = ref f.clothingScroll;
+        ref Border identityFrame = ref f.identityFrame, clothingPanel = ref f.clothingPanel, photographyPanel = ref f.photographyPanel, identityPanel = ref f.identityPanel;
+        ref StackPanel pose = ref f.pose, detailTiles = ref f.detailTiles;
+        ref Button clearIdentity = ref f.clearIdentity;
+        ref TextBlock referenceHelp = ref f.referenceHelp;
+        ref Dictionary<LocalImageItem, Control> detailCards = ref f.detailCards;
+        ref int detailOrdinal = ref f.detailOrdinal;
+        ref bool refreshing = ref f.refreshing;
+        ref string? identityPath = ref f.identityPath;
+        ref System.Collections.Specialized.NotifyCollectionChangedEventHandler? detailChanged = ref f.detailChanged;
+        ref System.ComponentModel.PropertyChangedEventHandler? changes = ref f.changes, appearanceChanged = ref f.appearanceChanged;
         var first = Column(Text("01  拍什么", 18, "#F2F3F5"));
         var middle = Column(Text("02  人物是谁", 16, "#F2F3F5"));
         middle.Name = "CreationIdentityColumn";
@@ -71,9 +72,9 @@ public sealed partial class MainWindow : Window
         var source = new Grid { Name = "PhotoSourceRow", ColumnDefinitions = new ColumnDefinitions("*,*,104"), ColumnSpacing = 8, Height = 36 };
         // Both the folder entry and the details button call PickProductImagesAsync; in either case
         // the picked images go into ProductImages.
-        var pick = PhotoBatchFolderEntry(form, () => vm.PickProductImagesAsync());
-        var catalog = Button("从商品库选择", () => vm.PickCatalogImagesAsync()); catalog.Name = "CreationPickCatalogImages";
-        var details = Button("添加细节图", () => vm.PickProductImagesAsync()); details.Name = "PhotoDetailsButton";
+        var pick = PhotoBatchFolderEntry(form, () => f.PickProductImagesAsync());
+        var catalog = Button("从商品库选择", () => f.PickPhotoSourceCatalogAsync()); catalog.Name = "CreationPickCatalogImages";
+        var details = Button("添加细节图", () => f.PickProductImagesAsync()); details.Name = "PhotoDetailsButton";
         foreach (var control in new Control[] { pick, catalog, details })
         {
             control.Height = 36;
@@ -92,7 +93,7 @@ public sealed partial class MainWindow : Window
         first.Children.Add(source);
         first.Children.Add(PhotoBatchGallery());
         first.Children.Add(ReferenceBatchGallery());
-        normal = PhotoGallery(false, () => vm.PickProductImagesAsync());
+        normal = PhotoGallery(false, () => f.PickProductImagesAsync());
         // The normal gallery shows only when there is no batch workspace; the batch gallery takes
         // its place.
         normal.Bind(Visual.IsVisibleProperty, new Binding("HasPhotoBatchWorkspace") { Source = c, Converter = new FuncValueConverter<bool, bool>(v => !v) });
@@ -121,12 +122,12 @@ public sealed partial class MainWindow : Window
         detailOrdinal = 0;
         // The handler is stored in a field so it can be unsubscribed from ProductImages on detach;
         // otherwise the collection would keep this window alive.
-        detailChanged = (_, _) => RefreshProductImages();
+        detailChanged = (_, _) => f.RefreshDetailTiles();
         c.ProductImages.CollectionChanged += detailChanged;
-        form.DetachedFromVisualTree += OnDetach;
+        form.DetachedFromVisualTree += f.OnDetailTilesDetached;
         // Draws the tiles for images already in the collection, because CollectionChanged only
         // reports later changes.
-        RefreshProductImages();
+        f.RefreshDetailTiles();
         PhotoDrop(detailRail, c.AppendProductImagePathsDetailed);
 
         // CUSTOMER MODEL PHOTO IDENTITY: Four mutually exclusive data sources.
@@ -156,28 +157,28 @@ public sealed partial class MainWindow : Window
         // refreshing starts false so the first OutfitResolve handles a selection instead of
         // treating it as a programmatic refresh.
         outfit = outfitIdentity; refreshing = false;
-        outfit.SelectionChanged += OutfitResolve;
+        outfit.SelectionChanged += f.OnOutfitSelectionChanged;
         outfit.Bind(Visual.IsVisibleProperty, new Binding("IsImageIdentityOutfit") { Source = c });
         second.Children.Add(outfit);
         // Fills the outfit choices after the SelectionChanged handler is attached, so an initial
         // selection is resolved too.
-        RefreshOutfitSources();
-        var pickModel = Button("从模特库选择", () => vm.PickModelImageAsync()); pickModel.Name = "CreationLibraryIdentity";
-        var upload = Button("上传人物照片", () => vm.PickCharacterImageAsync()); upload.Name = "CreationAppearanceUpload";
+        f.RefreshOutfitChoices();
+        var pickModel = Button("从模特库选择", () => f.PickAppearanceIdentityAsync()); pickModel.Name = "CreationLibraryIdentity";
+        var upload = Button("上传人物照片", () => f.PickAppearanceAsync()); upload.Name = "CreationAppearanceUpload";
         clearIdentity = Button("清除", () => c.ClearAppearanceImage()); clearIdentity.Name = "PhotoIdentityClear";
         foreach (var action in new[] { pickModel, upload, clearIdentity }) { action.FontSize = 11; action.Padding = new Thickness(6, 4); action.Bind(Visual.IsVisibleProperty, new Binding("IsImageIdentitySpecified") { Source = c }); second.Children.Add(action); }
         identityFrame = new Border { Name = "PhotoIdentityPreviewFrame", Width = 140, Height = 180,
             HorizontalAlignment = HorizontalAlignment.Center, Background = Brush.Parse("#1F232C"), BorderBrush = Brush.Parse("#343A48"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), ClipToBounds = true };
         // The upload button and the preview frame share one file input, so dropping on the frame
         // behaves like uploading.
-        foreach (var target in new Control[] { upload, identityFrame }) FileInputBehavior.Attach(target, FileInputKind.CharacterImage, paths => BindAppearanceBatchAsync(paths), path => BindAppearanceBatch(path), () => true, () => PhotoBatchSession(), true, true);
+        foreach (var target in new Control[] { upload, identityFrame }) FileInputBehavior.Attach(target, FileInputKind.Image, paths => f.AttachAppearanceAsync(paths), path => f.ShowNotification(path), () => true, () => PhotoBatchSession(), true, true);
         second.Children.Add(identityFrame);
         // Cleared before SyncIdentityPreview so the preview is rebuilt from the current appearance
         // image and not skipped as unchanged.
         identityPath = null;
         var identityError = BoundText(c.AppearanceImage, "Errors", 11, "#DB9B9B");
         identityError.Bind(Visual.IsVisibleProperty, new Binding("IsImageIdentitySpecified") { Source = c });
-        SyncIdentityPreview();
+        f.RefreshIdentityPreview();
         second.Children.Add(identityError);
         // CUSTOMER PHOTO VARIATION: Pose relationship appears before Style and Background.
         poseGroup = new Grid { Name = "PhotoStylePoseControls", ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 12 };
@@ -189,8 +190,8 @@ public sealed partial class MainWindow : Window
         // toggle segment and cascade into the whole page/list.
         replicate.Bind(ToggleButton.IsCheckedProperty, new Binding("ImageReplicatePose") { Source = c, Mode = BindingMode.OneWay });
         fresh.Bind(ToggleButton.IsCheckedProperty, new Binding("ImageReplicatePose") { Source = c, Mode = BindingMode.OneWay, Converter = new FuncValueConverter<bool, bool>(v => !v) });
-        replicate.PropertyChanged += PersistReplicatePose;
-        fresh.PropertyChanged += PersistFreshPose;
+        replicate.PropertyChanged += f.OnReplicatePropertyChanged;
+        fresh.PropertyChanged += f.OnFreshPropertyChanged;
         var director = new CheckBox { Name = "PhotoDirectorModeChoice", Content = "启用导演模式", FontSize = 12, Margin = new Thickness(8,0,0,0) };
         director.Bind(ToggleButton.IsCheckedProperty, new Binding("ImageDirectorMode") { Source = c, Mode = BindingMode.TwoWay });
         director.Bind(Visual.IsVisibleProperty, new Binding("ShowImageDirectorMode") { Source = c });
@@ -208,22 +209,22 @@ public sealed partial class MainWindow : Window
         // Built here but placed in the photography section's bottom row further down.
         fixedActions = PhotoFixedActionControls(form);
         second.Children.Add(BoundText(c, "PhotoReferenceHelp", 12, "#A2A7B0"));
-        var pickReferences = Button("从文件夹选择", () => vm.PickImageImagesAsync()); pickReferences.Name = "PhotoReferenceFolder";
-        var catalogStyle = Button("从风格库选择", () => PickCreationPhotoStyleAsync()); catalogStyle.Name = "CreationPickPhotoStyle";
+        var pickReferences = Button("从文件夹选择", () => f.PickPhotoSourcesAsync()); pickReferences.Name = "PhotoReferenceFolder";
+        var catalogStyle = Button("从风格库选择", () => f.PickPhotoStyleAsync()); catalogStyle.Name = "CreationPickPhotoStyle";
         // Photography controls: folder choice is compact and consistent across resolutions.
         var referenceSources = new Grid { Name = "PhotoReferenceSourceRow", Height = 36, ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 8 };
         foreach (var referenceButton in new[] { pickReferences, catalogStyle }) { referenceButton.MinHeight = referenceButton.Height = 36; referenceButton.Padding = new Thickness(6, 4); referenceButton.HorizontalAlignment = HorizontalAlignment.Stretch; referenceButton.Margin = new Thickness(); referenceSources.Children.Add(referenceButton); }; Grid.SetColumn(catalogStyle, 1); second.Children.Add(referenceSources);
         var selectedStyle = BoundText(c, "PhotoStyleLabel", 12, "#A2A7B0"); selectedStyle.Name = "PhotoStyleLabel";
         selectedStyle.Bind(Visual.IsVisibleProperty, new Binding("HasPhotoStyleReference") { Source = c });
         second.Children.Add(selectedStyle);
-        var backgroundChoice = Button("选择拍摄背景", () => PickPhotoBackgroundsAsync()); backgroundChoice.Name = "PhotoBackgroundsOpen";
+        var backgroundChoice = Button("选择拍摄背景", () => f.PickPhotoBackgroundsAsync()); backgroundChoice.Name = "PhotoBackgroundsOpen";
         backgroundChoice.Bind(Visual.IsVisibleProperty, new Binding("HasPhotoStyleReference") { Source = c });
         second.Children.Add(backgroundChoice);
         var selectedBackground = BoundText(c, "PhotoStyleBackgroundLabel", 12, "#A2A7B0"); selectedBackground.Name = "PhotoBackgroundLabel";
         selectedBackground.Bind(Visual.IsVisibleProperty, new Binding("HasPhotoStyleReference") { Source = c });
         second.Children.Add(selectedBackground);
         second.Children.Add(PhotoBackgroundReferenceSection());
-        referenceGallery = PhotoGallery(true, () => vm.PickImageImagesAsync());
+        referenceGallery = PhotoGallery(true, () => f.PickPhotoSourcesAsync());
         second.Children.Add(referenceGallery);
         var refError = BoundText(c.Image, "Errors", 11, "#DB9B9B"); refError.Bind(Visual.IsVisibleProperty, new Binding("HasErrors") { Source = c.Image });
         var extraErrors = new ItemsControl { Name = "PhotoExtraErrors", ItemsSource = c.ExtraImages, ItemTemplate = new FuncDataTemplate<ExtraImageSlot>((slot, _) => { var t = BoundText(slot, "Message", 11, "#DB9B9B"); t.Bind(Visual.IsVisibleProperty, new Binding("HasProblem") { Source = slot }); return t; }) };
@@ -256,7 +257,7 @@ public sealed partial class MainWindow : Window
         photographySection.Children.Add(fixedActions);
         Grid.SetRow(fixedActions, 2);
         // Requirements depend on the section's height, so they are recomputed on every resize.
-        photographySection.SizeChanged += (_, _) => RefreshRequirements();
+        photographySection.SizeChanged += f.OnPhotographySectionSizeChanged;
         columns = new Grid { Name = "CreationWorkspaceColumns", ColumnSpacing = 14 };
         clothingPanel = ShootingPanel("CreationPhotoClothingPanel", clothingSection);
         identityPanel = ShootingPanel("CreationPhotoIdentityPanel", middle);
@@ -270,23 +271,19 @@ public sealed partial class MainWindow : Window
         // The three columns scroll on their own, and the whole row scrolls again when the window
         // is too narrow.
         viewport = Scroll(columns); viewport.Name = "CreationWorkspaceViewport";
-        fixedActions.PropertyChanged += RememberPhotographyActions;
+        fixedActions.PropertyChanged += f.OnFixedActionsPropertyChanged;
         form.Children.Add(viewport);
         // Column layout follows the viewport size, so it is recomputed on every resize.
-        viewport.SizeChanged += (_, _) => RefreshPhotoViewport();
-        // Only these inputs change whether a shoot can be created; changes made during batch form
-        // sync or restore are ignored so they don't fire the command refresh or the change
-        // handler.
-        changes = (_, e) => { if (!BatchFormSync && !restoring && e.PropertyName is nameof(c.ClothingImage) or nameof(c.CharacterImage) or nameof(c.ImageIdentityModeIndex) or nameof(c.IsPersonPhoto) or nameof(c.IsProductPhoto) or nameof(c.IsCropped) or nameof(c.Crop)) { vm.CreateCommand.NotifyCanExecuteChanged(); OnChanged(null,EventArgs.Empty); } };
-        // A real HasFile change passes true; any other appearance property change rebinds with
-        // false.
-        appearanceChanged = (_, e) => BindOnlyIdentityImage(e.PropertyName == nameof(AppearanceImageViewModel.HasFile), false);
+        viewport.SizeChanged += f.OnViewportSizeChanged;
+        // Composer changes re-run the layout, the outfit choices, the identity preview, the reference
+        // help and the clear button; appearance changes refresh the preview and the clear button.
+        changes = f.OnComposerPropertyChanged;
+        appearanceChanged = f.OnAppearanceImagePropertyChanged;
         // This is set directly after the visibility binding, so it overwrites that binding; the
         // clear button starts hidden unless an identity image is already loaded.
         clearIdentity.IsVisible = c.IsImageIdentitySpecified && c.AppearanceImage.HasFile;
-        // OnDetach is subscribed a second time here, so it runs twice on detach and must tolerate
-        // being called again.
-        c.AppearanceImage.PropertyChanged += appearanceChanged; c.PropertyChanged += changes; form.DetachedFromVisualTree += OnDetach;
+        // A second detach handler: OnFormDetached drops the layout, composer and appearance handlers.
+        c.AppearanceImage.PropertyChanged += appearanceChanged; c.PropertyChanged += changes; form.DetachedFromVisualTree += f.OnFormDetached;
         // Restore runs last so every control and handler above already exists when saved state is
         // pushed back into them.
         Restore();

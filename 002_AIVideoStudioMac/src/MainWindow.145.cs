@@ -320,7 +320,7 @@ public sealed partial class MainWindow : Window
 
         internal Task PickPhotoStyleAsync()
         {
-            return owner.PickCreationPhotoStyleAsync(form);
+            return owner.ChoosePhotoStyleAsync(form);
         }
 
         internal Task PickPhotoBackgroundsAsync()

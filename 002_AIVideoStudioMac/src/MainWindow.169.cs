@@ -272,7 +272,7 @@ public sealed partial class MainWindow : Window
         return (picked.Value.Item2, picked.Value.Item1.Name);
     }
 
-    private async Task<(LibraryModel, string)?> PickLibraryModelAsync(CancellationToken cancellation, bool allowGroomingLooks, bool resolveIdentity)
+    private async Task<(LibraryModel Model, string Path)?> PickLibraryModelAsync(CancellationToken cancellation, bool allowGroomingLooks, bool resolveIdentity)
     {
         cancellation.ThrowIfCancellationRequested();
         var view = new ModelLibraryView(this, true, allowGroomingLooks, resolveIdentity);
