@@ -15,6 +15,15 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class BatchPanel
     {
+        // The batch page's state, as BatchPage (MainWindow.3.cs) builds it.
+        public BatchViewModel vm = null!;
+        public MainWindow owner = null!;
+        public WrapPanel modes = null!;
+        public StackPanel form = null!;
+        public TextBlock count = null!;
+        public bool disposed;
+        public int renderVersion;
+
         internal void RenderBatch()
         {
             // Rendering is skipped when CanRender says the panel cannot be built now.
@@ -70,7 +79,7 @@ public sealed partial class MainWindow : Window
             }
             // The drop kind follows the same branch order as the card choice above, so image
             // batches and directory mode take folders and the others take image files.
-            var modelKind = vm.IsImageBatch || vm.ShowImageDirectory ? FileInputKind.Directory : FileInputKind.Image;
+            var modelKind = vm.IsImageBatch || vm.ShowImageDirectory ? FileInputKind.Folder : FileInputKind.Image;
             FileInputBehavior.Attach(model, modelKind, paths =>
             {
                 // Directory drops use only the first path. Extra dropped folders are ignored.
@@ -85,7 +94,7 @@ public sealed partial class MainWindow : Window
                     : owner.BatchSourceCard("参考视频目录 · 必选", "目录中的视频按文件顺序逐个配对。", vm.VideoDirectoryDisplay, owner.BatchGallery(vm.DirectoryVideos.Select(x => x.Path), 72, 104), owner.Button("选择视频目录", vm.PickVideoDirectoryAsync));
             // Image batches and video-directory mode take a folder. Only single-video mode takes a
             // file.
-            FileInputBehavior.Attach(reference, vm.IsImageBatch || !vm.ShowSingleVideo ? FileInputKind.Directory : FileInputKind.Video, paths =>
+            FileInputBehavior.Attach(reference, vm.IsImageBatch || !vm.ShowSingleVideo ? FileInputKind.Folder : FileInputKind.Video, paths =>
             {
                 // Each branch takes only the first dropped path: one directory, or one single
                 // video.
@@ -116,8 +125,8 @@ public sealed partial class MainWindow : Window
                 {
                     identity.Children.Add(owner.BatchGallery(vm.AppearanceImagePath is null ? Array.Empty<string>() : new[] { vm.AppearanceImagePath }, 72, 104));
                     identity.Children.Add(start);
-                    identity.Children.Add(owner.Button("上传人物照片", PickAppearanceImageAsync));
-                    identity.Children.Add(owner.Button("清除人物参考", ClearAppearanceImage));
+                    identity.Children.Add(owner.Button("上传人物照片", vm.PickAppearanceImageAsync));
+                    identity.Children.Add(owner.Button("清除人物参考", vm.ClearAppearanceImage));
                 }
                 identity.Children.Add(BoundText(vm, nameof(vm.IdentityCheckText), 12, "#A2A7B0"));
             }

@@ -54,7 +54,7 @@ public sealed partial class MainWindow
         // The epoch is captured per page build; the handlers below compare against this pair
         // rather than the live values.
         batchWorkspaceOwner = (ownerSession, ownerGeneration);
-        var disposed = false; var pending = false; var pickingIdentity = false; var renderVersion = 0;
+        var pending = false; var pickingIdentity = false;
         Border rail = null!;
         EventHandler<SizeChangedEventArgs> fit = null!;
         PropertyChangedEventHandler changed = null!;
@@ -64,6 +64,7 @@ public sealed partial class MainWindow
         var split = new Grid { ColumnDefinitions = new ColumnDefinitions("*,340"), ColumnSpacing = 18, RowSpacing = 18 };
         var form = Column(); split.Children.Add(form);
         var count = Text("", 20, "#F2F3F5");
+        var panel = new BatchPanel { owner = this, vm = vm, modes = modes, form = form, count = count };
         var costLines = Column(BoundText(vm, nameof(vm.CostPriceLine), 15, "#B69CFF"), BoundText(vm, nameof(vm.CostBalanceLine), 14, "#A2A7B0"), BoundText(vm, nameof(vm.CostStatusText), 12, "#A2A7B0"), BoundText(vm, nameof(vm.CostNotesText), 12, "#A2A7B0"));
         var cost = Card(costLines); cost.Padding = new Thickness(14); cost.Background = Avalonia.Media.Brush.Parse("#1C2130");
         var start = new Button { Name = "BatchStart", Content = "开始批量生成  →", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left, Padding = new Thickness(16, 14), FontSize = 16 };
@@ -153,7 +154,7 @@ public sealed partial class MainWindow
         // Every subscription made above is removed when the page leaves the visual tree, so a
         // replaced page stops reacting to size and settings events.
         SizeChanged += fit; root.DetachedFromVisualTree += (_, _) => { vm.PropertyChanged -= changed; AIVideoStudio.App.Services.SettingsChanged -= BatchLibrarySettingsChanged; SizeChanged -= fit; };
-        BatchModes(); Align(); return Scroll(root);
+        panel.RenderBatch(); Align(); return Scroll(root);
     }
     // The batch page's handlers act only while the session and generation its page was built
     // for still own the batch workspace.
