@@ -337,7 +337,7 @@ public sealed partial class MainWindow : Window
                 // re-encoding.
                 args.AddRange([
                     "-vf", $"scale={width}:{height}:force_original_aspect_ratio=decrease,pad={width}:{height}:(ow-iw)/2:(oh-ih)/2,fps=30,setsar=1",
-                    "-an", "-c:v", "h264_videotoolbox", "-allow_sw", "1", "-b:v", "8M", "-pix_fmt", "yuv420p",
+                    "-an", "-c:v", FfmpegPlatformEncoder.Video, .. FfmpegPlatformEncoder.IsMacOS ? ["-allow_sw", "1"] : Array.Empty<string>(), "-b:v", "8M", "-pix_fmt", "yuv420p",
                     "-movflags", "+faststart",
                     destination
                 ]);

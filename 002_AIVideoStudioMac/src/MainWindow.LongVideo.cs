@@ -317,14 +317,14 @@ public sealed partial class MainWindow
         var start = Math.Max(0, segment.Start).ToString("0.###", CultureInfo.InvariantCulture);
         var duration = length.ToString("0.###", CultureInfo.InvariantCulture);
         // Re-encode first; fall back to a stream copy when the encoder fails.
-        var encodeArgs = new List<string>
-        {
+        List<string> encodeArgs =
+        [
             "-y", "-hide_banner", "-loglevel", "error",
             "-ss", start, "-i", source, "-t", duration,
-            "-c:v", "h264_videotoolbox", "-allow_sw", "1", "-b:v", "8M", "-pix_fmt", "yuv420p",
+            "-c:v", FfmpegPlatformEncoder.Video, .. FfmpegPlatformEncoder.IsMacOS ? ["-allow_sw", "1"] : Array.Empty<string>(), "-b:v", "8M", "-pix_fmt", "yuv420p",
             "-c:a", "aac", "-b:a", "128k", output
-        };
-        // The hardware encoder with -allow_sw may fall back to software. Success requires that the
+        ];
+        // On macOS the hardware encoder with -allow_sw may fall back to software. Success requires that the
         // process started, exited with 0, and left an output file.
         var rendered = await BundledFfmpeg.RunAsync(ffmpeg, encodeArgs, token);
         if (rendered.Started && rendered.ExitCode == 0 && File.Exists(output))
