@@ -405,6 +405,17 @@ public static class ImageCompressor
             return target;
         }
 
+        /// <summary>Decodes an image upright, as its EXIF origin says it is shown.</summary>
+        public static SKBitmap DecodeOriented(string path)
+        {
+            using var codec = SKCodec.Create(path);
+            var decoded = SKBitmap.Decode(path) ?? throw new InvalidDataException("图片无法解码：" + Path.GetFileName(path));
+            var oriented = OrientSmallReference(decoded, codec?.EncodedOrigin ?? SKEncodedOrigin.TopLeft);
+            if (oriented is null) return decoded;
+            decoded.Dispose();
+            return oriented;
+        }
+
         /// <summary>
         /// SKCodec.EncodedOrigin describes how the raw pixels must be rotated/flipped for display. SKBitmap.Decode
         /// returns raw pixels, so EXIF portraits would otherwise be uploaded sideways. Returns null when no change is needed.

@@ -28,6 +28,8 @@ public static class MediaProbe
     /// <summary>最近一次解析失败的异常（没失败、或根本没跑过就是 null）。调试用：把
     /// 真实异常挂上去，别让解析失败悄悄变成”时长读不出来”这种谁都看不懂的结果。</summary>
     public static Exception? LastParseError { get; private set; }
+    /// <summary>The host's WebM probe, installed at start (MacMediaRuntime).</summary>
+    public static Func<string, CancellationToken, Task<MediaInfo>>? WebmProbeAsync { get; set; }
 
     /// <summary>读取一个媒体文件的基础信息（文件名、大小、容器格式，MP4/M4V/MOV 还会解析出时长、分辨率和编码）。</summary>
     public static MediaInfo Probe(string path)

@@ -7,6 +7,8 @@ namespace AIVideoStudio.Core.Services;
 public static class ReferenceVideoPreparation
 {
     public const int MaxPathLength = 240;
+    /// <summary>The host's WebM converter (source, target, seconds), installed at start (MacMediaRuntime).</summary>
+    public static Func<string, string, double, CancellationToken, Task<string>>? WebmConverter { get; set; }
 
     /// <summary>
     /// Stages a private copy under a fresh folder, then trims, repairs and normalizes it. Any
