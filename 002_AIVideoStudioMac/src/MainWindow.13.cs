@@ -337,7 +337,7 @@ public sealed partial class MainWindow : Window
     {
         return VideoOwnedAsync(owner, async (owns, token) =>
         {
-            var seed = item.Seed; var path = suppliedPath ?? await picker.PickFileAsync(ImageRefKind.Video); if (!owns() || path == null) return;
+            var seed = item.Seed; var path = suppliedPath ?? await picker.PickFileAsync(FileInputKind.Video); if (!owns() || path == null) return;
             // A new attempt counts as "created" when the item has no reference yet or the selected
             // path differs from the current one.
             var selection = item.ReferenceSelection(path); var created = item.Reference == null || item.Reference.Path != selection.Path; Task<ValidationResult>? validation = null;
