@@ -427,7 +427,7 @@ public sealed partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel
                     await RecoverClientBoardAsync(item).ConfigureAwait(true);
                     if (!item.IsComplete)
                     {
-                        StartClientBoardRecoverWatch(item);
+                        _ = BeginClientBoardResumeWatch(item);
                     }
                     continue;
                 }

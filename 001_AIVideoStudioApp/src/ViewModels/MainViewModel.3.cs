@@ -335,7 +335,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // A pending authorization is continued on the original order, and this counts as
             // handled.
-            await ContinueImageShotsAsync(item);
+            ContinueImageShots(item);
             return true;
         }
         var missing = MissingShotIndices(item.Record);
@@ -451,7 +451,7 @@ public sealed partial class MainViewModel : ObservableObject
             item.Refresh();
             PersistJobs();
             // 还有待生成或查询失败的张数时继续自动查询；已取回的图片保留。
-            if (!result.Complete && (result.Pending > 0 || result.Failed > 0)) StartClientShootRecoverWatch(item);
+            if (!result.Complete && (result.Pending > 0 || result.Failed > 0)) _ = BeginClientShootResumeWatch(item);
             else if (result.Complete || (result.Pending == 0 && result.Failed == 0)) StopClientShootRecoverWatch(item.Record.Id);
             if (!quiet) StatusBar = result.Complete ? $"续查完成：已取回 {haveNow} 张，未重新生成。"
                 : result.Pending > 0 ? $"续查暂未取齐：上游仍在生成 {result.Pending} 张，客户端会自动继续取回。"
@@ -531,7 +531,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // Only a still-running outcome starts the per-minute watch, and each id has at
                 // most one watch.
-                StartResumeWatch(item);
+                _ = BeginResumeWatch(item);
             }
         }
         finally
@@ -675,7 +675,7 @@ public sealed partial class MainViewModel : ObservableObject
                     // 取回到的图片自动存入本地图库。
                     if (result.Success)
                     {
-                        var paths = ImageShotFiles.ExistingInOrder(item.Record.ImageOutputPaths);
+                        var paths = ImageShotFiles.OrderByIndex(item.Record.ImageOutputPaths.Where(File.Exists));
                         // Images fetched in this round go to the gallery, and the gallery ids are
                         // written back on the UI thread.
                         var gallery = ImageGallerySaver.SaveBatch(paths);
@@ -719,96 +719,8 @@ public sealed partial class MainViewModel : ObservableObject
             catch (OperationCanceledException) { }
             finally
             {
-                StopImageRecoverWatch(id);
+                _imageRecoverWatches.Remove(id); watch.Dispose();
             }
-        });
-    }
-
-    /// <summary>客户端拍摄自动续查：任务还没取齐时在后台继续取回已有结果。</summary>
-    private void StartClientShootRecoverWatch(JobItemViewModel item)
-    {
-        var id = item.Record.Id;
-        if (_clientShootRecoverWatches.ContainsKey(id)) return;
-        if (item.Record.ClientShoot?.Shots is not { Count: > 0 }) return;
-        var watch = new CancellationTokenSource();
-        _clientShootRecoverWatches[id] = watch;
-        _ = Task.Run(async () =>
-        {
-            // 第一次很快查询，之后按上游进度放慢节奏。
-            var delay = TimeSpan.FromSeconds(5);
-            var noProgress = 0;
-            var lastPending = -1;
-            while (!watch.Token.IsCancellationRequested && noProgress < 16)
-            {
-                // A cancelled delay ends the loop instead of throwing out of the background task.
-                try { await Task.Delay(delay, watch.Token); } catch { break; }
-                if (watch.Token.IsCancellationRequested) break;
-                if (!HasRecoverableClientShoot(item.Record)) break;
-                // 本机正在补图提交时持续收口。
-                var resubmitActive = _cancellations.ContainsKey(item.Record.Id) && _running.Contains(item.Record.Id);
-                // 上一轮上游还有任务待取，或本轮正在补图：不受无进度退避限制。
-                var activeResultPass = lastPending > 0 || resubmitActive;
-                // Only the first wait is the quick 5 s. After it, the delay is raised to at least
-                // 60 s unless the previous round still had pending shots or a local resubmission
-                // is in flight.
-                if (delay < TimeSpan.FromSeconds(60) && noProgress < 16 && !activeResultPass) delay = TimeSpan.FromSeconds(60);
-                bool madeProgress = false;
-                try
-                {
-                    var result = await RecoverClientShootAsync(item, quiet: true);
-                    // The loop exits quietly once the record has a finished result or has moved to
-                    // a missing-image result.
-                    if (!HasRecoverableClientShoot(item.Record)) break;        // 已成片或转入缺图结果，静默收口
-                    if (result?.Complete == true) break;
-                    int accepted = (result?.DownloadedNow ?? 0) + (result?.AcceptedFromCurrent ?? 0);
-                    int saved = result?.SavedNow ?? 0;
-                    // Progress means this round accepted or saved more images than were already
-                    // accepted or saved before it started. Re-reading the same images does not
-                    // count.
-                    madeProgress = accepted + saved >
-                                   (result?.PreAccepted ?? 0) + (result?.PreSaved ?? 0);
-                    // 已不会再取回新图时直接结束。
-                    var detail = item.Record.StatusDetail ?? "";
-                    // These status prefixes mean no further images can arrive, so polling ends.
-                    if (detail.StartsWith("未能取回张数已写入工作台", StringComparison.Ordinal) ||
-                        (accepted == 0 && !detail.StartsWith("上游生成中（窗口内）：", StringComparison.Ordinal) &&
-                         detail.StartsWith("已取回写出", StringComparison.Ordinal)))
-                        break;
-                    int pending = result?.Pending ?? 0;
-                    // 上游仍在生成：调整查询间隔。
-                    if (pending > 0 || detail.Contains("上游生成中", StringComparison.Ordinal))
-                    {
-                        // 上游不再报 pending 时再留一段宽限，让晚写出的图也能取回。
-                        if (pending == 0 && lastPending > 0 && delay < TimeSpan.FromSeconds(90))
-                            delay = TimeSpan.FromSeconds(90);
-                        else if (activeResultPass && noProgress < 16)
-                            delay = TimeSpan.FromSeconds(30);
-                        else if (delay < TimeSpan.FromSeconds(45)) delay = TimeSpan.FromSeconds(45);
-                        // This remembers whether the upstream reported pending shots in this
-                        // round, so the next round can decide to skip the no-progress backoff.
-                        lastPending = pending > 0 ? pending : 0;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Services.Logger.Write($"拍摄自动续查异常：{ex}");
-                    _dispatcher.Post(() => item.Refresh());
-                    PersistJobs();
-                    break;
-                }
-                // 只有真正取到或保存图片才重置计数；否则推进 noProgress，到上限后停止。
-                bool repeatStalled = item.Record.StatusDetail?.StartsWith(
-                    CloudAdmin.RepeatedResultNoProgressNotice, StringComparison.Ordinal) == true;
-                // The counter resets on real progress or during an active pass. A repeated-result
-                // notice jumps it straight to 16, which ends the loop. Otherwise the counter
-                // climbs by one, and the watch stops after 16 idle rounds.
-                noProgress = madeProgress || activeResultPass ? 0
-                    : repeatStalled ? 16 : noProgress + 1;
-            }
-            // The watch entry is removed only when the shoot is no longer recoverable. Other exits
-            // keep the entry, and that entry blocks a second watch for the same id.
-            if (!HasRecoverableClientShoot(item.Record))
-                StopClientShootRecoverWatch(item.Record.Id);
         });
     }
 
@@ -851,11 +763,11 @@ public sealed partial class MainViewModel : ObservableObject
             var result = await Services.Runner.RecoverClientBoardAsync(item.Record, cts.Token);
             item.Refresh();
             PersistJobs();
-            if (result.StillRunning) StartClientBoardRecoverWatch(item);
+            if (result.StillRunning) _ = BeginClientBoardResumeWatch(item);
             StatusBar = result.StillRunning
                 ? "搭配图仍在生成，客户端会继续自动查询。"
                 : result.Failed
-                    ? item.Record.ClientBoard.LastError ?? "搭配图没有可保存的结果。"
+                    ? item.Record.StatusDetail ?? "搭配图没有可保存的结果。"
                     : result.Message;
         }
         catch (OperationCanceledException)
@@ -866,14 +778,13 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // Only requests that reached the cloud become Pending with a watch. Earlier failures
             // just report the error.
-            if (item.Record.ClientBoard.Status is ClientBoardStatus.RequestSent
-                or ClientBoardStatus.RequestAccepted or ClientBoardStatus.RemoteRunning)
+            if (item.HasClientBoardCloudJob)
             {
                 item.Record.Status = JobStatus.Pending;
                 item.Record.StatusDetail = "结果待确认，等待系统重试对账：" + ex.Message;
                 item.Refresh();
                 PersistJobs();
-                StartClientBoardRecoverWatch(item);
+                _ = BeginClientBoardResumeWatch(item);
             }
             StatusBar = "搭配图续查未完成：" + ex.Message;
         }
@@ -881,105 +792,6 @@ public sealed partial class MainViewModel : ObservableObject
         {
             ReleaseRunning(item.Record.Id);
         }
-    }
-
-    private void StartClientBoardRecoverWatch(JobItemViewModel item)
-    {
-        var id = item.Record.Id;
-        if (_clientBoardRecoverWatches.ContainsKey(id)) return;
-        var watch = new CancellationTokenSource();
-        _clientBoardRecoverWatches[id] = watch;
-        _ = Task.Run(async () =>
-        {
-            var delay = TimeSpan.FromSeconds(10);
-            try
-            {
-                while (!watch.Token.IsCancellationRequested)
-                {
-                    await Task.Delay(delay, watch.Token);
-                    // The watch stops when the row is active locally or the board has left the
-                    // in-flight statuses.
-                    if (watch.Token.IsCancellationRequested ||
-                        item.IsActive ||
-                        item.Record.ClientBoard?.Status is not
-                            (ClientBoardStatus.RequestSent or ClientBoardStatus.RequestAccepted or ClientBoardStatus.RemoteRunning))
-                        break;
-
-                    var result = await Services.Runner.RecoverClientBoardAsync(item.Record, watch.Token);
-                    _dispatcher.Post(() => item.Refresh());
-                    PersistJobs();
-                    if (!result.StillRunning) break;
-                    // The wait grows by 10 s each round, from 10 s up to a 60 s ceiling: 10, 20,
-                    // 30, 40, 50, 60, then 60 again.
-                    delay = TimeSpan.FromSeconds(Math.Min(60, delay.TotalSeconds + 10));
-                }
-            }
-            catch (OperationCanceledException) { }
-            finally
-            {
-                // Removing the entry in finally lets a later call start a new watch for the same
-                // id.
-                if (_clientBoardRecoverWatches.Remove(id, out var done))
-                {
-                    try { done.Cancel(); } catch { /* 已释放 */ }
-                    done.Dispose();
-                }
-            }
-        });
-    }
-
-    private void StartResumeWatch(JobItemViewModel item)
-    {
-        var id = item.Record.Id;
-        if (_resumeWatches.ContainsKey(id)) return;
-        var watch = new CancellationTokenSource();
-        _resumeWatches[id] = watch;
-        // 已有「查询暂不可用」提示时保留该提示。
-        if (item.Record.StatusDetail?.StartsWith("查询暂不可用", StringComparison.Ordinal) != true)
-        {
-            item.Record.StatusDetail = "生成中：上游还在出片，客户端每分钟自动查一次（也可随时点「续查云端结果」）。";
-        }
-        _dispatcher.Post(() => item.Refresh());
-        // 客户端内部低频续查；不会重新提交。
-        _ = Task.Run(async () =>
-        {
-            var attempt = 0;
-            while (!watch.Token.IsCancellationRequested)
-            {
-                await Task.Delay(TimeSpan.FromMinutes(1), watch.Token);
-                if (watch.Token.IsCancellationRequested) break;
-                // 任务正在本地处理时先不查询，避免重复 usage。
-                if (!item.Record.CanRun) continue;
-                // 已被标记为观察中的失败原因时，按其中的秒数锁定本轮续查的超时。
-                var watchedFailReason = item.Record.BillingWatchedFailureReason ?? "";
-                var watchedFailSeconds = ApiErrorClassifier.ExtractStaleSeconds(watchedFailReason);
-                // The timeout for this round is locked from the seconds in the watched failure
-                // reason, with 900 s as the floor. For example, 300 s gives 900, 1200 s gives
-                // 1200, and a reason with no seconds gives 3600. When the reason is not already
-                // watched, null is passed and the runner chooses the timeout.
-                int? lockedTimeoutSeconds = ApiErrorClassifier.IsAlreadyWatched(watchedFailReason)
-                    ? (watchedFailSeconds > 0 ? Math.Max(900, watchedFailSeconds) : 3600)
-                    : null;
-                var outcome = await Task.Run(() =>
-                    Services.Runner.ResumeAsync(item.Record, watch.Token, lockedTimeoutSeconds));
-
-                // 把本轮进度和状态说明写回本地记录。
-                if (item.Record.CanRun)
-                {
-                    // Math.Max keeps progress from moving backwards when a later round reports a
-                    // lower value.
-                    item.Record.Progress = Math.Max(item.Record.Progress, outcome.Progress);
-                    item.Record.StatusDetail = outcome.Message;
-                    item.Record.ErrorMessage = null;
-                }
-
-                // The watch stops on success or once the cloud no longer reports the task as
-                // running. It also stops once automatic resume is no longer allowed.
-                if (outcome.Success || !outcome.StillRunning) break;
-                if (!item.Record.AllowsAutomaticResume) break;
-            }
-            StopResumeWatch(id);
-        });
     }
 
     /// <summary>自动续查出片的停止原因；返回 null 表示可以继续。静态纯函数，便于单测。</summary>

@@ -297,7 +297,7 @@ public sealed partial class MainViewModel : ObservableObject
                     StatusBar = "制作中：" + record.Title + "，将继续查询原任务。";
                     if (_index.TryGetValue(record.Id, out var resuming))
                     {
-                        StartResumeWatch(resuming);
+                        _ = BeginResumeWatch(resuming);
                     }
                 }
                 else if (record.ClientShoot is not null && !JobRunner.HasUsableOutput(record) && HasUpstreamClientShoot(record))
@@ -305,7 +305,7 @@ public sealed partial class MainViewModel : ObservableObject
                     StatusBar = "结果待确认：" + record.Title + "，将继续查询原任务。";
                     if (_index.TryGetValue(record.Id, out var recovering))
                     {
-                        StartClientShootRecoverWatch(recovering);
+                        _ = BeginClientShootResumeWatch(recovering);
                     }
                 }
                 else
@@ -427,9 +427,9 @@ public sealed partial class MainViewModel : ObservableObject
     /// 读取失败时保持原有显示，不把已经看到的内容清空。</summary>
     public async Task RefreshAccountDetailsAsync()
     {
-        // The balance is read first; quota and ledger are then loaded together.
-        await RefreshAccountBalanceAsync().ConfigureAwait(true);
-        await Task.WhenAll(LoadAgentQuotaAsync(), LoadAgentLedgerAsync()).ConfigureAwait(true);
+        // The balance and quota are read first; the ledger is then loaded.
+        await RefreshBalanceAsync().ConfigureAwait(true);
+        await LoadLedgerAsync().ConfigureAwait(true);
     }
 
     public async Task LoadUsageAsync(int page = 1)

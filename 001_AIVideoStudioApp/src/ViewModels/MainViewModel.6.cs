@@ -76,7 +76,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void ScheduleImageRecoverIfNeeded(string id)
     {
         var item = _index.TryGetValue(id, out var j) ? j : null;
-        if (item is not null && PhotoAuthorizationRecovery.HasPendingResult(item.Record) && PhotoAuthorizationRecovery.ShouldAutomaticallyCheck(item.Record, DateTimeOffset.Now)
+        if (item is not null && item.HasPendingImageAuthorization && PhotoAuthorizationRecovery.ShouldAutomaticallyCheck(item.Record, DateTimeOffset.Now)
             && !_imageRecoverWatches.ContainsKey(id))
         {
             var watch = new CancellationTokenSource();

@@ -35,7 +35,7 @@ public sealed partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel
                 }
                 // A recovery is posted only if no run for this id is in progress, so passes do not
                 // pile up on one job.
-                if (!_running.Contains(id)) _dispatcher.Post(() => RecoverClientBoardAsync(item));
+                if (!_running.Contains(id)) _dispatcher.Post(() => RecoverClientShootAsync(item, quiet: true));
             }
         }
         catch (OperationCanceledException) { }

@@ -107,7 +107,7 @@ namespace AIVideoStudio.App.ViewModels
                     .VerifySubaccountAsync(s.CloudBaseUrl, token).ConfigureAwait(false);
                 // Server balance is in cents; 1234 becomes 12.34 yuan. UI-bound properties are set
                 // on the dispatcher thread.
-                void Show() { s.CloudSubaccountEmail = email; SubaccountSummary = sub.Display(); BalanceYuan = balanceCent / 100m; BalanceErrorText = null; }
+                void Show() { s.CloudSubaccountEmail = email; AccountQuotaText = sub.Display(); BalanceText = $"¥{balanceCent / 100m:0.00}"; BalanceErrorText = null; }
                 if (_dispatcher.HasThreadAccess) Show(); else _dispatcher.Post(Show);
             }
             catch (Exception ex)
@@ -122,7 +122,7 @@ namespace AIVideoStudio.App.ViewModels
                 }
                 else
                 {
-                    void Clear() { SubaccountSummary = null; BalanceYuan = null; }
+                    void Clear() { AccountQuotaText = string.Empty; BalanceText = string.Empty; }
                     if (_dispatcher.HasThreadAccess) Clear(); else _dispatcher.Post(Clear);
                 }
             }

@@ -314,6 +314,8 @@ public sealed partial class ImageShotGenerator
         // Clamped to at least 1 so a zero or negative MaxConcurrency cannot block every shot.
         using var gate = new SemaphoreSlim(Math.Max(1, MaxConcurrency));
         var logGate = new object();
+        // Shots run in parallel, so their log lines go out one at a time.
+        void LogEvent(string message) { lock (logGate) _log?.Invoke(message); }
         var staggerGate = new object();
         var nextLaunchUtc = DateTime.UtcNow;
         string? continuityUrl = null;
@@ -380,10 +382,10 @@ public sealed partial class ImageShotGenerator
         // The render charge is the running total minus the analysis charge it started from. For
         // example, 120 total minus 30 analysis gives 90.
         return new ImageShotOutcome(actual, poses, analysisCharged, chargedCent - analysisCharged, Volatile.Read(ref reused),
-            ReachedFinal: false,
-            ReplicateReferencePose: plan.ReplicateReferencePose && !productMode,
-            ProductMode: productMode,
-            ProductWearOutfit: productMode && plan.GenerationSpec is { } productSpec
+            RecoverOnly: false,
+            ReplicatePose: plan.ReplicateReferencePose && !productMode,
+            ProductDisplay: productMode,
+            KeptReferencePerson: productMode && plan.GenerationSpec is { } productSpec
                 && ProductPresentationAnalysis.IsWorn(
                     productSpec, Enumerable.Range(0, productSpec.Assets.Count).ToArray()));
     }
@@ -471,6 +473,11 @@ public sealed partial class ImageShotGenerator
     /// <summary>
     /// spec 中排在已上传数量之后、尚未上传的生成素材。
     /// </summary>
+    /// <summary>
+    /// Error text in the log is cut to 300 characters.
+    /// </summary>
+    private static string Short(string text) => text.Length <= 300 ? text : text[..300] + "…";
+
     internal static IReadOnlyList<ModelPhotoAsset>
         LateGenerationAssets(ModelPhotoGenerationSpec spec, int uploadedCount)
         => spec.GenerationAssets.Skip(uploadedCount).ToArray();

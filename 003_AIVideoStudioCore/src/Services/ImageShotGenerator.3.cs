@@ -201,8 +201,7 @@ public sealed partial class ImageShotGenerator
             // The hashes are in the same order as the media sent, so the parser can tie each
             // returned reference to its photography asset.
             var hashes = photos.Select(x => x.asset.Hash).ToArray();
-            var media = photos.Select((x, k) => ModelPhotoValidation.BoundedAnalysisMedia(
-                x.asset.Reference, ModelPhotoRules.MaxLongSide)).ToArray();
+            var media = PreparePhotographyMedia(poseDirectory, photos.Select(x => (x.asset, x.index)).ToArray());
             var outcome = await RunAnalysisWithFailoverAsync(plan, source, "-photography-source", "摄影原图独立动作识别",
                 async (candidate, apiKey) =>
                 {
@@ -233,8 +232,7 @@ public sealed partial class ImageShotGenerator
             // or more than one.
             var scope = shotIndex is null ? Enumerable.Range(0, assets.Length).ToArray()
                 : bindings.Single(b => b.Index == shotIndex.Value).SourceIndices.OrderBy(v => v).ToArray();
-            var media = scope.Select(k => ModelPhotoValidation.BoundedAnalysisMedia(
-                assets[k].Reference, ModelPhotoRules.MaxLongSide)).ToArray();
+            var media = scope.Select(k => PrepareExecutionSource(work, assets, k)).ToArray();
             var outcome = await RunAnalysisWithFailoverAsync<string>(
                 plan, source, shotIndex is null ? "-image-execution" : $"-image-execution-{shotIndex}",
                 "完整出图方案编写", async (candidate, apiKey) =>

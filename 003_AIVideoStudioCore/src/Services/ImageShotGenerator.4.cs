@@ -27,7 +27,7 @@ public sealed partial class ImageShotGenerator
             {
                 var cached = await File.ReadAllTextAsync(responsePath, ct);
                 ImageValidationLog.Current?.Answer(cached);
-                prepared = DirectorAuthor(cached);
+                prepared = CompileDirectorSpec(cached, spec, plan);
             }
             else
             {
@@ -66,21 +66,20 @@ Before choosing hand gestures, account for occupied hands and preserve the requi
 The director must give the lighting designer ONE session-wide lighting and color brief in CreativePlan.Brief.Lighting, without per-photo source labels. Establish one coherent reference-based white balance, color temperature, tint, backdrop hue, exposure/tonal baseline, color treatment and key/fill setup for the whole requested series; do not reset these independently for each shot or reference. For an evidenced studio shoot, keep the same backdrop material/color and lighting setup throughout, never alternating a yellow or warm backdrop with a grey or cool one. Keep the reference's intended palette rather than automatically neutralizing it. Every shot must include Lighting: describe only natural changes in shading, reflections and contact shadows caused by the directed viewpoint, pose and subject position within that same setup, not a new lighting or color design; do not repeat the session brief. Do not guess numeric camera settings or unseen equipment. Do not infer a studio solely from a plain backdrop.
 Author complete, definite shot prose and role decisions; no additional model review, repair request or second analysis follows this answer. CaptureProfile unknown and WearingEvidence [] are valid complete observations. Program checks are diagnostic records only; source bindings remain authoritative.
 """, ct);
-                // All asset files are read fully into memory once and shared by every attempt, so
-                // a large asset set is held in memory for the whole call.
-                var bytes = spec.Assets.Select(a => new AnalysisMedia(a.Path, MimeTypeFor(a.Path), File.ReadAllBytes(a.Path))).ToArray();
+                // Every asset is prepared for analysis once and shared by every attempt.
+                var media = spec.Assets.Select((a, i) => PrepareDirectorMedia(a, i, directory, spec, plan)).ToArray();
                 // Failover is cleared on the source, so the director pass never switches to
                 // another model and stays on the Qwen source checked above.
                 var result = await RunAnalysisWithFailoverAsync(plan, source with { Failover = null }, "-director-single-pass", "导演单次编排", async (mediaSource, cacheKey) =>
                 {
-                    var text = await AnalyzeImagePosesAsync(_log, bytes, manifest, mediaSource, cacheKey, ct);
+                    var text = await AnalyzePoseAsync(mediaSource, cacheKey, spec, plan, directory, manifest, media, responsePath, ct);
                     return text;
                 }, ct, "DirectorAnalysisUnavailable", "DIRECTOR").ConfigureAwait(false);
                 ct.ThrowIfCancellationRequested();
                 // A null result or a null text both count as an incomplete director pass and stop
                 // the run, rather than continuing with an empty plan.
                 if (result is not { } value || value.Item1 is not { } json) throw PhotoCreativeValidator.Invalid("Director preparation did not complete.");
-                prepared = DirectorAuthor(json);
+                prepared = CompileDirectorSpec(json, spec, plan);
                 // Only a live model call sets charged; a cached answer and an already frozen
                 // CreativePlan both report zero.
                 charged = value.Item2;

@@ -68,7 +68,7 @@ Do not infer pockets, fabric composition, concealed layers or exact text. Empty 
             }
         }
         // Each distinct source image is analyzed once, even when several shots map to it.
-        foreach (var source in Enumerable.Range(1, spec.Count).Select(shotSourceIndex).Distinct()) {
+        foreach (var source in Enumerable.Range(1, spec.Count).Select(i => ModelPhotoSpecFactory.SelectShotIdentityIndex(spec, plan.Roles, i)).Distinct()) {
             // Contracts made before analysis version 11 are redone once the spec requires version
             // 11 or higher. Current ones are kept, which keeps the calls from being repeated.
             if (!spec.IdentityContracts.TryGetValue(source, out var previous) || spec.SourceContractVersion >= 11 && previous.AnalysisVersion < 11) {

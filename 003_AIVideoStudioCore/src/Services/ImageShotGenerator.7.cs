@@ -303,6 +303,15 @@ public sealed partial class ImageShotGenerator
                     analysis.generator._log, wholeGarments | wholeIdentity ? 4096 : 1280),
                 $"@source{i + 1} role={analysis.spec.Assets[i].Role}");
 
+        /// <summary>
+        /// The stage's own validation, returned to the client as the check message instead of thrown.
+        /// </summary>
+        internal string? CheckExecution(string value)
+        {
+            try { validate(value); return null; }
+            catch (Exception ex) when (ex is VideoStudioException or FormatException) { return ex.Message; }
+        }
+
         internal async Task<string> AnalyzeAsync(ImagePoseSource candidate, string key)
         {
             // There is one review directory per provider and model, with characters outside

@@ -1,3 +1,4 @@
+using AIVideoStudio.Core.Models;
 using System.Text.Json;
 using SkiaSharp;
 
@@ -81,6 +82,22 @@ public sealed partial class ImageShotGenerator {
     /// when changing either one.
     /// </summary>
     public IReadOnlyList<TimeSpan> RetryDelays { get; set; } = new[] { TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(5) };
+
+    /// <summary>
+    /// Retries an analysis call up to TransientRetries times while it fails with a transient error
+    /// code; retries past the last delay reuse it. Any other failure is thrown at once.
+    /// </summary>
+    private async Task<string> RunWithTransientRetryAsync(string key, Action<string>? report, Func<Task<string>> action) {
+        for (var attempt = 1; ; attempt++) {
+            try {
+                return await action().ConfigureAwait(false);
+            } catch (VideoStudioException ex) when (attempt <= TransientRetries && VisionModelClient.IsTransientFailure(ex.ErrorCode!)) {
+                var delay = RetryDelays.Count == 0 ? TimeSpan.Zero : RetryDelays[Math.Min(attempt, RetryDelays.Count) - 1];
+                report?.Invoke($"（{key}）分析暂时失败：{ex.Message}，{delay.TotalSeconds:0} 秒后第 {attempt}/{TransientRetries} 次重试。");
+                await Task.Delay(delay).ConfigureAwait(false);
+            }
+        }
+    }
     /// <summary>并发提交的信号量大小。与 <c>⚠️ MaxConcurrency 联动的并发</c> 语义对齐，统一为 10。</summary>
     public int MaxConcurrency { get; set; } = 10;
     /// <summary>并发提交每个任务间隔多久再发下一个。与 <c>⚠️ MaxConcurrency 联动的并发</c> 语义对齐，统一为 1 秒。</summary>
