@@ -26,7 +26,7 @@ public sealed partial class MainWindow
         }
         private sealed partial class OwnedForm : IDisposable
         {
-            internal async Task ShowEquivalentAsync(string cancelLabel, StackPanel fixedFooter, Button? confirmation, Control? fixedBody, Control body)
+            internal async Task Show(StackPanel? fixedFooter, Button? confirmation, Control? fixedBody, string cancelLabel)
             {
                 view.Check();
                 // Only one style library dialog may be open at a time; a second request throws

@@ -88,7 +88,7 @@ public sealed partial class MainWindow
                         EventHandler<Avalonia.Interactivity.RoutedEventArgs> pickModel = (_, _) =>
                         {
                             picking = true;
-                            form.Close();
+                            form.Window.Close();
                         };
                         // The handler is tied to this form only and removed in the finally, so a
                         // later pick cannot close a form that is already gone.

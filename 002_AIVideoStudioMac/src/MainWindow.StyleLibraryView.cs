@@ -120,12 +120,12 @@ public sealed partial class MainWindow
                     using (var form = new OwnedForm(this, reportGroup is null ? "批量应用风格" : "应用筛选结果", "StyleLibraryBatchConfiguration", operation.Token))
                     {
                         form.Form.Children.Add(controls);
-                        EventHandler<RoutedEventArgs> pick = (_, _) => { picking = true; form.Close(); };
+                        EventHandler<RoutedEventArgs> pick = (_, _) => { picking = true; form.Window.Close(); };
                         picker.Click += pick;
                         var next = B("选择商品颜色", "StyleBatchConfigurationNext", () =>
                         {
                             proceed = true;
-                            form.Close();
+                            form.Window.Close();
                             return Task.CompletedTask;
                         });
                         next.Classes.Add("primary");
@@ -239,7 +239,7 @@ public sealed partial class MainWindow
                     // If the detail moved on while the dialog was open, close without writing.
                     if (!DetailCurrent(style, photo, version))
                     {
-                        form.Close();
+                        form.Window.Close();
                         return;
                     }
                     HashSet<string> selectedRoles = choices.Where(item => item.Item2.IsChecked == true).Select(item => item.Item1).ToHashSet(StringComparer.Ordinal);
@@ -247,7 +247,7 @@ public sealed partial class MainWindow
                     // An unchanged role set closes the dialog without persisting.
                     if (roles.SetEquals(selectedRoles))
                     {
-                        form.Close();
+                        form.Window.Close();
                         return;
                     }
                 }
