@@ -342,7 +342,7 @@ public sealed partial class MainWindow : Window
                 StackPanel card = new() { Name = "StyleLibraryResultCard-" + item.ItemId, Width = 170, Spacing = 6, Margin = new Thickness(0, 0, 8, 12) };
                 card.Children.Add(new Border { Child = image, Background = Brushes.White, CornerRadius = new CornerRadius(8) });
                 card.Children.Add(box);
-                card.Children.Add(T(item.Saved ? "已在我的搭配品" : Category(item.Category), 12));
+                card.Children.Add(T(item.Saved ? "已在我的搭配品" : AccessoryPickerState.CategoryLabel(item.Category), 12));
                 choices.Children.Add(card);
             }
             // With no candidates the empty wrap panel and a disabled save button are still added
@@ -443,5 +443,25 @@ public sealed partial class MainWindow : Window
             Update(deleted);
             ShowList();
         }
+
+        // Puts the server's copy of a style in place of the listed one; a style with a positive
+        // DeletedAt moves to the trash list, any other to the styles list.
+        private void Update(StyleLibraryStyle style)
+        {
+            var index = (style.DeletedAt > 0 ? trash : styles).FindIndex(s => s.StyleId == style.StyleId);
+            styles.RemoveAll(s => s.StyleId == style.StyleId);
+            trash.RemoveAll(s => s.StyleId == style.StyleId);
+            if (index >= 0) (style.DeletedAt > 0 ? trash : styles).Insert(index, style);
+            else (style.DeletedAt > 0 ? trash : styles).Insert(0, style);
+        }
+
+        // A photo whose analysis is still in flight or unconfirmed: the same states that keep
+        // StyleLightweightPresentation.Ready from reporting a style ready.
+        private static bool AnalysisPending(StyleLibraryPhoto photo)
+            => photo.AnalysisStatus is "QUEUED" or "RUNNING" or "PREPARING" or "GENERATING" or "RESULT_UNKNOWN" or "RESPONSE_RECEIVED";
+
+        // A style analysed before version 5: it holds an analysis, but not the V5 lightweight one.
+        private static bool NeedsV5(StyleLibraryStyle style)
+            => !StyleLightweightPresentation.Applies(style) && style.Analysis.ValueKind == JsonValueKind.Object;
     }
 }

@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
                 (visibilityChoice == "全部风格" || (visibilityChoice == "公共风格" ? c.Public != null : c.Public == null)) &&
                 (choice.StartsWith("全部") || choice.Length == 0
                     || c.Public == null && (choice == "需要重新提取" ? c.Style is { } changedStyle && NeedsV5(changedStyle)
-                    : (c.Style is { } filteredStyle ? StyleStatus(filteredStyle) : Category(c.Item!.Category)) == choice))).ToArray();
+                    : (c.Style is { } filteredStyle ? StyleStatus(filteredStyle) : AccessoryPickerState.CategoryLabel(c.Item!.Category)) == choice))).ToArray();
             // The notice counts every owned style needing V5, whatever the current search or
             // filter.
             var legacyCount = tab == "styles" ? styles.Count(NeedsV5) : 0;

@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
             name.MaxLines = 1;
             name.TextTrimming = TextTrimming.CharacterEllipsis;
             ToolTip.SetTip(name, card.Name);
-            var subtitle = T(card.Public is { } shown ? shown.DisplaySubtitle : card.Style is { } detail ? $"{detail.Photos.Count} 张照片 · {StyleStatus(detail)}" : Category(card.Item!.Category) + " · 来自 " + card.Item!.SourceStyleName, 12);
+            var subtitle = T(card.Public is { } shown ? shown.DisplaySubtitle : card.Style is { } detail ? $"{detail.Photos.Count} 张照片 · {StyleStatus(detail)}" : AccessoryPickerState.CategoryLabel(card.Item!.Category) + " · 来自 " + card.Item!.SourceStyleName, 12);
             subtitle.Foreground = Brush.Parse("#A2A7B0");
             // Accessory cards with a source style name get up to four untrimmed lines, so a longer
             // message in the subtitle is not cut off.

@@ -82,16 +82,16 @@ public sealed partial class MainWindow
         private Task PaidSampleFromDetail(StyleLibraryStyle style) => Run(() => PaidDialog(style, true, 5), null);
         private Task IntrinsicGradeBatch(StyleLibraryStyle style) => Run(() => ApplyStyleBatch(style, default, "intrinsic_grade", "ALL", null), null);
         private Task AnalyzeMatchesFromDetail(StyleLibraryStyle style) => Run(() => AnalyzeStyleMatches(style), null);
-        private Task ManageCoverFromDetail(StyleLibraryStyle style) => Run(() => ManagePublicCover(style), null);
+        private Task ManageCoverFromDetail(StyleLibraryStyle style) => Run(() => PublicCover(style), null);
         private Task ShowBackgroundsFromDetail(StyleLibraryStyle style) => Run(() => ShowBackgrounds(style), null);
-        private Task ShowFixedMakeupFromDetail(StyleLibraryStyle style) => Run(() => ShowFixedMakeup(style), null);
+        private Task ShowFixedMakeupFromDetail(StyleLibraryStyle style) => Run(() => EditStyleMakeupAsync(style), null);
         private Task EditPhotoScopeFromDetail(StyleLibraryStyle style, StyleLibraryPhoto photo) => Run(() => EditPhotoScope(style, photo), null);
-        private Task ShowMatchesFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => ShowStyleMatches(style), null); }
+        private Task ShowMatchesFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => OpenMatchReport(style), null); }
         private Task EditPolicyFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => EditPolicy(style), null); }
         private Task EditStyleFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => EditStyle(style), null); }
         private Task PaidModelFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => PaidDialog(style, false, 5), null); }
         private Task PaidWorkFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => PaidDialog(style, true, 4), null); }
-        private Task RecipeRecordsFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => ShowRecipeRecords(style, null), null); }
+        private Task RecipeRecordsFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => RecoverOldRecipeRecordsAsync(style, null), null); }
         private Task ChangeTrashFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => ChangeTrash(style), null); }
         private Task SetFullHeroFromMenu(StyleLibraryStyle style, StyleLibraryPhoto? photo, int version, Flyout more)
         {

@@ -84,7 +84,7 @@ if (records.Batches.Count == 0)
 // Release the operation before opening the recipe records, since that view is refused while
 // batchOperation is set.
 operation.Dispose();
-await ShowRecipeRecords(style, null);
+await RecoverOldRecipeRecordsAsync(style, null);
 return;
 }
 // Preselect the first batch that still has active colours, otherwise the first entry in the list;

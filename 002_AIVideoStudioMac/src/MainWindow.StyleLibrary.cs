@@ -200,7 +200,7 @@ public sealed partial class MainWindow
 
         private Button CreateBatchProgressButton(StyleLibraryStyle style)
         {
-            batchProgressButton = B("批量生成记录", "StyleLibraryBatchRecords", () => Run(() => ShowStyleBatchRecords(style),
+            batchProgressButton = B("批量生成记录", "StyleLibraryBatchRecords", () => Run(() => ShowBatchRecords(style),
                 null));
             RenderBatchProgress();
             return batchProgressButton;
