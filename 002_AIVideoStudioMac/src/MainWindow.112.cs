@@ -463,5 +463,23 @@ public sealed partial class MainWindow : Window
         // A style analysed before version 5: it holds an analysis, but not the V5 lightweight one.
         private static bool NeedsV5(StyleLibraryStyle style)
             => !StyleLightweightPresentation.Applies(style) && style.Analysis.ValueKind == JsonValueKind.Object;
+
+        // Reads the library again: owned styles (a positive DeletedAt puts one in the trash tab),
+        // saved items and public styles, then rebuilds the header count and the list.
+        internal Task Refresh() => Run(async () =>
+        {
+            var all = await client.ListAsync(lifetime.Token);
+            Check();
+            var accessories = await client.AccessoriesAsync(lifetime.Token);
+            Check();
+            var shared = await client.PublicListAsync(lifetime.Token);
+            Check();
+            styles = all.Where(s => s.DeletedAt <= 0).ToList();
+            trash = all.Where(s => s.DeletedAt > 0).ToList();
+            items = accessories.ToList();
+            publicStyles = shared.ToList();
+            counts.Text = $"{styles.Count} 个风格 · {items.Count} 件搭配品";
+            ShowList();
+        });
     }
 }
