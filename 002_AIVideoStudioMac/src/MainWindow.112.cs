@@ -481,5 +481,11 @@ public sealed partial class MainWindow : Window
             counts.Text = $"{styles.Count} 个风格 · {items.Count} 件搭配品";
             ShowList();
         });
+
+        // The error line takes room only while it holds text.
+        private void UpdateStatusVisible(AvaloniaPropertyChangedEventArgs e)
+        {
+            if (e.Property == TextBlock.TextProperty) status.IsVisible = !string.IsNullOrEmpty(status.Text);
+        }
     }
 }

@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Window
                     RevokeBackgroundPreview();
                     // Exception messages may carry tokens or URLs, so secrets are redacted before
                     // display.
-                    if (Owns()) Holf(CloudGenerationViewModel.RedactSecrets(exception.Message));
+                    if (Owns()) status.Text = TaskDiagnostics.Redact(exception.Message);
                 }
                 finally
                 {
