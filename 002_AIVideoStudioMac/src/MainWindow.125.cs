@@ -85,7 +85,7 @@ public sealed partial class MainWindow
         private Task ManageCoverFromDetail(StyleLibraryStyle style) => Run(() => PublicCover(style), null);
         private Task ShowBackgroundsFromDetail(StyleLibraryStyle style) => Run(() => ShowBackgrounds(style), null);
         private Task ShowFixedMakeupFromDetail(StyleLibraryStyle style) => Run(() => EditStyleMakeupAsync(style), null);
-        private Task EditPhotoScopeFromDetail(StyleLibraryStyle style, StyleLibraryPhoto photo) => Run(() => EditPhotoScope(style, photo), null);
+        private Task EditPhotoScopeFromDetail(StyleLibraryStyle style, StyleLibraryPhoto photo) => Run(() => CollectPhotoRolesAsync(style, photo), null);
         private Task ShowMatchesFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => OpenMatchReport(style), null); }
         private Task EditPolicyFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => EditPolicy(style), null); }
         private Task EditStyleFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => EditStyle(style), null); }

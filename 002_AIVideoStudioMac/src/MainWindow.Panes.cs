@@ -45,44 +45,44 @@ public sealed partial class MainWindow
             // they were created.
             var version = detailVersion;
             var actions = new WrapPanel { Orientation = Orientation.Horizontal };
-            var analysis = detailAnalysisAction = B("提取风格", "StyleLibraryAnalyze", AnalyzeAsync);
+            var analysis = detailAnalysisAction = B("提取风格", "StyleLibraryAnalyze", () => PaidSampleFromDetail(style));
             analysis.Classes.Add("primary");
-            UpdateAnalysisAction(analysis, style);
+            UpdateAnalysisAction(analysis, style, false);
             actions.Children.Add(analysis);
-            var batch = B("批量搭配", "StyleLibraryBatchApply", BatchAsync);
+            var batch = B("批量搭配", "StyleLibraryBatchApply", () => IntrinsicGradeBatch(style));
             batch.IsEnabled = StyleLightweightPresentation.Ready(style);
             actions.Children.Add(batch);
-            var match = B("商品匹配分析", "StyleLibraryMatchAnalyze", MatchAsync);
+            var match = B("商品匹配分析", "StyleLibraryMatchAnalyze", () => AnalyzeMatchesFromDetail(style));
             // Match analysis has the same readiness rule as batch apply, so it copies that
             // button's enabled state.
             match.IsEnabled = batch.IsEnabled;
             actions.Children.Add(match);
             if (CloudAdmin.IsSignedInAsAdmin(App.Services.Settings))
             {
-                var cover = B("公共封面管理", "StyleLibraryPublicCover", PublicCoverAsync);
+                var cover = B("公共封面管理", "StyleLibraryPublicCover", () => ManageCoverFromDetail(style));
                 cover.Classes.Add("secondary");
                 actions.Children.Add(cover);
             }
             var moreItems = new StackPanel { Spacing = 6 };
             var more = new Flyout { Content = moreItems };
-            moreItems.Children.Add(B("匹配分析记录", "StyleLibraryMatchRecords", MatchRecordsAsync));
-            moreItems.Children.Add(B("搭配品设置", "StyleLibraryPolicy", PolicyAsync));
-            actions.Children.Add(B("背景管理", "StyleLibraryBackgrounds", BackgroundsAsync));
-            actions.Children.Add(B("固定妆发", "StyleLibraryMakeup", MakeupAsync));
+            moreItems.Children.Add(B("匹配分析记录", "StyleLibraryMatchRecords", () => ShowMatchesFromMenu(style, more)));
+            moreItems.Children.Add(B("搭配品设置", "StyleLibraryPolicy", () => EditPolicyFromMenu(style, more)));
+            actions.Children.Add(B("背景管理", "StyleLibraryBackgrounds", () => ShowBackgroundsFromDetail(style)));
+            actions.Children.Add(B("固定妆发", "StyleLibraryMakeup", () => ShowFixedMakeupFromDetail(style)));
             actions.Children.Add(CreateBatchProgressButton(style));
             moreItems.Children.Add(new Separator());
-            moreItems.Children.Add(B("编辑风格", "StyleLibraryEdit", EditAsync));
-            var hero = B(style.HeroPhotoId == photo?.PhotoId ? "当前照片已是 Hero 图" : "将当前照片设为 Hero 图", "StyleLibrarySetHero", SetHeroPhotoAsync);
+            moreItems.Children.Add(B("编辑风格", "StyleLibraryEdit", () => EditStyleFromMenu(style, more)));
+            var hero = B(style.HeroPhotoId == photo?.PhotoId ? "当前照片已是 Hero 图" : "将当前照片设为 Hero 图", "StyleLibrarySetHero", () => SetFullHeroFromMenu(style, photo, version, more));
             // Disabled when there is no photo or the photo is already the hero, which matches the
             // label chosen above.
             hero.IsEnabled = photo is not null && style.HeroPhotoId != photo.PhotoId;
             moreItems.Children.Add(hero);
-            moreItems.Children.Add(B("提取搭配品", "StyleLibraryExtract", ExtractItemsAsync));
+            moreItems.Children.Add(B("提取搭配品", "StyleLibraryExtract", () => PaidModelFromMenu(style, more)));
             if (style.AnalysisTargetDepthVersion == 4)
-                moreItems.Children.Add(B("旧版详细提取（V4）", "StyleLibraryAnalyzeV4", AnalyzeV4Async));
-            moreItems.Children.Add(B("完整方案搭配记录", "StyleLibraryRecipeRecords", RecipeRecordsAsync));
+                moreItems.Children.Add(B("旧版详细提取（V4）", "StyleLibraryAnalyzeV4", () => PaidWorkFromMenu(style, more)));
+            moreItems.Children.Add(B("完整方案搭配记录", "StyleLibraryRecipeRecords", () => RecipeRecordsFromMenu(style, more)));
             moreItems.Children.Add(new Separator());
-            var delete = B("删除风格", "StyleLibraryDelete", DeleteAsync);
+            var delete = B("删除风格", "StyleLibraryDelete", () => ChangeTrashFromMenu(style, more));
             delete.Foreground = Brush.Parse("#F1706F");
             moreItems.Children.Add(delete);
             // The button itself does nothing; its flyout supplies the actions.
@@ -109,7 +109,7 @@ public sealed partial class MainWindow
             AutomationProperties.SetName(original, "参考照片原图，双击或按回车查看");
             if (photo is not null)
             {
-                AttachPreview(original, ct => StyleLibraryService.OriginalImageAsync(style, photo, ct), true);
+                AttachPreview(original, ct => LoadPhoto(style, photo, ct), true);
                 // Guards against double taps or repeated Enter presses opening the viewer more
                 // than once. It is cleared in finally, so a failed open does not block later
                 // attempts.
@@ -137,8 +137,8 @@ public sealed partial class MainWindow
                 var image = new Image { Width = 60, Height = 76, Stretch = Stretch.Uniform };
                 // Thumbnails load the local image, while the large preview above loads the
                 // original.
-                AttachPreview(image, ct => StyleLibraryService.LocalImageAsync(style, p, ct));
-                var thumb = B("", "StyleLibraryPhoto-" + p.PhotoId, () => SelectPhotoAsync(p));
+                AttachPreview(image, ct => LoadThumbnail(style, p, ct));
+                var thumb = B("", "StyleLibraryPhoto-" + p.PhotoId, () => SelectPhoto(style, p));
                 thumb.Content = image;
                 thumb.Padding = new Thickness(4);
                 thumb.Margin = new Thickness(0, 0, 8, 8);
@@ -172,7 +172,7 @@ public sealed partial class MainWindow
                     "layout" => "版式",
                     _ => role
                 })), 12));
-                left.Children.Add(B("设置图片用途", "StyleLibraryPhotoScope", SetPhotoRolesAsync));
+                left.Children.Add(B("设置图片用途", "StyleLibraryPhotoScope", () => EditPhotoScopeFromDetail(style, photo)));
                 left.Children.Add(T("生成时只借鉴选定用途，不继承广告文字、Logo 或人物身份。", 12));
             }
             if (style.LinkedItems.Count > 0)
