@@ -455,6 +455,10 @@ public sealed partial class MainWindow : Window
             else (style.DeletedAt > 0 ? trash : styles).Insert(0, style);
         }
 
+        // A photo whose extraction was submitted and has not settled: every status but succeeded,
+        // failed and not yet extracted, as PhotoStatus reads an unrecognised status as extracting.
+        private static bool Pending(StyleLibraryPhoto photo) => photo.Status is not ("SUCCEEDED" or "FAILED" or "PENDING");
+
         // A photo whose analysis is still in flight or unconfirmed: the same states that keep
         // StyleLightweightPresentation.Ready from reporting a style ready.
         private static bool AnalysisPending(StyleLibraryPhoto photo)
