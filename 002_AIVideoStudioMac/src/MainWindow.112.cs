@@ -486,6 +486,27 @@ public sealed partial class MainWindow : Window
             ShowList();
         });
 
+        // One polling pass: re-reads each style with a photo still extracting or analysing, then
+        // shows the list or the selected style again with the server's copies.
+        private async Task Track()
+        {
+            trackingBusy = true;
+            try
+            {
+                foreach (var style in styles.Where(s => s.Photos.Any(p => Pending(p) || AnalysisPending(p))).ToArray())
+                {
+                    var latest = await client.GetAsync(style.StyleId, lifetime.Token);
+                    Check();
+                    Update(latest);
+                    if (selected?.StyleId == latest.StyleId) selected = latest;
+                }
+                if (selected is null) ShowList(); else ShowDetail(selected);
+            }
+            catch (OperationCanceledException) when (!Owns()) { }
+            catch (Exception exception) { if (Owns()) status.Text = TaskDiagnostics.Redact(exception.Message); }
+            finally { trackingBusy = false; }
+        }
+
         // The error line takes room only while it holds text.
         private void UpdateStatusVisible(AvaloniaPropertyChangedEventArgs e)
         {
