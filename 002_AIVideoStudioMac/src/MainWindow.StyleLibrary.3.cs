@@ -91,6 +91,15 @@ public sealed partial class MainWindow
                 // finishes, even after the window has closed.
                 if (drainOwnedWork) await Task.WhenAll(ownedWork.ToArray());
             }
+
+            // Asks over this dialog through the app dialog; returns the label of the button chosen,
+            // or null when the question is dismissed.
+            internal async Task<string?> Ask(string title, string message, string primary, string? cancel = null)
+            {
+                var result = await AppDialogs.ShowAsync(Window, new AppDialogRequest(title, message,
+                    cancel is null ? AppDialogKind.Info : AppDialogKind.Confirmation, primary, null, cancel), () => Window.IsVisible, Cancellation.Token);
+                return result switch { AppDialogResult.Primary => primary, AppDialogResult.Cancel => cancel, _ => null };
+            }
         }
         private sealed record MatchReview(string Fingerprint, string[] Selected, int Cost);
         private sealed class MatchCard : IDisposable
