@@ -263,7 +263,7 @@ public sealed partial class MainWindow
                     () => style.WithPhotoReferenceRoles(photo.Id, result),
                     "图片用途已保存，历史任务不变",
                     version,
-                    () => form.Close(),
+                    () => form.Window.Close(),
                     () =>
                     {
                         saving = false;
