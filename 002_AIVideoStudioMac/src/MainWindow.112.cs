@@ -342,7 +342,7 @@ public sealed partial class MainWindow : Window
                 StackPanel card = new() { Name = "StyleLibraryResultCard-" + item.ItemId, Width = 170, Spacing = 6, Margin = new Thickness(0, 0, 8, 12) };
                 card.Children.Add(new Border { Child = image, Background = Brushes.White, CornerRadius = new CornerRadius(8) });
                 card.Children.Add(box);
-                card.Children.Add(T(item.Saved ? "已在我的搭配品" : Category(item.Category), 12));
+                card.Children.Add(T(item.Saved ? "已在我的搭配品" : AccessoryPickerState.CategoryLabel(item.Category), 12));
                 choices.Children.Add(card);
             }
             // With no candidates the empty wrap panel and a disabled save button are still added
@@ -442,6 +442,75 @@ public sealed partial class MainWindow : Window
             Check();
             Update(deleted);
             ShowList();
+        }
+
+        // Puts the server's copy of a style in place of the listed one; a style with a positive
+        // DeletedAt moves to the trash list, any other to the styles list.
+        private void Update(StyleLibraryStyle style)
+        {
+            var index = (style.DeletedAt > 0 ? trash : styles).FindIndex(s => s.StyleId == style.StyleId);
+            styles.RemoveAll(s => s.StyleId == style.StyleId);
+            trash.RemoveAll(s => s.StyleId == style.StyleId);
+            if (index >= 0) (style.DeletedAt > 0 ? trash : styles).Insert(index, style);
+            else (style.DeletedAt > 0 ? trash : styles).Insert(0, style);
+        }
+
+        // A photo whose extraction was submitted and has not settled: every status but succeeded,
+        // failed and not yet extracted, as PhotoStatus reads an unrecognised status as extracting.
+        private static bool Pending(StyleLibraryPhoto photo) => photo.Status is not ("SUCCEEDED" or "FAILED" or "PENDING");
+
+        // A photo whose analysis is still in flight or unconfirmed: the same states that keep
+        // StyleLightweightPresentation.Ready from reporting a style ready.
+        private static bool AnalysisPending(StyleLibraryPhoto photo)
+            => photo.AnalysisStatus is "QUEUED" or "RUNNING" or "PREPARING" or "GENERATING" or "RESULT_UNKNOWN" or "RESPONSE_RECEIVED";
+
+        // A style analysed before version 5: it holds an analysis, but not the V5 lightweight one.
+        private static bool NeedsV5(StyleLibraryStyle style)
+            => !StyleLightweightPresentation.Applies(style) && style.Analysis.ValueKind == JsonValueKind.Object;
+
+        // Reads the library again: owned styles (a positive DeletedAt puts one in the trash tab),
+        // saved items and public styles, then rebuilds the header count and the list.
+        internal Task Refresh() => Run(async () =>
+        {
+            var all = await client.ListAsync(lifetime.Token);
+            Check();
+            var accessories = await client.AccessoriesAsync(lifetime.Token);
+            Check();
+            var shared = await client.PublicListAsync(lifetime.Token);
+            Check();
+            styles = all.Where(s => s.DeletedAt <= 0).ToList();
+            trash = all.Where(s => s.DeletedAt > 0).ToList();
+            items = accessories.ToList();
+            publicStyles = shared.ToList();
+            counts.Text = $"{styles.Count} 个风格 · {items.Count} 件搭配品";
+            ShowList();
+        });
+
+        // One polling pass: re-reads each style with a photo still extracting or analysing, then
+        // shows the list or the selected style again with the server's copies.
+        private async Task Track()
+        {
+            trackingBusy = true;
+            try
+            {
+                foreach (var style in styles.Where(s => s.Photos.Any(p => Pending(p) || AnalysisPending(p))).ToArray())
+                {
+                    var latest = await client.GetAsync(style.StyleId, lifetime.Token);
+                    Check();
+                    Update(latest);
+                    if (selected?.StyleId == latest.StyleId) selected = latest;
+                }
+                if (selected is null) ShowList(); else ShowDetail(selected);
+            }
+            catch (OperationCanceledException) when (!Owns()) { }
+            catch (Exception exception) { if (Owns()) status.Text = TaskDiagnostics.Redact(exception.Message); }
+            finally { trackingBusy = false; }
+        }
+
+        // The error line takes room only while it holds text.
+        private void UpdateStatusVisible(AvaloniaPropertyChangedEventArgs e)
+        {
+            if (e.Property == TextBlock.TextProperty) status.IsVisible = !string.IsNullOrEmpty(status.Text);
         }
     }
 }
