@@ -201,14 +201,14 @@ public sealed partial class MainWindow : Window
         // changes, or once the route leaves the style library or the batch window closes.
         var epoch = Interlocked.Read(ref photoBatchSessionEpoch);
         var client = new CloudStyleLibraryClient(StyleLibraryHttpClient ?? AIVideoStudio.App.Services.HttpClient,
-            session.modelBaseUrl, session.accessToken ?? "",
+            session.Base, session.Account ?? "",
             Path.Combine(AppPaths.RootDirectory, "style-library-cache"));
         var view = styleLibrary = new StyleLibraryView(this, client, () =>
         {
             if (photoBatchWindowClosed || route != "风格库" || epoch != Interlocked.Read(ref photoBatchSessionEpoch))
                 return false;
             return PhotoBatchSession() == session;
-        }, $"{session.modelBaseUrl}\n{session.accessToken}\n{session.userId}\n{session.Item4}", !string.IsNullOrWhiteSpace(session.accessToken), session.modelBaseUrl, session.accessToken ?? "");
+        }, $"{session.Base}\n{session.Account}\n{session.Sub}\n{session.Item4}", !string.IsNullOrWhiteSpace(session.Account), session.Base, session.Account ?? "");
         view.Refresh();
         return view.Root;
     }
