@@ -230,7 +230,7 @@ public sealed partial class MainWindow : Window
     public Func<Task<string>> GarmentFolderPicker { get; set; }
     public Func<string, CancellationToken, Task<byte[]>> GarmentExportReader { get; set; }
     public Action<string> GarmentReveal { get; set; }
-    public Func<CancellationToken, Task<(LibraryModel Model, string Content)?>> GarmentModelPicker { get; set; }
+    public Func<CancellationToken, Task<(LibraryModel Model, string Path)?>> GarmentModelPicker { get; set; }
     public Action<string> GarmentPlay { get; set; }
 
     private void InvalidateGarmentSession()

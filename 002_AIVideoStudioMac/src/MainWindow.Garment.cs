@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window
             CompactWorkspaceNumber(styleCount);
             CompactWorkspaceNumber(variants);
             styleCount.Width = 90;
-            var analysisCount = Column(Text("推荐风格数", 13, brush: "#F2F3F5"), styleCount);
+            var analysisCount = Column(Text("推荐风格数", 13, color: "#F2F3F5"), styleCount);
             analysisCount.Name = "GarmentAnalysisCount";
             analysisOptions.Children.Add(analysisCount);
             analysisOptions.Children.Add(analyzeButton);
@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
             if (stylingModel is null)
                 stylingModelPreview.Content = OutlineIcon("模特库");
             stylingPickerContent.Children.Add(stylingModelPreview);
-            var stylingPickerText = Column(stylingModelName, Text("从模特库选择，固定人物形象", 12, brush: "#ADB4C7"));
+            var stylingPickerText = Column(stylingModelName, Text("从模特库选择，固定人物形象", 12, color: "#ADB4C7"));
             stylingPickerText.Spacing = 3;
             stylingPickerText.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
             stylingPicker.Content = stylingPickerText;
@@ -138,11 +138,11 @@ public sealed partial class MainWindow : Window
                 ColumnDefinitions = new("*,*"),
                 ColumnSpacing = 12
             };
-            pairOptions.Children.Add(Column(Text("出图颜色", 13, brush: "#F2F3F5"), productColorChoice,
+            pairOptions.Children.Add(Column(Text("出图颜色", 13, color: "#F2F3F5"), productColorChoice,
                 productColorFallback));
             stylingGender.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
             stylingGender.MinWidth = 0;
-            var genderOption = Column(Text("搭配对象", 13, brush: "#F2F3F5"), stylingGender);
+            var genderOption = Column(Text("搭配对象", 13, color: "#F2F3F5"), stylingGender);
             Grid.SetColumn(genderOption, 1);
             pairOptions.Children.Add(genderOption);
             styleSelectedCount.Name = "GarmentStyleSelectedCount";
@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
                 ColumnDefinitions = new("*,Auto"),
                 ColumnSpacing = 8
             };
-            var chooseStyles = Text("选择出图风格", 14, brush: "#F2F3F5");
+            var chooseStyles = Text("选择出图风格", 14, color: "#F2F3F5");
             chooseStyles.FontWeight = FontWeight.SemiBold;
             chooseStylesHeader.Children.Add(chooseStyles);
             Grid.SetColumn(styleSelectedCount, 1);
@@ -189,14 +189,14 @@ public sealed partial class MainWindow : Window
             styleRequest.Spacing = styleChoices.Spacing = 10;
             var panel = Column(
                 Text("先选素材，再选风格，最后确认生成。分析方案和生成成图分别计费，关闭确认不会提交。",
-                    11, brush: "#ADB4C7"),
-                Column(Text("搭配设置", 14, brush: "#F2F3F5"), pairOptions, stylingGenderHint,
+                    11, color: "#ADB4C7"),
+                Column(Text("搭配设置", 14, color: "#F2F3F5"), pairOptions, stylingGenderHint,
                     modelActions),
-                Column(Text("风格来源", 14, brush: "#F2F3F5"), sourceActions,
+                Column(Text("风格来源", 14, color: "#F2F3F5"), sourceActions,
                     analyzeStyleOptions, libraryStyleOptions),
                 styleRequest,
-                Column(Text("方案规划", 14, brush: "#F2F3F5"),
-                    Text("可先查看和调整完整搭配方案，再单独确认每张成图。", 11, brush: "#ADB4C7"),
+                Column(Text("方案规划", 14, color: "#F2F3F5"),
+                    Text("可先查看和调整完整搭配方案，再单独确认每张成图。", 11, color: "#ADB4C7"),
                     Action("GarmentDirectorPlan", "先看搭配方案 · 20分", () => BuildDirectorPlan()),
                     Action("GarmentDirectorRecords", "查看已保存方案", ShowDirectorRecords)),
                 Action("GarmentProgress", "生成进度 / 查询原任务", ShowGenerationProgress));
@@ -207,7 +207,7 @@ public sealed partial class MainWindow : Window
             panel.Margin = new(0, 0, 16, 0);
             // A journal load error is appended at the end of the form instead of blocking the
             // panel.
-            if (journalError is not null) panel.Children.Add(Text(journalError, 13, brush: "#F0A894"));
+            if (journalError is not null) panel.Children.Add(Text(journalError, 13, color: "#F0A894"));
             var style = new Grid { RowDefinitions = new("Auto,*,Auto"), RowSpacing = 12 };
             var drawerHeader = new Grid
             {
@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window
                 ColumnDefinitions = new("*,Auto,Auto"),
                 ColumnSpacing = 8
             };
-            var drawerTitle = Text("风格与生成", 18, brush: "#F2F3F5");
+            var drawerTitle = Text("风格与生成", 18, color: "#F2F3F5");
             drawerTitle.FontWeight = FontWeight.SemiBold;
             drawerHeader.Children.Add(drawerTitle);
             var backToTop = Action("GarmentStyleSettingsTop", "回顶部", () =>
@@ -260,7 +260,7 @@ public sealed partial class MainWindow : Window
             style.Children.Add(generationScroll);
             variants.Width = 90;
             var count = new Grid { ColumnDefinitions = new("*,90"), ColumnSpacing = 8 };
-            count.Children.Add(Text("每个风格生成几张", 13, brush: "#F2F3F5"));
+            count.Children.Add(Text("每个风格生成几张", 13, color: "#F2F3F5"));
             Grid.SetColumn(variants, 1);
             count.Children.Add(variants);
             generationFee.Name = "GarmentGenerationFeeSummary";
@@ -415,7 +415,7 @@ public sealed partial class MainWindow : Window
                 // Declining the dialog returns without calling `StartBatch`, so nothing is
                 // submitted or charged.
                 if (!await Dialog("分析搭配风格", Text(
-                        $"{count}个风格 · {ScopeLabel(target)} · {(gender == "MALE" ? "男生" : "女生")}\n本次分析20分。", 16, brush: "#F2F3F5"),
+                        $"{count}个风格 · {ScopeLabel(target)} · {(gender == "MALE" ? "男生" : "女生")}\n本次分析20分。", 16, color: "#F2F3F5"),
                         "GarmentAnalyzeConfirm", "确认分析 · 20分"))
                     return;
                 // The catalog is checked again after the dialog. A garment, revision or selection
