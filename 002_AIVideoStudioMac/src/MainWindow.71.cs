@@ -223,7 +223,7 @@ public sealed partial class MainWindow
         private async Task OpenSupplierActivity()
         {
             if (supplierPlan == null) { status.Text = "没有可恢复的供应商任务。"; return; }
-            await ShowSupplierDialog(supplierPlan, owner.supplierImportTargetProduct,
+            await OpenSupplierImportAsync(supplierPlan, owner.supplierImportTargetProduct,
                 owner.supplierImportTargetName);
         }
 
@@ -272,7 +272,7 @@ public sealed partial class MainWindow
                 // The plan is written to the journal before the dialog opens, so an interrupted
                 // session can still be resumed from disk.
                 PersistSupplierPlan(plan, targetProduct);
-                await ShowSupplierDialog(plan, targetProduct, targetName);
+                await OpenSupplierImportAsync(plan, targetProduct, targetName);
             }
             catch (OperationCanceledException) { }
             catch (SupplierImportLimitException ex) { status.Text = ex.Message; }
