@@ -156,6 +156,9 @@ public sealed partial class MainWindow
                 throw new OperationCanceledException();
         }
 
+        // The media file of a gallery asset, read through the same hash-keyed originals cache.
+        private Task<string> MediaFile(string id, JsonElement asset) => Original(id, asset, lifetime.Token);
+
         private async Task PlayVideo(string id, JsonElement asset, long version)
         {
             var path = await MediaFile(id, asset);

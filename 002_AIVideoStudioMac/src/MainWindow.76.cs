@@ -13,7 +13,7 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class GarmentLibraryView
     {
-        private async Task LoadPosterAsync(string id, string asset, string assetId, long version, long generation, ContentControl poster)
+        private async Task LoadPosterAsync(string id, JsonElement asset, string assetId, long version, long generation, ContentControl poster)
         {
             try
             {

@@ -64,6 +64,7 @@ public sealed partial class MainWindow
                 "image/jpeg" or "image/jpg" => ".jpg",
                 "image/webp" => ".webp",
                 "image/gif" => ".gif",
+                "video/mp4" => ".mp4",
                 _ => ".png"
             };
 

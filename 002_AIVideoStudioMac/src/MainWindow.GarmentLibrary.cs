@@ -34,7 +34,7 @@ public sealed partial class MainWindow
             var panel = Column();
             panel.Spacing = 8;
             var preview = Action("GarmentLookPreview-" + aid, "", () => Task.CompletedTask);
-            preview.DoubleTapped += (_, _) => OpenZoom($"商品搭配 · {title}", image, lifetime.Token);
+            owner.AttachImagePreview(preview, () => [new ImagePreviewEntry($"商品搭配 · {title}", ct => Original(id, asset, ct))], () => Active && garment == id);
             preview.Content = image;
             preview.Padding = new Thickness();
             preview.Margin = new Thickness();
@@ -93,9 +93,9 @@ public sealed partial class MainWindow
                 Grid.SetColumn(tools, narrow ? 0 : 1);
             }
             header.SizeChanged += (_, _) => layout();
-            var camera = Action("GarmentLookPhoto-" + aid, "去拍照", () => OpenLookWorkspace(id!, asset, title, true));
+            var camera = Action("GarmentLookPhoto-" + aid, "去拍照", () => UseLookBoard(() => CheckOwnership(id), id!, asset, true, title));
             camera.Classes.Add("primary");
-            var video = Action("GarmentLookVideo-" + aid, "生成视频", () => OpenLookWorkspace(id!, asset, title, false));
+            var video = Action("GarmentLookVideo-" + aid, "生成视频", () => UseLookBoard(() => CheckOwnership(id), id!, asset, false, title));
             ToolTip.SetTip(camera, "带入当前搭配图，进入拍照页面设置后生成");
             ToolTip.SetTip(video, "带入当前搭配图，进入拍视频页面设置后生成");
             var actions = new Grid { Name = "GarmentLookActions-" + aid, ColumnDefinitions = new("*,*"), ColumnSpacing = 6 };
@@ -159,31 +159,16 @@ public sealed partial class MainWindow
         {
             var id = garment;
             var aid = Id(asset);
+            var version = detailRevision;
             var poster = new ContentControl { Width = 300, Height = 220, Content = Text("视频封面载入中…", 13, "#F2F3F5") };
             var panel = Column(
                 poster,
                 Text(videoSaveErrors.TryGetValue(aid, out var error) ? "保存失败，可刷新免费重试：" + error : videoOutputs.ContainsKey(aid) ? "视频已保存到输出目录" : "视频正在保存", 13, "#F2F3F5"),
-                Action("GarmentVideoPlay-" + aid, "播放视频", () => Open(videoPaths[aid], true, zoomLookId)),
-                Action("GarmentVideoReveal-" + aid, "在 Finder 显示", async () => { await PresentationServices.RevealAsync(videoPaths[aid]); }),
+                Action("GarmentVideoPlay-" + aid, "播放视频", () => PlayVideo(id!, asset, version)),
+                Action("GarmentVideoReveal-" + aid, "在 Finder 显示", () => RevealVideo(id!, asset, version, aid)),
                 lookTrash ? TrashRestorePurgeActions(asset, generation) : CreateTrashAction(asset, generation, "delete"));
-            Load();
+            _ = LoadPosterAsync(id!, asset, aid, version, generation, poster);
             return Card(panel);
-            // async void, so every exception has to be caught inside. Otherwise it would escape to
-            // the UI dispatcher.
-            async void Load()
-            {
-                try
-                {
-                    var length = await FileIntage.VideoPosterAsync(zoomLookId, videoPaths[aid], Path.ChangeExtension(videoPaths[aid], ".jpg"), 240, 320);
-                    var image = await Image(File.OpenRead(Path.ChangeExtension(videoPaths[aid], ".jpg")), length);
-                    // The poster may arrive after the gallery was rebuilt or the card was removed.
-                    // In that case it is dropped instead of being placed on a stale card.
-                    if (!Active || garment != id || galleryGeneration != generation || zoomLookId != id || poster.Parent is null) return;
-                    poster.Content = image;
-                }
-                catch (Exception ex) { if (Active && garment == id && zoomLookId == id && galleryGeneration == generation) { poster.Content = Text(ex.Message, 13, "#F2F3F5"); Host.TopLevel?.MacAlert("", "", ex.Message); Host.TopLevel?.MacOperationalLog("garment-glance", ex.Message, ex.ToString()); } }
-                finally { if (Active && garment == id && zoomLookId == id && galleryGeneration == generation) RefreshBusy(); }
-            }
         }
         /// <summary>
         /// Without a chosen model, list index 1 means MALE and any other index means FEMALE.
