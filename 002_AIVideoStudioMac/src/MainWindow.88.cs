@@ -26,15 +26,6 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class GarmentLibraryView
     {
-        internal sealed partial class aan
-        {
-            internal void OnBackdropPressed(object? sender, PointerPressedEventArgs e)
-            {
-                iqx.CloseGenerationDrawer();
-                e.Handled = true;
-            }
-        }
-
         internal sealed class CatalogStripScope
         {
             public GarmentLibraryView view;
