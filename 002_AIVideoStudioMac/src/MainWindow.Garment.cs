@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
             analyzeModeButton = Action("GarmentAnalyzeMode", "分析新风格", () =>
             {
                 moreOptions?.Flyout?.Hide();
-                return SetStyleSourceMode("ANALYZE");
+                return UseStyleSourceUploadAsync();
             });
             libraryModeButton = Action("GarmentChooseLibraryStyles", "从风格库选择", ChooseLibraryStyles);
             selectedLibraryStyleName.Name = "GarmentSelectedLibraryStyleName";
@@ -86,19 +86,8 @@ public sealed partial class MainWindow : Window
             stylingPickerContent.Children.Add(stylingPicker);
             // Both delegates are evaluated when the preview opens. A cleared model therefore
             // yields an empty list, because `stylingModelPath` is null.
-            owner.AttachImagePreview(
-                stylingModelPreview, () => stylingModelPath is null
-                    ? Array.Empty<ImagePreviewEntry>()
-                    : new[] { new ImagePreviewEntry(
-                        stylingModelPath, "模特原图", "指定模特", stylingModel?.Id) },
-                () => compareSelection.CanCompare(
-                    garment, Catalog.Primary, Catalog.Companions, modelPhotos),
-                null);
-            stylingModelClear = Action("GarmentStylingModelClear", "取消", () =>
-            {
-                ResetStylingModel();
-                return Task.CompletedTask;
-            });
+            owner.AttachImagePreview(stylingModelPreview, StylingModelPreview, StylingModelPreviewOpen, null);
+            stylingModelClear = Action("GarmentStylingModelClear", "取消", ResetStylingModelAsync);
             stylingModelClear.FontSize = 12;
             stylingModelClear.Padding = new(10, 8);
             stylingModelClear.Margin = new(0);
@@ -197,7 +186,7 @@ public sealed partial class MainWindow : Window
                 styleRequest,
                 Column(Text("方案规划", 14, color: "#F2F3F5"),
                     Text("可先查看和调整完整搭配方案，再单独确认每张成图。", 11, color: "#ADB4C7"),
-                    Action("GarmentDirectorPlan", "先看搭配方案 · 20分", () => BuildDirectorPlan()),
+                    Action("GarmentDirectorPlan", "先看搭配方案 · 20分", StartDirectorPlanAsync),
                     Action("GarmentDirectorRecords", "查看已保存方案", ShowDirectorRecords)),
                 Action("GarmentProgress", "生成进度 / 查询原任务", ShowGenerationProgress));
             panel.Spacing = 18;
@@ -228,21 +217,7 @@ public sealed partial class MainWindow : Window
             backToTop.Margin = new(0);
             Grid.SetColumn(backToTop, 1);
             drawerHeader.Children.Add(backToTop);
-            drawerClose = Action("GarmentStyleDrawerClose", "关闭", () =>
-            {
-                // The flag marks the switch as coming from this panel while `SelectWorkspaceMode`
-                // runs. The `finally` block clears it even if the switch throws.
-                workspaceModeChanging = true;
-                try
-                {
-                    SelectWorkspaceMode(1);
-                }
-                finally
-                {
-                    workspaceModeChanging = false;
-                }
-                return Task.CompletedTask;
-            });
+            drawerClose = Action("GarmentStyleDrawerClose", "关闭", CloseGenerationDrawerAsync);
             drawerClose.Height = drawerClose.MinHeight = 32;
             drawerClose.Padding = new(8, 4);
             drawerClose.Margin = new(0);
