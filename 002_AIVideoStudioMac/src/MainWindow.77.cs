@@ -119,7 +119,7 @@ public sealed partial class MainWindow:Window
    if(generation!=generatedRevision||generatedTab!="LOOK_BOARD"||lookTrash||TopLevel.GetTopLevel(card.Main)==null)throw new OperationCanceledException();
    var source=records.FirstOrDefault(x=>Id(x)==card.Selected&&!Deleted(x));
    if(source.ValueKind!=JsonValueKind.Object)throw new InvalidOperationException("请先选择一张已完成搭配。");
-   await AddVariant(source);
+   await AddVariantAsync(source);
   }
   void RailSizeChanged(object?sender,SizeChangedEventArgs e)
   {
