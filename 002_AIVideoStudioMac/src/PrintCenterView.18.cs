@@ -106,28 +106,4 @@ internal sealed partial class PrintCenterView : UserControl
         finally { closed=true; modalLife.Cancel(); await DrainModalWork(work); }
         await Reload();Render();
     }
-    private async Task ForgetMissingTrashedDesigns()
-    {
-        // Nothing is forgotten without trash permission or while on the confirm or export screen.
-        if (!canDesignTrash || (screen == "confirm" || screen == "export")) return;
-
-        // Ids come from every face's design plus the current design; empty ids are dropped and
-        // duplicates removed so each design is queried once.
-        string[] ids = Enumerable.Append(faces.Values.Select(f => S(f.Design, "id")), S(design, "id"))
-            .Where(x => x.Length > 0).Distinct().ToArray();
-        var missing = new List<string>();
-        foreach (var id in ids)
-        {
-            try
-            {
-                if (!UsableDesign(await Api($"designs/{Uri.EscapeDataString(id)}")))
-                    missing.Add(id);
-            }
-            catch (CloudPrintRequestException ex) when (ex.StatusCode is 404)
-            {
-                missing.Add(id);
-            }
-        }
-        ForgetTrashedDesigns(missing);
-    }
 }
