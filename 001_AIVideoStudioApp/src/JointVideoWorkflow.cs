@@ -102,7 +102,7 @@ internal static class JointVideoWorkflow
                         lookFast = await LookFastPath.RunAsync(Services.HttpClient, billing,
                             probeModel, request.ImagePaths, request.ProductImagePaths ?? Array.Empty<string>(),
                             includeAppearance, request.PreserveVideoIdentity, referenceFrames,
-                            request.RemovedVideoAccessories.EnglishLabelsFor(request.RemovedVideoAccessoriesCustom),
+                            VideoAccessoryRemoval.EnglishLabelsFor(request.RemovedVideoAccessories, request.RemovedVideoAccessoriesCustom),
                             request.DiagnosticJobId ?? Guid.NewGuid().ToString("N"),
                             message => Services.Logger.Write(message), token,
                             Services.VideoFrames, request.VideoPath, referenceFrameDirectory);
@@ -229,17 +229,14 @@ internal static class JointVideoWorkflow
                         request.ImagePaths.Count, request.ProductImagePaths?.Count ?? 0,
                         !string.IsNullOrWhiteSpace(request.AppearanceImagePath), request.FirstFrameBaseSeconds,
                         requiredAccessoryIndices, request.UseLookbookReferenceVideo),
-                includeVideo: !request.IsSelfDirectedVideo && request.SendReferenceVideo,
+                sendsVideo: !request.IsSelfDirectedVideo && request.SendReferenceVideo,
                 sourceRoles: sourceRoles,
-                preserveVideoIdentityAndActions: false,
-                removedVideoAccessories: request.RemovedVideoAccessories,
-                removedVideoAccessoriesCustom: request.RemovedVideoAccessoriesCustom,
+                removedAccessories: request.RemovedVideoAccessories,
+                removedAccessoriesCustom: request.RemovedVideoAccessoriesCustom,
                 replacementScope: request.ReplacementScope,
-                isCompilation: request.IsCompilation,
-                compilationImageCount: request.IsCompilation ? request.ImagePaths.Count : 0,
-                isEditVideo: request.Mode == GenerationMode.I2V && !request.IsSelfDirectedVideo,
-                videoPresentation: request.VideoPresentation,
-                hasAppearanceReference: true,
+                compilation: request.IsCompilation,
+                compilationLooks: request.IsCompilation ? request.ImagePaths.Count : 0,
+                authorPresentation: request.VideoPresentation,
                 platformPurpose: request.PlatformPurpose);
             // Charged only after preparation returns; if it throws, only the refunds and voids
             // already reported reach the ledger.
@@ -267,7 +264,7 @@ internal static class JointVideoWorkflow
                     request.PreserveVideoIdentity, request.PreserveReferenceOutfit, request.Mode,
                     request.VideoPresentation, request.IsCompilation, request.IsSelfDirectedVideo,
                     request.ReplacementScope,
-                    request.RemovedVideoAccessories.EnglishLabelsFor(request.RemovedVideoAccessoriesCustom));
+                    VideoAccessoryRemoval.EnglishLabelsFor(request.RemovedVideoAccessories, request.RemovedVideoAccessoriesCustom));
                 if (lookPlan != null)
                 {
                     analysis = new JointVideoResult(lookPlan.AnalysisJson, lookPlan.Prompt, preparation.Plan.ImageKinds);

@@ -90,7 +90,7 @@ public sealed class ClientLookBoardGenerator
             lockedPairedProducts.Add(new StyleOutfitProduct(paired.GarmentId,
                 "User-selected paired "+paired.Role+" product",
                 masked.Paths.Select((path,index)=>ClientStyleOutfitPreparation.Image("paired-"+Key(paired.GarmentId)+"-"+index,path)).ToArray(),
-                pairedFacts+"\n"+pairedFit?.AuthorEvidence,true,StyleOutfitProductOrigin.UserSelected)
+                pairedFacts+"\n"+pairedFit?.AuthorEvidence,true,StyleOutfitProductOrigin.CatalogColor)
             {LockedRole=paired.Role.ToLowerInvariant(),FitLock=pairedFit?.PairedPromptLock(paired.Role)});
         }
         var garmentRecords=await garmentClient.ListAsync("garments/"+garmentId+"/records",cancellationToken);Check(cancellationToken);
@@ -245,7 +245,7 @@ public sealed class ClientLookBoardGenerator
         var prepared=await ClientStyleOutfitPreparation.PrepareAsync(art,targetFilesForGeneration,outfitSource,modelPath,false,3,styleAuthorImages,outfitAuthorities,outfitSettings,
                 authorTargetFacts,false,outfitSettings["NewOutfitVariant"],log,cancellationToken,runtime:outfitRuntime,
                 targetCutoutLocked:string.IsNullOrWhiteSpace(modelPath),
-                lockedPairedProducts:lockedPairedProducts);
+                lockedProducts:lockedPairedProducts);
         Check(cancellationToken);
         var bound=prepared.RenderBoard();
         var workspaceTargetDirectory=Path.Combine(workspace,Key(garmentId));Directory.CreateDirectory(workspaceTargetDirectory);

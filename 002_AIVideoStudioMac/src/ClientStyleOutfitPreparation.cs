@@ -181,7 +181,7 @@ public static partial class ClientStyleOutfitPreparation
 
         var products = new List<StyleOutfitProduct>
         {
-            new(productId, "Selected actual product", targetImages, target.Facts, true, StyleOutfitProductOrigin.CatalogAccompaniment),
+            new(productId, "Selected actual product", targetImages, target.Facts, true, StyleOutfitProductOrigin.CatalogColor),
         };
         foreach (var locked in lockedProducts ?? Array.Empty<StyleOutfitProduct>())
         {
@@ -242,7 +242,7 @@ public static partial class ClientStyleOutfitPreparation
                         item.ItemId, item.Name,
                         new[] { image },
                         JsonSerializer.Serialize(item),
-                        false, StyleOutfitProductOrigin.StyleLibraryCompanion));
+                        false, StyleOutfitProductOrigin.StyleLibraryItem));
                     slots--;
                 }
                 catch (Exception error)
@@ -277,7 +277,7 @@ public static partial class ClientStyleOutfitPreparation
                     {
                         color = entry.Color, attributes = entry.SavedAttributes, qualityReport = entry.SavedReport,
                         colorFacts = entry.ColorFacts, uncertainty = entry.Uncertainty
-                    }), false, StyleOutfitProductOrigin.CatalogAccompaniment));
+                    }), false, StyleOutfitProductOrigin.CatalogColor));
                 slots -= images.Length;
             }
         }

@@ -46,7 +46,7 @@ public sealed partial class MainWindow
                 sourceHasColorCovers = false;
             }
             sourceLibraryGarment = garment;
-            sourceLibraryRecords = records.Where(r => CatalogService.GarmentWorkbenchSourceType(S(r, "source_type")) != null).OrderBy(SourceSortKey).ToList();
+            sourceLibraryRecords = records.Where(r => OriginalSource(r) && GarmentMaterialPresentation.IsProductMaterial(S(P(r), "asset_type"), S(P(r), "reference_role"))).OrderBy(r => GarmentMaterialPresentation.Order(SourceDisplayType(r))).ToList();
             // The flag stays set while both combo boxes get new ItemsSource and SelectedItem
             // values. Code that reads it can tell these programmatic changes apart from user
             // picks.
@@ -281,7 +281,7 @@ public sealed partial class MainWindow
                 void CheckBookmark()
                 {
                     operation.Token.ThrowIfCancellationRequested();
-                    CheckOwnership(id, version, selection);
+                    CheckCatalog(id, version, selection);
                     if (closed) throw new OperationCanceledException(operation.Token);
                 }
                 CheckBookmark();
@@ -293,14 +293,14 @@ public sealed partial class MainWindow
                 // 20 photos. Twenty is also the limit quoted in the full-style error below.
                 var destinations = styles.Where(s => s.DeletedAt == 0 && s.Photos.Count < 20)
                     .Select(s => (s.StyleId, s.Name, s.Photos.Count)).ToArray();
-                var path = await OfWithinPrincipal(() => owner.DownloadGeneratedImage(id, board, "整体搭配", operation.Token), CheckBookmark);
+                var path = await OfWithinPrincipal(() => Original(id, board, operation.Token), CheckBookmark);
                 CheckBookmark();
                 using (var input = File.OpenRead(path))
                 using (var bitmap = Bitmap.DecodeToWidth(input, 600, BitmapInterpolationMode.HighQuality))
                 {
                     CheckBookmark();
                     var preview = new Image { Name = "GarmentStyleBookmarkPreview", Source = bitmap, Height = 150, Stretch = Stretch.Uniform };
-                    owner.AttachImagePreview(preview, () => [new ImagePreviewEntry(path, "整体搭配" + (string.IsNullOrWhiteSpace(sourceName) ? "" : " · " + sourceName))], () => !closed, null);
+                    owner.AttachImagePreview(preview, () => [new ImagePreviewEntry("整体搭配" + (string.IsNullOrWhiteSpace(sourceName) ? "" : " · " + sourceName), _ => Task.FromResult(path))], () => !closed, null);
                     var mode = new ComboBox { Name = "GarmentStyleBookmarkMode", ItemsSource = new[] { "新建风格", "加入已有风格" }, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
                     var name = new TextBox { Name = "GarmentStyleBookmarkName", Text = sourceName, MaxLength = 100 };
                     // With no eligible style, the index is -1 so that nothing is selected.
@@ -329,13 +329,17 @@ public sealed partial class MainWindow
                         {
                             cancel.IsEnabled = save.IsEnabled = false; error.Text = closed || busy ? "正在保存" : "";
                             CheckBookmark();
-                            var pending = OfWithinPrincipal(() => styleClient.SaveBookmarkAsync(operation.Token, id, sourceName), CheckBookmark);
+                            // A new style takes the typed name; an existing one its picked id.
+                            var create = mode.SelectedIndex == 0;
+                            if (create) ValidateName(name.Text, 100);
+                            else if (existing.SelectedIndex < 0) throw new InvalidOperationException("请选择已有风格。");
+                            var pending = OfWithinPrincipal(() => styleClient.ImportBoardAsync(id, boardId,
+                                create ? null : destinations[existing.SelectedIndex].StyleId, create ? name.Text!.Trim() : null, operation.Token), CheckBookmark);
                             saving = pending;
                             var saved = await pending;
                             CheckBookmark();
-                            var folder = saved.Style.FolderPath;
-                            if (!string.IsNullOrWhiteSpace(folder)) Directory.CreateDirectory(folder);
-                            owner.ShowMessage("已收藏到风格库" + (string.IsNullOrWhiteSpace(folder) ? "" : "\n闪传目录：" + folder));
+                            sourceButton.Content = "★ 已存入风格库";
+                            status.Text = "已收藏到风格库「" + saved.Name + "」。";
                             // Closed is set before Close so the Closed handler and the catch
                             // filters treat the cancellation as expected.
                             closed = true; win.Close(); return;
@@ -344,22 +348,19 @@ public sealed partial class MainWindow
                         {
                             return;
                         }
-                        catch (AuthenticationFailedException) when (!lifetime.IsCancellationRequested && principal.Item1 != null && Services.Settings.CloudAccountToken == principal.Item2)
-                        {
-                            if (await output.CleanCloudSessionAfterAuthenticationFailureAsync(principal.Item1, principal.Item2, lifetime.Token)) Close();
-                            return;
-                        }
                         catch (Exception exception)
                         {
                             // Errors are ignored once the window is gone or the account changed,
                             // because the message would refer to a different session.
                             if (lifetime.IsCancellationRequested || closed || Services.Settings.CloudAccountToken != principal.Item2 || principal.Item1 == null) return;
-                            if (exception is TokenExpiredException || (exception is StyleLibraryApiException api && api.ErrorCode is "AUTH_TOKEN_EXPIRED" or "AUTH_TOKEN_INVALID"))
+                            // An expired sign-in is handled by the window's session-expiry prompt;
+                            // the dialog just closes.
+                            if (exception is StyleLibraryRequestException { StatusCode: System.Net.HttpStatusCode.Unauthorized })
                             {
-                                if (await output.CleanCloudSessionAfterAuthenticationFailureAsync(principal.Item1, principal.Item2, lifetime.Token)) Close();
+                                closed = true; win.Close();
                                 return;
                             }
-                            error.Text = exception is StyleLibraryApiException api0 && api0.ErrorCode == "STYLE_LIBRARY_STYLE_FULL"
+                            error.Text = exception is StyleLibraryRequestException api0 && api0.Detail?.StartsWith("STYLE_LIBRARY_STYLE_FULL", StringComparison.Ordinal) == true
                                 ? "这个风格已有 20 张参考图；请重新选择或创建新风格。"
                                 : exception.Message + "\n当前搭配图已保存，请稍后再试。";
                         }
@@ -374,7 +375,7 @@ public sealed partial class MainWindow
                     Grid.SetRow(scroll, 1); content.Children.Add(scroll);
                     var actions = Row(cancel, save); actions.HorizontalAlignment = HorizontalAlignment.Right; Grid.SetRow(actions, 2); content.Children.Add(actions);
                     win.Content = content;
-                    owner.ClampDialogToWorkingArea(win, 500, 620);
+                    DialogLayout.Fit(win, owner);
                     try { CheckBookmark(); await win.ShowDialog(owner); }
                     finally
                     {
@@ -390,6 +391,20 @@ public sealed partial class MainWindow
             finally
             {
                 operation?.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Runs a read for the bookmark dialog: a failure after the check no longer passes (the
+        /// dialog closed, the account or product changed) is a cancellation, not an error.
+        /// </summary>
+        private static async Task<T> OfWithinPrincipal<T>(Func<Task<T>> read, Action check)
+        {
+            try { return await read(); }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                check();
+                throw;
             }
         }
 
@@ -417,7 +432,7 @@ public sealed partial class MainWindow
             // Only one style picker can run at a time. A second call while one is open returns at
             // once instead of queueing.
             if (Interlocked.CompareExchange(ref styleSelectionOperations, 1, 0) != 0) return;
-            try { await ChooseLibraryStylesCore(); }
+            try { await OpenGarmentLibraryViewAsync(); }
             finally { Interlocked.Exchange(ref styleSelectionOperations, 0); }
         }
 

@@ -123,7 +123,6 @@ public sealed partial class MainWindow : Window
             var settings = job.Record.PhotoFinish.Snapshot();
             var receipts = System.Text.Json.JsonSerializer.Serialize(job.Record.PhotoFinishReceipts);
             var paths = job.Record.ImageOutputPaths.Where(File.Exists)
-                .Where(HistoryResultFiles.IsLocalOriginal)
                 .Distinct(StringComparer.Ordinal).ToArray();
             var hashes = await hashOriginalsAsync(paths, lifetime.Token);
             // An empty hash set means no local original is left to process, so no dialog is shown.
@@ -160,9 +159,8 @@ public sealed partial class MainWindow : Window
 
             bool Current() => StillMember(frozen) && revision == version && selection == selectionRevision;
 
-            // A snapshot with a validation result never counts as unchanged, so settings that
-            // failed validation can never be confirmed.
-            bool Unchanged() => settings.Validation is null && settings.Equals(job.Record.PhotoFinish.Snapshot()) &&
+            // Snapshot() throws on invalid values, so a snapshot taken here has passed validation.
+            bool Unchanged() => settings.Equals(job.Record.PhotoFinish.Snapshot()) &&
                 receipts == System.Text.Json.JsonSerializer.Serialize(job.Record.PhotoFinishReceipts);
         }
     }

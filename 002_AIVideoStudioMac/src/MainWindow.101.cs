@@ -94,68 +94,25 @@ public sealed partial class MainWindow : Window
                 var dialog = owner.ModelDialog("制作妆发 · " + model.Name, new Border(), 760, 640);
                 dialog.Name = "ModelGroomingEditor";
                 Track(dialog);
-                ModelGroomingPackage? reference = null;
-                string? head = editing?.SourceCropPath;
-                ModelGroomingPackage? board = null;
-                ModelGroomingSource.Restored? lastResult = null;
-                var asset = editing;
-                bool busy = false;
-                // True while an existing asset or pending job still has to be restored; the
-                // description box stays disabled until LoadExisting finishes.
-                bool loadingAsset = editing is not null || pending is not null;
-                var operationButtons = new List<Button>();
-                Button? generate = null;
-                Button? save = null;
-                // Uses generate and save with '!', so it must only be called after both buttons
-                // are assigned below.
-                void SetBusy(bool active)
+                // The dialog's state, operations and restore run on its closure (ahx, MainWindow.103.cs;
+                // its loader in MainWindow.104.cs).
+                var session = new ahx
                 {
-                    busy = active;
-                    generate!.IsEnabled = !active;
-                    save!.IsEnabled = !active;
-                    defaults.IsEnabled = !active;
-                    // Editing stays blocked during restore so restored text does not overwrite
-                    // what the user typed.
-                    description.IsEnabled = !active && !loadingAsset;
-                    foreach (var button in operationButtons)
-                        button.IsEnabled = !active;
-                }
-                // Takes the board, crop path, description and default flag from the restored
-                // result, so a later save or generate works from the restored state.
-                void RestoreResult(ModelGroomingSource.Restored restored)
-                {
-                    lastResult = restored;
-                    var presentation = restored.Result.Presentation;
-                    board = presentation.Board;
-                    head = presentation.CropPath;
-                    resultPreview.IsVisible = true;
-                    description.Text = presentation.Description;
-                    defaults.IsChecked = presentation.IsDefault;
-                    owner.Image(referencePreview, presentation.ReferenceImage,
-                        new Size(240, 150), stretch: true);
-                    owner.Image(boardPreview, presentation.HasBoardImage ? presentation.BoardImage : null,
-                        new Size(240, 150), stretch: true);
-                    owner.Image(resultPreview, restored.Result.ResultImage,
-                        new Size(900, 520), zoom: true, stretch: true);
-                }
-                // Buttons made here are toggled by SetBusy; save and generate are created with
-                // Action and handled there separately.
-                Button Operation(string name, string label, Func<Task> action)
-                {
-                    var button = Action(name, label, action);
-                    operationButtons.Add(button);
-                    return button;
-                }
-                var pick = Operation("ModelGroomingPick", "选择参考图", pickImpl);
-                var extract = Operation("ModelGroomingExtract", "抽取妆发", extractImpl);
-                var useStyle = Operation("ModelGroomingUseStyle", "载入风格妆发", useStyleImpl);
-                var viewBoard = Operation("ModelGroomingViewBoard", "查看色板", viewBoardImpl);
-                var exportBoard = Operation("ModelGroomingExportBoard", "导出色板", exportImpl);
-                save = Action("ModelGroomingSave", "保存妆发资产", saveImpl);
-                generate = Action("ModelGroomingGenerate", "生成妆发预览 · 50 分", generateImpl);
+                    view = this, model = model, editing = editing, ct = ct, dialog = dialog, epoch = epoch, pending = pending,
+                    loadingAsset = editing is not null || pending is not null, operationButtons = new List<Button>(),
+                    styles = styles, description = description, defaults = defaults, bitmaps = bitmaps, state = state, work = work,
+                    head = editing?.SourceCropPath, asset = editing, referencePreview = referencePreview, boardPreview = boardPreview,
+                    context = context, resultPreview = resultPreview, cancel = cancel, styleState = styleState
+                };
+                var pick = session.OperationButton("选择参考图", "ModelGroomingPick", session.PickReferenceAsync);
+                var extract = session.OperationButton("抽取妆发", "ModelGroomingExtract", session.ExtractBoardAsync);
+                var useStyle = session.OperationButton("载入风格妆发", "ModelGroomingUseStyle", session.LoadStyleAsync);
+                var viewBoard = session.OperationButton("查看色板", "ModelGroomingViewBoard", session.ViewBoardAsync);
+                var exportBoard = session.OperationButton("导出色板", "ModelGroomingExportBoard", session.ExportBoardAsync);
+                var save = session.save = Action("ModelGroomingSave", "保存妆发资产", session.SaveAsync);
+                var generate = session.generate = Action("ModelGroomingGenerate", "生成妆发预览 · 50 分", session.GeneratePreviewAsync);
                 generate.Classes.Add("primary");
-                var close = Action("ModelGroomingEditorClose", "关闭",
-                    () => { dialog.Close(); return Task.CompletedTask; });
+                var close = Action("ModelGroomingEditorClose", "关闭", session.CloseAsync);
                 var top = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
                 top.Children.Add(pick);
                 top.Children.Add(extract);
@@ -179,71 +136,11 @@ public sealed partial class MainWindow : Window
                 // The footer keeps close, save and generate visible below the scrolling content.
                 dialog.Content = DialogLayout.WithFooter(content, bottom, new Thickness(20), 12);
                 var pendingDialog = dialog;
-                pendingDialog.Closed += Closed;
-                description.TextChanged += DescriptionChanged;
-                async void LoadExisting(object? sender, EventArgs e)
-                {
-                    // Unsubscribes first so the restore runs only once, even if Opened is raised
-                    // again.
-                    pendingDialog.Opened -= LoadExisting;
-                    if (!loadingAsset) return;
-                    // When loadingAsset is true, either pending or editing is non-null, so the '!'
-                    // holds.
-                    var version = pending?.Version ?? editing!.Version;
-                try
-                {
-                    var restored = await ModelGroomingSource.RestorePackageAsync(client,
-                        owner.AuthStore, model.ModelId, version, ct);
-                    // The dialog may have closed during the await; controls must not be touched
-                    // after cancellation.
-                    if (cancel.IsCancellationRequested) return;
-                    if (restored is not null)
-                    {
-                        RestoreResult(restored);
-                        // The job is dropped from the store only once its result is restored, so a
-                        // failed restore leaves it to retry next time.
-                        if (pending is not null)
-                            ModelGroomingPreviewJobStore.Remove(model.ModelId);
-                        state.Text = "已恢复妆发结果，可查看色板、查看结果或导出色板。";
-                    }
-                    else if (pending is not null)
-                    {
-                        // The pending job has no restorable package yet, so wait for it instead of
-                        // showing the legacy path.
-                        await WaitRestorePendingAsync(model, pending, ct);
-                    }
-                    else if (editing is not null)
-                    {
-                        // Legacy assets have only a board image: the reference and crop inputs are
-                        // passed empty.
-                        if (editing.BoardPath is not null)
-                        {
-                            await using var boardStream = File.OpenRead(editing.BoardPath);
-                            board = await ModelGroomingPackage.CreateFromAssetsAsync(
-                                Array.Empty<byte>(), Stream.Null, null, boardStream, ct);
-                            boardPreview.Content = PreviewImage(new MemoryStream(board.Board),
-                                new Size(240, 150), ct);
-                        }
-                        // Legacy assets keep no reference image, so only the board can be shown.
-                        referencePreview.Content = Text("旧版妆发资产未保存原参考图", 12, "#ADB4C7");
-                        state.Text = "旧版妆发资产可查看色板；请重新选择参考图制作新版可应用色板。";
-                    }
-                }
-                catch (Exception ex) { state.Text = ex.Message; }
-                finally
-                {
-                    // After cancellation the dialog is gone, so its controls are left as they are.
-                    if (!cancel.IsCancellationRequested)
-                    {
-                        loadingAsset = false;
-                        // Re-enables editing unless an operation started while loading.
-                        description.IsEnabled = !busy;
-                    }
-                }
-                }
-                // Subscribed after the content is built, so the restore starts only once the
-                // window is shown.
-                pendingDialog.Opened += LoadExisting;
+                pendingDialog.Closed += session.OnClosed;
+                description.TextChanged += session.OnDescriptionChanged;
+                // Subscribed after the content is built, so the restore (and the style list) loads only
+                // once the window is shown.
+                pendingDialog.Opened += session.OnReloadClick;
                 try
                 {
                     await dialog.ShowDialog(owner.CurrentDialogOwner());

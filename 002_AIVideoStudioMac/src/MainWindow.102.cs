@@ -115,10 +115,10 @@ public sealed partial class MainWindow : Window
             nameRow.Children.Add(nameText);
             if (!pickerMode || (pickerMode && allowGroomingLooks))
             {
-                var grooming = Action("ModelGrooming-" + model.ModelId, "妆发 Look", () => owner.EditModelGroomingAsync(model));
+                var grooming = Action("ModelGrooming-" + model.ModelId, "妆发 Look", () => ShowGrooming(model));
                 var actions = new List<Button>();
                 if ((pickerMode ? allowGroomingLooks && grooming != null : grooming != null)) actions.Add(grooming);
-                if (!pickerMode) actions.Add(Action("ModelDigitalHuman-" + model.ModelId, model.IsDigitalHuman && model.CanEdit ? "调整数字人…" : "用于制作数字人…", () => owner.PreparePortraitForDigitalHumanAsync(model)));
+                if (!pickerMode) actions.Add(Action("ModelDigitalHuman-" + model.ModelId, model.IsDigitalHuman && model.CanEdit ? "调整数字人…" : "用于制作数字人…", () => OpenDigitalHuman(model)));
                 if (!pickerMode && model.CanEdit) actions.Add(Action("ModelEdit-" + model.ModelId, "编辑模特…", () => Edit(model)));
                 if (!pickerMode && model.CanEdit) actions.Add(Action("ModelDelete-" + model.ModelId, "删除模特…", () => Delete(model)));
                 var actionsButton = ActionMenu("ModelActions-" + model.ModelId, model.Name + "的更多操作", actions.ToArray());
@@ -267,53 +267,26 @@ public sealed partial class MainWindow : Window
         {
             // A new model gets a fresh GUID as its id before any upload.
             var id = model?.ModelId ?? Guid.NewGuid().ToString();
-            string? chosen = null;
-            var working = false;
-            var committed = false;
             var name = new TextBox { Name = "ModelEditName", MaxLength = 100, Watermark = "输入模特名字", Text = model?.Name ?? "" };
             var choice = new ComboBox { Name = "ModelEditGender", ItemsSource = new[] { "女", "男" }, SelectedIndex = model?.Gender == "MALE" ? 1 : 0 };
             var preview = new ContentControl { Name = "ModelEditPreview", Content = Text("上传清晰的完整照片", 13, "#F2F3F5") };
             var error = Text("", 13, "#F1706F"); error.Name = "ModelEditStatus";
             var dialog = owner.ModelDialog(model == null ? "上传模特" : "修改模特", new Border(), 540, 690);
             Track(dialog);
-            async Task UsePhoto(string? next)
-            {
-                // The name is validated before the photo is accepted. The photo is then checked
-                // for readable size, acceptance and preview, and finally reviewed. A failed review
-                // clears chosen so that save never sends it.
-                try { if (string.IsNullOrWhiteSpace(next) || !Active) return; if (!ModelLibraryValidation.IsAcceptedName(name.Text)) throw new InvalidOperationException("请输入模特名字（100字以内）。"); var image = ModelLibraryValidation.RequirePreview(PortraitValidation.RequireAccepted(await owner.LoadImageCandidateAsync(next, lifetime.Token, size => size > PortraitValidation.OriginalLimit ? "上传照片不能超过50MB。" : "无法读取这张照片，请换一张。"),"你选择的照片无法读取，请换一张。"),"这张照片无法生成预览。请换一张清晰的 JPG、PNG 或 WebP。"); preview.Content = new Image { Source = image.Frame(), Stretch = Stretch.Uniform, MaxHeight = 240 }; chosen = next; status.Text = "阅读中"; SetInProgress(this); try { await owner.VisionClient().ReviewCandidateAsync(chosen!, lifetime.Token); } catch (Exception reviewError) { chosen = null; preview.Content = Text("上传清晰的完整照片", 13, "#F2F3F5"); error.Text = reviewError.Message; } finally { ClearInProgress(this); status.Text = ""; } } catch (OperationCanceledException) { } catch (InvalidOperationException ex) { error.Text = ex.Message; } catch (Exception ex) { error.Text = ex.Message; }
-            }
-            // The picked file is disposed by the queued processing slot. UsePhoto runs only while
-            // the dialog is still shown.
-            var upload = Action("ModelEditPhoto", "选择 / 更换完整照片", async () => { try { error.Text = ""; var files = await dialog.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { AllowMultiple = false, Title = "选择模特完整照片", FileTypeFilter = [new FilePickerFileType("图片") { Patterns = ["*.jpg", "*.jpeg", "*.png", "*.webp"] }] }); if (!Active || files.Count == 0) return; await owner.QueueFileProcessingSlotAsync(d => dialog.ShowAsync(d), FileProcessingAudience.Image, () => ((IAsyncDisposable)files[0]).DisposeAsync().AsTask()); if (!Active || !dialog.IsVisible) return; await UsePhoto(files[0].TryGetLocalPath()); } catch (OperationCanceledException) { } catch (Exception ex) { error.Text = ex.Message; }});
+            // The dialog's pick, save, cancel and closing run on a ModelEditor holding its state.
+            var editor = new ModelEditor { view = this, model = model, dialog = dialog, preview = preview, error = error, name = name, choice = choice, id = id };
+            var upload = editor.upload = Action("ModelEditPhoto", "选择 / 更换完整照片", editor.Choose);
             foreach (var target in new Control[] { upload, preview })
-                FileInputBehavior.Attach(target, FileInputKind.Image, paths => { error.Text = ""; return paths.Count == 0 ? Task.CompletedTask : UsePhoto(paths[0]); }, message => error.Text = message, () => Active && !working, () => ModelSession, true, true);
-            Func<Task> save = async () =>
-            {
-                if (working || !Active) return;
-                working = true; SetBusy(dialog, true); SetInProgress(this); error.Text = ""; GlobalProgress.Show("正在保存模特…");
-                bool restoreCancel = true;
-                try
-                {
-                    if (model == null) await client.CreateAsync(id, name.Text, choice.SelectedIndex != 1 ? "FEMALE" : "MALE", chosen, lifetime.Token);
-                    else await client.UpdateAsync(model, name.Text, choice.SelectedIndex != 1 ? "FEMALE" : "MALE", chosen, lifetime.Token, status: "");
-                    // Committed is set before Close, so a later error is reported as a follow-up
-                    // failure rather than a failed save.
-                    committed = true; dialog.Close();
-                }
-                catch (OperationCanceledException) { restoreCancel = false; if (committed) dialog.Close(); }
-                catch (Exception ex) { if (Active) error.Text = committed ? "模特已保存；附属信息刷新失败：" + ex.Message : ex.Message; }
-                finally { GlobalProgress.Hide(); editingCancel = null; if (Active) ClearInProgress(this); if (restoreCancel && Active) SetBusy(dialog, false); working = false; }
-            };
-            var save2 = Action("ModelEditSave", "保存模特", save);
-            var cancel = Action("ModelEditCancel", "取消", () => { if (!working) dialog.Close(); return Task.CompletedTask; });
+                FileInputBehavior.Attach(target, FileInputKind.Image, editor.ChooseFiles, editor.ShowError, editor.CanAcceptFiles, () => ModelSession, true, true);
+            var save2 = Action("ModelEditSave", "保存模特", editor.SaveAsync);
+            var cancel = Action("ModelEditCancel", "取消", editor.Cancel);
             cancel.IsCancel = true;
             var form = Column(Text(model == null ? "上传模特" : "修改模特", 23, "#F2F3F5"), Text("模特名字 · 最多100字", 13, "#F2F3F5"), name, Text("性别", 13, "#F2F3F5"), choice, preview, upload, Text("保留完整脸部，使用清晰的 JPG、PNG 或 WebP 照片（50MiB以内）。", 12, "#ADB4C7"), error);
-            dialog.Content = DialogLayout.WithFooter(form, DialogLayout.Actions(cancel, save2));
+            dialog.Content = DialogLayout.WithFooter(form, DialogLayout.Actions(cancel, save2), new Thickness(24));
             if (model != null) dialog.Opened += (_, _) => { upload.Classes.Add("is-initial-focus"); upload.Focus(); };
-            // Closing is refused during a save. A programmatic close is also refused while a photo
-            // review is still running.
-            dialog.Closing += (_, e) => { if (working || (status.Text == "阅读中" && e.IsProgrammatic)) e.Cancel = true; if (e.IsProgrammatic && !working) editingCancel = null; };
+            if (model != null) dialog.Opened += editor.OnOpened;
+            // Closing is refused during a save that has not committed.
+            dialog.Closing += editor.OnClosing;
             await dialog.ShowDialog(owner);
         }
         catch (OperationCanceledException) { }

@@ -20,46 +20,6 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class ModelLibraryView
     {
-        internal sealed partial class ahu
-        {
-            internal void AddActions(WrapPanel actions)
-            {
-                // The `??=` creates each handler delegate once and reuses it when the actions are
-                // rebuilt.
-                actions.Children.Add(knn.klv.kkm.Action("ModelGroomingEdit-" + board.AssetId, "编辑妆发", kno ??= Edit));
-                actions.Children.Add(knn.klv.kkt("ModelGroomingDefault-" + board.AssetId, board.IsDefault ? "已设为默认" : "设为默认", knn.version, knp ??= SetDefaultAsync, "已设为该模特的默认妆发。"));
-                actions.Children.Add(knn.klv.kkt("ModelGroomingDelete-" + board.AssetId, "删除色板", knn.version, knq ??= DeleteAsync, "已删除这套妆发资产。"));
-            }
-
-            internal Task Edit()
-            {
-                // Editing hands the board back to the parent only when no mutation is in progress
-                // and this row was built for the current render version. Otherwise the click does
-                // nothing.
-                if (knn.klv.kkq() && !knn.klv.mutating && knn.version == knn.klv.render)
-                {
-                    knn.klv.createRequested = true;
-                    knn.klv.editRequested = board;
-                    knn.klv.dialog.Close();
-                }
-                return Task.CompletedTask;
-            }
-
-            internal async Task SetDefaultAsync()
-            {
-                // Remote assets are changed on the server first. If that call throws, the local
-                // store is left untouched.
-                if (board.Remote) await knn.klv.kkm.client.SetDefaultGroomingAsync(knn.klv.model, board.AssetId, knn.klv.token);
-                if (knn.klv.kkq()) ModelGroomingStore.SetDefault(knn.klv.model.ModelId, board.AssetId);
-            }
-
-            internal async Task DeleteAsync()
-            {
-                if (board.Remote) await knn.klv.kkm.client.DeleteGroomingAsync(knn.klv.model, board.AssetId, knn.klv.token);
-                if (knn.klv.kkq()) ModelGroomingStore.Remove(board.AssetId);
-            }
-        }
-
         internal sealed partial class ahx
         {
             public MainWindow.ModelLibraryView view;
@@ -72,7 +32,7 @@ public sealed partial class MainWindow : Window
 
             public Window dialog;
 
-            public long epoch;
+            public ulong epoch;
 
             public ModelGroomingPreviewJob pending;
 
@@ -350,7 +310,7 @@ public sealed partial class MainWindow : Window
                 GroomingChoice choice = styles.SelectedItem as GroomingChoice;
                 if (choice == null || string.IsNullOrEmpty(choice.Id))
                     throw new InvalidOperationException("请先选择绑定风格。");
-                AIVideoStudio.Core.Services.StyleMakeupAsset styleAsset = await view.owner.ResolveStyleMakeupAsync(new AIVideoStudio.Core.Models.PhotoStyleReference(choice.Id, choice.Name, "") { IsPublic = choice.Public }, ct);
+                AIVideoStudio.Core.Services.StyleMakeupAsset styleAsset = await view.owner.ResolveSavedStyleShootMakeupAsync(new AIVideoStudio.Core.Models.PhotoStyleReference(choice.Id, choice.Name, "") { IsPublic = choice.Public }, ct);
                 EnsureAlive();
                 if (styleAsset == null)
                     throw new InvalidOperationException("这个风格还没有固定妆发，可先按参考图制作。");
@@ -494,12 +454,10 @@ public sealed partial class MainWindow : Window
 
             internal void ReportProgress(string message)
             {
-                MainWindow.ModelLibraryView.aip report = new MainWindow.ModelLibraryView.aip();
-                report.ksp = this;
-                report.message = message;
+                var report = new StatusMessage { session = this, message = message };
                 // The runner may report from a background thread, so the message is posted to the
                 // UI thread before any control is touched.
-                Avalonia.Threading.Dispatcher.UIThread.Post(report.ksq, default(Avalonia.Threading.DispatcherPriority));
+                Avalonia.Threading.Dispatcher.UIThread.Post(report.Show, default(Avalonia.Threading.DispatcherPriority));
             }
 
             internal Task CloseAsync()

@@ -11,7 +11,7 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class ModelLibraryView
     {
-        internal sealed partial class GroomingSession
+        internal sealed partial class ahx
         {
             internal async Task LoadAsync()
             {
@@ -30,30 +30,30 @@ public sealed partial class MainWindow : Window
                     {
                         // The board is prepared only when a grooming record is being edited and
                         // nothing is pending.
-                        board = await ModelGroomingStore.EnsureBoardAsync(kof.client, model, editing, ct);
+                        board = await ModelGroomingStore.EnsureBoardAsync(view.client, model, editing, ct);
                         // Each await is followed by a closed check, so a session closed meanwhile
                         // stops before touching its controls.
-                        ThrowIfClosed();
+                        EnsureAlive();
                     }
                     if (board != null)
-                        await ShowImageAsync(boardPreview, board);
+                        await ShowPreviewAsync(boardPreview, board);
                     if (head != null && File.Exists(head))
-                        await ShowImageAsync(referencePreview, head);
+                        await ShowPreviewAsync(referencePreview, head);
                     if (lastResult != null && File.Exists(lastResult))
                     {
                         resultPreview.IsVisible = true;
-                        await ShowImageAsync(resultPreview, lastResult);
+                        await ShowPreviewAsync(resultPreview, lastResult);
                     }
                     // Asset loading ends before the style lists are fetched, so controls unlock
                     // while the slower network calls run.
                     loadingAsset = false;
-                    UpdateControls();
+                    RefreshButtons();
                     // A cloned settings object is changed here, so overriding the base URL leaves
                     // the shared settings untouched.
                     AppSettings settings = AIVideoStudio.App.Services.CloneCurrentSettings();
                     settings.CloudBaseUrl = ModelBaseUrl;
                     var styleClient = new CloudStyleLibraryClient(
-                        kof.owner.StyleLibraryHttpClient ?? context.Http,
+                        view.owner.StyleLibraryHttpClient ?? context.Http,
                         ModelBaseUrl,
                         settings.CloudAccountToken ?? "",
                         Path.Combine(AppPaths.RootDirectory, "style-library-cache"));
@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window
                     try
                     {
                         privateStyles = await styleClient.ListAsync(ct);
-                        ThrowIfClosed();
+                        EnsureAlive();
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
@@ -77,14 +77,14 @@ public sealed partial class MainWindow : Window
                         try
                         {
                             publicStyles = await styleClient.PublicListAsync(ct);
-                            ThrowIfClosed();
+                            EnsureAlive();
                         }
                         catch (Exception ex) when (ex is not OperationCanceledException)
                         {
                             AIVideoStudio.App.Services.Logger.Write("模特妆发：公共风格列表失败：" + ex.Message);
                         }
                     }
-                    ThrowIfClosed();
+                    EnsureAlive();
                     // Only private styles with DeletedAt of zero count, so a public copy of a
                     // deleted private style is still offered.
                     var privateIds = privateStyles
@@ -114,14 +114,14 @@ public sealed partial class MainWindow : Window
                     // falls back to index 0, the unbound choice.
                     styles.SelectedIndex = Math.Max(0, choices.FindIndex(x => x.Id == id));
                     styleState.Text = "";
-                    UpdateControls();
+                    RefreshButtons();
                 }
                 catch (OperationCanceledException)
                 {
                 }
                 catch (Exception)
                 {
-                    if (IsOpen())
+                    if (IsAlive())
                         styleState.Text = "风格列表暂未同步，仍可不绑定风格制作妆发。";
                 }
                 finally
@@ -129,13 +129,13 @@ public sealed partial class MainWindow : Window
                     // The finally block clears the loading flag again, so the controls never stay
                     // locked after an error or cancellation.
                     loadingAsset = false;
-                    UpdateControls();
+                    RefreshButtons();
                 }
             }
 
             internal void OnReloadClick(object? sender, EventArgs e)
             {
-                UpdateControls();
+                RefreshButtons();
                 // The load task is tracked in work so the session can wait for it or cancel it.
                 work.Add(LoadAsync());
             }
@@ -144,13 +144,13 @@ public sealed partial class MainWindow : Window
         internal sealed class TrackedAction
         {
             public Func<Task> action = null!;
-            public GroomingSession session = null!;
+            public ahx session = null!;
 
             internal async Task RunTrackedAsync()
             {
                 // The task is removed in finally, so work holds only unfinished tasks even when
                 // the action throws.
-                var task = session.StartAsync(action);
+                var task = session.RunOperationAsync(action);
                 session.work.Add(task);
                 try
                 {
@@ -166,12 +166,12 @@ public sealed partial class MainWindow : Window
         internal sealed class StatusMessage
         {
             public string message = "";
-            public GroomingSession session = null!;
+            public ahx session = null!;
 
             internal void Show()
             {
                 // A message that arrives after the session closes is dropped.
-                if (session.IsOpen())
+                if (session.IsAlive())
                     session.state.Text = message;
             }
         }

@@ -15,67 +15,6 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class ModelLibraryView
     {
-        internal sealed partial class ThumbnailLoad
-        {
-            /// <summary>
-            /// The old bitmap is detached from the Image and removed from the view's bitmap set
-            /// before the new one is tracked, so the set holds only what is currently displayed. A
-            /// null bitmap shows the loading text.
-            /// </summary>
-            internal void ShowBitmap(Bitmap? bitmap)
-            {
-                if (photo.Content is Image image)
-                    image.Source = null;
-                if (displayed is not null)
-                    kvc.kuk.kug.bitmaps.Remove(displayed);
-                displayed = bitmap;
-                if (bitmap is not null)
-                {
-                    kvc.kuk.kug.bitmaps.Add(bitmap);
-                    photo.Content = new Image { Source = bitmap, Stretch = Stretch.Uniform };
-                    return;
-                }
-                photo.Content = Text("正在载入照片…", 12, "#ADB4C7");
-            }
-
-            internal void ShowFailure(Exception ex)
-            {
-                // Failure text is written only if this load still owns the thumbnail for the
-                // current filter version and token. A stale load that fails later must not
-                // overwrite a newer photo.
-                if (kvc.kuk.kug.OwnsThumbnail(loadVersion, kvc.kuk.filterVersion, photo, kvc.kuk.ct))
-                {
-                    photo.Content = Text("照片未载入 · 点击重试", 12, "#ADB4C7");
-                    kvc.kuk.kug.status.Text = "部分照片未加载，请刷新重试。 " + ex.Message;
-                }
-            }
-        }
-
-        internal sealed class SixViewToggle
-        {
-            public CheckBox sixView = null!;
-            public ThumbnailLoad thumbnail = null!;
-
-            internal void OnClick(object? sender, RoutedEventArgs e)
-            {
-                var view = thumbnail.kvc.kuk.kug;
-                // Checking one six-view box unticks every other model's box, so at most one
-                // model's six-view image is the identity.
-                if (sixView.IsChecked == true)
-                {
-                    view.sixViewModelId = thumbnail.kvc.model.ModelId;
-                    foreach (var pair in view.sixViewBoxes.Where(pair => pair.Key != thumbnail.kvc.model.ModelId))
-                        pair.Value.IsChecked = false;
-                    view.status.Text = "已选择六视图整图作为身份；取消勾选或用回原模特行可恢复原始身份。";
-                    return;
-                }
-                // Unticking clears the selection only if this model is the one selected. Another
-                // model's choice is left alone.
-                if (view.sixViewModelId == thumbnail.kvc.model.ModelId)
-                    view.sixViewModelId = null;
-            }
-        }
-
         internal sealed class ModelEditor
         {
             public ModelLibraryView view = null!;

@@ -14,16 +14,34 @@ public sealed partial class MainWindow : Window
         public QianchuanView(MainWindow owner)
         {
             this.owner = owner;
+            // The view's own controls and state (their fields hold no initialisers).
+            lifetime = new CancellationTokenSource();
+            status = Text("", 13, "#ADB4C7");
+            count = Text("", 12, "#ADB4C7");
+            search = new Controls.TextBox { Name = "QianchuanSearch", Watermark = "搜索商品名 / 款号 / 分类 / 店铺", Width = 260 };
+            // Filter reads index 1 as stock, 2 as sales and anything else as update time.
+            sort = new Controls.ComboBox { Name = "QianchuanSort", ItemsSource = new[] { "最近更新", "库存最多", "销量最高" }, SelectedIndex = 0 };
+            compact = new Controls.ComboBox { Name = "QianchuanCompactProducts", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch };
+            list = new Controls.ListBox { Name = "QianchuanProducts" };
+            details = new Controls.StackPanel { Name = "QianchuanDetails", Spacing = 12 };
+            outputs = new Controls.StackPanel { Spacing = 8 };
+            columns = new Controls.Grid { Name = "QianchuanColumns" };
+            products = [];
+            shops = [];
+            selection = [];
+            bitmaps = [];
+            thumbnails = new SemaphoreSlim(4, 4);
+            timer = new Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
             session = PhotoBatchSession();
             // Captures the owner's access epoch at construction, read atomically since it is a
             // 64-bit counter that may change on another thread.
             accessEpoch = Interlocked.Read(ref owner.qianchuanAccessEpoch);
-            var claim = AIVideoStudio.Core.Services.CloudTokenClaims.Read(session.Token);
+            var claim = AIVideoStudio.Core.Services.CloudTokenClaims.Read(session.Account);
             // Principal stays empty when the token carries no subject.
             principal = claim is { Subject: { Length: > 0 } }
                 ? $"{session.Base.TrimEnd('/')}|{claim.Kind}:{claim.Subject}" : "";
-            cacheScope = AIVideoStudio.Core.Services.CatalogMediaSync.AccountScope(session.Base, session.Token ?? session.Path ?? "");
-            reload = Action("刷新", "QianchuanReload", Load);
+            cacheScope = AIVideoStudio.Core.Services.CatalogMediaSync.AccountScope(session.Base, session.Account ?? session.Sub ?? "");
+            reload = Action("刷新", "QianchuanReload", CheckAsync);
             previous = Action("上一页", "QianchuanPrevious", () =>
             {
                 pageIndex--;
@@ -97,9 +115,29 @@ public sealed partial class MainWindow : Window
             timer.Start();
             owner.vm.Jobs.CollectionChanged += JobsChanged;
             // Reloads each time the page is shown again, only while still active.
-            Root.AttachedToVisualTree += (_, _) => { if (Active) _ = Load(); };
+            Root.AttachedToVisualTree += (_, _) => { if (Active) _ = CheckAsync(); };
             Root.DetachedFromVisualTree += (_, _) => Stop();
             details.Children.Add(Text("选择商品后，查看原素材和生成内容。", 14, "#F2F3F5"));
+        }
+
+        /// <summary>
+        /// From 760 pixels wide the product list (with its pager) stands beside the details;
+        /// below that the list gives way to the compact product picker and the details stack
+        /// under it.
+        /// </summary>
+        private void ArrangeColumns(Controls.Control left, Controls.Control pager, Controls.Control right)
+        {
+            var wide = columns.Bounds.Width == 0 || columns.Bounds.Width >= 760;
+            columns.ColumnDefinitions = new Controls.ColumnDefinitions(wide ? "320,*" : "*");
+            columns.RowDefinitions = new Controls.RowDefinitions(wide ? "*" : "Auto,*");
+            columns.ColumnSpacing = wide ? 16 : 0;
+            columns.RowSpacing = wide ? 0 : 12;
+            Controls.Grid.SetColumn(left, 0);
+            Controls.Grid.SetRow(left, 0);
+            Controls.Grid.SetColumn(right, wide ? 1 : 0);
+            Controls.Grid.SetRow(right, wide ? 0 : 1);
+            list.IsVisible = wide;
+            compact.IsVisible = !wide;
         }
 
         private Controls.Button Action(string label, string name, Func<System.Threading.Tasks.Task> action)

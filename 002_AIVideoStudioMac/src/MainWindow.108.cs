@@ -217,11 +217,11 @@ public sealed partial class MainWindow : Window
                     // image output of this product. Distinct stops two jobs that name the same
                     // file from showing it twice.
                     var imageFiles = files.Where(x => !x.Video).Select(x => x.Path).Distinct().ToArray();
-                    int index = imageFiles.IndexOf(f => ReferenceImagePath.Same(f, file.Path));
+                    int index = Array.IndexOf(imageFiles, file.Path);
                     // Videos, and images whose path matches no entry, open in the media viewer
                     // instead of the gallery.
-                    if (file.Video || index < 0) owner.OpenMedia(file.Path, isActive);
-                    else owner.OpenImagePreview(imageFiles[index], imageFiles, index, isActive);
+                    if (file.Video || index < 0) AIVideoStudio.Mac.Platform.MacShell.Open(file.Path);
+                    else owner.OpenImagePreview(imageFiles[index], imageFiles, null, isActive);
                 });
                 button.Content = Column(owner.Preview(file.Path, 126, 168), Text(file.Video ? "视频 · 点击播放" : "图片 · 点击查看", 12, "#F2F3F5"));
                 results.Children.Add(button);
@@ -270,7 +270,7 @@ public sealed partial class MainWindow : Window
 
         private void Attached(object _, VisualTreeAttachmentEventArgs e)
         {
-            if (Active) Load();
+            if (Active) _ = CheckAsync();
         }
 
         private void Detached(object _, VisualTreeAttachmentEventArgs e) => Stop();

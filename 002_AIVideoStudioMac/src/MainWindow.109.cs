@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
                     Revoke();
                     return;
                 }
-                var mainId = QianchuanMainAccountId();
+                var mainId = AIVideoStudio.App.Services.Settings.CloudMainAccountId?.ToString() ?? "";
                 if (mainId.Length == 0)
                 {
                     var settingsClient = new CloudAccountClient(AIVideoStudio.App.Services.HttpClient, AIVideoStudio.App.Services.Logger.Write);
@@ -177,35 +177,6 @@ public sealed partial class MainWindow : Window
         private AIVideoStudio.Core.Services.StyleExtractionJournal AccessoryJournal
             => new(Path.Combine(AIVideoStudio.Core.Services.AppPaths.RootDirectory, "style-accessory-requests"), scope, 20);
 
-        private async Task PaidDialog(AIVideoStudio.Core.Services.StyleLibraryStyle? existing, bool analysis, int newAnalysisDepth = 5)
-        {
-            var ready = new TaskCompletionSource<bool>();
-            var dialog = new Window { Title = analysis ? "继续分析" : "新建商品未生成风格", Width = 430, Height = 270, Background = Brush.Parse("#0F1117"), WindowStartupLocation = WindowStartupLocation.CenterOwner };
-            owner.dialogs.Add(dialog);
-            var expense = new TextBlock { Foreground = Brush.Parse("#E3E7EE"), FontSize = 15, TextWrapping = TextWrapping.Wrap };
-            var extra = new ComboBox { Width = 96, IsVisible = false };
-
-            if (!analysis) expense.Text = "建一个新风格，本次预计花费 5 元。";
-            else if (existing?.RenderHistoryUnknown == true) expense.Text = "风格详情加载失败，请关闭后重试再扣费。";
-            else if (existing?.AnalysisCutoverRequired == true) expense.Text = "旧行为概要条数不同，请先点击分析商家生成统一行为概要；如果此行为概要结果已更改，为了更好质量，请再点击一次分析。";
-            else if ((existing?.Scenes.Count ?? -1) >= AIVideoStudio.Core.Services.StyleLibraryClient.AnalysisStoredMaximumDepth) expense.Text = "已分析满 5 次，已经是最高质量。";
-            else if (newAnalysisDepth > AIVideoStudio.Core.Services.StyleLibraryClient.AnalysisStoredMaximumDepth) expense.Text = "商品没有行动声音，继续分析会重复前 5 次。";
-            else expense.Text = "预计花费 2 元。";
-            var panel = new StackPanel { Margin = new Thickness(18), Spacing = 16 };
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
-            panel.Children.Add(expense); panel.Children.Add(buttons); dialog.Content = panel;
-            var ok = new Button { Content = "确认扣费", IsEnabled = analysis && existing?.RenderHistoryUnknown != true && existing?.AnalysisCutoverRequired != true && (existing?.Scenes.Count ?? 0) < AIVideoStudio.Core.Services.StyleLibraryClient.AnalysisStoredMaximumDepth && (!analysis || newAnalysisDepth <= AIVideoStudio.Core.Services.StyleLibraryClient.AnalysisStoredMaximumDepth)};
-            ok.Classes.Add("accent");
-            ok.Click += (_, _) => dialog.Close();
-            var cancel = new Button { Content = "取消" };
-            cancel.Click += (_, _) => dialog.Close();
-            buttons.Children.Add(ok); buttons.Children.Add(cancel);
-            var resource = new PaidDialogResource(dialog, ready);
-            dialog.Closed += async (_, _) => await resource.ReleaseAsync();
-            await dialog.ShowDialog(owner);
-            await ready.Task;
-        }
-
         private AIVideoStudio.Core.Services.StyleBackgroundBatch BackgroundBatch(AIVideoStudio.Core.Services.StyleLibraryStyle style)
         {
             if (backgroundBatches.TryGetValue(style.StyleId, out var existing)) return existing;
@@ -260,36 +231,6 @@ public sealed partial class MainWindow : Window
             });
             backgroundBatches[style.StyleId] = batch;
             return batch;
-        }
-
-        private async Task ShowBackgrounds(AIVideoStudio.Core.Services.StyleLibraryStyle style)
-        {
-            AIVideoStudio.Core.Services.StyleBackgroundBatch? observer = null;
-            try
-            {
-                var client = new AIVideoStudio.Core.Services.StyleLibraryClient(owner.StyleLibraryHttpClient ?? AIVideoStudio.App.Services.HttpClient);
-                int depth = Math.Clamp(style.StoredMaxIndex, 1, 5);
-                var scene = new AIVideoStudio.Core.Services.StyleLibraryScene(style.StyleId, style.RevisionId, style.BackgroundIdentity, depth);
-                var replacement = await client.ResolveScenes(scene);
-                if (lifetime.IsCancellationRequested) return;
-                style.Scenes.Clear();
-                style.Scenes.AddRange(replacement.Select((value, index) => new AIVideoStudio.Core.Services.SceneStrength(value, index + 1, $"{value.ImagePath}\n1K\nimage-2.5-sunburst")));
-                var editing = await owner.StyleSceneWriterGates.AcquireEditingAsync(style.StyleId, lifetime.Token);
-                await using var _ = editing.ConfigureAwait(false);
-                await owner.RecoverStyleSceneCommandsAsync(client, scene.Locator, replacement, c => c.SceneKind == AIVideoStudio.Core.Services.A3CommandIntent.SceneBackgroundKind);
-                observer = BackgroundBatch(style);
-                await ((AIVideoStudio.Core.Services.StyleBackgroundBatch)observer).Observe(style.StyleId, lifetime.Token);
-                var finalScene = new AIVideoStudio.Core.Services.StyleLibraryScene(style.StyleId, style.RevisionId, style.BackgroundIdentity, depth);
-                var final = await client.ResolveScenes(finalScene);
-                if (lifetime.IsCancellationRequested) return;
-                style.Scenes.Clear();
-                style.Scenes.AddRange(final.Select((value, index) => new AIVideoStudio.Core.Services.SceneStrength(value, index + 1, $"{value.ImagePath}\n1K\nimage-2.5-sunburst")));
-                if (!Owns()) return;
-                using var dialog = new AIVideoStudio.UI.StyleBackgrounds.StyleBackgroundDialog((AIVideoStudio.Core.Services.StyleBackgroundBatch)observer, style.StyleName, owner.activeTeamRole ?? owner.user?.Role);
-                await dialog.ShowDialog(owner);
-                if (selected?.StyleId == style.StyleId) Update(style);
-            }
-            catch (Exception exception) { status.Text = "背景请求失败：" + exception.Message; }
         }
 
         private AIVideoStudio.Core.Services.GroupStyleBatchJournal BatchJournal

@@ -23,8 +23,34 @@ public sealed partial class MainWindow : Window
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto"), ColumnSpacing = 18, RowSpacing = 8, MinHeight = 58 };
         grid.Children.Add(cost); Grid.SetColumn(compactParameters, 1); grid.Children.Add(compactParameters); Grid.SetColumn(prompt, 2); grid.Children.Add(prompt); Grid.SetColumn(actions, 3); grid.Children.Add(actions);
         var warning = BoundText(c, nameof(c.CostWarning), 11, "#E6BB66"); Grid.SetRow(warning, 1); Grid.SetColumnSpan(warning, 4); grid.Children.Add(warning);
+        // A labelled field of the settings flyout; an empty label leaves the control alone.
+        void Add(string label, Control control, int row) { Control field = label.Length == 0 ? control : Column(Text(label, 12, "#B2B9C9"), control); Grid.SetRow(field, row); fields.Children.Add(field); }
+        // A choice bound both ways to one of the composer's index properties.
+        ComboBox Choice(string name, string property, params string[] items)
+        {
+            var box = new ComboBox { Name = name, ItemsSource = items, HorizontalAlignment = HorizontalAlignment.Stretch };
+            box.Bind(SelectingItemsControl.SelectedIndexProperty, new Avalonia.Data.Binding(property) { Source = c, Mode = Avalonia.Data.BindingMode.TwoWay });
+            return box;
+        }
+        // The footer shows what the session shows: the running shot's values while it works,
+        // the composer's otherwise.
+        void Apply()
+        {
+            costLabel.Text = s.QuoteLabel; amount.Text = s.DisplayQuote;
+            count.Text = $"{s.DisplayCount} 张"; resolution.Text = s.DisplayResolution == 1 ? "4K" : "2K";
+            aspect.Text = s.DisplayAspect switch { 1 => "3:4", 2 => "9:16", 3 => "16:9", 4 => "1:1", _ => "跟随参考" };
+            prompt.Text = s.Readiness; submit.IsEnabled = s.CanShoot; more.IsEnabled = s.Editable;
+        }
         s.Changed += Apply; grid.DetachedFromVisualTree += (_,_) => s.Changed -= Apply; var footer = SharedActionBar("StyleStudioQuickFooter", grid);
         footer.SizeChanged += (_,e) => ApplyStyleStudioFooterLayout(grid, e.NewSize.Width, compactParameters, prompt, actions, warning); Apply(); return footer;
+    }
+    /// <summary>
+    /// A footer narrower than the cost, parameters, readiness and actions together drops the
+    /// parameter summary (the flyout still holds every setting).
+    /// </summary>
+    private static void ApplyStyleStudioFooterLayout(Grid grid, double width, Control parameters, Control prompt, Control actions, Control warning)
+    {
+        parameters.IsVisible = width >= 760;
     }
     private bool HasConfirmedQuickStudioPerson => quickStudioConfirmedFaceFingerprint.Length > 0 && quickStudioSession == ModelSession && quickStudioEpoch == Interlocked.Read(ref photoBatchSessionEpoch) && quickStudioConfirmedFaceFingerprint == QuickStudioMaterialFingerprint(vm.Composer.AllImagePaths);
     private static string? QuickStudioMaterialFingerprint(IReadOnlyList<string> paths)

@@ -27,33 +27,29 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class StyleLibraryView
     {
-        private async void Confirm(object? sender, RoutedEventArgs e)
-        {
-            await dialog.Run(SubmitAsync);
-        }
-
         /// <summary>
         /// Submission order for paid requests: the request is journaled before the charging call
         /// and cleared only after it succeeds. A failure in between leaves the journal entry, so
         /// the next confirm reuses the same key instead of charging a new request.
         /// </summary>
-        private async Task SubmitAsync()
+        // The re-entry guard (submitting/recovering) and the fee line are ConfirmPaidExtractionAsync's
+        // (MainWindow.132.cs), which passes the checked photos and its own dialog.
+        private async Task SubmitPaidExtractionAsync(StyleLibraryStyle style, StyleExtractionJournal journal, StyleExtractionSubmission? pending,
+            bool analysis, int depth, int price, string? retryFromJobId, bool originalRequest, Button? parentAnalysis, StyleLibraryPhoto[] photos, OwnedForm dialog, bool legacyAccessory)
         {
-            // Re-entry guard: a second click, or a click during recovery, must not start a
-            // parallel paid submission.
-            if (submitting || recovering || !confirm.IsEnabled) return;
-            submitting = true;
-            RefreshActions();
-            foreach (var choice in choices) choice.Item1.IsEnabled = false;
+            var maxPhotos = legacyAccessory ? 8 : 20;
+            bool EditableRequestGeneration() => Owns() && dialog.Window.IsVisible;
             if (analysis && EditableRequestGeneration() && parentAnalysis is not null)
                 UpdateAnalysisAction(parentAnalysis, style, true);
             try
             {
                 dialog.Check();
-                var ids = choices.Where(c => c.Item1.IsChecked == true).Select(c => c.Item2.PhotoId).ToArray();
+                var ids = photos.Select(p => p.PhotoId).ToArray();
                 if (ids.Length < 1 || ids.Length > maxPhotos)
                     throw new InvalidOperationException("照片数量超出允许范围。");
-                originalRequest = (await journal.ReadAsync(style.StyleId, dialog.Cancellation.Token)) is not null;
+                var journaled = await journal.ReadAsync(style.StyleId, dialog.Cancellation.Token);
+                originalRequest = journaled is not null;
+                pending ??= journaled;
                 // pending is reused across retries, so a resubmit keeps the original Guid key and
                 // photo set. A price is carried only for analysis at depth 4 or 5; accessory
                 // extraction always uses depth 3.
@@ -119,75 +115,41 @@ public sealed partial class MainWindow : Window
                     dialog.Message.Text = $"{(pending is null ? "" : "RESULT_UNKNOWN：")}" +
                         $"{(error is OperationCanceledException ? "请求超时或连接中断。" : error.Message)}" +
                         (pending is null ? " 尚未提交，可重新确认。" : " 原请求号已保留；再次确认使用原请求。");
-                    confirm.Content = pending is null ? "确认费用并提交" : "确认原请求";
+                    if (dialog.Form.Children.OfType<Button>().FirstOrDefault(b => b.Name == "StyleLibraryPaidConfirm") is { } confirm)
+                        confirm.Content = pending is null ? "确认费用并提交" : "确认原请求";
                 }
             }
             finally
             {
-                submitting = false;
                 if (analysis && EditableRequestGeneration() && parentAnalysis is not null)
                     UpdateAnalysisAction(parentAnalysis, style, false);
-                if (dialog.Window.IsVisible)
-                {
-                    RefreshActions();
-                    foreach (var choice in choices)
-                        choice.Item1.IsEnabled = !analysis && pending is null && !Pending(choice.Item2);
-                }
             }
-        }
-
-        private async void Recover(object? sender, RoutedEventArgs e)
-        {
-            await dialog.Run(RecoverAsync);
         }
 
         /// <summary>
         /// Free recovery loops over failed jobs and skips ids already recovered, so a retry after a
         /// partial failure does not request the same job twice.
         /// </summary>
-        private async Task RecoverAsync()
+        // The guards, the button and the fee line are ConfirmPaidExtractionAsync's (MainWindow.132.cs);
+        // a failure is thrown to it, and the last recovered style is returned.
+        private async Task<StyleLibraryStyle?> RecoverFailedJobsAsync(StyleLibraryStyle style, string[] recoveryJobs, HashSet<string> completedRecovery)
         {
-            if (submitting || recovering || recoveryComplete || !EditableRequestGeneration() || !dialog.Window.IsVisible) return;
-            dialog.Check();
-            recovering = true;
-            recover.IsEnabled = false;
-            RefreshActions();
-            try
+            StyleLibraryStyle? recovered = null;
+            bool EditableRequestGeneration() => Owns() && dialogs.Count > 0;
+            foreach (var id in recoveryJobs.Where(id => !completedRecovery.Contains(id)))
             {
-                foreach (var id in recoveryJobs.Where(id => !completedRecovery.Contains(id)))
-                {
-                    dialog.Check();
-                    // The generation is checked before and after each await. A stale dialog must
-                    // stop without touching state that belongs to a newer request.
-                    if (!EditableRequestGeneration()) return;
-                    var result = await client.RecoverAsync(style.StyleId, id, dialog.Cancellation.Token);
-                    dialog.Check();
-                    if (!EditableRequestGeneration()) return;
-                    completedRecovery.Add(id);
-                    recovered = result;
-                    Update(result);
-                }
-                recoveryComplete = true;
-                recover.Content = "已请求免费恢复";
-                dialog.Message.Text = "已请求免费恢复；原结果会继续处理，不会重新提交或扣费。关闭此窗口可查看最新状态。";
+                Check();
+                // The generation is checked before and after each await. A stale dialog must
+                // stop without touching state that belongs to a newer request.
+                if (!EditableRequestGeneration()) return recovered;
+                var result = await client.RecoverAsync(style.StyleId, id, lifetime.Token);
+                Check();
+                if (!EditableRequestGeneration()) return recovered;
+                completedRecovery.Add(id);
+                recovered = result;
+                Update(result);
             }
-            catch (OperationCanceledException) when (!EditableRequestGeneration() || dialog.Cancellation.IsCancellationRequested)
-            {
-            }
-            catch (Exception error)
-            {
-                if (EditableRequestGeneration() && dialog.Window.IsVisible)
-                    dialog.Message.Text = $"免费恢复失败：{error.Message}。可重试原任务，不会创建新请求。";
-            }
-            finally
-            {
-                recovering = false;
-                if (EditableRequestGeneration() && dialog.Window.IsVisible)
-                {
-                    recover.IsEnabled = !recoveryComplete;
-                    RefreshActions();
-                }
-            }
+            return recovered;
         }
 
         private Task<byte[]> DownloadGarmentImageAsync(string garment, string id, CancellationToken token)
@@ -219,7 +181,7 @@ public sealed partial class MainWindow : Window
             return VisiblePreviewEntries(image, entry).ToList().IndexOf(entry);
         }
 
-        private bool FormActive()
+        private bool FormActive(BatchOperation operation, OwnedForm form)
         {
             return operation.Current && !form.Cancellation.IsCancellationRequested && form.Window.IsVisible;
         }

@@ -79,18 +79,18 @@ public sealed partial class MainWindow
             ShowDetail(style);
             return Task.CompletedTask;
         }
-        private Task PaidSampleFromDetail(StyleLibraryStyle style) => Run(() => PaidDialog(style, true, 5), null);
+        private Task PaidSampleFromDetail(StyleLibraryStyle style) => Run(() => ConfirmPaidExtractionAsync(style, true, 5), null);
         private Task IntrinsicGradeBatch(StyleLibraryStyle style) => Run(() => ApplyStyleBatch(style, default, "intrinsic_grade", "ALL", null), null);
         private Task AnalyzeMatchesFromDetail(StyleLibraryStyle style) => Run(() => AnalyzeStyleMatches(style), null);
         private Task ManageCoverFromDetail(StyleLibraryStyle style) => Run(() => PublicCover(style), null);
-        private Task ShowBackgroundsFromDetail(StyleLibraryStyle style) => Run(() => ShowBackgrounds(style), null);
+        private Task ShowBackgroundsFromDetail(StyleLibraryStyle style) => Run(() => ShowBackgroundManager(style), null);
         private Task ShowFixedMakeupFromDetail(StyleLibraryStyle style) => Run(() => EditStyleMakeupAsync(style), null);
         private Task EditPhotoScopeFromDetail(StyleLibraryStyle style, StyleLibraryPhoto photo) => Run(() => CollectPhotoRolesAsync(style, photo), null);
         private Task ShowMatchesFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => OpenMatchReport(style), null); }
         private Task EditPolicyFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => EditPolicy(style), null); }
         private Task EditStyleFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => EditStyle(style), null); }
-        private Task PaidModelFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => PaidDialog(style, false, 5), null); }
-        private Task PaidWorkFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => PaidDialog(style, true, 4), null); }
+        private Task PaidModelFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => ConfirmPaidExtractionAsync(style, false, 5), null); }
+        private Task PaidWorkFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => ConfirmPaidExtractionAsync(style, true, 4), null); }
         private Task RecipeRecordsFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => RecoverOldRecipeRecordsAsync(style, null), null); }
         private Task ChangeTrashFromMenu(StyleLibraryStyle style, Flyout more) { more.Hide(); return Run(() => ChangeTrash(style), null); }
         private Task SetFullHeroFromMenu(StyleLibraryStyle style, StyleLibraryPhoto? photo, int version, Flyout more)
@@ -170,7 +170,7 @@ public sealed partial class MainWindow
             var offset = Root.Bounds.Width < 1000 ? 0 : Math.Clamp(-top, 0, Math.Max(0, detailGrid.Bounds.Height - left.Bounds.Height));
             if (Math.Abs(sticky.Y - offset) > 0.1) sticky.Y = offset;
         }
-        private Task PaidModelFromSummary(StyleLibraryStyle style) => Run(() => PaidDialog(style, false, 5), null);
+        private Task PaidModelFromSummary(StyleLibraryStyle style) => Run(() => ConfirmPaidExtractionAsync(style, false, 5), null);
         private Task EditSummaryFromDetail(StyleLibraryStyle style) => Run(() => EditSummary(style), null);
         private Task RecoverJob(StyleLibraryStyle style, StyleLibraryPhoto photo, int version, string job)
         {
@@ -186,6 +186,103 @@ public sealed partial class MainWindow
                 status.Text = "已查询原任务。";
             }, () => !DetailCurrent(style, photo, version));
         }
+        /// <summary>
+        /// Batch outfits of a style for a garment group (the detail's 批量搭配, or a match report's
+        /// filtered colours): ConfigureBatch picks group, person and policy, the free preview is
+        /// reviewed in ReviewBatch, and the chosen colours run as local client-board jobs.
+        /// </summary>
+        private async Task ApplyStyleBatch(StyleLibraryStyle style, JsonElement report, string metric, string grade, BatchOperation? reportOperation)
+        {
+            // Only one batch operation at a time, unless the match report hands over its own.
+            if (reportOperation is null && (busy || dialogs.Count != 0 || batchOperation != null)) return;
+            var operation = reportOperation ?? new BatchOperation(this, style);
+            try
+            {
+                var fromReport = report.ValueKind == JsonValueKind.Object;
+                var groups = await batchGarments.ListAsync("garment-groups", operation.Token);
+                operation.Check();
+                var configuration = await ConfigureBatch(operation, style, groups, fromReport ? BatchText(report, "group_id") : null);
+                operation.Check();
+                if (configuration is null) return;
+                var preview = await client.PreviewBatchWithPersonAsync(style.StyleId, configuration.Group, configuration.Policy,
+                    configuration.Gender, configuration.Model, operation.Token);
+                operation.Check();
+                preview = OverlayActiveClientColors(preview, style.StyleId);
+                // A report applies only its finished colours that pass the frozen metric and grade.
+                if (fromReport)
+                {
+                    var filtered = System.Text.Json.Nodes.JsonNode.Parse(preview.GetRawText())!.AsObject();
+                    filtered["items"] = new System.Text.Json.Nodes.JsonArray(StyleMatchPresentation.GenerationItems(preview, report, metric, grade)
+                        .Select(row => System.Text.Json.Nodes.JsonNode.Parse(row.GetRawText())).ToArray());
+                    preview = JsonSerializer.SerializeToElement(filtered);
+                }
+                var review = await ReviewBatch(operation, preview, false, fromReport);
+                operation.Check();
+                if (review == null || review.Selected.Length == 0) return;
+                var chosen = ClientBoardBatchHistory.Select(preview, review.Selected);
+                var version = detailVersion;
+                var groupName = BatchText(groups.FirstOrDefault(g => BatchText(g, "group_id") == configuration.Group), "name");
+                var execution = owner.StartClientBoardEntriesAsync(style.StyleId, chosen, null, configuration.ClientModel,
+                    configuration.Gender, style.Name, null, null, configuration.Group, groupName);
+                // A task that has already failed is awaited here so the error reaches this caller;
+                // otherwise it is left running and observed in the background.
+                if (execution.IsFaulted) await execution;
+                ObserveClientBatch(execution, () => Owns() && detailVersion == version);
+                status.Text = $"已提交批量搭配 {chosen.Length} 个颜色，可在“批量生成记录”查看进度。";
+            }
+            catch (OperationCanceledException) when (!operation.Current) { }
+            catch (Exception ex) { if (operation.Current) status.Text = ex.Message; }
+            finally { if (reportOperation is null) operation.Dispose(); }
+        }
+
+        /// <summary>
+        /// Product match analysis of a garment group against a style: the group is picked
+        /// (BatchGroupPicker), the free preview is reviewed in ChooseMatchProducts, and the
+        /// confirmed batch is journalled under its own id before the paid request and acknowledged
+        /// after it, so a lost answer stays visible in the match records.
+        /// </summary>
+        private async Task AnalyzeStyleMatches(StyleLibraryStyle style)
+        {
+            if (busy || dialogs.Count != 0 || batchOperation != null) return;
+            using var operation = new BatchOperation(this, style);
+            try
+            {
+                var groups = await batchGarments.ListAsync("garment-groups", operation.Token);
+                operation.Check();
+                if (groups.Count == 0) throw new InvalidOperationException("还没有商品分组，请先在商品库建立分组。");
+                var scope = new BatchJournalScope { operation = operation, journal = MatchJournal, prepared = Guid.NewGuid().ToString("D") };
+                var choice = new BatchGroupChoice { groups = groups, scope = scope };
+                using (var form = new OwnedForm(this, "商品匹配分析", "StyleMatchGroupPicker", operation.Token))
+                {
+                    var picker = new BatchGroupPicker
+                    {
+                        form = form, choice = choice,
+                        group = new ComboBox { Name = "StyleMatchGroup", ItemsSource = groups.Select(g => BatchText(g, "name")).ToArray(), SelectedIndex = 0, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch }
+                    };
+                    form.Form.Children.Add(T(style.Name, 18));
+                    form.Form.Children.Add(T("选择商品分组", 14));
+                    form.Form.Children.Add(picker.group);
+                    var next = B("选择分析款式", "StyleMatchGroupNext", picker.ConfirmTask);
+                    next.Classes.Add("primary");
+                    await form.Show(new StackPanel(), next, null, "取消");
+                }
+                operation.Check();
+                if (choice.groupId is null) return;
+                var preview = await matchClient.PreviewAsync(style.StyleId, choice.groupId, operation.Token);
+                operation.Check();
+                var review = await ChooseMatchProducts(preview, operation);
+                operation.Check();
+                if (review is null || review.Selected.Length == 0) return;
+                choice.frozen = preview;
+                choice.SaveFrozen();
+                await matchClient.ConfirmAsync(style.StyleId, choice.groupId, scope.prepared, review.Fingerprint, review.Selected, operation.Token);
+                scope.CheckAndAcknowledge();
+                status.Text = $"已提交商品匹配分析 {review.Selected.Length} 款，可在“匹配分析记录”查看结果。";
+            }
+            catch (OperationCanceledException) when (!operation.Current) { }
+            catch (Exception ex) { if (operation.Current) status.Text = ex.Message; }
+        }
+
         private static void UpdateSummarySave(Button save, bool submitting, List<(CheckBox Box, StyleLibraryItem Item)> selections)
         {
             // Save is enabled only when not submitting and at least one enabled box is checked.

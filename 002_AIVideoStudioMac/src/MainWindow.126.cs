@@ -16,72 +16,78 @@ public sealed partial class MainWindow : Window
 {
 private sealed partial class StyleLibraryView
 {
+// The new/edit style dialog (new style 115.cs, edit 125.cs). Its state and save live in StyleEditor
+// below and in MainWindow.127.cs; the summary's accessory save is BuildDetailResults' (112.cs).
+private async Task EditStyle(StyleLibraryStyle? current)
+{
+if (busy || dialogs.Count > 0) return;
+using var dialog = new OwnedForm(this, current == null ? "新建风格" : "编辑风格", "StyleLibraryEditor", lifetime.Token);
+var editor = new StyleEditor
+{
+view = this, dialog = dialog, current = current, id = current?.StyleId ?? Guid.NewGuid().ToString("D"), created = current != null,
+name = new TextBox { Name = "StyleLibraryEditorName", Text = current?.Name ?? "", MaxLength = 100, Watermark = "风格名称" },
+previews = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal }
+};
+foreach (var photo in current?.Photos ?? Array.Empty<StyleLibraryPhoto>())
+{
+var image = new Image { Width = 90, Height = 114, Stretch = Stretch.Uniform };
+AttachPreview(image, ct => editor.PhotoThumbnail(photo, ct), false, dialog, ct => editor.PhotoOriginal(photo, ct));
+var remove = B("移除此图", "StyleLibraryEditorRemove-" + photo.PhotoId, () => editor.TogglePhotoRemoval(photo, image));
+editor.removeButtons.Add(photo.PhotoId, remove);
+editor.previews.Children.Add(Col(image, remove));
+}
+editor.choose = B("选择穿搭照片 · 可多选", "StyleLibraryEditorChoose", () => editor.Add());
+editor.save = B("保存风格", "StyleLibraryEditorSave", () => Task.CompletedTask);
+editor.save.Click += editor.SaveStyleClick;
+dialog.Form.Children.Add(T("保存名称与照片不收费。增删参考图后整组分析会标记待更新，重新提取需单独确认费用。每个风格最多20张照片。", 14));
+dialog.Form.Children.Add(editor.name);
+dialog.Form.Children.Add(editor.choose);
+dialog.Form.Children.Add(editor.previews);
+dialog.Form.Children.Add(editor.save);
+await dialog.Show(null, null, null, "取消");
+}
+
+private sealed partial class StyleEditor
+{
+public StyleLibraryView view = null!;
+public OwnedForm dialog = null!;
 private readonly Dictionary<Image, ImagePreviewEntry> previewEntries = new();
 private StyleLibraryStyle? lastSaved;
-private string id;
-private bool saving;
-private readonly HashSet<string> removedOnServer = new();
-private readonly HashSet<string> removed = new();
-private readonly Dictionary<string, Button> removeButtons = new();
-private readonly List<(string PhotoId, string FilePath)> chosen = new();
-private StyleLibraryStyle? current;
-private WrapPanel previews;
-private Button save;
-private Button choose;
-private TextBox name;
-private bool created;
+public string id;
+public bool saving;
+public readonly HashSet<string> removedOnServer = new();
+public readonly HashSet<string> removed = new();
+public readonly Dictionary<string, Button> removeButtons = new();
+public readonly List<(string PhotoId, string FilePath)> chosen = new();
+public StyleLibraryStyle? current;
+public WrapPanel previews;
+public Button save;
+public Button choose;
+public TextBox name;
+public bool created;
 private readonly HashSet<string> uploaded = new();
 
-private async Task SaveSelection()
-{
-if (submitting || !Owns()) return;
-// Only enabled, checked boxes count, and duplicates are removed. With nothing selected, nothing is
-// sent.
-var ids = selections.Where(s => s.Box.IsEnabled && s.Box.IsChecked == true).Select(s => s.Item.ItemId).Distinct().ToArray();
-if (ids.Length == 0) return;
-submitting = true; Refresh();
-try
-{
-var saved = await client.SaveAccessoriesAsync(style.StyleId, ids, lifetime.Token);
-Check();
-// Ownership is checked again after every await, because the view may have been replaced while the
-// call ran.
-if (!Owns()) return;
-var accessories = await client.AccessoriesAsync(lifetime.Token); Check();
-if (!Owns()) return;
-items = accessories;
-Update(saved); ShowDetail(saved);
-status.Text = "所选搭配品已保存，不额外收费。";
-}
-finally
-{
-submitting = false;
-if (Owns()) Refresh();
-}
-}
-private async void SaveSelectionClick(object? sender, RoutedEventArgs e) => await Run(SaveSelection, CanSaveSelection);
-
-private Func<CancellationToken, Task<string>> ThumbnailLoader(StyleLibraryItem item) => ct => client.ThumbnailAsync(item, ct);
-private Func<CancellationToken, Task<string>> PhotoLoader(StyleLibraryItem item) => ct => client.AccessoryPhotoAsync(item, false, ct);
+private Func<CancellationToken, Task<string>> ThumbnailLoader(StyleLibraryItem item) => ct => view.client.ThumbnailAsync(item, ct);
+private Func<CancellationToken, Task<string>> PhotoLoader(StyleLibraryItem item) => ct => view.client.AccessoryPhotoAsync(item, false, ct);
 
 private void AttachPreview(Image image, ImagePreviewEntry entry)
 {
 previewEntries.Add(image, entry);
 // The index is looked up at preview time, so entries added later are included.
-owner.AttachImagePreview(image, () => previewEntries.Values.ToArray(), CanPreview, () => Array.IndexOf(previewEntries.Values.ToArray(), entry));
+view.owner.AttachImagePreview(image, () => previewEntries.Values.ToArray(), CanPreview, () => Array.IndexOf(previewEntries.Values.ToArray(), entry));
 }
-private bool CanPreview() => Owns() && dialog.Window.IsVisible && !dialog.Cancellation.IsCancellationRequested;
+private bool CanPreview() => view.Owns() && dialog.Window.IsVisible && !dialog.Cancellation.IsCancellationRequested;
 private void Saved(StyleLibraryStyle style)
 {
 dialog.Check();
-Update(style);
+view.Update(style);
 lastSaved = style;
 }
-private Task Add(IReadOnlyList<string>? suppliedPaths = null) => dialog.Run(async () =>
+internal Task Add(IReadOnlyList<string>? suppliedPaths = null) => dialog.Run(async () =>
 {
 if (saving) return;
 dialog.Check();
-var paths = suppliedPaths ?? await (owner.StyleLibraryImagePicker?.Invoke() ?? owner.picker.PickImagesAsync());
+var paths = suppliedPaths ?? await (view.owner.StyleLibraryImagePicker?.Invoke() ?? view.owner.picker.PickImagesAsync());
 dialog.Check();
 // This drops paths already pending, then removes duplicates within the same pick.
 var added = paths.Where(p => !chosen.Any(c => c.FilePath == p)).Distinct().ToArray();
@@ -120,7 +126,7 @@ foreach (var (_, bitmap) in decoded) bitmap.Dispose();
 private void ShowMessage(string message) => dialog.Message.Text = message;
 private bool CanEdit() => !saving && !dialog.Cancellation.IsCancellationRequested && dialog.Window.IsVisible;
 
-private async void SaveStyleClick(object? sender, RoutedEventArgs e) => await dialog.Run(SaveStyle);
+internal async void SaveStyleClick(object? sender, RoutedEventArgs e) => await dialog.Run(SaveStyle);
 private async Task SaveStyle()
 {
 if (saving) return;
@@ -135,13 +141,13 @@ var name = (this.name.Text ?? string.Empty).Trim(); if (name.Length is < 1 or > 
 if (current is null && chosen.Count == 0) throw new InvalidOperationException("请选择至少一张可读取的穿搭照片。");
 // The style is created only once; the flag is set after creation succeeds, so a retry skips
 // creation and patches the same id.
-if (!created) { await client.CreateAsync(id, name, dialog.Cancellation.Token); dialog.Check(); created = true; }
-Saved(await client.PatchAsync(id, name, null, dialog.Cancellation.Token));
+if (!created) { await view.client.CreateAsync(id, name, dialog.Cancellation.Token); dialog.Check(); created = true; }
+Saved(await view.client.PatchAsync(id, name, null, dialog.Cancellation.Token));
 // Photos already deleted on the server are skipped, so a retry after a partial failure does not
 // delete them a second time.
 foreach (var photoId in removed.Where(p => !removedOnServer.Contains(p)))
 {
-Saved(await client.DeletePhotoAsync(id, photoId, dialog.Cancellation.Token));
+Saved(await view.client.DeletePhotoAsync(id, photoId, dialog.Cancellation.Token));
 removedOnServer.Add(photoId); removeButtons[photoId].Content = "已移除";
 }
 // The photo id was fixed when the file was chosen, and uploaded ids are skipped, so a retry sends
@@ -149,15 +155,16 @@ removedOnServer.Add(photoId); removeButtons[photoId].Content = "已移除";
 foreach (var pending in chosen.Where(p => !uploaded.Contains(p.PhotoId)))
 {
 dialog.Check();
-Saved(await client.UploadPhotoAsync(id, pending.PhotoId, pending.FilePath, dialog.Cancellation.Token));
+Saved(await view.client.UploadPhotoAsync(id, pending.PhotoId, pending.FilePath, dialog.Cancellation.Token));
 uploaded.Add(pending.PhotoId);
 }
-var style = await client.GetAsync(id, dialog.Cancellation.Token);
-dialog.Check(); Saved(style); dialog.Window.Close(); ShowDetail(style); status.Text = "风格已保存。分析与提取需要单独确认费用。";
+var style = await view.client.GetAsync(id, dialog.Cancellation.Token);
+dialog.Check(); Saved(style); dialog.Window.Close(); view.ShowDetail(style); view.status.Text = "风格已保存。分析与提取需要单独确认费用。";
 }
-catch (OperationCanceledException) when (!Owns() || dialog.Cancellation.IsCancellationRequested) { }
-catch (Exception ex) { if (Owns() && dialog.Window.IsVisible) dialog.Message.Text = (ex is OperationCanceledException ? "保存超时，请确认原保存结果后在此窗口重试。" : ex.Message) + " 已保存的照片会保留，请在此窗口重试，风格与照片标识保持不变。"; }
+catch (OperationCanceledException) when (!view.Owns() || dialog.Cancellation.IsCancellationRequested) { }
+catch (Exception ex) { if (view.Owns() && dialog.Window.IsVisible) dialog.Message.Text = (ex is OperationCanceledException ? "保存超时，请确认原保存结果后在此窗口重试。" : ex.Message) + " 已保存的照片会保留，请在此窗口重试，风格与照片标识保持不变。"; }
 finally { saving = false; if (dialog.Window.IsVisible) { save.IsEnabled = choose.IsEnabled = name.IsEnabled = true; foreach (var (photoId, button) in removeButtons) button.IsEnabled = !removedOnServer.Contains(photoId); } }
+}
 }
 }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Linq;
 using System.Threading.Tasks;
 using AIVideoStudio.Core.Services;
 using Avalonia.Controls;
@@ -13,7 +14,171 @@ public sealed partial class MainWindow
 {
     private sealed partial class StyleLibraryView
     {
-        internal sealed partial class BackgroundManager
+        /// <summary>
+        /// The background manager of one style (背景管理). Its state and steps are BackgroundManager's;
+        /// the batch is BackgroundBatch(style) (MainWindow.109.cs), which keeps running after the
+        /// window closes.
+        /// </summary>
+        private async Task ShowBackgroundManager(StyleLibraryStyle style)
+        {
+            if (busy || dialogs.Count > 0) return;
+            var batch = BackgroundBatch(style);
+            using var form = new OwnedForm(this, "背景管理 · " + style.Name, "StyleBackgroundManager", lifetime.Token);
+            form.Window.Width = 760;
+            form.Window.Height = 760;
+            var manager = new BackgroundManager { view = this, form = form, style = style, current = batch.UpdatedStyle ?? style, batch = batch };
+            manager.extract = B("请选择来源照片", "StyleBackgroundExtract", manager.ConfirmExtractionAsync);
+            manager.continueButton = B("继续原批次", "StyleBackgroundContinue", () => { manager.Run(batch.ContinueAsync); return Task.CompletedTask; });
+            // Stop cancels only this style's running batch; it does nothing when none is stored.
+            manager.stop = B("停止", "StyleBackgroundStop", () => { if (backgroundOperations.TryGetValue(style.StyleId, out var running)) running.Cancel(); return Task.CompletedTask; });
+            manager.skip = B("跳过未开始项", "StyleBackgroundSkip", manager.SkipUnstartedAsync);
+            form.Form.Children.Add(T("从参考照片抽取去掉人物的背景板，每张 2K、¥0.50；已抽取的照片不会重复收费。", 13));
+            form.Form.Children.Add(T("来源照片", 15));
+            form.Form.Children.Add(manager.sources);
+            form.Form.Children.Add(DialogLayout.Actions(manager.extract, manager.continueButton, manager.stop, manager.skip,
+                B("刷新", "StyleBackgroundReload", manager.ReloadStyleAsync)));
+            form.Form.Children.Add(manager.progress);
+            form.Form.Children.Add(T("已保存的背景板", 15));
+            form.Form.Children.Add(manager.backgrounds);
+            // Batch progress may arrive on any thread; the rebuild is posted to the UI thread.
+            void Changed() => Dispatcher.UIThread.Post(manager.Refresh);
+            batch.Changed += Changed;
+            form.Window.Opened += (_, _) => manager.Refresh();
+            try { await form.Show(null, null, null, "关闭"); }
+            finally { batch.Changed -= Changed; }
+        }
+
+        private sealed partial class BackgroundManager
+        {
+            internal StyleLibraryView view = null!;
+            internal OwnedForm form = null!;
+            internal StyleLibraryStyle style = null!, current = null!;
+            internal StyleBackgroundBatch batch = null!;
+            internal int revision;
+            internal bool preparing;
+            internal Button extract = null!, continueButton = null!, stop = null!, skip = null!;
+            internal readonly WrapPanel sources = new() { Orientation = Avalonia.Layout.Orientation.Horizontal };
+            internal readonly StackPanel backgrounds = new() { Spacing = 10 }, progress = new() { Spacing = 6 };
+            private readonly Dictionary<string, CheckBox> choices = new(StringComparer.Ordinal);
+            private string signature = "";
+
+            internal bool IsClosed() => !view.Owns() || form.Cancellation.IsCancellationRequested || !form.Window.IsVisible;
+
+            // Disabled boxes are excluded even if checked, so already-extracted photos are never
+            // billed.
+            internal StyleLibraryPhoto[] SelectedPhotos() =>
+                current.Photos.Where(x => choices.TryGetValue(x.PhotoId, out var check) && check.IsEnabled && check.IsChecked == true).ToArray();
+
+            /// <summary>
+            /// Starts one batch step unless a batch is running. The source is linked to the view
+            /// lifetime and stored per style id, so Stop can find it.
+            /// </summary>
+            internal void Run(Func<CancellationToken, Task> operation)
+            {
+                form.Check();
+                if (batch.Running) return;
+                var running = CancellationTokenSource.CreateLinkedTokenSource(view.lifetime.Token);
+                view.backgroundOperations[style.StyleId] = running;
+                var work = new BackgroundOperation { operation = operation, token = running.Token, running = running, manager = this };
+                _ = view.Run(work.RunAsync, work.IsCancelled);
+                UpdateButtons();
+            }
+
+            internal void UpdateButtons()
+            {
+                if (IsClosed()) return;
+                var selected = SelectedPhotos().Length;
+                // A new extraction needs no running batch, no preparation and no unfinished items;
+                // leftovers go through Continue instead. The price is 0.50 per selected photo.
+                extract.IsEnabled = !batch.Running && !preparing && !batch.Items.Any(x => !x.Completed) && selected != 0;
+                extract.Content = selected != 0 ? $"抽取 {selected} 张 · ¥{selected * 0.50m:0.00}" : "请选择来源照片";
+                continueButton.IsVisible = batch.Items.Any(x => !x.Completed);
+                continueButton.IsEnabled = !batch.Running && !preparing;
+                stop.IsVisible = batch.Running;
+                // Skip only applies to items whose generation has not begun.
+                skip.IsVisible = !batch.Running && batch.Items.Any(x => !x.Completed && !x.GenerationStarted);
+            }
+
+            /// <summary>
+            /// The source and background lists are rebuilt only when the photos or backgrounds
+            /// change, so progress ticks don't reload thumbnails; progress rows are rebuilt on
+            /// every call.
+            /// </summary>
+            internal void Refresh()
+            {
+                if (IsClosed()) return;
+                current = batch.UpdatedStyle ?? current;
+                var saved = StyleBackgroundBatch.BackgroundsFor(current);
+                var value = string.Join("|", current.Photos.Select(x => x.PhotoId + ":" + x.Sha256)) + ":" +
+                    string.Join("|", saved.Select(x => x.BackgroundId + ":" + x.Sha256 + ":" + x.Active)) + ":" + batch.Running;
+                if (value != signature)
+                {
+                    signature = value;
+                    // Checked photo ids survive the rebuild; raising revision drops thumbnail loads
+                    // of the previous one.
+                    var checkedIds = choices.Where(x => x.Value.IsChecked == true).Select(x => x.Key).ToHashSet();
+                    var ticket = ++revision;
+                    choices.Clear();
+                    sources.Children.Clear();
+                    backgrounds.Children.Clear();
+                    var extracted = saved.Select(x => x.PhotoId).ToHashSet();
+                    for (var index = 0; index < current.Photos.Count; index++)
+                    {
+                        var photo = current.Photos[index];
+                        var image = new Image { Width = 100, Height = 132, Stretch = Avalonia.Media.Stretch.UniformToFill };
+                        var check = new CheckBox
+                        {
+                            Name = "StyleBackgroundSource-" + index, Content = "照片 " + (index + 1) + (extracted.Contains(photo.PhotoId) ? " · 已抽取" : ""),
+                            IsEnabled = !extracted.Contains(photo.PhotoId), IsChecked = checkedIds.Contains(photo.PhotoId)
+                        };
+                        check.IsCheckedChanged += (_, _) => UpdateButtons();
+                        choices[photo.PhotoId] = check;
+                        sources.Children.Add(Col(image, check));
+                        form.Run(new ImageLoad { path = new PhotoSource { photo = photo, manager = this }.OpenAsync, ticket = ticket, image = image, manager = this }.LoadAsync);
+                    }
+                    foreach (var background in saved)
+                    {
+                        var row = new BackgroundRow { background = background, manager = this };
+                        var image = new Image { Width = 100, Height = 132, Stretch = Avalonia.Media.Stretch.UniformToFill };
+                        // Activating or deleting while a batch runs is blocked to keep the stored
+                        // list stable under it.
+                        var activate = view.B(background.Active ? "当前背景" : "设为当前", "StyleBackgroundActivate-" + background.BackgroundId, row.ActivateAsync);
+                        activate.IsEnabled = !background.Active && !batch.Running;
+                        var remove = view.B("删除背景", "StyleBackgroundDelete-" + background.BackgroundId, row.DeleteAsync);
+                        remove.IsEnabled = !batch.Running;
+                        var grid = new Grid { Name = "StyleBackgroundRow-" + background.BackgroundId, ColumnDefinitions = new("Auto,*"), ColumnSpacing = 14 };
+                        grid.Children.Add(image);
+                        var text = Col(T("来源照片 " + (current.Photos.ToList().FindIndex(row.Matches) + 1) + " · " + background.Width + "×" + background.Height, 12),
+                            DialogLayout.Actions(view.B("查看背景", "StyleBackgroundPreview-" + background.BackgroundId, row.PreviewAsync), activate, remove));
+                        Grid.SetColumn(text, 1);
+                        grid.Children.Add(text);
+                        backgrounds.Children.Add(grid);
+                        form.Run(new ImageLoad { path = row.ThumbnailAsync, ticket = ticket, image = image, manager = this }.LoadAsync);
+                    }
+                    if (backgrounds.Children.Count == 0) backgrounds.Children.Add(T("还没有保存的背景板。", 12));
+                }
+                progress.Children.Clear();
+                foreach (var item in batch.Items)
+                {
+                    var work = new WorkItemRow { item = item, manager = this };
+                    var row = Col(T("照片 " + (current.Photos.ToList().FindIndex(work.Matches) + 1) + " · " + item.Status, 12));
+                    if (item.Error.Length > 0) row.Children.Add(T(item.Error, 12));
+                    // A generated file that was not saved can be saved again without paying for a
+                    // new generation.
+                    if (!item.Completed && item.GeneratedPath != null)
+                    {
+                        var retry = view.B("只重试保存，不重新生成", "StyleBackgroundRetry-" + item.BackgroundId, work.RetryAsync);
+                        retry.IsEnabled = !batch.Running;
+                        row.Children.Add(retry);
+                    }
+                    progress.Children.Add(row);
+                }
+                form.Message.Text = batch.Running ? "批次正在处理，关闭此窗口后仍会继续；停止只中断等待和后续项。" : batch.Status;
+                UpdateButtons();
+            }
+        }
+
+        private sealed partial class BackgroundManager
         {
             /// <summary>
             /// Skips batch work that has not begun yet. Once the await returns, Check runs before
@@ -90,7 +255,7 @@ public sealed partial class MainWindow
             }
         }
 
-        internal sealed class BackgroundOperation
+        private sealed class BackgroundOperation
         {
             internal Func<CancellationToken, Task> operation;
             internal CancellationToken token;
@@ -121,7 +286,7 @@ public sealed partial class MainWindow
             internal bool IsCancelled() => token.IsCancellationRequested;
         }
 
-        internal sealed class ImageLoad
+        private sealed class ImageLoad
         {
             internal Func<CancellationToken, Task<string>> path;
             internal int ticket;
@@ -166,7 +331,7 @@ public sealed partial class MainWindow
             }
         }
 
-        internal sealed class PhotoSource
+        private sealed class PhotoSource
         {
             internal StyleLibraryPhoto photo;
             internal BackgroundManager manager;
@@ -175,14 +340,14 @@ public sealed partial class MainWindow
                 manager.view.client.PhotoAsync(manager.current.StyleId, photo, true, token);
         }
 
-        internal sealed class BackgroundRow
+        private sealed class BackgroundRow
         {
             internal StyleBackground background;
             internal BackgroundManager manager;
 
             internal Task PreviewAsync() =>
                 manager.form.Run(() => manager.view.owner.ShowImagePreviewAsync(
-                    [new ImagePreviewEntry("风格背景", OpenAsync)], 0, manager.IsClosed, manager.form.Window));
+                    [new ImagePreviewEntry("风格背景", OpenAsync)], 0, () => !manager.IsClosed(), manager.form.Window));
 
             internal Task<string> OpenAsync(CancellationToken token) =>
                 manager.view.client.BackgroundAsync(manager.style.StyleId, background, token);
@@ -219,7 +384,7 @@ public sealed partial class MainWindow
                 manager.view.client.BackgroundThumbnailAsync(manager.style.StyleId, background, token);
         }
 
-        internal sealed class WorkItemRow
+        private sealed class WorkItemRow
         {
             internal StyleBackgroundWorkItem item;
             internal BackgroundManager manager;

@@ -16,25 +16,8 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class StyleLibraryView
     {
-        internal sealed partial class CardEvents
-        {
-            internal async void OnTapped(object? sender, TappedEventArgs args)
-            {
-                // Set before the first await: an async void handler returns to the caller there,
-                // so setting it later would let the tap bubble on.
-                args.Handled = true;
-                await row.page.view.Run(() => row.page.OpenAsync(card), () => row.page.token.IsCancellationRequested);
-            }
-
-            internal async void OnKeyDown(object? sender, KeyEventArgs args)
-            {
-                // Only Enter and Space open a card, and a key another handler already took is left
-                // alone.
-                if (args.Key is not (Key.Enter or Key.Space) || args.Handled) return;
-                args.Handled = true;
-                await row.page.view.Run(() => row.page.OpenAsync(card), () => row.page.token.IsCancellationRequested);
-            }
-        }
+        // (The closure class CardEvents of another build stood here, on row.page.OpenAsync, which
+        // exists nowhere; it repeated the gallery card's open action, Card in MainWindow.114.cs.)
 
         private static Bitmap LoadThumbnailBitmap(string path)
         {
@@ -106,6 +89,7 @@ public sealed partial class MainWindow : Window
 
         private sealed partial class MakeupEditor
         {
+            public OwnedForm form = null!;
             public AppSettings account;
             public StyleLibraryView view;
             public long revision;
@@ -165,7 +149,7 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     var job = new MakeupBoardJob();
-                    if (source == null) await LoadSourceAsync();
+                    if (source == null) await SelectPhotoTask();
                     Check();
                     if (source == null) throw new InvalidOperationException("请先选择来源照片。");
                     job.input = source;
@@ -176,7 +160,7 @@ public sealed partial class MainWindow : Window
                     job.token = form.Cancellation.Token;
                     // Item1 is the wider crop that also feeds the hair crop; Item2 is the tight
                     // face crop. Both must be present to continue.
-                    var faces = await Task.Run(() => job.ExtractFaces(), job.token);
+                    var faces = await Task.Run(() => job.DeriveCrops(), job.token);
                     Check();
                     // The check runs after Check so a cancelled or stale editor stops before it
                     // raises an error.
@@ -263,7 +247,7 @@ public sealed partial class MainWindow : Window
                 finally { processing = false; }
             }
 
-            internal Task SaveAsync() => form.Run(SaveCoreAsync);
+            internal Task SaveAsync() => form.Run(SaveTask);
 
             internal bool IsSelectedPhoto(StyleLibraryPhoto p) => p.PhotoId == (selectedPhoto ?? existing?.PhotoId);
 
@@ -271,10 +255,10 @@ public sealed partial class MainWindow : Window
             {
                 // Selection changes made while a job runs or before the window is visible do not
                 // load a new source.
-                if (!processing && form.Window.IsVisible) _ = form.Run(LoadSourceAsync);
+                if (!processing && form.Window.IsVisible) _ = form.Run(SelectPhotoTask);
             }
 
-            internal void OnOpened(object? sender, EventArgs e) => _ = form.Run(InitializeAsync);
+            internal void OnOpened(object? sender, EventArgs e) => _ = form.Run(LoadTask);
         }
     }
 }

@@ -215,8 +215,7 @@ public sealed partial class MainWindow : Window
             CancelVideoBatchPreparation();
         }
         var session = PhotoBatchSession();
-        if (photoBatchSession.Provider != session.Provider || photoBatchSession.Credential != session.Credential ||
-            photoBatchSession.Directory != session.Directory || photoBatchSession.Limit != session.Limit)
+        if (photoBatchSession != session)
             CancelVideoBatchPreparation();
     }
 
@@ -333,39 +332,10 @@ public sealed partial class MainWindow : Window
         });
     }
 
-    private Task PickVideoBatchReferenceAsync(Control owner, PhotoBatchSelection item, string? suppliedPath = null)
+    private Task PickVideoBatchReferenceAsync(Control owner, PhotoBatchSelection? item, string? suppliedPath = null)
     {
-        return VideoOwnedAsync(owner, async (owns, token) =>
-        {
-            var seed = item.Seed; var path = suppliedPath ?? await picker.PickFileAsync(FileInputKind.Video); if (!owns() || path == null) return;
-            // A new attempt counts as "created" when the item has no reference yet or the selected
-            // path differs from the current one.
-            var selection = item.ReferenceSelection(path); var created = item.Reference == null || item.Reference.Path != selection.Path; Task<ValidationResult>? validation = null;
-            if (created)
-            {
-                // Validation is started before the media is added, and the seed is captured first,
-                // so both calls see the same seed.
-                var current = seed; validation = seed.Media.ValidateImagesAsync(new[] { selection.Path }, path != selection.Path ? path : null, tier: CloudMediaValidationTier.FreeLocal, cancellationToken: token);
-                seed.AddReferenceMedia(selection, current); vm.Composer.NotifyVideoBatchChanged(item);
-            }
-            Task<ValidationResult> check = validation ?? item.Media.ValidateImagesAsync(new[] { selection.Path }, path != selection.Path ? path : null, tier: CloudMediaValidationTier.FreeLocal, cancellationToken: token); string error;
-            try
-            {
-                // Once validation passes for a new reference, this polls every 50 ms until the
-                // item reports the selection as ready, and stops when the token is cancelled.
-                var result = await check.WaitAsync(token); while (created && result.Ok && !item.ReferenceReady(selection)) { token.ThrowIfCancellationRequested(); await Task.Delay(50, token); }
-                if (!owns()) return;
-                // An empty error means success. Otherwise it holds the validation failure, or a
-                // note that cropping is still being prepared.
-                error = result.Ok && item.ReferenceReady(selection) ? string.Empty : !result.Ok ? result.FailureSummary : "框选裁剪还在准备，请稍候。";
-            }
-            catch (OperationCanceledException ex) { if (token.IsCancellationRequested || !owns()) throw; error = ex.Message; }
-            catch (Exception ex) { if (!owns()) return; error = AIVideoStudio.Core.Services.ResultText.Presentation(ex.Message ?? "参考视频检查未完成。"); }
-            var failedAttempt = error.Length > 0;
-            // The batch is redrawn only when finishing the attempt actually changed the item.
-            if (item.FinishReferenceAttempt(selection, error)) vm.Composer.NotifyVideoBatchChanged(item);
-            if (failedAttempt) vm.StatusBar = error;
-        });
+        // A null item sets one reference video for every checked outfit.
+        return VideoOwnedAsync(owner, (owns, token) => PickVideoBatchReferenceAsync(item, suppliedPath, token, owns));
     }
 
     private async Task SubmitVideoBatchAsync()

@@ -43,22 +43,22 @@ public sealed partial class MainWindow : Window
                 pick.IsEnabled = false;
                 try
                 {
-                    EnsureCurrent();
+                    CheckCurrent();
                     // The local save happens before the sync, so a failed upload still leaves the
                     // palette stored on this machine.
                     store.Save(style.StyleId, photo.PhotoId, photo.Sha256, sourceCrop, boardCrop, text);
                     // Cancellation must propagate and end the dialog. Any other sync failure keeps
                     // the dialog open with a retry hint and skips the refresh below.
-                    try { await store.SyncAsync(view.client, style, form.Cancellation.Token, OnSyncProgress); }
+                    try { await store.SyncAsync(view.client, style, form.Cancellation.Token, CheckCurrent); }
                     catch (OperationCanceledException) { throw; }
-                    catch (Exception ex) { EnsureCurrent(); form.Message.Text = "本机已保存，云端同步未完成，可重试保存：" + ex.Message; return; }
-                    // Every await is followed by EnsureCurrent, so a result that arrives after the
+                    catch (Exception ex) { CheckCurrent(); form.Message.Text = "本机已保存，云端同步未完成，可重试保存：" + ex.Message; return; }
+                    // Every await is followed by CheckCurrent, so a result that arrives after the
                     // view has moved on is never applied.
-                    EnsureCurrent();
+                    CheckCurrent();
                     // The style is re-read from the cloud so the library and the detail page show
                     // the synced state, not the local guess.
                     var updated = await view.client.GetAsync(style.StyleId, form.Cancellation.Token);
-                    EnsureCurrent();
+                    CheckCurrent();
                     view.Update(updated);
                     form.Window.Close();
                     // The detail page is reopened only if this view still owns the window after
@@ -76,18 +76,18 @@ public sealed partial class MainWindow : Window
 
             internal async Task LoadTask()
             {
-                await LoadPhotosTask();
+                await SelectPhotoTask();
                 // A cloud asset is pulled only for a new palette on a style that already has
                 // grooming data. An edit keeps what it was opened with.
                 if (existing is not null || style.Grooming is null) return;
-                var asset = await store.SyncAsync(view.client, style, form.Cancellation.Token, OnSyncProgress);
-                EnsureCurrent();
+                var asset = await store.SyncAsync(view.client, style, form.Cancellation.Token, CheckCurrent);
+                CheckCurrent();
                 if (asset is not null)
                 {
                     existing = asset;
                     description.Text = asset.Description;
                     previewBoard = asset.Path;
-                    SetImage(boardImage, asset.Path);
+                    ShowImage(boardImage, asset.Path);
                 }
             }
 
@@ -106,11 +106,11 @@ public sealed partial class MainWindow : Window
                 // nothing is selected.
                 if (index < 0 || index >= photos.Length) return;
                 var path = await view.client.PhotoAsync(style.StyleId, photos[index], false, form.Cancellation.Token);
-                EnsureCurrent();
+                CheckCurrent();
                 if (current != revision) return;
                 source = path;
                 selectedPhoto = photos[index].PhotoId;
-                SetImage(sourceImage, path);
+                ShowImage(sourceImage, path);
             }
         }
 
@@ -142,6 +142,7 @@ public sealed partial class MainWindow : Window
 
         private sealed partial class BatchJournalScope
         {
+            public BatchOperation operation;
             public GroupStyleBatchJournal journal;
             public string prepared;
 
@@ -179,6 +180,7 @@ public sealed partial class MainWindow : Window
 
         private sealed partial class BatchGroupPicker
         {
+            public OwnedForm form;
             public ComboBox group;
             public BatchGroupChoice choice;
 
@@ -196,6 +198,9 @@ public sealed partial class MainWindow : Window
 
         private sealed partial class MatchPreview
         {
+            public BatchOperation operation;
+            public OwnedForm form;
+            public MatchReview? accepted;
             public JsonElement preview;
             public StyleLibraryView view;
             public List<CheckBox> boxes;
@@ -316,26 +321,26 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        private async Task ShowAccessoryTask(StyleLibraryItem item)
+        private async Task AccessoryDialog(StyleLibraryItem item)
         {
-            var state = new AccessoryDialogState();
+            var state = new StyleLibraryAccessoryEditor();
             state.view = this;
             state.item = item;
             state.dialog = new OwnedForm(this, "我的搭配品 · " + state.item.Name, "StyleLibraryAccessoryDialog", CancellationToken.None);
             try
             {
                 var image = new Image { Name = "StyleLibraryAccessoryPreview", Height = 220, Stretch = Stretch.Uniform };
-                AttachPreview(image, state.LoadPreviewTask, false, state.dialog, state.LoadDirectPreviewTask);
+                AttachPreview(image, state.Thumbnail, false, state.dialog, state.Original);
                 state.dialog.Form.Children.Add(image);
                 state.name = new TextBox { Name = "StyleLibraryAccessoryName", Text = state.item.Name, MaxLength = 200 };
                 state.dialog.Form.Children.Add(state.name);
-                state.dialog.Form.Children.Add(B("保存名称 · 免费", "StyleLibraryAccessoryRename", state.RenameTask));
+                state.dialog.Form.Children.Add(B("保存名称 · 免费", "StyleLibraryAccessoryRename", state.Rename));
                 state.targets = styles.Select(s => (s.StyleId, s.Name)).ToArray();
                 // With no styles the target starts at -1, meaning no selection.
                 state.target = new ComboBox { Name = "StyleLibraryAccessoryTarget", ItemsSource = state.targets.Select(s => s.Item2).ToArray(), SelectedIndex = state.targets.Length != 0 ? 0 : -1 };
                 state.dialog.Form.Children.Add(state.target);
-                state.dialog.Form.Children.Add(B("复用到所选风格 · 免费", "StyleLibraryAccessoryReuse", state.ReuseTask));
-                state.dialog.Form.Children.Add(B("移出我的搭配品", "StyleLibraryAccessoryRemove", state.RemoveTask));
+                state.dialog.Form.Children.Add(B("复用到所选风格 · 免费", "StyleLibraryAccessoryReuse", state.Reuse));
+                state.dialog.Form.Children.Add(B("移出我的搭配品", "StyleLibraryAccessoryRemove", state.Remove));
                 await state.dialog.Show(null, null, null, "取消");
                 // The list is refiltered after the dialog only when no item is open, since rename
                 // or remove may have changed it.

@@ -93,7 +93,7 @@ public sealed partial class MainWindow:Window
     // submit is awaiting.
     if(submitting||recovering||!Current())return;
     submitting=true;UpdateFee();
-    try{await SubmitPaidExtractionAsync(style,journal,pending,analysis,depth,price,retryFromJobId,originalRequest,parentAnalysis,choices.Where(c=>c.Check.IsChecked==true).Select(c=>c.Photo).ToArray(),dialog);}
+    try{await SubmitPaidExtractionAsync(style,journal,pending,analysis,depth,price,retryFromJobId,originalRequest,parentAnalysis,choices.Where(c=>c.Check.IsChecked==true).Select(c=>c.Photo).ToArray(),dialog,legacyAccessory);}
     catch(Exception ex) when(Current()){fee.Text=ex.Message;}
     catch(Exception){}
     finally{submitting=false;UpdateFee();}

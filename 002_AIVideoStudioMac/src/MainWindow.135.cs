@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
         /// garment ids, or null if the dialog is closed without confirming.
         /// </summary>
         private async Task<MatchReview?> ChooseMatchProducts(
-            System.Text.Json.JsonElement preview, CancellationTokenSource operation)
+            System.Text.Json.JsonElement preview, BatchOperation operation)
         {
             operation.Check();
             var chosen = new HashSet<string>(StringComparer.Ordinal);
@@ -85,10 +85,10 @@ public sealed partial class MainWindow : Window
                 // arrive before Update runs.
                 if (chosen.Count == 0)
                 {
-                    status = "请选择至少一款。";
+                    status.Text = "请选择至少一款。";
                     return Task.CompletedTask;
                 }
-                accepted = new MatchReview(fingerprint, chosen.ToArray());
+                accepted = new MatchReview(fingerprint, chosen.ToArray(), AIVideoStudio.Core.Services.CloudStyleMatchClient.Quote(preview, chosen));
                 form.Window.Close(true);
                 return Task.CompletedTask;
             });
@@ -181,53 +181,18 @@ public sealed partial class MainWindow : Window
 
                 Style();
                 grid.Children.Add(card);
+                // The cover and the asset counts load through LoadBatchCover (MainWindow.110.cs), at
+                // most four at once. (Another build's loaders, on QiniuPersistentFop and
+                // AIVideoStudioClient, stood here.)
                 var loading = false;
-                imageElement.AttachedToVisualTree += async (_, _) =>
+                imageElement.AttachedToVisualTree += (_, _) =>
                 {
                     // The image may be attached to the visual tree more than once. The flag makes
                     // sure it is fetched only once per card.
                     if (loading) return;
                     loading = true;
-                    var bitmap = await LoadImage(AIVideoStudio.Core.QiniuPersistentFop.SimpleImageUrl(
-                        BatchText(row, "cover_image_url"), 520));
-                    imageElement.Source = bitmap;
-                    placeholder.IsVisible = bitmap is null;
-                    if (bitmap is null) placeholder.Text = "款式图片暂不可用";
-                    Style();
-                    Update();
+                    loads.Add(LoadBatchCover(operation, form, row, imageElement, placeholder, count, gate));
                 };
-
-                async Task LoadCounts()
-                {
-                    var acquired = false;
-                    try
-                    {
-                        // If the wait is cancelled, the gate was never entered, so acquired stays
-                        // false and nothing is released.
-                        await gate.WaitAsync(form.Cancellation.Token);
-                        acquired = true;
-                        var snapshot = await factory.CreateClient().ProductAssetSnapshot(
-                            preview.GetProperty("group_id").GetInt32(), id,
-                            fingerprint, form.Cancellation.Token);
-                        count.Text = $"肤色正脸 {snapshot.Skin} · 面部特写 {snapshot.Face} · 完整可见 {snapshot.Body} / 最多 {snapshot.Limit}";
-                        count.Foreground = snapshot.Blocking.Count == 0 ? null : Avalonia.Media.Brush.Parse("#FF6A6A");
-                        if (snapshot.Blocking.Count > 0) box.IsEnabled = false;
-                        else Update();
-                    }
-                    catch (OperationCanceledException) { }
-                    catch (Exception exception)
-                    {
-                        count.Text = "无法读取商品资产（" + AIVideoStudio.Core.AIVideoStudioClient.PublicMessage(exception) + "）";
-                    }
-                    finally
-                    {
-                        // Releases only a slot this call actually took. Releasing an unentered
-                        // slot would let the count go past 4 and throw.
-                        if (acquired) gate.Release();
-                    }
-                }
-
-                loads.Add(LoadCounts());
             }
 
             list.SizeChanged += (_, _) => Arrange();
@@ -259,157 +224,8 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        public async Task StyleBackgroundManager(AIVideoStudio.Core.Services.StyleLibraryStyle style)
-        {
-            // Does nothing while another operation runs or another dialog is open.
-            if (busy || dialogs.Count > 0) return;
-            using var form = new OwnedForm(this, "背景管理 · " + style.Name,
-                "StyleBackgroundDialog", lifetime.Token);
-            form.Window.Width = 860;
-            form.Window.Height = 760;
-            var batch = BackgroundBatch(style);
-            var current = style;
-            var sources = new Avalonia.Controls.WrapPanel { ItemSpacing = 10, LineSpacing = 10 };
-            var backgrounds = new StackPanel { Spacing = 12 };
-            var progress = new StackPanel { Spacing = 8 };
-            var choices = new Dictionary<string, CheckBox>();
-            var signature = "";
-            int revision = 0;
-            bool preparing = false;
-            var continueButton = B("继续原批次", "StyleBackgroundContinue", () => ContinueBackgroundBatch(current, batch, revision));
-            var stop = B("停止等待 / 后续项", "StyleBackgroundStop", () =>
-            {
-                batch.RequestStop();
-                Sync();
-                status = "好的，不再开始新的外部检查；您可以保持管理窗口打开。";
-                return Task.CompletedTask;
-            });
-            var skip = B("取消未开始项", "StyleBackgroundSkip", () =>
-            {
-                batch.RequestSkip();
-                Sync();
-                return Task.CompletedTask;
-            });
-            Avalonia.Controls.Button? extract = null;
-            extract = B("抽取所选背景", "StyleBackgroundExtract", async () =>
-            {
-                var selected = sources.Children.OfType<CheckBox>().Where(c => c.IsChecked == true && c.Tag is CloudBackgroundSource)
-                    .Select(c => ((CloudBackgroundSource)c.Tag!, c)).ToArray();
-                if (!CloudBackgroundSource.ExtractableSelectionDecision(
-                    selected.Select(s => s.Item1), selected.Length))
-                {
-                    status = "背景导入最多 20 张，请减少勾选的照片。";
-                    return;
-                }
-                // The reservations made below live only within this scope and end when extraction
-                // finishes or fails.
-                using var inspection = CloudBackgroundSourceClient.BeginExtractableSelection();
-                var ok = new HashSet<string>(StringComparer.Ordinal);
-                int counted = 0;
-                try
-                {
-                    foreach (var (item, checkbox) in selected)
-                    {
-                        var inspected = await factory.CreateClient().Source(
-                            current.Id, item.PhotoId, inspection.Token);
-                        counted++;
-                        var message = CloudBackgroundSourceClient.InspectedExtractionDecision(inspected);
-                        if (message is null)
-                        {
-                            inspection.Reserve(item);
-                            ok.Add(item.PhotoId);
-                        }
-                        else
-                        {
-                            checkbox.Content = SourceText(inspected) + "（" + message + "）";
-                        }
-                    }
-                }
-                catch (OperationCanceledException) { return; }
-                // Stops if any inspected source was rejected. The second check also covers sources
-                // that were never inspected.
-                CloudBackgroundSourceClient.RequireExtractableSelectionCount(ok.Count, counted);
-                CloudBackgroundSourceClient.RequireExtractableSelectionCount(
-                    ok.Count, selected.Length, CloudBackgroundSourceClient.LimitMessage);
-                // The count passes the selected sources whose cached state says they cannot be
-                // extracted.
-                var prepared = await PrepareBackgroundSend(
-                    current, ok, true, selected.Select(s => s.Item2.Tag)
-                        .OfType<CloudBackgroundSource>().Count(cached => !cached.IsExtractable),
-                    current.Backgrounds.Count, form.Window, form.Cancellation.Token,
-                    inspection.InspectedBytes);
-                if (prepared is null) return;
-                await RunBackgroundBatch(
-                    current, prepared.Value.selected, await view.ExtractBackgrounds(
-                        current, prepared.Value.selected));
-            });
-            // Sync touches controls, so batch notifications are posted to the UI thread.
-            void BatchChanged() => Avalonia.Threading.Dispatcher.UIThread.Post(Sync);
-            batch.Changed += BatchChanged;
-            var all = B("全选可抽取照片", "StyleBackgroundAll", () =>
-            {
-                foreach (var c in sources.Children.OfType<CheckBox>().Where(c => c.IsEnabled)) c.IsChecked = true;
-                return Task.CompletedTask;
-            });
-            form.Form.Children.Add(T("从参考照片抽取无人背景，每张 2K、50 分，最多 20 张。已有背景或其他客户端占用的来源会跳过。", 13));
-            form.Form.Children.Add(DialogLayout.Actions(all, continueButton, stop, skip));
-            form.Form.Children.Add(sources);
-            form.Form.Children.Add(T("已保存背景", 18));
-            form.Form.Children.Add(backgrounds);
-            form.Form.Children.Add(T("本次 / 上次批次", 18));
-            form.Form.Children.Add(progress);
-            form.Window.Opened += async (_, _) =>
-            {
-                // Each pass refreshes the sources. While the batch stays queued, the loop may
-                // refresh one more time after waiting.
-                do
-                {
-                    if (current != style) SelectStyle(current);
-                    var active = batch.CurrentOrLast;
-                    var nextSignature = active?.Id ?? "";
-                    // A different batch id, or no batch at all, resets the repeat counter and
-                    // drops the old checkbox map.
-                    if (nextSignature != signature) { revision = 0; choices.Clear(); }
-                    signature = nextSignature;
-                    preparing = true;
-                    Sync();
-                    try
-                    {
-                        // Clears old checks before the refresh, so sources from the previous pass
-                        // are not extracted by mistake.
-                        foreach (var c in choices.Values) if (c.IsEnabled || c.IsChecked == true) c.IsChecked = false;
-                        var ready = await RefreshBackgroundManager(
-                            current, sources, choices, batch, form.Window, form.Cancellation.Token);
-                        preparing = false;
-                        // Polls once per second for up to 1800 tries while the batch is queued and
-                        // this dialog is the current window.
-                        for (var wait = 0; batch.QueuedCurrent && Current == form.Window && wait < 1800; wait++)
-                            await Task.Delay(1000, form.Cancellation.Token);
-                        // Stops when closing, when the dialog is no longer in front, when the
-                        // batch is no longer queued, when the style or batch changed, or after one
-                        // repeat; revision++ > 0 allows exactly one extra pass.
-                        if (exiting || Current != form.Window || !batch.QueuedCurrent
-                            || current != style || batch.CurrentOrLast?.Id != active?.Id
-                            || revision++ > 0) break;
-                    }
-                    catch (OperationCanceledException) { break; }
-                    catch (Exception exception)
-                    {
-                        status = AIVideoStudioClient.PublicMessage(exception);
-                        break;
-                    }
-                    finally { preparing = false; Sync(); }
-                } while (true);
-            };
-            try
-            {
-                await form.Show(new StackPanel(), extract, null, "关闭管理");
-            }
-            finally
-            {
-                // Unsubscribes so the batch no longer posts Sync calls for a closed dialog.
-                batch.Changed -= BatchChanged;
-            }
-        }
+        // (Another build's StyleBackgroundManager stood here, on StyleBackgroundBatch.RequestStop/
+        // RequestSkip/QueuedCurrent, CloudBackgroundSource and AIVideoStudioClient, which exist
+        // nowhere; called nowhere. The background manager is BackgroundManager, MainWindow.128.cs.)
     }
 }

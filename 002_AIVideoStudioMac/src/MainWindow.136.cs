@@ -222,5 +222,150 @@ status.Text = ex.Message;
 }
 }
 }
+
+// The batch records dialog's steps (ShowBatchRecords above). Revision drops the result of a read
+// that a newer selection has overtaken; a failed colour of a local batch is retried after the
+// dialog closes (RetryClientBatch), a remote batch continues through Proceed.
+private static bool IsOwnPendingBatch(JsonElement batch, StyleLibraryStyle style) =>
+BatchIsStyle(batch, style.StyleId) && BatchText(batch, "batch_id").Length > 0;
+
+private static bool IsSelectedBatchRecord(BatchRecords records, JsonElement batch) => BatchText(batch, "batch_id") == records.SelectedBatch;
+
+private Task SelectBatchRecord(BatchRecords records)
+{
+if (records.Picker.SelectedIndex < 0 || records.Armed != null || records.Submitting) return Task.CompletedTask;
+// Bumping both counters makes any in-flight load and every existing retry button stale before
+// the list is cleared.
+records.Revision++;
+records.RowOperation++;
+records.Timer.Stop(); records.Rows.Children.Clear(); records.RetryButtons.Clear(); records.RefreshState = new();
+records.Proceed.Tag = false;
+records.Summary.Text = "正在查询原批次…"; records.Loading = false; records.Page = 0;
+records.SelectedBatch = BatchText(records.Batches[records.Picker.SelectedIndex], "batch_id");
+return records.Form.Run(() => LoadBatchRecord(records));
+}
+
+private Task PreviousBatchRecordPage(BatchRecords records)
+{
+if (records.Loading || records.Armed != null || records.Submitting) return Task.CompletedTask;
+// The page is floored at zero here. The upper bound is clamped after the rows load.
+records.Page = Math.Max(0, records.Page - 1);
+return records.Form.Run(() => LoadBatchRecord(records));
+}
+
+private Task NextBatchRecordPage(BatchRecords records)
+{
+if (records.Loading || records.Armed != null || records.Submitting) return Task.CompletedTask;
+records.Page++;
+return records.Form.Run(() => LoadBatchRecord(records));
+}
+
+// This is the only entry point that resumes a local batch; refresh and paging read without side
+// effects.
+private Task QueryBatchRecords(BatchRecords records) => records.Form.Run(() => LoadBatchRecord(records, true));
+
+private Task ProceedBatchRecords(BatchRecords records)
+{
+// The continuation itself is previewed, reviewed and confirmed after the dialog closes.
+if (records.Loading || records.Submitting || records.Proceed.Tag is not true) return Task.CompletedTask;
+records.Continuation = true;
+records.Form.Window.Close();
+return Task.CompletedTask;
+}
+
+private Task RefreshBatchRecords(BatchRecords records) => records.Form.Run(() => LoadBatchRecord(records));
+
+private Task OpenBatchRecords(BatchRecords records) => records.Form.Run(() => LoadBatchRecord(records));
+
+private async Task LoadBatchRecord(BatchRecords records, bool explicitResume = false)
+{
+if (records.Loading || records.Submitting || records.Armed != null || !records.Operation.Current || records.Form.Cancellation.IsCancellationRequested || !records.Form.Window.IsVisible) return;
+records.Loading = true; records.ActionsFresh = false;
+// The batch and revision are captured before any await, so a load that a newer selection has
+// overtaken stops without writing to the page.
+var batch = records.SelectedBatch; var version = records.Revision;
+bool Target() => version == records.Revision && batch == records.SelectedBatch && records.Operation.Current && records.Form.Window.IsVisible;
+try
+{
+var localBatch = IsClientBatchId(batch);
+var item = localBatch
+? await ReadClientBatch(batch, explicitResume, records.Form.Cancellation.Token, () => version == records.Revision)
+: (await client.BatchesAsync(records.Form.Cancellation.Token)).FirstOrDefault(b => BatchText(b, "batch_id") == batch);
+if (!Target()) return;
+// The returned record must belong to the current style and carry the requested batch id.
+// Otherwise nothing from it is shown.
+if (item.ValueKind != JsonValueKind.Object || !BatchIsStyle(item, records.Style.StyleId) || BatchText(item, "batch_id") != batch)
+throw new InvalidOperationException("原批次身份不一致，请重新打开记录。");
+records.OwnPending.Remove(batch);
+var progress = GroupStyleBatchProgress.From(item);
+// The processing count is Active minus queued minus unknown, floored at zero.
+records.Summary.Text = $"完成 {BatchNumber(item, "succeeded")} · 失败 {BatchNumber(item, "failed")} · 排队 {BatchNumber(item, "queued")} · 处理中 {Math.Max(0, progress.Active - BatchNumber(item, "queued") - BatchNumber(item, "unknown"))} · 待确认 {BatchNumber(item, "unknown")} · 跳过 {BatchNumber(item, "skipped")}\n{BatchProgressNotice(item, progress)}\n{BatchPerson(item)}";
+records.Proceed.Content = localBatch && BatchNumber(item, "unknown") > 0 && !progress.CanContinue ? $"结果待确认（{BatchNumber(item, "unknown")}）" : progress.ButtonText;
+records.Proceed.Tag = progress.CanContinue;
+records.Proceed.IsEnabled = progress.CanContinue;
+// Polling runs only while some item is still active.
+if (progress.Active > 0) records.Timer.Start(); else records.Timer.Stop();
+var entries = item.TryGetProperty("items", out var itemsNode) && itemsNode.ValueKind == JsonValueKind.Array ? itemsNode.EnumerateArray().Select(i => i.Clone()).ToArray() : [];
+// Pages round up, with at least one page; the current page is clamped so a shrunken batch never
+// leaves it past the end.
+records.Pages = Math.Max(1, (entries.Length + 49) / 50); records.Page = Math.Clamp(records.Page, 0, records.Pages - 1);
+records.ActionsFresh = true; records.PageLabel.Text = $"{records.Page + 1} / {records.Pages} 页";
+// The same page content skips the rebuild, so a timer tick does not recreate rows and buttons.
+if (!records.RefreshState.Update(item, records.Page)) return;
+var rowGeneration = ++records.RowOperation;
+records.Rows.Children.Clear(); records.RetryButtons.Clear();
+foreach (var row in entries.Skip(records.Page * 50).Take(50))
+{
+var id = GroupStyleSelection.Id(row); var state = BatchText(row, "state");
+var panel = Col(T($"{BatchText(row, "name")} · {GroupStyleSelection.Color(row)} · {(state == "SUCCEEDED" ? "完成" : state == "FAILED" ? "失败" : state == "SKIPPED" ? BatchReason(BatchText(row, "reason")) : state == "UNKNOWN" ? "结果待确认" : state == "READY" ? "排队等待" : "处理中")}"));
+panel.Name = "StyleBatchRecordRow-" + id; panel.Spacing = 4;
+if (BatchText(row, "error") is { Length: > 0 } error) panel.Children.Add(T(error, 12));
+if (state == "FAILED" && localBatch)
+{
+var retry = B("重试此颜色 · ¥0.50", "StyleBatchRetry-" + id, () =>
+{
+// A retry button from an earlier rebuild, or one clicked while loading, does nothing.
+if (!records.Operation.Current || records.Loading || records.Submitting || !records.ActionsFresh || rowGeneration != records.RowOperation || batch != records.SelectedBatch) return Task.CompletedTask;
+records.LocalRetrySelection = [id];
+records.Form.Window.Close();
+return Task.CompletedTask;
+});
+records.RetryButtons.Add(retry); panel.Children.Add(retry);
+}
+records.Rows.Children.Add(panel);
+}
+}
+catch (OperationCanceledException) { }
+catch (Exception ex)
+{
+// The error is shown only if this load still owns the page.
+if (Target()) records.Summary.Text = ex.Message + "；保留原批次，不重复提交。";
+}
+finally
+{
+// Only the load that still matches the current revision clears loading and the pager.
+if (version == records.Revision)
+{
+records.Loading = false;
+if (records.Operation.Current && records.Form.Window.IsVisible)
+{
+records.Previous.IsEnabled = records.Page > 0; records.Next.IsEnabled = records.Page + 1 < records.Pages;
+}
+}
+}
+}
+
+// Remembers the last rendered batch content and page; Update is false when nothing changed.
+private sealed class BatchRecordRefreshState
+{
+private string? rendered;
+internal bool Update(JsonElement batch, int page)
+{
+var value = batch.GetRawText() + "|" + page;
+if (value == rendered) return false;
+rendered = value;
+return true;
+}
+}
 }
 }

@@ -64,9 +64,9 @@ public sealed partial class MainWindow : Window
                 Check(token);
                 // 超时仍没看到真视频请求：先尝试当前作品（拿标题/ID，也可能触发懒加载的视频请求），再尝试同创作者。
                 if (browser.Sniffer.Best == null)
-                    await OptionalFallbackAsync(browser.OpenRelatedWorkAsync, token);
+                    await OptionalFallbackAsync(() => browser.ExtractPageStateAsync(token), token);
                 if (browser.Sniffer.Best == null)
-                    await OptionalFallbackAsync(browser.OpenSameCreatorWorkAsync, token);
+                    await OptionalFallbackAsync(() => browser.ReadVideoElementAsync(token), token);
 
                 Check(token);
                 var best = browser.Sniffer.Best ?? throw new VideoStudioException(
@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
 
                 // 取一个尽量有意义又安全的文件名：抖音视频取页面标题（fileName）；发现来源（如 TikTok）取其作品 ID。
                 string? title = null;
-                await OptionalFallbackAsync(browser.PrepareDiscoveryMetadataAsync, token);
+                if (site == VideoSite.Douyin) await OptionalFallbackAsync(async () => title = await browser.ReadPageTitleAsync(token), token);
                 var awemeId = DouyinLink.ExtractAwemeId(browser.CurrentPageUrl)
                               ?? DouyinLink.ExtractAwemeId(best.Url);
                 // Without an ID the stem falls back to a local timestamp, for example
@@ -172,7 +172,7 @@ public sealed partial class MainWindow : Window
         };
         var checks = pairs.Select((p, i) =>
         {
-            var c = new CheckBox { Content = p.label, Foreground = Brush.Parse(Muted), IsChecked = selected.Contains(p.value), MinWidth = 76, MinHeight = 24 };
+            var c = new CheckBox { Content = p.label, Foreground = Brush.Parse(MacDesignTokens.TextMuted), IsChecked = selected.Contains(p.value), MinWidth = 76, MinHeight = 24 };
             grid.Children.Add(c);
             // Two per row: index 3 lands at row 1, column 1, and the six items fill the 3-by-2
             // grid exactly.
@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
                 error.Text = "请至少勾选或填写一种要移除的配饰。";
                 return;
             }
-            vm.Composer.RestoreVideoAccessoryRemoval(checks.Where(item => item.check.IsChecked == true).Select(item => item.value), custom.Text);
+            vm.Composer.RestoreVideoAccessoryRemoval(checks.Where(item => item.check.IsChecked == true).Select(item => item.value), VideoAccessoryRemoval.ParseCustom(custom.Text));
             UpdateLongVideoAccessoriesSummary();
             window.Close();
         });

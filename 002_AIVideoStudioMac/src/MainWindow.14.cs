@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window
         var preview = Column(playerHost, buttons);
         Grid.SetColumn(preview, 1);
         row.Children.Add(preview);
-        MediaPlayer? player = null;
+        AIVideoStudio.Mac.Platform.MacMediaPlayer? player = null;
         var playing = false;
         var detached = false;
         play.Click += (_, _) =>
@@ -169,7 +169,7 @@ public sealed partial class MainWindow : Window
                 playing = !playing;
                 play.Content = playing ? "暂停" : "播放";
             }
-            catch(Exception ex){vm.StatusBar=UserFacingError.Message(ex);}
+            catch(Exception ex){vm.StatusBar=ex.UserMessage();}
         };
         PropertyChangedEventHandler itemChanged = (_, e) =>
         {
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
             // host has none.
             ApplyVideoAspect(playerHost, playerHost.GetVisualAncestors().OfType<Panel>().FirstOrDefault(), player, item.ReferenceVideoPath);
         };
-        SettingsChanged += settingsChanged;
+        AIVideoStudio.App.Services.SettingsChanged += settingsChanged;
         item.PropertyChanged += itemChanged;
 
         row.LayoutUpdated += (_, _) => BindPhotoGridHost(row, session, epoch);
@@ -236,7 +236,7 @@ public sealed partial class MainWindow : Window
             detached = true;
             // The player is paused but kept, so reattaching the same row can resume the same file.
             player?.Pause();
-            SettingsChanged -= settingsChanged;
+            AIVideoStudio.App.Services.SettingsChanged -= settingsChanged;
             item.PropertyChanged -= itemChanged;
         };
 
@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window
         {
             if (!detached) return;
             detached = false;
-            SettingsChanged += settingsChanged;
+            AIVideoStudio.App.Services.SettingsChanged += settingsChanged;
             item.PropertyChanged += itemChanged;
         };
 
@@ -271,5 +271,17 @@ public sealed partial class MainWindow : Window
             ApplyPhotoGridVisualPolicy(row, narrow);
         };
         return row;
+    }
+
+    /// <summary>
+    /// Puts a player for the local file into the host; a file that is gone reports the given
+    /// failure text instead.
+    /// </summary>
+    private static AIVideoStudio.Mac.Platform.MacMediaPlayer OpenVideoPlayer(ContentControl host, string path, string failure)
+    {
+        var player = new AIVideoStudio.Mac.Platform.MacMediaPlayer();
+        player.SetSource(System.IO.File.Exists(path) ? path : throw new InvalidOperationException(failure));
+        host.Content = player;
+        return player;
     }
 }

@@ -290,7 +290,7 @@ ExtraImageSlot x) =>
             await owner.Safe(chooseImages);
         internal async void OnPickDirectory(object? a, RoutedEventArgs b) =>
             await owner.Safe(pickDirectory ??= PickDirectoryAsync);
-        internal Task PickDirectoryAsync() => owner.PickPhotoDirectoryAsync(form);
+        internal Task PickDirectoryAsync() => owner.PickAndLoadBatchPhotoDirectoryAsync(form);
         internal async void OnPickReferences(object? a, RoutedEventArgs b) =>
             await owner.Safe(pickReferences ??= PickReferencesAsync);
         internal Task PickReferencesAsync() => owner.PickReferenceBatchDirectoryAsync(form);
@@ -306,11 +306,11 @@ ExtraImageSlot x) =>
             {
                 if (paths.Count != 1)
                     throw new InvalidOperationException("批量导入请一次选择一个文件夹。");
-                await owner.PickPhotoDirectoryAsync(form, paths[0]);
+                await owner.PickAndLoadBatchPhotoDirectoryAsync(form, paths[0]);
                 return;
             }
             await owner.PhotoApplyImagesAsync(
-                form, paths, owner.vm.Composer.AppendImagePathsDetailed, switchPage: true);
+                form, paths, owner.vm.Composer.AppendImagePathsDetailed, clearBatchOnAccept: true);
         }
         internal void ShowNotification(string message)
         {

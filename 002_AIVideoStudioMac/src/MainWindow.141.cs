@@ -23,6 +23,11 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class PhotoBatchCardsBinding
     {
+        public MainWindow owner = null!;
+        public WrapPanel cards = null!;
+        public ComposerViewModel c = null!;
+        public System.Collections.Specialized.NotifyCollectionChangedEventHandler changed = null!;
+
         /// <summary>
         /// Keeps the card list in step with the collection without rebuilding it. Inserts go at
         /// NewStartingIndex in order, and removals repeat RemoveAt at the same index because each
@@ -35,7 +40,7 @@ public sealed partial class MainWindow : Window
                 var insertAt = e.NewStartingIndex;
                 foreach (PhotoBatchSelection item in e.NewItems)
                 {
-                    cards.Children.Insert(insertAt, PhotoBatchCard(item, insertAt));
+                    cards.Children.Insert(insertAt, owner.PhotoBatchCard(item));
                     insertAt++;
                 }
             }
@@ -43,7 +48,7 @@ public sealed partial class MainWindow : Window
             {
                 for (var index = 0; index < e.OldItems.Count; index++) cards.Children.RemoveAt(e.OldStartingIndex);
             }
-            else RefreshPhotoBatchCards();
+            else { cards.Children.Clear(); foreach (var item in c.PhotoBatchItems) cards.Children.Add(owner.PhotoBatchCard(item)); }
         }
 
         internal void OnCardsDetached(object a, VisualTreeAttachmentEventArgs b)
@@ -271,7 +276,7 @@ public sealed partial class MainWindow : Window
         {
             e.Handled = true;
             if (!attached || owner.photoBatchWindowClosed) return;
-            var targets = owner.vm.Composer.PhotoBatchItems.SelectMany(item => item.TargetPaths).Distinct().ToArray();
+            var targets = owner.vm.Composer.PhotoBatchItems.SelectMany(item => item.Unit.Paths).Distinct().ToArray();
             // The owner check is created once and cached, so every preview from this card shares
             // the same liveness delegate.
             owner.OpenImagePreview(path, targets, null, previewOwnerCheck ?? (previewOwnerCheck = new System.Func<bool>(IsPreviewOwnerAlive)));

@@ -171,6 +171,79 @@ public sealed partial class MainWindow : Window
             }
         }
 
+        internal async Task RunCreationOperationAsync(Func<CancellationToken, Task> action)
+        {
+            // Entry is refused while the composer is locked or the photo preview or batch window is
+            // closing, so no work starts against a surface that is going away.
+            if (c.IsComposerInputLocked || owner.photoPreviewClosing || owner.photoBatchWindowClosed) return;
+            // The linked source is also cancelled when the photo screen's lifetime ends, so the action
+            // sees one token for every stop reason.
+            using var operation = CancellationTokenSource.CreateLinkedTokenSource(owner.photoScreenLifetime.Token);
+            var epoch = Interlocked.Read(ref owner.photoBatchSessionEpoch);
+            var session = PhotoBatchSession();
+            // Cancel can be reached from an event that fires after the using block has disposed the
+            // source, so ObjectDisposedException is swallowed rather than thrown into the raiser.
+            void Cancel() { try { operation.Cancel(); } catch (ObjectDisposedException) { } }
+            // Only a change of task kind or capture mode cancels; other composer property changes
+            // leave the running operation alone.
+            void TaskChanged(object? _, PropertyChangedEventArgs e)
+            {
+                if (e.PropertyName is nameof(ComposerViewModel.TaskKind) or nameof(ComposerViewModel.PhotoCaptureModeIndex)) Cancel();
+            }
+            void Detached(object? _, VisualTreeAttachmentEventArgs __) => Cancel();
+            void SettingsChanged()
+            {
+                if (!session.Equals(PhotoBatchSession()) || epoch != Interlocked.Read(ref owner.photoBatchSessionEpoch)) Cancel();
+            }
+            c.PropertyChanged += TaskChanged;
+            form.DetachedFromVisualTree += Detached;
+            App.Services.SettingsChanged += SettingsChanged;
+            try { await action(operation.Token); }
+            catch (OperationCanceledException) { }
+            finally
+            {
+                c.PropertyChanged -= TaskChanged;
+                form.DetachedFromVisualTree -= Detached;
+                App.Services.SettingsChanged -= SettingsChanged;
+            }
+        }
+
+        internal async Task AppendPickedImagesAsync(CancellationToken token, Func<IReadOnlyList<string>, ImageAppendResult> append, bool clearBatchOnAccept)
+        {
+            // The generation, epoch and session are captured before the picker opens; the result is
+            // dropped if any of them moved while the dialog was up.
+            var generation = Interlocked.Read(ref owner.creationOperationGeneration);
+            var epoch = Interlocked.Read(ref owner.photoBatchSessionEpoch);
+            var session = PhotoBatchSession();
+            IReadOnlyList<string> paths = owner.CreationImagePicker is { } creationPicker
+                ? new[] { await creationPicker() }.Where(path => path != null).Cast<string>().ToArray()
+                : await owner.picker.PickImagesAsync();
+            if (!ShouldCompleteCreationPickerOperation(token, generation, epoch, session) || paths.Count == 0) return;
+            await owner.PhotoApplyImagesAsync(form, paths, append, clearBatchOnAccept, token);
+        }
+
+        internal async Task ApplyAppearanceImageAsync(CancellationToken token, string? suppliedPath)
+        {
+            var generation = Interlocked.Read(ref owner.creationOperationGeneration);
+            var epoch = Interlocked.Read(ref owner.photoBatchSessionEpoch);
+            var session = PhotoBatchSession();
+            var path = suppliedPath ?? (owner.CreationImagePicker != null
+                ? await owner.CreationImagePicker()
+                : await owner.picker.PickImageAsync());
+            // A supplied path skips the picker but is still checked against the current session and
+            // the appearance input flag.
+            if (!ShouldCompleteCreationPickerOperation(token, generation, epoch, session) || !c.AppearanceInputEnabled || path == null) return;
+            await owner.PhotoApplyImagesAsync(form, [path], AppendAppearance, cancellationToken: token,
+                shouldApply: () => ShouldCompleteCreationPickerOperation(token, generation, epoch, session) && c.AppearanceInputEnabled);
+        }
+
+        internal void RemoveDetailImage(string path, Grid panel)
+        {
+            // If no card matches, match is the default pair and its Key is passed on as it stands.
+            var match = detailCards.FirstOrDefault(pair => ReferenceEquals(pair.Value, panel));
+            c.RemoveProductImage(match.Key);
+        }
+
         internal Task PickPhotoSourceCatalogAsync()
         {
             return owner.PickCreationCatalogAsync(form, CatalogPickerTarget.PhotoSources);

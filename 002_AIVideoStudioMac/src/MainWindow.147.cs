@@ -21,6 +21,26 @@ public sealed partial class MainWindow
 {
     private sealed partial class azp
     {
+        public MainWindow pnp;
+        public Window window;
+        public CancellationTokenSource dialogLifetime;
+        public TextBox amount;
+        public Button pay;
+        public Button sync;
+        public Image qr;
+        public Bitmap? qrBitmap;
+        public TextBlock orderHint;
+        public long orderId;
+        public string payUrl = string.Empty;
+        public bool paymentApplied;
+        public Func<int> pnr;
+        public Func<bool> pnq;
+        public Action<string, bool> pns;
+        public Action pnt;
+        public Action pnv;
+        public Func<CloudPayCreation, bool, Task> pnw;
+        public Func<CloudPayStatus, Task> pnu;
+
         internal async void OnPayClicked(object? sender, RoutedEventArgs e)
         {
             var cents = pnr();

@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
         public MainWindow window;
         public (string?, string?, string?, int?) session;
         public long epoch;
-        public LocalImageItem item;
+        public PhotoBatchSelection item;
 
         internal async Task EnlargeIfCurrentAsync()
         {
@@ -401,14 +401,14 @@ public sealed partial class MainWindow : Window
             active?.Cancel();
         }
 
-        internal Task ChooseFromLibraryAsync() => ChooseAsync(true, null);
+        internal Task ChooseFromLibraryAsync() => ChooseIdentityAsync(true, null);
 
-        internal Task ChooseFileAsync() => ChooseAsync(false, null);
+        internal Task ChooseFileAsync() => ChooseIdentityAsync(false, null);
 
         /// <summary>
         /// Only the first dropped path is used. The caller must pass at least one path.
         /// </summary>
-        internal Task UseDroppedAsync(IReadOnlyList<string> paths) => ChooseAsync(false, paths[0]);
+        internal Task UseDroppedAsync(IReadOnlyList<string> paths) => ChooseIdentityAsync(false, paths[0]);
 
         internal void ShowNotification(string message)
         {

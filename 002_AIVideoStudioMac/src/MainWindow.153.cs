@@ -20,7 +20,7 @@ namespace AIVideoStudio.Mac;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class VideoIdentitySection
+    private sealed partial class AppearancePicker
     {
         internal void VideoIdentitySectionCurrent()
         {
@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
                 initialized = true;
                 previewPath = c.VideoIdentityPreviewPath;
                 imageHost.Content = previewPath is null ? null
-                    : qev.PhotoPreview(previewPath, 1200, preview: true);
+                    : window.PhotoPreview(previewPath, 1200);
                 if (imageHost.Content is Border matte)
                     matte.Background = Brushes.Transparent;
             }
@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
                         Margin = new Thickness(0, 8, 0, 4),
                         DataContext = source.Path
                     };
-                    var preview = qev.PhotoPreview(source.Path, 1200, 140, 160, preview: true);
+                    var preview = window.PhotoPreview(source.Path, 1200, 140, 160);
                     if (preview is Border thumb)
                         thumb.Background = Brushes.Transparent;
                     card.Children.Add(preview);
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
             if (currentMode != c.VideoIdentityIndex)
             {
                 currentMode = c.VideoIdentityIndex;
-                CancelIdentityPick();
+                Invalidate();
             }
             if (e.PropertyName is nameof(ComposerViewModel.VideoIdentityIndex) or
                 nameof(ComposerViewModel.VideoUsesSpecifiedModel) or
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
         internal void Detached(object? sender, VisualTreeAttachmentEventArgs e)
         {
             detached = true;
-            CancelIdentityPick();
+            Invalidate();
             c.PropertyChanged -= VideoIdentityChanged;
             c.AppearanceImage.PropertyChanged -= ImageChanged;
         }
@@ -141,11 +141,11 @@ public sealed partial class MainWindow : Window
         {
             if (c.VideoUsesSpecifiedModel)
             {
-                CancelIdentityPick();
+                Invalidate();
                 // Snapshot of the revision taken before awaiting ownership; if it moved by the
                 // time the callback runs, the new operation is cancelled at once.
                 var version = revision;
-                await qev.VideoOwnedAsync(owner, async (owns, outerToken) =>
+                await window.VideoOwnedAsync(owner, async (owns, outerToken) =>
                 {
                     string? chosen = null, chosenModel = null;
                     using var operation = CancellationTokenSource.CreateLinkedTokenSource(outerToken);
@@ -160,12 +160,12 @@ public sealed partial class MainWindow : Window
                         return;
                     }
                     var permittedModel = ModelSession;
-                    var permittedGeneration = Interlocked.Read(ref qev.modelSessionGeneration);
+                    var permittedGeneration = Interlocked.Read(ref window.modelSessionGeneration);
                     try
                     {
                         if (library)
                         {
-                            if (qev.CreationIdentityPicker is { } request)
+                            if (window.CreationIdentityPicker is { } request)
                             {
                                 var picked = await request().WaitAsync(operation.Token);
                                 if (!applies() || picked is null) return;
@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
                             }
                             else
                             {
-                                var picked = await qev.PickLibraryModelAsync(operation.Token, false, true);
+                                var picked = await window.PickLibraryModelAsync(operation.Token, false, true);
                                 if (!applies() || picked is null) return;
                                 chosen = picked.Value.Item2; chosenModel = picked.Value.Item1.Name;
                             }
@@ -183,7 +183,7 @@ public sealed partial class MainWindow : Window
                             chosen = suppliedPath;
                             if (chosen is null)
                             {
-                                var pick = qev.CreationImagePicker ?? qev.picker.PickImageAsync;
+                                var pick = window.CreationImagePicker ?? window.picker.PickImageAsync;
                                 chosen = await pick().WaitAsync(operation.Token);
                             }
                             if (!applies() || chosen is null) return;
@@ -191,11 +191,11 @@ public sealed partial class MainWindow : Window
                         // Rechecked after both branches because a supplied path skips the awaited
                         // picker and its own check.
                         if (!applies()) return;
-                        var task = qev.ScreenPhotoPathsAsync(new dh<string>(chosen), operation.Token);
+                        var task = window.ScreenPhotoPathsAsync(new[] { chosen }, operation.Token);
                         // Screening tasks stay registered only while running, so other code can
                         // see pending work; the finally removes the task even on failure or
                         // cancellation.
-                        qev.photoScreenWork.Add(task);
+                        window.photoScreenWork.Add(task);
                         ImagePickScreening? result;
                         try
                         {
@@ -203,7 +203,7 @@ public sealed partial class MainWindow : Window
                         }
                         finally
                         {
-                            qev.photoScreenWork.Remove(task);
+                            window.photoScreenWork.Remove(task);
                         }
                         // 新的交互已取代当前弹窗/取消时静默结束，绝不把过期结果替换记录。
                         if (!applies() || result is null) return;
@@ -211,19 +211,19 @@ public sealed partial class MainWindow : Window
                         // photo is left unchanged.
                         if (result.Accepted.Count == 0)
                         {
-                            qev.notification.Text = "没有加进人物照片 —— " + result.ProblemText;
+                            window.notification.Text = "没有加进人物照片 —— " + result.ProblemText;
                             return;
                         }
                         // 这是 await 之前读到的会话；若期间已更换，整次丢弃，不把照片记到资料库下。
                         if (library && (permittedModel != ModelSession || permittedGeneration
-                            != Interlocked.Read(ref qev.modelSessionGeneration))) return;
+                            != Interlocked.Read(ref window.modelSessionGeneration))) return;
                         // Library origin is recorded only for library picks; a file pick clears
                         // the path and session but still stores the generation.
-                        qev.libraryIdentityPath = library ? chosen : null;
-                        qev.libraryIdentitySession = library ? permittedModel : null;
-                        qev.libraryIdentityGeneration = permittedGeneration;
+                        window.libraryIdentityPath = library ? chosen : null;
+                        window.libraryIdentitySession = library ? permittedModel : null;
+                        window.libraryIdentityGeneration = permittedGeneration;
                         c.SetAppearanceImagePath(result.Accepted[0], chosenModel, null);
-                        qev.notification.Text = "已选择人物照片。" + result.ProblemText;
+                        window.notification.Text = "已选择人物照片。" + result.ProblemText;
                     }
                     finally
                     {
@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window
     {
         public int value;
         public RadioButton radio;
-        public VideoIdentitySection section;
+        public AppearancePicker section;
 
         internal bool Matches(int current) => current == value;
 

@@ -24,6 +24,55 @@ public sealed partial class MainWindow : Window
         public bool disposed;
         public int renderVersion;
 
+        public bool pickingIdentity;
+
+        private bool CanRender() => !disposed;
+
+        private ComboBox ChoiceCards(string name, IReadOnlyList<string> choices, int index, Action<int> changed, bool enabled)
+        {
+            var input = new ComboBox { Name = name, ItemsSource = choices, SelectedIndex = index, IsEnabled = enabled, HorizontalAlignment = HorizontalAlignment.Stretch };
+            // SelectedIndex is -1 while the selection is cleared, which is ignored.
+            input.SelectionChanged += (_, _) => { if (!disposed && !vm.IsRunning && input.SelectedIndex >= 0) changed(input.SelectedIndex); };
+            return input;
+        }
+
+        private NumericUpDown Number(string name, int value, int maximum, Action<int> changed)
+        {
+            var input = new NumericUpDown { Name = name, Minimum = 1, Maximum = maximum, Increment = 1, FormatString = "0", Value = value, Width = 120 };
+            // The value is cast to int, truncating any fraction; the minimum is 1.
+            input.ValueChanged += (_, _) => { if (!disposed && !vm.IsRunning && input.Value is decimal current) changed((int)current); };
+            return input;
+        }
+
+        /// <summary>
+        /// Changes one resolution tier on a copy of the current settings, saves it, then recomputes
+        /// the estimate so the shown cost follows the new tier.
+        /// </summary>
+        private void ChangeQuality(bool image, string tier)
+        {
+            var settings = CloneCurrentSettings();
+            if (image) settings.DefaultImageResolution = tier;
+            else settings.DefaultVideoResolution = tier;
+            SaveSettings(settings);
+            vm.RefreshEstimateCommand.Execute(null);
+        }
+
+        private async Task PickIdentityAsync()
+        {
+            // One picker at a time; a batch that started or a panel that went away while it was open
+            // drops the pick.
+            if (pickingIdentity || !CanRender() || vm.IsRunning) return;
+            pickingIdentity = true;
+            try
+            {
+                var picked = await owner.PickLibraryModelAsync(default, false, true);
+                if (picked is not { } chosen || !CanRender() || vm.IsRunning) return;
+                if (vm.IsImageBatch) vm.SetAppearanceImagePath(chosen.Path);
+                else vm.SelectVideoLibraryModel(chosen.Path, chosen.Model.Name);
+            }
+            finally { pickingIdentity = false; }
+        }
+
         internal void RenderBatch()
         {
             // Rendering is skipped when CanRender says the panel cannot be built now.
@@ -102,7 +151,7 @@ public sealed partial class MainWindow : Window
                 else if (vm.ShowSingleVideo) vm.SetSingleVideoPath(paths[0]);
                 else vm.SetVideoDirectory(paths[0]);
                 return Task.CompletedTask;
-            }, message => owner.vm.StatusBar = message, () => !disposed && !vm.IsRunning, () => PhotoBatchSession(), showChoice: true);
+            }, message => owner.vm.StatusBar = message, () => !disposed && !vm.IsRunning, () => PhotoBatchSession(), single: true);
             Grid.SetColumn(reference, 1);
             pick.Children.Add(reference);
             // The mode is captured so the identity drop check and button text keep this render's
@@ -110,10 +159,8 @@ public sealed partial class MainWindow : Window
             var photoIdentity = vm.IsImageBatch;
             var start = owner.Button(photoIdentity ? "从模特库选择人物" : vm.VideoLibraryName, async () =>
             {
-                await UpdateVideoIdentityChoicesAsync();
-                await LoadIdentityLibrariesAsync();
-                // A re-render during the two loads bumps renderVersion, so this stale button skips
-                // the picker instead of opening it over a rebuilt panel.
+                // A re-render bumps renderVersion, so a stale button skips the picker instead of
+                // opening it over a rebuilt panel.
                 if (version == renderVersion) await PickIdentityAsync();
             });
             start.Name = photoIdentity ? "BatchImageModelPick" : "BatchVideoModelPick";
@@ -146,7 +193,7 @@ public sealed partial class MainWindow : Window
             {
                 vm.SetAppearanceImagePath(paths[0]);
                 return Task.CompletedTask;
-            }, message => owner.vm.StatusBar = message, () => photoIdentity && !disposed && !vm.IsRunning && !vm.ImageShowBasicThumbnailUpload, () => ModelSession, showChoice: true);
+            }, message => owner.vm.StatusBar = message, () => photoIdentity && !disposed && !vm.IsRunning && vm.ShowImageAppearancePick, () => ModelSession, single: true);
             Grid.SetRow(panel, 1);
             pick.Children.Add(panel);
             var discover = owner.BatchSourceCard("产品图 · 可选", "整批共用，补充服装、商品或配饰细节。", vm.ProductImageDisplay, owner.BatchGallery(vm.ProductImagePaths, 72, 104),

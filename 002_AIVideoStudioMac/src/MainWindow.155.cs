@@ -26,6 +26,19 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class bdc
     {
+        public MainWindow qgm;
+        public BatchViewModel b;
+        public bool disposed;
+        public bool pending;
+        public int renderVersion;
+        public Grid split;
+        public Control rail;
+        public EventHandler<SizeChangedEventArgs> fit;
+        public Func<bool> qgo;
+        public Func<bool, Task> qgp;
+        public Action<bool, string> qgu;
+        public Action qgv;
+
         internal void qgw()
         {
             b.IsImageBatch = false;

@@ -20,6 +20,9 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class PhotoBatchWindowClose
     {
+        public Window window = null!;
+        public Func<Task> closeOwner = null!;
+
         public void CloseWindow() => window.Close();
 
         public void OnWindowClosing(object? _, WindowClosingEventArgs e)
@@ -169,7 +172,7 @@ public sealed partial class MainWindow : Window
             var outer = grid.GetVisualAncestors().OfType<Border>().FirstOrDefault(x => x.Name == "CreationVideoPhotographyPanel");
             // The outer photography panel is measured when it is found, and the options grid is
             // the fallback.
-            double columnWidth = (outer ?? options).Bounds.Width;
+            double columnWidth = ((Control?)outer ?? options).Bounds.Width;
             // A width of 0 means the panel has not been measured yet, so the three-column layout
             // is kept. Below 330 the self option moves to a second row and spans both columns.
             bool wide = columnWidth > 0 && columnWidth < 330;
@@ -246,7 +249,7 @@ public sealed partial class MainWindow : Window
             if (path != photoPath)
             {
                 photoPath = path;
-                selfPhoto.Content = path is null ? Text("请在第一步添加穿搭照片。", 12, "#F2F3F5") : owner.PhotoPreview(path, 1200, normalized: true);
+                selfPhoto.Content = path is null ? Text("请在第一步添加穿搭照片。", 12, "#F2F3F5") : owner.PhotoPreview(path, 1200, ignoreRotation: true);
             }
         }
 

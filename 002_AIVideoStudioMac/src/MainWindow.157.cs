@@ -18,7 +18,7 @@ namespace AIVideoStudio.Mac;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class beb
+    private sealed partial class CreationFormUi
     {
         /// <summary>
         /// At 620 or wider the three panels sit side by side. Identity is fixed at 176, and
@@ -61,9 +61,9 @@ public sealed partial class MainWindow : Window
                     radio.Click += (object? _, Avalonia.Interactivity.RoutedEventArgs _) => { if (value != 3 && c.VideoPresentationIndex != value) c.VideoPresentationIndex = value; };
                     Grid.SetColumn(radio, value); modeAliases.Children.Add(radio); }
 
-        internal Task PickCatalogAsync() { return qmj.PickCreationCatalogAsync(form, c.IsVideoSingle ? CatalogPickerTarget.ReferenceVideoSingle : CatalogPickerTarget.ReferenceVideoGroup); }
+        internal Task PickCatalogAsync() { return owner.PickCreationCatalogAsync(form, CatalogPickerTarget.VideoSources); }
 
-        internal Task ChooseImagesAsync() { return qmj.VideoChooseImagesAsync(form); }
+        internal Task ChooseImagesAsync() { return owner.VideoChooseImagesAsync(form); }
 
         /// <summary>
         /// Below 320 wide, details moves under the two pickers and spans both columns.
@@ -78,8 +78,8 @@ public sealed partial class MainWindow : Window
         /// WaitAsync stops the wait, not the picker. owns() is rechecked afterwards because another
         /// pick may have taken over. A null file means nothing was chosen.
         /// </summary>
-        internal async Task PickCreationVideoAsync(System.Threading.CancellationToken token, System.Func<bool> owns) { string? file = await (qmj.CreationVideoPicker ?? qmj.picker.PickVideoAsync).Invoke().WaitAsync(token); if (owns() && file is not null) await qmj.SelectCreationReferenceAsync(file, owns, token); }
-        internal async Task PickReferenceAsync() { if (c.IsVideoBatch) await qmj.PickVideoBatchReferenceAsync(form, null, null); else await qmj.VideoOwnedAsync(form, qml); }
+        internal async Task PickCreationVideoAsync(System.Threading.CancellationToken token, System.Func<bool> owns) { string? file = await (owner.CreationVideoPicker ?? owner.picker.PickVideoAsync).Invoke().WaitAsync(token); if (owns() && file is not null) await owner.SelectCreationReferenceAsync(file, owns, token); }
+        internal async Task PickReferenceAsync() { if (c.IsVideoBatch) await owner.PickVideoBatchReferenceAsync(form, null, null); else await owner.VideoOwnedAsync(form, (owns, token) => PickCreationVideoAsync(token, owns)); }
     }
 
     private sealed class ReplacementScopeState
@@ -203,7 +203,7 @@ public sealed partial class MainWindow : Window
         internal void Start() { actions.window.StartGuidedTour(definition.Id); }
     }
 
-    private sealed partial class bey
+    private sealed partial class HistoryTaskLogScope
     {
         public AIVideoStudio.Core.Models.JobRecord job;
         public string id;

@@ -35,14 +35,14 @@ public sealed partial class MainWindow : Window
             // Every check must pass for log updates to land: the window is visible, no photo
             // preview or batch window is closing, the route is still the task-history page, and
             // the page content is the same instance captured at creation.
-            if (!qpm.IsVisible || qpm.photoPreviewClosing || qpm.photoBatchWindowClosed || qpm.route != "任务历史"
-                || !ReferenceEquals(qpm.page.Content, originalPage)) return false;
+            if (!window.IsVisible || window.photoPreviewClosing || window.photoBatchWindowClosed || window.route != "任务历史"
+                || !ReferenceEquals(window.page.Content, originalPage)) return false;
             // The page must still be rooted in this window, and both the history-log generation
             // and the workspace must match the captured values, so that a reopened log never
             // accepts results from an older one.
-            if (!ReferenceEquals(originalPage?.GetVisualRoot(), qpm)
-                || generation != Interlocked.Read(ref qpm.historyLogGeneration)
-                || !ReferenceEquals(qpm.historyWorkspace, workspace)) return false;
+            if (!ReferenceEquals(originalPage?.GetVisualRoot(), window)
+                || generation != Interlocked.Read(ref window.historyLogGeneration)
+                || !ReferenceEquals(window.historyWorkspace, workspace)) return false;
             // A change to the selection, membership or filter version since capture means the log
             // would describe rows the user no longer sees.
             if (workspace?.SelectionVersion != selectionVersion) return false;
@@ -51,16 +51,16 @@ public sealed partial class MainWindow : Window
             // The epoch is read with Interlocked.Read because it is a 64-bit counter that other
             // threads may bump; the session string is compared as well, so a new session with a
             // reused epoch still counts as stale.
-            if (epoch != Interlocked.Read(ref qpm.photoBatchSessionEpoch)) return false;
+            if (epoch != Interlocked.Read(ref window.photoBatchSessionEpoch)) return false;
             if (session != PhotoBatchSession()) return false;
-            return MatchesItem() && MatchesController();
+            return IsCurrentJob() && ReferenceEquals(window.historyTaskLog, controller);
         }
 
         internal void OnSettingsChanged()
         {
             // A settings change only revokes the controller when it moved the batch session or
             // epoch; other settings leave the open log alone.
-            if (session != PhotoBatchSession() || epoch != Interlocked.Read(ref qpm.photoBatchSessionEpoch))
+            if (session != PhotoBatchSession() || epoch != Interlocked.Read(ref window.photoBatchSessionEpoch))
             {
                 controller.Revoke();
             }
@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
                     // screen.
                     if (IsCurrent())
                     {
-                        qpm.vm.StatusBar = "无法打开本地日志，请检查本机数据目录后重试。";
+                        window.vm.StatusBar = "无法打开本地日志，请检查本机数据目录后重试。";
                     }
                 }
             }
@@ -103,13 +103,13 @@ public sealed partial class MainWindow : Window
                 // controller, and this runs on success, on error and on cancellation alike.
                 AIVideoStudio.App.Services.SettingsChanged -= OnSettingsChanged;
                 originalPage.DetachedFromVisualTree -= OnDetached;
-                qpm.vm.Jobs.CollectionChanged -= OnJobsChanged;
+                window.vm.Jobs.CollectionChanged -= OnJobsChanged;
                 await controller.DisposeAsync();
                 // The shared field is cleared only if it still points at this controller; a newer
                 // log opened in the meantime must keep its reference.
-                if (ReferenceEquals(qpm.historyTaskLog, controller))
+                if (ReferenceEquals(window.historyTaskLog, controller))
                 {
-                    qpm.historyTaskLog = null;
+                    window.historyTaskLog = null;
                 }
             }
         }
@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
             {
                 // Work leaves the tracking set whether it completes or throws, so that closing the
                 // screen never waits on finished tasks.
-                qpm.photoScreenWork.Remove(work);
+                window.photoScreenWork.Remove(work);
             }
         }
     }

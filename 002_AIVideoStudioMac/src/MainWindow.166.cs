@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
 
         public async System.Threading.Tasks.Task Highlights_Click()
         {
-            if (mw.CaptureSettingsOwner(content)()) await mw.ShowReleaseHighlightsAsync();
+            if (mw.CaptureSettingsOwner(content)()) await mw.OpenReleaseHighlightsAsync();
         }
 
         public void UpdateStatusPresentation()
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
 
         public void ConfirmDefaults_Click()=>mw.SaveSettingsWorkspace(content,s);
 
-        public System.Threading.Tasks.Task PhotoFinish_Click()=>mw.ShowPhotoFinishAsync(defaultsBody,true);
+        public System.Threading.Tasks.Task PhotoFinish_Click()=>mw.OpenPhotoFinishEditorAsync(defaultsBody,true);
 
         public void SaveOutput_Click(Object _, Avalonia.Interactivity.RoutedEventArgs _1)=>mw.SaveSettingsOutput(content,s);
 

@@ -357,9 +357,9 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task<PhotoContractSnapshot?> CompletePhotoIdentityAsync(PhotoContractSnapshot frozen, CancellationToken ct)
+    private async Task<PhotoContractSnapshot?> ChoosePhotoContractIdentityAsync(PhotoContractSnapshot frozen, CancellationToken ct)
     {
-        var locals = new awv();
+        var locals = new PhotoContractOutfitLookup();
         locals.frozen = frozen;
         // An identity already fixed by a model path or a random English identity is kept
         // unchanged.
@@ -368,23 +368,23 @@ public sealed partial class MainWindow : Window
         var selection = locals.frozen.Selection;
         if (selection is not null)
         {
-            var resolved = await ResolveStyleForTaskAsync(selection, ct);
+            var resolved = await BuildStyleShootReferenceAsync(selection, ct);
             locals.frozen = locals.frozen with { Resolved = resolved };
             // A style that suggests headless output skips identity selection entirely.
             if (resolved.SuggestedHeadless)
                 return locals.frozen with { Headless = true };
         }
-        if (await Task.Run(locals.pal, ct) is not null)
+        if (await Task.Run(locals.TargetOutfitIdentity, ct) is not null)
             return locals.frozen;
         // Without a style, reference images are tried first: a matched photography person, then a
         // head from the references; if both fail, the shoot goes headless.
         if (locals.frozen.Selection is null && locals.frozen.References.Length != 0)
         {
-            var person = new aww();
-            person.photographyPerson = await Task.Run(locals.pam, ct);
+            var person = new PhotographyPersonFace();
+            person.photographyPerson = await Task.Run(locals.ReferenceOutfitIdentity, ct);
             if (person.photographyPerson is not null)
             {
-                var modelPath = await Task.Run(person.pao, ct);
+                var modelPath = await Task.Run(person.FaceOnlyPerson, ct);
                 return locals.frozen with { ModelPath = modelPath };
             }
             var head = await ResolveReferenceHeadAsync(locals.frozen.References, locals.frozen.Template.Id, ct, "拍照片页", false);
@@ -405,9 +405,27 @@ public sealed partial class MainWindow : Window
         return library.HasValue ? locals.frozen with { Model = library.Value.Item1, ModelPath = library.Value.Item2 } : null;
     }
 
+    /// <summary>
+    /// A head for the shoot taken from the photography references: the first reference whose face
+    /// detection yields a face crop. No crop from any reference leaves the identity empty, and the
+    /// caller shoots headless.
+    /// </summary>
+    private async Task<ReferenceHead> ResolveReferenceHeadAsync(IReadOnlyList<string> references, string jobId, CancellationToken ct, string source, bool strict)
+    {
+        var directory = Path.Combine(AppPaths.RootDirectory, "cache", "photo-identity");
+        foreach (var reference in references.Where(File.Exists))
+        {
+            ct.ThrowIfCancellationRequested();
+            var head = await Task.Run(() => HeadCrop.DeriveFaceOnly(reference, directory, AIVideoStudio.App.Services.Logger.Write), ct);
+            if (head is not null) return new ReferenceHead(head, false);
+        }
+        AIVideoStudio.App.Services.Logger.Write($"{source}：任务 {jobId} 的参考图里没有可用人脸，按无头拍摄。");
+        return new ReferenceHead(null!, false);
+    }
+
     private async Task<bool> ConfirmPhotoBatchAsync(FrozenPhotoBatch frozen, int finishing, int shots, int total, CancellationToken token, AIVideoStudio.Core.Models.JobTaskKind confirmationTaskKind, int confirmationPhotoMode, object confirmationPage)
     {
-        var locals = new awd();
+        var locals = new DialogDismissal();
         var composer = vm.Composer;
         var cards = new WrapPanel { Name = "PhotoBatchConfirmationCards" };
         foreach (PhotoBatchUnit unit in frozen.Units)
@@ -423,7 +441,7 @@ public sealed partial class MainWindow : Window
         locals.dialog.Width = Math.Min(720, Bounds.Width - 48);
         // Cancelling the token closes the dialog through the registered callback; the registration
         // is removed when this method returns.
-        using var registration = token.Register(locals.ows);
+        using var registration = token.Register(locals.RequestClose);
         var result = await locals.dialog.ShowDialog<AppDialogResult>(this);
         // A change of task kind, photo mode or page while the dialog was open voids the
         // confirmation even if it was accepted.

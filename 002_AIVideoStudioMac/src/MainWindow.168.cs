@@ -28,30 +28,7 @@ public sealed partial class MainWindow : Window
         // also rejects the batch, so a stale confirmation never starts paid work.
         return await dialog.ShowDialog<AppDialogResult>(this) is AppDialogResult.Primary && !token.IsCancellationRequested && page.Content == originalPage;
     }
-    private async Task<bool> ConfirmVideoBatchAsync(Action check, FrozenVideoBatch frozen, int total, CancellationToken token)
-    {
-        var plan = Text(string.Join("\n", frozen.Plan.Select((x, i) => $"{i + 1}. {x.Unit.Name} → {(x.VideoPath is null ? "自导原创" : Path.GetFileName(x.VideoPath))}")), 13, "#F2F3F5");
-        var dialog = AppDialogs.Create(this, new("确认批量视频和费用", $"{frozen.Plan.Length} 套搭配，共 {frozen.Plan.Length} 个视频任务\n预计分析与生成费用合计 ¥{total/100m:0.00}。按实际结果结算。", AppDialogKind.Confirmation, $"确认生成 {frozen.Plan.Length} 条 · 约¥{total/100m:0.00}", null, "取消", null, null, "VideoBatchConfirmation", "VideoBatchAccept", "VideoBatchCancel"), plan);
-        dialog.Width = Math.Min(720, Bounds.Width - 48);
-        // The linked source adds a five-minute limit, so a confirmation left open closes itself
-        // and returns false.
-        using var gate = CancellationTokenSource.CreateLinkedTokenSource(token);
-        gate.CancelAfter(TimeSpan.FromMinutes(5));
-        using var cancel = gate.Token.Register(() => Dispatcher.UIThread.Post(() => dialog.Close(null)));
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
-        // check throws when the frozen batch no longer holds; polling it every 50 ms closes the
-        // dialog as soon as that happens instead of waiting for a click.
-        timer.Tick += (_, _) => { try { check(); } catch { dialog.Close(null); } };
-        dialog.Opened += (_, _) => timer.Start();
-        dialog.Closed += (_, _) => timer.Stop();
-        if (await dialog.ShowDialog<AppDialogResult>(this) is not AppDialogResult.Primary || gate.IsCancellationRequested) return false;
-        // check runs once more after acceptance because the batch may have changed between the
-        // last tick and the click; a throw here propagates to the caller rather than returning
-        // true.
-        check();
-        return true;
-    }
-    private async Task ToggleBatchPlayPauseAsync(PhotoBatchSelection item)
+    private async Task EnlargeVideoBatchAsync(PhotoBatchSelection item)
     {
         if (photoBatchWindowClosed || !vm.Composer.IsVideoBatch || !vm.Composer.VideoBatchItems.Contains(item) || !item.VideoReferenceRequired) return;
         var path = item.ReferenceVideoPath;
@@ -79,9 +56,9 @@ public sealed partial class MainWindow : Window
         // The modal must remain in the same composer context that created it.
         // A batch can finish or switch sessions while the window is open.
         void closeIfSessionEnded(object? sender, PropertyChangedEventArgs e)
-        { if (e.PropertyName == nameof(item.Status) && item.Status != PhotoBatchState.Running) dialog.Close(); }
+        { if (e.PropertyName == nameof(item.Submitted) && item.Submitted) dialog.Close(); }
         void workspaceChanged(object? sender, PropertyChangedEventArgs e)
-        { if (e.PropertyName == nameof(vm.Composer.Workspace)) dialog.Close(); }
+        { if (e.PropertyName == nameof(vm.Composer.IsVideoBatch) && !vm.Composer.IsVideoBatch) dialog.Close(); }
         void settingsChanged() => dialog.Close();
         item.PropertyChanged += closeIfSessionEnded;
         vm.Composer.PropertyChanged += workspaceChanged;
@@ -92,7 +69,7 @@ public sealed partial class MainWindow : Window
         }
         finally { Services.SettingsChanged -= settingsChanged; vm.Composer.PropertyChanged -= workspaceChanged; item.PropertyChanged -= closeIfSessionEnded; videoBatchWindows.Remove(dialog); videoBatchPlayers.Remove(player); player.Dispose(); }
     }
-    private async Task AddPhotoBatchPathsAsync(Control owner, IReadOnlyList<string> paths, bool clearBatchOnAccept, Func<bool>? canApply, Func<IReadOnlyList<string>, ImageAppendResult> append, CancellationToken cancellation = default)
+    private async Task PhotoApplyImagesAsync(Control owner, IReadOnlyList<string> paths, Func<IReadOnlyList<string>, ImageAppendResult> append, bool clearBatchOnAccept = false, CancellationToken cancellationToken = default, Func<bool>? shouldApply = null)
     {
         var c = vm.Composer;
         if (c.IsComposerInputLocked || photoPreviewClosing || photoBatchWindowClosed) return;
@@ -105,10 +82,10 @@ public sealed partial class MainWindow : Window
         // composer, task kind, capture mode, batch session and epoch, same page owning the
         // control, and no newer creation operation. Any change means the screened paths belong to
         // a context the user has left.
-        bool current() => generation == Interlocked.Read(ref creationOperationGeneration) && !photoBatchWindowClosed && !c.IsComposerInputLocked && ReferenceEquals(vm.Composer, c) && c.TaskKind == kind && c.PhotoCaptureModeIndex == mode && epoch == Interlocked.Read(ref photoBatchSessionEpoch) && ReferenceEquals(session, PhotoBatchSession()) && ReferenceEquals(owner.Parent, page.Content) && (canApply?.Invoke() ?? true);
+        bool current() => generation == Interlocked.Read(ref creationOperationGeneration) && !photoBatchWindowClosed && !c.IsComposerInputLocked && ReferenceEquals(vm.Composer, c) && c.TaskKind == kind && c.PhotoCaptureModeIndex == mode && epoch == Interlocked.Read(ref photoBatchSessionEpoch) && session == PhotoBatchSession() && ReferenceEquals(owner.Parent, page.Content) && (shouldApply?.Invoke() ?? true);
         // Linking to the screen lifetime cancels screening when the photo screen goes away, even
         // if the caller's token never fires.
-        using var operation = CancellationTokenSource.CreateLinkedTokenSource(cancellation, photoScreenLifetime.Token);
+        using var operation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, photoScreenLifetime.Token);
         EventHandler<VisualTreeAttachmentEventArgs> staleOwner = (_, _) => operation.Cancel();
         void settingsChanged() => operation.Cancel();
         void state(object? sender, PropertyChangedEventArgs e)

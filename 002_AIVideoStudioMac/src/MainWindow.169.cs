@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         long generation = Interlocked.Read(ref creationOperationGeneration);
         long epoch = Interlocked.Read(ref photoBatchSessionEpoch);
         var session = PhotoBatchSession();
-        string kind = composer.TaskKind;
+        var kind = composer.TaskKind;
         int mode = composer.PhotoCaptureModeIndex;
         PhotoStylePickerController? controller = null;
 
@@ -49,12 +49,12 @@ public sealed partial class MainWindow : Window
             if (preparation.IsCancellationRequested
                 || Interlocked.Read(ref creationOperationGeneration) != generation
                 || Interlocked.Read(ref photoBatchSessionEpoch) != epoch
-                || vm.ActiveTaskKind != kind
+                || vm.Composer.TaskKind != kind
                 || !Equals(PhotoBatchSession(), session)
                 || photoBatchWindowClosed)
                 return false;
             var current = vm.Composer;
-            return current != null && current.TaskKind == kind && !string.IsNullOrWhiteSpace(kind) && current.PhotoCaptureModeIndex == mode;
+            return current != null && current.TaskKind == kind && current.PhotoCaptureModeIndex == mode;
         }
 
         void ThrowIfStale()
@@ -67,7 +67,7 @@ public sealed partial class MainWindow : Window
 
         void OnComposerChanged(object? sender, PropertyChangedEventArgs args)
         {
-            if (!string.Equals(args.PropertyName, "ActiveTaskKind", StringComparison.Ordinal) && !string.Equals(args.PropertyName, "PhotoCaptureModeIndex", StringComparison.Ordinal))
+            if (!string.Equals(args.PropertyName, nameof(AIVideoStudio.App.ViewModels.ComposerViewModel.TaskKind), StringComparison.Ordinal) && !string.Equals(args.PropertyName, "PhotoCaptureModeIndex", StringComparison.Ordinal))
                 return;
             preparation.Cancel();
         }
@@ -80,7 +80,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 if (controller != null)
-                    controller.Close();
+                    controller.Stop();
                 else
                     ((Window)originalForm).Close();
             }
@@ -111,7 +111,7 @@ public sealed partial class MainWindow : Window
                 {
                     List<StyleLibraryStyle> privateStyles = await client.ListAsync(preparation.Token);
                     ThrowIfStale();
-                    List<PublicStyle> publicStyles = new List<PublicStyle>();
+                    IReadOnlyList<PublicStyle> publicStyles = Array.Empty<PublicStyle>();
                     bool isAdmin = CloudAdmin.IsSignedInAsAdmin(AIVideoStudio.App.Services.Settings);
                     try
                     {
@@ -163,8 +163,8 @@ public sealed partial class MainWindow : Window
                         .Select(s => new PhotoStyleChoice(s.StyleId, s.Name, s.Summary, s, (PublicStyle?)null, (string?)null));
                     choices = privateChoices.Concat(published
                         .OrderByDescending(s => s.SourceCreatedAt > 0L ? s.SourceCreatedAt : s.PublishedAt)
-                        .Select(s => new PhotoStyleChoice(s.StyleId, s.Name, s.Summary, (StyleLibraryStyle?)null, s,
-                            privateNames == null ? null : privateNames.TryGetValue(s.StyleId, out var name) ? name : s.BaseName)))
+                        .Select(s => new PhotoStyleChoice(s.PublicId, s.Name, s.Summary, (StyleLibraryStyle?)null, s,
+                            privateNames == null ? null : s.SourceStyleId != null && privateNames.TryGetValue(s.SourceStyleId, out var name) ? name : s.Name)))
                         .ToArray();
                 }
                 catch (OperationCanceledException) when (!preparation.IsCancellationRequested)
@@ -199,7 +199,7 @@ public sealed partial class MainWindow : Window
 
                 ThrowIfStale();
                 vm.StatusBar = "正在校验风格与背景原图…";
-                StyleShootReference style = await ResolveStyleForTaskAsync(snapshot.Selection, preparation.Token);
+                StyleShootReference style = await BuildStyleShootReferenceAsync(snapshot.Selection, preparation.Token);
                 ThrowIfStale();
                 // Before the task changes, the reference must exist, at least one background must
                 // be present, and every image must decode at 176 px. This way the task never ends

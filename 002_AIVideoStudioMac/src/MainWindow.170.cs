@@ -30,11 +30,11 @@ public sealed partial class MainWindow : Window
         var staging = Path.Combine(AppPaths.RootDirectory, "long-video-source");
         // The 15-minute token bounds only the start of these background tasks and the check after
         // them; preparation itself is not given the token.
-        var prepared = await Task.Run(() => ReferenceVideoInput.PrepareLocalReference(path, staging), cts.Token)
+        var prepared = await Task.Run(() => ReferenceVideoPreparation.PrepareAsync(path, staging, 0, default(VideoTimestampRepairMode), Logger.Write, cts.Token), cts.Token)
             .ConfigureAwait(true);
         cts.Token.ThrowIfCancellationRequested();
 
-        var info = await Task.Run(() => FFmpegService.GetMediaInfo(prepared.Path), cts.Token).ConfigureAwait(true);
+        var info = await Task.Run(() => MediaProbe.Probe(prepared.Path), cts.Token).ConfigureAwait(true);
         // Bumping the version and cancelling the running analysis happen only after the new
         // reference is prepared and probed, so a failed pick leaves the previous reference and its
         // analysis untouched.
@@ -51,6 +51,25 @@ public sealed partial class MainWindow : Window
         vm.StatusBar = $"参考视频已准备：{longVideo.ReferenceVideoDurationLabel}";
         RefreshLongVideoUi();
         RefreshLongVideoPriceAsync();
+    }
+
+    private bool CurrentPhotoWorkflowInput(Control? form, AIVideoStudio.App.ViewModels.ComposerViewModel composer, (string Base, string Account, string Sub, int? Id) session, long epoch) =>
+        !photoBatchWindowClosed && ReferenceEquals(vm.Composer, composer) && session == PhotoBatchSession()
+        && epoch == Interlocked.Read(ref photoBatchSessionEpoch) && (form is null || TopLevel.GetTopLevel(form) is not null);
+
+    private async Task PickReferenceBatchDirectoryAsync(Control? form)
+    {
+        var composer = vm.Composer;
+        if (photoDirectoryPicking || composer.IsComposerInputLocked) return;
+        var epoch = Interlocked.Read(ref photoBatchSessionEpoch);
+        var session = PhotoBatchSession();
+        var directory = await (CreationDirectoryPicker ?? picker.PickFolderAsync)();
+        // A pick that returns after the session or the form went away is discarded.
+        if (directory is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
+            || (form is not null && TopLevel.GetTopLevel(form) is null)) return;
+        // Every image directly in the folder is one reference; SetReferenceBatch reports an empty
+        // folder.
+        composer.SetReferenceBatch(PhotoBatchDirectory.Scan(directory, true).SelectMany(unit => unit.Paths).ToArray());
     }
 
     private async Task PickAndLoadBatchPhotoDirectoryAsync(Control? form, string? suppliedDirectory = null)
@@ -73,7 +92,7 @@ public sealed partial class MainWindow : Window
             if (!CurrentPhotoWorkflowInput(form, composer, session, epoch) || directory is null) return;
             composer.BeginPhotoBatchCatalogPreparation(0);
             composer.AdvancePhotoBatchCatalogPreparation(0, 0, "正在扫描批量图片目录…");
-            var units = await Task.Run(() => PhotoBatchScanner.Scan(directory, kind, flat));
+            var units = await Task.Run(() => PhotoBatchDirectory.Scan(directory, flat));
             if (!CurrentPhotoWorkflowInput(form, composer, session, epoch)) return;
             composer.AdvancePhotoBatchCatalogPreparation(units.Count, units.Count,
                 $"已识别 {units.Count} 个批量任务");
@@ -164,12 +183,12 @@ public sealed partial class MainWindow : Window
         var settings = CloneCurrentSettings();
         // The base URL is pinned to the captured session so the account scope and cache paths
         // match the session being served.
-        settings.CloudBaseUrl = session.BaseUrl;
+        settings.CloudBaseUrl = session.Base;
         var accountScope = DetailProductionAnalysisService.GetAccountScope(settings);
         if (string.IsNullOrEmpty(accountScope))
             throw new InvalidOperationException("请先登录再准备风格拍摄。");
         var library = new CloudStyleLibraryClient(StyleLibraryHttpClient ?? Services.HttpClient,
-            session.BaseUrl, session.Token ?? "",
+            session.Base, session.Account ?? "",
             Path.Combine(AppPaths.RootDirectory, "style-library-cache"));
         var result = await new StyleShootPreparation(CurrentStyleMakeupStore(),
             Path.Combine(AppPaths.RootDirectory, "style-shoot-preparation", accountScope),
@@ -194,12 +213,12 @@ public sealed partial class MainWindow : Window
 
         var store = CurrentStyleMakeupStore();
         var settings = CloneCurrentSettings();
-        settings.CloudBaseUrl = session.BaseUrl;
+        settings.CloudBaseUrl = session.Base;
         var accountScope = DetailProductionAnalysisService.GetAccountScope(settings);
         var preparationRoot = Path.Combine(AppPaths.RootDirectory, "style-shoot-preparation", accountScope);
         var signedInAdmin = CloudAdmin.IsSignedInAsAdmin(settings);
         var library = new CloudStyleLibraryClient(StyleLibraryHttpClient ?? Services.HttpClient,
-            session.BaseUrl, session.Token ?? "",
+            session.Base, session.Account ?? "",
             Path.Combine(AppPaths.RootDirectory, "style-library-cache"));
         StyleShootSelection selection;
         try
@@ -211,7 +230,7 @@ public sealed partial class MainWindow : Window
                 var publicStyle = signedInAdmin
                     ? await library.PublicManageAsync(token) : await library.PublicListAsync(token);
                 Current();
-                var style = publicStyle.FirstOrDefault(item => item.StyleId == reference.StyleId);
+                var style = publicStyle.FirstOrDefault(item => item.PublicId == reference.StyleId);
                 if (style is null) return null;
                 selection = StyleShootSelection.Of(style);
             }

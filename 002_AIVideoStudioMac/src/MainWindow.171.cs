@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
         void OwnerClosed(object? _, EventArgs args) => dialog?.Close();
     }
 
-    private async Task OpenOwnVoiceDialogAsync(Control form)
+    private async Task ShowCreationOwnVoiceAsync(Control form)
     {
         // This blocks re-entry, a photo batch window that has closed, and a form no longer
         // attached to a window.
@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 ArmOwnVoiceOwnerCloseCapture();
-                dialog = new OwnVoiceDialog(this, vm.Composer, session.videoModel, string.IsNullOrWhiteSpace(session.endpoint) ? session.baseUrl ?? "" : session.endpoint, ArmOwnVoiceOwnerCloseCapture, lifetime.Token, () => RequestPhotoFinishOwnerCloseBeforeComposerAsync, () => MirrorOwnVoiceSettingsBeforeComposerOwnerCloseAsync());
+                dialog = new OwnVoiceDialog(this, vm.Composer, session.Base, session.Account ?? "", ArmOwnVoiceOwnerCloseCapture, lifetime.Token, () => CreationOwnVoicePicker, CloseOwnerAsync);
                 work = dialog.ShowOwnedAsync();
                 // Tracking the task lets the photo screen wait for the dialog before tearing down.
                 // It is removed when the dialog ends.
@@ -139,6 +139,43 @@ public sealed partial class MainWindow : Window
                 AIVideoStudio.App.Services.SettingsChanged -= SettingsChanged;
                 photoPreviewStops.Remove(StopOwnDialog);
                 ownVoiceOpen = false;
+            }
+
+            // The dialog belongs to the form only while nothing captured above has moved: not
+            // cancelled, window open and visible, form attached, same generation, epoch, batch
+            // session and task kind.
+            bool OwnsOwnVoiceDialog() => !lifetime.IsCancellationRequested && !photoBatchWindowClosed && IsVisible
+                && form.GetVisualRoot() != null && generation == Interlocked.Read(ref creationOperationGeneration)
+                && epoch == Interlocked.Read(ref photoBatchSessionEpoch) && session == PhotoBatchSession() && kind == vm.Composer.TaskKind;
+            // Throws rather than returning false, so the dialog's work unwinds through cancellation.
+            void ArmOwnVoiceOwnerCloseCapture() { if (!OwnsOwnVoiceDialog()) throw new OperationCanceledException(lifetime.Token); }
+            // Cancel first so in-flight work stops; the close request is posted to run after the
+            // current handler.
+            void StopOwnDialog() { lifetime.Cancel(); Avalonia.Threading.Dispatcher.UIThread.Post(() => dialog?.RequestClose()); }
+            void OwnerLost(object? _, VisualTreeAttachmentEventArgs __) => StopOwnDialog();
+            void ComposerPropertyChanged(object? _, System.ComponentModel.PropertyChangedEventArgs e)
+            {
+                if (e.PropertyName is nameof(ComposerViewModel.TaskKind) or nameof(ComposerViewModel.PhotoCaptureModeIndex)) StopOwnDialog();
+            }
+            void SettingsChanged()
+            {
+                if (epoch != Interlocked.Read(ref photoBatchSessionEpoch) || session != PhotoBatchSession()) StopOwnDialog();
+            }
+            // The owner window is closing while the dialog is open: the dialog closes first, its
+            // work is awaited, then the owner closes. A second request while one runs is ignored.
+            async Task CloseOwnerAsync()
+            {
+                if (ownerCloseRequested || !IsVisible || photoBatchWindowClosed) return;
+                ownerCloseRequested = true;
+                try
+                {
+                    if (!await CanCloseWindowAsync() || !IsVisible || photoBatchWindowClosed) return;
+                    dialog?.RequestClose();
+                    if (work != null) await work;
+                    if (IsVisible && !photoBatchWindowClosed) Close();
+                }
+                catch (Exception ex) { if (IsVisible) vm.StatusBar = "关闭我的音色失败：" + ex.Message; }
+                finally { ownerCloseRequested = false; }
             }
         }
         finally { lifetime.Dispose(); }
@@ -171,6 +208,14 @@ public sealed partial class MainWindow : Window
             if (ReferenceEquals(imagePreviewWindow, viewer))
                 imagePreviewWindow = null;
         }
+
+        bool SameModelSessionDialog(Func<bool>? caller, string? session, long epoch)
+            => (caller?.Invoke() ?? true) && session == ModelSession && epoch == Interlocked.Read(ref photoBatchSessionEpoch);
+        // Settings changes may arrive off the UI thread; the viewer closes once it went stale.
+        void ClosePreview() => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            if (!SameModelSessionDialog(owns, previewSession, previewEpoch)) viewer.Close();
+        });
     }
 
     private async Task OpenPhotoFinishEditorAsync(Control header, bool settingsOwner = false)
@@ -200,8 +245,7 @@ public sealed partial class MainWindow : Window
         var previous = IsEnabled;
         PhotoFinishEditorWindow? child = null;
         Func<bool> owns = Ownership;
-        Func<Task<string>> startFinishOwner = StartFinishOwnerAsync;
-        child = new PhotoFinishEditorWindow(owns, startFinishOwner, RequestPhotoFinishOwnerCloseAsync);
+        child = new PhotoFinishEditorWindow(owns, PickImageAsync, RequestPhotoFinishOwnerCloseAsync);
         photoFinishEditor = child;
         vm.Composer.PropertyChanged += ComposerOwnerChanged;
         header.DetachedFromVisualTree += OwnerLost;
@@ -251,23 +295,25 @@ public sealed partial class MainWindow : Window
 
         void SettingsChanged() => Revoke();
 
-        // The child decides how to handle the owner closing and sets ownerClosed through the
-        // callback, which suppresses later revokes and the IsEnabled restore.
+        // The owner closing stops the editor; ownerClosed suppresses later revokes and the
+        // IsEnabled restore.
         void WindowClosed(object? _, EventArgs args)
-            => child.OwnerClosedForSettings(() => ownerClosed = true);
+        {
+            ownerClosed = true;
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => child.Revoke());
+        }
+
+        // An injected picker takes priority; otherwise a platform picker attached to the editor
+        // window is used.
+        Task<string?> PickImageAsync()
+            => (CreationPhotoFinishPicker ?? new Func<Task<string?>>(new AIVideoStudio.Mac.Platform.MacPicker(child).PickImageAsync))();
 
         void Revoke()
         {
             // Revoke runs at most once and never after the owner window closed.
             if (revoked || ownerClosed) return;
             revoked = true;
-            CancelQueuedPhotoInput();
-            if (!settingsOwner && photoFinishEditorHost.Content == originalPage)
-                vm.Composer.CancelTaskPresentation();
-            // If the editor was not confirmed, the provider it activated is cleared before
-            // closing.
-            if (child.DialogResult != true) child.ActivateProviderForCreate(null);
-            child.CloseForOwnershipLoss();
+            child.Revoke();
         }
     }
 
@@ -302,15 +348,14 @@ public sealed partial class MainWindow : Window
         bool Ownership() => Volatile.Read(ref revoked) == 0
             && !photoBatchWindowClosed && !photoFinishOwnerClosing && IsVisible
             && Interlocked.Read(ref photoBatchSessionEpoch) == epoch
-            && SameModelSession(PhotoBatchSession(), session)
+            && PhotoBatchSession() == session
             && ownerPage is Control owner && ReferenceEquals(page.Content, owner)
             && !IsReleaseModalBusy();
 
         void ReleasePresentationClosed()
         {
             if (Interlocked.Exchange(ref revoked, 1) != 0) return;
-            CancelQueuedPhotoInput();
-            dialog.CloseForOwnershipLoss();
+            Avalonia.Threading.Dispatcher.UIThread.Post(dialog.Close);
         }
     }
 }

@@ -299,17 +299,17 @@ namespace AIVideoStudio.Mac
             var membershipVersion = workspace?.MembershipVersion(item);
             var filterVersion = workspace?.FilterVersion;
             var id = job.Id;
+            HistoryTaskLogController? controller = null;
             bool Active() => historyLogGeneration == generation
-                            && historyTaskLog?.Id == id
+                            && ReferenceEquals(historyTaskLog, controller)
                             && page.Content == originalPage
                             && route == "任务历史"
                             && (workspace == null
                                 || (workspace.SelectionVersion == selectionVersion
                                     && workspace.FilterVersion == filterVersion
                                     && workspace.MembershipVersion(item) == membershipVersion))
-                            && ReferenceEquals(PhotoBatchSession(), session)
+                            && PhotoBatchSession() == session
                             && System.Threading.Interlocked.Read(ref photoBatchSessionEpoch) == epoch
-                            && ReferenceEquals(vm.SelectedJob, item)
                             && !photoPreviewClosing
                             && !photoBatchWindowClosed;
             // This can already be false, for example when the selected job is not this item. In
@@ -321,86 +321,64 @@ namespace AIVideoStudio.Mac
             var logPath = App.Services.Logger.FilePath;
             var appVersion = AIVideoStudio.Core.Services.UpdateService.CurrentVersion;
             var snapshot = TaskDiagnostics.Snapshot(job);
-            // The current secrets are captured once here. Later settings changes are compared
-            // against this first set.
+            // The current secrets are captured once here; the log redacts them.
             var secrets = TaskDiagnostics.CurrentSecrets(Settings);
-            historyTaskLog = new HistoryTaskLogController(
+            controller = historyTaskLog = new HistoryTaskLogController(
                 this,
                 id,
                 root,
                 logPath,
                 appVersion,
                 snapshot,
-                secrets,
+                secrets.ToArray(),
                 Active,
                 photoScreenLifetime.Token);
-            var controller = historyTaskLog;
 
-            // Collection changes can arrive off the UI thread, so the refresh is posted. It
-            // rechecks Active() on the UI thread, and if nothing is selected it falls back to the
-            // job captured at open.
-            void Refresh() => Dispatcher.UIThread.Post(() =>
+            // A settings change revokes the log only when it moved the batch session or epoch;
+            // leaving the page stops it, and so does a job-list change that makes it stale.
+            void OnSettingsChanged()
+            {
+                if (PhotoBatchSession() != session || System.Threading.Interlocked.Read(ref photoBatchSessionEpoch) != epoch)
+                    controller.Revoke();
+            }
+            void OnDetached(object? _, VisualTreeAttachmentEventArgs __) => controller.Stop();
+            void CollectionChanged(object? _, NotifyCollectionChangedEventArgs e)
             {
                 if (!Active())
-                    return;
-                var current = vm.SelectedJob;
-                controller.SetSnapshot(current == null
-                    ? job
-                    : TaskDiagnostics.Snapshot(current.Record));
-            });
-            // When settings change, secrets are compared first. Only a real change pushes new
-            // secrets and a fresh snapshot.
-            Action refreshSecrets = () => Dispatcher.UIThread.Post(async () =>
+                    controller.Stop();
+            }
+            App.Services.SettingsChanged += OnSettingsChanged;
+            originalPage.DetachedFromVisualTree += OnDetached;
+            vm.Jobs.CollectionChanged += CollectionChanged;
+            async Task RunAsync()
             {
-                if (!Active())
-                    return;
-                var values = TaskDiagnostics.CurrentSecrets(Settings);
                 try
                 {
-                    if (Changed(secrets, values))
+                    try { await controller.ShowAsync(); }
+                    catch (Exception)
                     {
-                        controller.SetSecrets(values);
-                        var current = vm.SelectedJob;
-                        if (current != null)
-                            controller.SetSnapshot(TaskDiagnostics.Snapshot(current.Record));
+                        // Only a log that is still current reports the failure.
+                        if (Active())
+                            vm.StatusBar = "无法打开本地日志，请检查本机数据目录后重试。";
                     }
-                    // Waits for redaction and the pending refresh before finishing. Errors are
-                    // swallowed so one failed refresh does not break later ones.
-                    await controller.WaitForRedactionSettledAsync();
-                    await controller.WaitForRefreshAsync();
                 }
-                catch { }
                 finally
                 {
-                    // FinishRefresh runs only if this log is still the active one. A log that was
-                    // replaced or closed is left alone.
-                    if (Active())
-                        controller.FinishRefresh();
+                    // The handlers are removed before disposal, on success, error and
+                    // cancellation alike; the shared field is cleared only if it still points at
+                    // this controller.
+                    App.Services.SettingsChanged -= OnSettingsChanged;
+                    originalPage.DetachedFromVisualTree -= OnDetached;
+                    vm.Jobs.CollectionChanged -= CollectionChanged;
+                    await controller.DisposeAsync();
+                    if (ReferenceEquals(historyTaskLog, controller))
+                        historyTaskLog = null;
                 }
-            });
-            Settings.Changed += refreshSecrets;
-            // Leaving the page removes all three subscriptions, even if the refresh task is still
-            // running.
-            originalPage.DetachedFromVisualTree += UnsubscribeHistoryTaskLog;
-            void UnsubscribeHistoryTaskLog(object? _, VisualTreeAttachmentEventArgs __)
-            {
-                Settings.Changed -= refreshSecrets;
-                vm.Jobs.CollectionChanged -= CollectionChanged;
-                originalPage.DetachedFromVisualTree -= UnsubscribeHistoryTaskLog;
             }
-            void CollectionChanged(object? _, NotifyCollectionChangedEventArgs e) => Refresh();
-            vm.Jobs.CollectionChanged += CollectionChanged;
-            Task work = RefreshTaskAsync();
+            Task work = RunAsync();
             // The task is tracked with the photo screen's work so shutdown can wait for it.
             photoScreenWork.Add(work);
-            // The same unsubscription runs when the work ends, whatever its outcome. Removing a
-            // handler twice is harmless.
-            return work.ContinueWith(_ =>
-            {
-                Settings.Changed -= refreshSecrets;
-                vm.Jobs.CollectionChanged -= CollectionChanged;
-                originalPage.DetachedFromVisualTree -= UnsubscribeHistoryTaskLog;
-            }, TaskScheduler.Default);
+            return work;
         }
 
         private Control HistoryPage()
@@ -453,9 +431,6 @@ namespace AIVideoStudio.Mac
                 // Ownership is checked again after reading the list, because images() may reflect
                 // a changed state. An out-of-range index opens nothing.
                 if (list.Length == 0 || current < 0 || current >= list.Length || !owns())
-                    return;
-                // Absolute file URIs on UNC network paths are never opened in the preview.
-                if (Uri.TryCreate(list[current].Source, UriKind.Absolute, out var uri) && uri.IsFile && uri.IsUnc)
                     return;
                 opening = true;
                 try

@@ -21,115 +21,6 @@ namespace AIVideoStudio.Mac;
 
 public sealed partial class MainWindow : Window
 {
-    private async void OpenSubaccountPermission(object? sender, RoutedEventArgs e)
-    {
-        var managed = (sender as Control)?.Tag as CloudManagedSubaccount
-            ?? (sender as ToggleSwitch)?.DataContext as CloudManagedSubaccount;
-        // The changing flag stops overlapping toggles; Session() is checked both here and after
-        // each await so a closed or switched session is never touched.
-        if (managed is null || changing || vm.Subaccounts.Busy || !Session()) return;
-        changing = true;
-        ((InputElement)sender!).IsEnabled = false;
-        var settings = AppServices.CloneCurrentSettings();
-        try
-        {
-            // The environment variable overrides the base URL from settings. A missing token is
-            // sent as an empty string rather than blocking the call.
-            await new CloudEntitlementsClient(AppServices.HttpClient, Environment.GetEnvironmentVariable("AIVIDEO_CLOUD_BASE_URL") ?? settings.CloudBaseUrl, settings.CloudAccountToken ?? "", Logger.Write)
-                .SetSubaccountQianchuanAsync(managed.Id, (sender as ToggleSwitch)!.IsChecked == true, settingsLifetime.Token);
-            if (!Session()) return;
-            await vm.Subaccounts.LoadAsync(1);
-            if (vm.Subaccounts.Authorized && management == vm.Subaccounts) RenderManagedDetail();
-        }
-        catch (Exception ex)
-        {
-            // On failure the switch goes back to the last known server value, so the UI does not
-            // show a permission that was never saved.
-            if (Session())
-            {
-                ((ToggleSwitch)sender).IsChecked = managed.Qianchuan;
-                notification.Text = "千川权限更新失败：" + ex.Message;
-            }
-        }
-        finally
-        {
-            // Reset in finally so a failed or cancelled call does not leave later toggles blocked.
-            changing = false;
-            if (Session())
-            {
-                ((InputElement)sender).IsEnabled = !vm.Subaccounts.Busy;
-            }
-        }
-    }
-
-    private static async Task OpenLibraryAsync(MainWindow owner, SubaccountManagementViewModel m)
-    {
-        var dialog = new Window
-        {
-            Title = "已保存模特库",
-            Width = 1080,
-            Height = 720,
-            MinWidth = 720,
-            MinHeight = 520,
-            Background = new SolidColorBrush(Color.FromRgb(0x19, 0x19, 0x1C)),
-            FontFamily = Fonts.Default,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Content = new ModelLibraryView(owner, m)
-        };
-        SetShortcutLayer(dialog, ShortcutLayer.Blocking);
-        void CloseForOwnerSwitch()
-        {
-            // Posted to the UI thread because PropertyChanged may fire from a background
-            // continuation.
-            if (!m.Authorized) Dispatcher.UIThread.Post(dialog.Close);
-        }
-        m.PropertyChanged += (_, args) =>
-        {
-            if (args.PropertyName is nameof(SubaccountManagementViewModel.Authorized)
-                or nameof(SubaccountManagementViewModel.Permission))
-                CloseForOwnerSwitch();
-        };
-        await dialog.ShowDialog(owner);
-    }
-
-    private static async Task<(LibraryModel Model, string Path)?> ChooseModelFromLibraryAsync(MainWindow owner, SubaccountManagementViewModel m)
-    {
-        var library = new ModelLibraryView(owner, m) { IsChooser = true };
-        (LibraryModel, string)? result = null;
-        var dialog = new Window
-        {
-            Title = "从模特库选择",
-            Width = 1080,
-            Height = 720,
-            MinWidth = 720,
-            MinHeight = 520,
-            Background = new SolidColorBrush(Color.FromRgb(0x19, 0x19, 0x1C)),
-            FontFamily = Fonts.Default,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Content = library
-        };
-        SetShortcutLayer(dialog, ShortcutLayer.Blocking);
-        library.ModelSelected += (model, path) =>
-        {
-            // Selections made after the library was stopped are ignored, so a choice made under a
-            // revoked permission is never returned.
-            if (!library.Active) return;
-            result = (model, path);
-            dialog.Close();
-        };
-        // The chooser is stopped rather than closed, so the dialog stays open but stops accepting
-        // selections once access changes.
-        void CloseForOwnerSwitch() => Dispatcher.UIThread.Post(() => library.Stop());
-        m.PropertyChanged += (_, args) =>
-        {
-            if (args.PropertyName is nameof(SubaccountManagementViewModel.Authorized)
-                or nameof(SubaccountManagementViewModel.Permission))
-                CloseForOwnerSwitch();
-        };
-        await dialog.ShowDialog(owner);
-        return result;
-    }
-
     private sealed class OotdSceneGenerationQueue
     {
         private readonly SemaphoreSlim gate = new(1, 1);
@@ -310,12 +201,12 @@ public sealed partial class MainWindow : Window
         {
             if (!m.Authorized) return null;
             // The cache key joins fields with the unit separator so adjacent values cannot run
-            // together. Videos are keyed by id, size and update time, so a changed upload gets a
-            // new cache entry.
-            var key = CloudJobService.Key(m.SubaccountId!, job.Id) + "\u001f" +
+            // together. The managed account and job come first; videos are keyed by id, size and
+            // update time, so a changed upload gets a new cache entry, images by id and address.
+            var key = m.Selected?.Data.Id + "\u001f" + job.Id + "\u001f" +
                       (asset.Kind == "video"
                           ? "preview-video\u001f" + asset.Id + "\u001f" + asset.Bytes + "\u001f" + asset.UpdatedAt
-                          : "preview-original\u001f" + CloudJobService.ImageIdentity(asset));
+                          : "preview-original\u001f" + asset.Id + "\u001f" + asset.Url);
             // Hashing the key gives a fixed-length folder name, whatever characters the job or
             // asset ids hold.
             var hash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(key)));

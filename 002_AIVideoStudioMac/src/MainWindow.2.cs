@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.Styling;
+using SkiaSharp;
 using static AIVideoStudio.App.Services;
 
 namespace AIVideoStudio.Mac;
@@ -31,51 +32,38 @@ public sealed partial class MainWindow : Window
         TextBlock ledgerSummary = Text("", 12, "#B9C1D2"); ledgerSummary.Name = "ReconciliationLedgerSummary";
         TextBlock usagePage = Text("", 11, "#929AB0"), ledgerPage = Text("", 11, "#929AB0");
         Window? dialog = null;
-        // Paging back clamps at offset 0; the other list keeps its current offset so the two pages
-        // move independently.
-        Button previousUsage = Button("上一页", async () => { await vm.LoadReconciliationPageAsync(Math.Max(0, vm.ReconciliationUsageOffset - vm.ReconciliationPageSize), vm.ReconciliationLedgerOffset); Render(); });
+        // The view model keeps the usage and ledger page numbers apart, so the two pages move
+        // independently; the dialog state renders the loaded rows.
+        // Declared before they are built: each button's click renders all four.
+        Button previousUsage = null!, nextUsage = null!, previousLedger = null!, nextLedger = null!;
+        var state = new ReconciliationDialogState { owner = this, usage = usage, ledger = ledger, usageSummary = usageSummary, ledgerSummary = ledgerSummary, usagePage = usagePage, ledgerPage = ledgerPage };
+        previousUsage = Button("上一页", async () => { await state.UsagePrevAsync(); Render(); });
         previousUsage.Name = "ReconciliationUsagePrev";
-        // A null next offset means there is no further page, so the click does nothing.
-        Button nextUsage = Button("下一页", async () => { int? next = vm.ReconciliationUsageNextOffset; if (next is null) return; await vm.LoadReconciliationPageAsync(next.Value, vm.ReconciliationLedgerOffset); Render(); });
+        nextUsage = Button("下一页", async () => { await state.UsageNextAsync(); Render(); });
         nextUsage.Name = "ReconciliationUsageNext";
-        Button previousLedger = Button("上一页", async () => { await vm.LoadReconciliationPageAsync(vm.ReconciliationUsageOffset, Math.Max(0, vm.ReconciliationLedgerOffset - vm.ReconciliationPageSize)); Render(); });
+        previousLedger = Button("上一页", async () => { await state.LedgerPrevAsync(); Render(); });
         previousLedger.Name = "ReconciliationLedgerPrev";
-        Button nextLedger = Button("下一页", async () => { int? next = vm.ReconciliationLedgerNextOffset; if (next is null) return; await vm.LoadReconciliationPageAsync(vm.ReconciliationUsageOffset, next.Value); Render(); });
+        nextLedger = Button("下一页", async () => { await state.LedgerNextAsync(); Render(); });
         nextLedger.Name = "ReconciliationLedgerNext";
 
         // Rebuilds both lists and the paging state from the view model; call it after every load
         // so buttons and text match the loaded page.
         void Render()
         {
-            vm.SyncReconciliationDisplaysForRendering();
-            // A usage row with refunded tokens above zero is labelled as a refund in front of the
-            // service name.
-            VisualHistoryLimiter.ReplaceChildren(usage, vm.ReconciliationUsageItems.Select(item => ReconciliationCard(
-                item.RefundedTokens > 0 ? $"退款 {item.AiServiceName}" : item.AiServiceName,
-                item.Model, item.Multiplier, item.Tokens, item.GeneratedMinutes,
-                item.RefundedTokens, item.RefundedMinutes, item.ResourceLabel,
-                FriendlyTimeText(item.CreatedAt), item.Color, item.Id)));
-            // Funds rows reuse the usage card: the amount shows as "+¥" text, and the resource id
-            // is passed only when present, else an empty string.
-            VisualHistoryLimiter.ReplaceChildren(ledger, vm.ReconciliationLedgerItems.Select(item => ReconciliationCard(
-                item.Label, $"+¥{item.AmountYuan}", item.BalanceYuan, "", item.AmountYuan, "元",
-                item.RefundedAmountYuan, item.ResourceLabel, FriendlyTimeText(item.CreatedAt), item.Color,
-                item.ResourceId is null ? "" : $"资源 {item.ResourceId}")));
-            usageSummary.Text = vm.ReconciliationUsageSummaryText; ledgerSummary.Text = vm.ReconciliationLedgerSummaryText;
-            usagePage.Text = vm.ReconciliationUsagePageText; ledgerPage.Text = vm.ReconciliationLedgerPageText;
+            state.Render();
             // Every paging button is disabled while a load is running, so a second page request
             // cannot start mid-load.
-            previousUsage.IsEnabled = !vm.IsLoadingReconciliation && vm.CanLoadPreviousReconciliationUsage; nextUsage.IsEnabled = !vm.IsLoadingReconciliation && vm.CanLoadNextReconciliationUsage;
-            previousLedger.IsEnabled = !vm.IsLoadingReconciliation && vm.CanLoadPreviousReconciliationLedger; nextLedger.IsEnabled = !vm.IsLoadingReconciliation && vm.CanLoadNextReconciliationLedger;
+            previousUsage.IsEnabled = !vm.IsLoadingUsage && vm.CanPrevUsagePage; nextUsage.IsEnabled = !vm.IsLoadingUsage && vm.CanNextUsagePage;
+            previousLedger.IsEnabled = !vm.IsLoadingUsage && vm.CanPrevLedgerPage; nextLedger.IsEnabled = !vm.IsLoadingUsage && vm.CanNextLedgerPage;
         }
 
-        Button refresh = Button("刷新", async () => { await vm.LoadReconciliationAsync(); Render(); });
+        Button refresh = Button("刷新", async () => { await state.ReloadAsync(); Render(); });
         refresh.Name = "ReconciliationRefresh";
         // The dialog is assigned below before the window can be shown, so the null-forgiving
         // access is reached only after it is set.
         Button close = Button("关闭", () => dialog!.Close());
         close.Name = "ReconciliationClose";
-        dialog = new Window { Title = "对账明细", Width = 760, Height = 680, MinWidth = 520, MinHeight = 460, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brush.Parse("#1B2026"), Name = "ReconciliationWindow" };
+        dialog = state.dialog = new Window { Title = "对账明细", Width = 760, Height = 680, MinWidth = 520, MinHeight = 460, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brush.Parse("#1B2026"), Name = "ReconciliationWindow" };
         StackPanel panel = new() { Margin = new Thickness(18), Spacing = 12 };
         panel.Children.Add(Text("对账明细", 22, "#F2F3F5"));
         panel.Children.Add(Text(vm.AccountEmailText + " · " + vm.AccountSubaccountText, 12, "#B9C1D2"));
@@ -266,7 +254,7 @@ public sealed partial class MainWindow : Window
         using CancellationTokenSource dialogLifetime = new();
         TextBlock status = Text("选择金额后，点击“支付宝付款”；二维码会直接显示在这里，也可在浏览器打开收银台。", 12, "#AAB1C3");
         string payUrl = string.Empty; long orderId = 0; Task? polling = null; bool paymentApplied = false;
-        Bitmap? qrBitmap = null;
+        SKBitmap? qrBitmap = null;
         // Preset tags hold cents: 5000 is 50 yuan, 20000 is 200 yuan; the custom preset uses 0,
         // which unlocks the amount box.
         RadioButton p30 = TopUpPreset("50 元", 5000, true), p100 = TopUpPreset("200 元", 20000), p300 = TopUpPreset("500 元", 50000), pCustom = TopUpPreset("自定义", 0);
@@ -300,12 +288,12 @@ public sealed partial class MainWindow : Window
                 // re-enables the check button.
                 if (orderId != 0 && !paymentApplied)
                 {
-                    if (await PromptChoice("清理已有订单？", "上一笔二维码订单还在确认。为避免旧二维码按旧金额入账，需要先清理未支付的支付会话；有余额流水的资金不会因此撤销。", "清理后继续", "先保留订单") != ChoiceResult.Yes) { sync.IsEnabled = true; return; }
-                    await new CloudClient(Services.HttpClient, Logger.Write).ResetPaymentIntentsAsync(Settings.CloudBaseUrl, Settings.CloudAccountToken, CloudIdentity.UserApiKey(Settings), O.From(Settings.CloudSubaccountId));
+                    if (await AppDialogs.ShowAsync(this, new AppDialogRequest("清理已有订单？", "上一笔二维码订单还在确认。为避免旧二维码按旧金额入账，需要先清理未支付的支付会话；有余额流水的资金不会因此撤销。", AppDialogKind.Confirmation, "清理后继续", Cancel: "先保留订单"), token: dialogLifetime.Token) != AppDialogResult.Primary) { sync.IsEnabled = true; return; }
+                    await new CloudClient(Services.HttpClient, Logger.Write).ResetPaymentIntentsAsync(Settings.CloudBaseUrl, Settings.CloudAccountToken, CloudIdentity.UserApiKey(Settings), Settings.CloudSubaccountId);
                     sync.IsEnabled = false;
                 }
                 CloudClient payments = new(Services.HttpClient, Logger.Write);
-                (orderId, payUrl) = await payments.CreateOrderAsync(Settings.CloudBaseUrl, Settings.CloudAccountToken, CloudIdentity.UserApiKey(Settings), O.From(Settings.CloudSubaccountId), amountYuan * 100, Guid.NewGuid().ToString("N"), cancellationToken: dialogLifetime.Token);
+                (orderId, payUrl) = await payments.CreateOrderAsync(Settings.CloudBaseUrl, Settings.CloudAccountToken, CloudIdentity.UserApiKey(Settings), Settings.CloudSubaccountId, amountYuan * 100, Guid.NewGuid().ToString("N"), cancellationToken: dialogLifetime.Token);
                 qrBitmap = payments.BuildQr(payUrl); qr.Source = QrImageSource(qrBitmap); qr.IsVisible = true;
                 sync.IsEnabled = true; status.Foreground = Brush.Parse("#AAB1C3"); status.Text = "请使用手机支付宝扫码完成付款；查询会自动继续。";
                 orderHint.Text = $"订单 {orderId}";
@@ -330,7 +318,7 @@ public sealed partial class MainWindow : Window
             // A manual check does nothing before an order exists or after it is marked paid.
             if (orderId == 0 || paymentApplied) return; sync.IsEnabled = false; status.Foreground = Brush.Parse("#AAB1C3"); status.Text = "正在核对支付结果…";
             polling = await ContinuePaymentPollingAfterManualSyncAsync(polling, dialogLifetime.Token);
-            try { OrderDto order = await new CloudClient(Services.HttpClient, Logger.Write).GetOrderAsync(Settings.CloudBaseUrl, Settings.CloudAccountToken, CloudIdentity.UserApiKey(Settings), O.From(Settings.CloudSubaccountId), orderId, dialogLifetime.Token);
+            try { OrderDto order = await new CloudClient(Services.HttpClient, Logger.Write).GetOrderAsync(Settings.CloudBaseUrl, Settings.CloudAccountToken, CloudIdentity.UserApiKey(Settings), Settings.CloudSubaccountId, orderId, dialogLifetime.Token);
                 // Only a "paid" state refreshes the balance; the client never changes the balance
                 // itself.
                 if (order.State == "paid") { await vm.RefreshAccountDetailsAsync(); status.Foreground = Brush.Parse("#B9F18B"); status.Text = "已到账，余额已刷新。"; paymentApplied = true; }
@@ -352,6 +340,45 @@ public sealed partial class MainWindow : Window
         dialog.Closed += (_, _) => { topUpWindow = null; dialogLifetime.Cancel(); };
         await dialog.ShowDialog(this);
     }
+    private Task? paymentPollTask;
+
+    /// <summary>
+    /// Builds the image control's source from the QR bitmap the cloud client draws.
+    /// </summary>
+    private static Bitmap QrImageSource(SKBitmap bitmap)
+    {
+        using var image = SKImage.FromBitmap(bitmap);
+        using var data = image.Encode(SKEncodedImageFormat.Png, 100);
+        using var stream = data.AsStream();
+        return new Bitmap(stream);
+    }
+
+    /// <summary>
+    /// Asks the cloud for the order state every few seconds until it is paid or refused, or the
+    /// dialog closes; reports once at the end whether the payment was applied.
+    /// </summary>
+    private async Task PollPaymentOrderAsync(long orderId, Action<bool> finished, CancellationToken token)
+    {
+        CloudClient payments = new(Services.HttpClient, Logger.Write);
+        while (true)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(3), token);
+            OrderDto order = await payments.GetOrderAsync(Settings.CloudBaseUrl, Settings.CloudAccountToken, CloudIdentity.UserApiKey(Settings), Settings.CloudSubaccountId, orderId, token);
+            if (order.State == "paid") { await vm.RefreshAccountDetailsAsync(); finished(true); return; }
+            if (order.State == "failed") { finished(false); return; }
+        }
+    }
+
+    /// <summary>
+    /// A manual check runs beside the automatic poll: a poll still running is kept, a finished one
+    /// is dropped.
+    /// </summary>
+    private static Task<Task?> ContinuePaymentPollingAfterManualSyncAsync(Task? polling, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        return Task.FromResult(polling is { IsCompleted: false } ? polling : null);
+    }
+
     private static RadioButton TopUpPreset(string label, int cents, bool selected = false)
     {
         return new RadioButton { Content = label, Tag = cents, GroupName = "TopUpAmount", IsChecked = selected, Margin = new Thickness(0, 0, 12, 0) };

@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
     var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 14 };
     lvReferenceLabel = Text("未选择参考视频", 15, "#F2F3F5");
     lvReferenceMeta = Text("选择后自动读取时长与分辨率；超过 3 分钟会截取前 3 分钟，原文件保留。", 11, "#A2A7B0");
-    var referencePick = Button("选择参考视频", PickLongVideoReferenceAsync);
+    var referencePick = Button("选择参考视频", LongVideoReferencePickAndAnalyzeAsync);
     referencePick.Name = "LongVideoPickReference";
     // The reset runs before the clear so that the state built from the old reference video is
     // dropped along with it.
@@ -50,14 +50,10 @@ public sealed partial class MainWindow : Window
     addImages.Name = "LongVideoAddImages";
     var clear = Button("清空项目", async () =>
     {
-      // Nothing is cleared unless the user confirms. The window's own look, identity and
-      // background fields are cleared here as well as the model, because ClearAll does not reach
-      // them.
+      // Nothing is cleared unless the user confirms. The model drops the reference video, images,
+      // identity, background, plan and final output together.
       if (!await Confirm("清空长视频项目", "将清空当前参考视频、素材池和分析计划。已保存图片可手动恢复。")) return;
-      longVideoLookAssets.Clear();
-      longVideoIdentityPath = null;
-      longVideoBackgroundPath = null;
-      longVideo.ClearAll();
+      longVideo.ResetForNewProject();
       RefreshLongVideoUi();
     });
     clear.Name = "LongVideoClearProject";

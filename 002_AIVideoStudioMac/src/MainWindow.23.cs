@@ -380,56 +380,73 @@ public sealed partial class MainWindow : Window
             CancelCreationAccessories();
             CancelCreationPhotoStyle();
             CancelCreationCatalog();
-            Dispatcher.UIThread.Post(() =>
-            {
-                // Reset the quick studio defaults only in the automatic photo and plain video
-                // modes. Custom modes keep the user's choices.
-                if (creationSessionChanged && vm.Composer.PhotoCaptureModeIndex == 0 && vm.Composer.VideoPresentationIndex == 0)
-                {
-                    QuickStudio.DisplayIdentitySelection(ref quickStudioIdentity,
-                        QuickStudio.NormalizeIdentity(AIVideoStudio.App.Services.Settings.CurrentModelPath));
-                    QuickStudio.DisplayCountStates(ref quickStudioCount, AIVideoStudio.App.Services.Settings.DefaultImageGenerationCount);
-                    vm.PhotoCaptureModeIndex = AIVideoStudio.App.Services.Settings.DefaultPhotoCaptureModeIndex == 1
-                        ? CreationModePage.LockedPhotoCaptureModeIndex
-                        : CreationModePage.AutomaticPhotoCaptureModeIndex;
-                    vm.PhotoStyleScene = AIVideoStudio.App.Services.Settings.DefaultPhotoStyle;
-                }
-                QuickStudio.ClearFreshVideoReference(vm.Composer, retainedVideoSession, PhotoBatchSession(), retainedVideoPath, vm.Composer.Video.Path);
-                // A batch still holding the exact starting shape (10 frames, 5 unchanged product
-                // images) is treated as untouched and takes the new default video count. Any user
-                // edit keeps its value.
-                if (creationSessionChanged && vm.Batch.TaskKind == JobTaskKind.ImageVideo
-                    && vm.Batch.ReferenceFrameCount == 10 && vm.Batch.ProductImagePaths.Count == 5
-                    && retainedProductPaths.SequenceEqual(vm.Batch.ProductImagePaths, StringComparer.Ordinal))
-                    vm.Batch.ReferenceFrameCount = AIVideoStudio.App.Services.Settings.DefaultVideoGenerationCount;
-                ClearCreationCatalog(refresh: route == "拍视频");
-                if (route == "拍视频") page.Content = ComposerPage();
-            });
+            Dispatcher.UIThread.Post(() => vm.Composer.SelectOwnVoice(null, null));
         }
-        // UI refresh is posted so it runs after the settings event has finished and on the UI
-        // thread.
+        // The rest is posted so it runs after the settings event has finished and on the UI
+        // thread. The order matters: access and route checks run first, then retained product
+        // images and video are restored, then the libraries, account area and navigation are
+        // rebuilt, and the route is checked again against the rebuilt permissions.
         Dispatcher.UIThread.Post(() =>
         {
-            QuickStudio.DisplayIdentitySelection(ref quickStudioIdentity, QuickStudio.NormalizeIdentity(AIVideoStudio.App.Services.Settings.CurrentModelPath));
-            // Only visible text blocks are updated. Hidden ones pick up the value when their page
-            // is built again.
-            if (sceneDirectoryText?.IsEffectivelyVisible == true)
-                sceneDirectoryText.Text = AIVideoStudio.App.Services.Settings.SceneShotsDirectory ?? "";
-            if (styleOutputDirectoryText?.IsEffectivelyVisible == true)
-                styleOutputDirectoryText.Text = AIVideoStudio.App.Services.Settings.CurrentModelOutputDirectory ?? AIVideoStudio.App.Services.Settings.OutputDirectory ?? "";
-            RefreshLocalLibrary();
-            if (editGalleryPanel is not null && route == "编辑图片")
-                _ = RenderEditGalleryAsync();
-            if (route == "拍摄风格" && styleGrid is not null)
+            ReconcileVideoDownloadAccess();
+            if (route == "印花中心" && !CloudAdmin.CanUsePrintCenter(AIVideoStudio.App.Services.Settings))
+                Navigate("新建任务");
+            else if (printCenter?.HasSessionChanged == true)
             {
-                RefreshLocalLibrary();
-                _ = RenderStyleCardsAsync(styleGrid, styleRoleIndex);
+                printCenter.Stop();
+                // Navigating to the current route again rebuilds the print center page after the
+                // old session is stopped.
+                if (route == "印花中心")
+                    Navigate("印花中心");
             }
-            // Skill settings are not reapplied here, which keeps this refresh from feeding back
-            // into another settings change.
-            _ = vm.LoadMiaodianStatusAsync(handleAuthentication: true, applySkillSettings: false);
-            UpdateClientBoardActiveCount();
+            ApplyClientAccess();
+            // Product images are restored twice: now, and again at background priority after a
+            // short delay, in case the session change clears them afterwards.
+            if (creationSessionChanged && retainedProductPaths.Length > 0)
+            {
+                RestoreProductImages();
+                Dispatcher.UIThread.Post(async () => { await Task.Delay(50); RestoreProductImages(); }, DispatcherPriority.Background);
+            }
+            if (ordinaryStartupStarted && creationSessionChanged)
+                _ = QianchuanAllowedAsync();
+            // The video is restored only when the file still exists and the photo batch session
+            // still equals the one captured with it.
+            if (!string.IsNullOrWhiteSpace(retainedVideoPath)
+                && File.Exists(retainedVideoPath)
+                && retainedVideoSession == PhotoBatchSession())
+            {
+                RestoreVideo();
+                Dispatcher.UIThread.Post(async () => { await Task.Delay(50); RestoreVideo(); }, DispatcherPriority.Background);
+            }
+            ModelLibrarySettingsChanged();
+            BatchLibrarySettingsChanged();
+            GarmentSettingsChanged();
+            StyleLibrarySettingsChanged();
+            RebuildAccountArea();
+            RebuildNavigation();
+            if (management is not null && !management.Authorized)
+                Navigate("新建任务");
+            else if (route == "全站任务"
+                && !CloudAdmin.IsSignedInAsOwner(AIVideoStudio.App.Services.Settings)
+                || route == "子账号管理" && !CloudIdentity.IsUsingMainAccount(AIVideoStudio.App.Services.Settings))
+                Navigate("新建任务");
         });
+
+        // The comparison ignores case; paths whose files have gone are dropped when restoring.
+        void RestoreProductImages()
+        {
+            if (retainedProductPaths.Length > 0
+                && !vm.Composer.ProductImagePaths.SequenceEqual(retainedProductPaths, StringComparer.OrdinalIgnoreCase))
+                vm.Composer.SetProductImagePaths(retainedProductPaths.Where(File.Exists).ToArray());
+        }
+
+        void RestoreVideo()
+        {
+            if (retainedVideoSession == PhotoBatchSession()
+                && File.Exists(retainedVideoPath)
+                && !string.Equals(vm.Composer.Video.Path, retainedVideoPath, StringComparison.OrdinalIgnoreCase))
+                vm.Composer.SetVideoPath(retainedVideoPath);
+        }
     }
 
     // True while keyboard focus is in a text box, whose own keys (Escape) belong to that editor.

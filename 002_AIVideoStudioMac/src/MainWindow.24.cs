@@ -209,7 +209,7 @@ public sealed partial class MainWindow : Window
                 "OOTD 拍视频" => OotdWorkspacePage(),
                 "买家秀" => BuyerShowPage(),
                 "详情制作" => DetailProductionPage(),
-                "剧本拍片" => ProductVideoPage(productVideo: false),
+                "剧本拍片" => ProductVideoPage(embedded: false),
                 "印花中心" => printCenter = new(this, () => Navigate("商品库")),
                 "风格库" => StyleLibraryPage(),
                 "商品库" => GarmentLibraryPage(),
@@ -282,20 +282,39 @@ public sealed partial class MainWindow : Window
         var menu = new Grid { Name = "VideoToolMenu", ColumnDefinitions = new("*,*,*,*,*,*"), ColumnSpacing = 3, MinWidth = 430 };
         void tab(string title, string name, int index)
         {
-            var b = BtnContent(title, () => {
-                // Product video mode is valid from ordinary, combo, and live
-                // modes. Clear the marker first so this intentional product
-                // transition cannot look like an accidental interrupt.
-                lastCreationScriptMode = false;
-                // Index 3 changes only the presentation and keeps the live flag; the other tabs
-                // set live only for index 4 and keep index 2 as is, while 1 and 4 map to
-                // presentation 0.
-                if (index == 3 && !composer.IsImageTask) composer.VideoPresentationIndex = 3;
-                else { composer.IsLiveVideo = index == 4; composer.VideoPresentationIndex = index is 2 or 3 ? index : 0; }
-                Navigate("新建任务");
-            }, true);
-            b.Name = name; b.Classes.Add("photo-segment");
-            AddTaskToneTrigger(name, b);
+            // The index is both the presentation index the option selects and its grid column.
+            var b = new RadioButton { Name = name, Content = title, GroupName = "VideoToolPresentation", MinWidth = 0, MinHeight = 34, Padding = new(8, 5), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
+            b.Classes.Add("photo-segment");
+            // Checked state is one-way from VideoPresentationIndex, so clicks change the view
+            // model and the binding updates the buttons.
+            b.Bind(RadioButton.IsCheckedProperty, new Binding("VideoPresentationIndex") { Source = composer, Mode = BindingMode.OneWay, Converter = new Avalonia.Data.Converters.FuncValueConverter<int, bool>(value => value == index) });
+            b.Click += (_, _) =>
+            {
+                var longWorkspace = composer.IsLongVideoWorkspace;
+                // Option 3 always leaves the long-video workspace; it navigates only if that
+                // workspace was open.
+                if (index == 3)
+                {
+                    composer.IsLongVideoWorkspace = false;
+                    composer.VideoPresentationIndex = index;
+                    if (longWorkspace) Navigate("拍视频");
+                    return;
+                }
+                // From the script route, every other option goes back to the video page.
+                if (route == "剧本拍片")
+                {
+                    composer.IsLongVideoWorkspace = false;
+                    composer.VideoPresentationIndex = index;
+                    Navigate("拍视频");
+                    return;
+                }
+                if (composer.VideoPresentationIndex != index) composer.VideoPresentationIndex = index;
+                if (longWorkspace)
+                {
+                    composer.IsLongVideoWorkspace = false;
+                    Navigate("拍视频");
+                }
+            };
             Grid.SetColumn(b, index);
             menu.Children.Add(b);
         }

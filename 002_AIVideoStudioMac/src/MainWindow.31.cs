@@ -198,7 +198,7 @@ public sealed partial class MainWindow : Window
         // embeddedRefresh and embeddedPlayer are only set through the out parameters in the
         // embedded branch. In the standalone layout they stay null, so the history buttons and the
         // poller's refresh branch do nothing there.
-        Func<Task>? embeddedRefresh = null; Control? embeddedPlayer = null;
+        Action? embeddedRefresh = null; MacMediaPlayer? embeddedPlayer = null;
         PropertyChangedEventHandler? vmChanged = null; ProductVideoViewModel? ownedVm = null;
         DispatcherTimer? ownedPoller = null; CancellationTokenSource? ownedLifetime = null;
         // History is reloaded each time the expander opens, not when it closes.
@@ -208,7 +208,7 @@ public sealed partial class MainWindow : Window
                 embeddedRefresh?.Invoke();
         };
         var historyRow = Row(Button("刷新历史", () => embeddedRefresh?.Invoke()),
-            Button("新建项目", () => vm.ResetCommand.Execute(null)));
+            Button("新建项目", () => { vm.ResetProject(); RenderProducts(products, productHint, vm); RenderMaterials(materials, vm); RenderScripts(scripts, vm); }));
         Card(Column(Text("历史项目", 16, "#F2F3F5"), historyRow, sessions));
 
         var title = Text("剧本拍片", 28, "#F2F3F5");
@@ -229,8 +229,8 @@ public sealed partial class MainWindow : Window
             vmChanged = null; ownedVm = null; picker = null!;
             products = null!; productHint = null!; materials = null!; scripts = null!; rail = null!;
             embeddedRefresh = null; embeddedPlayer = null;
-            this.vm.Composer.UseProductVideoPageCommand.Execute(null);
-            ShowPage(0);
+            this.vm.Composer.VideoPresentationIndex = 0;
+            Navigate("拍视频");
         });
         var tools = VideoToolMenu();
         var header = new Grid
@@ -254,11 +254,10 @@ public sealed partial class MainWindow : Window
             // negative count when the list already holds more than 4.
             var accepted = paths.Where(path => !vm.ProductImages.Contains(path))
                 .Take(Math.Max(0, 4 - vm.ProductImages.Count)).ToArray();
-            // A new array is assigned instead of mutating the list, so the property setter runs
-            // for every change.
-            vm.ProductImages = [.. vm.ProductImages, .. accepted];
+            vm.AddProductImages(accepted);
+            RenderProducts(products, productHint, vm);
         });
-        var productClear = Button("清空", () => vm.ProductImages = []);
+        var productClear = Button("清空", () => { vm.ClearProductImages(); RenderProducts(products, productHint, vm); });
         var productBox = Card(Column(Text("产品图（必选，最多 4 张）", 16, "#F2F3F5"),
             productHint, products, Row(productSelect, productClear)));
 
@@ -268,10 +267,13 @@ public sealed partial class MainWindow : Window
         {
             var path = await picker.PickFileAsync("选择商品资料", ["docx", "pdf", "txt", "md"]);
             // Only a new path is appended. The 2-file limit in the heading is not checked here.
-            if (path is not null && !vm.ProductMaterials.Contains(path))
-                vm.ProductMaterials = [.. vm.ProductMaterials, path];
+            if (path is not null && !vm.MaterialPaths.Contains(path))
+            {
+                vm.AddMaterials([path]);
+                RenderMaterials(materials, vm);
+            }
         });
-        var materialClear = Button("清空资料", () => vm.ProductMaterials = []);
+        var materialClear = Button("清空资料", () => { vm.ClearMaterials(); RenderMaterials(materials, vm); });
         var materialBox = Card(Column(Text("商品资料（可选，最多 2 份）", 16, "#F2F3F5"),
             materialSummary, materials, Row(materialSelect, materialClear)));
 
@@ -300,7 +302,7 @@ public sealed partial class MainWindow : Window
         var subjectSelect = Button("选择人物照片", async () =>
         {
             var path = await picker.PickImageAsync();
-            if (path is not null) vm.SubjectImagePath = path;
+            if (path is not null) vm.IdentityPhotoPath = path;
         });
         var referenceSelect = Button("选择参考视频", async () =>
         {
@@ -311,9 +313,9 @@ public sealed partial class MainWindow : Window
         var backgroundSelect = Button("选择背景图", async () =>
         {
             var path = await picker.PickImageAsync();
-            if (path is not null) vm.BackgroundImagePath = path;
+            if (path is not null) vm.SetBackground(path);
         });
-        var backgroundClear = Button("清除背景", () => vm.BackgroundImagePath = null);
+        var backgroundClear = Button("清除背景", vm.ClearBackground);
         var replicate = new CheckBox { Content = "按参考视频逐镜复刻", IsChecked = vm.ReplicateReference };
         replicate.IsCheckedChanged += (_, _) => vm.ReplicateReference = replicate.IsChecked == true;
         var settings = Card(Column(
@@ -328,12 +330,12 @@ public sealed partial class MainWindow : Window
         var problem = BoundText(vm, nameof(vm.ProblemText), 13, "#F1706F");
         problem.TextWrapping = TextWrapping.Wrap;
         scripts = new StackPanel { Spacing = 10 };
-        var generateScript = Button("创建项目并生成剧本", async () => await AwaitFireAndForgetAsync(vm.CreateCommand));
+        var generateScript = Button("创建项目并生成剧本", async () => { await vm.GenerateScriptsAsync(productVideoLifetime!.Token); RenderScripts(scripts, vm); });
         generateScript.Classes.Add("primary");
-        var generateStoryboard = Button("生成分镜", async () => await AwaitFireAndForgetAsync(vm.GenerateStoryboardCommand));
-        var generateVideo = Button("生成 30 秒视频", async () => await AwaitFireAndForgetAsync(vm.GenerateVideoCommand));
+        var generateStoryboard = Button("生成分镜", async () => { await vm.GenerateStoryboardAsync(productVideoLifetime!.Token); RenderScripts(scripts, vm); });
+        var generateVideo = Button("生成 30 秒视频", () => vm.SubmitVideoAsync(productVideoLifetime!.Token));
         generateVideo.Classes.Add("primary");
-        var openOutput = Button("打开成片目录", async () => await AwaitFireAndForgetAsync(vm.OpenOutputCommand));
+        var openOutput = Button("打开成片目录", RevealLocalVideo);
         var actions = Row(generateScript, generateStoryboard, generateVideo, openOutput);
         var productionHistory = Card(Column(Text("剧本与分镜", 16, "#F2F3F5"),
             scripts, actions, status, problem));
@@ -356,11 +358,11 @@ public sealed partial class MainWindow : Window
                 new Avalonia.Data.Binding(nameof(vm.Scene)) { Source = vm, Mode = Avalonia.Data.BindingMode.TwoWay });
             var embeddedReplicate = new CheckBox { Content = "复刻参考视频的镜头和动作", IsChecked = vm.ReplicateReference };
             embeddedReplicate.IsCheckedChanged += (_, _) => vm.ReplicateReference = embeddedReplicate.IsChecked == true;
-            var regenerate = Button("重新生成剧本", async () => await AwaitFireAndForgetAsync(vm.CreateCommand));
-            var storyboard = Button("生成分镜", async () => await AwaitFireAndForgetAsync(vm.GenerateStoryboardCommand));
-            var generate = Button("合成视频", async () => await AwaitFireAndForgetAsync(vm.GenerateVideoCommand));
+            var regenerate = Button("重新生成剧本", () => vm.GenerateScriptsAsync(productVideoLifetime!.Token));
+            var storyboard = Button("生成分镜", () => vm.GenerateStoryboardAsync(productVideoLifetime!.Token));
+            var generate = Button("合成视频", () => vm.SubmitVideoAsync(productVideoLifetime!.Token));
             generate.Classes.Add("primary");
-            var open = Button("打开成片目录", async () => await AwaitFireAndForgetAsync(vm.OpenOutputCommand));
+            var open = Button("打开成片目录", RevealLocalVideo);
             var embeddedStatus = BoundText(vm, nameof(vm.StatusText), 13, "#CFC7F7");
             embeddedStatus.TextWrapping = TextWrapping.Wrap;
             var embeddedProblem = BoundText(vm, nameof(vm.ProblemText), 13, "#F1706F");
@@ -396,15 +398,15 @@ public sealed partial class MainWindow : Window
         RenderMaterials(materials, vm);
         RenderScripts(scripts, vm);
         embeddedRefresh?.Invoke();
-        Safe(vm.RefreshProjectsAsync);
-        // Products, materials and scripts are re-rendered only when credits, the estimate or the
-        // session list change. Other property changes do not redraw these panels.
+        Safe(() => vm.RestoreAsync(productVideoLifetime!.Token));
+        // Products, materials and scripts are re-rendered only when the project, its scripts or
+        // its storyboard change. Other property changes do not redraw these panels.
         vmChanged = (_, args) =>
         {
-            if (args.PropertyName == nameof(vm.CreditsText) ||
-                args.PropertyName == nameof(vm.CreditEstimateText) ||
-                args.PropertyName == nameof(vm.Sessions))
+            if (args.PropertyName is nameof(vm.ProjectSummary) or nameof(vm.ScriptsState) or nameof(vm.SelectedScript)
+                or nameof(vm.StoryboardState) or nameof(vm.StoryboardCountText) or nameof(vm.HasStoryboardSlots))
             {
+                embeddedRefresh?.Invoke();
                 RenderProducts(products, productHint, vm);
                 RenderMaterials(materials, vm);
                 RenderScripts(scripts, vm);
@@ -416,10 +418,10 @@ public sealed partial class MainWindow : Window
         productVideoPoller = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
         productVideoPoller.Tick += async (_, _) =>
         {
-            if (!vm.Busy && embeddedRefresh is not null) { await embeddedRefresh(); return; }
+            if (!vm.IsBusy && !vm.NeedsPolling && embeddedRefresh is not null) { embeddedRefresh(); return; }
             // The video status is checked only while generation is running.
-            if (!vm.IsGenerating) return;
-            await AwaitFireAndForgetAsync(vm.CheckVideoCommand);
+            if (!vm.NeedsPolling || ownedLifetime is not { IsCancellationRequested: false } lifetime) return;
+            await vm.PollVideoAsync(lifetime.Token);
         };
         productVideoPoller.Start();
         // These locals keep this page's own poller, lifetime and view model, separate from the
@@ -432,11 +434,19 @@ public sealed partial class MainWindow : Window
         page.DetachedFromVisualTree += (_, _) =>
         {
             productVideoLifetime?.Cancel();
-            ReleaseVmSubscription();
+            if (vmChanged is not null) vm.PropertyChanged -= vmChanged;
             productVideoPoller?.Stop();
             productVideoPoller = null;
         };
         return page;
+
+        // Opens the folder of the finished video, downloading it first when only the cloud copy
+        // exists.
+        async Task RevealLocalVideo()
+        {
+            var path = await vm.EnsureLocalVideoAsync(productVideoLifetime!.Token);
+            if (!string.IsNullOrWhiteSpace(path)) MacShell.Open(Path.GetDirectoryName(path) ?? path);
+        }
     }
 
     // Runs a view model command and waits for its work, so the button that started it stays

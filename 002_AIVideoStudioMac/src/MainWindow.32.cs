@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
         projectHeader.Children.Add(editTheme);
         var referenceName = BoundText(vm, nameof(ProductVideoViewModel.ReferenceVideoName), 12, "#DDE1EA");
         referenceName.TextTrimming = TextTrimming.CharacterEllipsis;
-        var clearReference = Button("清除", () => { vm.ClearReference(); RefreshProductVideoWorkspace(); });
+        var clearReference = Button("清除", () => { vm.ReferenceVideoPath = null; RefreshProductVideoWorkspace(); });
         clearReference.Name = "ProductVideoClearReference";
         var referenceRow = new Grid { ColumnDefinitions = new("*,Auto,Auto"), ColumnSpacing = 8 };
         referenceRow.Children.Add(referenceName);
@@ -142,11 +142,48 @@ public sealed partial class MainWindow : Window
         var panel = Card(sections);
         panel.Padding = new Thickness(16);
         panel.Name = "ProductVideoScriptPanel";
+        // Rebuilds the storyboard tiles from the view model and points the preview at the local
+        // copy of the finished video.
+        productVideoWorkspaceRefresh = () =>
+        {
+            shotHost.Children.Clear();
+            foreach (var slot in vm.StoryboardSlots)
+                shotHost.Children.Add(ScriptStoryboardTile(vm, slot, shotHost));
+            storyboardScroll.IsVisible = vm.HasStoryboardSlots;
+            storyboardEmpty.IsVisible = !vm.HasStoryboardSlots;
+            if (mediaPlayer.CurrentSource != vm.CurrentLocalVideoPath) mediaPlayer.SetSource(vm.CurrentLocalVideoPath);
+        };
         // Callers get the same refresh routine, and it runs once here so the panel opens already
         // filled from the view model.
         refresh = RefreshProductVideoWorkspace;
         RefreshProductVideoWorkspace();
         return panel;
+
+        // Below 600 wide the preview card moves under the storyboard; a width of 0 (not yet
+        // measured) keeps the two columns.
+        void UpdateStoryboardLayout(double width)
+        {
+            var narrow = width is > 0 and < 600;
+            if (Grid.GetRow(previewCard) == (narrow ? 1 : 0)) return;
+            storyboardArea.ColumnDefinitions = new(narrow ? "*" : "*,248");
+            storyboardArea.RowDefinitions = new(narrow ? "Auto,Auto" : "Auto");
+            Grid.SetColumn(previewCard, narrow ? 0 : 1);
+            Grid.SetRow(previewCard, narrow ? 1 : 0);
+        }
+    }
+
+    // The refresh of the embedded script workspace built last; the page's buttons and tiles call
+    // it after each step.
+    private Action? productVideoWorkspaceRefresh;
+    private void RefreshProductVideoWorkspace() => productVideoWorkspaceRefresh?.Invoke();
+
+    // A failed product video step is shown in the notification bar and logged; a cancelled one
+    // is not reported.
+    private void ShowProductVideoError(Exception error)
+    {
+        if (error is OperationCanceledException) return;
+        notification.Text = error.Message;
+        AIVideoStudio.App.Services.Logger.Write("剧本拍片操作失败：" + error);
     }
 
     private static StackPanel ScriptSection(string title, Control content)

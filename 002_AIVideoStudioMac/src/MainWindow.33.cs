@@ -51,7 +51,8 @@ public sealed partial class MainWindow
         // second round of checks.
         if (ordinaryStartupStarted || !IsVisible) return;
         ordinaryStartupStarted = true;
-        AIVideoStudio.Core.Services.CloudSessionNotice.Enabled = true;
+        // A session expiry reported before the window listened is read from the pending ticket.
+        if (AIVideoStudio.Core.Services.CloudSessionNotice.HasPending) OnCloudSessionExpired();
         _ = AIVideoStudio.App.Services.RefreshCloudEndpointAsync(settingsLifetime.Token);
         _ = ShowShootingIntroAtStartupAsync();
         _ = QianchuanAllowedAsync();
@@ -72,7 +73,7 @@ public sealed partial class MainWindow
                 session == PhotoBatchSession(),
             result =>
             {
-                vm.UpdateStatus = AIVideoStudio.App.Services.UpdateCheckPresentation
+                vm.Settings.UpdateStatus = AIVideoStudio.App.Services.UpdateCheckPresentation
                     .Message(result, "macOS");
             });
     }
@@ -109,8 +110,8 @@ public sealed partial class MainWindow
         var needsReference = accessories && !vm.Composer.ShowVideoAccessoryRemoval;
         var target = page.GetVisualDescendants()
             .OfType<Control>()
-            .SingleOrDefault(candidate => candidate.Name == (accessories
-                ? "VideoAccessoryText" : "FirstCreativeAngle"));
+            .SingleOrDefault(candidate => candidate.Name == (needsReference
+                ? "ReferenceEditModeChoice" : accessories ? "AccessoryRemovalButton" : "VideoOriginalContent"));
         target?.BringIntoView();
         target?.Focus();
         var content = Column();
@@ -150,23 +151,26 @@ public sealed partial class MainWindow
                 if (route != "拍视频" ||
                     !ReferenceEquals(page.Content, ownerPage))
                     return;
-                if (needsReference)
-                {
-                    // A declined or failed replacement leaves the instructions open.
-                    if (!await vm.Composer.RequestReplaceReferenceVideoFromMacReleaseAsync())
-                        return;
-                }
-                else
-                {
-                    OpenCreativeDrawer(target ?? (Control)ownerPage, "片中配饰提示词", driven: true);
-                    // Short delay lets the drawer finish opening before the target is scrolled to
-                    // and focused again.
-                    await System.Threading.Tasks.Task.Delay(120);
-                    target?.BringIntoView();
-                    target?.Focus();
-                }
                 if (instructions.IsVisible)
                     instructions.Close();
+                // Reference mode first: switching to it shows accessory removal, and the guide is
+                // opened again on the switched page.
+                if (needsReference)
+                {
+                    vm.Composer.VideoCaptureIndex = 0;
+                    ShowReleaseFeature(feature);
+                    return;
+                }
+                // A missing or disabled target only sets a status message; nothing is opened.
+                if (target == null || !target.IsEffectivelyEnabled)
+                {
+                    vm.StatusBar = "原创玩法适用于单条视频，请先切换到单条视频。";
+                    return;
+                }
+                if (accessories)
+                    await ShowVideoAccessoryRemovalAsync(target);
+                else
+                    await ShowCreationOriginalContentAsync(target, feature.Id);
             });
         var actions = SettingsActions(
             SettingsButton("ReleaseFeatureClose", "知道了", instructions.Close),

@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
             }
 
             loaded = true;
-            _ = vm.Settings.InitialIndependentStatusCheckAsync();
+            vm.Settings.Load(CaptureSettingsOwner(content));
         };
         content.AttachedToVisualTree += attach;
         var colHeader = new Grid
@@ -56,8 +56,8 @@ public sealed partial class MainWindow : Window
         colHeader.Children.Add(header);
         // This button is created here but placed in the About card below. Only the highlights
         // button sits in the header.
-        var shootingIntro = SettingsButton("SettingsShootingIntro", "查看本次更新", vm.Settings.ShowShootingIntroAsync);
-        var seeAllHighlights = SettingsButton("SettingsHighlights", "新版功能", vm.Settings.ShowHighlightsAsync);
+        var shootingIntro = SettingsButton("SettingsShootingIntro", "查看本次更新", async () => { if (CaptureSettingsOwner(content)()) await ShowShootingIntroAsync(); });
+        var seeAllHighlights = SettingsButton("SettingsHighlights", "新版功能", async () => { if (CaptureSettingsOwner(content)()) await OpenReleaseHighlightsAsync(); });
         seeAllHighlights.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(seeAllHighlights, 1);
         colHeader.Children.Add(seeAllHighlights);
@@ -79,6 +79,18 @@ public sealed partial class MainWindow : Window
         // message, so no empty spacing is left behind.
         status.Bind(Visual.IsVisibleProperty, new Binding(nameof(vm.Settings.HasStatusMessage)) { Source = vm.Settings });
         content.Children.Add(status);
+        void applyStatusSeverity()
+        {
+            headline.Foreground = vm.Settings.StatusSeverity switch
+            {
+                MessageSeverity.Success => Brush.Parse("#8ED5A1"),
+                MessageSeverity.Error => Brush.Parse("#F1706F"),
+                _ => Brush.Parse("#A2A7B0")
+            };
+            // The severity name is the accessible name, so screen readers report what the colour
+            // shows.
+            AutomationProperties.SetName(status, vm.Settings.StatusSeverity.ToString());
+        }
         PropertyChangedEventHandler severity = (_, args) =>
         {
             if (args.PropertyName == nameof(vm.Settings.StatusSeverity))
@@ -152,8 +164,8 @@ public sealed partial class MainWindow : Window
         imageCount.HorizontalAlignment = HorizontalAlignment.Left;
         defaultsBody.Children.Add(Column(Text("默认生成图片张数", 14, "#F2F3F5"), imageCount));
         defaultsBody.Children.Add(SettingsCaption("1–30 张，修改后自动保存在本机。任务页修改张数也会保存为下次默认值。"));
-        defaultsBody.Children.Add(SettingsButton("SettingsSaveDefaults", "保存生成默认值", vm.Settings.SaveGenerationSettings));
-        defaultsBody.Children.Add(SettingsButton("SettingsPhotoFinish", "照片后期处理 · 预设与自定义参数", vm.Settings.ShowPhotoFinishSettingsAsync));
+        defaultsBody.Children.Add(SettingsButton("SettingsSaveDefaults", "保存生成默认值", () => SaveSettingsWorkspace(content, vm.Settings)));
+        defaultsBody.Children.Add(SettingsButton("SettingsPhotoFinish", "照片后期处理 · 预设与自定义参数", () => OpenPhotoFinishEditorAsync(defaultsBody, true)));
         Border output;
         StackPanel outputBody;
         output = SettingsCard("SettingsOutput", "输出与运行", out outputBody);
@@ -164,7 +176,7 @@ public sealed partial class MainWindow : Window
         outputInput.MinWidth = 0;
         // The typed path is canonicalized only when focus leaves the box, not on every keystroke.
         // This avoids rewriting the text while the user is still typing.
-        outputInput.LostFocus += (_, _) => vm.Settings.CanonicalizeOutputDirectoryText();
+        outputInput.LostFocus += (_, _) => { if (!string.IsNullOrWhiteSpace(vm.Settings.OutputDirectory)) vm.Settings.OutputDirectory = Path.GetFullPath(vm.Settings.OutputDirectory.Trim()); };
         var outputRow = new Grid
         {
             Name = "SettingsOutputRow",
@@ -175,14 +187,14 @@ public sealed partial class MainWindow : Window
         };
         var outputField = Column(Text("成片保存目录", 14, "#F2F3F5"), outputInput);
         outputRow.Children.Add(outputField);
-        var pickOutput = SettingsButton("SettingsPickOutput", "选择…", () => vm.Settings.PickOutputDirForViewAsync(this));
+        var pickOutput = SettingsButton("SettingsPickOutput", "选择…", () => PickSettingsOutputAsync(content, vm.Settings));
         // The same folder-input behaviour is attached to both the text box and the pick button, so
         // dropping or browsing on either feeds the same import and browse paths. The two lambdas
         // decide whether input is accepted while a modal or the settings page is open, and which
         // photo batch session applies.
-        FileInputBehavior.Attach(outputInput, FileInputKind.Folder, _ => vm.Settings.ImportOutputDirectoryFilesAsync(), _ => vm.Settings.BrowseOutputDirForViewAsync(this), () => CurrentModal != null || IsSettingsOpen, () => PhotoBatchSession(), true, true);
-        FileInputBehavior.Attach(pickOutput, FileInputKind.Folder, _ => vm.Settings.ImportOutputDirectoryFilesAsync(), _ => vm.Settings.BrowseOutputDirForViewAsync(this), () => CurrentModal != null || IsSettingsOpen, () => PhotoBatchSession(), true, true);
-        var openOutput = SettingsButton("SettingsOpenOutput", "打开", vm.Settings.OpenOutputDirInFinder);
+        FileInputBehavior.Attach(outputInput, FileInputKind.Folder, paths => PickSettingsOutputAsync(content, vm.Settings, paths[0]), message => vm.Settings.StatusMessage = message, CaptureSettingsOwner(content), () => PhotoBatchSession(), true, true);
+        FileInputBehavior.Attach(pickOutput, FileInputKind.Folder, paths => PickSettingsOutputAsync(content, vm.Settings, paths[0]), message => vm.Settings.StatusMessage = message, CaptureSettingsOwner(content), () => PhotoBatchSession(), true, true);
+        var openOutput = SettingsButton("SettingsOpenOutput", "打开", () => OpenSettingsOutput(content, vm.Settings));
         pickOutput.VerticalAlignment = openOutput.VerticalAlignment = VerticalAlignment.Bottom;
         Grid.SetColumn(pickOutput, 1);
         Grid.SetColumn(openOutput, 2);
@@ -229,7 +241,7 @@ public sealed partial class MainWindow : Window
         boardConcurrency.Bind(NumericUpDown.MaximumProperty, new Binding(nameof(vm.Settings.BoardConcurrencyMaximum)) { Source = vm.Settings });
         outputBody.Children.Add(Column(Text("搭配图同时生成数", 14, "#F2F3F5"), boardConcurrency));
         outputBody.Children.Add(BoundText(vm.Settings, nameof(vm.Settings.BoardConcurrencyHelp), 12, "#A2A7B0"));
-        outputBody.Children.Add(SettingsButton("SettingsSaveOutput", "保存输出与运行设置", vm.Settings.SaveOutputRuntimeSettings));
+        outputBody.Children.Add(SettingsButton("SettingsSaveOutput", "保存输出与运行设置", () => SaveSettingsOutput(content, vm.Settings)));
         Border data;
         StackPanel dataBody;
         data = SettingsCard("SettingsData", "数据位置", out dataBody);
@@ -245,13 +257,13 @@ public sealed partial class MainWindow : Window
         });
         var dataStatus = SettingsCaption("");
         dataStatus.Name = "SettingsDataStatus";
-        var cancel = SettingsButton("SettingsCancelData", "取消更改", vm.Settings.CancelPendingDataLocation);
-        var change = SettingsButton("SettingsChangeData", "更改位置", () => vm.Settings.ChangeDataLocationForViewAsync(this));
-        FileInputBehavior.Attach(change, FileInputKind.Folder, _ => vm.Settings.CompleteDataLocationSelection(), _ => vm.Settings.BrowseDataLocationForViewAsync(this), () => CurrentModal != null || IsSettingsOpen, () => PhotoBatchSession(), true, true);
+        var cancel = SettingsButton("SettingsCancelData", "取消更改", () => CancelSettingsData(content, dataStatus));
+        var change = SettingsButton("SettingsChangeData", "更改位置", () => ChangeSettingsDataAsync(content, dataStatus, cancel));
+        FileInputBehavior.Attach(change, FileInputKind.Folder, paths => ChangeSettingsDataAsync(content, dataStatus, cancel, paths[0]), message => UpdateSettingsDataStatus(dataStatus, cancel, message), () => !settingsDataBusy && CaptureSettingsOwner(content)(), () => PhotoBatchSession(), true, true);
         dataBody.Children.Add(SettingsActions(
             change,
-            SettingsButton("SettingsOpenData", "打开数据目录", vm.Settings.OpenDataDirectory),
-            SettingsButton("SettingsOpenLog", "查看日志", vm.Settings.OpenLogFile)));
+            SettingsButton("SettingsOpenData", "打开数据目录", () => OpenSettingsPath(content, vm.Settings.DataDirectory, vm.Settings)),
+            SettingsButton("SettingsOpenLog", "查看日志", () => OpenSettingsPath(content, vm.Settings.LogFilePath, vm.Settings))));
         dataBody.Children.Add(dataStatus);
         dataBody.Children.Add(cancel);
         // This sets the initial text of the status caption and whether the cancel button is shown,
@@ -292,8 +304,8 @@ public sealed partial class MainWindow : Window
         autoToggle.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(vm.Settings.AutoCheckUpdates)) { Source = vm.Settings, Mode = BindingMode.TwoWay });
         aboutBody.Children.Add(autoUpdatesRow);
         aboutBody.Children.Add(SettingsActions(
-            SettingsButton("SettingsCheckUpdates", "检查更新", () => _ = vm.Settings.CheckUpdatesAsync()),
-            SettingsButton("SettingsReleasePage", "打开发布页", vm.Settings.OpenReleasePageAsync)));
+            SettingsButton("SettingsCheckUpdates", "检查更新", () => CheckSettingsUpdates(content)),
+            SettingsButton("SettingsReleasePage", "打开发布页", () => OpenSettingsReleaseAsync(content, vm.Settings))));
         var updateStatus = BoundText(vm.Settings, nameof(vm.Settings.UpdateStatus), 12, "#A2A7B0");
         updateStatus.Name = "SettingsUpdateStatus";
         aboutBody.Children.Add(updateStatus);
@@ -308,7 +320,7 @@ public sealed partial class MainWindow : Window
             Name = "SettingsGuideStatus",
             TextWrapping = TextWrapping.Wrap
         };
-        guideBody.Children.Add(SettingsButton("SettingsOpenGuide", "打开使用说明", vm.Settings.OpenGuideAsync));
+        guideBody.Children.Add(SettingsButton("SettingsOpenGuide", "打开使用说明", () => OpenSettingsGuideAsync(content, guideStatus)));
         guideBody.Children.Add(guideStatus);
         // Stores the page root, which the rest of the window refers to as the settings page owner.
         settingsPageOwner = content;

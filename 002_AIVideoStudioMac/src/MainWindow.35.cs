@@ -173,11 +173,27 @@ public sealed partial class MainWindow : Window
         // check above.
         shootingIntroWindow = dialog;
         DialogLayout.Fit(dialog, this);
-        EventHandler opened = (_, _) => ShootingTutorialView.ApplyNativeChrome(dialog);
-        // Native chrome is applied again on every settings change so the dialog follows later
-        // changes while open.
-        Action settingsChanged = () => ShootingTutorialView.ApplyNativeChrome(dialog);
+        // The dialog may open, or settings may change while it is open, after the photo batch
+        // session changed; then it is closed on a later dispatcher pass.
+        EventHandler opened = (_, _) => { if (session != PhotoBatchSession()) Dispatcher.UIThread.Post(dialog.Close); };
+        Action settingsChanged = () => Dispatcher.UIThread.Post(() => { if (session != PhotoBatchSession()) dialog.Close(); });
         dialog.Opened += opened;
+        dialog.Closed += (_, _) =>
+        {
+            // A stale dialog closes without recording the intro as seen; with
+            // AIVIDEO_FORCE_RELEASE_INTRO=1 the seen flag is never saved.
+            if (session != PhotoBatchSession()
+                || Environment.GetEnvironmentVariable("AIVIDEO_FORCE_RELEASE_INTRO") == "1")
+                return;
+            var settings = AIVideoStudio.App.Services.CloneCurrentSettings();
+            // Both the current and the legacy key are marked, so code checking either one treats
+            // the intro as seen.
+            ReleaseHighlights.MarkSeen(settings, ShootingIntroKey);
+            ReleaseHighlights.MarkSeen(settings, LegacyShootingIntroKey);
+            // A save failure is only logged; closing the dialog must not throw.
+            try { AIVideoStudio.App.Services.SaveSettings(settings); }
+            catch (Exception ex) { AIVideoStudio.App.Services.Logger.Write("保存拍摄介绍查看记录失败：" + ex.Message); }
+        };
         AIVideoStudio.App.Services.SettingsChanged += settingsChanged;
         // The finally always unsubscribes, even if ShowDialog throws, so the static
         // SettingsChanged event does not keep the closed dialog alive.

@@ -83,7 +83,7 @@ namespace AIVideoStudio.Mac
             updater.Stop();
             timer.Stop();
             previewSession.Cancel();
-            Services.SettingsChanged -= SettingsChanged;
+            AIVideoStudio.App.Services.SettingsChanged -= SettingsChanged;
             CloudSessionNotice.Expired -= OnCloudSessionExpired;
             vm.NavigationRequested -= ClientNavigationRequested;
         }

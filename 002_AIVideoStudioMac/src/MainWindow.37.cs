@@ -486,34 +486,32 @@ public sealed partial class MainWindow : Window
                 }
                 async Task AddBulkSelection()
                 {
-                    try
-                    {
-                        // When no image category is ticked, the filter lets no colour through, so
-                        // nothing is added.
-                        foreach (var board in checks.Where(check => check.IsChecked == true && bulkCategories.Count > 0)
-                            .Select(check => Sku((string)check.Tag!))
-                            .SelectMany(SelectableImages))
-                        {
-                            // Keyed by BoardKey, so an image already selected is replaced by its
-                            // clone rather than duplicated.
-                            var key = BoardKey(board);
-                            selectedBoards[key] = board.Clone();
-                        }
-                        CloseBulk();
-                        RebuildSelections(list);
-                        RebuildProducts();
-                        RenderPage();
-                        RefreshCounts();
-                        // Only part of the catalogue is loaded, so the listing is marked stale
-                        // after adding.
-                        if (loaded.Count < TotalAvailable) MarkStale();
-                    }
-                    finally
-                    {
-                        // Skipped when the flyout has closed or the picker stopped, because the
-                        // state it would read may be gone.
-                        if (Active()) CalculateCanReplace();
-                    }
+                    if (!Active() || !ready) return;
+                    // The staged colours' images in the ticked categories; an image is listed
+                    // once even when it is cached and already selected.
+                    var rows = CatalogSkuSelection.Visible(materialCache.Values.SelectMany(x => x), staged, bulkCategories)
+                        .DistinctBy(CatalogSkuSelection.ImageKey).ToList();
+                    if (rows.Count == 0) return;
+                    // Selection happens before the focus and category tabs are reset so the
+                    // refreshed views show the added images.
+                    CatalogSkuSelection.SelectCategory(selectedBoards, rows, true);
+                    focusedSku = SkuKey(rows[0]);
+                    categories.Clear();
+                    categories.UnionWith(bulkCategories);
+                    foreach (var tab in tabs)
+                        tab.IsChecked = categories.Contains(tab.Content?.ToString() ?? "");
+                    SyncProducts();
+                    ShowProducts();
+                    ShowBoards(true);
+                    hint.Text = $"已添加 {rows.Count} 张{string.Join("、", categories)}，可以继续选择其他类别；添加完后点击关闭。";
+                    UpdateBulk();
+                }
+                // Waits until the flyout closes; closing cancels current.
+                async Task FallbackCatalogBulk(Avalonia.Controls.Flyout _)
+                {
+                    var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                    using (current.Token.Register(() => completion.TrySetResult()))
+                        await completion.Task;
                 }
                 // Runs on any close. Cancelling current stops the colour reading loop at its next
                 // check.
@@ -521,7 +519,6 @@ public sealed partial class MainWindow : Window
                 {
                     closed = true;
                     current.Cancel();
-                    if (request == current) SetCatalogLoading(false);
                     if (!Active())
                     {
                         if (bulk.Flyout == popup) bulk.Flyout = null;

@@ -472,7 +472,20 @@ public sealed partial class MainWindow : Window
         private Image PreviewImage(JsonElement row, bool board, double width, double height)
         {
             Image image = new() { Width = width, Height = height, Stretch = Stretch.Uniform };
-            if (board) image.DoubleTapped += (_, _) => UpdateCandidates(new List<JsonElement> { row });
+            // A double tap opens the original of a board image; it is downloaded once into the
+            // picker's cache.
+            if (board) image.DoubleTapped += (_, _) => Run(() => owner.ShowImagePreviewAsync([new ImagePreviewEntry(
+                T(row, "garment_name") + " · " + CatalogProductSelection.Color(row), async token =>
+                {
+                    var id = T(row, "record_id");
+                    // The id is checked before it is used as a file name under the cache directory.
+                    if (id.Length == 0 || Path.GetFileName(id) != id) throw new IOException("商品资料标识无效。");
+                    var path = Path.Combine(AppPaths.RootDirectory, "garment-cache", scope, "originals", id + ".image");
+                    if (!File.Exists(path))
+                        await GarmentVideoOutput.WriteAsync(path, await client.DownloadAsync(T(row, "garment_id"), id, token), token);
+                    Check();
+                    return path;
+                })], 0, () => !stopped && !browsing.IsCancellationRequested && window.IsVisible, window));
             var attached = false;
             var visible = false;
             var revision = 0;
@@ -531,8 +544,8 @@ public sealed partial class MainWindow : Window
                     // re-requested while this step waited.
                     if (stopped || !attached || !visible || local != revision)
                         return;
-                    await using var stream = await client.DownloadStreamAsync(
-                        T(row, "catalog_package_image_1k"), cancellation.Token);
+                    await using var stream = new MemoryStream(await client.DownloadThumbnailAsync(
+                        T(row, "garment_id"), board ? T(row, "record_id") : null, cancellation.Token));
                     Check();
                     cancellation.Token.ThrowIfCancellationRequested();
                     if (stopped || !attached || !visible || local != revision)

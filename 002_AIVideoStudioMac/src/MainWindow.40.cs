@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
                 CatalogPickerTarget.VideoSources => $"添加选中照片（{selectedBoards.Count}张）",
                 _ => $"准备{(target == CatalogPickerTarget.VideoBatch ? "视频" : "拍照")}（{skuCount}个颜色）"
             };
-            if (target is CatalogPickerTarget.PhotographyBatch or CatalogPickerTarget.VideoBatch)
+            if (target is CatalogPickerTarget.PhotoSources or CatalogPickerTarget.VideoBatch)
                 counts.Text += $"\n超过{(target == CatalogPickerTarget.VideoBatch ? capacity() : Math.Min(6, capacity()))}张优先精简细节图，保留搭配、模特和正背面颜色图。";
             if (target == CatalogPickerTarget.VideoBatch)
                 counts.Text += "\n同款同颜色图片合并为参考，不同颜色分开生成。";
@@ -220,7 +220,7 @@ public sealed partial class MainWindow : Window
                     };
                     colorTile.Classes.Add("catalog-tile");
                     AutomationProperties.SetName(colorTile, T(product, "name") + " · " + sku.Color);
-                    colorTile.Click += (_, _) => ColorClick(gid, sku);
+                    colorTile.Click += (_, _) => FocusSku(sku);
                     colors.Children.Add(colorTile);
                 }
                 var expander = new Expander
@@ -233,8 +233,8 @@ public sealed partial class MainWindow : Window
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     HorizontalContentAlignment = HorizontalAlignment.Stretch
                 };
-                expander.Expanding += (_, _) => ProductExpanding(product, gid);
-                expander.Collapsed += (_, _) => ProductCollapsed(gid);
+                expander.Expanding += (_, _) => ExpandProduct(product, gid);
+                expander.Collapsed += (_, _) => CollapseProduct(gid);
                 products.Children.Add(expander);
             }
             rebuildingProducts = false;

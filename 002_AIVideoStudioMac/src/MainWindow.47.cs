@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
             StyleShootSelection? style = Composer.ActiveStyleShootSelection;
             if (style != null)
             {
-                var resolved = await owner.ResolveStyleForTaskAsync(style, Lifetime.Token).ConfigureAwait(true);
+                var resolved = await owner.BuildStyleShootReferenceAsync(style, Lifetime.Token).ConfigureAwait(true);
                 // The session can close or lock while the style resolves, so state is rechecked
                 // before storing the reference.
                 if (!Active || !Editable) return false;
@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
             owner.quickStudioModelId = owner.libraryIdentityModelId;
             owner.quickStudioAutoModelPath = null;
             Composer.ImageIdentityModeIndex = 1;
-            Composer.SetAppearanceImagePath(look.Path, look.Id);
+            Composer.SetAppearanceImagePath(look.Item1, look.Item2);
             Message = "";
             Notify();
             return true;
@@ -126,7 +126,7 @@ public sealed partial class MainWindow : Window
                 owner.quickStudioAutoModelPath = null;
                 owner.quickStudioModelId = owner.libraryIdentityModelId;
                 Composer.ImageIdentityModeIndex = 1;
-                Composer.SetAppearanceImagePath(look.Path, look.Id);
+                Composer.SetAppearanceImagePath(look.Item1, look.Item2);
                 SetMessage("");
             }
         }

@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 var resolvedReference = submissionReference ?? (selection == null ? null
-                    : await owner.ResolveStyleForTaskAsync(selection, Lifetime.Token));
+                    : await owner.BuildStyleShootReferenceAsync(selection, Lifetime.Token));
                 if (resolvedReference != null)
                 {
                     Lifetime.Token.ThrowIfCancellationRequested();
@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
                 // resolved style supplied its own. A resolved style that carries a makeup path
                 // takes precedence in the prepare call below.
                 if (selectedLook == null && resolvedReference == null)
-                    sharedMakeup = await owner.ResolveStyleMakeupAsync(reference, Lifetime.Token);
+                    sharedMakeup = await owner.ResolveSavedStyleShootMakeupAsync(reference, Lifetime.Token);
                 ModelGroomingAsset? generatedGrooming = null;
                 // Per-model grooming is the last makeup source. It is used only when no selected
                 // look, shared makeup or resolved-style makeup exists, and only when there is a

@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
         photoBatchSession = PhotoBatchSession();
         photoBatchCallback = SubmitPhotoBatchAsync;
         vm.Composer.PhotoBatchSubmitRequested = photoBatchCallback;
-        vm.Composer.ClientShootSubmitRequested = TrySubmitPhotoContractAsync;
+        vm.Composer.ClientShootSubmitRequested = SubmitPhotoAsync;
     }
 
     private bool PhotoBatchSettingsChanged()

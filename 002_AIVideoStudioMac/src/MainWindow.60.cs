@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window
         readonly Button more;
         readonly Button create;
         readonly string session;
-        readonly (string, string, string, int?) principal;
+        readonly (string Model, string Login, string Token, int? Id) principal;
         readonly long principalEpoch;
         readonly long accountGeneration;
         readonly string cache;

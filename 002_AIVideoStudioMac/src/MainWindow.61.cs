@@ -264,6 +264,13 @@ public sealed partial class MainWindow : Window
             return panel;
         }
         private string OtherRole => primaryRole == "UPPER" ? "LOWER" : "UPPER";
+        // Version -1 skips the revision check; the styling customer captured with the read must
+        // still be the current one, so a stale response is dropped as a cancellation.
+        private void CheckOwnership(string expected, long version, string? customer)
+        {
+            CheckOwnership(expected, version < 0 ? null : version);
+            if (stylingPreferenceCustomer != customer) throw new OperationCanceledException();
+        }
         private void RenderCompanion()
         {
             UpdateGenerationFee();
@@ -274,7 +281,7 @@ public sealed partial class MainWindow : Window
             var id = garment; var version = detailRevision; var selection = catalogGeneration; var role = OtherRole;
             // The catalog is checked before the null test, so a changed selection cancels even
             // when the picker returned nothing.
-            var result = await PickCatalogCompanion(id, version, selection, role); CheckCatalog(id,version,selection); if (result is null) return;
+            var result = await ChooseCompanionAsync(id, version, selection, role, lifetime.Token); CheckCatalog(id,version,selection); if (result is null) return;
             InvalidateCatalog(); ClearCatalogCompanionPhoto(); companion = result.Value.Item1; companionPrimary = result.Value.Item2; companionSources = [];
             RenderCompanion(); status.Text = "已选择自有商品原图。确认参考后可供后续生成选用。";
         }
@@ -376,7 +383,7 @@ public sealed partial class MainWindow : Window
                 {
                     string path = await Original(source, original, lifetime.Token); CheckCatalog(target,version,selection);
                     var locator = HeadCrop.Faces ?? throw new InvalidOperationException("人脸检测暂不可用，请稍后重试。");
-                    var faces = await Task.Run(() => locator(path), lifetime.Token);
+                    var faces = await Task.Run(() => locator.Locate(path), lifetime.Token);
                     CheckCatalog(target,version,selection);
                     var image = SKBitmap.Decode(path) ?? throw new InvalidOperationException("原图无法读取。");
                     try
@@ -389,9 +396,9 @@ public sealed partial class MainWindow : Window
                         var retain = new CheckBox { Name="GarmentReferenceRetain", Content="明确保留完整原图（不裁切人脸）" };
                         var preview = new Image { Name="GarmentReferencePreview", Width=520, Height=340, Stretch=Stretch.Uniform }; Bitmap? visual = null; string current = path;
                         owner.AttachImagePreview(preview,
-                            () => new[]{ new ImagePreviewEntry(current, current == path ? "原图" : "裁剪后", false), new ImagePreviewEntry(path, "原图", true) },
-                            () => AtCatalog(target,version,selection),
-                            () => Array.IndexOf(["裁剪后", "原图"], ImagePreviewEntry.LabelFor(current)));
+                            () => CropPreview(path, current),
+                            () => CatalogCurrent(target,version,selection),
+                            () => current == path ? 0 : 1);
                         void Refresh()
                         {
                             // With no faces or with retain checked, the preview always falls back

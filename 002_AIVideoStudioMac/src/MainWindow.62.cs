@@ -80,7 +80,7 @@ public sealed partial class MainWindow : Window
                 {
                     var models = new CloudModelLibraryClient(http, settings.CloudBaseUrl, settings.CloudAccountToken ?? "",
                         Path.Combine(cache, "board-models"));
-                    List<LibraryModel> listed = await models.ListAsync(lifetime.Token, localOnly: true);
+                    List<LibraryModel> listed = await models.ListAsync(lifetime.Token);
                     CheckOwnership();
                     // The cached list is tried first. The full list is fetched only when no entry
                     // matches both the model id and the photo hash (compared case-insensitively),
@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window
                 string[]? sources = originalSources != null
                     ? [.. originalSources]
                     : [.. primarySources];
-                string[] saved = await PickDirectorItems(id, version);
+                string[]? saved = await PickItemsAsync(id, version);
                 CheckCatalog(id, version, selection);
                 // A cancelled item picker returns null, and the plan stops without any charge.
                 if (saved == null)
@@ -357,7 +357,7 @@ public sealed partial class MainWindow : Window
                 var draft = new DirectorSessionDraft(id, style, Guid.NewGuid().ToString("D"), count, sources,
                     Gender, model, saved, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), null, null, null, 2);
                 SaveDirectorDraft(draft);
-                await SubmitDirectorDraft(draft, version);
+                await CreateDirectorSessionAsync(draft, version);
             }
             finally
             {
@@ -399,7 +399,7 @@ public sealed partial class MainWindow : Window
             {
                 // The stored draft is resubmitted with its original key, so checking a saved plan
                 // reuses the earlier request instead of starting a new plan.
-                await SubmitDirectorDraft(drafts[choice.SelectedIndex], version);
+                await CreateDirectorSessionAsync(drafts[choice.SelectedIndex], version);
             }
             finally
             {

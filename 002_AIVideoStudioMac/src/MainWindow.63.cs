@@ -167,7 +167,7 @@ public sealed partial class MainWindow : Window
                     status.Text = "这套Look已提交图片任务，请在图库或生成进度查询原任务。";
                     continue;
                 }
-                await EditDirectorLook(draft, selected, version);
+                await EditDirectorLook(draft, version, selected);
             }
         }
 
@@ -428,20 +428,7 @@ public sealed partial class MainWindow : Window
                     S(product, "intelligence_state").ToLowerInvariant() == "ready"
                         ? product.GetProperty("body_profile").GetRawText()
                         : "{}");
-                var favorite = await client.CreateStyleFavoriteAsync(
-                    new StyleFavoriteRequest(
-                        id, style, sourceName, Id(current),
-                        S(currentImage, "id"), S(currentImage, "image_url"),
-                        S(product, "filename"), S(product, "style"),
-                        scene ?? "studio", model ?? ">Auto", pose ?? "auto", camera ?? ">Auto",
-                        lighting ?? ">Auto", S(product, "film"), S(product, "complexion"),
-                        S(product, "body_type"), S(product, "model_age"), S(product, "country"),
-                        S(product, "model_gender"), setting, clothingDescription,
-                        background, composition, apparelFit, productView, colorAccuracy,
-                        button?.Name ?? "recipe-card",
-                        $"{idempotencyPrefix}-favorite-{style}",
-                        profile.RootElement.Clone()),
-                    lifetime.Token);
+                var favorite = await client.FavoriteStyleAsync(id, style, board ?? Id(current), lifetime.Token);
                 CheckOwnership(id, version);
                 // A non-empty missing_references array means some source assets can no longer be
                 // copied, so the merchant is warned.

@@ -20,20 +20,21 @@ public sealed partial class MainWindow : Window
 {
     private Control PhotoBatchFolderEntry(Control form, Func<Task> chooseImages)
     {
+        var handlers = new PhotoInputHandlers { owner = this, chooseImages = chooseImages, form = form };
         var chooseDirectory = new MenuItem
         {
             Header = "选择目录（批量）",
             Name = "PhotoBatchChooseDirectory",
         };
-        chooseDirectory.Click += async (_, _) => await ChoosePhotoDirectory(recursive: false);
+        chooseDirectory.Click += handlers.OnPickDirectory;
         var referenceBatch = new MenuItem
         {
             Header = "参考图目录（多款 × 多图）",
             Name = "PhotoReferenceBatchDirectory",
         };
-        referenceBatch.Click += async (_, _) => await ChoosePhotoReferenceBatchDirectory();
+        referenceBatch.Click += handlers.OnPickReferences;
         var choosePhotos = new MenuItem { Header = "选择照片", Name = "PhotoBatchChoosePhotos" };
-        choosePhotos.Click += async (_, _) => await chooseImages();
+        choosePhotos.Click += handlers.OnChooseImages;
         var add = new Button { Name = "PhotoClothingAddButton", Content = "导入素材" };
         add.Flyout = new MenuFlyout
         {
@@ -45,9 +46,9 @@ public sealed partial class MainWindow : Window
         FileInputBehavior.Attach(
             add,
             FileInputKind.Image | FileInputKind.Folder,
-            async paths => { try { await AddPhotoSources(paths); } catch (Exception error) { ShowError(error); } },
-            message => vm.Composer.Status = message,
-            () => vm.Composer.IsComposerInputLocked,
+            handlers.ApplyDroppedPathsAsync,
+            handlers.ShowNotification,
+            handlers.CanDrop,
             () => PhotoBatchSession(),
             false,
             true);
@@ -113,7 +114,7 @@ public sealed partial class MainWindow : Window
             Source = vm.Composer,
             Converter = new Avalonia.Data.Converters.FuncValueConverter<bool, bool>(busy => !busy),
         });
-        var stop = Button("停止准备", () => vm.Composer.CancelSubmission());
+        var stop = Button("停止准备", () => photoBatchOperation?.Cancel());
         stop.Name = "PhotoBatchStop";
         stop.Bind(Visual.IsVisibleProperty,
             new Avalonia.Data.Binding(nameof(ComposerViewModel.IsSubmitting))
@@ -182,14 +183,8 @@ public sealed partial class MainWindow : Window
             ItemSpacing = 8,
             LineSpacing = 8,
         };
-        void Redraw()
-        {
-            cards.Children.Clear();
-            foreach (var item in composer.ReferenceBatchItems)
-                cards.Children.Add(PhotoBatchCard(
-                    item,
-                    ComposerViewModel.ReferenceBatchRecoverySubtitle(item)));
-        }
+        var binding = new ReferenceBatchBinding { c = composer, cards = cards, owner = this };
+        void Redraw() => binding.Refresh();
 
         var scroll = Scroll(cards);
         scroll.Name = "ReferenceBatchCardsScroll";
@@ -257,7 +252,7 @@ public sealed partial class MainWindow : Window
     private Control PhotoBatchThumbnail(string path)
     {
         // The reserved box means the first layout already has the final shape; only the
-        // bitmap is lazy, which also keeps large batches decode-bounded instead of eager.
+        // bitmap is lazy, loaded while the box is on screen and released when it leaves.
         var picture = new Image { Width = 140, Height = 130, Stretch = Stretch.Uniform };
         var host = new Border
         {
@@ -269,70 +264,20 @@ public sealed partial class MainWindow : Window
             Margin = new Thickness(4),
             CornerRadius = new CornerRadius(6),
         };
-        bool attached = false, visible = false;
-        long revision = 0;
-        Bitmap? bitmap = null;
-        Task? loading = null;
-        // Visibility changes bump the revision. A decode that finishes after the thumbnail has
-        // scrolled away or changed visibility again sees a newer revision and does not assign its
-        // bitmap.
-        host.EffectiveViewportChanged += async (_, _) =>
-        {
-            // Before attachment the box is treated as unseen, so no decode starts for a control
-            // that is not yet in the tree.
-            bool seen = attached && host.IsEffectivelyVisible;
-            if (seen == visible) return;
-            visible = seen;
-            var capturedRevision = ++revision;
-            if (!visible)
-            {
-                picture.Source = null;
-                // Disposal goes through the serialized helper so it cannot overlap with other
-                // thumbnail bitmap work.
-                if (bitmap is not null) { await PhotoBatchThumbnailSerialized(() => bitmap.Dispose()); bitmap = null; }
-                loading = null;
-                return;
-            }
-            // A bitmap still held from an earlier visible period is reused instead of decoded
-            // again. A failed decode leaves the box empty rather than throwing from the event
-            // handler.
-            try { bitmap ??= await DecodeThumbnailOffMainAsync(path); }
-            catch { bitmap = null; }
-            if (revision != capturedRevision || !visible) return;
-            picture.Source = bitmap;
-            loading = null;
-        };
-        host.AttachedToVisualTree += (_, _) => attached = true;
-        // Owner teardown (removal, mode exit, window close) has no other trigger, so the
-        // detach path must release the scaled bitmap instead of trusting the visibility
-        // handler to observe `IsVisible == false`.
-        host.DetachedFromVisualTree += (_, _) =>
-        {
-            attached = false;
-            // Nothing was shown or held, so there is nothing to release.
-            if (!visible && bitmap is null && picture.Source is null) return;
-            visible = false;
-            // Bumping the revision makes any in-flight decode discard its result when it resumes.
-            revision++;
-            picture.Source = null;
-            // The bitmap is moved into a local before the fields are cleared, so the background
-            // dispose owns it and the handler cannot reach it again.
-            Bitmap? owned = bitmap;
-            bitmap = null;
-            loading = null;
-            if (owned is not null)
-                _ = Task.Run(() => PhotoBatchThumbnailSerialized(owned.Dispose));
-        };
+        var loader = new PhotoBatchThumbnailLoader { owner = this, path = path, picture = picture, host = host };
+        host.EffectiveViewportChanged += loader.OnEffectiveViewportChanged;
+        host.AttachedToVisualTree += loader.OnAttached;
+        host.DetachedFromVisualTree += loader.OnDetached;
         ToolTip.SetTip(host, Path.GetFileName(path) + " · 双击查看原图");
-        host.DoubleTapped += async (_, _) =>
-        {
-            // The status message is set only when the preview could not be started.
-            try { await ShowImagePreviewAsync([ImagePreviewEntry.Local(path)], 0, null, this); return; }
-            catch (Exception) { }
-            vm.Composer.Status = "无法启动实时预览。";
-        };
+        host.DoubleTapped += loader.OnTapped;
         return host;
     }
+
+    /// <summary>
+    /// One photo-batch card: a checkbox bound to the item's selection, named by its position.
+    /// </summary>
+    private Control PhotoBatchCard(PhotoBatchSelection item) =>
+        new PhotoBatchCards { c = vm.Composer, owner = this }.CreateCard(item, vm.Composer.PhotoBatchItems.IndexOf(item));
 
     // Snapshot the exact mode a primary button submits, independently of the live page.
     private PhotoContractSnapshot CapturePhotoContract(
@@ -383,7 +328,7 @@ public sealed partial class MainWindow : Window
         var studioStroll = c.PhotoShotWalk;
         var framingPlan = c.BuildFramingPlan(c.ImageGenerationCount).ToArray();
         var captureLook = c.SelectedImageCaptureLook;
-        var generationFolder = AppPaths.ResolveOutputDirectory();
+        var generationFolder = AIVideoStudio.App.Services.ResolveOutputDirectory();
         // The lookboard preview is taken only for a public style, from the first style reference
         // image; with no images it is null.
         var collectionLookboardPreview = c.PhotoStyle?.IsPublic == true

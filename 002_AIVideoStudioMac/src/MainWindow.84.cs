@@ -27,225 +27,6 @@ public sealed partial class MainWindow : Window
 #region GarmentLibraryView
 private sealed partial class GarmentLibraryView
 {
-    internal sealed partial class StylePickerScope
-    {
-        internal void toToken()
-        {
-            // Runs first, so the frozen gender, model and sources are compared only after ihp has
-            // run.
-            ihp();
-            // Throwing OperationCanceledException lets callers treat a changed gender, styling
-            // model or source list as a cancellation rather than an error.
-            if (ihl.Gender != frozenGender || ihl.stylingModel != frozenModel || !ihl.primarySources.SequenceEqual(frozenSources))
-                throw new OperationCanceledException();
-        }
-    }
-
-    internal sealed class PrivateStylePreview
-    {
-        public StyleLibraryStyle style;
-        public int version;
-        public StylePickerScope scope;
-
-        internal IReadOnlyList<ImagePreviewEntry> Entries()
-        {
-            return style.Photos.Select(ToEntry).ToArray();
-        }
-
-        internal ImagePreviewEntry ToEntry(StyleLibraryPhoto p)
-        {
-            return new ImagePreviewEntry(style.Name, ct => scope.stylesClient.PhotoAsync(style.StyleId, p, false, ct));
-        }
-
-        internal bool IsCurrent()
-        {
-            // A preview is current only while the scope is open, iho holds and no newer preview
-            // has bumped previewVersion; late loads compare against this.
-            return !scope.closed && scope.iho() && scope.previewVersion == version;
-        }
-    }
-
-    internal sealed class PhotoIndexLookup
-    {
-        public StyleLibraryPhoto photo;
-        public PrivateStylePreview preview;
-
-        internal int IndexOf()
-        {
-            // Returns -1 when the photo is no longer in the style; matching is by PhotoId, not by
-            // reference.
-            return preview.style.Photos.ToList().FindIndex(Matches);
-        }
-
-        internal bool Matches(StyleLibraryPhoto p)
-        {
-            return p.PhotoId == photo.PhotoId;
-        }
-    }
-
-    internal sealed class PublicStylePreview
-    {
-        public PublicStyle style;
-        public int version;
-        public CancellationToken token;
-        public StylePickerScope scope;
-
-        internal void AddImage(string name, Func<CancellationToken, Task<string>> thumbnail, Func<CancellationToken, Task<string>> original)
-        {
-            PublicImageLoad load = new PublicImageLoad
-            {
-                preview = this,
-                original = original,
-                thumbnail = thumbnail,
-            };
-            load.image = new Image
-            {
-                Name = name,
-                Width = 80,
-                Height = 106,
-                Stretch = Stretch.Uniform,
-            };
-            scope.images.Children.Add(new Border
-            {
-                Width = 80,
-                Height = 106,
-                Child = load.image,
-            });
-            // The visibility check captures this preview's version, so a viewer opened from an old
-            // thumbnail can tell once a newer preview replaces it.
-            scope.ihl.owner.AttachImagePreview(load.image, load.Entries, () => scope.ihu(version), null);
-            // The load starts right away; the task is kept in previewTasks so the scope can track
-            // outstanding loads.
-            scope.previewTasks.Add(load.LoadAsync());
-        }
-
-        internal Task<string> BackgroundThumbnail(CancellationToken ct)
-        {
-            return scope.stylesClient.PublicBackgroundAsync(style, true, ct);
-        }
-
-        internal Task<string> BackgroundOriginal(CancellationToken ct)
-        {
-            return scope.stylesClient.PublicBackgroundAsync(style, false, ct);
-        }
-
-        internal Task<string> CoverThumbnail(CancellationToken ct)
-        {
-            return scope.stylesClient.PublicCoverAsync(style, true, ct);
-        }
-
-        internal Task<string> CoverOriginal(CancellationToken ct)
-        {
-            return scope.stylesClient.PublicCoverAsync(style, false, ct);
-        }
-
-        internal Task<string> ReferenceThumbnail(CancellationToken ct)
-        {
-            return scope.stylesClient.PublicReferenceAsync(style, true, ct);
-        }
-
-        internal Task<string> ReferenceOriginal(CancellationToken ct)
-        {
-            return scope.stylesClient.PublicReferenceAsync(style, false, ct);
-        }
-    }
-
-    internal sealed class PublicImageLoad
-    {
-        public Func<CancellationToken, Task<string>> original;
-        public Func<CancellationToken, Task<string>> thumbnail;
-        public Image image;
-        public PublicStylePreview preview;
-
-        internal IReadOnlyList<ImagePreviewEntry> Entries()
-        {
-            return new dh<ImagePreviewEntry>(new ImagePreviewEntry(preview.style.DisplayTitle, original));
-        }
-
-        internal async Task LoadAsync()
-        {
-            StylePickerScope scope = preview.scope;
-            bool entered = false;
-            // Set only after WaitAsync returns, so the finally block releases the gate only when
-            // this load actually holds a slot; a wait cancelled by the token must not release.
-            try
-            {
-                await scope.gate.WaitAsync(preview.token);
-                entered = true;
-                // Re-checked after each await, because the picker may have moved to another style
-                // or closed while this load waited for a gate slot or a download.
-                if (!scope.ihu(preview.version))
-                    return;
-                string path = await thumbnail(preview.token);
-                if (!scope.ihu(preview.version) || preview.token.IsCancellationRequested)
-                    return;
-                Bitmap bitmap = await Task.Run(() =>
-                {
-                    // Decoding runs off the UI thread and targets 160 px wide, twice the 80 px
-                    // cell, so the thumbnail stays sharp on 2x displays.
-                    using (FileStream stream = File.OpenRead(path))
-                        return Bitmap.DecodeToWidth(stream, 160, BitmapInterpolationMode.HighQuality);
-                }, preview.token);
-                // A bitmap decoded for a stale or cancelled preview is disposed here, since it is
-                // never added to scope.bitmaps and nothing else would free it.
-                if (!scope.ihu(preview.version) || preview.token.IsCancellationRequested)
-                {
-                    bitmap.Dispose();
-                    return;
-                }
-                // Recorded with its image so the scope can dispose every shown bitmap later; only
-                // bitmaps that reach the screen are added.
-                scope.bitmaps.Add((image, bitmap));
-                image.Source = bitmap;
-            }
-            catch (OperationCanceledException)
-            {
-                // A timeout message is shown only when the preview is still current and the token
-                // was not cancelled, so leaving the style or closing the picker cancels silently.
-                if (scope.ihu(preview.version) && !preview.token.IsCancellationRequested)
-                    scope.error.Text = "公共风格预览超时，请检查连接后重试。";
-            }
-            catch (Exception)
-            {
-                // Other failures show a generic message, but only for the preview that is still
-                // current.
-                if (scope.ihu(preview.version))
-                    scope.error.Text = "公共风格预览暂不可用，请检查连接后重试。";
-            }
-            finally
-            {
-                if (entered)
-                    scope.gate.Release();
-            }
-        }
-    }
-
-    internal sealed partial class StyleChoiceHandler
-    {
-        public StylePickerScope scope;
-
-        internal void OnClick(object sender, RoutedEventArgs e)
-        {
-            StyleLibraryStyle privateStyle = choice.Private;
-            if (privateStyle != null)
-            {
-                scope.ihx(privateStyle);
-                return;
-            }
-            scope.ihy(choice.Public);
-        }
-    }
-
-    internal sealed class RecordIdMatch
-    {
-        public string recordId;
-
-        internal bool Matches(JsonElement x)
-        {
-            return Id(x) == recordId;
-        }
-    }
-
     internal sealed partial class SupplierImportScope
     {
         public SupplierImportPlan plan;
@@ -340,7 +121,7 @@ private sealed partial class GarmentLibraryView
         internal void PickCurrentPage()
         {
             IEnumerable<SupplierImportStyle> picked = selected != null
-                ? new dh<SupplierImportStyle>(selected)
+                ? new[] { selected }
                 : Array.Empty<SupplierImportStyle>();
             PickForBatch(picked, true);
         }
@@ -348,7 +129,7 @@ private sealed partial class GarmentLibraryView
         internal void PickSelectedStyle()
         {
             IEnumerable<SupplierImportStyle> picked = selected != null
-                ? new dh<SupplierImportStyle>(selected)
+                ? new[] { selected }
                 : Array.Empty<SupplierImportStyle>();
             PickForBatch(picked, false);
         }
@@ -397,15 +178,15 @@ private sealed partial class GarmentLibraryView
 
         internal void PreviousPage()
         {
-            // No bounds check here; ilo is left to clamp or re-render the page.
+            // No bounds check here; Render clamps the page and re-renders.
             page--;
-            ilo();
+            Render();
         }
 
         internal void NextPage()
         {
             page++;
-            ilo();
+            Render();
         }
 
         internal Task AnalyzeAsync()
@@ -449,7 +230,7 @@ private sealed partial class GarmentLibraryView
             foreach (SupplierImportStyle style in plan.Styles)
                 style.Selected = true;
             view.PersistSupplierPlan(plan, targetProduct);
-            ilo();
+            Render();
             return Task.CompletedTask;
         }
 
@@ -460,7 +241,7 @@ private sealed partial class GarmentLibraryView
             foreach (SupplierImportStyle style in plan.Styles)
                 style.Selected = false;
             view.PersistSupplierPlan(plan, targetProduct);
-            ilo();
+            Render();
             return Task.CompletedTask;
         }
 
@@ -478,11 +259,11 @@ private sealed partial class GarmentLibraryView
             try
             {
                 styles.Items.Clear();
-                foreach (SupplierImportStyle style in plan.Styles.Where(ilq))
+                foreach (SupplierImportStyle style in plan.Styles.Where(MatchesSearch))
                 {
-                    zx row = new zx
+                    StyleSelectionActions row = new StyleSelectionActions
                     {
-                        inm = this,
+                        library = this,
                         style = style,
                     };
                     StackPanel card = new StackPanel { Spacing = 2 };
@@ -501,7 +282,7 @@ private sealed partial class GarmentLibraryView
                     else if (!row.style.Analyzed)
                         status = "待识别";
                     else
-                        status = $"已识别 · 保留 {row.style.Images.Count(pv.gip.gwi)} 张";
+                        status = $"已识别 · 保留 {row.style.Images.Count(i => i.Selected)} 张";
                     card.Children.Add(MainWindow.Text(status, 11, row.style.Error.Length > 0 ? "#F0A894" : "#ADB4C7"));
                     row.item = new ListBoxItem
                     {
@@ -511,15 +292,14 @@ private sealed partial class GarmentLibraryView
                     styles.Items.Add(row.item);
                     // Handlers are attached after IsChecked is set, so building the row does not
                     // fire them.
-                    pick.Checked += row.inn;
-                    pick.Unchecked += row.ino;
+                    pick.IsCheckedChanged += (sender, e) => { if (pick.IsChecked == true) row.OnChecked(sender, e); else row.OnUnchecked(sender, e); };
                 }
                 // When the selected style is gone from the plan, the first style becomes selected,
                 // or null when the plan is empty.
                 if (selected == null || !plan.Styles.Contains(selected))
                     selected = plan.Styles.FirstOrDefault();
                 // Matched by reference to the row's Tag; stays null when the selected style is
-                // filtered out by ilq.
+                // filtered out by the search.
                 styles.SelectedItem = styles.Items.OfType<ListBoxItem>().FirstOrDefault(IsSelectedItem);
             }
             finally

@@ -21,10 +21,12 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class GarmentLibraryView
     {
-        private void Render()
+      internal sealed partial class SupplierImportScope
+      {
+        internal void Render()
         {
             // A cancelled preview token means the view is shutting down, so nothing is rebuilt.
-            if (closed || !Active || previewToken.IsCancellationRequested) return;
+            if (closed || !view.Active || previewToken.IsCancellationRequested) return;
             // The render version moves forward on every pass and goes to LoadPreview, so a preview
             // that finishes loading after a newer render can be recognised as belonging to an
             // outdated gallery.
@@ -33,8 +35,8 @@ public sealed partial class MainWindow : Window
             gallery.Children.Clear();
             // Bitmaps are disposed only after the gallery is cleared, so no card still on screen
             // keeps showing a disposed bitmap.
-            foreach (var bitmap in supplierBitmaps) bitmap.Dispose();
-            supplierBitmaps.Clear();
+            foreach (var bitmap in view.supplierBitmaps) bitmap.Dispose();
+            view.supplierBitmaps.Clear();
             attributes.Children.Clear();
             reviewWarnings.Text = selected == null ? "" : string.Join("\n", selected.Warnings);
             if (selected == null) return;
@@ -51,7 +53,8 @@ public sealed partial class MainWindow : Window
             previous.IsEnabled = page > 0;
             next.IsEnabled = page + 1 < pages;
             // Editing is blocked for completed styles and while a background activity is running.
-            var editable = !style.Completed && supplierActivity?.Running != true;
+            var editable = !style.Completed && view.supplierActivity?.Running != true;
+            var editor = new StyleEditor { rendered = rendered, style = style, editable = editable, library = this };
 
             attributes.Children.Add(MainWindow.Text(style.ProductId.Length > 0
                 ? $"补充到：{style.StyleNo}"
@@ -61,8 +64,8 @@ public sealed partial class MainWindow : Window
             {
                 // The returned control's IsEnabled is overwritten, so style code and name also
                 // require that the style can be regrouped.
-                AddStyleField(style, editable, "款号", style.StyleNo, 100, value => ApplyStyleNo(style, value), "SupplierImportStyleCode").IsEnabled = editable && SupplierImportPlan.CanRegroup(style);
-                AddStyleField(style, editable, "商品名称（可留空）", style.Name, 200, value => ApplyProductName(style, value), "SupplierImportProductName").IsEnabled = editable && SupplierImportPlan.CanRegroup(style);
+                editor.AddTextField("款号", style.StyleNo, 100, editor.SetStyleNo, "SupplierImportStyleCode").IsEnabled = editable && SupplierImportPlan.CanRegroup(style);
+                editor.AddTextField("商品名称（可留空）", style.Name, 200, editor.SetName, "SupplierImportProductName").IsEnabled = editable && SupplierImportPlan.CanRegroup(style);
                 var scope = new ComboBox
                 {
                     Name = "SupplierImportTargetScope",
@@ -71,13 +74,13 @@ public sealed partial class MainWindow : Window
                     IsEnabled = editable && SupplierImportPlan.CanRegroup(style)
                 };
                 // The handler is subscribed after SelectedIndex is set, so the initial selection
-                // does not call ApplyTargetScope.
-                scope.SelectionChanged += (_, _) => ApplyTargetScope(style, scope);
+                // is not written back.
+                view.BindSupplierScopePicker(scope, style, plan, targetProduct, editor.CanEdit);
                 attributes.Children.Add(MainWindow.Column(new Control[] { MainWindow.Text("商品大类", 12, "#CCD1DF"), scope }));
             }
 
-            AddStyleField(style, editable, "品类", style.Category, 80, value => ApplyCategory(style, value), null);
-            AddStyleField(style, editable, "成分原文", style.Composition, 2000, value => ApplyComposition(style, value), null);
+            editor.AddTextField("品类", style.Category, 80, editor.SetCategory, null);
+            editor.AddTextField("成分原文", style.Composition, 2000, editor.SetComposition, null);
             if (style.DocumentSource.Length > 0)
                 attributes.Children.Add(MainWindow.Text($"商品表来源：{style.DocumentSource}", 11, "#ADB4C7"));
 
@@ -88,39 +91,41 @@ public sealed partial class MainWindow : Window
                 {
                     Name = "SupplierImportSizeChart",
                     ItemsSource = charts.Select(i => System.IO.Path.GetFileName(i.Path)).ToArray(),
-                    SelectedIndex = Array.FindIndex(charts, i => IsDetailSizeChart(style, i)),
+                    SelectedIndex = Array.FindIndex(charts, editor.IsSizeChart),
                     IsEnabled = editable
                 };
                 // As above, subscribing after construction keeps the initial index from being
                 // applied as a user edit.
-                chart.SelectionChanged += (_, _) => ApplySizeChart(style, charts, chart);
+                view.BindSupplierSizeChartPicker(chart, charts.Select(i => i.Id).ToArray(), style, plan, targetProduct, editor.CanEdit);
                 attributes.Children.Add(MainWindow.Column(new Control[] { MainWindow.Text("详情页使用的尺码表", 12, "#CCD1DF"), chart }));
             }
 
-            AddStyleChoice(style, editable, "宽松程度", style.Fit, new[] { "待确认", "紧身", "修身", "合体", "宽松", "廓形" }, value => ApplyFit(style, value));
-            AddStyleChoice(style, editable, "衣长 / 裤长", style.Length, new[] { "待确认", "短款", "常规", "中长", "长款" }, value => ApplyLength(style, value));
-            AddStyleField(style, editable, "关键特征", style.Features, 1000, value => ApplyFeatures(style, value), null);
-            AddStyleField(style, editable, "尺码、成分与识别依据", style.Summary, 1500, value => ApplySummary(style, value), null);
+            editor.AddChoice("宽松程度", style.Fit, new[] { "待确认", "紧身", "修身", "合体", "宽松", "廓形" }, editor.SetFit);
+            editor.AddChoice("衣长 / 裤长", style.Length, new[] { "待确认", "短款", "常规", "中长", "长款" }, editor.SetLength);
+            editor.AddTextField("关键特征", style.Features, 1000, editor.SetFeatures, null);
+            editor.AddTextField("尺码、成分与识别依据", style.Summary, 1500, editor.SetSummary, null);
 
             if (targetProduct == null && SupplierImportPlan.CanRegroup(style))
             {
                 var destination = new ComboBox
                 {
                     Name = "SupplierImportMoveTarget",
-                    ItemsSource = plan.Styles.Where(other => IsMoveTarget(style, other)).Select(x => new ComboBoxItem { Content = x.StyleNo, Tag = x }).ToArray(),
+                    ItemsSource = plan.Styles.Where(editor.CanRegroupInto).Select(x => new ComboBoxItem { Content = x.StyleNo, Tag = x }).ToArray(),
                     IsEnabled = editable
                 };
-                var move = owner.Button("移动勾选图片", () => MoveCheckedImages(style, destination));
+                var regroup = new StyleRegroupActions { destination = destination, editor = editor };
+                var move = view.owner.Button("移动勾选图片", regroup.MoveSelectedImages);
                 move.Name = "SupplierImportMove";
                 move.IsEnabled = editable;
                 var splitName = new TextBox { Name = "SupplierImportSplitName", MaxLength = 100, Watermark = "新款号", IsEnabled = editable };
-                var split = owner.Button("将勾选图片拆为新款", () => SplitCheckedImages(style, splitName));
+                regroup.splitName = splitName;
+                var split = view.owner.Button("将勾选图片拆为新款", regroup.SplitSelectedImages);
                 split.Name = "SupplierImportSplit";
                 split.IsEnabled = editable;
                 attributes.Children.Add(MainWindow.Column(new Control[] { MainWindow.Text("整理款式", 13, "#F2F3F5"), destination, move, splitName, split }));
             }
 
-            RefreshBatchEditor();
+            UpdateBatchCount();
             attributes.Children.Add(batchEditor);
 
             foreach (var image in style.Images.Skip(page * 16).Take(16))
@@ -139,7 +144,6 @@ public sealed partial class MainWindow : Window
                     IsChecked = batchSelected.Contains(image),
                     IsEnabled = imageEditable && SupplierImportPolicy.IsImage(image.Path)
                 };
-                batchPick.IsCheckedChanged += (_, _) => BatchPickChanged(image, batchPick);
                 card.Children.Add(batchPick);
 
                 var preview = new Image { Width = 155, Height = 210, Stretch = Stretch.Uniform };
@@ -188,15 +192,18 @@ public sealed partial class MainWindow : Window
 
                 // Handlers are attached only after each control has its initial value, so building
                 // the card does not fire change events that would write back to the image.
-                check.IsCheckedChanged += (_, _) => ImageCheckChanged(image, check, hint);
-                storage.SelectionChanged += (_, _) => ImageStorageChanged(image, storage, storageLabel);
-                kind.SelectionChanged += (_, _) => ImageKindChanged(image, kind, kinds);
-                view.SelectionChanged += (_, _) => ImageViewChanged(image, view);
-                color.PropertyChanged += (_, args) => ImageColorChanged(image, color, args);
+                var row = new ImageRowState { image = image, editor = editor };
+                var controls = new ImageRowControls { batchPick = batchPick, hint = hint, storageLabel = storageLabel, check = check, storage = storage, kind = kind, kinds = kinds, view = view, color = color, description = description, preview = preview, row = row };
+                batchPick.IsCheckedChanged += controls.OnBatchPickChanged;
+                check.IsCheckedChanged += controls.OnCheckChanged;
+                storage.SelectionChanged += controls.OnStorageChanged;
+                kind.SelectionChanged += controls.OnKindChanged;
+                view.SelectionChanged += controls.OnViewChanged;
+                color.PropertyChanged += controls.OnColorChanged;
                 // Previews load only when the card enters the visual tree, so cards on other pages
                 // never decode their images.
-                preview.AttachedToVisualTree += (_, _) => LoadPreview(image, preview, rendered);
-                preview.DoubleTapped += (_, _) => OpenImagePreview(image);
+                preview.AttachedToVisualTree += controls.OnAttached;
+                preview.DoubleTapped += row.OnPreviewTapped;
                 gallery.Children.Add(card);
             }
         }
@@ -211,18 +218,19 @@ public sealed partial class MainWindow : Window
             Render();
         }
 
-        private bool MatchesSearch(SupplierImportStyle style)
+        internal bool MatchesSearch(SupplierImportStyle style)
         {
             var query = search.Text?.Trim() ?? "";
             if (query.Length == 0) return true;
-            return SearchMatches(query, style.StyleNo) || SearchMatches(query, style.Name) || SearchMatches(query, style.Category) || SearchMatches(query, style.ProductId)
-                || style.Images.Any(image => ImageMatchesSearch(query, image));
+            var filter = new SearchFilter { query = query };
+            return filter.Matches(style.StyleNo) || filter.Matches(style.Name) || filter.Matches(style.Category) || filter.Matches(style.ProductId)
+                || style.Images.Any(filter.MatchesImage);
         }
 
         public void ValuesChanged(object? _, Avalonia.AvaloniaPropertyChangedEventArgs args)
         {
             // Only text changes re-render, and the search restarts on the first page.
-            if (args.Property != TextBox.TextProperty || closed || !Active) return;
+            if (args.Property != TextBox.TextProperty || closed || !view.Active) return;
             page = 0;
             Render();
         }
@@ -231,22 +239,22 @@ public sealed partial class MainWindow : Window
         {
             // A disabled supplier box means the plan is blocked by pending or failed images, or by
             // a running activity. Text changes at that point are not persisted.
-            if (closed || !Active || previewToken.IsCancellationRequested || !supplier.IsEnabled) return;
+            if (closed || !view.Active || previewToken.IsCancellationRequested || !supplier.IsEnabled) return;
             plan.Supplier = supplier.Text.Trim();
-            PersistSupplierPlan(plan, targetProduct);
+            view.PersistSupplierPlan(plan, targetProduct);
         }
 
         public void PrefixTextChanged(object? _, TextChangedEventArgs __)
         {
             // The same guard applies to the prefix, so it cannot change while images are blocking.
-            if (closed || !Active || previewToken.IsCancellationRequested || !prefix.IsEnabled) return;
+            if (closed || !view.Active || previewToken.IsCancellationRequested || !prefix.IsEnabled) return;
             plan.Prefix = prefix.Text.Trim();
-            PersistSupplierPlan(plan, targetProduct);
+            view.PersistSupplierPlan(plan, targetProduct);
         }
 
-        private void RefreshCompletionState()
+        internal void RefreshCompletionState()
         {
-            var running = supplierActivity?.Running==true;
+            var running = view.supplierActivity?.Running==true;
             // A selected image blocks supplier, prefix and group edits until it is uploaded
             // without an error.
             var blocking = running || plan.Styles.Any(s => s.Images.Any(i => i.Selected && (i.UploadedId.Length==0 || !string.IsNullOrWhiteSpace(i.Error))));
@@ -255,7 +263,7 @@ public sealed partial class MainWindow : Window
             styles.IsEnabled = gallery.IsEnabled = attributes.IsEnabled = !running;
             // Once cancellation has been requested, Stop stays disabled for the rest of the run
             // and remains visible until it ends.
-            stop.IsEnabled = running && supplierActivity?.Cancellation.IsCancellationRequested != true;
+            stop.IsEnabled = running && view.supplierActivity?.Cancellation.IsCancellationRequested != true;
             stop.IsVisible = running;
             // Analysis is offered only for selected images that have neither been uploaded nor
             // failed.
@@ -265,11 +273,11 @@ public sealed partial class MainWindow : Window
 
         public void ProgressTick(object? _, EventArgs __)
         {
-            if (closed || !Active) return;
-            var running = supplierActivity?.Running == true;
+            if (closed || !view.Active) return;
+            var running = view.supplierActivity?.Running == true;
             phaseProgress.IsVisible = running; phaseText.IsVisible = running;
             batchEditor.IsEnabled = !running;
-            if (running) phaseText.Text = supplierActivity!.Status;
+            if (running) phaseText.Text = view.supplierActivity!.Status;
             RefreshCompletionState();
         }
 
@@ -277,15 +285,16 @@ public sealed partial class MainWindow : Window
         {
             closed = true;
             progressTimer.Stop();
-            dialogs.Remove(supplierWindow);
-            if (Active) status.Text = supplierActivity?.Running == true ? $"{supplierActivity.Status} · 后台运行中，可重新打开供应商后台任务。" : "供应商导入草稿已保存，可继续核对或导入。";
+            view.dialogs.Remove(view.supplierWindow);
+            if (view.Active) view.status.Text = view.supplierActivity?.Running == true ? $"{view.supplierActivity.Status} · 后台运行中，可重新打开供应商后台任务。" : "供应商导入草稿已保存，可继续核对或导入。";
             // The dialog lifetime is cancelled before it is disposed, so pending work sees
             // cancellation. Clearing the field prevents a second dispose.
-            supplierDialogLifetime?.Cancel(); supplierDialogLifetime?.Dispose(); supplierDialogLifetime = null;
-            supplierWindow = null;
+            view.supplierDialogLifetime?.Cancel(); view.supplierDialogLifetime?.Dispose(); view.supplierDialogLifetime = null;
+            view.supplierWindow = null;
             // The window is closing, so preview bitmaps are released here because Render will not
             // run again.
-            foreach (var bitmap in supplierBitmaps) bitmap.Dispose(); supplierBitmaps.Clear();
+            foreach (var bitmap in view.supplierBitmaps) bitmap.Dispose(); view.supplierBitmaps.Clear();
         }
+      }
     }
 }

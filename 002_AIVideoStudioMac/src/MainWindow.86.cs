@@ -16,11 +16,11 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class GarmentLibraryView
     {
-        internal sealed partial class zl
+        internal sealed partial class SupplierImportScope
         {
             internal async Task EditSelectedRecords()
             {
-                if (!iks())
+                if (!CanEdit())
                     return;
                 // Index 0 of the batch combo means "leave unchanged", so the kind list is read at
                 // SelectedIndex - 1.
@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
                 }
                 // The entries are collected into an array on the UI thread, so the worker loop
                 // does not walk plan.Styles while the UI might change it.
-                SupplierImportBatchEntry[] entries = plan.Styles.SelectMany(ila).ToArray();
+                SupplierImportBatchEntry[] entries = plan.Styles.SelectMany(BatchEntries).ToArray();
                 // Image sizes are loaded on a worker thread before Apply runs. previewToken stops
                 // the loop between files, and the resulting OperationCanceledException leaves this
                 // method before any edit is applied or saved.
@@ -57,15 +57,19 @@ public sealed partial class MainWindow : Window
                 }, previewToken);
                 // The library may have been closed or re-rendered during the await, so the guard
                 // is checked again before anything is changed.
-                if (!iks())
+                if (!CanEdit())
                     return;
                 batchChanges = SupplierImportBatchEdit.Apply(entries, values);
-                iko.PersistSupplierPlan(plan, targetProduct);
+                this.view.PersistSupplierPlan(plan, targetProduct);
                 // Batch edits change attributes only. The import check state of each image stays
                 // as it was.
                 notice.Text = $"已修改 {batchChanges.Count} 张资料的属性；未改变导入勾选，可撤销。";
                 refresh();
             }
+
+            // The batch-picked images of one style, as entries for SupplierImportBatchEdit.
+            internal IEnumerable<SupplierImportBatchEntry> BatchEntries(SupplierImportStyle style) =>
+                style.Images.Where(batchSelected.Contains).Select(new BatchEntryFactory { style = style }.Create);
         }
 
         internal sealed class StyleRegroupActions
@@ -91,8 +95,8 @@ public sealed partial class MainWindow : Window
                     // The target style becomes the selected style before the re-render, so the
                     // view follows the moved images.
                     editor.library.selected = target;
-                    editor.library.iko.PersistSupplierPlan(editor.library.plan, editor.library.targetProduct);
-                    editor.library.ilo();
+                    editor.library.view.PersistSupplierPlan(editor.library.plan, editor.library.targetProduct);
+                    editor.library.Render();
                 }
                 catch (InvalidOperationException ex)
                 {
@@ -112,8 +116,8 @@ public sealed partial class MainWindow : Window
                     // A null split name becomes an empty string. The new style returned by
                     // SplitStyle becomes the selection.
                     editor.library.selected = editor.library.plan.SplitStyle(editor.style, editor.style.Images.Where(i => i.Selected).Select(i => i.Id).ToArray(), splitName.Text?.Trim() ?? "");
-                    editor.library.iko.PersistSupplierPlan(editor.library.plan, editor.library.targetProduct);
-                    editor.library.ilo();
+                    editor.library.view.PersistSupplierPlan(editor.library.plan, editor.library.targetProduct);
+                    editor.library.Render();
                 }
                 catch (InvalidOperationException ex)
                 {
@@ -165,15 +169,15 @@ public sealed partial class MainWindow : Window
                     row.editor.library.batchSelected.Remove(row.image);
                 }
 
-                row.editor.library.ikt();
+                row.editor.library.UpdateBatchCount();
             }
             internal void CommitChange()
             {
                 // The review hint is shown only for images that are checked for import.
                 hint.Text = row.image.Selected ? SupplierImportPlan.ReviewError(row.image) ?? "" : "";
                 storageLabel.Text = SupplierImportPolicy.Label(row.image);
-                row.editor.library.iko.PersistSupplierPlan(row.editor.library.plan, row.editor.library.targetProduct);
-                row.editor.library.ilm();
+                row.editor.library.view.PersistSupplierPlan(row.editor.library.plan, row.editor.library.targetProduct);
+                row.editor.library.RenderStyles();
                 row.editor.library.updateButtons();
             }
 
@@ -257,11 +261,11 @@ public sealed partial class MainWindow : Window
                             check.IsChecked = false;
                             row.editor.library.batchSelected.Remove(row.image);
                             batchPick.IsChecked = false;
-                            row.editor.library.ikt();
+                            row.editor.library.UpdateBatchCount();
                             description.Text = row.image.Description;
                             hint.Text = row.image.Error;
-                            row.editor.library.iko.PersistSupplierPlan(row.editor.library.plan, row.editor.library.targetProduct);
-                            row.editor.library.ilm();
+                            row.editor.library.view.PersistSupplierPlan(row.editor.library.plan, row.editor.library.targetProduct);
+                            row.editor.library.RenderStyles();
                             row.editor.library.updateButtons();
                         }
                         return;
@@ -276,7 +280,7 @@ public sealed partial class MainWindow : Window
                         return;
                     }
 
-                    row.editor.library.iko.supplierBitmaps.Add(decoded);
+                    row.editor.library.view.supplierBitmaps.Add(decoded);
                     preview.Source = decoded;
                 }
                 catch (OperationCanceledException)
@@ -297,11 +301,11 @@ public sealed partial class MainWindow : Window
                     check.IsChecked = false;
                     row.editor.library.batchSelected.Remove(row.image);
                     batchPick.IsChecked = false;
-                    row.editor.library.ikt();
+                    row.editor.library.UpdateBatchCount();
                     description.Text = row.image.Description;
                     hint.Text = row.image.Error;
-                    row.editor.library.iko.PersistSupplierPlan(row.editor.library.plan, row.editor.library.targetProduct);
-                    row.editor.library.ilm();
+                    row.editor.library.view.PersistSupplierPlan(row.editor.library.plan, row.editor.library.targetProduct);
+                    row.editor.library.RenderStyles();
                     row.editor.library.updateButtons();
                 }
             }
@@ -332,7 +336,7 @@ public sealed partial class MainWindow : Window
             {
                 // Images that are already uploaded or have an error are read-only, even when the
                 // style itself is editable.
-                return editor.IsCurrent() && !editor.style.Completed && editor.library.iko.supplierActivity?.Running != true && image.UploadedId.Length == 0 && image.Error.Length == 0;
+                return editor.IsCurrent() && !editor.style.Completed && editor.library.view.supplierActivity?.Running != true && image.UploadedId.Length == 0 && image.Error.Length == 0;
             }
             internal bool TryLoadSize()
             {
@@ -352,7 +356,7 @@ public sealed partial class MainWindow : Window
                 // The preview gallery lists only image files without errors from this style.
                 // IsCurrent is passed as a delegate, not as a value.
                 if (editor.IsCurrent() && image.Error.Length == 0)
-                    editor.library.iko.owner.OpenImagePreview(image.Path, editor.style.Images.Where(i => SupplierImportPolicy.IsImage(i.Path) && i.Error.Length == 0).Select(i => i.Path).ToArray(), null, editor.IsCurrent);
+                    editor.library.view.owner.OpenImagePreview(image.Path, editor.style.Images.Where(i => SupplierImportPolicy.IsImage(i.Path) && i.Error.Length == 0).Select(i => i.Path).ToArray(), null, editor.IsCurrent);
                 // The tap is always marked handled, even when no preview opens, so it does not
                 // bubble up to the row or list.
                 e.Handled = true;
@@ -363,31 +367,31 @@ public sealed partial class MainWindow : Window
         {
             public SupplierImportStyle style;
             public ListBoxItem item;
-            public zl library;
+            public SupplierImportScope library;
 
             internal void OnChecked(object sender, RoutedEventArgs e)
             {
                 // The item must still be in the styles list. A check event from a list that has
                 // been replaced is ignored.
-                if (library.closed || !library.iko.Active || library.previewToken.IsCancellationRequested || library.iko.supplierActivity?.Running == true || !library.styles.Items.Contains(item))
+                if (library.closed || !library.view.Active || library.previewToken.IsCancellationRequested || library.view.supplierActivity?.Running == true || !library.styles.Items.Contains(item))
                 {
                     return;
                 }
 
                 style.Selected = true;
-                library.iko.PersistSupplierPlan(library.plan, library.targetProduct);
-                library.ilo();
+                library.view.PersistSupplierPlan(library.plan, library.targetProduct);
+                library.Render();
             }
             internal void OnUnchecked(object sender, RoutedEventArgs e)
             {
-                if (library.closed || !library.iko.Active || library.previewToken.IsCancellationRequested || library.iko.supplierActivity?.Running == true || !library.styles.Items.Contains(item))
+                if (library.closed || !library.view.Active || library.previewToken.IsCancellationRequested || library.view.supplierActivity?.Running == true || !library.styles.Items.Contains(item))
                 {
                     return;
                 }
 
                 style.Selected = false;
-                library.iko.PersistSupplierPlan(library.plan, library.targetProduct);
-                library.ilo();
+                library.view.PersistSupplierPlan(library.plan, library.targetProduct);
+                library.Render();
             }
         }
 
@@ -397,13 +401,13 @@ public sealed partial class MainWindow : Window
             public SupplierImportStyle style;
             public bool editable;
             public SupplierImportImage[] charts;
-            public zl library;
+            public SupplierImportScope library;
 
             internal bool CanEdit()
             {
                 // CanEdit is IsCurrent plus two extra locks: the style is not completed and no
                 // supplier activity is running.
-                return !library.closed && library.iko.Active && !library.previewToken.IsCancellationRequested && rendered == library.renderVersion && ReferenceEquals(library.selected, style) && !style.Completed && library.iko.supplierActivity?.Running != true;
+                return !library.closed && library.view.Active && !library.previewToken.IsCancellationRequested && rendered == library.renderVersion && ReferenceEquals(library.selected, style) && !style.Completed && library.view.supplierActivity?.Running != true;
             }
             internal TextBox AddTextField(string label, string value, int max, Action<string> change, string controlName = null)
             {
@@ -416,16 +420,16 @@ public sealed partial class MainWindow : Window
                     if (args.Property != TextBox.TextProperty || !CanEdit() || !box.IsEnabled)
                         return;
                     change(box.Text ?? "");
-                    library.iko.PersistSupplierPlan(library.plan, library.targetProduct);
+                    library.view.PersistSupplierPlan(library.plan, library.targetProduct);
                 };
                 return box;
             }
             internal void SetStyleNo(string value)
             {
-                // Only the style number is trimmed and refreshes the list through ilm. The other
+                // Only the style number is trimmed and refreshes the list through RenderStyles. The other
                 // text setters store the raw text.
                 style.StyleNo = value.Trim();
-                library.ilm();
+                library.RenderStyles();
             }
             internal void SetName(string value)
             {
@@ -455,7 +459,7 @@ public sealed partial class MainWindow : Window
 
                     // A cleared selection is saved as the placeholder "待确认", never as null.
                     change(choice.SelectedItem?.ToString() ?? "待确认");
-                    library.iko.PersistSupplierPlan(library.plan, library.targetProduct);
+                    library.view.PersistSupplierPlan(library.plan, library.targetProduct);
                 };
                 library.attributes.Children.Add(Column(Text(label, 12, "#CCD1DF"), choice));
             }
@@ -482,7 +486,7 @@ public sealed partial class MainWindow : Window
             }
             internal bool IsCurrent()
             {
-                return !library.closed && library.iko.Active && !library.previewToken.IsCancellationRequested && rendered == library.renderVersion && ReferenceEquals(library.selected, style);
+                return !library.closed && library.view.Active && !library.previewToken.IsCancellationRequested && rendered == library.renderVersion && ReferenceEquals(library.selected, style);
             }
         }
 

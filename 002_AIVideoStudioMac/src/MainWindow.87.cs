@@ -21,12 +21,32 @@ public sealed partial class MainWindow : Window
     private sealed partial class GarmentLibraryView
     {
         /// <summary>
+        /// Starts the confirmed import as a new supplier activity, so it runs on after the dialog
+        /// closes; the analyse and confirm buttons stay off until it ends.
+        /// </summary>
+        private void StartSupplierConfirm(SupplierImportPlan plan, string targetProduct, CloudGarmentClient client,
+            TextBox supplier, TextBox prefix, ComboBox groupPicker, TextBox newGroup, TextBlock notice, TextBlock error,
+            Button analyze, Button confirm, Action refresh, Action updateButtons)
+        {
+            if (supplierActivity?.Running == true) return;
+            supplierActivity?.Dispose();
+            var activity = supplierActivity = new SupplierImportActivity();
+            analyze.IsEnabled = confirm.IsEnabled = false;
+            error.Text = "";
+            _ = activity.Run(() => ImportSupplierPlanAsync(client, plan, targetProduct, refresh, updateButtons, activity,
+                owner.supplierImportLifetime.Token, supplier, prefix, groupPicker, newGroup, notice, error, analyze, confirm));
+            updateButtons();
+        }
+
+        /// <summary>
         /// Runs the whole supplier import in two passes. The first pass checks every chosen style
         /// and confirms earlier imports, and the second pass uploads. A rejected attribute conflict
         /// stops the run before any new image is uploaded.
         /// </summary>
         private async Task ImportSupplierPlanAsync(CloudGarmentClient client, SupplierImportPlan plan,
-            string? targetProduct, Action refresh, Action updateButtons)
+            string? targetProduct, Action refresh, Action updateButtons, SupplierImportActivity activity, CancellationToken sessionToken,
+            TextBox supplier, TextBox prefix, ComboBox groupPicker, TextBox newGroup, TextBlock notice, TextBlock error,
+            Button verifyButton, Button confirmButton)
         {
             // Cancels when either the session token or the activity's token fires. Every await
             // below is followed by a token check and CheckOwnership, so stale work stops before it
@@ -53,7 +73,7 @@ public sealed partial class MainWindow : Window
                         ValidateName(newGroup.Text, 100);
                         // Reuses a group whose name matches the trimmed input, so a repeated
                         // confirm does not create a duplicate group.
-                        var createdGroup = groups.FirstOrDefault(g => Name(g) == (newGroup.Text ?? "").Trim()) is { ValueKind: JsonValueKind.Object } existing
+                        var createdGroup = groups.FirstOrDefault(g => S(g, "name") == (newGroup.Text ?? "").Trim()) is { ValueKind: JsonValueKind.Object } existing
                             ? existing
                             : await client.CreateGroupAsync(newGroup.Text!.Trim(), token);
                         token.ThrowIfCancellationRequested();
@@ -68,7 +88,7 @@ public sealed partial class MainWindow : Window
                 foreach (var style in chosen)
                 {
                     await SupplierImportRunner.VerifySourcesAsync(
-                        style, progress => Dispatcher.UIThread.Post(() => notice.Text = progress.Detail), token,
+                        style, progress => Dispatcher.UIThread.Post(() => notice.Text = progress.Message), token,
                         Array.IndexOf(chosen, style) + 1, chosen.Length);
                     token.ThrowIfCancellationRequested();
                     CheckOwnership(null, null);
@@ -146,7 +166,7 @@ public sealed partial class MainWindow : Window
                     try
                     {
                         await SupplierImportRunner.ImportWithProgressAsync(client, plan, style,
-                            progress => Dispatcher.UIThread.Post(() => notice.Text = progress.Detail),
+                            progress => Dispatcher.UIThread.Post(() => notice.Text = progress.Message),
                             () => Dispatcher.UIThread.Post(() => PersistSupplierPlan(plan, targetProduct)),
                             token, Array.IndexOf(chosen, style) + 1, chosen.Length);
                     }

@@ -54,24 +54,9 @@ public sealed partial class MainWindow
             if (productScope.Length == 0 && P(record).TryGetProperty("locked_products", out var products) && products.ValueKind == JsonValueKind.Array)
                 productScope = products.EnumerateArray().Where(row => S(row, "role") == "top" || S(row, "role") == "bottom").Select(row => S(row, "role")).FirstOrDefault() ?? "";
             if (productScope.Length == 0) productScope = Scope(product);
-            await StartBatch([new PendingRequest
-            {
-                Source = id,
-                Kind = "CLIENT_BOARD",
-                Key = Guid.NewGuid().ToString("N"),
-                SourcePaths = sourcePaths,
-                StyleId = styleId,
-                Phase = "READY",
-                Scope = productScope,
-                Gender = gender,
-                EmptyDetails = 10,
-                Price = 1,
-                Products = businessSources,
-                ModelReference = modelReference,
-                StylingModel = styling,
-                Identity = look,
-                SourceColors = sourceColor
-            }]);
+            await StartBatch([new PendingRequest(id, "CLIENT_BOARD", Guid.NewGuid().ToString("N"), sourcePaths, 1, styleId,
+                State: "READY", Target: productScope, Gender: gender, Seconds: 10, Companions: businessSources,
+                ModelReference: modelReference, ClientModel: styling, ClientLook: look, SelectedColor: sourceColor)]);
         }
     }
 }

@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
         /// button was chosen. The dialog is tied to the current model-mutation token, so a
         /// cancelled mutation closes it as Cancel.
         /// </summary>
-        private async Task<bool> ConfirmModelTrash(string title, string message, string label, string name)
+        private async Task<bool> ConfirmModelTrash(ModelMutationOwner current, string title, string message, string label, string name)
         {
             // Checked before the window is created so a mutation that was already cancelled never
             // opens a dialog.
@@ -169,7 +169,7 @@ public sealed partial class MainWindow : Window
                     plan["framing"] = framings[Math.Max(0, framing.SelectedIndex)];
                     plan["flat_lay"] = flat.IsChecked == true;
                     plan["text_allowlist"] = new JsonArray(Lines(text.Text).Select(x => (JsonNode?)JsonValue.Create(x)).ToArray());
-                    await client.SaveDirectorLookAsync(draft.Garment, draft.Operation, index, revision, edited, lifetime.Token);
+                    await client.EditDirectorLookAsync(draft.Garment, draft.Operation, index, revision, edited.ToDictionary(x => x.Key, x => (object?)x.Value), lifetime.Token);
                     // Ownership is checked after the await. The baseline only moves forward when
                     // the garment still belongs to this version.
                     CheckOwnership(draft.Garment, version);
@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
             CheckOwnership(draft.Garment, version);
             // Two duplicate checks run before any charge: first against the local pending queue,
             // then against the server's look list for an existing image task.
-            if (pending.Any(p => p.K == draft.Garment && p.DirectorLookIndex == index))
+            if (pending.Any(p => p.Garment == draft.Garment && p.LookIndex == index))
             {
                 throw new InvalidOperationException("这套Look已有原任务，请到生成进度查询，勿重复提交。");
             }
@@ -256,7 +256,7 @@ public sealed partial class MainWindow : Window
                 // composer and must not count as a user change.
                 composer.PropertyChanged -= OnComposerChanged;
                 composer.ImportLookBoard(path, photo);
-                composer.SetCatalogSource(new CatalogGenerationSource(id, Id(asset), "", CatalogMediaSync.AccountScope(principal.Item1, principal.Item2 ?? "")), path);
+                composer.SetCatalogSource(new CatalogGenerationSource(id, Id(asset), "", CatalogMediaSync.AccountScope(principal.Item1, principal.Item2 ?? "")) { AssetIds = [Id(asset)] }, path);
                 owner.vm.StatusBar = "已将「" + title + "」带入穿搭照片，请选择拍摄参考后生成。";
                 owner.Navigate(photo ? "拍照片" : "拍视频");
             }

@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
                 if (request.Kind == "CLIENT_BOARD")
                 {
                     var attempt = owner.vm.Jobs.FirstOrDefault(x =>
-                        x.Record.ClientBoard?.Prompt.Key == request.Key);
+                        x.Id == (request.Operation ?? request.Key));
                     if (attempt is { IsActive: false, IsComplete: false }
                         && attempt.Record.ClientBoard?.ImageSubmissionStarted == true
                         && (manual || attempt.Record.AllowsAutomaticResume &&
@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window
                     : await client.SendAsync(
                         HttpMethod.Get,
                         $"garments/{E(id)}/operations/{E(request.Operation)}",
-                        cancellationToken: token);
+                        null, token);
                 CheckOwnership(id, version);
                 token.ThrowIfCancellationRequested();
                 if (found.HasValue) StoreOperation(request, found.Value);
@@ -148,7 +148,7 @@ public sealed partial class MainWindow : Window
                     JsonElement resumed = await client.SendAsync(
                         HttpMethod.Post,
                         $"garments/{E(id)}/operations/{E(operation.Operation)}/resume",
-                        cancellationToken: token);
+                        null, token);
                     CheckOwnership(id, version);
                     token.ThrowIfCancellationRequested();
                     StoreOperation(operation, resumed);
@@ -203,16 +203,16 @@ public sealed partial class MainWindow : Window
                 var options = await client.SendAsync(
                     HttpMethod.Get,
                     $"garments/{E(id)}/video-options",
-                    cancellationToken: lifetime.Token);
+                    null, lifetime.Token);
                 CheckOwnership(id, version);
                 rate = options.GetProperty("price_per_second_cent").GetInt32();
             }
             // A video request is priced at the per-second rate times 8. For example, two videos at
-            // 5 cents per second plus one other request cost 5×8×2 + BatchCost = 80 + BatchCost.
+            // 5 cents per second plus one 50-cent board cost 5×8×2 + 50 = 130.
             int cost = recovered.Sum(x => x.Kind == "VIDEO"
                 ? rate * 8
-                : BatchCost);
-            string retryModel = stylingModel;
+                : x.PriceCent > 0 ? x.PriceCent : x.Kind == "ANALYSIS" ? 20 : 50);
+            var retryModel = stylingModel;
             if (!await Dialog("重新生成明确失败项", Text(
                 $"{recovered.Length}项 · 合计{cost}分\n这会创建新的付费任务。已完成结果保留。",
                 16, "#F2F3F5"),
@@ -223,8 +223,10 @@ public sealed partial class MainWindow : Window
             // The dialog awaited user input, so the garment or revision may have changed
             // meanwhile; the retry stops rather than charging for a different view.
             CheckOwnership(id, version);
-            var source = recovered.Select(x => new PendingRequest
+            var source = recovered.Select(x => x with
             {
+                Key = Guid.NewGuid().ToString("N"), Operation = null, State = "READY", Error = null,
+                ClientModel = x.ClientModel ?? retryModel, CancelledByProvider = false, PollingPaused = false
             }).ToArray();
             // The old entries are marked CANCELLED before the batch starts, so a recovery poll
             // running at the same time cannot pick them up and resume them next to the new jobs.
@@ -247,9 +249,7 @@ public sealed partial class MainWindow : Window
                         pending.Any(stored => stored.Key == request.Key &&
                             (stored.State != "WAITING" ||
                             stored.Operation != null)) ||
-                        client.Jobs.Any(job => job.TryGetProperty(
-                            "client_operation_key",
-                            out var key) && key.GetString() == request.Key)))
+                        owner.vm.Jobs.Any(job => job.Id == request.Key)))
                 {
                     foreach (var request in recovered) ReplacePending(request);
                     SavePending();

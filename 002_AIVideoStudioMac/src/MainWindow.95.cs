@@ -19,8 +19,8 @@ public sealed partial class MainWindow : Window {
 private sealed partial class GarmentLibraryView {
             /// <summary>
             /// Migrates the saved plan to format 2, builds the review dialog around it and returns
-            /// only after the window has closed. The dialog's state lives in locals shared by the
-            /// handlers wired below.
+            /// only after the window has closed. The dialog's state lives in a SupplierImportScope shared
+            /// by the handlers wired below.
             /// </summary>
             async Task OpenSupplierImportAsync(SupplierImportPlan plan, string? targetProduct, string? targetName)
             {
@@ -35,7 +35,7 @@ private sealed partial class GarmentLibraryView {
                 owner.supplierImportLoginStamp = SupplierLoginStamp();
 
                 // 旧导入：以原确认凭据补齐合并请求，不新建替代商品。
-                foreach (var style in plan.Styles.Where(NeedsLegacyImportRequest))
+                foreach (var style in plan.Styles.Where(s => s.ProductId.Length == 0 && s.MergePreview.HasValue && s.LegacyImportRequest is null))
                 {
                     // NeedsLegacyImportRequest is the filter that selects these styles, so
                     // MergePreview is expected to hold a value here; the null-forgiving access
@@ -50,7 +50,7 @@ private sealed partial class GarmentLibraryView {
                     var body = style.MergeContext.Length > 0
                         ? JsonSerializer.Deserialize<JsonElement>(style.MergeContext)
                         : JsonSerializer.SerializeToElement<object>(CloudGarmentClient.SupplierMergeBody(plan, style));
-                    var request = body.EnumerateObject().ToDictionary(SupplierRequestKey, SupplierRequestValue);
+                    var request = body.EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value);
                     // The fingerprint is written after the copy, so it replaces any "fingerprint"
                     // key already present in the body.
                     request["fingerprint"] = fingerprint.GetString()!;
@@ -81,9 +81,7 @@ private sealed partial class GarmentLibraryView {
                 // also ends this dialog's work.
                 supplierDialogLifetime = CancellationTokenSource.CreateLinkedTokenSource(owner.supplierImportLifetime.Token);
                 _ = owner.supplierImportLifetime.Token;
-                var closed = false;
-                var renderingStyles = false;
-                var renderVersion = 0;
+                var scope = new SupplierImportScope { view = this, plan = plan, targetProduct = targetProduct };
                 // The token is captured once, so handlers from this dialog keep their own token
                 // even after a newer dialog replaces supplierDialogLifetime.
                 var previewToken = supplierDialogLifetime.Token;
@@ -105,13 +103,13 @@ private sealed partial class GarmentLibraryView {
                 var groupPicker = new ComboBox
                 {
                     Name = "SupplierImportGroup",
-                    ItemsSource = groups.Select(GroupItem).Append(new ComboBoxItem { Content = "＋ 新建分组", Tag = "NEW" }).ToArray(),
+                    ItemsSource = groups.Select(x => new ComboBoxItem { Content = S(x, "name"), Tag = S(x, "group_id") }).Append(new ComboBoxItem { Content = "＋ 新建分组", Tag = "NEW" }).ToArray(),
                     IsEnabled = targetProduct == null
                 };
                 // The plan's own group is preferred. If it is not listed, the "NEW" entry is
                 // chosen so that the new-group box shows and starts with the supplier name.
-                groupPicker.SelectedItem = groupPicker.Items.OfType<ComboBoxItem>().FirstOrDefault(IsPlanGroupItem)
-                    ?? groupPicker.Items.OfType<ComboBoxItem>().FirstOrDefault(IsNewGroupItem);
+                groupPicker.SelectedItem = groupPicker.Items.OfType<ComboBoxItem>().FirstOrDefault(scope.IsPlanGroup)
+                    ?? groupPicker.Items.OfType<ComboBoxItem>().FirstOrDefault(x => x.Tag?.ToString() == "NEW");
                 var newGroup = new TextBox { Name = "SupplierImportNewGroup", Text = plan.Supplier, MaxLength = 100, IsVisible = false };
                 var header = new Expander
                 {
@@ -120,7 +118,7 @@ private sealed partial class GarmentLibraryView {
                     IsExpanded = true,
                     HorizontalAlignment = HorizontalAlignment.Stretch
                 };
-                groupPicker.SelectionChanged += GroupPickerSelectionChanged;
+                groupPicker.SelectionChanged += scope.OnGroupChanged;
                 // Visibility is set once by hand because the handler was attached after
                 // SelectedItem was assigned, so it did not run for the initial choice.
                 newGroup.IsVisible = (groupPicker.SelectedItem as ComboBoxItem)?.Tag?.ToString() == "NEW";
@@ -134,14 +132,13 @@ private sealed partial class GarmentLibraryView {
                 notice.Name = "SupplierImportNotice";
                 var error = Text("", 12, "#F0A894");
                 error.Name = "SupplierImportError";
-                EnableWrapping(error);
+                error.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
                 var phaseProgress = new ProgressBar { Name = "SupplierImportProgress", Height = 8, IsIndeterminate = true, IsVisible = false };
                 var phaseText = Text("", 12, "#ADB4C7");
                 phaseText.Name = "SupplierImportProgressText";
                 var reviewWarnings = Text("", 12, "#C8B8FF");
                 reviewWarnings.Name = "SupplierImportWarnings";
-                EnableWrapping(reviewWarnings);
-                var page = 0;
+                reviewWarnings.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
 
                 var batchSelected = new HashSet<SupplierImportImage>();
                 var batchChanges = Array.Empty<SupplierImportBatchChange>();
@@ -182,42 +179,49 @@ private sealed partial class GarmentLibraryView {
                     HorizontalAlignment = HorizontalAlignment.Stretch
                 };
 
-                var selectPage = owner.Button("选择当前页", SelectBatchPage);
+                var selectPage = owner.Button("选择当前页", scope.PickCurrentPage);
                 selectPage.Name = "SupplierBatchSelectPage";
-                var selectStyle = owner.Button("选择当前款", SelectBatchStyle);
+                var selectStyle = owner.Button("选择当前款", scope.PickSelectedStyle);
                 selectStyle.Name = "SupplierBatchSelectStyle";
-                var selectAll = owner.Button("选择所有款", SelectBatchAll);
+                var selectAll = owner.Button("选择所有款", scope.PickAllStyles);
                 selectAll.Name = "SupplierBatchSelectAll";
-                var clearBatch = owner.Button("清空批量选择", ClearBatchSelection);
-                var applyBatch = owner.Button("应用批量设置", ApplyBatchChangesAsync);
+                var clearBatch = owner.Button("清空批量选择", scope.ClearBatch);
+                var applyBatch = owner.Button("应用批量设置", scope.EditSelectedRecords);
                 applyBatch.Name = "SupplierBatchApply";
-                var undoBatch = owner.Button("撤销上次批量设置", UndoBatchChanges);
+                var undoBatch = owner.Button("撤销上次批量设置", scope.UndoBatch);
                 undoBatch.Name = "SupplierBatchUndo";
                 batchEditor.Content = Column(new Control[]
                 {
                     batchCount,
-                    ButtonWrap(new Control[] { selectPage, selectStyle, selectAll, clearBatch }),
+                    DialogLayout.Actions(new Control[] { selectPage, selectStyle, selectAll, clearBatch }),
                     batchKind,
                     batchStorage,
                     batchView,
                     batchColor,
-                    ButtonWrap(new Control[] { applyBatch, undoBatch })
+                    DialogLayout.Actions(new Control[] { applyBatch, undoBatch })
                 });
-                batchEditor.PropertyChanged += BatchEditorPropertyChanged;
+                batchEditor.PropertyChanged += scope.OnBatchEditorChanged;
 
-                var previous = owner.Button("上一页", ShowPreviousPage);
+                var previous = owner.Button("上一页", scope.PreviousPage);
                 previous.Name = "SupplierImportPrevious";
-                var next = owner.Button("下一页", ShowNextPage);
+                var next = owner.Button("下一页", scope.NextPage);
                 next.Name = "SupplierImportNext";
-                var analyze = owner.Button("识别所选款", AnalyzeSelectedStylesAsync);
+                var analyze = owner.Button("识别所选款", scope.AnalyzeAsync);
                 analyze.Name = "SupplierImportAnalyze";
-                var confirm = owner.Button("确认导入", ConfirmSupplierImportAsync);
+                var confirm = owner.Button("确认导入", scope.ConfirmAsync);
                 confirm.Name = "SupplierImportConfirm";
                 confirm.Classes.Add("primary");
-                var close = owner.Button("关闭", CloseSupplierImportAsync);
+                var close = owner.Button("关闭", scope.CloseAsync);
                 close.Name = "SupplierImportClose";
-                var stop = owner.Button("停止任务", StopSupplierTaskAsync);
+                var stop = owner.Button("停止任务", scope.StopAsync);
                 stop.Name = "SupplierImportStop";
+                scope.client = client; scope.previewToken = previewToken; scope.refresh = scope.Render; scope.updateButtons = scope.RefreshCompletionState;
+                scope.supplier = supplier; scope.prefix = prefix; scope.groupPicker = groupPicker; scope.newGroup = newGroup; scope.header = header;
+                scope.styles = styles; scope.search = search; scope.gallery = gallery; scope.attributes = attributes; scope.pageText = pageText;
+                scope.notice = notice; scope.error = error; scope.phaseProgress = phaseProgress; scope.phaseText = phaseText; scope.reviewWarnings = reviewWarnings;
+                scope.batchSelected = batchSelected; scope.batchChanges = batchChanges; scope.batchKinds = batchKinds; scope.batchKind = batchKind;
+                scope.batchStorage = batchStorage; scope.batchView = batchView; scope.batchColor = batchColor; scope.batchCount = batchCount; scope.batchEditor = batchEditor;
+                scope.previous = previous; scope.next = next; scope.analyze = analyze; scope.confirm = confirm; scope.stop = stop;
 
                 var sourceFields = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 8 };
                 sourceFields.Children.Add(AuthField("供应商", supplier));
@@ -228,8 +232,8 @@ private sealed partial class GarmentLibraryView {
 
                 var styleActions = Row(new Control[]
                 {
-                    owner.Button("全选款式", SelectAllStylesAsync),
-                    owner.Button("取消全选", DeselectAllStylesAsync)
+                    owner.Button("全选款式", scope.SelectAllAsync),
+                    owner.Button("取消全选", scope.SelectNoneAsync)
                 });
                 var stylePane = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*,Auto"), RowSpacing = 8 };
                 stylePane.Children.Add(Text("款式", 16, "#F2F3F5"));
@@ -301,28 +305,28 @@ private sealed partial class GarmentLibraryView {
                 // The window is tracked in dialogs so the owner can reach it while it is open.
                 dialogs.Add(supplierWindow);
 
-                supplierWindow.SizeChanged += SupplierWindowSizeChanged;
-                styles.SelectionChanged += StylesSelectionChanged;
-                search.PropertyChanged += SearchPropertyChanged;
-                supplier.TextChanged += SupplierTextChanged;
-                prefix.TextChanged += PrefixTextChanged;
+                supplierWindow.SizeChanged += scope.OnSizeChanged;
+                styles.SelectionChanged += scope.StylesSelectionChanged;
+                search.PropertyChanged += scope.ValuesChanged;
+                supplier.TextChanged += scope.SupplierTextChanged;
+                prefix.TextChanged += scope.PrefixTextChanged;
                 // The first render runs only after every handler is attached, so any state change
                 // it causes is seen by the buttons updated next.
-                RefreshSupplierImport();
-                UpdateSupplierButtons();
+                scope.Render();
+                scope.RefreshCompletionState();
 
                 // The timer polls progress every 100 ms on the UI thread. SupplierWindowClosed is
                 // attached right after so that closing can react to the dialog ending.
-                var progressTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-                progressTimer.Tick += ProgressTimerTick;
+                var progressTimer = scope.progressTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+                progressTimer.Tick += scope.ProgressTick;
                 progressTimer.Start();
-                supplierWindow.Closed += SupplierWindowClosed;
+                supplierWindow.Closed += scope.Closed;
 
                 await supplierWindow.ShowDialog(owner);
                 // The closed flag is set by the close handler. If ShowDialog returns without the
                 // window having closed, it is closed here so that its handlers and timer are
                 // released.
-                if (!closed) supplierWindow.Close();
+                if (!scope.closed) supplierWindow.Close();
             }
     }
 }

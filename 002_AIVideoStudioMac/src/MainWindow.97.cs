@@ -55,6 +55,14 @@ public sealed partial class MainWindow : Window
             }
 
             EnsureOpen();
+            // A style's cover is read from its cover_url with the library's HTTP client.
+            var http = owner.GarmentHttpClient ?? AIVideoStudio.App.Services.HttpClient;
+            async Task<string> CoverFile(JsonElement style, CancellationToken ct)
+            {
+                var file = Path.Combine(Path.GetTempPath(), "aivideo-style-cover-" + Guid.NewGuid().ToString("N"));
+                await File.WriteAllBytesAsync(file, await http.GetByteArrayAsync(S(style, "cover_url"), ct), ct);
+                return file;
+            }
             JsonElement response = await client.GetGroupStyleTrashStylesAsync(groupId, operation.Token);
             EnsureOpen();
             JsonElement[] choices = Items(response);
@@ -96,7 +104,7 @@ public sealed partial class MainWindow : Window
                 int previewIndex = selected.Count;
                 owner.AttachImagePreview(
                     image,
-                    () => selected.Select(row => new ImagePreviewEntry(S(row.Style, "name"), S(row.Style, "cover_url"))).ToList(),
+                    () => selected.Select(row => new ImagePreviewEntry(S(row.Style, "name"), ct => CoverFile(row.Style, ct))).ToList(),
                     () => closed,
                     () => previewIndex);
                 CheckBox box = new CheckBox
@@ -126,7 +134,8 @@ public sealed partial class MainWindow : Window
                         await gate.WaitAsync(operation.Token);
                         try
                         {
-                            Bitmap bitmap = await client.GetBitmapAsync(S(style, "cover_url"), operation.Token);
+                            Bitmap bitmap;
+                            using (var cover = new MemoryStream(await http.GetByteArrayAsync(S(style, "cover_url"), operation.Token))) bitmap = new Bitmap(cover);
                             // The dialog may have closed while the download ran; the bitmap is
                             // then never shown, so it is freed at once.
                             if (closed)

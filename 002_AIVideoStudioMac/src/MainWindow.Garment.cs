@@ -151,7 +151,7 @@ public sealed partial class MainWindow : Window
             {
                 // Selecting all changes only the flags. The chips and the fee are recomputed right
                 // after, so the total matches the new selection.
-                for (var index = 0; index < includeStyle.Length; index++) includeStyle[index] = true;
+                selectedStyles.UnionWith(styleChoiceCards.Keys); styleChoicesSignature = null;
                 RenderStyleChoices();
                 UpdateGenerationFee();
                 return Task.CompletedTask;

@@ -68,7 +68,7 @@ public sealed partial class MainWindow
             var trash = CreateTrashAction(asset, generation, "delete");
             trash.Content = "删除当前搭配";
             trash.Click += (_, _) => menu.Hide();
-            var feedback = Action("GarmentLookFeedback-" + aid, "评价搭配图", async () => { await new QualityFeedbackWindow(_configuration, lifetime.Token).ShowDialog(Host.TopLevel!); });
+            var feedback = Action("GarmentLookFeedback-" + aid, "评价搭配图", () => ShowLookFeedback(aid));
             feedback.Click += (_, _) => menu.Hide();
             menu.Content = Column(feedback, trash);
             more.Flyout = menu;

@@ -45,6 +45,20 @@ public sealed partial class MainWindow : Window
             };
         }
 
+        /// <summary>以新的供应商后台任务识别所选款；关闭窗口后继续运行。</summary>
+        private void StartSupplierAnalyze(SupplierImportPlan plan, string targetProduct, CloudGarmentClient client,
+            TextBlock notice, TextBlock error, Button analyze, Button confirm, Action refresh, Action updateButtons)
+        {
+            if (supplierActivity?.Running == true) return;
+            supplierActivity?.Dispose();
+            var activity = supplierActivity = new SupplierImportActivity();
+            analyze.IsEnabled = confirm.IsEnabled = false;
+            error.Text = "";
+            _ = activity.Run(() => AnalyzeSupplierStylesAsync(client, plan, activity, targetProduct, notice, error,
+                refresh, updateButtons, owner.supplierImportLifetime.Token));
+            updateButtons();
+        }
+
         /// <summary>逐款 AI 识别选中且尚未完成的款式；单款失败只记错误并继续，停止时保留进度。</summary>
         private async Task AnalyzeSupplierStylesAsync(
             CloudGarmentClient client,

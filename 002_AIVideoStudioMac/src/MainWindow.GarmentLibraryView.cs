@@ -31,13 +31,14 @@ public sealed partial class MainWindow
         {
             void Check() => CheckCatalog(id, version, selection);
             Check();
-            if (!CompanionRoles.TryGetValue(role, out var target))
+            if (role is not ("UPPER" or "LOWER"))
                 throw new ArgumentException("不支持的配套图类型。", nameof(role));
+            var target = role;
             var width = Math.Min(900d, Math.Max(640d, owner.Bounds.Width - 40d));
             var height = Math.Min(760d, Math.Max(560d, owner.Bounds.Height - 40d));
             var win = new Window
             {
-                Title = CompanionTitles.GetValueOrDefault(role, "选择配套图"),
+                Title = $"选择自有{ScopeLabel(role)}",
                 Width = width,
                 Height = height,
                 MinWidth = 600,
@@ -96,6 +97,15 @@ public sealed partial class MainWindow
                 // dropped through this check.
                 if (!FiltersCurrent() || row.Ticket != filterTicket || !rows.Contains(row)) throw new OperationCanceledException();
             }
+            // True when the control's bounds, placed in the host, overlap the host's own area.
+            static bool IsInView(Control control, Control host) => control.TranslatePoint(default, host) is { } at
+                && new Rect(at, control.Bounds.Size).Intersects(new Rect(host.Bounds.Size));
+            // A product's photo is its cover thumbnail.
+            async Task<Avalonia.Media.Imaging.Bitmap> DownloadProductPhotoAsync(JsonElement product, CancellationToken ct)
+            {
+                using var stream = new System.IO.MemoryStream(await client.DownloadThumbnailAsync(S(product, "garment_id"), null, ct));
+                return new Avalonia.Media.Imaging.Bitmap(stream);
+            }
             bool VisibleInView(CompanionRow row)
             {
                 // Being inside the list alone is not enough. The row must also be within every
@@ -136,9 +146,9 @@ public sealed partial class MainWindow
                     }
                     // The first reference is stored even when none has the target role. The row is
                     // then labelled as a try-on from the base photo instead of being disabled.
-                    row.ImageReference = refs[0];
+                    row.Primary = refs[0];
                     row.Read = true;
-                    row.Availability.Text = refs.Any(x => JsonValueText(x, "role") == target) ? "可用" : "按基础照试搭";
+                    row.Availability.Text = refs.Any(x => S(x, "role") == target) ? "可用" : "按基础照试搭";
                     row.Entry.IsEnabled = true;
                 }
                 catch (OperationCanceledException) 
@@ -166,8 +176,8 @@ public sealed partial class MainWindow
                 photoWorkers++;
                 try
                 {
-                    var bitmap = await DownloadImageAsync(S(row.Product, "photo_url"), token);
-                    RequireRow(row); row.Bitmap = bitmap; row.BitmapVersion = ImageVersion(row.Product); row.PhotoReading = false;
+                    var bitmap = await DownloadProductPhotoAsync(row.Product, token);
+                    RequireRow(row); row.Bitmap = bitmap; row.PhotoReading = false;
                     var img = row.Image;
                     img.Source = bitmap;
                     // The width follows the bitmap's aspect ratio at a height of 64 and is clamped
@@ -175,7 +185,6 @@ public sealed partial class MainWindow
                     if (double.IsNaN(bitmap.PixelSize.Width) || bitmap.PixelSize.Width <= 0) img.ClearValue(Image.WidthProperty);
                     else img.Width = Math.Clamp(bitmap.PixelSize.Width * 64d / Math.Max(1, bitmap.PixelSize.Height), 8d, 96d);
                     img.Height = 72d;
-                    row.PhotoLoaded = true;
                     // A finished download frees a slot, so visible rows that were skipped get
                     // another chance.
                     UpdateVisibleCompanions();
@@ -208,17 +217,14 @@ public sealed partial class MainWindow
                 {
                     loadToken.ThrowIfCancellationRequested();
                     RequireRow(x);
-                    var bitmap = x.Bitmap;
-                    // The cached bitmap is reused only if it matches the product's current image
-                    // version. Otherwise the current photo is downloaded before the preview file
-                    // is saved.
-                    if (bitmap == null || x.BitmapVersion != ImageVersion(x.Product))
-                    {
-                        bitmap = await DownloadCurrentCompanionAsync(x);
-                        loadToken.ThrowIfCancellationRequested();
-                        RequireRow(x);
-                    }
-                    return await ImagePreviewService.SaveTemporaryAsync(bitmap, token: loadToken);
+                    // The row's loaded photo is reused; otherwise the current photo is downloaded
+                    // before the preview file is saved.
+                    using var downloaded = x.Bitmap == null ? await DownloadProductPhotoAsync(x.Product, loadToken) : null;
+                    loadToken.ThrowIfCancellationRequested();
+                    RequireRow(x);
+                    var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "aivideo-companion-" + Guid.NewGuid().ToString("N") + ".png");
+                    (downloaded ?? x.Bitmap!).Save(file);
+                    return file;
                 });
             // Previews cover only enabled rows, meaning rows whose records were read and had
             // references. The list is rebuilt on each call, so it follows the latest render.
@@ -358,17 +364,18 @@ public sealed partial class MainWindow
                 try { UpdateVisibleCompanions(); UpdateConfirm(); }
                 catch (OperationCanceledException) { win.Close(); }
             };
-            win.Content = Screen("选择商品图", false, new StackPanel
+            win.Content = new StackPanel
             {
                 Spacing = 8,
-                Children = { new StackPanel
+                Margin = new Thickness(24),
+                Children = { Text("选择商品图", 22, "#F2F3F5"), new StackPanel
                 {
                     Orientation = Avalonia.Layout.Orientation.Horizontal,
                     Spacing = 8,
                     VerticalAlignment = VerticalAlignment.Center,
-                    Children = { Label("搜索"), search, Label("系列"), group }
-                }, empty, list, error, Actions(cancel, confirm) }
-            });
+                    Children = { Text("搜索", 13, "#F2F3F5"), search, Text("系列", 13, "#F2F3F5"), group }
+                }, empty, list, error, DialogLayout.Actions(cancel, confirm) }
+            };
             (JsonElement, JsonElement)? result;
             try { await win.ShowDialog(owner); result = chosen; }
             finally

@@ -144,6 +144,89 @@ public sealed partial class MainWindow
         await AssembleLongVideoAsync(session, true);
     }
 
+    private async Task SubmitLongVideoSegmentAsync(LongVideoGenerationSession session, LongVideoSegmentItem segment,
+        string ffmpeg, string? account, SemaphoreSlim gate, CancellationToken token)
+    {
+        // Waits on the shared gate before any work, so only as many segments prepare at once as
+        // the gate allows; a cancelled wait throws before the try and never reaches the Release.
+        await gate.WaitAsync(token);
+        try
+        {
+            try
+            {
+                longVideo.SetSegmentStatus(segment.Index, "准备中");
+                var sourceClip = await TrimLongVideoSegmentAsync(ffmpeg, longVideo.ReferenceVideoPath, segment, session.Directory, token);
+                // The record starts pointing at the trimmed clip; ImportAssets returns the
+                // imported copies, and the paths below replace the originals.
+                var record = CreateLongVideoSegmentRecord(segment);
+                record.VideoPath = sourceClip;
+                var lookImages = segment.HasSuppliedLook
+                    ? segment.SuppliedImagePaths.Where(File.Exists).ToArray()
+                    : Array.Empty<string>();
+                var (importedImages, importedVideo) = AIVideoStudio.App.Services.JobStore.ImportAssets(record, lookImages, sourceClip,
+                    null, 15, record.AppearanceImagePath, null, default, null);
+                record.VideoPath = importedVideo;
+                record.ImagePath = importedImages.FirstOrDefault();
+                record.ExtraImagePaths = importedImages.Skip(1).ToList();
+                // The scene edit hash is taken from the imported video path, so it matches the
+                // file the record now points at.
+                if (record.SceneEdit is not null && !string.IsNullOrWhiteSpace(record.VideoPath))
+                    record.SceneEdit.VideoHash = VideoSceneEdit.Hash(record.VideoPath);
+                var job = new LongVideoGenerationJob
+                {
+                    Index = segment.Index,
+                    Look = segment.Look,
+                    Start = segment.Start,
+                    End = segment.End,
+                    JobId = record.Id,
+                    ClipPath = sourceClip
+                };
+                // Jobs is shared by segments preparing concurrently, so adds are serialised on
+                // the list itself.
+                lock (session.Jobs)
+                    session.Jobs.Add(job);
+                var authoredSignature = LongVideoSegmentSignature(segment);
+                var (authoredPrompt, hasPrompt) = ResolveLongVideoSegmentPrompt(segment, authoredSignature);
+                var inventory = "";
+                // Image references in an authored prompt and its inventory follow plan
+                // numbering; they are remapped to the record's execution images.
+                if (hasPrompt && !string.IsNullOrWhiteSpace(authoredPrompt))
+                {
+                    var map = PlanToExecutionImageMap(segment, record);
+                    authoredPrompt = RemapImageReferences(authoredPrompt, map);
+                    inventory = RemapSegmentInventory(segment.PlanInventoryJson, map);
+                }
+                longVideo.SetSegmentStatus(segment.Index, authoredPrompt == null ? "分析中" : "编译提示词");
+                // Aborts rather than submitting under another account when the signed-in cloud
+                // account changed since this session began.
+                await vm.Composer.PrepareLongVideoSegmentRecordAsync(record, token, () =>
+                {
+                    if (account != Settings.CloudAccountToken)
+                        throw new InvalidOperationException("账号已切换，请重新开始。");
+                }, authoredPrompt, inventory);
+                // Caches the analysed prompt with the signature it was built for, so a later pass
+                // on an unchanged segment can reuse it.
+                if (authoredPrompt == null && !string.IsNullOrWhiteSpace(record.AuthoredPrompt))
+                {
+                    segment.AnalyzedPrompt = record.AuthoredPrompt;
+                    segment.AnalyzedSignature = authoredSignature;
+                }
+                longVideo.MarkSegmentSubmitted(segment.Index, record.Id);
+                Dispatcher.UIThread.Post(RefreshLongVideoUi);
+            }
+            catch (Exception ex)
+            {
+                longVideo.SetSegmentStatus(segment.Index, "失败");
+                Logger.Write($"长视频分段 {segment.Index:000} 准备失败：{ex}");
+                throw;
+            }
+        }
+        finally
+        {
+            gate.Release();
+        }
+    }
+
     private static (string? Prompt, bool ReusedPlanPrompt) ResolveLongVideoSegmentPrompt(
         LongVideoSegmentItem segment,
         string signature)
@@ -164,7 +247,7 @@ public sealed partial class MainWindow
         LongVideoSegmentItem segment,
         JobRecord record)
     {
-        var submitted = ReviewedVideoExecution.SubmittedImages(record, null);
+        var submitted = ReviewedVideoExecution.SubmittedImages(record, null).ToList();
         var map = new Dictionary<int, int>();
         if (longVideo.HasIdentity && !string.IsNullOrWhiteSpace(longVideo.IdentityImagePath))
         {
@@ -266,7 +349,7 @@ public sealed partial class MainWindow
         var record = JobRecordFactory.Create(Settings, $"长视频 {segment.Index:000} · {segment.Look}", false);
         record.Id = Guid.NewGuid().ToString("N");
         record.TaskKind = JobTaskKind.Video;
-        record.VideoPresentation = VideoPresentationMode.VerbatimReference;
+        record.VideoPresentation = VideoPresentationMode.SingleOutfit;
         record.GenerationMode = GenerationMode.ReferenceVideo;
         record.SendFirstFrame = false;
         record.SendKeyframes = false;
@@ -276,7 +359,7 @@ public sealed partial class MainWindow
         record.PreserveReferenceOutfit = !segment.HasSuppliedLook;
         record.PreserveVideoIdentity = false;
         record.OverlayReferenceAudio = true;
-        record.ReplacementScope = VideoReplacementScope.WholeBody;
+        record.ReplacementScope = VideoReplacementScope.WholeFigure;
         record.ImagePath = segment.HasLookImage && File.Exists(segment.LookImagePath) ? segment.LookImagePath : null;
         record.ExtraImagePaths = new List<string>();
         record.AppearanceImagePath = longVideo.IdentityImagePath;

@@ -110,26 +110,8 @@ public sealed partial class MainWindow
             if (photo is not null)
             {
                 AttachPreview(original, ct => LoadPhoto(style, photo, ct), true);
-                // Guards against double taps or repeated Enter presses opening the viewer more
-                // than once. It is cleared in finally, so a failed open does not block later
-                // attempts.
-                var opening = false;
-                original.DoubleTapped += (_, _) => _ = OpenAsync();
-                original.KeyDown += (_, e) =>
-                {
-                    // Only Enter and Space open the photo. Other keys fall through unhandled so
-                    // navigation keeps working.
-                    if (e.Key is not Key.Enter and not Key.Space) return;
-                    e.Handled = true;
-                    _ = OpenAsync();
-                };
-                async Task OpenAsync()
-                {
-                    if (opening) return;
-                    opening = true;
-                    try { await OpenPhotoAsync(style, photo); }
-                    finally { opening = false; }
-                }
+                // A tap, Enter or Space opens the original in the viewer, once at a time.
+                AttachOriginalOpener(original, style, photo, version);
             }
             var strip = new WrapPanel { Orientation = Orientation.Horizontal };
             foreach (var p in style.Photos)

@@ -99,7 +99,7 @@ public sealed partial class MainWindow
                 // cancellation.
                 var authorization = await billing.AuthorizeAsync(new BillingAuthorizeRequest(
                     route.ProviderId, route.ModelId, 1, "qianchuan-copy-" + Guid.NewGuid().ToString("N"),
-                    BillingMode.Video, ""), lifetime.Token);
+                    BillingMode.PerCall, ""), lifetime.Token);
                 usage = authorization.UsageId;
                 Check();
                 // The route's extra body is copied so setting temperature does not change the
@@ -125,13 +125,13 @@ public sealed partial class MainWindow
                     "Douyin: exactly 5 distinct titles, each at most 30 Chinese characters, strong first-three-seconds hooks, spoken-friendly; body 40-80 Chinese characters as the caption, ending with 2-4 hashtags.\n" +
                     "Every title must be usable on its own; do not number them.",
                     QianchuanCopyWriter.Data(facts), media, "video_url",
-                    lifetime.Token, reviewing: false);
+                    lifetime.Token, reviewOutput: false);
                 // Check runs after the model call and after parsing, so a session that ended or
                 // output that cannot be parsed leaves the charge unsettled and voided.
                 Check();
                 var copy = QianchuanCopyWriter.Parse(text);
                 Check();
-                var settlement = await billing.SettleAsync(authorization.UsageId, 1);
+                var settlement = await billing.SettleAsync(authorization.UsageId, 1, CancellationToken.None);
                 // Cleared right after settlement so the finally block never voids a charge that
                 // was already settled.
                 usage = null;
@@ -212,6 +212,18 @@ public sealed partial class MainWindow
             var regenerate = new Button { Name = "QianchuanCopyRegenerate", Content = "重新生成（¥0.20）", MinHeight = 36 };
             close.Click += (_, _) => dialog.Close();
             regenerate.Click += (_, _) => { retry = true; dialog.Close(); };
+            // Copies one platform's titles and body to the system clipboard; the dialog's title
+            // reports the result.
+            async Task Copy(string platform, string text)
+            {
+                if (dialog.Clipboard is not { } clipboard) return;
+                try
+                {
+                    await Avalonia.Input.Platform.ClipboardExtensions.SetTextAsync(clipboard, text);
+                    dialog.Title = $"{product.Name} · 已复制{platform}文案";
+                }
+                catch (Exception) { dialog.Title = $"{product.Name} · 复制失败，请检查系统剪贴板后重试"; }
+            }
             Control CopyPlatform(string platform, QianchuanPlatformCopy item)
             {
                 var titleText = AppUi.Text(14, item.Titles.Count == 0 ? "未返回标题" : string.Join("\n", item.Titles.Select((title, number) => $"{number + 1}. {title}")), FontWeight.SemiBold);
@@ -250,7 +262,7 @@ public sealed partial class MainWindow
             && accessEpoch == Interlocked.Read(ref owner.qianchuanAccessEpoch);
         private bool CanUse => Active && authorized && owner.qianchuanAllowed;
         private readonly MainWindow owner;
-        private readonly (string Provider, string Model, string ApiKey, int? MaxParticipants) session;
+        private readonly (string Base, string Account, string Sub, int? Id) session;
         private readonly string cacheScope, principal;
         private readonly long accessEpoch;
         private readonly CancellationTokenSource lifetime;

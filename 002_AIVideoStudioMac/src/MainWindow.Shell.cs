@@ -212,6 +212,36 @@ public sealed partial class MainWindow
                 }
             }
 
+            /// <summary>
+            /// A board row offers editing, making it the model's default and deleting it; remote
+            /// boards change on the server first, the local store follows while the dialog is open.
+            /// </summary>
+            public void AddBoardActions(WrapPanel actions, ModelGroomingAsset board, long version)
+            {
+                actions.Children.Add(view.Action("ModelGroomingEdit-" + board.AssetId, "编辑妆发", () =>
+                {
+                    // Editing hands the board back only when no change runs and the row belongs to
+                    // the current render.
+                    if (IsOpen() && !mutating && version == render)
+                    {
+                        createRequested = true;
+                        editRequested = board;
+                        dialog.Close();
+                    }
+                    return Task.CompletedTask;
+                }));
+                actions.Children.Add(MutationAction("ModelGroomingDefault-" + board.AssetId, board.IsDefault ? "已设为默认" : "设为默认", version, async () =>
+                {
+                    if (board.Remote) await view.client.SetDefaultGroomingAsync(model, board.AssetId, token);
+                    if (IsOpen()) ModelGroomingStore.SetDefault(model.ModelId, board.AssetId);
+                }, "已设为该模特的默认妆发。"));
+                actions.Children.Add(MutationAction("ModelGroomingDelete-" + board.AssetId, "删除色板", version, async () =>
+                {
+                    if (board.Remote) await view.client.DeleteGroomingAsync(model, board.AssetId, token);
+                    if (IsOpen()) ModelGroomingStore.Remove(board.AssetId);
+                }, "已删除这套妆发资产。"));
+            }
+
             public Button MutationAction(string name, string label, long version, Func<Task> action, string success)
                 => view.Action(name, label, async () =>
                 {

@@ -34,14 +34,16 @@ public sealed partial class MainWindow
             }
             var analysis = layer.Analysis;
             var content = Col(T("整组风格摘要 · V5", 20), T(analysis.Summary, 14));
-            Chips("风格关键词", analysis.StyleKeywords);
-            Chips("配色关系", analysis.ColorRelationships);
-            Chips("廓形与穿法", analysis.SilhouetteAndWearing);
-            Chips("关键元素", analysis.KeyElements);
-            Chips("妆发与气质", [analysis.HairMakeupAndMood]);
-            Chips("摄影语言", [analysis.Photography]);
+            var sections = new DetailSections { content = content, view = this, style = style, photo = photo };
+            var detail = new DetailVersion { version = detailVersion, sections = sections };
+            sections.AddSection("风格关键词", analysis.StyleKeywords);
+            sections.AddSection("配色关系", analysis.ColorRelationships);
+            sections.AddSection("廓形与穿法", analysis.SilhouetteAndWearing);
+            sections.AddSection("关键元素", analysis.KeyElements);
+            sections.AddSection("妆发与气质", [analysis.HairMakeupAndMood]);
+            sections.AddSection("摄影语言", [analysis.Photography]);
             if (analysis.Branches is { Count: > 0 })
-                Chips("风格分支", analysis.Branches.Select(b => $"{b.Name}：{b.Features}（{string.Join("、", b.Photos)}）"));
+                sections.AddSection("风格分支", analysis.Branches.Select(b => $"{b.Name}：{b.Features}（{string.Join("、", b.Photos)}）"));
             if (analysis.RepresentativePhotos is { Count: > 0 })
             {
                 var representations = Col(T("代表照片", 16));
@@ -50,12 +52,13 @@ public sealed partial class MainWindow
                     // Single throws if a representative number has no matching reference or
                     // matches more than one, and the same holds for the slot lookup below, so the
                     // analysis and the stored photos must agree one to one.
-                    var source = layer.References.Single(reference => reference.SourceNumber == representative.Number);
-                    var reference = style.Photos.Single(candidate => candidate.Number == source.SourceSlotNumber);
+                    var match = new RepresentativeMatch { representative = representative, detail = detail };
+                    var source = layer.References.Single(match.IsRepresentative);
+                    var referencePhoto = new ReferencePhoto { source = source, match = match };
+                    var reference = referencePhoto.reference = style.Photos.Single(referencePhoto.IsSource);
                     var thumbnail = new Image { Width = 72, Height = 96, Stretch = Stretch.Uniform };
-                    AttachPreview(thumbnail, token => layer.GetThumbnailAsync(view, source, token), false, null, token => layer.GetPreviewAsync(view, source, token));
-                    var button = B("查看代表参考图 " + source.Number, "StyleLibraryRepresentative-" + source.Number,
-                        async () => await ShowPreview(style.Slot, "整组风格参考图", StyleLightweightPresentation.Image(ui, layer, source)));
+                    AttachPreview(thumbnail, referencePhoto.ThumbnailAsync, false, null, referencePhoto.PhotoAsync);
+                    var button = B("查看代表参考图 " + source.Number, "StyleLibraryRepresentative-" + source.Number, referencePhoto.SelectAsync);
                     button.HorizontalAlignment = HorizontalAlignment.Stretch;
                     button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
                     // The button content is replaced by a two-column grid with the thumbnail in
@@ -134,67 +137,9 @@ public sealed partial class MainWindow
             return id[..Math.Min(12, id.Length)];
         }
 
-        private async Task<MatchReview> ReviewMatches(BatchOperation operation, JsonElement preview)
-        {
-            BatchOutcome outcome = await operation.Job.LoadCheckpointOutcomeAsync();
-            // Only a finished checkpoint (cancelled, succeeded or failed) with a stored preview
-            // replaces the incoming preview, so the reservation list below reflects what the job
-            // actually recorded.
-            if (outcome is { State: GarmentBatchFormStates.Cancelled or GarmentBatchFormStates.Succeeded or GarmentBatchFormStates.Failed, Preview: not null })
-            {
-                preview = outcome.Preview!.Value;
-                // The credit display is applied at most once per view; MarkCreditDisplay stays
-                // true afterwards, so a later review never reapplies preview credits over the
-                // current reservation.
-                if (preview.ValueKind == JsonValueKind.Object && !MarkCreditDisplay
-                    && GarmentBatchCreditDisplay.FromPreview(preview) is { } previewDisplay)
-                {
-                    MarkCreditDisplay = true;
-                    previewDisplay.ApplyTo(reservation);
-                }
-            }
-            var reservations = preview.TryGetProperty("reservations", out var items) && items.ValueKind == JsonValueKind.Array
-                ? items.EnumerateArray().Where(item => BatchFlag(item, "reserved")).ToArray()
-                : Array.Empty<JsonElement>();
-            // With no reserved items there is nothing to confirm: the operation is marked as
-            // having nothing remaining and the card is refreshed before returning an incomplete
-            // review.
-            if (reservations.Length == 0)
-            {
-                operation.Remaining = 0;
-                operation.Card.Update(operation.Snapshot, operation.Card.Root);
-                return new();
-            }
-            // A cancelled job keeps every reservation outstanding, so Remaining counts them all
-            // and no confirmation panel is shown.
-            if (outcome.State == GarmentBatchFormStates.Cancelled)
-            {
-                operation.Remaining = reservations.Length;
-                return new();
-            }
-
-            // The review panel waits on the completion source created below; a click on either
-            // button resolves it, and the panel is removed in the finally block even if the wait
-            // or disposal throws.
-            var status = T("正在音晴，请稍后", 15);
-            completed = new System.Threading.Tasks.TaskCompletionSource<bool>();
-            var useButton = new Button { Content = $"全部使用 ¥{operation.ReserveCostCent / 100m:0.00}" };
-            // The skip amount is the current reservation minus this operation's cost, clamped at
-            // zero; for example 300 cents reserved against a 120 cent cost shows ¥1.80, and 100
-            // against 120 shows ¥0.00.
-            var skipButton = new Button { Content = $"均略过 ¥{Math.Max(reservation.CurrentReserveCent - operation.ReserveCostCent, 0) / 100m:0.00}" };
-            // Both buttons are disabled on the first click and TrySetResult ignores repeats, so a
-            // double click cannot record a second choice.
-            useButton.Click += (_, _) => { Choice = completion.Submitted ? MatchReviewChoice.Submitted : MatchReviewChoice.Use; status.Text = "正在提交…"; useButton.IsEnabled = skipButton.IsEnabled = false; completion.TrySetResult(true); };
-            skipButton.Click += (_, _) => { Choice = completion.Submitted ? MatchReviewChoice.Submitted : MatchReviewChoice.Skip; status.Text = "正在提交…"; useButton.IsEnabled = skipButton.IsEnabled = false; completion.TrySetResult(true); };
-            var panel = new StackPanel { Spacing = 10, Children = { T($"商品有相近记录。若使用记录，还会保存{(overallDisplay is not null ? "整体商品识别" : "商品信息")}、整组风格分析和参考图限定/偏好。确认后会实际收取 ¥{BatchPriceCent / 100m:0.00}。", 14), status, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { skipButton, useButton } } } };
-            groupsPanel.Children.Add(panel);
-            try { await completed.Task; await operation.Job.DisposePresentationAsync(); }
-            finally { groupsPanel.Children.Remove(panel); }
-            // SkippedCent repeats the clamped difference shown on the skip button, whichever
-            // button was pressed.
-            return new() { Completed = true, SkippedCent = Math.Max(reservation.CurrentReserveCent - operation.ReserveCostCent, 0) };
-        }
+        // (Another build's ReviewMatches stood here, on operation.Job, GarmentBatchFormStates and
+        // MatchReviewChoice, which exist nowhere; the match review is ChooseMatchProducts,
+        // MainWindow.135.cs.)
 
         private static Control MatchMetric(string label, string grade)
         {

@@ -46,9 +46,8 @@ public sealed partial class MainWindow
             portraitRow.Children.Add(portraitViewport);
             Grid.SetColumn(pick, 1);
             portraitRow.Children.Add(pick);
-            // The preview prefers the model's URL, then its thumbnail path, then the picked
-            // portrait path.
-            owner.AttachImagePreview(portraitViewport, () => [new(modelName.Text ?? "模特头像", model?.ThumbnailUrl ?? model?.ThumbnailPath ?? portraitPath ?? "")], () => model is not null && modelName.Text != style.ModelReference?.Name, null);
+            // The preview opens the picked portrait path.
+            owner.AttachImagePreview(portraitViewport, () => [new(modelName.Text ?? "模特头像", _ => Task.FromResult(portraitPath ?? ""))], () => model is not null, null);
             var clear = B("取消指定", "StyleBatchModelClear", () => Task.CompletedTask);
             clear.IsVisible = false;
             var groupLabel = T("选择商品分组", 14);
@@ -130,7 +129,7 @@ public sealed partial class MainWindow
                     operation.Check();
                     if (chosen is { } choice)
                     {
-                        var preview = await Task.Run(() => owner.ModelDisplayImage(choice.Item1.LocalPath), operation.Token);
+                        var preview = await Task.Run(() => LoadThumbnailBitmap(choice.Item2), operation.Token);
                         // The operation may have been cancelled while the preview was loading; the
                         // new bitmap is freed before Check throws, so it never reaches the image.
                         if (!operation.Current) { preview.Dispose(); operation.Check(); }

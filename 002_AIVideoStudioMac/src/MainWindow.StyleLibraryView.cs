@@ -82,7 +82,7 @@ public sealed partial class MainWindow
             Grid.SetColumn(picker, 1);
             header.Children.Add(picker);
             // The preview offers an item only while both a model and its decoded portrait are set.
-            owner.AttachImagePreview(viewport, () => model is null || portrait is null ? [] : [new(portrait, style.Name ?? "模特", model.Name, [], null)], () => false, null);
+            owner.AttachImagePreview(viewport, () => model is null || portrait is null || modelPath is null ? [] : [new(model.Name, _ => Task.FromResult(modelPath))], () => false, null);
             var clear = B("取消指定", "StyleBatchModelClear", () => Task.CompletedTask);
             clear.IsVisible = false;
             var groupLabel = T("选择商品分组", 14);
@@ -166,8 +166,7 @@ public sealed partial class MainWindow
                     if (choice is null) continue;
                     var replacement = await Task.Run(() =>
                     {
-                        using var data = VerifiedLibraryFile.Read(choice.Value.Path, "aivs.mpf");
-                        using var stream = new MemoryStream(data.Bytes.ToArray(), false);
+                        using var stream = File.OpenRead(choice.Value.Path);
                         return Bitmap.DecodeToWidth(stream, 96, BitmapInterpolationMode.MediumQuality);
                     }, operation.Token);
                     // The operation may have ended while decoding ran; the new bitmap is disposed
@@ -257,18 +256,20 @@ public sealed partial class MainWindow
                     Refresh();
                     throw;
                 }
-                // The persist is not awaited; it closes the form on success or re-enables saving
-                // through the last callback, and version lets it reject stale writes.
-                _ = PersistDetailAsync(
-                    () => style.WithPhotoReferenceRoles(photo.Id, result),
-                    "图片用途已保存，历史任务不变",
-                    version,
-                    () => form.Window.Close(),
-                    () =>
+                // The save is not awaited; it closes the form on success or re-enables saving,
+                // and version lets it drop a result for a detail that moved on.
+                _ = form.Run(async () =>
+                {
+                    try
                     {
-                        saving = false;
-                        Refresh();
-                    });
+                        var updated = await client.SetPhotoScopeAsync(style.StyleId, photo.PhotoId, result, form.Cancellation.Token);
+                        form.Check();
+                        if (!DetailCurrent(style, photo, version)) return;
+                        Update(updated); form.Window.Close(); ShowDetail(updated);
+                        status.Text = "图片用途已保存，历史任务不变";
+                    }
+                    finally { saving = false; if (form.Window.IsVisible) Refresh(); }
+                });
             };
             await form.Show(new StackPanel(), save, null, "取消");
         }

@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using System.ComponentModel;
 using System.Security.Cryptography;
 namespace AIVideoStudio.Mac;
@@ -32,8 +33,8 @@ public sealed partial class MainWindow
   headerColumn.Spacing=4;
   grid.Children.Add(headerColumn);
   var options=new Grid{Name="VideoCaptureOptions",ColumnDefinitions=new ColumnDefinitions("*,*,*"),RowDefinitions=new RowDefinitions("Auto,Auto"),ColumnSpacing=4,RowSpacing=4};
-  var single=CreationModeChoice("ReferenceEditModeChoice","复刻参考视频",SinglePublishMode.ReferenceEdit);
-  var original=Button("原创拍新片",OriginalContentAsync);
+  var single=CreationModeChoice("ReferenceEditModeChoice","复刻参考视频",0);
+  var original=Button("原创拍新片",() => ShowCreationOriginalContentAsync(form));
   original.Name="VideoOriginalContent";
   original.MinWidth=0;
   original.Padding=new(6);
@@ -44,7 +45,7 @@ public sealed partial class MainWindow
   // Original content, self-directed mode and talking replica are enabled only for a single video
   // publish.
   original.Bind(IsEnabledProperty,new Binding("IsVideoSingle"){Source=c});
-  var self=CreationModeChoice("SelfDirectedModeChoice","自导原创",SinglePublishMode.SelfCreate);
+  var self=CreationModeChoice("SelfDirectedModeChoice","自导原创",2);
   self.Bind(IsEnabledProperty,new Binding("IsVideoSingle"){Source=c});
   options.Children.Add(single);
   options.Children.Add(original);
@@ -60,7 +61,7 @@ public sealed partial class MainWindow
   clearSceneEdit.Name="ClearSceneEdit";
   var sceneEditRow=Column(sceneEditSummary,clearSceneEdit);
   sceneEditRow.Bind(Visual.IsVisibleProperty,new Binding("HasSceneEdit"){Source=c});
-  var talkingReplica=Button("复刻讲解",TalkingReplicaAsync);
+  var talkingReplica=Button("复刻讲解",() => ShowCreationOriginalContentAsync(form,"replica"));
   talkingReplica.Name="VideoTalkingReplica";
   talkingReplica.Bind(IsEnabledProperty,new Binding("IsVideoSingle"){Source=c});
   var reshootBox=new CheckBox{Name="ReferenceReshootChoice",Content="参考重拍非复刻",FontSize=12};
@@ -88,7 +89,7 @@ public sealed partial class MainWindow
   clear.Name="VideoReferenceClear";
   clear.MinWidth=0;clear.Height=36;
   clear.VerticalAlignment=VerticalAlignment.Center;
-  var accessoryRemoval=Button("移除配饰",() => AnalyzeAndRecordAccessoriesAsync(RemovalSyntheticGarmentPaths()));
+  var accessoryRemoval=Button("移除配饰",() => ShowVideoAccessoryRemovalAsync(form));
   accessoryRemoval.Name="AccessoryRemovalButton";
   accessoryRemoval.MinWidth=0;accessoryRemoval.FontSize=12;accessoryRemoval.Padding=new(8,4);
   accessoryRemoval.Height=36;accessoryRemoval.VerticalAlignment=VerticalAlignment.Center;
@@ -99,11 +100,11 @@ public sealed partial class MainWindow
   talkingReplica.Margin=new Thickness(0);
   var actions=new WrapPanel{Name="VideoReferenceActions",ItemSpacing=8,LineSpacing=8};
   actions.Children.Add(action);actions.Children.Add(talkingReplica);actions.Children.Add(accessoryRemoval);actions.Children.Add(clear);
-  actions.SizeChanged+=(_,_)=>LayoutVideoCaptureOptions();
+  actions.SizeChanged+=(_,_)=>{action.MaxWidth=Math.Min(220,actions.Bounds.Width);actionText.MaxWidth=Math.Max(0,action.MaxWidth-50);actionText.TextTrimming=TextTrimming.CharacterEllipsis;};
   Grid.SetRow(actions,2);grid.Children.Add(actions);
   var referenceList=new WrapPanel{Name="VideoReferenceList",ItemSpacing=6,LineSpacing=6};
   Grid.SetRow(referenceList,3);grid.Children.Add(referenceList);
-  var media=CreationVideoMedia(grid);
+  var media=(MacMediaPlayer)CreationVideoMedia(grid);
   // NaN clears any fixed height so the media fills the star row.
   media.Height=double.NaN;
   var selfPhoto=new ContentControl{Name="SelfDirectedSourcePreview",HorizontalContentAlignment=HorizontalAlignment.Stretch,VerticalContentAlignment=VerticalAlignment.Stretch};
@@ -126,37 +127,82 @@ public sealed partial class MainWindow
   // One handler serves both the composer and its video project, so it checks the sender before the
   // property name. Every handler is posted to the UI thread because the change can be raised off
   // it. Any composer change also refreshes the audio preview.
-  PropertyChangedEventHandler changed=(sender,e)=>{if(ReferenceEquals(sender,c)&&e.PropertyName is nameof(WorkbenchStateStore.SinglePublishMode) or nameof(WorkbenchStateStore.OperationMode))Dispatcher.UIThread.Post(Update);else if(ReferenceEquals(sender,c.Video)&&e.PropertyName==nameof(VideoReferenceProject.ReferencePaths))Dispatcher.UIThread.Post(UpdateCreationVideo);if(ReferenceEquals(sender,c.Video)&&(e.PropertyName==nameof(VideoReferenceProject.ReferencePaths)||e.PropertyName==nameof(VideoReferenceProject.ReferenceEditType)))Dispatcher.UIThread.Post(UpdateVideoAccessoryRemovalVisibility);if(ReferenceEquals(sender,c))Dispatcher.UIThread.Post(UpdateVideoAudioPreview);};
+  // One handler serves both the composer and its video project; it is posted to the UI thread
+  // because the change can be raised off it.
+  PropertyChangedEventHandler changed=(_,_)=>Dispatcher.UIThread.Post(UpdateCreationVideo);
   // Unsubscribing when the grid leaves the visual tree stops the composer and video project from
   // keeping this grid alive and updating it after it is gone.
   c.PropertyChanged+=changed;c.Video.PropertyChanged+=changed;grid.DetachedFromVisualTree+=(_,_)=>{c.PropertyChanged-=changed;c.Video.PropertyChanged-=changed;};
   grid.SizeChanged += (_, _) => LayoutVideoCaptureOptions();
-  // Dropping onto the preview adds a reference. It is accepted only while the count is under
-  // MaxReferencesVideo and no product composite video is set.
-  FileInputBehavior.Attach(previews,FileInputKind.Video,FilePaths,p => Dispatcher.UIThread.Post(() =>
+  // Dropping onto the preview or the add button picks a reference. Only the first path is used.
+  // Batch mode sets one reference for all outfits; the other modes go through the owned-operation
+  // wrapper.
+  Task Pick(IReadOnlyList<string> paths)=>c.IsVideoBatch?PickVideoBatchReferenceAsync(form,null,paths[0]):VideoOwnedAsync(form,(owns,ct)=>SelectCreationReferenceAsync(paths[0],owns,ct));
+  FileInputBehavior.Attach(previews,FileInputKind.Video,Pick,message=>notification.Text=message,() => !c.IsComposerInputLocked,() => PhotoBatchSession(),true,true);
+  FileInputBehavior.Attach(action,FileInputKind.Video,Pick,message=>notification.Text=message,() => !c.IsComposerInputLocked,() => PhotoBatchSession(),true,true);
+  RadioButton CreationModeChoice(string name,string label,int index)
   {
-   // The playable path is stored, not the dropped path, so later analysis and preview read the
-   // same file.
-   var playable=PlayableVideoPath(p);c.AddVideoReference(playable);
-   // Reference edits predict actions from all references plus the text prompt. Every other edit
-   // type re-runs accessory analysis instead. Either way, the view refreshes after that work is
-   // started.
-   if(string.Equals(c.Video.ReferenceEditType,AgentVideoReferenceEditType.Reference,StringComparison.OrdinalIgnoreCase))PredictVideoActions(c.Video.ReferencePaths,c.Video.TextPrompt);else AnalyzeAndRecordAccessoriesAsync(RemovalSyntheticGarmentPaths());UpdateCreationVideo();
-  }),() => c.Video.ReferencePaths.Count<MainViewModel.MaxReferencesVideo && string.IsNullOrWhiteSpace(c.ProductCompositeJob.VideoPath),() => PhotoBatchSession(),true,true);
-  // Dropping on the add button replaces the whole reference set rather than appending to it.
-  // Unlike the preview drop, this has no count limit.
-  FileInputBehavior.Attach(action,FileInputKind.Video,FilePaths,p => Dispatcher.UIThread.Post(() =>
+   var text=Text(label,12,"#F2F3F5");
+   text.TextAlignment=TextAlignment.Center;
+   var radio=new RadioButton{Name=name,GroupName="VideoCaptureMode",Content=text,MinWidth=0,Padding=new Thickness(6),HorizontalAlignment=HorizontalAlignment.Stretch};
+   radio.Classes.Add("photo-segment");
+   // The binding is one-way. The IsCheckedChanged handler writes the value back only when it
+   // differs, which avoids a feedback loop with the view model.
+   radio.Bind(ToggleButton.IsCheckedProperty,new Binding("VideoCaptureIndex"){Source=c,Mode=BindingMode.OneWay,Converter=new Avalonia.Data.Converters.FuncValueConverter<int,bool>(x=>x==index)});
+   radio.IsCheckedChanged+=(_,_)=>{if(radio.IsChecked==true&&c.VideoCaptureIndex!=index)c.VideoCaptureIndex=index;};
+   return radio;
+  }
+  void LayoutVideoCaptureOptions()
   {
-   // ToArray snapshots the list so the cache can be pruned while iterating. The incoming path is
-   // kept, so dropping the same file again keeps its cached playable copy.
-   foreach (var old in c.Video.ReferencePaths.ToArray())
-    if(old!=p)PlayableVideoPathCache.Remove(old);
-   var playable=PlayableVideoPath(p);
-   // SetVideoReference runs only after pruning, so the cache never holds entries for references
-   // that are no longer in the set.
-   c.SetVideoReference(playable);
-   if(string.Equals(c.Video.ReferenceEditType,AgentVideoReferenceEditType.Reference,StringComparison.OrdinalIgnoreCase))PredictVideoActions(c.Video.ReferencePaths,c.Video.TextPrompt);else AnalyzeAndRecordAccessoriesAsync(RemovalSyntheticGarmentPaths());UpdateCreationVideo();
-  }),() => string.IsNullOrWhiteSpace(c.ProductCompositeJob.VideoPath),() => PhotoBatchSession(),true,true);
+   var outer=grid.GetVisualAncestors().OfType<Border>().FirstOrDefault(x=>x.Name=="CreationVideoPhotographyPanel");
+   // The outer photography panel is measured when it is found, and the options grid is the
+   // fallback. A width of 0 means not measured yet, so the three-column layout is kept. Below
+   // 330 the self option moves to a second row and spans both columns.
+   double columnWidth=((Control?)outer??options).Bounds.Width;
+   bool narrow=columnWidth>0&&columnWidth<330;
+   options.ColumnDefinitions=new ColumnDefinitions(narrow?"*,*":"*,*,*");
+   Grid.SetRow(self,narrow?1:0);
+   Grid.SetColumn(self,narrow?0:2);
+   Grid.SetColumnSpan(self,narrow?2:1);
+  }
+  // Batch mode clears its single shared reference, and other modes clear the whole reference list.
+  void ClearVideo(){if(c.IsVideoBatch)c.SetVideoBatchReference(null,null);else c.ClearReferenceVideos();}
+  void UpdateCreationVideo()
+  {
+   media.IsVisible=c.ShowSingleVideoReference;
+   selfBorder.IsVisible=c.IsSelfDirectedVideo&&!c.Video.HasFile;
+   actionText.Text=c.IsVideoBatch?"全部搭配使用同一视频":c.ReferenceVideoButtonText;
+   clear.IsVisible=c.HasReferenceVideoList||c.Video.HasFile;errors.IsVisible=c.Video.HasErrors;
+   // The chips are rebuilt from scratch on every refresh, so each click handler captures the
+   // current video item.
+   referenceList.IsVisible=c.ShowReferenceVideoList;referenceList.Children.Clear();
+   foreach(var video in c.ReferenceVideos)
+   {
+    var titleText=Text($"{video.Index}. {video.FileName}",11,video.IsSelected?"#D9D0FF":"#DDE1EA");
+    var meta=Text($"{video.MetaLabel}{(video.StatusLabel.Length>0?" · "+video.StatusLabel:"")}",10,"#9FA8BC");
+    var remove=new Button{Content="×",FontSize=11,Padding=new Thickness(5,1),MinWidth=0,MinHeight=0,Margin=new Thickness(0)};
+    remove.Click+=(_,_)=>{c.RemoveReferenceVideo(video);UpdateCreationVideo();};
+    var content=new Grid{ColumnDefinitions=new ColumnDefinitions("*,Auto"),ColumnSpacing=4};
+    content.Children.Add(Column(titleText,meta));
+    Grid.SetColumn(remove,1);content.Children.Add(remove);
+    var chip=new Border{Child=content,Padding=new Thickness(7,4),CornerRadius=new CornerRadius(7),Background=Brush.Parse(video.IsSelected?"#332D4A":"#20242E"),BorderBrush=Brush.Parse(video.IsSelected?"#8F7BD8":"#343A48"),BorderThickness=new Thickness(1),MaxWidth=260};
+    chip.PointerPressed+=(_,_)=>{c.SelectReferenceVideo(video);UpdateCreationVideo();};
+    referenceList.Children.Add(chip);
+   }
+   note.Text=c.IsSelfDirectedVideo?"可选参考视频，按原片动作、镜头和节奏编排。留空则根据穿搭自动编排。":
+             c.IsVideoGroup?"所有人物在同一画面出镜；建议参考视频与上传人物数量一致。":
+             c.IsOriginalMode?"参考视频提供动作、场景和镜头思路，结合当前穿搭拍摄新片。":
+             "按商品逐件替换对应位置，新增商品加入画面；未提供的原商品保留，移除项按配置执行。";
+   // Playback is paused whenever the player is hidden, so audio does not continue unseen.
+   if(!media.IsVisible)media.Pause();
+   var path=c.AllImagePaths.FirstOrDefault();
+   // The preview is rebuilt only when the first photo path changes.
+   if(path!=photoPath)
+   {
+    photoPath=path;
+    selfPhoto.Content=path is null?Text("请在第一步添加穿搭照片。",12,"#F2F3F5"):PhotoPreview(path,1200);
+   }
+  }
   UpdateCreationVideo();
   return grid;
  }

@@ -135,7 +135,7 @@ public sealed partial class MainWindow : Window
             bootstrap.Context.Validate();
             // RecordJob runs synchronously on the UI thread, so the record exists before assets
             // are imported into it.
-            Avalonia.Threading.Dispatcher.UIThread.Invoke(() => bootstrap.Context.Owner.vm.RecordJob(record!));
+            Avalonia.Threading.Dispatcher.UIThread.Invoke(() => bootstrap.Context.Owner.vm.RegisterClientShootPreparing(record!));
             bootstrap.Context.Validate();
             var checkpoint = bootstrap.Context.Owner.CreationVideoBatchImportCheckpoint;
             if (checkpoint != null)
@@ -189,7 +189,7 @@ public sealed partial class MainWindow : Window
                 // targets without a reference instead of with the old one.
                 foreach (var target in targets.Where(x => !x.Submitted))
                     c.SetVideoBatchReference(target, null);
-                var info = await MediaProbe.ProbeAsync(path, selectionCancellation);
+                var info = await Task.Run(() => MediaProbe.Probe(path), selectionCancellation);
                 selectionCancellation.ThrowIfCancellationRequested();
                 if (!owns() | collectionChanged || !c.IsVideoBatch || c.IsSelfDirectedVideo != homepageFreestyle || !roster.SequenceEqual(c.VideoBatchItems)) return;
                 if (info.DurationSeconds <= 0 || info.Width <= 0 || info.Height <= 0)
@@ -255,10 +255,12 @@ public sealed partial class MainWindow : Window
     {
         var c = vm.Composer;
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,auto") };
+        // A 120 × 90 drop surface takes a video file as this outfit's reference.
+        var drop = new Border { Width = 120, Height = 90, Background = Brush.Parse("#1F232C"), CornerRadius = new CornerRadius(8) };
+        FileInputBehavior.Attach(drop, FileInputKind.Video, async paths => await PickVideoBatchReferenceAsync(row, item, paths[0]), message => vm.StatusBar = message);
         var preview = new StackPanel { Margin = new Thickness(0, 6, 0, 0), Children =
         {
-            MediaDropSurface.Create("", 120, 90, false, (Func<IReadOnlyList<string>, Task>)(async paths => await PickVideoBatchReferenceAsync(row, item, paths[0])),
-                onError: message => vm.StatusBar = message),
+            drop,
         } };
         // The session and epoch are captured at creation. A preview built for an earlier account
         // or session disables itself rather than playing.
@@ -271,7 +273,7 @@ public sealed partial class MainWindow : Window
         Button play;
         Button enlarge = new() { Content = "放大", MinHeight = 26, Padding = new Thickness(9, 0), IsEnabled = false,
             IsVisible = false, HorizontalAlignment = HorizontalAlignment.Left,
-            Command = new AsyncCommand(() => PickVideoBatchReferenceAsync(row, item, null)) };
+            Command = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(() => PickVideoBatchReferenceAsync(row, item, null)) };
 
         void ClearReference()
         {
@@ -483,7 +485,7 @@ public sealed partial class MainWindow : Window
         timer.Tick += (_, _) => Check();
         dialog.Opened += (_, _) => timer.Start();
         dialog.Closing += (_, _) => timer.Stop();
-        _ = photoBatchCancellation!.Token.Register(PostCancel);
+        _ = photoBatchOperation!.Token.Register(PostCancel);
         try
         {
             return await dialog.ShowDialog<AppDialogResult>(this);

@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
     private bool photoDirectoryPicking;
     private bool photoBatchWindowClosed;
     private long photoBatchSessionEpoch;
-    private (string Session, string EmployeeID, string Prefix, int? ExistingCount) photoBatchSession;
+    private (string Base, string Account, string Sub, int? Id) photoBatchSession;
     private CancellationTokenSource? photoBatchOperation;
     private Func<Task>? photoBatchCallback;
     private PhotoFinishEditorWindow? photoFinishEditor;
@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
     private CancellationTokenSource? videoBatchOperation;
     private Func<Task>? videoBatchCallback;
     private long videoBatchProviderEpoch;
-    private (string Model, string Resolution, string Ratio, string Audio) videoBatchPricing;
+    private (string Provider, string Model, string Resolution, string Analysis) videoBatchPricing;
     private bool videoDirectoryPicking;
     private CancellationTokenSource? batchReferenceSelection;
     private bool originalContentOpen;
@@ -170,8 +170,8 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// Opens the account-access dialog, at most one at a time, for the signed-in administrator.
-    /// Each row has two toggles that grant or withdraw the "image2" and "video" rights for one team
-    /// account. Every change is saved on the server first, then mirrored into the local settings.
+    /// Each row has a toggle that grants or withdraws the Qianchuan material right for one account.
+    /// Every change is saved on the server first, then the account list is read again.
     /// </summary>
     private async Task ShowAccountAccessAsync()
     {
@@ -202,144 +202,24 @@ public sealed partial class MainWindow : Window
         var search = new TextBox { Name = "AccountAccessSearch", Watermark = "搜索账号邮箱或名称", MaxLength = 120 };
         var list = new StackPanel { Spacing = 8 };
         var message = Text("正在读取账号…", 13, "#F2F3F5");
-        var accounts = new List<CloudAccountAccess>();
-        // Shared by the load, the toggles and the settings listener. While true, toggle events are
-        // ignored and outside settings changes do not rebuild the list, so only one save runs at a
-        // time and rows are not replaced under it.
-        bool busy = false;
-        // Rebuilds every row from the accounts list. It runs after each search edit, each save and
-        // each settings change, so checkbox state always comes from the accounts list rather than
-        // from old controls.
-        void Render()
-        {
-            list.Children.Clear();
-            string query = search.Text?.Trim() ?? "";
-            // The query is matched case-insensitively against email, name and order number joined
-            // by spaces. An empty or whitespace-only query shows every account.
-            var visible = (from account in accounts
-                           where query.Length == 0
-                                 || (account.Email + " " + account.Name + " " + account.OrderNumber).Contains(query, StringComparison.OrdinalIgnoreCase)
-                           select account).ToList();
-            // The "no match" line appears only when accounts exist. With no accounts at all, the
-            // list stays empty and the status line carries the message.
-            if (visible.Count == 0 && accounts.Count > 0)
-            {
-                list.Children.Add(Muted("没有匹配的账号。"));
-                return;
-            }
-            foreach (var account in visible)
-            {
-                bool grantLocked = AIVideoStudio.App.Services.GrantLockedForRuntime(account);
-                // Marks the row for the signed-in user's own account. The email is trimmed and
-                // lowercased, the session employee ID is lowercased, and the two are compared
-                // ordinally.
-                bool selfLocked = string.Equals(account.Email?.Trim().ToLowerInvariant(),
-                    session.EmployeeID.ToLowerInvariant(), StringComparison.Ordinal);
-                // Both locks are lifted when the account already holds either right. So on a
-                // locked row or the user's own row, toggles stay usable only while something is
-                // granted.
-                bool grantSelf = account.KlingImage2Enabled || account.KlingVideoEnabled;
-                var image2Toggle = new CheckBox
-                {
-                    IsChecked = account.KlingImage2Enabled, IsEnabled = !busy &&
-                        (!grantLocked || grantSelf) && (!selfLocked || grantSelf)
-                };
-                var videoToggle = new CheckBox
-                {
-                    IsChecked = account.KlingVideoEnabled, IsEnabled = !busy &&
-                        (!grantLocked || grantSelf) && (!selfLocked || grantSelf)
-                };
-                var row = new Border { Padding = new Thickness(12), Background = Brush("#171B24") };
-                // Saves one right for this row's account. The team and account IDs are URL-encoded
-                // because they go into the request path. busy stays true for the whole call.
-                async Task TryAsync(string unit, bool enabled, CheckBox checkbox)
-                {
-                    busy = true;
-                    checkbox.IsEnabled = false;
-                    message.Text = "正在保存权限…";
-                    try
-                    {
-                        // AccessSession is assumed non-null here. Values come from the server
-                        // reply, not from the checkbox, so the local state follows what was
-                        // actually stored.
-                        var saved = await client.SetModelToolAccessAsync(session.AccessSession!,
-                            Url.Encode(account.TeamID), Url.Encode(account.AccountID), unit, enabled, cancellation.Token);
-                        // The settings are updated to match the server reply. Because busy is
-                        // still true, the SettingsChanged this raises does not rebuild the list
-                        // mid-save.
-                        await AIVideoStudio.App.Services.UpdateAndPersistSettingsAsync(current =>
-                        {
-                            current.CloudAccountChecked = true;
-                            current.CloudAccountActive = true;
-                            current.CloudCanCreateGeneration = saved.CanCreateGeneration;
-                            current.CloudKlingImage2Enabled = saved.KlingImage2Enabled;
-                            current.CloudKlingVideoEnabled = saved.KlingVideoEnabled;
-                        });
-                        // The account entry is updated in place, so the Render in finally draws
-                        // the saved values.
-                        account.KlingImage2Enabled = saved.KlingImage2Enabled;
-                        account.KlingVideoEnabled = saved.KlingVideoEnabled;
-                        message.Text = "千川素材权限已保存。";
-                    }
-                    catch (Exception exception)
-                    {
-                        // Undoes the click on failure. This raises IsCheckedChanged again, but
-                        // busy is still true, so the handler returns instead of sending a second
-                        // save.
-                        checkbox.IsChecked = !enabled;
-                        message.Text = exception.Message;
-                    }
-                    finally
-                    {
-                        // Cleared before Render so the rebuilt toggles come back enabled, subject
-                        // to the lock rules.
-                        busy = false;
-                        Render();
-                    }
-                }
-                image2Toggle.IsCheckedChanged += async (_, _) =>
-                {
-                    // Drops events fired while a load or save is running, including the
-                    // programmatic rollback in the catch block.
-                    if (busy) return;
-                    await TryAsync("image2", image2Toggle.IsChecked == true, image2Toggle);
-                };
-                videoToggle.IsCheckedChanged += async (_, _) =>
-                {
-                    if (busy) return;
-                    await TryAsync("video", videoToggle.IsChecked == true, videoToggle);
-                };
-                // Column 0 holds the name and email and stretches. Columns 1 and 2 hold the image
-                // and video toggles in that order.
-                var grid = new Grid { ColumnDefinitions = new("*,Auto,Auto"), ColumnSpacing = 12 };
-                var name = Text(account.Name, 14, "#F2F3F5", bold: true);
-                name.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis;
-                var details = new StackPanel { Spacing = 2 };
-                details.Children.Add(name);
-                details.Children.Add(Text(account.Email, 12, "#9AA1B2"));
-                grid.Children.Add(details);
-                grid.Children.Add(AccountAccessToggle("生图", account.Email, image2Toggle));
-                grid.Children.Add(AccountAccessToggle("视频", account.Email, videoToggle));
-                (grid.Children[1] as Control)!.Margin = new Thickness(0, 0, 16, 0);
-                grid.Children[1].SetValue(Grid.ColumnProperty, 1);
-                grid.Children[2].SetValue(Grid.ColumnProperty, 2);
-                row.Child = grid;
-                list.Children.Add(row);
-            }
-        }
+        // The rows, the search and the saves run in the dialog state: each Qianchuan toggle saves
+        // on the server, then reloads the account list, so checkbox state always comes from the
+        // accounts list rather than from old controls.
+        var state = new AccountAccessDialog { dialog = dialog, lifetime = cancellation, session = session, rows = list, accounts = new List<CloudAccountAccess>(), search = search, client = client, status = message };
+        void Render() => state.RenderRows();
         // Posted to the UI thread because SettingsChanged may be raised from another thread. A
         // change that arrives during a save is skipped, and the Render at the end of the save
         // covers it.
         void OnSettingsChanged() => Dispatcher.UIThread.Post(() =>
         {
-            if (!busy)
+            if (!state.busy)
             {
                 Render();
             }
         });
-        search.TextChanged += (_, _) => Render();
+        search.TextChanged += state.OnSearchChanged;
         var close = new Button { Content = "关闭", Name = "AccountAccessClose", MinHeight = 36 };
-        close.Click += (_, _) => dialog.Close();
+        close.Click += state.OnCloseClicked;
         var scroll = Scroll(list);
         dialog.Content = new Grid
         {
@@ -355,31 +235,9 @@ public sealed partial class MainWindow : Window
         // closes, so the closed dialog is not rendered again.
         AIVideoStudio.App.Services.SettingsChanged += OnSettingsChanged;
         // Cancels the load or save still in flight once the window is gone.
-        dialog.Closed += (_, _) => cancellation.Cancel();
-        // The list loads on open, one page of up to 500 accounts. The total count shown may be
-        // larger than the number of rows listed.
-        dialog.Opened += async (_, _) =>
-        {
-            // Search is disabled during the load, so Render cannot run on the still-empty list.
-            busy = true;
-            search.IsEnabled = false;
-            try
-            {
-                var response = await client.ListModelToolAccessAsync(session.AccessSession!, 1, 500, cancellation.Token);
-                accounts = response.Accounts;
-                busy = false;
-                search.IsEnabled = true;
-                message.Text = accounts.Count == 0 ? "当前公司还没有可授权的账号。" : $"共 {response.TotalCount} 个账号";
-                Render();
-            }
-            catch (Exception exception)
-            {
-                // On a load error the dialog stays open with the message and an empty list.
-                busy = false;
-                search.IsEnabled = true;
-                message.Text = exception.Message;
-            }
-        };
+        dialog.Closed += state.OnClosed;
+        // The list loads on open.
+        dialog.Opened += state.OnOpened;
         try
         {
             await dialog.ShowDialog(this);

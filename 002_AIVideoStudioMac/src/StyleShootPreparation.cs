@@ -462,8 +462,7 @@ public sealed class StyleShootPreparation
                     : BackgroundLabel((StyleBackground?)null, style.Background?.Type),
                 publicMakeupPath,
                 publicMakeupDescription, publicBackgrounds, bodyReferencePath,
-                style.BodyProfile?.ToMetrics() ?? sourceStyle?.BodyProfile?.ToMetrics()
-                    ?? BodyProfileStore.Resolve(referencePath, null));
+                style.BodyProfile?.ToMetrics() ?? sourceStyle?.BodyProfile?.ToMetrics());
         }
 
         var privateStyle = selection.Private ?? throw new InvalidOperationException("私有风格快照不可用。");
@@ -604,7 +603,7 @@ public sealed class StyleShootPreparation
             BackgroundLabel(backgrounds), _makeupStore.Get(privateStyle.StyleId)?.Path,
             _makeupStore.Get(privateStyle.StyleId)?.Description, backgroundPaths,
             privateBodyReferencePath,
-            privateStyle.BodyProfile?.ToMetrics() ?? BodyProfileStore.Resolve(rawStylePath, null));
+            privateStyle.BodyProfile?.ToMetrics());
     }
 
     private static string PrepareHiddenReference(string rawPath, string directory)

@@ -417,12 +417,12 @@ public sealed partial class ComposerViewModel
     public CaptureLook? SelectedImageCaptureLook
         => _imageCaptureLookIndex switch
         {
-            1 => CaptureLook.Streetwear,
-            2 => CaptureLook.Editorial,
-            3 => CaptureLook.Natural,
-            4 => CaptureLook.Date,
-            5 => CaptureLook.Sport,
-            6 => CaptureLook.Minimal,
+            1 => CaptureLook.CameraStudio,
+            2 => CaptureLook.CameraEditorial,
+            3 => CaptureLook.CameraFilm,
+            4 => CaptureLook.PhoneSelfie,
+            5 => CaptureLook.PhoneInfluencer,
+            6 => CaptureLook.PhoneSnapshot,
             _ => null
         };
 

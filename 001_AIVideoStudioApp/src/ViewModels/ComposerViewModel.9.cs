@@ -308,16 +308,16 @@ public sealed partial class ComposerViewModel : ObservableObject
         // Explicit target paths come first, then the grouped target images. Missing files are
         // dropped, duplicates are removed without regard to case, and at most 6 are kept.
         var targetImages = request.TargetPaths
-            .Concat(FileOrder(groups, "目标图"))
+            .Concat(FindExistingGroupPaths(groups, "目标图"))
             .Where(path => !string.IsNullOrWhiteSpace(path) && File.Exists(path))
             .Distinct(StringComparer.OrdinalIgnoreCase).Take(6).ToArray();
         // The rerun fails before the workspace is cleared, so a history job with no surviving
         // target leaves the current inputs untouched.
         if (targetImages.Length == 0)
             throw new VideoStudioException("原任务的目标图已经不在了，无法带回素材。", "HistorySourceMissing");
-        var styleImages = FileOrder(groups, "风格参考", "摄影参考");
-        var appearance = FileOrder(groups, "身份参考").FirstOrDefault();
-        var background = FileOrder(groups, "背景板");
+        var styleImages = FindExistingGroupPaths(groups, "风格参考", "摄影参考");
+        var appearance = FindExistingGroupPaths(groups, "身份参考").FirstOrDefault();
+        var background = FindExistingGroupPaths(groups, "背景板");
         // The groups are read before anything is cleared, and the clearing happens only after
         // validation passes.
         ClearWorkspaceInputsForRerun();
@@ -399,7 +399,7 @@ public sealed partial class ComposerViewModel : ObservableObject
         // The shoot selection is kept when the style id matches without regard to case, so
         // choosing the same style again does not reset it.
         if (ActiveStyleShootSelection is null || !string.Equals(ActiveStyleShootSelection.StyleId, style.StyleId, StringComparison.OrdinalIgnoreCase))
-            ActiveStyleShootSelection = new StyleShootSelection(style.StyleId, style.Name);
+            ActiveStyleShootSelection = new StyleShootSelection(style.StyleId, style.Name, style.IsPublic, null, null);
         _photoStyleBackgroundLabel = backgroundLabel ?? "";
         _photoStyleBackgroundPath = backgroundPath;
         // When no background list is given, the single background path becomes a one-item list.

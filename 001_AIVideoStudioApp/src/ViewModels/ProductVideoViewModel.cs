@@ -1490,6 +1490,15 @@ public sealed class ProductVideoViewModel : ObservableObject
         }
     }
 
+    /// <summary>分镜图的本地副本：云端地址需要登录态，下载一次后从数据目录读取。</summary>
+    public async Task<Stream> LoadAuthenticatedImageStreamAsync(ProductVideoStoryboardSlot slot, CancellationToken ct = default)
+    {
+        var name = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(slot.Url)));
+        var path = Path.Combine(_dataRoot, "product-video-frames", name + ".img");
+        if (!File.Exists(path)) await NewClient().DownloadMediaAsync(slot.Url, path, ct);
+        return File.OpenRead(path);
+    }
+
     /// <summary>把成片落盘到输出目录下的项目文件夹，失败不阻断主流程。</summary>
     public async Task<string?> EnsureLocalVideoAsync(CancellationToken ct = default)
     {

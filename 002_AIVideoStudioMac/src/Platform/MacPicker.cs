@@ -5,7 +5,7 @@ using Avalonia.Platform.Storage;
 namespace AIVideoStudio.Mac.Platform;
 
 /// <summary>File and folder pickers over the window's storage provider; a cancelled pick is null or empty.</summary>
-public sealed class MacPicker
+public sealed class MacPicker : AIVideoStudio.App.IAssetPicker
 {
     // The extensions the program's drop regions accept (FileInputBehavior).
     private static readonly FilePickerFileType Images = Type("图片", "jpg", "jpeg", "png", "webp", "bmp", "gif");

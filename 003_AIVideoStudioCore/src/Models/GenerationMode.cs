@@ -21,6 +21,9 @@ public enum GenerationMode
     ReferenceVideo,
     VideoWorkflow,
     DirectorAuto,
+    /// <summary>The mode the video composer's surface-fidelity clause is written for; nothing in this
+    /// version sets it.</summary>
+    Surprise,
     /// <summary>Names the callers use for the normal pipeline.</summary>
     Normal = Edit,
     Clone = Edit,

@@ -512,6 +512,9 @@ public sealed class LiveVideoSpec
     public string? IdentityPath { get; set; }
     public List<string> ProductPaths { get; set; } = new();
     public string? OutputPath { get; set; }
+    /// <summary>这批 LIVE 的声音 / 动作提示词；LIVE 页不填时为空。</summary>
+    public string? AudioPrompt { get; set; }
+    public string? MotionPrompt { get; set; }
     /// <summary>
     /// RecoveryOnly marks a spec that is used only to recover earlier results.
     /// </summary>

@@ -96,6 +96,9 @@ public sealed record PhotoStyleReference(
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool IsPublic { get; init; }
 
+    /// <summary>Body proportions of the chosen style, carried with it to the shoot.</summary>
+    public ShootBodyMetrics? BodyMetrics { get; init; }
+
     /// <summary>
     /// Wraps the analysis and summary as {"common_analysis": ..., "manual_summary": ...}.
     /// AnalysisForPrompt looks for exactly these property names.

@@ -19,6 +19,8 @@ public sealed class CloudBillingClient : IBillingGateway, IDetailProductionBilli
     private readonly Func<AppSettings> _settings;
     private readonly Action<string>? _log;
     private readonly CloudRequest _cloud;
+    // The usage each job id last reserved through this client; BindCurrentUsageToJob(null, ..) names it.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, long> _currentUsage = new(StringComparer.Ordinal);
 
     public CloudBillingClient(HttpClient http, Func<AppSettings> settings, Action<string>? log = null)
     {
@@ -80,7 +82,19 @@ public sealed class CloudBillingClient : IBillingGateway, IDetailProductionBilli
         {
             throw new VideoStudioException("云端没有返回费用授权编号，请联系管理员。", "CloudBadResponse");
         }
+        if (!string.IsNullOrWhiteSpace(request.JobId)) _currentUsage[request.JobId] = authorization.UsageId;
         return authorization;
+    }
+
+    /// <summary>
+    /// 在任务日志里记下预授权与任务的归属（usageId 为空时取该任务号最近一次预授权），
+    /// 供对账时按任务找到扣费。只写日志，不改金额、不授予任何额度。
+    /// </summary>
+    public void BindCurrentUsageToJob(long? usageId, string jobId)
+    {
+        var usage = usageId is > 0 ? usageId.Value : _currentUsage.TryGetValue(jobId ?? "", out var current) ? current : 0;
+        if (usage <= 0 || string.IsNullOrWhiteSpace(jobId)) return;
+        _log?.Invoke($"预授权 usage={usage} 归属任务 {jobId}。");
     }
 
     /// <summary>只读核对一张图片的原预留状态，不新建预留。</summary>

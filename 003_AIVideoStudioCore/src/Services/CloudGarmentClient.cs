@@ -95,6 +95,19 @@ public sealed class CloudGarmentClient
         }
         catch(Exception error)when(error is IOException or UnauthorizedAccessException or JsonException){}
     }
+    /// <summary>
+    /// Body of supplier-import/merge-confirm for a legacy draft that kept no merge context: the
+    /// style's name and number, the import group and supplier, and the hashes of its product images.
+    /// </summary>
+    public static object SupplierMergeBody(SupplierImportPlan plan, SupplierImportStyle style) => new Dictionary<string, object>
+    {
+        ["name"] = style.Name,
+        ["style_no"] = style.StyleNo,
+        ["group_id"] = plan.GroupId,
+        ["supplier"] = plan.Supplier,
+        ["front_hashes"] = style.Images.Where(i => i.Selected && i.Kind == "PRODUCT_SOURCE").Select(i => i.Sha256).ToArray()
+    };
+
     public static HashSet<string> GeneratedStyleIds(IEnumerable<JsonElement> records)
     {
         var all=records.ToArray();

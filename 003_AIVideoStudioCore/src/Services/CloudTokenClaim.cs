@@ -112,6 +112,11 @@ public static class CloudAdmin
         return claim.CanDownload ?? CloudRoles.IsAdmin(claim.Role);
     }
 
+    /// <summary>用公共风格的隐藏素材拍出的结果：素材不对本机开放，不能在本机补生成缺失的图片。</summary>
+    public const string RestrictedShootNotice = "这个拍摄使用了公共风格的隐藏素材，不能在本机补生成缺失的图片。";
+
+    public static bool IsRestrictedShootResult(Models.ClientShootJobSpec shoot) => shoot.HidePrivateStyleInputs;
+
     private static string PickToken(Models.AppSettings settings)
         => string.IsNullOrWhiteSpace(settings.CloudAccountToken)
             ? settings.CloudSubaccountToken : settings.CloudAccountToken;

@@ -359,6 +359,68 @@ public static class DirectorModeSinglePass
         });
     }
     /// <summary>
+    /// Checks the director's single reply against the task and returns a copy of the spec holding
+    /// its results (clothing lock, wearing evidence, identity contracts, scenes, inferred reference
+    /// style and creative plan); the given spec is not changed, so <see cref="Apply"/> copies them
+    /// over. Program-owned fingerprints are bound, each part goes through its own parser, and any
+    /// fault throws PhotoCreativeInvalid.
+    /// </summary>
+    public static ModelPhotoGenerationSpec Compile(string raw, ModelPhotoGenerationSpec spec, Roles roles)
+    {
+        ValidateInputs(spec, roles);
+        System.Text.Json.Nodes.JsonObject root;
+        try { root = DirectorResponseContent.Read(raw); }
+        catch (JsonException ex) { throw PhotoCreativeValidator.Invalid(ex.Message); }
+        Require(root, "Version InputFingerprint ClothingLock WearingEvidence IdentityContracts PhotographyScenes InferredReferenceStyle CreativePlan");
+        BindFingerprint(root, "InputFingerprint", Fingerprint(spec));
+        Nonempty(root["ClothingLock"]!);
+        Array(root["WearingEvidence"]!);
+        // The working copy carries the task context the part parsers read; WorkDirectory is not serialized.
+        var work = JsonSerializer.Deserialize<ModelPhotoGenerationSpec>(JsonSerializer.Serialize(spec))!;
+        work.WorkDirectory = spec.WorkDirectory;
+        try
+        {
+            work.ClothingLock = ImageExecutionPrompt.ParseClothingLock(
+                new System.Text.Json.Nodes.JsonObject { ["clothing_lock"] = root["ClothingLock"]!.DeepClone() }.ToJsonString(), work);
+            work.WearingEvidence = PhotoCreativePlanner.ParseWearing(
+                new System.Text.Json.Nodes.JsonObject { ["wearing_evidence"] = root["WearingEvidence"]!.DeepClone() }.ToJsonString(), work);
+            var contracts = root["IdentityContracts"] as System.Text.Json.Nodes.JsonObject
+                ?? throw PhotoCreativeValidator.Invalid("Director identity contracts must be an object.");
+            work.IdentityContracts = [];
+            foreach (var source in Identities(spec, roles))
+            {
+                var contract = contracts[source.ToString(System.Globalization.CultureInfo.InvariantCulture)]
+                    ?? throw PhotoCreativeValidator.Invalid($"Missing director identity contract for @source{source + 1}.");
+                Require(contract, "Presence Lock");
+                work.IdentityContracts[source] = PhotoSourceContracts.ParseIdentity(new System.Text.Json.Nodes.JsonObject
+                {
+                    ["presence"] = contract["Presence"]!.DeepClone(),
+                    ["identity_lock"] = contract["Lock"]!.DeepClone(),
+                    ["gender"] = contract["Gender"]?.DeepClone()
+                }.ToJsonString(), source, work);
+            }
+            if (work.IdentityContracts.TryGetValue(roles.OutfitIdentityIndex, out var outfit))
+                work.OutfitHasPerson = outfit.Presence != "absent";
+            work.PhotographyScenesJson = root["PhotographyScenes"]!.ToJsonString();
+            PhotoSourceContracts.ValidateScenes(work.PhotographyScenesJson, work);
+            var style = root["InferredReferenceStyle"]!;
+            BindFingerprint(style, "InputFingerprint", PhotoReferenceStyleAnalysis.Fingerprint(work));
+            work.InferredReferenceStyle = PhotoReferenceStyleAnalysis.Parse(style.ToJsonString(), work);
+            var plan = root["CreativePlan"]!;
+            Require(plan, "Brief Shots");
+            BindFingerprint(plan, "InputFingerprint", PhotoCreativePlanner.Fingerprint(work, roles));
+            BindFingerprint(plan, "ReferenceStyleFingerprint", work.InferredReferenceStyle.InputFingerprint);
+            work.CreativePlan = PhotoCreativePlanner.Parse(plan.ToJsonString(), work, roles);
+        }
+        catch (Exception ex) when (ex is FormatException or JsonException or KeyNotFoundException or InvalidOperationException)
+        {
+            throw PhotoCreativeValidator.Invalid("Director reply failed its source checks: " + ex.Message);
+        }
+        work.DirectorFallbackVersion = 0;
+        return work;
+    }
+
+    /// <summary>
     /// Copies only the model-derived results from the validated spec onto the target. Fingerprints,
     /// Count, options and assets on the target are left as they are.
     /// </summary>

@@ -20,7 +20,7 @@ public static class FusionOpeningFrame
     {
         // Only single reference-video jobs that send the video and not their own first frame
         // qualify. Jobs that keep the reference outfit have nothing to replace.
-        if (job.TaskKind != VideoTaskKind.Single || job.GenerationMode != VideoGenerationMode.ReferenceVideo
+        if (job.TaskKind != JobTaskKind.Single || job.GenerationMode != GenerationMode.ReferenceVideo
             || job.PreserveReferenceOutfit || job.SendFirstFrame || !job.SendReferenceVideo)
             return false;
         // Needs identity preservation, a video, a joint analysis, at least one outfit image and a
@@ -100,7 +100,7 @@ public static class FusionOpeningFrame
             // Shrinks the long side to 1280. If this fails the full-size 4K output is used
             // instead, so a still is applied either way.
             prepared = ImageCompressor.PrepareForAnalysis(
-                output, Path.Combine(workDirectory, "fusion-prepared"), maxBytes: null, maxLongSide: 1280);
+                output, Path.Combine(workDirectory, "fusion-prepared"), maximumLongEdge: 1280);
         }
         catch
         {

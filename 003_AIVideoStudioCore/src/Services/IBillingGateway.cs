@@ -30,6 +30,12 @@ public interface IBillingGateway
     Task<IReadOnlyList<CloudRelayTask>> ListRelayTasksByUsageAsync(long usageId, CancellationToken token) =>
         Task.FromResult<IReadOnlyList<CloudRelayTask>>(Array.Empty<CloudRelayTask>());
 
+    /// <summary>
+    /// 记下一笔预授权属于哪个任务（usageId 为空时取该任务号最近一次预授权）。只记归属，
+    /// 不改金额、不授予任何额度；不记录归属的网关什么也不做。
+    /// </summary>
+    void BindCurrentUsageToJob(long? usageId, string jobId) { }
+
     /// <summary>同上，但把「查询失败」与「确实没有」分开：Success 为 false 表示没查成。</summary>
     Task<(bool Success, IReadOnlyList<CloudRelayTask> Items)> TryListRelayTasksByUsageAsync(long usageId, CancellationToken token) =>
         Task.FromResult<(bool, IReadOnlyList<CloudRelayTask>)>((false, Array.Empty<CloudRelayTask>()));

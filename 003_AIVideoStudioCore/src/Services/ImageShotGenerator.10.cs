@@ -106,7 +106,7 @@ public sealed partial class ImageShotGenerator
     /// Returns the poses for image generation, using a stored analysis when present and otherwise
     /// asking the vision model with failover, then saving the result on the spec and to disk.
     /// </summary>
-    public async Task<(IReadOnlyList<ImagePose> Poses, int EffectiveMaxOutputTokens)> AnalyzeNewPoseAsync(
+    public async Task<(IReadOnlyList<ImagePose> Poses, int AnalysisChargedCent)> AnalyzeNewPoseAsync(
         ModelPhotoGenerationSpec spec, ImageShotPlan plan, CancellationToken ct)
     {
         // A stored analysis is reused as is, so a prepared spec is never sent to the model again;
@@ -132,20 +132,18 @@ public sealed partial class ImageShotGenerator
         await File.WriteAllTextAsync(Path.Combine(directory, "system.txt"), NewPoseAnalysis.PromptFor(spec), ct)
             .ConfigureAwait(false);
 
-        // The sanitized paths are both the visual evidence and the textual binding contract
-        // for numeric image positions; do not send the customer's original filenames here.
-        var paths = plan.ImagePaths.Select((p, i) =>
-            PhotoSourceContracts.SanitizedProviderPath(p, Path.GetExtension(p), i + 1 == plan.MerchIndex)).ToArray();
+        // Reduced copies named by source number and hash are sent, not the customer's original
+        // filenames.
+        var paths = plan.ImagePaths.Select((p, i) => PrepareNewPoseSource(directory, spec, p, i)).ToArray();
         // Only the first failover entry is kept, so at most one backup source is tried after the
         // primary; the null-conditional leaves a missing failover list as null.
         var run = candidate with { Failover = candidate.Failover?.Take(1).ToArray() };
         var completed = await RunAnalysisWithFailoverAsync(plan, run, "-pose", "完整摄影方案分析",
-            (source, key) => _photoCreativePlanner.AnalyzeAsync(
-                source.BaseUrl, source.ModelId, key, paths, spec, plan.Roles, manifest, ct), ct).ConfigureAwait(false);
+            (source, key) => CreateNewPoseAnalysisAsync(source, key, directory, spec, paths, plan, manifest, ct), ct).ConfigureAwait(false);
         ct.ThrowIfCancellationRequested();
         // Cancellation is checked first so a cancelled run is not reported as an analysis failure;
         // an empty result or a missing response both count as not completed.
-        if (!completed.HasValue || completed.Value.Response is not { } response)
+        if (!completed.HasValue || completed.Value.Value is not { } response)
             throw new VideoStudioException("完整摄影方案分析未完成，请重试准备；尚未提交图片生成。",
                 "NewPoseAnalysisFailed");
 
@@ -159,9 +157,8 @@ public sealed partial class ImageShotGenerator
         await File.WriteAllTextAsync(Path.Combine(directory, "analysis.json"), response, ct).ConfigureAwait(false);
         // The manifest is written again after success so it sits beside the analysis it produced.
         await File.WriteAllTextAsync(Path.Combine(directory, "manifest.json"), manifest, ct).ConfigureAwait(false);
-        // The second tuple value is the completed attempt from the failover run, returned to the
-        // caller as the effective output-token figure.
+        // The second tuple value is what the completed analysis charged.
         return (NewPoseAnalysis.Parse(response, spec, plan.Roles, ignoreIdentityAndBackground: false)
-            .Select(static s => s.Pose).ToArray(), completed.Value.Attempt);
+            .Select(static s => s.Pose).ToArray(), completed.Value.Credits);
     }
 }

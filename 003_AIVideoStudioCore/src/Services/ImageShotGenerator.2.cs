@@ -154,7 +154,7 @@ public sealed partial class ImageShotGenerator
                     resolved = gatedCreative.DirectorSinglePassVersion == 1
                         ? await ResolveDirectorSinglePassAsync(plan, gatedCreative, cancellationToken)
                             .ConfigureAwait(false)
-                        : await ResolvePhotoCreativeAsync(
+                        : await PlanCreativePosesAsync(
                             plan, gatedCreative, cancellationToken).ConfigureAwait(false);
                 }
                 else if (plan.GenerationSpec is { FinalPromptPreparationVersion: > 0 } gatedPrepared)
@@ -186,8 +186,8 @@ public sealed partial class ImageShotGenerator
                     && plan.GenerationSpec is { NewPoseAnalysisVersion: > 0 } fresh)
                 {
                     plan.OnStageChanged?.Invoke("正在分析商品、人物身份、穿搭与完整摄影方案…");
-                    resolved = await ResolveCompleteNewPoseAsync(
-                        plan, fresh, cancellationToken).ConfigureAwait(false);
+                    resolved = await AnalyzeNewPoseAsync(
+                        fresh, plan, cancellationToken).ConfigureAwait(false);
                 }
                 // 保存的 spec 已有动作方案时直接复用
                 else if (plan.GenerationSpec is { Poses: { Count: > 0 } savedPosesEarly })
@@ -319,6 +319,60 @@ public sealed partial class ImageShotGenerator
         var staggerGate = new object();
         var nextLaunchUtc = DateTime.UtcNow;
         string? continuityUrl = null;
+
+        // One shot: a shot finished earlier is reused; otherwise it waits for a free slot and its
+        // stagger turn, then renders. A failure stays on its own shot; only a billing refusal stops
+        // the shots not yet started.
+        async Task RunAsync(int slot, string? continuity)
+        {
+            var index = slot + 1;
+            if (plan.DonePath(index) is { } donePath && File.Exists(donePath))
+            {
+                shots[slot] = new ImageShotResult(index, poses[slot], donePath, null, plan.KnownTaskId(index));
+                Interlocked.Increment(ref reused);
+                return;
+            }
+            await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                if (Volatile.Read(ref stopScheduling) != 0)
+                {
+                    shots[slot] = new ImageShotResult(index, poses[slot], null, "费用授权未通过，本张没有提交。");
+                    return;
+                }
+                TimeSpan wait;
+                lock (staggerGate)
+                {
+                    var now = DateTime.UtcNow;
+                    var launch = nextLaunchUtc > now ? nextLaunchUtc : now;
+                    nextLaunchUtc = launch + StaggerDelay;
+                    wait = launch - now;
+                }
+                if (wait > TimeSpan.Zero) await Task.Delay(wait, cancellationToken).ConfigureAwait(false);
+                var request = BuildShotRequest(plan, index, count, poses[slot], urls, accessoryBlock, identity, sceneBlocks, continuity);
+                var (result, cent) = await RenderShotAsync(plan, index, poses[slot], request, model,
+                    ImageSizeRule.ResolveSize(plan.Resolution, shotAspects[slot]), quality, uploader, outputDirectory,
+                    cancellationToken).ConfigureAwait(false);
+                shots[slot] = result;
+                Interlocked.Add(ref chargedCent, cent);
+                if (!result.Ok) LogEvent($"模特照：第 {index} 张未取得图片：{Short(result.Error ?? "上游还在生成，可稍后续查")}");
+            }
+            catch (VideoStudioException ex) when (ex.ErrorCode == "CloudRejected")
+            {
+                Interlocked.Exchange(ref stopScheduling, 1);
+                shots[slot] = new ImageShotResult(index, poses[slot], null, ex.Message) { IsTerminalFailure = true };
+                LogEvent($"模特照：第 {index} 张费用授权未通过（{Short(ex.Message)}），后面的不再提交。");
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                shots[slot] = new ImageShotResult(index, poses[slot], null, ex.Message, plan.KnownTaskId(index));
+                LogEvent($"模特照：第 {index} 张失败（{Short(ex.Message)}），其余继续。");
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
 
         // With continuity on, shot 1 runs alone first so its image can be uploaded as the shared
         // reference for the rest. A single shot needs no such pass.
@@ -471,13 +525,13 @@ public sealed partial class ImageShotGenerator
     }
 
     /// <summary>
-    /// spec 中排在已上传数量之后、尚未上传的生成素材。
-    /// </summary>
-    /// <summary>
     /// Error text in the log is cut to 300 characters.
     /// </summary>
     private static string Short(string text) => text.Length <= 300 ? text : text[..300] + "…";
 
+    /// <summary>
+    /// spec 中排在已上传数量之后、尚未上传的生成素材。
+    /// </summary>
     internal static IReadOnlyList<ModelPhotoAsset>
         LateGenerationAssets(ModelPhotoGenerationSpec spec, int uploadedCount)
         => spec.GenerationAssets.Skip(uploadedCount).ToArray();

@@ -109,13 +109,8 @@ public sealed partial class ImageShotGenerator
             return 0;
         }
         var legacyLockChanged = false;
-        // Rebinds legacy @imageN references to source tokens. Standardized text is converted to
-        // source-token form, and other text keeps only the legacy translation.
-        string Integerized(string text)
-        {
-            var value = ImagePromptMaster.TranslateLegacyReferenceTokens(text, plan.Roles);
-            return ImagePromptMaster.IsStandardized(value) ? ImagePromptMaster.ToSourceTokens(value) : value;
-        }
+        // Rebinds legacy @imageN references to @sourceN tokens; numbers with no mapping stay as they are.
+        string Integerized(string text) => ImageExecutionPrompt.NormalizeLegacyImageRefs(text, spec, plan.Roles);
         var clothingLock = Integerized(spec.ClothingLock);
         if (clothingLock != spec.ClothingLock) { spec.ClothingLock = clothingLock; legacyLockChanged = true; }
         // The keys are copied with ToList because entries are replaced inside the loop, and
@@ -167,17 +162,12 @@ public sealed partial class ImageShotGenerator
             // and outfit roles are sent for analysis.
             var garments = assets.Select((asset, index) => (asset, index))
                 .Where(x => x.asset.Role is "garment" or "detail" or "outfit").ToArray();
-            var clothingMedia = garments.Select(x => ModelPhotoValidation.BoundedAnalysisMedia(x.asset.Reference,
-                ModelPhotoRules.MaxLongSide)).ToArray();
+            var clothingMedia = garments.Select(x => PrepareExecutionSource(clothingDirectory, assets, x.index)).ToArray();
             var outcome = await RunAnalysisWithFailoverAsync(plan, source, "-clothing-source", "服装原图独立识别",
                 async (candidate, apiKey) =>
                 {
-                    var client = new VisionModelClient(_http, _log) { ReviewOutput = false };
-                    var analysis = new PromptAnalysisService(client, NoVideoFrames.Instance);
-                    var raw = (await SendAnalysisOnceAsync(() => analysis.AnalyzePictureFramesAsync(new VisionModelOptions(candidate.BaseUrl,
-                        candidate.ModelId, apiKey, null), clothingMedia, ImageExecutionPrompt.SystemPrompt,
-                        ImageExecutionPrompt.ClothingUser, null, "服装原图独立识别", "image/webp", ct,
-                        JsonSchema: ImageExecutionPrompt.ClothingSchema), "服装原图独立识别", ct).ConfigureAwait(false)).Text;
+                    var raw = await SendAnalysisOnceAsync(() => CreateClothingLockAsync(candidate, apiKey, clothingMedia, spec, ct),
+                        "服装原图独立识别", ct).ConfigureAwait(false);
                     return ct.IsCancellationRequested ? null : raw;
                 }, ct, "ImageExecutionPromptFailed").ConfigureAwait(false);
             if (outcome is not { } found || found.Value is null)
@@ -205,12 +195,9 @@ public sealed partial class ImageShotGenerator
             var outcome = await RunAnalysisWithFailoverAsync(plan, source, "-photography-source", "摄影原图独立动作识别",
                 async (candidate, apiKey) =>
                 {
-                    var client = new VisionModelClient(_http, _log) { ReviewOutput = false };
-                    var analysis = new PromptAnalysisService(client, NoVideoFrames.Instance);
-                    var raw = (await SendAnalysisOnceAsync(() => analysis.AnalyzePictureFramesAsync(new VisionModelOptions(candidate.BaseUrl,
-                        candidate.ModelId, apiKey, null), media, ImageExecutionPrompt.SystemPrompt,
-                        ImageExecutionPrompt.ReplicationUser, null, "摄影原图独立动作识别", "image/webp", ct,
-                        JsonSchema: ImageExecutionPrompt.ReplicationSchema), "摄影原图独立动作识别", ct).ConfigureAwait(false)).Text;
+                    var raw = await SendAnalysisOnceAsync(() => CreatePhotographyAnalysisAsync(candidate, apiKey, poseDirectory,
+                        hashes, photos.Select(x => (x.asset, x.index)).ToArray(), media, spec, ct),
+                        "摄影原图独立动作识别", ct).ConfigureAwait(false);
                     return ct.IsCancellationRequested ? null : raw;
                 }, ct, "ImageExecutionPromptFailed").ConfigureAwait(false);
             if (outcome is not { } found || found.Value is null)
@@ -237,18 +224,12 @@ public sealed partial class ImageShotGenerator
                 plan, source, shotIndex is null ? "-image-execution" : $"-image-execution-{shotIndex}",
                 "完整出图方案编写", async (candidate, apiKey) =>
                 {
-                    var visionClient = new VisionModelClient(_http, _log) { ReviewOutput = false };
-                    var analysis = new PromptAnalysisService(visionClient, NoVideoFrames.Instance);
-                    var analysisResult = await SendAnalysisOnceAsync(() => analysis.AnalyzePictureFramesAsync(
-                        new VisionModelOptions(candidate.BaseUrl, candidate.ModelId, apiKey, null),
-                        media, ImageExecutionPrompt.SystemPrompt,
-                        ImageExecutionPrompt.UserText(spec, plan.Roles, shotIndex), null,
-                        "完整出图方案编写", "image/webp", ct,
-                        JsonSchema: ImageExecutionPrompt.Schema), "完整出图方案编写", ct).ConfigureAwait(false);
+                    var analysisText = await SendAnalysisOnceAsync(() => CreateExecutionPlanAsync(
+                        candidate, apiKey, shotIndex, spec, plan, work, media, manifest, ct), "完整出图方案编写", ct).ConfigureAwait(false);
                     // The expanded text is parsed inside the candidate so that a malformed reply
                     // counts as that candidate's failure and the next model is tried.
                     ct.ThrowIfCancellationRequested();
-                    var text = ImageExecutionPrompt.ExpandForExecutionCheck(analysisResult.Text, spec, plan.Roles);
+                    var text = ImageExecutionPrompt.ExpandForExecutionCheck(analysisText, spec, plan.Roles);
                     ImageExecutionPrompt.Parse(text, spec, plan.Roles);
                     return ct.IsCancellationRequested ? null : text;
                 }, ct, "ImageExecutionPromptFailed").ConfigureAwait(false);

@@ -91,8 +91,8 @@ public sealed partial class ImageShotGenerator
                     readPlan, recordedPaths, pose, source,
                     spec.AccessorySource == ModelPhotoAccessorySource.Restyle ? ModelPhotoAccessorySource.Legacy : spec.AccessorySource,
                     recordedSource, spec.AllowGarmentOnlyIdentity, spec.OutfitHasPerson,
-                    referenceStyleSurface: spec.ReferenceStyle?.StyleBrief is { HasContent: true },
-                    randomIdentityEnglish: spec.RandomIdentityEnglish);
+                    styleGrooming: spec.ReferenceStyle?.StyleBrief is { HasContent: true },
+                    randomIdentityProfile: spec.RandomIdentityEnglish);
             }
             catch (Exception ex) when (ImageValidationLog.IsCheckFailure(ex))
             {
@@ -144,13 +144,13 @@ public sealed partial class ImageShotGenerator
                 recorded?.Presence, recorded?.Gender) ?? person;
             if (spec.DirectorSinglePassVersion == 1 && !sources.Contains(person))
                 sources.Add(person);
-            foreach (var head in spec.IdentityHeads.Where(item => item.ReferenceStyleCandidate && item.SourceMode == ModelPhotoIdentitySource.Random))
+            foreach (var head in spec.IdentityHeads.Where(item => spec.IdentitySource == ModelPhotoIdentitySource.Random && spec.GenerationRole(item.SourceIndex) == "photography"))
             {
                 if (spec.HeadIndex(head.SourceIndex) is { } contract && !sources.Contains(contract))
                     sources.Add(contract);
             }
             if (spec.DirectorSinglePassVersion == 1)
-                sources = [.. new[] { scene }.Concat(sources.Where(item => spec.Record(item).Contract)).Append(person).Distinct()];
+                sources = [.. new[] { scene }.Concat(sources.Where(item => spec.GenerationRole(item) != "photography")).Append(person).Distinct()];
 
             var directorPlan = original;
             // If the director's recorded scene for this shot differs from the resolved scene, a
@@ -177,6 +177,13 @@ public sealed partial class ImageShotGenerator
                 diagnostics.Record("director_source_corrected",
                     $"Shot {index}: scene source {recordedScene} corrected to fixed source {scene}; use its existing scene observations without another analysis. Original director prose retained in response.json.");
             }
+            var references = new ShotReferenceScope
+            {
+                renderSelected = renderSelected, sources = sources, person = person, scene = scene,
+                shot = new ShotScope { index = index, generation = new RecordedPromptScope { spec = spec, plan = plan, diagnostics = diagnostics } }
+            };
+            Func<int, string> identity = references.ImageLabel;
+            Func<string, string, string?> labeled = references.RebindField;
             PhotoIdentityContract? personContract = spec.IdentityContracts.TryGetValue(person, out var selectedContract) ? selectedContract : null;
             var directorPrompt = spec.DirectorSinglePassVersion == 1
                 ? DirectorModeSinglePass.EditingPremise(index, count, identity(scene), sources.Select(identity), identity(person),

@@ -7,20 +7,20 @@ public sealed partial class ImageShotGenerator {
 
     /// <summary>
     /// Runs the vision checks that fix garment, identity and scene contracts on the spec, and
-    /// returns how many analysis calls were made. Product capture mode skips all of them and
+    /// returns what those analysis calls charged. Product capture mode skips all of them and
     /// returns 0.
     /// </summary>
     private async Task<int> ResolveSourceContractsAsync(ImageShotPlan plan, ModelPhotoGenerationSpec spec, CancellationToken ct) {
         if (spec.CaptureMode == PhotoCaptureMode.Product) return 0;
-        var charged = 0;
         var directory = Path.Combine(plan.OutputDirectory, "source-contracts");
         Directory.CreateDirectory(directory);
+        // Each stage is checked by its own parser before it counts; the scope adds up the charges.
+        var scope = new SourceAnalysisScope { spec = spec, plan = plan, directory = directory, ct = ct, generator = this };
         async Task<string> AnalyzeAsync(string key, string prompt, int[] images, Action<string>? report) {
-            // Counted before the call runs, so a call that fails still adds to the returned total.
-            charged++;
-            return await RunWithTransientRetryAsync(key, report, () => AnalyzeVisionScriptAsync(
-                plan.OutputDirectory, plan.ModelId, images.Select(i => spec.Assets[i].Path).ToArray(),
-                "photo-identity-analysis.mjs", PhotoVisionOutput.ScriptArguments(0), ct, set => spec.AnalysisModel = set, prompt, directory, key));
+            Action<string> validate = key == "clothing" ? scope.ValidateClothing
+                : key == "photography-scenes" ? scope.ValidateScenes
+                : new IdentitySourceScope { source = images[0], analysis = scope }.ParseIdentity;
+            return await RunWithTransientRetryAsync(key, report, () => scope.AnalyzeSourceStageAsync(key, prompt, images, validate));
         }
         // An existing clothing lock is reused as is. Clearing it is the only way to make the
         // garment analysis run again.
@@ -78,7 +78,7 @@ Do not infer pockets, fabric composition, concealed layers or exact text. Empty 
                 spec.IdentityContracts[source] = PhotoSourceContracts.ParseIdentity(answer, source, spec);
                 // Under automatic identity, every analyzed source overwrites this flag, so the
                 // last source analyzed in the loop decides it.
-                if (spec.IdentitySource == IdentityStrategy.Automatic) spec.OutfitHasPerson =
+                if (spec.IdentitySource == ModelPhotoIdentitySource.Outfit) spec.OutfitHasPerson =
                         spec.IdentityContracts[source].Presence != "absent";
                 plan.OnSpecChanged?.Invoke();
             }
@@ -95,7 +95,7 @@ Do not infer pockets, fabric composition, concealed layers or exact text. Empty 
             spec.PhotographyScenesJson = answer;
             plan.OnSpecChanged?.Invoke();
         }
-        return charged;
+        return scope.charged;
     }
 
     /// <summary>

@@ -87,6 +87,9 @@ public sealed partial class ImageShotGenerator
 
     private sealed partial class ShotScope
     {
+        public int index;
+        public RecordedPromptScope generation;
+
         internal bool MatchesShot(ImageExecutionPrompt.Shot shot) => shot.Index == index;
 
         /// <summary>
@@ -94,6 +97,13 @@ public sealed partial class ImageShotGenerator
         /// </summary>
         internal bool MatchesShotObject(JsonObject shot)
             => int.TryParse(shot["Index"]?.ToString(), out var value) && value == index;
+    }
+
+    private sealed class RecordedPromptScope
+    {
+        public ModelPhotoGenerationSpec spec;
+        public ImageShotPlan plan;
+        public ImageValidationLog diagnostics;
     }
 
     private sealed class ShotReferenceScope

@@ -219,7 +219,6 @@ public sealed partial class JobRunner
             StyleOutfitBoundPrompt? frozenTransport = null;
             if (frozenOutfit)
             {
-                await MergeOneMakeupClothingAsync(shot, index + 1).ConfigureAwait(false);
                 StyleOutfitSubmission.RequireUnsubmittedShot(shoot, index);
                 frozenTransport = StyleOutfitSubmission.BindShot(shoot, index);
             }

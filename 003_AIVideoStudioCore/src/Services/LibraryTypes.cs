@@ -28,6 +28,9 @@ public sealed record LibraryModel(
 
     /// <summary>是否已有至少一个造型。</summary>
     public bool HasGrooming => GroomingCount > 0 || LooksCount > 0;
+
+    /// <summary>选中模特时一并选中的造型（客户端选择，不随接口往返）。</summary>
+    [JsonIgnore] public ModelIdentityLook? SelectionLook { get; init; }
 }
 
 /// <summary>模型库里的造型明细（薄引用）。</summary>

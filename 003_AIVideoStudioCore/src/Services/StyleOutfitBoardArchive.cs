@@ -64,8 +64,8 @@ public static class StyleOutfitBoardArchive
         var receiptPath = ReceiptPath(canonical.RawPath);
         var receipt = await File.ReadAllTextAsync(receiptPath, ct).ConfigureAwait(false);
         // AuthorVersion is written as 15 while LoadAsync compares it with
-        // StyleOutfitAuthoring.AuthorPromptVersion, so a saved record reloads only while that
-        // constant equals 15.
+        // StyleOutfitAuthoring.Version, so a saved record reloads only while that constant
+        // equals 15.
         var manifest = new Manifest(FormatVersion, 15,
             TextDigest(accountScope), garmentId, lookId, assetId, FileHash(boardPath),
             canonical.Inputs, canonical.Session, canonical.Request,
@@ -177,7 +177,7 @@ public static class StyleOutfitBoardArchive
         // ScopeHash and BoardSha256 are checked against the caller's values, so a record copied
         // under another scope or paired with a different board file is rejected.
         if (manifest.FormatVersion != FormatVersion ||
-            manifest.AuthorVersion != StyleOutfitAuthoring.AuthorPromptVersion ||
+            manifest.AuthorVersion != StyleOutfitAuthoring.Version ||
             manifest.ScopeHash != TextDigest(accountScope) || manifest.AssetId != assetId ||
             manifest.BoardSha256 != FileHash(boardPath))
         { throw Invalid("The board association belongs to another account or asset."); }
@@ -205,7 +205,7 @@ public static class StyleOutfitBoardArchive
             manifest.GarmentId,
             manifest.LookId,
             assetId,
-            Path.GetFullPath(boardPath),
+            manifest.BoardSha256,
             manifest.Inputs,
             manifest.Session,
             manifest.Request,
@@ -213,10 +213,8 @@ public static class StyleOutfitBoardArchive
             manifest.OutfitHash,
             manifest.RawPath,
             manifest.ReceiptPath,
-            manifest.RawHash,
-            manifest.ReceiptHash,
             manifest.CacheKey,
-            Path.GetFullPath(folder));
+            Path.GetFullPath(boardPath));
     }
 
     // Reloading binds the scoped accepted files to the requested cache-key and

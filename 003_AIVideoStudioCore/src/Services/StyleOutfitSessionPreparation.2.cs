@@ -74,22 +74,19 @@ public sealed partial class StyleOutfitSessionPreparation
         CancellationToken ct = default, bool allowFreshAfterRejected = false)
     {
         StyleOutfitAuthorRequest request;
-        var identityHash = StyleIdentityContract.IdentityHash(identityPath);
+        var identityHash = IdentityHash(identityPath);
         var evidenceHash = TextDigest(savedStyleEvidence);
         var authorVersion = StyleOutfitAuthoring.Version;
         var scopeHash = TextDigest(accountScope);
         // The hash is built from the request without transport media, so it is known before media
         // preparation. Two callers with equal inputs, evidence, scope and author version get the
         // same hash and therefore the same gate and folder.
-        var requestHash = TextDigest(scopeHash + "\n" + Digest((authorVersion, inputs, evidenceHash, StyleOutfitAuthoring.Request(inputs, savedStyleEvidence))));
+        var requestHash = TextDigest(scopeHash + "\n" + Digest((authorVersion, inputs, evidenceHash, StyleOutfitAuthoring.Build(inputs, identityPath, savedStyleEvidence))));
         try
         {
-            // Media preparation throws InvalidDataException or ArgumentException for unusable
-            // sources. Both are reported as one rejection code.
-            request = StyleOutfitAuthoring.Request(inputs, savedStyleEvidence) with
-            {
-                TransportMedia = StyleLookMediaTransport.Prepare(inputs.Media, cacheDirectory, StyleOutfitAuthoring.Version, ct),
-            };
+            // Binding the sources throws InvalidDataException or ArgumentException for unusable
+            // ones. Both are reported as one rejection code.
+            request = StyleOutfitAuthoring.Build(inputs, identityPath, savedStyleEvidence);
         }
         catch (Exception error) when (error is InvalidDataException or ArgumentException)
         {
@@ -126,7 +123,7 @@ public sealed partial class StyleOutfitSessionPreparation
                 .Equals(Path.GetFullPath(cacheDirectory), OperatingSystem.IsWindows()
                     ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)
                 && !string.Equals(cacheScope, folder)) Directory.Delete(cacheScope, true);
-            else if (!string.Equals(cacheScope, folder) && Directory.GetParent(cacheScope)?.Name == StyleIdentityContract.CacheRoot)
+            else if (!string.Equals(cacheScope, folder) && Directory.GetParent(cacheScope)?.Name == Path.GetFileName(Path.GetFullPath(cacheDirectory)))
                 throw new StyleOutfitPreparationException("outfit_cache_containment_invalid", "The outfit cache scope escapes its retained author root.", null);
             // A missing or different marker means the scope folder belongs to another request. The
             // folder is rebuilt from empty before this request writes to it.
@@ -142,11 +139,14 @@ public sealed partial class StyleOutfitSessionPreparation
             Directory.CreateDirectory(folder);
             var expectedProvenance = JsonSerializer.Serialize(new Provenance(CacheFormat, authorVersion,
                 scopeHash, requestHash, inputs, evidenceHash, request), StyleOutfitAuthoring.JsonOptions);
+            // The provenance is written once per folder; resume and restore compare against it.
+            var provenancePath = Path.Combine(folder, "request.json");
+            if (!File.Exists(provenancePath)) WriteNew(provenancePath, expectedProvenance);
             var hadRetainedOutcome = false;
             // The identity counts as persisted only if the file still hashes to the value read at
             // the start of this call.
             var identityPersisted = File.Exists(identityPath)
-                && StyleIdentityContract.IdentityHash(identityPath) == identityHash;
+                && IdentityHash(identityPath) == identityHash;
             var outfitPath = Path.Combine(folder, "outfit.session.json");
             if (File.Exists(outfitPath))
             {
@@ -163,7 +163,7 @@ public sealed partial class StyleOutfitSessionPreparation
             // This can finish a run whose attempt files were written before a restart but whose
             // completed.json was not.
             var resumed = TryResumeIncomplete(folder, inputs, request, expectedProvenance, requestHash, cacheKey);
-            if (resumed.Session != null) return resumed.Session.Value with
+            if (resumed.Session != null) return resumed.Session with
             {
                 HadRetainedOutcome = hadRetainedOutcome || resumed.HadRetainedOutcome,
             };
@@ -195,7 +195,7 @@ public sealed partial class StyleOutfitSessionPreparation
                         || responseProvenance.RawHash != TextDigest(retainedRaw)
                         || responseProvenance.ReceiptHash != TextDigest(receipt))
                         throw new StyleOutfitPreparationException("outfit_response_provenance_invalid",
-                            "The retained outfit response provenance no longer matches.", CapabilityReceipt: null);
+                            "The retained outfit response provenance no longer matches.", null);
                     // A retained attempt 2 must match the repair rebuilt from attempt 1's raw
                     // output and failures. Any change in Repair or in the inputs therefore shows
                     // up as a provenance mismatch.
@@ -203,7 +203,7 @@ public sealed partial class StyleOutfitSessionPreparation
                     if (Digest(expectedRequest) != Digest(retainedRequest)
                         || responseProvenance.RequestHash != Digest(retainedRequest))
                         throw new StyleOutfitPreparationException("outfit_request_provenance_mismatch",
-                            "The retained and current outfit requests are not the same request.", CapabilityReceipt: null);
+                            "The retained and current outfit requests are not the same request.", null);
                     // Validation always runs against the original request, even for the repair
                     // attempt.
                     var retainedParsed = ParseAndValidate(inputs, retainedRaw, request);
@@ -221,7 +221,7 @@ public sealed partial class StyleOutfitSessionPreparation
                     // instead.
                     if (retainedParsed.Failures.Count == 0)
                         throw new StyleOutfitPreparationException("outfit_retained_response_invalid",
-                            "The retained outfit response could not be restored.", CapabilityReceipt: null);
+                            "The retained outfit response could not be restored.", null);
                     hadRetainedOutcome = true;
                     // Without a failures file there is nothing to seed a repair, so the next
                     // attempt starts with the current failures and priorRaw.
@@ -231,7 +231,7 @@ public sealed partial class StyleOutfitSessionPreparation
                         failures = JsonSerializer.Deserialize<List<string>>(
                             File.ReadAllText(failurePath), StyleOutfitAuthoring.JsonOptions) ?? [];
                         if (failures.Count == 0) throw new StyleOutfitPreparationException("outfit_retained_response_invalid",
-                            "The retained outfit failure provenance was empty.", CapabilityReceipt: null);
+                            "The retained outfit failure provenance was empty.", null);
                         continue;
                     }
                     continue;
@@ -239,10 +239,8 @@ public sealed partial class StyleOutfitSessionPreparation
                 // On attempt 1, failures is still empty at this point unless that changes, so this
                 // check only reacts to what IsInvalidStateFailure treats as invalid for an empty
                 // list.
-                if (attempt == 1 && StyleIdentityContract.IsInvalidStateFailure(failures))
-                    throw new StyleOutfitPreparationException("outfit_context_invalid",
-                        failures[0], identityPath, identityPersisted,
-                        [.. failures, .. StyleIdentityContract.InvalidStateFailures(hadRetainedOutcome)]);
+                if (attempt == 1 && failures.Count > 0)
+                    throw new StyleOutfitPreparationException("outfit_context_invalid", failures[0], null);
                 var attemptRequest = attempt == 1 ? request : StyleOutfitAuthoring.Repair(request, priorRaw, failures);
                 StyleOutfitAuthorResponse authored;
                 try
@@ -255,10 +253,10 @@ public sealed partial class StyleOutfitSessionPreparation
                 {
                     // Example for the message: a worklist of 3 gives 3 × 10 + 22 = 52 calls, and
                     // 600000 ms shows as 10 minutes.
-                    const int worklist = StyleOutfitRuntime.MaximumOutfitCandidates;
+                    const int worklist = 3;
                     throw new StyleOutfitPreparationException(
                         "outfit_author_screening_exceeded_deadline",
-                        $"Upload preparation outlasted its retained screening deadline ({SendToMontageCoordinator.MaximumScreeningOperationMilliseconds / 60_000} minutes). " +
+                        $"Upload preparation outlasted its retained screening deadline ({600_000 / 60_000} minutes). " +
                         $"{worklist} candidate(s) may require about {worklist * 10 + 22} bounded body-region model calls. " +
                         "Wait for any current outfit screening to finish or close, keep the looks open, then continue; " +
                         "completed candidate screening is retained and a later work list may be larger. " +
@@ -269,31 +267,14 @@ public sealed partial class StyleOutfitSessionPreparation
                 // Each retained file is written only if absent, because WriteNew refuses to
                 // overwrite. This keeps the earliest record when a later step failed.
                 if (!File.Exists(requestPath)) WriteNew(requestPath,
-                    JsonSerializer.Serialize(attemptRequest with { RawOutput = null, Receipt = null }, StyleOutfitAuthoring.JsonOptions));
+                    JsonSerializer.Serialize(attemptRequest, StyleOutfitAuthoring.JsonOptions));
                 if (!File.Exists(responsePath)) WriteNew(responsePath,
                     JsonSerializer.Serialize(new ResponseProvenance(
-                        Digest(attemptRequest), TextDigest(authored.RawOutput), TextDigest(authored.Receipt)),
+                        Digest(attemptRequest), TextDigest(authored.Raw), TextDigest(authored.Receipt)),
                         StyleOutfitAuthoring.JsonOptions));
                 if (!File.Exists(Path.Combine(folder, "transport.json"))) WriteNew(Path.Combine(folder, "transport.json"), JsonSerializer.Serialize(
                     attempt == 1 ? request.TransportMedia ?? [] : attemptRequest.TransportMedia ?? [], StyleOutfitAuthoring.JsonOptions));
-                if (!File.Exists(Path.Combine(folder, "transport-limit.json"))) WriteNew(Path.Combine(folder, "transport-limit.json"),
-                    JsonSerializer.Serialize(StyleLookMediaTransport.MaximumBytes));
-                // Proof recovery is best effort. Its listed failures are swallowed, so the outfit
-                // result is still retained without retained-server.json.
-                if (!File.Exists(Path.Combine(folder, "retained-server.json")))
-                    try
-                    {
-                        StyleOutfitSenderStartup senders = default;
-                        if (SendToMontageCoordinator.TryRecoverRetainedCandidateProof(
-                            attemptRequest, authored, out var proofs, senders.Recover, allowRefusals: true))
-                            WriteNew(Path.Combine(folder, "retained-server.json"),
-                                JsonSerializer.Serialize(proofs, StyleOutfitAuthoring.JsonOptions));
-                    }
-                    catch (Exception error) when (error is InvalidDataException or
-                        StyleOutfitPreparationException or TimeoutException)
-                    {
-                    }
-                var raw = authored.RawOutput;
+                var raw = authored.Raw;
                 // The raw output is kept before validation. A failed attempt can then seed the
                 // repair and be resumed after a restart.
                 if (!File.Exists(rawPath)) WriteNew(rawPath, raw);
@@ -573,7 +554,7 @@ public sealed partial class StyleOutfitSessionPreparation
             using var stream = File.OpenRead(media.Path);
             if (!Convert.ToHexString(SHA256.HashData(stream)).Equals(media.Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new StyleOutfitPreparationException("outfit_source_bytes_changed",
-                    "An outfit source no longer matches its supplied hash.", CapabilityReceipt: null);
+                    "An outfit source no longer matches its supplied hash.", null);
         }
     }
     /// <summary>

@@ -22,6 +22,10 @@ public sealed record StyleOutfitPreparedSession(
     internal string SessionDigest { get; init; } = "";
     internal string RawDigest { get; init; } = "";
     internal string ReceiptDigest { get; init; } = "";
+    /// <summary>When the accepted attempt was completed (completed.json written); null before that.</summary>
+    public DateTimeOffset? AcceptedAt { get; init; }
+    /// <summary>An earlier retained outcome (accepted or rejected) existed for this request.</summary>
+    public bool HadRetainedOutcome { get; init; }
     /// <summary>
     /// The extension is stripped twice, so a raw path "x.raw.json" maps to "x.receipt.txt" rather
     /// than "x.raw.receipt.txt".

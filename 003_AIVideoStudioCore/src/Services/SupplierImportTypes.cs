@@ -59,6 +59,8 @@ public sealed class SupplierImportStyle
     /// holds a JSON null.
     /// </summary>
     public System.Text.Json.JsonElement? MergePreview { get; set; }
+    /// <summary>The merge-confirm request a legacy draft replays instead of creating a new product.</summary>
+    public System.Text.Json.JsonElement? LegacyImportRequest { get; set; }
     public string Category { get; set; } = "";
     /// <summary>
     /// Fit and Length start as the "to be confirmed" placeholder rather than empty, so an empty

@@ -168,7 +168,7 @@ public static partial class VideoPromptComposer
         body = Append(body, ReplicationMarker, objectOnly || !HasWornReplacement(contract) ? contract.SceneEdit == null ? ObjectReplicationClause : SceneEditObjectReplicationClause : ReplicationClauseFor(contract));
         // The split-screen clause is optional. It is appended only while the body plus the clause,
         // its marker and 8 characters of separators stays under 19700 characters.
-        if (contract.Mode == VideoJobMode.WearableReplacement && HasWornReplacement(contract) && HasSplitScreenEvidence(job) && body.Length + SplitScreenClause.Length + SplitScreenMarker.Length + 8 < 19700)
+        if (contract.Mode == GenerationMode.Original && HasWornReplacement(contract) && HasSplitScreenEvidence(job) && body.Length + SplitScreenClause.Length + SplitScreenMarker.Length + 8 < 19700)
             body = Append(body, SplitScreenMarker, SplitScreenClause);
         var openingClause = ObjectFirstFrameHeldClause(job);
         // This clause and the sticky held-replacement lock below are joined with blank lines,

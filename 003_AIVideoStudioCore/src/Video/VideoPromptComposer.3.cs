@@ -168,7 +168,7 @@ public static partial class VideoPromptComposer
         // the look sentences.
         var replacements = items.Where(item => item.BaseLook && item.Mode.Equals("replace", StringComparison.OrdinalIgnoreCase)).ToArray();
         var additions = items.Where(item => item.BaseLook && item.Mode.Equals("add", StringComparison.OrdinalIgnoreCase)).ToArray();
-        var footwearLock = replacements.Any(item => FootwearPosition(item.Position))
+        var footwearLock = replacements.Any(item => IsLegOrFootPosition(item.Position))
             ? "FOOTWEAR LOCK — whenever the feet or lower legs are visible, the supplied footwear/legwear is worn; the reference socks/shoes must not remain in any frame. If the crop hides the feet, keep them out of frame; never pull back to show the reference shoes. "
             : "";
         string AddedSentence(IReadOnlyList<VideoInventoryItem> added)
@@ -217,7 +217,7 @@ public static partial class VideoPromptComposer
         // replacements are described as one combined look.
         if (sharedPeople.Count == 0 && bindings.Length >= 2 && SequentialLooks(bindings, groups, colorPlan))
         {
-            string looks = string.Join(" ", bindings.Select(photo => $"@Image{photo.Key} shows one complete look: {LookPositions(photo)}."));
+            string looks = string.Join(" ", bindings.Select(photo => $"@Image{photo.Key} shows one complete look: {PhotoPositionsLabel(photo)}."));
             return looks + " The looks are worn one after the other, each during its own reference phase, as the reference changes outfit; within a phase never pair one look's piece with another look's or with a reference original, and never wear both looks at once. Never keep the reference's own outfit at a position a look covers, and never switch back to the reference outfit later in the clip. The supplied look is still worn in the final second and on the last frame: never revert, blend or cut back to @Video1's original outfit at the end, including after the last turn, cut or camera move. The reference's final frame is not a preserve instruction. Once a supplied item is put on, it stays worn until @Video1 itself takes it off or changes that position: never revert to a reference original or to a bare state. " + (additions.Length == 0 ? "" : " Each look also includes its supplied additions, worn whenever that look is worn: " + string.Join("; ", additions.SelectMany(item => item.SourceImages.Distinct().Select(index => new { index, item })).OrderBy(pair => pair.index).GroupBy(pair => pair.index).Select(entry => $"@Image{entry.Key}: " + string.Join(", ", entry.Select(pair => pair.item.Position).Distinct()))) + ". ") + footwearLock + "The look photos' background, street, wall, floor, props and lighting are not part of the looks; keep @Video1's scene and light in every frame.";
         }
         // If a shared image exists, only those images are named. Otherwise every cited image is

@@ -28,7 +28,7 @@ public static partial class VideoPromptComposer
             // A look group with no items yields a default tuple whose Item is null. That gives
             // empty tokens, which then forces a false result.
             var first = look.FirstOrDefault();
-            return first.Item == null ? Array.Empty<string>() : groups.ColorTokensFor(first.Item.Index);
+            return first.Item == null ? Array.Empty<string>() : groups.ColorTokensFor(first.Position);
         }).ToArray();
         // Indexing assigned[0] is guarded by && order only when byPhoto is non-empty. An empty
         // byPhoto passes All vacuously, then fails the count of at least two before reaching the

@@ -171,7 +171,7 @@ public static partial class VideoPromptComposer
     /// </summary>
     private static string SurfaceFidelityClause(VideoContract contract)
     {
-        if (contract.Mode != ChangeMode.Surprise || contract.PreserveReferenceOutfit)
+        if (contract.Mode != AIVideoStudio.Core.Models.GenerationMode.Surprise || contract.PreserveReferenceOutfit)
         {
             return "";
         }

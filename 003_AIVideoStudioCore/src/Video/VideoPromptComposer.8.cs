@@ -165,8 +165,8 @@ public static partial class VideoPromptComposer
             .Where(item => !item.BaseLook && item.Mode.Equals("replace", StringComparison.OrdinalIgnoreCase)
                 && (item.States?.Count ?? 0) > 0).ToArray();
         if (baseItems.Length == 0 || revertingItems.Length == 0) return prompt;
-        var conflictFamilies = revertingItems.Select(item => PositionGroup(item.Position)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var affected = baseItems.Where(item => conflictFamilies.Contains(PositionGroup(item.Position))).ToArray();
+        var conflictFamilies = revertingItems.Select(item => PositionFamily(item.Position)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var affected = baseItems.Where(item => conflictFamilies.Contains(PositionFamily(item.Position))).ToArray();
         if (affected.Length == 0) return prompt;
         var colorWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         { "white", "black", "grey", "gray", "beige", "brown", "green", "blue", "red", "cream",
@@ -174,11 +174,11 @@ public static partial class VideoPromptComposer
         // Colour words are dropped so a shared colour such as "black" cannot tie a sentence to the
         // base item; terms are split on spaces and lowercased for the ordinal substring checks
         // below.
-        var removableTerms = affected.SelectMany(item => (item.Name + " " + item.Position + " " + item.Role)
+        var removableTerms = affected.SelectMany(item => (item.ItemName + " " + item.Position)
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Select(word => word.Trim().ToLowerInvariant()).Where(word => word.Length > 0 && !colorWords.Contains(word)))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var suppliedTerms = revertingItems.SelectMany(item => (item.Role + " " + item.Position + " " + item.Name)
+        var suppliedTerms = revertingItems.SelectMany(item => (item.Position + " " + item.ItemName)
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Select(word => word.Trim().ToLowerInvariant()).Where(word => word.Length > 0 && !colorWords.Contains(word)))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);

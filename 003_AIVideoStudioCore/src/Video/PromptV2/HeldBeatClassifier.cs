@@ -54,7 +54,7 @@ public static class HeldBeatClassifier
         var beats = new List<HeldBeat>();
         foreach (var item in items)
         {
-            if (item.Mode is not (EditMode.Add or EditMode.Remove)) continue;
+            if (item.Mode is not (EditMode.Add or EditMode.Replace)) continue;
             foreach (var heldWindow in item.States.Where(state => state.Kind == ItemStateKind.Held))
             {
                 if (item.IsMainSlot)

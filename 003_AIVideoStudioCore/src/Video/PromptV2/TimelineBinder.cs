@@ -7,7 +7,7 @@ namespace AIVideoStudio.Core.Video.PromptV2;
 public static class TimelineBinder
 {
     /// <summary>
-    /// Emits one StateEvent per non-None state window of each Add or Remove item; other modes
+    /// Emits one StateEvent per non-None state window of each Add or Replace item; other modes
     /// produce no events. Held windows of every item are gathered first so an item's first state
     /// can anchor to another item's held beat.
     /// </summary>
@@ -27,7 +27,7 @@ public static class TimelineBinder
         {
             // Skip and any other mode never reach the timeline, so they get no events and no
             // diagnostics.
-            if (item.Mode is not (EditMode.Add or EditMode.Remove)) continue;
+            if (item.Mode is not (EditMode.Add or EditMode.Replace)) continue;
 
             var windows = item.States
                 .Where(state => state.Kind != ItemStateKind.None)

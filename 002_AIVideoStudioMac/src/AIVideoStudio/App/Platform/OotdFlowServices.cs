@@ -294,12 +294,9 @@ NEGATIVE — no text, no watermark, no logo, no extra person, no duplicate body,
         var clues = string.Join(" ", Text(look, "scene"), Text(look, "scene_en"),
             Text(look, "pose"), Text(look, "pose_en"), Text(look, "camera_en")).ToLowerInvariant();
         var inferred = CaptureLookPolicy.Parse(null, clues);
-        // 推断只得到普通手机随手拍时，按场景编号细分为走动拍或裁切安全的随手拍。
-        if (inferred != CaptureLook.PhoneCandid) return inferred;
-        // Only these scene ids count as walking scenes. Any other id, including an empty one,
-        // falls through to the crop-safe candid look.
-        var moves = sceneId is "S01" or "S02" or "S22" or "S03" or "S04" or "S05" or "S06" or "S08" or "S09" or "S19" or "S17" or "S20";
-        return moves ? CaptureLook.PhoneMovingCandid : CaptureLook.PhoneCropSafeCandid;
+        // The ordinary phone snapshot the inference gives is the candid look; walking and
+        // crop-safe candid shots share its one clause here, so no scene refinement is needed.
+        return inferred;
     }
 
     private static string BuildCaptureClause(CaptureLook capture, JsonObject look, string sceneId)
@@ -353,7 +350,7 @@ NEGATIVE — no text, no watermark, no logo, no extra person, no duplicate body,
             "pores and tiny flaws, flyaway hair, believable hand actually gripping the phone, natural " +
             "fabric folds and weight, ordinary real-world room behind. Not a studio advert, not a beauty " +
             "filter, not a tripod portrait, not a third-person photograph of someone posing.",
-        CaptureLook.PhoneCropSafeCandid or CaptureLook.PhoneMovingCandid => "REALISM — shot on a phone " +
+        CaptureLook.PhoneSnapshot => "REALISM — shot on a phone " +
             "by a friend, available light, slight handheld imperfection, off-centre framing, real skin " +
             "texture with pores and tiny flaws, flyaway hair, natural fabric folds and weight, believable " +
             "hands, ordinary real-world background. Not a studio advert, not a beauty filter, not a glossy campaign.",

@@ -1267,7 +1267,7 @@ public static partial class OotdPlanner
                         media,
                         "video_url",
                         ct,
-                        applyProductionBestPractices: false).ConfigureAwait(false);
+                        reviewOutput: false).ConfigureAwait(false);
                     // 作废预授权；失败只记录，不影响结果。
                     try { await billing.VoidAsync(authorization.UsageId, CancellationToken.None).ConfigureAwait(false); }
                     catch (Exception voidFailure) { log($"OOTD 分析已返回，预授权待核对：usage={authorization.UsageId}，{voidFailure.GetType().Name}"); }
