@@ -630,3 +630,10 @@ public static partial class ClientStyleOutfitPreparation
         return "搭配观测";
     }
 }
+
+/// <summary>
+/// Thrown when the fast path is configured but cannot take these inputs (or failed itself, with no
+/// reason); the preparation never falls back to the slow authoring path.
+/// </summary>
+public sealed class StyleOutfitFastPathUnavailableException(string? reason)
+    : InvalidOperationException("快速搭配无法处理本次素材" + (string.IsNullOrWhiteSpace(reason) ? "。" : "：" + reason));

@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
                     {
                         try
                         {
-                            publicStyles = await styleClient.PublicListAsync(ct);
+                            publicStyles = [.. await styleClient.PublicListAsync(ct)];
                             EnsureAlive();
                         }
                         catch (Exception ex) when (ex is not OperationCanceledException)

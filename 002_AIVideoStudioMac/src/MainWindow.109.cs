@@ -213,8 +213,7 @@ public sealed partial class MainWindow : Window
                     item.OutputPath,
                     "3:4",
                     item.JobId,
-                    token,
-                    persistIdempotency: true),
+                    token),
                 Check,
                 AIVideoStudio.App.Services.Logger.Write);
             batch.Changed += () => Dispatcher.UIThread.Post(() =>

@@ -84,7 +84,7 @@ namespace AIVideoStudio.Mac
                     // Without a fingerprint from the preview the batch cannot be confirmed. The
                     // form stays open with a message instead of returning a review.
                     if (string.IsNullOrWhiteSpace(fingerprint))
-                    { SetText("请重新打开页面后再生成。"); SetBusy(false); return; }
+                    { form.Message.Text = "请重新打开页面后再生成。"; return; }
                     JsonElement[] selected;
                     try
                     {
@@ -115,15 +115,10 @@ namespace AIVideoStudio.Mac
                         }).ToArray();
                     }
                     catch (InvalidOperationException exception)
-                    { SetText(exception.Message); SetBusy(false); return; }
-                    if (selected.Length == 0) { SetText("至少勾选一个颜色。"); SetBusy(false); return; }
-                    accepted = new BatchReview
-                    {
-                        Preview = preview,
-                        ItemsJson = JsonSerializer.Serialize(selected),
-                        PricingUnit = unit.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                        Unit = unit, Fingerprint = fingerprint, Continued = continuation
-                    };
+                    { form.Message.Text = exception.Message; return; }
+                    if (selected.Length == 0) { form.Message.Text = "至少勾选一个颜色。"; return; }
+                    accepted = new BatchReview(fingerprint, selected.Select(GroupStyleSelection.Id).ToArray(), unit, selected.Length * unit);
+                    form.Window.Close();
                 });
                 confirm.Classes.Add("primary");
                 // At most four cover loads run at once. The gate is disposed only after
@@ -258,9 +253,13 @@ namespace AIVideoStudio.Mac
                 var entry = new ImagePreviewEntry("商品原图",
                     async (viewerToken) =>
                     {
-                        var path = await batchGarments.DownloadTeamValidatedAsync(
-                            $"garments/{Uri.EscapeDataString(garment)}/records/{id}/source",
-                            ".source", sha, viewerToken);
+                        // The original is kept in the team cache under its content hash.
+                        var path = Path.Combine(AppPaths.RootDirectory, "garment-cache", batchTeamScope, "originals", (sha.Length > 0 ? sha : id) + ".source");
+                        if (!File.Exists(path))
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                            await File.WriteAllBytesAsync(path, await batchGarments.DownloadAsync(garment, id, viewerToken), viewerToken);
+                        }
                         return path;
                     });
                 image.Tag = entry;
@@ -304,12 +303,7 @@ namespace AIVideoStudio.Mac
                     var path = await GarmentThumbnailCache.GetAsync(
                         Path.Combine(AppPaths.RootDirectory, "garment-cache", batchTeamScope, "thumbnails"),
                         garment, id, expectedSha,
-                        async token =>
-                        {
-                            using var request = new HttpRequestMessage(HttpMethod.Get,
-                                $"garments/{Uri.EscapeDataString(garment)}/records/{id}/thumbnail");
-                            return await batchGarments.RequestTeamBytesAsync(request, token);
-                        }, form.Cancellation.Token);
+                        token => batchGarments.DownloadThumbnailAsync(garment, id, token), form.Cancellation.Token);
                     operation.Check();
                     form.Check();
                     // Decode off the UI thread at a bounded size.

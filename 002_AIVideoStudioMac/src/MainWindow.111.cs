@@ -79,21 +79,18 @@ public sealed partial class MainWindow : Window {
         private async Task RetryClientBatch(StyleLibraryStyle style, string id, string[] selected,
             BatchOperation operation) {
             operation.Check();
-            var preview = await ReadClientBatch(id, editable: false, operation.Token,
-                () => Equals(detailView, this) && detailVersion == operation.Version);
+            var preview = await ReadClientBatch(id, false, operation.Token,
+                () => operation.Current);
             operation.Check();
             var raw = BatchText(preview, "client_batch_id");
             var failures = ClientBoardBatchHistory.Latest(
                     owner.vm.Jobs.Select(item => item.Record), owner.vm.ClientBoardOwnerKey,
                     raw, ModelBaseUrl)
-                .Where(job => job.Status == "失败" &&
+                .Where(job => job.Status == JobStatus.Failed &&
                               !string.IsNullOrWhiteSpace(job.ClientBoard.AttemptToken) &&
-                              string.IsNullOrWhiteSpace(job.ModelImagesTaskId) &&
-                              string.IsNullOrWhiteSpace(job.ZhipuTaskId) &&
-                              string.IsNullOrWhiteSpace(job.KlingTaskId) &&
-                              string.IsNullOrWhiteSpace(job.KlingImagesTaskId) &&
-                              string.IsNullOrWhiteSpace(job.OpenAiDesignTaskId) &&
-                              string.IsNullOrWhiteSpace(job.OpenAiPromptTaskId))
+                              string.IsNullOrWhiteSpace(job.RemoteTaskId) &&
+                              string.IsNullOrWhiteSpace(job.ImageSubmissionTaskId) &&
+                              string.IsNullOrWhiteSpace(job.ClientBoard.CloudTaskId))
                 .ToArray();
             // Every selected item must still be a failed job with an attempt token and no provider
             // task id; if any count differs, the selection no longer matches what can be retried
@@ -117,9 +114,6 @@ public sealed partial class MainWindow : Window {
                     model = page.FirstOrDefault(item => item.ModelId == modelId);
                 }
                 if (model == null) throw new InvalidOperationException("原批次模特不可用，请重新选择模特并批量预览；未提交生成。");
-                // Keeps the look chosen in the original batch so the retried photos use the same
-                // model appearance.
-                model = model with { SelectionLook = spec.ModelLook };
                 // A single model reference is sent with the preview, so failures that used
                 // different models cannot share one retry.
                 if (failures.Any(job => job.ClientBoard.ModelId != modelId))
@@ -160,13 +154,12 @@ public sealed partial class MainWindow : Window {
             var attempts = failures.ToDictionary(job => job.ClientBoard.Batch.SelectionId,
                 job => job.ClientBoard.AttemptToken!, StringComparer.Ordinal);
             var version = detailVersion;
-            var execution = owner.RunClientStyleBatch(style.StyleId, style.Name, meta.GroupId,
-                meta.GroupName, chosen, gender, model, raw, attempts,
-                productUploadId => UpdateClientBatch(version, productUploadId, retry: true));
+            var execution = owner.StartClientBoardEntriesAsync(style.StyleId, chosen, raw, model, gender, style.Name,
+                productUploadId => UpdateClientBatch(version, productUploadId, retry: true), attempts, meta.GroupId, meta.GroupName);
             // A task that has already failed is awaited here so the error reaches this caller;
             // otherwise it is left running and observed in the background.
             if (execution.IsFaulted) await execution;
-            ObserveClientBatch(execution, () => Equals(detailView, this) && detailVersion == version);
+            ObserveClientBatch(execution, () => Owns() && detailVersion == version);
             operation.Check();
         }
 

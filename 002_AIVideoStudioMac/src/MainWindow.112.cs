@@ -56,16 +56,13 @@ public sealed partial class MainWindow : Window
                         {
                             Run(async () =>
                             {
-                                // The health check runs before the request, so a failed check
-                                // leaves nothing submitted.
-                                await owner.RequireCloudStudioNavigationHealthyAsync(AdmissionIntent.Authenticated, "提取搭配品", lifetime.Token);
                                 StyleLibraryStyle submitted = await client.ExtractAsync(style.StyleId, photo.PhotoId, lifetime.Token);
                                 // Re-checked after the await, so a result that arrives after the
                                 // view is gone is not applied to it.
                                 Check();
                                 Update(submitted);
                                 await Watch(submitted.StyleId, version);
-                            }, "提取搭配品");
+                            });
                             return Task.CompletedTask;
                         });
                     extract.Classes.Add("primary");
@@ -144,7 +141,7 @@ public sealed partial class MainWindow : Window
             bool addedLightweight = AddLightweightResults(results, style, photo);
             if (!addedLightweight && style.Analysis.ValueKind == JsonValueKind.Object)
             {
-                AddAnalysisOverview(results, style, analysis: null);
+                AddAnalysisOverview(results, style);
                 results.Children.Add(T($"整组风格分析 · {style.Photos.Count} 张参考图", 20));
                 if (style.Analysis.TryGetProperty("summary", out JsonElement aggregateSummary))
                 {
@@ -240,11 +237,10 @@ public sealed partial class MainWindow : Window
                     results.Children.Add(T("原任务会继续处理。查询进度不会重新提交图片，也不会再次扣费。", 14));
                     results.Children.Add(B("查询原任务", "StyleLibraryRecover", () => Run(async () =>
                     {
-                        await owner.RequireCloudStudioNavigationHealthyAsync(AdmissionIntent.Authenticated, "查询原任务", lifetime.Token);
                         // Passing the existing job id resumes watching that job instead of
                         // submitting the photo again.
                         await Watch(style.StyleId, version, job);
-                    }, "查询原任务")));
+                    })));
                     recovering = true;
                 }
             }
@@ -279,15 +275,14 @@ public sealed partial class MainWindow : Window
                 StyleLibraryItem[] chosen = [.. selections.Where(p => p.Box.IsChecked == true && !p.Item.Saved).Select(p => p.Item)];
                 if (chosen.Length == 0)
                 {
-                    ShowError("选择一个尚未保存的搭配品。");
+                    status.Text = "选择一个尚未保存的搭配品。";
                     return;
                 }
                 submitting = true;
                 save.IsEnabled = false;
-                owner._status.Text = "正在保存搭配品…";
+                owner.vm.StatusBar = "正在保存搭配品…";
                 try
                 {
-                    await owner.RequireCloudStudioNavigationHealthyAsync(AdmissionIntent.Authenticated, "保存搭配品", lifetime.Token);
                     // A new version-7 GUID is generated on every click, so a retry after a failure
                     // carries a different request id.
                     StyleLibraryStyle updated = await client.SaveAccessoriesAsync(
@@ -297,11 +292,11 @@ public sealed partial class MainWindow : Window
                         lifetime.Token);
                     Check();
                     Update(updated);
-                    owner._status.Text = $"已保存 {chosen.Length} 件搭配品到风格库。";
+                    owner.vm.StatusBar = $"已保存 {chosen.Length} 件搭配品到风格库。";
                 }
                 catch (Exception ex) when (Owns())
                 {
-                    ShowError("保存搭配品失败。" + ex.Message);
+                    status.Text = "保存搭配品失败。" + ex.Message;
                     // After a failure the button is re-enabled only if an unsaved item is still
                     // checked.
                     save.IsEnabled = selections.Any(p => p.Box.IsChecked == true && !p.Item.Saved);
@@ -322,10 +317,10 @@ public sealed partial class MainWindow : Window
                 Image image = new() { Name = "StyleLibraryResultImage-" + item.ItemId, Width = 148, Height = 148, Stretch = Avalonia.Media.Stretch.Uniform };
                 AttachPreview(
                     image,
-                    c => HttpFiles.DownloadToTempAsync(item.ImageUrl, "NorvaTro-Style-Library-Accessory-Approved-Result-", client, c, MaxResultBytes),
+                    c => client.AccessoryPhotoAsync(item, false, c),
                     false,
                     null,
-                    c => HttpFiles.DownloadToTempAsync(item.PreviewUrl, "NorvaTro-Style-Library-Accessory-Preview-", client, c, MaxTransientResponseBytes));
+                    c => client.ThumbnailAsync(item, c));
                 CheckBox box = new()
                 {
                     Name = "StyleLibrarySaveChoice-" + item.ItemId,
@@ -505,6 +500,20 @@ public sealed partial class MainWindow : Window
             catch (OperationCanceledException) when (!Owns()) { }
             catch (Exception exception) { if (Owns()) status.Text = TaskDiagnostics.Redact(exception.Message); }
             finally { trackingBusy = false; }
+        }
+
+        // Follows an extraction: a known job is recovered from the server (nothing is submitted
+        // again), then the pending photos are read again by Track, which the tracking timer
+        // repeats until they settle.
+        private async Task Watch(string styleId, int version, string? job = null)
+        {
+            if (!string.IsNullOrEmpty(job))
+            {
+                var recovered = await client.RecoverAsync(styleId, job, lifetime.Token);
+                Check();
+                Update(recovered);
+            }
+            if (detailVersion == version) await Track();
         }
 
         // The error line takes room only while it holds text.

@@ -159,5 +159,21 @@ public sealed partial class MainWindow : Window
             ReleaseImages(); columns = count; this.galleryImageHeight = galleryImageHeight;
             gallery.ItemsSource = cards.Chunk(columns).Select(r => r.ToArray()).ToArray();
         }
+
+        // The style's state as one of the status filter labels (SetFilters, MainWindow.115.cs):
+        // work still open comes first, then an outdated analysis, then how far analysis and
+        // extraction have got over the style's photos.
+        private static string StyleStatus(StyleLibraryStyle style)
+        {
+            var photos = style.Photos;
+            if (photos.Any(p => p.Status is "RESULT_UNKNOWN" || Pending(p) && p.Status is not "PROCESSING_FAILED")) return "提取中 / 待确认";
+            if (photos.Any(p => p.Status is "PROCESSING_FAILED" || AnalysisPending(p))) return "分析中断 / 待确认";
+            if (style.AnalysisNeedsRefresh) return "参考图变更 / 待更新";
+            if (NeedsV5(style)) return "旧版提取 / 建议重提";
+            var analysed = photos.Count(p => p.AnalysisStatus == "SUCCEEDED" || !string.IsNullOrWhiteSpace(p.Summary));
+            if (analysed > 0) return analysed == photos.Count ? "已分析" : "部分分析";
+            var extracted = photos.Count(p => p.Status == "SUCCEEDED");
+            return extracted == 0 ? "待提取" : extracted == photos.Count ? "已提取" : "部分提取";
+        }
     }
 }

@@ -258,7 +258,6 @@ public sealed partial class MainWindow : Window
                 catch (OperationCanceledException) when (!Owns()) { }
                 catch (Exception exception)
                 {
-                    RevokeBackgroundPreview();
                     // Exception messages may carry tokens or URLs, so secrets are redacted before
                     // display.
                     if (Owns()) status.Text = TaskDiagnostics.Redact(exception.Message);
@@ -280,7 +279,7 @@ public sealed partial class MainWindow : Window
             CancellationToken token = card.Cancellation.Token;
             // Live is checked after every await because the page, the card or the batch operation
             // can be cancelled while a request is in flight.
-            bool Live() => Owns() && !card.Cancelled && !operation.Cancellation.IsCancellationRequested;
+            bool Live() => Owns() && !card.Disposed && !operation.Lifetime.IsCancellationRequested;
             try
             {
                 // Entered records whether the gate was acquired. If the wait is cancelled, the
@@ -310,7 +309,7 @@ public sealed partial class MainWindow : Window
                 string path = await GarmentThumbnailCache.GetAsync(
                     Path.Combine(AppPaths.RootDirectory, "garment-cache", batchTeamScope, "thumbnails"),
                     garment, record, BatchText(source.GetProperty("payload"), "sha256"),
-                    cancellation => batchGarments.DownloadRecordAsync(garment, record, cancellation), token);
+                    cancellation => batchGarments.DownloadThumbnailAsync(garment, record, cancellation), token);
                 if (!Live()) return;
                 // Decoding runs off the UI thread. If the page or card went away during the
                 // decode, the bitmap is disposed here because nothing else holds it.

@@ -188,7 +188,9 @@ public sealed partial class MainWindow
         }
         /// <summary>
         /// Batch outfits of a style for a garment group (the detail's 批量搭配, or a match report's
-        /// filtered colours): ConfigureBatch picks group, person and policy, the free preview is
+        /// filtered colours): ConfigureBatchAsync (MainWindow.StyleLibraryView.cs; the fuller of its
+        /// two copies, ConfigureBatch in MainWindow.StyleLibrary.cs keeps its form open on 下一步)
+        /// picks group, person and policy, the free preview is
         /// reviewed in ReviewBatch, and the chosen colours run as local client-board jobs.
         /// </summary>
         private async Task ApplyStyleBatch(StyleLibraryStyle style, JsonElement report, string metric, string grade, BatchOperation? reportOperation)
@@ -201,7 +203,7 @@ public sealed partial class MainWindow
                 var fromReport = report.ValueKind == JsonValueKind.Object;
                 var groups = await batchGarments.ListAsync("garment-groups", operation.Token);
                 operation.Check();
-                var configuration = await ConfigureBatch(operation, style, groups, fromReport ? BatchText(report, "group_id") : null);
+                var configuration = await ConfigureBatchAsync(fromReport ? BatchText(report, "group_id") : null, groups, style, operation);
                 operation.Check();
                 if (configuration is null) return;
                 var preview = await client.PreviewBatchWithPersonAsync(style.StyleId, configuration.Group, configuration.Policy,

@@ -203,7 +203,52 @@ public sealed partial class MainWindow : Window
                     loading.IsVisible = cover.Source is null;
             }
         }
-        // (The closure class StyleLibraryPhotoPreview of another build stood here; it repeated the
-        // preview loader of AttachPreview, MainWindow.114.cs.)
+        private sealed partial class StyleLibraryPhotoPreview
+        {
+            public int generation;
+            public CancellationTokenSource? pending;
+            public Image target = null!;
+            public Bitmap? bitmap;
+            public HashSet<Bitmap>? ownedBitmaps;
+            public StyleLibraryView owner = null!;
+            public CancellationToken token;
+            public Func<CancellationToken, Task<string>> path = null!;
+            public bool original;
+            public HashSet<Action>? ownedReleases;
+            public void Clear()
+            {
+                // Bumping the generation marks any load still running as stale before its request
+                // is cancelled.
+                generation++;
+                pending?.Cancel();
+                pending = null;
+                target.Source = null;
+                if (bitmap != null)
+                {
+                    // The bitmap is taken out of the shared owned set before disposal so it is not
+                    // disposed a second time elsewhere.
+                    ownedBitmaps!.Remove(bitmap);
+                    bitmap.Dispose();
+                    bitmap = null;
+                }
+            }
+
+            public bool Active() => owner.Owns() && !token.IsCancellationRequested;
+
+            public void AttachedToVisualTree(object? _, VisualTreeAttachmentEventArgs __)
+            {
+                // Clear is registered while attached so the owner can release this preview; it is
+                // unregistered on detach after clearing.
+                ownedReleases!.Add(Clear);
+                if (owner!.Owns() && !token.IsCancellationRequested) owner.Run(LoadAsync, () => token.IsCancellationRequested);
+            }
+
+            public void DetachedFromVisualTree(object? _, VisualTreeAttachmentEventArgs __)
+            {
+                Clear();
+                ownedReleases!.Remove(Clear);
+            }
+            public void DetachViewerState(object? sender, VisualTreeAttachmentEventArgs args) => owner.enlargedImages.Remove(target);
+        }
     }
 }

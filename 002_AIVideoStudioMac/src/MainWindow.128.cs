@@ -27,16 +27,16 @@ public sealed partial class MainWindow
             form.Window.Width = 760;
             form.Window.Height = 760;
             var manager = new BackgroundManager { view = this, form = form, style = style, current = batch.UpdatedStyle ?? style, batch = batch };
-            manager.extract = B("请选择来源照片", "StyleBackgroundExtract", manager.ConfirmExtractionAsync);
+            manager.extract = B("请选择来源照片", "StyleBackgroundExtract", () => form.Run(manager.ConfirmExtractionAsync));
             manager.continueButton = B("继续原批次", "StyleBackgroundContinue", () => { manager.Run(batch.ContinueAsync); return Task.CompletedTask; });
             // Stop cancels only this style's running batch; it does nothing when none is stored.
             manager.stop = B("停止", "StyleBackgroundStop", () => { if (backgroundOperations.TryGetValue(style.StyleId, out var running)) running.Cancel(); return Task.CompletedTask; });
-            manager.skip = B("跳过未开始项", "StyleBackgroundSkip", manager.SkipUnstartedAsync);
+            manager.skip = B("跳过未开始项", "StyleBackgroundSkip", () => form.Run(manager.SkipUnstartedAsync));
             form.Form.Children.Add(T("从参考照片抽取去掉人物的背景板，每张 2K、¥0.50；已抽取的照片不会重复收费。", 13));
             form.Form.Children.Add(T("来源照片", 15));
             form.Form.Children.Add(manager.sources);
             form.Form.Children.Add(DialogLayout.Actions(manager.extract, manager.continueButton, manager.stop, manager.skip,
-                B("刷新", "StyleBackgroundReload", manager.ReloadStyleAsync)));
+                B("刷新", "StyleBackgroundReload", () => form.Run(manager.ReloadStyleAsync))));
             form.Form.Children.Add(manager.progress);
             form.Form.Children.Add(T("已保存的背景板", 15));
             form.Form.Children.Add(manager.backgrounds);

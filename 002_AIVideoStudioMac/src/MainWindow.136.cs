@@ -292,11 +292,14 @@ var item = localBatch
 ? await ReadClientBatch(batch, explicitResume, records.Form.Cancellation.Token, () => version == records.Revision)
 : (await client.BatchesAsync(records.Form.Cancellation.Token)).FirstOrDefault(b => BatchText(b, "batch_id") == batch);
 if (!Target()) return;
+// A batch journalled here but not yet listed by the server shows its journal entry; once the
+// server lists it, the placeholder is dropped.
+if (item.ValueKind == JsonValueKind.Object) records.OwnPending.Remove(batch);
+else if (records.OwnPending.TryGetValue(batch, out var journalled)) item = journalled;
 // The returned record must belong to the current style and carry the requested batch id.
 // Otherwise nothing from it is shown.
 if (item.ValueKind != JsonValueKind.Object || !BatchIsStyle(item, records.Style.StyleId) || BatchText(item, "batch_id") != batch)
 throw new InvalidOperationException("原批次身份不一致，请重新打开记录。");
-records.OwnPending.Remove(batch);
 var progress = GroupStyleBatchProgress.From(item);
 // The processing count is Active minus queued minus unknown, floored at zero.
 records.Summary.Text = $"完成 {BatchNumber(item, "succeeded")} · 失败 {BatchNumber(item, "failed")} · 排队 {BatchNumber(item, "queued")} · 处理中 {Math.Max(0, progress.Active - BatchNumber(item, "queued") - BatchNumber(item, "unknown"))} · 待确认 {BatchNumber(item, "unknown")} · 跳过 {BatchNumber(item, "skipped")}\n{BatchProgressNotice(item, progress)}\n{BatchPerson(item)}";

@@ -278,6 +278,8 @@ public sealed partial class MainWindow : Window
                             records[picker.SelectedIndex] = fresh; verifiedVersion = captured; verifiedBatch = batchId;
                             RenderBatch(fresh);
                         }
+                        catch (OperationCanceledException) { }
+                        catch (Exception error) { if (IsCurrentBatch(captured, batchId)) form.Message.Text = error.Message + " 保留当前显示，可刷新原批次。"; }
                         finally { refreshing = false; }
                         if (refreshQueued) { refreshQueued = false; await Display(); }
                     }

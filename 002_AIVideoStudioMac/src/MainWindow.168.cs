@@ -28,6 +28,29 @@ public sealed partial class MainWindow : Window
         // also rejects the batch, so a stale confirmation never starts paid work.
         return await dialog.ShowDialog<AppDialogResult>(this) is AppDialogResult.Primary && !token.IsCancellationRequested && page.Content == originalPage;
     }
+    private async Task<bool> ConfirmVideoBatchAsync(Action check, FrozenVideoBatch frozen, int total, CancellationToken token)
+    {
+        var plan = Text(string.Join("\n", frozen.Plan.Select((x, i) => $"{i + 1}. {x.Unit.Name} → {(x.VideoPath is null ? "自导原创" : Path.GetFileName(x.VideoPath))}")), 13, "#F2F3F5");
+        var dialog = AppDialogs.Create(this, new("确认批量视频和费用", $"{frozen.Plan.Length} 套搭配，共 {frozen.Plan.Length} 个视频任务\n预计分析与生成费用合计 ¥{total/100m:0.00}。按实际结果结算。", AppDialogKind.Confirmation, $"确认生成 {frozen.Plan.Length} 条 · 约¥{total/100m:0.00}", null, "取消", null, null, "VideoBatchConfirmation", "VideoBatchAccept", "VideoBatchCancel"), plan);
+        dialog.Width = Math.Min(720, Bounds.Width - 48);
+        // The linked source adds a five-minute limit, so a confirmation left open closes itself
+        // and returns false.
+        using var gate = CancellationTokenSource.CreateLinkedTokenSource(token);
+        gate.CancelAfter(TimeSpan.FromMinutes(5));
+        using var cancel = gate.Token.Register(() => Dispatcher.UIThread.Post(() => dialog.Close(null)));
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+        // check throws when the frozen batch no longer holds; polling it every 50 ms closes the
+        // dialog as soon as that happens instead of waiting for a click.
+        timer.Tick += (_, _) => { try { check(); } catch { dialog.Close(null); } };
+        dialog.Opened += (_, _) => timer.Start();
+        dialog.Closed += (_, _) => timer.Stop();
+        if (await dialog.ShowDialog<AppDialogResult>(this) is not AppDialogResult.Primary || gate.IsCancellationRequested) return false;
+        // check runs once more after acceptance because the batch may have changed between the
+        // last tick and the click; a throw here propagates to the caller rather than returning
+        // true.
+        check();
+        return true;
+    }
     private async Task EnlargeVideoBatchAsync(PhotoBatchSelection item)
     {
         if (photoBatchWindowClosed || !vm.Composer.IsVideoBatch || !vm.Composer.VideoBatchItems.Contains(item) || !item.VideoReferenceRequired) return;

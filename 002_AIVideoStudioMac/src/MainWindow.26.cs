@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window
             Margin = new Thickness(4),
             CornerRadius = new CornerRadius(6),
         };
-        SKBitmap? bitmap = null;
+        Avalonia.Media.Imaging.Bitmap? bitmap = null;
         bool attached = false;
         // The still image is decoded only once the thumbnail enters the visual tree, and only when
         // no bitmap is held yet, so repeated attach events do not decode twice. Videos never get a
@@ -138,7 +138,7 @@ public sealed partial class MainWindow : Window
         host.AttachedToVisualTree += async (_, _) =>
         {
             attached = true;
-            string? media = await VisiblePreviewPath(path, video);
+            string? media = File.Exists(path) ? path : null;
             if (media is not null)
             {
                 if (!video && bitmap is null)
@@ -147,9 +147,9 @@ public sealed partial class MainWindow : Window
                     {
                         // Decode failures and null results are swallowed so one unreadable file
                         // leaves an empty dark tile instead of breaking the list.
-                        bitmap = SKBitmap.Decode(media);
-                        if (bitmap is not null)
-                            picture.Source = new SKBitmapBitmapSource(bitmap);
+                        bitmap = await Task.Run(() => DecodePhotoPreview(media, (int)Math.Ceiling(width * 2), false));
+                        if (bitmap is not null && attached)
+                            picture.Source = bitmap;
                     }
                     catch
                     {
@@ -169,7 +169,7 @@ public sealed partial class MainWindow : Window
         };
         ToolTip.SetTip(host, Path.GetFileName(path));
         // A double-tap reveals the original path, not the resolved preview path.
-        host.DoubleTapped += async (_, _) => await vm.RevealMedia(path);
+        host.DoubleTapped += (_, _) => AIVideoStudio.Mac.Platform.MacShell.Reveal(path);
         return host;
     }
 
@@ -272,6 +272,8 @@ public sealed partial class MainWindow : Window
         // Until that call it swallows selections, so the handlers below must not rely on it before
         // the workspace is built.
         Action<int> selectPanel = _ => { };
+        // The balance card is the header's second child, added below with the primary action.
+        Control BalanceCard() => (Control)header.Children[^1];
         root.SizeChanged += (_, _) =>
         {
             // A zero width comes before the first layout and is skipped. At 900, the same
@@ -299,13 +301,13 @@ public sealed partial class MainWindow : Window
             }
         };
         var action = global
-            ? Button("刷新任务", () => management.RefreshAsync())
+            ? Button("刷新任务", () => m.RefreshGlobalTasksAsync())
             : Button("＋ 新建子账号", async () =>
             {
                 // Accounts are reloaded before creating one, so creation works from the current
                 // list.
-                await management.LoadAsync();
-                await management.CreateSubaccountAsync();
+                await m.LoadAsync(m.Page);
+                await EditAccount(m, true);
             });
         if (!global) action.Classes.Add("primary");
         var actionBar = Column(
@@ -322,59 +324,29 @@ public sealed partial class MainWindow : Window
         managementDetail = Column(Text(global ? "选择任务查看详情" : "选择子账号进行管理", 16, "#F2F3F5"));
         managementDetail.Spacing = 8;
         var accounts = new ListBox { ItemsSource = m.Accounts, BorderThickness = new(0), Background = Brushes.Transparent, Padding = new(0) };
-        accounts.ItemTemplate = new FuncDataTemplate<SubaccountRow>((row, _) =>
-        {
-            // Global rows show the name and email on one line with a deleted marker. Team rows
-            // show the email over the status.
-            Button open = Button(global ? $"{row.DisplayName}\t{row.Email}{(row.IsDeleted ? "  ·  已删除" : "")}" : $"{row.Email}\n{row.Status}", () => vm.Run("选择子账号", async () =>
-            {
-                m.Selected = row;
-                // The amount drafts are seeded from the row's cents before the detail renders, so
-                // the inputs start at the selected account's balances. For example, 12345 cents
-                // shows as 123.45.
-                AdjustAmountDraft = Money(row.TotalCents);
-                FrozenAmountDraft = Money(row.FrozenCents);
-                await RenderSelectionAsync();
-            }));
-            open.Padding = new(10);
-            open.Width = double.NaN;
-            open.HorizontalAlignment = HorizontalAlignment.Stretch;
-            open.HorizontalContentAlignment = HorizontalAlignment.Left;
-            return open;
-        });
+        // Global rows show the avatar, name and email; team rows are table rows of the account's
+        // quota. Selecting a row loads the account, see SelectionChanged below.
+        accounts.ItemTemplate = new FuncDataTemplate<SubaccountRow>((row, _) => row is null ? new Border() : global ? ManagedAccountRow(row) : SubaccountTableRow(row));
         var accountSearch = new TextBox { Watermark = global ? "搜索账号或邮箱" : "搜索名称或邮箱" };
         // A new search always returns to page 1, so a stale page number cannot point past the new
         // result set.
-        var search = Button("搜索", () => vm.Run("查询子账号", async () =>
+        var search = Button("搜索", async () =>
         {
-            m.Page = 1;
-            await m.LoadAsync(accountSearch.Text);
-        }));
+            m.Search = accountSearch.Text;
+            await m.LoadAsync(1);
+        });
         // Enter raises the button's Click event, so keyboard search goes through the same vm.Run
         // path as clicking.
-        accountSearch.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) search.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); };
+        accountSearch.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) search.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent)); };
         var paging = Text("", 11, "#ADB4C7");
-        void RefreshPaging() => paging.Text = m.PageText;
-        // PageText can change from a background continuation, so the label update is posted to the
-        // UI thread.
-        m.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(m.PageText)) Dispatcher.UIThread.Post(RefreshPaging); };
-        var pager = Row(Button("‹", () => vm.Run("切换账号页", async () =>
-        {
-            // The pager bounds are checked before changing Page, so clicks at either end do
-            // nothing instead of loading an out-of-range page.
-            if (m.Page > 1)
-            {
-                m.Page--;
-                await m.LoadAsync(accountSearch.Text);
-            }
-        })), paging, Button("›", () => vm.Run("切换账号页", async () =>
-        {
-            if (m.Page < m.PageCount)
-            {
-                m.Page++;
-                await m.LoadAsync(accountSearch.Text);
-            }
-        })));
+        void RefreshPaging() => paging.Text = m.AccountPaging;
+        // AccountPaging can change from a background continuation, so the label update is posted
+        // to the UI thread.
+        m.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(m.AccountPaging) or nameof(m.Page) or nameof(m.Total)) Dispatcher.UIThread.Post(RefreshPaging); };
+        // The pager bounds are checked before loading, so clicks at either end do nothing instead
+        // of loading an out-of-range page.
+        var pager = Row(Button("‹", async () => { if (m.Page > 1) await m.LoadAsync(m.Page - 1); }), paging,
+            Button("›", async () => { if (m.HasNext) await m.LoadAsync(m.Page + 1); }));
         var accountList = new DockPanel();
         DockPanel.SetDock(pager, Dock.Bottom);
         accountList.Children.Add(pager);
@@ -391,48 +363,35 @@ public sealed partial class MainWindow : Window
             accountList.Children.Add(accountsPanel);
             accountList.Children.Add(accounts);
             panels.Children.Add(ManagementPanel(accountList));
-            var jobs = ManagedJobList(m, () => { showAccountJobs = true; RenderAccountJobsAsync().FireAndForget(); });
+            var jobs = ManagedJobList(m, () => { showAccountJobs = true; RenderManagedDetail(); });
             jobs.Margin = new(14, 0);
             Grid.SetColumn(jobs, 1);
             panels.Children.Add(jobs);
         }
         else
         {
+            // Selection is set to -2 before reloading, which is below the >= 0 check in the
+            // selection handler, so refreshing the list does not jump to the detail tab. The quick
+            // filters also clear the stored search text and query with an empty one.
+            async Task Filter(string? state, bool deleted, bool clearSearch)
+            {
+                accounts.SelectedIndex = -2;
+                m.State = state;
+                m.Deleted = deleted;
+                if (clearSearch) accountSearch.Text = "";
+                m.Search = accountSearch.Text;
+                await m.LoadAsync(1);
+            }
+            string? chosenState = null;
             var toolbar = Row(
-                Choice(new[] { "全部状态", "已启用", "已停用" }, "全部状态", status => vm.Run("筛选子账号", async () =>
+                Choice(new[] { "全部状态", "已启用", "已停用" }, "全部状态", status =>
                 {
-                    // Selection is set to -2 before reloading, which is below the >= 0 check in
-                    // the selection handler, so refreshing the list does not jump to the detail
-                    // tab.
-                    accounts.SelectedIndex = -2;
-                    m.StatusFilter = status;
-                    m.Page = 1;
-                    await m.LoadAsync(accountSearch.Text);
-                })),
-                Button("应用筛选", () => vm.Run("筛选子账号", async () =>
-                {
-                    accounts.SelectedIndex = -2;
-                    m.Page = 1;
-                    await m.LoadAsync(accountSearch.Text);
-                })),
-                Button("使用中", () => vm.Run("筛选子账号", async () =>
-                {
-                    accounts.SelectedIndex = -2;
-                    m.StatusFilter = "使用中";
-                    // These quick filters also clear the stored search text and query with an
-                    // empty string, which the typed filter and the apply button do not do.
-                    m.SearchText = "";
-                    m.Page = 1;
-                    await m.LoadAsync(string.Empty);
-                })),
-                Button("已删除", () => vm.Run("筛选子账号", async () =>
-                {
-                    accounts.SelectedIndex = -2;
-                    m.StatusFilter = "已删除";
-                    m.SearchText = "";
-                    m.Page = 1;
-                    await m.LoadAsync(string.Empty);
-                }))
+                    chosenState = status == "已启用" ? "enabled" : status == "已停用" ? "disabled" : null;
+                    Safe(() => Filter(chosenState, false, false));
+                }),
+                Button("应用筛选", () => Filter(chosenState, false, false)),
+                Button("使用中", () => Filter("enabled", false, true)),
+                Button("已删除", () => Filter(null, true, true))
             );
             var controls = Column(searchBar, toolbar);
             DockPanel.SetDock(controls, Dock.Top);
@@ -452,13 +411,17 @@ public sealed partial class MainWindow : Window
         var detail = new DockPanel();
         if (!global)
         {
-            Button delete = Button("删除子账号", async () => await management.DeleteSubaccountAsync());
+            Button delete = Button("删除子账号", async () => { await m.DeleteOrRestoreAsync(); RenderManagedDetail(); });
             delete.Foreground = Brush.Parse("#FF888D");
             delete.HorizontalAlignment = HorizontalAlignment.Stretch;
             delete.Margin = new(0, 10, 0, 0);
-            // The handler runs on every property change, so the delete button stays in sync. It is
-            // enabled only when a selection exists and is not already deleted.
-            m.PropertyChanged += (_, _) => delete.IsEnabled = m.Selected?.IsDeleted == false;
+            // The handler runs on every property change, so the delete button stays in sync: in
+            // the deleted list it restores, and it is enabled only while idle with a selection.
+            m.PropertyChanged += (_, _) =>
+            {
+                delete.Content = m.Deleted ? "恢复子账号" : "删除子账号";
+                delete.IsEnabled = !m.Busy && m.Selected != null;
+            };
             DockPanel.SetDock(delete, Dock.Bottom);
             detail.Children.Add(delete);
         }
@@ -477,11 +440,15 @@ public sealed partial class MainWindow : Window
                 selectPanel(1);
                 selectPanel(2);
             }
+            // The selected account is loaded with its jobs and audit, then the detail panel shows
+            // it.
+            if (accounts.SelectedItem is SubaccountRow row && !ReferenceEquals(row, m.Selected))
+                Safe(async () => { await m.SelectAsync(row); RenderManagedDetail(); });
         };
         root.Children.Add(ResponsiveManagementWorkspace(panels, global, out selectPanel));
         // The first load starts after the tree is built, so the bindings and handlers above
         // already see its results.
-        Safe(() => global ? m.LoadGlobalAsync() : m.LoadAsync());
+        Safe(() => m.LoadAsync());
         return root;
     }
 

@@ -107,12 +107,12 @@ public sealed partial class MainWindow
             ItemTemplate = new FuncDataTemplate<JobRow>((job, _) => job is null ? new Border() : ManagedTaskRow(m, job.Data), false)
         };
         var search = new TextBox { Watermark = "搜索任务 ID 或任务名称" };
-        var type = Choice(["全部类型", "图片", "视频"], "全部类型", value => { m.JobKind = value == "图片" ? "image" : value == "视频" ? "video" : "all"; _ = m.SearchAsync(); }); var status = Choice(["全部状态", "生成中", "已完成", "失败"], "全部状态", value => { m.JobStatus = value == "生成中" ? "processing" : value == "已完成" ? "succeeded" : value == "失败" ? "failed" : "all"; _ = m.SearchAsync(); });
+        var type = Choice(["全部类型", "图片", "视频"], "全部类型", value => { m.JobKind = value == "图片" ? "image" : value == "视频" ? "video" : "all"; _ = m.LoadJobsAsync(1); }); var status = Choice(["全部状态", "生成中", "已完成", "失败"], "全部状态", value => { m.JobStatus = value == "生成中" ? "processing" : value == "已完成" ? "succeeded" : value == "失败" ? "failed" : "all"; _ = m.LoadJobsAsync(1); });
         var jobHeading = Text("任务列表", 20, "#F2F3F5");
         jobHeading.Name = "ManagementJobHeading";
         // The search text is only applied when Filter is pressed. The type and status choices
         // search immediately.
-        var header = Column(jobHeading, search, Row(type, status, Button("筛选", async () => { m.JobQuery = search.Text ?? ""; await m.SearchAsync(); })));
+        var header = Column(jobHeading, search, Row(type, status, Button("筛选", async () => { m.JobSearch = search.Text ?? ""; await m.LoadJobsAsync(1); })));
         header.Margin = new Thickness(0, 0, 0, 12);
         DockPanel.SetDock(header, Dock.Top);
         panel.Children.Add(header);
@@ -120,7 +120,8 @@ public sealed partial class MainWindow
         // The paging text is updated by hand because it is a plain text control, not bound to the
         // view model. This subscription holds a reference to the control for as long as m lives.
         m.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(m.JobPaging) && paging is not null) paging.Text = m.JobPaging; };
-        var pager = Row(Button("‹", () => m.PreviousPageAsync()), paging, Button("›", () => m.NextPageAsync()));
+        var pager = Row(Button("‹", async () => { if (m.JobPage > 1) await m.LoadJobsAsync(m.JobPage - 1); }), paging,
+            Button("›", async () => { if (m.HasJobNext) await m.LoadJobsAsync(m.JobPage + 1); }));
         DockPanel.SetDock(pager, Dock.Bottom);
         panel.Children.Add(pager);
         panel.Children.Add(jobs);
@@ -132,7 +133,7 @@ public sealed partial class MainWindow
             {
                 if (jobs.SelectedItem is not JobRow row) return;
                 managementDetail?.Children.Add(Text("查看详情…", 12, "#ADB4C7"));
-                await m.LoadDetailAsync(row.Data);
+                await m.SelectJobAsync(row);
                 if (showDetail is not null) showDetail();
                 else RenderManagedDetail();
             }
@@ -194,6 +195,14 @@ public sealed partial class MainWindow
         grid.Children.Add(meta);
         return grid;
     }
+
+    // The job's state as a coloured pill: finished, failed, or still running.
+    private static Border ManagedStatus(CloudManagedJob job) => job.Status.ToLowerInvariant() switch
+    {
+        "succeeded" or "success" or "completed" => Pill("已完成", "#6CDCA5", "#1D4036"),
+        "failed" or "error" or "cancelled" => Pill("失败", "#FF888D", "#462D38"),
+        _ => Pill("生成中", "#F4BD77", "#443925")
+    };
 
     private void RenderManagedDetail()
     {

@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
 {
         void RenderSubaccountInspector(SubaccountManagementViewModel m, CloudSubaccountInfo a, StackPanel detail)
         {
-            var toggle = CompactButton(a.Enabled ? "停用" : "启用", async () => await m.SetEnabledAsync(a, !a.Enabled));
+            var toggle = CompactButton(a.Enabled ? "停用" : "启用", async () => { await m.ToggleAsync(); RenderManagedDetail(); });
             // Deleted accounts cannot be enabled or disabled.
             toggle.IsEnabled = !m.Deleted;
             detail.Children.Add(Row(
@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
             {
                 var amount = new TextBox { Text = Money(a.QuotaCent) };
                 var unlimited = new CheckBox { Content = "不限额度", IsChecked = a.QuotaCent == 0 };
-                var save = CompactButton("保存更改", async()=>await m.UpdateQuotaAsync(a,unlimited.IsChecked==true,amount.Text));
+                var save = CompactButton("保存更改", async()=>{await m.QuotaAsync(unlimited.IsChecked==true,amount.Text??"");RenderManagedDetail();});
                 save.Classes.Add("primary"); save.HorizontalAlignment=HorizontalAlignment.Stretch;
                 var quota = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 8 };
                 quota.Children.Add(amount); Grid.SetColumn(save,1); quota.Children.Add(save);
@@ -63,10 +63,10 @@ public sealed partial class MainWindow : Window
                 // raises IsCheckedChanged again, and that nested call must return at once instead
                 // of sending a second request. Returning when the box already equals a.Qianchuan
                 // also skips the echo of a successful save.
-                var changing=false;permission.IsCheckedChanged+=async(_,_)=>{if(changing||permission.IsChecked==a.Qianchuan)return;changing=true;try{try{await m.SetQianchuanAsync(a,permission.IsChecked==true);}catch(Exception error){changing=true;permission.IsChecked=a.Qianchuan;changing=false;ErrorDialog("权限未更改",error.Message);}}finally{changing=false;}};dense.Children.Add(permission);}
+                var changing=false;permission.IsCheckedChanged+=async(_,_)=>{if(changing||permission.IsChecked==a.Qianchuan)return;changing=true;try{try{var settings=AIVideoStudio.App.Services.Settings;await new CloudEntitlementsClient(AIVideoStudio.App.Services.HttpClient,Environment.GetEnvironmentVariable("AIVIDEO_CLOUD_BASE_URL")??settings.CloudBaseUrl,settings.CloudAccountToken??"",AIVideoStudio.App.Services.Logger.Write).SetSubaccountQianchuanAsync(a.Id,permission.IsChecked==true);await m.LoadAsync(m.Page);}catch(Exception error){changing=true;permission.IsChecked=a.Qianchuan;changing=false;ErrorDialog("权限未更改",error.Message);}}finally{changing=false;}};dense.Children.Add(permission);}
             var actions=new Grid{Name="SubaccountActions",ColumnDefinitions=new("*,*"),RowDefinitions=new("Auto,Auto"),ColumnSpacing=8,RowSpacing=8};
             // The four buttons fill a two-by-two grid: column i%2, row i/2.
-            var buttons=new[]{Button("登录资料  ›",()=>m.SelectRoute("登录信息")),Button("重置登录密码  ›",()=>m.SelectRoute("重置密码")),Button("查看账号任务  ›",()=>ShowManagedAccountTasks(m)),Button("查看操作记录  ›",()=>m.SelectRoute("操作记录"))};for(int i=0;i<buttons.Length;i++){var b=buttons[i];b.HorizontalAlignment=HorizontalAlignment.Stretch;b.HorizontalContentAlignment=HorizontalAlignment.Left;b.MinHeight=32;b.Padding=new(8,5);b.FontSize=12;Grid.SetColumn(b,i%2);Grid.SetRow(b,i/2);actions.Children.Add(b);}detail.Children.Add(ManagementCard(Column(Text("账号管理",17,"#F2F3F5"),actions)));
+            var buttons=new[]{Button("登录资料  ›",()=>EditAccount(m,false)),Button("重置登录密码  ›",()=>EditPassword(m)),Button("查看账号任务  ›",()=>ShowManagedAccountTasks(m)),Button("查看操作记录  ›",()=>Form("操作记录",m.Audit.Select<string,Control>(x=>Text(x,12,"#F2F3F5")),()=>Task.CompletedTask))};for(int i=0;i<buttons.Length;i++){var b=buttons[i];b.HorizontalAlignment=HorizontalAlignment.Stretch;b.HorizontalContentAlignment=HorizontalAlignment.Left;b.MinHeight=32;b.Padding=new(8,5);b.FontSize=12;Grid.SetColumn(b,i%2);Grid.SetRow(b,i/2);actions.Children.Add(b);}detail.Children.Add(ManagementCard(Column(Text("账号管理",17,"#F2F3F5"),actions)));
         }
         async System.Threading.Tasks.Task ShowManagedAccountTasks(SubaccountManagementViewModel m)
         {
@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window
             layout.Children.Add(split);dialog.Content=layout;
             // Settings changes can arrive off the UI thread. Re-rendering happens only while the
             // dialog is visible and a job is current.
-            void changed()=>Dispatcher.UIThread.Post(()=>{if(item.Current!=null&&dialog.IsVisible)RenderManagedDetail();});
+            void changed()=>Dispatcher.UIThread.Post(()=>{if(m.Detail!=null&&dialog.IsVisible)RenderManagedDetail();});
             Services.SettingsChanged+=changed;
             // The first job is selected before the dialog opens when nothing is selected yet.
             // Authorization is checked again because that await can revoke it.

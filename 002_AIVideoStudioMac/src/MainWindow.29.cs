@@ -155,8 +155,7 @@ public sealed partial class MainWindow : Window
             }
             // The scene directory is taken from the first card with an image, and is empty when
             // there is none.
-            ootdSceneDirectory = OotdSceneImages(ootdScenes.FirstOrDefault(card => card.HasImage))
-                .FirstOrDefault() is { Length: > 0 } image
+            ootdSceneDirectory = ootdScenes.FirstOrDefault(card => card.HasImage)?.Path is { Length: > 0 } image
                 ? Path.GetDirectoryName(image) ?? "" : "";
             // Prefer the newest OOTD job whose saved image paths overlap the restored cards
             // (case-insensitive). Otherwise take the newest job that has any OOTD videos, so
@@ -226,7 +225,7 @@ public sealed partial class MainWindow : Window
         try
         {
             (LibraryModel Model, string Path)? result =
-                await PickLibraryModelAsync(settingsLifetime.Token, allowCustom: true, allowFullBody: true);
+                await PickLibraryModelAsync(settingsLifetime.Token, true, true);
             if (result is not { } value) return;
             SetOotdIdentity(value.Path, value.Model.Name);
         }

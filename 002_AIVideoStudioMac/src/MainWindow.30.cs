@@ -47,6 +47,18 @@ public sealed partial class MainWindow : Window
         var dialog = new Window { Name = "OotdCatalogDialog", Title = "从商品库选择商品图", Width = 900, Height = 660, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brush.Parse("#181B20") };
         var ok = Button("加入所选", () => OotdConfirm()); ok.Classes.Add("primary");
         var cancel = Button("取消", () => dialog.Close());
+        // The catalogue fields this dialog shows: the garment id, its name, and the style code
+        // (falling back to the name when a product has none).
+        string Summary(JsonElement product, string field) => field switch
+        {
+            "id" => OotdText(product, "garment_id"),
+            "code" => OotdText(product, "style_no") is { Length: > 0 } code ? code : OotdText(product, "name"),
+            _ => OotdText(product, field)
+        };
+        // Product images, wear references, details, look boards and model photos can seed OOTD;
+        // deleted assets are left out.
+        static bool OotdSupportedAsset(JsonElement record) => OotdText(record, "kind") == "ASSET" && !OotdDeleted(record)
+            && OotdAssetType(record) is "PRODUCT_SOURCE" or "WEAR_REFERENCE" or "DETAIL" or "LOOK_BOARD" or "MODEL_PHOTO";
         Grid MakePage()
         {
             var page = new Grid { ColumnDefinitions = new ColumnDefinitions("0.9*,1.5*"), ColumnSpacing = 14, Margin = new Thickness(18) };
@@ -58,13 +70,13 @@ public sealed partial class MainWindow : Window
         }
         void ShowLoading()
         {
-            productList.ItemsSource = Enumerable.Range(0, 6).Select(_ => new Border { Height = 60, CornerRadius = new CornerRadius(6), Background = Muted, Opacity = .45 }).ToArray();
+            productList.ItemsSource = Enumerable.Range(0, 6).Select(_ => new Border { Height = 60, CornerRadius = new CornerRadius(6), Background = Brush.Parse(MacDesignTokens.TextMuted), Opacity = .45 }).ToArray();
         }
         async Task LoadProducts(bool append)
         {
             // The server query uses the same search text as the local filter. The search box is
             // disabled while loading, so the text cannot change mid-request.
-            var page = await client.ListProductsAsync(search.Text ?? "", append ? offset : 0, 20, lifetime.Token);
+            var page = await client.ListAsync($"garments?limit=20&offset={(append ? offset : 0)}", lifetime.Token);
             products.AddRange(page);
             // The offset is the count of everything loaded so far, so the next page starts right
             // after it. A full page of 20 is the only signal that more may exist, which means an
@@ -113,8 +125,23 @@ public sealed partial class MainWindow : Window
                 // assets of the last selected product can be checked, so one id covers every
                 // selected asset.
                 garment = Summary(product, "id");
-                var response = await client.ListAssetsAsync(garment, null, lifetime.Token);
-                assets.AddRange(response.Assets.Where(OotdSupportedAsset).Select(asset => (new CheckBox { Content = new StackPanel { Spacing = 6, Children = { new Border { Height = 126, Child = new Image { Source = AIVideoStudio.Mac.Platform.MacShell.Bitmap(asset.Path), Stretch = Avalonia.Media.Stretch.Uniform } }, Text(OotdText(asset.Source, "target") + " · " + OotdText(asset.Source, "seq"), 11) } }, Tag = asset.Source }, asset.Source)));
+                var records = await client.ListAsync($"garments/{Uri.EscapeDataString(garment)}/records", lifetime.Token);
+                // Each listed image gets a cached thumbnail; a record id that is not a plain file
+                // name is skipped.
+                var listed = new List<(string Path, JsonElement Source)>();
+                foreach (var record in records.Where(OotdSupportedAsset))
+                {
+                    var recordId = OotdText(record, "record_id");
+                    if (recordId.Length == 0 || Path.GetFileName(recordId) != recordId) continue;
+                    var thumbnail = Path.Combine(root, "thumbnails", recordId + ".jpg");
+                    if (!File.Exists(thumbnail))
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(thumbnail)!);
+                        await File.WriteAllBytesAsync(thumbnail, await client.DownloadThumbnailAsync(garment, recordId, lifetime.Token), lifetime.Token);
+                    }
+                    listed.Add((thumbnail, record));
+                }
+                assets.AddRange(listed.Select(asset => (new CheckBox { Content = new StackPanel { Spacing = 6, Children = { new Border { Height = 126, Child = new Image { Source = AIVideoStudio.Mac.Platform.MacShell.Bitmap(asset.Path), Stretch = Avalonia.Media.Stretch.Uniform } }, Text(OotdTypeLabel(OotdAssetType(asset.Source)), 11) } }, Tag = asset.Source }, asset.Source)));
                 assetList.ItemsSource = assets.Select(item => item.CheckBox).ToArray();
                 status.Text = assets.Count == 0 ? "该商品暂无可选商品图或搭配图。" : $"已加载 {assets.Count} 张图片";
             }
@@ -132,7 +159,7 @@ public sealed partial class MainWindow : Window
         // The first page is loaded on open instead of before ShowDialog, so the loading
         // placeholders and retry button have a visible window to render into.
         dialog.Opened += async (_, _) => await LoadMore();
-        dialog.Content = DialogLayout.WithFooter(MakePage(), DialogLayout.Actions(cancel, ok), margin: default, gap: 8);
+        dialog.Content = DialogLayout.WithFooter(MakePage(), DialogLayout.Actions(cancel, ok), margin: default, spacing: 8);
         DialogLayout.Fit(dialog, this);
         if (!await dialog.ShowDialog<bool>(this)) return;
         // Selections are read again after the dialog closes. The dialog's own confirm only returns
@@ -203,8 +230,18 @@ public sealed partial class MainWindow : Window
         var root = new Grid {Name="OotdPageLayout",RowDefinitions=new RowDefinitions("Auto,Auto,*,Auto"),RowSpacing=10,Margin=new Thickness(4,0)};
         var header=new Grid{ColumnDefinitions=new ColumnDefinitions("*,Auto")};
         header.Children.Add(Column(Text("OOTD 拍视频",24),Text("1 张身份照 + 1 个真实 SKU，客户选套数，生成多套可审搭配和对应短视频。",12,"#AAB2C3")));
-        var clear=Button("清空配置",()=>OotdClearAllAsync()); clear.Name="OotdClearButton"; clear.Padding=new Thickness(12,6); clear.VerticalAlignment=VerticalAlignment.Top; Grid.SetColumn(clear,1); header.Children.Add(clear); root.Children.Add(header);
+        var clear=Button("清空配置",()=>ClearOotdAsync()); clear.Name="OotdClearButton"; clear.Padding=new Thickness(12,6); clear.VerticalAlignment=VerticalAlignment.Top; Grid.SetColumn(clear,1); header.Children.Add(clear); root.Children.Add(header);
         var modes = new StackPanel { Orientation=Orientation.Horizontal, Spacing=6, HorizontalAlignment=HorizontalAlignment.Left };
+        // One segment per input mode; checking one switches the workspace to that mode.
+        RadioButton OotdModeButton(string name, string label, int mode, string tip)
+        {
+            var button = new RadioButton { Name = name, Content = label, GroupName = "OotdInputMode", MinHeight = 32, Padding = new Thickness(10, 5) };
+            button.Classes.Add("photo-segment");
+            ToolTip.SetTip(button, tip);
+            button.IsCheckedChanged += (_, _) => { if (button.IsChecked == true) OotdSetInputMode(mode); };
+            modes.Children.Add(button);
+            return button;
+        }
         ootdMode0=OotdModeButton("OotdModeFlat","平铺商品",0,"单件或少量商品平铺，缺下装/鞋/包，需要先搭配");
         ootdMode1=OotdModeButton("OotdModeStyledFlat","整套平铺",1,"整套搭配平铺，跳过搭配，直接上身+场景图");
         ootdMode2=OotdModeButton("OotdModeModel","模特全身",2,"搭配已经穿在模特身上，跳过搭配，只换场景");
@@ -226,6 +263,26 @@ public sealed partial class MainWindow : Window
         Dispatcher.UIThread.Post(OotdEnsureEditionWasReset);
         return root;
     }
+    // The saved project is restored on the first attach. Image work deferred while the page was
+    // away (or still pending when the program closed) resumes when it is shown again; leaving the
+    // page saves the project.
+    private void OotdWorkspaceAttached(object? sender, VisualTreeAttachmentEventArgs e)
+    {
+        ootdAttached = true;
+        RestoreOotdProject();
+        if (ootdPendingSceneGeneration && !ootdSceneGenerating)
+        {
+            ootdPendingSceneGeneration = false;
+            _ = OotdResumePendingScenesAsync();
+        }
+    }
+
+    private void OotdWorkspaceDetached(object? sender, VisualTreeAttachmentEventArgs e)
+    {
+        ootdAttached = false;
+        OotdSaveProject();
+    }
+
     private Control OotdAssetsCard()
     {
         var stack=new StackPanel{Spacing=8};stack.Children.Add(Text("01  展示什么",18));stack.Children.Add(Text("商品图/搭配图；正面、背面、细节可一起传，会自动识别为同一件。",11,"#AAB2C3"));

@@ -141,8 +141,8 @@ public sealed partial class MainWindow : Window
                     InputGroups = ClientShootJobSpec.BuildInputGroupsFromReferences(
                         targets.Concat(references).Concat(backgrounds)
                             .Concat(image == null ? [] : [image]).ToArray(),
-                        targetPaths: targets, stylePaths: references, modelPath: image,
-                        restrictReferenceName: "风格/摄影参考", stylePreviewPath: previewPath,
+                        targets: targets, stylePaths: references, identityPath: image, backgroundPath: null,
+                        styleLabel: "风格/摄影参考", styleDisplayPath: previewPath,
                         hidePrivateStyleInputs: hidePrivateInputs, backgroundPaths: backgrounds),
                 }
             };
@@ -252,8 +252,8 @@ public sealed partial class MainWindow : Window
                     PublicStylePreviewPath = previewPath,
                     InputGroups = ClientShootJobSpec.BuildInputGroupsFromReferences(
                         prepared.Shots.SelectMany(shot => shot.References).Distinct(StringComparer.Ordinal).ToArray(),
-                        targetPaths: targets, stylePaths: references, modelPath: image,
-                        restrictReferenceName: "风格/摄影参考", stylePreviewPath: previewPath,
+                        targets: targets, stylePaths: references, identityPath: image, backgroundPath: null,
+                        styleLabel: "风格/摄影参考", styleDisplayPath: previewPath,
                         hidePrivateStyleInputs: hidePrivateInputs, backgroundPaths: backgrounds),
                     StyleMakeupPath = prepared.StyleMakeupPath,
                     BodyReferencePath = prepared.BodyReferencePath,

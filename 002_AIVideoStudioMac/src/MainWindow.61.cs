@@ -350,7 +350,7 @@ public sealed partial class MainWindow : Window
             // its primary-material candidate.
             if (originals.Length < 1 || originals.Length > maximum)
                 throw new InvalidOperationException($"每件商品请选择1至{maximum}张参考原图。");
-            if (!originals.Any(original => Id(original) == Id(P(original,"primary_material_candidate"))))
+            if (!originals.Any(original => Id(original) == Id(AttributeValue(P(original),"primary_material_candidate"))))
                 throw new InvalidOperationException("请选择正面主图，背面和细节只能作为辅助资料。");
             // The revision and catalog generation are captured once here; every await below
             // rechecks them so a garment or pairing change mid-loop abandons the run.
@@ -362,7 +362,7 @@ public sealed partial class MainWindow : Window
                 string hash = S(P(original), "sha256");
                 // LastOrDefault picks the most recent prepared child of this original, so a later
                 // preparation supersedes earlier ones.
-                var child = sourceRecords.LastOrDefault(record => Id(P(record,"original_asset"))==Id(original) && record.TryGetProperty("prepared_asset",out _));
+                var child = sourceRecords.LastOrDefault(record => Id(AttributeValue(P(record),"original_asset"))==Id(original) && record.TryGetProperty("prepared_asset",out _));
                 if (child.ValueKind == JsonValueKind.Object)
                 {
                     string prepared = await Original(source, child, lifetime.Token);

@@ -265,6 +265,19 @@ public sealed partial class MainWindow:Window
             "VIDEO"=>x.Seconds+"秒搭配视频","MATERIAL"=>"整套素材提取",
             "MATERIAL_REUSE"=>"素材生成图片",_=>"搭配图"
         };
+        // A request that finished locally is confirmed against the cloud archive: the garment's
+        // records are read again, and every archived board marks its request confirmed.
+        private async Task ConfirmLocalRequestComplete(string key)
+        {
+            if (pending.FirstOrDefault(x => x.Key == key) is not { } request) return;
+            await ReloadGeneratedRecordsCore(request.Garment, detailRevision);
+        }
+        // Drops the local record of a request; the cloud task itself is left alone.
+        private Task DeleteLocalRequest(string key)
+        {
+            if (pending.RemoveAll(x => x.Key == key) > 0) SavePending();
+            return Task.CompletedTask;
+        }
         private async Task ShowGenerationProgress()
         {
             var id=garment;var version=detailRevision;

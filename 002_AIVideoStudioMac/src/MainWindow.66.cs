@@ -13,6 +13,13 @@ namespace AIVideoStudio.Mac
 public sealed partial class MainWindow : Window {
   private sealed partial class GarmentLibraryView
   {
+    // Shows how many styles are chosen; "全选" stays enabled only while a listed style is not yet
+    // chosen.
+    private void UpdateStyleSelectionDisplay()
+    {
+      styleSelectedCount.Text = selectedStyles.Count == 0 ? "未选择" : $"已选 {selectedStyles.Count} 个";
+      if (selectAllStyles != null) selectAllStyles.IsEnabled = styleChoiceCards.Keys.Any(id => !selectedStyles.Contains(id));
+    }
     private void UpdateGenerationFee()
     {
       UpdateStyleSelectionDisplay();

@@ -216,6 +216,10 @@ public sealed partial class MainWindow : Window
         /// A wear reference with a parent is a derived image, not an original source, so Sources
         /// leaves it out.
         /// </summary>
+        // The product's tags as one search string; a product without a tags array adds nothing.
+        private static string Tags(JsonElement x) =>
+            x.ValueKind == JsonValueKind.Object && x.TryGetProperty("tags", out var tags) && tags.ValueKind == JsonValueKind.Array
+                ? string.Join(" ", tags.EnumerateArray().Select(tag => tag.ToString())) : "";
         private static bool Prepared(JsonElement x)=>S(x,"kind")=="ASSET"&&S(P(x),"asset_type")=="WEAR_REFERENCE"&&S(x,"parent_id").Length>0;
         private static JsonElement[] Sources(IEnumerable<JsonElement> list) => list.Where(x=>S(x,"kind")=="ASSET"&&!Deleted(x)&&!Prepared(x)&&SourceRoles.Contains(S(P(x),"asset_type"))).ToArray();
         private JsonElement[] References(IEnumerable<JsonElement> list, bool currentProduct = true) => list.Where(x=>OriginalSource(x)&&GarmentMaterialPresentation.IsGenerationReference(S(P(x),"asset_type"),S(P(x),"reference_role"),S(P(x),"source_material_type"),

@@ -249,7 +249,11 @@ public sealed partial class MainWindow : Window
         }
 
         private IReadOnlyList<ImagePreviewEntry> StylePreviews(JsonElement[] choices) =>
-            choices.Select(PreviewEntry).ToArray();
+            choices.Select(style => new ImagePreviewEntry(S(style, "name"), ct =>
+            {
+                var board = style.GetProperty("sample_board");
+                return Original(S(board, "garment_id"), board, ct);
+            })).ToArray();
 
         private bool GroupPreviewOpen(bool closed, string groupId) => !closed && IsCurrentGroup(groupId);
 

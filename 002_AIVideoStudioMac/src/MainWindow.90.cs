@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
 
             // 独立读取风格库，每次打开重新拉取最新。
             var client = new CloudStyleLibraryClient(owner.GarmentHttpClient ?? Services.HttpClient, ModelBaseUrl, Services.Settings.CloudAccountToken ?? "", Path.Combine(AppPaths.RootDirectory, "style-library-cache"));
-            List<StyleLibraryStyle> styles = await Operational(() => client.ListStylesAsync(lifetime.Token));
+            List<StyleLibraryStyle> styles = await client.ListAsync(lifetime.Token);
             EnsureCurrent();
 
             bool isAdmin = CloudAdmin.IsSignedInAsAdmin(Services.Settings);
@@ -54,7 +54,7 @@ public sealed partial class MainWindow : Window
             string? publicError = null;
             // A failure to read public styles keeps the private list and shows the message.
             // Cancellation still aborts the whole dialog.
-            try { allPublic = await Operational(() => client.ListPublicStylesAsync(lifetime.Token)); }
+            try { allPublic = await client.PublicListAsync(lifetime.Token); }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex) { publicError = "公共风格读取失败，已保留私有风格：" + ex.Message; }
             EnsureCurrent();
@@ -178,7 +178,37 @@ public sealed partial class MainWindow : Window
                 ScheduleProtectedPreviewImages();
             }
             void PreviewPrivateStyle(StyleLibraryStyle style) => previewTasks.Add(ShowReferenceImageAsync(PrivateReference(style), style.Name, lifetime.Token, previewLifetime.Token));
-            void PreviewPublicStyle(PublicStyle style) => previewTasks.Add(ShowReferenceImageAsync(style.Reference, style.DisplayTitle, lifetime.Token, previewLifetime.Token));
+            void PreviewPublicStyle(PublicStyle style) => previewTasks.Add(ShowReferenceImageAsync(ct => client.PublicReferenceAsync(style, true, ct), style.DisplayTitle, lifetime.Token, previewLifetime.Token));
+            // A private style is previewed by its hero photo, or its first photo.
+            Func<CancellationToken, Task<string>> PrivateReference(StyleLibraryStyle style) => ct =>
+                (style.Photos.FirstOrDefault(photo => photo.PhotoId == style.HeroPhotoId) ?? style.Photos.FirstOrDefault()) is { } photo
+                    ? client.PhotoAsync(style.StyleId, photo, false, ct) : Task.FromResult("");
+            // The reference image is downloaded into the style cache; its local path is the image's
+            // source (Tag), which the protected loader above reads once it is in view.
+            async Task ShowReferenceImageAsync(Func<CancellationToken, Task<string>> download, string title, CancellationToken viewToken, CancellationToken dialogToken)
+            {
+                using var both = CancellationTokenSource.CreateLinkedTokenSource(viewToken, dialogToken);
+                var path = await download(both.Token);
+                if (!Active || closed || string.IsNullOrEmpty(path)) return;
+                var image = new Image { Tag = path, Height = 140, Stretch = Stretch.Uniform };
+                images.Children.Add(image);
+                previewStyle = image;
+                summary.Text = title;
+                ScheduleProtectedPreviewImages();
+            }
+            // Reads a preview source (a cached local file) for decoding.
+            static async Task<byte[]> ResolveProtectedReferenceAsync(string? source, CancellationToken token) =>
+                string.IsNullOrEmpty(source) || !File.Exists(source) ? [] : await File.ReadAllBytesAsync(source, token);
+            // Points the image at its source again, so the next pass reloads it.
+            void ApplyProtectedImageSource(Image image, string source, CancellationToken _)
+            {
+                image.Tag = source;
+                ScheduleProtectedPreviewImages();
+            }
+            // UI work run from background continuations, and their failures logged.
+            static Task Ui(Action action) => Dispatcher.UIThread.InvokeAsync(action).GetTask();
+            static void TrackUiTask(Task task, string area, string message) =>
+                _ = task.ContinueWith(t => AIVideoStudio.App.Services.Logger.Write(message + t.Exception!.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
             foreach (var choice in choices) {
                 CheckBox check = new() { Name = "GarmentLibraryStyleCheck-" + choice.Key }; AutomationProperties.SetName(check, "选择风格：" + choice.Name);
@@ -199,7 +229,7 @@ public sealed partial class MainWindow : Window
             // 确认时用到的性别/模型/参考资料来源，在点击"选用"当下冻结。
             LibraryStyleChoice[] selected = [];
             var frozenGender = "";
-            string? frozenModel = null;
+            LibraryModel? frozenModel = null;
             string[] frozenSources = [];
             cancel.Click += (_, _) => win.Close(false);
             use.Click += (_, _) =>

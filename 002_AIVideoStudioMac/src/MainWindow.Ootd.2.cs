@@ -63,6 +63,11 @@ public sealed partial class MainWindow
             combo.SelectionChanged += (_, _) => { ReadOotdSettings(); OotdSaveProject(); };
         }
 
+        void AddOotdField(Grid grid, Control field, int column)
+        {
+            Grid.SetColumn(field, column);
+            grid.Children.Add(field);
+        }
         fields.Children.Add(OotdField("任务名称", ootdTitleBox));
         AddOotdField(fields, OotdField("清晰度", ootdResolutionBox), 1);
         AddOotdField(fields, OotdField("时长", ootdDurationBox), 2);
@@ -99,9 +104,14 @@ public sealed partial class MainWindow
             MaxWidth = 380,
             MinHeight = 32
         };
-        // Keeps the previous path when the selection is cleared, so reloading the library does not
-        // erase the saved track.
-        ootdMusicBox.SelectionChanged += (_, _) => { ootdMusicPath = ootdMusicBox.SelectedItem as string ?? ootdMusicPath; OotdSaveProject(); };
+        ootdMusicBox.SelectionChanged += (_, _) =>
+        {
+            // Index 0 is the "no track" entry, so track i sits at SelectedIndex i+1; an index past
+            // the track list leaves the previous id unchanged but still saves.
+            if (ootdMusicBox.SelectedIndex <= 0) ootdMusicTrackId = "";
+            else if (ootdMusicBox.SelectedIndex - 1 < ootdMusicTracks.Count) ootdMusicTrackId = ootdMusicTracks[ootdMusicBox.SelectedIndex - 1].Id;
+            OotdSaveProject();
+        };
         var musicOpen = Button("音乐目录", () =>
         {
             // The folder is created before opening, so the button works even when no music has

@@ -58,62 +58,26 @@ public sealed partial class MainWindow
                 await gate.WaitAsync(cancellation.Token);
                 try
                 {
+                    // Look numbers are 1-based, while ootdScenes is 0-based. The padding loop above
+                    // guarantees a card exists for every planned look.
+                    var card = ootdScenes[index - 1];
                     await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        // Card numbers are one-based and match the indexes passed in. The padding
-                        // loop above guarantees a card exists for every planned look, so index - 1
-                        // stays in range as long as indexes do not exceed the plan count.
-                        ootdScenes[index - 1].Status = "生成中";
-                        ootdScenes[index - 1].ErrorMessage = null;
+                        card.Status = "生成中…";
                         RefreshOotdUi();
                     });
-                    string outputDirectory = Path.Combine(sceneDirectory, "looks");
-                    Directory.CreateDirectory(outputDirectory);
-                    string output = Path.Combine(outputDirectory, $"look-{index:00}.png");
-                    // 线路切换：某条线路返回整体不可用时换一条重试；
-                    // 不把不成功当成成功收。
-                    JsonObject preferred = null;
-                    string currentLine = null;
-                    var tried = new HashSet<string>(StringComparer.Ordinal);
-                    for (int attempt = 0; attempt < 5; attempt++)
-                    {
-                        try
-                        {
-                            preferred = await OotdSceneGenerator.GenerateAsync(recipe, skuPaths, index, output,
-                                text => AIVideoStudio.App.Services.Logger.Write("[OOTD scene] " + text),
-                                cancellation.Token, string.IsNullOrWhiteSpace(identity) ? null : identity, currentLine);
-                            break;
-                        }
-                        catch (OotdImageGenerationException ex) when (ex.SwitchLine && !string.IsNullOrWhiteSpace(ex.LineId))
-                        {
-                            // A line that reports itself down a second time ends the look with the
-                            // original exception. Without this check two lines failing in turn
-                            // could bounce until all five attempts are spent.
-                            if (!tried.Add(ex.LineId)) throw;     // 线路已轮过仍不行：如实失败，不重复烧
-                            currentLine = ex.LineId;
-                            AIVideoStudio.App.Services.Logger.Write($"[OOTD scene] LOOK {index} 线路 {ex.LineId} 全线不可用，切换：{ex.Message}");
-                        }
-                    }
-                    // Reached when every one of the five attempts switched lines without a result.
-                    // It keeps a null result from being recorded as a finished image.
-                    if (preferred == null) throw new InvalidOperationException("所有可用线路都没有产出成片。");
-                    // 成图走校验，不合格就留卡片待补。
-                    try { OotdSceneValidator.Validate(preferred, output); }
-                    catch (OotdImageGenerationException ex)
-                    {
-                        // A validation failure is rethrown as a plain exception so the general
-                        // handler below marks this card failed with the message. It is not treated
-                        // as a line switch.
-                        throw new InvalidOperationException(ex.Message);
-                    }
+                    var result = await OotdSceneGenerator.GenerateLookAsync(recipe, index, identity, skuPaths,
+                        sceneDirectory, text => AIVideoStudio.App.Services.Logger.Write("[OOTD image] " + text),
+                        cancellation.Token);
+                    // The counter is incremented atomically because the looks run concurrently;
+                    // done is captured so each UI update shows its own count.
                     int done = Interlocked.Increment(ref completed);
                     await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        // Each card is filled from the result of its own look, but the number
-                        // passed here is the shared completed count read on the UI thread.
-                        // Parallel looks can have advanced it past this task's own done value by
-                        // then.
-                        OotdSceneCard.ApplyGenerated(ootdScenes[index - 1], preferred, completed,  identitySource: OotdPlanningIdentity);
+                        card.Path = result.Path;
+                        card.Persona = result.Persona;
+                        card.Status = "已出图";
+                        card.IsSelected = true;
                         if (ootdProgress != null) ootdProgress.Value = done;
                         ootdSummary.Text = $"正在生成搭配图，已完成 {done}/{lookIndexes.Count} 张…";
                         OotdSaveProject();
@@ -133,7 +97,6 @@ public sealed partial class MainWindow
                     await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         ootdScenes[index - 1].Status = "失败：" + ex.Message;
-                        ootdScenes[index - 1].ErrorMessage = ex.Message;
                         RefreshOotdUi();
                     });
                 }

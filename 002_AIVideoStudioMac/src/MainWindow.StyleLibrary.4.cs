@@ -17,13 +17,19 @@ public sealed partial class MainWindow
 {
     sealed partial class StyleLibraryView
     {
+        // The load step of the image preview closure StyleLibraryPhotoPreview (MainWindow.127.cs),
+        // whose fields it reads.
+        private sealed partial class StyleLibraryPhotoPreview
+        {
+        public Task LoadAsync() => Photo(target, path, original);
+
         /// <summary>
         /// Loads one image at a time per view: a call made while another load is pending returns at
         /// once without queueing.
         /// </summary>
         async Task Photo(Image target, Func<CancellationToken, Task<string>> path, bool original = false)
         {
-            if (!Owns() || token.IsCancellationRequested || pending != null)
+            if (!owner.Owns() || token.IsCancellationRequested || pending != null)
             {
                 return;
             }
@@ -35,11 +41,11 @@ public sealed partial class MainWindow
             {
                 // The images semaphore bounds concurrent decodes; entered records whether it was
                 // taken so finally releases only what was acquired.
-                await images.WaitAsync(load.Token);
+                await owner.images.WaitAsync(load.Token);
                 entered = true;
-                Check();
+                owner.Check();
                 var file = await path(load.Token);
-                Check();
+                owner.Check();
                 if (load.IsCancellationRequested)
                 {
                     load.Token.ThrowIfCancellationRequested();
@@ -57,21 +63,21 @@ public sealed partial class MainWindow
                 }, load.Token);
                 // A newer call bumps generation, so a stale result is disposed rather than shown
                 // over the newer one.
-                if (!Owns() || load.IsCancellationRequested || ticket != generation)
+                if (!owner.Owns() || load.IsCancellationRequested || ticket != generation)
                 {
                     decoded.Dispose();
                     return;
                 }
                 // Kept in ownedBitmaps so the bitmap can be disposed with the view.
                 bitmap = decoded;
-                ownedBitmaps.Add(decoded);
+                ownedBitmaps!.Add(decoded);
                 target.Source = decoded;
             }
-            catch (OperationCanceledException) when (!Owns() || load.IsCancellationRequested) { }
+            catch (OperationCanceledException) when (!owner.Owns() || load.IsCancellationRequested) { }
             catch (Exception error)
             {
                 // Only the latest load for a live view reports its error as a tooltip.
-                if (Owns() && ticket == generation)
+                if (owner.Owns() && ticket == generation)
                 {
                     Avalonia.Controls.ToolTip.SetTip(target, "图片读取失败：" + error.Message);
                 }
@@ -80,13 +86,14 @@ public sealed partial class MainWindow
             {
                 if (entered)
                 {
-                    images.Release();
+                    owner.images.Release();
                 }
                 if (ReferenceEquals(pending, load))
                 {
                     pending = null;
                 }
             }
+        }
         }
     }
 }

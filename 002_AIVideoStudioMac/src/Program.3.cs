@@ -143,6 +143,10 @@ public sealed partial class MainWindow : Window
         Control SourceLibraryPanel(string id, bool archived)
         {
             var panelVersion = detailRevision;
+            // The panel's actions check, when they run, that this panel still owns the detail.
+            Func<Task> SourceOwned(Func<Task> work) => Owned(id, panelVersion, work);
+            // Opens the selected source's original, as a double-tap, Enter or Space asks.
+            async void OpenDetail(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await owner.Safe(SourceOwned(() => PreviewSelectedSource(id)));
             // These controls are reused across rebuilds and a control can have only one parent, so
             // each is detached from the previous panel before being placed again.
             foreach (var control in new Control[] { sourceTypeFilter, sourceColorFilter, sourceCount, sourceImage, sourceDescription, sourceTiles }) Detach(control);
@@ -256,7 +260,7 @@ public sealed partial class MainWindow : Window
                 actions,
                 sourceTiles);
             sharedProduct.Spacing = 14;
-            var addSource = Action("GarmentUpload", "添加资料", SourceOwned(UploadInput));
+            var addSource = Action("GarmentUpload", "添加资料", SourceOwned(() => UploadUnlessArchived(id)));
             SourceActionTokens(addSource);
             addSource.HorizontalAlignment = HorizontalAlignment.Stretch;
             addSource.IsEnabled = !archived;

@@ -244,11 +244,17 @@ public sealed partial class ImageShotGenerator
                 submitted = await uploader.PostBodyForImageDetailedAsync($"{relay}/v1/images/generations", body,
                     authorization.ProviderApiKey, ct, $"第 {index} 张模特照", SubmitAckTimeout).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+            catch (VideoStudioException ex)
             {
-                // Nothing was accepted upstream, so the reservation is released.
+                // The submission was refused, so nothing runs upstream and the reservation is released.
                 await VoidQuietlyAsync(authorization.UsageId).ConfigureAwait(false);
                 return (new ImageShotResult(index, pose, null, ex.Message) { IsTerminalFailure = true }, 0);
+            }
+            catch (Exception ex) when (ex is HttpRequestException || ex is OperationCanceledException && !ct.IsCancellationRequested)
+            {
+                // A transport failure after sending leaves the outcome unknown: the reservation
+                // stays, so a paid task is never voided, and the shot is not counted as failed for good.
+                return (new ImageShotResult(index, pose, null, "提交结果未确认（费用已保留，不会重复提交）：" + ex.Message), 0);
             }
             if (submitted.Bytes is { } direct)
                 return await SaveShotAsync(plan, index, pose, submitted.TaskId, direct, authorization, outputDirectory, ct).ConfigureAwait(false);

@@ -365,8 +365,9 @@ public sealed partial class JobRunner
             job.Id, roles, images, count, workDir, aspectRatio, job.ImageResolution, modelId, template,
             planPose,
             existingOutputs.Count > 0 ? existingOutputs : null,
-            (shotNo, taskId, _) =>
+            (shotNo, _, taskId) =>
             {
+                if (string.IsNullOrWhiteSpace(taskId)) return;
                 lock (recordGate)
                 {
                     // Each shot's task id is saved the moment it is known, so a crash after

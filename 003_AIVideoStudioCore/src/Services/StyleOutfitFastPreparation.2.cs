@@ -145,15 +145,15 @@ public static partial class StyleOutfitFastPreparation
         var center = Number(ConstraintText(inputs, "MeasuredCenterPercent"));
         var headCount = Number(ConstraintText(inputs, "MeasuredHeadCount"));
         // Floor margin and head count alone do not make a frame. The center defaults to 50, the
-        // middle of the frame, and a missing height marks the frame as inferred.
+        // middle of the frame, and a missing height is read as 0.
         if (headroom is null && height is null && center is null) return null;
         return new ReferenceComposition.ReferenceFrame(
             headroom ?? 0,
             height ?? 0,
             floorMargin ?? 0,
             center ?? 50,
-            Flipped: false,
-            Inferred: height is null,
+            CroppedAtTop: false,
+            CroppedAtBottom: false,
             HeadCount: headCount);
     }
 

@@ -162,7 +162,7 @@ public static partial class StyleOutfitFastPreparation
         return (
             role,
             WithWaistband(description, kind, WaistbandOf(row["Waistband"])),
-            Kind(row) == "base" ? "base" : "product",
+            RowKind(row) == "base" ? "base" : "product",
             ReadImages(row, allProductBindings, requiredTarget),
             LocalPhotoPlan.HowWornOf(row["HowWorn"]));
     }
@@ -250,7 +250,7 @@ public static partial class StyleOutfitFastPreparation
         JsonObject row,
         int[] lookOrdinals,
         StyleOutfitMediaBinding[] allProductBindings) =>
-        Kind(row) != "base" || !lookOrdinals.Any(ordinal =>
+        RowKind(row) != "base" || !lookOrdinals.Any(ordinal =>
             ReferencesOrdinal(row, ordinal, allProductBindings));
 
     private static bool ShouldAppendOutfitBasic(
@@ -267,7 +267,7 @@ public static partial class StyleOutfitFastPreparation
         !parsed.Any(other =>
             other.Kind != "base"
             && other.Images.Any(image => row.Images.Any(mine =>
-                WriterTargetPieceReferencesImage(mine, image)))
+                IsSameImage(mine, image)))
             && !IsBasicPiece(other.Role, other.Description));
 
     private static bool IsEssentialBasicCandidate(
@@ -336,8 +336,8 @@ public static partial class StyleOutfitFastPreparation
         && lookDescriptions.Contains(piece.Description)
         && LocalPhotoPlan.WearingFamily(piece.Role) == productFamily
         && (productLayer == "inner"
-            ? Layer(piece.Role) is "inner" or "base"
-            : Layer(piece.Role) is not ("inner" or "base"))
+            ? LayerOf(piece.Role) is "inner" or "base"
+            : LayerOf(piece.Role) is not ("inner" or "base"))
         && (productFamily != "lower" || !IsLegwear(piece.Role, piece.Description));
 
     private static bool DuplicatesDifferentProductSlot(

@@ -263,9 +263,9 @@ public static partial class StyleOutfitFastPreparation
             products["ImageCoverage"] = cleaned;
             callbacks.log?.Invoke(
                 "快速搭配：ImageCoverage 忽略 " + removed.ToString() + " 条多余声明，不补答" +
-                (beyond.Count > 0 ? "（" + Ordinals(beyond) + " 不是目标图）" : "") +
-                (inState.Count > 0 ? "（" + Ordinals(inState) + " 已在 TargetPieces 里，按该行处理）" : "") +
-                (duplicated.Count > 0 ? "（" + Ordinals(duplicated) + " 重复声明，按第一条处理）" : "") + "。");
+                (beyond.Count > 0 ? "（" + FormatImageTags(beyond) + " 不是目标图）" : "") +
+                (inState.Count > 0 ? "（" + FormatImageTags(inState) + " 已在 TargetPieces 里，按该行处理）" : "") +
+                (duplicated.Count > 0 ? "（" + FormatImageTags(duplicated) + " 重复声明，按第一条处理）" : "") + "。");
         }
 
         internal bool IsBasePhoto(int ordinal)
@@ -275,23 +275,23 @@ public static partial class StyleOutfitFastPreparation
             return CoverageRows().Any(row =>
             {
                 var hasOrdinal = int.TryParse(row["Ordinal"]?.ToString(), out var value) && value == ordinal;
-                var kind = OutfitKind(row);
+                var kind = RowKind(row);
                 return hasOrdinal && (kind == "model_reference" || kind == "base_layer");
             }) ||
                    TargetPieceRows().Any(row =>
-                       OutfitKind(row) == "base" && callbacks.ImageOrdinals(row).Contains(ordinal));
+                       RowKind(row) == "base" && callbacks.ImageOrdinals(row).Contains(ordinal));
         }
 
         internal bool BaseOnlyNamesGarment(int ordinal)
         {
             // Only a base photo that no non-base row mentions is considered here. It names a
             // garment unless its base descriptions and comparison notes read as basics only.
-            if (!TargetPieceRows().Any(row => OutfitKind(row) != "base" && callbacks.MentionsImage(row, ordinal)) &&
+            if (!TargetPieceRows().Any(row => RowKind(row) != "base" && callbacks.MentionsImage(row, ordinal)) &&
                 IsBasePhoto(ordinal))
             {
                 var markers = string.Join(
                     " ",
-                    TargetPieceRows().Where(row => OutfitKind(row) == "base" && callbacks.MentionsImage(row, ordinal))
+                    TargetPieceRows().Where(row => RowKind(row) == "base" && callbacks.MentionsImage(row, ordinal))
                         .Select(row => row["Description"]?.GetValue<string>() ?? "")
                         .Concat(CoverageRows().Where(row => StyleOutfitFastPreparation.VisualComparison(row, ordinal))
                             .Select(row => row["Note"]?.GetValue<string>() ?? "")));

@@ -141,7 +141,7 @@ public static partial class StyleOutfitFastPreparation
         // values. The hard constraints travel in a small deterministic user
         // prompt, so a bounded repair can be appended without rebuilding media.
         bool selfie = IsPhoneSelfie(inputs);
-        string[] cameraPlan = StyleOutfitBatchShotPlans.CameraPlanForUnit(frames, batch.UnitIndex, selfie);
+        IReadOnlyList<string> cameraPlan = StyleOutfitBatchShotPlans.CameraPlanForUnit(frames, batch.UnitIndex, selfie);
         // BodyVisible is true only when the scene holds an actual JSON boolean true. A missing
         // value, a non-boolean value or false all count as false.
         bool bodyVisible = scene["BodyVisible"] is JsonValue visible
@@ -190,6 +190,13 @@ public static partial class StyleOutfitFastPreparation
             + ShotScriptInstruction(inputs)
             + (selfie ? " PHONE SELFIE ACTION CONTRACT — every shot is a smartphone selfie with a phone visible in one hand. Design one-handed actions: vary which hand holds the phone, the phone height (beside the face, chest or waist), the free hand, weight distribution, torso and shoulder angle, visible leg line and camera angle. Never author both hands adjusting clothing, both hands in pockets, a back view, or any action that needs both hands or hides the phone. Do not repeat the same phone hand, stance or camera in two shots. When the supplied frame is a completed anchor, do not author its stance at all: the opening shot must change the phone hand or height, the free hand, weight and torso angle and the camera from the anchor; a near-copy is invalid." : "")
             + (Flag(inputs, "ForceNewActions") ? ForcedNewActionInstruction : "");
+        // The author call, its merge into the shared scene and the batch checks are one callback set.
+        var callbacks = new StyleOutfitFastBatchShotCallbacks
+        {
+            batch = batch, data = data, author = author, media = media, ct = ct, frames = frames, scene = scene,
+            cameraPlan = cameraPlan, inputs = inputs, bodyVisible = bodyVisible, selfie = selfie, validate = validate,
+        };
+        callbacks.shotFactory = callbacks.ToBatchShot;
         IReadOnlyList<string> localDefects = [];
         // At most two authoring calls are made per unit. A plan counts only when it has no local
         // defects and the shared ledger accepts it; when either check fails, the loop tries once
@@ -210,12 +217,12 @@ public static partial class StyleOutfitFastPreparation
             // Each attempt rebuilds the request from scratch; only the instruction text changes,
             // so the media binding and the data payload stay identical across the first call and
             // the repair.
-            var planned = await RunBatchPlanCallAsync(
+            var planned = await callbacks.AuthorBatchPlanAsync(
                 instructions, attempt + 1).ConfigureAwait(false);
-            localDefects = planned.Defects;
+            localDefects = planned.Failures;
             // A missing plan and a plan with defects are handled alike: the defects feed the next
             // repair prompt. After the last attempt they feed the exception message.
-            if (planned.Plan is not { } specialized || localDefects.Count != 0)
+            if (planned.Scene is not { } specialized || localDefects.Count != 0)
             {
                 // The log gets at most four defects, while the repair prompt gets up to eight.
                 log?.Invoke($"批量镜头方案：第 {batch.UnitIndex + 1}/{batch.UnitCount} 单需要重写（{string.Join("；", localDefects.Take(4))}）。");
@@ -225,7 +232,7 @@ public static partial class StyleOutfitFastPreparation
             // These shots are read only after the defect list came back empty, and the code relies
             // on that to assume a "Shots" array is present.
             StyleOutfitBatchShot[] candidates = (specialized["Shots"] as JsonArray)!
-                .OfType<JsonObject>().ToArray().Select(BatchShot).ToArray();
+                .OfType<JsonObject>().ToArray().Select(callbacks.ToBatchShot).ToArray();
             // The unit signature joins the per-shot signatures in shot order, so the same shots in
             // a different order give a different whole-sequence signature.
             string signature = string.Join("|", candidates.Select(shot => shot.Signature));

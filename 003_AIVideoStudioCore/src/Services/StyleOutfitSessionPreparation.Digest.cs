@@ -4,9 +4,8 @@ using System.Text.Json;
 
 namespace AIVideoStudio.Core.Services;
 
-// Moved as-is from StyleOutfitSessionPreparation.2.cs, whose PrepareAsync belongs to another
-// version (it needs StyleIdentityContract, StyleLookMediaTransport and SendToMontageCoordinator,
-// which exist nowhere); StyleOutfitSubmission and StyleOutfitPreparedSession need only these.
+// Moved as-is from StyleOutfitSessionPreparation.2.cs; StyleOutfitSubmission and
+// StyleOutfitPreparedSession need only these.
 public sealed partial class StyleOutfitSessionPreparation
 {
     /// <summary>
