@@ -244,7 +244,6 @@ public sealed class ClientLookBoardGenerator
         var outfitSource=new CatalogGenerationSource(garmentId,targetAssetIds.FirstOrDefault()??string.Empty,selectedColor??"",outfitRuntime.AccountScope){AssetIds=targetAssetIds.ToArray()};
         var prepared=await ClientStyleOutfitPreparation.PrepareAsync(art,targetFilesForGeneration,outfitSource,modelPath,false,3,styleAuthorImages,outfitAuthorities,outfitSettings,
                 authorTargetFacts,false,outfitSettings["NewOutfitVariant"],log,cancellationToken,runtime:outfitRuntime,
-                targetCutoutLocked:string.IsNullOrWhiteSpace(modelPath),
                 lockedProducts:lockedPairedProducts);
         Check(cancellationToken);
         var bound=prepared.RenderBoard();
@@ -273,14 +272,7 @@ public sealed class ClientLookBoardGenerator
         // 先创建搭配外观记录，再上传整套搭配图。
         var cue=await garmentClient.CreateLookAsync(garmentId,styleId,
             $"client-look:{billingJobId}:{variantIndex}:{variantCount}",
-            targetAssetIds.ToArray(),variantIndex,variantCount,cancellationToken,
-            new((pairedProducts??Array.Empty<ClientBoardCompanionInput>()).Select(item=>new CloudGarmentClient.CatalogCompanion(
-                    item.GarmentId,item.Role,item.SourceIds)).ToArray(),
-                scope,
-                gender,
-                model==null?null:new CloudGarmentClient.BoardModelReference(
-                    model.ModelId,model.Sha256),
-                model?.SelectionLook,selectedColor));
+            targetAssetIds.ToArray(),variantIndex,variantCount,cancellationToken);
         var outfitLookId=ReadString(cue,"record_id")??throw new InvalidOperationException("搭配记录编号缺失。");
         Check(cancellationToken);
         lookCreated?.Invoke(outfitLookId);

@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
                 // Public styles use their public preview. Styles with a photo at this column index
                 // use that photo's thumbnail. Otherwise the item thumbnail is used, or an empty
                 // path that leaves the placeholder visible.
-                AttachPreview(image, ct => card.Public is { } style ? PublicPreviewAsync(style, true, ct)
+                AttachPreview(image, ct => card.Public is { } style ? client.PublicCoverAsync(style, true, ct)
                     : card.Style is not { } value || orderedPhotos.Count <= index ? card.Item is { } item ? client.ThumbnailAsync(item, ct) : Task.FromResult("")
                     : client.ThumbnailAsync(value.StyleId, orderedPhotos[index], ct));
             }
@@ -188,11 +188,9 @@ public sealed partial class MainWindow : Window
             using var form = new OwnedForm(this, style.DisplayTitle, "StyleLibraryPublicDetail", lifetime.Token);
             Image cover = new() { Name = "StyleLibraryPublicCover", Height = 300, HorizontalAlignment = HorizontalAlignment.Stretch, Stretch = Stretch.Uniform };
             var loading = T("正在加载封面…", 12); loading.HorizontalAlignment = HorizontalAlignment.Center;
-            string? displayedOriginal = null;
-            // displayedOriginal records the path of whatever cover is currently shown, and the
-            // loading text is visible only while no image is set.
-            cover.PropertyChanged += (_, e) => { if (e.Property != Image.SourceProperty) return; if (cover.Source is not null) displayedOriginal = OriginalPath; loading.IsVisible = cover.Source is null; };
-            AttachPreview(cover, _ => PublicPreviewAsync(style, false), false, form, _ => PublicPreviewAsync(style, true));
+            // The loading text is visible only while no image is set.
+            cover.PropertyChanged += (_, e) => { if (e.Property != Image.SourceProperty) return; loading.IsVisible = cover.Source is null; };
+            AttachPreview(cover, ct => client.PublicCoverAsync(style, false, ct), false, form, ct => client.PublicCoverAsync(style, false, ct));
             form.Form.Children.Add(MainWindow.Column(cover, loading));
             form.Form.Children.Add(T(style.DisplayTitle, 20));
             form.Form.Children.Add(T(string.IsNullOrWhiteSpace(style.Summary) ? style.DisplaySubtitle : style.Summary, 13));
@@ -209,11 +207,9 @@ public sealed partial class MainWindow : Window
             if (enlarge is not null)
             {
                 var entry = new ImagePreviewEntry("图片原图", enlarge);
-                // Only previews with an enlarge source open the full-size viewer. The form records
-                // which image is attached so the open-preview check can target it.
-                owner.AttachImagePreview(target, () => [entry], () => IsImagePreviewOpen(form), () => 0);
-                target.AttachedToVisualTree += (_, _) => { if (form is not null) form.OpenPreview = target; };
-                target.DetachedFromVisualTree += (_, _) => { if (form is not null && ReferenceEquals(form.OpenPreview, target)) form.OpenPreview = null; };
+                // Only previews with an enlarge source open the full-size viewer, while the form
+                // (or the library page) is still open.
+                owner.AttachImagePreview(target, () => [entry], () => form is null ? Owns() : form.Window.IsVisible, () => 0);
             }
             // The release callback is registered with the form when one is given, otherwise with
             // the view. Closing that owner then drops this preview's bitmap from the owned set and
@@ -234,26 +230,26 @@ public sealed partial class MainWindow : Window
                 // disposed in the finally block, after the decode completes.
                 var attachedLifetime = CancellationTokenSource.CreateLinkedTokenSource(token, direct.Token);
                 pending = CancellationTokenSource.CreateLinkedTokenSource(attachedLifetime.Token);
-                var detail = await owner.CachedStyleLibraryPreview(path, attachedLifetime.Token);
+                var detail = await path(attachedLifetime.Token);
                 // Drop the result when it is empty, when the window or form lifetime ended, when
                 // this load was superseded by a detach or a newer attach (version differs from
                 // generation), or when an enlargeable preview has since left the tree. Without
                 // this a stale load could overwrite a newer image.
-                if (detail.Path.Length == 0 || token.IsCancellationRequested || direct.IsCancellationRequested || pending.IsCancellationRequested || version != generation || enlarge is not null && !target.IsAttachedToVisualTree()) return;
+                if (string.IsNullOrEmpty(detail) || token.IsCancellationRequested || direct.IsCancellationRequested || pending.IsCancellationRequested || version != generation || enlarge is not null && !target.IsAttachedToVisualTree()) return;
                 try
                 {
                     // Decoding runs off the UI thread. The generation and token checks are
                     // repeated after it because the image may have been detached or reattached
                     // while decoding ran.
-                    var decoded = await Task.Run(() => { Bitmap? bitmap = null; MainWindow.AssetHost.Decode(detail.Path, ref bitmap); return bitmap; });
+                    var decoded = await Task.Run(() => (Bitmap?)new Bitmap(detail));
                     // A discarded bitmap is disposed here because it was never added to the owned
                     // set, so nothing else would release it.
                     if (decoded is null || token.IsCancellationRequested || direct.IsCancellationRequested || pending.IsCancellationRequested || version != generation) decoded?.Dispose();
-                    else { owned.Add(decoded); bitmap?.Dispose(); bitmap = decoded; target.Source = decoded; OriginalPath = detail.Path; OriginalAvailable = detail.Original; }
+                    else { owned.Add(decoded); bitmap?.Dispose(); bitmap = decoded; target.Source = decoded; }
                 }
                 finally { attachedLifetime.Dispose(); }
             }
-            void Dispose() { generation++; pending?.Cancel(); pending?.Dispose(); pending = null; target.Source = null; bitmap = null; OriginalPath = null; OriginalAvailable = false; }
+            void Dispose() { generation++; pending?.Cancel(); pending?.Dispose(); pending = null; target.Source = null; bitmap = null; }
             void Release() { owned.Remove(bitmap); Dispose(); }
         }
 
@@ -300,7 +296,7 @@ public sealed partial class MainWindow : Window
             section.Name = "StyleGeneratedSection";
             section.Margin = new Thickness(0, 14, 0, 0);
             left.Children.Add(section);
-            // The key is (SessionId, StyleId). An outfit returned again on a later page is skipped
+            // The key is (GarmentId, AssetId). An outfit returned again on a later page is skipped
             // instead of being shown twice.
             var seen = new HashSet<(string, string)>();
             var offset = 0;
@@ -322,46 +318,34 @@ public sealed partial class MainWindow : Window
                 loading = true; action.IsEnabled = false; action.Content = "正在加载…";
                 // The guard aborts the page if the detail view changed (detailVersion), the token
                 // was cancelled, or the section was detached while the request ran.
-                var page = await Run(() => generatedClient.LoadAsync(style, offset), () =>
+                StyleGeneratedOutfitsPage? page = null;
+                await Run(async () => page = await generatedClient.PageAsync(style.StyleId, offset, token), () =>
                     version != detailVersion || token.IsCancellationRequested || !state.IsAttachedToVisualTree());
                 if (version != detailVersion || token.IsCancellationRequested || !state.IsAttachedToVisualTree() || page is null) return;
-                foreach (var outfit in page.Outfits)
-                    if (seen.Add((outfit.SessionId, outfit.StyleId)))
+                foreach (var outfit in page.Items)
+                    if (seen.Add((outfit.GarmentId, outfit.AssetId)))
                     {
-                        var preview = await client.GeneratedOutfitPreviewAsync(outfit.SessionId, outfit.StyleId, token);
-                        if (version != detailVersion || token.IsCancellationRequested || !state.IsAttachedToVisualTree()) return;
-                        // A preview with no local file is reported in the status bar and skipped.
-                        // No empty card is added.
-                        if (!File.Exists(preview.Path))
-                        {
-                            owner.SetStatus("搭配图加载失败。");
-                            continue;
-                        }
-                        var image = new Image { Stretch = Stretch.Uniform };
-                        var path = preview.Path;
-                        var open = preview.Original && !string.IsNullOrWhiteSpace(preview.OriginalPath)
-                            ? preview.OriginalPath!
-                            : null;
-                        var imageHeight = galleryImageHeight;
-                        var card = new GeneratedCard(image, path, open, preview.Original, imageHeight);
+                        var card = new GeneratedCard(outfit);
                         generatedCards.Add(card);
+                        var image = card.Image;
+                        var imageHeight = galleryImageHeight;
                         var fallback = MainWindow.OutlineIcon("剪贴簿检查");
                         fallback.Opacity = .35;
                         fallback.HorizontalAlignment = HorizontalAlignment.Center;
                         fallback.VerticalAlignment = VerticalAlignment.Center;
                         var cardContent = new Grid { Children = { fallback, image } };
-                        // When a local original exists it is opened directly; otherwise it is
-                        // fetched first. The continuation runs on the UI context and rechecks
+                        // The original is fetched (or read from the cache) and opened in the
+                        // system viewer. The continuation runs on the UI context and rechecks
                         // version and token both before and after awaiting the fetch.
-                        var button = B(null, null, () => (card.Original && !string.IsNullOrWhiteSpace(card.OpenPath) ? Task.FromResult(card.OpenPath!) : client.GeneratedOutfitAsync(outfit.SessionId, outfit.StyleId, token)).ContinueWith(async task =>
+                        var button = B(null, null, () => generatedClient.OriginalAsync(outfit, token).ContinueWith(async task =>
                         {
                             if (version != detailVersion || token.IsCancellationRequested) return;
                             var result = await task;
                             if (version != detailVersion || token.IsCancellationRequested || string.IsNullOrWhiteSpace(result)) return;
-                            await AssetHost.Open(result);
+                            AIVideoStudio.Mac.Platform.MacShell.Open(result);
                         }, TaskScheduler.FromCurrentSynchronizationContext()));
-                        button.Tag = $"{outfit.SessionId}/{outfit.StyleId}";
-                        button.Name = "StyleGeneratedImage-" + outfit.SessionId + "-" + outfit.StyleId;
+                        button.Tag = $"{outfit.GarmentId}/{outfit.AssetId}";
+                        button.Name = "StyleGeneratedImage-" + outfit.GarmentId + "-" + outfit.AssetId;
                         button.Padding = new Thickness(0);
                         button.BorderThickness = new Thickness(0);
                         button.Background = Brushes.Transparent;
@@ -386,14 +370,8 @@ public sealed partial class MainWindow : Window
                         // 0, row (3-1)/2 = 1.
                         Grid.SetColumn(button, grid.Children.Count % 2 == 1 ? 0 : 1);
                         Grid.SetRow(button, (grid.Children.Count - 1) / 2);
-                        // The enlarge source is only wired when an original path is known. If that
-                        // file has been removed by the time the viewer opens, it is downloaded
-                        // again.
-                        AttachPreview(image, ct => path.Length > 0 ? Task.FromResult(path) : generatedClient.ThumbnailAsync(outfit.SessionId, outfit.StyleId, ct), preview.Original, null, !card.Original || string.IsNullOrWhiteSpace(card.OpenPath)
-                            ? null
-                            : _ => File.Exists(card.OpenPath)
-                                ? Task.FromResult(card.OpenPath!)
-                                : client.GeneratedOutfitAsync(outfit.SessionId, outfit.StyleId, token));
+                        // The card shows the thumbnail; the enlarged view reads the original.
+                        AttachPreview(image, ct => generatedClient.ThumbnailAsync(outfit, ct), false, null, ct => generatedClient.OriginalAsync(outfit, ct));
                     }
                 // Offset only advances when the server reports a strictly larger next offset. A
                 // missing or non-increasing offset ends paging, which prevents an endless reload

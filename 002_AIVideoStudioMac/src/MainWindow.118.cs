@@ -1,5 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using static AIVideoStudio.App.Services;
 
@@ -9,8 +14,172 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
 {
     private sealed partial class StyleLibraryView
     {
+        /// <summary>
+        /// Admin-only public-cover dialog of one style (the detail's 公共封面管理): generate the
+        /// 9:16 English poster with a public model (CoverPosterGenerator, resumable through
+        /// coverWork), upload or clear a cover by hand, and publish or withdraw the public style.
+        /// The dialog's state and steps are CoverPanel (this file and MainWindow.119.cs).
+        /// </summary>
+        private async Task PublicCover(StyleLibraryStyle style)
+        {
+            Check();
+            if (dialogs.Count > 0) return;
+            var account = CloneCurrentSettings();
+            account.CloudBaseUrl = ModelBaseUrl;
+            if (!CloudAdmin.IsSignedInAsAdmin(account)) throw new InvalidOperationException("公共封面需要管理员权限。");
+            var accountScope = DetailProductionAnalysisService.GetAccountScope(account);
+            // Cover files are kept apart per account scope, so two admin accounts on one machine
+            // never share them.
+            var directory = System.IO.Path.Combine(AppPaths.RootDirectory, "style-covers", accountScope);
+            System.IO.Directory.CreateDirectory(directory);
+            var http = owner.StyleLibraryHttpClient ?? HttpClient;
+            using var form = new OwnedForm(this, "公共封面 · " + style.Name, "StyleLibraryPublicCoverDialog", lifetime.Token);
+            form.Window.Width = 800;
+            form.Window.Height = 740;
+            var current = styles.FirstOrDefault(item => item.StyleId == style.StyleId) ?? style;
+            var panel = new CoverPanel
+            {
+                mcp = this, form = form, style = style, current = current, shown = current, account = account,
+                accountScope = accountScope, directory = directory, http = http,
+                billing = new CloudBillingClient(http, () => account, Logger.Write),
+                models = new CloudModelLibraryClient(http, ModelBaseUrl, account.CloudAccountToken ?? "", System.IO.Path.Combine(directory, "models")),
+                publicModels = [],
+                modelSelect = new ComboBox
+                {
+                    Name = "StyleLibraryPublicModelSelect", MinHeight = 40, HorizontalAlignment = HorizontalAlignment.Stretch,
+                    ItemTemplate = new FuncDataTemplate<LibraryModel>((model, _) => T(model == null ? "请选择公用模特" :
+                        $"{model.Name} · {(model.Gender == "MALE" ? "男" : "女")}", 14))
+                },
+                preview = new Image { Name = "StyleLibraryPublicCoverPreview", Height = 270, Stretch = Stretch.Uniform },
+                caption = T("当前没有公共封面", 13),
+                publishing = T("", 13),
+                timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) },
+            };
+            panel.generation = B("生成封面", "StyleLibraryPublicCoverGenerate", () => form.Run(panel.RunCoverAsync));
+            panel.upload = B("上传封面", "StyleLibraryPublicCoverUpload", () => form.Run(panel.PickAsync));
+            panel.clear = B("清除封面", "StyleLibraryPublicCoverClear", () => form.Run(panel.ClearAsync));
+            panel.publish = B("发布公共风格", "StyleLibraryPublicPublish", () => form.Run(panel.PublicAsync));
+            owner.AttachImagePreview(panel.preview, panel.Covers, panel.Alive);
+            form.Form.Children.Add(T(style.Name, 22));
+            form.Form.Children.Add(T("先演变一张完整款式图，再生成 9:16 英文封面海报。共两次 4K 出图，约 ¥1.00，以云端实际账单为准。点击生成即确认；生成不会自动发布。", 13));
+            panel.controlsColumn = Col(T("封面人物 · 公用模特身份", 14), panel.modelSelect,
+                T("服装取自手动 Hero / 代表照片，固定妆发约束两阶段；当前背景板只用于最终海报。", 13),
+                T("关闭此窗口后，已提交任务继续。保存失败时可重传原封面，不会重新生成。", 13), panel.publishing);
+            panel.columns = new Grid { ColumnSpacing = 20, RowSpacing = 12 };
+            panel.columns.Children.Add(Col(panel.preview, panel.caption));
+            panel.columns.Children.Add(panel.controlsColumn);
+            form.Form.Children.Add(panel.columns);
+            var buttons = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
+            foreach (var button in new[] { panel.generation, panel.upload, panel.clear, panel.publish })
+                buttons.Children.Add(button);
+            var footer = new StackPanel();
+            footer.Children.Add(buttons);
+            form.Window.SizeChanged += panel.WindowResized;
+            form.Window.Opened += panel.WindowOpened;
+            panel.timer.Tick += panel.RefreshTimer;
+            panel.Layout();
+            panel.Refresh();
+            try { await form.Show(footer, null, null, "关闭"); }
+            finally { panel.timer.Stop(); }
+        }
+
+        /// <summary>
+        /// Runs (or resumes) one cover job in the background: a job that already generated its
+        /// poster only retries the save. The job outlives the dialog; CoverPanel follows it
+        /// through coverWork.
+        /// </summary>
+        private void RunCover(CoverWork job)
+        {
+            job.Running = true;
+            // Tracked in work (not through Run, whose busy flag would lock the library for the
+            // whole generation), so Stop still observes it.
+            var task = RunAsync();
+            work.Add(task);
+            task.ContinueWith(finished => work.Remove(finished));
+            async Task RunAsync()
+            {
+                try
+                {
+                    Check();
+                    // A non-null Generated means an earlier run got past generation. The status
+                    // text reflects which stage this run is resuming.
+                    job.Status = job.Generated == null ? "生成完整款式与封面海报…" : "重试保存原封面，不会重新生成…";
+                    job.Generated = await job.Generator.GenerateAsync(job.Style, job.Model, job.Identity, job.Reference, job.Output, lifetime.Token, job.Background, job.Grooming);
+                    Check();
+                    job.Status = "封面已生成，正在保存…";
+                    // Upload preparation runs off the UI thread and honours the view lifetime
+                    // token.
+                    string prepared = await Task.Run(() => job.Generator.PrepareUpload(job.Generated, lifetime.Token), lifetime.Token);
+                    Check();
+                    StyleLibraryStyle updated = await client.UploadCoverAsync(job.Style.StyleId, prepared, lifetime.Token);
+                    Check();
+                    job.Updated = updated;
+                    job.Completed = true;
+                    job.Status = "封面已保存，可预览后发布为公共风格。";
+                    Update(updated);
+                    // Replace the detail only when this style is still the one selected. Otherwise
+                    // only the list entry is updated.
+                    if (selected?.StyleId == updated.StyleId)
+                    {
+                        selected = updated;
+                        ShowDetail(updated);
+                    }
+                }
+                catch (OperationCanceledException) when (!Owns()) { }
+                catch (Exception error)
+                {
+                    // The message tells the user whether generation or only the save failed, based
+                    // on whether Generated was set.
+                    if (Owns()) job.Status = (job.Generated == null ? "生成未完成，可继续原任务：" : "封面已生成，保存失败；可只重试保存：") + error.Message;
+                }
+                finally { job.Running = false; }
+            }
+        }
+
         internal sealed partial class CoverPanel
         {
+            public StyleLibraryView mcp;
+            public OwnedForm form;
+            public AppSettings account;
+            public string accountScope, directory;
+            public HttpClient http;
+            public CloudBillingClient billing;
+            public CloudModelLibraryClient models;
+            public StyleLibraryStyle style, current;
+            public StyleLibraryStyle? shown;
+            public IReadOnlyList<LibraryModel> publicModels;
+            public ComboBox modelSelect;
+            public Image preview;
+            public TextBlock caption, publishing;
+            public Button generation, upload, clear, publish;
+            public Grid columns;
+            public StackPanel controlsColumn;
+            public DispatcherTimer timer;
+            public bool preparing, mutating;
+
+            // Reloads the cover preview and the button states after the style changed.
+            internal async Task RefreshAsync()
+            {
+                await CoverAsync();
+                Refresh();
+            }
+
+            // On open: lays out the columns, then loads the public models (which prepares the rest).
+            internal async Task LayoutAsync()
+            {
+                Layout();
+                await LoadModelsAsync();
+            }
+
+            // Reads the admin list of public styles (withdrawn ones included), so the publish button
+            // knows whether this style is live, then shows the current cover.
+            internal async Task PrepareAsync()
+            {
+                mcp.publicStyles = [.. await mcp.client.PublicManageAsync(form.Cancellation.Token)];
+                form.Check();
+                await RefreshAsync();
+            }
+
             internal bool IsLivePublication(PublicStyle x)
             {
                 // A withdrawal time of zero means the publication is still live.
@@ -154,7 +323,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                     form.Check();
                     var hero = StyleHeroPhoto.Primary(remote)
                         ?? throw new InvalidOperationException("风格没有可用的 Hero / 代表照片。");
-                    var model_identity = await ModelLibraryIdentity.ResolveAsync(models, public_model,
+                    var model_identity = await ModelLibraryIdentity.ResolveAsync(models, public_model, null,
                         cancellationToken: form.Cancellation.Token);
                     form.Check();
                     if (string.IsNullOrWhiteSpace(model_identity))

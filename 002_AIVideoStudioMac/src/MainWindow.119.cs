@@ -17,34 +17,35 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class StyleLibraryView
     {
-        internal sealed partial class StyleDetailView
+        // The publish, model and cover steps of the public-cover dialog (PublicCover, MainWindow.118.cs).
+        internal sealed partial class CoverPanel
         {
             internal async Task PublicAsync()
             {
                 // No publish toggle runs while another toggle, a preparation or this style's cover
                 // job is in progress.
-                if (mutating | preparing || owner.coverWork.GetValueOrDefault(style.StyleId)?.Running == true) return;
+                if (mutating | preparing || mcp.coverWork.GetValueOrDefault(style.StyleId)?.Running == true) return;
                 // When the form is cancelled, the buttons are not rendered again after the finally
                 // block.
-                mutating = true; RenderButtons();
+                mutating = true; Refresh();
                 try
                 {
-                    if (owner.publicStyles.Any(x => x.SourceStyleId == style.StyleId && x.WithdrawnAt == 0))
+                    if (mcp.publicStyles.Any(x => x.SourceStyleId == style.StyleId && x.WithdrawnAt == 0))
                     {
-                        await owner.client.UnpublishAsync(style.StyleId, form.Cancellation.Token); form.Check();
+                        await mcp.client.UnpublishAsync(style.StyleId, form.Cancellation.Token); form.Check();
                         // After withdrawing, the list is reloaded from the server so the withdrawn
                         // state comes from the server rather than being edited locally.
-                        owner.publicStyles = await owner.client.PublicManageAsync(form.Cancellation.Token); form.Check();
+                        mcp.publicStyles = [.. await mcp.client.PublicManageAsync(form.Cancellation.Token)]; form.Check();
                     }
                     else
                     {
-                        PublicStyle published = await owner.client.PublishAsync(style.StyleId, form.Cancellation.Token); form.Check();
+                        PublicStyle published = await mcp.client.PublishAsync(style.StyleId, form.Cancellation.Token); form.Check();
                         // Any earlier entry for this style, including a withdrawn one, is removed
                         // first, so the list holds one entry per source style without a refetch.
-                        owner.publicStyles.RemoveAll(x => x.SourceStyleId == style.StyleId); owner.publicStyles.Add(published);
+                        mcp.publicStyles.RemoveAll(x => x.SourceStyleId == style.StyleId); mcp.publicStyles.Add(published);
                     }
                 }
-                finally { mutating = false; if (!form.Cancellation.IsCancellationRequested) RenderButtons(); }
+                finally { mutating = false; if (!form.Cancellation.IsCancellationRequested) Refresh(); }
             }
 
             internal async Task LoadModelsAsync()
@@ -54,7 +55,7 @@ public sealed partial class MainWindow : Window
                 // If the matcher finds nothing, the first model is selected; an empty list leaves
                 // the selection null.
                 modelSelect.SelectedItem = PublicModelMatcher.Pick(publicModels, style.Name, style.StyleId) ?? publicModels.FirstOrDefault();
-                RenderButtons(); await PrepareAsync();
+                Refresh(); await PrepareAsync();
             }
 
             internal async Task CoverAsync()
@@ -64,7 +65,7 @@ public sealed partial class MainWindow : Window
                 caption.Text = initial.Cover == null ? "当前没有公共封面" : "当前封面 · 双击放大预览";
                 preview.Source = null;
                 if (initial.Cover == null) return;
-                string path = await owner.client.CoverAsync(initial.StyleId, initial.Cover, form.Cancellation.Token); form.Check();
+                string path = await mcp.client.CoverAsync(initial.StyleId, initial.Cover, form.Cancellation.Token); form.Check();
                 // The cover can change while the download is awaited, so a stale download is
                 // dropped and never replaces the preview of the newer cover.
                 if (current.Cover != initial.Cover) return;
@@ -167,5 +168,25 @@ public sealed partial class MainWindow : Window
 
             internal Task ReloadAsync() => LoadAsync();
         }
+    }
+}
+
+/// <summary>
+/// Picks the public model for a style (the cover dialog's default, 158.cs's automatic batch
+/// model): a model whose name the style name carries, otherwise one chosen by the style id, so the
+/// same style keeps the same model while the list is unchanged. Null only for an empty list.
+/// </summary>
+internal static class PublicModelMatcher
+{
+    internal static LibraryModel? Pick(IReadOnlyList<LibraryModel> models, string? styleName, string? styleId)
+    {
+        if (models.Count == 0) return null;
+        var named = models.Where(model => !string.IsNullOrWhiteSpace(model.Name)
+                && (styleName ?? "").Contains(model.Name.Trim(), StringComparison.OrdinalIgnoreCase))
+            .OrderByDescending(model => model.Name.Trim().Length).FirstOrDefault();
+        if (named is not null) return named;
+        var ordered = models.OrderBy(model => model.ModelId, StringComparer.Ordinal).ToArray();
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(styleId ?? ""));
+        return ordered[(int)(BitConverter.ToUInt32(hash, 0) % (uint)ordered.Length)];
     }
 }

@@ -412,7 +412,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private async Task<ReferenceHead> ResolveReferenceHeadAsync(IReadOnlyList<string> references, string jobId, CancellationToken ct, string source, bool strict)
     {
-        var directory = Path.Combine(AppPaths.RootDirectory, "cache", "photo-identity");
+        var directory = System.IO.Path.Combine(AppPaths.RootDirectory, "cache", "photo-identity");
         foreach (var reference in references.Where(File.Exists))
         {
             ct.ThrowIfCancellationRequested();

@@ -27,7 +27,7 @@ namespace AIVideoStudio.Mac;
 
 public sealed partial class MainWindow : Window
 {
-    async Task ManageWhiteModelsAsync(Control form, int targetSlot)
+    async Task ShowWhiteModelManagerAsync(Control form, int targetSlot)
     {
         // Reentrancy guard: only one manager at a time, and never while the batch window is closed
         // or the composer input is locked.
@@ -84,7 +84,6 @@ public sealed partial class MainWindow : Window
             // session, epoch or generation makes the click do nothing.
             if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
                 || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel t) return;
-            var service = Settings.Library ?? throw new InvalidOperationException("请先登录后再导入动作库。");
             var nativeFiles = await t.StorageProvider.OpenFilePickerAsync(new()
             {
                 Title = "导入动作库 ZIP", AllowMultiple = true,
@@ -102,17 +101,16 @@ public sealed partial class MainWindow : Window
             library.Children.Clear(); status.Text = "正在导入动作库…";
             try
             {
-                var uid = Settings.User?.Id ?? "";
                 // Archives are imported one after another on a worker thread, with a cancellation
                 // check before each file, so a cancel stops between archives and not only inside
                 // one.
                 var work = Task.Run(async () =>
                 {
-                    var imports = new List<PoseLibraryManifestService.PoseLibraryImportResult>();
+                    var imports = new List<PhotoActionLibraryImportResult>();
                     foreach (var file in files)
                     {
                         modal.Token.ThrowIfCancellationRequested();
-                        imports.Add(await service.ImportArchiveAsync(file, uid, modal.Token));
+                        imports.Add(PhotoWhiteModelStore.ImportLibrary(file, null, modal.Token));
                     }
                     return imports;
                 }, modal.Token);
@@ -139,31 +137,26 @@ public sealed partial class MainWindow : Window
         {
             if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
                 || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel t) return;
-            var service = Settings.Library ?? throw new InvalidOperationException("请先登录后再下载动作库。");
             libraryBusy = true;
             RefreshState();
             library.Children.Clear(); status.Text = "正在获取官方动作库…";
             try
             {
-                var ids = await service.FetchBuiltInLibraryIdsAsync(modal.Token);
-                if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
-                || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel) return;
-                // Ids already present, whether built in or imported, are compared ordinally; only
-                // ids the server lists that are not among them count as missing.
-                var existing = PoseLibraryPaths.LoadBuiltInLibraryIds().Concat(PoseLibraryPaths.LoadImportedPageIds()).ToHashSet(StringComparer.Ordinal);
-                var missing = ids.Where(id => !existing.Contains(id)).ToArray();
-                // Nothing to download, but listeners are still notified so the list reloads from
-                // disk.
-                if (missing.Length == 0) { status.Text = "已是最新"; WhiteModelChanged?.Invoke(); return; }
-                status.Text = $"发现 {missing.Length} 组新增动作，正在下载…";
                 // Progress callbacks may come from a worker thread, so each update is posted to
-                // the UI thread.
-                var work = Task.Run(() => service.DownloadBuiltInLibraryAsync(p => Dispatcher.UIThread.Post(() => status.Text = $"下载 {p.Completed}/{p.Total}…"), modal.Token), modal.Token);
+                // the UI thread. The downloaded package is imported like a picked ZIP; a cloud
+                // without a published package gives no file, and listeners still reload from disk.
+                var progress = new Progress<double>(p => Dispatcher.UIThread.Post(() => status.Text = $"下载 {p:P0}…"));
+                var work = Task.Run(async () =>
+                {
+                    var zip = await new CloudActionLibraryClient(AIVideoStudio.App.Services.HttpClient, session.Value.Base, message => Logger.Write(message))
+                        .DownloadAsync(Path.Combine(AppPaths.RootDirectory, "action-library-downloads"), progress, modal.Token);
+                    return zip is null ? null : PhotoWhiteModelStore.ImportLibrary(zip, null, modal.Token);
+                }, modal.Token);
                 libraryWork = work.ContinueWith(_ => { }, TaskScheduler.Default);
-                await work;
+                var downloaded = await work;
                 if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
                     || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel) return;
-                status.Text = "已更新";
+                status.Text = downloaded is null ? "云端暂未发布动作库" : "已更新";
                 WhiteModelChanged?.Invoke();
             }
             catch (OperationCanceledException) { if (epoch != Interlocked.Read(ref photoBatchSessionEpoch)) { window.Close(); return; } status.Text = "下载已取消"; }
@@ -193,7 +186,7 @@ public sealed partial class MainWindow : Window
                 var info = new FileInfo(file);
                 // The extension is checked case-insensitively, and the size limit comes from the
                 // shared media protocol.
-                if ((info.Extension.ToLowerInvariant() is not (".png" or ".jpg" or ".jpeg" or ".webp")) || info.Length > Shared.TvMediaProtocol.ImageBodyLimit)
+                if ((info.Extension.ToLowerInvariant() is not (".png" or ".jpg" or ".jpeg" or ".webp")) || info.Length > 30L * 1024 * 1024)
                 {
                     status.Text = "只支持 30 MB 以内的 JPEG/PNG/WebP 白模源图";
                     return;
@@ -229,7 +222,7 @@ public sealed partial class MainWindow : Window
         pick.Name = "WhiteModelUpload";
         // The pick button and the preview both take a single dropped photo; drops are accepted
         // only while the manager is open and no library work is running.
-        foreach (var dropTarget in new Control[] { pick!, sourcePreview }) FileInputBehavior.Attach(dropTarget, FileInputKind.OnePhoto, async files =>
+        foreach (var dropTarget in new Control[] { pick!, sourcePreview }) FileInputBehavior.Attach(dropTarget, FileInputKind.Image, async files =>
         {
             var file = files.FirstOrDefault();
             if (string.IsNullOrWhiteSpace(file) || !File.Exists(file)) return;
@@ -282,7 +275,7 @@ public sealed partial class MainWindow : Window
                 var kind = PhotoWhiteModelPrompts.All[styles.SelectedIndex].Id;
                 var reference = await Task.Run(() =>
                 {
-                    using var lease = FileInputBehavior.Open(source, FileInputKind.OnePhoto);
+                    using var lease = FileInputBehavior.Open(source, FileInputKind.Image);
                     lease.Accept();
                     return ModelPhotoAppearanceSynthesizer.PrepareReference(
                         source, token, kind != PhotoWhiteModelKind.FaceMasked);
@@ -303,7 +296,7 @@ public sealed partial class MainWindow : Window
                 var generated = await Task.Run(() =>
                 {
                     token.ThrowIfCancellationRequested();
-                    using var lease = FileInputBehavior.Open(source, FileInputKind.OnePhoto);
+                    using var lease = FileInputBehavior.Open(source, FileInputKind.Image);
                     lease.Accept();
                     return ModelPhotoAppearanceSynthesizer.GenerateAssetFromReference(
                         reference, userPrompt, kind);
@@ -480,7 +473,7 @@ public sealed partial class MainWindow : Window
         // Reference batches go through their own submission path.
         if (vm.Composer.HasReferenceBatch)
         {
-            await SubmitReferenceBatchAsync();
+            await RunReferenceBatchAsync();
             return;
         }
         var c = vm.Composer;
@@ -533,8 +526,7 @@ public sealed partial class MainWindow : Window
                     var fingerprint = ModelPhotoBatchSettings.IdentityFingerprint(unit.Paths);
                     if (!choices.TryGetValue(fingerprint, out var identity))
                     {
-                        identity = await Task.Run(() => PhotoIdentityProposalService.Selected(
-                            unit.Paths, ModelPhotoBatchPlanner.OrderedPhotoClusters(unit.Paths)), operation.Token);
+                        identity = await Task.Run(() => ModelPhotoBatchSettings.FindOutfitIdentity(unit.Paths), operation.Token);
                         choices[fingerprint] = identity;
                     }
                     ThrowIfStale();
@@ -566,56 +558,17 @@ public sealed partial class MainWindow : Window
             // Photo finishing adds 5 per image; 12 images add 60 to the price of the shots.
             var retouch = settings.Photo.PhotoFinish is { Enabled: true } ? images * 5 : 0;
             var coins=     checked(price.CostFor(images) + retouch);
-            if (!await ConfirmPhotoBatchAsync(frozen, images, retouch, coins, page.Content, c.TaskKind, c.PhotoCaptureModeIndex, operation.Token)) return;
+            if (!await ConfirmPhotoBatchAsync(frozen, retouch, images, coins, operation.Token, c.TaskKind, c.PhotoCaptureModeIndex, page.Content)) return;
             ThrowIfCanceled();
             c.BeginSubmissionProgress(units.Length);
-            await PhotoBatchPreparationLoop.RunAsync(units, async (index, unit) =>
+            var submission = new PhotoBatchSubmission { operation = operation, owner = this, epoch = epoch, session = session, generation = generation, originalPage = originalPage, c = c };
+            var queue = new PhotoBatchQueue { frozen = frozen, units = units, settings = settings, selected = selected, submission = submission };
+            try
             {
-                c.SubmissionStage = $"正在自动优化艺人设定（{index + 1}/{units.Length}）…";
-                var generated = await PhotoBatchSubmissionService.GenerateArtDirectionAsync(frozen, unit, Settings, Factory, primarySearch, secondarySearch, operation.Token);
-                operation.Token.ThrowIfCancellationRequested();
-                c.SubmissionStage = $"正在提交 {selected[index].Name}（{index + 1}/{units.Length}）…";
-                using var submitCancellation = CancellationTokenSource.CreateLinkedTokenSource(operation.Token);
-                // Each unit is given at most ten minutes to submit, on top of the batch-wide
-                // cancellation.
-                submitCancellation.CancelAfter(TimeSpan.FromMinutes(10));
-                var outcomes = await PhotoBatchSubmissionService.SubmitAsync(frozen, unit, Settings, Factory, primarySearch, secondarySearch, Messages, async (accepted, result, _) =>
-                {
-                    // Runs once for each accepted shot: the item is marked submitted and
-                    // deselected, so a retry skips it.
-                    selected[index].Submitted = true; selected[index].IsSelected = false; c.SelectedPhotoBatchCount--;
-                    submitted++;
-                },async (route, _) =>
-                {
-                    if (Messages is not null) await Messages.SendProviderCallAsync("photo", route, submitCancellation.Token);
-                }, submitCancellation.Token, Math.Clamp(Settings.MaxConcurrentJobs, 1, 8));
-                operation.Token.ThrowIfCancellationRequested();
-                // Errors about member quotas, non-refunds or whole-group refunds stop the entire
-                // batch and leave a persisted notice.
-                var refund = outcomes.FirstOrDefault(o => o.Error is not null && (o.Error.Contains("会员权益额度", StringComparison.OrdinalIgnoreCase) || o.Error.Contains(BillingProviderBoundary.NoRefundMessage, StringComparison.OrdinalIgnoreCase) || o.Error.Contains("整组将退回", StringComparison.OrdinalIgnoreCase)));
-                if (refund is not null)
-                {
-                    // Outcomes that were not counted as submitted are added to the failures before
-                    // the batch is aborted.
-                    failures += outcomes.Length - Math.Min(submitted, outcomes.Length);
-                    Settings.PendingBatchNotice = refund.Error!.Contains(BillingProviderBoundary.NoRefundMessage, StringComparison.OrdinalIgnoreCase) ? $"{unit.Name} 的会员额度批量预留未通过，稳定牵线、艺人优化或封装未完成，小狐币未扣款。请修正后生成，不要反复猜测图片。" : $"{unit.Name} 的会员额度批量预留未通过或账本未确认，整组未进入创建队列且额度将退回。请修正后生成，不要反复猜测图片。";
-                    Settings.PendingBatchToast = true;
-                    Settings.Save();
-                    throw new InvalidOperationException(refund.Error);
-                }
-                failures += outcomes.Count(o => !o.Accepted);
-                if (submitted > 0) { Settings.PendingBatchNotice = "photo"; Settings.PendingBatchToast = false; Settings.Save(); }
-            }, (index, total) =>
-            {
-                c.BatchSubmitProgress = index;
-                c.BatchSubmitProgressText = $"已完成 {index}/{total}";
-            }, (index, count) => c.SubmissionStage = $"第 {index + 1} 组已送出第 {count} 张", (index, ex) =>
-            {
-                // A unit that fails counts its photos not yet submitted as failures; submitted is
-                // a running total across units.
-                failures += Math.Max(0, frozen.Settings.Photo.Count - submitted);
-                c.SubmissionStage = $"{selected[index].Name} 未完成";
-            }, null, operation.Token, Math.Clamp(Settings.MaxConcurrentJobs, 1, 8));
+                await PhotoBatchPreparationLoop.RunAsync(units, queue.QueueUnitAsync, submission.ReportPreparing, submission.ReportProgress,
+                    queue.RecordFailure, operation.Token, Math.Clamp(Settings.MaxConcurrentJobs, 1, 8));
+            }
+            finally { submitted = submission.submitted; failures = submission.failures; }
             c.AdvanceSubmissionProgress(units.Length);
             c.SubmitNotice = $"已入队 {submitted} 个拍照任务" + (failures > 0 ? $"，{failures} 个未完成，请检查素材后继续。" : "，进度和结果请在任务历史查看。");
             vm.StatusBar = c.SubmitNotice;
@@ -632,6 +585,52 @@ public sealed partial class MainWindow : Window
                 photoBatchOperation = null; c.IsSubmitting = false; c.SubmissionStage = ""; c.EndSubmissionProgress();
             }
             operation.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Runs prepare for every item in order, at most maxConcurrency at a time. preparing(n, count)
+    /// is told before the n-th item (1-based) starts, completed(done, count) after each item ends,
+    /// and failed(index, error) for an item that failed without being cancelled, while the others
+    /// go on. Cancellation, or an exception from preparing, stops new items; it is rethrown once the
+    /// running ones have ended.
+    /// </summary>
+    private static class PhotoBatchPreparationLoop
+    {
+        internal static async Task RunAsync<T>(IReadOnlyList<T> items, Func<int, T, Task> prepare,
+            Action<int, int> preparing, Action<int, int> completed, Action<int, Exception> failed,
+            CancellationToken ct, int maxConcurrency)
+        {
+            using var gate = new SemaphoreSlim(Math.Max(1, maxConcurrency));
+            var running = new List<Task>();
+            var done = 0;
+            Exception? stop = null;
+            try
+            {
+                for (var index = 0; index < items.Count; index++)
+                {
+                    await gate.WaitAsync(ct);
+                    try { preparing(index + 1, items.Count); }
+                    catch { gate.Release(); throw; }
+                    running.Add(RunOneAsync(index));
+                }
+            }
+            catch (Exception error) { stop = error; }
+            try { await Task.WhenAll(running); }
+            catch (Exception error) { stop ??= error; }
+            if (stop is not null) ExceptionDispatchInfo.Throw(stop);
+
+            async Task RunOneAsync(int index)
+            {
+                try { await prepare(index, items[index]); }
+                catch (OperationCanceledException) { throw; }
+                catch (Exception error) { failed(index, error); }
+                finally
+                {
+                    gate.Release();
+                    completed(++done, items.Count);
+                }
+            }
         }
     }
 }

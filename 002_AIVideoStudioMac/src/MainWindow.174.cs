@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
                 var maxVideoSeconds = ActiveInputLimits.VideoMaxSeconds;
                 int imageLimit = Math.Max(1, ActiveMaxReferenceImages);
                 var frozen = new FrozenVideoBatch(selected, plan, templateJson, appearance, owner);
-                if (plan.Any(item => !VideoShootCatalog.IsVisible(item.Unit.CatalogSource, session.Catalog)))
+                if (plan.Any(item => item.Unit.CatalogSource is { } source && source.AccountScope != CatalogMediaSync.AccountScope(session.Base, session.Account)))
                     throw new InvalidOperationException("搭配来自其他账号，请从当前商品库重新选择。");
                 // The +1 reserves a slot for the specified model image, so with a limit of 4 a
                 // unit may carry at most 3 product images.
@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window
                     throw new InvalidOperationException($"余额不足，还差 ¥{quote.ShortfallCent / 100m:0.00}。");
                 // A false result returns before anything is queued, and the finally block still
                 // clears the submitting state.
-                if (!await ConfirmVideoBatchAsync(frozen, quote.TotalCent, operation.Token, () => AssertPhotoSession(generation, epoch, operation))) return;
+                if (!await ConfirmVideoBatchAsync(() => AssertPhotoSession(generation, epoch, operation), frozen, quote.TotalCent, operation.Token)) return;
                 AssertPhotoSession(generation, epoch, operation);
                 for (var index = 0; index < plan.Length; index++)
                 {
@@ -106,10 +106,9 @@ public sealed partial class MainWindow : Window
                         }
                         vm.FreezeSubmissionOwner(record, frozen.Owner);
                         record.WorkDirectory = AIVideoStudio.App.Services.JobStore.GetWorkDirectory(record.Id);
-                        // Settings, save and enqueue mirror run off the UI thread; the session is
-                        // checked again afterwards because the page may have changed during the
-                        // await.
-                        await Task.Run(() => { composer.ApplySettings(record); AIVideoStudio.App.Services.JobStore.Save(record); AIVideoStudio.App.Services.JobStore.RecordEnqueueMirror(record); }, operation.Token);
+                        // The save runs off the UI thread; the session is checked again afterwards
+                        // because the page may have changed during the await.
+                        await Task.Run(() => AIVideoStudio.App.Services.JobStore.SaveNewJob(record), operation.Token);
                         AssertPhotoSession(generation, epoch, operation);
                         // From here a failure has touched a queued record, so a failed record is
                         // inserted into the job list to stay visible.
@@ -117,11 +116,11 @@ public sealed partial class MainWindow : Window
                         await composer.PrepareVideoBatchRecordAsync(record, frozen.Selections[index], paths.VideoPath, operation.Token, () => AssertPhotoSession(generation, epoch, operation));
                         queuedCount++;
                     }
-                    catch (OperationCanceledException) { if (record is not null) { record.MarkFailed("已取消"); composer.TerminateQueuedRecord(record, false, true); record.RevokeCloudGrant(false); vm.StageCloudGrantCleanup(record.Id, record.CloudGrantId, record.CloudGrantUploadEpoch); vm.RemoveSubmissionOwner(record); } throw; }
+                    catch (OperationCanceledException) { if (record is not null) { record.Status = JobStatus.Cancelled; record.StatusDetail = "已取消"; record.CompletedAt = DateTimeOffset.Now; } throw; }
                     catch (Exception exception)
                     {
-                        if (record is not null) { record.MarkFailed("提交未完成"); composer.TerminateQueuedRecord(record, false, true); record.RevokeCloudGrant(false); vm.StageCloudGrantCleanup(record.Id, record.CloudGrantId, record.CloudGrantUploadEpoch); vm.RemoveSubmissionOwner(record); }
-                        if (preparing && record is not null) vm.Jobs.Insert(0, record);
+                        if (record is not null) { record.Status = JobStatus.Failed; record.StatusDetail = "提交未完成"; record.ErrorMessage = exception.Message; record.CompletedAt = DateTimeOffset.Now; }
+                        if (preparing && record is not null) vm.RecordFailedJob(record);
                         failedCount++;
                         frozen.Selections[index].SetError(exception.Message);
                         Logger.Write("批量视频准备失败：" + exception.Message);
@@ -207,7 +206,7 @@ public sealed partial class MainWindow : Window
             composer.RegisterClientShootFeedback(prepared, preparing); composer.RegisterClientShootPreparation(prepared, operation);
                 vm.RegisterClientShootPreparing(prepared);
                 Logger.Write("照片提交：进入作者/方案生成 · " + CrashDiagnostics.Memory());
-                await PreparePhotoContractRecordAsync(contract, prepared, operation.Token, message => preparing.Message = message, residenceRewrite: false, externalAffiliateRewrite: false, saleRewrite: false, affiliateRewrite: false, buyerPending: pending, buyerStyling: showStyle, identityGender: identityGender, framingPlan: showFraming, fixedActionPaths: showActions);
+                await PreparePhotoContractRecordAsync(contract, prepared, operation.Token, message => preparing.Message = message, buyerShow: pending, buyerShowLegacyStyling: showStyle, buyerShowGender: identityGender, buyerShowFramings: showFraming, buyerShowActions: showActions);
                 operation.Token.ThrowIfCancellationRequested();
                 Logger.Write("照片提交：方案已生成，准备提交 · " + CrashDiagnostics.Memory());
                 // The buyer-show inputs are cleared only after a successful enqueue; on failure

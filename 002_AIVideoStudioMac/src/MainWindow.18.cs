@@ -106,81 +106,10 @@ public sealed partial class MainWindow : Window
         }
         // The generation and route are captured now, so the posted callback can tell when a later
         // locate or navigation has overtaken it.
-        var generation = guideLocateGeneration;
-        var destinationRoute = route;
+        var location = new GuideLocation { window = this, generation = guideLocateGeneration, step = step, destinationRoute = route };
         // Posting at Loaded lets the navigated page build its visual tree before the target
-        // control is looked up.
-        Dispatcher.UIThread.Post(() =>
-        {
-            if (guideLocateGeneration != generation || route != destinationRoute || vm.Router.Current != NavigationRoute.Main)
-            {
-                ClearGuideLocation();
-                return;
-            }
-            if (step.Target == AssetCatalog.RouteTarget)
-            {
-                ShowGuideWindow(step, this);
-                return;
-            }
-            var target = GuideTarget(step.Target);
-            // The window is used without a target when the control is missing, hidden, not
-            // parented to a top level, or sits in an inactive window.
-            if (target is not { IsEffectivelyVisible: true } ||
-                TopLevel.GetTopLevel(target)?.Parent is not { } targetParent ||
-                targetParent is Window targetWindow && !targetWindow.IsActive)
-            {
-                ShowGuideWindow(step);
-                if (step.Target is "StudioMaterials" or "AppearanceCard" or
-                    "StudioModelPicker" or "FlatLayMode" && GuideTarget(step.Target) is { IsEffectivelyVisible: true } mediaTarget)
-                {
-                    var direct = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(mediaTarget)
-                        .OfType<FileMediaPicker>().FirstOrDefault(x => x.IsEffectivelyVisible);
-                    if (direct != null)
-                    {
-                        var generationAtVisibility = guideLocateGeneration;
-                        var expectedTarget = step.Target;
-                        var previousCount = direct.FileCount;
-                        Action? changed = null;
-                        void Moved()
-                        {
-                            direct.Changed -= changed;
-                            // The same staleness test as the outer post: a newer locate request, a
-                            // route change or leaving the main view drops this pending pointer.
-                            if (guideLocateGeneration != generationAtVisibility ||
-                                route != destinationRoute || vm.Router.Current != NavigationRoute.Main)
-                            {
-                                ClearGuideLocation();
-                                return;
-                            }
-                            var current = GuideTarget(expectedTarget);
-                            // The guide moves only once the target has become a distinct control
-                            // nested inside the picker; otherwise the fallback guide window stays
-                            // where it is.
-                            if (current == null || ReferenceEquals(current, direct) ||
-                                !Avalonia.VisualTree.VisualExtensions.IsVisualAncestorOf(direct, current))
-                                return;
-                            ShowGuideWindow(step, current);
-                        }
-                        // Each change is posted at Loaded priority, so the check runs after the
-                        // picker's new children have been laid out and can be found as visible
-                        // descendants.
-                        changed = () => Dispatcher.UIThread.Post(Moved, DispatcherPriority.Loaded);
-                        // Removing and re-adding the same delegate leaves exactly one
-                        // subscription; Moved unsubscribes it again on its first run.
-                        direct.Changed += changed;
-                        direct.Changed -= changed;
-                        direct.Changed += changed;
-                        // This runs once right away, so a target already inside the picker is
-                        // pointed at without waiting for a file change.
-                        changed();
-                    }
-                }
-                return;
-            }
-            // A target that lives in another top level gets a guide with no anchor; only controls
-            // hosted directly in this window are pointed at.
-            ShowGuideWindow(step, targetParent == this ? target : null);
-        }, DispatcherPriority.Loaded);
+        // control is looked up and highlighted.
+        Dispatcher.UIThread.Post(location.Locate, DispatcherPriority.Loaded);
     }
     private void MoveGuideClearOf(Control target)
     {
@@ -376,5 +305,22 @@ public sealed partial class MainWindow : Window
         for (var i = 0; i < diagram.Actions.Length; i++)
             panel.Children.Add(Text($"{i + 1}. {diagram.Actions[i]}", 12, "#F2F3F5"));
         return panel;
+    }
+
+    /// <summary>
+    /// One end of a guide diagram: its label, over the example picture from Assets/Help when the
+    /// step names one that ships with the program.
+    /// </summary>
+    private static Control GuidedDiagram(string label, string? asset)
+    {
+        var card = new StackPanel { Spacing = 6 };
+        var uri = asset is null ? null : new Uri("avares://AIVideoStudio.Mac/Assets/Help/" + asset);
+        if (uri is not null && Avalonia.Platform.AssetLoader.Exists(uri))
+        {
+            using var stream = Avalonia.Platform.AssetLoader.Open(uri);
+            card.Children.Add(new Image { Source = new Avalonia.Media.Imaging.Bitmap(stream), Height = 120, Stretch = Stretch.Uniform });
+        }
+        card.Children.Add(Text(label, 12, "#ADB4C7"));
+        return new Border { Padding = new Thickness(8), CornerRadius = new CornerRadius(8), Background = Brush.Parse("#242831"), Child = card };
     }
 }

@@ -277,6 +277,15 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // The page is built with the 720P edition selected (the project does not save it), while
+    // ootdResolution lives on with the window: the tier used for prices and videos follows the
+    // fresh box again.
+    private void OotdEnsureEditionWasReset()
+    {
+        ReadOotdSettings();
+        RefreshOotdUi();
+    }
+
     private void OotdWorkspaceDetached(object? sender, VisualTreeAttachmentEventArgs e)
     {
         ootdAttached = false;

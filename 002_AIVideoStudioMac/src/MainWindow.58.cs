@@ -179,16 +179,16 @@ public sealed partial class MainWindow : Window
 
         private Task ChooseModel() => Busy(async () =>
         {
-            var chosen = await owner.PickLibraryModelAsync(lifetime.Token, allowDigitalHuman: true);
+            var chosen = await owner.PickLibraryModelAsync(lifetime.Token, true, true);
             CheckCurrent();
-            if (chosen != null) await UseModel(chosen.Value.Model, chosen.Value.Identity);
+            if (chosen != null) await UseModel(chosen.Value.Model, chosen.Value.Path);
         });
 
         private async Task UseModel(LibraryModel model, string? selectedIdentity = null, bool editExisting = false)
         {
             // The latest record is fetched again so the checks below compare against the current
             // server state, not the list entry that was picked.
-            var latest = await library.GetAsync(model.ModelId, lifetime.Token, auxiliary: model.Scope == "PUBLIC");
+            var latest = await library.GetAsync(model.ModelId, lifetime.Token, publicLibrary: model.Scope == "PUBLIC");
             CheckCurrent();
             if (editExisting && (!latest.IsDigitalHuman || !latest.CanEdit))
                 throw new InvalidOperationException("这个数字人已不可编辑，请刷新模特库。");
@@ -411,8 +411,8 @@ public sealed partial class MainWindow : Window
             var dialog = AppDialogs.Create(window, new(
                 "确认操作", message, AppDialogKind.Confirmation,
                 price == null ? "确认保存" : "确认支付" + price + "分", null, "取消",
-                AutomationKey: "AppDialog", PrimaryAutomationKey: "DigitalHumanFeeConfirm",
-                SecondaryAutomationKey: "DigitalHumanFeeCancel"));
+                Name: "AppDialog", PrimaryName: "DigitalHumanFeeConfirm",
+                CancelName: "DigitalHumanFeeCancel"));
             confirmation = dialog;
             // Cancelling with the panel closed still counts as a decline, because Active is
             // checked after the dialog closes.

@@ -187,7 +187,7 @@ public sealed partial class MainWindow : Window
         button.Bind(IsVisibleProperty, new Binding(nameof(ComposerViewModel.IsImageTask)) { Source = vm.Composer });
         button.Click += async (_, _) =>
         {
-            try { await ShowPhotoFinishAsync(header); }
+            try { await OpenPhotoFinishEditorAsync(header); }
             catch (Exception ex) { if (IsVisible && !photoBatchWindowClosed) notification.Text = "无法打开后期处理：" + ex.Message; }
         };
         Grid.SetColumn(button, 2);

@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
                 owner.AttachImagePreview(
                     image,
                     () => selected.Select(row => new ImagePreviewEntry(S(row.Style, "name"), ct => CoverFile(row.Style, ct))).ToList(),
-                    () => closed,
+                    () => !closed,
                     () => previewIndex);
                 CheckBox box = new CheckBox
                 {

@@ -67,12 +67,10 @@ public sealed partial class MainWindow
             // The dialog does not open when another is already showing or the view is inactive.
             if (dialogOpen || !Active) return;
             dialogOpen = true;
-            bool createRequested = false;
-            ModelGroomingLook? editRequested = null;
             // Linked to the view lifetime so stopping the view also cancels this dialog's loads.
             using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             var token = cancellation.Token;
-            var images = new List<(Image Image, Bitmap Bitmap)>();
+            var images = new List<(Image Picture, Bitmap Bitmap)>();
             var pending = new List<Task>();
             var thumbnailLeases = new List<ViewportBitmapLease>();
             TextBlock state = MainWindow.Text("正在后台同步，原图仅在查看或选用时下载。", 13, "#ADB4C7");
@@ -88,54 +86,44 @@ public sealed partial class MainWindow
             var scroll = new ScrollViewer { Content = rows, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
             Grid.SetRow(scroll, 2); content.Children.Add(scroll);
             var dialog = owner.ModelDialog("模特妆发 Look", content, 760, 640); Track(dialog);
+            // The dialog's rows, filtering, syncing and mutations live in the editor; this method
+            // owns the window and what happens after it closes.
+            var editor = new ModelGroomingEditor
+            {
+                view = this, model = model, pending = pending, dialog = dialog, token = token, cancellation = cancellation,
+                rows = rows, filter = filter, tabs = tabs, state = state, metadataReady = Task.CompletedTask,
+                thumbnailLeases = thumbnailLeases, images = images
+            };
             // Creating a look is only offered outside picker mode; the flag is acted on after the
             // dialog closes.
-            var close = Action("ModelGroomingClose", "关闭", () => { dialog.Close(); return Task.CompletedTask; });
+            var close = Action("ModelGroomingClose", "关闭", editor.Close);
             WrapPanel footer = new() { ItemSpacing = 8, LineSpacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
-            if (!pickerMode) footer.Children.Add(Action("ModelGroomingCreate", "制作妆发", async () =>
-            { createRequested = true; dialog.Close(); await Task.CompletedTask; }));
+            editor.footer = footer;
+            if (!pickerMode) footer.Children.Add(Action("ModelGroomingCreate", "制作妆发", editor.RequestCreate));
             footer.Children.Add(close); Grid.SetRow(footer, 3); content.Children.Add(footer);
-            dialog.Closed += (_, _) =>
-            {
-                // Cancel any loads first so that none of them sets a source on an image after it
-                // has been cleared.
-                cancellation.Cancel();
-                lock (bitmaps)
-                {
-                    // The portrait panel's image keeps its source, since that panel still shows it
-                    // after this dialog closes.
-                    foreach (var (image, _) in images.Where(pair => portraitPanel == null || !ReferenceEquals(pair.Image, portraitPanel.Image)))
-                        image.Source = null;
-                    // The bitmaps are disposed under the lock that loaders use to add to the list,
-                    // so a loader cannot add one during disposal.
-                    foreach (var bitmap in bitmaps) bitmap.Dispose();
-                    bitmaps.Clear();
-                }
-                ViewportBitmapLease.ReleaseAll(thumbnailLeases);
-            };
-            long render = 0; bool mutating = false; Task metadataReady = Task.CompletedTask;
-            // While mutating is set, the filter and tab handlers skip re-rendering for
-            // programmatic changes.
-            filter.TextChanged += (_, _) => { if (!mutating) _ = Render(); };
-            tabs.SelectionChanged += (_, _) => { if (!mutating) _ = Render(); };
-            dialog.Opened += (_, _) => _ = Render();
+            // Cancel any loads first so that none of them sets a source on an image after it has
+            // been cleared, then release the thumbnails and decoded bitmaps.
+            dialog.Closed += editor.OnDialogClosed;
+            dialog.Closed += (_, _) => editor.ReleaseImages();
+            filter.TextChanged += editor.OnFilterChanged;
+            tabs.SelectionChanged += editor.OnTabChanged;
+            dialog.Opened += editor.OnDialogOpened;
             try { await dialog.ShowDialog(owner.CurrentDialogOwner()); }
             finally
             {
                 cancellation.Cancel();
                 // Bumping render makes any render still in progress treat its result as stale.
-                long final = ++render;
+                editor.render++;
                 // Cancellation is expected here; any other fault from a pending load still
                 // propagates.
                 try { await Task.WhenAll(pending.ToArray()); } catch (OperationCanceledException) { }
-                TerminateRunningLooks();
                 // The flag is cleared only after the pending loads finish, so a new dialog cannot
                 // overlap their cleanup.
                 dialogOpen = false;
             }
             // Authoring opens only after this dialog is fully torn down, and only if the view is
             // still active.
-            if (createRequested && Active) await ShowGroomingAuthoring(model, editRequested);
+            if (editor.createRequested && Active) await ShowGroomingAuthoring(model, editor.editRequested);
         }
     }
 }

@@ -55,12 +55,15 @@ public static partial class StandInServer
                 File.WriteAllText(file, new JsonObject
                 {
                     ["default"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 100, ["pricePerSecondCent"] = 10 },
-                    // Prices the program itself checks a quote against (CloudStyleMatchClient.Quote, MainWindow.StyleLibrary BatchUnit).
+                    // Prices the program itself checks a quote against (CloudStyleMatchClient.Quote, MainWindow.StyleLibrary BatchUnit,
+                    // CloudGarmentClient.SupportsDirectorLookAsync).
                     ["models"] = new JsonObject
                     {
                         ["cloud/group-style-batch"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 50 },
                         ["cloud/style-match"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 50 },
                         ["cloud/style-analysis"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 20 },
+                        ["cloud/look-director-plan"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 20 },
+                        ["cloud/look-director-image"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 50 },
                     },
                 }.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             return JsonNode.Parse(File.ReadAllText(file))!.AsObject();

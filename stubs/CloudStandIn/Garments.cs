@@ -24,7 +24,7 @@ public static partial class StandInServer
         new(@"^style-library/[^/]+/(match-batches|generated-outfits)$"),
         new(@"^video-workflows/(narrations|bgm/separate|jobs)$"),
         new(@"^model-portraits$"),
-        new(@"^video-workflows/[^/]+/produce$"),
+        new(@"^video-workflows/[^/]+/(produce|analyze|audio)$"),
         new(@"^video-workflows/my-voices/[^/]+/preview$"),
         new(@"^print-center/calibration/analyze$"),
         new(@"^live-video/jobs$"),
@@ -98,6 +98,19 @@ public static partial class StandInServer
             if (state.Store.Get(c.User!.Scope, "garments/" + c["g"]) is null) return Task.FromResult(Detail(404, "商品不存在。"));
             var saved = state.Store.Get(c.User.Scope, $"garments/{c["g"]}/attributes");
             return Task.FromResult(Json(saved is null ? new JsonObject { ["attributes"] = new JsonObject(), ["report"] = null } : DocumentStore.Public(saved)));
+        });
+        // The outfit-plan (look director) protocol the cloud speaks, with its prices from prices.json
+        // ("cloud/look-director-plan", "cloud/look-director-image"); the plan itself is billed (refused for want of balance).
+        Add(list, "GET", "/cloud/garments/{g}/styling-capabilities", true, c =>
+        {
+            if (state.Store.Get(c.User!.Scope, "garments/" + c["g"]) is null) return Task.FromResult(Detail(404, "商品不存在。"));
+            return Task.FromResult(Json(new JsonObject
+            {
+                ["lookDirectorVersion"] = 2, ["role_protocol"] = "look-roles-single-v2", ["planning_model"] = "qwen3.8-flash",
+                ["planning_price_cent"] = UnitPrice(state, "cloud", "look-director-plan", "")["pricePerCallCent"]!.GetValue<int>(),
+                ["image_price_cent"] = UnitPrice(state, "cloud", "look-director-image", "")["pricePerCallCent"]!.GetValue<int>(),
+                ["max_looks_per_plan"] = 6,
+            }));
         });
         Add(list, "POST", "/cloud/garments/{g}/assets/presign", true, async c =>
         {

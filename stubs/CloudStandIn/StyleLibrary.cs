@@ -195,6 +195,24 @@ public static partial class StandInServer
             }
             return null;
         }));
+        // The chosen background becomes the style's active one (the others inactive).
+        Add(list, "POST", "/cloud/style-library/styles/{s}/backgrounds/{b}/activate", true, OnStyle(state, (c, style, body) =>
+        {
+            var backgrounds = style["backgrounds"] as JsonArray ?? new JsonArray();
+            if (backgrounds.OfType<JsonObject>().FirstOrDefault(b => Text(b, "background_id") == c["b"]) is not { } chosen) return Detail(404, "背景不存在。");
+            foreach (var other in backgrounds.OfType<JsonObject>()) other["active"] = ReferenceEquals(other, chosen);
+            style["background"] = chosen.DeepClone();
+            return null;
+        }));
+        // A removed background frees its place; the style has no active background when it was the active one.
+        Add(list, "DELETE", "/cloud/style-library/styles/{s}/backgrounds/{b}", true, OnStyle(state, (c, style, body) =>
+        {
+            var backgrounds = style["backgrounds"] as JsonArray ?? new JsonArray();
+            if (backgrounds.OfType<JsonObject>().FirstOrDefault(b => Text(b, "background_id") == c["b"]) is not { } gone) return Detail(404, "背景不存在。");
+            backgrounds.Remove(gone);
+            if (style["background"] is JsonObject active && Text(active, "background_id") == c["b"]) style["background"] = null;
+            return null;
+        }));
         Add(list, "GET", "/cloud/style-library/styles/{s}/grooming/image", true, c =>
             Task.FromResult(state.Store.Get(c.User!.Scope, StylePath(c)) is { } s && s["grooming"] is JsonObject g ? Picture(state, c, g) : Detail(404, "没有妆发色板。")));
         Add(list, "PUT", "/cloud/style-library/styles/{s}/grooming", true, OnStyle(state, (c, style, body) =>

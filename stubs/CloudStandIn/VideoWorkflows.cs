@@ -1,6 +1,9 @@
 // Stands in for the cloud backend's video-workflow materials and voice samples, and for the
 // generated-archive upload (GeneratedArchiveUploader), which cannot be had here: files are stored
-// by SHA-256 and served back from the address the answer names.
+// by SHA-256 and served back from the address the answer names. Also what the original-content
+// editors read before the billed steps: the capabilities (no voice provider is offered) and the
+// free quote, priced from prices.json ("cloud/video-workflow-analysis", "cloud/video-workflow-audio",
+// "<providerId>/video-workflow/<tier>"); the billed steps themselves are refused for want of balance.
 using System.Text.Json.Nodes;
 
 namespace CloudStandIn;
@@ -25,6 +28,25 @@ public static partial class StandInServer
             var id = Guid.NewGuid().ToString("N");
             body["sampleId"] = id; body["id"] = id; body["_blob"] = blob; body["_mime"] = mime; body["createdAt"] = NowSeconds();
             return Json(DocumentStore.Public(state.Store.Put(c.User!.Scope, "video-workflows/my-voices/samples/" + id, body)));
+        });
+        Add(list, "GET", "/cloud/video-workflows/capabilities", true, c => Task.FromResult(Json(new JsonObject
+        {
+            ["planSchemaVersions"] = new JsonArray(2), ["talkingEditorVersion"] = 1, ["talkingReplicaVersion"] = 1,
+            ["recommendationEditing"] = true, ["audioProviders"] = new JsonArray(),
+        })));
+        Add(list, "POST", "/cloud/video-workflows/quote", true, async c =>
+        {
+            var body = await c.JsonAsync();
+            var seconds = Math.Max(1, (int)Math.Ceiling(body["selectedSeconds"]?.GetValue<double>() ?? body["outputSeconds"]?.GetValue<double>() ?? 5));
+            var tier = Text(body, "resolution") ?? Text(body, "resolutionTier") ?? "";
+            int Cost(JsonObject price, int units) => price["mode"]!.GetValue<string>() == "per_second" ? units * price["pricePerSecondCent"]!.GetValue<int>() : price["pricePerCallCent"]!.GetValue<int>();
+            return Json(new JsonObject
+            {
+                ["analysisCent"] = Cost(UnitPrice(state, "cloud", "video-workflow-analysis", ""), 1),
+                ["audioCent"] = Cost(UnitPrice(state, "cloud", "video-workflow-audio", ""), 1),
+                ["videoCent"] = Cost(UnitPrice(state, Text(body, "providerId") ?? "", "video-workflow", tier), seconds),
+                ["seconds"] = seconds, ["tier"] = tier,
+            });
         });
         // The generated-archive upload: PUT with X-Upload-Token (an asset-upload token); the stored file's address comes back in Location.
         Add(list, "PUT", "/generated-upload", false, async c =>

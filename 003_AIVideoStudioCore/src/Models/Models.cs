@@ -16,7 +16,13 @@ public sealed record StyleOutfitProduct(
     IReadOnlyList<StyleOutfitImage> Images,
     string Facts,
     bool Required,
-    StyleOutfitProductOrigin Origin = StyleOutfitProductOrigin.CatalogColor);
+    StyleOutfitProductOrigin Origin = StyleOutfitProductOrigin.CatalogColor)
+{
+    /// <summary>The wearing role a user-paired product is locked to (lowercase), or null.</summary>
+    public string? LockedRole { get; init; }
+    /// <summary>The paired product's saved fit lock text, or null.</summary>
+    public string? FitLock { get; init; }
+}
 
 /// <summary>
 /// Only Silhouette is left out of JSON output when null; a null SourceImageIds is still written as

@@ -11,7 +11,7 @@ namespace AIVideoStudio.Core.Services;
 
 public static partial class LocalPhotoPlan
 {
-    private sealed partial class ShotBuilder
+    private sealed partial class AuthorContext
     {
         internal StyleOutfitShot BuildShot(JsonNode node, int i)
         {
