@@ -17,6 +17,7 @@ internal static class TestDataRoot
     }
 }
 
+[Collection("Services hub")]
 public class SettingsPersistenceTests
 {
     [Fact]
