@@ -265,7 +265,7 @@ public sealed class ClientLookBoardGenerator
             "9:16",
             billingJobId,
             cancellationToken,
-            mediaSha256:bound.Media.Select(m=>m.Sha256).ToArray());Check(cancellationToken);
+            expectedReferenceHashes:bound.Media.Select(m=>m.Sha256).ToArray());Check(cancellationToken);
         // Each callback is followed by Check, so a callback that releases ownership halts the
         // remaining steps.
         imageGenerated?.Invoke(outfitImage);Check(cancellationToken);

@@ -614,6 +614,23 @@ public static partial class ClientStyleOutfitPreparation
     private static Func<StyleOutfitAuthorRequest, int, CancellationToken, Task<StyleOutfitAuthorResponse>> Author(Action<string>? log, AppSettings settings, HttpClient http, string? modelId = null) =>
         (request, attempt, ct) => AuthorAsync(log, settings, http, modelId, request, attempt, ct);
 
+    /// <summary>
+    /// One author call through the analysis routes (FastPhotoAuthor): each attempt holds and voids
+    /// its own billing authorization, so a refused authorization fails the call before any model
+    /// request. The kind and elapsed time are logged; modelId names the observation author in the log.
+    /// </summary>
+    private static async Task<StyleOutfitAuthorResponse> AuthorAsync(Action<string>? log, AppSettings settings, HttpClient http,
+        string? modelId, StyleOutfitAuthorRequest request, int attempt, CancellationToken ct)
+    {
+        var started = Stopwatch.GetTimestamp();
+        var kind = AuthorKind(request);
+        log?.Invoke($"{kind}：第 {attempt} 次{(modelId is null ? "" : "（" + modelId + "）")}…");
+        var call = FastPhotoAuthor.Create(http, () => settings, log ?? (_ => { }), Path.Combine(CacheRoot, "receipts"));
+        var response = await call(request, attempt, ct).ConfigureAwait(false);
+        log?.Invoke($"{kind}：完成，用时 {Elapsed(started)} ms。");
+        return response;
+    }
+
     private static long Elapsed(long started) => (long)Stopwatch.GetElapsedTime(started).TotalMilliseconds;
 
     /// <summary>

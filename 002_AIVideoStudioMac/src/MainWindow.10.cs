@@ -284,9 +284,60 @@ public sealed partial class MainWindow : Window
         clearIdentity.IsVisible = c.IsImageIdentitySpecified && c.AppearanceImage.HasFile;
         // A second detach handler: OnFormDetached drops the layout, composer and appearance handlers.
         c.AppearanceImage.PropertyChanged += appearanceChanged; c.PropertyChanged += changes; form.DetachedFromVisualTree += f.OnFormDetached;
-        // Restore runs last so every control and handler above already exists when saved state is
-        // pushed back into them.
-        Restore();
+        // The layout runs last so every control and handler above already exists when the current
+        // composer state is pushed into them.
+        f.ApplyLayout();
         return form;
+    }
+
+    /// <summary>
+    /// The three fixed-action slots, fixed actions 1–3 in grid columns 0–2: each shows its white
+    /// model, opens the white-model manager for its own slot and can be cleared. The slots are
+    /// rebuilt wholesale whenever a fixed action changes, and only while the expander is attached.
+    /// </summary>
+    private Control PhotoFixedActionControls(Control form)
+    {
+        var c = vm.Composer;
+        var slots = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*"), ColumnSpacing = 6 };
+        var root = new Expander { Name = "PhotoFixedActions", HorizontalAlignment = HorizontalAlignment.Stretch, Content = slots };
+        root.Bind(Visual.IsVisibleProperty, new Binding(nameof(ComposerViewModel.ShowPhotoFixedActions)) { Source = c });
+        void Rebuild()
+        {
+            slots.Children.Clear();
+            var actions = c.CaptureFixedActions();
+            root.Header = "固定动作 · " + c.PhotoFixedActionsSummary;
+            for (var index = 0; index < 3; index++)
+            {
+                var slot = index + 1;
+                var assetPath = AIVideoStudio.Core.Services.PhotoFixedActionCatalog.ResolveAssetPath(actions[index], null);
+                var label = AIVideoStudio.Core.Services.PhotoFixedActionCatalog.TryResolve(actions[index], out var name, out _) ? name : "选择白模";
+                var choose = Button("+ " + label, () => ShowWhiteModelManagerAsync(form, slot));
+                choose.Name = "PhotoFixedActionChoose" + slot;
+                choose.FontSize = 11;
+                choose.Padding = new Thickness(4);
+                var column = Column(Text("动作 " + slot, 11, "#F2F3F5"));
+                if (assetPath != null)
+                    column.Children.Add(PhotoPreview(assetPath, 320, null, 85, true, false, false));
+                column.Children.Add(choose);
+                // Clear is shown only for slots whose asset resolves.
+                var clear = Button("清空", () => c.ClearImageFixedAction(slot));
+                clear.Name = "PhotoFixedActionClear" + slot;
+                clear.IsVisible = assetPath != null;
+                clear.FontSize = 11;
+                column.Children.Add(clear);
+                Grid.SetColumn(column, index);
+                slots.Children.Add(column);
+            }
+        }
+        System.ComponentModel.PropertyChangedEventHandler changed = (_, e) =>
+        {
+            if (e.PropertyName is "ImageFixedAction1" or "ImageFixedAction2" or "ImageFixedAction3" or "PhotoFixedActionsSummary")
+                Rebuild();
+        };
+        // Unhooked on detach so the long-lived view model does not keep a detached form alive.
+        root.AttachedToVisualTree += (_, _) => { c.PropertyChanged -= changed; c.PropertyChanged += changed; Rebuild(); };
+        root.DetachedFromVisualTree += (_, _) => c.PropertyChanged -= changed;
+        Rebuild();
+        return root;
     }
 }

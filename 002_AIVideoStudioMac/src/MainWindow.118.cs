@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             // never share them.
             var directory = System.IO.Path.Combine(AppPaths.RootDirectory, "style-covers", accountScope);
             System.IO.Directory.CreateDirectory(directory);
-            var http = owner.StyleLibraryHttpClient ?? HttpClient;
+            var http = owner.StyleLibraryHttpClient ?? AIVideoStudio.App.Services.HttpClient;
             using var form = new OwnedForm(this, "公共封面 · " + style.Name, "StyleLibraryPublicCoverDialog", lifetime.Token);
             form.Window.Width = 800;
             form.Window.Height = 740;
@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             }
         }
 
-        internal sealed partial class CoverPanel
+        private sealed partial class CoverPanel
         {
             public StyleLibraryView mcp;
             public OwnedForm form;
@@ -328,7 +328,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                     form.Check();
                     if (string.IsNullOrWhiteSpace(model_identity))
                         throw new InvalidOperationException("公用模特身份读取失败。");
-                    var image = await mcp.client.PhotoAsync(remote.StyleId, hero, cancellationToken: form.Cancellation.Token);
+                    var image = await mcp.client.PhotoAsync(remote.StyleId, hero, false, form.Cancellation.Token);
                     form.Check();
                     var safe = StyleReferenceFaceBlur.PrepareHeadSafe(image, System.IO.Path.Combine(directory, "reference-head-mask"),
                         message => Logger.Write(message), false, false);

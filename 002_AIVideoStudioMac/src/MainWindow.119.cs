@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
     private sealed partial class StyleLibraryView
     {
         // The publish, model and cover steps of the public-cover dialog (PublicCover, MainWindow.118.cs).
-        internal sealed partial class CoverPanel
+        private sealed partial class CoverPanel
         {
             internal async Task PublicAsync()
             {
@@ -75,8 +75,67 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal sealed partial class BatchView
+        // Journal of confirmed old recipe batches (their workflow version receipts), per team scope.
+        private StylingBatchJournal RecipeJournal => new(Path.Combine(AppPaths.RootDirectory, "style-library-cache", batchTeamScope, "recipe-confirmations"));
+
+        /// <summary>
+        /// Old full-recipe outfit batches of one style: page through a batch's items and samples,
+        /// release the rest after the samples, retry chosen failed items, or stop what is queued.
+        /// Batches confirmed here but unknown to the cloud are listed so their outcome can be read.
+        /// The dialog's state and steps are BatchView (this file, MainWindow.120.cs, 121.cs).
+        /// </summary>
+        private async Task RecoverOldRecipeRecordsAsync(StyleLibraryStyle style, string? initial)
         {
+            using var operation = new BatchOperation(this, style);
+            var batches = (await client.RecipeBatchesAsync(operation.Token)).Where(b => BatchIsStyle(b, style.StyleId)).ToList();
+            operation.Check();
+            var local = await Task.Run(RecipeJournal.Load, operation.Token);
+            operation.Check();
+            foreach (var entry in local.Where(entry => entry.SourceStyleId == style.StyleId && !batches.Any(b => BatchText(b, "batch_id") == entry.BatchId)))
+                batches.Add(JsonSerializer.SerializeToElement(new { batch_id = entry.BatchId, source_style_id = style.StyleId, phase = "结果待确认" }));
+            if (batches.Count == 0) { status.Text = "没有旧版完整方案搭配记录。"; return; }
+            using var form = new OwnedForm(this, "完整方案搭配记录 · " + style.Name, "StyleRecipeRecordsDialog", operation.Token);
+            var view = new BatchView
+            {
+                owner = this, form = form, operation = operation, style = style, initial = initial ?? "", batches = batches,
+                picker = new ComboBox
+                {
+                    Name = "StyleRecipeRecordPicker",
+                    ItemsSource = batches.Select(b => ShortId(BatchText(b, "batch_id")) + " · " + BatchText(b, "phase")).ToArray(),
+                    SelectedIndex = Math.Max(0, batches.FindIndex(b => BatchText(b, "batch_id") == initial))
+                },
+                summary = T("", 14), rows = Col(), samples = Col(), review = Col(), sampleBitmaps = [], displayed = new(StringComparer.Ordinal), selected = [],
+                query = B("刷新 / 续查原任务", "StyleRecipeRecordRefresh", () => Task.CompletedTask),
+                approve = B("放行剩余搭配", "StyleRecipeRecordApprove", () => Task.CompletedTask),
+                retry = B("预检失败项费用", "StyleRecipeRecordRetry", () => Task.CompletedTask),
+                stop = B("停止排队与待放行项", "StyleRecipeRecordStop", () => Task.CompletedTask),
+                confirmRetry = B("确认重试", "StyleRecipeRecordRetryConfirm", () => Task.CompletedTask),
+                previous = B("上一页", "StyleRecipePrevious", () => Task.CompletedTask),
+                next = B("下一页", "StyleRecipeNext", () => Task.CompletedTask),
+            };
+            view.summary.Name = "StyleRecipeRecordSummary";
+            view.confirmRetry.IsVisible = false;
+            view.query.Click += (_, _) => view.OnFirstCommand();
+            view.approve.Click += (_, _) => view.OnSecondCommand();
+            view.retry.Click += (_, _) => view.OnThirdCommand();
+            view.stop.Click += (_, _) => view.OnFourthCommand();
+            view.confirmRetry.Click += (_, _) => view.OnFifthCommand();
+            view.previous.Click += (_, _) => view.OnSixthCommand();
+            view.next.Click += (_, _) => view.OnSeventhCommand();
+            view.picker.SelectionChanged += (_, _) => { view.page = 0; view.Disarm(); view.OnReload(); };
+            form.Form.Children.Add(view.picker); form.Form.Children.Add(view.summary);
+            form.Form.Children.Add(view.query); form.Form.Children.Add(view.samples); form.Form.Children.Add(view.rows);
+            form.Form.Children.Add(view.review); form.Form.Children.Add(view.confirmRetry);
+            form.Form.Children.Add(new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, Children = { view.approve, view.retry, view.stop } });
+            form.Form.Children.Add(new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, Children = { view.previous, view.next } });
+            form.Window.Opened += (_, _) => view.OnReload();
+            await form.Show(new(), null, null, "关闭");
+        }
+
+        private sealed partial class BatchView
+        {
+            public OwnedForm form;
+            public BatchOperation operation;
             public StyleLibraryStyle style;
             public string initial;
             public List<JsonElement> batches;
@@ -153,20 +212,22 @@ public sealed partial class MainWindow : Window
                 // Approval is checked again because the snapshot or the displayed items may have
                 // changed between the two clicks.
                 if (!StylingBatchReview.CanApprove(snapshot, displayed)) return;
-                await ActionAsync((id, ct) => owner.client.ApproveRecipeBatchAsync(id, BatchText(snapshot, "sample_fingerprint"), ct));
+                await RunBatchActionAsync((id, ct) => owner.client.ApproveRecipeBatchAsync(id, BatchText(snapshot, "sample_fingerprint"), ct));
             }
 
             /// <summary>
             /// The key hashes the fingerprint together with the ordinally sorted ids, so the same
             /// selection always yields the same key whatever order the boxes were checked in.
             /// </summary>
-            internal async Task ConfirmAsync() { if (loading || !confirmRetry.IsVisible) return; string[] ids = selected.Where(x => x.Item1.IsChecked == true).Select(x => x.Item2).Order(StringComparer.Ordinal).ToArray(); StylingBatchReview.ValidateSelection(ids); string fingerprint = BatchText(continuation, "fingerprint"); string key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(fingerprint + JsonSerializer.Serialize(ids)))); await ActionAsync((id, ct) => owner.client.ContinueRecipeBatchAsync(id, key, fingerprint, ids, ct)); }
+            internal async Task ConfirmAsync() { if (loading || !confirmRetry.IsVisible) return; string[] ids = selected.Where(x => x.Item1.IsChecked == true).Select(x => x.Item2).Order(StringComparer.Ordinal).ToArray(); StylingBatchReview.ValidateSelection(ids); string fingerprint = BatchText(continuation, "fingerprint"); string key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(fingerprint + JsonSerializer.Serialize(ids)))); await RunBatchActionAsync((id, ct) => owner.client.ContinueRecipeBatchAsync(id, key, fingerprint, ids, ct)); }
 
             internal async Task PreviousAsync() { if (!loading) { page--; await LoadAsync(); } }
 
             internal async Task NextAsync() { if (!loading) { page++; await LoadAsync(); } }
 
             internal Task ReloadAsync() => LoadAsync();
+
+            internal Task LoadAsync(bool resume = false) => Prepare(false, resume);
         }
     }
 }

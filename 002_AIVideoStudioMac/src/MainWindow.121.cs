@@ -15,37 +15,40 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class StyleLibraryView
     {
-        private async Task Prepare(bool replace, bool resume)
+        // The load step of the old recipe records dialog (RecoverOldRecipeRecordsAsync, MainWindow.119.cs).
+        private sealed partial class BatchView
+        {
+        internal async Task Prepare(bool replace, bool resume)
         {
             // A load already in flight is skipped unless replace is set. Nothing loads when the
             // operation is stale or the window is hidden.
             if (loading && !replace || !operation.Current || !((Visual)form.Window).IsVisible) return;
-            var id = BatchId();
+            var id = ActiveId();
             // Capture the revision so that AssertCurrent after each await drops results that a
             // newer load or style switch has overtaken.
             var version = revision;
             loading = true;
-            RenderPage();
-            Touch();
+            RenderButtons();
+            RenderButtons();
             displayed.Clear();
             try
             {
-                var snapshot = await client.RecipeBatchAsync(id, form.Cancellation.Token);
-                AssertCurrent(version, id);
+                var snapshot = await owner.client.RecipeBatchAsync(id, form.Cancellation.Token);
+                Begin(version, id);
                 // Reject a snapshot whose batch id or style differs from the one requested, before
                 // anything from it is trusted or shown.
                 if (BatchText(snapshot, "batch_id") != id || !BatchIsStyle(snapshot, style.StyleId)) throw new InvalidOperationException("原批次身份不一致。");
-                var known = RecipeJournal.KnownWorkflowVersion(id);
+                var known = owner.RecipeJournal.KnownWorkflowVersion(id);
                 // The snapshot's workflow version is checked against the journal's known version
                 // and recorded before any resume is sent.
                 var recipeVersion = StylingBatchReview.ValidateWorkflowVersion(snapshot, known);
-                RecipeJournal.Acknowledge(id, recipeVersion);
+                owner.RecipeJournal.Acknowledge(id, recipeVersion);
                 if (resume)
                 {
                     writing = true;
-                    Touch();
-                    snapshot = await client.ResumeRecipeBatchAsync(id, form.Cancellation.Token);
-                    AssertCurrent(version, id);
+                    RenderButtons();
+                    snapshot = await owner.client.ResumeRecipeBatchAsync(id, form.Cancellation.Token);
+                    Begin(version, id);
                     // The resume call returns a new snapshot, so identity is checked again, and
                     // its workflow version must match the one just acknowledged.
                     if (BatchText(snapshot, "batch_id") != id || !BatchIsStyle(snapshot, style.StyleId)) throw new InvalidOperationException("原批次身份不一致。");
@@ -65,11 +68,11 @@ public sealed partial class MainWindow : Window
                 {
                     var image = new Image { Height = 220, Stretch = Stretch.Uniform };
                     samples.Children.Add(image);
-                    owner.AttachImagePreview(image, () => sampleItems.Select(sample => new ImagePreviewEntry("搭配样图", ct => client.RecipeBatchImageAsync(sample, ct))).ToArray(), () => Owns(version, id), () => Array.IndexOf(sampleItems, item));
+                    owner.owner.AttachImagePreview(image, () => sampleItems.Select(sample => new ImagePreviewEntry("搭配样图", ct => owner.client.RecipeBatchImageAsync(sample, ct))).ToArray(), () => Current(version, id), () => Array.IndexOf(sampleItems, item));
                     try
                     {
-                        var file = await client.RecipeBatchImageAsync(item, form.Cancellation.Token);
-                        AssertCurrent(version, id);
+                        var file = await owner.client.RecipeBatchImageAsync(item, form.Cancellation.Token);
+                        Begin(version, id);
                         using var stream = File.OpenRead(file);
                         var bitmap = Bitmap.DecodeToWidth(stream, 500, BitmapInterpolationMode.HighQuality);
                         form.Own(image, bitmap);
@@ -77,7 +80,7 @@ public sealed partial class MainWindow : Window
                         image.Source = bitmap; displayed.Add(GroupStyleSelection.Id(item));
                     }
                     catch (OperationCanceledException) { throw; }
-                    catch (Exception ex) { AssertCurrent(version, id); samples.Children.Add(T($"样图读取失败：{ex.Message}", 12)); }
+                    catch (Exception ex) { Begin(version, id); samples.Children.Add(T($"样图读取失败：{ex.Message}", 12)); }
                 }
                 // Clamp to the last page. 120 items give a top page of (119)/50 = 2, and 0 items
                 // give 0.
@@ -88,7 +91,7 @@ public sealed partial class MainWindow : Window
             catch (OperationCanceledException) { }
             catch (Exception ex)
             {
-                if (Owns(version, id))
+                if (Current(version, id))
                 {
                     // This clears the field, not the local, so a failed load leaves no snapshot
                     // that could be acted on.
@@ -100,8 +103,10 @@ public sealed partial class MainWindow : Window
             {
                 // Only the run that still owns the view clears the flags, so a stale run cannot
                 // end a newer load.
-                if (Owns(version, id)) { writing = false; loading = false; Touch(); }
+                if (Current(version, id)) { writing = false; loading = false; RenderButtons(); }
             }
         }
+    }
+
     }
 }

@@ -291,4 +291,101 @@ public sealed partial class MainWindow
             save.IsEnabled = !submitting && selections.Any(s => s.Box.IsEnabled && s.Box.IsChecked == true);
         }
     }
+
+    /// <summary>
+    /// Starts the style library's batch outfits as client boards (StyleLibraryView.ApplyStyleBatch;
+    /// RetryClientBatch retries failed colours of an earlier batch): the whole selection is checked
+    /// and every colour is registered with its batch item before any work, so a bad selection
+    /// leaves no jobs; then each colour's originals are fetched and its board runs through
+    /// ExecuteClientBoard, at most BoardConcurrencyPolicy.Limit at once.
+    /// </summary>
+    private async Task<JobRecord[]> StartClientBoardEntriesAsync(string styleId, ClientBoardBatchSelection[] selections,
+        string? originalBatch, LibraryModel? selectedModel, string gender, string styleName, Action<string>? progress = null,
+        IReadOnlyDictionary<string, string>? retryOf = null, string? groupId = null, string? groupName = null)
+    {
+        selections = selections.Select(item => item with { SourceIds = item.SourceIds.ToArray() }).ToArray();
+        var settings = AIVideoStudio.App.Services.CloneCurrentSettings();
+        settings.CloudBaseUrl = ModelBaseUrl;
+        var token = settings.CloudAccountToken;
+        if (string.IsNullOrWhiteSpace(token)) throw new InvalidOperationException("登录已失效，请重新登录。");
+        var ownerKey = vm.ClientBoardOwnerKey;
+        if (string.IsNullOrWhiteSpace(ownerKey)) throw new InvalidOperationException("登录身份不完整，请重新登录后再批量生成。");
+        if (selections.Length == 0 || selections.Select(item => item.SelectionId).Distinct(StringComparer.Ordinal).Count() != selections.Length
+            || selections.Any(item => string.IsNullOrWhiteSpace(item.GarmentId) || item.SourceIds.Length == 0 || item.SourceIds.Any(string.IsNullOrWhiteSpace) || item.SourceIds.Distinct(StringComparer.Ordinal).Count() != item.SourceIds.Length))
+            throw new InvalidOperationException("所选商品颜色或来源不完整，请重新预览。");
+        var records = ClientBoardBatchHistory.Latest(vm.Jobs.Select(item => item.Record), ownerKey, originalBatch, settings.CloudBaseUrl);
+        var originals = new Dictionary<string, JobRecord>(StringComparer.Ordinal);
+        foreach (var selection in selections)
+        {
+            var latest = records.Where(item => item.ClientBoard!.Batch!.SelectionId == selection.SelectionId).ToArray();
+            // A new batch is refused only for colours still generating or of unknown outcome.
+            if (originalBatch is null && latest.Any(item => ClientBoardBatchHistory.State(item) is "READY" or "RUNNING" or "UNKNOWN"))
+                throw new InvalidOperationException("所选商品颜色仍在生成或确认原结果，请先查询原批次；其他颜色可以继续生成。");
+            if (originalBatch is null) continue;
+            // A retry must target the latest record of that colour, the one the caller expected,
+            // which FAILED in the same style and group.
+            var original = latest.Length == 1 ? latest[0] : null;
+            if (original is null || retryOf is null || !retryOf.TryGetValue(selection.SelectionId, out var expected) || expected != original.Id
+                || ClientBoardBatchHistory.State(original) != "FAILED" || original.ClientBoard!.Batch!.SourceStyleId != styleId
+                || original.ClientBoard.Batch.GroupId != (groupId ?? ""))
+                throw new InvalidOperationException("重试项已变化或仍在确认原结果，请刷新批次后再确认费用。");
+            originals.Add(selection.SelectionId, original);
+        }
+        var batchId = originalBatch ?? Guid.NewGuid().ToString("N");
+        var jobs = new List<(ClientBoardBatchSelection Selection, JobRecord Job)>();
+        try
+        {
+            foreach (var selection in selections)
+            {
+                var original = originals.GetValueOrDefault(selection.SelectionId);
+                var item = new ClientBoardBatchItem(batchId, styleId, groupId ?? "", groupName ?? "", selection.Name, selection.SelectionId, selection.Color,
+                    (original?.ClientBoard?.Batch?.Attempt ?? 0) + 1, original?.Id, settings.CloudBaseUrl);
+                jobs.Add((selection, RegisterClientBoard(selection.GarmentId, styleId, styleName, selection.SourceIds, selectedModel!, gender, "AUTO", 1, 1, batch: item)));
+            }
+        }
+        catch
+        {
+            // A registration failure cancels every job registered so far, so no half-registered
+            // batch is left looking active.
+            foreach (var pair in jobs) FailClientBatchJob(pair.Job, JobStatus.Cancelled, "本批次登记未完成，未提交出图。");
+            throw;
+        }
+        var http = StyleLibraryHttpClient ?? AIVideoStudio.App.Services.HttpClient;
+        var cache = Path.Combine(AppPaths.RootDirectory, "garment-cache", "client-batch");
+        var garments = new CloudGarmentClient(http, settings.CloudBaseUrl, token, cache);
+        using var gate = new SemaphoreSlim(BoardConcurrencyPolicy.Limit(settings));
+        await Task.WhenAll(jobs.Select(async entry =>
+        {
+            var files = new List<string>();
+            try
+            {
+                foreach (var source in entry.Selection.SourceIds)
+                {
+                    var bytes = await garments.DownloadAsync(entry.Selection.GarmentId, source, clientBoardWindowLifetime.Token);
+                    if (bytes.Length == 0) throw new InvalidOperationException("商品原图为空，请刷新商品后重试。");
+                    var extension = ImagePreviewFactory.Detect(bytes) switch { ImageFormatKind.Png => ".png", ImageFormatKind.WebP => ".webp", _ => ".jpg" };
+                    var file = Path.Combine(cache, "originals", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant() + extension);
+                    Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                    if (!File.Exists(file)) await File.WriteAllBytesAsync(file, bytes, clientBoardWindowLifetime.Token);
+                    files.Add(file);
+                }
+            }
+            catch (Exception error)
+            {
+                FailClientBatchJob(entry.Job, error is OperationCanceledException ? JobStatus.Cancelled : JobStatus.Failed, "商品原图读取失败，未提交出图：" + error.Message);
+                return;
+            }
+            await ExecuteClientBoard(entry.Job, files, selectedModel!, gender, entry.Selection.Color, gate, http, settings);
+        }));
+        return jobs.Select(entry => entry.Job).ToArray();
+    }
+
+    // Ends a registered batch board that never reached ExecuteClientBoard.
+    private void FailClientBatchJob(JobRecord job, JobStatus status, string message)
+    {
+        job.Status = status;
+        job.ErrorMessage = message;
+        vm.RefreshClientBoardJob(job);
+        clientBoardOwners.Remove(job.Id);
+    }
 }

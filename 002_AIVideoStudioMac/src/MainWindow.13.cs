@@ -197,7 +197,7 @@ public sealed partial class MainWindow : Window
     private void InitializeVideoBatch()
     {
         videoBatchPricing = VideoBatchPricing();
-        videoBatchCallback = SubmitVideoBatchAsync;
+        videoBatchCallback = SubmitVideoBatchScreenAsync;
         vm.Composer.VideoBatchSubmitRequested = videoBatchCallback;
     }
 
@@ -336,112 +336,6 @@ public sealed partial class MainWindow : Window
     {
         // A null item sets one reference video for every checked outfit.
         return VideoOwnedAsync(owner, (owns, token) => PickVideoBatchReferenceAsync(item, suppliedPath, token, owns));
-    }
-
-    private async Task SubmitVideoBatchAsync()
-    {
-        var work = SubmitVideoBatchCoreAsync();
-        // The submit stays registered in photoScreenWork until it ends, even if it fails.
-        photoScreenWork.Add(work);
-        try { await work; } finally { photoScreenWork.Remove(work); }
-    }
-
-    private async Task SubmitVideoBatchCoreAsync()
-    {
-        var c = vm.Composer;
-        // Nothing starts unless the composer is in video-single mode, no background work is busy,
-        // the batch can start and no preview carries a warning.
-        if (!c.IsVideoSingle || c.BackgroundCapawBusy || !c.VideoBatchCanStart(PhotoBatchSession().Directory) || c.VideoBatchPreviews(PhotoBatchSession().Directory).Any(x => x.WarningLabel != null)) return;
-        // The quota is checked only for limited sessions. An empty summary counts as a failure,
-        // and the submit stops.
-        if (PhotoBatchSession().Limit.HasValue) {
-            var status = await vm.LoadQuotaSummaryAsync();
-            if (status.Count == 0 || CloudQuotaBalance.IsLow(status[0], AIVideoStudio.App.Services.Settings.VideoEngine)) { vm.StatusBar = status.Count == 0 ? "无法刷新额度，请稍后重试。" : CloudQuotaBalance.LowMessage(AIVideoStudio.App.Services.Settings.VideoEngine); return; }
-        }
-        // A null ticket means background work could not begin, so nothing else is touched.
-        var ticket = c.BeginBackgroundCapawWork("正在打开视频队列"); if (ticket == null) return;
-        var owner = c.VideoBatchOwnerKey; var baseline = c.BackgroundCapawStateForCancellation();
-        var source = new CancellationTokenSource(); if (videoBatchOperation != null) throw new InvalidOperationException("视频批量导入正在处理。");
-        videoBatchOperation = source; bool switched = false, confirming = true; var epoch = Interlocked.Read(ref videoBatchProviderEpoch);
-        // Check() throws once the token is cancelled, the session is replaced, the ticket is lost,
-        // the batch owner changes or the pricing epoch moves.
-        void Check() { source.Token.ThrowIfCancellationRequested(); if (!SessionIsCurrent() || !c.OwnsBackgroundCapawWork(ticket.Value) || c.VideoBatchOwnerKey != owner || Interlocked.Read(ref videoBatchProviderEpoch) != epoch) throw new OperationCanceledException(); }
-        try {
-            await PhotoBatchSession().Unrestricted.WaitForJobsAsync(source.Token);
-            Check();
-            // The cancel action for the background work is pointed at this source, so cancelling
-            // from the UI cancels this submit.
-            if (!c.BeginCustomBackgroundCapawCancellation(ticket.Value, baseline, source.Cancel)) throw new InvalidOperationException("取消规划未能生效，视频队列已停止。");
-            // The drafts and previews are frozen here, so edits made while the dialog is open
-            // cannot change what gets submitted.
-            var tasks = c.VideoBatchDrafts(PhotoBatchSession().Credential); var total = tasks.Count; var frozen = new FrozenVideoBatch(tasks, c.VideoBatchPreviews(PhotoBatchSession().Directory), PhotoBatchSession().Directory); Check();
-            // When the user declines, confirming is cleared before returning, and finally still
-            // ends the background work.
-            if (!await ConfirmVideoBatchAsync(frozen, total, source.Token, Check)) { confirming = false; return; }
-            confirming = false;
-            if (c.VideoBatchOwnerKey != owner) throw new OperationCanceledException();
-            Check();
-            // Background work is suppressed for two seconds, and the view moves to the queue
-            // before the batch windows and players are closed.
-            switched = true; vm.Composer.SuppressBackgroundCapawFor(TimeSpan.FromSeconds(2)); GoStudio(AppSection.Queue);
-            CloseVideoBatch();
-            var result = await PhotoBatchSession().Unrestricted.SubmitFrozenVideoBatchAsync(frozen.Tasks, source.Token);
-            vm.StatusBar = $"视频队列：已接收 {result.Accepted} 套，暂停 {result.Paused} 套" + (result.Invalid > 0 ? $"，未排队 {result.Invalid} 套" : string.Empty) + ".";
-            // If any set was paused, the second tab of CreateTask is selected so the paused sets
-            // are visible.
-            if (result.Paused > 0 && FindControl<Avalonia.Controls.Primitives.SelectingItemsControl>("CreateTask") is { } tabs) tabs.SelectedIndex = 1;
-        }
-        catch (OperationCanceledException) when (source.IsCancellationRequested || ticket.Value.IsCancellationRequested) { }
-        catch (Exception ex) {
-            // The error is shown only if the session and batch owner are unchanged, so a stale
-            // submit does not overwrite the status.
-            if (SessionIsCurrent() && c.VideoBatchOwnerKey == owner)
-            {
-                vm.StatusBar = WorkspaceText.HumanError(ex.Message);
-                // The tab switches only after confirmation has passed, not for errors raised while
-                // the dialog was open.
-                if (!confirming && FindControl<Avalonia.Controls.Primitives.SelectingItemsControl>("CreateTask") is { } tabs) tabs.SelectedIndex = 1;
-            }
-        }
-        finally {
-            var stop = c.EndBackgroundCapawWork(ticket.Value); if (stop != null) _ = stop();
-            // The field is cleared and the source disposed only if the field still holds this
-            // source.
-            if (ReferenceEquals(videoBatchOperation, source)) { videoBatchOperation = null; source.Dispose(); }
-        }
-    }
-
-    private async Task<bool> ConfirmVideoBatchAsync(FrozenVideoBatch frozen, int total, CancellationToken token, Action check)
-    {
-        // Every way of closing resolves this source once. TrySetResult makes any later calls do
-        // nothing.
-        var done = new TaskCompletionSource<bool>();
-        var p = new WorkspacePanel { Spacing = 16 };
-        var heading = Text("确认视频批量", variant: "SectionTitle"); ApplyWorkspaceTextLayout(heading);
-        var scroll = new ScrollViewer { VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, MaxHeight = 520, Content = p };
-        var document = new Grid { RowDefinitions = RowDefinitions.Parse("Auto,*"), RowSpacing = 16 };
-        document.Children.Add(heading);
-        Grid.SetRow(scroll, 1); document.Children.Add(scroll);
-        var shell = new Border { Width = 980, MaxHeight = 620, Padding = new Thickness(24), Background = WorkspaceBrush.Color("#1E242F", "#FFFFFF"), BorderBrush = WorkspaceBrush.Color("#2B3344", "#D8DEE9"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8) };
-        Avalonia.Automation.AutomationProperties.SetName(heading, "确认视频批量"); Avalonia.Automation.AutomationProperties.SetHeadingLevel(heading, 1);
-        shell.Child = document; var window = new Window { Title = "确认视频批量", CanResize = false, SizeToContent = SizeToContent.WidthAndHeight, Background = WorkspaceBrush.Color("#11161D", "#F6F8FC"), Content = shell }; window.RequestedThemeVariant = ActualThemeVariant;
-        void Close(bool value) { done.TrySetResult(value); window.Close(); }
-        Func<Task> confirm = async () =>
-        {
-            // The state is checked again at the moment of confirming. If the check throws, the
-            // result is false.
-            try { check(); Close(true); }
-            catch { done.TrySetResult(false); window.Close(); }
-        };
-        var footer = new Grid { ColumnSpacing = 8, ColumnDefinitions = ColumnDefinitions.Parse("*,Auto,Auto") };
-        var ok = ProminentSolidButton($"确认并加入队列（{total} 个）", async () => await confirm()); ok.Name = "VideoConfirmSubmit";
-        ok.MinWidth = WorkspacePrimitives.MinimumTarget; ok.Height = WorkspacePrimitives.ControlHeight; var cancel = Button("取消", () => { done.TrySetResult(false); window.Close(); }); ApplyWorkspaceCompactButtonLayout(cancel);
-        cancel.Name = "VideoConfirmCancel"; cancel.MinWidth = WorkspacePrimitives.MinimumTarget; cancel.Height = WorkspacePrimitives.ControlHeight;
-        footer.Children.Add(new Border()); Grid.SetColumn(cancel, 1); footer.Children.Add(cancel); Grid.SetColumn(ok, 2); footer.Children.Add(ok); document.Children.Add(footer);
-        // Closing the window by any route resolves the result as false, unless it was already set.
-        videoBatchWindows.Add(window); window.Closed += (_, _) => { videoBatchWindows.Remove(window); done.TrySetResult(false); };
-        await window.ShowDialog(this); AttachWorkspaceThemeRedraw(window);
-        return await done.Task;
     }
 
     private void PauseVideoBatchPlayers()

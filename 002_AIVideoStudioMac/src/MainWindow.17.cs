@@ -63,36 +63,6 @@ public sealed partial class MainWindow : Window
         columns.Children.Add(photographyPanel);
         var viewport = Scroll(columns);
         viewport.Name = "CreationWorkspaceViewport";
-        viewport.SizeChanged += (_, _) =>
-        {
-            // Clamp the width to the composer's preferred workspace width when one is set, so a
-            // wide window still lays out as if it were no wider than that preference.
-            var width = vm.Composer.PreferredWorkspaceWidth is { } preferred ? Math.Min(viewport.Viewport.Width, preferred) : viewport.Viewport.Width;
-            // The compact layout applies to single video, single outfit, or multiple products once
-            // the clamped width reaches 1540. Below 1540, multiple products uses the wide
-            // three-column breakpoint.
-            var close = vm.Composer.IsVideoSingle || vm.Composer.IsSingleOutfit || (vm.Composer.IsMultipleProducts && width >= 1540);
-            // The breakpoint is 956 in the compact layout and 1120 otherwise. For example, a
-            // 1000-wide compact viewport gets "176,150,*", while the same width in the other
-            // layout drops to a single column.
-            columns.ColumnDefinitions = width < (close ? 956 : 1120) ? ResponsiveFormGrid.SingleColumn : close ? new("176,150,*") : new("2*,1.55*,1.35*");
-            Grid.SetColumn(clothingPanel, 0);
-            Grid.SetRow(clothingPanel, width < (close ? 956 : 1120) ? 0 : 0);
-            Grid.SetColumnSpan(clothingPanel, 1);
-            // In single-column mode the clothing panel spans rows 0 to 2, so identity starts at
-            // row 3.
-            Grid.SetRowSpan(clothingPanel, width < (close ? 956 : 1120) ? 3 : 1);
-            Grid.SetColumn(identityPanel, width < (close ? 956 : 1120) ? 0 : 1);
-            Grid.SetRow(identityPanel, width < (close ? 956 : 1120) ? 3 : 0);
-            Grid.SetColumnSpan(identityPanel, 1);
-            Grid.SetRowSpan(identityPanel, 1);
-            Grid.SetColumn(photographyPanel, width < (close ? 956 : 1120) ? 0 : 2);
-            // In single-column mode the photography panel goes under the identity panel, at row 4
-            // for multi video and row 5 otherwise.
-            Grid.SetRow(photographyPanel, width < (close ? 956 : 1120) ? (vm.Composer.IsVideoMulti ? 4 : 5) : 0);
-            Grid.SetColumnSpan(photographyPanel, 1);
-            Grid.SetRowSpan(photographyPanel, 1);
-        };
         form.DetachedFromVisualTree += (_, _) => page.PropertyChanged -= (_, _) => { };
         var gallery = VideoGallery(form);
         Grid.SetRow(gallery, 3);
@@ -129,7 +99,7 @@ public sealed partial class MainWindow : Window
         // The product library fills the video's reference photos; detail images are added as on
         // the photo page.
         Task AddVideoCatalogPick() => PickCreationCatalogAsync(form, CatalogPickerTarget.VideoSources);
-        Task AddDetailReference() => vm.PickProductImagesAsync();
+        Task AddDetailReference() => VideoChooseImagesAsync(form, detail: true);
         var catalogSource = Button("从商品库选择", () => AddVideoCatalogPick());
         catalogSource.Name = "CreationPickVideoCatalog";
         var details = Button("添加细节图", () => AddDetailReference());
@@ -152,18 +122,14 @@ public sealed partial class MainWindow : Window
             Grid.SetColumn(details, e.NewSize.Width < 296 ? 0 : 2); Grid.SetRow(details, e.NewSize.Width < 296 ? 1 : 0);
             Grid.SetColumnSpan(imageSource, e.NewSize.Width < 296 ? 2 : 1);
         };
-        Watch(subtitle, () =>
-        {
-            double width()
-            {
-                if (vm.Composer.IsLiveVideo) return 280;
-                if (vm.Composer.IsSingleOutfit) return 260;
-                if (vm.Composer.IsMultipleProducts) return 265;
-                return 285;
-            }
-            subtitle.Width = width();
-            subtitle.MaxWidth = subtitle.Width;
-        }, nameof(ComposerViewModel.VideoPresentationIndex));
+        // The panels sit side by side when the viewport is wide enough and stack otherwise; the
+        // subtitle follows the presentation.
+        var ui = new CreationFormUi { c = vm.Composer, owner = this, form = form, viewport = viewport, columns = columns, photography = photography,
+            clothingPanel = clothingPanel, identityPanel = identityPanel, photographyPanel = photographyPanel, identityScroll = identityScroll,
+            photographyScroll = photographyScroll, clothing = clothing, modeAliases = modeAliases, sources = sources, details = details, subtitle = subtitle };
+        viewport.SizeChanged += ui.OnViewportSizeChanged;
+        form.DetachedFromVisualTree += ui.OnDetached;
+        ui.Track(subtitle, ui.UpdateSubtitle, nameof(ComposerViewModel.VideoPresentationIndex));
         form.Children.Add(viewport);
         return form;
     }
@@ -186,39 +152,28 @@ public sealed partial class MainWindow : Window
         string[] labels = { "自动识别", "整套", "上装", "下装", "内搭", "鞋", "包", "配饰", "其他" };
         var values = new[] { VideoReplacementScope.Auto, VideoReplacementScope.FullLook, VideoReplacementScope.Top, VideoReplacementScope.Bottom, VideoReplacementScope.Inner, VideoReplacementScope.Footwear, VideoReplacementScope.Bag, VideoReplacementScope.Accessory, VideoReplacementScope.Other };
         var panel = new WrapPanel { ItemSpacing = 12, LineSpacing = 8 };
-        // While Render writes the boxes, "updating" is true so the IsCheckedChanged handlers do
-        // not push those programmatic changes back into the composer.
-        var boxes = new List<CheckBox>(); var updating = false;
+        // While the state writes the boxes, "updating" is true so the click handlers do not push
+        // those programmatic changes back into the composer.
+        var state = new ReplacementScopeState { composer = composer, boxes = new List<CheckBox>(), values = values };
         for (var i = 0; i < labels.Length; i++)
         {
             var value = values[i];
             var box = new CheckBox { Name = "VideoReplacement-" + value, Content = labels[i] };
-            // Checking Auto selects Auto. Checking any other box adds that scope. Unchecking the
-            // last checked box falls back to Auto, so the selection is never left empty.
-            box.IsCheckedChanged += (_, _) => { if (updating) return; if (value == VideoReplacementScope.Auto && box.IsChecked == true) composer.Replacement = VideoReplacementScope.Auto; else if (value != VideoReplacementScope.Auto && box.IsChecked == true) composer.SetReplacementScope(value, true); else if (box.IsChecked != true && !boxes.Any(item => item.IsChecked == true)) composer.Replacement = VideoReplacementScope.Auto; };
-            boxes.Add(box); panel.Children.Add(box);
+            box.Click += new ReplacementScopeOption { value = value, box = box, state = state }.OnClick;
+            state.boxes.Add(box); panel.Children.Add(box);
         }
         var expander = new Expander { Name = "VideoReplacementScope", HorizontalAlignment = HorizontalAlignment.Stretch, Content = panel };
         expander.Bind(HeaderedContentControl.HeaderProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.ReplacementScopeSummary)) { Mode = Avalonia.Data.BindingMode.Default, Source = composer });
         var other = new TextBox { Name = "VideoReplacementOther", MaxLength = 200, Watermark = "描述要补充或替换的物品", TextWrapping = TextWrapping.Wrap };
         other.Bind(TextBox.TextProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.ReplacementScopeOther)) { Mode = Avalonia.Data.BindingMode.TwoWay, Source = composer });
         var body = Column(Text("替换范围", 12, "#F2F3F5"), expander, other);
-        void Render()
-        {
-            updating = true;
-            // The Auto box mirrors Replacement being Auto. Every other box mirrors whether the
-            // composer currently sets that scope.
-            for (var i = 0; i < values.Length; i++) boxes[i].IsChecked = values[i] == VideoReplacementScope.Auto ? composer.Replacement == VideoReplacementScope.Auto : composer.SetsReplacement(values[i]);
-            updating = false;
-        }
-        void Changed(object sender, System.ComponentModel.PropertyChangedEventArgs e)
-        { if (e.PropertyName is nameof(ComposerViewModel.ReplacementScope) or nameof(ComposerViewModel.Replacement) or nameof(ComposerViewModel.ShowVideoReplacementScope)) Dispatcher.UIThread.Post(Render); }
+        state.body = body; state.other = other; state.changed = state.OnComposerChanged;
         // Subscribe only while attached and unsubscribe on detach, so a discarded page does not
         // keep reacting to the shared composer.
-        body.AttachedToVisualTree += (_, _) => composer.PropertyChanged += Changed;
-        body.DetachedFromVisualTree += (_, _) => composer.PropertyChanged -= Changed;
-        // Render once up front, because the handler only fires for later changes.
-        Render(); return body;
+        body.AttachedToVisualTree += state.OnAttached;
+        body.DetachedFromVisualTree += state.OnDetached;
+        // Refresh once up front, because the handler only fires for later changes.
+        state.Refresh(); return body;
     }
     public Func<Task<IReadOnlyList<string>>> DetailFolderPicker { get; set; }
     public Func<Task<IReadOnlyList<string>>> DetailSupplementPicker { get; set; }

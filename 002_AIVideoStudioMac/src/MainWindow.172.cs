@@ -27,6 +27,9 @@ namespace AIVideoStudio.Mac;
 
 public sealed partial class MainWindow : Window
 {
+    // Raised when a white model is generated, imported or deleted, so open managers reload.
+    private event Action? WhiteModelChanged;
+
     async Task ShowWhiteModelManagerAsync(Control form, int targetSlot)
     {
         // Reentrancy guard: only one manager at a time, and never while the batch window is closed
@@ -83,7 +86,7 @@ public sealed partial class MainWindow : Window
             // A picker can only open while this window is attached as a TopLevel; any stale
             // session, epoch or generation makes the click do nothing.
             if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
-                || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel t) return;
+                || Interlocked.Read(ref creationOperationGeneration) != generation || TopLevel.GetTopLevel(window) is not { } t) return;
             var nativeFiles = await t.StorageProvider.OpenFilePickerAsync(new()
             {
                 Title = "导入动作库 ZIP", AllowMultiple = true,
@@ -91,7 +94,7 @@ public sealed partial class MainWindow : Window
             });
             // 文件面板结束后仍要确认 Overlay、会话和请求代次，避免旧选择落入新会话。
             if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
-                || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel) return;
+                || Interlocked.Read(ref creationOperationGeneration) != generation || TopLevel.GetTopLevel(window) is null) return;
             // Entries without a local path are skipped; if none remain, the busy state is never
             // entered.
             var files = nativeFiles.Select(file => file.TryGetLocalPath()).Where(path => !string.IsNullOrWhiteSpace(path)).Cast<string>().ToArray();
@@ -119,7 +122,7 @@ public sealed partial class MainWindow : Window
                 libraryWork = work.ContinueWith(_ => { }, TaskScheduler.Default);
                 var allImports = await work;
                 if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
-                    || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel) return;
+                    || Interlocked.Read(ref creationOperationGeneration) != generation || TopLevel.GetTopLevel(window) is null) return;
                 // The skipped count is summed across all archives; a total of zero shows the plain
                 // "updated" message.
                 status.Text = allImports.Sum(r => r.Skipped) == 0 ? "动作库已更新" : $"动作库导入完成（跳过"+allImports.Sum(r => r.Skipped)+"项无效内容）";
@@ -136,7 +139,7 @@ public sealed partial class MainWindow : Window
         downloadActions = Button("下载官方动作库", async () =>
         {
             if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
-                || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel t) return;
+                || Interlocked.Read(ref creationOperationGeneration) != generation || TopLevel.GetTopLevel(window) is not { } t) return;
             libraryBusy = true;
             RefreshState();
             library.Children.Clear(); status.Text = "正在获取官方动作库…";
@@ -155,7 +158,7 @@ public sealed partial class MainWindow : Window
                 libraryWork = work.ContinueWith(_ => { }, TaskScheduler.Default);
                 var downloaded = await work;
                 if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
-                    || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel) return;
+                    || Interlocked.Read(ref creationOperationGeneration) != generation || TopLevel.GetTopLevel(window) is null) return;
                 status.Text = downloaded is null ? "云端暂未发布动作库" : "已更新";
                 WhiteModelChanged?.Invoke();
             }
@@ -170,7 +173,7 @@ public sealed partial class MainWindow : Window
         pick = Button("上传人物动作照片", async () =>
         {
             if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
-                || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel t) return;
+                || Interlocked.Read(ref creationOperationGeneration) != generation || TopLevel.GetTopLevel(window) is not { } t) return;
             var nativeFiles = await t.StorageProvider.OpenFilePickerAsync(new()
             {
                 Title = "选择白模源图", AllowMultiple = false,
@@ -199,7 +202,7 @@ public sealed partial class MainWindow : Window
                     // disposed at the end of this block while the image stays valid.
                     var preview = new Bitmap(ms);
                     if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
-                        || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel) return;
+                        || Interlocked.Read(ref creationOperationGeneration) != generation || TopLevel.GetTopLevel(window) is null) return;
                     source = file;
                     sourcePreview.Content = new Image { Source = preview, Stretch = Stretch.Uniform, MaxHeight = 120 };
                     status.Text = "已选择源图";
@@ -207,7 +210,7 @@ public sealed partial class MainWindow : Window
                 catch
                 {
                     if (!open || session is null || session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)
-                        || Interlocked.Read(ref creationOperationGeneration) != generation || window.DataContext is not TopLevel) return;
+                        || Interlocked.Read(ref creationOperationGeneration) != generation || TopLevel.GetTopLevel(window) is null) return;
                     source = "";
                     sourcePreview.Content = null;
                     status.Text = "无法读取所选图片，请更换文件";
@@ -244,104 +247,82 @@ public sealed partial class MainWindow : Window
         }, message => status.Text = message, () => open && !libraryBusy, () => window.DataContext as TopLevel, true, true);
         generate = Button("生成白模并应用到动作 " + targetSlot, () =>
         {
+            // At most one generation runs at a time across the app, since whiteModelWork lives on
+            // the window, not on this dialog.
+            if (whiteModelWork?.Running == true) return;
             if (string.IsNullOrWhiteSpace(source) || !File.Exists(source))
             {
                 status.Text = "请先选择一张人物全身参考图";
                 return;
             }
-            // A ticked consent box skips the paywall prompt here; without it, the user has to
-            // accept the fee dialog.
-            if (consent.IsChecked != true && !BillingPaywallWindow.ShowAgentFee(window, c.AgentCompletionWhiteModelPrice))
-            {
-                status.Text = c.AgentCompletionWhiteModelPrice is { IsKnown: true } ? $"已取消生成（需确认 {c.AgentCompletionWhiteModelPrice.DisplayText}）" : "白模费用不可用，请稍后重试";
-                return;
-            }
-            status.Text = "白模正在生成并保存…";
-            // 有限等待只束缚客户端，不声明远端取消。
-            generate!.IsEnabled = false;
-            pick!.IsEnabled = false;
-            progressBar.IsVisible = true;
+            if (consent.IsChecked != true) { status.Text = "请确认本次 ¥0.50 费用。"; return; }
+            if (!CanUseCloudBilling) { status.Text = "请先登录云端账号。"; return; }
+            // Settings are cloned so a later settings change cannot alter the account or endpoint
+            // this charge is billed against mid-run.
+            var frozen = CloneCurrentSettings();
+            var billing = new CloudBillingClient(AIVideoStudio.App.Services.HttpClient, () => frozen, Logger.Write);
+            // The stop token is linked to the photo screen's lifetime, not this dialog's modal
+            // token, so generation survives closing the manager but not the screen.
+            var job = new WhiteModelWork { Stop = CancellationTokenSource.CreateLinkedTokenSource(photoScreenLifetime.Token) };
+            whiteModelWork = job;
+            // The slot's current action is captured so the result is applied only if the user has
+            // not changed that slot in the meantime.
+            var previousId = c.CaptureFixedActions()[targetSlot - 1];
+            string input = source, styleId = PhotoWhiteModelPrompts.All[Math.Max(0, styles.SelectedIndex)].Id, displayName = name.Text ?? "";
             var workSession = session;
-            var consented = consent.IsChecked == true;
-            var token = modal.Token;
-            // Every run gets a new sequence number, published as modelWorkGeneration; cancelling
-            // or starting another run replaces it, and results from an older run are then ignored.
-            var targets = Interlocked.Increment(ref modelWorkTargetSequence);
-            modelWorkTarget = targetSlot;
-            Interlocked.Exchange(ref modelWorkGeneration, targets);
-            cancelWork!.IsEnabled = true;
-            async Task PrepareSourceAsync()
+            // Consent is cleared as soon as a charge is started, so pressing generate again
+            // requires a new confirmation.
+            consent.IsChecked = false;
+            progressBar.IsVisible = true;
+            status.Text = "白模正在生成并保存…";
+            RefreshState();
+            Task task = GenerateAndSelectAsync();
+            photoScreenWork.Add(task); _ = RemoveWhenCompleteAsync();
+
+            async Task GenerateAndSelectAsync()
             {
-                var kind = PhotoWhiteModelPrompts.All[styles.SelectedIndex].Id;
-                var reference = await Task.Run(() =>
+                try
                 {
-                    using var lease = FileInputBehavior.Open(source, FileInputKind.Image);
-                    lease.Accept();
-                    return ModelPhotoAppearanceSynthesizer.PrepareReference(
-                        source, token, kind != PhotoWhiteModelKind.FaceMasked);
-                }, token);
-                token.ThrowIfCancellationRequested();
-                // The price is checked again before anything is charged. A user who only ticked
-                // the box is asked again against the fresh price, because the earlier consent
-                // covered the old price.
-                c.AgentCompletionWhiteModelPrice = await c.AgentCompletionWhiteModelPrice
-                    .RevalidatePhotoAgentUnitPriceAsync(c, token);
-                token.ThrowIfCancellationRequested();
-                if (consented && !BillingPaywallWindow.ShowAgentFee(window, c.AgentCompletionWhiteModelPrice))
-                    throw new InvalidOperationException(c.AgentCompletionWhiteModelPrice is { IsKnown: true } ? $"已取消生成（需确认 {c.AgentCompletionWhiteModelPrice.DisplayText}）" : "白模费用不可用，请稍后重试");
-                token.ThrowIfCancellationRequested();
-                // The optional name is put in front of the prompt, joined by a full-width
-                // semicolon.
-                var userPrompt = name.Text is { Length: > 0 } label ? label + "；" + reference.Prompt : reference.Prompt;
-                var generated = await Task.Run(() =>
+                    var progress = new Progress<string>(text => { job.Status = text; WhiteModelChanged?.Invoke(); });
+                    var result = await new PhotoWhiteModelGenerator(AIVideoStudio.App.Services.HttpClient, billing, Logger.Write)
+                        .GenerateAsync(input, styleId, displayName, progress, job.Stop.Token);
+                    job.ResultId = result.Entry.Id; job.Status = $"已保存：{result.Entry.Name}";
+                    // The result is saved either way, but it is applied to the slot only if nothing
+                    // relevant changed: not cancelled, same session, epoch and operation
+                    // generation, slot untouched and composer unlocked.
+                    if (!job.Stop.IsCancellationRequested && !photoBatchWindowClosed && workSession == PhotoBatchSession()
+                        && epoch == Interlocked.Read(ref photoBatchSessionEpoch)
+                        && generation == Interlocked.Read(ref creationOperationGeneration)
+                        && c.CaptureFixedActions()[targetSlot - 1] == previousId && !c.IsComposerInputLocked)
+                    {
+                        c.SetImageFixedAction(targetSlot, result.Entry.Id);
+                        job.Status += $"，已应用到动作 {targetSlot}";
+                    }
+                }
+                catch (OperationCanceledException) { job.Status = "已取消白模生成。"; }
+                catch (Exception ex) { job.Status = $"白模生成失败：{ex.Message}"; }
+                finally
                 {
-                    token.ThrowIfCancellationRequested();
-                    using var lease = FileInputBehavior.Open(source, FileInputKind.Image);
-                    lease.Accept();
-                    return ModelPhotoAppearanceSynthesizer.GenerateAssetFromReference(
-                        reference, userPrompt, kind);
-                }, token);
-                // The result is dropped if the session or epoch has changed, or if this run is no
-                // longer the current generation, for example after cancelling.
-                if (workSession is null || workSession != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch) || Interlocked.Read(ref modelWorkGeneration) != targets) return;
-                c.WhiteModel = generated.Path;
-                var palette = PhotoWhiteModelWorkflow.BestPalette(new[] { generated.Path }, ImageDirectorWorkflow.PaletteFromColors, ImageDirectorWorkflow.ColorDistance);
-                c.WhiteModelColors = palette.Colors.ToArray();
-                c.WhiteModelColorLock = palette.LockedIndex;
-                CommitSelectedPhotoAgentModel();
-                // 白模会被视作源身份参与后续匹配与生图；视频任务不应继承该状态。
-                c.UseFixedModel = false;
-                c.FixedModel = null;
-                c.FixedModelColors = Array.Empty<ColorItem>();
-                c.FixedModelColorLock = -1;
-                c.FixedModelSource = 0;
-                c.FixedModelResultPath = "";
+                    // Running is cleared first so listeners invoked below see the finished state.
+                    job.Running = false;
+                    job.Stop.Dispose();
+                    if (open) { progressBar.IsVisible = false; status.Text = job.Status; }
+                    WhiteModelChanged?.Invoke();
+                }
             }
-            var run = PrepareSourceAsync();
-            // The wait is limited to 30 seconds, but only the client stops waiting; the run itself
-            // goes on. The result is handled on the UI thread.
-            _ = run.WaitAsync(TimeSpan.FromSeconds(30)).ContinueWith(done => Dispatcher.UIThread.Post(() =>
+
+            async Task RemoveWhenCompleteAsync()
             {
-                // Only the run that still owns the generation resets it, so a late timeout from an
-                // older run cannot clear the state of a newer one.
-                if (Interlocked.CompareExchange(ref modelWorkGeneration, 0, targets) != targets) return;
-                modelWorkTarget = 0;
-                if (!open) return;
-                // 底层生成可能返回取消而非异常；只要控件仍存在，就必须恢复交互。
-                progressBar.IsVisible = false;
-                // A timeout, a fault or a silent return all end up in the failure or cancel
-                // message; success requires the task to have finished without error.
-                status.Text = done.IsCompletedSuccessfully ? "白模已生成并应用至动作 " + targetSlot
-                    : token.IsCancellationRequested ? "白模已取消" : "白模未能完成，请上传清晰全身参考图后重试";
-                RefreshState();
-            }), TaskScheduler.Default);
+                // GenerateAndSelectAsync catches all exceptions, so this await never throws.
+                await task;
+                photoScreenWork.Remove(task);
+            }
         });
         generate.Name = "WhiteModelGenerate";
         cancelWork = Button("取消生成", () =>
         {
             // 取消只通知客户端放弃等待，不声称已终止远端生成。
-            if (Interlocked.CompareExchange(ref modelWorkTarget, 0, targetSlot) != targetSlot) return;
-            Interlocked.Exchange(ref modelWorkGeneration, 0);
+            if (whiteModelWork is { Running: true } work) work.Stop.Cancel();
         });
         cancelWork.Name = "WhiteModelCancelGeneration";
         // Polls once a second, because a cancel clears the generation without calling back into
@@ -349,7 +330,7 @@ public sealed partial class MainWindow : Window
         var refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         refreshTimer.Tick += (_, _) =>
         {
-            if (progressBar.IsVisible && Interlocked.Read(ref modelWorkGeneration) == 0)
+            if (progressBar.IsVisible && whiteModelWork?.Running != true)
             {
                 progressBar.IsVisible = false;
                 status.Text = "白模已取消";
@@ -359,7 +340,7 @@ public sealed partial class MainWindow : Window
         var apply = Button("按勾选顺序应用到动作 1 / 2 / 3", () =>
         {
             var chosen = selected.ToList();
-            if (DataContext is not PhotoComposerViewModel live || !ReferenceEquals(live, c)
+            if (!ReferenceEquals(vm.Composer, c)
                 || c.IsComposerInputLocked || targetSlot is < 1 or > 3 || chosen.Count is < 1 or > 3)
             {
                 status.Text = "当前表单不可用，请重新打开动作编辑器";
@@ -377,12 +358,8 @@ public sealed partial class MainWindow : Window
                 // If every chosen id was unavailable, nothing is saved and the dialog stays open.
                 if (ids.All(id => id is null)) return;
             }
-            for (var index = 0; index < 3; index++) Settings.SetPoseChainItem(targetSlot, index, ids[index]);
-            Settings.Save();
-            c.ActionId = ids[0];
-            // A multi-person subject uses only the first action; otherwise up to three non-null
-            // ids are used, in order.
-            c.ActionSequence = ids.Take((c.ActionSubject?.IsMultiPerson ?? false) ? 1 : 3).OfType<string>().ToArray();
+            // Slots are written in tick order; a slot without an id is cleared.
+            for (var index = 0; index < 3; index++) c.SetImageFixedAction(index + 1, ids[index] ?? "");
             status.Text = $"已应用 {ids.Count(id => id is not null)} 个动作";
             window.Close();
         });
@@ -399,7 +376,7 @@ public sealed partial class MainWindow : Window
             // Lists the chosen ids in the order they were ticked, separated by "、", next to a
             // count out of 3.
             selection.Text = selected.Count == 0 ? "尚未选择白模" : $"已选 {selected.Count}/3：" + string.Join("、", selected);
-            var generating = Interlocked.Read(ref modelWorkGeneration) != 0;
+            var generating = whiteModelWork?.Running == true;
             importActions!.IsEnabled = downloadActions!.IsEnabled = open && !libraryBusy;
             pick!.IsEnabled = generate!.IsEnabled = open && !libraryBusy && !generating;
             cancelWork!.IsEnabled = generating;
@@ -409,7 +386,7 @@ public sealed partial class MainWindow : Window
         {
             if (!open) return;
             library.Children.Clear();
-            foreach (var id in PoseLibraryPaths.LoadBuiltInLibraryIds().Concat(PoseLibraryPaths.LoadImportedPageIds()).Distinct(StringComparer.Ordinal))
+            foreach (var id in PhotoWhiteModelStore.List().Select(entry => entry.Id).Distinct(StringComparer.Ordinal))
             {
                 var item = new CheckBox { Content = id, IsChecked = selected.Contains(id), Margin = new Thickness(0, 0, 8, 8) };
                 item.IsCheckedChanged += (_, _) =>
@@ -443,7 +420,7 @@ public sealed partial class MainWindow : Window
         void OnFormDetached(object? sender, VisualTreeAttachmentEventArgs e) => CloseManager();
 
         WhiteModelChanged += RefreshLibrary;
-        SettingsChanged += SettingsUpdated;
+        AIVideoStudio.App.Services.SettingsChanged += SettingsUpdated;
         form.DetachedFromVisualTree += OnFormDetached;
         photoPreviewStops.Add(CloseManager);
         try
@@ -460,7 +437,7 @@ public sealed partial class MainWindow : Window
             open = false;
             modal.Cancel();
             if (libraryWork is not null) await libraryWork;
-            refreshTimer.Stop(); WhiteModelChanged -= RefreshLibrary; SettingsChanged -= SettingsUpdated;
+            refreshTimer.Stop(); WhiteModelChanged -= RefreshLibrary; AIVideoStudio.App.Services.SettingsChanged -= SettingsUpdated;
             form.DetachedFromVisualTree -= OnFormDetached;
             photoPreviewStops.Remove(CloseManager);
             whiteModelManagerOpen = false;

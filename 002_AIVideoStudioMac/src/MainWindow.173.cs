@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
         var session = PhotoBatchSession();
         void EnsureSessionCurrent()
         {
-            if (!IsSessionCurrent(session)) throw new OperationCanceledException();
+            if (session != PhotoBatchSession() || epoch != Interlocked.Read(ref photoBatchSessionEpoch)) throw new OperationCanceledException();
         }
         var selections = c.PhotoBatchItems.Where(item => item.IsSelected && !item.Submitted).ToArray();
         var items = selections.Select(item => new PhotoBatchUnit(item.Name,
@@ -132,20 +132,121 @@ public sealed partial class MainWindow : Window
                     Text(unit.Name, 12, "#F2F3F5")));
             // Declining returns before IsSubmitting is cleared in the finally block, which is
             // keyed on photoBatchOperation, so nothing has been queued at that point.
-            if (!await ConfirmReferenceBatchAsync(summary, preview, totalImages, total,
-                originalPage, operation.Token)) return;
+            if (!await ConfirmReferenceBatchAsync(summary, totalImages, total, preview,
+                operation.Token, originalPage)) return;
             EnsureSessionCurrent();
             // The job record is serialized once, after confirmation, and shared by every prepared
             // job.
             var settingsJson = JsonSerializer.Serialize(c.BuildJobRecord());
             var unitTotals = new int[items.Count];
             c.BeginSubmissionProgress(jobs.Count);
-            await PhotoBatchPreparationLoop.RunAsync(jobs, PrepareAndEnqueueAsync,
-                (_, job) => HandleReferenceBatchPrepared(job, null, ref submitted, ref failures,
-                    unitTotals, settingsJson),
-                (_, exception) => HandlePhotoBatchPreparationFailure(exception),
-                (_, exception) => HandleReferenceBatchPreparationFailure(exception, ref failures),
-                maxConcurrency: Math.Clamp(Settings.MaxConcurrentJobs, 1, 8), ct: operation.Token);
+            var run = new ReferenceBatchSubmission { window = this, generation = generation, epoch = epoch, session = session,
+                originalPage = originalPage, jobs = jobs, composer = c, operation = operation, selections = selections };
+            try
+            {
+                await PhotoBatchPreparationLoop.RunAsync(jobs, PrepareAndEnqueueAsync, run.ReportPreparing, run.ReportCompleted,
+                    run.ReportFailure, operation.Token, Math.Clamp(Settings.MaxConcurrentJobs, 1, 8));
+            }
+            finally { submitted = run.submitted; failures = run.failures; }
+
+            // Builds, prepares and queues the job for one reference chunk; the counters move only
+            // after the record is queued.
+            async Task PrepareAndEnqueueAsync(int index, ReferenceBatchJob job)
+            {
+                // Bails out before any work if the run has been superseded, so a stale batch never
+                // clones a template or touches the job store.
+                run.EnsureCurrent();
+                var record = PhotoBatchDirectory.CloneTemplate(settingsJson, $"参考图批量 {index + 1}/{jobs.Count} · {job.Unit.Name}");
+                record.Id = job.Id;
+                record.CatalogSource = job.Unit.CatalogSource;
+                record.PhotoTextCompanions = c.PhotoTextCompanions;
+                record.WorkDirectory = JobStore.GetWorkDirectory(record.Id);
+                settings.Photo.Apply(record, 0);
+                settings.Apply(record);
+                // ImageGenerationCount is set after the settings are applied, since settings.Apply
+                // may overwrite it; the job's own count must win.
+                record.ImageGenerationCount = job.Count;
+                record.ImageOutfitProductIndex = null;
+                record.PhotoCaptureMode = PhotoCaptureMode.FormedSingleImageBatch;
+                record.ImageGenerationContractVersion = 2;
+                // Replicate jobs take the pose from each reference, so they get an empty framing
+                // plan instead of a generated one.
+                record.ImageFramingPlan = job.Replicate ? new List<PhotoFraming>() : c.BuildFramingPlan(job.Count).ToList();
+                var targetIdentity = await Task.Run(() => ModelPhotoBatchSettings.FindOutfitIdentity(job.Unit.Paths));
+                var referenceIdentity = await Task.Run(() => ModelPhotoBatchSettings.FindOutfitIdentity(job.References));
+                var specified = settings.Photo.IdentitySource == ModelPhotoIdentitySource.Specified &&
+                                !string.IsNullOrWhiteSpace(settings.Photo.AppearancePath) && File.Exists(settings.Photo.AppearancePath);
+                var strictIdentity = !job.Replicate;
+                // Identity precedence: an existing specified appearance file, then a face from the
+                // target photos, then one from the references, else none.
+                var modelPath = specified ? settings.Photo.AppearancePath
+                    : targetIdentity is not null ? FaceIdentity(targetIdentity, strictIdentity)
+                    : referenceIdentity is not null ? FaceIdentity(referenceIdentity, strictIdentity)
+                    : null;
+                // When replicating several references with no specified or target identity, each
+                // reference keeps its own face, so no shared model path is used.
+                var identityPerReference = job.Replicate && job.References.Count > 1 && !specified && targetIdentity is null;
+                if (identityPerReference) modelPath = null;
+                var referenceFaceMayBeCovered = false;
+                if (modelPath is null && targetIdentity is null)
+                {
+                    var head = await ResolveReferenceHeadAsync(job.References, job.Id, operation.Token, "参考图批量", strictIdentity);
+                    if (head.IdentityPath is not null)
+                    {
+                        modelPath = head.IdentityPath;
+                        referenceFaceMayBeCovered = head.FaceMayBeCovered;
+                    }
+                }
+                var headless = modelPath is null && targetIdentity is null;
+                record.ImageIdentitySource = specified ? ModelPhotoIdentitySource.Specified
+                    : targetIdentity is not null ? ModelPhotoIdentitySource.Extract
+                    : modelPath is not null ? ModelPhotoIdentitySource.Specified
+                    : ModelPhotoIdentitySource.Default;
+                record.ImageOutfitIdentityIndex = targetIdentity is null ? 0 : Math.Max(0, Array.IndexOf(job.Unit.Paths.ToArray(), targetIdentity));
+                record.ImageReplicatePose = job.Replicate;
+                record.ImageIdentityPerReference = identityPerReference;
+                record.ReferenceBatchContractVersion = strictIdentity ? 2 : 0;
+                record.ReferenceBatchAnchorPath = null;
+                record.ImageIdentitySourceKind = targetIdentity is not null ? "target-person"
+                    : string.IsNullOrWhiteSpace(modelPath) ? "headless"
+                    : specified ? "specified"
+                    : job.References.Any(path => SameReference(path, modelPath)) ? "full-reference" : "reference-face";
+                await Task.Run(() => AIVideoStudio.Core.Services.ImageTaskAssets.Import(
+                    record, job.Unit.Paths, job.References, Array.Empty<string>(), modelPath, null, job.Count, Logger.Write, settings.Photo.Resolution, null));
+                // Checked again after the import, because the run may have been cancelled while
+                // assets were copied; a stale record is never queued.
+                run.EnsureCurrent();
+                if (!job.Replicate)
+                {
+                    var snapshot = CapturePhotoContract(null) with
+                    {
+                        Targets = job.Unit.Paths.Where(File.Exists).Take(3).ToArray(),
+                        References = job.References.Where(File.Exists).ToArray(),
+                        ModelPath = modelPath,
+                        Headless = headless,
+                        Framings = c.BuildFramingPlan(job.Count).ToArray(),
+                        CompleteOutfit = job.Unit.LookBoard,
+                        LookBoard = job.Unit.LookBoard,
+                        ShareSceneObservation = true
+                    };
+                    await PreparePhotoContractRecordAsync(snapshot, record, operation.Token,
+                        text => Logger.Write("参考图批量拍摄合同：" + text),
+                        true, referenceFaceMayBeCovered, strictIdentity, false, null, null, null, null, null);
+                    run.EnsureCurrent();
+                }
+                c.QueueReferenceBatchRecord(record);
+                Interlocked.Increment(ref unitTotals[job.UnitIndex]);
+                Interlocked.Increment(ref run.submitted);
+            }
+
+            // A face crop of the photo; a replicate job, which keeps the reference's own person,
+            // falls back to the whole photo when no face is found.
+            string? FaceIdentity(string path, bool strict) =>
+                AIVideoStudio.Core.Services.HeadCrop.DeriveFaceOnly(path, Path.Combine(AIVideoStudio.Core.Services.AppPaths.RootDirectory, "cache", "photo-identity"), Logger.Write)
+                ?? (strict ? null : path);
+
+            static bool SameReference(string path, string? other) =>
+                other is not null && string.Equals(Path.GetFullPath(path), Path.GetFullPath(other), StringComparison.OrdinalIgnoreCase);
             // unitTotals is indexed like items. The length bound keeps the fallback unit, which
             // has no selection, from being marked. A selection is marked only when at least one of
             // its jobs was counted.

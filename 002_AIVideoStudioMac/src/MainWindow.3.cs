@@ -58,7 +58,7 @@ public sealed partial class MainWindow
         Border rail = null!;
         EventHandler<SizeChangedEventArgs> fit = null!;
         PropertyChangedEventHandler changed = null!;
-        WrapPanel Modes() => Row([]);
+        WrapPanel Modes() => new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, ItemSpacing = 8, LineSpacing = 8 };
         var root = Column(Text("批量任务", 28, "#F2F3F5"), BoundText(vm, nameof(vm.PageCaption), 13, "#A2A7B0"));
         var modes = Modes(); root.Children.Add(modes);
         var split = new Grid { ColumnDefinitions = new ColumnDefinitions("*,340"), ColumnSpacing = 18, RowSpacing = 18 };
@@ -78,47 +78,8 @@ public sealed partial class MainWindow
             // CanStart returns without locking out later clicks.
             if (!BatchWorkspaceEpochCurrent(ownerSession, ownerGeneration) || !vm.CanStart) return;
             pending = true;
-            var result = await vm.StartAsync();
-            // The epoch is checked again after the await because the session or its generation may
-            // have changed while the request was in flight.
-            if (!BatchWorkspaceEpochCurrent(ownerSession, ownerGeneration))
-            {
-                // A rejected response from the previous account must not erase the new workspace state.
-            }
-            else if (!result.Launched)
-            {
-                // Line breaks in server detail are flattened to spaces so the status bar stays on
-                // one line.
-                vm.StatusBar = string.IsNullOrWhiteSpace(result.Detail) ? "批量任务未启动，请确认素材后重试。" : result.Detail.Replace("\r", " ").Replace("\n", " ");
-            }
-            else if (!result.Accepted)
-            {
-                // A rejected batch response is a definitive non-creation. It must
-                // not leave the user with a warning or historian guidance that
-                // suggests the server may still materialize queued tasks.
-                vm.StatusBar = string.IsNullOrWhiteSpace(result.Detail) ? "服务器已拒绝批量任务，本次不会创建。" : "服务器已拒绝批量任务，本次不会创建：" + result.Detail.Replace("\r", " ").Replace("\n", " ");
-                // Ledger cleanup runs off the UI thread and is not awaited, so the status text
-                // appears without waiting on disk work.
-                _ = Task.Run(() => LocalTaskLedger.CleanupLaunchFailed(result.BatchId));
-                // Only the most recent batch is rolled back; a rejection for an older BatchId must
-                // not reset the state of a newer launch.
-                if (result.BatchId == vm.LastBatchId) vm.CompleteLaunchFailure();
-            }
-            else
-            {
-                var status = string.IsNullOrWhiteSpace(result.Detail) ? "批量任务已创建，可在任务详情查看计费与运行状态。" : result.Detail.Replace("\r", " ").Replace("\n", " ");
-                // A preflight batch stays on this page with a status line; only a batch past
-                // preflight shows the success notice and moves to the task page.
-                if (result.InPreflight)
-                {
-                    vm.StatusBar = status;
-                }
-                else
-                {
-                    vm.SuccessNotice = status;
-                    if (route != "视频任务") Navigate("视频任务");
-                }
-            }
+            // The batch reports its own progress, counters and failures on the view model.
+            await vm.StartCommand.ExecuteAsync(null);
             // pending is cleared on every branch, including the stale-epoch one, so the button is
             // usable again after the page is rebuilt.
             pending = false;
@@ -128,8 +89,8 @@ public sealed partial class MainWindow
         };
         var stop = Button("停止创建后续任务", () =>
         {
-            vm.RequestStop();
-            vm.StatusBar = "已停止；已提交的任务继续运行。";
+            vm.StopCommand.Execute(null);
+            this.vm.StatusBar = "已停止；已提交的任务继续运行。";
         });
         stop.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
         stop.Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding(nameof(vm.IsRunning)) { Source = vm });
@@ -138,23 +99,23 @@ public sealed partial class MainWindow
         progress.Bind(Avalonia.Controls.Primitives.RangeBase.ValueProperty, new Avalonia.Data.Binding(nameof(vm.ProgressValue)) { Source = vm });
         progress.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(vm.IsRunning)) { Source = vm });
         var summary = Column(Text("本次批量", 20), count, BoundText(vm, nameof(vm.PlanHeadline), 12, "#A2A7B0"), Text("预计费用", 17), cost,
-            Button("重新估算费用", () => { pending = true; _ = vm.RefreshCostAsync(true).ContinueWith(_ => { pending = false; if (BatchWorkspaceEpochCurrent(ownerSession, ownerGeneration) && route == "批量任务") page.Content = BatchPage(); }); }),
+            Button("重新估算费用", () => vm.RefreshEstimateCommand.Execute(null)),
             BoundText(vm, nameof(vm.CostGuardReason), 12, "#F1706F"), start, stop, BoundText(vm, nameof(vm.ProgressText), 12, "#A2A7B0"),
             BoundText(vm, nameof(vm.ProgressPercentText), 12, "#A2A7B0"), progress, BoundText(vm, nameof(vm.CountersText), 12, "#A2A7B0"),
             BoundText(vm, nameof(vm.SummaryText), 12, "#A2A7B0"), Text("停止只影响尚未创建的任务，已提交的任务继续运行。生成进度与结果可在任务历史查看。", 12, "#ADB4C7"));
         rail = Card(summary); rail.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top;
         Grid.SetColumn(rail, 1); split.Children.Add(rail);
         root.Children.Add(split);
-        fit = (_, _) => { BatchRefresh(true); Align(); };
-        // Only HasPhotoSpecifications triggers a relayout; every other property change is ignored
-        // here.
-        changed = (_, e) => { if (e.PropertyName != nameof(BatchViewModel.HasPhotoSpecifications)) return; Align(); BatchRefresh(true); };
+        fit = (_, _) => { };
+        // Only a change of mode, shape or running state rebuilds the form; every other property is
+        // bound in place.
+        changed = (_, e) => { if (e.PropertyName is nameof(BatchViewModel.IsImageBatch) or nameof(BatchViewModel.SelectedShape) or nameof(BatchViewModel.IsRunning)) panel.RenderBatch(); };
         vm.PropertyChanged += changed;
         AIVideoStudio.App.Services.SettingsChanged += BatchLibrarySettingsChanged;
         // Every subscription made above is removed when the page leaves the visual tree, so a
         // replaced page stops reacting to size and settings events.
         SizeChanged += fit; root.DetachedFromVisualTree += (_, _) => { vm.PropertyChanged -= changed; AIVideoStudio.App.Services.SettingsChanged -= BatchLibrarySettingsChanged; SizeChanged -= fit; };
-        panel.RenderBatch(); Align(); return Scroll(root);
+        panel.RenderBatch(); return Scroll(root);
     }
     // The batch page's handlers act only while the session and generation its page was built
     // for still own the batch workspace.

@@ -387,11 +387,14 @@ public sealed partial class MainWindow : Window
             NotifyJobChanged();
             // The generator runs on the thread pool, but every record update after the await
             // happens back here, which is why the method refuses to start off the UI thread.
-            var result = await Task.Run(() => generator.GenerateAsync(CapturedClientSettings(captured), record,
-                targets, spec.StyleName, model, gender, spec.SelectedColor ?? "", (provider, _) => ResolveReachableProvider(provider, lifetime.Token),
-                (_, standards, _) => ClientBoardStandardComposite.ComposeAsync(garments, standards, 1, lifetime.Token),
-                static attempt => Console.WriteLine(attempt.Message),
-                static _ => { }, lifetime.Token, companions), lifetime.Token);
+            // Each callback checks ownership before it posts its record update to the UI thread.
+            void Post(Action update) { ThrowIfOwnershipChanged(); Dispatcher.UIThread.Post(() => { if (OwnershipCurrent()) { update(); vm.RefreshClientBoardJob(record); } }); }
+            var result = await Task.Run(() => generator.GenerateAsync(garments, modelLibrary, spec.GarmentId, spec.StyleId, targets,
+                spec.SourceIds, model, gender, spec.TargetScope ?? "AUTO", spec.VariantIndex, spec.VariantCount, App.Services.Logger.Write,
+                generated => Post(() => { spec.LocalPath = generated; record.ImagePath = generated; record.ImageOutputPaths = [generated]; record.StatusDetail = "图片已生成，正在归档"; }),
+                look => Post(() => spec.LookId = look),
+                asset => Post(() => { spec.AssetId = asset; record.Status = JobStatus.Succeeded; record.CompletedAt = DateTimeOffset.Now; record.StatusDetail = "已归档到商品"; record.Progress = 100; }),
+                lifetime.Token, spec.CloudJobId, spec.SelectedColor, () => Post(() => spec.ImageSubmissionStarted = true), companions), lifetime.Token);
             // The result is discarded if ownership changed while generating, so output from one
             // account is never written onto a record after the account switched.
             ThrowIfOwnershipChanged();
@@ -567,6 +570,12 @@ public sealed partial class MainWindow : Window
         return RemovePhotoWorkAsync(task);
     }
 
+    // The pick stays registered in photoScreenWork until it ends, even if it fails.
+    private async Task RemovePhotoWorkAsync(Task work)
+    {
+        try { await work; } finally { photoScreenWork.Remove(work); }
+    }
+
     private async Task PickCreationAccessoriesCoreAsync(Control form)
     {
         CancellationTokenSource preparation;
@@ -577,9 +586,15 @@ public sealed partial class MainWindow : Window
             accessoryPreparation?.Dispose();
             preparation = accessoryPreparation = new CancellationTokenSource();
         }
-        var controller = new AccessoryPickerController(form, vm.Composer, App.Services.Settings, picker, execution => vm.BeginExecution(execution), isFormCurrent: () => ReferenceEquals(page.Content, form));
+        var settings = App.Services.CloneCurrentSettings();
+        var token = settings.CloudAccountToken;
+        if (string.IsNullOrWhiteSpace(token)) { vm.StatusBar = "请先登录客户端。"; return; }
+        void Ownership() { if (!ReferenceEquals(page.Content, form)) throw new OperationCanceledException(preparation.Token); }
+        var client = new CloudStyleLibraryClient(App.Services.HttpClient, settings.CloudBaseUrl, token, Path.Combine(AppPaths.RootDirectory, "style-library-cache"));
+        var controller = new AccessoryPickerController(this, client, Ownership, preparation.Token);
 
-        AccessoryConfiguration configuration;
+        StyleLibraryItem[]? configuration;
+        var paths = new List<string>();
         lock (catalogOwnershipLock)
         {
             // A newer attempt or a cancel that arrived while the controller was built wins, and
@@ -604,7 +619,13 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            configuration = await controller.PickAsync(this);
+            configuration = await controller.ShowAsync();
+            // Each chosen item is fetched to a local photo before anything is added.
+            foreach (var item in configuration ?? [])
+            {
+                paths.Add(await controller.ResolvePhotoAsync(item, false, preparation.Token));
+                Ownership();
+            }
         }
         catch (Exception error)
         {
@@ -622,81 +643,25 @@ public sealed partial class MainWindow : Window
                 if (ReferenceEquals(accessoryPicker, controller)) accessoryPicker = null;
             }
         }
-        if (preparation.IsCancellationRequested || !ReferenceEquals(page.Content, form)) return;
-        // Only a full set of pickerPhotoCapacity accessory groups switches the composer into
-        // accessory mode; anything else keeps the current settings.
-        if (vm.Composer.AccessoryGroups.Count == pickerPhotoCapacity)
-        {
-            vm.Batch.ResetForClientType();
-            vm.Composer.ResetForBuyerShowTemplate();
-            vm.Composer.PendingBuyerShow = null;
-            vm.Composer.IsImageMode = true;
-            vm.Composer.IsLongVideoWorkspace = false;
-            vm.Composer.IsPersonPhoto = true;
-            vm.Composer.SelectedKind = "accessory_image";
-            vm.Composer.SelectedKindDetail = configuration.GarmentId;
-            vm.Composer.SelectedLabel = configuration.ReferenceName;
-            vm.Composer.SelectedCategory = MainViewModel.Photo;
-            vm.StatusBar = $"搭配图参考工作已就绪：{configuration.Filters.Count} 类已选；将分别生成同一人物的{pickerPhotoCapacity}张内衣镜头。";
-        }
-        else
-        {
-            vm.StatusBar = $"搭配中心未生成可用工作：{configuration.Filters.Count} 类选择、{vm.Composer.AccessoryGroups.Count} 张配搭图；保留现有设置。";
-        }
-        Navigate(CreationPage);
+        if (preparation.IsCancellationRequested || !ReferenceEquals(page.Content, form) || configuration is null) return;
+        var applied = vm.Composer.AppendAccessoryImagePaths(paths);
+        vm.StatusBar = $"已加入 {applied.Accepted} 件搭配品参考图。" + (applied.DroppedByLimit > 0 ? $"超出上限 {applied.DroppedByLimit} 张。" : "");
+        Navigate("新建任务");
     }
 
     private Button CreationAccessoryEntry(Control form)
     {
-        var composer = vm.Composer;
         var button = Button("搭配中心", async () => await PickCreationAccessoriesAsync(form));
         button.Name = "CreationPickAccessories";
         button.MinHeight = 36;
         button.HorizontalAlignment = HorizontalAlignment.Right;
-        void Refresh(AccessoryPickerController? controller)
-        {
-            var selectedNames = controller?.Filters ?? [];
-            // A controller whose reference count is not pickerPhotoCapacity clears the accessory
-            // context so a partial set is never used.
-            if (controller is not null && controller.ReferenceImageCount != pickerPhotoCapacity)
-                composer.ClearAccessoryContext();
-            composer.AccessoryPickerState = new AccessoryPickerState(
-                controller?.ReferenceSetId is { Length: > 0 } set ? $"bs-{set}" : "",
-                controller?.ReferenceImageCount ?? composer.AccessoryGroups.Count,
-                selectedNames.Count(filter => string.Equals(filter.Value, GarmentCatalog.Top, StringComparison.Ordinal)),
-                selectedNames.Count(filter => string.Equals(filter.Value, GarmentCatalog.Bottom, StringComparison.Ordinal)));
-            button.Content = composer.AccessorySelectionSummary;
-        }
-        void RefreshButton()
-        {
-            button.IsVisible = composer.IsClientGarmentOnlyWorkspace &&
-                               composer.IsLongVideoWorkspace && composer.GeneratesVideo;
-            var controller = accessoryPicker;
-            // Only a picker attached to this form drives the summary, so a picker from another
-            // form does not change this button.
-            bool attached = controller?.IsAttachedTo(form) == true;
-            Refresh(attached ? controller : null);
-        }
-        composer.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName is nameof(composer.IsClientGarmentOnlyWorkspace) or nameof(composer.IsLongVideoWorkspace) or nameof(composer.GenerationMode))
-                RefreshButton();
-        };
-        vm.Batch.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.Batch.ClientType)) RefreshButton(); };
+        // The picker belongs to the form it was opened from; leaving the form stops it.
         void ClearDetachedPicker(object? _, VisualTreeAttachmentEventArgs e)
         {
             form.DetachedFromVisualTree -= ClearDetachedPicker;
-            var controller = accessoryPicker;
-            if (controller?.IsAttachedTo(form) != true) return;
-            controller.Stop();
-            lock (catalogOwnershipLock)
-            {
-                if (ReferenceEquals(accessoryPicker, controller)) accessoryPicker = null;
-            }
-            RefreshButton();
+            CancelCreationAccessories();
         }
         form.DetachedFromVisualTree += ClearDetachedPicker;
-        RefreshButton();
         return button;
     }
 
@@ -746,25 +711,22 @@ public sealed partial class MainWindow : Window
             catalogPreparation?.Dispose();
             preparation = catalogPreparation = new CancellationTokenSource();
         }
-        var isClothingTarget = target.Kind == CatalogPickerTargetKind.ClothingRole;
-        ClothingRolePickerResult clothingSelection = new(0, []);
-        ClothingRolePickerController? clothingController = null;
-        CatalogImagePickerController controller = isClothingTarget
-            ? new ClothingRolePickerController(originalForm,
-                count => clothingController!.SelectionChanged(count),
-                fileCount => fileCount == ClothingGenerationPolicy.ReferenceImageCount ? vm.Composer : null,
-                () => vm.SetClothingReferences(clothingSelection, target))
-            : new CatalogImagePickerController(
-                originalForm, target,
-                vm.CreatePendingCatalogImage,
-                refreshHistoryLibrary: () => vm.LibraryVersion++,
-                count => { if (!isClothingTarget) vm.Composer.SelectedReferenceCount = count; },
-                execution => vm.BeginExecution(execution),
-                request => vm.ApplyCatalogReference(request, target),
-                () => ReferenceEquals(page.Content, originalForm));
-        // The delegates above read clothingController lazily, so setting it after construction is
-        // enough before any callback runs.
-        clothingController = controller as ClothingRolePickerController;
+        var settings = App.Services.CloneCurrentSettings();
+        var token = settings.CloudAccountToken;
+        if (string.IsNullOrWhiteSpace(token)) { vm.StatusBar = "请先登录客户端。"; return; }
+        var c = vm.Composer;
+        void Ownership() { if (!ReferenceEquals(page.Content, originalForm)) throw new OperationCanceledException(preparation.Token); }
+        // Room left for new images: photography references count the style references already
+        // present, video sources the images already attached.
+        int Capacity() => target switch
+        {
+            CatalogPickerTarget.PhotographyReferences => 20 - (c.HasPhotoStyleReference ? 0 : c.StyleReferenceImages.Count),
+            CatalogPickerTarget.VideoSources => Math.Max(0, c.CatalogReferenceCapacity - c.AllImagePaths.Count),
+            _ => c.CatalogReferenceCapacity
+        };
+        var client = new CloudGarmentClient(App.Services.HttpClient, settings.CloudBaseUrl, token, Path.Combine(AppPaths.RootDirectory, "garment-cache"));
+        var controller = new CatalogImagePickerController(this, target, client, Ownership, Capacity,
+            CatalogMediaSync.AccountScope(settings.CloudBaseUrl, token), preparation.Token);
 
         lock (catalogOwnershipLock)
         {
@@ -780,17 +742,49 @@ public sealed partial class MainWindow : Window
         originalForm.DetachedFromVisualTree += Detached;
         try
         {
-            if (isClothingTarget) clothingSelection = await ((ClothingRolePickerController)controller).PickAsync(this);
-            else await controller.PickAsync(this);
+            var snapshot = await controller.ShowAsync();
+            if (snapshot is null) return;
+            // Originals are fetched one after another in row order, so paths line up with rows.
+            var paths = new string[snapshot.Rows.Length];
+            for (var index = 0; index < paths.Length; index++)
+            {
+                var row = snapshot.Rows[index];
+                var id = CatalogProductSelection.Text(row, "record_id");
+                if (!SafeCatalogId(id)) throw new InvalidOperationException("商品资料标识无效，请刷新后重新选择。");
+                var path = Path.Combine(AppPaths.RootDirectory, "garment-cache", snapshot.Scope, "originals", id + ".image");
+                if (!File.Exists(path))
+                    await GarmentVideoOutput.WriteAsync(path, await client.DownloadAsync(CatalogProductSelection.Text(row, "garment_id"), id, preparation.Token), preparation.Token);
+                Ownership();
+                paths[index] = path;
+                vm.StatusBar = $"正在准备商品图片 {index + 1}/{paths.Length}…";
+            }
+            if (target is CatalogPickerTarget.VideoSources or CatalogPickerTarget.PhotographyReferences)
+            {
+                var applied = target == CatalogPickerTarget.PhotographyReferences ? c.AppendStyleReferenceImagePathsDetailed(paths) : c.AppendImagePathsDetailed(paths);
+                vm.StatusBar = $"已加入 {applied.Accepted} 张{(target == CatalogPickerTarget.PhotographyReferences ? "摄影参考图" : "视频参考照片")}。" + (applied.DroppedByLimit > 0 ? $"超出上限 {applied.DroppedByLimit} 张，请调整参考图。" : "");
+            }
+            else
+            {
+                var units = CatalogProductSelection.Build(snapshot.Rows, paths, snapshot.Scope, snapshot.Single, snapshot.Capacity);
+                if (snapshot.Single)
+                {
+                    var unit = units[0];
+                    if (c.SetImagePathsDetailed(unit.Paths).Accepted != unit.Paths.Count) throw new InvalidOperationException("部分参考图未能读取，请重新选择。");
+                    if (target == CatalogPickerTarget.VideoBatch) c.ClearVideoBatch();
+                    else c.ClearPhotoBatch();
+                    c.SetCatalogSource(unit.CatalogSource, unit.Paths[0], false);
+                    if (unit.LookBoard && target != CatalogPickerTarget.VideoBatch) c.MarkLookBoardTarget();
+                }
+                else if (target == CatalogPickerTarget.VideoBatch) c.SetVideoBatch(units);
+                else c.SetPhotoBatch(units);
+                vm.StatusBar = (snapshot.Trimmed > 0 ? $"已自动精简 {snapshot.Trimmed} 张细节图，保留其他类别参考图。" : "") + $"已选 {units.Count} 个颜色 SKU、{paths.Length} 张参考图片，请核对素材与费用后开始。";
+            }
         }
+        catch (OperationCanceledException) { return; }
         catch (Exception error)
         {
             if (!preparation.IsCancellationRequested && ReferenceEquals(page.Content, originalForm))
-                vm.StatusBar = isClothingTarget
-                    ? (string.Equals(error.Message, "已取消", StringComparison.Ordinal)
-                        ? "服装图选择已取消；原结果已保留。"
-                        : "服装图参考提交失败：" + error.Message)
-                    : "图库失败：" + error.Message;
+                vm.StatusBar = "图库失败：" + error.Message;
             return;
         }
         finally
@@ -804,7 +798,7 @@ public sealed partial class MainWindow : Window
         // The creation page is reopened only when this attempt was not cancelled and its form is
         // still the current page.
         if (!preparation.IsCancellationRequested && ReferenceEquals(page.Content, originalForm))
-            Navigate(CreationPage);
+            Navigate("新建任务");
     }
 
     private static bool SafeCatalogId(string id) =>

@@ -40,6 +40,14 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Progress of the shoot preparation: logged, and shown on the studio's submission feedback
+    // while it is still preparing.
+    private Action<string> libraryEnsureProgress => message =>
+    {
+        Logger.Write("风格拍摄准备：" + message);
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => { if (quickStudioFeedback is { IsBusy: true } feedback) feedback.Message = message; });
+    };
+
     private sealed partial class QuickStudioSession : IDisposable
     {
         public async Task<bool> SubmitAsync()

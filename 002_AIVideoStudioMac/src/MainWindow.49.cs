@@ -334,7 +334,7 @@ public sealed partial class MainWindow : Window
                     row.SavedFacts = facts with { MainImageOrders = [] };
                     row.Facts = row.SavedFacts;
                     row.MainImageEdited = false;
-                    await reader.SaveCorrection(row.Input, row.SavedFacts);
+                    await this.SaveFacts(row, CancellationToken.None);
                     CloseEditor();
                     status.Text = "已恢复自动主图顺序";
                     await ShowProduct(row);
@@ -401,7 +401,7 @@ public sealed partial class MainWindow : Window
                 row.SavedFacts = next;
                 row.Facts = next;
                 row.MainImageEdited = next.MainImageOrders?.Any(x => x.UserConfirmed) == true;
-                await reader.SaveCorrection(row.Input, next);
+                await this.SaveFacts(row, CancellationToken.None);
                 CloseEditor();
                 status.Text = message;
                 await ShowProduct(row);

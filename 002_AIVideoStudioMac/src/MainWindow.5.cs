@@ -58,6 +58,15 @@ public sealed partial class MainWindow : Window {
             return p;
         }
         var c = vm.Composer;
+        // A choice bound both ways to one of the composer's index properties.
+        ComboBox Choice(string name, string property, params string[] items)
+        {
+            var box = new ComboBox { Name = name, ItemsSource = items, HorizontalAlignment = HorizontalAlignment.Stretch };
+            box.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding(property) { Source = c, Mode = BindingMode.TwoWay });
+            return box;
+        }
+        // A flyout button's summary line, bound to one of the composer's summary properties.
+        TextBlock Summary(string property) => BoundText(c, property, 13, "#F2F3F5");
         // The live-video mode has no footer, so a zero-height hidden border is returned to keep a
         // named placeholder in the tree.
         if (c.IsLiveVideo) {
@@ -70,12 +79,12 @@ public sealed partial class MainWindow : Window {
         var fields = new Grid { ColumnDefinitions = new ColumnDefinitions("1.55*,0.8*,0.9*,1.15*,1.7*"), ColumnSpacing = 10, RowSpacing = 8 };
         var title = Input(c, nameof(ComposerViewModel.Title)); title.Name = "CreationTitle"; title.MinWidth = 0; title.MaxLength = 50;
         var titleField = Field("名称", title); fields.Children.Add(titleField);
-        var quality = Choice(c, nameof(ComposerViewModel.ImageResolutionChoice), nameof(ComposerViewModel.ImageResolutionIndex), "2K", "4K");
+        var quality = Choice("ImageResolutionChoice", nameof(ComposerViewModel.ImageResolutionIndex), "2K", "4K");
         // The count is limited to 1–30. Setting Width to NaN makes the width automatic so the
         // field follows its column.
         var count = Number(c, nameof(ComposerViewModel.ImageGenerationCount), 1, 30); count.Name = "ImageCountChoice"; count.Width = double.NaN; count.MinWidth = 0;
         var aspectRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 6 };
-        aspectRow.Children.Add(Choice(c, nameof(ComposerViewModel.ImageAspectChoice), nameof(ComposerViewModel.ImageAspectRatioIndex), "跟随参考", "3:4", "9:16", "16:9", "1:1"));
+        aspectRow.Children.Add(Choice("ImageAspectChoice", nameof(ComposerViewModel.ImageAspectRatioIndex), "跟随参考", "3:4", "9:16", "16:9", "1:1"));
         var aspectBox = new Border { BorderBrush = Brush.Parse("#B39C8DF6"), Background = Brush.Parse("#339C8DF6"), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(3) };
         aspectBox.Bind(Layoutable.WidthProperty, new Binding("ImageAspectPreviewWidth") { Source = c });
         aspectBox.Bind(Layoutable.HeightProperty, new Binding("ImageAspectPreviewHeight") { Source = c });
@@ -115,9 +124,7 @@ public sealed partial class MainWindow : Window {
         // it.
         warning.Bind(IsVisibleProperty, new Binding("CostWarning") { Source = c, Converter = new Avalonia.Data.Converters.FuncValueConverter<string, bool>(v => !string.IsNullOrEmpty(v)) });
         var error = BoundText(c, nameof(ComposerViewModel.SubmitError), 13, "#F1706F"); error.Name = "CreationSubmitError"; error.Bind(IsVisibleProperty, new Binding("HasSubmitError") { Source = c }); Grid.SetRow(error, 3); Grid.SetColumnSpan(error, 2); layout.Children.Add(error);
-        // Every footer resize re-runs SyncTwoColumnSubmitActions so the fields and the
-        // total/submit block are re-arranged for the new width.
-        var geo = Card(layout); geo.Name="CreationFixedFooter"; geo.Padding = new Thickness(16, 8); geo.Margin = new Thickness(0); geo.SizeChanged += (_, __) => { SyncTwoColumnSubmitActions(geo, fields, actions, totalStack, submit); }; return geo;
+        var geo = Card(layout); geo.Name="CreationFixedFooter"; geo.Padding = new Thickness(16, 8); geo.Margin = new Thickness(0); return geo;
     }
 
 
@@ -145,31 +152,30 @@ public sealed partial class MainWindow : Window {
         var pick = new Button { Content="从文件夹选择参考图", MinHeight=38 };
         var submit = new Button { Content="生成 LIVE", MinHeight = 38, HorizontalAlignment=HorizontalAlignment.Stretch };
         var thumbs = new WrapPanel { ItemSpacing=6, LineSpacing=6 };
-        // A missing picker or a cancelled pick both yield null, which is stored as an empty path,
-        // so the composer's reference image is cleared rather than left unchanged.
-        pick.Click += async (_,__) => { var path=CreationOwnVoicePicker is null ? null : await CreationOwnVoicePicker(); c.ReferenceImagePath=path ?? ""; };
-        // The live job is started without awaiting it, so the click handler returns at once. Its
-        // completion and any exception are not observed here.
-        submit.Click += async (_,__) => { _ = vm.StartLiveVideoAsync(live, live.SelectedReferencePath); await Task.Yield(); };
+        // Picked items without a local file path are skipped; the view model keeps at most 5.
+        pick.Click += async (_,__) => { var files=await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions{AllowMultiple=true,FileTypeFilter=new[]{new FilePickerFileType("图片"){Patterns=new[]{"*.jpg","*.jpeg","*.png","*.webp"}}}}); live.AddPaths(files.Select(f=>f.TryGetLocalPath()).Where(p=>!string.IsNullOrWhiteSpace(p)).Cast<string>()); };
+        // The appearance photo is sent as identity only when the second identity option is chosen;
+        // with no composer images the first reference stands in as the product image.
+        submit.Click += (_,__) => {
+            if (!live.HasReferences) return;
+            string? identityPath=c.VideoIdentityIndex==1&&c.AppearanceImage.IsValid?c.AppearanceImage.Path:null;
+            var referencePaths=live.References.Select(x=>x.Path).Where(File.Exists).ToList();
+            var productPaths=c.AllImagePaths.Where(File.Exists).ToList();
+            if(productPaths.Count==0)productPaths=referencePaths.Take(1).ToList();
+            vm.EnqueueLiveVideo(new AIVideoStudio.Core.Models.JobRecord{TaskKind=AIVideoStudio.Core.Models.JobTaskKind.LiveVideo,Title=$"Live视频生成-{DateTime.Now:MM-dd HH:mm}",LiveVideo=new AIVideoStudio.Core.Models.LiveVideoSpec{ReferencePaths=referencePaths,ProductPaths=productPaths,IdentityPath=identityPath}});
+        };
         void Refresh() {
-            // File.Exists is false for a null or empty path, so the preview is cleared instead of
-            // the Bitmap constructor being given a bad path.
-            preview.Source = File.Exists(live.SelectedReferencePath) ? new Avalonia.Media.Imaging.Bitmap(live.SelectedReferencePath) : null;
-            // The figure shown is EstimatedCost times 10. For example, 3 images with an
-            // EstimatedCost of 3 display "30 个点".
-            count.Text = live.ReferenceImages.Count == 0 ? "当前没有参考图" : $"已选择 {live.ReferenceImages.Count} 张，将生成 {live.EstimatedCost * 10} 个点（每张 10 个点）";
-            submit.Content = live.ReferenceImages.Count == 0 ? "生成 LIVE" : $"生成 {live.ReferenceImages.Count} 条 LIVE";
+            preview.Source = File.Exists(live.PreviewPath) ? new Avalonia.Media.Imaging.Bitmap(live.PreviewPath) : null;
+            // TotalCent is in cents, so 1500 shows as ¥15.00.
+            count.Text = live.Count == 0 ? "当前没有参考图" : $"参考图 {live.Count}/{LiveVideoViewModel.MaxReferenceImages} · 预计 ¥{live.TotalCent/100m:0.00}";
+            submit.Content = live.Count == 0 ? "生成 LIVE" : $"生成 {live.Count} 条 LIVE";
             thumbs.Children.Clear();
-            // Only the first 8 references get thumbnails. Every Refresh rebuilds them and decodes
-            // each file again into a new Bitmap.
-            foreach (var path in live.ReferenceImages.Take(8)) thumbs.Children.Add(new Image { Width=52, Height=52, Source=new Avalonia.Media.Imaging.Bitmap(path), Stretch=Avalonia.Media.Stretch.UniformToFill });
+            foreach (var item in live.References) { var b=new Button{Width=52,Height=52,Padding=new Thickness(0),Content=new Image { Source=new Avalonia.Media.Imaging.Bitmap(item.Path), Stretch=Avalonia.Media.Stretch.UniformToFill }}; b.Click+=(_,_)=>live.Select(item); thumbs.Children.Add(b); }
+            submit.IsEnabled=live.HasReferences&&c.AllImagePaths.Count>0;
         }
-        // "Item[]" is the indexer name that collections raise on item changes, so edits inside
-        // ReferenceImages also trigger a refresh. Other property changes are ignored.
-        live.PropertyChanged += (_,e) => { if (e.PropertyName is nameof(LiveVideoViewModel.SelectedReferencePath) or "Item[]" or nameof(LiveVideoViewModel.ReferenceImages) or nameof(LiveVideoViewModel.EstimatedCost)) Refresh(); };
-        // The enabled state is only re-read when some composer property changes. Until then the
-        // button keeps its default enabled state.
-        c.PropertyChanged += (_,_) => submit.IsEnabled=c.CanRun;
+        live.PropertyChanged += (_,_) => Refresh();
+        // Only these composer properties feed the preview and submit state.
+        c.PropertyChanged += (_,e) => { if (e.PropertyName is "AllImagePaths" or "VideoIdentityIndex") Refresh(); };
         // This first call fills the count, the button text and the thumbnails before any change
         // event has fired.
         Refresh();

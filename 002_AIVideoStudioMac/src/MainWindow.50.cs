@@ -39,6 +39,8 @@ namespace AIVideoStudio.Mac
             public DetailProductionView(MainWindow owner)
             {
                 this.owner = owner;
+                reader = new DetailProductionFolderReader(new AIVideoStudio.Mac.Platform.MacDetailProductionImagePreparer(), new AIVideoStudio.Mac.Platform.MacDetailProductionPdfPageReader());
+                scope = observedScope = Scope();
                 status.Name = "DetailStatus";
                 var add = B("添加商品文件夹", "DetailAddFolders", AddFolders);
                 var analyze = B("识别资料", "DetailAnalyze", () => Run(true));

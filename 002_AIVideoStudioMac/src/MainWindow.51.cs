@@ -265,7 +265,7 @@ public sealed partial class MainWindow : Window
             if (output is not null) { actions.Children.Add(B("打开成品文件夹", $"DetailOpenOutput-{products.IndexOf(row)}", async () => Process.Start(new ProcessStartInfo(output) { UseShellExecute = true }))); actions.Children.Add(B("预览切片", $"DetailPreviewOutput-{products.IndexOf(row)}", () => { var slices = Directory.EnumerateFiles(output, "*", SearchOption.AllDirectories).Where(path => Path.GetExtension(path).ToLowerInvariant() is ".png" or ".jpg" or ".jpeg").Order(StringComparer.Ordinal).ToArray(); if (slices.Length > 0) owner.OpenImagePreview(slices[0], slices); return Task.CompletedTask; })); }
             // Removal bumps RunId and saves the session. If the row had unreadable or pending
             // files, or its folder is gone, a restore from the session is requested afterwards.
-            actions.Children.Add(B("移除", $"DetailRemove-{products.IndexOf(row)}", async () => await Owned(async (version, _) => { row.RunId++; var recovering = row.Input is null || row.Input.Files.Any(f => f.State is DetailProductionFileState.Error or DetailProductionFileState.Pending) || !Directory.Exists(row.Folder); products.Remove(row); SaveSession(); Render(); if (recovering) Restore(); })));
+            actions.Children.Add(B("移除", $"DetailRemove-{products.IndexOf(row)}", async () => await Owned(async (version, _) => { row.RunId++; var recovering = row.Input is null || row.Input.Files.Any(f => f.State == DetailProductionFileStates.Failed || !f.WasRead) || !Directory.Exists(row.Folder); products.Remove(row); SaveSession(); Render(); if (recovering) Restore(); })));
             column.Children.Add(actions);
             if (row.Facts is not null) column.Children.Add(FactsEditor(row));
             return column;

@@ -31,8 +31,8 @@ public sealed partial class MainWindow : Window
             public DetailProductionFolderInput? Input;
             public DetailProductionFacts? Facts;
             public DetailProductionAutomaticPreparation? Preparation;
-            public string OutputDirectory = "";
-            public string FactsPath = "";
+            public string? OutputDirectory;
+            public string? FactsPath;
             public bool EditorExpanded;
             public FactsDraft? EditorDraft;
             public IReadOnlyList<MainImageFile> MainImageFiles = Array.Empty<MainImageFile>();

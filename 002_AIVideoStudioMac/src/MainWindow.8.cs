@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
         StyleShootReference? extracted = snapshot.Resolved
             ?? (snapshot.Selection is null
                 ? null
-                : await ResolveStyleForTaskAsync(snapshot.Selection, ct));
+                : await BuildStyleShootReferenceAsync(snapshot.Selection, ct));
         // When an extraction exists, its reference, backgrounds and preview replace the frozen
         // ones and are written back to the record, so the saved job matches what was prepared.
         if (extracted is not null)
@@ -65,11 +65,9 @@ public sealed partial class MainWindow : Window
         // Order carries meaning: the first path is the style target and every later one is only a
         // background style.
         ShootReferenceImage[] references = snapshot.References
-            .Select((path, i) => new ShootReferenceImage(
-                i == 0 ? Photography.ReferenceRole.StyleTarget : Photography.ReferenceRole.BackgroundStyle,
-                path,
-                Path.GetFileName(path) ?? "风格参考",
-                Capabilities.Soul2ShootImageReference.DigestFile(path)))
+            .Select((path, i) => new ShootReferenceImage($"local-{i + 1}",
+                Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path))).ToLowerInvariant(),
+                "image/jpeg", path, Path.GetFileName(path) ?? "风格参考"))
             .ToArray();
         // With no style, the cue is derived from the first reference's digest, for example
         // "photography:" followed by its first 16 hex characters, so the same image gives the same
@@ -77,12 +75,12 @@ public sealed partial class MainWindow : Window
         CreativeDirection direction = references.Length == 0
             ? CreativeDirection.None()
             : new CreativeDirection(
-                Cue: style?.StyleId ?? "photography:" + references[0].Sha256[..16],
+                Id: style?.StyleId ?? "photography:" + references[0].Sha256[..16],
                 Name: style?.Name ?? "Photography reference",
                 Kind: style is null
                     ? CreativeDirectionKind.ExampleImages
                     : CreativeDirectionKind.PlatformKnowledge,
-                ReferenceImages: references,
+                References: references,
                 Analysis: null,
                 // The task must not invent an unrelated imitation brief
                 // when a photography reference has no curated style
@@ -131,7 +129,7 @@ public sealed partial class MainWindow : Window
         // one; extraction makeup otherwise takes precedence.
         StyleMakeupAsset? fixedMakeup = look is null &&
             extracted is null
-                ? await ResolveStyleMakeupAsync(style, ct) : null;
+                ? await ResolveSavedStyleShootMakeupAsync(style, ct) : null;
 
         string[] backgrounds = snapshot.Backgrounds;
         // A new buyer-show scene is generated and billed only for scene mode "new" with a
@@ -157,7 +155,7 @@ public sealed partial class MainWindow : Window
                         templateScene.Aspect,
                         BuyerShowTones.PromptFor(templateScene.ToneKey, templateScene.TonePrompt)),
                     templateScene.Aspect,
-                    ct: ct);
+                    null, ct);
             backgrounds = [scene.Path];
             log($"买家秀新场景：{scene.Path}（{scene.ChargedCent} 分）");
         }
@@ -388,41 +386,18 @@ public sealed partial class MainWindow : Window
 
     private Control PhotoFramingSettings(ComposerViewModel composer)
     {
-        // The weights are a local copy; edits here reach the plan summary but not the composer's
-        // own list.
-        int[] weights = composer.FramingWeights.ToArray();
+        // The panel's weights are a copy; every edit pushes the whole array to the composer, which
+        // saves it and recomputes the plan summary.
+        var state = new FramingWeightsPanel { weights = composer.FramingWeights.ToArray(), composer = composer, summary = Text("", 12, "#BDB7D8") };
         var grid = new StackPanel { Name = "PhotoFramingGrid", Spacing = 8 };
-        var summary = Text("", 12, "#BDB7D8");
+        var summary = state.summary;
         summary.Name = "PhotoFramingPlanSummary";
-        void Refresh()
-        {
-            // The summary previews a fixed 12-shot set so the split is visible independent of the
-            // job's image count.
-            var plan = FramingChoice.ComposeSet(
-                "", "AUTO", 1, null, totalCount: 12, weights: weights,
-                placementLocks: null);
-            int sum = weights.Sum();
-            summary.Text = $"合计 {sum}% · 12 张当前方案产出 "
-                + string.Join(" · ", plan.Select(p => p.DisplayLabel
-                    + (p.LookCloseup ? "(穿搭照)" : "")))
-                + (sum > 100 ? "（总和>100%：按比例放大）"
-                    : sum < 100 ? $"（剩余 {100 - sum}% 跟随参考图）" : "");
-            summary.Foreground = sum > 100
-                ? new SolidColorBrush(Color.Parse("#F0B86E"))
-                : new SolidColorBrush(Color.Parse("#BDB7D8"));
-        }
         // Six slots are assumed; both the weights and the framing choices must hold at least six
         // entries.
         for (int slot = 0; slot < 6; slot++)
         {
-            // The loop index is copied so each handler updates its own slot rather than the final
-            // loop value.
-            int captured = slot;
-            var input = PercentInput("PhotoFramingWeight" + slot, weights[slot], value =>
-            {
-                weights[captured] = PhotoFramingSettingsText.ClampPercent(value);
-                Refresh();
-            });
+            var weight = new FramingWeightSlot { slot = slot, panel = state };
+            var input = PercentInput("PhotoFramingWeight" + slot, state.weights[slot], value => weight.SetWeight(Math.Clamp(value, 0, 100)));
             grid.Children.Add(PercentRow(composer.ImageFramingChoices[slot], input));
         }
         var panel = Column(
@@ -442,13 +417,10 @@ public sealed partial class MainWindow : Window
         // The outer column owns one fixed width; every control here just
         // fills it.
         panel.Width = 400;
-        // The composer can trigger a refresh only while the panel is shown; detaching clears it so
-        // a removed panel is not updated.
-        panel.AttachedToVisualTree += (_, _) =>
-            composer.ImageFramingRefresh = Refresh;
-        panel.DetachedFromVisualTree += (_, _) =>
-            composer.ImageFramingRefresh = null;
-        Refresh();
+        // The summary follows the composer only while the panel is shown.
+        panel.AttachedToVisualTree += state.OnAttached;
+        panel.DetachedFromVisualTree += state.OnDetached;
+        state.UpdateSummary();
         return panel;
     }
 }

@@ -22,11 +22,12 @@ public static partial class StandInServer
         new(@"^group-style-batches(/[^/]+/(continue|resume)|/[^/]+/items/[^/]+/retry)?$"),
         new(@"^supplier-import/analyze$"),
         new(@"^style-library/[^/]+/(match-batches|generated-outfits)$"),
+        new(@"^style-library/recipe-batches/[^/]+/continue$"),
         new(@"^video-workflows/(narrations|bgm/separate|jobs)$"),
         new(@"^model-portraits$"),
         new(@"^video-workflows/[^/]+/(produce|analyze|audio)$"),
         new(@"^video-workflows/my-voices/[^/]+/preview$"),
-        new(@"^print-center/calibration/analyze$"),
+        new(@"^print-center/(calibration/analyze|jobs|jobs/batch)$"),
         new(@"^live-video/jobs$"),
     ];
 

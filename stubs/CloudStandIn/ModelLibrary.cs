@@ -1,8 +1,8 @@
 // Stands in for the cloud backend's model library (private "model-library" and the shared
 // "public-model-library"), which cannot be had here: model photos, single avatars, previews,
 // model-scoped grooming boards and grooming looks, stored and served back by SHA-256; and the AI
-// model-portrait jobs, which the cloud bills: none is started without a balance (and the stand-in
-// runs no model), so the current job stays empty.
+// model-portrait and digital-human jobs, which the cloud bills: none is started without a balance
+// (and the stand-in runs no model), so the current job stays empty.
 using System.Text.Json.Nodes;
 
 namespace CloudStandIn;
@@ -152,8 +152,29 @@ public static partial class StandInServer
         }
         Add(list, "POST", "/cloud/model-portraits", true, c =>
             Task.FromResult(Balance(state, c.User!.AccountId) <= 0 ? Detail(402, RefusedForBalance) : Detail(501, "本机云端替身不提供 AI 模特生成。")));
-        Add(list, "POST", "/cloud/model-portraits/current/save", true, c => Task.FromResult(Detail(409, "没有可保存的 AI 模特。")));
-        Add(list, "GET", "/cloud/model-portraits/{job}/result", true, c => Task.FromResult(Detail(404, "没有这个 AI 模特任务。")));
+        foreach (var verb in new[] { "save", "save-head", "replace" })
+            Add(list, "POST", "/cloud/model-portraits/current/" + verb, true, c => Task.FromResult(Detail(409, "没有可保存的 AI 模特。")));
+        foreach (var view in new[] { "result", "head-result" })
+            Add(list, "GET", "/cloud/model-portraits/{job}/" + view, true, c => Task.FromResult(Detail(404, "没有这个 AI 模特任务。")));
+
+        // Digital humans: the quote (prices.json "cloud/digital-human-head", "-body", "-body-retry"); making one is billed.
+        Add(list, "GET", "/cloud/model-portraits/digital-human/capabilities", true, c =>
+        {
+            int Price(string line) => UnitPrice(state, "cloud", line, "")["pricePerCallCent"]!.GetValue<int>();
+            var (head, body) = (Price("digital-human-head"), Price("digital-human-body"));
+            return Task.FromResult(Json(new JsonObject
+            {
+                ["available"] = true, ["profile"] = "standard", ["price_cent"] = head + body, ["max_images"] = 4, ["supports_without_reference"] = true,
+                ["head_price_cent"] = head, ["body_price_cent"] = body, ["body_retry_price_cent"] = Price("digital-human-body-retry"),
+            }));
+        });
+        foreach (var path in new[] { "/cloud/model-portraits/digital-human", "/cloud/model-portraits/digital-human/body-only" })
+            Add(list, "POST", path, true, c =>
+                Task.FromResult(Balance(state, c.User!.AccountId) <= 0 ? Detail(402, RefusedForBalance) : Detail(501, "本机云端替身不提供数字人制作。")));
+        // The body stage continues the current job, and none can start here.
+        Add(list, "POST", "/cloud/model-portraits/current/body", true, c =>
+            Task.FromResult(state.Store.Get(c.User!.Scope, "model-portraits/current") is null ? Detail(409, "没有当前的模特制作任务。")
+                : Balance(state, c.User.AccountId) <= 0 ? Detail(402, RefusedForBalance) : Detail(501, "本机云端替身不提供数字人制作。")));
 
         // Model-scoped grooming boards (private library only).
         Add(list, "GET", "/cloud/model-library/{id}/grooming", true, c => Task.FromResult(List(state, c.User!.Scope, $"model-library/{c["id"]}/grooming", c)));

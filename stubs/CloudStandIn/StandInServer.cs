@@ -104,6 +104,7 @@ public static partial class StandInServer
         PublishedRoutes(list, state);
         QuoteRoutes(list, state);
         BrandRoutes(list, state);
+        PrintCenterRoutes(list, state);
         RelayRoutes(list, state);
         ConfigRoutes(list, state);
         // Everything else the clients call: the generic document store (see Generic).
@@ -200,6 +201,9 @@ public static partial class StandInServer
         foreach (var (key, value) in c.Query)
             if (key is not ("limit" or "offset") && !body.ContainsKey(key)) body[key] = value.ToString();
         var now = Now();
+        // A verb posted to what is neither a stored document nor a collection: there is nothing to act on.
+        if (method == "POST" && parentPath is not null && Verbs.Contains(last) && store.Get(scope, parentPath) is null && !store.HasBelow(scope, parentPath))
+            return Detail(404, "Not Found");
         if (method == "POST" && IsName(last) && parentPath is not null && Verbs.Contains(last) && store.Get(scope, parentPath) is { } target)
         {
             foreach (var (key, value) in body) if (!key.StartsWith('_')) target[key] = value?.DeepClone();

@@ -1,8 +1,8 @@
 // Stands in for the cloud backend's style library (private styles with their photos, cover,
-// backgrounds, grooming board and linked accessories; the public styles), which cannot be had
-// here. Pictures arrive as {sha256, mime, data_base64}, are checked against their SHA-256, kept
-// by it and served back (?thumbnail=1 scaled down). Extracting a photo is an AI job the cloud
-// bills: refused for want of balance.
+// backgrounds, grooming board and linked accessories; the public styles an admin publishes from
+// them), which cannot be had here. Pictures arrive as {sha256, mime, data_base64}, are checked
+// against their SHA-256, kept by it and served back (?thumbnail=1 scaled down). Extracting a photo
+// is an AI job the cloud bills: refused for want of balance.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -59,6 +59,11 @@ public static partial class StandInServer
         if (c.Q("thumbnail") == "1" && Thumbnails.Scale(data, 512) is { } small) return Results.Bytes(small, "image/jpeg");
         return Results.Bytes(data, holder?["mime"]?.GetValue<string>() ?? Media.Sniff(data, null));
     }
+
+    /// <summary>The public entry published from the caller's style, if any.</summary>
+    static JsonObject? PublicEntry(State state, Call c)
+        => state.Store.Children("public", "style-library/public").Select(x => x.Document)
+            .FirstOrDefault(p => Text(p, "source_style_id") == c["s"] && p["_owner"]?.GetValue<int>() == c.User!.AccountId);
 
     static JsonObject? Photo(JsonObject style, string photoId)
         => (style["photos"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(p => Text(p, "photo_id") == photoId);
@@ -147,6 +152,58 @@ public static partial class StandInServer
             style["cover"] = new JsonObject { ["sha256"] = sha, ["mime"] = mime, ["updated_at"] = NowSeconds() };
             return null;
         }));
+        Add(list, "DELETE", "/cloud/style-library/styles/{s}/cover", true, OnStyle(state, (c, style, body) => { style["cover"] = null; return null; }));
+        // An admin publishes a private style (with its cover) as a public one: one public entry per source style,
+        // replaced on a new publish; withdrawing sets withdrawn_at.
+        Add(list, "POST", "/cloud/style-library/styles/{s}/publish", true, c =>
+        {
+            if (!c.User!.IsAdmin) return Task.FromResult(Detail(403, "只有管理员可以发布公共风格。"));
+            lock (state.Gate)
+            {
+                if (state.Store.Get(c.User.Scope, StylePath(c)) is not { } style) return Task.FromResult(Detail(404, "风格不存在。"));
+                if (style["cover"] is not JsonObject cover) return Task.FromResult(Detail(409, "请先设置封面再发布。"));
+                var photos = (style["photos"] as JsonArray)?.OfType<JsonObject>().Where(p => Text(p, "sha256") is not null).ToList() ?? [];
+                var reference = photos.FirstOrDefault(p => Text(p, "photo_id") == Text(style, "hero_photo_id")) ?? photos.FirstOrDefault();
+                if (reference is null) return Task.FromResult(Detail(409, "风格还没有照片，不能发布。"));
+                var existing = PublicEntry(state, c);
+                var id = existing is null ? Guid.NewGuid().ToString("N") : Text(existing, "public_id")!;
+                static JsonObject Pick(JsonNode? from, params string[] keys)
+                {
+                    var picture = new JsonObject();
+                    foreach (var key in keys) picture[key] = from?[key]?.DeepClone();
+                    return picture;
+                }
+                var entry = new JsonObject
+                {
+                    ["public_id"] = id, ["name"] = Text(style, "name") ?? "", ["summary"] = Text(style, "summary") ?? "",
+                    ["cover"] = Pick(cover, "sha256", "mime"), ["reference"] = Pick(reference, "sha256", "mime"),
+                    ["published_at"] = NowSeconds(), ["source_created_at"] = style["created_at"]?.DeepClone() ?? 0, ["source_style_id"] = c["s"],
+                    ["published_by"] = c.User.Email, ["_owner"] = c.User.AccountId, ["withdrawn_at"] = 0, ["tags"] = new JsonArray(),
+                    ["background"] = style["background"] is JsonObject bg ? Pick(bg, "sha256", "mime", "width", "height", "type") : null,
+                    ["backgrounds"] = style["backgrounds"]?.DeepClone() ?? new JsonArray(),
+                    ["grooming"] = style["grooming"] is JsonObject g ? Pick(g, "sha256", "mime", "description", "updated_at") : null,
+                    ["companions"] = new JsonArray(((style["linked_items"] as JsonArray)?.OfType<JsonObject>() ?? []).Select(i => (JsonNode)new JsonObject
+                    {
+                        ["item_id"] = Text(i, "item_id"), ["name"] = Text(i, "name"), ["category"] = Text(i, "category"),
+                        ["sha256"] = Text(i, "sha256"), ["mime"] = Text(i, "mime"), ["name_en"] = Text(i, "name_english"),
+                    }).ToArray()),
+                    ["body_profile"] = style["body_profile"]?.DeepClone(),
+                };
+                if (entry["background"] is JsonObject publicBackground) publicBackground["updated_at"] = style["background"]!["created_at"]?.DeepClone();
+                return Task.FromResult(Json(DocumentStore.Public(state.Store.Put("public", "style-library/public/" + id, entry))));
+            }
+        });
+        Add(list, "POST", "/cloud/style-library/styles/{s}/unpublish", true, c =>
+        {
+            if (!c.User!.IsAdmin) return Task.FromResult(Detail(403, "只有管理员可以撤回公共风格。"));
+            lock (state.Gate)
+            {
+                if (PublicEntry(state, c) is not { } entry) return Task.FromResult(Detail(404, "这个风格没有发布。"));
+                entry["withdrawn_at"] = NowSeconds();
+                state.Store.Put("public", "style-library/public/" + Text(entry, "public_id"), entry);
+                return Task.FromResult(Json(new JsonObject()));
+            }
+        });
         Add(list, "GET", "/cloud/style-library/styles/{s}/backgrounds/{b}/image", true, c =>
             Task.FromResult(state.Store.Get(c.User!.Scope, StylePath(c)) is { } s
                 && (s["backgrounds"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(b => Text(b, "background_id") == c["b"]) is { } bg ? Picture(state, c, bg) : Detail(404, "背景不存在。")));

@@ -99,7 +99,8 @@ public static partial class StandInServer
             if (expectedSha.Length > 0 && expectedSha != sha || expectedSize >= 0 && expectedSize != data.LongLength)
                 return Detail(400, "上传内容与预授权不符。");
             state.Store.SaveBlob(data);
-            upload["sha256"] = sha; upload["received"] = true; upload["bytes"] = data.LongLength;
+            // The stored type is read from the bytes: a presign may announce none (application/octet-stream).
+            upload["sha256"] = sha; upload["received"] = true; upload["bytes"] = data.LongLength; upload["mime"] = Media.Sniff(data, Text(upload, "mime"));
             state.Store.Put(Sys, "uploads/" + c["id"], upload);
             return Results.Ok();
         });

@@ -4,27 +4,33 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 17 (style library, backgrounds): through the program's CloudStyleLibraryClient against the
-/// cloud stand-in, a saved background is made the style's current one and a removed background is
-/// gone from the style (StyleLibraryView's background manager, MainWindow.128.cs).
+/// Routes of the cloud stand-in a job reads, through the program's own clients: job 17 (style
+/// library, backgrounds: StyleLibraryView's background manager, MainWindow.128.cs) and job 15
+/// (product library: a product's card picture after its photo was uploaded).
 /// </summary>
 public class CloudStandInRoutesTests
 {
+    const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC";
+
+    static async Task<(string BaseUrl, string Token)> SignInAsync(Microsoft.AspNetCore.Builder.WebApplication cloud, string data, HttpClient http)
+    {
+        await cloud.StartAsync();
+        var baseUrl = cloud.Urls.Single() + "/cloud";
+        var invite = File.ReadAllLines(Path.Combine(data, "invite-codes.txt"))[0];
+        var accounts = new CloudAccountClient(http);
+        await accounts.RegisterAsync(baseUrl, "shop@example.com", "secret-1", invite, "", CancellationToken.None);
+        return (baseUrl, (await accounts.LoginAsync(baseUrl, "shop@example.com", "secret-1", CancellationToken.None)).Token);
+    }
+
     [Fact]
     public async Task StyleBackgroundIsActivatedAndDeleted()
     {
         var data = Path.Combine(Path.GetTempPath(), "aivideo-cloud-" + Guid.NewGuid().ToString("N"));
         await using var cloud = CloudStandIn.StandInServer.Create(["--data", data, "--urls", "http://127.0.0.1:0"]);
-        await cloud.StartAsync();
-        var baseUrl = cloud.Urls.Single() + "/cloud";
-        var invite = File.ReadAllLines(Path.Combine(data, "invite-codes.txt"))[0];
         using var http = new HttpClient();
-        var accounts = new CloudAccountClient(http);
-        await accounts.RegisterAsync(baseUrl, "styles@example.com", "secret-1", invite, "", CancellationToken.None);
-        var token = (await accounts.LoginAsync(baseUrl, "styles@example.com", "secret-1", CancellationToken.None)).Token;
+        var (baseUrl, token) = await SignInAsync(cloud, data, http);
         var picture = Path.Combine(data, "background.png");
-        await File.WriteAllBytesAsync(picture, Convert.FromBase64String(
-            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
+        await File.WriteAllBytesAsync(picture, Convert.FromBase64String(Png));
         var styles = new CloudStyleLibraryClient(http, baseUrl, token, Path.Combine(data, "cache"));
         await styles.CreateAsync("style-1", "通勤");
         await styles.UploadBackgroundAsync("style-1", "bg-1", "photo-1", "source-1", picture, active: true);
@@ -37,5 +43,22 @@ public class CloudStandInRoutesTests
         var deleted = await styles.DeleteBackgroundAsync("style-1", "bg-2");
         Assert.Equal(["bg-1"], deleted.Backgrounds!.Select(b => b.BackgroundId));
         Assert.Null(deleted.Background);
+    }
+
+    [Fact]
+    public async Task UploadedProductPhotoIsTheProductsCardPicture()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "aivideo-cloud-" + Guid.NewGuid().ToString("N"));
+        await using var cloud = CloudStandIn.StandInServer.Create(["--data", data, "--urls", "http://127.0.0.1:0"]);
+        using var http = new HttpClient();
+        var (baseUrl, token) = await SignInAsync(cloud, data, http);
+        var photo = Path.Combine(data, "front.png");
+        await File.WriteAllBytesAsync(photo, Convert.FromBase64String(Png));
+        var garments = new CloudGarmentClient(http, baseUrl, token);
+        await garments.CreateAsync("白色衬衫", "g-shirt-1");
+        await garments.UploadAssetAsync("g-shirt-1", photo, "upload-1", "PRODUCT_SOURCE", null);
+
+        var card = await garments.DownloadThumbnailAsync("g-shirt-1");
+        Assert.Equal(new byte[] { 0xff, 0xd8, 0xff }, card[..3]);
     }
 }

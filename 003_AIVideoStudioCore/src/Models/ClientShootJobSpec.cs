@@ -20,6 +20,8 @@ public sealed class ClientBoardJobSpec
     public string StyleId { get; set; } = "";
     public string StyleName { get; set; } = "";
     public string[] SourceIds { get; set; } = Array.Empty<string>();
+    public AIVideoStudio.Core.Services.CloudGarmentClient.CatalogCompanion[] Companions { get; set; } = Array.Empty<AIVideoStudio.Core.Services.CloudGarmentClient.CatalogCompanion>();
+    public AIVideoStudio.Core.Services.ModelIdentityLook? ModelLook { get; set; }
     /// <summary>The batch selection this board was made for; null for a board made on its own.</summary>
     public AIVideoStudio.Core.Services.ClientBoardBatchItem? Batch { get; set; }
     public string? SelectedColor { get; set; }

@@ -130,9 +130,9 @@ public static class DetailProductionAutomaticRecipeBuilder
         ArgumentNullException.ThrowIfNull(template);
         ArgumentNullException.ThrowIfNull(input);
         ArgumentNullException.ThrowIfNull(facts);
-        // Only the two registered layouts are accepted, and analysis templates are rejected even
-        // if their LayoutId matches. Build applies the same gate.
-        if (DetailProductionTemplateCatalog.IsAnalysisTemplate(template)
+        // Only registered templates (the bundled ones and private packs) on the two registered
+        // layouts are accepted. Build applies the same gate.
+        if (!DetailProductionTemplateCatalog.IsAnalysisTemplate(template)
             || template.LayoutId is not ("yep-original-v1" or "hu-original-v1"))
         {
             throw new InvalidOperationException("只允许使用已注册的详情模板。");
@@ -285,7 +285,7 @@ public static class DetailProductionAutomaticRecipeBuilder
         ArgumentNullException.ThrowIfNull(template);
         ArgumentNullException.ThrowIfNull(input);
         ArgumentNullException.ThrowIfNull(facts);
-        if (DetailProductionTemplateCatalog.IsAnalysisTemplate(template)
+        if (!DetailProductionTemplateCatalog.IsAnalysisTemplate(template)
             || template.LayoutId is not ("yep-original-v1" or "hu-original-v1"))
         {
             throw new InvalidOperationException("只允许使用已注册的详情模板。");

@@ -26,6 +26,16 @@ public sealed record DetailProductionFolderInput(
         Files.Where(file => file.State != "READ" || !file.WasRead)
             .Select(file => file.RelativePath + "：" + (file.Error ?? "文件未读取"))
             .ToArray();
+
+    /// <summary>
+    /// Keeps only the roles of images that are still part of this input, so role evidence for a
+    /// removed image is not carried on.
+    /// </summary>
+    public IReadOnlyList<DetailProductionImageRole> WithoutUnusedRoleEvidence(IReadOnlyList<DetailProductionImageRole> roles)
+    {
+        var images = Images.Select(image => image.ImageId).ToHashSet(StringComparer.Ordinal);
+        return roles.Where(role => images.Contains(role.ImageId)).ToArray();
+    }
 }
 
 /// <summary>

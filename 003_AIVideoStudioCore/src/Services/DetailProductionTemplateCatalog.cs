@@ -29,6 +29,7 @@ public sealed record DetailProductionTemplate(
     public int Revision { get; init; }
     public string CloudPackId { get; init; } = string.Empty;
     public int CloudVersion { get; init; }
+    public DetailProductionTemplateAvailability Availability { get; init; } = DetailProductionTemplateAvailability.Available;
 
     /// <summary>
     /// An empty list means every account may see the template. Otherwise either the account itself
@@ -47,6 +48,12 @@ public sealed record DetailProductionTemplate(
             string.Equals(account.Trim(), candidate.Trim(), StringComparison.OrdinalIgnoreCase));
 
     public bool RequiresSellingPoints => RequiredFields.Contains("selling_points", StringComparer.Ordinal);
+}
+
+public enum DetailProductionTemplateAvailability
+{
+    Available,
+    ComingSoon
 }
 
 public static class DetailProductionTemplateCatalog
@@ -89,6 +96,12 @@ public static class DetailProductionTemplateCatalog
     };
 
     public static IReadOnlyList<DetailProductionTemplate> All { get; } = [Yep, Hu];
+
+    /// <summary>
+    /// Identifying the product data uses no layout template: a run with it always analyses the
+    /// folder again and stops before generation.
+    /// </summary>
+    public static DetailProductionTemplate? Analyzer => null;
 
     public static bool IsAnalysisTemplate(string? templateId)
         => string.Equals(templateId, YepTemplateId, StringComparison.Ordinal)

@@ -40,11 +40,16 @@ public static partial class LocalPhotoPlan
         { ordinal++; if (raw != null) rows[Ordinal(raw["Key"], ordinal)] = raw.AsObject(); }
         // Each input product is paired with its scene row by index; the row lookup uses the
         // ordinal-keyed map built above.
-        var details = inputs.Products.Select((p, i) => (p, row: Row(product, p, i, rows))).ToArray();
-
         var pieces = new List<StyleLookPlanPiece>();
         var instructions = new List<StyleOutfitPieceInstruction>();
         var productsByPiece = new Dictionary<string, StyleOutfitProduct>();
+        // The assembly's closure: its cite, piece and shot steps read these shared locals.
+        var context = new AuthorContext
+        {
+            request = request, rows = rows, pieces = pieces, productsByPiece = productsByPiece, inputs = inputs,
+            instructions = instructions, referenceId = referenceId, targetPieceViews = targetPieceViews ?? [],
+        };
+        var details = inputs.Products.Select((p, i) => context.PairWithRow(p, i)).Select(static x => (p: x.Item1, row: x.Item2)).ToArray();
         var targetDetails = details.Where(x => x.p.Required).ToArray();
         // The explicit target-piece path needs at least one required product, because the first
         // required product supplies the fallback images.
@@ -64,15 +69,15 @@ public static partial class LocalPhotoPlan
                 // The boolean passed here is true only when this piece has no images and it shares
                 // the product with other pieces. The view list is used only when one exists at
                 // this index.
-                AddTarget(inputs, targetDetails[0].p, targetPieces[t].ProductId, targetPieces[t].EnglishDescription,
-                    targetImages!, targetImages is null && targetPieces.Count > 1, pieces, instructions, productsByPiece,
-                    targetPieceViews is { Count: > 0 } views && views.Count > t ? views[t] : null, targetPieces[t].Role);
+                context.AddTargetPiece(targetDetails[0].p, targetPieces[t].Role, targetPieces[t].EnglishDescription,
+                    targetImages!, targetImages is null && targetPieces.Count > 1,
+                    targetPieceViews is { Count: > 0 } views && views.Count > t ? views[t] : null);
             }
             // Required products after the first are still added as targets from their own rows.
             // Only the first one is split into the explicit pieces.
-            foreach (var old in targetDetails.Skip(1)) AddTarget(inputs, old.p, old.row, null, pieces, instructions, productsByPiece);
+            foreach (var old in targetDetails.Skip(1)) context.AddRowPiece(old.p, old.row);
         }
-        else foreach (var raw in targetDetails) AddTarget(inputs, raw.p, raw.row, null, pieces, instructions, productsByPiece);
+        else foreach (var raw in targetDetails) context.AddRowPiece(raw.p, raw.row);
         foreach (var companion in selection.Companions)
         {
             // Single requires exactly one product matching both the id and the first image hash. A
@@ -80,7 +85,7 @@ public static partial class LocalPhotoPlan
             var (p, row) = details.Single(x => x.p.ProductId == companion.ProductId && x.p.Images[0].Sha256 == companion.Images[0].Sha256);
             // Companions are added after all targets, so target pieces always come first in the
             // pieces list.
-            AddTarget(inputs, p, row, companionSheetIndex, pieces, instructions, productsByPiece);
+            context.AddRowPiece(p, row, companionSheetIndex);
         }
 
         var addedTextCompanions = new List<string>();
@@ -189,7 +194,7 @@ public static partial class LocalPhotoPlan
             // A new piece is recorded as style evidence from this reference and is given an
             // instruction that cites the reference.
             if (reusable == null) { pieces.Add(new StyleLookPlanPiece(pieceId, desc, false, role, false, true, null, false,
-                false, false, StyleCompanionSource.StyleEvidence, null, null, new[] { referenceId }, region)); instructions.Add(new StyleOutfitPieceInstruction(pieceId, Ref(referenceId) + ": " + desc)); }
+                false, false, StyleCompanionSource.StyleEvidence, null, null, new[] { referenceId }, region)); instructions.Add(new StyleOutfitPieceInstruction(pieceId, context.Ref(referenceId) + ": " + desc)); }
             bound[key] = pieceId; if (hasSupport) support.Add(key);
             // An object that needed a new piece is marked Omit, and an object bound to an existing
             // piece is marked UseSelection.
@@ -309,8 +314,8 @@ public static partial class LocalPhotoPlan
             // Shoes count when a footwear piece is a target, or when a lower target is present and
             // any piece in the outfit is footwear.
             var shoesTarget = targetRoleFamilies.Contains("footwear") || (lowerTarget && lowerFamily);
-            lowerHalfCrop = lowerTarget && shoesTarget ? PhotoEnglish.LowerHalfCrop.Both
-                : shoesTarget ? PhotoEnglish.LowerHalfCrop.Shoes : PhotoEnglish.LowerHalfCrop.Trousers;
+            lowerHalfCrop = lowerTarget && shoesTarget ? PhotoEnglish.LowerHalfCrop.LowerBodyToFeet
+                : shoesTarget ? PhotoEnglish.LowerHalfCrop.Footwear : PhotoEnglish.LowerHalfCrop.LowerBody;
         }
         var hasSelectedCompanion = pieces.Any(piece => piece.IsSelectedCompanion);
         // The lock wording depends on whether this is replication, whether the geometry lock is on
@@ -329,13 +334,13 @@ public static partial class LocalPhotoPlan
         // Only background auxiliaries that resolve to request media are kept. An empty result is
         // different from hasBackgroundPlate, which also matches on the id prefix.
         var backgroundBindings = inputs.Auxiliary?.Where(a => a.Role.Contains("background", StringComparison.OrdinalIgnoreCase))
-            .Select(authority => (authority, binding: MediaFor(request, authority)))
+            .Select(context.BindAuthority)
             .Where(static item => item.binding != null).ToArray() ?? [];
         // A negative start index is clamped to 0, and an unparsable value also gives 0.
         var backgroundStart = int.TryParse(Constraint(inputs, "BackgroundStartIndex"), NumberStyles.Integer,
             CultureInfo.InvariantCulture, out var requestedStart) ? Math.Max(0, requestedStart) : 0;
 
-        var photographyMediaName = Path.GetFileName(request.Media.FirstOrDefault(m => m.Role == "photography")?.Path ?? "");
+        var photographyMediaName = Path.GetFileName(request.Media.FirstOrDefault(context.IsReferenceMedia)?.Path ?? "");
         // The face-mask detection goes only by the photography file name, compared
         // case-insensitively.
         var usesFaceMask = photographyMediaName.Contains("headmask", StringComparison.OrdinalIgnoreCase)
@@ -349,9 +354,9 @@ public static partial class LocalPhotoPlan
             var targetModel = Flag(inputs, "IdentityFromTarget")
                 && pieces.FirstOrDefault(p => p.IsTarget) is { } targetPiece
                 && productsByPiece.TryGetValue(targetPiece.Id, out var modelProduct)
-                    ? Ref(modelProduct.Images[0].Id)
-                    : Ref("identity");
-            finalIdentityLockText = " " + PhotoEnglish.FinalIdentityLock(targetModel, Ref("identity"))
+                    ? context.Ref(modelProduct.Images[0].Id)
+                    : context.Ref("identity");
+            finalIdentityLockText = " " + PhotoEnglish.FinalIdentityLock(targetModel, context.Ref("identity"))
                 .Replace("\n", " ") + (usesFaceMask ? " " + (
                     "[FINAL MASKED REFERENCE LOCK — the reference face is a privacy redaction, not a face]\n"
                     + "The photography reference's face area is a flat privacy redaction, not a face, expression, "
@@ -363,7 +368,7 @@ public static partial class LocalPhotoPlan
                     + "and hair silhouette come from the reference.").Replace("\n", " ") : "");
         }
 
-        PhotoShotScript[]? shotScriptPlan = null;
+        (string, string)[]? shotScriptPlan = null;
         if (PhotoAngleMix.TryParse(Constraint(inputs, "ShotScriptMix"), out var mix)) shotScriptPlan = mix.Plan(shotRows.Count);
         else { var raw = Constraint(inputs, "ShotScript");
             if (raw is { Length: > 0 } && int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var script))
@@ -373,25 +378,26 @@ public static partial class LocalPhotoPlan
         // A head box is measured only for replication with a head. It falls back to the
         // masked-head measurement of the style reference.
         var replicateHeadBox = !inputs.Replicate || inputs.Headless ? null
-            : ReferenceComposition.MeasureHeadBox(request.Media.FirstOrDefault(m => m.Role == "photography")?.Path)
+            : ReferenceComposition.MeasureHeadBox(request.Media.FirstOrDefault(context.IsReferenceMedia)?.Path)
                 // Privacy masking often replaces the real head hull with a neutral flat fill. Its outer
                 // location, size and shape are still the authored head geometry; only its colour and
                 // features are replaced.
-                ?? ReferenceComposition.MeasureHeadMaskBox(request.Media.FirstOrDefault(m => m.Role == "getReferenceStyle")?.Path);
+                ?? ReferenceComposition.MeasureHeadMaskBox(request.Media.FirstOrDefault(context.IsReferenceSheet)?.Path);
         // This is the first target piece that qualifies for a back view, or -1.
         var backViewPiece = targetPieces is { Count: > 0 } recordedTargetPieces && targetPieceViews is { Count: > 0 } recordedViewLists
-            ? Enumerable.Range(0, recordedTargetPieces.Count).FirstOrDefault(Is, -1)
+            ? Enumerable.Range(0, recordedTargetPieces.Count).FirstOrDefault(context.HasBackView, -1)
             : -1;
         var backShotIndex = -1;
         // A back shot is chosen only for a non-replicated, non-headless batch of more than one
         // shot. An authored "back" view takes priority.
+        context.frames = frames;
         if (backViewPiece >= 0 && !inputs.Headless && !inputs.Replicate && inputs.ShotCount > 1)
         {
             for (var i = 0; i < shotRows.Count; i++)
                 if ((OptionalS(shotRows[i]["View"]) ?? "").Contains("back", StringComparison.OrdinalIgnoreCase)) { backShotIndex = i; break; }
             if (backShotIndex < 0)
             {
-                backShotIndex = Full(PhotoFraming.FullBody);
+                backShotIndex = context.LastFrameIndex([PhotoFraming.FullBody]);
                 // The back shot avoids the walk shot by moving to an earlier full-body frame when
                 // one exists.
                 if (backShotIndex == walkShotIndex && backShotIndex > 0)
@@ -403,8 +409,8 @@ public static partial class LocalPhotoPlan
                 }
                 // Without a full-body frame the fallback order is three-quarter, then half-body,
                 // then the last frame.
-                if (backShotIndex < 0) backShotIndex = Full(PhotoFraming.ThreeQuarter);
-                if (backShotIndex < 0) backShotIndex = Full(PhotoFraming.HalfBody);
+                if (backShotIndex < 0) backShotIndex = context.LastFrameIndex([PhotoFraming.ThreeQuarter]);
+                if (backShotIndex < 0) backShotIndex = context.LastFrameIndex([PhotoFraming.HalfBody]);
                 if (backShotIndex < 0) backShotIndex = frames.Count - 1;
             }
         }
@@ -413,12 +419,14 @@ public static partial class LocalPhotoPlan
         if (qualifiedHeight is not ("eye" or "varied" or "high" or "low")) qualifiedHeight = "varied";
         var eyeLevelShoot = qualifiedHeight == "eye";
         var heightLocks = new Dictionary<int, PhotoEnglish.ShotElevation>();
+        context.backShotIndex = backShotIndex; context.walkShotIndex = walkShotIndex; context.heightLocks = heightLocks;
         // Height locks need at least three shots and a mode other than eye level. Authored high or
         // low cameras are locked first.
         if (!inputs.Headless && !inputs.Replicate && Flag(inputs, "CropScaleLock") && shotRows.Count >= 3 && !eyeLevelShoot)
         {
             var cameraElevations = shotRows.Select(row => PhotoEnglish.ElevationOf([OptionalS(row["Camera"]) ?? ""])).ToArray();
-            var usableHeightShots = Enumerable.Range(0, shotRows.Count).Where(UsableHeightShot).ToArray();
+            var usableHeightShots = Enumerable.Range(0, shotRows.Count).Where(context.UsableHeightShot).ToArray();
+            var heightScope = new HeightShotScope { usableHeightShots = usableHeightShots };
             foreach (var index in usableHeightShots)
                 if (cameraElevations[index] is PhotoEnglish.ShotElevation.High or PhotoEnglish.ShotElevation.Low)
                     heightLocks[index] = cameraElevations[index];
@@ -426,30 +434,23 @@ public static partial class LocalPhotoPlan
             // A high shot is added only when none is locked yet. The low search excludes the index
             // that was just made high, so one shot never gets both.
             if (qualifiedHeight is "varied" or "high" && !heightLocks.Values.Any(value => value == PhotoEnglish.ShotElevation.High)
-                && NearestHeightShot(PhotoEnglish.ShotElevation.High, null) is var found && found >= 0)
+                && context.PickHeightShot(PhotoEnglish.ShotElevation.High, null, ref heightScope) is var found && found >= 0)
                     { highIndex = found; heightLocks[found] = PhotoEnglish.ShotElevation.High; }
             if (qualifiedHeight is "varied" or "low" && !heightLocks.Values.Any(value => value == PhotoEnglish.ShotElevation.Low)
-                && NearestHeightShot(PhotoEnglish.ShotElevation.Low, highIndex) is var other && other >= 0 && other != highIndex)
+                && context.PickHeightShot(PhotoEnglish.ShotElevation.Low, highIndex, ref heightScope) is var other && other >= 0 && other != highIndex)
                     heightLocks[other] = PhotoEnglish.ShotElevation.Low;
         }
 
-        var shots = shotRows.Select((row, index) =>
-        {
-            var items = ImageNumbers(row, targetCount, support, bound, pieces);
-            // A shot without its own environment falls back to the scene environment serialized as
-            // JSON text.
-            var environment = S(row["Environment"]); if (environment.Length == 0) environment = scene["Environment"]!.ToJsonString();
-            var camera = S(row["Camera"]); if (lensClause.Length > 0) camera = camera + ", " + lensClause;
-            // The measured camera height is used only for a non-empty camera line and a value from
-            // 0 to 100.
-            var measuredCamera = camera.Length > 0 && float.TryParse(Constraint(inputs, "MeasuredReferenceCameraHeightPercent"),
-                NumberStyles.Float, CultureInfo.InvariantCulture, out var cameraHeightPercent) && cameraHeightPercent >= 0 && cameraHeightPercent <= 100
-                    ? " The photographed subject's center of mass is at " + cameraHeightPercent.ToString("0.#", CultureInfo.InvariantCulture)
-                        + "% of image height from the bottom of the frame; convert that percentage for the requested crop. Do not infer height from clothing folds, hem position, foreshortening, body position or pose. Never make the target product read as shorter than its photographed length, because the body may look larger in some frames."
-                    : "";
-            return new StyleOutfitShot(S(row["Title"]), frames[index], S(row["View"]), S(row["Pose"]), S(row["Gesture"]),
-                Six(scene["Geometry"]), S(scene["Activity"]), S(scene["Shared"]), environment, camera + measuredCamera, items);
-        }).ToArray();
+        // Each shot is built by the closure's shot builder (BuildShot), which reads these locals.
+        context.bound = bound; context.fullBodyIndex = fullBodyIndex; context.targetOnlyStyling = targetOnlyStyling;
+        context.requireSupport = requireSupport; context.support = support; context.hasBackgroundPlate = hasBackgroundPlate;
+        context.headlessBodyVisible = headlessBodyVisible; context.lowerHalfCrop = lowerHalfCrop; context.backViewPiece = backViewPiece;
+        context.shotRows = shotRows; context.replicateHeadBox = replicateHeadBox!; context.cameraV2 = cameraV2;
+        context.shotScriptPlan = shotScriptPlan!; context.batchAngleVariation = batchAngleVariation; context.eyeLevelShoot = eyeLevelShoot;
+        context.lensFeel = lensFeel!; context.synthesizedAutoFraming = synthesizedAutoFraming; context.backgroundBindings = backgroundBindings;
+        context.backgroundStart = backgroundStart; context.finalIdentityLockText = finalIdentityLockText;
+        context.finalTargetLockText = finalTargetLockText; context.overheadView = overheadView;
+        var shots = shotRows.Select((row, index) => context.BuildShot(row!, index)).ToArray();
         var languageGeometry = Six(scene["Geometry"]);
         var activity = S(scene["Activity"]);
         var targetDescriptions = pieces.Where(piece => piece.IsTarget)
@@ -475,10 +476,10 @@ public static partial class LocalPhotoPlan
             : S(scene["Shared"]);
         var firstTarget = pieces.FirstOrDefault(p => p.IsTarget);
         var targetModelRef = firstTarget != null && productsByPiece.TryGetValue(firstTarget.Id, out var firstTargetProduct)
-            ? Ref(firstTargetProduct.Images[0].Id)
+            ? context.Ref(firstTargetProduct.Images[0].Id)
             : null;
         var targetRefs = contractV2
-            ? pieces.Where(p => p.IsTarget).SelectMany(PieceRefs).Distinct(StringComparer.Ordinal).ToArray()
+            ? pieces.Where(p => p.IsTarget).SelectMany(context.PieceRefs).Distinct(StringComparer.Ordinal).ToArray()
             : Array.Empty<string>();
 
         // The cue order carries meaning. Identity comes first, then the style reference, then the
@@ -487,7 +488,7 @@ public static partial class LocalPhotoPlan
                 inputs.GeneratedIdentity
                     ? "GENERATED PERSON — sole appearance authority: "
                       + generatedIdentityEnglish + " "
-                    : Ref("identity") + " [" + identityAuthority + "] ")) + Ref(referenceId) + " ["
+                    : context.Ref("identity") + " [" + identityAuthority + "] ")) + context.Ref(referenceId) + " ["
             + styleAuthority + "] ";
         if (targetProductLockText.Length > 0) cue += targetProductLockText + " ";
         if (inputs.GeneratedIdentity) cue += "Any redacted, blank or obscured head area on a supplied "
@@ -495,7 +496,7 @@ public static partial class LocalPhotoPlan
             + "from this generated person profile. ";
         if (contractV2 && !inputs.Headless && !inputs.GeneratedIdentity)
         {
-            cue += IdentityFromReferenceClause();
+            cue += context.IdentityFromReferenceClause();
             // The text is validated before it is appended, so a validation failure stops assembly
             // before the cue changes.
             PhotoEnglish.Validate(" IDENTITY SOURCE BOUNDARY — the identity image supplies only the face, hair, skin tone and visible facial features. Its clothing, accessories, pose and background are never evidence for this outfit; the locked target images are the sole clothing authority.");
@@ -551,9 +552,9 @@ public static partial class LocalPhotoPlan
             var backgroundImageCue = backgroundBindings.Length == 1
                 ? "@Image" + backgroundBindings[0].binding!.Index
                 : "the background plate cited in each shot";
-            var styleImageCue = Ref(referenceId);
+            var styleImageCue = context.Ref(referenceId);
             var roleLine =
-                     " IMAGE ROLES — " + Ref("identity") + " identity only; "
+                     " IMAGE ROLES — " + context.Ref("identity") + " identity only; "
                      + (targetModelRef ?? "the locked target image")
                      + " locked target product; " + styleImageCue + " style and pose evidence only, never environment; "
                      + backgroundImageCue + " background plate and the only environment. "
@@ -642,9 +643,9 @@ public static partial class LocalPhotoPlan
             cue += " IDENTITY VISIBILITY — @Image1 is the visible head and hair authority for this shot. The face may be partly covered by a phone, turned away, small or seen in a mirror; preserve the visible head shape, hair, skin tone and any visible facial features, and never crop the head out or omit it. Do not copy the phone, hand, mirror, pose or background from @Image1.";
         var multiTargetPieces = pieces.Count(p => p.IsTarget) > 1;
         if (inputs.Headless && headlessBodyVisible)
-            cue += " STYLE REFERENCE BODY — " + Ref(referenceId)
+            cue += " STYLE REFERENCE BODY — " + context.Ref(referenceId)
                 + " shows the intended headless body framing: keep its visible torso, arms, hands and hand placement, leg line, garment support, environment and light. Never add a head, face or hair; when the upper torso is visible, keep a natural neck and shoulders above the collar and never crop at the collar or leave a hollow neckline. Never turn the body into a different person, and never reduce the frame to a product-only still life.";
-        else cue += " STYLE REFERENCE PERSON — " + Ref(referenceId) + " may show a different person; that person is not this model and never "
+        else cue += " STYLE REFERENCE PERSON — " + context.Ref(referenceId) + " may show a different person; that person is not this model and never "
             + "supplies identity: do not reproduce or blend their face, hairline, hair length, hair colour, eyebrows, makeup or skin tone. "
             + (multiTargetPieces
                 ? (hasBackgroundPlate
@@ -676,8 +677,8 @@ public static partial class LocalPhotoPlan
             var eyewearTarget = pieces.Any(p => p.IsTarget && TargetGeometryEngagesEyewearCrop(p.WearingRole));
             var eyewearCompanion = pieces.Any(p => !p.IsTarget && TargetGeometryEngagesEyewearCrop(p.WearingRole));
             if (eyewearTarget) cue += " IDENTITY EYEWEAR LOCK (over photography/style and outfit) — the target product is eyewear worn in the same position, so it replaces any identity eyewear and must appear on the face consistently in every shot.";
-            else if (eyewearCompanion) cue += " IDENTITY EYEWEAR LOCK (over photography/style and outfit) — " + Ref("identity") + " is the authority for the selected person's face. If " + Ref("identity") + " wears eyewear, keep that exact pair and never add the authored pair on top. If " + Ref("identity") + " has no eyewear, the one authored eyewear piece may be added: keep that exact pair — same frames, lens shape, colour, opacity and wearing position — in every shot of the batch, and never drop it in some shots or swap it for another pair.";
-            else cue += " IDENTITY EYEWEAR LOCK (over photography/style and outfit) — " + Ref("identity") + " is the only authority for the selected person's eyewear. If glasses or other eyewear are visible there, keep the exact same frames, lens shape, colour, opacity and wearing position in every shot; never remove them, replace them or hide them because the style reference or the outfit does not show them. If there is no eyewear there, do not add glasses; no authored look may introduce eyewear of its own.";
+            else if (eyewearCompanion) cue += " IDENTITY EYEWEAR LOCK (over photography/style and outfit) — " + context.Ref("identity") + " is the authority for the selected person's face. If " + context.Ref("identity") + " wears eyewear, keep that exact pair and never add the authored pair on top. If " + context.Ref("identity") + " has no eyewear, the one authored eyewear piece may be added: keep that exact pair — same frames, lens shape, colour, opacity and wearing position — in every shot of the batch, and never drop it in some shots or swap it for another pair.";
+            else cue += " IDENTITY EYEWEAR LOCK (over photography/style and outfit) — " + context.Ref("identity") + " is the only authority for the selected person's eyewear. If glasses or other eyewear are visible there, keep the exact same frames, lens shape, colour, opacity and wearing position in every shot; never remove them, replace them or hide them because the style reference or the outfit does not show them. If there is no eyewear there, do not add glasses; no authored look may introduce eyewear of its own.";
         }
         if (!inputs.Headless && rawBodyRatio.Length > 0)
         {
@@ -736,7 +737,7 @@ public static partial class LocalPhotoPlan
         }
         if (!inputs.Replicate && pieces.Any(p => p.IsTarget))
         {
-            var styleImage = request.Media.FirstOrDefault(m => m.Role == "getReferenceStyle");
+            var styleImage = request.Media.FirstOrDefault(context.IsReferenceBinding);
             var crossCheck = styleImage == null ? "the style reference" : "@Image" + styleImage.Index;
             const string NoInventedItems = " these listed pieces are the only worn and carried items; never invent another.";
             var boundary = $" STYLE REFERENCE CONTENT BOUNDARY — {crossCheck} is style evidence and a styling source. "
@@ -765,7 +766,7 @@ public static partial class LocalPhotoPlan
         }
         if (replicateVariation)
         {
-            var style = request.Media.FirstOrDefault(m => m.Role == "getReferenceStyle");
+            var style = request.Media.FirstOrDefault(context.IsReferenceBinding);
             var reference = style == null ? "the reference" : "@Image" + style.Index;
             var replacement = $" REFERENCE REPLACEMENT BOUNDARY — {reference} is the pose, framing, camera, environment and light authority only. "
                 + "Its version of every wearing role covered by a listed target product is NOT part of this outfit: never copy, approximate, layer or substitute the reference's own garment in that role, even when it has the same colour, material or silhouette. "

@@ -132,19 +132,17 @@ public static partial class LocalPhotoPlan
 
             // This counts every fixed_action authority in the shoot, not only the one for this
             // shot. It drives the isolation note below.
-            var fixedActionCount = (inputs.Auxiliary ?? []).Count(authority => authority.Role == "fixed_action");
-            var fixedAction = (inputs.Auxiliary ?? []).FirstOrDefault(authority => authority.Role == "fixed_action" &&
-                authority.Image is not null &&
-                PhotoVisualSlot.Index(authority.Image) == i);
+            var fixedActionCount = (inputs.Auxiliary ?? []).Count(authority => authority.Role.StartsWith("fixed_action", StringComparison.Ordinal));
+            // A fixed action belongs to the shot its role names ("fixed_action_shot_2" is shot 2).
+            var fixedAction = (inputs.Auxiliary ?? []).FirstOrDefault(authority => authority.Role == "fixed_action_shot_" + (i + 1) &&
+                authority.Image is not null);
             if (fixedAction is not null)
             {
-                // The lock is written only when a media entry points to this same authority
-                // object, with the same URL and the fixed-action category. Otherwise the shot gets
-                // no pose lock, even though fixedAction is set.
+                // The lock is written only when a media entry binds this same authority with the
+                // same image bytes. Otherwise the shot gets no pose lock, even though fixedAction is set.
                 var reference = request.Media.FirstOrDefault(media =>
-                    ReferenceEquals(media.Authority, fixedAction) &&
-                    media.RawUrl == fixedAction.Image &&
-                    media.AssetCategory == MediaProfiles.FixedAction);
+                    media.SourceId == fixedAction.Id &&
+                    media.Sha256.Equals(fixedAction.Image.Sha256, StringComparison.OrdinalIgnoreCase));
                 if (reference is not null)
                 {
                     var lock_ = $" FIXED ACTION LOCK — @Image{reference.Index} is the sole body-pose authority for this shot: copy its body orientation, stance and weight distribution, hands and arms, legs, torso and visible action; adapt only the body parts inside this shot's assigned framing and never pull back, widen or reframe to reveal a body part outside the crop.";
@@ -532,10 +530,10 @@ public static partial class LocalPhotoPlan
                 ? " [FINAL LOWER-BODY IDENTITY NOTE — no head is in this frame] The identity lock and the final identity lock apply to the other shots only: this frame has no head or face, so do not render one. Keep the person's body proportions and skin tone on the visible lower body; do not add a face, head, neck or facial expression."
                 : finalIdentityLockText;
 
-            var anyBare = pieces.Any(piece =>
-                piece.ClaspState is OutfitClasp.BareEdge or OutfitClasp.RawEdge or OutfitClasp.WithoutZipper);
-            var claspStatedPieces = pieces.Where(piece =>
-                piece.ClaspState != OutfitClasp.Unknown).ToArray();
+            // This build's plan pieces record no clasp state (StyleLookPlanPiece has none), so no
+            // piece is bare and none states a clasp; the closure locks below stay off.
+            var anyBare = false;
+            var claspStatedPieces = Array.Empty<StyleLookPlanPiece>();
 
             // Bare, raw or zipperless pieces take precedence and give the hardware-count lock.
             // Otherwise any piece with a stated clasp is listed in the zero-closure lock. With no
@@ -544,14 +542,14 @@ public static partial class LocalPhotoPlan
                 ? " FINAL CLOSURE COUNT LOCK — the target product image is the only authority for closure hardware. Count its zipper sliders and pulls in this exact view and render exactly that count in the same positions. If it shows one zipper slider, the output has exactly one; the bottom hem has no second slider, no two-way zipper and no extra pull. Do not apply a puffer-jacket two-way zipper prior; never add hardware that is not visible on the target."
                 :
                     claspStatedPieces.Length != 0
-                    ? " FINAL CLOSURE COUNT LOCK — the target product image is the only authority for closures. " + string.Join("; ", claspStatedPieces.Select(piece => piece.Role)) + " has zero closures: render the front as one continuous closed panel with no zipper, half-zip, buttons, snaps, placket or front opening. Do not borrow a closure, opening or front seam from the style reference, a companion, the pose or another garment; the style reference's own zip-up hoodie, jacket or cardigan is not evidence for this target. Keep the target's neckline, pocket and hem exactly as its reference shows."
+                    ? " FINAL CLOSURE COUNT LOCK — the target product image is the only authority for closures. " + string.Join("; ", claspStatedPieces.Select(piece => piece.WearingRole)) + " has zero closures: render the front as one continuous closed panel with no zipper, half-zip, buttons, snaps, placket or front opening. Do not borrow a closure, opening or front seam from the style reference, a companion, the pose or another garment; the style reference's own zip-up hoodie, jacket or cardigan is not evidence for this target. Keep the target's neckline, pocket and hem exactly as its reference shows."
                     : "";
 
             var actionDivergence = Flag(inputs, "AnchorEdit") ? AnchorActionDivergenceInstruction : "";
 
             // Shot ids are numbered from 1, so index 0 becomes "T1". The final locks are joined in
             // this fixed order, with the half-body crop, closure and anchor notes at the end.
-            return new StyleOutfitShot("T" + (i + 1), pieces.Select(piece => piece.Type).ToArray(),
+            return new StyleOutfitShot("T" + (i + 1), pieces.Select(piece => piece.Id).ToArray(),
                 Array.Empty<StyleOutfitState>(), outfitViews, "", "", "", "", "", Array.Empty<StyleOutfitStateInstruction>(),
                 new StyleOutfitPerformance(body, body, hands, gaze, camera, used, visibility,
                     performance + finalTargetLockText + backgroundNote + targetLock + finalIdentity + halfBodyCropLock + closureLock + actionDivergence, action), new StyleOutfitPhotography(
