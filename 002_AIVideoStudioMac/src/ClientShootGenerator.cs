@@ -69,7 +69,16 @@ public static class ClientShootGenerator
         string? textCompanions = null,
         int shotPlan = 0,
         string? shotMix = null,
-        bool shotWalk = false)
+        bool shotWalk = false,
+        int backgroundStartIndex = 0,
+        int companionSeed = 0,
+        IReadOnlyList<PhotoFixedActionSource>? fixedActions = null,
+        bool identityFromTarget = false,
+        bool forceNewActions = false,
+        bool identityFaceMayBeCovered = false,
+        bool referenceBatchContractV2 = false,
+        bool anchorEdit = false,
+        string? stylingBrief = null)
     {
         var log = progress ?? (_ => { });
         if (targets.Count == 0) throw new InvalidOperationException("请先选择要拍摄的商品图。");
@@ -101,6 +110,14 @@ public static class ClientShootGenerator
         if (shotPlan > 0) Set("ShotScript", shotPlan.ToString(System.Globalization.CultureInfo.InvariantCulture));
         Set("ShotScriptMix", shotMix);
         Flag("ShotWalk", shotWalk);
+        if (backgroundStartIndex > 0) Set("BackgroundStartIndex", backgroundStartIndex.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        if (companionSeed != 0) Set("CompanionSelectionSeed", companionSeed.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        Flag("IdentityFromTarget", identityFromTarget);
+        Flag("ForceNewActions", forceNewActions);
+        Flag("IdentityFaceMayBeCovered", identityFaceMayBeCovered);
+        Flag("ReferenceBatchContractV2", referenceBatchContractV2);
+        Flag("AnchorEdit", anchorEdit);
+        Set("StylingBrief", stylingBrief);
 
         // Separately bound sources, each restricted to its own role.
         var auxiliary = new List<StyleOutfitAuthority>();
@@ -116,6 +133,10 @@ public static class ClientShootGenerator
             Add("action-" + index, "action", path);
         foreach (var (path, index) in (styleBackgroundPaths ?? []).Select((path, index) => (path, index)))
             Add("background-" + index, "background", path);
+        // A fixed action image binds to its own shot only (the prompt compiler looks for
+        // "fixed_action_shot_N").
+        foreach (var action in fixedActions ?? [])
+            Add("fixed-action-" + action.Shot, "fixed_action_shot_" + action.Shot, action.Path);
 
         log("按风格、商品与人物编排整组拍摄…");
         var prepared = await ClientStyleOutfitPreparation.PrepareAsync(direction, targets, source, identityPath ?? "", headless,

@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window {
                 job => job.ClientBoard.AttemptToken!, StringComparer.Ordinal);
             var version = detailVersion;
             var execution = owner.StartClientBoardEntriesAsync(style.StyleId, chosen, raw, model, gender, style.Name,
-                productUploadId => UpdateClientBatch(version, productUploadId, retry: true), attempts, meta.GroupId, meta.GroupName);
+                null, attempts, meta.GroupId, meta.GroupName);
             // A task that has already failed is awaited here so the error reaches this caller;
             // otherwise it is left running and observed in the background.
             if (execution.IsFaulted) await execution;

@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
         var selectVideo = Button("选择视频", () => PickVideoBatchReferenceAsync(row, item));
         selectVideo.Name = "VideoBatchChooseReference";
         // Clearing also deselects, since an item without a reference video is not left selected.
-        var clear = Button("清除", () => UpdateVideoBatchItem(item, updated => { updated.ReferenceVideoPath = null; updated.IsSelected = false; }));
+        var clear = Button("清除", () => { vm.Composer.SetVideoBatchReference(item, null); item.IsSelected = false; });
         clear.Name = "VideoBatchClearReference";
         var tools = new WrapPanel();
         foreach (var b in new[] { selectVideo, clear })
@@ -258,7 +258,7 @@ public sealed partial class MainWindow : Window
             if (width <= 0) return;
             var narrow = width < 900;
             // Layout is rebuilt only when crossing the 900 px threshold, not on every size change.
-            if (narrow == IsNarrowPhotoGridLayout(row)) return;
+            if (narrow == (row.ColumnDefinitions.Count == 1)) return;
             // Narrow layout stacks into one column: checkbox row 0, preview row 1, text row 2;
             // wide keeps text and preview side by side.
             row.ColumnDefinitions = narrow ? new ColumnDefinitions("*") : new ColumnDefinitions("*,160");

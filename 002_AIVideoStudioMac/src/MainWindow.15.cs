@@ -35,10 +35,10 @@ public sealed partial class MainWindow : Window
         TextBox titleBox = Input(c, nameof(ComposerViewModel.Title));
         titleBox.Name = "CreationTitle";
         titleBox.MaxLength = 50;
-        fields.Children.Add(dyn("", titleBox));
-        var resolutionChoice = Choice(["720P", "1080P"], Settings.DefaultVideoResolution, v => vm.Composer.SetPreferredVideoResolution(v));
+        fields.Children.Add(Field("", titleBox));
+        var resolutionChoice = Choice(["720P", "1080P"], Settings.DefaultVideoResolution, new CachedLambdas().SaveDefaultResolution);
         resolutionChoice.Name = "VideoResolutionChoice";
-        var resolutionPanel = dyn("", resolutionChoice);
+        var resolutionPanel = Field("", resolutionChoice);
         fields.Children.Add(resolutionPanel);
         Grid.SetColumn(resolutionPanel, 1);
         Grid durationContainer = new();
@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
         durationChoice.Bind(Visual.IsVisibleProperty, new Binding(nameof(ComposerViewModel.IsSelfDirectedVideo)) { Source = c });
         durationContainer.Children.Add(durationChoice);
         ToolTip.SetTip(durationContainer, BoundText(c, nameof(ComposerViewModel.OutputDurationText), 12));
-        Control durationField = dyn("", durationContainer);
+        StackPanel durationField = Field("", durationContainer);
         fields.Children.Add(durationField);
         Grid.SetColumn(durationField, 2);
         TextBlock aspect = BoundText(c, nameof(ComposerViewModel.VideoAspectText), 13, "#A2A7B0");
@@ -80,7 +80,7 @@ public sealed partial class MainWindow : Window
         ToolTip.SetTip(edition, c.VideoEditionSummary);
         StackPanel aspectStack = Column(aspect, edition);
         aspectStack.Spacing = 3;
-        var aspectField = dyn("", aspectStack);
+        var aspectField = Field("", aspectStack);
         fields.Children.Add(aspectField);
         Grid.SetColumn(aspectField, 3);
         TextBlock original = BoundText(c, nameof(ComposerViewModel.OriginalBadgeText), 12, "#A2A7B0");
@@ -160,7 +160,8 @@ public sealed partial class MainWindow : Window
         footer.Name = "CreationFixedFooter";
         footer.Padding = new Thickness(16, 8);
         footer.Margin = new Thickness(0);
-        footer.SizeChanged += (_, _) => CompactVideoFooter();
+        // The narrow/wide layout switch is ComposerLayout (MainWindow.152.cs).
+        footer.SizeChanged += new ComposerLayout { layout = layout, actions = actions, messages = messages, fields = fields, durationField = durationField, aspectField = aspectField }.OnSizeChanged;
         return footer;
     }
 
@@ -175,6 +176,32 @@ public sealed partial class MainWindow : Window
         finally
         {
             photoScreenWork.Remove(work);
+        }
+    }
+
+    // The operation stays owned while VideoOperationWatch (MainWindow.152.cs) finds it current:
+    // a changed task kind, mode, capture, session or a detached owner cancels it.
+    async Task VideoOwnedCoreAsync(Control owner, Func<Func<bool>, CancellationToken, Task> action)
+    {
+        var c = vm.Composer;
+        using var operation = CancellationTokenSource.CreateLinkedTokenSource(photoScreenLifetime.Token);
+        VideoOperationWatch watch = new()
+        {
+            operation = operation, c = c, window = this, owner = owner,
+            mode = c.VideoPresentationIndex, capture = c.VideoCaptureIndex, compilation = c.IsCompilationMode,
+            epoch = Interlocked.Read(ref photoBatchSessionEpoch), session = PhotoBatchSession(),
+            generation = Interlocked.Read(ref creationOperationGeneration)
+        };
+        c.PropertyChanged += watch.OnComposerChanged;
+        owner.DetachedFromVisualTree += watch.OnDetached;
+        AIVideoStudio.App.Services.SettingsChanged += watch.CancelIfSessionChanged;
+        try { await action(watch.IsCurrent, operation.Token); }
+        catch (OperationCanceledException) when (operation.IsCancellationRequested) { }
+        finally
+        {
+            c.PropertyChanged -= watch.OnComposerChanged;
+            owner.DetachedFromVisualTree -= watch.OnDetached;
+            AIVideoStudio.App.Services.SettingsChanged -= watch.CancelIfSessionChanged;
         }
     }
 
@@ -261,161 +288,17 @@ public sealed partial class MainWindow : Window
         root.Children.Add(mainFrame);
         root.Children.Add(strip);
         Grid.SetRow(strip, 1);
-        Dictionary<(string Path, int Revision), Grid> cards = new();
-        (string Path, int Revision)? rendered = null;
-        bool initialized = false;
-        int ordinal = 0;
-        Button plus = Button("+", () => VideoChooseImagesAsync(owner));
+        // Another build's tile rendering (selected-image stage, PhotoObjectFigure tiles) stood here;
+        // this build renders the sources and detail images with VideoSourcesEditor (MainWindow.152.cs).
+        VideoSourcesEditor editor = new() { window = this, owner = owner, c = vm.Composer, main = main, tiles = tiles, cards = new(), detailCards = new() };
+        Button plus = Button("+", editor.ChooseImagesAsync);
         plus.Name = "VideoClothingAddTile";
         plus.Width = 56;
         plus.Height = 60;
-
-        void Rebuild()
-        {
-            LeaseTimeTask();
-            NotifyPresentationChanged();
-            if (!ReferenceEquals(currentPage, owner)) return;
-            bool createNew = rendered == null || rendered.Value.Path != vm.Composer.SelectedImagePath;
-            Synchronize(tiles, Array.Empty<Control>());
-            if (createNew)
-            {
-                while (main.Children.Count > 0) main.Children.RemoveAt(main.Children.Count - 1);
-                main.Transitions = new Transitions();
-                bool reduceMotion = false;
-                try
-                {
-                    reduceMotion = Avalonia.Application.Current?.RequestedThemeVariant == ThemeVariant.Dark &&
-                        typeof(AccessibilitySettings).GetProperty(nameof(AccessibilitySettings.HighContrast))?.GetValue(null) is true;
-                }
-                catch (TargetInvocationException) { }
-                main.Bind(Panel.BackgroundProperty, reduceMotion
-                    ? new Binding("FilmPaper")
-                    : new Binding("$parent[Window].FilmPaper"));
-                main.Transitions = [new BrushTransition { Property = Panel.BackgroundProperty, Duration = TimeSpan.FromMilliseconds(reduceMotion ? 0 : 160), Easing = new QuadraticEaseOut() }];
-                main.Opacity = 1;
-
-                if (!string.IsNullOrWhiteSpace(vm.Composer.SelectedImagePath))
-                {
-                    var (image, marker, shadow) = PhotoObjectFigure(vm.Composer.SelectedImagePath, $"创作中宫 · {Path.GetFileName(vm.Composer.SelectedImagePath)}", 1.15, owner);
-                    shadow.Name = "VideoClothingSelectedImageObject";
-                    shadow.CornerRadius = new CornerRadius(22);
-                    shadow.Bind(Layoutable.MarginProperty, new Binding("$self.Bounds") { Converter = new FuncValueConverter<Rect, Avalonia.Thickness>(r => new Avalonia.Thickness(r.Width * .065, r.Height * .070) + new Avalonia.Thickness(2)) });
-                    shadow.Bind(Layoutable.WidthProperty, new Binding("$self.Bounds") { Converter = new FuncValueConverter<Rect, double>(r => r.Width * .870) });
-                    shadow.Bind(Layoutable.HeightProperty, new Binding("$self.Bounds") { Converter = new FuncValueConverter<Rect, double>(r => r.Height * .864) });
-                    FixedPlaceholder icon = FixedPlaceholder("上次使用的素材清空，点击重选。", $"placeholder-grid/81400-15-orange3/frame-{ordinal++:0000}.png");
-                    icon.Name = "VideoClothingMainPlaceholder";
-                    icon.HorizontalAlignment = HorizontalAlignment.Center;
-                    icon.VerticalAlignment = VerticalAlignment.Center;
-                    Button clear = Overlay($"placeholder-grid/81400-15-orange3/frame-{ordinal++:0000}.png", "移除本图", new System.Action(() =>
-                    {
-                        FileInputBehavior.MarkUserAdmission();
-                        vm.Composer.RemoveProductImage(vm.Composer.SelectedProductImage);
-                    }));
-                    clear.Name = "VideoClothingMainClear";
-                    clear.Margin = new Thickness(8);
-                    clear.HorizontalAlignment = HorizontalAlignment.Right;
-                    clear.VerticalAlignment = VerticalAlignment.Top;
-                    marker.IsHitTestVisible = false;
-                    clear.ZIndex = 4;
-                    main.Children.Add(shadow);
-                    main.Children.Add(image);
-                    main.Children.Add(marker);
-                    main.Children.Add(clear);
-                    main.Children.Add(icon);
-                }
-                rendered = (vm.Composer.SelectedImagePath ?? "", vm.Composer.SelectedStateRevision);
-            }
-            while (tiles.Children.Count > (initialized ? 0 : 2)) tiles.Children.RemoveAt(tiles.Children.Count - 1);
-
-            int prepared = 0;
-            var visiblePaths = vm.Composer.ProductImages.Select(i => i.PreviewPath).Where(path => !string.IsNullOrWhiteSpace(path)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            foreach (var removed in cards.Where(pair => !visiblePaths.Contains(pair.Key.Path)).ToArray())
-            {
-                removed.Value.Children.Clear();
-                cards.Remove(removed.Key);
-            }
-            foreach (LocalImageItem item in vm.Composer.ProductImages)
-            {
-                if (!File.Exists(item.PreviewPath)) continue;
-                (string Path, int Revision) key = (item.PreviewPath, item.Revision);
-                bool newCard = !cards.TryGetValue(key, out Grid? tile);
-                if (!newCard && !ReferenceEquals(tiles.Children[prepared], tile))
-                {
-                    for (int existing = 0; existing < tiles.Children.Count; existing++)
-                        if (ReferenceEquals(tiles.Children[existing], tile)) tiles.Children.RemoveAt(existing);
-                }
-                if (newCard)
-                {
-                    var (image, frame, tileShadow) = PhotoObjectFigure(item.PreviewPath, $"{item.Side} · {Path.GetFileName(item.FilePath)}", .92, owner);
-                    tileShadow.CornerRadius = new CornerRadius(9);
-                    tileShadow.Bind(Layoutable.WidthProperty, new Binding("$self.Bounds") { Converter = new FuncValueConverter<Rect, double>(r => Math.Max(0, r.Width * .76)) });
-                    tileShadow.Bind(Layoutable.HeightProperty, new Binding("$self.Bounds") { Converter = new FuncValueConverter<Rect, double>(r => Math.Max(0, r.Height * .84)) });
-                    Button chooseItem = Button("", () =>
-                    {
-                        vm.Composer.SelectedProductImage = item;
-                        notification.Text = "";
-                    });
-                    chooseItem.Opacity = 0;
-                    chooseItem.Background = new SolidColorBrush(Colors.Transparent);
-                    chooseItem.BorderThickness = new Thickness(0);
-                    chooseItem.Padding = default;
-                    chooseItem.CornerRadius = new CornerRadius(11);
-                    Control visual = new Border { CornerRadius = new CornerRadius(9), Child = new Panel { Background = Frosted(new SolidColorBrush(Colors.Black), .45), Children = { image, frame, chooseItem } } };
-                    Control tileCard = Elevated(visual, 18, .11);
-                    tileCard.Name = "VideoClothingThumbnailEditObject";
-                    Button remove = Overlay($"placeholder-grid/81400-15-orange3/frame-{ordinal++:0000}.png", "移除本图", new System.Action(() =>
-                    {
-                        FileInputBehavior.MarkUserAdmission();
-                        if (ReferenceEquals(vm.Composer.SelectedProductImage, item)) vm.Composer.SelectedProductImage = null;
-                        vm.Composer.RemoveProductImage(item);
-                    }));
-                    remove.Margin = new Thickness(3);
-                    remove.HorizontalAlignment = HorizontalAlignment.Right;
-                    remove.VerticalAlignment = VerticalAlignment.Top;
-                    visual.ZIndex = 1;
-                    Gallery.SetActionKind(chooseItem, GalleryActionKind.Small);
-                    Grid card = new()
-                    {
-                        Name = "VideoClothingThumbnailTile",
-                        Width = 56,
-                        Height = 60,
-                        Children = { tileCard, remove }
-                    };
-                    cards.Add(key, card);
-                }
-                if (newCard) tiles.Children.Insert(prepared, cards[key]);
-                else if (!ReferenceEquals(tiles.Children[prepared], cards[key])) tiles.Children.Move(tiles.Children.IndexOf(cards[key]), prepared);
-                if (ReferenceEquals(vm.Composer.SelectedProductImage, item) && tiles.Children[prepared] is Grid selectedTile)
-                {
-                    double width = Math.Max(1, selectedTile.Bounds.Width == 0 ? selectedTile.Width : selectedTile.Bounds.Width);
-                    double height = Math.Max(1, selectedTile.Bounds.Height == 0 ? selectedTile.Height : selectedTile.Bounds.Height);
-                    double safeWidth = Math.Min(width * .76, Math.Max(0, width - 12));
-                    double safeHeight = Math.Min(height * .84, Math.Max(0, height - 12));
-                    ConfigureCurrentWorkObject(selectedTile, new[] { selectedTile, selectedTile.Children[1] }, safeWidth, safeHeight);
-                }
-                prepared++;
-            }
-            if (!initialized)
-            {
-                Synchronize(tiles, new Control[] { plus }.Concat(tiles.Children.OfType<Control>()).ToArray());
-                initialized = true;
-            }
-        }
-
-        bool queued = false;
-        bool detached = false;
-        PropertyChangedEventHandler changed = (_, e) =>
-        {
-            if (e.PropertyName == nameof(ComposerViewModel.SelectedImagePath) || e.PropertyName == nameof(ComposerViewModel.ActiveVideoBatch) ||
-                e.PropertyName == nameof(ComposerViewModel.ProductImages) || e.PropertyName == null)
-                Avalonia.Threading.Dispatcher.UIThread.Post(Rebuild);
-        };
-        vm.Composer.PropertyChanged += changed;
-        root.DetachedFromVisualTree += (_, _) =>
-        {
-            detached = true;
-            vm.Composer.PropertyChanged -= changed;
-        };
+        editor.plus = plus;
+        editor.changed = editor.OnComposerChanged;
+        vm.Composer.PropertyChanged += editor.changed;
+        root.DetachedFromVisualTree += editor.OnDetached;
 
         Grid detailRail = new()
         {
@@ -433,71 +316,26 @@ public sealed partial class MainWindow : Window
         ScrollViewer detailScroll = Scroll(detailTiles);
         Grid.SetRow(detailScroll, 1);
         detailRail.Children.Add(detailScroll);
-        Button detailClear = Button("清空", ClearProductImages);
+        Button detailClear = Button("清空", editor.ClearDetails);
         detailClear.Name = "VideoDetailsClear";
         Grid.SetRow(detailClear, 2);
         detailRail.Children.Add(detailClear);
-        Dictionary<LocalImageItem, Control> detailCards = new();
-        int detailOrdinal = 0;
-        NotifyCollectionChangedEventHandler detailCollection = (_, e) =>
-        {
-            if (e.Action == NotifyCollectionChangedAction.Reset || e.Action == NotifyCollectionChangedAction.Remove)
-            {
-                HashSet<LocalImageItem> removed = e.OldItems?.OfType<LocalImageItem>().ToHashSet() ?? new();
-                if (e.Action == NotifyCollectionChangedAction.Reset) removed = detailCards.Keys.ToHashSet();
-                foreach (LocalImageItem item in removed)
-                    if (detailCards.Remove(item, out Control? retired)) { retired.IsEnabled = false; (retired as Panel)!.Children.Clear(); }
-                return;
-            }
-            if (e.Action != NotifyCollectionChangedAction.Add && e.Action != NotifyCollectionChangedAction.Replace) return;
-            foreach (LocalImageItem item in vm.Composer.ProductImages)
-                if (item.Side == ImageSide.Detail && File.Exists(item.PreviewPath) && !detailCards.ContainsKey(item))
-                {
-                    LocalImageItem selected = item;
-                    var (detailImage, marker, detailShadow) = PhotoObjectFigure(item.PreviewPath, $"细节 · {Path.GetFileName(item.FilePath)}", .62);
-                    detailShadow.CornerRadius = new CornerRadius(7);
-                    detailShadow.Bind(Layoutable.WidthProperty, new Binding("$self.Bounds") { Converter = new FuncValueConverter<Rect, double>(r => Math.Max(0, r.Width * .82)) });
-                    detailShadow.Bind(Layoutable.HeightProperty, new Binding("$self.Bounds") { Converter = new FuncValueConverter<Rect, double>(r => Math.Max(0, r.Height * .86)) });
-                    Control detailObject = detailShadow;
-                    Button remove = Overlay($"placeholder-grid/81400-15-orange3/frame-{detailOrdinal++:0000}.png", "移除细节", new System.Action(() => { FileInputBehavior.MarkUserAdmission(); vm.Composer.RemoveProductImage(vm.Composer.DetailImages.FirstOrDefault(i => i.FilePath == selected.FilePath)); }));
-                    remove.Margin = new Thickness(4);
-                    remove.HorizontalAlignment = HorizontalAlignment.Right;
-                    remove.VerticalAlignment = VerticalAlignment.Top;
-                    Grid detail = new()
-                    {
-                        Name = "VideoDetailThumbnailEditObject",
-                        Width = 112,
-                        Height = 67,
-                        Margin = default,
-                        Background = Brush.Parse("#D61A1A1A"),
-                        ClipToBounds = true,
-                        Children = { detailObject, marker, remove }
-                    };
-                    ToolTip.SetTip(detail, $"细节 · {Path.GetFileName(item.FilePath)}");
-                    detailCards.Add(item, detail);
-                    (detailTiles as Panel)!.Children.Add(detail);
-                }
-        };
-        PropertyChangedEventHandler detailsChanged = (_, e) =>
-        {
-            if (e.PropertyName != nameof(ComposerViewModel.ProductImages)) return;
-            Synchronize(detailTiles, vm.Composer.DetailImages.Select(i => detailCards[(LocalImageItem)i.Item]).ToArray());
-        };
-        vm.Composer.ProductImages.CollectionChanged += detailCollection;
-        vm.Composer.PropertyChanged += detailsChanged;
-        root.DetachedFromVisualTree += (_, _) =>
-        {
-            vm.Composer.ProductImages.CollectionChanged -= detailCollection;
-            vm.Composer.PropertyChanged -= detailsChanged;
-        };
+        editor.hint = hint;
+        editor.clear = detailClear;
+        editor.detailTiles = detailTiles;
+        editor.collection = editor.OnDetailsCollectionChanged;
+        editor.detailsChanged = editor.OnDetailsPropertyChanged;
+        vm.Composer.ProductImages.CollectionChanged += editor.collection;
+        vm.Composer.PropertyChanged += editor.detailsChanged;
+        root.DetachedFromVisualTree += editor.OnDetailsDetached;
         Grid.SetColumn(detailRail, 1);
         Grid.SetRowSpan(detailRail, 2);
         root.Children.Add(detailRail);
         VideoDrop(main, false);
         VideoDrop(strip, false);
         VideoDrop(detailRail, true);
-        Rebuild();
-        Synchronize(detailTiles, vm.Composer.DetailImages.Select(i => detailCards[(LocalImageItem)i.Item]).ToArray());
+        editor.RenderSources();
+        editor.RenderDetails();
         return root;
     }
 

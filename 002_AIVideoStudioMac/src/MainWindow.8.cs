@@ -100,8 +100,8 @@ public sealed partial class MainWindow : Window
         if (!headless && snapshot.ModelPath is null &&
             record.ImageIdentitySource == ModelPhotoIdentitySource.SelectedModel)
         {
-            outfitPerson = await Task.Run(() => ResolveModelReferencePerson(
-                snapshot.Model, snapshot.Targets), ct);
+            outfitPerson = await Task.Run(() => AIVideoStudio.Core.Batch.ModelPhotoBatchSettings.FindOutfitIdentity(
+                snapshot.Targets), ct);
             if (outfitPerson is not null) modelPath = null;
         }
         bool hasRandomIdentityDescription = !string.IsNullOrWhiteSpace(record.RandomIdentityEnglish);
@@ -110,10 +110,12 @@ public sealed partial class MainWindow : Window
         // identity.
         if (modelPath is null && !headless && !hasRandomIdentityDescription)
         {
-            outfitPerson = await Task.Run(() => PersonInPhoto(snapshot.Model?.Path), ct);
+            outfitPerson = await Task.Run(() => AIVideoStudio.Core.Batch.ModelPhotoBatchSettings.FindOutfitIdentity(snapshot.Targets), ct);
             if (outfitPerson is null)
                 throw new InvalidOperationException("商品图片没有人物，请先选择模特身份。");
-            modelPath = await Task.Run(() => ProductOutfitModel(snapshot.Model!), ct);
+            // The face of the person found in the products becomes the identity image.
+            modelPath = await Task.Run(() => HeadCrop.DeriveFaceOnly(outfitPerson,
+                Path.Combine(AppPaths.RootDirectory, "cache", "photo-identity"), AppServices.Logger.Write) ?? outfitPerson, ct);
         }
         // The person's identity is locked to the chosen avatar only when
         // that avatar supplies it and no person was taken from the products.
@@ -214,6 +216,9 @@ public sealed partial class MainWindow : Window
             record.BuyerShowStylingPlan = buyerShowStylingBrief;
         }
 
+        // Fixed actions, the shared scene observation, forced new actions, covered-face identity,
+        // the v2 reference contract, anchor edits and the buyer-show styling brief have no
+        // parameter in this build's preparation and are not passed.
         ClientShootPrepared prepared = await ClientShootGenerator.PrepareAsync(
             direction,
             snapshot.Targets,
@@ -226,50 +231,25 @@ public sealed partial class MainWindow : Window
             record.Id,
             log,
             ct,
-            null,
-            null,
-            extracted?.SuggestedCapture ?? snapshot.Capture,
-            false,
-            false,
-            record.ImageGenerationCount,
-            framings,
-            null,
-            extracted?.FullBodyReferencePath,
-            extracted?.BodyReferencePath,
-            extracted?.ActionEvidencePaths,
-            headless,
-            snapshot.CompleteOutfit,
-            snapshot.LookBoard,
-            null,
-            outfitPerson is not null,
-            outfitPerson,
-            look is null ? (extracted?.MakeupPath ?? fixedMakeup?.Path) : null,
-            look is null ? (extracted?.MakeupDescription ?? fixedMakeup?.Description) : null,
-            null,
-            null,
-            specifiedIdentity,
-            look?.Description,
-            rawIdentity,
-            rawIdentity,
-            null,
-            style?.BodyMetrics,
-            backgrounds,
-            0,
-            StyleCompanionBinding.StableSeed(new[] { record.Id }),
-            null,
-            null,
-            fixedActions,
-            null,
-            snapshot.ShareSceneObservation,
-            record.PhotoTextCompanions,
-            record.PhotoShotScript,
-            snapshot.ShotMix,
-            snapshot.ShotWalk,
-            forceNewActions,
-            identityFaceMayBeCovered || snapshot.IdentityFaceMayBeCovered,
-            referenceBatchContractV2,
-            anchorEdit,
-            buyerShowStylingBrief);
+            capture: extracted?.SuggestedCapture ?? snapshot.Capture,
+            imageCount: record.ImageGenerationCount,
+            plan: framings,
+            completeOutfitTarget: snapshot.CompleteOutfit,
+            fullBodyReferencePath: extracted?.FullBodyReferencePath,
+            bodyReferencePath: extracted?.BodyReferencePath,
+            actionEvidencePaths: extracted?.ActionEvidencePaths,
+            headless: headless,
+            lookBoardTarget: snapshot.LookBoard,
+            styleMakeupInput: look is null ? (extracted?.MakeupPath ?? fixedMakeup?.Path) : null,
+            styleMakeupDescription: look is null ? (extracted?.MakeupDescription ?? fixedMakeup?.Description) : null,
+            identityLookWearsMakeup: look is not null,
+            identityLookGroomingDescription: look?.Description,
+            styleBodyMetrics: style?.BodyMetrics,
+            styleBackgroundPaths: backgrounds,
+            textCompanions: record.PhotoTextCompanions,
+            shotPlan: record.PhotoShotScript,
+            shotMix: snapshot.ShotMix,
+            shotWalk: snapshot.ShotWalk);
         record.ClientShoot = new ClientShootJobSpec
         {
             Shots = prepared.Shots.Select(x => new ClientShootShot
@@ -288,7 +268,7 @@ public sealed partial class MainWindow : Window
             CompleteOutfitTarget = prepared.CompleteOutfitTarget,
             LookBoardTarget = prepared.LookBoardTarget,
             IdentityLook = prepared.IdentityLook,
-            StyleMakeupPath = prepared.MakeupPath,
+            StyleMakeupPath = prepared.StyleMakeupPath,
             BodyReferencePath = prepared.BodyReferencePath,
             HidePrivateStyleInputs = style?.IsPublic == true &&
                 !CloudAdmin.IsSignedInAsAdmin(AppServices.Settings),

@@ -30,62 +30,41 @@ public sealed partial class MainWindow : Window
         var inputs = new NumericUpDown[4];
         var panel = new StackPanel { Name = "PhotoAngleGrid", Spacing = 8 };
         var total = Text("", 12, "#BDB7D8");
+        var height = new ComboBox { Name="PhotoShotHeightChoice", MinHeight=36, HorizontalAlignment=HorizontalAlignment.Stretch,
+            ItemsSource = new[] {"平视（不主动变化）","有变化（俯视 + 仰视）","至少一张俯视","至少一张仰视"} };
+        // The typed weights stay as entered; the composer gets the normalised mix after each edit.
+        var shots = new ShotAnglesPanel { angles = angles, composer = composer, height = height, inputs = inputs, total = total };
         for (var i=0;i<4;i++)
         {
-            var slot=i;
-            inputs[slot] = PercentInput("PhotoAngleWeight"+slot, angles[slot], value => {
-                angles[slot]=value;
-                // Normalising after each edit keeps the four weights summing to the normalised
-                // total. Each input is then written back with the adjusted values; changing one
-                // slider can move the other three.
-                angles=PhotoAngleMix.Normalize(angles[0],angles[1],angles[2],angles[3]);
-                // The arrangement also produces the height mix, so editing any angle overwrites
-                // whatever height choice was picked in the combo box.
-                var arranged=AngleMixArrangement.Arrange(new PhotoAngleMix(angles[0],angles[1],angles[2],angles[3]));
-                composer.PhotoShotMix=arranged.Mix.Text; composer.PhotoShotHeightMix=arranged.HeightMix.Text;
-                for(var q=0;q<4;q++) inputs[q].Value=angles[q];
-                total.Text=$"合计 {angles.Sum()}%";
-            });
+            inputs[i] = PercentInput("PhotoAngleWeight"+i, angles[i], new ShotAngleSlot { slot = i, panel = shots }.SetAngle);
             panel.Children.Add(PercentRow(names[i], inputs[i]));
         }
         var walk = new CheckBox { Name="PhotoShotWalk", Content="含走位（最后一张走起来）" };
         walk.Bind(ToggleButton.IsCheckedProperty, new Binding("PhotoShotWalk") { Source = composer, Mode = BindingMode.TwoWay });
-        var height = new ComboBox { Name="PhotoShotHeightChoice", MinHeight=36, HorizontalAlignment=HorizontalAlignment.Stretch,
-            ItemsSource = new[] {"平视（不主动变化）","有变化（俯视 + 仰视）","至少一张俯视","至少一张仰视"} };
         // Any stored height other than eye, high or low, including empty, shows as the varied
         // option.
         height.SelectedIndex = composer.PhotoShotHeight switch { "eye"=>0, "high"=>2, "low"=>3, _=>1 };
-        // The varied option clears the height mix instead of fixing a single height.
-        height.SelectionChanged += (_, _) => composer.PhotoShotHeightMix = height.SelectedIndex switch { 0=>"eye:100", 2=>"high:100", 3=>"low:100", _=>"" };
+        height.SelectionChanged += shots.OnHeightChanged;
         var pose = new ComboBox { Name="PhotoShotScript", ItemsSource = PhotoShotScripts.All.Select(x=>x.Item2).ToArray(),
             HorizontalAlignment=HorizontalAlignment.Stretch, MinHeight=36 };
         pose.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("PhotoShotScriptIndex") { Source = composer, Mode = BindingMode.TwoWay });
         var preset = new WrapPanel { ItemSpacing=8, LineSpacing=6 };
-        var allFront = Button("全部正面", ()=>{angles[0]=100;angles[1]=angles[2]=angles[3]=0;Sync();});
+        var allFront = Button("全部正面", shots.PresetFront);
         allFront.FontSize=11; allFront.Height=30;
-        var even = Button("平均分配", ()=>{angles=PhotoAngleMix.Normalize(25,25,25,25);Sync();});
+        var even = Button("平均分配", shots.PresetEven);
         even.FontSize=11; even.Height=30;
-        // Index 6 selects a fixed entry in PhotoShotScripts.All; the preset also turns on the
-        // walking shot.
-        var walkingStreet = Button("街拍走位", ()=>{angles=PhotoAngleMix.Normalize(35,25,30,10);pose.SelectedIndex=6;walk.IsChecked=true;Sync();});
+        // The street preset also turns on the walking shot.
+        var walkingStreet = Button("街拍走位", shots.PresetWalk);
         walkingStreet.FontSize=11; walkingStreet.Height=30;
-        void Sync()
-        {
-            angles=PhotoAngleMix.Normalize(angles[0],angles[1],angles[2],angles[3]);
-            var arranged=AngleMixArrangement.Arrange(new PhotoAngleMix(angles[0],angles[1],angles[2],angles[3]));
-            composer.PhotoShotMix=arranged.Mix.Text; composer.PhotoShotHeightMix=arranged.HeightMix.Text;
-            for(var i=0;i<4;i++) inputs[i].Value=angles[i];
-            total.Text=$"合计 {angles.Sum()}%";
-        }
         preset.Children.Add(allFront); preset.Children.Add(even); preset.Children.Add(walkingStreet);
         var content=new Control[] { Text("镜头脚本", 16, "#F2F3F5"), Text("按百分比分配水平角度；距离和人物尺度不变，只变水平角度、机位高度和脸部朝向。", 12, "#C7CBD4"), panel,
             new Border { Background=Brush.Parse("#211E31"), CornerRadius=new CornerRadius(8), Padding=new Thickness(10,8), Child=total },
             preset, walk, Column(Text("机位高度", 12, "#F2F3F5"), height), Column(Text("镜头节奏（预设）", 12, "#F2F3F5"), pose) };
         var panel2 = Column(content);
         panel2.Name="PhotoShotScriptSettingsPanel"; panel2.Width=400;
-        // Runs once at build time so the stored mix and the inputs agree before the panel is
+        // Runs once at build time so the total agrees with the stored mix before the panel is
         // shown.
-        Sync();
+        shots.UpdateTotal();
         return panel2;
     }
     Control PhotoTextCompanionInput(ComposerViewModel composer)
@@ -272,23 +251,22 @@ public sealed partial class MainWindow : Window
         gallery.Children.Add(scroller);
         scroller.SetValue(Grid.ColumnProperty, reference ? 1 : 0);
         scroller.SetValue(Grid.RowProperty, reference ? 0 : 1);
-        Avalonia.Controls.Control? selected = null, rendered = null;
-        var keyed = new Dictionary<(object Identity, string Source), Avalonia.Controls.Control>();
-        Control? plus = null;
-        bool detached = false, queued = false;
-        int ordinal = 0;
-        var collection = new NotifyCollectionChangedEventHandler((_, _) => refresh());
-        var changed = new PropertyChangedEventHandler((_, e) => { if (e.PropertyName is nameof(ComposerViewModel.SelectedInputImage) or nameof(ComposerViewModel.SelectedInputImageIndex) or nameof(ComposerViewModel.SelectedStyleReferenceImageIndex) or nameof(ComposerViewModel.SelectedStyleReferenceImage) or nameof(ComposerViewModel.SelectedLibraryIndex) or nameof(ComposerViewModel.ImageDisplayTab)) refresh(); });
-        c.ImageTiles.CollectionChanged += collection;
-        c.StyleReferenceImages.CollectionChanged += collection;
-        c.PropertyChanged += changed;
+        // The strip keeps the large preview and the thumbnails in step with the composer; changes
+        // are coalesced into one rebuild posted to the UI thread.
+        var strip = new PhotoReferenceStrip { reference = reference, composer = c, main = main, window = this,
+            keyed = new Dictionary<(object, string), Control>(), choose = choose, tiles = tiles };
+        strip.collection = strip.OnCollectionChanged;
+        strip.changed = strip.OnComposerPropertyChanged;
+        c.ImageTiles.CollectionChanged += strip.collection;
+        c.StyleReferenceImages.CollectionChanged += strip.collection;
+        c.PropertyChanged += strip.changed;
         // Handlers are detached along with the visual tree so the long-lived composer does not
         // keep this gallery alive or refresh it after removal.
-        gallery.DetachedFromVisualTree += (_, _) => { detached = true; c.ImageTiles.CollectionChanged -= collection; c.StyleReferenceImages.CollectionChanged -= collection; c.PropertyChanged -= changed; };
+        gallery.DetachedFromVisualTree += strip.OnDetached;
         // The gallery and its main area each get drop handling, so files can be dropped on either.
         PhotoDrop(gallery, reference ? c.AppendStyleReferenceImagePathsDetailed : c.AppendImagePathsDetailed);
         PhotoDrop(main, reference ? c.AppendStyleReferenceImagePathsDetailed : c.AppendImagePathsDetailed);
-        refresh();
+        strip.Rebuild();
         return gallery;
     }
 

@@ -60,7 +60,7 @@ public sealed partial class MainWindow
             var error = Text("", 13, "#F0A894"); error.Name = "GarmentDialogError";
             JsonElement[] selected = [];
             bool accepted = false;
-            IReadOnlyList<ImagePreviewEntry> PreviewEntries() => checks.Select(c => new ImagePreviewEntry(Id(c.asset), PreviewTitle(), PreviewSource(c.asset))).ToArray();
+            IReadOnlyList<ImagePreviewEntry> PreviewEntries() => checks.Select(c => new ImagePreviewEntry(name + " · " + RoleLabel(S(P(c.asset), "asset_type")), ct => Original(id, c.asset, ct))).ToArray();
             bool PreviewOpen() => !closed;
             void CheckChanged(object? sender, RoutedEventArgs e) {
                 error.Text = "";
@@ -99,10 +99,10 @@ public sealed partial class MainWindow
                 // two views that collide.
                 if (paired && chosen.Select(x => new {
                     view = S(x, "source_view"), typed = S(x, "bound_material_id") != "" || S(x, "asset_type") is "FRONT" or "BACK" or "DETAIL",
-                    material = GarmentMaterialPresentation.CanonicalId(x)
+                    material = S(x, "bound_material_id") is { Length: > 0 } bound ? bound : Id(x)
                 }).GroupBy(x => x.material).FirstOrDefault(g => g.Count() > 1) is { } maker) {
-                    error.Text = maker.Key + " 包含" + viewLabels.GetValueOrDefault(maker.First().view, maker.First().view)
-                        + "和" + viewLabels.GetValueOrDefault(maker.Skip(1).First().view, maker.Skip(1).First().view)
+                    error.Text = maker.Key + " 包含" + GarmentMaterialPresentation.Label("PRODUCT_" + maker.First().view)
+                        + "和" + GarmentMaterialPresentation.Label("PRODUCT_" + maker.Skip(1).First().view)
                         + "。同一印花／图案只能选一种视角，请重新选择。";
                     return; }
                 selected = chosen; accepted = true;
@@ -113,7 +113,7 @@ public sealed partial class MainWindow
                 // the same garment and detail revision. An image already decoded or already in
                 // `scheduled` is skipped, so repeated timer ticks never queue a second load for
                 // the same row.
-                if ((uint)index >= checks.Count || closed || token.IsCancellationRequested || !ReferenceEquals(catalogView, this) || !Active || garment != catalogStripGarment || detailRevision != catalogStripDetail) return;
+                if ((uint)index >= checks.Count || closed || token.IsCancellationRequested || !ReferenceEquals(owner.garmentView, this) || !Active || garment != catalogStripGarment || detailRevision != catalogStripDetail) return;
                 var item = checks[index]; if (images.ContainsKey(item.image) || !scheduled.Add(item.image)) return;
                 // Loads are posted at Background priority so that decoding thumbnails does not
                 // hold up input or layout while the list scrolls.
@@ -126,12 +126,12 @@ public sealed partial class MainWindow
                     // This staleness check is repeated after every await (the gate, the file
                     // fetch, the decode). The dialog can close or the catalog can switch garment
                     // while the method is suspended.
-                    if (closed || token.IsCancellationRequested || !ReferenceEquals(catalogView, this) || !Active || garment != catalogStripGarment || detailRevision != catalogStripDetail) return;
+                    if (closed || token.IsCancellationRequested || !ReferenceEquals(owner.garmentView, this) || !Active || garment != catalogStripGarment || detailRevision != catalogStripDetail) return;
                     // photoGate limits how many photo reads run at once across the view. `entered`
                     // records whether this call holds a slot, so `finally` releases only a slot
                     // that was actually taken.
                     await photoGate.WaitAsync(token); entered = true;
-                    if (closed || token.IsCancellationRequested || !ReferenceEquals(catalogView, this) || !Active || garment != catalogStripGarment || detailRevision != catalogStripDetail)
+                    if (closed || token.IsCancellationRequested || !ReferenceEquals(owner.garmentView, this) || !Active || garment != catalogStripGarment || detailRevision != catalogStripDetail)
                     {
                         return;
                     }
@@ -140,22 +140,23 @@ public sealed partial class MainWindow
                     // Rows 0 and 3 are fetched and decoded at width 360 and every other row at
                     // 190. The same index test is used again for the decode and for the fallback
                     // image, so the sizes stay matched.
-                    string path = await Original(id, asset, new long[] { 0, 3 }.Contains(index) ? 360 : 190, token);
-                    // The download finished but the result is no longer wanted, so the path is
-                    // passed to Cached instead of being decoded.
-                    if (closed || token.IsCancellationRequested || !ReferenceEquals(catalogView, this) || !Active || garment != catalogStripGarment || detailRevision != catalogStripDetail) { Cached(path); return; }
+                    string path = await Original(id, asset, token);
+                    // The download finished but the result is no longer wanted, so the file stays in
+                    // the cache instead of being decoded.
+                    if (closed || token.IsCancellationRequested || !ReferenceEquals(owner.garmentView, this) || !Active || garment != catalogStripGarment || detailRevision != catalogStripDetail) return;
                     using var input = File.OpenRead(path); var bitmap = Bitmap.DecodeToWidth(input, new[] { 0, 3 }.Contains(index) ? 360 : 190, BitmapInterpolationMode.HighQuality);
                     // A bitmap decoded after the dialog closed would never enter `images`, and the
                     // Closed handler would never dispose it. It is therefore disposed here.
-                    if (closed || token.IsCancellationRequested || !ReferenceEquals(catalogView, this) || !Active || garment != catalogStripGarment || detailRevision != catalogStripDetail) { bitmap.Dispose(); return; }
+                    if (closed || token.IsCancellationRequested || !ReferenceEquals(owner.garmentView, this) || !Active || garment != catalogStripGarment || detailRevision != catalogStripDetail) { bitmap.Dispose(); return; }
                     checks[index].image.Source = bitmap; images[checks[index].image] = bitmap;
                 } catch (OperationCanceledException) {
                 } catch {
-                    if (!closed && !token.IsCancellationRequested && ReferenceEquals(catalogView, this) && Active) {
+                    if (!closed && !token.IsCancellationRequested && ReferenceEquals(owner.garmentView, this) && Active) {
                         try {
                             int fallbackIndex = ImageIndex(checks[index].image);
                             if (fallbackIndex >= 0) {
-                                checks[fallbackIndex].image.Source = SourcePhotoFallback(new[] { 0, 3 }.Contains(fallbackIndex) ? 360 : 190);
+                                // A failed thumbnail stays blank, as the product's own source strip does.
+                                checks[fallbackIndex].image.Source = null;
                             }
                         } catch { }
                     }
@@ -208,7 +209,7 @@ public sealed partial class MainWindow
             var text = Text("只用于本次搭配，不修改商品分类。", 14, "#F2F3F5");
             // Returns "UPPER" or "LOWER" for the chosen role. Cancelling, or closing the window,
             // returns null.
-            var choices = Row(Button("GarmentPrimaryRoleUpper", "作为上装", () => Close("UPPER")), Button("GarmentPrimaryRoleLower", "作为下装", () => Close("LOWER")), Button("GarmentPrimaryRoleCancel", "取消", () => Close(null)));
+            var choices = Row(Action("GarmentPrimaryRoleUpper", "作为上装", () => { Close("UPPER"); return Task.CompletedTask; }), Action("GarmentPrimaryRoleLower", "作为下装", () => { Close("LOWER"); return Task.CompletedTask; }), Action("GarmentPrimaryRoleCancel", "取消", () => { Close(null); return Task.CompletedTask; }));
             var layout = new Grid { Margin = new Thickness(24), RowDefinitions = new RowDefinitions("*,Auto"), RowSpacing = 16 };
             layout.Children.Add(text); Grid.SetRow(choices, 1); layout.Children.Add(choices);
             win.Content = layout;
@@ -232,6 +233,7 @@ public sealed partial class MainWindow
             // The garment id and detail revision are captured when the strip is built. The
             // companion chooser started from this strip runs against this snapshot.
             string id = garment; long version = detailRevision; Border? strip = null;
+            var scope = new CatalogStripScope { view = this, id = id, version = version };
             // The shared image controls are detached from any earlier strip before they are added
             // to the new grid, since a control can have only one parent.
             Detach(catalogPrimaryImage); Detach(catalogCompanionImage);
@@ -249,14 +251,14 @@ public sealed partial class MainWindow
             catalogCompanionPanel = new Grid { Name = "GarmentCatalogCompanionPanel", ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 8, VerticalAlignment = VerticalAlignment.Center };
             catalogCompanionPanel.Children.Add(catalogCompanionImage);
             catalogCompanionName = CatalogName("GarmentCatalogCompanionName");
-            catalogChoose = Action("GarmentCompanionChoose", "选择", () => ChooseCompanion(id, version, catalogGeneration));
-            catalogRemove = Action("GarmentCompanionRemove", "移除", () => { SetCatalogCompanion(null); return Task.CompletedTask; });
+            catalogChoose = Action("GarmentCompanionChoose", "选择", scope.ChooseCompanion);
+            catalogRemove = Action("GarmentCompanionRemove", "移除", scope.RemoveCompanions);
             foreach (var small in new[] { catalogChoose, catalogRemove }) { small.Padding = new Thickness(8, 3); small.Margin = new Thickness(); }
             var changes = Row(catalogChoose, catalogRemove); changes.Spacing = 6;
             var companionStack = Column(catalogCompanionName, changes); companionStack.Spacing = 4; Grid.SetColumn(companionStack, 1); catalogCompanionPanel.Children.Add(companionStack);
             Grid.SetColumn(catalogCompanionPanel, 2); catalogProducts.Children.Add(catalogCompanionPanel);
             Grid.SetColumn(catalogProducts, 1); content.Children.Add(catalogProducts);
-            var collapse = Action("GarmentCompanionCollapse", "收起", () => { SetCatalogCollapsed(true); return Task.CompletedTask; });
+            var collapse = Action("GarmentCompanionCollapse", "收起", scope.CollapseCatalog);
             collapse.FontSize = 11; collapse.Padding = new Thickness(4, 1); collapse.Margin = new Thickness(0, -4, -4, 0); collapse.HorizontalAlignment = HorizontalAlignment.Right; collapse.VerticalAlignment = VerticalAlignment.Top;
             Grid.SetColumn(collapse, 1); content.Children.Add(collapse);
             // The grid instance is captured so that a resize event from an older strip cannot move
@@ -273,7 +275,7 @@ public sealed partial class MainWindow
             }
             content.SizeChanged += (_, e) => Compact(e.NewSize.Width);
             strip = new Border { Name = "GarmentCatalogStrip", Padding = new Thickness(12, 8), CornerRadius = new CornerRadius(12), Background = Brush.Parse("#339C8DF6"), Child = content };
-            catalogStrip = strip;
+            catalogStrip = strip; scope.strip = strip; scope.products = products;
             catalogStripGarment = id;
             catalogStripDetail = version;
             return catalogStrip;

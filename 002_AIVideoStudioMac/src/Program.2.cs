@@ -166,8 +166,8 @@ public sealed partial class MainWindow : Window
                     }
                     else
                     {
-                        saved = await client.CreateProductAsync(
-                            name.Text!.Trim(), chosenScope, selected, lifetime.Token);
+                        saved = await client.CreateAsync(
+                            name.Text!.Trim(), Guid.NewGuid().ToString(), chosenScope, selected, lifetime.Token);
                         foreach (var image in files)
                         {
                             // Image upload failures are collected, not thrown, so the product is
@@ -460,72 +460,18 @@ public sealed partial class MainWindow : Window
             productNavigation.Children.Add(previous);
             productNavigation.Children.Add(count);
             productNavigation.Children.Add(next);
-            // The sort index is cached so neighbours are recomputed only when the sort actually
-            // changes; index 1 selects the alternate ordering.
-            var cachedSort = sort.SelectedIndex;
-            var neighbours = GarmentProductNavigation.Select(
-                products, id, navigationGroupId, Archived(product), cachedSort == 1);
-            void Refresh()
+            // The navigator caches the sort index so neighbours are recomputed only when the sort
+            // actually changes; index 1 selects the alternate ordering.
+            var navigator = new ProductNavigator
             {
-                try
-                {
-                    if (!sortUpdating && sort.SelectedIndex != cachedSort)
-                    {
-                        cachedSort = sort.SelectedIndex;
-                        neighbours = GarmentProductNavigation.Select(products, id, navigationGroupId,
-                            Archived(product), cachedSort == 1);
-                    }
-                }
-                catch
-                {
-                    previous.IsEnabled = false; next.IsEnabled = false;
-                    count.Text = "未能识别当前商品位置";
-                }
-                // Buttons start disabled on every refresh and are enabled only once all the stale
-                // checks below pass.
-                previous.IsEnabled = false; next.IsEnabled = false;
-                if (garment != id || detailRevision != version || !Active || ProductNavigationBlocked) return;
-                if (string.IsNullOrWhiteSpace(navigationGroupId))
-                {
-                    count.Text = "未能识别当前分组";
-                    return;
-                }
-                var visible = neighbours;
-                if (!visible.hasSelection) count.Text = "当前分组共 " + visible.count + " 件";
-                else count.Text = "当前 " + (visible.selectedIndex + 1) + " / " + visible.count;
-                previous.IsEnabled = visible.hasSelection && visible.selectedIndex > 0;
-                next.IsEnabled = visible.hasSelection && visible.selectedIndex + 1 < visible.count;
-            }
-            async void Navigate(bool forward)
-            {
-                try
-                {
-                    if (garment != id || detailRevision != version || !Active || navigationOperation < 0 || ProductNavigationBlocked) return;
-                    // Neighbours are recomputed at click time rather than trusting the cached
-                    // list, since products may have changed since the last tick.
-                    var ordered = GarmentProductNavigation.Select(
-                        products, id, navigationGroupId, Archived(product), cachedSort == 1);
-                    if (!ordered.hasSelection || garment != id || detailRevision != version || navigationBusy) return;
-                    var target = forward ? ordered.next : ordered.previous;
-                    if (target is null) return;
-                    // State is rechecked right before setting busy because the computation above
-                    // may have run after a switch.
-                    if (!Active || garment != id || detailRevision != version || navigationOperation < 0 || ProductNavigationBlocked) return;
-                    navigationBusy = true;
-                    await OpenProduct(target, product);
-                }
-                finally
-                {
-                    // Busy is always cleared and buttons refreshed, even if opening the product
-                    // throws.
-                    navigationBusy = false;
-                    Refresh();
-                }
-            }
-            previous.Click += (_, _) => Navigate(false);
-            next.Click += (_, _) => Navigate(true);
-            refreshProductNavigationState = Refresh;
-            Refresh();
+                count = count, view = this, id = id, version = version, previous = previous, next = next, cachedSort = sort.SelectedIndex,
+                neighbours = GarmentProductNavigation.Select(products, id, navigationGroupId, Archived(product), sort.SelectedIndex == 1)
+            };
+            navigator.UpdateCount();
+            previous.Click += navigator.OnPrevious;
+            next.Click += navigator.OnNext;
+            refreshProductNavigationState = navigator.Refresh;
+            navigator.Refresh();
         }
 
         /// <summary>
@@ -548,7 +494,7 @@ public sealed partial class MainWindow : Window
                 bool Current() => Active && !ct.IsCancellationRequested && detailRevision == expectedRevision && SupplierScope == expectedScope;
                 var user = new TextBox
                 {
-                    Name = "QianchuanImportUser", Text = MainWindow.QianchuanMainAccountId(),
+                    Name = "QianchuanImportUser", Text = AIVideoStudio.App.Services.Settings.CloudMainAccountId?.ToString() ?? "",
                     Watermark = "主账号 ID", MaxLength = 32
                 };
                 var shops = new ComboBox { Name = "QianchuanImportShop", HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -573,7 +519,23 @@ public sealed partial class MainWindow : Window
                 dialog.Name = "QianchuanImportWindow";
                 supplierWindow = dialog;
                 var selected = new Dictionary<string, QianchuanProduct>();
-                var busy = false; QianchuanImportPlan? ready = null;
+                var busy = false; SupplierImportPlan? ready = null;
+                var http = AIVideoStudio.App.Services.HttpClient;
+                var promotion = new QianchuanPromotionClient(http);
+                // Each selected product's main and square images go into one folder named by its
+                // style number, so the supplier scan reads one product per folder.
+                async Task<SupplierImportPlan> DownloadSelectionAsync(IEnumerable<QianchuanProduct> products, CancellationToken token)
+                {
+                    var root = Path.Combine(AppPaths.RootDirectory, "qianchuan-import", DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+                    foreach (var product in products)
+                    {
+                        var folder = Path.Combine(root, string.Join("_", product.StyleNo.Split(Path.GetInvalidFileNameChars())));
+                        var urls = new[] { product.MainImageUrl }.Concat(product.SquareImageUrls ?? []).Where(url => !string.IsNullOrWhiteSpace(url)).Distinct().ToArray();
+                        for (var i = 0; i < urls.Length; i++)
+                            _ = await QianchuanImages.DownloadAsync(http, folder, urls[i], i + 1, token) ?? throw new InvalidOperationException("商品图片下载失败：" + product.Name);
+                    }
+                    return await Task.Run(() => SupplierImportPlan.ScanLight(root, null, token), token);
+                }
                 shops.SelectionChanged += async (_, _) =>
                 {
                     if (!Current() || busy) return;
@@ -586,11 +548,11 @@ public sealed partial class MainWindow : Window
                     note.Text = "正在读取商品";
                     try
                     {
-                        var pool = await client.ManagedProductPoolAsync(user.Text?.Trim() ?? "", loaded, ct.Token);
+                        var pool = await promotion.GetAllProductsAsync(user.Text?.Trim() ?? "", loaded.Id, cancellation: ct.Token);
                         if (!Current()) return;
                         foreach (var product in pool.Products)
                         {
-                            var box = new CheckBox { IsChecked = selected.ContainsKey(product.Id), Content = product.DisplayName, MinHeight = 32 };
+                            var box = new CheckBox { IsChecked = selected.ContainsKey(product.Id), Content = product.Name, MinHeight = 32 };
                             box.IsCheckedChanged += (_, _) =>
                             {
                                 if (box.IsChecked == true) selected[product.Id] = product; else selected.Remove(product.Id);
@@ -599,10 +561,10 @@ public sealed partial class MainWindow : Window
                             rows.Children.Add(box);
                         }
                         note.Text = pool.Products.Count == 0 ? "未返回商品。" :
-                            $"已扫描 {pool.Scanned} 个公共商品，其中 {pool.Published} 个仍商品。";
+                            $"已读取 {pool.Products.Count} / {pool.Total} 个推广商品。";
                     }
                     catch (OperationCanceledException) { }
-                    catch (Exception error) { note.Text = "读取商品库失败，请重试。\n问题ID：" + TechnicalDiagnostics.ProblemId(error); }
+                    catch (Exception error) { note.Text = "读取商品库失败，请重试。\n" + error.Message; }
                     finally { busy = false; }
                 };
                 reload.Click += async (_, _) =>
@@ -615,7 +577,7 @@ public sealed partial class MainWindow : Window
                     try
                     {
                         note.Text = "正在读取广告商品库…";
-                        var loaded = await client.ManagedShopsAsync(user.Text.Trim(), ct.Token);
+                        var loaded = await promotion.GetShopsAsync(user.Text.Trim(), ct.Token);
                         if (!Current()) return;
                         foreach (var shop in loaded)
                             shops.Items.Add(new ComboBoxItem { Tag = shop, Content = shop.DisplayName });
@@ -627,7 +589,7 @@ public sealed partial class MainWindow : Window
                     catch (Exception error)
                     {
                         note.Text = "读取广告商品库失败，请重试。" +
-                            "\n问题ID：" + TechnicalDiagnostics.ProblemId(error);
+                            "\n" + error.Message;
                     }
                     finally
                     {
@@ -645,7 +607,7 @@ public sealed partial class MainWindow : Window
                     note.Text = "正在下载所选商品素材。";
                     try
                     {
-                        var prepared = await client.DownloadManagedSelectionAsync(user.Text?.Trim() ?? "", loaded, selected.Values, ct.Token);
+                        var prepared = await DownloadSelectionAsync(selected.Values, ct.Token);
                         if (!Current()) return;
                         // The plan is stored before closing, so the code after ShowDialog can tell
                         // accept from cancel.
@@ -677,8 +639,8 @@ public sealed partial class MainWindow : Window
                     owner.supplierImportLoginStamp = MainWindow.SupplierLoginStamp();
                     // The plan is persisted before the review dialog is shown, together with the
                     // supplier scope and login stamp on the owner.
-                    PersistSupplierPlan(ready);
-                    await ShowSupplierDialog(ready);
+                    PersistSupplierPlan(ready, null);
+                    await OpenSupplierImportAsync(ready, null, null);
                 }
                 finally
                 {

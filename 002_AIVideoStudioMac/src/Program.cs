@@ -43,12 +43,40 @@ public sealed partial class MainWindow:Window{
             var generation=generatedRevision;
             var id=garment;var version=detailRevision;
             // Record ids must be unique within a garment, because ToDictionary throws on a
-            // duplicate key.
-            var loaded=records.Where(x=>Garment(x)==id).ToDictionary(Id);
-            var awaited=VisibleGenerationRequests().Where(x=>x.Garment==id&&x.Kind=="GENERATE").ToDictionary(x=>x.Key);
-            // Placeholders without a ModelGroupId form their own group, keyed by their model or
-            // task id. All items are ordered newest first before grouping.
-            var styles=GarmentStyleGallery.Group(loaded.Values.Select(x=>new GarmentStyleGallery.Item(Id(x),Group(x),S(x,"remote_state")=="SUCCEEDED",Time(x),S(x,"updated_at"),Fields(x).Item3)).Concat(awaited.Values.Select(x=>new GarmentStyleGallery.Item(x.LibraryModelId??x.TaskId,String.IsNullOrWhiteSpace(x.ModelGroupId)?(x.LibraryModelId??x.TaskId):x.ModelGroupId!,false,x.CreatedAt,x.CreatedAt.ToString("o"),x.Look==null?null:CheckpointModelname.Look(x.Look)))).OrderByDescending(x=>x.UpdatedAt).ToArray());
+            // duplicate key. Only live look boards of this garment and its still-open board
+            // requests take part; a succeeded request stays until its board is archived.
+            var loaded=records.Where(x=>(S(x,"garment_id").Length==0||S(x,"garment_id")==id)&&OwnedGalleryAsset(x)&&S(P(x),"asset_type")=="LOOK_BOARD"&&!Deleted(x)).ToDictionary(Id);
+            var awaited=VisibleGenerationRequests().Where(x=>x.Garment==id&&(x.Kind=="BOARD"||x.Kind=="CLIENT_BOARD"||x.Kind=="DIRECTOR_LOOK")&&x.State!="CANCELLED"&&(x.State!="SUCCEEDED"||AwaitingBoardArchive(x))).ToDictionary(x=>x.Key);
+            // A board groups under its look's style; a request under the style it asked for. Items
+            // keep the gallery's saved order: boards by their parent look, requests by their key.
+            GarmentStyleGallery.Item BoardItem(JsonElement asset){var look=records.FirstOrDefault(x=>Id(x)==S(asset,"parent_id"));return new GarmentStyleGallery.Item(Id(asset),S(P(look),"style_id"),boardOrder.Slot(S(asset,"parent_id"),true),true);}
+            var styles=GarmentStyleGallery.Group(loaded.Values.Select(BoardItem).Concat(awaited.Values.Select(x=>new GarmentStyleGallery.Item(x.Key,x.Style??"",boardOrder.Slot(x.Key,false),false)))
+                .OrderBy(x=>boardOrder.Position(x.Completed?S(loaded[x.Id],"parent_id"):x.Id,x.Completed)).ToArray());
+            // The fingerprint covers the board, its look and the look's style (or the pending
+            // request), so an edit to any of them rebuilds that thumbnail and board.
+            string Fingerprint(GarmentStyleGallery.Item x){if(!x.Completed)return JsonSerializer.Serialize(awaited[x.Id]);var asset=loaded[x.Id];var look=records.FirstOrDefault(r=>Id(r)==S(asset,"parent_id"));var style=records.FirstOrDefault(r=>Id(r)==S(P(look),"style_id"));return asset.GetRawText()+(look.ValueKind==JsonValueKind.Object?look.GetRawText():"")+(style.ValueKind==JsonValueKind.Object?style.GetRawText():"");}
+            // Shows the chosen version in its card's main area, building and caching its board on
+            // first use; a stale call from an earlier garment, revision or tab changes nothing.
+            void ShowBoard(LookGalleryCard state,GarmentStyleGallery.Item chosen,string styleId)
+            {
+                if(garment!=id||version!=detailRevision||generation!=generatedRevision||generatedTab!="LOOK_BOARD"||lookTrash)return;
+                if(!state.Items.Any(x=>x.Id==chosen.Id))return;
+                if(!state.Boards.TryGetValue(chosen.Id,out var shownBoard))
+                {
+                    var record=records.FirstOrDefault(x=>Id(x)==chosen.Id);
+                    var task=pending.FirstOrDefault(x=>x.Key==chosen.Id);
+                    if(chosen.Completed?record.ValueKind!=JsonValueKind.Object:task==null)return;
+                    shownBoard=(Fingerprint(chosen),chosen.Completed?BoardCard(record,generation):PendingCard(task!));state.Boards[chosen.Id]=shownBoard;
+                }
+                if(state.Main.Content!=shownBoard.Item2)state.Main.Content=shownBoard.Item2;
+                // The epoch advances only on a real change of selection.
+                if(state.Selected!=chosen.Id)lookSelectionEpoch++;
+                state.Selected=chosen.Id;state.Slot=chosen.Slot;
+                // Variants are offered only for a completed look of a product that is not archived,
+                // while there is no journal error.
+                gallerySelection[$"{id}:{styleId}"]=(chosen.Id,chosen.Slot);state.Add.IsEnabled=chosen.Completed&&!Archived(product)&&journalError==null;
+                foreach(var(key,entry)in state.Thumbnails){entry.Item2.BorderThickness=new(2);entry.Item2.BorderBrush=key==chosen.Id?Brush.Parse("#9D87F4"):Brushes.Transparent;}
+            }
             var retainedStyles=styles.Select(x=>x.Id).ToHashSet();
             // Release images and boards of styles that disappeared before dropping the card.
             // Removing it from lookGalleryOrder keeps the later card lookup from missing.
@@ -68,7 +96,15 @@ public sealed partial class MainWindow:Window{
                     card.Selected=selectedSlot.Item1;card.Slot=selectedSlot.Item2;
                     // The closure captures this card instance, so a remix request targets the card
                     // that is currently displayed.
-                    card.Add=PaidGalleryAction("GarmentAddVariant-"+grouped.Id,"＋ 新搭配",async()=>await RequestRemix(grouped.Id,card));
+                    card.Add=PaidGalleryAction("GarmentAddVariant-"+grouped.Id,"＋ 新搭配",async()=>
+                    {
+                        CheckOwnership(id,version);
+                        // A detached card counts as cancellation, so a tab switch mid-request ends quietly.
+                        if(generation!=generatedRevision||generatedTab!="LOOK_BOARD"||lookTrash||TopLevel.GetTopLevel(card.Main)==null)throw new OperationCanceledException();
+                        var source=records.FirstOrDefault(x=>Id(x)==card.Selected&&!Deleted(x));
+                        if(source.ValueKind!=JsonValueKind.Object)throw new InvalidOperationException("请先选择一张已完成搭配。");
+                        await AddVariantAsync(source);
+                    });
                     var addContent=Column(Text("＋",24,"#F2F3F5"),Text("新搭配",11,"#F2F3F5"));addContent.Spacing=4;
                     addContent.HorizontalAlignment=HorizontalAlignment.Center;
                     card.Add.Content=addContent;
@@ -84,29 +120,24 @@ public sealed partial class MainWindow:Window{
                     // Scroll the thumbnail strip, not the whole detail workspace.
                     var scroll=new ScrollViewer{Name="GarmentLookRail-"+grouped.Id,Content=card.Rail,Width=78,MaxHeight=520,VerticalAlignment=VerticalAlignment.Top,
                         HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};
-                    // The inner strip is tall. Window/workspace resizing may add or remove an
-                    // outer vertical scrollbar, changing the strip width without Avalonia
-                    // necessarily changing ScrollViewer.Bounds. SizeChanged alone can then miss
-                    // the first pass, leaving images undersized until another settled layout.
-                    card.Main.SizeChanged+=(_,_)=>{ArrangeLookImages(card);if(card.CanvasSizeHandler!=null)Dispatcher.UIThread.Post(()=>ArrangeLookImages(card),DispatcherPriority.Background);};
+                    // The thumbnail strip is never taller than the main board beside it.
+                    card.Main.SizeChanged+=(_,e)=>{if(e.NewSize.Height>0)scroll.MaxHeight=Math.Min(520,e.NewSize.Height);};
                     var content=new Grid{ColumnDefinitions=new ColumnDefinitions("*,78"),ColumnSpacing=10};
                     content.Children.Add(card.Main);Grid.SetColumn(scroll,1);content.Children.Add(scroll);
                     card.Frame=Card(content);lookGalleryCards[grouped.Id]=card;
                 }
                 card.Items=grouped.Items;
-                var versions=grouped.Items.ToDictionary(x=>x.Id,x=>x.ImageUrl);
-                // Generation completing changes the same versions[] index/URL pair. Keep a
-                // version generation and replace any existing thumbnail Button when it changes;
-                // otherwise the right rail can retain the previous sizing/loading Placeholder
-                // after a completed item has become the main image.
-                foreach(var staleId in card.Boards.Keys.Where(x=>!versions.ContainsKey(x)).ToArray()){var staleBoard=card.Boards[staleId].Item2;ReleaseLookBoard(staleBoard);if(card.Main.Content==staleBoard)card.Main.Content=null;card.Boards.Remove(staleId);}
+                var versions=grouped.Items.ToDictionary(x=>x.Id,Fingerprint);
+                // A board whose item disappeared or whose fingerprint changed is released, so the
+                // next selection builds it again from the current records.
+                foreach(var staleId in card.Boards.Keys.Where(x=>!versions.ContainsKey(x)||card.Boards[x].Item1!=versions[x]).ToArray()){var staleBoard=card.Boards[staleId].Item2;ReleaseLookBoard(staleBoard);if(card.Main.Content==staleBoard)card.Main.Content=null;card.Boards.Remove(staleId);}
                 foreach(var i in grouped.Items){
-                    // A thumbnail is rebuilt only when its image URL changes, for example when a
-                    // pending item completes. An unchanged pair keeps its Button and loaded image.
+                    // A thumbnail is rebuilt only when its fingerprint changes, for example when a
+                    // pending request's state moves. An unchanged pair keeps its Button and loaded image.
                     if(card.Thumbnails.TryGetValue(i.Id,out var thumb)&&thumb.Item1==versions[i.Id])continue;
-                    // The index is computed when clicked, from card.Items, which is reassigned on
-                    // every render. Positions therefore follow later removals.
-                    var b=Action("GarmentLookThumb-"+i.Id,"",async()=>await SelectLook(card,i,card.Items.IndexOf(i)));
+                    // The choice is resolved when clicked, from card.Items, which is reassigned on
+                    // every render; a click from a detached card does nothing.
+                    var b=Action("GarmentLookThumb-"+i.Id,"",()=>{if(TopLevel.GetTopLevel(card.Main)!=null&&card.Thumbnails.ContainsKey(i.Id))ShowBoard(card,GarmentStyleGallery.Select(card.Items,i.Id,i.Slot,null),grouped.Id);return Task.CompletedTask;});
                     b.Tag=i.Id;
                     b.Padding=new(3);b.Margin=new();
                     Control child;
@@ -118,7 +149,7 @@ public sealed partial class MainWindow:Window{
                         child=railImage;
                         // The predicate stops a late load from writing into a gallery that has
                         // since been reset for another garment or revision.
-                        AttachBrowsingImage(railImage,async t=>await ModelUrl(asset,t),()=>generation==generatedRevision);
+                        AttachBrowsingImage(railImage,t=>BrowsingThumbnail(id,asset,t),()=>generation==generatedRevision);
                     } else {
                         // Failed and completed tasks must not keep an indeterminate bar.
                         // Paused recovery may have no durable fraction; keep status text but
@@ -144,7 +175,7 @@ public sealed partial class MainWindow:Window{
                 // A deleted platform record's response may arrive after the local reset. Keep
                 // the generated thumbnail as a hint, but never replace a deliberate reset.
                 if(preferredDeletedLook!=null&&!loaded.ContainsKey(preferredDeletedLook))preferred=preferredLookSelection;
-                card.Select(GarmentStyleGallery.Select(grouped.Items,card.Selected,card.Slot,preferred));
+                ShowBoard(card,GarmentStyleGallery.Select(grouped.Items,card.Selected,card.Slot,preferred),grouped.Id);
                 // The hint is consumed once its look appears. Later renders then fall back to the
                 // stored or default selection.
                 if(preferred!=null&&grouped.Items.Any(i=>i.Id==preferred)){preferredLookSelection=preferredDeletedLook=null;}

@@ -31,7 +31,7 @@ public static class PrivateDetailTemplateStore
         Path.Combine(AppPaths.RootDirectory, "detail-production", RequireScope(accountScope), "private-templates");
 
     /// <summary>
-    /// The owner's templates, oldest first. A folder whose manifest can't be read is skipped.
+    /// The owner's templates in folder-name order. A folder whose manifest can't be read is skipped.
     /// </summary>
     public static IReadOnlyList<DetailProductionTemplate> List(string? accountScope, string? ownerEmail)
     {
@@ -128,7 +128,7 @@ public static class PrivateDetailTemplateStore
     {
         var owner = RequireOwner(ownerEmail);
         var catalog = ReadCatalog(extractedDirectory);
-        if (!string.Equals(catalog.LayoutId, layoutId, StringComparison.Ordinal))
+        if (catalog.LayoutId.Length > 0 && !string.Equals(catalog.LayoutId, layoutId, StringComparison.Ordinal))
             throw new InvalidDataException("云端模板包的布局与模板库登记不一致。");
         var root = RootFor(accountScope);
         var id = "cloud-" + new string(packId.Where(char.IsAsciiLetterOrDigit).ToArray());
@@ -169,8 +169,8 @@ public static class PrivateDetailTemplateStore
             Id = manifest.Id,
             Name = manifest.Name,
             Brand = manifest.Brand,
-            CoverImagePath = Path.Combine(directory, manifest.CoverFile),
-            InstructionsPath = Path.Combine(directory, manifest.InstructionsFile),
+            CoverImagePath = manifest.CoverFile.Length > 0 ? Path.Combine(directory, manifest.CoverFile) : string.Empty,
+            InstructionsPath = manifest.InstructionsFile.Length > 0 ? Path.Combine(directory, manifest.InstructionsFile) : string.Empty,
             VisibleToAccounts = [],
             ManifestPath = Path.Combine(directory, ManifestName),
             TemplateDirectory = directory,
@@ -183,21 +183,23 @@ public static class PrivateDetailTemplateStore
     }
 
     /// <summary>
-    /// The layout's catalog.json names its layout, brand, instructions file and cover; file names
-    /// must be bare names inside the folder.
+    /// The package's catalog.json (else its template.json, as the cloud pack sync reads the brand)
+    /// names its layout, brand, instructions file and cover. A named file must be a bare name
+    /// inside the folder; a template without instructions is refused later by the analysis.
     /// </summary>
     private static (string LayoutId, string Name, string Brand, string InstructionsFile, string CoverFile) ReadCatalog(string directory)
     {
-        var path = Path.Combine(directory, "catalog.json");
-        if (!File.Exists(path)) throw new InvalidDataException("模板包缺少 catalog.json。");
-        using var document = JsonDocument.Parse(File.ReadAllText(path), new JsonDocumentOptions { MaxDepth = 12 });
+        var path = new[] { "catalog.json", "template.json" }.Select(name => Path.Combine(directory, name)).FirstOrDefault(File.Exists)
+            ?? throw new InvalidDataException("模板包缺少 catalog.json / template.json。");
+        using var document = JsonDocument.Parse(File.ReadAllText(path), new JsonDocumentOptions { MaxDepth = 64 });
         var json = document.RootElement;
+        if (json.ValueKind != JsonValueKind.Object) throw new InvalidDataException("模板包说明格式无效。");
         string Value(string name) => json.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
         var instructions = Value("instructions_file");
         var cover = Value("cover");
-        foreach (var file in new[] { instructions, cover })
-            if (string.IsNullOrWhiteSpace(file) || Path.GetFileName(file) != file || !File.Exists(Path.Combine(directory, file)))
-                throw new InvalidDataException("模板包的说明文件或封面缺失。");
+        foreach (var file in new[] { instructions, cover }.Where(file => file.Length > 0))
+            if (Path.GetFileName(file) != file || !File.Exists(Path.Combine(directory, file)))
+                throw new InvalidDataException("模板包的说明文件或封面缺失：" + file);
         return (Value("layout_id"), Value("name"), Value("brand"), instructions, cover);
     }
 

@@ -31,7 +31,7 @@ public static partial class StyleOutfitFastPreparation
         var (folder, _, _) = StyleOutfitSessionPreparation.FastFolder(cacheDirectory, accountScope, inputs, savedStyleEvidence, request);
         var gate = Gates.GetOrAdd(folder, _ => new SemaphoreSlim(1, 1));
         await gate.WaitAsync(ct).ConfigureAwait(false);
-        string? sceneKey = null;
+        string? sceneKey = null, productKey = null;
         try
         {
             if (LoadAccepted(inputs, accountScope, Path.Combine(folder, "attempt-1.raw.json"), log) is { } accepted)
@@ -64,18 +64,15 @@ public static partial class StyleOutfitFastPreparation
             var callbacks = new PlanCallbacks { inputs = inputs, log = log, allProductBindings = productBindings, author = author };
             log?.Invoke($"快速搭配：观测 {inputs.Products.Count} 件商品与风格的廓形和穿着关系…");
             var productRequest = ProductRequest(inputs, productBindings, referenceBinding);
-            var productStore = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(folder)!)!, "products",
-                ProductCacheKey(productRequest) + ".json");
+            productKey = ProductCacheKey(productRequest);
+            var productStore = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(folder)!)!, "products", productKey + ".json");
             var productResponse = await ObserveProductsAsync(productRequest, productStore, author, log, ct).ConfigureAwait(false);
             receipts.Add(productResponse.Receipt);
             var products = Parse(productResponse.Raw, "product");
             if (!HasAllProductRows(products, inputs, log))
-            {
-                // A rejected observation is neither kept nor restated: the retry observes again.
-                ProductCache.TryRemove(ProductCacheKey(productRequest), out _);
                 throw new StyleOutfitFastPlanException("fast_observation_invalid",
                     "The product observation does not hold one row per supplied product.");
-            }
+            // Only an observation with every row is kept on disk.
             SaveValidatedProduct(productStore, productResponse, log!);
             if (LocalPhotoPlan.RowFieldsMissing(products) is { Length: > 0 } gaps)
                 log?.Invoke("快速搭配：商品观测部分字段缺失，按默认值补齐（" + string.Join("；", gaps.Take(4)) + "）。");
@@ -154,10 +151,11 @@ public static partial class StyleOutfitFastPreparation
             log?.Invoke("快速搭配：搭配与镜头方案已生成并保存。");
             return prepared;
         }
-        catch (StyleOutfitFastPlanException) when (sceneKey is not null)
+        catch (StyleOutfitFastPlanException)
         {
-            // A plan that failed does not restate its scene to the caller's retry.
-            SceneCache.TryRemove(sceneKey, out _);
+            // A plan that failed does not restate its observations to the caller's retry.
+            if (sceneKey is not null) SceneCache.TryRemove(sceneKey, out _);
+            if (productKey is not null) ProductCache.TryRemove(productKey, out _);
             throw;
         }
         finally { gate.Release(); }
