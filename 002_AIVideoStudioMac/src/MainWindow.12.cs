@@ -36,7 +36,9 @@ public sealed partial class MainWindow : Window
         Func<StyleStudioCard?> selectedStyle)
     {
         var c = studio.Composer;
-        var root = new Grid
+        // The page's state lives in its closure object bac (147.cs), whose fields the controls below fill.
+        var s = new bac { owner = this, studio = studio, c = c, selectedStyle = selectedStyle, stylePanel = stylePanel, renderedSources = [] };
+        var root = s.root = new Grid
         {
             Name = "StyleStudioQuickLayout",
             ColumnDefinitions = new ColumnDefinitions("272,*,300"),
@@ -45,7 +47,7 @@ public sealed partial class MainWindow : Window
         };
         // Horizontal scrolling is disabled, so the grid is measured to the viewport width and its
         // star column absorbs any resize.
-        var viewport = new ScrollViewer
+        var viewport = s.viewport = new ScrollViewer
         {
             Name = "StyleStudioWorkspaceScroll",
             Content = root, HorizontalContentAlignment = HorizontalAlignment.Stretch,
@@ -53,9 +55,9 @@ public sealed partial class MainWindow : Window
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
         // The count text starts at zero out of the six-image limit shown in the add button hint.
-        var sourceCountLabel = Text("0 / 6", 11, "#B2B9C9");
+        var sourceCountLabel = s.sourceCount = Text("0 / 6", 11, "#B2B9C9");
         sourceCountLabel.Name = "StyleStudioSourceCount";
-        var reset = Button("重置", () => studio.ClearSessions());
+        var reset = s.reset = Button("重置", s.ClearAll);
         reset.Name = "StyleStudioResetSources";
         reset.FontSize = 11;
         reset.Padding = new Thickness(6, 3);
@@ -66,17 +68,17 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(sourceCountLabel, 1);
         header.Children.Add(sourceCountLabel);
 
-        var tiles = new WrapPanel { Name = "StyleStudioSourceTiles", ItemWidth = 72, ItemHeight = 96, ItemSpacing = 6, LineSpacing = 6 };
-        var tileScroll = new ScrollViewer
+        var tiles = s.tiles = new WrapPanel { Name = "StyleStudioSourceTiles", ItemWidth = 72, ItemHeight = 96, ItemSpacing = 6, LineSpacing = 6 };
+        var tileScroll = s.tileScroll = new ScrollViewer
         {
             Content = tiles, MaxHeight = 216,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
-        InputFile? sourceInput = null;
+        FileInputBehavior? sourceInput = null;
         // An empty caption is passed because the button content is replaced below with an
         // icon-and-text column.
-        var add = Button("", async () => await PickExpandedImagesAsync(false));
+        var add = s.add = Button("", s.PickExpandedImagesAsync);
         add.Name = "StyleStudioPickSource";
         add.HorizontalAlignment = HorizontalAlignment.Stretch;
         add.VerticalAlignment = VerticalAlignment.Stretch;
@@ -100,7 +102,7 @@ public sealed partial class MainWindow : Window
         // sourceInput is assigned further down by FileInputBehavior.Attach, before this method
         // returns, so by the time the menu can be clicked the null-forgiving dereference has a
         // value to use.
-        pasteMenu.Click += async (_, _) => await sourceInput!.PasteFilesAsync();
+        pasteMenu.Click += async (_, _) => await sourceInput!.PasteAsync();
         add.ContextMenu = new ContextMenu { Items = { pasteMenu } };
 
         var sourceActions = ActionMenu("StyleStudioSourceActions", "素材更多操作", reset);
@@ -122,37 +124,29 @@ public sealed partial class MainWindow : Window
                 || !(add.IsFocused || add.IsKeyboardFocusWithin)) return;
             // The event is marked handled before the await, so ancestors do not also react to the
             // same key press while the paste is still running.
-            e.Handled = true; await sourceInput!.PasteFilesAsync();
+            e.Handled = true; await sourceInput!.PasteAsync();
         }, RoutingStrategies.Bubble);
 
-        var personLabel = Text("按风格自动匹配", 12, "#F2F3F5");
+        var personLabel = s.personLabel = Text("按风格自动匹配", 12, "#F2F3F5");
         personLabel.Name = "StyleStudioPersonLabel";
         personLabel.MaxLines = 2;
         personLabel.TextTrimming = TextTrimming.CharacterEllipsis;
-        var personHint = Text("从公共模特库选择", 10, "#B2B9C9");
-        var change = new Button { Content = "更换" };
+        var personHint = s.personHint = Text("从公共模特库选择", 10, "#B2B9C9");
+        var change = s.change = new Button { Content = "更换" };
         change.Name = "StyleStudioChangePerson";
         change.MinHeight = 30;
         change.Padding = new Thickness(9, 4);
         var autoModel = new MenuItem { Header = "按风格自动匹配", Name = "StyleStudioAutoPerson" };
-        // Only the automatic flag is set here. ReplacementModelOutfitEnabled is left as it was,
-        // but automatic matching still takes priority in the label.
-        autoModel.Click += (_, _) => PostProduction.AutomaticModelSelectionEnabled = true;
+        // The three choices set the session's identity preference (auto / library / outfit) that the label shows.
+        autoModel.Click += async (_, _) => await Safe(s.UseAuto);
         var libraryModel = new MenuItem { Header = "从模特库选择…", Name = "StyleStudioLibraryPerson" };
-        libraryModel.Click += async (_, _) => await OpenModelLibraryAsync(false);
+        libraryModel.Click += async (_, _) => await Safe(studio.ChooseModel);
         var sourceModel = new MenuItem { Header = "沿用商品图中的人物", Name = "StyleStudioOutfitPerson" };
-        sourceModel.Click += (_, _) =>
-        {
-            // Reusing the person from the product image switches automatic matching off, since the
-            // label logic checks automatic matching first.
-            PostProduction.AutomaticModelSelectionEnabled = false;
-            PostProduction.ReplacementModelOutfitEnabled = true;
-        };
+        sourceModel.Click += s.OnCustomizeClicked;
         change.Flyout = new MenuFlyout { Items = { autoModel, libraryModel, sourceModel } };
         var personSummary = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 10 };
-        var portrait = new ContentControl { Name = "StyleStudioPersonPortrait", Width = 36, Height = 48, Content = OutlineIcon("模特库") };
+        var portrait = s.portrait = new ContentControl { Name = "StyleStudioPersonPortrait", Width = 36, Height = 48, Content = OutlineIcon("模特库") };
         personSummary.Children.Add(portrait);
-        string? portraitPath = null;
         var personCopy = Column(Text("人物", 10, "#B2B9C9"), personLabel, personHint);
         personCopy.Spacing = 3;
         Grid.SetColumn(personCopy, 1);
@@ -178,7 +172,7 @@ public sealed partial class MainWindow : Window
         Grid.SetRow(personSummary, 4);
         leftContent.Children.Add(personSummary);
 
-        var left = new Border
+        var left = s.left = new Border
         {
             Name = "StyleStudioQuickSourceCard",
             Padding = new Thickness(16),
@@ -195,18 +189,14 @@ public sealed partial class MainWindow : Window
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto
             }
         };
-        // Both flags are captured by the closures below and reset after each successful ingest.
-        bool compact = false;
-        bool sourcesOpen = false;
-
-        var sourceToggle = new Button { Content = "素材与人物" };
+        var sourceToggle = s.sourceToggle = new Button { Content = "素材与人物" };
         sourceToggle.Name = "StyleStudioSourceDrawerToggle";
         sourceToggle.MinHeight = 32;
         sourceToggle.Padding = new Thickness(10, 5);
-        var sourceSummary = Text("", 11, "#B2B9C9");
+        var sourceSummary = s.sourceSummary = Text("", 11, "#B2B9C9");
         sourceSummary.MaxLines = 1;
         sourceSummary.TextTrimming = TextTrimming.CharacterEllipsis;
-        var compactToolbar = new Grid
+        var compactToolbar = s.compactToolbar = new Grid
         {
             Name = "StyleStudioCompactToolbar",
             ColumnDefinitions = new ColumnDefinitions("Auto,*"),
@@ -217,91 +207,36 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(sourceSummary, 1);
         compactToolbar.Children.Add(sourceSummary);
         // A ZIndex of 2 lifts the backdrop above the columns while the drawer is open.
-        var sourceBackdrop = new Border
+        var sourceBackdrop = s.sourceBackdrop = new Border
         {
             Name = "StyleStudioSourceDrawerBackdrop",
             Background = Brush.Parse("#99000000"), IsVisible = false, ZIndex = 2
         };
-        sourceToggle.Click += (_, _) =>
-        {
-            if (sourcesOpen) CloseSourceDrawer();
-            else OpenSourceDrawer(sourceToggle);
-        };
+        sourceToggle.Click += s.OnSourceToggleClicked;
         // Pressing on the dimmed backdrop closes the drawer, like Escape and the toggle button do.
-        sourceBackdrop.PointerPressed += (_, _) => CloseSourceDrawer();
-        root.AddHandler(InputElement.KeyDownEvent, (_, e) =>
-        {
-            // Escape is consumed only while the drawer is open. Otherwise it bubbles on to other
-            // handlers.
-            if (e.Key != Key.Escape || !sourcesOpen) return; CloseSourceDrawer(); e.Handled = true;
-        }, RoutingStrategies.Bubble);
+        sourceBackdrop.PointerPressed += s.OnSourceBackdropPressed;
+        // Escape is consumed only while the drawer is open. Otherwise it bubbles on to other
+        // handlers.
+        root.AddHandler(InputElement.KeyDownEvent, s.OnSourceBackdropKeyDown, RoutingStrategies.Bubble);
 
-            sourceInput = FileInputBehavior.Attach(left, FileInputKind.Image, async files =>
-            {
-                // Dropped or picked paths are kept only if they still exist, survive screenshot
-                // normalization (a null result is dropped) and pass the ingestion policy. The Cast
-                // is safe because the nulls have already been filtered out.
-                var image = files.Where(File.Exists).Select(AIVideoStudio.App.ViewModels.ScreenContentGuard.NormalizeScreenshotMaterial)
-                    .Where(path => path is not null && new ImageIngestionPolicy().Inspect(path!).IsAccepted)
-                    .Cast<string>().ToArray();
-                // If nothing is left after filtering, the call returns early, so the session,
-                // model state and person summary stay untouched.
-                if (image.Length == 0) return;
-                // Files join the current material when the session allows it; otherwise they
-                // repopulate the selected session instead.
-                if (studio.CanAttachMaterial(image)) studio.AttachMaterial(image);
-                else studio.PopulateSelected(image);
-                // The mandatory model requirement is resolved before the person summary below is
-                // read, so the labels reflect its outcome.
-                await SatisfyMandatoryModelAsync();
-                // After an ingest the layout returns to the wide mode with the source drawer
-                // closed.
-                compact = false; sourcesOpen = false;
-                // The portrait is set to null when there are no contact bytes. The ??= on the next
-                // statement then puts in a fallback icon, chosen by whether the person from the
-                // product image is reused.
-                portrait.Content = personContactImageBytes is null ? null
-                    : new Image { Source = personContactImageBytes.ToAvaloniaBitmap(), Stretch = Stretch.Uniform };
-                portrait.Content ??= OutlineIcon(PostProduction.ReplacementModelOutfitEnabled
-                    ? "沿用"
-                    : "模特库");
-                // The order of these checks sets priority. Automatic matching wins over reusing
-                // the person from the product image, which wins over a library pick. Only when
-                // none of those apply does the text depend on whether ModelLibraryPath is set.
-                personLabel.Text = PostProduction.AutomaticModelSelectionEnabled
-                    ? "按风格自动匹配"
-                    : PostProduction.ReplacementModelOutfitEnabled
-                    ? "沿用商品图中的人物 · 匹配更自然"
-                    : PostProduction.ModelLibrarySelectionActive
-                        ? PostProduction.SelectedModelHumanOutfitPath is null
-                            ? $"{PostProduction.SelectedModelName ?? "公共模特"}"
-                            : $"{PostProduction.SelectedModelName ?? "公共模特"} · 同款人体参考"
-                        : PostProduction.ModelLibraryPath is null
-                            ? "不使用人物图 · 穿搭与体态保持自然"
-                            : "沿用当前真实人物";
-                // This hint depends only on BodyReferencePath, independent of the label branches
-                // above.
-                personHint.Text = PostProduction.BodyReferencePath is null
-                    ? "可从公共模特库选择"
-                    : "选择会替换当前公共模特";
-            }, studio.SetMessage, () => false, () => PhotoBatchSession(), false, true);
+            // Drops and pastes go through the same apply step as the picker (bac.ApplyAsync, at most six
+            // images); the person summary is rendered from the session in bac.StudioChanged.
+            sourceInput = s.sourceInput = FileInputBehavior.Attach(left, FileInputKind.Image, s.ApplyAsync,
+                studio.SetMessage, s.CanApplyImages, () => PhotoBatchSession(), false, true);
             // Clipboard reading goes through the injectable picker, so paste can be served by
             // whatever the host assigns to CreationClipboardPicker.
             sourceInput.ClipboardFiles = CreationClipboardPicker;
         // --- 中间：已确认成片 / 单次生成预览 ---
-        string? selectedMaterial = null;
-        string? shownPath = null;
-        (object, string)[] renderedSources = [];
-        var stageLabel = Text("还没有素材", 11, "#B2B9C9");
+        var stageLabel = s.stageLabel = Text("还没有素材", 11, "#B2B9C9");
         stageLabel.Name = "StyleStudioStageLabel";
-        var stageRatio = Text("", 11, "#B2B9C9");
+        var stageRatio = s.stageRatio = Text("", 11, "#B2B9C9");
         stageRatio.Name = "StyleStudioStageRatio";
         var sessionHeader = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12 };
         sessionHeader.Children.Add(stageLabel);
         Grid.SetColumn(stageRatio, 1);
         sessionHeader.Children.Add(stageRatio);
-        var stageImage = new ContentControl { Name = "StyleStudioOutputPreview", HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
-        var empty = Column(OutlineIcon("图片"), Text("成片会出现在这里", 16, "#F2F3F5"),
+        var stageImage = s.stageImage = new ContentControl { Name = "StyleStudioOutputPreview", HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
+        var empty = s.empty = Column(OutlineIcon("图片"), Text("成片会出现在这里", 16, "#F2F3F5"),
             Text("添加商品图，选好风格，即可拍摄。", 12, "#B2B9C9"));
         empty.HorizontalAlignment = HorizontalAlignment.Center;
         empty.VerticalAlignment = VerticalAlignment.Center;
@@ -315,53 +250,45 @@ public sealed partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             Child = new Grid { Children = { stageImage, empty } }
         };
-        var frame = canvas;
+        var frame = s.frame = canvas;
         AutomationProperties.SetName(frame, "拍摄预览，按回车打开原图，左右方向键切换成片");
-        frame.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Left || e.Key == Key.Right) SelectDelta(e.Key == Key.Right ? 1 : -1);
-            else if (e.Key == Key.Home || e.Key == Key.End) SelectSource(e.Key == Key.Home ? 0 : Result?.Variants.Count - 1 ?? -1);
-            else return;
-            // Only the arrow keys, Home and End are marked handled. Any other key returns above
-            // and keeps bubbling.
-            e.Handled = true;
-        };
-        var imageArea = new Grid { Children = { frame }, MinHeight = 80 };
+        frame.KeyDown += s.OnFrameKeyDown;
+        var imageArea = s.imageArea = new Grid { Children = { frame }, MinHeight = 80 };
 
-        var stageFooter = Text("双击图片可查看原图", 11, "#B2B9C9");
+        var stageFooter = s.stageFooter = Text("双击图片可查看原图", 11, "#B2B9C9");
         stageFooter.HorizontalAlignment = HorizontalAlignment.Center;
-        var resultIndex = Text("", 12, "#F2F3F5");
+        var resultIndex = s.resultIndex = Text("", 12, "#F2F3F5");
         resultIndex.Name = "StyleStudioResultIndex";
         resultIndex.VerticalAlignment = VerticalAlignment.Center;
-        var previous = Button("上一张", () => SelectDelta(-1));
+        var previous = s.previous = Button("上一张", s.ShowPreviousResult);
         previous.Name = "StyleStudioPreviousResult";
-        var next = Button("下一张", () => SelectDelta(1));
+        var next = s.next = Button("下一张", s.ShowNextResult);
         next.Name = "StyleStudioNextResult";
-        var revealResult = Button("在 Finder 中显示", RevealSelectedVariant);
+        var revealResult = Button("在 Finder 中显示", s.RevealResult);
         revealResult.Name = "StyleStudioRevealResult";
-        var viewResultTask = Button("查看任务", OpenMainTasks);
+        var viewResultTask = Button("查看任务", s.ShowTaskHistory);
         viewResultTask.Name = "StyleStudioViewTask";
-        var viewTaskInResult = Button("查看任务", OpenMainTasks);
+        var viewTaskInResult = Button("查看任务", s.ShowTaskHistoryFromActions);
         viewTaskInResult.Name = "StyleStudioResultViewTask";
         var resultActionMenu = ActionMenu("StyleStudioResultActions", "成片更多操作", revealResult, viewTaskInResult);
-        var resultActions = new WrapPanel { ItemSpacing = 8, LineSpacing = 6, HorizontalAlignment = HorizontalAlignment.Center };
+        var resultActions = s.resultActions = new WrapPanel { ItemSpacing = 8, LineSpacing = 6, HorizontalAlignment = HorizontalAlignment.Center };
         resultActions.Children.Add(previous);
         resultActions.Children.Add(resultIndex);
         resultActions.Children.Add(next);
         resultActions.Children.Add(resultActionMenu);
-        var progress = new ProgressBar { Name = "StyleStudioProgress", IsIndeterminate = true, Height = 3 };
-        var taskText = Text("", 12, "#C9C7E3");
+        var progress = s.progress = new ProgressBar { Name = "StyleStudioProgress", IsIndeterminate = true, Height = 3 };
+        var taskText = s.taskText = Text("", 12, "#C9C7E3");
         taskText.Name = "StyleStudioTaskStatus";
         taskText.MaxLines = 3; taskText.TextTrimming = TextTrimming.CharacterEllipsis;
-        var cancel = Button("取消任务", studio.Cancel);
+        var cancel = s.cancel = Button("取消任务", studio.Cancel);
         cancel.Name = "StyleStudioCancelTask";
-        var recover = Button("续查结果", studio.Recover);
+        var recover = s.recover = Button("续查结果", studio.Recover);
         recover.Name = "StyleStudioRecoverTask";
         var taskActions = new WrapPanel { ItemSpacing = 8 };
         taskActions.Children.Add(cancel); taskActions.Children.Add(recover); taskActions.Children.Add(viewResultTask);
-        var taskPanel = Column(progress, taskText, taskActions);
+        var taskPanel = s.taskPanel = Column(progress, taskText, taskActions);
         taskPanel.Spacing = 8;
-        var stage = new Grid
+        var stage = s.stage = new Grid
         {
             Name = "StyleStudioOutputStage",
             RowDefinitions = new RowDefinitions("Auto,*,Auto,Auto,Auto"), RowSpacing = 10,
@@ -376,48 +303,21 @@ public sealed partial class MainWindow : Window
         stage.Children.Add(resultActions);
         Grid.SetRow(taskPanel, 4);
         stage.Children.Add(taskPanel);
-        double actualRatio = 0;
         // This fits the canvas to the largest rectangle of the target aspect (width / height) that
         // fits inside imageArea. For a 600×400 area at 0.75: 600 / 0.75 = 800 is more than 400, so
         // the width drops to 400 × 0.75 = 300 and the height becomes 400.
-        imageArea.SizeChanged += (_, _) =>
-        {
-            var vW = imageArea.Bounds.Width; var v = imageArea.Bounds.Height;
-            // Layout can report a zero size before the first measure pass. Returning here avoids
-            // dividing by zero and leaves the canvas at its previous size.
-            if (v <= 0 || vW <= 0) return;
-            // The measured ratio is used only while output media exists. A ratio of zero or less,
-            // including the initial value, falls back to 3:4.
-            var desired = OutputMediaAvailable ? actualRatio : 0;
-            // For example, with no media a 400×400 area gives w = 300 and a height of 400.
-            if (desired <= 0) desired = 3d / 4d;
-            double w = vW;
-            if (w / desired > v) w = v * desired;
-            canvas.Width = w;
-            canvas.Height = w / desired;
-        };
+        imageArea.SizeChanged += s.OnImageAreaSizeChanged;
 
-        // These subscriptions capture the controls built here. Detaching the root runs the async
-        // finalize step.
-        studio.Changed += RenderQuickStudio;
-        NotifyCollectionChangedEventHandler sourcesChanged = (_, e) => SynchronizeMaterialTiles();
-        c.ImageTiles.CollectionChanged += sourcesChanged;
-        // The handler is async void through the lambda, so detaching does not wait for
-        // finalization to complete.
-        root.DetachedFromVisualTree += async (_, _) => await FinalizeAndClearBeforeTerminationAsync();
+        // These subscriptions capture the controls built here. Detaching the root removes them.
+        studio.Changed += s.StudioChanged;
+        s.sourcesChanged = (_, _) => s.StudioChanged();
+        c.ImageTiles.CollectionChanged += s.sourcesChanged;
+        root.DetachedFromVisualTree += s.Detached;
         root.Children.Add(left); Grid.SetColumn(stage, 1); root.Children.Add(stage);
         Grid.SetColumn(stylePanel, 2); root.Children.Add(stylePanel);
         root.Children.Add(compactToolbar); root.Children.Add(sourceBackdrop);
-        viewport.SizeChanged += (_, e) =>
-        {
-            double w = e.NewSize.Width;
-            // Below 980 px of viewport width the three columns shrink and the middle value becomes
-            // 152. At 980 and above the original 272 / 300 widths return with 0 for the middle
-            // value.
-            if (w < 980) ApplyQuickStudioWidths(248, 152, 252);
-            else ApplyQuickStudioWidths(272, 0, 300);
-        };
-        RenderQuickStudio();
+        viewport.SizeChanged += s.Resized;
+        s.StudioChanged();
         return viewport;
     }
 
@@ -430,4 +330,213 @@ public sealed partial class MainWindow : Window
     };
 
     public Func<ReferenceVideoTrimPrompt, Task<bool>>? CreationVideoTrimConfirmation { get; set; }
+
+    private sealed partial class bac
+    {
+        public void StudioChanged()
+        {
+            var sources = c.ImageTiles.Where(x => !x.ShowsAddTile && x.Path != null).Select(x => ((object)x, x.Path)).ToArray();
+            // Keep the selection pointing at an existing source. With no sources, FirstOrDefault
+            // yields a default tuple, so the selection becomes null.
+            if (!sources.Any(x => x.Item2 == selectedMaterial)) selectedMaterial = sources.FirstOrDefault().Item2;
+            // Tiles are rebuilt only when the ordered source list changes, so unrelated studio
+            // updates do not recreate every thumbnail preview.
+            if (!sources.SequenceEqual(renderedSources))
+            {
+                renderedSources = sources;
+                tiles.Children.Clear();
+                for (var index = 0; index < sources.Length; index++)
+                {
+                    var entry = sources[index];
+                    var tile = new Grid { Width = 72, Height = 96 };
+                    var open = owner.Button(string.Empty, () => { selectedMaterial = entry.Item2; StudioChanged(); });
+                    open.Name = $"StyleStudioSelectSource{index}";
+                    open.Padding = new(0);
+                    open.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+                    open.Margin = new(0);
+                    open.Content = owner.PhotoPreview(entry.Item2, 300, null, null, false, true, false);
+                    AutomationProperties.SetName(open, "预览素材 " + (index + 1));
+                    // The index is looked up in renderedSources when the click happens, not
+                    // captured from the loop, so the position is read from the list at that
+                    // moment.
+                    owner.AttachImagePreview(open, () => UploadedImagePaths().Select(ImagePreviewEntry.Local).ToArray(), () => studio.Active, () => Array.IndexOf(renderedSources, entry));
+                    // If the entry is no longer in renderedSources, IndexOf returns -1.
+                    var remove = owner.Button(string.Empty, () => RemoveMaterial(Array.IndexOf(renderedSources, entry)));
+                    remove.Name = $"StyleStudioRemoveSource{index}";
+                    remove.Content = OutlineIcon("关闭");
+                    remove.Width = remove.Height = 24;
+                    remove.MinWidth = remove.MinHeight = 24;
+                    remove.Margin = new(2);
+                    remove.Padding = new(5);
+                    remove.HorizontalAlignment = HorizontalAlignment.Right;
+                    remove.VerticalAlignment = VerticalAlignment.Top;
+                    if (remove.Content is PathIcon icon) { icon.Width = icon.Height = 12; icon.Margin = new(0); }
+                    AutomationProperties.SetName(remove, "移除素材 " + (index + 1));
+                    ToolTip.SetTip(remove, "移除此图");
+                    tile.Children.Add(open);
+                    tile.Children.Add(remove);
+                    tiles.Children.Add(tile);
+                }
+            }
+            sourceCount.Text = $"{sources.Length} / 6";
+            tileScroll.IsVisible = sources.Length > 0;
+            sourceSummary.Text = $"{sources.Length} / 6 张素材 · {studio.IdentityLabel}";
+            add.IsVisible = sources.Length < 6;
+            add.IsEnabled = reset.IsEnabled = change.IsEnabled = studio.Editable;
+            // This overrides the assignment above: reset also needs at least one source.
+            reset.IsEnabled = studio.Editable && sources.Length != 0;
+            tiles.IsEnabled = CanEditSources();
+            personLabel.Text = studio.IdentityLabel;
+            var identityPath = c.AppearanceImage.HasFile ? c.AppearanceImage.Path : null;
+            if (portraitPath != identityPath)
+            {
+                portraitPath = identityPath;
+                if (identityPath is null) portrait.Content = OutlineIcon("模特库");
+                else
+                {
+                    var preview = owner.PhotoPreview(identityPath, 180, null, null, false, true, false);
+                    owner.AttachImagePreview(preview, () => new[] { ImagePreviewEntry.Local(identityPath) },
+                        () => studio.Active && portraitPath == identityPath);
+                    portrait.Content = preview;
+                }
+            }
+            personHint.Text = studio.IdentityPreference == "auto" ? "按风格从公共模特库匹配"
+                : studio.IdentityPreference == "outfit" ? "沿用商品图里的人脸与发型" : "已锁定，切换风格时保留";
+            var results = studio.Results;
+            // Clamp the result index into range. For example, index 5 with 3 results shows result
+            // 2, and with no results the index is 0.
+            var current = Math.Clamp(studio.ResultIndex, 0, Math.Max(0, results.Count - 1));
+            var path = results.Count > 0 ? results[current] : selectedMaterial;
+            if (shownPath != path)
+            {
+                shownPath = path;
+                if (path is null) stageImage.Content = null;
+                else
+                {
+                    var preview = owner.PhotoPreview(path, 1400, null, null, false, false, false);
+                    owner.AttachImagePreview(preview,
+                        () => (studio.Results.Count > 0 ? studio.Results : UploadedImagePaths()).Select(ImagePreviewEntry.Local).ToArray(),
+                        () => studio.Active && shownPath == path,
+                        () => (studio.Results.Count > 0 ? studio.Results : UploadedImagePaths()).ToList().IndexOf(path));
+                    stageImage.Content = preview;
+                }
+                // Reset the ratio first, so it stays 0 for source images, for files that cannot be
+                // read, and for files SkiaSharp cannot decode. For example, a 1600 × 1200 result
+                // gives 1.333.
+                actualRatio = 0;
+                if (path != null && results.Count > 0)
+                {
+                    try
+                    {
+                        using var stream = File.OpenRead(path);
+                        using var codec = SkiaSharp.SKCodec.Create(stream);
+                        if (codec is not null)
+                        {
+                            actualRatio = (double)codec.Info.Width / codec.Info.Height;
+                            stageRatio.Text = $"{codec.Info.Width} × {codec.Info.Height}";
+                        }
+                    }
+                    catch (IOException) { }
+                }
+            }
+            empty.IsVisible = path is null;
+            // Before any result exists, show the requested aspect and size instead. Resolution
+            // index 1 means 4K, and any other value means 2K.
+            if (results.Count == 0) stageRatio.Text = $"{QuickStudioAspect(c.ImageAspectRatioIndex)} · {(c.ImageResolutionIndex == 1 ? "4K" : "2K")}";
+            stageLabel.Text = results.Count > 0 ? "成片 · " + (studio.Job?.Record.Title ?? "本次拍摄")
+                : sources.Length > 0
+                    ? $"素材 {Array.FindIndex(sources, x => x.Item2 == selectedMaterial) + 1} / {sources.Length}"
+                    : "还没有素材";
+            stageLabel.MaxLines = 1;
+            stageLabel.TextTrimming = TextTrimming.CharacterEllipsis;
+            stageFooter.Text = results.Count > 0 ? "已自动保存 · 双击查看原图"
+                : studio.Working ? "任务会在后台继续，可切换页面"
+                : "拍摄后，成片会出现在这里";
+            resultActions.IsVisible = results.Count > 0;
+            previous.IsVisible = next.IsVisible = results.Count > 1;
+            resultIndex.Text = $"{current + 1} / {results.Count}";
+            // The task panel stays visible while work is running, or after a submission that
+            // produced no result yet.
+            taskPanel.IsVisible = studio.HasSubmission && (studio.Working || results.Count == 0);
+            progress.IsVisible = studio.Working;
+            taskText.Text = studio.TaskMessage;
+            cancel.IsVisible = studio.Job?.CanCancelLocally == true;
+            recover.IsVisible = studio.Job?.CanRecoverImageShots == true;
+            RefreshPreviewFrame();
+        }
+
+        // The tile's item is the composer slot: the primary image is removed with the first extra
+        // image moving up, any other slot on its own.
+        private void RemoveMaterial(int index)
+        {
+            if (!studio.Editable || index < 0) return;
+            if (renderedSources[index].Item1 is ExtraImageSlot { IsPrimary: true }) c.RemovePrimaryImage();
+            else if (renderedSources[index].Item1 is ExtraImageSlot slot) c.RemoveImageSlot(slot);
+        }
+
+        internal async Task PickExpandedImagesAsync()
+        {
+            if (!studio.Editable) return;
+            // Snapshot the operation generation before the picker awaits, so that a pick which
+            // finishes after another creation operation has started is dropped instead of applied
+            // to the wrong state.
+            var operation = Interlocked.Read(ref owner.creationOperationGeneration);
+            IReadOnlyList<string> paths;
+            if (owner.CreationImagePicker is { } picker)
+            {
+                var path = await picker();
+                paths = path != null ? new[] { path } : Array.Empty<string>();
+            }
+            else paths = await owner.picker.PickImagesAsync();
+            // Editable is checked again because the studio can stop being editable while the
+            // picker dialog is open. An empty pick does nothing.
+            if (studio.Editable && operation == Interlocked.Read(ref owner.creationOperationGeneration) && paths.Count > 0)
+                await ApplyAsync(paths);
+        }
+
+        internal void Detached(object? sender, VisualTreeAttachmentEventArgs e)
+        {
+            // Unsubscribe on detach so the long-lived studio and tile collection stop calling into
+            // a view that is gone.
+            studio.Changed -= StudioChanged;
+            c.ImageTiles.CollectionChanged -= sourcesChanged;
+        }
+
+        internal void Resized(object? sender, SizeChangedEventArgs e)
+        {
+            var width = viewport.Bounds.Width;
+            // Below 880 wide the layout switches to two columns, with the source list as an
+            // overlay drawer.
+            compact = width < 880;
+            // At least 1, so the root never gets a zero or negative height before the first layout
+            // pass.
+            root.Height = Math.Max(1, viewport.Bounds.Height);
+            // Under 280 high, spacing tightens and the footer hides to leave room for the image.
+            var shortWindow = viewport.Bounds.Height < 280;
+            stage.RowSpacing = shortWindow ? 4 : 10;
+            stage.Margin = shortWindow ? new(4) : new(4, 12);
+            stageFooter.IsVisible = !shortWindow;
+            // Under 570 wide, the style column narrows from 264 to 208.
+            root.ColumnDefinitions = new(compact ? width < 570 ? "*,208" : "*,264" : "272,*,300");
+            root.RowDefinitions = new(compact ? "Auto,*" : "*");
+            compactToolbar.IsVisible = compact;
+            Grid.SetColumnSpan(compactToolbar, compact ? 2 : 3);
+            Grid.SetColumn(left, 0); Grid.SetRow(left, compact ? 1 : 0); Grid.SetColumnSpan(left, compact ? 2 : 1);
+            // In compact mode the drawer is at most 288 wide and always leaves 24 of the viewport
+            // free. ZIndex 3 lifts it above the stage.
+            left.Width = compact ? Math.Min(288, width - 24) : double.NaN;
+            left.HorizontalAlignment = compact ? HorizontalAlignment.Left : HorizontalAlignment.Stretch;
+            left.ZIndex = compact ? 3 : 0;
+            Grid.SetColumn(stage, compact ? 0 : 1); Grid.SetRow(stage, compact ? 1 : 0);
+            Grid.SetColumn(stylePanel, compact ? 1 : 2);
+            Grid.SetRow(stylePanel, compact ? 1 : 0);
+            Grid.SetColumnSpan(stylePanel, 1);
+            Grid.SetColumn(sourceBackdrop, 0);
+            Grid.SetRow(sourceBackdrop, compact ? 1 : 0);
+            Grid.SetColumnSpan(sourceBackdrop, compact ? 2 : 3);
+            // Reapply the drawer state after every layout switch so the drawer matches the new
+            // arrangement.
+            SetSourceDrawer(sourcesOpen);
+        }
+    }
 }

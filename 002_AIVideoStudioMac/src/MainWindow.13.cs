@@ -27,22 +27,26 @@ public sealed partial class MainWindow : Window
 {
     private void WireReferenceVideoPreparation(Control owner)
     {
-        var c = vm.Composer;
-        var attached = false; var mode = Session();
-        owner.AttachedToVisualTree += Attach;
-        owner.DetachedFromVisualTree += Detach;
-        void Update() { if (attached) SetReferencePreparing(c.ReferenceVideoPreparing); }
-        // The handler is subscribed only while the control is attached, so a detached control
-        // neither leaks it nor updates.
-        void Attach(object? s, VisualTreeAttachmentEventArgs e) { attached = true; c.PropertyChanged += Changed; Update(); }
-        void Detach(object? s, VisualTreeAttachmentEventArgs e) { attached = false; c.PropertyChanged -= Changed; Reset(); }
-        // Changes can come from any thread, so the update is posted to the UI thread.
-        void Changed(object? s, System.ComponentModel.PropertyChangedEventArgs e) { if (e.PropertyName == nameof(ComposerViewModel.ReferenceVideoPreparing)) Dispatcher.UIThread.Post(Update); }
+        // This build re-checks (prepares) the selected reference video whenever the video mode
+        // changes, while the control is attached: WatchSelectedVideoTimestamp (MainWindow.149.cs);
+        // the preparing state shows through the composer's readiness message.
+        WatchSelectedVideoTimestamp(owner, vm.Composer);
     }
 
     private async Task SelectCreationReferenceAsync(string path, Func<bool> owns, CancellationToken token)
     {
-        await Session().SelectPreparedReferenceAsync(path, vm.Composer, SessionIsCurrent, owns, token);
+        // This build's selection on this composer (as the left-out MainWindow.3.axaml.cs
+        // ActivateSelectedReferenceVideoForSubmitAsync does it): set the video, prepare and check
+        // it, then list it. A cancelled selection that the user has since moved away from is
+        // cleared (ClearStaleReferenceVideo, MainWindow.149.cs).
+        if (!owns()) return;
+        var c = vm.Composer; var version = ++referenceSelectionVersion;
+        c.SetVideoPath(path);
+        var selected = c.Video.Path; var session = PhotoBatchSession(); var epoch = Interlocked.Read(ref photoBatchSessionEpoch); var generation = Interlocked.Read(ref creationOperationGeneration);
+        using var stale = token.Register(() => ClearStaleReferenceVideo(c, selected, version, generation, session, epoch));
+        if (!await c.CheckSelectedVideoTimestampAsync(token, owns) || !owns()) return;
+        c.ValidateSelectedReferenceVideo();
+        if (c.CurrentPreparedVideo is { } video) c.EnsureReferenceVideo(video);
     }
 
     private static string StudioShotStateFile(string ownerKey)
@@ -110,14 +114,17 @@ public sealed partial class MainWindow : Window
         var titleColumn = Column(Text("风格拍摄场", 26, "#F2F3F5"), subtitle, stageBar);
         titleColumn.Spacing = 5;
         head.Children.Add(titleColumn);
-        var advanced = Button("高级模式", () => StudioAdvanced());
+        var advanced = Button("高级模式", () => Navigate("拍照片"));
         advanced.Name = "StyleStudioAdvanced"; advanced.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(advanced, 1); head.Children.Add(advanced);
         root.Children.Add(head);
         var status = Text("正在加载风格…", 11, "#B2B9C9"); status.Name = "StyleStudioStatus";
         var count = Text("", 11, "#B2B9C9"); count.Name = "StyleStudioStyleCount"; count.VerticalAlignment = VerticalAlignment.Center;
         var cards = new WrapPanel { Name = "StyleStudioCards", ItemWidth = 122, ItemHeight = 270, ItemSpacing = 8, LineSpacing = 10 };
         var cardScroll = new ScrollViewer { Name = "StyleStudioCardsScroll", Content = cards, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };
-        var byKey = new Dictionary<string, (StyleStudioCard Data, Button Button)>();
+        // The style list's loading, paging, cards and info dialog are this page's closure,
+        // StyleStudioBrowser (MainWindow.149-151.cs).
+        var browser = new StyleStudioBrowser { window = this, studio = studio, composer = c, cards = cards, status = status, count = count };
+        var byKey = browser.cardsByKey;
         const double cardWidth = 122, gap = 8;
         // This fits as many 122-pixel cards plus 8-pixel gaps as the width allows, keeping 12
         // pixels spare, with at least one column. It then shares the full width between them and
@@ -125,19 +132,20 @@ public sealed partial class MainWindow : Window
         // (400−16)/3 = 128 pixels per card.
         void LayoutCards() { var columns = Math.Max(1, (int)Math.Floor((Math.Max(0, cardScroll.Bounds.Width - 12) + gap) / (cardWidth + gap))); cards.ItemWidth = Math.Max(112, Math.Min(137, (cardScroll.Bounds.Width - gap * Math.Max(0, columns - 1)) / columns)); }
         cardScroll.SizeChanged += (_, _) => LayoutCards();
-        root.SizeChanged += (_, _) => { studio.Refresh(); LayoutCards(); };
+        // The quick workspace follows its own size (MainWindow.12.cs viewport.SizeChanged).
+        root.SizeChanged += (_, _) => LayoutCards();
         // The semaphore lets at most three style previews load at the same time.
-        var previewGate = new SemaphoreSlim(3); var loading = false; var offset = 0; var hasMore = false; IReadOnlyList<PublicStyle> visiblePublicStyles = Array.Empty<PublicStyle>();
+        browser.previewGate = new SemaphoreSlim(3);
         var header = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("*,Auto,Auto"), ColumnSpacing = 8 };
         header.Children.Add(Text("风格", 15, "#F2F3F5"));
         Grid.SetColumn(count, 1); header.Children.Add(count);
         var refresh = Button("", () => Task.CompletedTask);
         refresh.Name = "StyleStudioRefresh"; refresh.Content = OutlineIcon("刷新余额"); refresh.Width = 30; refresh.Height = 30; refresh.MinWidth = 30; refresh.Padding = new Thickness(6);
         Avalonia.Automation.AutomationProperties.SetName(refresh, "刷新风格"); ToolTip.SetTip(refresh, "刷新风格");
-        Grid.SetColumn(refresh, 2); header.Children.Add(refresh);
+        Grid.SetColumn(refresh, 2); header.Children.Add(refresh); browser.refresh = refresh;
         var more = Button("更多", () => Task.CompletedTask);
-        more.Name = "StyleStudioLoadMore"; more.HorizontalAlignment = HorizontalAlignment.Stretch; more.IsVisible = false;
-        var openLibrary = Button("风格库", () => GoStudio(AppSection.Library));
+        more.Name = "StyleStudioLoadMore"; more.HorizontalAlignment = HorizontalAlignment.Stretch; more.IsVisible = false; browser.more = more;
+        var openLibrary = Button("风格库", () => Navigate("风格库"));
         openLibrary.Name = "StyleStudioOpenLibrary"; openLibrary.HorizontalAlignment = HorizontalAlignment.Stretch;
         var panelGrid = new Grid { RowDefinitions = RowDefinitions.Parse("Auto,Auto,*,Auto"), RowSpacing = 8 };
         panelGrid.Children.Add(header); Grid.SetRow(status, 1); panelGrid.Children.Add(status);
@@ -148,35 +156,24 @@ public sealed partial class MainWindow : Window
         commandGrid.Children.Add(more); Grid.SetColumn(openLibrary, 1); commandGrid.Children.Add(openLibrary);
         Grid.SetRow(commandGrid, 3); panelGrid.Children.Add(commandGrid);
         var panel = new Border { Name = "StyleStudioStylePanel", Padding = new Thickness(14), Background = Avalonia.Media.Brush.Parse("#1F232C"), BorderBrush = Avalonia.Media.Brush.Parse("#343A48"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Child = panelGrid };
-        var backgroundChoice = Button("选背景", async () => await InvokeCreationBackgroundLibraryAsync(new Control[] { stageBar }, root, (_, _) => null));
+        var backgroundChoice = Button("选背景", () => PickPhotoBackgroundsAsync(root));
         backgroundChoice.Name = "StyleStudioBackgroundsOpen"; backgroundChoice.MinWidth = 0; backgroundChoice.Padding = new Thickness(6); backgroundChoice.FontSize = 12;
         commandGrid.ColumnDefinitions = ColumnDefinitions.Parse("*,*,*"); Grid.SetColumn(backgroundChoice, 2); commandGrid.Children.Add(backgroundChoice);
-        studio.Changed += () =>
-        {
-            more.IsVisible = hasMore; refresh.IsEnabled = more.IsEnabled = studio.Feature == QuickStudioOperation.None && !loading;
-            status.Text = loading && byKey.Count == 0 ? "正在加载风格…" : AIVideoStudio.Core.Services.ProviderDisplayNames.Sanitize(studio.Status);
-            count.Text = loading ? string.Empty : FormatCreationCountsText(byKey.Count, AIVideoStudio.Core.Services.PublicStylePreferences.TotalCount(visiblePublicStyles, hasMore));
-        };
-        StyleStudioCard Data() => new StyleStudioCard(byKey.Count, byKey.Keys.ToArray(), selectableKeys.ToArray(), selectableTitles.ToArray(), studio.Image?.Image == null ? string.Empty : "#" + art.OutputSubjectFullHash(studio.Image.Image));
+        // The workspace shows the card of the applied style, if it is still listed.
+        StyleStudioCard? Data() => studio.StyleKey is { } key && byKey.TryGetValue(key, out var entry) ? entry.Card : null;
         var photoStage = CreationQuickStyleWorkspace(panel, studio, Data);
         Grid.SetRow(photoStage, 1); root.Children.Add(photoStage);
         var footer = CreationQuickFooter(studio); Grid.SetRow(footer, 2); root.Children.Add(footer);
-        root.AddHandler(KeyDownEvent, (_, e) => { if (e.Key == Avalonia.Input.Key.Escape && !IsTyping(e.Source as Visual) && studio.Feature == QuickStudioOperation.None) GoStudio(AppSection.Photo); }, Avalonia.Interactivity.RoutingStrategies.Bubble);
-        void ShowState()
-        {
-            refresh.IsEnabled = more.IsEnabled = studio.Feature == QuickStudioOperation.None && !loading;
-            more.IsVisible = hasMore; status.Text = loading && byKey.Count == 0 ? "正在加载风格…" : ((AIVideoStudio.Core.Services.ProviderDisplayNames.Sanitize(studio.Status)));
-            count.Text = loading ? string.Empty : FormatCreationCountsText(byKey.Count, AIVideoStudio.Core.Services.PublicStylePreferences.TotalCount(visiblePublicStyles, hasMore));
-        }
-        studio.Changed += ShowState;
-        bool infoOpen = false;
-        refresh.Click += async (_, __) => await LoadAsync();
-        more.Click += async (_, __) => await LoadAsync();
-        // Each time the page attaches, it clears the flag and starts a load. Detaching sets the
-        // flag again.
-        root.AttachedToVisualTree += (_, __) => { Disposed = false; _ = LoadAsync(); };
-        root.DetachedFromVisualTree += (_, __) => Disposed = true;
-        ShowState();
+        root.AddHandler(KeyDownEvent, (_, e) => { if (e.Key == Avalonia.Input.Key.Escape && e.Source is not (TextBox or NumericUpDown) && studio.Editable) Navigate("拍照片"); }, Avalonia.Interactivity.RoutingStrategies.Bubble);
+        // Refresh/more and the cards follow the session (UpdateControls); the list loads on attach
+        // and the session ends on detach; Command+Enter shoots.
+        studio.Changed += browser.UpdateControls;
+        refresh.Click += browser.OnRefreshClicked;
+        more.Click += browser.OnMoreClicked;
+        root.AttachedToVisualTree += browser.OnAttachedToVisualTree;
+        root.DetachedFromVisualTree += browser.OnDetachedFromVisualTree;
+        root.KeyDown += browser.OnKeyDown;
+        browser.UpdateControls();
         return root;
     }
     public Func<Task<string?>>? CreationVideoPicker { get; set; }
@@ -237,66 +234,28 @@ public sealed partial class MainWindow : Window
         var folder = Button("导入素材", () => { });
         folder.Name = "VideoSourceAddButton";
         var pictures = new MenuItem { Header = "选择照片", Name = "VideoPickPhotos" };
-        pictures.Click += async (_, __) => await VideoOwnedAsync(owner, async (owns, token) =>
-        {
-            if (!vm.Composer.IsVideoSingle) return; IReadOnlyList<string>? files;
-            try { files = await picker.PickImagesAsync(true).WaitAsync(token); }
-            catch (PickFolderUnsupportedException) { vm.StatusBar = "当前系统不支持拖入素材目录，请改选照片。"; return; }
-            // After the picker returns, ownership and video-single mode are checked again, since
-            // either may have changed while the picker was open.
-            if (!owns() || !vm.Composer.IsVideoSingle || files == null || files.Count == 0) return;
-            var items = await PhotoBatchSession().Unrestricted.PrepareReferenceVideoGroupsAsync(new AIVideoStudio.Core.Batch.PhotoBatchSource(AIVideoStudio.Core.Batch.PhotoBatchSourceKind.Photos, Label: "所选照片", Files: files), token);
-            if (!owns()) return;
-            vm.Composer.SetVideoBatch(items); vm.StatusBar = $"已准备 {items.Count} 套搭配，请逐套选择参考视频。";
-        });
+        // Picked photos go to the video's sources (this build's VideoChooseImagesAsync, MainWindow.15.cs).
+        pictures.Click += async (_, __) => await VideoChooseImagesAsync(owner);
         var directory = new MenuItem { Header = "选择目录（批量）", Name = "VideoPickDirectory" };
         directory.Click += async (_, __) => await PickVideoDirectoryAsync(owner);
         var menu = new MenuFlyout { ItemsSource = new[] { pictures, directory } }; folder.Flyout = menu;
-        FileInputBehavior.Attach(folder, FileInputKind.Image | FileInputKind.Folder, async files =>
-        {
-            if (!vm.Composer.IsVideoSingle || videoDirectoryPicking) return;
-            try
-            {
-                var refs = files.Where(FileInputBehavior.IsVideo).ToArray();
-                // A single drop with no video in it is first tried as a wrapped directory drop,
-                // then as a plain folder.
-                if (files.Count == 1 && refs.Length == 0 && ClientDirectoryDrop.TryUnwrap(files[0], out var dropped, out var encodedRoster)) await PickVideoDirectoryAsync(owner, dropped);
-                else if (files.Count == 1 && refs.Length == 0 && Directory.Exists(files[0])) await PickVideoDirectoryAsync(owner, files[0]);
-                else if (refs.Length > 0)
-                {
-                    // A single video file becomes the reference for the current single job, and
-                    // any reference audio is cleared.
-                    if (files.Count == 1) await VideoOwnedAsync(owner, (owns, _) => {
-                        if (!vm.Composer.IsVideoSingle) return Task.CompletedTask;
-                        vm.Composer.SetReferenceVideo(refs[0]); vm.Composer.SetReferenceAudio(null); return Task.CompletedTask;
-                    });
-                    else await VideoOwnedAsync(owner, async (owns, token) => {
-                        if (!vm.Composer.IsVideoSingle) return; var items = await PhotoBatchSession().Unrestricted.PrepareReferenceVideoGroupsAsync(new AIVideoStudio.Core.Batch.PhotoBatchSource(AIVideoStudio.Core.Batch.PhotoBatchSourceKind.Photos, Label: "所选照片", Files: files), token);
-                        if (!owns()) return; vm.Composer.SetVideoBatch(items); vm.StatusBar = $"已准备 {items.Count} 套搭配，请逐套选择参考视频。";
-                    });
-                }
-                else if (files.Count > 1)
-                    await VideoOwnedAsync(owner, async (owns, token) => {
-                        // Several dropped files with no video are grouped into outfit sets. The
-                        // label shows how many were dropped.
-                        if (!vm.Composer.IsVideoSingle) return; var items = await PhotoBatchSession().Unrestricted.PrepareReferenceVideoGroupsAsync(new AIVideoStudio.Core.Batch.PhotoBatchSource(AIVideoStudio.Core.Batch.PhotoBatchSourceKind.Photos, Label: files.Count + " 张拖入照片", Files: files), token);
-                        if (!owns()) return; vm.Composer.SetVideoBatch(items); vm.StatusBar = $"已准备 {items.Count} 套搭配，请逐套选择参考视频。";
-                    });
-                else vm.StatusBar = ClientDirectoryDrop.Failure(files[0]) ?? "请拖入单个文件夹，别拖压缩包。";
-            }
-            catch (OperationCanceledException) { }
-            catch (Exception ex) { vm.StatusBar = WorkspaceText.Display(ex.Message); }
-        }, message => vm.StatusBar = message, () => vm.Composer.IsVideoSingle && !videoDirectoryPicking, () => PhotoBatchSession(), false, true);
+        // A dropped folder is listed as a batch; dropped images go to the video's sources
+        // (VideoApplyImagesAsync, MainWindow.15.cs). Another build's drop handler (reference-video
+        // groups, ClientDirectoryDrop, SetReferenceVideo) is cut.
+        FileInputBehavior.Attach(folder, FileInputKind.Image | FileInputKind.Folder, files =>
+            files.Count == 1 && Directory.Exists(files[0]) ? PickVideoDirectoryAsync(owner, files[0])
+            : VideoOwnedAsync(owner, (owns, token) => VideoApplyImagesAsync(files, false, owns, token)),
+            message => vm.StatusBar = message, () => vm.Composer.IsVideoSingle && !videoDirectoryPicking, () => PhotoBatchSession(), false, true);
         void Sync()
         {
-            var hide = vm.Composer.IsVideoSingle || vm.Composer.ImageTaskBlocked;
+            var hide = vm.Composer.IsVideoSingle;
             if (folder.IsVisible != hide) folder.IsVisible = hide;
         }
         PropertyChangedEventHandler changed = (_, e) =>
         {
-            // Only mode, provider, model, resolution and analysis changes matter here. Any other
-            // property is ignored.
-            if (e.PropertyName is not (nameof(ComposerViewModel.IsVideoSingle) or nameof(ComposerViewModel.ImageTaskBlocked) or nameof(ComposerViewModel.SelectedProvider) or nameof(ComposerViewModel.EffectiveModelLabel) or nameof(ComposerViewModel.SelectedVideoResolution) or nameof(ComposerViewModel.SelectedAnalysisOption))) return;
+            // Only mode changes matter here; provider, model, resolution and analysis changes come
+            // through the settings (MainWindow.23.cs SettingsChanged). Any other property is ignored.
+            if (e.PropertyName is not nameof(ComposerViewModel.IsVideoSingle)) return;
             VideoBatchSettingsChanged(); Sync();
         };
         vm.Composer.PropertyChanged += changed;

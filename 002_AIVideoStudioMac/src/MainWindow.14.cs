@@ -274,6 +274,42 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Fits the preview host to the playing reference video's own aspect (read from its header by
+    /// MediaProbe), inside the 160×130 box and the panel's width; an unreadable size leaves it.
+    /// </summary>
+    private static void ApplyVideoAspect(ContentControl host, Panel? panel, AIVideoStudio.Mac.Platform.MacMediaPlayer player, string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path) || !System.IO.File.Exists(path) || player.CurrentSource != System.IO.Path.GetFullPath(path)) return;
+        var info = MediaProbe.Probe(path);
+        if (info.Width <= 0 || info.Height <= 0) return;
+        var width = Math.Min(160, panel is { Bounds.Width: > 0 } ? panel.Bounds.Width : 160);
+        var scale = Math.Min(width / info.Width, 130.0 / info.Height);
+        host.Width = info.Width * scale;
+        host.Height = info.Height * scale;
+    }
+
+    /// <summary>
+    /// A row built for an earlier batch session or epoch no longer belongs to the gallery, so it
+    /// is disabled and its buttons cannot act on a batch that is gone; the value is only written
+    /// when it changes, since this runs on every layout pass.
+    /// </summary>
+    private void BindPhotoGridHost(Grid row, (string, string, string, int?) session, long epoch)
+    {
+        var current = session == PhotoBatchSession() && epoch == Interlocked.Read(ref photoBatchSessionEpoch);
+        if (row.IsEnabled != current) row.IsEnabled = current;
+    }
+
+    /// <summary>
+    /// The narrow stacked layout drops the column gap and keeps the preview at the left under the
+    /// text; the wide layout restores the gap and lets the preview fill its column.
+    /// </summary>
+    private static void ApplyPhotoGridVisualPolicy(Grid row, bool narrow)
+    {
+        row.ColumnSpacing = narrow ? 0 : 8;
+        foreach (var child in row.Children.Skip(1)) child.HorizontalAlignment = narrow ? HorizontalAlignment.Left : HorizontalAlignment.Stretch;
+    }
+
+    /// <summary>
     /// Puts a player for the local file into the host; a file that is gone reports the given
     /// failure text instead.
     /// </summary>

@@ -17,66 +17,13 @@ namespace AIVideoStudio.Mac;
 
 public sealed partial class MainWindow : Window
 {
-    /// <summary>
-    /// Lays out the style cards, which are rebuilt by Regrid into a single-column row layout when
-    /// the window is narrower than 1000 or shorter than 520, and into two fixed columns otherwise.
-    /// </summary>
-    private void BindStyleStudio(Grid root, ScrollViewer cardScroll, WrapPanel cards, Dictionary<string, (StyleStudioCard Card, Button Button)> cardsByKey, TextBlock subtitle, Border stageBar)
+    // BindStyleStudio, another build's left/right-panel layout of the style studio (AddLeftPanel,
+    // AddRightPanel, _left/_right, StudioStage, its own Regrid), is cut: the page stands in 13.cs
+    // StyleStudioPage with 12.cs's quick workspace. Its card builder, status line and command
+    // state are the page's closure StyleStudioBrowser (150/151.cs) members below.
+    private sealed partial class StyleStudioBrowser
     {
-        Panel AddPanel() => !_advancedMode ? AddLeftMode(Text("风格库", 25, "#F2F3F5", true)) : AddLeftPanel("风格库", Text("浏览风格案例，也可以加工或导入你的参考风格", 12, "#B2B9C9"));
-        AddPanel().Children.Add(StudioStage("拍照片", () => Navigate("拍照片"), "选定风格", dim: true));
-        ToolTip.SetTip(_left.Parent as Control ?? _left, "选择参考照片的照片质感、色彩气质、光线与镜头感，再回到“拍照片”生成或修改照片。这里不选择照片内容、寻宝目的或任务模式。");
-        cardScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-        void Regrid()
-        {
-            bool row = false;
-            double w=root.Bounds.Width;
-            // A zero size means the control is not measured yet, so it does not count as narrow or
-            // short.
-            bool narrow=w>0 && w<1000;
-            if(!narrow){double h=root.Bounds.Height;narrow=h>0&&h<520;}
-            row=narrow;
-            int columns=row?1:2;
-            // Two-column width example: scroll width 260 and spacing 8 give floor((260-8)/2)=126,
-            // capped at 122. A single row fills the scroll width, but is never under 96.
-            double width = row ? Math.Max(96, cardScroll.Bounds.Width) : Math.Min(122, Math.Floor((cardScroll.Bounds.Width - (columns-1)*cards.ItemSpacing) / columns));
-            // Row height stays within 1..104, and is 104 until the scroll area has a height.
-            double targetHeight=cardScroll.Bounds.Height>0 ? Math.Min(104, Math.Max(1, Math.Floor(cardScroll.Bounds.Height))) : 104;
-            // The row thumbnail leaves 16 below the row height, with a minimum of 1.
-            double image = row ? Math.Max(1, targetHeight - 16) : 217;
-            cards.ItemWidth = width;
-            cards.ItemHeight = row ? targetHeight : 272;
-            foreach (var entry in cardsByKey.Values)
-            {
-                entry.Button.Width = width;
-                entry.Button.Height = cards.ItemHeight;
-                // These casts depend on the structure AddStudioVisual builds: a Grid whose child 0
-                // is the media ContentControl and child 1 is the label StackPanel, so that add
-                // order must not change.
-                var body=(Grid)entry.Button.Content;
-                body.ColumnDefinitions = new ColumnDefinitions(row ? "96,*" : "*");
-                body.RowDefinitions = new RowDefinitions(row ? "*" : $"{image},*");
-                var mediaArea = (ContentControl)body.Children[0];
-                var label = (StackPanel)body.Children[1];
-                mediaArea.Height = image;
-                mediaArea.VerticalAlignment = row ? VerticalAlignment.Center : VerticalAlignment.Top;
-                Grid.SetRow(label, row ? 0 : 1);
-                Grid.SetColumn(label, row ? 1 : 0);
-                label.Margin = row ? new Thickness(8,6,4,6) : new Thickness(4,5,4,0);
-                label.VerticalAlignment = row ? VerticalAlignment.Center : VerticalAlignment.Top;
-                if (label.Children.Count > 1) label.Children[1].IsVisible = !string.IsNullOrWhiteSpace(entry.Card.Summary);
-            }
-        }
-        cardScroll.SizeChanged += (_,_) => Regrid();
-        root.SizeChanged += (_,_) =>
-        {
-            double height=root.Bounds.Height;
-            bool shortWindow=height>0 && height<520;
-            subtitle.IsVisible=!shortWindow;stageBar.IsVisible=!shortWindow;
-            Regrid();
-        };
-        var studio = new QuickStudioSession();
-        void AddStudioVisual(StyleStudioCard card, CloudStyleLibraryClient client)
+        internal void AddCard(StyleStudioCard card, CloudStyleLibraryClient client)
         {
             // A duplicate key is ignored, so the Add below never throws on a repeated card.
             if (cardsByKey.ContainsKey(card.Key)) return;
@@ -110,21 +57,21 @@ public sealed partial class MainWindow : Window
             ToolTip.SetTip(button, string.IsNullOrWhiteSpace(card.Summary) ? card.Title : card.Title + "\n" + card.Summary);
             button.Click += async (_,_) =>
             {
-                // While the studio is working a click only selects the style; otherwise it starts
-                // the studio with this card.
-                if (studio.Working) await SelectStyleAsync(card);
-                else await StartStyleStudioAsync(card, client);
+                // While the studio is working a click only shows the style's info; otherwise it
+                // applies this card's style.
+                if (studio.Working) await OpenStyleStudioCardAsync(card);
+                else await ApplyStyleAsync(card, client);
             };
             var detail = new MenuItem { Header = "查看风格说明" };
-            detail.Click += async (_,_) => await SelectStyleAsync(card);
+            detail.Click += async (_,_) => await OpenStyleStudioCardAsync(card);
             button.ContextMenu = new ContextMenu { Items = { detail } };
             if (card.Public != null)
             {
                 button.Focusable = true;
-                button.DoubleTapped += async (_,e) => { e.Handled = true; await SelectStyleAsync(card); };
-                button.KeyDown += async (_,e) => { if(!e.Handled&&(e.Key==Key.Enter||e.Key==Key.Space)){e.Handled=true;await SelectStyleAsync(card);} };
+                button.DoubleTapped += async (_,e) => { e.Handled = true; await OpenStyleStudioCardAsync(card); };
+                button.KeyDown += async (_,e) => { if(!e.Handled&&(e.Key==Key.Enter||e.Key==Key.Space)){e.Handled=true;await OpenStyleStudioCardAsync(card);} };
             }
-            else AttachImagePreview(button,()=>card.Private!.Photos.Select(p=>new ImagePreviewEntry(card.Title,ct=>client.PhotoAsync(card.Id,p,false,ct))).ToArray(),()=>studio.Active&&cardsByKey.TryGetValue(card.Key,out var entry)&&ReferenceEquals(entry.Button,button),null);
+            else window.AttachImagePreview(button,()=>card.Private!.Photos.Select(p=>new ImagePreviewEntry(card.Title,ct=>client.PhotoAsync(card.Id,p,false,ct))).ToArray(),()=>studio.Active&&cardsByKey.TryGetValue(card.Key,out var entry)&&ReferenceEquals(entry.Button,button),null);
             cardsByKey.Add(card.Key, (card, button));
             if(card.Private is { } style)
             {
@@ -136,52 +83,18 @@ public sealed partial class MainWindow : Window
                 cards.Children.Insert(insertAt,button);
             }
             else cards.Children.Add(button);
-            // Before the scroll is measured, its SizeChanged handler does the layout instead.
-            if(cardScroll.Bounds.Width>0)Regrid();
+            // The card sizes follow the wrap panel's item width (the page's LayoutCards, 13.cs).
             // The cover loads in the background; the placeholder text shows until then.
-            _=AttachCachedStylePreviewAsync(card,client,image);
+            _=LoadPreviewAsync(card,client,image);
         }
-        int offset = 0;
-        bool loading = false;
-        bool infoOpen = false;
-        var studioPanel = AddLeftPanel("风格工作台", null, "workbench-card");
-        var studioHeader = new Grid{ColumnDefinitions=new ColumnDefinitions("*,Auto"),ColumnSpacing=8};
-        studioPanel.Children.Add(studioHeader);
-        studioHeader.Children.Add(new Button{Content="返回风格库",Height=32,HorizontalAlignment=HorizontalAlignment.Left}
-            .Also(b=>{b.Click += (_,_)=>Navigate("风格库");Classes(b,"ghost");}));
-        var countGroup = new StackPanel{Orientation=Orientation.Horizontal,Spacing=6};
-        var count=Text("当前显示0个风格",10,"#8F98AA");
-        var refresh=new Button{Content="刷新",Height=30,MinWidth=58};
-        var more=new Button{Content="更多",Height=30,MinWidth=64};
-        var backgroundChoice=new Button{Content="选背景",Height=30,MinWidth=64};
-        countGroup.Children.Add(count);countGroup.Children.Add(refresh);countGroup.Children.Add(more);countGroup.Children.Add(backgroundChoice);
-        Grid.SetColumn(countGroup,1);studioHeader.Children.Add(countGroup);
-        var (c, activeEdit, activeDetail, activeLibrary, activeLibraryTools, activeScroll, activeToggle, selectionProbeEdit, selectionProbeScroll, selectionProbeSelector) = AddRightPanel(
-            "未选择风格，再次点击风格从头开始（右侧会保留当前照片）。");
-        activeEdit.Editable = false;
-        var status=activeDetail.Children.OfType<TextBlock>().Last();
-        var panel=_right.Parent as Border;
-        // Null when nothing is selected or the selected key has no card.
-        StyleStudioCard? SelectedCard()=>studio.StyleKey is { } key&&cardsByKey.TryGetValue(key,out var entry)?entry.Card:null;
-        Task PickBackgrounds()=>PickPhotoBackgroundsAsync(root);
-        void RefreshBackgroundChoice()
-        {
-            backgroundChoice.IsEnabled=studio.Editable&&c.HasPhotoStyleReference;
-            backgroundChoice.Content=c.PhotoStyleBackgroundPaths.Count>0?$"背景{c.PhotoStyleBackgroundPaths.Count}":"选背景";
-            ToolTip.SetTip(backgroundChoice,c.PhotoStyleBackgroundLabel);
-        }
-        backgroundChoice.Click+=async(_,_)=>{await PickBackgrounds();RefreshBackgroundChoice();};
-        RefreshBackgroundChoice();
         // Ignored while the studio is inactive, so stale text is not written.
-        void SetContinue(string? text){if(!studio.Active)return;status.Text=text;status.IsVisible=!string.IsNullOrWhiteSpace(text);}
-        void RefreshCommands()
+        internal void ShowStatus(string? text){if(!studio.Active)return;status.Text=text;status.IsVisible=!string.IsNullOrWhiteSpace(text);}
+        internal void UpdateControls()
         {
             // Refresh and more stay disabled during a load or while a style is busy.
             refresh.IsEnabled=more.IsEnabled=studio.Active&&!loading&&!studio.StyleBusy;
-            panel!.IsVisible=studio.Active;
             foreach(var entry in cardsByKey.Values){entry.Button.IsEnabled=studio.Active;entry.Button.Classes.Set("selected",entry.Card.Key==studio.StyleKey);}
         }
-        RefreshCommands();
     }
 
     /// <summary>

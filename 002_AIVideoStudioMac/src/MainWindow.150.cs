@@ -27,11 +27,12 @@ public sealed partial class MainWindow : Window
     private sealed partial class StyleStudioBrowser
     {
         public WrapPanel cards;
-        public readonly Dictionary<string, (StyleStudioCard Card, Button Frame)> cardsByKey = new(StringComparer.Ordinal);
+        public readonly Dictionary<string, (StyleStudioCard Card, Button Button)> cardsByKey = new(StringComparer.Ordinal);
         public QuickStudioSession studio;
         public Button more;
         public bool loading; public int offset = 0; public IReadOnlyList<PublicStyle> visiblePublicStyles = Array.Empty<PublicStyle>(); public bool hasMore = true;
         public TextBlock count;
+        public MainWindow window; public ComposerViewModel composer; public SemaphoreSlim previewGate; public Button refresh; public TextBlock status; public bool infoOpen;
         internal async Task LoadStylesAsync(bool append)
         {
             // A load is ignored while another load or a style application is running, so
@@ -202,7 +203,7 @@ public sealed partial class MainWindow : Window
                 IReadOnlyList<string>? coverPaths = null;
                 if (card.Public is { } publicStyle)
                 {
-                    var path = await client.PublicReferenceAsync(publicStyle, refresh: false, studio.Lifetime.Token);
+                    var path = await client.PublicReferenceAsync(publicStyle, thumbnail: false, studio.Lifetime.Token);
                     photoPaths = new[] { path };
                     // A public style gives exactly one reference photo and one cover.
                     coverPaths = new[] { await client.PublicCoverAsync(publicStyle, true, studio.Lifetime.Token) };
@@ -252,9 +253,9 @@ public sealed partial class MainWindow : Window
                 {
                     // Every reference photo must be readable. Otherwise the style is not applied
                     // at all, rather than applied with a partial set.
-                    if (photoPaths.Count == 0 || ComposerViewModel.SplitReadable(photoPaths).Readable.Count != photoPaths.Count)
+                    if (photoPaths.Count == 0 || ComposerViewModel.SplitReadable(photoPaths).readable.Count != photoPaths.Count)
                         throw new IOException("风格参考图无法完整读取，请刷新后重试。");
-                    composer.SelectPhotoStyle(reference, photoPaths, coverPaths);
+                    composer.SelectPhotoStyle(reference, photoPaths, coverPaths?.FirstOrDefault());
                     // 本次只替换风格身份图集；背景在「切换背景」里单选（那里的 × 只针对背景生效）。
                     composer.ActiveStyleShootSelection =
                         (card.Public is { } spub
@@ -271,4 +272,8 @@ public sealed partial class MainWindow : Window
             finally { studio.StyleBusy = false; studio.Notify(); }
         }
     }
+
+    // A style background is offered only with a stored image, as the background pickers drop the
+    // others (MainWindow.6.cs, MainWindow.45.cs: backgrounds without a hash are dropped).
+    private static bool VisibleBackground(StyleBackground item) => !string.IsNullOrWhiteSpace(item.Sha256);
 }

@@ -10,7 +10,7 @@ using AIVideoStudio.Core.Services;
 namespace AIVideoStudio.Mac;
 public sealed partial class MainWindow : Window
 {
-    sealed partial class StyleStudioController
+    sealed partial class StyleStudioBrowser
     {
         /// <summary>
         /// Opens the info dialog for one style card and waits until it closes. It returns without
@@ -27,7 +27,7 @@ public sealed partial class MainWindow : Window
                 var client = new CloudStyleLibraryClient(AIVideoStudio.App.Services.HttpClient, ModelBaseUrl,
                     AIVideoStudio.App.Services.Settings.CloudAccountToken ?? "",
                     Path.Combine(AppPaths.RootDirectory, "style-library-cache"));
-                StyleCoverView(card, client, cover);
+                _ = LoadPreviewAsync(card, client, cover);
                 // The preview opens only while the studio is active and this dialog is visible.
                 window.AttachImagePreview(cover, () => StylePreviewEntries(card, client), () => studio.Active && dialog.IsVisible, null);
             }

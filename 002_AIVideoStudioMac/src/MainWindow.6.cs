@@ -103,6 +103,8 @@ public sealed partial class MainWindow : Window
     private Control PhotoBackgroundReferenceSection()
     {
         var c = vm.Composer;
+        // The section's state and handlers are its closure object PhotoStudioPage (166.cs).
+        var page = new PhotoStudioPage { mw = this, c = c };
         var background = new StackPanel
         {
             Name = "PhotoBackgroundReference", Spacing = 7,
@@ -113,65 +115,28 @@ public sealed partial class MainWindow : Window
             }
         };
         var actions = new WrapPanel { ItemSpacing = 8, LineSpacing = 6 };
-        var pick = Button("选择背景图", () => PickPhotoBackgroundsAsync(this));
+        var pick = Button("选择背景图", page.addBackgrounds_Click);
         pick.Name = "PhotoBackgroundPick"; pick.Height = 30; pick.FontSize = 11;
         var clear = Button("清除", () => c.ClearPhotoBackgrounds());
         clear.Name = "PhotoBackgroundClear"; clear.Height = 30; clear.FontSize = 11;
         clear.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.HasPhotoBackground)) { Source = c });
         actions.Children.Add(pick); actions.Children.Add(clear);
         background.Children.Add(actions);
-        var tiles = new WrapPanel { Name = "PhotoBackgroundTiles", ItemSpacing = 6, LineSpacing = 6 };
+        var tiles = page.tiles = new WrapPanel { Name = "PhotoBackgroundTiles", ItemSpacing = 6, LineSpacing = 6 };
         var styleLabel = BoundText(c, nameof(ComposerViewModel.PhotoStyleBackgroundLabel), 11, "#AAB2C3");
-        var styleTiles = new WrapPanel { ItemSpacing = 6, LineSpacing = 6 };
+        var styleTiles = page.styleTiles = new WrapPanel { ItemSpacing = 6, LineSpacing = 6 };
         var styleHint = Text("风格自带背景；选择上面的背景图会覆盖。", 10, "#8F96A8");
         styleHint.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.HasPhotoStyleBackgrounds)) { Source = c });
 
-        // Sample backgrounds must occupy the same visual footprint as user uploads. Their enlarged/
-        // order badges are therefore top-right overlays and the caption becomes a tighter tooltip,
-        // preserving the original card/row arrangement.
-        PhotoBackgroundTile Tile(StyleBackground background, ObservableCollection<StyleBackground> collection,
-            Action<int, StyleBackground?> replace, double width, bool zoom) =>
-            new(background, collection, replace, () => { },
-                (tile, image, label) => DialogLayout.ShowLargePreview(this,
-                    image, label.Text ?? "")) { Width = width, ZoomOnDoubleTap = zoom, SampleProduct = zoom, CompactCaption = true };
-
-        void Rebuild()
-        {
-            // Focus is read before the children are cleared, because clearing removes the focused
-            // tile; focus returns to the first user tile, or to the first style tile when there
-            // are none.
-            var had = tiles.IsKeyboardFocusWithin;
-            tiles.Children.Clear();
-            foreach (var item in c.PhotoBackgrounds)
-                tiles.Children.Add(Tile(item, c.PhotoBackgrounds,
-                    (index, value) => c.ReplacePhotoBackground(index, value), 104, false));
-            styleTiles.Children.Clear();
-            foreach (var item in c.PhotoStyleBackgrounds)
-                styleTiles.Children.Add(Tile(item, c.PhotoStyleBackgrounds,
-                    (index, value) => c.ReplacePhotoStyleBackground(index, value), 136, true));
-            if (had)
-            {
-                DialogLayout.FocusFirst(tiles);
-                if (tiles.IsKeyboardFocusWithin is false)
-                    DialogLayout.FocusFirst(styleTiles);
-            }
-        }
+        // The tiles (user backgrounds with remove and add buttons, then the style's own
+        // backgrounds) are drawn by page.RenderBackgrounds (166.cs).
         // These handlers are named so the detach handler can remove the very same delegates and
         // release the view model's hold on this panel.
-        NotifyCollectionChangedEventHandler backgroundsChanged = (_, _) => Rebuild();
-        System.ComponentModel.PropertyChangedEventHandler propertiesChanged = (_, e) =>
-        {
-            // A whole collection being replaced raises only PropertyChanged, so the tiles are also
-            // rebuilt on that event.
-            if (e.PropertyName is nameof(ComposerViewModel.PhotoBackgrounds) or nameof(ComposerViewModel.PhotoStyleBackgrounds)) Rebuild();
-        };
+        var backgroundsChanged = page.backgroundsChanged = page.backgrounds_CollectionChanged;
+        var propertiesChanged = page.propertiesChanged = page.vm_PropertyChanged;
         c.PhotoBackgrounds.CollectionChanged += backgroundsChanged;
         c.PropertyChanged += propertiesChanged;
-        background.DetachedFromVisualTree += (_, _) =>
-        {
-            c.PhotoBackgrounds.CollectionChanged -= backgroundsChanged;
-            c.PropertyChanged -= propertiesChanged;
-        };
+        background.DetachedFromVisualTree += page.DetachStudio_Loaded;
         background.Children.Add(tiles);
         background.Children.Add(styleLabel);
         background.Children.Add(styleTiles);
@@ -181,7 +146,7 @@ public sealed partial class MainWindow : Window
             nameof(ComposerViewModel.ShowPhotoBackgroundInput)) { Source = c });
         // The first build runs after the handlers are attached, so a change made between build and
         // attach is not missed.
-        Rebuild();
+        page.RenderBackgrounds();
         var panel = new Border
         {
             Background = Brush.Parse("#211E31"),
@@ -198,29 +163,19 @@ public sealed partial class MainWindow : Window
         if (choosingPhotoBackgrounds || style is null || c.IsComposerInputLocked || context.GetVisualRoot() is null) return;
         choosingPhotoBackgrounds = true;
         using var operation = new CancellationTokenSource();
+        // At most three background downloads or decodes run at once.
+        using var gate = new SemaphoreSlim(3);
+        // The picker's state and steps are its closure objects in 167.cs (BackgroundPickerSession,
+        // BackgroundSelectionState, BackgroundItemContext, BackgroundThumbnailContext).
+        var picker = new BackgroundPickerSession { owner = this, context = context, operation = operation, composer = c, style = style, tasks = new(), gate = gate, bitmaps = new() };
         photoShootPreparations.Add(operation);
         // Capture the exact editing session. Login/account replacement, leaving the page or
         // switching style can never be satisfied by a delayed resource-library fetch.
         var session = PhotoBatchSession();
-        void StopWhenContextCloses(object? _, VisualTreeAttachmentEventArgs __) => operation.Cancel();
-        context.DetachedFromVisualTree += StopWhenContextCloses;
-        Window? dialog = null;
-        var tasks = new List<Task>();
-        var bitmaps = new List<Bitmap>();
-        // At most three background downloads or decodes run at once.
-        using var gate = new SemaphoreSlim(3);
-        void StopWhenRevoked()
-        {
-            // Runs on cancellation. Hiding first removes the modal at once; the close is deferred
-            // past the current dispatch, because the callback may fire inside another dialog
-            // event.
-            if (dialog is not { IsVisible: true } stoppedDialog) return;
-            stoppedDialog.Hide();
-            _ = DialogLayout.CloseAfterCurrentDispatchAsync(stoppedDialog, () => dialog = null);
-        }
-        using var revoked = operation.Token.Register(StopWhenRevoked);
-        void ThrowIfStale() => operation.Token.ThrowIfCancellationRequested();
-        bool ContentPageOwnsPhotoAction() => !operation.IsCancellationRequested && context.GetVisualRoot() is not null;
+        context.DetachedFromVisualTree += picker.OnDetached;
+        // Runs on cancellation: the close is posted to the UI thread, because the callback may
+        // fire inside another dialog event.
+        using var revoked = operation.Token.Register(picker.RequestClose);
         try
         {
             var client = new CloudStyleLibraryClient(Services.HttpClient, session.Base,
@@ -231,14 +186,14 @@ public sealed partial class MainWindow : Window
             if (style.IsPublic)
             {
                 var current = (await client.PublicListAsync(operation.Token))
-                    .SingleOrDefault(item => item.StyleId == style.StyleId)
+                    .SingleOrDefault(picker.MatchesStyle)
                     ?? throw new IOException("公共风格已下架，请重新选择。");
-                ThrowIfStale();
+                picker.EnsureAlive();
                 // Server selection is the source of truth: remembered extras may be stale or may
                 // have changed between a previous account/session and this picker. The server list,
                 // plus the server-injected last-resort fallback below, are the only clickable cards.
                 available = await client.PublicBackgroundsAsync(current, operation.Token);
-                ThrowIfStale();
+                picker.EnsureAlive();
                 // Only when the server lists no backgrounds is the style's own single background
                 // offered, as one active card with a fixed id.
                 if (available.Count == 0 && current.Background is { } fallback)
@@ -252,7 +207,7 @@ public sealed partial class MainWindow : Window
             else
             {
                 var current = await client.GetAsync(style.StyleId, operation.Token);
-                ThrowIfStale();
+                picker.EnsureAlive();
                 available = StyleBackgroundBatch.BackgroundsFor(current);
                 selection = StyleShootSelection.Of(current, null, null);
             }
@@ -275,16 +230,14 @@ public sealed partial class MainWindow : Window
             // default, so accept never submits an empty pick while any background exists. With no
             // backgrounds at all the list stays empty.
             if (selected.Count == 0 && available.FirstOrDefault() is { } first) selected.Add(first);
-            dialog = new Window { Name = "PhotoBackgroundPicker", Title = "选择拍摄背景", Width = 650, Height = 700, MinWidth = 360, MinHeight = 320, Background = Brush.Parse("#181B20"), WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            var dialog = picker.dialog = new Window { Name = "PhotoBackgroundPicker", Title = "选择拍摄背景", Width = 650, Height = 700, MinWidth = 360, MinHeight = 320, Background = Brush.Parse("#181B20"), WindowStartupLocation = WindowStartupLocation.CenterOwner };
             var message = new TextBlock { Name = "PhotoBackgroundStatus", TextWrapping = TextWrapping.Wrap }; var tiles = new WrapPanel { ItemSpacing = 12, LineSpacing = 12 };
             var labels = new Dictionary<string, TextBlock>(); var buttons = new Dictionary<string, Button>();
-            var busy = false; var accept = new Button { Name = "PhotoBackgroundAccept", Content = "选用背景", IsDefault = true };
+            var accept = new Button { Name = "PhotoBackgroundAccept", Content = "选用背景", IsDefault = true };
             accept.Classes.Add("primary"); var cancel = new Button { Name = "PhotoBackgroundCancel", Content = "取消", IsCancel = true };
-            void DialogClosed(object? _, EventArgs __)
-            {
-                operation.Cancel();
-            }
-            cancel.Click += (_, _) => dialog.Close();
+            var state = new BackgroundSelectionState { message = message, available = available, selected = selected, labels = labels, buttons = buttons,
+                accept = accept, selection = selection, publicFallback = publicFallback, client = client, picker = picker };
+            cancel.Click += picker.OnCloseClick;
             foreach (var item in available)
             {
                 var image = new Image { Width = 112, Height = 150, Stretch = Stretch.Uniform };
@@ -293,117 +246,38 @@ public sealed partial class MainWindow : Window
                 var card = new StackPanel { Spacing = 6, Children = { image, label } };
                 var button = new Button { Name = "PhotoBackground-" + item.BackgroundId, Content = card, Padding = new Thickness(6), Width = 140 };
                 buttons[item.BackgroundId] = button;
-                button.Click += (_, _) =>
-                {
-                    // At capacity a click on an already chosen card removes it, and a click on any
-                    // other card is ignored, so the chosen count never exceeds the capacity.
-                    var atCapacity = StyleBackgroundBatch.AtSelectionCapacity(selected.Count);
-                    if (StyleBackgroundBatch.ShouldRemoveAtCapacity(atCapacity, item.BackgroundId,
-                        selected.Select(selectedItem => selectedItem.BackgroundId)))
-                    { selected.RemoveAll(selectedItem => selectedItem.BackgroundId == item.BackgroundId); Refresh(); return; }
-                    if (atCapacity) return;
-                    if (!selected.Any(old => old.BackgroundId == item.BackgroundId)) selected.Add(item);
-                    Refresh();
-                };
+                // A click toggles the card; the order of clicks is the rotation order.
+                var entry = new BackgroundItemContext { item = item, state = state };
+                button.Click += entry.OnToggle;
                 tiles.Children.Add(button);
-                if (item.Type.Equals("environment", StringComparison.OrdinalIgnoreCase)) image.DoubleTapped += (_, _) =>
-                {
-                    var imagePath = Path.Combine(AppPaths.ProductionDirectory, "shot-backgrounds", item.Sha256[..2], item.Sha256);
-                    if (!File.Exists(imagePath)) return;
-                    var preview = new Window { Width = 1000, Height = 1250, MinWidth = 520, MinHeight = 640, Title = item.Label }; DialogLayout.Fit(preview, this, 1000, 1250, 0.96);
-                    // Render the same caption as pixels: local scroll views cannot hide it.
-                    var view = new ImageZoomView(completeCaption: item.Label);
-                    preview.Content = view; preview.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                    view.Bind(new Uri(Path.GetFullPath(imagePath))); preview.Show(dialog);
-                };
-                tasks.Add(LoadItemAsync());
-
-                async Task LoadItemAsync()
-                {
-                    // Cancellation while waiting means no slot was taken, so return before the
-                    // finally that would release one.
-                    try { await gate.WaitAsync(operation.Token); }
-                    catch (OperationCanceledException) { return; }
-                    try
-                    {
-                        // Only reusable sample references ever materialize here. A user-owned upload asks
-                        // for its exact cover and gets the fixed protocol-1 128 KiB canvas.
-                        var prepare = await StyleBackgroundResources.PrepareAsync(Services.HttpClient,
-                            item, client.BackgroundsDirectory, operation.Token);
-                        // A cancel during preparation must not write a label onto a closed dialog.
-                        operation.Token.ThrowIfCancellationRequested();
-                        label.Text = StyleBackgroundResources.DisplayLabel(prepare);
-                        if (prepare.Path is { } source)
-                        {
-                            var bitmap = await Task.Run(() => new Bitmap(source), operation.Token);
-                            bitmaps.Add(bitmap);
-                            // The bitmap is decoded off the UI thread; only the assignment to the
-                            // image is posted back.
-                            Dispatcher.UIThread.Post(() => image.Source = bitmap);
-                        }
-                    }
-                    catch (OperationCanceledException) { }
-                    catch (Exception ex) { if (ex is StyleBackgroundFileException) label.Text = ex.Message; }
-                    finally { gate.Release(); }
-                }
+                if (item.Type.Equals("environment", StringComparison.OrdinalIgnoreCase)) image.DoubleTapped += entry.OnPreviewTapped;
+                // Thumbnails load through the shared gate; the original is validated on accept.
+                picker.tasks.Add(new BackgroundThumbnailContext { image = image, entry = entry }.LoadThumbnailAsync());
             }
-            accept.Click += async (_, _) =>
-            {
-                // The busy flag and the disabled button keep a double click from applying the
-                // selection twice.
-                if (busy) return; busy = true; accept.IsEnabled = false;
-                try
-                {
-                    // When the accept button is hidden every item counts as kept; otherwise each
-                    // chosen item must be Ready and have its file present under its first two hash
-                    // characters, or the plain server selection is applied instead.
-                    var keptSelection = selected.All(item => !accept.IsVisible ||
-                        item.Ready && File.Exists(Path.Combine(client.BackgroundsDirectory, item.Sha256[..2], item.Sha256)));
-                    // Only replaced old extras are retained. A public fallback points to server media
-                    // which a later public list may not expose, so do not save it as a private border.
-                    if (keptSelection && !publicFallback) StyleBackgroundMemory.Replace(style.StyleId, selected.Select(item => item.BackgroundId));
-                    // Hide first: the user must not be shown an already-confirmed choice while the blocking modal browser closes.
-                    // An exact confirmation also consumes this remembered selection, to protect against quick repeated picks.
-                    c.ReplaceStyleShootSelection(keptSelection
-                        ? StyleShootSelection.Of(selection.Style, selection.Primary, selected)
-                        : selection);
-                    dialog.Hide(); await DialogLayout.CloseAfterCurrentDispatchAsync(dialog, () => dialog = null);
-                }
-                catch (OperationCanceledException) { }
-                catch (Exception) when (dialog?.IsVisible is not true)
-                {
-                    // The user had already chosen this confirmed selection. Never turn a cancellation/close race into a false download error.
-                }
-                catch (Exception ex)
-                {
-                    message.Text = ex is StyleBackgroundFileException ? ex.Message : "未能验证背景图，请稍后重试。"; accept.IsEnabled = true;
-                }
-                finally { busy = false; }
-            };
+            // Accept downloads and checks each chosen original, then applies them in click order
+            // (BackgroundSelectionState.AcceptAsync).
+            accept.Click += state.OnAccept;
             var stack = new StackPanel { Spacing = 14, Children = { new TextBlock { Text = "选择拍摄背景", FontSize = 20 }, new TextBlock { Text = "选用不收费。点击可多选或取消；顺位数字决定逐张轮换次序。环境背景可双击图片查看原图。", TextWrapping = TextWrapping.Wrap }, tiles } };
             var footer = new StackPanel { Spacing = 10, Children = { message, DialogLayout.Actions(cancel, accept) } };
             dialog.Content = DialogLayout.WithFooter(stack, footer, new Thickness(20), 16);
-            // The card labels number items by list position; the second line shows the rotation
-            // order of the item within the selection.
-            void Refresh() { for (var i = 0; i < available.Count; i++) { var item = available[i]; var index = selected.FindIndex(value => value.BackgroundId == item.BackgroundId); labels[item.BackgroundId].Text = $"{i + 1}. {item.Label}" + (index < 0 ? "" : $"\n已选第 {index + 1} 张"); buttons[item.BackgroundId].Background = Brush.Parse(index < 0 ? Palette.ControlFill : "#6C3BC8"); } }
-            Refresh();
+            state.Refresh();
             // The dialog is modal, so this await holds the finally block until the picker closes;
             // any cancellation (context detach, settings change, window close) hides the dialog
             // via the registered callback, which releases the await.
-            DialogLayout.Fit(dialog, this); dialog.Closed += DialogClosed; await dialog.ShowDialog(this);
+            DialogLayout.Fit(dialog, this); dialog.Closed += picker.OnDialogClosed; await dialog.ShowDialog(this);
         }
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
             // A detached editor must not restart work or publish a new status after close/cancel.
-            if (ContentPageOwnsPhotoAction()) vm.StatusBar = $"背景读取失败：{ex.Message}";
+            if (picker.IsAlive()) vm.StatusBar = $"背景读取失败：{ex.Message}";
         }
         finally
         {
             // A submit/diagnostic command may be waiting on the same textures; drain them before disposal.
-            operation.Cancel(); await Task.WhenAll(tasks);
-            foreach (var job in bitmaps) job.Dispose();
-            context.DetachedFromVisualTree -= StopWhenContextCloses; photoShootPreparations.Remove(operation); choosingPhotoBackgrounds = false;
+            operation.Cancel(); await Task.WhenAll(picker.tasks);
+            foreach (var job in picker.bitmaps) job.Dispose();
+            context.DetachedFromVisualTree -= picker.OnDetached; photoShootPreparations.Remove(operation); choosingPhotoBackgrounds = false;
         }
     }
 }

@@ -188,19 +188,8 @@ public sealed partial class MainWindow
             };
             var sticky = new TranslateTransform();
             left.RenderTransform = sticky;
-            detailScroll.ScrollChanged += (_, _) =>
-            {
-                // Skip the update if the view is stale or the layout is split; otherwise the left
-                // column would drift. The offset and height are truncated to int for the placement
-                // check.
-                if (!DetailCurrent(style, photo, version) || StyleDetailLayout.PlacementForScroll(
-                    (int)detailScroll.Offset.Y,
-                    (int)left.Bounds.Height) == StyleDetailPlacement.Split)
-                    return;
-                // Moves the left column down by the scroll offset so it stays pinned while the
-                // results scroll. The value is clamped at 0 so overscroll never shifts it upward.
-                sticky.Y = Math.Max(0, detailScroll.Offset.Y);
-            };
+            // The left column is pinned by this build's sticky rule (125.cs UpdateStickyDetail).
+            detailScroll.ScrollChanged += (_, _) => UpdateStickyDetail(version, detailScroll, original, left, sticky);
             // Rearranges on every layout pass so the column placement follows width changes.
             detailScroll.LayoutUpdated += (_, _) => ArrangeDetail();
             body.Content = detailScroll;

@@ -154,7 +154,7 @@ public sealed partial class MainWindow : Window
             var heading = Text("商品资料", 18, "#F2F3F5");
             heading.FontWeight = FontWeight.SemiBold;
             title.Children.Add(heading);
-            var collapse = Action("GarmentSourceCollapse", "收起", SourceOwned(() => CloseDetail()));
+            var collapse = Action("GarmentSourceCollapse", "收起", SourceOwned(Refresh));
             collapse.Padding = new(6, 2); collapse.FontSize = 12;
             Grid.SetColumn(collapse, 1); title.Children.Add(collapse);
             var latestBatch = CloudGarmentClient.LatestStyleBatch(records);
@@ -181,40 +181,12 @@ public sealed partial class MainWindow : Window
                 if (e.Key is not (Key.Enter or Key.Space)) return;
                 e.Handled = true; OpenDetail(this, new());
             };
-            sourceDeleteButton = Action("GarmentSourceDelete", "删除", SourceOwned(async () =>
-            {
-                var r = sourceLibraryRecords.FirstOrDefault(x => Id(x) == selectedSource);
-                if (r.ValueKind != JsonValueKind.Object) throw new InvalidOperationException("资料已不存在，请刷新。");
-                if (Archived(product)) throw new InvalidOperationException("生成进行中、已完成或其结果正在新建的商品，不能删除或隐藏已标记使用的资料。");
-                // References are fetched fresh for this asset at click time, so the hide
-                // confirmation reflects the server state rather than the cached records.
-                var allReferences = JsonSerializer.Deserialize<GarmentClosetClient.AssetReferences>(
-                    LatestGateway.ListAssetReferences(id: Id(r)), JsonDefaults.Json)
-                    ?? throw new InvalidOperationException("资料引用检查返回错误");
-                if (allReferences.activeAfterConfirmation)
-                    throw new InvalidOperationException("还有进行中、已完成或未隐藏的分镜结果正在新建通道，不能删除或隐藏已标记使用的资料。");
-                var confirm = await ConfirmHide(allReferences.references);
-                if (!confirm) return;
-                // Every referencing record id is passed once, deduplicated, together with the
-                // hidden asset.
-                await WriteSourceJsonAsync("隐藏", () => LatestGateway.HideAsset(Id(r), allReferences.references.Select(Id).Distinct().ToArray()));
-            }));
+            // Hiding the selected source (confirmation, then the delete) stands in DeleteSelectedSource/HideSource (Program.2.cs).
+            sourceDeleteButton = Action("GarmentSourceDelete", "删除", SourceOwned(() => DeleteSelectedSource(id)));
             sourceCoverButton = new Button { Name = "GarmentSourceCover", Content = "设为商品封面" };
             var coverButton = sourceCoverButton;
-            coverButton.Click += async (_, _) => await SourceOwned(async () =>
-            {
-                // The selection is captured before any await, so the cover written is the record
-                // that was selected at the click, even if the selection changes meanwhile.
-                var selected = selectedSource;
-                var r = sourceLibraryRecords.FirstOrDefault(x => Id(x) == selected);
-                if (r.ValueKind != JsonValueKind.Object || string.IsNullOrWhiteSpace(id))
-                    throw new InvalidOperationException("商品资料已不存在。");
-                if (Deleted(r)) throw new InvalidOperationException("已隐藏的资料不能设为封面。");
-                // Choosing the product's own id as its cover is a no-op and does not call the
-                // server.
-                if (selected == id) return;
-                await WriteJsonAsync("封面", () => LatestGateway.MarkPrimaryGarmentMaterial(id, selected), "商品资料已设为封面");
-            })();
+            // The cover click (guards, SetSelectedSourceCover, status) stands in OnSetSourceCover (MainWindow.GarmentLibraryView.cs).
+            coverButton.Click += (_, _) => OnSetSourceCover(id, panelVersion, coverButton);
             foreach (var button in new[] { sourcePreviewButton, sourceDeleteButton, sourceCoverButton }) SourceActionTokens(button);
             sourceCoverButton.HorizontalAlignment = HorizontalAlignment.Stretch;
             // Each handler is removed before it is added, so rebuilding the panel never subscribes
