@@ -12,22 +12,16 @@ public class CloudProductLibraryTests
     [Fact]
     public async Task CreatedProductIsListedAgainAfterRestart()
     {
-        var data = Path.Combine(Path.GetTempPath(), "aivideo-cloud-" + Guid.NewGuid().ToString("N"));
         using var http = new HttpClient();
-        string token;
-        await using (var cloud = CloudStandIn.StandInServer.Create(["--data", data, "--urls", "http://127.0.0.1:0"]))
+        string token, data;
+        await using (var cloud = await TestCloud.StartAsync())
         {
-            await cloud.StartAsync();
-            var baseUrl = cloud.Urls.Single() + "/cloud";
-            var invite = File.ReadAllLines(Path.Combine(data, "invite-codes.txt"))[0];
-            var accounts = new CloudAccountClient(http);
-            await accounts.RegisterAsync(baseUrl, "shop@example.com", "secret-1", invite, "", CancellationToken.None);
-            token = (await accounts.LoginAsync(baseUrl, "shop@example.com", "secret-1", CancellationToken.None)).Token;
-            await new CloudGarmentClient(http, baseUrl, token).CreateAsync("白色衬衫", "g-shirt-1");
+            data = cloud.Data;
+            token = await cloud.SignInAsync(http, "shop@example.com");
+            await new CloudGarmentClient(http, cloud.BaseUrl, token).CreateAsync("白色衬衫", "g-shirt-1");
         }
-        await using var again = CloudStandIn.StandInServer.Create(["--data", data, "--urls", "http://127.0.0.1:0"]);
-        await again.StartAsync();
-        var garments = await new CloudGarmentClient(http, again.Urls.Single() + "/cloud", token).ListAsync("garments");
+        await using var again = await TestCloud.StartAsync(data);
+        var garments = await new CloudGarmentClient(http, again.BaseUrl, token).ListAsync("garments");
         Assert.Contains(garments, g => g.GetProperty("id").GetString() == "g-shirt-1" && g.GetProperty("name").GetString() == "白色衬衫");
     }
 }

@@ -13,15 +13,12 @@ public class CloudSignInAndBillingTests
     [Fact]
     public async Task RegisteredAccountSignsInAndItsFirstJobIsRefusedForWantOfBalance()
     {
-        var data = Path.Combine(Path.GetTempPath(), "aivideo-cloud-" + Guid.NewGuid().ToString("N"));
-        await using var cloud = CloudStandIn.StandInServer.Create(["--data", data, "--urls", "http://127.0.0.1:0"]);
-        await cloud.StartAsync();
-        var baseUrl = cloud.Urls.Single() + "/cloud";
-        var invite = File.ReadAllLines(Path.Combine(data, "invite-codes.txt"))[0];
+        await using var cloud = await TestCloud.StartAsync();
+        var baseUrl = cloud.BaseUrl;
         using var http = new HttpClient();
         var accounts = new CloudAccountClient(http);
 
-        await accounts.RegisterAsync(baseUrl, "buyer@example.com", "secret-1", invite, "", CancellationToken.None);
+        await accounts.RegisterAsync(baseUrl, "buyer@example.com", "secret-1", cloud.Invite(), "", CancellationToken.None);
         var login = await accounts.LoginAsync(baseUrl, "buyer@example.com", "secret-1", CancellationToken.None);
 
         Assert.Equal(CloudPrincipalKind.Account, login.Kind);

@@ -12,23 +12,12 @@ public class CloudStandInRoutesTests
 {
     const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC";
 
-    static async Task<(string BaseUrl, string Token)> SignInAsync(Microsoft.AspNetCore.Builder.WebApplication cloud, string data, HttpClient http)
-    {
-        await cloud.StartAsync();
-        var baseUrl = cloud.Urls.Single() + "/cloud";
-        var invite = File.ReadAllLines(Path.Combine(data, "invite-codes.txt"))[0];
-        var accounts = new CloudAccountClient(http);
-        await accounts.RegisterAsync(baseUrl, "shop@example.com", "secret-1", invite, "", CancellationToken.None);
-        return (baseUrl, (await accounts.LoginAsync(baseUrl, "shop@example.com", "secret-1", CancellationToken.None)).Token);
-    }
-
     [Fact]
     public async Task StyleBackgroundIsActivatedAndDeleted()
     {
-        var data = Path.Combine(Path.GetTempPath(), "aivideo-cloud-" + Guid.NewGuid().ToString("N"));
-        await using var cloud = CloudStandIn.StandInServer.Create(["--data", data, "--urls", "http://127.0.0.1:0"]);
+        await using var cloud = await TestCloud.StartAsync();
         using var http = new HttpClient();
-        var (baseUrl, token) = await SignInAsync(cloud, data, http);
+        var (baseUrl, token, data) = (cloud.BaseUrl, await cloud.SignInAsync(http, "shop@example.com"), cloud.Data);
         var picture = Path.Combine(data, "background.png");
         await File.WriteAllBytesAsync(picture, Convert.FromBase64String(Png));
         var styles = new CloudStyleLibraryClient(http, baseUrl, token, Path.Combine(data, "cache"));
@@ -48,10 +37,9 @@ public class CloudStandInRoutesTests
     [Fact]
     public async Task UploadedProductPhotoIsTheProductsCardPicture()
     {
-        var data = Path.Combine(Path.GetTempPath(), "aivideo-cloud-" + Guid.NewGuid().ToString("N"));
-        await using var cloud = CloudStandIn.StandInServer.Create(["--data", data, "--urls", "http://127.0.0.1:0"]);
+        await using var cloud = await TestCloud.StartAsync();
         using var http = new HttpClient();
-        var (baseUrl, token) = await SignInAsync(cloud, data, http);
+        var (baseUrl, token, data) = (cloud.BaseUrl, await cloud.SignInAsync(http, "shop@example.com"), cloud.Data);
         var photo = Path.Combine(data, "front.png");
         await File.WriteAllBytesAsync(photo, Convert.FromBase64String(Png));
         var garments = new CloudGarmentClient(http, baseUrl, token);
