@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
     /// the click.
     /// </summary>
     static Button SettingsButton(string name, string text, Func<Task> action, Thickness? margin = null) =>
-        SettingsButton(name, text, async () => { try { await action(); } catch (Exception exception) { Logger.Write("设置操作失败：" + exception.Message); } }, margin);
+        SettingsButton(name, text, (Action)(async () => { try { await action(); } catch (Exception exception) { Logger.Write("设置操作失败：" + exception.Message); } }), margin);
     static Control SettingsSegments(SettingsViewModel settings, string label, string group,
         string[] values, string property, Func<int> read, Action<int> write)
     {
@@ -173,27 +173,13 @@ public sealed partial class MainWindow : Window
         // check above.
         shootingIntroWindow = dialog;
         DialogLayout.Fit(dialog, this);
-        // The dialog may open, or settings may change while it is open, after the photo batch
-        // session changed; then it is closed on a later dispatcher pass.
-        EventHandler opened = (_, _) => { if (session != PhotoBatchSession()) Dispatcher.UIThread.Post(dialog.Close); };
-        Action settingsChanged = () => Dispatcher.UIThread.Post(() => { if (session != PhotoBatchSession()) dialog.Close(); });
+        // The dialog closes when the photo batch session changed (on opening or a settings change),
+        // and records the intro as seen when it closes: CameraPositionAdjuster (MainWindow.166.cs).
+        var scope = new CameraPositionAdjuster { session = session, dialog = dialog };
+        EventHandler opened = (_, _) => scope.dialog_Opened();
+        Action settingsChanged = () => Dispatcher.UIThread.Post(scope.dialog_Opened);
         dialog.Opened += opened;
-        dialog.Closed += (_, _) =>
-        {
-            // A stale dialog closes without recording the intro as seen; with
-            // AIVIDEO_FORCE_RELEASE_INTRO=1 the seen flag is never saved.
-            if (session != PhotoBatchSession()
-                || Environment.GetEnvironmentVariable("AIVIDEO_FORCE_RELEASE_INTRO") == "1")
-                return;
-            var settings = AIVideoStudio.App.Services.CloneCurrentSettings();
-            // Both the current and the legacy key are marked, so code checking either one treats
-            // the intro as seen.
-            ReleaseHighlights.MarkSeen(settings, ShootingIntroKey);
-            ReleaseHighlights.MarkSeen(settings, LegacyShootingIntroKey);
-            // A save failure is only logged; closing the dialog must not throw.
-            try { AIVideoStudio.App.Services.SaveSettings(settings); }
-            catch (Exception ex) { AIVideoStudio.App.Services.Logger.Write("保存拍摄介绍查看记录失败：" + ex.Message); }
-        };
+        dialog.Closed += scope.dialog_Closed;
         AIVideoStudio.App.Services.SettingsChanged += settingsChanged;
         // The finally always unsubscribes, even if ShowDialog throws, so the static
         // SettingsChanged event does not keep the closed dialog alive.

@@ -34,7 +34,7 @@ public sealed partial class MainViewModel : ObservableObject
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, Func<bool>> _historyOperationOwners = [];
     private Timer? _staleRecheckTimer;
     private readonly JobSnapshotReporter _jobSnapshots;
-    private readonly CoalescedRefresh _progressSave;
+    private readonly CoalescedRefresh _progressSave = new(TimeSpan.FromMilliseconds(300));
     private readonly CancellationTokenSource _progressSaveLifetime = new();
 
     [ObservableProperty] private string _statusBar = "就绪。";
