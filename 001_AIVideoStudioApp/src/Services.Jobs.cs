@@ -35,6 +35,8 @@ public static partial class Services
                 {
                     var registry = new ProviderRegistry(new ProviderDefinitionStore(AppPaths.ProvidersFile));
                     registry.SeedMissingDefaults(DefaultProviderConfiguration.CreateDefaults());
+                    // No connection chosen yet: the first enabled one, as the settings page shows and saves it.
+                    if (registry.FindDefinition(Settings.ActiveProviderId) is null && registry.Choices().FirstOrDefault() is { } first) Settings.ActiveProviderId = first.Id;
                     _providers = registry;
                 }
                 return _providers;

@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
         private readonly string batchTeamScope;
         private readonly CloudGarmentClient batchGarments;
         private BatchOperation? batchOperation;
-        private readonly DispatcherTimer batchTracking;
+        private readonly DispatcherTimer batchTracking = new() { Interval = TimeSpan.FromSeconds(4) };
         private JsonElement[] batchSnapshots = [];
         private bool batchReading, trackingBusy;
         private long batchProgressVersion, mutationVersion;
@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Window
             Text = "作品存储前 5 个分析镜头与商品图，用于复用镜头、角色、场景和开场参照；商品地图不包含动作、镜头或剧情。",
             Foreground = Brush.Parse("#A3ACB8"), FontSize = 12, Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.WrapWithOverflow
         };
-        private readonly Border legacyNotice;
+        private readonly Border legacyNotice = new();
         private readonly TextBlock legacyNoticeText = new()
         {
             Foreground = Brush.Parse("#FFDFA5"),
@@ -146,11 +146,11 @@ public sealed partial class MainWindow : Window
         private readonly TextBox search = new() { Width = 220, Watermark = "模糊搜索", FontSize = 12, Padding = new Thickness(10, 5), Height = 30, MinHeight = 30 };
         private readonly ComboBox filter = new() { Width = 150, Height = 30, MinHeight = 30, FontSize = 12, Padding = new Thickness(8, 4) };
         private readonly ComboBox visibility = new() { Width = 132, IsVisible = false, Height = 30, MinHeight = 30, FontSize = 12, Padding = new Thickness(8, 4) };
-        private readonly WrapPanel filters;
+        private readonly WrapPanel filters = new();
         private readonly Button back = new() { Content = "返回" }, create = new() { Content = "新建风格" };
         private readonly Grid header = new();
         private readonly WrapPanel headerActions;
-        private readonly DispatcherTimer tracking;
+        private readonly DispatcherTimer tracking = new() { Interval = TimeSpan.FromSeconds(4) };
         private readonly Dictionary<string, CoverWork> coverWork = [];
         private GalleryCard[] cards = [];
         private int columns = 1;
@@ -166,12 +166,12 @@ public sealed partial class MainWindow : Window
         private readonly Func<bool> ownerValid;
         private readonly string scope;
         private readonly bool signedIn;
-        private readonly CancellationTokenSource lifetime;
-        private readonly SemaphoreSlim images;
-        private readonly HashSet<Task> work;
-        private readonly HashSet<Bitmap> bitmaps;
-        private readonly HashSet<Action> releases;
-        private readonly Dictionary<string, Button> tabButtons;
+        private readonly CancellationTokenSource lifetime = new();
+        private readonly SemaphoreSlim images = new(4, 4);
+        private readonly HashSet<Task> work = [];
+        private readonly HashSet<Bitmap> bitmaps = [];
+        private readonly HashSet<Action> releases = [];
+        private readonly Dictionary<string, Button> tabButtons = [];
         private AIVideoStudio.Core.Services.StyleExtractionJournal Journal(bool analysis)
             => new(Path.Combine(AIVideoStudio.Core.Services.AppPaths.RootDirectory, analysis ? "style-analysis-requests" : "style-library-requests"), scope, analysis ? 20 : 8);
         private AIVideoStudio.Core.Services.StyleExtractionJournal AccessoryJournal

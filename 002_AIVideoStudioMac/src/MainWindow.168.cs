@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
         // composer, task kind, capture mode, batch session and epoch, same page owning the
         // control, and no newer creation operation. Any change means the screened paths belong to
         // a context the user has left.
-        bool current() => generation == Interlocked.Read(ref creationOperationGeneration) && !photoBatchWindowClosed && !c.IsComposerInputLocked && ReferenceEquals(vm.Composer, c) && c.TaskKind == kind && c.PhotoCaptureModeIndex == mode && epoch == Interlocked.Read(ref photoBatchSessionEpoch) && session == PhotoBatchSession() && ReferenceEquals(owner.Parent, page.Content) && (shouldApply?.Invoke() ?? true);
+        bool current() => generation == Interlocked.Read(ref creationOperationGeneration) && !photoBatchWindowClosed && !c.IsComposerInputLocked && ReferenceEquals(vm.Composer, c) && c.TaskKind == kind && c.PhotoCaptureModeIndex == mode && epoch == Interlocked.Read(ref photoBatchSessionEpoch) && session == PhotoBatchSession() && page.Content is Visual shown && Avalonia.VisualTree.VisualExtensions.IsVisualAncestorOf(shown, owner) && (shouldApply?.Invoke() ?? true);
         // Linking to the screen lifetime cancels screening when the photo screen goes away, even
         // if the caller's token never fires.
         using var operation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, photoScreenLifetime.Token);

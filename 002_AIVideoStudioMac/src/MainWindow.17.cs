@@ -44,7 +44,8 @@ public sealed partial class MainWindow : Window
         sourceTitle.Children.Add(subtitle);
         clothing.Children.Add(sourceTitle);
         var identity = CreationVideoIdentity(form);
-        var photography = CreationVideoPhotography(form, () => Task.CompletedTask);
+        CreationFormUi? ui = null;
+        var photography = CreationVideoPhotography(form, () => ui!.PickReferenceAsync());
         var identityScroll = Scroll(identity);
         identityScroll.Name = "CreationIdentityScroll";
         var photographyScroll = Scroll(photography);
@@ -118,13 +119,13 @@ public sealed partial class MainWindow : Window
         sources.SizeChanged += (_, e) =>
         {
             sources.RowDefinitions = e.NewSize.Width < 296 ? new("Auto,Auto") : new("Auto");
-            Grid.SetColumn(catalogSource, 0); Grid.SetRow(catalogSource, e.NewSize.Width < 296 ? 0 : 0);
+            Grid.SetColumn(catalogSource, 1); Grid.SetRow(catalogSource, e.NewSize.Width < 296 ? 0 : 0);
             Grid.SetColumn(details, e.NewSize.Width < 296 ? 0 : 2); Grid.SetRow(details, e.NewSize.Width < 296 ? 1 : 0);
             Grid.SetColumnSpan(imageSource, e.NewSize.Width < 296 ? 2 : 1);
         };
         // The panels sit side by side when the viewport is wide enough and stack otherwise; the
         // subtitle follows the presentation.
-        var ui = new CreationFormUi { c = vm.Composer, owner = this, form = form, viewport = viewport, columns = columns, photography = photography,
+        ui = new CreationFormUi { c = vm.Composer, owner = this, form = form, viewport = viewport, columns = columns, photography = photography,
             clothingPanel = clothingPanel, identityPanel = identityPanel, photographyPanel = photographyPanel, identityScroll = identityScroll,
             photographyScroll = photographyScroll, clothing = clothing, modeAliases = modeAliases, sources = sources, details = details, subtitle = subtitle };
         viewport.SizeChanged += ui.OnViewportSizeChanged;

@@ -19,25 +19,25 @@ public sealed partial class MainWindow
         private readonly bool allowGroomingLooks;
         private readonly bool resolveIdentity;
         private readonly CloudModelLibraryClient client;
-        private readonly CancellationTokenSource lifetime;
+        private readonly CancellationTokenSource lifetime = new();
         /// <summary>
         /// Separate from lifetime so that selection work can be cancelled on its own.
         /// </summary>
-        private readonly CancellationTokenSource selection;
-        private CancellationTokenSource? reads;
+        private readonly CancellationTokenSource selection = new();
+        private CancellationTokenSource? reads = new();
         private CancellationTokenSource? thumbnailReads;
-        private CancellationTokenSource? summaryReads;
+        private CancellationTokenSource? summaryReads = new();
         private Task? summaryTracking;
-        private readonly SemaphoreSlim photos;
-        private readonly HashSet<Window> dialogs;
-        private readonly List<Bitmap> bitmaps;
-        private readonly List<ViewportBitmapLease> thumbnailLeases;
-        private readonly List<LibraryModel> records;
-        private readonly Dictionary<string, CheckBox> sixViewBoxes;
+        private readonly SemaphoreSlim photos = new(4, 4);
+        private readonly HashSet<Window> dialogs = [];
+        private readonly List<Bitmap> bitmaps = [];
+        private readonly List<ViewportBitmapLease> thumbnailLeases = [];
+        private readonly List<LibraryModel> records = [];
+        private readonly Dictionary<string, CheckBox> sixViewBoxes = [];
         private string? sixViewModelId;
         private readonly WrapPanel gallery;
         private readonly TextBlock status;
-        private readonly TextBlock empty;
+        private readonly TextBlock empty = new();
         private readonly TextBlock portraitBadge;
         private readonly ComboBox source;
         private readonly ComboBox gender;

@@ -172,7 +172,7 @@ public sealed partial class MainWindow : Window
                         {
                             // Image upload failures are collected, not thrown, so the product is
                             // still saved; cancellation is rethrown so the save aborts.
-                            try { await Upload(Id(saved), image, "element_garment"); }
+                            try { await Upload(Id(saved), image, "PRODUCT_SOURCE"); }
                             catch (OperationCanceledException) { throw; }
                             catch (Exception exception) { failures.Add(exception.Message); }
                         }

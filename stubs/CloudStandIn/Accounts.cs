@@ -261,7 +261,7 @@ public static partial class StandInServer
             if (next.Length < 6) return Detail(400, "新密码至少 6 位。");
             SetPassword(holder, next);
             state.Store.Put(Sys, path, holder);
-            if (u.SubaccountId is { } own) Audit(state, u.AccountId, own, "修改密码");
+            if (u.SubaccountId is { } own) Audit(state, u.AccountId, own, "password");
             return Json(new JsonObject());
         });
 
@@ -286,7 +286,7 @@ public static partial class StandInServer
                 };
                 if (Text(body, "password") is { } password) SetPassword(sub, password);
                 state.Store.Put(Sys, $"accounts/{c.User.AccountId}/subaccounts/{id}", sub);
-                Audit(state, c.User.AccountId, id, "创建子账号");
+                Audit(state, c.User.AccountId, id, "create");
                 return Json(new JsonObject { ["subaccount"] = SubaccountInfo(sub, state) });
             }
         });
@@ -295,7 +295,7 @@ public static partial class StandInServer
             if (OwnSubaccount(state, c) is not { } sub) return Detail(404, "子账号不存在。");
             var body = await c.JsonAsync();
             foreach (var key in new[] { "name", "quotaCent", "enabled", "garmentManageAll" })
-                if (body[key] is { } value) { sub[key] = value.DeepClone(); Audit(state, c.User!.AccountId, sub["id"]!.GetValue<int>(), $"修改 {key}：{value.ToJsonString()}"); }
+                if (body[key] is { } value) { sub[key] = value.DeepClone(); Audit(state, c.User!.AccountId, sub["id"]!.GetValue<int>(), key switch { "name" => "rename", "quotaCent" => "quota", "garmentManageAll" => "garment", _ => key }); }
             if (body["enabled"]?.GetValue<bool>() == false) sub["tokenVersion"] = (sub["tokenVersion"]?.GetValue<int>() ?? 0) + 1;
             state.Store.Put(Sys, $"accounts/{c.User!.AccountId}/subaccounts/{c["id"]}", sub);
             return Json(new JsonObject { ["subaccount"] = SubaccountInfo(sub, state) });
@@ -317,7 +317,7 @@ public static partial class StandInServer
                     sub["tokenVersion"] = (sub["tokenVersion"]?.GetValue<int>() ?? 0) + 1;
                 }
                 state.Store.Put(Sys, $"accounts/{c.User!.AccountId}/subaccounts/{c["id"]}", sub);
-                Audit(state, c.User.AccountId, sub["id"]!.GetValue<int>(), "修改登录信息");
+                Audit(state, c.User.AccountId, sub["id"]!.GetValue<int>(), Text(body, "password") is { Length: > 0 } ? "password" : "email");
                 return Json(new JsonObject());
             }
         });
@@ -330,7 +330,7 @@ public static partial class StandInServer
                 sub["deleted"] = d;
                 sub["tokenVersion"] = (sub["tokenVersion"]?.GetValue<int>() ?? 0) + 1;
                 state.Store.Put(Sys, $"accounts/{c.User!.AccountId}/subaccounts/{c["id"]}", sub);
-                Audit(state, c.User.AccountId, sub["id"]!.GetValue<int>(), d ? "删除子账号" : "恢复子账号");
+                Audit(state, c.User.AccountId, sub["id"]!.GetValue<int>(), d ? "delete" : "restore");
                 return Task.FromResult(Json(new JsonObject()));
             });
         }

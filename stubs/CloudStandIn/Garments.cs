@@ -76,7 +76,7 @@ public static partial class StandInServer
             var now = Now();
             var garment = new JsonObject
             {
-                ["id"] = id, ["garment_id"] = id, ["name"] = Text(body, "name") ?? "", ["target_scope"] = Text(body, "targetScope"),
+                ["id"] = id, ["record_id"] = id, ["garment_id"] = id, ["name"] = Text(body, "name") ?? "", ["target_scope"] = Text(body, "targetScope"),
                 ["group_id"] = Text(body, "groupId"), ["archived"] = false, ["deleted"] = false, ["created_at"] = now, ["updated_at"] = now,
                 ["owner_subaccount_id"] = c.User.SubaccountId,
             };
@@ -99,6 +99,26 @@ public static partial class StandInServer
             if (state.Store.Get(c.User!.Scope, "garments/" + c["g"]) is null) return Task.FromResult(Detail(404, "商品不存在。"));
             var saved = state.Store.Get(c.User.Scope, $"garments/{c["g"]}/attributes");
             return Task.FromResult(Json(saved is null ? new JsonObject { ["attributes"] = new JsonObject(), ["report"] = null } : DocumentStore.Public(saved)));
+        });
+        // Reviewed sources (AttributeEditor): each review sets its record's use, view and colours, which the program reads from the payload.
+        Add(list, "PATCH", "/cloud/garments/{g}/source-reviews", true, async c =>
+        {
+            var scope = c.User!.Scope;
+            if (state.Store.Get(scope, "garments/" + c["g"]) is null) return Detail(404, "商品不存在。");
+            var body = await c.JsonAsync();
+            foreach (var review in (body["reviews"] as JsonArray ?? []).OfType<JsonObject>())
+            {
+                var path = $"garments/{c["g"]}/records/{Text(review, "source_id")}";
+                if (state.Store.Get(scope, path) is not { } record || record["payload"] is not JsonObject payload) continue;
+                payload["source_material_type"] = Text(review, "kind");
+                payload["source_view"] = Text(review, "view");
+                payload["source_color_names"] = review["colors"]?.DeepClone();
+                // A front product image is the garment's primary material candidate (MainWindow.61 PrepareReferencesAsync).
+                payload["primary_material_candidate"] = Text(review, "kind") == "PRODUCT_SOURCE" && Text(review, "view") == "FRONT" ? new JsonObject { ["record_id"] = Text(record, "id") } : null;
+                record["updated_at"] = Now();
+                state.Store.Put(scope, path, record);
+            }
+            return Json(new JsonObject { ["ok"] = true });
         });
         // The outfit-plan (look director) protocol the cloud speaks, with its prices from prices.json
         // ("cloud/look-director-plan", "cloud/look-director-image"); the plan itself is billed (refused for want of balance).
@@ -185,7 +205,7 @@ public static partial class StandInServer
                 .Concat(state.Store.Children(scope, $"garments/{c["g"]}/style-analyses").Select(x => x.Document))
                 .Concat(state.Store.Children(scope, $"garments/{c["g"]}/look-boards").Select(x => x.Document))
                 .FirstOrDefault(d => Text(d, "key") == c["key"] || Text(d, "idempotency_key") == c["key"]);
-            return Task.FromResult(found is null ? Detail(404, "Not Found") : Json(DocumentStore.Public(found)));
+            return Task.FromResult(found is null ? Json(new JsonObject { ["found"] = false }) : Json(DocumentStore.Public(found)));
         });
     }
 

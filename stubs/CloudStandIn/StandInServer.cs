@@ -232,6 +232,7 @@ public static partial class StandInServer
             body["id"] = id;
             // The collections whose members the program names by another id field.
             if (path == "video-workflows") body["workflowId"] = id;
+            if (path == "garment-groups") { body["group_id"] = id; body["record_id"] = id; }
             body["created_at"] ??= now;
             body["updated_at"] = now;
             return Json(DocumentStore.Public(store.Put(scope, path + "/" + id, body)));

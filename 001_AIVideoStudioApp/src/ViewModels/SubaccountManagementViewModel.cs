@@ -15,8 +15,9 @@ public sealed class SubaccountManagementViewModel : ObservableObject
     private CancellationTokenSource _readLifetime = new();
     private int _readVersion;
     private bool _polling;
-    private readonly string _session;
-    private readonly string _root;
+    private readonly string _session = string.IsNullOrWhiteSpace(Services.Settings.CloudAccountToken)
+        ? Services.Settings.CloudSubaccountToken ?? "" : Services.Settings.CloudAccountToken;
+    private readonly string _root = Services.Settings.CloudBaseUrl;
     private bool _busy;
     private string _message = "";
     public void ResumeReads()

@@ -17,7 +17,6 @@ public enum GenerationMode
     OmniReference,
     SingleClip,
     Swap,
-    Replication,
     ReferenceVideo,
     VideoWorkflow,
     DirectorAuto,
@@ -30,6 +29,7 @@ public enum GenerationMode
     Considered = Edit,
     Standard = Edit,
     I2V = Edit,
+    Replication = Edit,
     /// <summary>Names the callers use for the original pipeline.</summary>
     LocalRedraw = Original,
     OriginalSingle = Original,

@@ -4,7 +4,6 @@ namespace AIVideoStudio.Core.Models;
 public enum JobStatus
 {
     Queued,
-    Draft,
     Pending,
     Preparing,
     Preprocessing,
@@ -30,4 +29,5 @@ public enum JobStatus
     Completed = Succeeded,
     Complete = Succeeded,
     Canceled = Cancelled,
+    Draft = Queued,
 }
