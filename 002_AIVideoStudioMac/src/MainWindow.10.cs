@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
         first.Children.Add(source);
         first.Children.Add(PhotoBatchGallery());
         first.Children.Add(ReferenceBatchGallery());
-        normal = PhotoGallery(false, () => f.PickProductImagesAsync());
+        normal = PhotoGallery(false, () => f.PickPhotoSourcesAsync());
         // The normal gallery shows only when there is no batch workspace; the batch gallery takes
         // its place.
         normal.Bind(Visual.IsVisibleProperty, new Binding("HasPhotoBatchWorkspace") { Source = c, Converter = new FuncValueConverter<bool, bool>(v => !v) });
@@ -209,7 +209,7 @@ public sealed partial class MainWindow : Window
         // Built here but placed in the photography section's bottom row further down.
         fixedActions = PhotoFixedActionControls(form);
         second.Children.Add(BoundText(c, "PhotoReferenceHelp", 12, "#A2A7B0"));
-        var pickReferences = Button("从文件夹选择", () => f.PickPhotoSourcesAsync()); pickReferences.Name = "PhotoReferenceFolder";
+        var pickReferences = Button("从文件夹选择", () => f.PickStyleReferencesAsync()); pickReferences.Name = "PhotoReferenceFolder";
         var catalogStyle = Button("从风格库选择", () => f.PickPhotoStyleAsync()); catalogStyle.Name = "CreationPickPhotoStyle";
         // Photography controls: folder choice is compact and consistent across resolutions.
         var referenceSources = new Grid { Name = "PhotoReferenceSourceRow", Height = 36, ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 8 };
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
         selectedBackground.Bind(Visual.IsVisibleProperty, new Binding("HasPhotoStyleReference") { Source = c });
         second.Children.Add(selectedBackground);
         second.Children.Add(PhotoBackgroundReferenceSection());
-        referenceGallery = PhotoGallery(true, () => f.PickPhotoSourcesAsync());
+        referenceGallery = PhotoGallery(true, () => f.PickStyleReferencesAsync());
         second.Children.Add(referenceGallery);
         var refError = BoundText(c.Image, "Errors", 11, "#DB9B9B"); refError.Bind(Visual.IsVisibleProperty, new Binding("HasErrors") { Source = c.Image });
         var extraErrors = new ItemsControl { Name = "PhotoExtraErrors", ItemsSource = c.ExtraImages, ItemTemplate = new FuncDataTemplate<ExtraImageSlot>((slot, _) => { var t = BoundText(slot, "Message", 11, "#DB9B9B"); t.Bind(Visual.IsVisibleProperty, new Binding("HasProblem") { Source = slot }); return t; }) };

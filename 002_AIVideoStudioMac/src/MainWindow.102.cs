@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
                 photo,
                 ct,
                 token => LoadThumbnail(model, photo, loadVersion, filterVersion, token),
-                bitmap => photo.Content = bitmap,
+                bitmap => photo.Content = new Image { Source = bitmap },
                 exception => photo.Content = Text("预览已停止；滚动到此处可重试。", 12, "#ADB4C7"));
             thumbnailLeases.Add(thumb);
         }

@@ -253,8 +253,9 @@ public sealed partial class MainWindow : Window
 
             async Task Task()
             {
-                busy = true;
-                try { await operation(); }
+                // The operation starts before busy is raised, so the guard it opens with ("ignored
+                // while busy") sees whether another action was already running.
+                try { var running = operation(); busy = true; await running; }
                 catch (OperationCanceledException) when (!Owns()) { }
                 catch (Exception exception)
                 {

@@ -433,10 +433,9 @@ public sealed partial class MainWindow : Window
         // do not keep running against a page that is no longer shown.
         page.DetachedFromVisualTree += (_, _) =>
         {
-            productVideoLifetime?.Cancel();
+            ownedLifetime?.Cancel();
             if (vmChanged is not null) vm.PropertyChanged -= vmChanged;
-            productVideoPoller?.Stop();
-            productVideoPoller = null;
+            ownedPoller?.Stop();
         };
         return page;
 

@@ -190,8 +190,7 @@ public sealed partial class MainWindow
             left.RenderTransform = sticky;
             // The left column is pinned by this build's sticky rule (125.cs UpdateStickyDetail).
             detailScroll.ScrollChanged += (_, _) => UpdateStickyDetail(version, detailScroll, original, left, sticky);
-            // Rearranges on every layout pass so the column placement follows width changes.
-            detailScroll.LayoutUpdated += (_, _) => ArrangeDetail();
+            // Width changes rearrange the columns through Root.SizeChanged (115.cs Resized).
             body.Content = detailScroll;
         }
         /// <summary>

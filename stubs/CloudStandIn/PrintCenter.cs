@@ -2,7 +2,7 @@
 // cannot be had here: a design names an uploaded print file (POST print-center/files, kept by the
 // generic store) and is listed as {"designs":[…],"total":n}, active or trashed, searched by name.
 // Print jobs are AI work the cloud bills (refused for want of balance); removing a background is
-// image processing the stand-in does not do.
+// image processing the stand-in does not do. The capabilities route answers what the account may do there.
 using System.Text.Json.Nodes;
 
 namespace CloudStandIn;
@@ -13,6 +13,11 @@ public static partial class StandInServer
 
     static void PrintCenterRoutes(List<Route> list, State state)
     {
+        // What the signed-in account may do in the print center: VIP develops prints; admins also manage blanks.
+        Add(list, "GET", "/cloud/print-center/capabilities", true, c => Task.FromResult(!IsVip(c) ? Detail(403, "印花中心仅对 VIP 开放。") : Json(new JsonObject
+        {
+            ["can_develop"] = true, ["can_manage"] = c.User!.IsAdmin, ["design_trash"] = true, ["brands"] = true, ["reference_analysis"] = true,
+        })));
         Add(list, "POST", "/cloud/print-center/designs", true, async c =>
         {
             if (!IsVip(c)) return Detail(403, "印花中心仅对 VIP 开放。");
@@ -30,6 +35,18 @@ public static partial class StandInServer
             };
             return Json(DocumentStore.Public(state.Store.Put(c.User.Scope, "print-center/designs/" + id, design)));
         });
+        // A blank saved with its L-size calibration is kept in the blanks list the page reads (GET print-center/blanks).
+        foreach (var (method, pattern) in new[] { ("POST", "/cloud/print-center/blanks/l-size"), ("PUT", "/cloud/print-center/blanks/l-size/{id}") })
+            Add(list, method, pattern, true, async c =>
+            {
+                if (!IsVip(c)) return Detail(403, "印花中心仅对 VIP 开放。");
+                var body = await c.JsonAsync();
+                var id = method == "PUT" ? c["id"] : Guid.NewGuid().ToString("N");
+                var old = state.Store.Get(c.User!.Scope, "print-center/blanks/" + id);
+                body["id"] = id; body["created_at"] = old?["created_at"]?.DeepClone() ?? Now(); body["updated_at"] = Now();
+                body["revision"] = (old?["revision"]?.GetValue<int>() ?? 0) + 1; body["status"] = old?["status"]?.DeepClone() ?? "active";
+                return Json(DocumentStore.Public(state.Store.Put(c.User.Scope, "print-center/blanks/" + id, body)));
+            });
         Add(list, "GET", "/cloud/print-center/designs", true, c =>
         {
             if (!IsVip(c)) return Task.FromResult(Detail(403, "印花中心仅对 VIP 开放。"));

@@ -203,13 +203,13 @@ public sealed partial class ComposerViewModel
     public void SetVideoBatchSubmission(CancellationTokenSource? submission) => VideoBatchSubmission = submission;
     public void CancelVideoBatchSubmission() => VideoBatchSubmission?.Cancel();
     public int VideoBatchCount => VideoBatchItems.Count(x => x.IsSelected && !x.Submitted);
-    public int VideoBatchVideoCount => ReferenceVideos.Count;
+    public int VideoBatchVideoCount => VideoBatchVideos.Count;
     public int VideoBatchOutputCount
     {
         get
         {
             var outfits = VideoBatchCount;
-            var videoCount = ReferenceVideos.Count;
+            var videoCount = VideoBatchVideos.Count;
             if (outfits == 0) return 0;
             if (IsSelfDirectedVideo) return outfits;
             // Outfits and videos are paired in a cycle, so the task count is the larger side. For
@@ -223,9 +223,9 @@ public sealed partial class ComposerViewModel
         : $"右侧选择最多 {MaxReferenceVideos} 段参考视频；商品和视频按顺序循环配对，任务数取两侧较大者。";
     public string VideoBatchSummary => IsSelfDirectedVideo
         ? $"已选 {VideoBatchCount} 套 · 每套生成 1 条原创视频"
-        : $"已选 {VideoBatchCount} 个商品 · {ReferenceVideos.Count} 段参考视频 · 将生成 {VideoBatchOutputCount} 条视频";
+        : $"已选 {VideoBatchCount} 个商品 · {VideoBatchVideos.Count} 段参考视频 · 将生成 {VideoBatchOutputCount} 条视频";
     public bool VideoBatchInputsReady => IsVideoBatch && VideoBatchCount > 0
-        && (IsSelfDirectedVideo || (ReferenceVideos.Count > 0 && ReferenceVideosReady))
+        && (IsSelfDirectedVideo || (VideoBatchVideos.Count > 0 && VideoBatchVideos.All(File.Exists)))
         && VideoBatchItems.Where(x => x.IsSelected && !x.Submitted).All(x =>
             x.Unit.Paths.Count > 0 && x.Unit.Paths.All(File.Exists))
         && (!VideoUsesSpecifiedModel || AppearanceImage.IsValid);
@@ -380,7 +380,7 @@ public sealed partial class ComposerViewModel
         if (outfits.Length == 0) throw new InvalidOperationException("请先勾选需要生成的商品。");
         // Lookbook batches need no reference videos and produce one task per outfit.
         if (IsSelfDirectedVideo) return SingleVideoBatchPlanner.Create(outfits, Array.Empty<string>(), selfDirected: true);
-        var videos = ReferenceVideos.Select(x => x.Path).ToArray(); if (videos.Length == 0) throw new InvalidOperationException("请先在右侧选择参考视频。");
+        var videos = VideoBatchVideos.ToArray(); if (videos.Length == 0) throw new InvalidOperationException("请先在右侧选择参考视频。");
         // The files are checked again here because they may have been deleted since they were
         // chosen.
         if (videos.Any(path => !File.Exists(path))) throw new InvalidOperationException("参考视频文件不存在，请重新选择。");
