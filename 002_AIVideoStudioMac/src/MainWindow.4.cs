@@ -715,7 +715,7 @@ public sealed partial class MainWindow : Window
         var token = settings.CloudAccountToken;
         if (string.IsNullOrWhiteSpace(token)) { vm.StatusBar = "请先登录客户端。"; return; }
         var c = vm.Composer;
-        void Ownership() { if (!ReferenceEquals(page.Content, originalForm)) throw new OperationCanceledException(preparation.Token); }
+        void Ownership() { if (!(page.Content is Visual shown && Avalonia.VisualTree.VisualExtensions.IsVisualAncestorOf(shown, originalForm))) throw new OperationCanceledException(preparation.Token); }
         // Room left for new images: photography references count the style references already
         // present, video sources the images already attached.
         int Capacity() => target switch

@@ -62,6 +62,8 @@ public static partial class StandInServer
                         ["cloud/group-style-batch"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 50 },
                         ["cloud/style-match"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 50 },
                         ["cloud/style-analysis"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 20 },
+                        // StyleLightweightQuote / StyleAnalysisV4Quote accept 0 or 50 only.
+                        ["cloud/style-group-analysis"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 50 },
                         ["cloud/look-director-plan"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 20 },
                         ["cloud/look-director-image"] = new JsonObject { ["mode"] = "per_call", ["pricePerCallCent"] = 50 },
                     },

@@ -23,8 +23,8 @@ public static partial class StandInServer
         ["cover"] = null, ["hero_photo_id"] = null, ["half_body_hero_photo_id"] = null,
     };
 
-    /// <summary>The style analysis price, from prices.json ("cloud/style-analysis").</summary>
-    static int AnalysisPrice(State state) => UnitPrice(state, "cloud", "style-analysis", "")["pricePerCallCent"]!.GetValue<int>();
+    /// <summary>The whole-style (group) analysis price, from prices.json ("cloud/style-group-analysis").</summary>
+    static int AnalysisPrice(State state) => UnitPrice(state, "cloud", "style-group-analysis", "")["pricePerCallCent"]!.GetValue<int>();
 
     static JsonObject StyleView(JsonObject style, State? state)
     {
@@ -216,7 +216,7 @@ public static partial class StandInServer
             {
                 if (Photo(style, Text(item, "photo_id") ?? "") is null) { skipped.Add(new JsonObject { ["photo_id"] = Text(item, "photo_id"), ["reason"] = "photo_missing" }); continue; }
                 if (held >= BackgroundLimit) { skipped.Add(new JsonObject { ["photo_id"] = Text(item, "photo_id"), ["reason"] = "limit" }); continue; }
-                claims.Add(Text(item, "background_id")); granted.Add(Text(item, "background_id")); held++;
+                claims.Add(Text(item, "background_id")); granted.Add(Text(item, "photo_id")); held++;
             }
             style["_claims"] = claims;
             c.Http.Items["answer"] = new JsonObject { ["granted"] = granted, ["skipped"] = skipped, ["background_limit"] = BackgroundLimit };
