@@ -108,7 +108,7 @@ public static partial class StandInServer
             var photos = (JsonArray)style["photos"]!;
             var photo = Photo(style, c["p"]);
             if (photo is null) photos.Add(photo = new JsonObject { ["photo_id"] = c["p"], ["kind"] = "", ["summary"] = null, ["error"] = null, ["items"] = new JsonArray() });
-            photo["sha256"] = sha; photo["mime"] = mime; photo["status"] = "UPLOADED";
+            photo["sha256"] = sha; photo["mime"] = mime; photo["status"] = "PENDING";
             return null;
         }));
         Add(list, "DELETE", "/cloud/style-library/styles/{s}/photos/{p}", true, OnStyle(state, (c, style, body) =>
@@ -350,7 +350,7 @@ public static partial class StandInServer
                 if (Photo(style, photoId) is null)
                     ((JsonArray)style["photos"]!).Add(new JsonObject
                     {
-                        ["photo_id"] = photoId, ["sha256"] = sha, ["mime"] = Text(board, "_mime"), ["status"] = "UPLOADED", ["kind"] = "library",
+                        ["photo_id"] = photoId, ["sha256"] = sha, ["mime"] = Text(board, "_mime"), ["status"] = "PENDING", ["kind"] = "library",
                         ["summary"] = null, ["error"] = null, ["items"] = new JsonArray(),
                     });
                 return Json(StyleView(state.Store.Put(scope, "style-library/styles/" + id, style), state));
