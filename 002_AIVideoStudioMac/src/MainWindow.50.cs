@@ -76,7 +76,7 @@ namespace AIVideoStudio.Mac
                 // RefreshTemplatePicker sets SelectedItem too, so it must stay before this handler
                 // is added. Restore runs once, on the first attach, after private templates are
                 // loaded so restored template ids can resolve.
-                RefreshTemplatePicker(); template.SelectionChanged += (_, _) => { if (operation == null) { foreach (var p in products.Where(x => x.Selected.IsChecked == true)) p.TemplateId = SelectedTemplate; SaveSession(); Render(); } }; Root.AttachedToVisualTree += async (_, _) => { RefreshPending(); LoadPrivateTemplates(); RefreshTemplatePicker(); if (!restored) { restored = true; await Restore(); } }; Root.DetachedFromVisualTree += (_, _) => operation?.Cancel();
+                RefreshTemplatePicker(); template.SelectionChanged += (_, _) => { if (operation == null && restored) { foreach (var p in products.Where(x => x.Selected.IsChecked == true)) p.TemplateId = SelectedTemplate; SaveSession(); Render(); } }; Root.AttachedToVisualTree += async (_, _) => { RefreshPending(); LoadPrivateTemplates(); RefreshTemplatePicker(); if (!restored) { restored = true; await Restore(); } }; Root.DetachedFromVisualTree += (_, _) => operation?.Cancel();
                 owner.Closed += (_, _) => Dispose();
                 AIVideoStudio.App.Services.SettingsChanged += SettingsChanged;
                 busyChanged = () =>
