@@ -1,0 +1,54 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using AIVideoStudio.Core.Services;
+using AIVideoStudio.Mac;
+using Xunit;
+
+namespace AIVideoStudio.Tests;
+
+/// <summary>
+/// Job 11 (long video, re-join segments): the window's own RebuildLongVideoFinalAsync joins two
+/// local segment outputs of an analysed plan with ffmpeg into one film about their summed length.
+/// The window is made without its constructor (no display), holding only its long-video page
+/// state and main view model, and the method is reached by reflection since it is private.
+/// </summary>
+[Collection("Services hub")]
+public class LongVideoRejoinTests
+{
+    [Fact]
+    public async Task RejoinJoinsTheSegmentOutputsIntoOneFilm()
+    {
+        // As the README runs the program: the override points at this machine's ffmpeg.
+        Environment.SetEnvironmentVariable(BundledFfmpeg.PathOverrideVariable,
+            Environment.GetEnvironmentVariable("PATH")!.Split(':').Select(dir => Path.Combine(dir, "ffmpeg")).First(File.Exists));
+        var folder = Directory.CreateTempSubdirectory("aivideo-long-").FullName;
+        string Clip(string name, string seconds, bool audio = false)
+        {
+            var path = Path.Combine(folder, name);
+            string[] input = ["-f", "lavfi", "-i", $"testsrc=size=320x240:rate=24:duration={seconds}"];
+            string[] sound = audio ? ["-f", "lavfi", "-i", $"sine=duration={seconds}", "-c:a", "aac"] : [];
+            using var ffmpeg = Process.Start("ffmpeg", ["-v", "error", .. input, .. sound, "-pix_fmt", "yuv420p", path])!;
+            ffmpeg.WaitForExit();
+            return path;
+        }
+        var project = new LongVideoWorkspaceViewModel();
+        project.SetReferenceVideo(Clip("reference.mp4", "4", audio: true));
+        project.ApplyPlan(new LongVideoIntentPlan
+        {
+            Segments = [new() { Index = 0, Start = 0, End = 2, Look = "look-1" }, new() { Index = 1, Start = 2, End = 4, Look = "look-2" }]
+        }, analysisDirectory: Path.Combine(folder, "analysis"));
+        project.SetGeneratedOutput(0, "job-a", Clip("a.mp4", "2"), "完成");
+        project.SetGeneratedOutput(1, "job-b", Clip("b.mp4", "2"), "完成");
+        var window = (MainWindow)RuntimeHelpers.GetUninitializedObject(typeof(MainWindow));
+        var fields = BindingFlags.Instance | BindingFlags.NonPublic;
+        typeof(MainWindow).GetField("longVideo", fields)!.SetValue(window, project);
+        typeof(MainWindow).GetField("vm", fields)!.SetValue(window,
+            RuntimeHelpers.GetUninitializedObject(typeof(AIVideoStudio.App.ViewModels.MainViewModel)));
+
+        await (Task)typeof(MainWindow).GetMethod("RebuildLongVideoFinalAsync", fields)!.Invoke(window, null)!;
+
+        Assert.True(project.HasFinalOutput, project.GenerationStatus);
+        Assert.InRange(MediaProbe.Probe(project.FinalOutputPath!).DurationSeconds, 3.7, 4.3);
+    }
+}

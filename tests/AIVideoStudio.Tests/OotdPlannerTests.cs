@@ -1,0 +1,35 @@
+using System.Reflection;
+using System.Text.Json.Nodes;
+using AIVideoStudio.App.Platform;
+using Xunit;
+
+namespace AIVideoStudio.Tests;
+
+/// <summary>
+/// Job 12 (OOTD video): the planner's own pick (PickWithWow, the local step PlanAsync takes before
+/// any cloud call; private, so reached by reflection) draws each look's plan from the base library
+/// embedded in the program: every id it picks is a library entry.
+/// </summary>
+public class OotdPlannerTests
+{
+    [Fact]
+    public void PlansArePickedFromTheBaseLibrary()
+    {
+        var flags = BindingFlags.Static | BindingFlags.NonPublic;
+        var library = typeof(OotdPlanner).GetField("Library", flags)!.GetValue(null)!;
+        var value = library.GetType().GetProperty("Value")!.GetValue(library);
+        object?[] args = [value, 15, 42, new List<JsonObject>(), 3, null, false];
+
+        var plans = (List<OotdPlan>)typeof(OotdPlanner).GetMethod("PickWithWow", flags)!.Invoke(null, args)!;
+
+        Assert.Equal(3, plans.Count);
+        Assert.Equal(100, ((OotdNovelty)args[5]!).Score);
+        foreach (var plan in plans)
+        {
+            Assert.Contains(plan.FormatId, new[] { "F01", "F02", "F03", "F04" });
+            Assert.Equal(6, plan.Actions.Count);
+            foreach (var id in plan.Actions.Concat(plan.TextOverlay).Append(plan.FormatId).Append(plan.SceneId).Append(plan.HookId).Append(plan.AudioId))
+                Assert.NotEqual(id, OotdPlanner.Describe(id));
+        }
+    }
+}
