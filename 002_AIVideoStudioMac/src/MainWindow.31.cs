@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(returnButton, 1); header.Children.Add(returnButton);
         Grid.SetRow(tools, 1); Grid.SetColumnSpan(tools, 2); header.Children.Add(tools);
 
-        products = new WrapPanel { Orientation = Orientation.Horizontal, ItemWidth = 112, ItemHeight = 148 };
+        products = new WrapPanel { Orientation = Orientation.Horizontal, ItemWidth = 112, ItemHeight = 164 };
         productHint = Text("", 12, "#AAB2C3");
         var productSelect = Button("添加产品图", async () =>
         {
@@ -367,7 +367,7 @@ public sealed partial class MainWindow : Window
             embeddedStatus.TextWrapping = TextWrapping.Wrap;
             var embeddedProblem = BoundText(vm, nameof(vm.ProblemText), 13, "#F1706F");
             embeddedProblem.TextWrapping = TextWrapping.Wrap;
-            var creative = BuildEmbeddedScriptWorkspace(vm, embeddedTheme, embeddedScene,
+            var creative = BuildEmbeddedScriptWorkspace(vm, productBox, embeddedTheme, embeddedScene,
                 embeddedReference, embeddedReplicate, regenerate, storyboard, generate, open,
                 embeddedStatus, embeddedProblem, embeddedHistory,
                 out embeddedRefresh, out embeddedPlayer);

@@ -23,6 +23,7 @@ public sealed partial class MainWindow : Window
 {
     private Control BuildEmbeddedScriptWorkspace(
         ProductVideoViewModel vm,
+        Control products,
         TextBox theme,
         TextBox scene,
         Button reference,
@@ -134,7 +135,7 @@ public sealed partial class MainWindow : Window
         videoActions.Children.Add(videoProblem);
         Grid.SetColumn(submitVideo, 1); videoActions.Children.Add(submitVideo);
         Grid.SetColumn(openOutput, 2); videoActions.Children.Add(openOutput);
-        var overview = ScriptSection("项目概览", Column(projectHeader, referenceRow, replicate, history));
+        var overview = ScriptSection("项目概览", Column(projectHeader, products, referenceRow, replicate, history));
         var scriptSection = ScriptSection("剧本操作", Column(themeEditor, scriptActions));
         var shotSection = ScriptSection("分镜与成片", Column(storyboardArea, videoActions));
         var sections = Column(overview, scriptSection, shotSection);

@@ -2,8 +2,8 @@
 // projects (with their uploaded product pictures, materials and references) are stored, listed,
 // read and deleted; scripts, storyboard images and the video are AI work the cloud bills, refused
 // for want of balance (and, with a test's balance, not run: the stand-in has no model). Steps that
-// need a script answer 409 while there is none. Prices come from prices.json
-// ("product-video/script", "product-video/image", "product-video/video").
+// need a script answer 409 while there is none; a path naming no project answers 404. Prices come
+// from prices.json ("product-video/script", "product-video/image", "product-video/video").
 using System.Text.Json.Nodes;
 
 namespace CloudStandIn;
@@ -74,5 +74,9 @@ public static partial class StandInServer
         Add(list, "POST", "/cloud/product-video/projects/{id}/storyboard/images/{index}/delete", true, NeedsStep(state, "storyboard", "没有分镜图。"));
         Add(list, "POST", "/cloud/product-video/projects/{id}/video", true, Billed(state, "视频生成"));
         Add(list, "GET", "/cloud/product-video/projects/{id}/video/{step}", true, NeedsStep(state, "video", "这个项目还没有视频。"));
+        // Any other project path (an empty or unknown id, e.g. projects//storyboard) names no project.
+        foreach (var method in new[] { "GET", "POST", "PUT", "PATCH", "DELETE" })
+            list.Add(new(method, new System.Text.RegularExpressions.Regex("^cloud/product-video/projects/.+$"), true,
+                _ => Task.FromResult(Detail(404, "项目不存在。")), method + " /cloud/product-video/projects/... (no such project)"));
     }
 }
