@@ -2,8 +2,8 @@
 // email, password and an invite code (codes listed in <data>/invite-codes.txt, each usable once),
 // sign-in, "me", password change and sub-accounts. Tokens are JWT-shaped
 // (header.payload.signature, base64url, HMAC-SHA256 with a key kept in <data>/token-key) and carry
-// the claims the program reads: kind (account|subaccount), role, canDownload, sub. The free trial
-// grants nothing (no account, no balance).
+// the claims the program reads: kind (account|subaccount), role, sub, and canDownload only where the
+// operator set it in downloads.json. The free trial grants nothing (no account, no balance).
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -37,12 +37,13 @@ public static partial class StandInServer
         {
             ["kind"] = subaccount is null ? "account" : "subaccount",
             ["role"] = subaccount is null ? account["role"]!.GetValue<string>() : "user",
-            ["canDownload"] = subaccount is null ? account["canDownload"]?.GetValue<bool>() ?? false : subaccount["canDownload"]?.GetValue<bool>() ?? false,
             ["sub"] = subaccount is null ? account["id"]!.GetValue<int>().ToString() : subaccount["id"]!.GetValue<int>().ToString(),
             ["aid"] = account["id"]!.GetValue<int>(),
             ["ver"] = (subaccount ?? account)["tokenVersion"]?.GetValue<int>() ?? 0,
             ["iat"] = NowSeconds(),
         };
+        // Absent unless the operator set it: the program then decides by role. Sub-accounts carry their parent's.
+        if (account["canDownload"]?.GetValue<bool>() is { } canDownload) payload["canDownload"] = canDownload;
         var head = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"));
         var body = Base64Url(Encoding.UTF8.GetBytes(payload.ToJsonString()));
         var signature = Base64Url(HMACSHA256.HashData(TokenKey(state), Encoding.ASCII.GetBytes(head + "." + body)));
@@ -73,7 +74,7 @@ public static partial class StandInServer
             {
                 var sub = state.Store.Get(Sys, $"accounts/{accountId}/subaccounts/{payload["sub"]!.GetValue<string>()}");
                 if (sub is null || sub["enabled"]?.GetValue<bool>() == false || sub["deleted"]?.GetValue<bool>() == true || (sub["tokenVersion"]?.GetValue<int>() ?? 0) != payload["ver"]!.GetValue<int>()) return null;
-                return new(accountId, sub["id"]!.GetValue<int>(), "subaccount", "user", sub["canDownload"]?.GetValue<bool>() ?? false, sub["email"]?.GetValue<string>() ?? "");
+                return new(accountId, sub["id"]!.GetValue<int>(), "subaccount", "user", account["canDownload"]?.GetValue<bool>() ?? false, sub["email"]?.GetValue<string>() ?? "");
             }
             if ((account["tokenVersion"]?.GetValue<int>() ?? 0) != payload["ver"]!.GetValue<int>()) return null;
             return new(accountId, null, "account", account["role"]!.GetValue<string>(), account["canDownload"]?.GetValue<bool>() ?? false, account["email"]!.GetValue<string>());
@@ -100,15 +101,21 @@ public static partial class StandInServer
 
     /// <summary>
     /// The site's administrators, named by the operator in roles.json ({"email": "owner"|"admin"});
-    /// every other account is an ordinary user. No role that is sold (vip) or download right is
-    /// granted here. Read at registration and at each sign-in.
+    /// every other account is an ordinary user. No role that is sold (vip) is granted here. The
+    /// video-download right is the operator's downloads.json ({"email": true|false}); an account
+    /// without an entry has none set. Read at registration and at each sign-in.
     /// </summary>
     static JsonObject ApplyRoles(State state, JsonObject account)
     {
-        var grant = DataFile(state, "roles.json")?.FirstOrDefault(p => string.Equals(p.Key, Text(account, "email"), StringComparison.OrdinalIgnoreCase)).Value;
+        var grant = OperatorEntry(state, "roles.json", account);
         account["role"] = grant is JsonValue v && v.ToString() is "owner" or "admin" ? v.ToString() : "user";
+        if (OperatorEntry(state, "downloads.json", account) is JsonValue d && d.TryGetValue<bool>(out var canDownload)) account["canDownload"] = canDownload;
+        else account.Remove("canDownload");
         return account;
     }
+
+    static JsonNode? OperatorEntry(State state, string file, JsonObject account)
+        => DataFile(state, file)?.FirstOrDefault(p => string.Equals(p.Key, Text(account, "email"), StringComparison.OrdinalIgnoreCase)).Value;
 
     static IEnumerable<JsonObject> AllAccounts(State state) => state.Store.Children(Sys, "accounts").Select(x => x.Document);
 
@@ -139,7 +146,7 @@ public static partial class StandInServer
         ["role"] = account["role"]!.GetValue<string>(),
         ["balanceCent"] = Balance(state, account["id"]!.GetValue<int>()),
         ["balanceDisplay"] = Yuan(Balance(state, account["id"]!.GetValue<int>())),
-        ["canDownload"] = account["canDownload"]?.GetValue<bool>() ?? false,
+        ["canDownload"] = account["canDownload"]?.DeepClone(),
         ["qianchuan"] = account["qianchuan"]?.GetValue<bool>() ?? false,
         ["enabled"] = account["enabled"]?.GetValue<bool>() ?? true,
         ["createdAt"] = account["createdAt"]?.GetValue<long>() ?? 0,
@@ -194,7 +201,7 @@ public static partial class StandInServer
                 var account = new JsonObject
                 {
                     ["id"] = id, ["email"] = email, ["displayName"] = Text(body, "displayName") ?? Text(body, "display_name") ?? email.Split('@')[0],
-                    ["role"] = "user", ["canDownload"] = false, ["qianchuan"] = false, ["enabled"] = true,
+                    ["role"] = "user", ["qianchuan"] = false, ["enabled"] = true,
                     ["createdAt"] = NowSeconds(), ["inviteCode"] = invite, ["tokenVersion"] = 0,
                 };
                 SetPassword(account, password);

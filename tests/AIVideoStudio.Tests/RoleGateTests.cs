@@ -30,11 +30,18 @@ public class RoleGateTests
     }
 
     [Fact]
-    public void VideoDownloadFollowsCanDownloadThenFallsBackToAdmin()
+    public async Task VideoDownloadFollowsCanDownloadThenFallsBackToAdmin()
     {
         Assert.False(CloudAdmin.CanUseVideoDownload(MainAccount("""{"kind":"account","role":"owner","canDownload":false}""")));
         Assert.True(CloudAdmin.CanUseVideoDownload(MainAccount("""{"kind":"account","role":"user","canDownload":true}""")));
         Assert.True(CloudAdmin.CanUseVideoDownload(MainAccount("""{"kind":"account","role":"admin"}""")));
         Assert.False(CloudAdmin.CanUseVideoDownload(MainAccount("""{"kind":"account","role":"vip"}""")));
+
+        // Through the stand-in: an admin named in roles.json may download, an ordinary user may not.
+        await using var cloud = await TestCloud.StartAsync();
+        await File.WriteAllTextAsync(Path.Combine(cloud.Data, "roles.json"), """{"admin@example.com": "admin"}""");
+        using var http = new HttpClient();
+        Assert.True(CloudAdmin.CanUseVideoDownload(new AppSettings { CloudAccountToken = await cloud.SignInAsync(http, "admin@example.com") }));
+        Assert.False(CloudAdmin.CanUseVideoDownload(new AppSettings { CloudAccountToken = await cloud.SignInAsync(http, "user@example.com") }));
     }
 }
