@@ -304,20 +304,20 @@ public sealed partial class MainWindow : Window
     private sealed partial class VideoDownloadView : UserControl
     {
         private readonly MainWindow owner;
-        private readonly CancellationTokenSource lifetime;
+        private readonly CancellationTokenSource lifetime = new();
         private readonly Func<bool> sameSession;
         private readonly MacDouyinWebSniffer browser;
 
-        private readonly TextBox link;
-        private readonly TextBlock status;
-        private readonly TextBlock resultText;
-        private readonly ProgressBar progress;
-        private readonly WrapPanel library;
-        private readonly TextBlock empty;
+        private readonly TextBox link = new() { Name = "VideoDownloadLink" };
+        private readonly TextBlock status = Text("", 13, "#A2A7B0");
+        private readonly TextBlock resultText = Text("", 13);
+        private readonly ProgressBar progress = new() { IsVisible = false };
+        private readonly WrapPanel library = new() { ItemSpacing = 12, LineSpacing = 12 };
+        private readonly TextBlock empty = Text("", 13, "#A2A7B0");
         private readonly Border result;
         private readonly Button download;
         private readonly Button cancel;
-        private readonly List<Bitmap> posters;
+        private readonly List<Bitmap> posters = [];
         private CancellationTokenSource? operation;
         private CancellationTokenSource? listRead;
         private string? lastPath;
