@@ -103,10 +103,15 @@ namespace AIVideoStudio.Mac
                 if (string.IsNullOrWhiteSpace(templateId))
                     return null;
 
-                if (templateId == "yep-original-v1")
-                    return Yep;
-                if (templateId == "hu-original-v1")
-                    return huTemplate ??= DetailProductionTemplateCatalog.LoadBundledHu(Path.Combine(Assets, "DetailProductionTemplates", "hu-original-v1"));
+                // A bundled template that is not there, or fails its check, counts as no template.
+                try
+                {
+                    if (templateId == "yep-original-v1")
+                        return Yep;
+                    if (templateId == "hu-original-v1")
+                        return huTemplate ??= DetailProductionTemplateCatalog.LoadBundledHu(Path.Combine(Assets, "DetailProductionTemplates", "hu-original-v1"));
+                }
+                catch (InvalidDataException) { return null; }
                 return privateTemplates.FirstOrDefault(item =>
                     string.Equals(item.Id, templateId, StringComparison.Ordinal));
             }

@@ -132,8 +132,10 @@ public static class DetailProductionTemplateCatalog
         // The full path is trimmed of its trailing separator so that later prefix checks always
         // add exactly one separator.
         string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory));
+        string catalog = Path.Combine(root, "catalog.json");
+        // A directory without its catalog reads as JSON null, so it fails with the message below.
         using JsonDocument doc = JsonDocument.Parse(
-            File.ReadAllText(Path.Combine(root, "catalog.json")),
+            File.Exists(catalog) ? File.ReadAllText(catalog) : "null",
             new JsonDocumentOptions { MaxDepth = 12 });
         JsonElement json = doc.RootElement;
         var fields = new HashSet<string>(StringComparer.Ordinal)
