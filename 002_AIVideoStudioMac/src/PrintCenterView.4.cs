@@ -366,10 +366,10 @@ internal sealed partial class PrintCenterView : UserControl
         // Captured so an export picked after a style switch or re-render is refused instead of
         // saving another style's file.
         long exportGeneration=renderGeneration; string exportStyle=S(style,"id");
-        Button export = Action("下载生产 PNG 与参数单（ZIP）", () => Task.CompletedTask, true);
-        FileInput(export, FileInputKind.Folder,
-            async folder => { if (exportGeneration!=renderGeneration || exportStyle!=S(style,"id")) { notice.Text="当前款已切换，请回到原款式后重新下载。"; return; } await ExportBinary(exportStyle,Path.Combine(folder[0],Safe(name.Text??"")+".zip")); },
-            null, () => $"{Safe(name.Text??"")} 生产 ZIP.zip", true);
+        // A click picks the folder; a dropped or pasted folder goes the same guarded way.
+        Func<IReadOnlyList<string>, Task> exportTo = async folder => { if (exportGeneration!=renderGeneration || exportStyle!=S(style,"id")) { notice.Text="当前款已切换，请回到原款式后重新下载。"; return; } await ExportBinary(exportStyle,Path.Combine(folder[0],Safe(name.Text??"")+".zip")); };
+        Button export = Action("下载生产 PNG 与参数单（ZIP）", async () => { if (await PickFolder() is { } picked) await exportTo([picked]); }, true);
+        FileInput(export, FileInputKind.Folder, exportTo, null, () => $"{Safe(name.Text??"")} 生产 ZIP.zip", true);
         right.Children.Add(export);
         if (exporting)
         {
