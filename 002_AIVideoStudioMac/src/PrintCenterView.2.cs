@@ -131,11 +131,11 @@ internal sealed partial class PrintCenterView : UserControl
                     confirm.IsEnabled = false; close.IsEnabled = false; content.IsEnabled = false;
                     saving = true;
                     // saving is cleared before Close because the Closing handler would otherwise
-                    // cancel this close. A failed save leaves the dialog open and shows the
-                    // message in the error label.
+                    // cancel this close. A failed save leaves the dialog open, shows the message in
+                    // the error label and ends the busy state the save began.
                     try { Check(); await save(); Check(); saving = false; if (dialog.IsVisible) dialog.Close(); }
                     catch (OperationCanceledException) { }
-                    catch (Exception e) { error.Text = e.Message; }
+                    catch (Exception e) { error.Text = e.Message; Busy(false); }
                     finally
                     {
                         saving = false;
