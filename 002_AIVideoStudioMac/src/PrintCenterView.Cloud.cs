@@ -92,10 +92,10 @@ internal sealed partial class PrintCenterView : UserControl
             (S(quote, "analysis_quote").Length > 0 ? $"；参考图分析 {F(quote, "analysis_quote").Money()}" : "") +
             (S(quote, "message").Length > 0 ? "。" + S(quote, "message") : "");
 
-    /// <summary>The style sent with a generation: the page's exact placement map is left out and the brief's direction and craft go in.</summary>
-    private static JsonNode CleanExactMap(JsonNode style, string? direction, string? craft)
+    /// <summary>The style sent with a generation: a copy of the page's saved style (empty while none is saved), its exact placement map left out and the brief's direction and craft put in.</summary>
+    private static JsonNode CleanExactMap(JsonElement style, string? direction, string? craft)
     {
-        if (style is not JsonObject value) value = new JsonObject();
+        var value = style.ValueKind == JsonValueKind.Object ? JsonNode.Parse(style.GetRawText())!.AsObject() : new JsonObject();
         value.Remove("exact_map");
         if (!string.IsNullOrWhiteSpace(direction)) value["direction"] = direction.Trim();
         if (!string.IsNullOrWhiteSpace(craft)) value["craft"] = craft.Trim();
