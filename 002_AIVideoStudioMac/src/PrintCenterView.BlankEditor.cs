@@ -139,7 +139,7 @@ internal sealed partial class PrintCenterView : UserControl
             Show(); Collect();
         }
         length.ValueChanged += (_, _) => DimensionsChanged(); chest.ValueChanged += (_, _) => DimensionsChanged();
-        var upload = LocalAction("上传此面底图", async () =>
+        var upload = LocalAction("上传此面底图", () => Guard(async () =>
         {
             var path = await PickImage(); if (path is null || !Open()) return;
             int row = current; string side = face; busyEditor = true;
@@ -152,21 +152,21 @@ internal sealed partial class PrintCenterView : UserControl
             }
             finally { busyEditor = false; }
             if (row == current && side == face) await LoadImage();
-        }, () => Open() && !busyEditor);
+        }), () => Open() && !busyEditor);
         upload.Name = "PrintCalibrationUpload";
-        var addColor = LocalAction("添加独立颜色", async () =>
+        var addColor = LocalAction("添加独立颜色", () => Guard(async () =>
         {
             Collect(); variants.Add(new JsonObject { ["color"] = string.IsNullOrWhiteSpace(color.Text) ? "独立颜色" : color.Text.Trim(), ["size"] = "L" });
             current = variants.Count - 1; Refill(); await LoadImage();
-        }, () => Open() && !busyEditor);
-        var removeColor = LocalAction("移除此颜色", async () =>
+        }), () => Open() && !busyEditor);
+        var removeColor = LocalAction("移除此颜色", () => Guard(async () =>
         {
             if (variants.Count <= 1) throw new InvalidOperationException("至少保留一个颜色。");
             if (!await Confirm("移除颜色", $"移除「{variants[current]?["color"]}」会删除该颜色在本胚衫中的底图和标定草稿。")) return;
             // Removing a colour shifts the indexes after it, so the cached states are dropped.
             variants.RemoveAt(current); states.Clear(); current = 0; Refill(); await LoadImage();
-        }, () => Open() && !busyEditor);
-        var confirm = LocalAction("核对完成，确认此面标定", () =>
+        }), () => Open() && !busyEditor);
+        var confirm = LocalAction("核对完成，确认此面标定", () => Guard(() =>
         {
             if (state is null || busyEditor) throw new InvalidOperationException("请等待原图读取完成。");
             state.Confirm();
@@ -178,9 +178,9 @@ internal sealed partial class PrintCenterView : UserControl
                 ["size_chart_hash"] = PrintCalibrationDefaults.SizeChartHash(LLength(), LChest()),
             };
             Collect(); Show(); return Task.CompletedTask;
-        }, () => Open() && !busyEditor);
+        }), () => Open() && !busyEditor);
         confirm.Name = "PrintCalibrationConfirm";
-        var automation = LocalAction("AI 预标定全部颜色", async () =>
+        var automation = LocalAction("AI 预标定全部颜色", () => Guard(async () =>
         {
             if (LLength() <= 0 || LChest() <= 0) throw new InvalidOperationException("请先在胚衫资料填写 L 码实测衣长和平铺胸宽。");
             if (aiConsent.IsChecked != true) throw new InvalidOperationException("请先确认本次 ¥0.20 分析费用。");
@@ -196,7 +196,7 @@ internal sealed partial class PrintCenterView : UserControl
                 }
             if (requests.Count is < 1 or > 12) throw new InvalidOperationException("请上传 1 至 12 张底图（最多 6 个颜色正背面）。");
             // Consent is cleared before the paid request, so every run needs a fresh confirmation.
-            aiConsent.IsChecked = false; busyEditor = true; status.Text = "AI 尺线分析中…";
+            aiConsent.IsChecked = false; busyEditor = true; var before = status.Text; status.Text = "AI 尺线分析中…";
             try
             {
                 var result = await client.SendAsync("calibration/analyze", HttpMethod.Post, new JsonObject { ["items"] = requests }, modalLife.Token); Check();
@@ -224,9 +224,11 @@ internal sealed partial class PrintCenterView : UserControl
                 status.Text = $"已生成 {accepted} 张未确认草稿{(Yes(result, "cached") ? "（复用缓存）" : "（分析费 ¥0.20）")}；逐张核对后确认，再保存胚衫。";
                 error.Text = string.Join("；", rejected.Take(3));
             }
+            // A refused analysis (the billing gate) puts back the status it replaced.
+            catch { status.Text = before; throw; }
             finally { busyEditor = false; }
             await LoadImage();
-        }, () => Open() && !busyEditor);
+        }), () => Open() && !busyEditor);
         automation.Name = "PrintCalibrationAi";
         var zoom = Row(LocalAction("适合窗口", () => { editor.Fit(); return Task.CompletedTask; }), LocalAction("100%", () => { editor.ActualPixels(); return Task.CompletedTask; }),
             LocalAction("＋", () => { editor.Zoom(1.25); return Task.CompletedTask; }), LocalAction("－", () => { editor.Zoom(0.8); return Task.CompletedTask; }),
