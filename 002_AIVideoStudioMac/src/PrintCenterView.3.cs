@@ -73,7 +73,7 @@ internal sealed partial class PrintCenterView : UserControl
         FileInput(upload, FileInputKind.Image, async paths => { if (paths.Count > 0) await UploadDesign(paths[0]); }, () => upload.IsEffectivelyEnabled);
         left.Children.Add(Row(upload, Action("AI 开发", AiDevelopment, canDevelop), Action("已有 AI 任务 / 候选", Jobs, true)));
         WrapPanel designs = new();
-        foreach (JsonElement d in this.designs.Where(x => S(x, "status") == "ready"))
+        foreach (JsonElement d in this.designs.Where(UsableDesign))
         {
             Button b = Action(S(P(d), "name"), async () => { RememberEdit(); design = d; style = default; SaveFace(); await Reload(); Render(); }, canDevelop);
             b.Content = Stack(Photo(S(P(d), "file_id"), 76), Label(S(P(d), "name"), 12)); b.Width = 110; b.Margin = new Avalonia.Thickness(0, 0, 8, 8);
