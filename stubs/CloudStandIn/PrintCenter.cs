@@ -1,8 +1,17 @@
 // Stands in for the cloud backend's print center designs (VIP and admin accounts only), which
 // cannot be had here: a design names an uploaded print file (POST print-center/files, kept by the
 // generic store) and is listed as {"designs":[…],"total":n}, active or trashed, searched by name.
-// Print jobs are AI work the cloud bills (refused for want of balance); removing a background is
-// image processing the stand-in does not do. The capabilities route answers what the account may do there.
+// Print jobs are AI work the cloud bills (refused for want of balance); their free quote is priced
+// from prices.json ("cloud/print-center-job", else "default"), one print per chosen brand. Removing a
+// background is image processing the stand-in does not do. A saved style is kept with each face's
+// placement in cm, snapshots of its blank and prints, and as previews the blank's own photo of each
+// colour and face (the cloud renders look previews; the stand-in renders nothing). Confirming marks it
+// confirmed; storing it makes a product in the garment library. Its production package is a ZIP of
+// each face's stored print file and a parameters.json of the stored placement, not a rendered sheet.
+// The capabilities route answers what the account may do there.
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace CloudStandIn;
@@ -62,5 +71,104 @@ public static partial class StandInServer
                 ["designs"] = new JsonArray(designs.Skip(offset).Take(limit).Select(d => (JsonNode)DocumentStore.Public(d)).ToArray()), ["total"] = designs.Count,
             }));
         });
+        // The quote names the request it priced (the SHA-256 of the request body); the same request quotes the same id.
+        Add(list, "POST", "/cloud/print-center/jobs/quote", true, async c =>
+        {
+            if (!IsVip(c)) return Detail(403, "印花中心仅对 VIP 开放。");
+            var body = await c.JsonAsync();
+            var cent = UnitPrice(state, "cloud", "print-center-job", "")["pricePerCallCent"]!.GetValue<int>() * Math.Max(1, (body["brand_ids"] as JsonArray)?.Count ?? 0);
+            var sha = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(body.ToJsonString()))).ToLowerInvariant();
+            var quoteId = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sha + "|" + cent))).ToLowerInvariant()[..32];
+            return Json(new JsonObject
+            {
+                ["quote_id"] = quoteId, ["request_sha256"] = sha, ["price_cent"] = cent, ["quote"] = cent / 100m, ["preauth"] = cent / 100m,
+                ["payment_preauth_authorization"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(quoteId + "|" + cent)),
+            });
+        });
+        Add(list, "POST", "/cloud/print-center/styles", true, async c =>
+        {
+            if (!IsVip(c)) return Detail(403, "印花中心仅对 VIP 开放。");
+            var style = await c.JsonAsync();
+            var id = Guid.NewGuid().ToString("N");
+            style["id"] = id; style["status"] = "draft"; style["created_at"] = Now(); style["updated_at"] = Now();
+            return Json(DocumentStore.Public(state.Store.Put(c.User!.Scope, "print-center/styles/" + id, PrintStyle(state, c.User.Scope, style))));
+        });
+        Add(list, "POST", "/cloud/print-center/styles/{id}/confirm", true, c =>
+        {
+            if (!IsVip(c)) return Task.FromResult(Detail(403, "印花中心仅对 VIP 开放。"));
+            if (state.Store.Get(c.User!.Scope, "print-center/styles/" + c["id"]) is not { } style) return Task.FromResult(Detail(404, "款式不存在。"));
+            style["status"] = "confirmed"; style["confirmed_at"] = Now(); style["updated_at"] = Now();
+            return Task.FromResult(Json(DocumentStore.Public(state.Store.Put(c.User.Scope, "print-center/styles/" + c["id"], PrintStyle(state, c.User.Scope, style)))));
+        });
+        // Storing a confirmed style in the product library makes it a product (once) in the chosen group.
+        Add(list, "POST", "/cloud/print-center/styles/{id}/product", true, async c =>
+        {
+            if (!IsVip(c)) return Detail(403, "印花中心仅对 VIP 开放。");
+            var body = await c.JsonAsync(); var scope = c.User!.Scope;
+            if (state.Store.Get(scope, "print-center/styles/" + c["id"]) is not { } style) return Detail(404, "款式不存在。");
+            if (state.Store.Get(scope, "garments/" + Text(style, "product_id")) is { } made) return Json(DocumentStore.Public(made));
+            var id = Guid.NewGuid().ToString("N"); var now = Now();
+            var garment = new JsonObject
+            {
+                ["id"] = id, ["record_id"] = id, ["garment_id"] = id, ["name"] = Text(style, "name") ?? "", ["code"] = Text(style, "code"),
+                ["target_scope"] = style["blank_snapshot"]?["target_scope"]?.DeepClone(), ["group_id"] = Text(body, "group_id"), ["print_style_id"] = c["id"],
+                ["archived"] = false, ["deleted"] = false, ["created_at"] = now, ["updated_at"] = now, ["owner_subaccount_id"] = c.User.SubaccountId,
+            };
+            style["product_id"] = id; state.Store.Put(scope, "print-center/styles/" + c["id"], style);
+            return Json(DocumentStore.Public(state.Store.Put(scope, "garments/" + id, garment)));
+        });
+        Add(list, "GET", "/cloud/print-center/styles/{id}/production-package", true, c =>
+        {
+            if (!IsVip(c)) return Task.FromResult(Detail(403, "印花中心仅对 VIP 开放。"));
+            var scope = c.User!.Scope;
+            if (state.Store.Get(scope, "print-center/styles/" + c["id"]) is not { } style) return Task.FromResult(Detail(404, "款式不存在。"));
+            using var buffer = new MemoryStream();
+            using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
+            {
+                foreach (var (side, node) in style["faces"] as JsonObject ?? new JsonObject())
+                {
+                    var file = state.Store.Get(scope, "print-center/files/" + Text(node as JsonObject ?? new JsonObject(), "file_id"));
+                    if (file?["_blob"] is null || state.Store.ReadBlob(file["_blob"]!.GetValue<string>()) is not { } bytes) return Task.FromResult(Detail(404, "印花原稿不存在。"));
+                    var name = side + "." + (Text(file, "_mime") ?? "image/png").Split('/')[^1];
+                    using (var entry = zip.CreateEntry(name).Open()) entry.Write(bytes);
+                    node!["file"] = name;
+                }
+                using var sheet = new StreamWriter(zip.CreateEntry("parameters.json").Open());
+                sheet.Write(new JsonObject
+                {
+                    ["style_id"] = c["id"], ["name"] = Text(style, "name"), ["code"] = Text(style, "code"), ["blank"] = style["blank_snapshot"]?.DeepClone(),
+                    ["colors"] = style["colors"]?.DeepClone(), ["faces"] = style["faces"]?.DeepClone(),
+                }.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+            }
+            return Task.FromResult(Results.Bytes(buffer.ToArray(), "application/zip", "production-package.zip"));
+        });
+    }
+
+    /// <summary>
+    /// A style as the program reads it, from what was stored for it: each face's placement in cm (posted as
+    /// width/offset/center) with its print's snapshot (and file_id), the blank's snapshot, and per colour and
+    /// face the blank's own photo as the preview (the stand-in renders no look).
+    /// </summary>
+    static JsonObject PrintStyle(State state, string scope, JsonObject style)
+    {
+        var blank = state.Store.Get(scope, "print-center/blanks/" + Text(style, "blank_id")) ?? new JsonObject();
+        style["blank_snapshot"] = new JsonObject
+        {
+            ["id"] = Text(blank, "id"), ["name"] = Text(blank, "name"), ["code"] = Text(blank, "code"), ["sizes"] = Text(blank, "sizes"), ["target_scope"] = Text(blank, "target_scope"),
+        };
+        var previews = new JsonArray();
+        foreach (var (side, node) in style["faces"] as JsonObject ?? new JsonObject())
+        {
+            if (node is not JsonObject face) continue;
+            face["width_cm"] = face["width"]?.DeepClone(); face["offset_cm"] = face["offset"]?.DeepClone(); face["center_offset_cm"] = face["center"]?.DeepClone();
+            var design = state.Store.Get(scope, "print-center/designs/" + Text(face, "design_id"));
+            face["file_id"] = design is null ? null : Text(design, "file_id");
+            face["design_snapshot"] = design is null ? null : new JsonObject { ["id"] = Text(design, "id"), ["name"] = Text(design, "name"), ["file_id"] = Text(design, "file_id") };
+            foreach (var color in (style["colors"] as JsonArray ?? []).Select(x => x?.ToString()))
+                if ((blank["variants"] as JsonArray ?? []).OfType<JsonObject>().FirstOrDefault(v => Text(v, "color") == color)?[side]?["file_id"]?.ToString() is { Length: > 0 } photo)
+                    previews.Add(new JsonObject { ["color"] = color, ["side"] = side, ["file_id"] = photo });
+        }
+        style["previews"] = previews;
+        return style;
     }
 }
