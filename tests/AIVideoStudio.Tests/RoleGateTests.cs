@@ -30,6 +30,25 @@ public class RoleGateTests
     }
 
     [Fact]
+    public async Task PrintJobQuoteNamesTheRequestAndTheSubmitStopsAtTheBillingGate()
+    {
+        await using var cloud = await TestCloud.StartAsync();
+        await File.WriteAllTextAsync(Path.Combine(cloud.Data, "roles.json"), """{"you@example.com": "admin"}""");
+        using var http = new HttpClient();
+        var print = new CloudPrintCenterClient(http, cloud.BaseUrl, await cloud.SignInAsync(http, "you@example.com"));
+        var request = new { source_intent = "ai_generated", prompt = "红色太阳", brand_ids = Array.Empty<Guid>() };
+        var quote = await print.SendAsync("jobs/quote", null, request);
+        var again = await print.SendAsync("jobs/quote", null, request);
+        Assert.Equal(quote.GetProperty("request_sha256").GetString(), again.GetProperty("request_sha256").GetString());
+        Assert.Equal(quote.GetProperty("quote_id").GetString(), again.GetProperty("quote_id").GetString());
+        Assert.Equal(1m, quote.GetProperty("quote").GetDecimal());
+        Assert.InRange(Convert.FromBase64String(quote.GetProperty("payment_preauth_authorization").GetString()!).Length, 1, 512);
+        var refused = await Assert.ThrowsAsync<CloudPrintRequestException>(() =>
+            print.SendAsync("jobs?action=ai-development&request_key=k1", null, new { job_id = Guid.NewGuid(), request_body = quote }));
+        Assert.Equal((402, "余额不足，请先充值。"), (refused.StatusCode, refused.Message));
+    }
+
+    [Fact]
     public void VideoDownloadFollowsCanDownloadThenFallsBackToAdmin()
     {
         Assert.False(CloudAdmin.CanUseVideoDownload(MainAccount("""{"kind":"account","role":"owner","canDownload":false}""")));
