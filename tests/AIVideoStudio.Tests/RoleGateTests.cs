@@ -30,6 +30,21 @@ public class RoleGateTests
     }
 
     [Fact]
+    public async Task PrintJobQuoteNamesTheRequestAndTheSubmitStopsAtTheBillingGate()
+    {
+        await using var cloud = await TestCloud.StartAsync();
+        await File.WriteAllTextAsync(Path.Combine(cloud.Data, "roles.json"), """{"you@example.com": "admin"}""");
+        using var http = new HttpClient();
+        var print = new CloudPrintCenterClient(http, cloud.BaseUrl, await cloud.SignInAsync(http, "you@example.com"));
+        var request = new { source_intent = "ai_generated", prompt = "红色太阳", brand_ids = Array.Empty<Guid>() };
+        var quote = await print.SendAsync("jobs/quote", null, request);
+        Assert.Equal(1m, quote.GetProperty("quote").GetDecimal());
+        var refused = await Assert.ThrowsAsync<CloudPrintRequestException>(() =>
+            print.SendAsync("jobs?action=ai-development&request_key=k1", null, new { job_id = Guid.NewGuid(), request_body = quote }));
+        Assert.Equal((402, "余额不足，请先充值。"), (refused.StatusCode, refused.Message));
+    }
+
+    [Fact]
     public async Task VideoDownloadFollowsCanDownloadThenFallsBackToAdmin()
     {
         Assert.False(CloudAdmin.CanUseVideoDownload(MainAccount("""{"kind":"account","role":"owner","canDownload":false}""")));
