@@ -27,11 +27,17 @@ public sealed partial class MainWindow : Window
         {
             // A cancelled preview token means the view is shutting down, so nothing is rebuilt.
             if (closed || !view.Active || previewToken.IsCancellationRequested) return;
+            RenderStyles();
+            RenderSelected();
+        }
+
+        internal void RenderSelected()
+        {
+            if (closed || !view.Active || previewToken.IsCancellationRequested) return;
             // The render version moves forward on every pass and goes to LoadPreview, so a preview
             // that finishes loading after a newer render can be recognised as belonging to an
             // outdated gallery.
             var rendered = ++renderVersion;
-            RenderStyles();
             gallery.Children.Clear();
             // Bitmaps are disposed only after the gallery is cleared, so no card still on screen
             // keeps showing a disposed bitmap.
@@ -211,11 +217,12 @@ public sealed partial class MainWindow : Window
         public void StylesSelectionChanged(object? _, SelectionChangedEventArgs __)
         {
             // RenderStyles repopulates the list while renderingStyles is set. Skipping here keeps
-            // that from resetting the selection and recursing into Render.
+            // that from resetting the selection and recursing into Render. The list itself is
+            // not rebuilt inside its own selection event: only the chosen style's page is shown.
             if (renderingStyles) return;
             selected = (styles.SelectedItem as ListBoxItem)?.Tag as SupplierImportStyle;
             page = 0;
-            Render();
+            RenderSelected();
         }
 
         internal bool MatchesSearch(SupplierImportStyle style)
