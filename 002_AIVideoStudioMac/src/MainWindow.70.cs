@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window
             var filtered = products.Where(x =>
             {
                 string text = $"{S(x,"name")} {S(x,"category")} {ScopeLabel(Scope(x))} {(Archived(x) ? "archived" : "published")} {Tags(x)}";
-                return (query.Length == 0 || text.Contains(query, StringComparison.CurrentCultureIgnoreCase)) && (groupId.Length == 0 || S(x,"group_id") == groupId);
+                return Archived(x) == (state.SelectedIndex == 1) && (query.Length == 0 || text.Contains(query, StringComparison.CurrentCultureIgnoreCase)) && (groupId.Length == 0 || S(x,"group_id") == groupId);
             });
             // Sorting is by the updated_at text, so the order is only chronological when all
             // values share one sortable format. Index 1 means oldest first; anything else is
