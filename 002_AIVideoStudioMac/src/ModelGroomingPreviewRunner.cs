@@ -29,8 +29,8 @@ public static partial class ModelGroomingPreviewRunner
             throw new InvalidOperationException("这条妆发任务不属于当前计费身份或模特，未提交新的生成。");
         }
         // Runs are keyed by JobId, so concurrent calls for one job share one Task instead of
-        // submitting or charging twice. Finished entries are never removed, so a later call with
-        // the same JobId gets the same completed or faulted task back.
+        // submitting or charging twice. A finished entry is removed, so a later call with the same
+        // JobId carries the job on from its stored state (for example, releases it).
         return Runs.GetOrAdd(job.JobId, _ => new Lazy<Task<ModelGroomingPreviewJob>>(
             async () =>
             {
@@ -47,6 +47,7 @@ public static partial class ModelGroomingPreviewRunner
                 finally
                 {
                     ActiveLease.Value = previous;
+                    Runs.TryRemove(job.JobId, out var _);
                 }
             },
             LazyThreadSafetyMode.ExecutionAndPublication)).Value;
