@@ -456,8 +456,10 @@ public sealed partial class MainWindow : Window
             {
                 var report = new StatusMessage { session = this, message = message };
                 // The runner may report from a background thread, so the message is posted to the
-                // UI thread before any control is touched.
-                Avalonia.Threading.Dispatcher.UIThread.Post(report.Show, default(Avalonia.Threading.DispatcherPriority));
+                // UI thread before any control is touched. A report made on the UI thread is shown
+                // at once, so it cannot land after the run's own final text.
+                if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) report.Show();
+                else Avalonia.Threading.Dispatcher.UIThread.Post(report.Show, default(Avalonia.Threading.DispatcherPriority));
             }
 
             internal Task CloseAsync()
