@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
         guidance.Children.Add(tour);
         Grid.SetColumn(guideCenterEntry, sidebarCollapsed ? 0 : 1); Grid.SetRow(guideCenterEntry, sidebarCollapsed ? 1 : 0); guidance.Children.Add(guideCenterEntry);
         sidebarFooter.Children.Add(guidance);
-        sidebarFooter.Children.Add(CfgBtn("联系我", "ContactButton", () => ShowContactAsync(), false));
+        sidebarFooter.Children.Add(CfgBtn("联系我", "ContactButton", () => ShowHelpCenterAsync(), false));
         // accountArea is a long-lived control that is re-added to the cleared footer here, not
         // recreated.
         sidebarFooter.Children.Add(accountArea);

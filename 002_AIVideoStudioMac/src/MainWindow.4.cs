@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
             create.Name = "LoginGateRegister";
             var guide = Button("查看操作引导", () => OpenGuidedHelp("account"));
             guide.Name = "LoginGateGuide";
-            var contact = Button("联系我", async () => await ShowContactAsync());
+            var contact = Button("联系我", async () => await ShowHelpCenterAsync());
             contact.Name = "LoginGateSupport";
             var title = Text("登录后，开始创作", 28, "#F2F3F5");
             title.FontWeight = FontWeight.SemiBold;
