@@ -182,6 +182,7 @@ public sealed partial class ComposerViewModel : ObservableObject
     partial void OnIsPhotoBatchCatalogPreparingChanged(bool value)
     {
         OnPropertyChanged(nameof(HasPhotoBatchCatalogProgress));
+        OnPropertyChanged(nameof(HasPhotoBatchWorkspace));
     }
 
     private void SetAnalysisModelInfo(string display, bool supportsWholeVideo)

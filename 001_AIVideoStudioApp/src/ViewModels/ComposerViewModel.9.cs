@@ -122,7 +122,7 @@ public sealed partial class ComposerViewModel : ObservableObject
     { if (args.PropertyName == nameof(ReferenceBatchItem.IsSelected)) NotifyReferenceBatchChanged(); }
     private void NotifyReferenceBatchChanged()
     {
-        OnPropertyChanged(nameof(HasReferenceBatch)); OnPropertyChanged(nameof(ReferenceBatchSelectedCount));
+        OnPropertyChanged(nameof(HasReferenceBatch)); OnPropertyChanged(nameof(HasPhotoBatchWorkspace)); OnPropertyChanged(nameof(ReferenceBatchSelectedCount));
         OnPropertyChanged(nameof(ReferenceBatchSelectedPaths)); OnPropertyChanged(nameof(ReferenceBatchSelectionSummary));
         OnPropertyChanged(nameof(ReferenceBatchPerReference)); OnPropertyChanged(nameof(ReferenceBatchTotalPerUnit));
         OnPropertyChanged(nameof(ReferenceBatchUnitCount)); OnPropertyChanged(nameof(ReferenceBatchTotalShots));
@@ -252,6 +252,7 @@ public sealed partial class ComposerViewModel : ObservableObject
     private void UpdatePhotoBatch()
     {
         OnPropertyChanged(nameof(HasPhotoBatch));
+        OnPropertyChanged(nameof(HasPhotoBatchWorkspace));
         OnPropertyChanged(nameof(CanRestartPhotoBatch));
         OnPropertyChanged(nameof(PhotoBatchCount));
         OnPropertyChanged(nameof(PhotoBatchTaskCount));
