@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
         defaultsBody.Children.Add(SettingsSegments(vm.Settings, "默认服务模式", "DefaultModeSeg", new[] { "标准模式", "专业模式" }, nameof(vm.Settings.DefaultModeIndex), () => vm.Settings.DefaultModeIndex, value => vm.Settings.DefaultModeIndex = value));
         defaultsBody.Children.Add(SettingsSegments(vm.Settings, "视频默认清晰度", "VideoResSeg", new[] { "720P", "1080P" }, nameof(vm.Settings.VideoResolutionIndex), () => vm.Settings.VideoResolutionIndex, value => vm.Settings.VideoResolutionIndex = value));
         defaultsBody.Children.Add(SettingsSegments(vm.Settings, "图片默认清晰度", "ImageResSeg", new[] { "2K", "4K" }, nameof(vm.Settings.ImageResolutionIndex), () => vm.Settings.ImageResolutionIndex, value => vm.Settings.ImageResolutionIndex = value));
-        defaultsBody.Children.Add(SettingsSegments(vm.Settings, "拍摄风格", "PhotoLineSetSeg", new[] { "偏风格化", "偏写实" }, nameof(vm.Settings.PhotoLineSetIndex), () => vm.Settings.PhotoLineSetIndex, value => vm.Settings.PhotoLineSetIndex = value));
+        defaultsBody.Children.Add(SettingsSegments(vm.Settings, "拍摄风格", "PhotoLineSetSeg", PhotoLineSetLabels, nameof(vm.Settings.PhotoLineSetIndex), () => vm.Settings.PhotoLineSetIndex, value => vm.Settings.PhotoLineSetIndex = value));
         // Image count is limited to 1–30 to match the caption below. Concurrent jobs are limited
         // to 1–8, and detail production to 1–6.
         var imageCount = Number(vm.Settings, nameof(vm.Settings.DefaultImageGenerationCount), 1, 30);

@@ -16,10 +16,13 @@ using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using Avalonia.Threading;
 using AIVideoStudio.App.ViewModels;
+using PhotoLineSets = AIVideoStudio.Core.Services.PhotoLineSets;
 
 namespace AIVideoStudio.Mac;
 
 public sealed partial class MainWindow : Window {
+    // The 拍摄风格 choices, each at the index Core saves for it (PhotoLineSets: 0 偏写实, 1 偏风格化).
+    private static readonly string[] PhotoLineSetLabels = [PhotoLineSets.LabelOf(PhotoLineSets.FromIndex(0)), PhotoLineSets.LabelOf(PhotoLineSets.FromIndex(1))];
     private Border CreationSubmissionLayer() {
         var c = vm.Composer;
         var taskTitle = BoundText(c, "SubmissionLayerTaskTitle", 12, "#8EF7FF"); taskTitle.Name = "SubmissionLayerTaskTitle"; taskTitle.MaxLines = 2;
@@ -93,7 +96,7 @@ public sealed partial class MainWindow : Window {
         Grid.SetColumn(aspect, 1); aspectRow.Children.Add(aspect);
         // The style index is read from settings and written straight back on change, so the choice
         // persists across footers.
-        var style = new ComboBox { Name = "PhotoFooterLineSet", ItemsSource = new[] { "偏风格化", "偏写实" }, HorizontalAlignment = HorizontalAlignment.Stretch, MinHeight = 36, SelectedIndex = vm.Settings.PhotoLineSetIndex };
+        var style = new ComboBox { Name = "PhotoFooterLineSet", ItemsSource = PhotoLineSetLabels, HorizontalAlignment = HorizontalAlignment.Stretch, MinHeight = 36, SelectedIndex = vm.Settings.PhotoLineSetIndex };
         style.SelectionChanged += (_, __) => vm.Settings.PhotoLineSetIndex = style.SelectedIndex;
         var qualityField = Field("清晰度", quality); Grid.SetColumn(qualityField, 1); fields.Children.Add(qualityField);
         var countField = Field("张数", count); Grid.SetColumn(countField, 2); fields.Children.Add(countField);
