@@ -185,6 +185,22 @@ public sealed partial class MainWindow
             View.AttachedToVisualTree += (_, _) => Resize();
             Refresh();
         }
+        /// <summary>
+        /// Photo and style-studio shoots go back into 拍照片 and videos into 拍视频 with their
+        /// materials and settings, and nothing is queued; a task with no form to restore into
+        /// reruns as before.
+        /// </summary>
+        private Task RestoreForEditAsync(JobItemViewModel job)
+        {
+            if (job.Record.ClientShoot is not null)
+            {
+                Model.Composer.RestorePhotoForRerun(job.Record);
+                Model.RequestNavigation("shoot-photo");
+            }
+            else if (job.Record.TaskKind == JobTaskKind.Video) Model.RerunAsNew(job, null);
+            else return RerunAsync(job);
+            return Task.CompletedTask;
+        }
         private async Task RerunAsync(JobItemViewModel job)
         {
             // The job is frozen before the dialog opens so the confirmation callback and the final

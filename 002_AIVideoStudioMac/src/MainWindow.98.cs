@@ -393,10 +393,10 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             AIVideoStudio.App.ViewModels.JobItemViewModel job)
         {
             yield return new TaskAction("任务详情", () => Select(job));
-            // A task that is neither active nor complete offers a rerun with edited parameters.
-            // Only other tasks can offer Continue.
+            // A task that is neither active nor complete offers a rerun with edited parameters: its
+            // materials and settings go back into its form. Only other tasks can offer Continue.
             if (!job.IsActive && !job.IsComplete)
-                yield return new TaskAction("修改参数重生成", () => { Select(job); return RerunAsync(job); });
+                yield return new TaskAction("修改参数重生成", () => { Select(job); return RestoreForEditAsync(job); });
             else if (Model.CanContinueHistory(job)) yield return new TaskAction("继续生成", () => ContinueAsync([job]));
             if (RecoveryOwner(job) && Model.CanQueryHistoryVideo(job)) yield return new TaskAction("刷新最新状态", () => QueryResults(job, false));
             if (job.IsClientShootPreparationIncomplete)
