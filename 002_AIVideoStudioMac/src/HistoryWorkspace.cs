@@ -187,12 +187,13 @@ public sealed partial class MainWindow
         }
         /// <summary>
         /// Photo and style-studio shoots go back into 拍照片 and videos into 拍视频 with their
-        /// materials and settings, and nothing is queued; a task with no form to restore into
-        /// reruns as before.
+        /// materials and settings, and nothing is queued (a photo task without shoot materials
+        /// gets the restore's own message); other tasks, which have no form to restore into,
+        /// rerun as before.
         /// </summary>
         private Task RestoreForEditAsync(JobItemViewModel job)
         {
-            if (job.Record.ClientShoot is not null)
+            if (job.IsImageTask)
             {
                 Model.Composer.RestorePhotoForRerun(job.Record);
                 Model.RequestNavigation("shoot-photo");

@@ -303,8 +303,10 @@ public sealed partial class ComposerViewModel : ObservableObject
     {
         if (IsSubmitting || IsAnalyzing)
             throw new VideoStudioException("工作台正在准备任务，请完成后再带入历史素材。", "WorkspaceBusy");
-        var request = source.ClientShoot ?? throw new VideoStudioException(
-            "这个任务没有可带回的拍摄素材。", "HistorySourceMissing");
+        // A photo task without a shoot spec brings back its outfit images as the targets.
+        var request = source.ClientShoot ?? (source.OutfitImagePaths.Count > 0
+            ? new ClientShootJobSpec { TargetPaths = [.. source.OutfitImagePaths] }
+            : throw new VideoStudioException("这个任务没有可带回的拍摄素材。", "HistorySourceMissing"));
         var groups = request.InputGroups ?? [];
         // Explicit target paths come first, then the grouped target images. Missing files are
         // dropped, duplicates are removed without regard to case, and at most 6 are kept.
@@ -316,7 +318,8 @@ public sealed partial class ComposerViewModel : ObservableObject
         // target leaves the current inputs untouched.
         if (targetImages.Length == 0)
             throw new VideoStudioException("原任务的目标图已经不在了，无法带回素材。", "HistorySourceMissing");
-        var styleImages = FindExistingGroupPaths(groups, "风格参考", "摄影参考");
+        IReadOnlyList<string> styleImages = source.ClientShoot is null ? [.. source.StyleReferenceImagePaths.Where(File.Exists)]
+            : FindExistingGroupPaths(groups, "风格参考", "摄影参考");
         var appearance = FindExistingGroupPaths(groups, "身份参考").FirstOrDefault();
         var background = FindExistingGroupPaths(groups, "背景板");
         // The groups are read before anything is cleared, and the clearing happens only after
