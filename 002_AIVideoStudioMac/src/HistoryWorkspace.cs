@@ -185,6 +185,23 @@ public sealed partial class MainWindow
             View.AttachedToVisualTree += (_, _) => Resize();
             Refresh();
         }
+        /// <summary>
+        /// Photo and style-studio shoots go back into 拍照片 and videos into 拍视频 with their
+        /// materials and settings, and nothing is queued (a photo task without shoot materials
+        /// gets the restore's own message); other tasks, which have no form to restore into,
+        /// rerun as before.
+        /// </summary>
+        private Task RestoreForEditAsync(JobItemViewModel job)
+        {
+            if (job.IsImageTask)
+            {
+                Model.Composer.RestorePhotoForRerun(job.Record);
+                Model.RequestNavigation("shoot-photo");
+            }
+            else if (job.Record.TaskKind == JobTaskKind.Video) Model.RerunAsNew(job, null);
+            else return RerunAsync(job);
+            return Task.CompletedTask;
+        }
         private async Task RerunAsync(JobItemViewModel job)
         {
             // The job is frozen before the dialog opens so the confirmation callback and the final
