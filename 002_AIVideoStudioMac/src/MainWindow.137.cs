@@ -311,7 +311,7 @@ public sealed partial class MainWindow : Window
         private readonly TextBox link = new() { Name = "VideoDownloadLink" };
         private readonly TextBlock status = Text("", 13, "#A2A7B0");
         private readonly TextBlock resultText = Text("", 13);
-        private readonly ProgressBar progress = new() { IsVisible = false };
+        private readonly ProgressBar progress = new() { Minimum = 0, Maximum = 1, IsVisible = false };
         private readonly WrapPanel library = new() { ItemSpacing = 12, LineSpacing = 12 };
         private readonly TextBlock empty = Text("", 13, "#A2A7B0");
         private readonly Border result;
