@@ -138,7 +138,22 @@ internal sealed partial class PrintCenterView : UserControl
                 if (!notFound) throw new InvalidOperationException("未能明确确认原任务不存在，请稍后再试。");
                 ClearPending(id); Busy(false, "后台确认原任务不存在，恢复记录已由用户显式清除；请回到原窗口继续或重新提交。");
             }, () => dialogOpen && !busy); reconcile.IsVisible = pending?.Id == id; reconcile.IsEnabled = false;
-            list.Children.Add(Card(Stack(status, selected, LocalAction(S(job, "status") == "succeeded" ? "查询并选择此印花" : "查询原任务", async () => { invalidLayoutInput = false; selected.Text = JsonSerializer.Deserialize<JsonElement>(F(job, "result_json").GetRawText()).GetProperty("style_swatches").EnumerateArray().Single().GetProperty("url").GetString(); }, () => dialogOpen && !busy), reconcile)));
+            // Querying asks the server for this job: not found keeps the record and enables the
+            // explicit reconcile; failed clears the record; succeeded selects the returned print.
+            async Task Query()
+            {
+                JsonElement found;
+                try { found = await Api("jobs/" + Uri.EscapeDataString(id), null, null); }
+                catch (CloudPrintRequestException ex) when (ex.Missing()) { if (dialogOpen) { reconcile.IsEnabled = ReadPending()?.Id == id; selected.Text = "后台尚未返回此任务。原记录保留；可显式核对同一原提交。"; } return; }
+                if (!dialogOpen) return;
+                reconcile.IsEnabled = false; status.Text = $"{S(F(found, "request"), "name")} · {S(found, "status")}"; selected.Text = S(found, "error");
+                if (S(found, "status") == "failed") ClearPending(id);
+                if (S(found, "status") != "succeeded") return;
+                var print = F(found, "result");
+                if (S(print, "id").Length == 0 || S(P(print), "file_id").Length == 0) throw new InvalidOperationException("任务已完成但尚未返回可用印花，请稍后查询原任务。");
+                ClearPending(id); design = print; style = default; SaveFace(); selected.Text = "已选择此印花候选；返回开发可继续调整。";
+            }
+            list.Children.Add(Card(Stack(status, selected, LocalAction(S(job, "status") == "succeeded" ? "查询并选择此印花" : "查询原任务", async () => { invalidLayoutInput = false; if (S(job, "status") != "succeeded") { await Query(); return; } selected.Text = JsonSerializer.Deserialize<JsonElement>(F(job, "result_json").GetRawText()).GetProperty("style_swatches").EnumerateArray().Single().GetProperty("url").GetString(); }, () => dialogOpen && !busy), reconcile)));
         }
         try { await Form("已有印花生成任务 / 候选", list, null, null, () => dialogOpen = false, false, false); }
         finally { dialogOpen = false; }
@@ -239,8 +254,8 @@ internal sealed partial class PrintCenterView : UserControl
         var quoteButton = Act("获取本次报价", async () => { if (invalidLayoutInput) throw new InvalidOperationException("贴合版式输入无效且已中断；原样上传的参考图不支持按物理尺寸铺满胚衫。请改为安全的花型描述后重新获取报价。"); Busy(true, "正在获取服务器报价…"); quote = await CheckPrint(true, references.Select(Guid.Parse).ToArray(), prompt.Text, theme.Text, direction.Text, craft.Text, selectedBrands.Select(Guid.Parse).ToArray(), deform.SelectedItem as string); quoteRevision = Interlocked.Read(ref revision); PriceText(price, quote); Busy(false); consent.IsChecked = false; analysisConsent.IsChecked = false; consent.IsVisible = analysisConsent.IsVisible = true; analysisConsent.IsEnabled = analysisId.Length == 0; }); quoteButton.Name = "PrintAiQuote";
         // A returned analysis_id locks mode and deform. It also sets quoteRevision to 0, and since
         // revision is at least 1 after any upload, any earlier quote stops matching and must be
-        // fetched again.
-        Avalonia.Controls.Button analyze = Act("分析参考图", async () => { if (invalidLayoutInput) throw new InvalidOperationException("贴合版式输入无效且已中断；原样上传的参考图不支持按物理尺寸铺满胚衫。请改为安全的花型描述后重新分析。"); if (references.Count is < 1 or > 6) throw new InvalidOperationException("请上传并保留 1 至 6 张参考图后分析。"); if (open) analysis.Text = "正在分析…"; analyzing = true; Busy(true); try { var result = await QuotePrint(true, references.Select(Guid.Parse).ToArray(), prompt.Text, theme.Text, direction.Text, craft.Text, analysisScope: session, sourceJobId: analysisId); if (result.FormatJson() is { Length: > 0 } formatted) analysis.Text = formatted; if (S(result, "analysis_id").Length != 0) { analysisId = S(result, "analysis_id"); referenceRevision = quoteRevision = 0; ((Control)mode).IsEnabled = false; ((Control)deform).IsEnabled = false; } PriceText(price, result); Busy(false); } finally { analyzing = false; } }); analyze.Name = "PrintAiAnalyze";
+        // fetched again. A failure replaces the progress text with its message.
+        Avalonia.Controls.Button analyze = Act("分析参考图", async () => { if (invalidLayoutInput) throw new InvalidOperationException("贴合版式输入无效且已中断；原样上传的参考图不支持按物理尺寸铺满胚衫。请改为安全的花型描述后重新分析。"); if (references.Count is < 1 or > 6) throw new InvalidOperationException("请上传并保留 1 至 6 张参考图后分析。"); if (open) analysis.Text = "正在分析…"; analyzing = true; Busy(true); try { var result = await QuotePrint(true, references.Select(Guid.Parse).ToArray(), prompt.Text, theme.Text, direction.Text, craft.Text, analysisScope: session, sourceJobId: analysisId); if (result.FormatJson() is { Length: > 0 } formatted) analysis.Text = formatted; if (S(result, "analysis_id").Length != 0) { analysisId = S(result, "analysis_id"); referenceRevision = quoteRevision = 0; ((Control)mode).IsEnabled = false; ((Control)deform).IsEnabled = false; } PriceText(price, result); Busy(false); } catch (Exception ex) { if (open) analysis.Text = ex.Message; throw; } finally { analyzing = false; } }); analyze.Name = "PrintAiAnalyze";
         var left = Stack(Label("参考图与开发要求", 20), upload, refs, mode, name, prompt, theme, direction, craft, quoteButton, price, analysisConsent, analyze, analysis);
         var right = Stack(Label("品牌版本 · 最多 3 个", 20), brandList, Label("Logo 融合方式与强度", 14), deform, strength, consent, status, Act("查看已有生成结果 / 使用", Jobs));
         Control workspace = ResponsiveColumns(left, right, "开发要求", "品牌与结果", true);

@@ -27,7 +27,7 @@ public static partial class StandInServer
         new(@"^model-portraits$"),
         new(@"^video-workflows/[^/]+/(produce|analyze|audio)$"),
         new(@"^video-workflows/my-voices/[^/]+/preview$"),
-        new(@"^print-center/(calibration/analyze|jobs|jobs/batch)$"),
+        new(@"^print-center/(calibration/analyze|jobs|jobs/batch|reference-analysis)$"),
         new(@"^live-video/jobs$"),
     ];
 

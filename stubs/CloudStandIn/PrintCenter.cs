@@ -1,13 +1,15 @@
 // Stands in for the cloud backend's print center designs (VIP and admin accounts only), which
 // cannot be had here: a design names an uploaded print file (POST print-center/files, kept by the
 // generic store) and is listed as {"designs":[…],"total":n}, active or trashed, searched by name.
-// Print jobs are AI work the cloud bills (refused for want of balance); their free quote is priced
-// from prices.json ("cloud/print-center-job", else "default"), one print per chosen brand. Removing a
-// background is image processing the stand-in does not do. A saved style is kept with each face's
-// placement in cm, snapshots of its blank and prints, and as previews the blank's own photo of each
-// colour and face (the cloud renders look previews; the stand-in renders nothing). Confirming marks it
-// confirmed; storing it makes a product in the garment library. Its production package is a ZIP of
-// each face's stored print file and a parameters.json of the stored placement, not a rendered sheet.
+// Print jobs and reference analysis are AI work the cloud bills (refused for want of balance); a
+// job's free quote is priced from prices.json ("cloud/print-center-job", else "default"), one print
+// per chosen brand; a job or batch asked for by its request key is looked up among the stored ones
+// (404 when none has it). Removing a background is image processing the stand-in does not do. A
+// saved style is kept with each face's placement in cm, snapshots of its blank and prints, and as
+// previews the blank's own photo of each colour and face (the cloud renders look previews; the
+// stand-in renders nothing). Confirming marks it confirmed; storing it makes a product in the
+// garment library. Its production package is a ZIP of each face's stored print file and a
+// parameters.json of the stored placement, not a rendered sheet.
 // The capabilities route answers what the account may do there.
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -85,6 +87,15 @@ public static partial class StandInServer
                 ["payment_preauth_authorization"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(quoteId + "|" + cent)),
             });
         });
+        // Reconciling a submission asks for its job (or batch) by request key; without a key this is the stored list.
+        foreach (var path in new[] { "print-center/jobs", "print-center/jobs/batch" })
+            Add(list, "GET", "/cloud/" + path, true, c =>
+            {
+                if (!IsVip(c)) return Task.FromResult(Detail(403, "印花中心仅对 VIP 开放。"));
+                if (c.Q("request_key") is not { } key) return Task.FromResult(List(state, c.User!.Scope, path, c));
+                var job = state.Store.Children(c.User!.Scope, path).Select(x => x.Document).FirstOrDefault(d => Text(d, "request_key") == key);
+                return Task.FromResult(job is null ? Detail(404, "没有此请求键的印花任务。") : Json(DocumentStore.Public(job)));
+            });
         Add(list, "POST", "/cloud/print-center/styles", true, async c =>
         {
             if (!IsVip(c)) return Detail(403, "印花中心仅对 VIP 开放。");
