@@ -188,16 +188,15 @@ public sealed partial class MainWindow : Window
         // method. The closures must therefore only run after construction finishes.
         WrapPanel products = null!; TextBlock productHint = null!; WrapPanel materials = null!; StackPanel scripts = null!;
         var rail = new StackPanel { Spacing = 8, Width = 248 };
-        var sessions = new StackPanel { Spacing = 8 };
         var embeddedSessions = new StackPanel { Spacing = 8 };
         var embeddedHistory = new Expander
         {
             Name = "ProductVideoHistory",
-            Header = "历史项目", IsExpanded = false, Content = embeddedSessions
+            Header = "历史项目", IsExpanded = false
         };
         // embeddedRefresh and embeddedPlayer are only set through the out parameters in the
-        // embedded branch. In the standalone layout they stay null, so the history buttons and the
-        // poller's refresh branch do nothing there.
+        // embedded branch. In the standalone layout they stay null, so the poller's refresh branch
+        // does nothing there.
         Action? embeddedRefresh = null; MacMediaPlayer? embeddedPlayer = null;
         PropertyChangedEventHandler? vmChanged = null; ProductVideoViewModel? ownedVm = null;
         DispatcherTimer? ownedPoller = null; CancellationTokenSource? ownedLifetime = null;
@@ -205,11 +204,14 @@ public sealed partial class MainWindow : Window
         embeddedHistory.PropertyChanged += (_, args) =>
         {
             if (args.Property == Expander.IsExpandedProperty && embeddedHistory.IsExpanded)
+            {
                 embeddedRefresh?.Invoke();
+                Safe(RenderEmbeddedSessionsAsync);
+            }
         };
-        var historyRow = Row(Button("刷新历史", () => embeddedRefresh?.Invoke()),
+        var historyRow = Row(Button("刷新历史", RenderEmbeddedSessionsAsync),
             Button("新建项目", () => { vm.ResetProject(); RenderProducts(products, productHint, vm); RenderMaterials(materials, vm); RenderScripts(scripts, vm); }));
-        Card(Column(Text("历史项目", 16, "#F2F3F5"), historyRow, sessions));
+        embeddedHistory.Content = Column(historyRow, embeddedSessions);
 
         var title = Text("剧本拍片", 28, "#F2F3F5");
         var subtitle = Text("多商品图、参考视频、分镜并发生成，最后生成 30 秒竖版成片。", 13, "#AAB2C3");
@@ -392,13 +394,16 @@ public sealed partial class MainWindow : Window
             Grid.SetColumn(settingsPane, 1); studio.Children.Add(settingsPane);
             Grid.SetRow(studio, 1); page.Children.Add(studio);
         }
-        // This is the initial render. Later renders happen only through the vmChanged handler
-        // below.
-        RenderProducts(products, productHint, vm);
-        RenderMaterials(materials, vm);
-        RenderScripts(scripts, vm);
-        embeddedRefresh?.Invoke();
-        Safe(() => vm.RestoreAsync(productVideoLifetime!.Token));
+        // The initial render follows the restore, so the page shows the restored inputs the next
+        // request uses. Later renders happen only through the vmChanged handler below.
+        Safe(async () =>
+        {
+            await vm.RestoreAsync(productVideoLifetime!.Token);
+            RenderProducts(products, productHint, vm);
+            RenderMaterials(materials, vm);
+            RenderScripts(scripts, vm);
+            embeddedRefresh?.Invoke();
+        });
         // Products, materials and scripts are re-rendered only when the project, its scripts or
         // its storyboard change. Other property changes do not redraw these panels.
         vmChanged = (_, args) =>
@@ -445,6 +450,31 @@ public sealed partial class MainWindow : Window
         {
             var path = await vm.EnsureLocalVideoAsync(productVideoLifetime!.Token);
             if (!string.IsNullOrWhiteSpace(path)) MacShell.Open(Path.GetDirectoryName(path) ?? path);
+        }
+
+        // Lists the account's projects under 历史项目, each with 打开 and 删除; the list is
+        // replaced only once the answer is in, and a failed listing is logged and shown in place.
+        async Task RenderEmbeddedSessionsAsync()
+        {
+            IReadOnlyList<ProductVideoProjectView> projects;
+            try
+            {
+                projects = await vm.ListProjectsAsync(productVideoLifetime!.Token);
+            }
+            catch (Exception ex)
+            {
+                AIVideoStudio.App.Services.Logger.Write($"历史项目列表读取失败（嵌入式剧本工作区）：{ex}");
+                embeddedSessions.Children.Clear();
+                embeddedSessions.Children.Add(Text("历史项目暂时无法读取，请检查登录状态或网络连接。", 12, "#F1706F"));
+                return;
+            }
+            embeddedSessions.Children.Clear();
+            if (projects.Count == 0) embeddedSessions.Children.Add(Text("还没有历史剧本项目。", 12, "#AAB2C3"));
+            foreach (var project in projects.Take(8))
+                embeddedSessions.Children.Add(Card(Row(
+                    Text($"{project.Title} · {project.DurationSeconds} 秒", 13, "#F2F3F5"),
+                    Button("打开", () => OpenProductVideoCreationAsync(vm, project, embeddedRefresh, RenderEmbeddedSessionsAsync)),
+                    Button("删除", () => DeleteProjectFromMineAsync(vm, project, RenderEmbeddedSessionsAsync)))));
         }
     }
 
