@@ -986,6 +986,7 @@ public sealed class ProductVideoViewModel : ObservableObject
             _boundAccount = CurrentAccountKey();
             SyncFromView(project);
             ProjectCollections(project);
+            RaiseAll();
             if (project.Video?.State == "SUCCEEDED" && !string.IsNullOrWhiteSpace(project.Video.VideoUrl))
                 await EnsureLocalVideoAsync(ct);
             return true;
