@@ -79,14 +79,14 @@ public static class ColorPipeline
         return contract;
     }
 
-    /// <summary>风格参考组优先，其次摄影参考组，再其次公开风格的预览图。</summary>
+    /// <summary>风格参考组优先，其次摄影参考组，再其次客户拍摄写下的风格/摄影参考组，最后公开风格的预览图。</summary>
     private static string? StyleReference(ClientShootJobSpec shoot)
     {
         string? First(string label) => shoot.InputGroups
             .Where(group => group.Label.StartsWith(label, StringComparison.Ordinal))
             .SelectMany(group => group.Paths ?? [])
             .FirstOrDefault(File.Exists);
-        return First("风格参考") ?? First("摄影参考")
+        return First("风格参考") ?? First("摄影参考") ?? First("风格/摄影参考")
             ?? (!string.IsNullOrWhiteSpace(shoot.PublicStylePreviewPath) && File.Exists(shoot.PublicStylePreviewPath)
                 ? shoot.PublicStylePreviewPath : null);
     }
