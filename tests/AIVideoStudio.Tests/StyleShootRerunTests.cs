@@ -7,7 +7,8 @@ namespace AIVideoStudio.Tests;
 
 /// <summary>
 /// Job 20 (任务历史 › 修改参数重生成): a style-studio task, its shoot spec grouped as the studio groups
-/// it, is brought back by ComposerViewModel.RestorePhotoForRerun with its style references.
+/// it, is brought back by ComposerViewModel.RestorePhotoForRerun with its style references; a plain 拍照片
+/// task (no shoot spec) with its person photo (issue 25).
 /// </summary>
 [Collection("Services hub")]
 public class StyleShootRerunTests
@@ -35,5 +36,18 @@ public class StyleShootRerunTests
 
         Assert.Equal([style], composer.StyleReferenceImagePaths);
         Assert.Equal("参考风格：精选风格", composer.PhotoStyleLabel);
+    }
+
+    [Fact]
+    public void PlainPhotoTaskRestoresItsPerson()
+    {
+        var person = TestCloud.Garment(SKColors.Peru);
+        var task = new JobRecord { ImagePath = TestCloud.Garment(SKColors.SteelBlue), AppearanceImagePath = person };
+        var composer = new ComposerViewModel(_ => { });
+
+        composer.RestorePhotoForRerun(task);
+
+        Assert.Equal(person, composer.AppearanceImage.Path);
+        Assert.Equal(1, composer.ImageIdentityModeIndex);
     }
 }

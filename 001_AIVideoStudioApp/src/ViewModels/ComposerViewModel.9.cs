@@ -320,7 +320,8 @@ public sealed partial class ComposerViewModel : ObservableObject
             throw new VideoStudioException("原任务的目标图已经不在了，无法带回素材。", "HistorySourceMissing");
         IReadOnlyList<string> styleImages = source.ClientShoot is null ? [.. source.StyleReferenceImagePaths.Where(File.Exists)]
             : FindExistingGroupPaths(groups, "风格参考", "摄影参考", "风格/摄影参考");
-        var appearance = FindExistingGroupPaths(groups, "身份参考").FirstOrDefault();
+        var appearance = source.ClientShoot is null ? (File.Exists(source.AppearanceImagePath) ? source.AppearanceImagePath : null)
+            : FindExistingGroupPaths(groups, "身份参考").FirstOrDefault();
         var background = FindExistingGroupPaths(groups, "背景板");
         // The groups are read before anything is cleared, and the clearing happens only after
         // validation passes.
