@@ -51,7 +51,8 @@ public sealed partial class ComposerViewModel : ObservableObject
                 RequiredProductImageIndices = record.RequiredProductImageIndices.ToArray(),
                 ReplacementScope = record.ReplacementScope,
                 ReplacementScopeOther = record.ReplacementScopeOther,
-                PreserveVideoIdentity = record.PreserveVideoIdentity
+                PreserveVideoIdentity = record.PreserveVideoIdentity,
+                PreserveReferenceOutfit = record.PreserveReferenceOutfit
             }, text =>
             {
                 record.StatusDetail = text;
@@ -113,6 +114,8 @@ public sealed partial class ComposerViewModel : ObservableObject
             if (record.PreserveReferenceOutfit && record.OutfitImagePaths.Count == 0)
             {
                 // 只换脸：没有衣服参考图时不调分析器，直接用固定单段指令作为最终提示词。
+                token.ThrowIfCancellationRequested();
+                checkAccount();
                 PrepareLongVideoFaceOnlyRecord(record);
                 FinalizeLongVideoPrompt(record);
                 record.Status = JobStatus.Queued;
@@ -128,6 +131,8 @@ public sealed partial class ComposerViewModel : ObservableObject
                 // authored-only 模式有自己的合法性校验；校验失败时降级回分析路径，
                 // 而不是把整条流水线判死。
                 var authoredApplied = false;
+                token.ThrowIfCancellationRequested();
+                checkAccount();
                 try { PrepareLongVideoRecordFromAuthored(record, authoredPrompt, inventoryJson); authoredApplied = true; }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 { record.StatusDetail = "计划提示词未通过校验，改回分段分析…"; _preparationUpdated?.Invoke(record); }
