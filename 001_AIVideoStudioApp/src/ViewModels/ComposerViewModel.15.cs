@@ -90,11 +90,13 @@ public sealed partial class ComposerViewModel : ObservableObject
                     RemovedVideoAccessoriesCustom = customRemovalSnapshot,
                     SelectedAccessoryProductIndices = (record?.SelectedAccessoryProductIndices.ToArray()
                         ?? SelectedAccessoryProductIndices.ToArray()),
-                    RequiredProductImageIndices =
-                        productImagePaths.Count > 0
+                    RequiredProductImageIndices = record is not null
+                        ? record.RequiredProductImageIndices.ToArray()
+                        : productImagePaths.Count > 0
                             ? Enumerable.Range(0, productImagePaths.Count).ToArray()
-                            : (record?.RequiredProductImageIndices.ToArray() ?? Array.Empty<int>()),
+                            : Array.Empty<int>(),
                     ReplacementScope = record?.ReplacementScope ?? ReplacementScope,
+                    ReplacementScopeOther = record?.ReplacementScopeOther ?? ReplacementScopeOther,
                     PreserveVideoIdentity = record?.PreserveVideoIdentity ?? VideoPreservesReferenceIdentity,
                     PreserveReferenceOutfit = record?.PreserveReferenceOutfit ?? PreserveReferenceOutfit
                 },
@@ -268,7 +270,8 @@ public sealed partial class ComposerViewModel : ObservableObject
                     RequiredProductImageIndices = record.RequiredProductImageIndices.ToArray(),
                     ReplacementScope = record.ReplacementScope,
                     ReplacementScopeOther = record.ReplacementScopeOther,
-                    PreserveVideoIdentity = record.PreserveVideoIdentity
+                    PreserveVideoIdentity = record.PreserveVideoIdentity,
+                    PreserveReferenceOutfit = record.PreserveReferenceOutfit
                 };
             record.Status = JobStatus.Queued;
             record.StatusDetail = "正在准备任务…";
