@@ -437,9 +437,10 @@ public sealed partial class ComposerViewModel : ObservableObject
         // product image.
         if (SetProductImagePaths([path]) != 0 || !ProductImagePaths.Contains(path))
             throw new InvalidOperationException("搭配板未能导入，请检查图片格式。");
-        // Marking complete outfit also clears any look-board flag. A photo task then adds the
+        // Complete outfit is marked and any look-board flag is cleared. A photo task then adds the
         // white-board flag, while a video task sets only IsWhiteBoardStyling.
         MarkCompleteOutfitTarget();
+        if (IsLookBoardTarget) { IsLookBoardTarget = false; OnPropertyChanged(nameof(IsLookBoardTarget)); }
         if (photo)
         {
             if (!IsWhiteBoardTarget)
