@@ -316,7 +316,7 @@ public sealed partial class ComposerViewModel : ObservableObject
             // A missing balance is not an error. The balance lines stay empty, and no shortfall
             // warning is shown because the warning needs a balance to compare against.
             try { balance = await Services.Billing.GetBalanceAsync(priceCts.Token).ConfigureAwait(true); }
-            catch (Exception ex) { Services.Logger.Write("模特照预估：余额没取到（" + ex.Message + "）"); }
+            catch (Exception ex) when (!token.IsCancellationRequested) { Services.Logger.Write("模特照预估：余额没取到（" + ex.Message + "）"); }
 
             CostPriceLine = $"预估 {count} 张 × {BatchCostBreakdown.Yuan(unit.PricePerCallCent)} 元/张 = {BatchCostBreakdown.Yuan(shotsTotal)} 元";
             if (sceneCent > 0) CostPriceLine += " + 新场景 1 张 " + BatchCostBreakdown.Yuan(sceneCent) + " 元";
