@@ -97,7 +97,7 @@ public sealed class PhotoBatchSelection : ObservableObject
     /// <summary>这一组是否必须选参考视频。</summary>
     private bool _videoReferenceRequired = true;
     public bool VideoReferenceRequired => _videoReferenceRequired;
-    public void SetVideoReferenceRequired(bool value) => SetProperty(ref _videoReferenceRequired, value);
+    public void SetVideoReferenceRequired(bool value) => SetProperty(ref _videoReferenceRequired, value, nameof(VideoReferenceRequired));
     public void SetReferenceVideo(string? path)
     {
         // Locked, submitted or empty groups keep their current reference video; the call is
