@@ -545,11 +545,12 @@ public sealed class JobItemViewModel : ObservableObject
 
                     foreach (var group in ClientShootJobSpec.BuildInputGroupsFromReferences(
                                  targetPaths,
-                                 inputGroups.FirstOrDefault(group => group.Label == "背景板")?.Paths ?? new List<string>(),
                                  identityPaths,
+                                 referencePaths,
                                  privateTargetPath,
                                  null, groupLabel, previewPath, _showPrivateStyleInputs,
                                  spec.MakeupAnchorPath, spec.LookCardPath, spec.StyleMakeupPath,
+                                 inputGroups.FirstOrDefault(group => group.Label == "背景板")?.Paths,
                                  bodyReferencePath: spec.BodyReferencePath))
                     {
                         Add(groups, group.Label, false, group.Paths);
@@ -787,6 +788,7 @@ public sealed class JobItemViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(Status));
         OnPropertyChanged(nameof(StatusDisplay));
+        OnPropertyChanged(nameof(StatusTone));
         OnPropertyChanged(nameof(HasPendingImageAuthorization));
         OnPropertyChanged(nameof(DetailDisplay));
         OnPropertyChanged(nameof(Progress));
