@@ -1415,13 +1415,14 @@ public sealed class ProductVideoViewModel : ObservableObject
     {
         var session = ActiveSession;
         if (!session.HasProject) return;
+        var duration = DurationSeconds;
         await RunAsync("正在提交视频…", async (client, projectId) =>
         {
             // Image ids are taken inside the action, from the view current when it runs. Empty ids
             // are skipped.
             var imageIds = session.View?.Storyboard?.Images?.Select(image => image.ImageId).Where(id => id.Length > 0).ToList();
             var stepId = session.View?.Storyboard?.StepId;
-            var view = await RetryGatewayAsync(() => client.SubmitVideoAsync(projectId, DurationSeconds, imageIds, stepId, ct), ct);
+            var view = await RetryGatewayAsync(() => client.SubmitVideoAsync(projectId, duration, imageIds, stepId, ct), ct);
             ApplyView(session, view, view.Video?.State == "FAILED" ? "视频提交失败。" : "视频已提交，正在生成。");
             // ApplyView clears problems, so the failure text is set after it.
             if (view.Video?.State == "FAILED")
