@@ -54,7 +54,7 @@ public sealed partial class ProviderEditorViewModel : ObservableObject
             .Select(definition => new PresetItem(
                 definition.DisplayName,
                 definition.Description ?? definition.Submit.Url,
-                new RelayCommand(() => ImportPreset(DefaultProviderConfiguration.Create808Relay()))))
+                new RelayCommand(() => ImportPreset(ProviderDefinitionSerializer.Clone(definition)))))
             .ToList();
     }
 
