@@ -622,6 +622,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             AnalysisHasKey = false;
             return;
         }
+        var owner = _analysisConfigOwner;
         AnalysisStatus = "正在向云端查询…";
         // IsBusy also disables TestConnection while the cloud query runs.
         IsBusy = true;
@@ -630,6 +631,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             try
             {
                 var set = await Services.AnalysisOptionsAsync(CancellationToken.None).ConfigureAwait(true);
+                if (!ReferenceEquals(owner, _analysisConfigOwner) || (owner != null && !owner())) return;
                 AnalysisOptions.Clear();
                 foreach (var o in set.Options)
                     AnalysisOptions.Add(new AnalysisOptionChoice(o));
