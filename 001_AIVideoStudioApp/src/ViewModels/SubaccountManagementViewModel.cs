@@ -317,9 +317,12 @@ public sealed class SubaccountManagementViewModel : ObservableObject
         {
             await LoadJobs(1);
             Audit.Clear();
-            // The audit for a new account is read without the page token and outside any selection
-            // check.
-            foreach (var item in await _reads.GetAuditAsync(Root, Token, row.Data.Id))
+            // The audit for a new account is read with the page token and kept only while the
+            // session and the selection still hold.
+            CancellationToken ct = _readLifetime.Token;
+            var audit = await _reads.GetAuditAsync(Root, Token, row.Data.Id, ct);
+            if (!Authorized || ct.IsCancellationRequested || Selected?.Data.Id != row.Data.Id) return;
+            foreach (var item in audit)
                 Audit.Add($"{Time(item.CreatedAt)} · {AuditAction(item.Action)}");
         }
     });
@@ -385,10 +388,13 @@ public sealed class SubaccountManagementViewModel : ObservableObject
         // Reloads the current page so the row shows the server's values after the change, then
         // refreshes that account's audit.
         await LoadAccounts(Page);
-        if (Selected is { } refreshed)
+        if (Selected is { } refreshed && Authorized)
         {
             Audit.Clear();
-            foreach (var item in await _reads.GetAuditAsync(Root, Token, refreshed.Data.Id))
+            CancellationToken ct = _readLifetime.Token;
+            var audit = await _reads.GetAuditAsync(Root, Token, refreshed.Data.Id, ct);
+            if (!Authorized || ct.IsCancellationRequested || Selected?.Data.Id != refreshed.Data.Id) return;
+            foreach (var item in audit)
                 Audit.Add($"{Time(item.CreatedAt)} · {AuditAction(item.Action)}");
         }
     });
