@@ -179,8 +179,8 @@ public sealed class ClientLookBoardGenerator
         // one-or-two limit applies.
         if(styleFiles.Count==0&&libraryStyle is not null&&styleLibraryClient is not null)
         {
-            string[] fallbackIds=preferredStylePhotoIds.Concat(libraryStyle.Photos.Select(photo=>photo.PhotoId)).Distinct(StringComparer.Ordinal).ToArray();
-            foreach(var photo in libraryStyle.Photos.Where(item=>fallbackIds.Contains(item.PhotoId,StringComparer.Ordinal)).Take(useBackgroundPlate?1:2))
+            string[] fallbackIds=preferredStylePhotoIds.Concat(libraryStyle.Photos.Select(photo=>photo.PhotoId)).Distinct(StringComparer.Ordinal).Where(id=>usableStylePhotos is null||usableStylePhotos.Contains(id)).ToArray();
+            foreach(var photo in fallbackIds.Select(id=>libraryStyle.Photos.FirstOrDefault(item=>string.Equals(item.PhotoId,id,StringComparison.Ordinal))).Where(item=>item is not null).Select(item=>item!).Take(useBackgroundPlate?1:2))
             {
                 Check(cancellationToken);
                 var path=await styleLibraryClient.PhotoAsync(libraryStyle.StyleId,photo,false,cancellationToken);Check(cancellationToken);
