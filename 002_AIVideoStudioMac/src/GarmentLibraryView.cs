@@ -322,8 +322,8 @@ public sealed partial class MainWindow
                     Task? saving = null;
                     save.Click += async (_, _) =>
                     {
-                        // A save already started is never started again. Because saving is set,
-                        // the rest of this handler runs at most once.
+                        // A save in progress is never started again. Saving stays set while it
+                        // runs and is cleared after a failed attempt so the user can retry.
                         if (saving != null) return;
                         try
                         {
@@ -350,6 +350,7 @@ public sealed partial class MainWindow
                         }
                         catch (Exception exception)
                         {
+                            saving = null;
                             // Errors are ignored once the window is gone or the account changed,
                             // because the message would refer to a different session.
                             if (lifetime.IsCancellationRequested || closed || Services.Settings.CloudAccountToken != principal.Item2 || principal.Item1 == null) return;
