@@ -786,12 +786,14 @@ public sealed class LongVideoWorkspaceViewModel : INotifyPropertyChanged
         }
 
         var merged = new List<LongVideoSegmentItem>();
+        var folds = new List<(LongVideoSegmentItem Target, LongVideoSegmentItem Source)>();
+        var runEnd = 0d;
         foreach (var segment in Segments)
         {
             var previous = merged.LastOrDefault();
             if (previous is not null && string.Equals(previous.Look, segment.Look, StringComparison.OrdinalIgnoreCase))
             {
-                if (Math.Abs(segment.Start - previous.End) > 0.05)
+                if (Math.Abs(segment.Start - runEnd) > 0.05)
                 {
                     error = $"「{segment.Look}」中间有已删除的间隔，不能合并这两段。";
                     return false;
@@ -801,21 +803,26 @@ public sealed class LongVideoWorkspaceViewModel : INotifyPropertyChanged
                     error = $"合并「{segment.Look}」后会超过单段 {MaxSegmentSeconds:0.#} 秒，不能合并。";
                     return false;
                 }
-                // MergeInto mutates previous in place before the checks for later segments run. If
-                // a later check fails, the earlier folds stay applied to items still in Segments,
-                // even though the list itself is unchanged.
-                MergeInto(previous, segment);
+                // Folds are only recorded here and applied after every check has passed, so a
+                // failing later check leaves the items in Segments untouched.
+                folds.Add((previous, segment));
             }
             else
             {
                 merged.Add(segment);
             }
+            runEnd = segment.End;
         }
 
         if (merged.Count == Segments.Count)
         {
             error = "没有可合并的同 look 相邻段。";
             return false;
+        }
+
+        foreach (var (target, source) in folds)
+        {
+            MergeInto(target, source);
         }
 
         Segments.Clear();
