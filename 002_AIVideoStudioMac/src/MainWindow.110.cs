@@ -149,8 +149,8 @@ namespace AIVideoStudio.Mac
                         T(generate ? $"生成 1 张 · ¥{unit / 100m:0.00}" : BatchReason(BatchText(item, "reason")), 12));
                     card.Spacing = 8;
                     // Check only colors that can be generated now and that are the default
-                    // color, or that carry no default flag.
-                    var checkItem = generate && (!item.TryGetProperty("is_default_color", out var dflt) || dflt.ValueKind == JsonValueKind.True);
+                    // color, or that carry no default flag, while fewer than 50 are checked.
+                    var checkItem = generate && (!item.TryGetProperty("is_default_color", out var dflt) || dflt.ValueKind == JsonValueKind.True) && chosen.Count < 50;
                     var box = new CheckBox { Name = "StyleBatchColor-" + id, Content = card,
                         IsEnabled = generate, IsChecked = checkItem,
                         HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -209,9 +209,12 @@ namespace AIVideoStudio.Mac
                     if (nextColumns != columns)
                         grid.ColumnDefinitions = new ColumnDefinitions(nextColumns == 2 ? "*,*" : "*");
                     // After a resize, every child is re-placed by its index, which keeps the
-                    // row-major card order. No row definitions are added here, so the rows built
-                    // in the loop, sized for the starting column count, are the ones used.
+                    // row-major card order. The row definitions are resized to match the new
+                    // column count.
                     columns = nextColumns;
+                    var rowCount = (grid.Children.Count + columns - 1) / columns;
+                    while (grid.RowDefinitions.Count < rowCount) grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+                    while (grid.RowDefinitions.Count > rowCount) grid.RowDefinitions.RemoveAt(grid.RowDefinitions.Count - 1);
                     for (var i = 0; i < grid.Children.Count; i++)
                     {
                         var cell = (Control)grid.Children[i];
@@ -312,11 +315,12 @@ namespace AIVideoStudio.Mac
                         using var codec = SKCodec.Create(path);
                         // The decode is scaled down so the pixel count stays near one million at
                         // most and is never upscaled. For example, a 4000×3000 image gives a scale
-                        // of about 0.289, which decodes to 1155×866.
+                        // of about 0.289, which decodes to the nearest size the codec supports.
                         var scale = Math.Min(1.0,
                             Math.Sqrt(1_000_000.0 / (double)codec.Info.Width / codec.Info.Height));
-                        var width = Math.Max(1, (int)Math.Round(codec.Info.Width * scale));
-                        var height = Math.Max(1, (int)Math.Round(codec.Info.Height * scale));
+                        var size = codec.GetScaledDimensions((float)scale);
+                        var width = Math.Max(1, size.Width);
+                        var height = Math.Max(1, size.Height);
                         var info = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
                         using var bitmap = SKBitmap.Decode(codec, info);
                         using var encoded = bitmap.Encode(SKEncodedImageFormat.Png, 92);
