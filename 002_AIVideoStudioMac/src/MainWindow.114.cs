@@ -301,7 +301,7 @@ public sealed partial class MainWindow : Window
             var seen = new HashSet<(string, string)>();
             var offset = 0;
             var loading = false;
-            action.Click += async (_, _) => await LoadPage();
+            action.Click += (_, _) => _ = Run(() => LoadPage());
             _ = Run(async () =>
             {
                 await LoadPage();
@@ -370,6 +370,7 @@ public sealed partial class MainWindow : Window
                         // 0, row (3-1)/2 = 1.
                         Grid.SetColumn(button, grid.Children.Count % 2 == 1 ? 0 : 1);
                         Grid.SetRow(button, (grid.Children.Count - 1) / 2);
+                        if (grid.RowDefinitions.Count <= (grid.Children.Count - 1) / 2) grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
                         // The card shows the thumbnail; the enlarged view reads the original.
                         AttachPreview(image, ct => generatedClient.ThumbnailAsync(outfit, ct), false, null, ct => generatedClient.OriginalAsync(outfit, ct));
                     }
