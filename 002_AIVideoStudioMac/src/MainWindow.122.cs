@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
                                 // 明确未接受/余额错误不能锁定后续重试。
                                 ownPending.Add(targetBatch, DateTimeOffset.UtcNow);
                                 form.Toast("重试已加入该批次", ToastType.Success);
-                                await LoadRows();
+                                submitting = false; await LoadRows();
                             }));
                             // submitting is cleared whatever the outcome, so a failed or declined
                             // confirmation does not lock the page.
