@@ -32,8 +32,9 @@ public sealed partial class MainWindow : Window
                 if (Regex.IsMatch(text, "[\\u3400-\\u9FFF]")) throw new InvalidOperationException("妆发文字描述必须使用英文。");
                 // Crops from a fresh extraction take priority. An edit that picks no new photo
                 // falls back to the crops already saved for this style.
-                var sourceCrop = crop ?? existing?.SourceCropPath;
-                var boardCrop = tight ?? existing?.BoardCropPath;
+                var keepsPhoto = selectedPhoto is null || selectedPhoto == existing?.PhotoId;
+                var sourceCrop = crop ?? (keepsPhoto ? existing?.SourceCropPath : null);
+                var boardCrop = tight ?? (keepsPhoto ? existing?.BoardCropPath : null);
                 var photo = photos.FirstOrDefault(p => p.PhotoId == (selectedPhoto ?? existing?.PhotoId));
                 // The paths are checked on disk as well as for null, because saved crop files may
                 // since have been removed.
