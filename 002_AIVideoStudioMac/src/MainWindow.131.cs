@@ -110,6 +110,7 @@ public sealed partial class MainWindow : Window
                                     dialog.Status.Text = "风格已保存";
                                 }
                                 catch (Exception error) when (dialog.Owns()) { dialog.Status.Text = ApiSelfHeal.IsStaleToken(error) ? "登录已失效，请重新登录后重试" : ApiError.Friendly(error.Message); saving = false; saveButton.IsEnabled = !ApiSelfHeal.IsConfigurationError(error); choose.IsEnabled = !ApiSelfHeal.IsConfigurationError(error); }
+                                catch (OperationCanceledException) when (!dialog.Owns()) { }
                                 finally { dialog.EndOperation(); }
                             };
                             dialog.Form.Children.Add(saveButton);
