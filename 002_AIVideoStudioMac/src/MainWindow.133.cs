@@ -77,8 +77,8 @@ public sealed partial class MainWindow : Window
                 // the look the batch was created with.
                 model = model with { SelectionLook = spec.ModelLook };
                 // One rerun carries a single model, so failed items bound to different selected
-                // models must be retried separately.
-                if (failed.Any(job => job.ClientBoard.SelectedModelId != spec.SelectedModelId))
+                // or resolved models must be retried separately.
+                if (failed.Any(job => job.ClientBoard.SelectedModelId != spec.SelectedModelId || job.ClientBoard.ModelId != spec.ModelId))
                     throw new InvalidOperationException("失败项的模特不同，请分别选择颜色重试。");
             }
             var preview = await client.PreviewBatchWithPersonAsync(style.StyleId, batch.GroupId, "REGENERATE", gender, model is null ? null : new CloudGarmentClient.BoardModelReference(model.ModelId, model.Sha256), operation.Token);
