@@ -259,12 +259,12 @@ public sealed partial class MainWindow : Window
             var narrow = width < 900;
             // Layout is rebuilt only when crossing the 900 px threshold, not on every size change.
             if (narrow == (row.ColumnDefinitions.Count == 1)) return;
-            // Narrow layout stacks into one column: checkbox row 0, preview row 1, text row 2;
+            // Narrow layout stacks into one column: checkbox with its text row 0, preview row 1;
             // wide keeps text and preview side by side.
             row.ColumnDefinitions = narrow ? new ColumnDefinitions("*") : new ColumnDefinitions("*,160");
             row.RowDefinitions = narrow ? new RowDefinitions("Auto,Auto,Auto") : new RowDefinitions("Auto,Auto");
-            Grid.SetColumn(text, 0);
-            Grid.SetRow(text, narrow ? 2 : 0);
+            Grid.SetColumn(text, 1);
+            Grid.SetRow(text, 0);
             Grid.SetColumn(preview, narrow ? 0 : 1);
             Grid.SetRow(preview, narrow ? 1 : 0);
             Grid.SetColumnSpan(preview, narrow ? 1 : 1);
