@@ -64,7 +64,7 @@ namespace AIVideoStudio.Mac;
                 var referenceFaceMayBeCovered = false;
                 // Only when no identity was found at all is a head resolved from the references; a
                 // target identity always skips this lookup.
-                if (modelPath is null && targetIdentity is null)
+                if (modelPath is null && targetIdentity is null && !identityPerReference)
                 {
                     var head = await run.owner.ResolveReferenceHeadAsync(job.References, job.Id, run.operation.Token, "参考图批量", strictIdentity);
                     if (head.IdentityPath is not null)
