@@ -204,9 +204,10 @@ public sealed partial class MainWindow : Window
         // mid-shoot.
         void Refresh() { quote.Text = studio.QuoteLabel; amount.Text = studio.DisplayQuote; count.Text = studio.Working ? studio.DisplayCount + " 张" : c.ImageGenerationCount + " 张"; resolution.Text = studio.DisplayResolution == 1 ? "4K" : "2K"; aspect.Text = QuickStudioAspect(studio.DisplayAspect); prompt.Text = studio.Readiness; warning.IsVisible = !string.IsNullOrWhiteSpace(c.CostWarning); more.IsEnabled = studio.Editable; if (!studio.Editable) more.Flyout?.Hide(); submit.IsEnabled = studio.CanShoot; submit.Content = studio.Working ? "正在拍摄" : studio.Results.Count > 0 ? "再拍一组" : "拍摄"; ToolTip.SetTip(submit, string.IsNullOrWhiteSpace(studio.ShootBlockReason) ? studio.Readiness : studio.ShootBlockReason); }
         studio.Changed += Refresh;
-        // The Changed handler is removed when the fields leave the visual tree, so the studio does
-        // not keep a detached panel alive or update it.
-        fields.DetachedFromVisualTree += (_, _) => { studio.Changed -= Refresh; more.Flyout?.Hide(); };
+        // The Changed handler is removed when the panel leaves the visual tree, so the studio does
+        // not keep a detached panel alive or update it, and restored when the panel returns.
+        more.DetachedFromVisualTree += (_, _) => { studio.Changed -= Refresh; more.Flyout?.Hide(); };
+        more.AttachedToVisualTree += (_, _) => { studio.Changed -= Refresh; studio.Changed += Refresh; Refresh(); };
         Field("参考图", Picker("QuickReferenceMode", nameof(ComposerViewModel.ImageIdentityModeIndex), ["全部可用", "选择其一"]), 0);
         Field("分辨率", Picker("QuickResolution", nameof(ComposerViewModel.ImageResolutionIndex), ["2K", "4K"]), 1);
         Field("构图比", Picker("QuickAspectRatio", nameof(ComposerViewModel.ImageAspectRatioIndex), ["智能", "横版 16:9", "竖版 9:16", "正方形 1:1"]), 2);
