@@ -259,7 +259,7 @@ public sealed partial class MainWindow : Window
         var ticket=serverTicket;
         if (string.IsNullOrWhiteSpace(ticket.GarmentBaseUrl)) throw new InvalidOperationException("请先连接服务器并完成登录。");
         var dialog=new Window{Title="选择成品资料",Width=880,Height=680,CanResize=false,Background=Color("#18191B"),TransparencyLevelHint=[WindowTransparencyLevel.Mica,WindowTransparencyLevel.AcrylicBlur,WindowTransparencyLevel.None]};
-        var productList=new ListBox{Width=300,Height=520,Background=Color("#0B0B0C"),BorderThickness=new Thickness(1),BorderBrush=Color("#202124")};
+        var productList=new ListBox{Width=300,Height=520,HorizontalAlignment=HorizontalAlignment.Left,Margin=new Thickness(16,0,0,0),Background=Color("#0B0B0C"),BorderThickness=new Thickness(1),BorderBrush=Color("#202124")};
         var products=new List<JsonElement>();
         var search=ReadinessCapsule(Settings.OotdSearchText,13);
         var client=new CloudGarmentClient(ticket.GarmentBaseUrl!,() => ticket.GarmentToken!);
