@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
 			count.Text=$"参考图 {live.Count}/5 · 预计 ¥{live.TotalCent/100m:0.00}";
 			// A new Bitmap is decoded from disk on every refresh, and the thumbnail row is rebuilt
 			// from scratch, so any property change on the live view model redraws everything.
-			preview.Source=string.IsNullOrWhiteSpace(live.PreviewPath)?null:new Bitmap(live.PreviewPath);thumbs.Children.Clear();
+			preview.Source=string.IsNullOrWhiteSpace(live.PreviewPath)||!File.Exists(live.PreviewPath)?null:new Bitmap(live.PreviewPath);thumbs.Children.Clear();
 			foreach(var item in live.References){var b=new Button{Content=item.FileName,Tag=item,Padding=new Thickness(7,4),MinWidth=0};b.Click+=(_,_)=>live.Select(item);thumbs.Children.Add(b);}
 			// Submitting needs both references and at least one composer image, which is stricter
 			// than the HasReferences check in Submit.
