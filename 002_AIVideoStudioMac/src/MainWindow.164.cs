@@ -32,13 +32,21 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// async void because it runs as a fire-and-forget tick. An exception thrown by
-    /// PollSessionsAsync is not caught here. The panels are re-rendered even when no session needed
-    /// polling.
+    /// PollSessionsAsync is logged here and skips the re-render. The panels are re-rendered even
+    /// when no session needed polling.
     /// </summary>
     private async void PollProductVideoSessionsOnce()
     {
-        if (vm.AnySessionNeedsPolling)
-            await vm.PollSessionsAsync(productVideoLifetime.Token);
+        try
+        {
+            if (vm.AnySessionNeedsPolling)
+                await vm.PollSessionsAsync(productVideoLifetime.Token);
+        }
+        catch (Exception ex)
+        {
+            AIVideoStudio.App.Services.Logger.Write($"剧本会话轮询失败：{ex}");
+            return;
+        }
         RenderScripts(scripts, vm);
         embeddedRefresh?.Invoke();
         RenderActions();
@@ -123,11 +131,14 @@ public sealed partial class MainWindow : Window
                 RenderMaterials(materials, vm);
                 RenderScripts(scripts, vm);
             });
-            // After a delete, this list is not redrawn here.
+            // After a delete, this list is redrawn here.
             var delete = Button("删除", async () =>
             {
                 if (await Confirm("确认删除", "只会删除当前账户的这个项目。"))
+                {
                     await vm.DeleteProjectAsync(project.ProjectId, productVideoLifetime.Token);
+                    await RenderHistoryAsync();
+                }
             });
             sessions.Children.Add(Card(Row(
                 Text($"{project.Title} · {project.DurationSeconds} 秒", 13, "#F2F3F5"),
@@ -173,7 +184,10 @@ public sealed partial class MainWindow : Window
             var delete = Button("删除", async () =>
             {
                 if (await Confirm("确认删除", "只会删除当前账户的这个项目。"))
+                {
                     await vm.DeleteProjectAsync(project.ProjectId, productVideoLifetime.Token);
+                    await RenderEmbeddedProductVideoSessionsAsync();
+                }
             });
             embeddedSessions.Children.Add(Card(Row(
                 Text($"{project.Title} · {project.DurationSeconds} 秒", 13, "#F2F3F5"),
