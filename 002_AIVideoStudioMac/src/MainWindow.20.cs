@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
     // The signature takes every segment field a row shows, with times rounded to three decimals.
     // Rows are rebuilt only when one of these changes, so a new field shown in a row must be added
     // here too or the row will not update.
-    var signature = string.Join("|", longVideo.Segments.Select(segment => $"{segment.Index}:{segment.Start:0.###}:{segment.End:0.###}:{segment.Status}:{segment.IsSelected}:{segment.IsSubmitted}:{segment.GeneratedOutputPath}:{segment.EditStartSeconds:0.###}:{segment.EditEndSeconds:0.###}"));
+    var signature = string.Join("|", longVideo.Segments.Select(segment => $"{segment.Index}:{segment.Start:0.###}:{segment.End:0.###}:{segment.Status}:{segment.IsSelected}:{segment.IsSubmitted}:{segment.GeneratedOutputPath}:{segment.EditStartSeconds:0.###}:{segment.EditEndSeconds:0.###}:{segment.Look}:{segment.Detail}:{segment.LookStatusLabel}:{segment.EditRangeLabel}:{segment.CanSelect}:{segment.CanRetry}:{segment.CanRegenerate}:{segment.HasGeneratedVideo}"));
     // The signature is stored before the rebuild, so the "no plan" text is also drawn only once
     // until the segments change.
     if (signature == lvSegmentSignature) return; lvSegmentSignature = signature;
