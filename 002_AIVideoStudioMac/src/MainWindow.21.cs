@@ -323,7 +323,8 @@ public sealed partial class MainWindow : Window
         // one second the maximum collapses onto the minimum, so Maximum never falls below Minimum.
         var cut = new NumericUpDown { Minimum = (decimal)(segment.Start + .5), Maximum = (decimal)Math.Max(segment.Start + .5, segment.End - .5),
             Value = (decimal)((segment.Start + segment.End) / 2), Increment = .5m, FormatString = "0.0" };
-        var boundary = new NumericUpDown { Minimum = (decimal)(segment.Start + .5), Maximum = (decimal)Math.Max(segment.Start + .5, segment.End - .5),
+        var boundaryLimit = index + 1 < longVideo.Segments.Count ? longVideo.Segments[index + 1].End - .5 : segment.End;
+        var boundary = new NumericUpDown { Minimum = (decimal)(segment.Start + .5), Maximum = (decimal)Math.Max(Math.Max(segment.Start + .5, segment.End), boundaryLimit),
             Value = (decimal)segment.End, Increment = .5m, FormatString = "0.0" };
         var mode = new ComboBox { ItemsSource = new[] { "拆分这一段", "移动这一段结束边界", "与下一段合并" }, SelectedIndex = 0, MinWidth = 220 };
         await Form($"编辑第 {segment.Index:000} 段", new Control[] { mode, Text("拆分点 / 新边界（秒）", 12, "#A2A7B0"), cut, boundary }, async () =>
@@ -332,7 +333,7 @@ public sealed partial class MainWindow : Window
             var changed = mode.SelectedIndex switch
             {
                 0 => longVideo.SplitSegment(index, (double)cut.Value.GetValueOrDefault(), out error),
-                1 => longVideo.MoveSegmentBoundary(index, (double)boundary.Value.GetValueOrDefault(), out error),
+                1 => longVideo.MoveSegmentBoundary(index + 1, (double)boundary.Value.GetValueOrDefault(), out error),
                 2 => longVideo.MergeAdjacentSegments(index, out error),
                 _ => throw new InvalidOperationException("无法编辑这一段。")
             };
