@@ -97,8 +97,11 @@ public sealed partial class MainWindow : Window
                 continue;
             }
 
-            var record = !string.IsNullOrWhiteSpace(plan.JobId)
+            var stored = !string.IsNullOrWhiteSpace(plan.JobId)
                 ? vm.Jobs.FirstOrDefault(item => item.Record.Id == plan.JobId)?.Record
+                : null;
+            var record = stored is { Status: JobStatus.Succeeded, OutputVideoPath: { } storedPath } && File.Exists(storedPath)
+                ? stored
                 : vm.Jobs
                     .Where(item => LongVideoAnalysisStore.JobBelongsToAnalysis(item.Record, session.AnalysisDirectory))
                     .Where(item => string.Equals(item.Record.Title, $"长视频 {plan.Index:000} · {plan.Look}",
