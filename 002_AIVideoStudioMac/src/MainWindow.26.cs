@@ -265,7 +265,7 @@ public sealed partial class MainWindow : Window
             return Text("当前身份无权访问。", 20, "#F2F3F5");
         var m = management = new SubaccountManagementViewModel { GlobalTasks = global };
         var root = new DockPanel();
-        Grid header = new() { ColumnDefinitions = new("*,Auto"), Margin = new(0, 0, 0, 20) };
+        Grid header = new() { ColumnDefinitions = new("*,Auto"), RowDefinitions = new("Auto,Auto"), Margin = new(0, 0, 0, 20) };
         var introduction = Text(global ? "查看全站账号的任务执行情况，统一管理任务状态与生成结果。" : "管理团队账号、分配额度与查看任务。", 13, "#AAB2C3");
         header.Children.Add(Column(Text(global ? "全站任务" : "子账号管理", 28, "#F2F3F5"), introduction));
         // This placeholder is replaced through the out parameter of ResponsiveManagementWorkspace.
