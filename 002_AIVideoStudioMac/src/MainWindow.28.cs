@@ -139,9 +139,8 @@ public sealed partial class MainWindow : Window
                     // placeholder and the preview session was not cancelled. A failed or null
                     // download leaves the placeholder in place.
                     if(ct.IsCancellationRequested||!task.IsCompletedSuccessfully||task.Result==null||!ReferenceEquals(slot.Content?.GetType(),typeof(Border)))return;
-                    // A decode error caused by cancellation is dropped. Any other decode error is
-                    // not caught here.
-                    try{image.Source=new Bitmap(task.Result);}catch(Exception) when(ct.IsCancellationRequested){return;}
+                    // A decode error is dropped and the placeholder stays in place.
+                    try{image.Source=new Bitmap(task.Result);}catch(Exception){return;}
                     slot.Content=image;
                 }),TaskScheduler.Default);
             }
