@@ -217,7 +217,7 @@ public sealed partial class MainWindow : Window
             }
 
             Grid.SetRow(outputField, 0);
-            Grid.SetColumn(pickOutput, stacked ? 1 : 2);
+            Grid.SetColumn(pickOutput, 1);
             Grid.SetRow(pickOutput, stacked ? 1 : 0);
             outputRow.ColumnDefinitions = stacked
                 ? new ColumnDefinitions("*,Auto")
