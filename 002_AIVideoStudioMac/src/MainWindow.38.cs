@@ -501,9 +501,10 @@ public sealed partial class MainWindow : Window
             return image;
             async void RequestVisibilityCheck()
             {
-                // Nothing to do when attachment and visibility already agree; either state change
-                // bumps revision so pending loads and unloads from before see themselves as stale.
-                if (attached == visible) return; revision++;
+                // Nothing to do while detached or when the shown preview already matches the
+                // visibility; either state change bumps revision so pending loads and unloads from
+                // before see themselves as stale.
+                if (!attached || visible == (image.Source != null)) return; revision++;
                 if (visible)
                 {
                     Run(async () =>
