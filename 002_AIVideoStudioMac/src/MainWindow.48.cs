@@ -94,6 +94,8 @@ public sealed partial class MainWindow : Window
             if (!headless && string.IsNullOrWhiteSpace(image))
             {
                 Message = "目标图没有可用人脸，请先选择模特后再拍摄";
+                submitting = false;
+                Directory.Delete(workDirectory, true);
                 Notify();
                 return false;
             }
