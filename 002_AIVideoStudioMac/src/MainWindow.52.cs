@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
                 preview.Moved = (nextX, nextY) => { x.Value = nextX; y.Value = nextY; };
                 preview.Picked = selected => background.Text = selected;
                 pick.Click += (_, _) => { preview.Picking = true; message.Text = "点击预览中的位置吸取背景颜色。"; };
-                upload.Click += async (_, _) => { var file = (await dialog.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { AllowMultiple = false, FileTypeFilter = new[] { new FilePickerFileType("PNG 图片") { Patterns = new[] { "*.png" } } } })).FirstOrDefault(); if (file?.TryGetLocalPath() is { } path) await DetectAsync(path); };
+                upload.Click += async (_, _) => { try { var file = (await dialog.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { AllowMultiple = false, FileTypeFilter = new[] { new FilePickerFileType("PNG 图片") { Patterns = new[] { "*.png" } } } })).FirstOrDefault(); if (file?.TryGetLocalPath() is { } path) { processing = DetectAsync(path); await processing; } } catch (OperationCanceledException) { } catch (Exception caught) { if (!closed) error.Text = caught.Message; } };
                 // Removal is written to local settings immediately, not on Save, so Cancel relies
                 // on CancelEdit to bring the old Logo back.
                 remove.Click += (_, _) => { DetailBrandSettingsSync.SaveLocal(new DetailProductionMediaSettings("", x.Value, y.Value, (int)Math.Round(height.Value), footer.Text, background.Text, 0, null)); logo = ""; _ = RefreshPreviewAsync(token); message.Text = "Logo 已移除。"; };
