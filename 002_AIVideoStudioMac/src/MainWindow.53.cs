@@ -92,8 +92,8 @@ public sealed partial class MainWindow : Window
         {
             var panel = new Panel();
             var editor = new StackPanel { Spacing = 8 };
-            // The items are a snapshot built when the dialog opens; the index lookups in the
-            // handlers assume this list and privateTemplates still line up.
+            // The items are a snapshot rebuilt whenever privateTemplates changes; the index lookups
+            // in the handlers assume this list and privateTemplates still line up.
             var list = new ListBox { Width = 220, ItemsSource = privateTemplates.Select(item => "我的模板 · " + item.Name).ToList() };
             var name = new TextBox { Watermark = "模板名称", Text = "自定义模板" };
             var brand = new TextBox { Watermark = "品牌页脚文案" };
@@ -128,6 +128,7 @@ public sealed partial class MainWindow : Window
                     // not be observed by the caller.
                     PrivateDetailTemplateStore.Delete(scope, privateTemplates[list.SelectedIndex]);
                     await Refresh();
+                    list.ItemsSource = privateTemplates.Select(item => "我的模板 · " + item.Name).ToList();
                     statusText.Text = "模板已删除。";
                 }
                 catch (Exception ex) { statusText.Text = ex.Message; }
@@ -141,6 +142,7 @@ public sealed partial class MainWindow : Window
                     // boxes become empty strings before they reach the store.
                     var created = PrivateDetailTemplateStore.CreateFromBase(scope, SignedInEmail, ResolveTemplate("hu-original-v1"), name.Text ?? "", brand.Text ?? "");
                     await Refresh();
+                    list.ItemsSource = privateTemplates.Select(item => "我的模板 · " + item.Name).ToList();
                     statusText.Text = "已创建：" + created.Name;
                 }
                 catch (Exception ex) { statusText.Text = ex.Message; }
