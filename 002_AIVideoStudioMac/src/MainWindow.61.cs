@@ -403,8 +403,19 @@ public sealed partial class MainWindow : Window
                         {
                             // With no faces or with retain checked, the preview always falls back
                             // to the untouched original, discarding any earlier crop path.
-                            if (retain.IsChecked == true || faces.Count == 0) current = path;
-                            var shown = new Bitmap(current);
+                            Bitmap shown;
+                            if (retain.IsChecked == true || faces.Count == 0) { current = path; shown = new Bitmap(current); }
+                            else
+                            {
+                                // Otherwise the preview shows the top rows removed at the current crop value.
+                                int cut = (int)(crop.Value ?? 0);
+                                using var part = new SKBitmap(image.Width, image.Height - cut);
+                                image.ExtractSubset(part, new SKRectI(0, cut, image.Width, image.Height));
+                                using var encodedImage = SKImage.FromBitmap(part);
+                                using var encoded = encodedImage.Encode(SKEncodedImageFormat.Png, 100);
+                                using var stream = encoded.AsStream();
+                                shown = new Bitmap(stream);
+                            }
                             preview.Source = shown;
                             // The previous bitmap is disposed only after the new one is shown, so
                             // the Image never points at a disposed source.
