@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
                 }
                 choice.SelectionChanged += (_, _) => ShowDetails();
                 ShowDetails();
-                var planGrid = new Grid { Name = "GarmentDirectorPlanGrid", ColumnSpacing = 10, RowSpacing = 10 };
+                var planGrid = new Grid { Name = "GarmentDirectorPlanGrid", ColumnSpacing = 10, RowSpacing = 10, ColumnDefinitions = new ColumnDefinitions("*,*") };
                 var cards = new List<Button>();
                 for (var i = 0; i < looks.Length; i++)
                 {
@@ -92,6 +92,7 @@ public sealed partial class MainWindow : Window
                     var index = i;
                     var look = looks[i];
                     var latestChild = children.LastOrDefault(child =>
+                        S(child, "look_index") == S(look, "index") &&
                         S(child, "role_keys") == "model" &&
                         S(child, "product_id") is not ("" or "null") &&
                         DirectorChildBlocks(child));
@@ -107,6 +108,12 @@ public sealed partial class MainWindow : Window
                             Text("图片状态：" + (latestChild.ValueKind == JsonValueKind.Object ? S(latestChild, "state") : "尚未出图"), 12, "#F2F3F5")),
                     };
                     card.Click += (_, _) => choice.SelectedIndex = index;
+                    if (i % 2 == 0)
+                    {
+                        planGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+                    }
+                    Grid.SetRow(card, i / 2);
+                    Grid.SetColumn(card, i % 2);
                     cards.Add(card);
                     planGrid.Children.Add(card);
                 }
@@ -160,6 +167,7 @@ public sealed partial class MainWindow : Window
                 // Any blocking model child means an image job was already submitted or billed. The
                 // loop reloads instead of starting a second paid generation.
                 if (children.Any(child =>
+                        S(child, "look_index") == S(selected, "index") &&
                         S(child, "role_keys") == "model" &&
                         S(child, "product_id") is not ("" or "null") &&
                         DirectorChildBlocks(child)))
