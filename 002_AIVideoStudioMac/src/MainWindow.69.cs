@@ -37,6 +37,7 @@ public sealed partial class MainWindow : Window
             // integer.
             if (P(look).ValueKind == JsonValueKind.Object
                 && P(look).TryGetProperty("variant_count", out var variantCount)
+                && variantCount.ValueKind == JsonValueKind.Number
                 && variantCount.TryGetInt32(out int variants)
                 && variants > 1)
             {
