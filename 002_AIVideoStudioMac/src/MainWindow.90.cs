@@ -86,6 +86,7 @@ public sealed partial class MainWindow : Window
 
             using var previewLifetime = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             var previewTasks = new List<Task>();
+            var protectedTasks = new List<Task>();
             var bitmaps = new List<(Image Image, Bitmap Bitmap)>();
             var previewScopes = new List<CancellationTokenSource>();
             CancellationTokenSource? previewScope = null;
@@ -102,7 +103,12 @@ public sealed partial class MainWindow : Window
             // Scrolling and layout changes both trigger loading, because images that scroll into
             // view must be fetched.
             previewScroll.ScrollChanged += (_, _) => ScheduleProtectedPreviewImages(); previewScroll.LayoutUpdated += (_, _) => ScheduleProtectedPreviewImages();
-            void ScheduleProtectedPreviewImages() => TrackUiTask(ResolveProtectedPreviewImagesAsync(images, previewLifetime.Token), "window", "预览图片后台处理完成后界面异常：");
+            void ScheduleProtectedPreviewImages()
+            {
+                var task = ResolveProtectedPreviewImagesAsync(images, previewLifetime.Token);
+                protectedTasks.Add(task);
+                TrackUiTask(task, "window", "预览图片后台处理完成后界面异常：");
+            }
             Task ResolveProtectedPreviewImagesAsync(Panel panel, CancellationToken token)
             {
                 // The active preview is re-picked when none is set, or when the panel still holds
@@ -272,7 +278,11 @@ public sealed partial class MainWindow : Window
                 // those tasks finish, so no task uses a disposed token source.
                 refreshTimer.Stop(); closed = true; var version = unchecked(previewVersion + 1); previewVersion = version; previewLifetime.Cancel(); ReleasePreviewBitmaps(); dialogs.Remove(win);
                 try { await Task.WhenAll(previewTasks); }
-                finally { foreach (var scope in previewScopes) scope.Dispose(); }
+                finally
+                {
+                    try { await Task.WhenAll(protectedTasks.ToArray()); } catch { }
+                    foreach (var scope in previewScopes) scope.Dispose();
+                }
             }
             EnsureCurrent();
             if (selected.Length == 0) return;
