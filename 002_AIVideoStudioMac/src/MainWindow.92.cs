@@ -62,20 +62,20 @@ public sealed partial class MainWindow : Window
                     list.Children.Add(row);
                     async Task LoadAsync()
                     {
-                        // At most three thumbnails load at once; the gate waits on the view
-                        // lifetime token, so closing only this dialog does not cancel a queued
-                        // wait.
-                        await gate.WaitAsync(lifetime.Token).ConfigureAwait(false);
+                        // At most three thumbnails load at once; the gate waits on this dialog's
+                        // token, so closing the dialog also cancels a queued wait.
+                        try { await gate.WaitAsync(cancellation.Token).ConfigureAwait(false); }
+                        catch (OperationCanceledException) { return; }
                         try
                         {
-                            var art = new Bitmap(await styleClient.ThumbnailReadyAsync(item, null, lifetime.Token).ConfigureAwait(false));
+                            var art = new Bitmap(await styleClient.ThumbnailReadyAsync(item, null, cancellation.Token).ConfigureAwait(false));
                             // The bitmap is handed over on the UI thread. If the dialog has
                             // already closed, it is disposed there, so each bitmap has exactly one
                             // owner.
                             await Dispatcher.UIThread.InvokeAsync(() =>
                             { if (!closed && !cancellation.IsCancellationRequested) { square.Source = art; images.Add((square, art, item)); } else art.Dispose(); });
                         }
-                        catch (Exception) when(closed || cancellation.IsCancellationRequested) {}
+                        catch (Exception) {}
                         finally{gate.Release();}
                     }
                     tasks.Add(LoadAsync());
