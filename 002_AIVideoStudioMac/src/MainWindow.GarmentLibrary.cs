@@ -25,7 +25,7 @@ public sealed partial class MainWindow
             // Images load only while this garment and this gallery generation are still current,
             // so cards from an older rebuild never receive late images.
             AttachBrowsingImage(image, token => Original(id, asset, token), () => Active && garment == id && generation == generatedRevision);
-            var parent = records.FirstOrDefault(x => Id(x) == Id(asset));
+            var parent = records.FirstOrDefault(x => Id(x) == S(asset, "parent_id"));
             var style = S(P(parent), "style_id");
             var title = S(P(records.FirstOrDefault(x => Id(x) == style)), "name");
             // With no resolvable style name, a fixed label is used so the caption, tooltip and
