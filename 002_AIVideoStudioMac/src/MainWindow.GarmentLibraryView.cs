@@ -6,6 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
+using Avalonia.Threading;
 using System.Text.Encodings.Web;
 using Avalonia.Platform.Storage;
 using System.Text.Json;
@@ -127,10 +128,11 @@ public sealed partial class MainWindow
             var recordWorkers = 0;
             var photoWorkers = 0;
             // Callers check recordWorkers < 3 before starting this, so at most three record reads
-            // run at once. The counter is decremented in finally on every outcome.
+            // run at once. The counter is decremented in finally on every outcome; a finished read
+            // frees a slot, so visible rows still waiting are started.
             async Task ReadRecordAsync(CompanionRow row)
             {
-                recordWorkers++;
+                recordWorkers++; row.Reading = true;
                 try
                 {
                     var records = await client.ListAsync("garments/" + Uri.EscapeDataString(S(row.Product, "garment_id")) + "/records", token);
@@ -166,7 +168,7 @@ public sealed partial class MainWindow
                     row.Entry.IsEnabled = false; 
                     if (list.SelectedItem == row.Entry) UpdateConfirm(); 
                 }
-                finally { recordWorkers--; }
+                finally { recordWorkers--; if (row.Read) try { UpdateVisibleCompanions(); } catch (OperationCanceledException) { } }
             }
             async Task EnsurePhotoVisualAsync(CompanionRow row)
             {
@@ -287,6 +289,7 @@ public sealed partial class MainWindow
                     rows.Add(new CompanionRow(p, ticket, item, img, availability));
                 }
                 list.ItemsSource = rows.Select(x => x.Entry).ToArray();
+                Dispatcher.UIThread.Post(() => { try { UpdateVisibleCompanions(); } catch (OperationCanceledException) { } }, DispatcherPriority.Background);
                 empty.IsVisible = products.Length == 0;
             }
             void UpdateConfirm()
@@ -361,7 +364,7 @@ public sealed partial class MainWindow
             win.Opened += (_, _) => {
                 // The layout exists by the time the window opens, so visibility checks can start
                 // the first loads. If the catalog is already stale, the dialog closes.
-                try { UpdateVisibleCompanions(); UpdateConfirm(); }
+                try { Render(); UpdateVisibleCompanions(); UpdateConfirm(); }
                 catch (OperationCanceledException) { win.Close(); }
             };
             win.Content = new StackPanel
