@@ -60,7 +60,7 @@ public sealed partial class MainWindow
         };
         foreach (var combo in new[] { ootdResolutionBox, ootdDurationBox, ootdCountBox })
         {
-            combo.SelectionChanged += (_, _) => { ReadOotdSettings(); OotdSaveProject(); };
+            combo.SelectionChanged += (_, _) => { ReadOotdSettings(); RefreshOotdUi(); OotdSaveProject(); };
         }
 
         void AddOotdField(Grid grid, Control field, int column)
