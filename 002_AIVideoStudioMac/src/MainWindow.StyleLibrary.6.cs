@@ -467,7 +467,8 @@ public sealed partial class MainWindow
                     await PublishStyleAsync(account, shown.StyleId, publicMode: true, expectedLatest: shown);
                     // Re-reads the style from `styles` after publishing; First() assumes the
                     // publish step left an entry with this StyleId there.
-                    shown = styles.First(value => value.StyleId == shown.StyleId);
+                    shown = styles.Where(value => value.StyleId == shown.StyleId)
+                        .OrderByDescending(value => value.Version).First();
                     RefreshCards();
                     publishing.Text = account.Language == "en" ? "The public style is published." :
                         "公共风格已发布。";
@@ -505,7 +506,7 @@ public sealed partial class MainWindow
                         shown.DisplayName + "（公共风格）") }, () => false, null);
             void Refresh()
             {
-                shown = styles.FirstOrDefault(value => value.StyleId == current.StyleId) ?? shown;
+                shown = styles.FirstOrDefault(value => value.Id == shown.Id) ?? shown;
                 // Generation and upload are allowed for no cover, a public or rejected cover, or a
                 // generated cover that has cover heads recorded.
                 bool available = shown.CoverStatus is "" or "public" or "rejected" ||
@@ -573,13 +574,14 @@ public sealed partial class MainWindow
             var buttons = new StackPanel();
             buttons.Children.Add(gridLayout);
             // Resets `shown` to the resolved revision just before the first Refresh, which then
-            // re-reads it from `styles` by StyleId.
+            // re-reads it from `styles` by its Id.
             shown = current;
             Refresh();
             // Polls every 250 ms so button states follow changes to `styles` made elsewhere; the
             // timer is stopped whenever Show returns or throws.
             timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
             timer.Tick += (_, _) => Refresh();
+            timer.Start();
             form.Window.Opened += OnOpened;
             try
             {
