@@ -77,9 +77,11 @@ public sealed partial class MainWindow
             JsonElement continuation = default;
             var selected = new List<(CheckBox Box, string Id)>();
             // loading blocks overlapping reads. writing blocks refreshes while an approve, retry
-            // or stop request is in flight. revision drops results from refreshes that have been
-            // superseded.
+            // or stop request is in flight. revision drops results from page loads that have been
+            // superseded, and refreshes does the same for refreshes. reload reruns a refresh that
+            // was asked for while another read was loading.
             var loading = false; var writing = false; int page = 0; var revision = 0;
+            var refreshes = 0; var reload = false;
             string? armed = null;
             query.Click += async (_, _) => await Refresh(); approve.Click += async (_, _) => await Approve();
             stop.Click += async (_, _) => await Stop(); retry.Click += async (_, _) => await Retry();
@@ -94,8 +96,9 @@ public sealed partial class MainWindow
             // automatically confirmed placeholder.
             async Task Refresh()
             {
-                if (loading || writing) return;
-                var current = ++revision;
+                if (writing) return;
+                if (loading) { reload = true; return; }
+                var current = ++refreshes;
                 loading = true;
                 var id = batches[picker.SelectedIndex >= 0 ? picker.SelectedIndex : 0]
                     .GetProperty("batch_id").GetString()!;
@@ -107,14 +110,14 @@ public sealed partial class MainWindow
                     await QueryBatchWithFallbackAsync(id, true);
                     // Selection may have changed while the batch was being queried. In that case a
                     // newer refresh owns the UI.
-                    if (current != revision) return;
+                    if (current != refreshes) return;
                     var isCurrentStyle = StylingBatch.BelongsToStyle(snapshot, style.StyleId);
                     var status = BatchText(snapshot, "status").FirstOrDefault();
                     StylingBatchConfirmation? confirmation = null;
                     if (isCurrentStyle && status is 'S' or 'X' or 'F')
                     {
                         var local = await Task.Run(RecipeJournal.Load, operation.Token);
-                        if (current != revision) return;
+                        if (current != refreshes) return;
                         var recoveryKey = StylingBatch.RecipeRequestKey(style, globalStyle, nanaSettings);
                         confirmation = local.LastOrDefault(entry => entry.BatchId == id)
                             ?? new StylingBatchConfirmation(id, style.StyleId,
@@ -126,7 +129,7 @@ public sealed partial class MainWindow
                     if (confirmation is not null)
                     {
                         var report = await BuildReportAsync(operation.Token);
-                        if (current != revision) return;
+                        if (current != refreshes) return;
                         review.Children.Clear();
                         foreach (var control in ShowSetConfirmationControls(confirmation, report))
                             review.Children.Add(control);
@@ -139,7 +142,7 @@ public sealed partial class MainWindow
                     await EnsureSnapshotPageAsync();
                 }
                 catch (Exception error) { summary.Text = error.Message; rows.Children.Clear(); }
-                finally { loading = false; }
+                finally { loading = false; if (reload) { reload = false; await Refresh(); } }
             }
             // Three candidates per page, with the page count taken from the largest candidate
             // count. For example, counts of 7 and 4 give ceil(7/3) = 3 pages. An out-of-range page
@@ -164,6 +167,7 @@ public sealed partial class MainWindow
             async Task RenderPageAsync()
             {
                 if (loading) return;
+                InvalidatePage();
                 int current = revision;
                 loading = true;
                 var slotsVisible = samples.Children.OfType<Image>().ToList();
@@ -202,12 +206,11 @@ public sealed partial class MainWindow
             {
                 revision++; snapshotRevision++;
                 foreach (var child in samples.Children.OfType<Control>()) child.IsVisible = false;
-                foreach (var (_, bitmap) in sampleBitmaps) bitmap.Dispose();
+                foreach (var (_, bitmap) in sampleBitmaps) bitmap?.Dispose();
                 sampleBitmaps.Clear();
             }
             async Task EnsureSnapshotPageAsync()
             {
-                if (loading) return;
                 int current = revision;
                 // snapshotRevision takes a separate counter, so a newer snapshot load supersedes
                 // this one even if revision has not changed.
@@ -279,11 +282,12 @@ public sealed partial class MainWindow
                     foreach (var row in BatchRows(snapshot))
                     {
                         var modelId = row.Id;
-                        rows.Children.Add(new CheckBox { Content = row.Title + "  " + row.Status, IsVisible = false,
-                            IsChecked = false });
+                        var box = new CheckBox { Content = row.Title + "  " + row.Status, IsVisible = true,
+                            IsChecked = false };
+                        rows.Children.Add(box);
                         if (string.IsNullOrWhiteSpace(modelId)) continue;
                         // Rows without a model id are shown but cannot be selected for an action.
-                        selected.Add((new CheckBox { IsChecked = false, IsVisible = false }, modelId));
+                        selected.Add((box, modelId));
                     }
                     InvalidatePage();
                     if (check) operation.Check();
@@ -318,7 +322,7 @@ public sealed partial class MainWindow
             {
                 if (string.IsNullOrWhiteSpace(BatchText(snapshot, "batch_id"))) return;
                 var tasks = locked.Where(r => r is not null &&
-                    !StylingBatch.BelongsToStyle(r.RunId, style.StyleId)).ToArray();
+                    StylingBatch.BelongsToStyle(r.RunId, style.StyleId)).ToArray();
                 if (tasks.Length == 0)
                 {
                     await form.Ask("放行", "这个批次没有可放行的已知任务。", "知道了"); return;
@@ -342,8 +346,10 @@ public sealed partial class MainWindow
                     // writing is released while the review dialog is open so the view is not
                     // blocked, and taken again before submitting.
                     using (form.Enqueue()) writing = false;
+                    cts.CancelAfter(Timeout.InfiniteTimeSpan);
                     var decision = await form.Review("低相似放行", document, "提交放行", "取消");
                     writing = true;
+                    cts.CancelAfter(TimeSpan.FromSeconds(45));
                     if (decision != "提交放行") return;
                     // The idempotency key from the prepare step, together with checkReplay, means
                     // a repeated submit is recognised instead of being billed twice.
@@ -398,8 +404,10 @@ public sealed partial class MainWindow
                     var identity = BatchText(document, "identity_signature");
                     var cost = JsonSerializer.SerializeToElement(prepared.Links.costEstimate);
                     using (form.Enqueue()) writing = false;
+                    cts.CancelAfter(Timeout.InfiniteTimeSpan);
                     var decision = await form.Review("预检失败项重跑", document, "继续", "取消");
                     writing = true;
+                    cts.CancelAfter(TimeSpan.FromSeconds(45));
                     if (decision != "继续")
                         return;
                     var response = await client.SubmitGenerationRetryAsync(SubmitGenerationRetryUrl,
@@ -452,8 +460,10 @@ public sealed partial class MainWindow
                     var document = prepared.Document;
                     idempotencyKey = prepared.Links.apiIdempotencyKey;
                     using (form.Enqueue()) writing = false;
+                    cts.CancelAfter(Timeout.InfiniteTimeSpan);
                     var decision = await form.Review("逐项停止计费", document, "停止计费", "取消");
                     writing = true;
+                    cts.CancelAfter(TimeSpan.FromSeconds(45));
                     if (decision != "停止计费") return;
                     var response = await client.SubmitConfirmKeyAsync(SubmitConfirmKeyUrl,
                         BatchText(snapshot, "batch_id"), BatchText(document, "identity_signature"),
