@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
         }
         public bool BelongsToCurrentLibrary(SingleVideoBatchItem x)
             => x.Unit.CatalogSource is { } catalogSource
-                && catalogSource.AccountScope != CatalogMediaSync.AccountScope(Session.BaseUrl, Session.ApiKey ?? "");
+                && catalogSource.AccountScope == CatalogMediaSync.AccountScope(Session.BaseUrl, Session.ApiKey ?? "");
     }
     private sealed class PhotoBatchSubmissionBootstrap(
         PhotoBatchSubmissionContext context,
@@ -374,6 +374,10 @@ public sealed partial class MainWindow : Window
         }
 
         play = new Button { IsEnabled = false };
+        preview.Children.Add(playerHost);
+        preview.Children.Add(play);
+        preview.Children.Add(enlarge);
+        row.Children.Add(preview);
         play.Click += (_, _) =>
         {
             if (player == null || !player.Ready)
