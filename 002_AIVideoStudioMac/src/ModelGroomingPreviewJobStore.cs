@@ -32,7 +32,7 @@ public static class ModelGroomingPreviewJobStore
         };
         lock (Gate)
         {
-            var all = Load();
+            var all = LoadForWrite();
             all[job.JobId] = job;
             SaveAll(all);
         }
@@ -74,7 +74,7 @@ public static class ModelGroomingPreviewJobStore
         if (string.IsNullOrWhiteSpace(jobId)) return;
         lock (Gate)
         {
-            var all = Load();
+            var all = LoadForWrite();
             if (!all.TryGetValue(jobId, out var job)) return;
             // The callback runs under the lock on the loaded instance, so it must not call back
             // into the store or block for long.
@@ -105,10 +105,20 @@ public static class ModelGroomingPreviewJobStore
 
     private static Dictionary<string, ModelGroomingPreviewJob> Load()
     {
-        // A missing, empty or unreadable file gives an empty set, and the next save then replaces
-        // the file with only the new contents.
+        // A missing, empty or unreadable file gives an empty set. Writers use LoadForWrite, so a
+        // save never replaces a file that could not be read.
         try { return File.Exists(StateFile) ? JsonSerializer.Deserialize<Dictionary<string, ModelGroomingPreviewJob>>(File.ReadAllText(StateFile)) ?? new(StringComparer.Ordinal) : new(StringComparer.Ordinal); }
         catch { return new(StringComparer.Ordinal); }
+    }
+
+    private static Dictionary<string, ModelGroomingPreviewJob> LoadForWrite()
+    {
+        // A missing or empty file gives an empty set; a file that cannot be read or parsed throws,
+        // so its stored jobs are not overwritten.
+        if (!File.Exists(StateFile)) return new(StringComparer.Ordinal);
+        var text = File.ReadAllText(StateFile);
+        if (string.IsNullOrWhiteSpace(text)) return new(StringComparer.Ordinal);
+        return JsonSerializer.Deserialize<Dictionary<string, ModelGroomingPreviewJob>>(text) ?? new(StringComparer.Ordinal);
     }
 
     private static void SaveAll(Dictionary<string, ModelGroomingPreviewJob> all)
