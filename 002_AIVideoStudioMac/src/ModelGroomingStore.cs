@@ -8,6 +8,7 @@ namespace AIVideoStudio.Mac;
 public static class ModelGroomingStore
 {
     private static readonly object Gate = new();
+    private static bool loadFailed;
     private static string Root => Path.Combine(AppPaths.RootDirectory, "model-cache", "model-grooming");
     private static string StateFile => Path.Combine(Root, "model-grooming.json");
 
@@ -284,6 +285,7 @@ public static class ModelGroomingStore
 
     private static Dictionary<string, ModelGroomingAsset> Load()
     {
+        loadFailed = false;
         try
         {
             if (!File.Exists(StateFile)) return new(StringComparer.Ordinal);
@@ -297,7 +299,7 @@ public static class ModelGroomingStore
             }
             return loaded;
         }
-        catch { return new(StringComparer.Ordinal); }
+        catch { loadFailed = true; return new(StringComparer.Ordinal); }
     }
 
     /// <summary>
@@ -306,6 +308,8 @@ public static class ModelGroomingStore
     /// </summary>
     private static void SaveAll(Dictionary<string, ModelGroomingAsset> all)
     {
+        // An index that could not be read on the last load is never overwritten with a partial store.
+        if (loadFailed) throw new IOException("模特妆发索引读取失败，已停止写入。");
         Directory.CreateDirectory(Root);
         var temporary = StateFile + ".tmp";
         File.WriteAllText(temporary, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
