@@ -143,9 +143,9 @@ public sealed class MacMediaPreparation
         if (maxSeconds != null && maxSeconds.Value > 0 && duration > requested && requested >= 1.0 / 30)
             // 超出上限时按 30 fps 帧边界截断。
             length = Math.Floor(requested * 30) / 30;
-        // A wider tolerance of one frame plus 10 ms is allowed when a capped conversion keeps the
+        // A wider tolerance of one frame plus 10 ms is allowed when a conversion keeps the
         // whole source, since frame rounding may lengthen it; otherwise 10 ms.
-        double durationTolerance = maxSeconds != null && (requested <= 0 || duration < requested - 1.0 / 30) ? 1.0 / 30 + 0.01 : 0.01;
+        double durationTolerance = length >= duration ? 1.0 / 30 + 0.01 : 0.01;
         return await WithOutputAsync(directory, tail ? "tail" : "reference", ".mp4", async output =>
         {
             // Tail clips start length seconds before the end, clamped at zero for short sources.
