@@ -79,7 +79,7 @@ internal IReadOnlyList<ImagePreviewEntry> Previews()=>new[]{new ImagePreviewEntr
 internal Task<string> LoadOriginal(CancellationToken ct)=>view.PreviewOriginal(S(P(original),"file_id"),ct);
 internal bool Brushing()=>open&&tool.SelectedIndex==0;
 internal void ToolChanged(object? sender,SelectionChangedEventArgs e){
- mask.IsHitTestVisible=tool.SelectedIndex==1;
+ mask.IsHitTestVisible=tool.SelectedIndex==0;
 }
 internal void Dot(Point p){
  var dot=new Ellipse{Width=Value(brush),Height=Value(brush),Fill=Brush.Parse("#88FF3250")};
