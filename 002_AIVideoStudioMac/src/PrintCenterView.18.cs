@@ -58,7 +58,7 @@ internal sealed partial class PrintCenterView : UserControl
             // The switching flag blocks re-entrant selection, tool and face handlers while saving,
             // loading and reading the image; any failure or a cancelled modal puts the combo back
             // on the old index so the view and current stay consistent.
-            try { if(!await RunModal(async()=>{ switching=true; try { Save(); current=choices.SelectedIndex; Load(); await LoadImage(); } finally { switching=false; } }, "正在切换颜色图片...", true, false)) choices.SelectedIndex=old; } catch { choices.SelectedIndex=old; }
+            try { var next=choices.SelectedIndex; if(!await RunModal(async()=>{ switching=true; try { if(!await Save()) throw new InvalidOperationException("颜色草稿保存失败，请重试。"); current=next; Load(); await LoadImage(); } finally { switching=false; } }, "正在切换颜色图片...", true, false)) choices.SelectedIndex=old; } catch { choices.SelectedIndex=old; }
         };
         // A dirty draft is saved before switching faces; if the save fails, throws or the user
         // declines, the face selector is reset to the previous face.
@@ -78,7 +78,7 @@ internal sealed partial class PrintCenterView : UserControl
         // At least one color must remain. Removing drops the variant, its draft state for this
         // face and its image at the same index; style variants are trimmed only for a blank
         // without a style id whose lists were exactly one longer, so indexes stay aligned.
-        var addColor=Action("添加独立颜色",()=>{Save();result.Variants.Add(new ColorVariant{Color=string.IsNullOrWhiteSpace(color.Text)?"独立颜色":color.Text!.Trim(),SizeTo=result.BaseSize});Sync();current=result.Variants.Count-1;Load();_=LoadImage();}); var removeColor=Action("移除此颜色",async()=>{if(result.Variants.Count<=1){await Alert("无法移除","至少需要保留一个当前胚衫自己的颜色。");return;}var removed=result.Variants[current].Color;if(!await Ask("移除颜色",$"移除「{removed}」会删除该颜色在本胚衫中的印花图片和标定草稿。\n确定继续吗？","移除颜色"))return;result.Variants.RemoveAt(current);states.Remove(LPrintCalibrationState.CompositeKey(current,face));style.images.RemoveAt(current);if(S(node,"style_id").Length==0&&style.variants.Count==result.Variants.Count-1)style.variants.RemoveAt(current);Sync();current=Math.Min(current,result.Variants.Count-1);Load();await LoadImage();});
+        var addColor=Action("添加独立颜色",()=>{Save();result.Variants.Add(new ColorVariant{Color=string.IsNullOrWhiteSpace(color.Text)?"独立颜色":color.Text!.Trim(),SizeTo=result.BaseSize});Sync();current=result.Variants.Count-1;Load();_=LoadImage();}); var removeColor=Action("移除此颜色",async()=>{if(result.Variants.Count<=1){await Alert("无法移除","至少需要保留一个当前胚衫自己的颜色。");return;}var removed=result.Variants[current].Color;if(!await Ask("移除颜色",$"移除「{removed}」会删除该颜色在本胚衫中的印花图片和标定草稿。\n确定继续吗？","移除颜色"))return;result.Variants.RemoveAt(current);states.Remove(LPrintCalibrationState.CompositeKey(current,face));style.images.RemoveAt(current);if(S(node,"style_id").Length==0&&style.variants.Count==result.Variants.Count+1)style.variants.RemoveAt(current);Sync();current=Math.Min(current,result.Variants.Count-1);Load();await LoadImage();});
         var confirm=Action("核对完成，确认此面标定",()=>ConfirmCurrent(false));confirm.Name="PrintCalibrationConfirm";
         var aiConsent=new CheckBox { Name="PrintCalibrationAiConsent",Content="确认本次全部底图 AI 预标定，分析费用 ¥0.20；草稿须逐张核对" };
         var aiStatus=Label("",14); aiStatus.Name="PrintCalibrationAiStatus"; var aiProgress=new ProgressBar { Name="PrintCalibrationAiProgress",IsVisible=false,IsIndeterminate=true };
