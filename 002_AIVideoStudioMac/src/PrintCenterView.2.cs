@@ -286,7 +286,7 @@ internal sealed partial class PrintCenterView : UserControl
                     var row = new Border { BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1), Padding = new Thickness(12), Child = new StackPanel { Spacing = 10 } };
                     var content = (StackPanel)row.Child;
                     var check = new CheckBox { Content = "选择", IsChecked = selected.Contains(id) };
-                    check.IsCheckedChanged += (_, _) => { if (check.IsChecked == true) selected.Add(id); else selected.Remove(id); count.Text = "已选 " + selected.Count; all.Content = items.Length > 0 && items.All(i => selected.Contains(S(i, "id"))) ? "取消本页" : "选择本页"; };
+                    check.IsCheckedChanged += (_, _) => { if (check.IsChecked == true) selected.Add(id); else selected.Remove(id); count.Text = "已选 " + selected.Count; apply.IsEnabled = !confirming && selected.Count != 0; all.Content = items.Length > 0 && items.All(i => selected.Contains(S(i, "id"))) ? "取消本页" : "选择本页"; };
                     content.Children.Add(Row(check, Label(S(item, "name"), 16, true)));
                     content.Children.Add(Label(S(item, "source_type") == "ai_generated" ? "AI 生成" : S(item, "source_type") == "product_base" ? "产品底图" : "上传", 12));
                     content.Children.Add(Label(PrintValidationText(item), 13));
