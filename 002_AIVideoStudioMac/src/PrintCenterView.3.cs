@@ -150,7 +150,7 @@ internal sealed partial class PrintCenterView : UserControl
         redoDevelopment.Name = "PrintRedo";
         UpdateEditHistoryControls();
         StackPanel props = Stack([ Row(undoDevelopment, redoDevelopment),
-        Label("编辑" + (side == "front" ? "正面" : "背面") + "印花", 17), Label("宽度 · cm", 14), w, Label("距领口 · cm", 14), o, Label("水平偏移 · cm", 14), cbox, Row(Action("水平居中", () => { RememberEdit(); horizontal = 0; cbox.Value = 0; Save(); return Task.CompletedTask; }, canDevelop), Action("自动大小布局", AutoLayout, canDevelop && design.ValueKind == JsonValueKind.Object)), Label("工艺预览", 14), craft, name, code ]);
+        Label("编辑" + (side == "front" ? "正面" : "背面") + "印花", 17), Label("宽度 · cm", 14), w, Label("距领口 · cm", 14), o, Label("水平偏移 · cm", 14), cbox, Row(Action("水平居中", () => { RememberEdit(); horizontal = 0; cbox.Value = 0; SaveFace(); return Task.CompletedTask; }, canDevelop), Action("自动大小布局", AutoLayout, canDevelop && design.ValueKind == JsonValueKind.Object)), Label("工艺预览", 14), craft, name, code ]);
         Footer(Action("保存草稿 / 生成看款", async () => { SaveFace(); await Save(); }, canDevelop), Action("确认款式 →", async () => { SaveFace(); await SaveStyle(); Status("已确认并保存款式"); Cabinet(); }, canDevelop));
         TabControl tabs = new() { ItemsSource = new[] {
                 new TabItem { Header = "胚衫与印花", Content = new ScrollViewer() },
