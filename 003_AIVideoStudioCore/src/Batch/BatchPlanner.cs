@@ -127,7 +127,7 @@ public static class BatchPlanner
             imageRows.Add(imagePaths);
             notes.Add($"这一组 {imagePaths.Count} 张模特图会用在每一个任务上（顺序 = 分配顺序）。");
         }
-        else if (spec.SingleImageIsSet)
+        else if (!spec.ImagesAreMany && spec.SingleImageIsSet)
         {
             // 整组图片就是每一个任务的输入，不能被拆开一张张发。
             imageRows.Add(imagePaths);
