@@ -138,7 +138,7 @@ using System.Text.Json.Serialization;
         /// </summary>
         public ModelPhotoAsset SourceAsset(int index) => GenerationAssets.ElementAt(index);
         /// <summary>
-        /// The order of checks matters. Background and fixed-action ranges are tested before the
+        /// The order of checks matters. Extra-upload, background and fixed-action ranges are tested before the
         /// Assets range, so those slots keep their own roles. Any other index at or above
         /// Assets.Count falls through to "identity_crop", which covers the crop and the heads. A
         /// negative index throws, because it passes the Assets.Count test and then indexes Assets.
@@ -164,6 +164,7 @@ using System.Text.Json.Serialization;
         /// (extra count follows Assets/IdentityCrop/IdentityHeads/FixedAction/Background) as a
         /// "background_reference" the moment any fixed action is present.
         public string GenerationRole(int index) =>
+            index >= BackgroundBaseIndex + BackgroundRefs.Count && index < BackgroundBaseIndex + BackgroundRefs.Count + ExtraUploads.Count ? ExtraUploads[index - BackgroundBaseIndex - BackgroundRefs.Count].Role :
             index >= BackgroundBaseIndex && index < BackgroundBaseIndex + BackgroundRefs.Count ? "background_reference" :
             index >= FixedActionBaseIndex && index < FixedActionBaseIndex + FixedActionRefs.Count ? "action_reference" :
             index < Assets.Count ? Assets[index].Role : "identity_crop";
