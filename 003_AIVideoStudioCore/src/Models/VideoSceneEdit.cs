@@ -59,7 +59,7 @@ public sealed class VideoSceneEdit
         string.IsNullOrWhiteSpace(Summary) ? Adaptation : Summary,
         TargetScene,
         string.IsNullOrWhiteSpace(Action) ? Adaptation : Action,
-        string.IsNullOrWhiteSpace(Script) ? Injection(this) : Script);
+        string.IsNullOrWhiteSpace(Script) ? Injection(this).Replace("@Video1", "the reference video") : Script);
 
     public VideoSceneEdit WithRecommendationEdit(VideoWorkflowRecommendationEdit edit)
     {
@@ -152,13 +152,14 @@ public sealed class VideoSceneEdit
         Validate(edit);
         return "SELECTED SCENE EDIT (explicit user change; override earlier instructions to preserve the original background/light, without overriding other user edits):\n"
             + $"Replace the original scene {JsonSerializer.Serialize(edit.OriginalScene, SceneTextOptions)} with {JsonSerializer.Serialize(edit.TargetScene, SceneTextOptions)}.\n"
-            + $"Scene adaptation: {ClampAdaptation(!string.IsNullOrWhiteSpace(edit.Adaptation) ? edit.Adaptation : edit.Action, 700)}\n"
+            + $"Scene adaptation: {ClampAdaptation(edit.HasDetailedPlan ? edit.Action : edit.Adaptation, 700)}\n"
             + (edit.Mode == "background"
                 ? "Preserve @Video1's action, timing, camera and framing, and the actual support/contact relationships (rails, walkable surfaces); invent no new choreography or props. "
                 : "Use the reference performance and camera rhythm as motion guidance in the new location. Keep recognizable gestures, gaze changes and turns in the same order and tempo; adapt support-dependent movement into physically plausible level-ground steps and weight shifts where needed. Foot placement and camera height may adapt to the new ground; do not replay actions or invent product-reveal shots. ")
             + "Match lighting, shadows, reflections, occlusions and perspective naturally to the new scene. The scene change does not alter the selected identity authority" + (string.IsNullOrWhiteSpace(identityAlias) ? "" : " (" + identityAlias + ")")
             + ", the supplied items, or the @ImageN numbering; it changes only the environment. "
-            + $"Overlay-cleanup and customer-image-isolation clauses only scope their own rules; they do not forbid this explicitly selected scene change.{BackgroundLock(edit, backgroundAlias)}";
+            + $"Overlay-cleanup and customer-image-isolation clauses only scope their own rules; they do not forbid this explicitly selected scene change.{BackgroundLock(edit, backgroundAlias)}"
+            + (edit.HasDetailedPlan ? "\n" + DetailedContent(edit) : "");
     }
 
     /// <summary>Clamp adaptation text, cutting at a sentence boundary when one lies far enough in.</summary>
