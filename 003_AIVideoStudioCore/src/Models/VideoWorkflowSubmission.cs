@@ -104,7 +104,7 @@ public sealed class VideoWorkflowSubmission
             Prompt = Text(value, "prompt"),
             Seconds = Read(value, "durationSeconds").GetInt32(),
             ExpectedVideoCent = Read(quote, "videoCent").GetInt32(),
-            ExpectedAudioCent = original ? 0
+            ExpectedAudioCent = audioMode == "original" ? 0
                 : audioMode == "none" ? null
                 : required ? Read(quote, "remainingAudioCent").GetInt32()
                 : Read(quote, "audioCent").GetInt32(),
