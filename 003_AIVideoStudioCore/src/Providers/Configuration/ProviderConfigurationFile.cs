@@ -36,13 +36,14 @@ public static class ProviderConfigurationFile
         {
             // A literal null array deserializes to null and becomes empty, so "null" and "[]" both
             // end in the same BadDefinition error below.
-            var list = JsonSerializer.Deserialize<List<ProviderDefinition>>(json, ProviderDefinitionSerializer.Options) ?? [];
+            List<ProviderDefinition> list;
+            try { list = JsonSerializer.Deserialize<List<ProviderDefinition>>(json, ProviderDefinitionSerializer.Options) ?? []; }
+            catch (JsonException error) { throw new VideoStudioException("配置文件不是合法 JSON：" + error.Message, "BadDefinition", error); }
             if (list.Count == 0) throw new VideoStudioException("配置文件里没有接入定义。", "BadDefinition");
             return list;
         }
 
-        // Only the single-object path wraps JsonException; a malformed array lets JsonException
-        // escape unwrapped.
+        // The single-object path wraps JsonException the same way as the array path.
         try { return [ProviderDefinitionSerializer.Deserialize(json)]; }
         catch (JsonException error) { throw new VideoStudioException("配置文件不是合法 JSON：" + error.Message, "BadDefinition", error); }
     }
