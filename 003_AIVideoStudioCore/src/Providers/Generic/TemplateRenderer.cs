@@ -34,7 +34,8 @@ public sealed partial class TemplateRenderer
             var key = match.Groups[1].Value;
             // A known key whose value is null renders as an empty string and is not counted as
             // unresolved.
-            if (_values.TryGetValue(key, out var value)) return value?.ToString() ?? string.Empty;
+            if (_values.TryGetValue(key, out var value))
+                return value is System.Collections.IEnumerable and not string ? JsonSerializer.Serialize(value) : Format(value);
             UnresolvedPlaceholders.Add(key);
             return string.Empty;
         });
