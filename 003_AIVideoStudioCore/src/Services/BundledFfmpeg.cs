@@ -134,8 +134,16 @@ public static class BundledFfmpeg
         var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
         // Both streams are drained together so neither pipe can fill and stall ffmpeg while the
         // other is read.
-        await Task.WhenAll(stderrTask, stdoutTask).ConfigureAwait(false);
-        await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await Task.WhenAll(stderrTask, stdoutTask).ConfigureAwait(false);
+            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch (Exception) { }
+            throw;
+        }
 
         string stderr = stderrTask.Result.Trim();
         string stdout = stdoutTask.Result.Trim();
