@@ -168,7 +168,7 @@ public static class CaptureLookPolicy
                 // A negating or partial phrase such as "only one selfie" blocks the match even if
                 // "all" or "most" also appears. Both phrases must sit within 50 characters of the
                 // cue without crossing a period.
-                bool allMatch = !System.Text.RegularExpressions.Regex.IsMatch(evidence, @"(not|isn't|only one|one of|single|one photo|some of|a few)[^.]{0,50}(selfie|front[- ]facing|mirror|arm[ _'’-]*s?[ _-]*length)") && System.Text.RegularExpressions.Regex.IsMatch(evidence, @"(all|every|entire|mostly|most|majority|each)[^.]{0,50}(selfie|front[- ]facing|mirror|arm[ _'’-]*s?[ _-]*length)");
+                bool allMatch = !System.Text.RegularExpressions.Regex.IsMatch(evidence, @"(not|isn't|only one|one of|single|one photo|some of|a few)[^.]{0,50}(selfie|front[- ]facing|mirror|arm[ _'’-]*s?[ _-]*length)") && System.Text.RegularExpressions.Regex.IsMatch(evidence, @"\b(all|every|entire|mostly|most|majority|each)\b[^.]{0,50}(selfie|front[- ]facing|mirror|arm[ _'’-]*s?[ _-]*length)");
                 // Here a selfie needs both a selfie word in the evidence and enough backing.
                 // Backing means at least half of the reference photos are dedicated selfies, or
                 // the evidence says all or most of them are. With 6 references, 3 selfies passes
