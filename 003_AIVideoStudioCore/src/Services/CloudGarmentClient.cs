@@ -746,17 +746,18 @@ public sealed class CloudGarmentClient
             using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,timeout.Token).ConfigureAwait(false);
             await CheckAsync(response,timeout.Token);
             // A 200 means the server ignored the range and is sending the whole file. Progress and
-            // the hash are reset and the request is repeated.
-            if(response.StatusCode==HttpStatusCode.OK){offset=0;hash.Initialize();continue;}
+            // the hash are reset and the whole file is read from the start.
+            var full=response.StatusCode==HttpStatusCode.OK;
+            if(full&&offset>0){offset=0;hash.Initialize();}
             // The echoed download id must match the one sent, so a response from another download
             // cannot be appended.
-            if(!response.Content.Headers.TryGetValues("X-Download-Id",out var ids)||ids.First()!=rangeId)throw new IOException("导出压缩文件范围校验失败");
+            if(!full&&(!response.Headers.TryGetValues("X-Download-Id",out var ids)||ids.First()!=rangeId))throw new IOException("导出压缩文件范围校验失败");
             var expectedLength=total-offset;
             // The range must run exactly from the offset to the end. For example, with total 1000
             // and offset 400, the response must have length 600 and range 400-999/1000.
             if(response.Content.Headers.ContentLength!=expectedLength||
-               response.Content.Headers.ContentRange is not{} contentRange||contentRange.Unit!="bytes"||
-               contentRange.From!=offset||contentRange.To!=total-1||contentRange.Length!=total)
+               !full&&(response.Content.Headers.ContentRange is not{} contentRange||contentRange.Unit!="bytes"||
+               contentRange.From!=offset||contentRange.To!=total-1||contentRange.Length!=total))
                 throw new IOException("导出压缩文件范围校验失败");
             Directory.CreateDirectory(Path.GetDirectoryName(path)??root);
             await using var input=await response.Content.ReadAsStreamAsync(timeout.Token).ConfigureAwait(false);
@@ -781,9 +782,10 @@ public sealed class CloudGarmentClient
                 throw new IOException("导出压缩文件校验失败，请重新导出");
             }
             var zip=Path.Combine(root,sha+".zip");
-            // Finished files are named by their digest. If that name is already taken, a randomly
+            // Finished files are named by their digest. If that name is already taken by another file, a randomly
             // suffixed copy is written, but the digest-named path is what gets returned.
-            if(!File.Exists(zip))File.Move(path,zip);else{var suffix=Path.GetRandomFileName();File.Copy(path,Path.Combine(root,sha+"."+suffix+".zip"));File.Delete(path);}
+            if(Path.GetFullPath(path)==Path.GetFullPath(zip)){}
+            else if(!File.Exists(zip))File.Move(path,zip);else{var suffix=Path.GetRandomFileName();File.Copy(path,Path.Combine(root,sha+"."+suffix+".zip"));File.Delete(path);}
             return zip;
         }
     }
