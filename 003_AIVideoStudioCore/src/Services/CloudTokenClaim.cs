@@ -98,6 +98,7 @@ public static class CloudAdmin
     /// <summary>kind 为 account 且 role 为 admin 或 owner 时成立；子账号一律不成立。</summary>
     public static bool IsSignedInAsAdmin(Models.AppSettings settings)
     {
+        if (!CloudIdentity.IsUsingMainAccount(settings)) return false;
         var claim = CloudTokenClaims.Read(PickToken(settings));
         return claim is not null && claim.Kind == "account" && CloudRoles.IsAdmin(claim.Role);
     }
