@@ -76,7 +76,7 @@ public static class CoverPosterPromptRenderer
         if (hasLookReference)
         {
             prompt.AppendLine($"Reference {referenceBase} is the evolved look target and the sole outfit truth for this cover. Preserve its complete outfit, silhouette, proportions, colors, material appearance, construction, layering, footwear and carried accessories exactly as shown. Do not replace, shorten, lengthen, recolor, restyle, cover or add a different garment in the same wearing role. The final cover may change the pose, camera distance and background to fit the poster, but not the outfit.");
-            prompt.AppendLine("Do not copy the evolved look's face, skin tone, hair color, background, text or logos; identity comes only from Reference 1.");
+            prompt.AppendLine("Do not copy the evolved look's face, skin tone, hair color, background, text or logos; " + (hasModel ? "identity comes only from Reference 1." : "no identity image is supplied."));
         }
         else
         {
