@@ -284,7 +284,7 @@ public static class DetailProductionAnalysisParser
             }
         }
 
-        return repaired ? rootObject.ToJsonString() : json;
+        return repaired || rootObject.Parent is not null ? rootObject.ToJsonString() : json;
     }
 
     /// <summary>
