@@ -352,7 +352,7 @@ public static class DetailProductionAutomaticRecipeBuilder
             || !facts.SizeTable.All(row => HasUsableEvidence(row.Size, input)
                 && row.Measurements.Count > 0
                 && row.Measurements.Count <= template.MaxMeasurements
-                && row.Measurements.All(cell => HasUsableEvidence(cell.Value, input)))
+                && row.Measurements.All(cell => !string.IsNullOrWhiteSpace(cell.Key) && HasUsableEvidence(cell.Value, input)))
             ? Array.Empty<DetailProductionSizeRow>()
             : facts.SizeTable;
         var fields = new Dictionary<string, string>(StringComparer.Ordinal);
