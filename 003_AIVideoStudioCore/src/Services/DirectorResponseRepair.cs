@@ -32,9 +32,8 @@ public static class DirectorResponseRepair
                         item["EvidenceSources"]=new JsonArray(photoIndexes.Select(i=>(JsonNode)JsonValue.Create(i)!).ToArray());
                         changed=true;
                     }
-                    // GetValue<string> throws if Observation is present but not a string, so a
-                    // non-string Observation escapes this method as an exception.
-                    if(!HasText(item["Rule"])) { item["Rule"]=item["Observation"]?.GetValue<string>()??"Retain the observed reference relationship."; changed=true; }
+                    // An Observation that is present but not a string falls back to the default rule.
+                    if(!HasText(item["Rule"])) { item["Rule"]=item["Observation"] is JsonValue obs && obs.TryGetValue<string>(out var observation) ? observation : "Retain the observed reference relationship."; changed=true; }
                     if(!HasText(item["ReuseCondition"])) { item["ReuseCondition"]="Apply only within this task's supplied scene and references."; changed=true; }
                 }
             }
@@ -48,7 +47,7 @@ public static class DirectorResponseRepair
         if(root["WearingEvidence"]==null) { root["WearingEvidence"]=new JsonArray(); changed=true; }
         if(spec.PhotoPromptConflictFixVersion>=1 && root["IdentityContracts"] is JsonObject contracts)
             foreach(var contract in contracts)
-                if(contract.Value is JsonObject values && values["Lock"]?.GetValue<string>() is {} lockText && !string.IsNullOrWhiteSpace(lockText))
+                if(contract.Value is JsonObject values && values["Lock"] is JsonValue lockValue && lockValue.TryGetValue<string>(out var lockText) && !string.IsNullOrWhiteSpace(lockText))
                 {
                     var safe=PhotoEnglish.SanitizeIdentityLock(lockText);
                     if(!string.Equals(safe,lockText,StringComparison.Ordinal)) { values["Lock"]=safe; changed=true; }
