@@ -124,12 +124,13 @@ public class FallbackVideoFrames : IVideoFrameSource
                 throw;
             }
             catch (Exception exception)
+                when (!(exception is OperationCanceledException && cancellationToken.IsCancellationRequested))
             {
                 LastDecodePath = null;
                 // Passing the same name twice makes BuildCombinedFailure see single == true. It
                 // then reports one decoder and skips the fallback story.
                 throw BuildCombinedFailure(
-                    videoPath, codec, onlyName, null, onlyName, exception);
+                    videoPath, codec, onlyName, exception, onlyName, exception);
             }
         }
 
@@ -168,6 +169,7 @@ public class FallbackVideoFrames : IVideoFrameSource
             }
         }
         catch (Exception exception)
+            when (!(exception is OperationCanceledException && cancellationToken.IsCancellationRequested))
         {
             firstError = exception;
         }
@@ -198,6 +200,7 @@ public class FallbackVideoFrames : IVideoFrameSource
                 "FrameExtractionEmpty");
         }
         catch (Exception secondError)
+            when (!(secondError is OperationCanceledException && cancellationToken.IsCancellationRequested))
         {
             LastDecodePath = null;
             _log?.Invoke($"抽帧：两条路都没成（{secondName}：{Describe(secondError)}）—— 下面把两句都报给用户。");
