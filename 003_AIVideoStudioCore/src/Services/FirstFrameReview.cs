@@ -65,7 +65,7 @@ checks覆盖每张来源图。存在major_difference时不能passed=true；没�
             var existing = job.FirstFramePath;
             if (string.IsNullOrWhiteSpace(existing) || !File.Exists(existing)) throw new VideoStudioException("待复核首帧不存在。", "FirstFrameMissing");
             var existingFingerprint = Fingerprint(sources, existing, binding, initialPrompt, aspect);
-            if (job.FirstFrameReviewFingerprint == existingFingerprint) return;
+            if (job.FirstFrameReviewFingerprint == existingFingerprint || job.FirstFrameReviewFingerprint == "diagnostic:" + existingFingerprint) return;
             try
             {
                 var verdict = await review(existing, "原始生成文案（待核对）：\n" + initialPrompt + "\n固定来源绑定：\n" + binding + "\n画幅：" + aspect, token).ConfigureAwait(false);
@@ -77,7 +77,7 @@ checks覆盖每张来源图。存在major_difference时不能passed=true；没�
             catch (Exception ex) { diagnostics.Record("first_frame_review_error", ex.Message); }
             // Stored even when the review threw, so the same frame and sources are not reviewed
             // and billed again on the next run.
-            job.FirstFrameReviewFingerprint = existingFingerprint;
+            job.FirstFrameReviewFingerprint = "diagnostic:" + existingFingerprint;
             persist();
             return;
         }
