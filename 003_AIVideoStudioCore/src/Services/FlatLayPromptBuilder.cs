@@ -222,6 +222,8 @@ public static partial class FlatLayPromptBuilder
             lines.Add(subject + " " + putOntoClause);
             // Trailing '.' and ';' are trimmed because the sentence adds its own ';' right after
             // the waistband text.
+            if (item.Position == "lower_body" && !string.IsNullOrWhiteSpace(item.Waistband) && names.Length == 0)
+                return Decline($"单品 {item.Name} 没有来源图片");
             if (item.Position == "lower_body" && !string.IsNullOrWhiteSpace(item.Waistband))
                 lines.Add($"WAISTBAND — {names[0]}'s waistband: {item.Waistband.Trim().TrimEnd('.', ';')}; copy the waistband exactly, including where the drawstring leaves the band.");
         }
@@ -260,10 +262,11 @@ public static partial class FlatLayPromptBuilder
                 if (direction is not null) keptOverLines.Add(direction);
             }
         }
-        // The same condition also drops the timeline-based keep directions and the headwear flag
-        // that were added after the first clearing.
+        // The same condition also drops the timeline-based keep names, keep directions and the
+        // headwear flag that were added after the first clearing.
         if (VideoAccessoryRemoval.HasUntranslatableCustom(explicitRemovalLabels))
         {
+            keepReferenceLabels.Clear();
             keptOverLines.Clear();
             headwearOnHead = false;
             timelineSpec = false;
