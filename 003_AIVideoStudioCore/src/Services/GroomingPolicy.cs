@@ -150,7 +150,7 @@ public static class GroomingPolicy
 
         var hasMakeup = Regex.IsMatch(
             value,
-            "\\b(brow|eye|eyeliner|eyeshadow|lash|mascara|liner|blush|cheek|lip)\\b",
+            "\\b(brow|eye|eyeliner|eyeshadow|lash|mascara|liner|blush|cheek|lip)",
             RegexOptions.IgnoreCase);
         var hasHair = Regex.IsMatch(
             value,
