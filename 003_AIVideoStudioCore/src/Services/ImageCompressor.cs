@@ -78,10 +78,13 @@ public static class ImageCompressor
             {
                 // An undecodable file is sent as the original rather than failing the analysis.
                 if(bitmap is null)return sourcePath;
-                int longEdge=Math.Max(bitmap.Width,bitmap.Height);
+                using var codec=SKCodec.Create(sourcePath);
+                using var oriented=OrientSmallReference(bitmap,codec?.EncodedOrigin??SKEncodedOrigin.TopLeft);
+                var analysisSource=oriented??bitmap;
+                int longEdge=Math.Max(analysisSource.Width,analysisSource.Height);
                 double scale=longEdge>maximumLongEdge?(double)maximumLongEdge/longEdge:1d;
-                int width=Math.Max(1,(int)Math.Round(bitmap.Width*scale)),height=Math.Max(1,(int)Math.Round(bitmap.Height*scale));
-                using var candidate=scale<1d?bitmap.Resize(new SKImageInfo(width,height),new SKSamplingOptions(SKCubicResampler.Mitchell)):bitmap.Copy();
+                int width=Math.Max(1,(int)Math.Round(analysisSource.Width*scale)),height=Math.Max(1,(int)Math.Round(analysisSource.Height*scale));
+                using var candidate=scale<1d?analysisSource.Resize(new SKImageInfo(width,height),new SKSamplingOptions(SKCubicResampler.Mitchell)):analysisSource.Copy();
                 if(candidate is null)return sourcePath;
                 var target=targetBasePath+".jpg";
                 var directory=Path.GetDirectoryName(target);
@@ -163,9 +166,11 @@ public static class ImageCompressor
     public static string PrepareForPrintCenter(string sourcePath,string targetBasePath,int shortEdge=1080,Action<string>? log=null)
     {
         if(!File.Exists(sourcePath))throw new VideoStudioException("找不到胚衫底图："+sourcePath,"ImageNotFound");
-        // This decodes the full file without a pixel budget or an orientation step, unlike the
-        // other prepare methods.
-        using var bitmap=SKBitmap.Decode(sourcePath)??throw new VideoStudioException("胚衫底图无法解码，请换一张 PNG/JPG/WebP 图片。","ImageDecodeFailed");
+        // This decodes the full file without a pixel budget, unlike the other prepare methods.
+        using var decodedBitmap=SKBitmap.Decode(sourcePath)??throw new VideoStudioException("胚衫底图无法解码，请换一张 PNG/JPG/WebP 图片。","ImageDecodeFailed");
+        using var codec=SKCodec.Create(sourcePath);
+        using var oriented=OrientSmallReference(decodedBitmap,codec?.EncodedOrigin??SKEncodedOrigin.TopLeft);
+        var bitmap=oriented??decodedBitmap;
         // Scale so the short edge becomes `shortEdge` and the long edge stays within 4096px (no upscale: if already ≤ target, keep 1:1).
         var minEdge=Math.Min(bitmap.Width,bitmap.Height);
         var maxEdge=Math.Max(bitmap.Width,bitmap.Height);
@@ -580,7 +585,10 @@ public static class ImageCompressor
 
         private static Result Compress(string sourcePath,string targetBasePath,long originalBytes,Action<string>? log,int maxLongEdge=MaxLongEdge, long targetMaxBytes=TargetMaxBytes,long hardMaxBytes=HardMaxBytes, long maxDirectDecodePixels=MaxDirectDecodePixels)
     {
-        using var bitmap=DecodeForTarget(sourcePath, maxLongEdge, out var sourceSize, maxDirectDecodePixels)??throw new VideoStudioException("这张图片读不出来（格式可能不受支持）。请换一张 JPG/PNG/WEBP 图片。","AssetImportFailed");
+        using var decodedBitmap=DecodeForTarget(sourcePath, maxLongEdge, out var sourceSize, maxDirectDecodePixels)??throw new VideoStudioException("这张图片读不出来（格式可能不受支持）。请换一张 JPG/PNG/WEBP 图片。","AssetImportFailed");
+        using var codec=SKCodec.Create(sourcePath);
+        using var oriented=OrientSmallReference(decodedBitmap,codec?.EncodedOrigin??SKEncodedOrigin.TopLeft);
+        var bitmap=oriented??decodedBitmap;
         bool keepAlpha=bitmap.AlphaType!=SKAlphaType.Opaque&&HasTransparency(bitmap);
         int longEdge=Math.Max(bitmap.Width,bitmap.Height);
         double scale=longEdge>maxLongEdge?(double)maxLongEdge/longEdge:1;
