@@ -1288,7 +1288,10 @@ public static class ImageOrderPrompt
                             "reference shows them, and are NOT replaced.\n");
             }
             body.Append($"· The number of people above is authoritative: there are exactly {castCount} " +
-                        "people on screen and all of them are replaced. If any other part of this prompt " +
+                        (personIndices.Count >= castCount
+                            ? "people on screen and all of them are replaced. "
+                            : "people on screen, and only those listed above are replaced. ") +
+                        "If any other part of this prompt " +
                         "describes the action as if only ONE person were there - for example calling " +
                         "someone \"a central figure\", or writing \"the person\" as though that one person " +
                         "did everything on their own - that part is WRONG about how many people are there; " +
