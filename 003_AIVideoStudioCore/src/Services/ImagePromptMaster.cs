@@ -279,10 +279,9 @@ FINAL =
         if (!roles.IsValid) throw new ArgumentException("保留人像需要模特图、参考模特图，且不能包含独立形象图。", nameof(roles));
         var reference = roles.BodyCount + 1;
         var models = string.Join("、", Enumerable.Range(1, roles.BodyCount).Select(i => $"@image{i}"));
-        // In this mode IsValid requires IdentityCount 0, so products follow directly after the
-        // scenes.
+        // Products follow the scenes and the identity image, if one is present.
         var products = roles.ProductCount > 0
-            ? $"产品图 {string.Join("、", Enumerable.Range(roles.BodyCount + roles.StyleCount + 1, roles.ProductCount).Select(i => $"@image{i}"))} 仅补充同一套服装商品的结构、颜色、纹理和细节。"
+            ? $"产品图 {string.Join("、", Enumerable.Range(roles.BodyCount + roles.StyleCount + roles.IdentityCount + 1, roles.ProductCount).Select(i => $"@image{i}"))} 仅补充同一套服装商品的结构、颜色、纹理和细节。"
             : "未提供产品图，不虚构商品细节。";
         return $"编辑参考模特图 @image{reference} 中原本的人物，为这个人更换完整穿搭。输出仍是参考图中的这个人；不是把服装模特搬到参考背景里。人物身份优先于服装来源图的任何人物信息。\n" +
             $"模特图 {models} 仅提供服装设计、剪裁、颜色、材质和穿着细节，不参考这些图中的人脸、头发或人物身份。模特图中的主图、侧面图和局部人像均不提供身份。\n" +
@@ -610,10 +609,10 @@ FINAL =
     {
         var modelRef = Markers(1, roles.BodyCount);
         var sceneRef = Markers(roles.BodyCount + 1, roles.StyleCount);
-        var identityRef = Markers(roles.BodyCount + roles.StyleCount + 1, 1);
-        // Product numbers skip one slot after the scenes, leaving room for the single identity
-        // image. With one model and one scene, the products start at @image4.
-        var detail = roles.ProductCount > 0 ? $"；{Markers(roles.BodyCount + roles.StyleCount + 2, roles.ProductCount)} = SOURCE PERSON 身上那套服装的细节图（同一件衣服的面料 / 纹理 / 图案 / 缝线 / 纽扣 / 拉链）" : string.Empty;
+        var identityRef = Markers(roles.BodyCount + roles.StyleCount + 1, roles.IdentityCount);
+        // Product numbers start after the scenes and the identity image, if any. With one model,
+        // one scene and one identity image, the products start at @image4.
+        var detail = roles.ProductCount > 0 ? $"；{Markers(roles.BodyCount + roles.StyleCount + roles.IdentityCount + 1, roles.ProductCount)} = SOURCE PERSON 身上那套服装的细节图（同一件衣服的面料 / 纹理 / 图案 / 缝线 / 纽扣 / 拉链）" : string.Empty;
         return $"【本次编号】编号按上传顺序：{modelRef} = SOURCE PERSON（要迁进去的人与他/她的整套穿搭）；{sceneRef} = TARGET PHOTO（本张的现场）；{identityRef} = IDENTITY（脸 / 五官 / 发型）{detail}。";
     }
 
