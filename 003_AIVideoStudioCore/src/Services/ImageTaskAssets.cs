@@ -145,7 +145,9 @@ public static class ImageTaskAssets
         // The appearance image is only copied for model capture without a preserved reference
         // portrait; later branches may clear or replace it.
         record.AppearanceImagePath = record.PhotoCaptureMode == PhotoCaptureMode.Product ||
-                                     record.ImagePreserveReferencePortrait ||
+                                     (record.ImageGenerationContractVersion >= 2
+                                         ? record.ImageIdentitySource == ModelPhotoIdentitySource.Photography
+                                         : record.ImagePreserveReferencePortrait) ||
                                      string.IsNullOrWhiteSpace(appearanceImagePath)
             ? null
             : CopyOne(appearanceImagePath, workDirectory, "appearance");
