@@ -426,6 +426,7 @@ public sealed partial class JobRunner
 
         var maskDirectory = Path.Combine(workDirectory, "masked-faces");
         var maskedAny = false;
+        var maskFailed = false;
         // Masked path -> the customer's ORIGINAL file, per uploaded person image:
         // the chronicle records the originals (it must SEE what the person looked
         // like), while the provider sends the face-masked copies.
@@ -458,6 +459,7 @@ public sealed partial class JobRunner
                 // A thrown masking failure keeps the original image, which may still carry the
                 // face, and the job continues.
                 _logger.Write($"请求前遮罩客户图脸部失败，仍原样发送（可能保留原脸）：{ex.Message}");
+                maskFailed = true;
                 return path;
             }
         }
@@ -476,8 +478,8 @@ public sealed partial class JobRunner
                 "，已把客户图里的脸遮掉。");
         }
 
-        // PersonMaskFailed is always false on this path.
-        return (remask, extraImages, products, false, maskedAny, maskedOriginals);
+        // PersonMaskFailed is true when any masking attempt threw.
+        return (remask, extraImages, products, maskFailed, maskedAny, maskedOriginals);
     }
 
     private Task<IPersonReplacementProvider> CreateProviderAsync(AppSettings settings,
