@@ -194,9 +194,9 @@ public sealed partial class JobStore
         }
         catch (Exception)
         {
-            return mine;
+            throw;
         }
-        // An empty or unreadable disk list means nothing to merge, so the caller's jobs are
+        // An empty disk list means nothing to merge, so the caller's jobs are
         // written as they are.
         if (disk.Count == 0) return mine;
         var mineIds = mine.Select(j => j.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
