@@ -22,6 +22,7 @@ public static partial class LivePhotoVideo
             var read = stream.Read(prefix, 0, prefix.Length);
             var xml = System.Text.Encoding.ASCII.GetString(prefix, 0, read);
             var match = MotionLengthPattern().Match(xml);
+            while (match.Success && match.Groups[1].Value.TrimStart('0').Length == 0) match = match.NextMatch();
             // The length must be more than 1 KB and less than the whole file, so the video start
             // computed below lies inside the file after the JPEG data.
             if (!match.Success || !long.TryParse(match.Groups[1].Value, out var videoLength) || videoLength <= 1024 || videoLength >= size) return false;
@@ -49,6 +50,7 @@ public static partial class LivePhotoVideo
             var headLength = Math.Min(data.Length, 262_144);
             var xml = System.Text.Encoding.ASCII.GetString(data, 0, headLength);
             var match = MotionLengthPattern().Match(xml);
+            while (match.Success && match.Groups[1].Value.TrimStart('0').Length == 0) match = match.NextMatch();
             // Here any positive length is accepted, unlike IsLivePhoto, which requires more than
             // 1024 bytes.
             if (!match.Success || !long.TryParse(match.Groups[1].Value, out var videoLength) || videoLength <= 0 || videoLength >= data.Length)
