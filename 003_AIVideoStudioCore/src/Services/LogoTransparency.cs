@@ -17,7 +17,8 @@ public static class LogoTransparency
         ArgumentException.ThrowIfNullOrWhiteSpace(sourcePath);
         ArgumentException.ThrowIfNullOrWhiteSpace(destinationPath);
         using var bitmap = SKBitmap.Decode(sourcePath) ?? throw new InvalidDataException("Logo 图片无法读取，请换一张 PNG/JPG/WEBP。");
-        using var transparent = bitmap.Copy(SKColorType.Rgba8888) ?? throw new InvalidDataException("Logo 图片无法转换为透明画布。");
+        using var transparent = new SKBitmap(bitmap.Width, bitmap.Height, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+        if (!bitmap.ScalePixels(transparent, SKFilterQuality.None)) throw new InvalidDataException("Logo 图片无法转换为透明画布。");
         var width = transparent.Width;
         var height = transparent.Height;
         if (width < 1 || height < 1) throw new InvalidDataException("Logo 图片为空。");
