@@ -413,10 +413,12 @@ public static class MediaProbe
     /// 传 null 时只做格式合法性检查（大小为 0、完全不像媒体文件之类的一目了然的错误）。</param>
     public static MediaValidationResult ValidateAgainstLimits(MediaInfo info, MediaKindLimits? limits)
     {
-        // Without limits, the kind is guessed from the container name. Only the six names in
-        // IsVideoContainer count as video, so for example a .flv file is treated as an image here.
+        // Without limits, the kind is guessed from the container name or the file extension. The
+        // names in IsVideoContainer and the extensions in UniversalVideoExtensions count as video.
         MediaKind kind = limits?.Kind
-            ?? (IsVideoContainer(info.Container) ? MediaKind.Video : MediaKind.Image);
+            ?? (IsVideoContainer(info.Container)
+                || UniversalVideoExtensions.Contains(Path.GetExtension(info.FileName).ToLowerInvariant())
+                ? MediaKind.Video : MediaKind.Image);
         var blocking = new List<string>();
         var advisories = new List<string>();
         string ext = Path.GetExtension(info.FileName).ToLowerInvariant();
