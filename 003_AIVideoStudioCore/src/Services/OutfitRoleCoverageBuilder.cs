@@ -158,6 +158,9 @@ public static class OutfitRoleCoverageBuilder
                     }
                     break;
                 }
+                case "legs":
+                    AddOr(piece, "legs");
+                    break;
                 default:
                     Add(piece);
                     break;
