@@ -166,7 +166,7 @@ public static class PhotoWhiteModelStore
                 Kind = "user",
                 Category = "我的"
             };
-            var entries = ReadIndex();
+            var entries = ReadIndexForWrite();
             entries.Add(item);
             WriteIndex(entries);
             return new PhotoWhiteModelEntry(modelId, name, path, item.Hash, "user",
@@ -179,7 +179,7 @@ public static class PhotoWhiteModelStore
         if (string.IsNullOrWhiteSpace(id)) return false;
         lock (Gate)
         {
-            var entries = ReadIndex();
+            var entries = ReadIndexForWrite();
             var item = entries.FirstOrDefault(item =>
                 string.Equals(item.Id, id, StringComparison.OrdinalIgnoreCase));
             if (item == null) return false;
@@ -277,7 +277,7 @@ public static class PhotoWhiteModelStore
             {
                 if (additions.Count > 0)
                 {
-                    var entries = ReadIndex();
+                    var entries = ReadIndexForWrite();
                     entries.AddRange(additions);
                     WriteIndex(entries);
                 }
@@ -350,8 +350,8 @@ public static class PhotoWhiteModelStore
     }
 
     /// <summary>
-    /// An unreadable or corrupt index reads as empty, and the next write then replaces it with only
-    /// the new entries.
+    /// An unreadable or corrupt index reads as empty; writes re-read it with ReadIndexForWrite, so
+    /// only a corrupt index is replaced with the new entries.
     /// </summary>
     static List<StoredModel> ReadIndex()
     {
@@ -361,6 +361,14 @@ public static class PhotoWhiteModelStore
             return JsonSerializer.Deserialize<List<StoredModel>>(File.ReadAllText(IndexFile)) ?? new();
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { return new(); }
+    }
+
+    static List<StoredModel> ReadIndexForWrite()
+    {
+        if (!File.Exists(IndexFile)) return new();
+        var text = File.ReadAllText(IndexFile);
+        try { return JsonSerializer.Deserialize<List<StoredModel>>(text) ?? new(); }
+        catch (JsonException) { return new(); }
     }
 
     /// <summary>
