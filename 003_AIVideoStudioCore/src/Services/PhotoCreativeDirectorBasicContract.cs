@@ -155,7 +155,7 @@ public static class PhotoDirectorBasicCompiler
     /// A missing or non-integer ID throws instead of defaulting, since IDs drive the binding
     /// checks.
     /// </summary>
-    private static int Integer(JsonElement value,string name){var item=Get(value,name);return item.TryGetInt32(out var number)?number:throw PhotoCreativeValidator.Invalid("Missing integer ID: "+name);}
+    private static int Integer(JsonElement value,string name){var item=Get(value,name);return item.ValueKind==JsonValueKind.Number&&item.TryGetInt32(out var number)?number:throw PhotoCreativeValidator.Invalid("Missing integer ID: "+name);}
     /// <summary>
     /// Absent and null become empty text, arrays are joined by newlines, and numbers or objects are
     /// kept as their JSON text.
