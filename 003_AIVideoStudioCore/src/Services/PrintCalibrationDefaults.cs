@@ -28,19 +28,19 @@ public static class PrintCalibrationDefaults
         // Top sits 6 cm below the neck line; at 20 px/cm that is 120 px, clamped to stay at least
         // 1 px above bottom.
         double top = Math.Clamp(neckY + NeckOffsetCm * state.PixelsPerCmY, 0, bottom - 1);
-        double chestPixels = Math.Max(1, chest.X2 - chest.X1);
+        double chestPixels = Math.Max(1, Math.Abs(chest.X2 - chest.X1));
         double left;
         // A ratio is in thousandths of image width: 250 on a 1000 px image gives left = 250; 0,
         // 1000 or beyond falls back to the chest inset.
         if (leftRatio is double l && l > 0 && l < 1000)
             left = l / 1000 * width;
         else
-            left = chest.X1 + SideInsetRatio * chestPixels;
+            left = Math.Min(chest.X1, chest.X2) + SideInsetRatio * chestPixels;
         double right;
         if (rightRatio is double r && r > 0 && r < 1000)
             right = r / 1000 * width;
         else
-            right = chest.X2 - SideInsetRatio * chestPixels;
+            right = Math.Max(chest.X1, chest.X2) - SideInsetRatio * chestPixels;
         left = Math.Clamp(left, 0, width - 1);
         // Right is kept at least 1 px right of left, so the print area always has positive width.
         right = Math.Clamp(right, left + 1, width);
