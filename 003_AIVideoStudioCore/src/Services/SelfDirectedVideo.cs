@@ -58,7 +58,7 @@ public static partial class SelfDirectedVideo
             throw new VideoStudioException("请添加穿搭或服装照片。", "ImageMissing");
         // The face check runs only when no separate portrait was chosen. If no face detector is
         // available, the null-conditional comparison is false and the check is skipped.
-        if (checkIdentity && string.IsNullOrWhiteSpace(job.AppearanceImagePath) && HeadCrop.Faces?.Locate(job.ImagePath).Count == 0)
+        if (checkIdentity && string.IsNullOrWhiteSpace(job.AppearanceImagePath) && HeadCrop.Faces?.Locate(job.OutfitImagePaths[0]).Count == 0)
             throw new VideoStudioException("第1张服装图中未找到清晰人物。平铺图请在第2步指定模特；本次没有提交视频。", "SelfDirectedIdentityMissing");
     }
 
