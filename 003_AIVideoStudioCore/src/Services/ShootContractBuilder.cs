@@ -249,9 +249,9 @@ public static class ShootContractBuilder
         {
             var hasBodyImage = !string.IsNullOrWhiteSpace(requested.BodyPhotoId) && !string.IsNullOrWhiteSpace(requested.BodySha256);
             var hasMetrics = requested.Metrics is { HasAny: true };
-            // A Generated source with neither a body photo nor metrics is treated as a missing
+            // A non-Generated source with neither a body photo nor metrics is treated as a missing
             // body reference.
-            if (requested.Source == ShootBodySource.Generated && !hasBodyImage && !hasMetrics)
+            if (requested.Source != ShootBodySource.Generated && !hasBodyImage && !hasMetrics)
                 failures.Add("body_reference_missing");
             var sourceRule = requested.Source switch
             {
@@ -474,10 +474,10 @@ public static class ShootContractBuilder
         // Null entries are skipped here but were already reported as shot_direction_missing by the
         // per-shot loop, so the set still fails.
         var distinctExpressions = directions.Where(direction => direction is not null)
-            .Select(direction => direction.Expression.Trim()).Where(expression => expression.Length > 0)
+            .Select(direction => (direction.Expression ?? "").Trim()).Where(expression => expression.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         var distinctGazes = directions.Where(direction => direction is not null)
-            .Select(direction => direction.Gaze.Trim()).Where(gaze => gaze.Length > 0)
+            .Select(direction => (direction.Gaze ?? "").Trim()).Where(gaze => gaze.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         // The is-pattern binds before &&, so this reads "(None or Gaze) and more than one distinct
         // expression": expressions may only vary when AllowedVariation permits expression change.
