@@ -129,10 +129,18 @@ public static class SplitPromptAnalysis
         {
             // The @ImageM in the heading is never read; outfits are paired with photoIndices
             // purely by position.
-            if (OutfitHeading.IsMatch(line)) { Flush(); inOutfit = true; continue; }
+            var outfitHeading = OutfitHeading.Match(line);
+            if (outfitHeading.Success)
+            {
+                Flush();
+                inOutfit = true;
+                var inline = line[(outfitHeading.Index + outfitHeading.Length)..].Trim();
+                if (inline.Length > 0) current.Add(inline);
+                continue;
+            }
             // A section after the last outfit block (`Accessories and Items`) must end it, or a
             // later heading's colon-labelled entries would leak into the outfit statement.
-            if (inOutfit && IsSectionHeading(line)) { Flush(); inOutfit = false; continue; }
+            if (inOutfit && EndsBlock(line)) { Flush(); inOutfit = false; continue; }
             // Lines before the first outfit heading are ignored.
             if (inOutfit) current.Add(line);
         }
@@ -286,13 +294,17 @@ public static class SplitPromptAnalysis
             }
             if (!inside) continue;
             // Outfit headings fail IsSectionHeading, so they stay inside the body; the first
-            // heading-like line after the heading ends it.
-            if (IsSectionHeading(line)) break;
+            // heading-like line after the heading that is not a garment entry ends it.
+            if (EndsBlock(line)) break;
             buffer.AppendLine(line);
         }
         var text = buffer.ToString().Trim();
         return text.Length == 0 ? null : text;
     }
+
+    // A known heading, or a heading-like line that is not a `Label: value` garment entry.
+    private static bool EndsBlock(string line)
+        => MatchHeading(line) is not null || (IsSectionHeading(line) && !ItemLine.IsMatch(line));
 
     /// <summary>
     /// A line that opens a `Label:` section: not a bullet (`-`, `·`, `*`), a colon between the
