@@ -11,7 +11,7 @@ public static class StyleAnalysisV4Projection
     /// Only an object whose depth_version is the integer 4 counts as V4.
     /// </summary>
     public static bool Applies(JsonElement analysis) => analysis.ValueKind == JsonValueKind.Object
-        && analysis.TryGetProperty("depth_version", out var version) && version.TryGetInt32(out var number) && number == 4;
+        && analysis.TryGetProperty("depth_version", out var version) && version.ValueKind == JsonValueKind.Number && version.TryGetInt32(out var number) && number == 4;
     public static bool Applies(PhotoStyleReference reference)
     {
         if (reference is null) return false;
@@ -44,7 +44,7 @@ public static class StyleAnalysisV4Projection
         return photos;
     }
     public static JsonNode? PromptPhotoMetadata(PhotoStyleReference? reference)
-        => Applies(reference) ? JsonSerializer.SerializeToNode(reference!.Photos?.Select(photo => new { photo.PhotoId, photo.Sha256, photo.ReferenceScope })) : JsonSerializer.SerializeToNode(reference!.Photos);
+        => Applies(reference) ? JsonSerializer.SerializeToNode(reference!.Photos?.Select(photo => new { photo.PhotoId, photo.Sha256, photo.ReferenceScope })) : JsonSerializer.SerializeToNode(reference?.Photos);
     /// <summary>
     /// The asset index must be in range and have the photography role, and exactly one snapshot may
     /// share its hash (compared case-insensitively). Zero or several matches yield null, which
