@@ -123,7 +123,7 @@ public static class StyleCompanionBinding
             // twice yields one candidate.
             if (!seenEvidence.Add(role + "|" + name)) continue;
             // The same garment image added twice must not become two companions in one role.
-            if (item.Sha256.Length == 64 && !seenManufacturerItems.Add(item.Sha256)) continue;
+            if (item.Sha256?.Length == 64 && !seenManufacturerItems.Add(item.Sha256)) continue;
             if (!byRole.TryGetValue(role, out var group))
             {
                 group = [];
