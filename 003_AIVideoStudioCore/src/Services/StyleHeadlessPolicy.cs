@@ -45,7 +45,7 @@ public static class StyleHeadlessPolicy
     {
         string style = Join(styleTexts);
         if (ContainsAny(style, StrongHeadlessCues)) return true;
-        if (ContainsAny(style, PersonEvidenceCues)) return false;
+        if (ContainsAny(style.Replace("半身裙", ""), PersonEvidenceCues)) return false;
         if (ContainsAny(style, WeakProductOnlyCues)) return true;
         // Photos decide only when the style text has no cue of any kind. A summary with no cue
         // counts for neither side, and a tie returns false, so a face is shown.
@@ -57,7 +57,7 @@ public static class StyleHeadlessPolicy
         foreach (string summary in photoHeadless)
         {
             if (ContainsAny(summary, StrongHeadlessCues)) headless++;
-            else if (ContainsAny(summary, PersonEvidenceCues)) person++;
+            else if (ContainsAny(summary.Replace("半身裙", ""), PersonEvidenceCues)) person++;
             else if (ContainsAny(summary, WeakProductOnlyCues)) headless++;
         }
         return headless > person;
@@ -72,7 +72,7 @@ public static class StyleHeadlessPolicy
         // treated as headless.
         if (ContainsAny(reference, ReferenceProductOnlyCues)) return true;
         if (ContainsAny(reference, ReferencePersonCues)) return false;
-        if (ContainsAny(reference, VisibleHeadCues)) return false;
+        if (ContainsAny(reference.Replace("半身裙", ""), VisibleHeadCues)) return false;
         // Only when the reference summary has no cue at all does the decision fall back to style
         // text and photos.
         return LooksHeadless(styleTexts, photoSummaries);
