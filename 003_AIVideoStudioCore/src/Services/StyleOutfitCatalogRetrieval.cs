@@ -90,15 +90,17 @@ public sealed class StyleOutfitCatalogRetrieval {
         // Checks the source images against their hashes before anything is cached.
         ValidateBytes(images.Select((image, index) => new StyleOutfitMediaBinding(index + 1, image.Id, EvidenceAuthority, image.Path, image.Sha256, null)));
         // The cache key covers every input that shapes a request: version, scope, limit, style
-        // text, candidate order, fact content and image identity. A change in any of these lands
-        // in a new folder. Only the first 24 hex characters (96 bits) are used as the folder name.
+        // text, candidate order and content, fact content, catalog failures and image identity. A
+        // change in any of these lands in a new folder. Only the first 24 hex characters (96 bits)
+        // are used as the folder name.
         string cacheKey = Hash(JsonSerializer.Serialize(new {
             Version,
             Scope = scope,
             MaxCandidates = maxCandidates,
             StyleEvidence = styleEvidence,
-            Candidates = current.Select(e => e.Key),
+            Candidates = current.Select(e => new { e.Key, Data = CandidateData(e, 0) }),
             FactSets = current.Select(e => Facts(e).FactSetId),
+            CatalogFailures = snapshot.Failures,
             Images = images.Select(i => new { i.Id, i.Sha256, i.View, Extension = EvidenceExtension(i) })
         }))[..24];
         string folder = Path.Combine(cacheDirectory, cacheKey);
