@@ -282,6 +282,7 @@ private static string? Optional(JsonNode? node) => node is JsonValue value && va
     private static string[] ScrubSceneLanguage(JsonObject scene, bool allowGazeFallback)
     {
         List<string> scrubbed = new();
+        HashSet<string> kept = new(StringComparer.Ordinal);
         // Gaze and Eyes are handled first so that they can get a fallback. The later walk then
         // finds them already clean.
         if (scene["Shots"] is JsonArray shots)
@@ -299,7 +300,7 @@ private static string? Optional(JsonNode? node) => node is JsonValue value && va
             var cleaned = ScrubEnglish(text);
             // Without a fallback, a field scrubbed to nothing keeps its Chinese text and is not
             // logged, so the language check still reports it.
-            if (cleaned.Length == 0 && fallback is null) return;
+            if (cleaned.Length == 0 && fallback is null) { kept.Add(path); return; }
             holder[key] = cleaned.Length == 0 ? fallback : cleaned;
             log.Add(path);
         }
@@ -312,7 +313,7 @@ private static string? Optional(JsonNode? node) => node is JsonValue value && va
                 if (!CjkRun.IsMatch(text)) return;
                 var cleaned = ScrubEnglish(text);
                 // The walk does not fall back, so an all-CJK value becomes an empty string here.
-                if (cleaned == text) return;
+                if (cleaned == text || kept.Contains(path)) return;
                 node.ReplaceWith(cleaned);
                 scrubbed.Add(path);
             }
