@@ -94,7 +94,9 @@ public static partial class StyleOutfitFastPreparation
             using var document = JsonDocument.Parse(savedStyleEvidence);
             // Any break along Direction.Brief.pose_and_expression, or a value of the wrong kind,
             // gives empty evidence instead of an error.
-            if (!document.RootElement.TryGetProperty("Direction", out var direction)
+            if (document.RootElement.ValueKind != JsonValueKind.Object
+                || !document.RootElement.TryGetProperty("Direction", out var direction)
+                || direction.ValueKind != JsonValueKind.Object
                 || !direction.TryGetProperty("Brief", out var brief)
                 || brief.ValueKind != JsonValueKind.Object
                 || !brief.TryGetProperty("pose_and_expression", out var poses)
