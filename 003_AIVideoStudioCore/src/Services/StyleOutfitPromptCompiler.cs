@@ -51,7 +51,8 @@ public static class StyleOutfitPromptCompiler
         if (filterHidden)
         {
             foreach (var companion in companions)
-                shared = shared.Replace(companion.InstructionEnglish, "", StringComparison.Ordinal);
+                if (!string.IsNullOrEmpty(companion.InstructionEnglish))
+                    shared = shared.Replace(companion.InstructionEnglish, "", StringComparison.Ordinal);
         }
         // The priority rule comes first so that it reaches the image model ahead of every clause
         // it ranks.
