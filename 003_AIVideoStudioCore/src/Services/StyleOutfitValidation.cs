@@ -470,7 +470,7 @@ public static class StyleOutfitValidation
                                     ) != true
                                 )
                                 && (
-                                    inputs.VirtualRecolorProductIds?.Contains(p.Id, StringComparer.Ordinal)
+                                    inputs.VirtualRecolorProductIds?.Contains(p.ProductId, StringComparer.Ordinal)
                                         == true
                                     || exact
                                 )
@@ -607,10 +607,10 @@ public static class StyleOutfitValidation
                     // citing its image is accepted even without an exact match, but the mismatch
                     // is raised as a warning.
                     var lockedPlaceholder =
-                        companion.ProductId.StartsWith(
+                        companion.ProductId?.StartsWith(
                             "user-companion:",
                             StringComparison.Ordinal
-                        )
+                        ) == true
                         && productImage is not null
                         && assessments.Any(a =>
                             a.ProductId == companion.ProductId
