@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace AIVideoStudio.Core.Services.StyleShootV2;
 
 /// <summary>
@@ -24,7 +26,7 @@ public static class StyleShootV2ItemPolicy
     };
 
     /// <summary>
-    /// A product family ("BAG", "SHOES", "HAT", …) from the item's own name (substring matched),
+    /// A product family ("BAG", "SHOES", "HAT", …) from the item's own name (whole words, plural endings allowed),
     /// falling back to the stored category. Null when neither names anything recognisable.
     /// </summary>
     public static string? CategoryOf(StyleShootV2Companion piece)
@@ -32,13 +34,13 @@ public static class StyleShootV2ItemPolicy
         // The English name wins over the name; lower-casing lets the lower-case keywords match any
         // casing.
         var itemName = (piece.NameEnglish ?? piece.Name ?? "").ToLowerInvariant();
-        // Order matters because the first family with any substring hit wins: "bucket hat bag" is
-        // a BAG, and "ring" would also match "earring" if RING came before EARRINGS.
+        // Order matters because the first family with any word hit wins: "bucket hat bag" is
+        // a BAG.
         foreach (var (family, words) in Categories)
         {
-            // Matching is by substring, so "capsule" matches HAT through "cap", and "string" or
-            // "earrings" match "ring".
-            if (words.Any(word => itemName.Contains(word, StringComparison.Ordinal)))
+            // Matching is by whole word with an optional plural ending, so "capsule" does not match
+            // "cap", and "string" or "earrings" do not match "ring".
+            if (words.Any(word => Regex.IsMatch(itemName, $@"\b{Regex.Escape(word)}s?\b")))
                 return family;
         }
         // The stored category is consulted only when no keyword hit the name.
@@ -85,8 +87,8 @@ public static class StyleShootV2ItemPolicy
     public static string? TargetCategoryKey(string? targetCategory)
     {
         var category = (targetCategory ?? "").Trim();
-        // Chinese nouns first; "帽衫" is not a hat and "包臀" is not a bag.
-        if (category.Contains("帽") && !category.Contains("帽衫")) return "HAT";
+        // Chinese nouns first; "帽衫" and "连帽" are not hats and "包臀" is not a bag.
+        if (category.Contains("帽") && !category.Contains("帽衫") && !category.Contains("连帽")) return "HAT";
         // Each check returns, so a noun containing both "鞋" and "包" maps to SHOES because that
         // check comes first.
         if (category.Contains("鞋") || category.Contains("靴")) return "SHOES";
