@@ -127,7 +127,7 @@ public static class StyleShootV2OutfitResolver
         {
             stageAutoRideRoles.Add("outerwear");
         }
-        if (normalizedTargetRole == "ACCESSORY")
+        if (normalizedTargetRole == "ACCESSORY" && !stageAutoRideRoles.Contains("bag"))
         {
             stageAutoRideRoles.Add("bag");
         }
