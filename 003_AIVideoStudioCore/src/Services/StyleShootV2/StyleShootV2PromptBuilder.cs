@@ -480,7 +480,7 @@ public static class StyleShootV2PromptBuilder
         // shots that keep a head take the feet-and-floor negatives instead.
         if (headlessCrop)
             text.Append("no headwear, ");
-        else if (!fullBody)
+        else if (!fullBody && !lowerBody)
             text.Append("no feet, no shoes, no boots, no floor, no full body, ");
         text.Append(recipe.BackgroundKind == StyleShootV2BackgroundKind.RealScene ? "no extra person" : "no added person");
         text.AppendLine(", no extra garment, no collage.");
