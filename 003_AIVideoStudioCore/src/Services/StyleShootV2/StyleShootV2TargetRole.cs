@@ -43,9 +43,9 @@ public static class StyleShootV2TargetRole
         // Any 包 means BAG except a 包臀 name, which falls through and is classed by its other words,
         // usually 裙 and so LOWER.
         if (value.Contains("包") && !value.Contains("包臀")) return "BAG";
-        // A name containing 帽 goes to ACCESSORY unless it contains 帽衫; those names fall through to
-        // the TOP check below.
-        if ((value.Contains("帽") && !value.Contains("帽衫")) || value.Contains("围巾")
+        // A name containing 帽 goes to ACCESSORY unless it contains 帽衫 or 连帽; those names fall
+        // through to the garment checks below.
+        if ((value.Contains("帽") && !value.Contains("帽衫") && !value.Contains("连帽")) || value.Contains("围巾")
             || value.Contains("腰带") || value.Contains("首饰") || value.Contains("耳环")
             || value.Contains("项链") || value.Contains("手链") || value.Contains("戒指")
             || value.Contains("墨镜") || value.Contains("眼镜") || value.Contains("袜"))
