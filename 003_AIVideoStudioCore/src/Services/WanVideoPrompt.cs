@@ -261,8 +261,7 @@ public static class WanVideoPrompt
     /// <summary>
     /// Shortest form of the Original bindings, rebuilt from the role lists rather than compacted
     /// text; hasTimeline carries preserveEditTimeline so beats are again omitted when the analysis
-    /// has time ranges. Subject photos have no branch of their own and fall into the outfit or
-    /// person line.
+    /// has time ranges. Subject photos keep their own role line and subjects instruction.
     /// </summary>
     private static string OriginalRoleBindings(
         IReadOnlyList<ImageReference> images, ReferenceIntent? intent,
@@ -285,6 +284,13 @@ public static class WanVideoPrompt
                 b.AppendLine("user-provided background plate: only environment; ignore people/products/text.");
             else if (role.Kind == ImageRoleKind.FacePhoto)
                 b.AppendLine("identity only: face/hair/sex.");
+            else if (role.Kind == ImageRoleKind.SubjectPhoto)
+                b.AppendLine(JobSubjectKinds.Normalize(role.SubjectKind) switch
+                {
+                    "person" => "extra person: face/hair/body identity only; not primary person/clothing/product/scene.",
+                    "object" => "supplied object/product: shape/colour/material/markings only; not person/clothing/identity/scene.",
+                    _ => "supplied pet, separate non-human subject: species/breed/size/coat/face/body only; not human/garment/product/scene."
+                });
             else if (role.FromProductSlot)
             {
                 b.Append("replacement product");
@@ -309,6 +315,10 @@ public static class WanVideoPrompt
                 : "Keep reference people; change supplied products only.");
         if (!string.IsNullOrWhiteSpace(intent?.DemonstratedKind))
             b.AppendLine($"DEMONSTRATED {intent.DemonstratedKind}: supplied replacements; absent items stay from anchor.");
+        var subjects = Enumerable.Range(1, images.Count)
+            .Where(n => images[n - 1].Kind == ImageRoleKind.SubjectPhoto).ToList();
+        if (subjects.Count > 0)
+            b.AppendLine($"SUBJECTS: {Names(subjects)} replace matching reference subjects/objects; keep their action/position/contacts/occlusion/timing; lock declared identity every frame; never merge subjects or turn one into clothing/product.");
         if (!string.IsNullOrWhiteSpace(intent?.PutOnMoment))
             b.AppendLine($"Put-on moment: {intent.PutOnMoment}. Keep pre-wear state until then; preserve handling/dressing transition.");
         if (intent?.ShotStructure.Count > 0 && !hasTimeline)
