@@ -146,11 +146,12 @@ public static class CompilationSchedule
             // An item that ends at or before the running start (overlap swallowed by an earlier
             // phase) still gets a nominal MinimumPhaseSeconds span, capped at sourceEnd, so it
             // falls into the merge check below instead of producing a negative length.
-            if (end <= start) end = Math.Min(sourceEnd, start + MinimumPhaseSeconds);
+            var swallowed = end <= start;
+            if (swallowed) end = Math.Min(sourceEnd, start + MinimumPhaseSeconds);
             // A span shorter than 0.4 s only extends the previous phase's end and keeps its
             // description; the first phase is never merged away, even if it is short. Example:
             // 0–3, then 3–3.2 makes a single phase 0–3.2.
-            if (contiguous.Count > 0 && end - start < MinimumPhaseSeconds)
+            if (contiguous.Count > 0 && (swallowed || end - start < MinimumPhaseSeconds))
                 contiguous[^1] = (contiguous[^1].Start, end, contiguous[^1].Description);
             else contiguous.Add((start, end, item.Description));
         }
