@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using AIVideoStudio.Core.Models;
 
 namespace AIVideoStudio.Core.Video.PromptV2;
@@ -157,7 +158,7 @@ public static class EditPlanBuilder
     {
         var lower = text.ToLowerInvariant();
         return lower.Contains("held") || lower.Contains("holding") || lower.Contains("carried")
-            || lower.Contains("in hand") || lower.Contains("off") || lower.Contains("removed");
+            || lower.Contains("in hand") || Regex.IsMatch(lower, @"\boff\b(?!-)") || lower.Contains("removed");
     }
 
     private static IReadOnlyList<ItemStateWindow> MapStates(IReadOnlyList<VideoItemState> states) =>
