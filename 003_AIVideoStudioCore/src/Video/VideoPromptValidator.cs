@@ -303,7 +303,7 @@ public static class VideoPromptValidator
                 // The description may have been clipped into the compile cap, but its opening
                 // words (where the hair is said) must have survived.
                 var evidence = person.Face ?? person.Hair;
-                if (!string.IsNullOrWhiteSpace(evidence) && !prompt.Contains(evidence, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(evidence) && !prompt.Contains(OpeningWords(evidence), StringComparison.OrdinalIgnoreCase))
                 {
                     throw new VideoStudioException($"第 {person.Person} 位人物的身份描述被压缩丢失，尚未提交生成。", "IdentityEvidenceDropped");
                 }
@@ -350,5 +350,13 @@ public static class VideoPromptValidator
         {
             throw new VideoStudioException(message, "VideoPromptContractMissing");
         }
+    }
+
+    /// <summary>The opening clause of a description: up to its first comma, stop, semicolon or line break.</summary>
+    private static string OpeningWords(string text)
+    {
+        var trimmed = text.Trim();
+        var end = trimmed.IndexOfAny(new[] { '\r', '\n', ',', '.', ';', '，', '。', '；', '、' });
+        return end > 0 ? trimmed[..end] : trimmed;
     }
 }
