@@ -75,7 +75,7 @@ public static class VideoSourceIntentResolver
         // If a group/variant key repeats, the first variant wins. The key comparison ignores case,
         // so IDs differing only in case count as one.
         var byKey = variants
-            .GroupBy(variant => Key(variant.GroupId, variant.VariantId))
+            .GroupBy(variant => Key(variant.GroupId, variant.VariantId), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
         var plan = ParsePlan(root, parsedSegments, byKey, warnings);
 
@@ -299,11 +299,13 @@ public static class VideoSourceIntentResolver
             // source_image takes precedence. Otherwise only the first entry of source_images is
             // kept.
             int? sourceImageIndex = item.TryGetProperty("source_image", out var sourceImage) &&
+                sourceImage.ValueKind == System.Text.Json.JsonValueKind.Number &&
                 sourceImage.TryGetInt32(out var parsedSourceImage)
                     ? parsedSourceImage
                     : item.TryGetProperty("source_images", out var sourceImages) &&
                       sourceImages.ValueKind == System.Text.Json.JsonValueKind.Array &&
                       sourceImages.GetArrayLength() > 0 &&
+                      sourceImages[0].ValueKind == System.Text.Json.JsonValueKind.Number &&
                       sourceImages[0].TryGetInt32(out var firstParsedSourceImage)
                         ? firstParsedSourceImage
                         : null;
@@ -438,7 +440,8 @@ public static class VideoSourceIntentResolver
                         {
                             // Image indexes are 1-based and must be within imageCount. The
                             // identity image is never accepted as a colour source.
-                            if (imageIndex.TryGetInt32(out var number) &&
+                            if (imageIndex.ValueKind == System.Text.Json.JsonValueKind.Number &&
+                                imageIndex.TryGetInt32(out var number) &&
                                 number >= 1 && number <= imageCount &&
                                 (!identityImageIndex.HasValue || number != identityImageIndex.Value))
                             {
@@ -645,6 +648,7 @@ public static class VideoSourceIntentResolver
     {
         return element.ValueKind == System.Text.Json.JsonValueKind.Object &&
                element.TryGetProperty(name, out var value) &&
+               value.ValueKind == System.Text.Json.JsonValueKind.Number &&
                value.TryGetDouble(out var number)
             ? number
             : fallback;
