@@ -424,7 +424,7 @@ public static class VideoSourceIntentValidator
             var root = document.RootElement;
             // Version is read as an integer only; a missing or non-integer version counts as 0 and
             // skips this check entirely.
-            var version = root.TryGetProperty("direct_replication_version", out var versionNode) && versionNode.TryGetInt32(out var number) ? number : 0;
+            var version = root.TryGetProperty("direct_replication_version", out var versionNode) && versionNode.ValueKind == JsonValueKind.Number && versionNode.TryGetInt32(out var number) ? number : 0;
             if (version < 5) return issues;
             if (!root.TryGetProperty("source_intent", out var intent) || intent.ValueKind != JsonValueKind.Object)
             {
