@@ -1734,6 +1734,7 @@ public sealed partial class BatchViewModel : ObservableObject
                     ReplacementScope = record.ReplacementScope,
                     ReplacementScopeOther = record.ReplacementScopeOther,
                     PreserveVideoIdentity = record.PreserveVideoIdentity,
+                    PreserveReferenceOutfit = record.PreserveReferenceOutfit,
                     UseLookbookReferenceVideo = record.UseLookbookReferenceVideo
                 }, text => ProgressText = step + "：" + text, token: _cts.Token, ledger: _promptLedger).ConfigureAwait(true);
                 // A failed prompt still has a record created by this point. It is handed to
