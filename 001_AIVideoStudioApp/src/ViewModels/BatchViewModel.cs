@@ -1105,7 +1105,7 @@ public sealed partial class BatchViewModel : ObservableObject
         ClearCostGuard();
         CostStatusText = status;
     }
-    async Task EstimateImageBatchAsync(BatchPlan plan, CancellationToken token)
+    async Task EstimateImageBatchAsync(BatchPlan plan, CancellationToken token, CancellationToken superseded)
     {
         // The clamp mirrors ImageShotsPerModel's own range of 1 to 30, so the cost never goes
         // below one shot per task.
@@ -1139,7 +1139,7 @@ public sealed partial class BatchViewModel : ObservableObject
         // A failed balance read is only logged. A null balance means the balance guard below is
         // never set, so Start is not blocked on it.
         try { balance = await Services.Billing.GetBalanceAsync(token).ConfigureAwait(true); }
-        catch (Exception ex) { Services.Logger.Write("图片批量预估：余额没取到（" + ex.Message + "）"); }
+        catch (Exception ex) when (!superseded.IsCancellationRequested) { Services.Logger.Write("图片批量预估：余额没取到（" + ex.Message + "）"); }
         CostPriceLine = $"{plan.Total} 个任务 × {shots} 张 × {BatchCostBreakdown.Yuan(price.PricePerCallCent)} 元/张"
                       + (finishing > 0 ? $" + 后期 {BatchCostBreakdown.Yuan(finishing * shots * plan.Total)} 元" : "")
                       + (directorAnalysis > 0 ? $" + 导演分析 {BatchCostBreakdown.Yuan(directorAnalysis)} 元" : "")
@@ -1187,7 +1187,7 @@ public sealed partial class BatchViewModel : ObservableObject
                 // debounce token. A timeout surfaces as OperationCanceledException with the outer
                 // token still not cancelled.
                 imagePriceCts.CancelAfter(PriceLookupTimeout);
-                await EstimateImageBatchAsync(plan, imagePriceCts.Token).ConfigureAwait(true);
+                await EstimateImageBatchAsync(plan, imagePriceCts.Token, token).ConfigureAwait(true);
                 return;
             }
             // Probing reads every reference video from disk, so it runs off the UI thread.
