@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Mac;
 using Xunit;
@@ -50,5 +51,43 @@ public class LongVideoRejoinTests
 
         Assert.True(project.HasFinalOutput, project.GenerationStatus);
         Assert.InRange(MediaProbe.Probe(project.FinalOutputPath!).DurationSeconds, 3.7, 4.3);
+    }
+
+    [Fact]
+    public void FailedSameLookMergeLeavesTheSegmentsAsTheyWere()
+    {
+        // look-1 folds into 0–10 s, but look-2 would make a 16 s segment, so the whole merge fails.
+        var project = new LongVideoWorkspaceViewModel();
+        project.ApplyPlan(new LongVideoIntentPlan
+        {
+            Segments = [new() { Index = 0, Start = 0, End = 5, Look = "look-1" }, new() { Index = 1, Start = 5, End = 10, Look = "look-1" },
+                new() { Index = 2, Start = 10, End = 18, Look = "look-2" }, new() { Index = 3, Start = 18, End = 26, Look = "look-2" }]
+        });
+
+        Assert.False(project.MergeSameLookSegments(out _));
+        Assert.Equal(4, project.Segments.Count);
+        Assert.Equal(5, project.Segments[0].End);
+    }
+
+    [Fact]
+    public async Task FaceOnlySegmentIsNotSubmittedAfterTheAccountChanged()
+    {
+        var clip = Path.Combine(Directory.CreateTempSubdirectory("aivideo-long-").FullName, "segment-001.mp4");
+        File.WriteAllBytes(clip, [0, 0, 0, 24]);
+        var submitted = new List<JobRecord>();
+        var composer = new AIVideoStudio.App.ViewModels.ComposerViewModel(submitted.Add);
+        var record = new JobRecord
+        {
+            TaskKind = JobTaskKind.Video, VideoPresentation = VideoPresentationMode.SingleOutfit,
+            GenerationMode = GenerationMode.ReferenceVideo, SendSubjectPhotos = true, SendReferenceVideo = true,
+            PreserveReferenceOutfit = true, ReplacementScope = VideoReplacementScope.WholeFigure,
+            AppearanceImagePath = TestCloud.Garment(SkiaSharp.SKColors.Peru), VideoPath = clip,
+        };
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => composer.PrepareLongVideoSegmentRecordAsync(record,
+            CancellationToken.None, () => throw new InvalidOperationException("账号已切换，请重新开始。")));
+
+        Assert.Empty(submitted);
+        Assert.Equal(JobStatus.Failed, record.Status);
     }
 }
