@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
                 var identityPerReference = job.Replicate && job.References.Count > 1 && !specified && targetIdentity is null;
                 if (identityPerReference) modelPath = null;
                 var referenceFaceMayBeCovered = false;
-                if (modelPath is null && targetIdentity is null)
+                if (modelPath is null && targetIdentity is null && !identityPerReference)
                 {
                     var head = await ResolveReferenceHeadAsync(job.References, job.Id, operation.Token, "参考图批量", strictIdentity);
                     if (head.IdentityPath is not null)
