@@ -104,7 +104,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                     // A non-null Generated means an earlier run got past generation. The status
                     // text reflects which stage this run is resuming.
                     job.Status = job.Generated == null ? "生成完整款式与封面海报…" : "重试保存原封面，不会重新生成…";
-                    job.Generated = await job.Generator.GenerateAsync(job.Style, job.Model, job.Identity, job.Reference, job.Output, lifetime.Token, job.Background, job.Grooming);
+                    if (job.Generated == null) job.Generated = await job.Generator.GenerateAsync(job.Style, job.Model, job.Identity, job.Reference, job.Output, lifetime.Token, job.Background, job.Grooming);
                     Check();
                     job.Status = "封面已生成，正在保存…";
                     // Upload preparation runs off the UI thread and honours the view lifetime
