@@ -29,6 +29,7 @@ public sealed record ModelGroomingPreview(
 public static class ModelGroomingPreviewStore
 {
     private static readonly object Gate = new();
+    private static bool loadFailed;
     private static string Root => Path.Combine(AppPaths.RootDirectory, "model-cache", "model-grooming-previews");
     private static string StateFile => Path.Combine(Root, "model-grooming-previews.json");
 
@@ -166,6 +167,7 @@ public static class ModelGroomingPreviewStore
 
     private static Dictionary<string, ModelGroomingPreview> Load()
     {
+        loadFailed = false;
         try
         {
             if (!File.Exists(StateFile)) return new(StringComparer.Ordinal);
@@ -173,11 +175,13 @@ public static class ModelGroomingPreviewStore
             return JsonSerializer.Deserialize<Dictionary<string, ModelGroomingPreview>>(File.ReadAllText(StateFile)) is { } values
                 ? new(values, StringComparer.Ordinal) : new(StringComparer.Ordinal);
         }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) { return new(StringComparer.Ordinal); }
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) { loadFailed = true; return new(StringComparer.Ordinal); }
     }
 
     private static void SaveAll(Dictionary<string, ModelGroomingPreview> all)
     {
+        // An index that could not be read on the last load is never overwritten with a partial store.
+        if (loadFailed) throw new IOException("模特妆发预览索引读取失败，已停止写入。");
         Directory.CreateDirectory(Root);
         var temporary = StateFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try { File.WriteAllText(temporary, JsonSerializer.Serialize(all)); File.Move(temporary, StateFile, true); }
