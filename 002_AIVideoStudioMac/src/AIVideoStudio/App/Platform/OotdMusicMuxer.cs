@@ -81,8 +81,17 @@ public static class OotdMusicMuxer
         log?.Invoke($"音乐：{Path.GetFileName(musicPath)} @ {start}s，输出 {Path.GetFileName(outputPath)}");
         using var process = Process.Start(psi) ?? throw new InvalidOperationException("无法启动 ffmpeg。");
         // stderr is read to the end before waiting for exit, so a full pipe cannot block ffmpeg.
-        var stderr = await process.StandardError.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
-        await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+        string stderr;
+        try
+        {
+            stderr = await process.StandardError.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
+            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch (Exception) { }
+            throw;
+        }
         if (process.ExitCode != 0 || !File.Exists(temp))
         {
             if (File.Exists(temp)) File.Delete(temp);
