@@ -45,6 +45,15 @@ public class RoleGateTests
     }
 
     [Fact]
+    public void AdminGateStaysShutForASubaccountOfAnAdmin()
+    {
+        var settings = new AppSettings();
+        CloudIdentity.ApplySubaccount(settings, Token("""{"kind":"account","role":"admin"}"""), "a@example.com",
+            7, "店员", Token("""{"kind":"subaccount","role":"user"}"""), "b@example.com");
+        Assert.False(CloudAdmin.IsSignedInAsAdmin(settings));
+    }
+
+    [Fact]
     public async Task VideoDownloadFollowsCanDownloadThenFallsBackToAdmin()
     {
         Assert.False(CloudAdmin.CanUseVideoDownload(MainAccount("""{"kind":"account","role":"owner","canDownload":false}""")));
