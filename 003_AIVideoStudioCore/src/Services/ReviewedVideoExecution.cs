@@ -53,6 +53,7 @@ public static class ReviewedVideoExecution
         return document.RootElement.TryGetProperty(
                 "outfit_policy_version",
                 out var value)
+            && value.ValueKind == System.Text.Json.JsonValueKind.Number
             && value.TryGetInt32(out var version)
             && version == 2;
     }
