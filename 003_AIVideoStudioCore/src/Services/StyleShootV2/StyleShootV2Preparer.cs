@@ -294,6 +294,6 @@ public static class StyleShootV2Preparer
                value.Contains("cap", StringComparison.Ordinal) ||
                value.Contains("beanie", StringComparison.Ordinal) ||
                value.Contains("headwear", StringComparison.Ordinal) ||
-               value.Contains("帽", StringComparison.Ordinal);
+               (value.Contains("帽", StringComparison.Ordinal) && !value.Contains("帽衫", StringComparison.Ordinal) && !value.Contains("连帽", StringComparison.Ordinal));
     }
 }
