@@ -377,7 +377,7 @@ public static class StyleLookService
                 // Here && binds tighter than ||. Recolouring is rejected when the piece is neither
                 // pre-authorised nor grounded, or whenever it is locked to its original colour. A
                 // keep-original lock therefore wins even over a grounded fallback.
-                if (piece.RecolorAllowed && (policy.VirtualRecolorProductIds?.Contains(piece.Id, StringComparer.Ordinal) != true && !groundedFallback ||
+                if (piece.RecolorAllowed && (policy.VirtualRecolorProductIds?.Contains(piece.ProductId, StringComparer.Ordinal) != true && !groundedFallback ||
                     policy.UserKeepOriginalColorIds.Contains(piece.Id, StringComparer.Ordinal)))
                     AddOnce(failures, "selected_companion_recolor_not_allowed");
                 if (piece.RecolorAllowed && string.IsNullOrWhiteSpace(piece.PaletteRole)) AddOnce(failures, "companion_color_role_missing");
