@@ -103,7 +103,7 @@ public static class BoardStyleAnchor
         if (ContainsAny(text, "拖地", "裤脚", "堆叠", "堆积", "pooling", "stacking", "floor-length", "floor length")) score += 2;
         if (ContainsAny(text, "阔腿裤", "工装裤", "牛仔裤", "长裤", "宽腿裤", "wide-leg", "wide leg", "cargo", "jeans", "trousers", "pants")) score += 1;
         if (ContainsAny(text, "站立", "站在", "街角", "街头", "standing", "street", "sidewalk")) score += 1;
-        if (ContainsAny(text, "半身", "特写", "近景", "大头", "half-body", "half body", "close-up", "close up")) score -= 3;
+        if (ContainsAny(text.Replace("半身裙", ""), "半身", "特写", "近景", "大头", "half-body", "half body", "close-up", "close up")) score -= 3;
         if (ContainsAny(text, "蹲", "坐", "跪", "躺", "卧", "席地", "盘腿", "squat", "crouch", "kneel", "seated", "sitting", "lying", "reclining")) score -= 8;
         return score;
     }
