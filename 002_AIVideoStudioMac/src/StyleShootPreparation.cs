@@ -337,7 +337,7 @@ public sealed class StyleShootPreparation
                     var photographyText = brief?.Photography ?? style.Summary;
                     captureLook = CaptureLookPolicy.Resolve(cameraSignature, evidenceParts0, photographyText);
                     var cues = new[] { "自拍", "对镜", "手机", "试衣间", "浴室", "网红", "博主", "咖啡", "3/4", "半身", "街拍" };
-                    var phonePhoto = sourceStyle.Photos.FirstOrDefault(photoItem => cues.Any(cue => (photoItem.Summary ?? "").Contains(cue, StringComparison.OrdinalIgnoreCase)));
+                    var phonePhoto = sourceStyle.Photos.FirstOrDefault(photoItem => cues.Any(cue => (photoItem.Summary ?? "").Replace("半身裙", "").Contains(cue, StringComparison.OrdinalIgnoreCase)));
                     // A phone reference is downloaded only when a summary matches a cue and the
                     // resolved capture look is a phone capture. Either condition alone is not
                     // enough.
@@ -572,7 +572,7 @@ public sealed class StyleShootPreparation
         {
             // This cue list is the public one (290) plus "instagram" and "tiktok".
             var cues = new[] { "自拍", "对镜", "手机", "试衣间", "浴室", "网红", "博主", "咖啡", "3/4", "半身", "街拍", "instagram", "tiktok" };
-            var phoneByCue = privateStyle.Photos.FirstOrDefault(photoItem => cues.Any(cue => (photoItem.Summary ?? "").Contains(cue, StringComparison.OrdinalIgnoreCase)));
+            var phoneByCue = privateStyle.Photos.FirstOrDefault(photoItem => cues.Any(cue => (photoItem.Summary ?? "").Replace("半身裙", "").Contains(cue, StringComparison.OrdinalIgnoreCase)));
             if (phoneByCue is not null && CaptureLookPolicy.IsPhoneCapture(look))
             {
                 // Reusing rawStylePath avoids downloading the same photo a second time.
