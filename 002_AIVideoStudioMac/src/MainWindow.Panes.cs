@@ -188,9 +188,9 @@ public sealed partial class MainWindow
             };
             var sticky = new TranslateTransform();
             left.RenderTransform = sticky;
-            // The left column is pinned by this build's sticky rule (125.cs UpdateStickyDetail).
+            // The left column is pinned by this build's sticky rule (MainWindow.StyleDetailActions.cs UpdateStickyDetail).
             detailScroll.ScrollChanged += (_, _) => UpdateStickyDetail(version, detailScroll, original, left, sticky);
-            // Width changes rearrange the columns through Root.SizeChanged (115.cs Resized).
+            // Width changes rearrange the columns through Root.SizeChanged (MainWindow.StyleLibrarySetup.cs Resized).
             body.Content = detailScroll;
         }
         /// <summary>

@@ -10,7 +10,7 @@ namespace AIVideoStudio.Mac;
 
 // The blank editor (profile, L-size chart, colour photos and their L-size calibration) and the
 // transparency clean-up of a print. The first commit holds only other builds' pieces of both
-// (PrintCenterView.12/.13/.14/.18.cs, DesktopStudioView.PrintCenter.cs, all left out); this is
+// (PrintCenterView.BlankSave.cs, PrintCenterView.AiCalibration.cs, PrintCenterView.TransparentEditor.cs, PrintCenterView.BlankDialog.cs, DesktopStudioView.PrintCenter.cs, all left out); this is
 // written from the view's callers, with their routes, fields and checks.
 internal sealed partial class PrintCenterView : UserControl
 {

@@ -280,7 +280,7 @@ internal sealed partial class PrintCenterView : UserControl
         invalidLayoutInput = false; style = default; SaveFace(); Render();
     }
 
-    // Moved here from PrintCenterView.18.cs, which stays out (its EditBlank is another build's).
+    // Moved here from PrintCenterView.BlankDialog.cs, which stays out (its EditBlank is another build's).
     private async Task ForgetMissingTrashedDesigns()
     {
         // Nothing is forgotten without trash permission or while on the confirm or export screen.

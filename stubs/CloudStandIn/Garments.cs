@@ -113,7 +113,7 @@ public static partial class StandInServer
                 payload["source_material_type"] = Text(review, "kind");
                 payload["source_view"] = Text(review, "view");
                 payload["source_color_names"] = review["colors"]?.DeepClone();
-                // A front product image is the garment's primary material candidate (MainWindow.61 PrepareReferencesAsync).
+                // A front product image is the garment's primary material candidate (MainWindow.GarmentCatalog.cs PrepareReferencesAsync).
                 payload["primary_material_candidate"] = Text(review, "kind") == "PRODUCT_SOURCE" && Text(review, "view") == "FRONT" ? new JsonObject { ["record_id"] = Text(record, "id") } : null;
                 record["updated_at"] = Now();
                 state.Store.Put(scope, path, record);

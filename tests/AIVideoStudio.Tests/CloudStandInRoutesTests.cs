@@ -5,7 +5,7 @@ namespace AIVideoStudio.Tests;
 
 /// <summary>
 /// Routes of the cloud stand-in a job reads, through the program's own clients: job 17 (style
-/// library, backgrounds: StyleLibraryView's background manager, MainWindow.128.cs) and job 15
+/// library, backgrounds: StyleLibraryView's background manager, MainWindow.BackgroundManager.cs) and job 15
 /// (product library: a product's card picture after its photo was uploaded).
 /// </summary>
 public class CloudStandInRoutesTests

@@ -1,6 +1,6 @@
 namespace AIVideoStudio.Core.Services;
 
-// Moved as-is from the end of ImageShotGenerator.11.cs: the photo prompt files (ModelPhotoSpecFactory,
+// Moved as-is from the end of ImageShotGenerator.CreativePoses.cs: the photo prompt files (ModelPhotoSpecFactory,
 // PhotoPlanProtocol, ImagePromptMaster, SameStyleRestyling, PhotoCreativeProposal) need it before
 // ImageShotGenerator's other parts compile.
 /// <summary>镜头与底片分组的对应关系。</summary>

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace AIVideoStudio.Core.Services;
 
-// Moved as-is from StyleOutfitSessionPreparation.2.cs; StyleOutfitSubmission and
+// Moved as-is from StyleOutfitSessionPreparation.Prepare.cs; StyleOutfitSubmission and
 // StyleOutfitPreparedSession need only these.
 public sealed partial class StyleOutfitSessionPreparation
 {

@@ -17,7 +17,7 @@ public sealed partial class MainWindow
 {
     sealed partial class StyleLibraryView
     {
-        // The load step of the image preview closure StyleLibraryPhotoPreview (MainWindow.127.cs),
+        // The load step of the image preview closure StyleLibraryPhotoPreview (MainWindow.StylePhotoEditor.cs),
         // whose fields it reads.
         private sealed partial class StyleLibraryPhotoPreview
         {

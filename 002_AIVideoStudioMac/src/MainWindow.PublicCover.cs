@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
         /// Admin-only public-cover dialog of one style (the detail's 公共封面管理): generate the
         /// 9:16 English poster with a public model (CoverPosterGenerator, resumable through
         /// coverWork), upload or clear a cover by hand, and publish or withdraw the public style.
-        /// The dialog's state and steps are CoverPanel (this file and MainWindow.119.cs).
+        /// The dialog's state and steps are CoverPanel (this file and MainWindow.RecipeRecords.cs).
         /// </summary>
         private async Task PublicCover(StyleLibraryStyle style)
         {

@@ -15,7 +15,7 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class StyleLibraryView
     {
-        // The load step of the old recipe records dialog (RecoverOldRecipeRecordsAsync, MainWindow.119.cs).
+        // The load step of the old recipe records dialog (RecoverOldRecipeRecordsAsync, MainWindow.RecipeRecords.cs).
         private sealed partial class BatchView
         {
         internal async Task Prepare(bool replace, bool resume)

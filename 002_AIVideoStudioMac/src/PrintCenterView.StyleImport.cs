@@ -67,7 +67,7 @@ sealed partial class PrintCenterView : UserControl
             var total = colors.Sum(v => v.Back is null ? 1 : 2);
             foreach (var option in colors)
             {
-                // Each face is uploaded as it is (the upload of UploadFace, PrintCenterView.10.cs) and
+                // Each face is uploaded as it is (the upload of UploadFace, PrintCenterView.ImportCallbacks.cs) and
                 // starts at 10 px per cm with the whole photo as printable box, unapproved.
                 async Task<JsonObject> Side(SupplierImportImage image, string label)
                 {

@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
             gallery.ItemsSource = cards.Chunk(columns).Select(r => r.ToArray()).ToArray();
         }
 
-        // The style's state as one of the status filter labels (SetFilters, MainWindow.115.cs):
+        // The style's state as one of the status filter labels (SetFilters, MainWindow.StyleLibrarySetup.cs):
         // work still open comes first, then an outdated analysis, then how far analysis and
         // extraction have got over the style's photos.
         private static string StyleStatus(StyleLibraryStyle style)

@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         Func<StyleStudioCard?> selectedStyle)
     {
         var c = studio.Composer;
-        // The page's state lives in its closure object bac (147.cs), whose fields the controls below fill.
+        // The page's state lives in its closure object bac (MainWindow.TopUpDialog.cs), whose fields the controls below fill.
         var s = new bac { owner = this, studio = studio, c = c, selectedStyle = selectedStyle, stylePanel = stylePanel, renderedSources = [] };
         var root = s.root = new Grid
         {

@@ -18,9 +18,9 @@ namespace AIVideoStudio.Mac;
 public sealed partial class MainWindow : Window
 {
     // BindStyleStudio, another build's left/right-panel layout of the style studio (AddLeftPanel,
-    // AddRightPanel, _left/_right, StudioStage, its own Regrid), is cut: the page stands in 13.cs
-    // StyleStudioPage with 12.cs's quick workspace. Its card builder, status line and command
-    // state are the page's closure StyleStudioBrowser (150/151.cs) members below.
+    // AddRightPanel, _left/_right, StudioStage, its own Regrid), is cut: the page stands in MainWindow.VideoBatchSetup.cs
+    // StyleStudioPage with MainWindow.QuickStyleWorkspace.cs's quick workspace. Its card builder, status line and command
+    // state are the page's closure StyleStudioBrowser (MainWindow.StyleStudioLoading.cs, MainWindow.StyleCardInfo.cs) members below.
     private sealed partial class StyleStudioBrowser
     {
         internal void AddCard(StyleStudioCard card, CloudStyleLibraryClient client)
@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
                 cards.Children.Insert(insertAt,button);
             }
             else cards.Children.Add(button);
-            // The card sizes follow the wrap panel's item width (the page's LayoutCards, 13.cs).
+            // The card sizes follow the wrap panel's item width (the page's LayoutCards, MainWindow.VideoBatchSetup.cs).
             // The cover loads in the background; the placeholder text shows until then.
             _=LoadPreviewAsync(card,client,image);
         }

@@ -94,8 +94,8 @@ public sealed partial class MainWindow : Window
                 var dialog = owner.ModelDialog("制作妆发 · " + model.Name, new Border(), 760, 640);
                 dialog.Name = "ModelGroomingEditor";
                 Track(dialog);
-                // The dialog's state, operations and restore run on its closure (ahx, MainWindow.103.cs;
-                // its loader in MainWindow.104.cs).
+                // The dialog's state, operations and restore run on its closure (ahx, MainWindow.GroomingDialog.cs;
+                // its loader in MainWindow.ModelLibraryHandlers.cs).
                 var session = new ahx
                 {
                     view = this, model = model, editing = editing, ct = ct, dialog = dialog, epoch = epoch, pending = pending,

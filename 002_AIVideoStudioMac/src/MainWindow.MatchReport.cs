@@ -148,7 +148,7 @@ public sealed partial class MainWindow : Window
                         var wide = scroll.Bounds.Width >= 860;
                         if (wide != (e.PreviousSize.Width >= 860)) await Display();
                     };
-                    // (The closure class of this dialog in another build, MainWindow.117.cs, held the
+                    // (The closure class of this dialog in another build, MainWindow.MatchReportRendering.cs, held the
                     // rendering below; it is moved here as local functions over the same locals.)
                     // Async results must pass this check before touching the view. The captured version must
                     // still match, and the picker must still point at the same batch id, so a late refresh for

@@ -17,7 +17,7 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class StyleLibraryView
     {
-        // The publish, model and cover steps of the public-cover dialog (PublicCover, MainWindow.118.cs).
+        // The publish, model and cover steps of the public-cover dialog (PublicCover, MainWindow.PublicCover.cs).
         private sealed partial class CoverPanel
         {
             internal async Task PublicAsync()
@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window
         /// Old full-recipe outfit batches of one style: page through a batch's items and samples,
         /// release the rest after the samples, retry chosen failed items, or stop what is queued.
         /// Batches confirmed here but unknown to the cloud are listed so their outcome can be read.
-        /// The dialog's state and steps are BatchView (this file, MainWindow.120.cs, 121.cs).
+        /// The dialog's state and steps are BatchView (this file, MainWindow.RecipeRecordCommands.cs, MainWindow.RecipeRecordLoading.cs).
         /// </summary>
         private async Task RecoverOldRecipeRecordsAsync(StyleLibraryStyle style, string? initial)
         {
@@ -233,7 +233,7 @@ public sealed partial class MainWindow : Window
 }
 
 /// <summary>
-/// Picks the public model for a style (the cover dialog's default, 158.cs's automatic batch
+/// Picks the public model for a style (the cover dialog's default, MainWindow.ClientBoardScopes.cs's automatic batch
 /// model): a model whose name the style name carries, otherwise one chosen by the style id, so the
 /// same style keeps the same model while the list is unchanged. Null only for an empty list.
 /// </summary>

@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window
     private Control PhotoBackgroundReferenceSection()
     {
         var c = vm.Composer;
-        // The section's state and handlers are its closure object PhotoStudioPage (166.cs).
+        // The section's state and handlers are its closure object PhotoStudioPage (MainWindow.SettingsPageHandlers.cs).
         var page = new PhotoStudioPage { mw = this, c = c };
         var background = new StackPanel
         {
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
         styleHint.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(ComposerViewModel.HasPhotoStyleBackgrounds)) { Source = c });
 
         // The tiles (user backgrounds with remove and add buttons, then the style's own
-        // backgrounds) are drawn by page.RenderBackgrounds (166.cs).
+        // backgrounds) are drawn by page.RenderBackgrounds (MainWindow.SettingsPageHandlers.cs).
         // These handlers are named so the detach handler can remove the very same delegates and
         // release the view model's hold on this panel.
         var backgroundsChanged = page.backgroundsChanged = page.backgrounds_CollectionChanged;
@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
         using var operation = new CancellationTokenSource();
         // At most three background downloads or decodes run at once.
         using var gate = new SemaphoreSlim(3);
-        // The picker's state and steps are its closure objects in 167.cs (BackgroundPickerSession,
+        // The picker's state and steps are its closure objects in MainWindow.BackgroundPicker.cs (BackgroundPickerSession,
         // BackgroundSelectionState, BackgroundItemContext, BackgroundThumbnailContext).
         var picker = new BackgroundPickerSession { owner = this, context = context, operation = operation, composer = c, style = style, tasks = new(), gate = gate, bitmaps = new() };
         photoShootPreparations.Add(operation);

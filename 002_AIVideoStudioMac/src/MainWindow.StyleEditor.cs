@@ -16,8 +16,8 @@ public sealed partial class MainWindow : Window
 {
 private sealed partial class StyleLibraryView
 {
-// The new/edit style dialog (new style 115.cs, edit 125.cs). Its state and save live in StyleEditor
-// below and in MainWindow.127.cs; the summary's accessory save is BuildDetailResults' (112.cs).
+// The new/edit style dialog (new style MainWindow.StyleLibrarySetup.cs, edit MainWindow.StyleDetailActions.cs). Its state and save live in StyleEditor
+// below and in MainWindow.StylePhotoEditor.cs; the summary's accessory save is BuildDetailResults' (MainWindow.StyleDetailResults.cs).
 private async Task EditStyle(StyleLibraryStyle? current)
 {
 if (busy || dialogs.Count > 0) return;

@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
                 if (e.Key is not (Key.Enter or Key.Space)) return;
                 e.Handled = true; OpenDetail(this, new());
             };
-            // Hiding the selected source (confirmation, then the delete) stands in DeleteSelectedSource/HideSource (Program.2.cs).
+            // Hiding the selected source (confirmation, then the delete) stands in DeleteSelectedSource/HideSource (MainWindow.ProductEditor.cs).
             sourceDeleteButton = Action("GarmentSourceDelete", "删除", SourceOwned(() => DeleteSelectedSource(id)));
             sourceCoverButton = new Button { Name = "GarmentSourceCover", Content = "设为商品封面" };
             var coverButton = sourceCoverButton;

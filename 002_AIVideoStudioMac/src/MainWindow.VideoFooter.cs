@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
         footer.Name = "CreationFixedFooter";
         footer.Padding = new Thickness(16, 8);
         footer.Margin = new Thickness(0);
-        // The narrow/wide layout switch is ComposerLayout (MainWindow.152.cs).
+        // The narrow/wide layout switch is ComposerLayout (MainWindow.VideoSourcesEditor.cs).
         footer.SizeChanged += new ComposerLayout { layout = layout, actions = actions, messages = messages, fields = fields, durationField = durationField, aspectField = aspectField }.OnSizeChanged;
         return footer;
     }
@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // The operation stays owned while VideoOperationWatch (MainWindow.152.cs) finds it current:
+    // The operation stays owned while VideoOperationWatch (MainWindow.VideoSourcesEditor.cs) finds it current:
     // a changed task kind, mode, capture, session or a detached owner cancels it.
     async Task VideoOwnedCoreAsync(Control owner, Func<Func<bool>, CancellationToken, Task> action)
     {
@@ -289,7 +289,7 @@ public sealed partial class MainWindow : Window
         root.Children.Add(strip);
         Grid.SetRow(strip, 1);
         // Another build's tile rendering (selected-image stage, PhotoObjectFigure tiles) stood here;
-        // this build renders the sources and detail images with VideoSourcesEditor (MainWindow.152.cs).
+        // this build renders the sources and detail images with VideoSourcesEditor (MainWindow.VideoSourcesEditor.cs).
         VideoSourcesEditor editor = new() { window = this, owner = owner, c = vm.Composer, main = main, tiles = tiles, cards = new(), detailCards = new() };
         Button plus = Button("+", editor.ChooseImagesAsync);
         plus.Name = "VideoClothingAddTile";

@@ -7,7 +7,7 @@ namespace AIVideoStudio.Mac;
 
 public sealed partial class MainWindow : Window {
 private sealed partial class StyleLibraryView {
-// The button handlers and actions of the old recipe records dialog (RecoverOldRecipeRecordsAsync, MainWindow.119.cs).
+// The button handlers and actions of the old recipe records dialog (RecoverOldRecipeRecordsAsync, MainWindow.RecipeRecords.cs).
 private sealed partial class BatchView {
 internal async void OnFirstCommand() { await form.Run(RefreshAsync); }
 internal async void OnSecondCommand() { await form.Run(ApproveAsync); }

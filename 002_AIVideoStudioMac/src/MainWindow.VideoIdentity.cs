@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
         var panelControls = new StackPanel { Spacing = 4 };
         panelControls.Children.Add(choices);
         var actions = new StackPanel { Name = "VideoIdentityActions", Spacing = 6 };
-        // The section's state and handlers are AppearancePicker (MainWindow.152.cs/153.cs).
+        // The section's state and handlers are AppearancePicker (MainWindow.VideoSourcesEditor.cs, MainWindow.AppearancePicker.cs).
         var section = new AppearancePicker { c = composer, window = this, owner = owner, heading = heading, single = single, actions = actions, cards = new() };
 
         for (var index = 0; index < 3; index++)
@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window
                 GroupName = "VideoIdentity",
                 FontSize = 11
             };
-            // IdentityModeChoice (MainWindow.153.cs) checks the radio of the current index and writes
+            // IdentityModeChoice (MainWindow.AppearancePicker.cs) checks the radio of the current index and writes
             // the index back only when the radio becomes checked.
             var choice = new IdentityModeChoice { value = value, radio = radio, section = section };
             radio.Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding(
@@ -169,7 +169,7 @@ public sealed partial class MainWindow : Window
         column.Children.Add(errors);
 
         // Another build's candidate-mask view (Publish/PreparePreview on SessionPhotoImageSource,
-        // CandidateRole) stood here; this build refreshes through AppearancePicker (MainWindow.153.cs).
+        // CandidateRole) stood here; this build refreshes through AppearancePicker (MainWindow.AppearancePicker.cs).
         section.multiple = multiple;
         section.clear = clear;
         section.errors = errors;
@@ -191,7 +191,7 @@ public sealed partial class MainWindow : Window
 
     private Control CreationVideoMedia(Control owner)
     {
-        // The player's source, grant and teardown are bdm (MainWindow.155.cs): it plays the
+        // The player's source, grant and teardown are bdm (MainWindow.BatchPageHandlers.cs): it plays the
         // composer's video while the batch session it was made in holds, and is disposed after.
         var media = new bdm { qjg = this, c = vm.Composer, session = PhotoBatchSession(), player = new MacMediaPlayer { Name = "CreationVideoReferencePlayer" } };
         media.player.OriginalRequested += media.qji;
@@ -244,7 +244,7 @@ public sealed partial class MainWindow : Window
         originalContentOpen = true;
         try
         {
-            // The dialog is bdn.qju (MainWindow.155.cs: OriginalContentDialog with this session's
+            // The dialog is bdn.qju (MainWindow.BatchPageHandlers.cs: OriginalContentDialog with this session's
             // scene billing and talking-workflow attempts); another build's AppWindow card stood here.
             await WithVideoDialogAsync(form, new bdn { qjr = this, initialMode = initialMode }.qju);
         }
@@ -259,7 +259,7 @@ public sealed partial class MainWindow : Window
         {
             await WithVideoDialogAsync(form, async (check, ct, closeOwner, registerClose) =>
             {
-                // The choices and their save are bdr (MainWindow.155.cs); another build's AppWindow card
+                // The choices and their save are bdr (MainWindow.BatchPageHandlers.cs); another build's AppWindow card
                 // with frame tests stood here.
                 var dialog = new bdr
                 {
@@ -304,7 +304,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The dialog is owned by a PhotoBatchWindowOperationScope (MainWindow.156.cs): it holds while
+    /// The dialog is owned by a PhotoBatchWindowOperationScope (MainWindow.OriginalVideoUi.cs): it holds while
     /// the task kind, creation generation, batch session and the video inputs stay as they were
     /// when it opened; any change, a detached form or a closing owner revokes it and closes the
     /// dialog. Cancellation ending the dialog is treated as a normal close.

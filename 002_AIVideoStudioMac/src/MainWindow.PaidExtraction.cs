@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
         /// the next confirm reuses the same key instead of charging a new request.
         /// </summary>
         // The re-entry guard (submitting/recovering) and the fee line are ConfirmPaidExtractionAsync's
-        // (MainWindow.132.cs), which passes the checked photos and its own dialog.
+        // (MainWindow.ExtractionConfirm.cs), which passes the checked photos and its own dialog.
         private async Task SubmitPaidExtractionAsync(StyleLibraryStyle style, StyleExtractionJournal journal, StyleExtractionSubmission? pending,
             bool analysis, int depth, int price, string? retryFromJobId, bool originalRequest, Button? parentAnalysis, StyleLibraryPhoto[] photos, OwnedForm dialog, bool legacyAccessory)
         {
@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window
         /// Free recovery loops over failed jobs and skips ids already recovered, so a retry after a
         /// partial failure does not request the same job twice.
         /// </summary>
-        // The guards, the button and the fee line are ConfirmPaidExtractionAsync's (MainWindow.132.cs);
+        // The guards, the button and the fee line are ConfirmPaidExtractionAsync's (MainWindow.ExtractionConfirm.cs);
         // a failure is thrown to it, and the last recovered style is returned.
         private async Task<StyleLibraryStyle?> RecoverFailedJobsAsync(StyleLibraryStyle style, string[] recoveryJobs, HashSet<string> completedRecovery)
         {

@@ -28,17 +28,17 @@ public sealed partial class MainWindow : Window
     private void WireReferenceVideoPreparation(Control owner)
     {
         // This build re-checks (prepares) the selected reference video whenever the video mode
-        // changes, while the control is attached: WatchSelectedVideoTimestamp (MainWindow.149.cs);
+        // changes, while the control is attached: WatchSelectedVideoTimestamp (MainWindow.StyleStudioBrowser.cs);
         // the preparing state shows through the composer's readiness message.
         WatchSelectedVideoTimestamp(owner, vm.Composer);
     }
 
     private async Task SelectCreationReferenceAsync(string path, Func<bool> owns, CancellationToken token)
     {
-        // This build's selection on this composer (as the left-out MainWindow.3.axaml.cs
+        // This build's selection on this composer (as the left-out MainWindow.ClientBoardEntries.cs
         // ActivateSelectedReferenceVideoForSubmitAsync does it): set the video, prepare and check
         // it, then list it. A cancelled selection that the user has since moved away from is
-        // cleared (ClearStaleReferenceVideo, MainWindow.149.cs).
+        // cleared (ClearStaleReferenceVideo, MainWindow.StyleStudioBrowser.cs).
         if (!owns()) return;
         var c = vm.Composer; var version = ++referenceSelectionVersion;
         c.SetVideoPath(path);
@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
         var cards = new WrapPanel { Name = "StyleStudioCards", ItemWidth = 122, ItemHeight = 270, ItemSpacing = 8, LineSpacing = 10 };
         var cardScroll = new ScrollViewer { Name = "StyleStudioCardsScroll", Content = cards, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };
         // The style list's loading, paging, cards and info dialog are this page's closure,
-        // StyleStudioBrowser (MainWindow.149-151.cs).
+        // StyleStudioBrowser (MainWindow.StyleStudioBrowser.cs, MainWindow.StyleStudioLoading.cs, MainWindow.StyleCardInfo.cs).
         var browser = new StyleStudioBrowser { window = this, studio = studio, composer = c, cards = cards, status = status, count = count };
         var byKey = browser.cardsByKey;
         const double cardWidth = 122, gap = 8;
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
         // (400−16)/3 = 128 pixels per card.
         void LayoutCards() { var columns = Math.Max(1, (int)Math.Floor((Math.Max(0, cardScroll.Bounds.Width - 12) + gap) / (cardWidth + gap))); cards.ItemWidth = Math.Max(112, Math.Min(137, (cardScroll.Bounds.Width - gap * Math.Max(0, columns - 1)) / columns)); }
         cardScroll.SizeChanged += (_, _) => LayoutCards();
-        // The quick workspace follows its own size (MainWindow.12.cs viewport.SizeChanged).
+        // The quick workspace follows its own size (MainWindow.QuickStyleWorkspace.cs viewport.SizeChanged).
         root.SizeChanged += (_, _) => LayoutCards();
         // The semaphore lets at most three style previews load at the same time.
         browser.previewGate = new SemaphoreSlim(3);
@@ -234,13 +234,13 @@ public sealed partial class MainWindow : Window
         var folder = Button("导入素材", () => { });
         folder.Name = "VideoSourceAddButton";
         var pictures = new MenuItem { Header = "选择照片", Name = "VideoPickPhotos" };
-        // Picked photos go to the video's sources (this build's VideoChooseImagesAsync, MainWindow.15.cs).
+        // Picked photos go to the video's sources (this build's VideoChooseImagesAsync, MainWindow.VideoFooter.cs).
         pictures.Click += async (_, __) => await VideoChooseImagesAsync(owner);
         var directory = new MenuItem { Header = "选择目录（批量）", Name = "VideoPickDirectory" };
         directory.Click += async (_, __) => await PickVideoDirectoryAsync(owner);
         var menu = new MenuFlyout { ItemsSource = new[] { pictures, directory } }; folder.Flyout = menu;
         // A dropped folder is listed as a batch; dropped images go to the video's sources
-        // (VideoApplyImagesAsync, MainWindow.15.cs). Another build's drop handler (reference-video
+        // (VideoApplyImagesAsync, MainWindow.VideoFooter.cs). Another build's drop handler (reference-video
         // groups, ClientDirectoryDrop, SetReferenceVideo) is cut.
         FileInputBehavior.Attach(folder, FileInputKind.Image | FileInputKind.Folder, files =>
             files.Count == 1 && Directory.Exists(files[0]) ? PickVideoDirectoryAsync(owner, files[0])
@@ -254,7 +254,7 @@ public sealed partial class MainWindow : Window
         PropertyChangedEventHandler changed = (_, e) =>
         {
             // Only mode changes matter here; provider, model, resolution and analysis changes come
-            // through the settings (MainWindow.23.cs SettingsChanged). Any other property is ignored.
+            // through the settings (MainWindow.SessionChanges.cs SettingsChanged). Any other property is ignored.
             if (e.PropertyName is not nameof(ComposerViewModel.IsVideoSingle)) return;
             VideoBatchSettingsChanged(); Sync();
         };

@@ -139,7 +139,7 @@ public sealed partial class MainWindow
 
         // (Another build's ReviewMatches stood here, on operation.Job, GarmentBatchFormStates and
         // MatchReviewChoice, which exist nowhere; the match review is ChooseMatchProducts,
-        // MainWindow.135.cs.)
+        // MainWindow.MatchProducts.cs.)
 
         private static Control MatchMetric(string label, string grade)
         {

@@ -17,7 +17,7 @@ public sealed partial class MainWindow : Window
     private sealed partial class StyleLibraryView
     {
         // (The closure class CardEvents of another build stood here, on row.page.OpenAsync, which
-        // exists nowhere; it repeated the gallery card's open action, Card in MainWindow.114.cs.)
+        // exists nowhere; it repeated the gallery card's open action, Card in MainWindow.StyleCards.cs.)
 
         private static Bitmap LoadThumbnailBitmap(string path)
         {

@@ -40,7 +40,7 @@ public sealed partial class MainWindow
             var existing = store.Get(style.StyleId);
             var photos = style.Photos.ToArray();
             // The dialog's state and steps (extract, describe, preview, remove, save) are
-            // MakeupEditor's (MainWindow.129.cs, MainWindow.130.cs). Every extraction increments
+            // MakeupEditor's (MainWindow.StyleDetailSections.cs, MainWindow.MakeupBoard.cs). Every extraction increments
             // its revision; processing makes extract, describe, save and remove mutually
             // exclusive. Draft folders use ordinal comparison because they are file-system paths.
             var editor = new MakeupEditor

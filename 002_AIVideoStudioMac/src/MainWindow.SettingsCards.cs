@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Window
         shootingIntroWindow = dialog;
         DialogLayout.Fit(dialog, this);
         // The dialog closes when the photo batch session changed (on opening or a settings change),
-        // and records the intro as seen when it closes: CameraPositionAdjuster (MainWindow.166.cs).
+        // and records the intro as seen when it closes: CameraPositionAdjuster (MainWindow.SettingsPageHandlers.cs).
         var scope = new CameraPositionAdjuster { session = session, dialog = dialog };
         EventHandler opened = (_, _) => scope.dialog_Opened();
         Action settingsChanged = () => Dispatcher.UIThread.Post(scope.dialog_Opened);

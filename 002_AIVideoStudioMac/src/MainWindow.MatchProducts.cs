@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
 
                 Style();
                 grid.Children.Add(card);
-                // The cover and the asset counts load through LoadBatchCover (MainWindow.110.cs), at
+                // The cover and the asset counts load through LoadBatchCover (MainWindow.StyleBatchReview.cs), at
                 // most four at once. (Another build's loaders, on QiniuPersistentFop and
                 // AIVideoStudioClient, stood here.)
                 var loading = false;
@@ -226,6 +226,6 @@ public sealed partial class MainWindow : Window
 
         // (Another build's StyleBackgroundManager stood here, on StyleBackgroundBatch.RequestStop/
         // RequestSkip/QueuedCurrent, CloudBackgroundSource and AIVideoStudioClient, which exist
-        // nowhere; called nowhere. The background manager is BackgroundManager, MainWindow.128.cs.)
+        // nowhere; called nowhere. The background manager is BackgroundManager, MainWindow.BackgroundManager.cs.)
     }
 }

@@ -15,7 +15,7 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class BatchPanel
     {
-        // The batch page's state, as BatchPage (MainWindow.3.cs) builds it.
+        // The batch page's state, as BatchPage (MainWindow.BuyerShowBatch.cs) builds it.
         public BatchViewModel vm = null!;
         public MainWindow owner = null!;
         public WrapPanel modes = null!;

@@ -16,7 +16,7 @@ public sealed partial class MainWindow
     {
         /// <summary>
         /// The background manager of one style (背景管理). Its state and steps are BackgroundManager's;
-        /// the batch is BackgroundBatch(style) (MainWindow.109.cs), which keeps running after the
+        /// the batch is BackgroundBatch(style) (MainWindow.StyleBackgroundBatch.cs), which keeps running after the
         /// window closes.
         /// </summary>
         private async Task ShowBackgroundManager(StyleLibraryStyle style)

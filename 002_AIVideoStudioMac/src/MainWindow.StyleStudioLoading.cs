@@ -274,6 +274,6 @@ public sealed partial class MainWindow : Window
     }
 
     // A style background is offered only with a stored image, as the background pickers drop the
-    // others (MainWindow.6.cs, MainWindow.45.cs: backgrounds without a hash are dropped).
+    // others (MainWindow.PhotoBatchSession.cs, MainWindow.PhotoStyleGallery.cs: backgrounds without a hash are dropped).
     private static bool VisibleBackground(StyleBackground item) => !string.IsNullOrWhiteSpace(item.Sha256);
 }

@@ -100,7 +100,7 @@ internal sealed partial class PrintCenterView : UserControl
         SupplierImportStyle? current = null; bool running = false;
         // The timer below compares against this to redraw only when the phase actually changes.
         BlankImportPhase previousPhase = active.Phase;
-        // The three steps of the console below are those of ImportWorkbench (PrintCenterView.9.cs,
+        // The three steps of the console below are those of ImportWorkbench (PrintCenterView.ImportWorkbench.cs,
         // another build's closure class): RenderBatch its ShowStyle, RenderActivePhase its
         // RefreshStatus, RunImportAnalysis its OnCommand, on this build's BlankImportPhase.
         bool Editable() => !active.Running && active.Phase is BlankImportPhase.Selecting or BlankImportPhase.ReadyToSave;
