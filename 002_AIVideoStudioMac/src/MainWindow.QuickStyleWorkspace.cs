@@ -36,8 +36,8 @@ public sealed partial class MainWindow : Window
         Func<StyleStudioCard?> selectedStyle)
     {
         var c = studio.Composer;
-        // The page's state lives in its closure object bac (MainWindow.TopUpDialog.cs), whose fields the controls below fill.
-        var s = new bac { owner = this, studio = studio, c = c, selectedStyle = selectedStyle, stylePanel = stylePanel, renderedSources = [] };
+        // The page's state lives in its closure object QuickStudioPage (MainWindow.TopUpDialog.cs), whose fields the controls below fill.
+        var s = new QuickStudioPage { owner = this, studio = studio, c = c, selectedStyle = selectedStyle, stylePanel = stylePanel, renderedSources = [] };
         var root = s.root = new Grid
         {
             Name = "StyleStudioQuickLayout",
@@ -219,8 +219,8 @@ public sealed partial class MainWindow : Window
         // handlers.
         root.AddHandler(InputElement.KeyDownEvent, s.OnSourceBackdropKeyDown, RoutingStrategies.Bubble);
 
-            // Drops and pastes go through the same apply step as the picker (bac.ApplyAsync, at most six
-            // images); the person summary is rendered from the session in bac.StudioChanged.
+            // Drops and pastes go through the same apply step as the picker (QuickStudioPage.ApplyAsync, at most six
+            // images); the person summary is rendered from the session in QuickStudioPage.StudioChanged.
             sourceInput = s.sourceInput = FileInputBehavior.Attach(left, FileInputKind.Image, s.ApplyAsync,
                 studio.SetMessage, s.CanApplyImages, () => PhotoBatchSession(), false, true);
             // Clipboard reading goes through the injectable picker, so paste can be served by
@@ -331,7 +331,7 @@ public sealed partial class MainWindow : Window
 
     public Func<ReferenceVideoTrimPrompt, Task<bool>>? CreationVideoTrimConfirmation { get; set; }
 
-    private sealed partial class bac
+    private sealed partial class QuickStudioPage
     {
         public void StudioChanged()
         {

@@ -299,7 +299,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private sealed partial class bac
+    private sealed partial class QuickStudioPage
     {
         public QuickStudioSession studio;
         public ComposerViewModel c;
