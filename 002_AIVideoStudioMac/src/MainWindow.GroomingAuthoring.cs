@@ -94,9 +94,9 @@ public sealed partial class MainWindow : Window
                 var dialog = owner.ModelDialog("制作妆发 · " + model.Name, new Border(), 760, 640);
                 dialog.Name = "ModelGroomingEditor";
                 Track(dialog);
-                // The dialog's state, operations and restore run on its closure (ahx, MainWindow.GroomingDialog.cs;
+                // The dialog's state, operations and restore run on its closure (GroomingDialogSession, MainWindow.GroomingDialog.cs;
                 // its loader in MainWindow.ModelLibraryHandlers.cs).
-                var session = new ahx
+                var session = new GroomingDialogSession
                 {
                     view = this, model = model, editing = editing, ct = ct, dialog = dialog, epoch = epoch, pending = pending,
                     loadingAsset = editing is not null || pending is not null, operationButtons = new List<Button>(),

@@ -20,7 +20,7 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class ModelLibraryView
     {
-        internal sealed partial class ahx
+        internal sealed partial class GroomingDialogSession
         {
             public MainWindow.ModelLibraryView view;
 

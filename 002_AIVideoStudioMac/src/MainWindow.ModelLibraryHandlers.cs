@@ -11,7 +11,7 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class ModelLibraryView
     {
-        internal sealed partial class ahx
+        internal sealed partial class GroomingDialogSession
         {
             internal async Task LoadAsync()
             {
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
         internal sealed class TrackedAction
         {
             public Func<Task> action = null!;
-            public ahx session = null!;
+            public GroomingDialogSession session = null!;
 
             internal async Task RunTrackedAsync()
             {
@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window
         internal sealed class StatusMessage
         {
             public string message = "";
-            public ahx session = null!;
+            public GroomingDialogSession session = null!;
 
             internal void Show()
             {
