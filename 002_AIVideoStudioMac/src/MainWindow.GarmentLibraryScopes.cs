@@ -341,7 +341,7 @@ public sealed partial class MainWindow : Window
             internal void OnClick(object? sender, RoutedEventArgs e) => plan.choice.SelectedIndex = index;
         }
 
-        internal sealed partial class abj
+        internal sealed partial class DirectorLookForm
         {
             public GarmentLibraryView view;
             public DirectorSessionDraft draft;

@@ -490,7 +490,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal sealed partial class aaa
+        internal sealed partial class TargetScopePicker
         {
             public ComboBox scope;
             public StyleEditor editor;
