@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             var current = styles.FirstOrDefault(item => item.StyleId == style.StyleId) ?? style;
             var panel = new CoverPanel
             {
-                mcp = this, form = form, style = style, current = current, shown = current, account = account,
+                view = this, form = form, style = style, current = current, shown = current, account = account,
                 accountScope = accountScope, directory = directory, http = http,
                 billing = new CloudBillingClient(http, () => account, Logger.Write),
                 models = new CloudModelLibraryClient(http, ModelBaseUrl, account.CloudAccountToken ?? "", System.IO.Path.Combine(directory, "models")),
@@ -138,7 +138,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
 
         private sealed partial class CoverPanel
         {
-            public StyleLibraryView mcp;
+            public StyleLibraryView view;
             public OwnedForm form;
             public AppSettings account;
             public string accountScope, directory;
@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             // knows whether this style is live, then shows the current cover.
             internal async Task PrepareAsync()
             {
-                mcp.publicStyles = [.. await mcp.client.PublicManageAsync(form.Cancellation.Token)];
+                view.publicStyles = [.. await view.client.PublicManageAsync(form.Cancellation.Token)];
                 form.Check();
                 await RefreshAsync();
             }
@@ -197,22 +197,22 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                 // late results.
                 form.Check();
                 current = value;
-                mcp.Update(value);
+                view.Update(value);
                 // Only refresh the detail pane while the selection is still this style.
-                if (mcp.selected?.StyleId == value.StyleId)
+                if (view.selected?.StyleId == value.StyleId)
                 {
-                    mcp.selected = value;
-                    mcp.ShowDetail(value);
+                    view.selected = value;
+                    view.ShowDetail(value);
                 }
             }
 
             internal void Refresh()
             {
                 if (form.Cancellation.IsCancellationRequested) return;
-                var published = mcp.publicStyles.Any(PublishMatches);
+                var published = view.publicStyles.Any(PublishMatches);
                 publishing.Text = published ? "已发布为公共风格" : "尚未发布 / 已撤回";
                 publish.Content = published ? "撤回公共风格" : "发布公共风格";
-                var job = mcp.coverWork.GetValueOrDefault(style.StyleId);
+                var job = view.coverWork.GetValueOrDefault(style.StyleId);
                 // Buttons stay locked while a job runs, while a cover is being prepared, and while
                 // an upload or clear is in flight.
                 var active = preparing || mutating || job is { Running: true };
@@ -247,14 +247,14 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                 if (current.Cover != null)
                     return
                     [
-                        new ImagePreviewEntry("公共封面", ct => mcp.client.CoverAsync(current.StyleId, current.Cover, ct))
+                        new ImagePreviewEntry("公共封面", ct => view.client.CoverAsync(current.StyleId, current.Cover, ct))
                     ];
                 return [];
             }
 
             internal bool Alive()
             {
-                return mcp.Owns() && !form.Cancellation.IsCancellationRequested && form.Window.IsVisible;
+                return view.Owns() && !form.Cancellation.IsCancellationRequested && form.Window.IsVisible;
             }
 
             internal void Layout()
@@ -279,7 +279,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             {
                 // A hidden window skips both the fetch and the control update.
                 if (!form.Window.IsVisible) return;
-                var worker = mcp.coverWork.GetValueOrDefault(style.StyleId)?.Updated;
+                var worker = view.coverWork.GetValueOrDefault(style.StyleId)?.Updated;
                 // The reference check fires only once per new result object, so the timer does not
                 // refetch on every tick.
                 if (worker != null && !ReferenceEquals(shown, worker))
@@ -303,9 +303,9 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                 if (preparing || mutating) return;
                 // An unfinished job for this style is resumed as it stands rather than replaced,
                 // so a retry keeps its generated image and original inputs.
-                if (mcp.coverWork.TryGetValue(style.StyleId, out var work) && !work.Completed)
+                if (view.coverWork.TryGetValue(style.StyleId, out var work) && !work.Completed)
                 {
-                    mcp.RunCover(work);
+                    view.RunCover(work);
                     Refresh();
                     return;
                 }
@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                 Refresh();
                 try
                 {
-                    var remote = await mcp.client.GetAsync(style.StyleId, form.Cancellation.Token);
+                    var remote = await view.client.GetAsync(style.StyleId, form.Cancellation.Token);
                     // Each await is followed by a check so a form closed mid-request stops before
                     // using the result.
                     form.Check();
@@ -328,7 +328,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                     form.Check();
                     if (string.IsNullOrWhiteSpace(model_identity))
                         throw new InvalidOperationException("公用模特身份读取失败。");
-                    var image = await mcp.client.PhotoAsync(remote.StyleId, hero, false, form.Cancellation.Token);
+                    var image = await view.client.PhotoAsync(remote.StyleId, hero, false, form.Cancellation.Token);
                     form.Check();
                     var safe = StyleReferenceFaceBlur.PrepareHeadSafe(image, System.IO.Path.Combine(directory, "reference-head-mask"),
                         message => Logger.Write(message), false, false);
@@ -339,7 +339,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                     {
                         try
                         {
-                            live_scene = await mcp.client.BackgroundAsync(remote.StyleId, remote.Background, form.Cancellation.Token);
+                            live_scene = await view.client.BackgroundAsync(remote.StyleId, remote.Background, form.Cancellation.Token);
                             form.Check();
                         }
                         catch (OperationCanceledException) { throw; }
@@ -350,16 +350,16 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                         }
                     }
                     var store = new StyleMakeupStore(System.IO.Path.Combine(AppPaths.RootDirectory, "style-library-cache", "style-makeup", accountScope));
-                    var makeup = await store.SyncAsync(mcp.client, remote, form.Cancellation.Token, () => form.Check());
+                    var makeup = await store.SyncAsync(view.client, remote, form.Cancellation.Token, () => form.Check());
                     form.Check();
-                    var generator = new CoverPosterGenerator(http, billing, directory, mcp.Check, message => Logger.Write(message));
+                    var generator = new CoverPosterGenerator(http, billing, directory, view.Check, message => Logger.Write(message));
                     // A fresh file name per attempt keeps earlier outputs from being overwritten.
                     var output = System.IO.Path.Combine(directory, Guid.NewGuid().ToString("N") + ".png");
                     var new_work = new CoverWork(remote, public_model, model_identity, safe, output, live_scene, makeup, generator);
                     // The job is registered before it starts so the timer and Refresh see it at
                     // once and lock the controls.
-                    mcp.coverWork[style.StyleId] = new_work;
-                    mcp.RunCover(new_work);
+                    view.coverWork[style.StyleId] = new_work;
+                    view.RunCover(new_work);
                 }
                 finally
                 {
@@ -375,20 +375,20 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             internal async Task PickAsync()
             {
                 // Upload is refused while any cover work is running or another action is pending.
-                if (mutating || preparing || mcp.coverWork.TryGetValue(style.StyleId, out var work) && work.Running) return;
+                if (mutating || preparing || view.coverWork.TryGetValue(style.StyleId, out var work) && work.Running) return;
                 mutating = true; Refresh();
                 try
                 {
                     IReadOnlyList<string> selected;
-                    if (mcp.owner.StyleLibraryImagePicker is not null)
-                        selected = await mcp.owner.StyleLibraryImagePicker();
-                    else selected = await mcp.owner.picker.PickImagesAsync().WaitAsync(form.Cancellation.Token);
+                    if (view.owner.StyleLibraryImagePicker is not null)
+                        selected = await view.owner.StyleLibraryImagePicker();
+                    else selected = await view.owner.picker.PickImagesAsync().WaitAsync(form.Cancellation.Token);
                     form.Check();
                     var file = selected.FirstOrDefault();
                     // A cancelled picker returns no file; the finally block still unlocks the
                     // controls.
                     if (string.IsNullOrEmpty(file)) return;
-                    Apply(await mcp.client.UploadCoverAsync(style.StyleId, file, form.Cancellation.Token));
+                    Apply(await view.client.UploadCoverAsync(style.StyleId, file, form.Cancellation.Token));
                     form.Check();
                     await RefreshAsync();
                 }
@@ -397,11 +397,11 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
 
             internal async Task ClearAsync()
             {
-                if (mutating || preparing || mcp.coverWork.TryGetValue(style.StyleId, out var work) && work.Running) return;
+                if (mutating || preparing || view.coverWork.TryGetValue(style.StyleId, out var work) && work.Running) return;
                 mutating = true; Refresh();
                 try
                 {
-                    Apply(await mcp.client.ClearCoverAsync(style.StyleId, form.Cancellation.Token));
+                    Apply(await view.client.ClearCoverAsync(style.StyleId, form.Cancellation.Token));
                     await RefreshAsync();
                 }
                 finally { mutating = false; if (!form.Cancellation.IsCancellationRequested) Refresh(); }

@@ -24,25 +24,25 @@ public sealed partial class MainWindow : Window
             {
                 // No publish toggle runs while another toggle, a preparation or this style's cover
                 // job is in progress.
-                if (mutating | preparing || mcp.coverWork.GetValueOrDefault(style.StyleId)?.Running == true) return;
+                if (mutating | preparing || view.coverWork.GetValueOrDefault(style.StyleId)?.Running == true) return;
                 // When the form is cancelled, the buttons are not rendered again after the finally
                 // block.
                 mutating = true; Refresh();
                 try
                 {
-                    if (mcp.publicStyles.Any(x => x.SourceStyleId == style.StyleId && x.WithdrawnAt == 0))
+                    if (view.publicStyles.Any(x => x.SourceStyleId == style.StyleId && x.WithdrawnAt == 0))
                     {
-                        await mcp.client.UnpublishAsync(style.StyleId, form.Cancellation.Token); form.Check();
+                        await view.client.UnpublishAsync(style.StyleId, form.Cancellation.Token); form.Check();
                         // After withdrawing, the list is reloaded from the server so the withdrawn
                         // state comes from the server rather than being edited locally.
-                        mcp.publicStyles = [.. await mcp.client.PublicManageAsync(form.Cancellation.Token)]; form.Check();
+                        view.publicStyles = [.. await view.client.PublicManageAsync(form.Cancellation.Token)]; form.Check();
                     }
                     else
                     {
-                        PublicStyle published = await mcp.client.PublishAsync(style.StyleId, form.Cancellation.Token); form.Check();
+                        PublicStyle published = await view.client.PublishAsync(style.StyleId, form.Cancellation.Token); form.Check();
                         // Any earlier entry for this style, including a withdrawn one, is removed
                         // first, so the list holds one entry per source style without a refetch.
-                        mcp.publicStyles.RemoveAll(x => x.SourceStyleId == style.StyleId); mcp.publicStyles.Add(published);
+                        view.publicStyles.RemoveAll(x => x.SourceStyleId == style.StyleId); view.publicStyles.Add(published);
                     }
                 }
                 finally { mutating = false; if (!form.Cancellation.IsCancellationRequested) Refresh(); }
@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
                 caption.Text = initial.Cover == null ? "当前没有公共封面" : "当前封面 · 双击放大预览";
                 preview.Source = null;
                 if (initial.Cover == null) return;
-                string path = await mcp.client.CoverAsync(initial.StyleId, initial.Cover, form.Cancellation.Token); form.Check();
+                string path = await view.client.CoverAsync(initial.StyleId, initial.Cover, form.Cancellation.Token); form.Check();
                 // The cover can change while the download is awaited, so a stale download is
                 // dropped and never replaces the preview of the newer cover.
                 if (current.Cover != initial.Cover) return;
