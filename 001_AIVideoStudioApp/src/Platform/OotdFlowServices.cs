@@ -99,11 +99,11 @@ public static class OotdSceneGenerator
         bool preserveOutfit = false,
         bool preserveScene = false)
     {
-        var bottom = dpr(look["bottom"] as JsonObject, "color", "material", "fit");
-        var shoes = dpr(look["shoes"] as JsonObject, "color", "heel");
-        var bag = dpr(look["bag"] as JsonObject, "color", "material");
-        var outerwear = dpr(look["outerwear"] as JsonObject, "color", "material", "fit");
-        var inner = dpr(look["inner"] as JsonObject, "color", "material");
+        var bottom = DescribePart(look["bottom"] as JsonObject, "color", "material", "fit");
+        var shoes = DescribePart(look["shoes"] as JsonObject, "color", "heel");
+        var bag = DescribePart(look["bag"] as JsonObject, "color", "material");
+        var outerwear = DescribePart(look["outerwear"] as JsonObject, "color", "material", "fit");
+        var inner = DescribePart(look["inner"] as JsonObject, "color", "material");
         // Null or empty accessory entries are dropped. An empty or missing array becomes "none".
         var accessories = look["accessories"] as JsonArray is { Count: > 0 } accs
             ? string.Join("、", accs.Select(item => item?.GetValue<string>() ?? "")
@@ -369,7 +369,7 @@ NEGATIVE — no text, no watermark, no logo, no extra person, no duplicate body,
 
     /// <summary>把部件对象渲染成提示词片段：先写 item（缺失时为 "none"），再附上有值的细节字段；
     /// 对象为空时返回 "none"。</summary>
-    internal static string dpr(JsonObject? value, params string[] detailKeys)
+    internal static string DescribePart(JsonObject? value, params string[] detailKeys)
     {
         // A missing part object renders as "none", the same as the accessories fallback.
         if (value is null) return "none";
