@@ -257,9 +257,9 @@ public sealed partial class MainWindow : Window
         SKBitmap? qrBitmap = null;
         // Preset tags hold cents: 5000 is 50 yuan, 20000 is 200 yuan; the custom preset uses 0,
         // which unlocks the amount box.
-        RadioButton p30 = TopUpPreset("50 元", 5000, true), p100 = TopUpPreset("200 元", 20000), p300 = TopUpPreset("500 元", 50000), pCustom = TopUpPreset("自定义", 0);
+        RadioButton p50 = TopUpPreset("50 元", 5000, true), p200 = TopUpPreset("200 元", 20000), p500 = TopUpPreset("500 元", 50000), pCustom = TopUpPreset("自定义", 0);
         TextBox amount = new() { Name = "TopUpAmountInput", Text = "50", IsEnabled = false, Watermark = "1–100000" };
-        foreach (RadioButton radio in new[] { p30, p100, p300, pCustom })
+        foreach (RadioButton radio in new[] { p50, p200, p500, pCustom })
             radio.IsCheckedChanged += (_, _) =>
             {
                 if (radio.IsChecked != true) return;
@@ -331,7 +331,7 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception ex) { status.Foreground = Brush.Parse("#F18487"); status.Text = ex.Message; sync.IsEnabled = true; }
         };
-        WrapPanel presets = new() { HorizontalAlignment = HorizontalAlignment.Left, Children = { p30, p100, p300, pCustom } };
+        WrapPanel presets = new() { HorizontalAlignment = HorizontalAlignment.Left, Children = { p50, p200, p500, pCustom } };
         WrapPanel actions = DialogLayout.Actions(close, sync, pay);
         StackPanel body = Column(Text("充值", 23, "#F2F3F5"), Text("充值到账以云端订单状态为准，客户端不会自行修改余额。", 12, "#AAB1C3"), Text("充值金额", 12, "#CCD1DF"), presets, amount, status, orderHint, qr);
         body.Spacing = 14;
