@@ -21,13 +21,13 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class ayp
     {
-        internal async Task PhotoBatchMangerSelectAsync(bool download)
+        internal async Task PhotoBatchManagerSelectAsync(bool download)
         {
             // Re-entry guard: a second import or download while one runs is ignored, and the busy
             // flag disables both library buttons until the finally block clears it.
             if (!phr() || libraryBusy) return;
             libraryBusy = true;
-            UpdatePhotoBatchMangerState();
+            UpdatePhotoBatchManagerState();
             try
             {
                 string? zip;
@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
                 // Cleared even on failure or cancellation so the buttons can re-enable; the UI
                 // refresh is skipped once the dialog is gone.
                 libraryBusy = false;
-                if (phr()) UpdatePhotoBatchMangerState();
+                if (phr()) UpdatePhotoBatchManagerState();
             }
         }
 
@@ -80,7 +80,7 @@ public sealed partial class MainWindow : Window
         {
             // The task is kept in libraryWork so the pending import or download can be tracked
             // after it starts.
-            return libraryWork = PhotoBatchMangerSelectAsync(download);
+            return libraryWork = PhotoBatchManagerSelectAsync(download);
         }
 
         internal Task ImportActionLibraryAsync()
@@ -244,7 +244,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal void UpdatePhotoBatchMangerState()
+        internal void UpdatePhotoBatchManagerState()
         {
             if (!phr()) return;
             bool running = phn.phl.whiteModelWork?.Running == true;
@@ -265,10 +265,10 @@ public sealed partial class MainWindow : Window
             // Settings changes only refresh this dialog while a generation is running, to update
             // its elapsed time and state.
             if (phn.phl.whiteModelWork?.Running != true) return;
-            UpdatePhotoBatchMangerState();
+            UpdatePhotoBatchManagerState();
         }
 
-        internal void ClosePhotoBatchMangerBecauseContextChanged()
+        internal void ClosePhotoBatchManagerBecauseContextChanged()
         {
             // Cancelling first stops pending pickers, downloads and imports; Close is posted
             // rather than called so it does not run inside the event that triggered it.
@@ -276,15 +276,15 @@ public sealed partial class MainWindow : Window
             Dispatcher.UIThread.Post(window.Close);
         }
 
-        internal void ClosePhotoBatchMangerIfSessionChanged()
+        internal void ClosePhotoBatchManagerIfSessionChanged()
         {
             if (session != PhotoBatchSession())
-                ClosePhotoBatchMangerBecauseContextChanged();
+                ClosePhotoBatchManagerBecauseContextChanged();
         }
 
-        internal void PhotoBatchMangerDetached(object? sender, VisualTreeAttachmentEventArgs e)
+        internal void PhotoBatchManagerDetached(object? sender, VisualTreeAttachmentEventArgs e)
         {
-            ClosePhotoBatchMangerBecauseContextChanged();
+            ClosePhotoBatchManagerBecauseContextChanged();
         }
 
         internal void ApplySelectedActions()
