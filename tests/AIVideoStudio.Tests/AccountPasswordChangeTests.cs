@@ -5,7 +5,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 3 (change password, MainWindow.AccountMenu.cs ShowChangePassword): the signed-in account changes its
+/// Change password (MainWindow.AccountMenu.cs ShowChangePassword): the signed-in account changes its
 /// password through the program's CloudAccountClient on App.Services' client; afterwards the hub's
 /// sign-in takes the new password and refuses the old one.
 /// </summary>

@@ -6,7 +6,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 14 (detail page, free blank export): the bundled blank template, read where the detail page
+/// Detail page, free blank export: the bundled blank template, read where the detail page
 /// reads it beside the program, is exported into the output folder as long image, slice and preview;
 /// the YEP template, not bundled, fails with the catalog's own message, which the page takes as no template.
 /// </summary>

@@ -7,7 +7,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 13 (buyer show, template sync): a template pack an admin (roles.json) published is listed
+/// Buyer show, template sync: a template pack an admin (roles.json) published is listed
 /// to an ordinary account and downloads whole, checked against its sha256, through
 /// CloudBuyerShowTemplatePackClient, the client the page's template sync reads the packs with.
 /// </summary>

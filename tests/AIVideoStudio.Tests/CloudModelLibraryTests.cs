@@ -6,7 +6,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 16 (model library): a model uploaded as the model page's upload dialog saves it
+/// Model library: a model uploaded as the model page's upload dialog saves it
 /// (CloudModelLibraryClient.SaveAsync, create) is listed with its photo; making an AI model
 /// (CloudModelPortraitClient.BeginAsync) stops at the billing gate and leaves no current job.
 /// </summary>

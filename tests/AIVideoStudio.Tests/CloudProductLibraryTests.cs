@@ -4,7 +4,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 15 (product library): a product created through the program's CloudGarmentClient is found
+/// Product library: a product created through the program's CloudGarmentClient is found
 /// again after the cloud stand-in restarts on the same data folder.
 /// </summary>
 public class CloudProductLibraryTests

@@ -5,7 +5,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 2 (register with an invite code, sign in) and the billing gate, through the program's own
+/// Registering with an invite code, signing in and the billing gate, through the program's own
 /// cloud clients, against the cloud stand-in (stubs/CloudStandIn) on 127.0.0.1 with a free port.
 /// </summary>
 public class CloudSignInAndBillingTests

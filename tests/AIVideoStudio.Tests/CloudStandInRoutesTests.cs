@@ -4,9 +4,9 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Routes of the cloud stand-in a job reads, through the program's own clients: job 17 (style
-/// library, backgrounds: StyleLibraryView's background manager, MainWindow.BackgroundManager.cs) and job 15
-/// (product library: a product's card picture after its photo was uploaded).
+/// Routes of the cloud stand-in the pages read, through the program's own clients: the style
+/// library (backgrounds: StyleLibraryView's background manager, MainWindow.BackgroundManager.cs) and the
+/// product library (a product's card picture after its photo was uploaded).
 /// </summary>
 public class CloudStandInRoutesTests
 {

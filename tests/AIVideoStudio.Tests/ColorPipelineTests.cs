@@ -6,7 +6,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Issue 25: the colour finish after a client shoot tones to the shoot's 风格/摄影参考 group,
+/// The colour finish after a client shoot tones to the shoot's 风格/摄影参考 group,
 /// grouped as the studio groups it, not to the public style's cover preview.
 /// </summary>
 public class ColorPipelineTests

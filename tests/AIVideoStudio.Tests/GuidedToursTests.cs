@@ -3,7 +3,7 @@ using Xunit;
 
 namespace AIVideoStudio.Tests;
 
-/// <summary>The guided tours (job 5): a page opens the first tour whose destination matches.</summary>
+/// <summary>The guided tours: a page opens the first tour whose destination matches.</summary>
 public class GuidedToursTests
 {
     [Fact]

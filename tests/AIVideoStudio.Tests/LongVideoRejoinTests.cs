@@ -9,7 +9,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 11 (long video, re-join segments): the window's own RebuildLongVideoFinalAsync joins two
+/// Long video, re-join segments: the window's own RebuildLongVideoFinalAsync joins two
 /// local segment outputs of an analysed plan with ffmpeg into one film about their summed length.
 /// The window is made without its constructor (no display), holding only its long-video page
 /// state and main view model, and the method is reached by reflection since it is private.

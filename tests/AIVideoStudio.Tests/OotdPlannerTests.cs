@@ -6,7 +6,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 12 (OOTD video): the planner's own pick (PickWithWow, the local step PlanAsync takes before
+/// OOTD video: the planner's own pick (PickWithWow, the local step PlanAsync takes before
 /// any cloud call; private, so reached by reflection) draws each look's plan from the base library
 /// embedded in the program: every id it picks is a library entry.
 /// </summary>

@@ -6,7 +6,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 8 (shoot photo): a signed-in account with no balance submits a model photo through the
+/// Shoot photo: a signed-in account with no balance submits a model photo through the
 /// program's runner (App.Services.Runner); the job stops at the billing gate with the refusal
 /// the cloud gave, and no photo is made.
 /// </summary>

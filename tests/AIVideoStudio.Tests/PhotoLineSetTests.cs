@@ -7,7 +7,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 23 (settings, 拍摄风格): the label picked in the window's list (its index handed to
+/// Settings, 拍摄风格: the label picked in the window's list (its index handed to
 /// SettingsViewModel.PhotoLineSetIndex, as both lists do) is the style saved and the one reported.
 /// </summary>
 [Collection("Services hub")]

@@ -5,7 +5,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 10 (scripted product video): the page's "generate scripts" (ProductVideoViewModel, through
+/// Scripted product video: the page's "generate scripts" (ProductVideoViewModel, through
 /// CloudProductVideoClient) without a product image shows the cloud's refusal; with one the
 /// project is created and the script request stops at the billing gate.
 /// </summary>

@@ -4,7 +4,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 18 (Qianchuan assets): the entitlement check the Qianchuan page makes first
+/// Qianchuan assets: the entitlement check the Qianchuan page makes first
 /// (CloudEntitlementsClient.QianchuanAsync) refuses an account nobody turned it on for; the
 /// page's reads by main account id (QianchuanPromotionClient) list the shops and products the
 /// stand-in serves from its data folder's qianchuan.json.

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AIVideoStudio.Tests;
 
-/// <summary>The role gates of the print center (job 22) and video download (job 19), read from the token.</summary>
+/// <summary>The role gates of the print center and video download, read from the token.</summary>
 public class RoleGateTests
 {
     private static string Token(string payload)

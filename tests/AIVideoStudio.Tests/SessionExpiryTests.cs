@@ -5,7 +5,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 6 (session expiry, MainWindow.SessionChanges.cs OnCloudSessionExpired): a cloud request through
+/// Session expiry (MainWindow.SessionChanges.cs OnCloudSessionExpired): a cloud request through
 /// App.Services' client with a token the cloud stand-in does not know gets a 401, and the
 /// program's CloudSessionHandler raises CloudSessionNotice, which the main window answers by
 /// signing out and asking to log in again.

@@ -6,9 +6,9 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 20 (任务历史 › 修改参数重生成): a style-studio task, its shoot spec grouped as the studio groups
+/// 任务历史 › 修改参数重生成: a style-studio task, its shoot spec grouped as the studio groups
 /// it, is brought back by ComposerViewModel.RestorePhotoForRerun with its style references; a plain 拍照片
-/// task (no shoot spec) with its person photo (issue 25).
+/// task (no shoot spec) with its person photo.
 /// </summary>
 [Collection("Services hub")]
 public class StyleShootRerunTests

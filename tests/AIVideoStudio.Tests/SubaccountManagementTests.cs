@@ -4,7 +4,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 21 (sub-account management, MainWindow.ManagementPage.cs): the signed-in main account creates a
+/// Sub-account management (MainWindow.ManagementPage.cs): the signed-in main account creates a
 /// sub-account through SubaccountManagementViewModel; the page reloads and lists it, selected.
 /// </summary>
 [Collection("Services hub")]

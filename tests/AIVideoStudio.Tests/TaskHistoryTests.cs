@@ -6,7 +6,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 20 (task history): a job saved through the hub's JobStore is listed on the next load, and
+/// Task history: a job saved through the hub's JobStore is listed on the next load, and
 /// once the history deletes it as MainViewModel.Remove does (MarkDeleted, then the list saved
 /// without it) the next load no longer has it.
 /// </summary>

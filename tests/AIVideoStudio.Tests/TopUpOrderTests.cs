@@ -5,7 +5,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 4 (top up, MainWindow.AccountMenu.cs ShowTopUp): an order made and read back the way the dialog does
+/// Top up (MainWindow.AccountMenu.cs ShowTopUp): an order made and read back the way the dialog does
 /// it (CloudClient on App.Services' client and identity) gets a pay link, stays unpaid on the cloud
 /// stand-in, and the balance the hub reads stays 0.
 /// </summary>

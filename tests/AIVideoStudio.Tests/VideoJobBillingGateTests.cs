@@ -7,7 +7,7 @@ using Xunit;
 namespace AIVideoStudio.Tests;
 
 /// <summary>
-/// Job 9 (shoot video): a signed-in account with no balance runs a garment-swap video through the
+/// Shoot video: a signed-in account with no balance runs a garment-swap video through the
 /// program's runner; the job stops at the billing gate, nothing is submitted.
 /// </summary>
 [Collection("Services hub")]

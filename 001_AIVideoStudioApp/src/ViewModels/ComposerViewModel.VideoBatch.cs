@@ -19,7 +19,7 @@ namespace AIVideoStudio.App.ViewModels;
 
 public sealed partial class ComposerViewModel
 {
-    #region Task 13: video model upload rules (single/multi, roles, self-directed)
+    #region Video model upload rules (single/multi, roles, self-directed)
 
     /// <summary>True when the reference identity comes from the reference VIDEO itself, i.e. the
     /// 03 upload active for single-model reference_edit with the “参考图” identity.</summary>
