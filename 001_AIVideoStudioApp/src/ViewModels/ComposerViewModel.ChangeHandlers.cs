@@ -63,7 +63,7 @@ public sealed partial class ComposerViewModel : ObservableObject
         // in-range value; returning here leaves hints, readiness and persistence to that second
         // pass, so they run once and only with a valid count. For example, 45 becomes 30 and 0
         // becomes 1.
-        var clamped = Math.Clamp(value, 1, 30);
+        var clamped = Math.Clamp(value, JobRecord.MinImageGenerationCount, JobRecord.MaxImageGenerationCount);
         if (clamped != value)
         {
             ImageGenerationCount = clamped;

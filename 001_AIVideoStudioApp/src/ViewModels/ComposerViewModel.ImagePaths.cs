@@ -11,7 +11,7 @@ public sealed partial class ComposerViewModel : ObservableObject
     private void ApplyDefaultImageGenerationCount()
     {
         // The stored default is clamped to 1..30, the same range the image hint shows.
-        int count = Math.Clamp(Services.Settings.DefaultImageGenerationCount, 1, 30);
+        int count = Math.Clamp(Services.Settings.DefaultImageGenerationCount, JobRecord.MinImageGenerationCount, JobRecord.MaxImageGenerationCount);
         // Compared with the last value loaded, not the current count, so a settings reload leaves
         // the user's current choice alone unless the stored default itself changed. Out-of-range
         // stored values are first clamped to 1..30.
@@ -33,7 +33,7 @@ public sealed partial class ComposerViewModel : ObservableObject
             return;
         }
 
-        int count = Math.Clamp(ImageGenerationCount, 1, 30);
+        int count = Math.Clamp(ImageGenerationCount, JobRecord.MinImageGenerationCount, JobRecord.MaxImageGenerationCount);
         // Assigned only when clamping changed the value, so an in-range count raises no extra
         // property change.
         if (count != ImageGenerationCount) ImageGenerationCount = count;
@@ -171,7 +171,7 @@ public sealed partial class ComposerViewModel : ObservableObject
                 continue;
             }
             // 预览读取失败不等于坏文件；只有硬失败才算用不了。
-            var preview = ImagePreviewFactory.Load(raw, 176);
+            var preview = ImagePreviewFactory.Load(raw, ImagePreviewFactory.DefaultMaxEdge);
             // Only a hard failure rejects a path. A soft preview failure keeps the path as a
             // candidate and is reported separately, so one file can be both usable and listed in
             // previewFailures.

@@ -313,7 +313,7 @@ public sealed partial class ComposerViewModel : ObservableObject
         var targetImages = request.TargetPaths
             .Concat(FindExistingGroupPaths(groups, "目标图"))
             .Where(path => !string.IsNullOrWhiteSpace(path) && File.Exists(path))
-            .Distinct(StringComparer.OrdinalIgnoreCase).Take(6).ToArray();
+            .Distinct(StringComparer.OrdinalIgnoreCase).Take(ClientShootJobSpec.MaxTargetImages).ToArray();
         // The rerun fails before the workspace is cleared, so a history job with no surviving
         // target leaves the current inputs untouched.
         if (targetImages.Length == 0)
@@ -358,7 +358,7 @@ public sealed partial class ComposerViewModel : ObservableObject
         }
         else ImageIdentityModeIndex = 0;
         // A count of zero or less keeps the current value. Other values are clamped to 1..30.
-        if (source.ImageGenerationCount > 0) ImageGenerationCount = Math.Clamp(source.ImageGenerationCount, 1, 30);
+        if (source.ImageGenerationCount > 0) ImageGenerationCount = Math.Clamp(source.ImageGenerationCount, JobRecord.MinImageGenerationCount, JobRecord.MaxImageGenerationCount);
         PhotoShotScriptIndex = Math.Clamp(source.PhotoShotScript, 0, 4);
         PhotoTextCompanions = source.PhotoTextCompanions ?? "";
         PhotoCaptureModeIndex = 0;

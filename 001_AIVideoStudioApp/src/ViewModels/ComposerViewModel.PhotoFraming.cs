@@ -361,7 +361,7 @@ public sealed partial class ComposerViewModel : ObservableObject
 
     public IReadOnlyList<string> PhotoBackgroundPaths => PhotoBackgrounds.Select(item => item.Path).ToArray();
     public bool HasPhotoBackground => PhotoBackgrounds.Count > 0;
-    public bool CanAddPhotoBackground => PhotoBackgrounds.Count < 8;
+    public bool CanAddPhotoBackground => PhotoBackgrounds.Count < MaxPhotoBackgroundImages;
     public string PhotoBackgroundLabel => HasPhotoBackground ? $"本次背景：{PhotoBackgrounds.Count} 张（按张轮换）" : "";
     public string PhotoBackgroundHelpText => HasPhotoBackground
         ? "背景参考已指定：本次会覆盖风格自带背景，多张按拍摄张数轮换；原图不会修改。"
@@ -403,7 +403,7 @@ public sealed partial class ComposerViewModel : ObservableObject
         // input, ignoring case.
         var fresh = candidates.Where(existing.Add).ToList();
         // At most 8 backgrounds. Paths that do not fit are reported as skipped, not added.
-        var room = Math.Max(0, 8 - PhotoBackgrounds.Count);
+        var room = Math.Max(0, MaxPhotoBackgroundImages - PhotoBackgrounds.Count);
         var nextPaths = fresh.Take(room).ToList();
 
         foreach (var path in nextPaths)
@@ -472,7 +472,7 @@ public sealed partial class ComposerViewModel : ObservableObject
     public int SelectedPhotoBatchShotCount => PhotoBatchItems.Where(item => item.IsSelected && !item.Submitted).Sum(item =>
         !item.Unit.BuyerShow
             ? (_buyerShowPhotoBatches.Count > 0
-                ? _buyerShowPhotoBatches.Sum(batch => Math.Clamp(batch.Photos.Count, 1, 12))
+                ? _buyerShowPhotoBatches.Sum(batch => Math.Clamp(batch.Photos.Count, 1, BuyerShowPhotoBatch.MaxPhotos))
                 : ImageGenerationCount)
             : Math.Clamp(item.Unit.Paths.Count, 1, 12));
 

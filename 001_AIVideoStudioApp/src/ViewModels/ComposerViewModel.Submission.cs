@@ -449,7 +449,7 @@ public sealed partial class ComposerViewModel : ObservableObject
         {
             var current = _preparedReferenceVideo;
             if (current is not null &&
-                current.Path.Length <= 240 &&
+                current.Path.Length <= ReferenceVideoPreparation.MaxPathLength &&
                 string.Equals(
                     Video.Path,
                     current.Path,

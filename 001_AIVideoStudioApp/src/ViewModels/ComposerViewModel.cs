@@ -318,7 +318,7 @@ public sealed partial class ComposerViewModel : ObservableObject
         string names = string.Join("、", batches.Select(batch => "「" + batch.Name + "」"));
         // Each batch counts between 1 and 12 photos. For example, batches with 0, 5 and 20 photos
         // give 1 + 5 + 12 = 18.
-        int photos = batches.Sum(batch => Math.Clamp(batch.Photos.Count, 1, 12));
+        int photos = batches.Sum(batch => Math.Clamp(batch.Photos.Count, 1, BuyerShowPhotoBatch.MaxPhotos));
         // The label is "mixed" unless every batch agrees. An empty list would satisfy the first
         // All, but this method is only reached when batches exist.
         string styling = batches.All(batch => batch.AutoStyle) ? "自动搭配"

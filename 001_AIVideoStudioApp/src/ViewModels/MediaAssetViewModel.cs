@@ -111,7 +111,7 @@ public sealed partial class MediaAssetViewModel : ObservableObject
         {
             // The preview is loaded first; a hard failure stops before probing, while a soft
             // failure still validates and only shows PreviewError.
-            var preview = ImagePreviewFactory.Load(Path, 176);
+            var preview = ImagePreviewFactory.Load(Path, ImagePreviewFactory.DefaultMaxEdge);
             if (preview.IsHardFailure)
             {
                 Info = null;

@@ -372,7 +372,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // Writing the clamped value back re-enters this handler with an in-range number, so return
         // here and let that second call do the save. For example, 45 becomes 30, and only 30 is
         // ever saved.
-        var clamped = Math.Clamp(value, 1, 30);
+        var clamped = Math.Clamp(value, JobRecord.MinImageGenerationCount, JobRecord.MaxImageGenerationCount);
         if (clamped != value) { DefaultImageGenerationCount = clamped; return; }
         // Load assigns this property too, and it must not count as a user edit. An unchanged value
         // skips the save and the status line.
@@ -753,7 +753,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             AutoUpdate = settings.AutoUpdate;
             DefaultVideoResolution = QualityTiers.NormalizeVideo(settings.DefaultVideoResolution);
             DefaultImageResolution = QualityTiers.NormalizeImage(settings.DefaultImageResolution);
-            DefaultImageGenerationCount = Math.Clamp(settings.DefaultImageGenerationCount, 1, 30);
+            DefaultImageGenerationCount = Math.Clamp(settings.DefaultImageGenerationCount, JobRecord.MinImageGenerationCount, JobRecord.MaxImageGenerationCount);
             // Zero or negative stored values fall back to 3 before clamping. For example, -1
             // becomes 3, which is then capped by the policy maximum.
             BoardConcurrency = Math.Clamp(settings.BoardConcurrency <= 0

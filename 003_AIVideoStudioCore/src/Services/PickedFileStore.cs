@@ -113,7 +113,7 @@ public static class PickedFileStore
             ImagePreviewFactory.NativePath(path),
             FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         // The buffer is min(64, file length), so a 10-byte file reads 10 bytes.
-        var buf = new byte[Math.Min(HeadBytes, (int)Math.Min(64, fs.Length))];
+        var buf = new byte[(int)Math.Min(HeadBytes, fs.Length)];
         var read = fs.Read(buf, 0, buf.Length);
         return read == buf.Length ? buf : buf.Take(read).ToArray();
     }

@@ -283,7 +283,7 @@ public static partial class StyleOutfitFastPreparation
             ProductCache.TryRemove(key, out _);
         }
         // The loop stops at 15 entries, so the insert that follows leaves at most 16.
-        while (ProductCache.Count >= 16)
+        while (ProductCache.Count >= ProductCacheLimit)
         {
             var oldest = ProductCache.OrderBy(pair => pair.Value.At).FirstOrDefault();
             // On an empty dictionary FirstOrDefault gives a default pair with a null key. That
@@ -303,7 +303,7 @@ public static partial class StyleOutfitFastPreparation
             SceneCache.TryRemove(key, out _);
         }
         // Same bound as the product cache: at most 16 entries after the following insert.
-        while (SceneCache.Count >= 16)
+        while (SceneCache.Count >= SceneCacheLimit)
         {
             var oldest = SceneCache.OrderBy(pair => pair.Value.At).FirstOrDefault();
             if (oldest.Key == null)

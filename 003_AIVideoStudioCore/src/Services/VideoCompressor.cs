@@ -31,7 +31,7 @@ public static class VideoCompressor
     /// <summary>目标视频码率（kbps）= (上限 × 安全系数 × 8) / 时长，
     /// 故压缩后总体积 ≈ 音频 + 视频 ≤ 上限（<paramref name="minKbps"/> 兜底）。
     /// 时长未知时（≤0）按 15 秒估算。</summary>
-    public static int TargetVideoKbps(long limitBytes, double durationSeconds, int minKbps = 1_000)
+    public static int TargetVideoKbps(long limitBytes, double durationSeconds, int minKbps = MinVideoBitrateKbps)
     {
         // An unknown or non-positive duration is treated as 15 seconds, which keeps the division
         // finite.
@@ -48,14 +48,14 @@ public static class VideoCompressor
     /// <paramref name="minVideoKbps"/> 为视频码率下限。视频恒保持原始分辨率，只动码率。
     /// </summary>
     public static Task<Result> FitForAnalysisAsync(
-        string videoPath, long limitBytes, double durationSeconds, Action<string>? log, CancellationToken cancellationToken, int minVideoKbps = 1_000)
+        string videoPath, long limitBytes, double durationSeconds, Action<string>? log, CancellationToken cancellationToken, int minVideoKbps = MinVideoBitrateKbps)
         => FitAsync(videoPath, limitBytes, durationSeconds, log, cancellationToken, minVideoKbps, "分析", "analysis");
 
     /// <summary>
     /// 上传路径入口：与分析路径同样的压缩方法，按调用方给的上传上限（整文件体积）计算。
     /// </summary>
     public static Task<Result> FitForUploadAsync(
-        string videoPath, long limitBytes, double durationSeconds, Action<string>? log, CancellationToken cancellationToken, int minVideoKbps = 1_000)
+        string videoPath, long limitBytes, double durationSeconds, Action<string>? log, CancellationToken cancellationToken, int minVideoKbps = MinVideoBitrateKbps)
         => FitAsync(videoPath, limitBytes, durationSeconds, log, cancellationToken, minVideoKbps, "上传", "upload");
 
     private static async Task<Result> FitAsync(

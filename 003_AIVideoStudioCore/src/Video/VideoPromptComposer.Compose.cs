@@ -10,7 +10,7 @@ public static partial class VideoPromptComposer
         ArgumentNullException.ThrowIfNull(contract);
         // An out-of-range budget, whether zero, negative or above MaxFinalChars, falls back to
         // 18000 characters rather than throwing.
-        if (budget <= 0 || budget > MaxFinalChars) budget = 18000;
+        if (budget <= 0 || budget > MaxFinalChars) budget = TargetFinalChars;
         // A face-only job describes no garment, so it bypasses the garment clauses entirely.
         if (contract.PreserveReferenceOutfit) return ComposeFaceOnly(contract, job);
         var body = (authorPrompt ?? string.Empty).Trim();
