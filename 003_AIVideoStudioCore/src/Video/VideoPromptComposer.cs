@@ -226,5 +226,5 @@ public static partial class VideoPromptComposer
     /// Convenience overload with the default target budget and no job record.
     /// </summary>
     public static string Compose(string authorPrompt, VideoContract contract) =>
-        Compose(authorPrompt, contract, TargetFinalChars, (JobRecord?)null);
+        Compose(authorPrompt, contract, TargetFinalChars, null);
 }
