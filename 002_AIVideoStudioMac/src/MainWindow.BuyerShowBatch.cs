@@ -230,7 +230,7 @@ public sealed partial class MainWindow
         c.ResetForBuyerShowTemplate();
         c.IsImageMode = true; c.IsLongVideoWorkspace = false;
         // The shot count is clamped to 1 through 30; for example 0 becomes 1 and 45 becomes 30.
-        c.ImageGenerationCount = Math.Clamp(template.Shots, 1, 30);
+        c.ImageGenerationCount = Math.Clamp(template.Shots, JobRecord.MinImageGenerationCount, JobRecord.MaxImageGenerationCount);
         c.ImageCaptureLookIndex = BuyerShowCaptureIndex(template.Capture);
         c.SetPhotoBackgroundPaths(hasTemplateScene ? new[] { sceneAbsolute } : Array.Empty<string>());
         var previewRefs = (template.Previews ?? Array.Empty<string>()).Select(BuyerShowTemplateStore.Resolve).Where(File.Exists).ToList();

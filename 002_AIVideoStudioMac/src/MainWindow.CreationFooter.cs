@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window {
         var quality = Choice("ImageResolutionChoice", nameof(ComposerViewModel.ImageResolutionIndex), "2K", "4K");
         // The count is limited to 1–30. Setting Width to NaN makes the width automatic so the
         // field follows its column.
-        var count = Number(c, nameof(ComposerViewModel.ImageGenerationCount), 1, 30); count.Name = "ImageCountChoice"; count.Width = double.NaN; count.MinWidth = 0;
+        var count = Number(c, nameof(ComposerViewModel.ImageGenerationCount), AIVideoStudio.Core.Models.JobRecord.MinImageGenerationCount, AIVideoStudio.Core.Models.JobRecord.MaxImageGenerationCount); count.Name = "ImageCountChoice"; count.Width = double.NaN; count.MinWidth = 0;
         var aspectRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 6 };
         aspectRow.Children.Add(Choice("ImageAspectChoice", nameof(ComposerViewModel.ImageAspectRatioIndex), "跟随参考", "3:4", "9:16", "16:9", "1:1"));
         var aspectBox = new Border { BorderBrush = Brush.Parse("#B39C8DF6"), Background = Brush.Parse("#339C8DF6"), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(3) };

@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
                 && string.Equals(image, Composer.AppearanceImage.Path, StringComparison.OrdinalIgnoreCase);
             var owningModel = library?.ModelId ?? owner.quickStudioModelId;
             // The capture count is clamped to 1–30. For example, 0 becomes 1 and 45 becomes 30.
-            var captureCount = Math.Clamp(Composer.ImageGenerationCount, 1, 30);
+            var captureCount = Math.Clamp(Composer.ImageGenerationCount, JobRecord.MinImageGenerationCount, JobRecord.MaxImageGenerationCount);
             var plan = Composer.BuildFramingPlan(captureCount).ToArray();
             var textCompanions = Composer.PhotoTextCompanions;
             var shotScript = Composer.PhotoShotScriptIndex;

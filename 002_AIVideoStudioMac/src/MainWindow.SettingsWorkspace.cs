@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
         defaultsBody.Children.Add(SettingsSegments(vm.Settings, "拍摄风格", "PhotoLineSetSeg", PhotoLineSetLabels, nameof(vm.Settings.PhotoLineSetIndex), () => vm.Settings.PhotoLineSetIndex, value => vm.Settings.PhotoLineSetIndex = value));
         // Image count is limited to 1–30 to match the caption below. Concurrent jobs are limited
         // to 1–8, and detail production to 1–6.
-        var imageCount = Number(vm.Settings, nameof(vm.Settings.DefaultImageGenerationCount), 1, 30);
+        var imageCount = Number(vm.Settings, nameof(vm.Settings.DefaultImageGenerationCount), JobRecord.MinImageGenerationCount, JobRecord.MaxImageGenerationCount);
         imageCount.Name = "SettingsImageCount";
         imageCount.Width = 220;
         imageCount.HorizontalAlignment = HorizontalAlignment.Left;
