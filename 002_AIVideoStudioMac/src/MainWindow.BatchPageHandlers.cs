@@ -24,9 +24,9 @@ namespace AIVideoStudio.Mac;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class bdc
+    private sealed partial class BatchPageState
     {
-        public MainWindow qgm;
+        public MainWindow owner;
         public BatchViewModel b;
         public bool disposed;
         public bool pending;
@@ -34,22 +34,22 @@ public sealed partial class MainWindow : Window
         public Grid split;
         public Control rail;
         public EventHandler<SizeChangedEventArgs> fit;
-        public Func<bool> qgo;
-        public Func<bool, Task> qgp;
-        public Action<bool, string> qgu;
-        public Action qgv;
+        public Func<bool> isLive;
+        public Func<bool, Task> pickIdentityAsync;
+        public Action<bool, string> setQuality;
+        public Action render;
 
-        internal void qgw()
+        internal void UseVideoBatch()
         {
             b.IsImageBatch = false;
         }
 
-        internal void qgx()
+        internal void UseImageBatch()
         {
             b.IsImageBatch = true;
         }
 
-        internal Task qgy(IReadOnlyList<string> paths)
+        internal Task ApplyModelImagePaths(IReadOnlyList<string> paths)
         {
             // paths[0] requires the picker to return at least one path.
             if (b.IsImageBatch || b.ShowImageDirectory) b.SetImageDirectory(paths[0]);
@@ -58,14 +58,14 @@ public sealed partial class MainWindow : Window
             return Task.CompletedTask;
         }
 
-        internal void qgz(string message)
+        internal void ShowModelImageStatus(string message)
         {
-            qgm.vm.StatusBar = message;
+            owner.vm.StatusBar = message;
         }
 
-        internal bool qha() => !disposed && !b.IsRunning;
+        internal bool CanEditModelImages() => !disposed && !b.IsRunning;
 
-        internal Task qhb(IReadOnlyList<string> paths)
+        internal Task ApplyReferencePaths(IReadOnlyList<string> paths)
         {
             if (b.IsImageBatch) b.SetReferenceDirectory(paths[0]);
             else if (b.ShowSingleVideo) b.SetSingleVideoPath(paths[0]);
@@ -73,35 +73,35 @@ public sealed partial class MainWindow : Window
             return Task.CompletedTask;
         }
 
-        internal void qhc(string message)
+        internal void ShowReferenceStatus(string message)
         {
-            qgm.vm.StatusBar = message;
+            owner.vm.StatusBar = message;
         }
 
-        internal bool qhd() => !disposed && !b.IsRunning;
+        internal bool CanEditReference() => !disposed && !b.IsRunning;
 
-        internal void qhe(int index)
+        internal void SetImageIdentityMode(int index)
         {
             b.ImageIdentityModeIndex = index;
         }
 
-        internal void qhf(int index)
+        internal void SetVideoIdentity(int index)
         {
             b.VideoIdentityIndex = index;
         }
 
-        internal Task qhg(IReadOnlyList<string> paths)
+        internal Task ApplyAppearanceImage(IReadOnlyList<string> paths)
         {
             b.SetAppearanceImagePath(paths[0]);
             return Task.CompletedTask;
         }
 
-        internal void qhh(string message)
+        internal void ShowAppearanceStatus(string message)
         {
-            qgm.vm.StatusBar = message;
+            owner.vm.StatusBar = message;
         }
 
-        internal Task qhi(IReadOnlyList<string> paths)
+        internal Task AppendProductImages(IReadOnlyList<string> paths)
         {
             // Distinct keeps the first occurrence, so existing paths keep their order and new ones
             // are appended.
@@ -109,76 +109,76 @@ public sealed partial class MainWindow : Window
             return Task.CompletedTask;
         }
 
-        internal void qhj(string message)
+        internal void ShowProductImageStatus(string message)
         {
-            qgm.vm.StatusBar = message;
+            owner.vm.StatusBar = message;
         }
 
-        internal bool qhk() => !disposed && !b.IsRunning;
+        internal bool CanEditProductImages() => !disposed && !b.IsRunning;
 
-        internal void qhl(int index)
+        internal void SetVideoPresentation(int index)
         {
             b.VideoPresentationIndex = index;
         }
 
-        internal void qhm(int value)
+        internal void SetShotsPerModel(int value)
         {
             b.ImageShotsPerModel = value;
         }
 
-        internal void qhn(int index)
+        internal void SetPhotoResolution(int index)
         {
             // Index 1 selects 4K; any other index selects 2K.
-            qgu(true, index == 1 ? "4K" : "2K");
+            setQuality(true, index == 1 ? "4K" : "2K");
         }
 
-        internal void qho(int index)
+        internal void SetAccessorySource(int index)
         {
             b.ImageAccessorySourceIndex = index;
         }
 
-        internal void qhp(int index)
+        internal void SetImageAspect(int index)
         {
             b.ImageAspectIndex = index;
         }
 
-        internal void qhq(int value)
+        internal void SetGroupSize(int value)
         {
             b.GroupSize = value;
         }
 
-        internal void qhr(int value)
+        internal void SetGroupCount(int value)
         {
             b.GroupCount = value;
         }
 
-        internal void qhs(int index)
+        internal void SetVideoCapture(int index)
         {
             b.VideoCaptureIndex = index;
         }
 
-        internal void qht(int index)
+        internal void SetVideoResolution(int index)
         {
             // Index 1 selects 1080P; any other index selects 720P.
-            qgu(false, index == 1 ? "1080P" : "720P");
+            setQuality(false, index == 1 ? "1080P" : "720P");
         }
 
-        internal void qhu()
+        internal void ScheduleRender()
         {
-            // The pending flag merges a burst of property changes into one posted qgv call;
+            // The pending flag merges a burst of property changes into one posted render call;
             // disposed stops any new post once the view is detached.
             if (pending || disposed) return;
             pending = true;
             Dispatcher.UIThread.Post(() =>
             {
-                // pending is cleared before qgv runs, so a change raised during the render
+                // pending is cleared before render runs, so a change raised during the render
                 // schedules one more pass instead of being lost.
                 pending = false;
-                qgv();
+                render();
             });
         }
 
-        internal void qhw(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        internal void OnBatchPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             var propertyName = e.PropertyName;
             // Only these properties change the rendered options, so other changes do not trigger a
@@ -187,15 +187,15 @@ public sealed partial class MainWindow : Window
                 or "VideoIdentityIndex" or "IsRunning" or "ImageAspectIndex" or "VideoLibraryPath" or "ImageIdentityModeIndex"
                 or "VideoPresentationIndex" or "AppearanceImagePath" or "VideoCaptureIndex" or "PreserveReferenceOutfit")
             {
-                qhu();
+                ScheduleRender();
             }
         }
 
-        internal void qhx()
+        internal void ApplySplitLayout()
         {
             // Bounds width is 0 before the first layout pass, so the requested Width is used
             // instead.
-            var width = qgm.Bounds.Width > 0 ? qgm.Bounds.Width : qgm.Width;
+            var width = owner.Bounds.Width > 0 ? owner.Bounds.Width : owner.Width;
             // Below 1280 the rail moves from a 340-wide second column to a second row under the
             // main area.
             var narrow = width < 1280;
@@ -205,19 +205,19 @@ public sealed partial class MainWindow : Window
             Grid.SetRow(rail, narrow ? 1 : 0);
         }
 
-        internal void qhy(object? sender, SizeChangedEventArgs e)
+        internal void OnWindowSizeChanged(object? sender, SizeChangedEventArgs e)
         {
-            qhx();
+            ApplySplitLayout();
         }
 
-        internal void qhz(object? sender, VisualTreeAttachmentEventArgs e)
+        internal void OnDetached(object? sender, VisualTreeAttachmentEventArgs e)
         {
-            // disposed is set before unhooking so the qha/qhd guards and qhu refuse work from this
-            // point on.
+            // disposed is set before unhooking so the CanEditModelImages/CanEditReference guards and
+            // ScheduleRender refuse work from this point on.
             disposed = true;
-            b.PropertyChanged -= qhw;
-            Services.SettingsChanged -= qhu;
-            qgm.SizeChanged -= fit;
+            b.PropertyChanged -= OnBatchPropertyChanged;
+            Services.SettingsChanged -= ScheduleRender;
+            owner.SizeChanged -= fit;
         }
     }
 
@@ -225,14 +225,14 @@ public sealed partial class MainWindow : Window
     {
         public int version;
         public bool photoIdentity;
-        public bdc qim;
+        public BatchPageState qim;
 
         /// <summary>
         /// Control callbacks act only while the view is live, no batch is running and this
         /// builder's version still matches renderVersion; controls from a superseded render are
         /// ignored.
         /// </summary>
-        internal bool qin() => qim.qgo() && !qim.b.IsRunning && version == qim.renderVersion;
+        internal bool qin() => qim.isLive() && !qim.b.IsRunning && version == qim.renderVersion;
 
         internal ComboBox qio(string name, IReadOnlyList<string> choices, int index, Action<int> changed, bool enabled = true)
         {
@@ -250,12 +250,12 @@ public sealed partial class MainWindow : Window
             return input;
         }
 
-        internal Task qiq() => qin() ? qim.qgp(photoIdentity) : Task.CompletedTask;
+        internal Task qiq() => qin() ? qim.pickIdentityAsync(photoIdentity) : Task.CompletedTask;
 
         internal async Task qir()
         {
             if (!qin()) return;
-            var picked = await qim.qgm.picker.PickImageAsync();
+            var picked = await qim.owner.picker.PickImageAsync();
             // Rechecked after the await because the view may be re-rendered, a batch may start or
             // the mode may change while the picker is open.
             if (qin() && qim.b.IsImageBatch && qim.b.ShowImageAppearancePick && picked is not null) qim.b.SetAppearanceImagePath(picked);
