@@ -221,73 +221,73 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class bdg
+    private sealed class BatchRenderPass
     {
         public int version;
         public bool photoIdentity;
-        public BatchPageState qim;
+        public BatchPageState page;
 
         /// <summary>
         /// Control callbacks act only while the view is live, no batch is running and this
         /// builder's version still matches renderVersion; controls from a superseded render are
         /// ignored.
         /// </summary>
-        internal bool qin() => qim.isLive() && !qim.b.IsRunning && version == qim.renderVersion;
+        internal bool IsCurrent() => page.isLive() && !page.b.IsRunning && version == page.renderVersion;
 
-        internal ComboBox qio(string name, IReadOnlyList<string> choices, int index, Action<int> changed, bool enabled = true)
+        internal ComboBox Choice(string name, IReadOnlyList<string> choices, int index, Action<int> changed, bool enabled = true)
         {
             var input = new ComboBox { Name = name, ItemsSource = choices, SelectedIndex = index, IsEnabled = enabled, HorizontalAlignment = HorizontalAlignment.Stretch };
             // SelectedIndex is -1 while the selection is cleared, which is ignored.
-            input.SelectionChanged += (_, _) => { if (qin() && input.SelectedIndex >= 0) changed(input.SelectedIndex); };
+            input.SelectionChanged += (_, _) => { if (IsCurrent() && input.SelectedIndex >= 0) changed(input.SelectedIndex); };
             return input;
         }
 
-        internal NumericUpDown qip(string name, int value, int maximum, Action<int> changed)
+        internal NumericUpDown Number(string name, int value, int maximum, Action<int> changed)
         {
             var input = new NumericUpDown { Name = name, Minimum = 1, Maximum = maximum, Increment = 1, FormatString = "0", Value = value, Width = 120 };
             // The value is cast to int, truncating any fraction; the minimum is 1.
-            input.ValueChanged += (_, _) => { if (qin() && input.Value is decimal current) changed((int)current); };
+            input.ValueChanged += (_, _) => { if (IsCurrent() && input.Value is decimal current) changed((int)current); };
             return input;
         }
 
-        internal Task qiq() => qin() ? qim.pickIdentityAsync(photoIdentity) : Task.CompletedTask;
+        internal Task PickIdentityAsync() => IsCurrent() ? page.pickIdentityAsync(photoIdentity) : Task.CompletedTask;
 
-        internal async Task qir()
+        internal async Task PickAppearanceAsync()
         {
-            if (!qin()) return;
-            var picked = await qim.owner.picker.PickImageAsync();
+            if (!IsCurrent()) return;
+            var picked = await page.owner.picker.PickImageAsync();
             // Rechecked after the await because the view may be re-rendered, a batch may start or
             // the mode may change while the picker is open.
-            if (qin() && qim.b.IsImageBatch && qim.b.ShowImageAppearancePick && picked is not null) qim.b.SetAppearanceImagePath(picked);
+            if (IsCurrent() && page.b.IsImageBatch && page.b.ShowImageAppearancePick && picked is not null) page.b.SetAppearanceImagePath(picked);
         }
 
-        internal void qis()
+        internal void ClearAppearance()
         {
-            if (qin()) qim.b.ClearAppearanceImage();
+            if (IsCurrent()) page.b.ClearAppearanceImage();
         }
 
-        internal bool qit() => qin() && qim.b.IsImageBatch && qim.b.ShowImageAppearancePick;
+        internal bool CanSetAppearance() => IsCurrent() && page.b.IsImageBatch && page.b.ShowImageAppearancePick;
     }
 
-    private sealed class bdk
+    private sealed class ReplicatePoseToggle
     {
         public CheckBox? replicate;
-        public bdg qjc;
+        public BatchRenderPass pass;
 
-        internal void qjd(object? sender, RoutedEventArgs e)
+        internal void OnReplicateChanged(object? sender, RoutedEventArgs e)
         {
-            if (qjc.qin()) qjc.qim.b.ImageReplicatePose = replicate!.IsChecked == true;
+            if (pass.IsCurrent()) pass.page.b.ImageReplicatePose = replicate!.IsChecked == true;
         }
     }
 
-    private sealed class bdl
+    private sealed class PreserveOutfitToggle
     {
         public CheckBox? preserve;
-        public bdg qje;
+        public BatchRenderPass pass;
 
-        internal void qjf(object? sender, RoutedEventArgs e)
+        internal void OnPreserveChanged(object? sender, RoutedEventArgs e)
         {
-            if (qje.qin()) qje.qim.b.PreserveReferenceOutfit = preserve!.IsChecked == true;
+            if (pass.IsCurrent()) pass.page.b.PreserveReferenceOutfit = preserve!.IsChecked == true;
         }
     }
 
