@@ -291,10 +291,10 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class bdm
+    private sealed class ReferenceVideoPlayer
     {
         public bool revoked;
-        public MainWindow qjg;
+        public MainWindow owner;
         public ComposerViewModel c;
         public (string baseUrl, string providerId, string modelId, int? revision) session;
         public MacMediaPlayer player;
@@ -304,71 +304,71 @@ public sealed partial class MainWindow : Window
         /// task and the captured session still equals a freshly read one; any field change revokes
         /// it.
         /// </summary>
-        internal bool qjh()
+        internal bool IsCurrent()
         {
-            if (revoked || qjg.photoBatchWindowClosed || c.IsImageTask) return false;
+            if (revoked || owner.photoBatchWindowClosed || c.IsImageTask) return false;
             var r = session; var fresh = MainWindow.PhotoBatchSession();
             return r.baseUrl == fresh.Item1 && r.providerId == fresh.Item2 && r.modelId == fresh.Item3 && r.revision == fresh.Item4;
         }
 
-        internal void qji(object? sender, string path)
+        internal void OnOriginalRequested(object? sender, string path)
         {
-            if (!qjh()) { qjj(); return; }
+            if (!IsCurrent()) { Revoke(); return; }
             // Opens only when the clicked path is still both the player's source and the
             // composer's video, so a late event cannot open a different file.
-            if (path == player.CurrentSource && path == c.Video.Path) (qjg.CreationVideoOriginalOpener ?? MacShell.Open)(path);
+            if (path == player.CurrentSource && path == c.Video.Path) (owner.CreationVideoOriginalOpener ?? MacShell.Open)(path);
         }
 
-        internal void qjj()
+        internal void Revoke()
         {
             // revoked is set first, making this idempotent: Closed, detach and settings changes
             // can all call it, but the player is disposed once.
             if (revoked) return;
             revoked = true;
-            c.PropertyChanged -= qjl;
-            c.Video.PropertyChanged -= qjm;
-            Services.SettingsChanged -= qjn;
-            qjg.Closed -= qjp;
+            c.PropertyChanged -= OnComposerChanged;
+            c.Video.PropertyChanged -= OnVideoChanged;
+            Services.SettingsChanged -= OnSettingsChanged;
+            owner.Closed -= OnWindowClosed;
             player.Dispose();
         }
 
-        internal void qjk()
+        internal void Reload()
         {
-            if (!qjh()) { qjj(); return; }
+            if (!IsCurrent()) { Revoke(); return; }
             player.SetSource(c.Video.Path);
         }
 
-        internal void qjl(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        internal void OnComposerChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName is nameof(ComposerViewModel.TaskKind) or nameof(ComposerViewModel.PhotoCaptureModeIndex)) qjk();
+            if (e.PropertyName is nameof(ComposerViewModel.TaskKind) or nameof(ComposerViewModel.PhotoCaptureModeIndex)) Reload();
         }
 
-        internal void qjm(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        internal void OnVideoChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == "Path") qjk();
+            if (e.PropertyName == "Path") Reload();
         }
 
-        internal void qjn()
+        internal void OnSettingsChanged()
         {
             // SettingsChanged may fire off the UI thread, so the validity check and teardown are
             // marshalled onto it.
-            if (Dispatcher.UIThread.CheckAccess()) { if (!qjh()) qjj(); }
-            else Dispatcher.UIThread.Post(() => { if (!qjh()) qjj(); });
+            if (Dispatcher.UIThread.CheckAccess()) { if (!IsCurrent()) Revoke(); }
+            else Dispatcher.UIThread.Post(() => { if (!IsCurrent()) Revoke(); });
         }
 
-        internal void qjo()
+        internal void RevokeIfStale()
         {
-            if (!qjh()) qjj();
+            if (!IsCurrent()) Revoke();
         }
 
-        internal void qjp(object? sender, EventArgs e)
+        internal void OnWindowClosed(object? sender, EventArgs e)
         {
-            qjj();
+            Revoke();
         }
 
-        internal void qjq(object? sender, VisualTreeAttachmentEventArgs e)
+        internal void OnDetached(object? sender, VisualTreeAttachmentEventArgs e)
         {
-            qjj();
+            Revoke();
         }
     }
 

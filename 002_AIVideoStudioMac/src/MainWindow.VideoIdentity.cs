@@ -191,16 +191,16 @@ public sealed partial class MainWindow : Window
 
     private Control CreationVideoMedia(Control owner)
     {
-        // The player's source, grant and teardown are bdm (MainWindow.BatchPageHandlers.cs): it plays the
-        // composer's video while the batch session it was made in holds, and is disposed after.
-        var media = new bdm { qjg = this, c = vm.Composer, session = PhotoBatchSession(), player = new MacMediaPlayer { Name = "CreationVideoReferencePlayer" } };
-        media.player.OriginalRequested += media.qji;
-        media.c.PropertyChanged += media.qjl;
-        media.c.Video.PropertyChanged += media.qjm;
-        AIVideoStudio.App.Services.SettingsChanged += media.qjn;
-        this.Closed += media.qjp;
-        owner.DetachedFromVisualTree += media.qjq;
-        media.qjk();
+        // The player's source, grant and teardown are ReferenceVideoPlayer (MainWindow.BatchPageHandlers.cs):
+        // it plays the composer's video while the batch session it was made in holds, and is disposed after.
+        var media = new ReferenceVideoPlayer { owner = this, c = vm.Composer, session = PhotoBatchSession(), player = new MacMediaPlayer { Name = "CreationVideoReferencePlayer" } };
+        media.player.OriginalRequested += media.OnOriginalRequested;
+        media.c.PropertyChanged += media.OnComposerChanged;
+        media.c.Video.PropertyChanged += media.OnVideoChanged;
+        AIVideoStudio.App.Services.SettingsChanged += media.OnSettingsChanged;
+        this.Closed += media.OnWindowClosed;
+        owner.DetachedFromVisualTree += media.OnDetached;
+        media.Reload();
         return media.player;
     }
 
