@@ -372,21 +372,21 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class bdn
+    private sealed class OriginalContentLauncher
     {
-        public MainWindow qjr;
+        public MainWindow owner;
         public string initialMode;
-        public Func<string, int, double?, double?, Control> qjs;
-        public Action<string> qjt;
+        public Func<string, int, double?, double?, Control> previewFactory;
+        public Action<string> fileOpener;
 
-        internal async Task qju(Action check, CancellationToken ct, Func<Task> closeOwner, Action<Action> registerClose)
+        internal async Task ShowAsync(Action check, CancellationToken ct, Func<Task> closeOwner, Action<Action> registerClose)
         {
             var session = MainWindow.PhotoBatchSession();
             var sessionKey = JsonSerializer.Serialize(new { baseUrl = session.Item1, providerId = session.Item2, modelId = session.Item3, revision = session.Item4 });
             // The billing attempt is keyed by session plus a hash of the source file; a missing or
             // absent file adds an empty part, so such sources share one attempt per session.
-            var sourceKey = sessionKey + "|" + (qjr.vm.Composer.Video.Path is string sceneSource && File.Exists(sceneSource) ? VideoSceneEdit.Hash(sceneSource) : "");
-            if (!qjr.sceneBillingAttempts.TryGetValue(sourceKey, out var sceneBilling))
+            var sourceKey = sessionKey + "|" + (owner.vm.Composer.Video.Path is string sceneSource && File.Exists(sceneSource) ? VideoSceneEdit.Hash(sceneSource) : "");
+            if (!owner.sceneBillingAttempts.TryGetValue(sourceKey, out var sceneBilling))
             {
                 // A cloned settings snapshot pinned to the session's base URL keeps billing calls
                 // on that URL even if settings change later.
@@ -394,41 +394,41 @@ public sealed partial class MainWindow : Window
                 frozen.CloudBaseUrl = session.Item1;
                 var http = new CloudBillingClient(Services.HttpClient, () => frozen, Services.Logger.Write);
                 sceneBilling = new SceneBillingAttempt(http);
-                qjr.sceneBillingAttempts[sourceKey] = sceneBilling;
+                owner.sceneBillingAttempts[sourceKey] = sceneBilling;
             }
             var settingsKey = JsonSerializer.Serialize(new { baseUrl = session.Item1, providerId = session.Item2, modelId = session.Item3, revision = session.Item4, chat = Services.Settings.ActiveProviderId, resolution = Services.Settings.DefaultVideoResolution, analysis = Services.Settings.AnalysisOptionId });
             // The talking key is the SHA-256 hex (64 characters) of the session, chat provider,
             // resolution, analysis option and composer input signature, so any of these changing
             // starts a new attempt.
-            var talkingKey = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(settingsKey + "|" + TalkingWorkflowEditor.InputSignature(qjr.vm.Composer))));
+            var talkingKey = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(settingsKey + "|" + TalkingWorkflowEditor.InputSignature(owner.vm.Composer))));
             TalkingWorkflowEditor.Attempt Attempt(bool replica)
             {
                 // Replica and creative attempts are kept apart under the same key with a different
                 // suffix.
                 var key = talkingKey + (replica ? "|replica" : "|creative");
                 // Attempts are created on first use and reused on later opens of the dialog.
-                if (!qjr.talkingWorkflowAttempts.TryGetValue(key, out var attempt)) qjr.talkingWorkflowAttempts[key] = attempt = new();
+                if (!owner.talkingWorkflowAttempts.TryGetValue(key, out var attempt)) owner.talkingWorkflowAttempts[key] = attempt = new();
                 return attempt;
             }
             // The model id is shown when present, otherwise the provider id, otherwise an empty
             // string.
-            var dialog = new OriginalContentDialog(qjr, qjr.vm.Composer, session.Item1, !string.IsNullOrWhiteSpace(session.Item3) ? session.Item3! : session.Item2 ?? "", check, ct, qjs ??= qjv, qjt ??= qjw, closeOwner, sceneBilling, Attempt, initialMode);
+            var dialog = new OriginalContentDialog(owner, owner.vm.Composer, session.Item1, !string.IsNullOrWhiteSpace(session.Item3) ? session.Item3! : session.Item2 ?? "", check, ct, previewFactory ??= Preview, fileOpener ??= OpenFile, closeOwner, sceneBilling, Attempt, initialMode);
             // Registered before showing so the owner can close the dialog while it is open.
             registerClose(dialog.RequestClose);
             await dialog.ShowOwnedAsync();
         }
 
-        internal Control qjv(string path, int bound, double? width, double? height)
+        internal Control Preview(string path, int bound, double? width, double? height)
         {
-            return qjr.PhotoPreview(path, bound, width, height, true, false, false);
+            return owner.PhotoPreview(path, bound, width, height, true, false, false);
         }
 
-        internal void qjw(string path)
+        internal void OpenFile(string path)
         {
             // Extension matching is case-insensitive; video files go to the external opener and
             // everything else to the image preview.
-            if ((Path.GetExtension(path).ToLowerInvariant() is ".mp4" or ".mov" or ".m4v" or ".webm" or ".mkv")) (qjr.CreationFileOpener ?? MacShell.Open)(path);
-            else qjr.OpenImagePreview(path, null, null, null);
+            if ((Path.GetExtension(path).ToLowerInvariant() is ".mp4" or ".mov" or ".m4v" or ".webm" or ".mkv")) (owner.CreationFileOpener ?? MacShell.Open)(path);
+            else owner.OpenImagePreview(path, null, null, null);
         }
     }
 

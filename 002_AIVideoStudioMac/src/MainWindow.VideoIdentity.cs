@@ -244,9 +244,9 @@ public sealed partial class MainWindow : Window
         originalContentOpen = true;
         try
         {
-            // The dialog is bdn.qju (MainWindow.BatchPageHandlers.cs: OriginalContentDialog with this session's
-            // scene billing and talking-workflow attempts); another build's AppWindow card stood here.
-            await WithVideoDialogAsync(form, new bdn { qjr = this, initialMode = initialMode }.qju);
+            // The dialog is OriginalContentLauncher.ShowAsync (MainWindow.BatchPageHandlers.cs: OriginalContentDialog
+            // with this session's scene billing and talking-workflow attempts); another build's AppWindow card stood here.
+            await WithVideoDialogAsync(form, new OriginalContentLauncher { owner = this, initialMode = initialMode }.ShowAsync);
         }
         finally { originalContentOpen = false; }
     }
