@@ -432,7 +432,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class bdr
+    private sealed partial class AccessoryRemovalForm
     {
         public HashSet<VideoAccessory> selected;
         public Grid grid;
@@ -442,9 +442,9 @@ public sealed partial class MainWindow : Window
         public Window window;
         public TextBlock error;
         public Func<Task> closeOwner;
-        public MainWindow qke;
+        public MainWindow owner;
 
-        internal (VideoAccessory key, CheckBox input) qkf((VideoAccessory key, string label) choice, int index)
+        internal (VideoAccessory key, CheckBox input) AddChoice((VideoAccessory key, string label) choice, int index)
         {
             var input = new CheckBox { Name = "RemoveAccessory" + choice.key, Content = choice.label, IsChecked = selected.Contains(choice.key), MinWidth = 0 };
             // Two columns filled row by row: index 5 lands in column 1, row 2.
@@ -454,7 +454,7 @@ public sealed partial class MainWindow : Window
             return (choice.key, input);
         }
 
-        internal void qkg()
+        internal void Save()
         {
             try
             {
@@ -469,7 +469,7 @@ public sealed partial class MainWindow : Window
                 // Settings are saved before the composer is updated, so a save failure leaves the
                 // composer unchanged and the window open with the error shown.
                 Services.SaveSettings(settings);
-                qke.vm.Composer.RestoreVideoAccessoryRemoval(values, parsed);
+                owner.vm.Composer.RestoreVideoAccessoryRemoval(values, parsed);
                 window.Close();
             }
             catch (OperationCanceledException) { window.Close(); }

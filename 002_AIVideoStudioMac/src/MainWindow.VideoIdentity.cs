@@ -259,11 +259,11 @@ public sealed partial class MainWindow : Window
         {
             await WithVideoDialogAsync(form, async (check, ct, closeOwner, registerClose) =>
             {
-                // The choices and their save are bdr (MainWindow.BatchPageHandlers.cs); another build's AppWindow card
-                // with frame tests stood here.
-                var dialog = new bdr
+                // The choices and their save are AccessoryRemovalForm (MainWindow.BatchPageHandlers.cs); another build's
+                // AppWindow card with frame tests stood here.
+                var dialog = new AccessoryRemovalForm
                 {
-                    qke = this, check = check, closeOwner = closeOwner,
+                    owner = this, check = check, closeOwner = closeOwner,
                     selected = vm.Composer.CaptureVideoAccessoryRemoval().ToHashSet(),
                     grid = new Grid { Name = "AccessoryRemovalChoices", ColumnDefinitions = new ColumnDefinitions("*,*"), RowDefinitions = new RowDefinitions("Auto,Auto,Auto"), ColumnSpacing = 20, RowSpacing = 8 },
                     custom = new TextBox { Name = "RemoveAccessoryCustom", Text = vm.Composer.RemoveVideoAccessoryCustom, Watermark = "其他配饰，如：手表、腰带、手套", AcceptsReturn = true, MinHeight = 64, MaxLength = 600 },
@@ -274,10 +274,10 @@ public sealed partial class MainWindow : Window
                 {
                     (VideoAccessory.Hat, "帽子"), (VideoAccessory.Glasses, "眼镜"), (VideoAccessory.Earrings, "耳饰"),
                     (VideoAccessory.Necklace, "项链"), (VideoAccessory.Scarf, "围巾"), (VideoAccessory.Bag, "包")
-                }.Select(dialog.qkf).ToArray();
+                }.Select(dialog.AddChoice).ToArray();
                 DialogLayout.Fit(dialog.window, this);
                 var close = new PhotoBatchWindowClose { window = dialog.window, closeOwner = closeOwner };
-                var save = Button("保存", dialog.qkg);
+                var save = Button("保存", dialog.Save);
                 save.Name = "AccessoryRemovalSave";
                 save.Classes.Add("primary");
                 var cancel = Button("取消", close.CloseWindow);
