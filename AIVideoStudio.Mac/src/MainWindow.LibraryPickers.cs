@@ -160,10 +160,10 @@ public sealed partial class MainWindow : Window
                         ? privateStyles.GroupBy(s => s.StyleId).ToDictionary(g => g.Key, g => g.First().Name, StringComparer.Ordinal)
                         : null;
                     IEnumerable<PhotoStyleChoice> privateChoices = VisiblePrivateStyles(privateStyles, published, isAdmin)
-                        .Select(s => new PhotoStyleChoice(s.StyleId, s.Name, s.Summary, s, (PublicStyle?)null, (string?)null));
+                        .Select(s => new PhotoStyleChoice(s.StyleId, s.Name, s.Summary, s, null, null));
                     choices = privateChoices.Concat(published
                         .OrderByDescending(s => s.SourceCreatedAt > 0L ? s.SourceCreatedAt : s.PublishedAt)
-                        .Select(s => new PhotoStyleChoice(s.PublicId, s.Name, s.Summary, (StyleLibraryStyle?)null, s,
+                        .Select(s => new PhotoStyleChoice(s.PublicId, s.Name, s.Summary, null, s,
                             privateNames == null ? null : s.SourceStyleId != null && privateNames.TryGetValue(s.SourceStyleId, out var name) ? name : s.Name)))
                         .ToArray();
                 }
