@@ -317,15 +317,20 @@ public sealed class SubaccountManagementViewModel : ObservableObject
         {
             await LoadJobs(1);
             Audit.Clear();
-            // The audit for a new account is read with the page token and kept only while the
-            // session and the selection still hold.
-            CancellationToken ct = _readLifetime.Token;
-            var audit = await _reads.GetAuditAsync(Root, Token, row.Data.Id, ct);
-            if (!Authorized || ct.IsCancellationRequested || Selected?.Data.Id != row.Data.Id) return;
-            foreach (var item in audit)
-                Audit.Add($"{Time(item.CreatedAt)} · {AuditAction(item.Action)}");
+            await LoadSelectedAudit(row.Data.Id);
         }
     });
+
+    // The audit is read with the page token and kept only while the session and the selection
+    // still hold.
+    private async Task LoadSelectedAudit(int accountId)
+    {
+        CancellationToken ct = _readLifetime.Token;
+        var audit = await _reads.GetAuditAsync(Root, Token, accountId, ct);
+        if (!Authorized || ct.IsCancellationRequested || Selected?.Data.Id != accountId) return;
+        foreach (var item in audit)
+            Audit.Add($"{Time(item.CreatedAt)} · {AuditAction(item.Action)}");
+    }
 
     public Task ProfileAsync(string name, string email, string password = "") => Change(async sub =>
     {
@@ -391,11 +396,7 @@ public sealed class SubaccountManagementViewModel : ObservableObject
         if (Selected is { } refreshed && Authorized)
         {
             Audit.Clear();
-            CancellationToken ct = _readLifetime.Token;
-            var audit = await _reads.GetAuditAsync(Root, Token, refreshed.Data.Id, ct);
-            if (!Authorized || ct.IsCancellationRequested || Selected?.Data.Id != refreshed.Data.Id) return;
-            foreach (var item in audit)
-                Audit.Add($"{Time(item.CreatedAt)} · {AuditAction(item.Action)}");
+            await LoadSelectedAudit(refreshed.Data.Id);
         }
     });
 
