@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
                                 dialog.BeginOperation();
                                 try
                                 {
-                                    var style = created ? await styleLibrary.UpdateAsync(id, name.Text, dialog.Cancellation.Token) : await styleLibrary.CreateAsync(name.Text, dialog.Cancellation.Token);
+                                    var style = created ? await styleLibrary.UpdateAsync(id, name.Text, dialog.Cancellation.Token) : await styleLibrary.CreateAsync(id, name.Text, dialog.Cancellation.Token);
                                     if (!dialog.Owns()) return;
                                     created = true; var publicIds = style.Photos.Select(x => x.PhotoId).ToHashSet();
                                     // Only removals whose ids appear in the saved style's photo
