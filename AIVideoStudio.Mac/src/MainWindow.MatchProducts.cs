@@ -180,6 +180,10 @@ public sealed partial class MainWindow : Window
                 }
 
                 Style();
+                // Cards sit two per row, so the card added as the nth child goes to row n / 2.
+                if (grid.Children.Count % 2 == 0) grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+                Grid.SetRow(card, grid.Children.Count / 2);
+                Grid.SetColumn(card, grid.Children.Count % 2);
                 grid.Children.Add(card);
                 // The cover and the asset counts load through LoadBatchCover (MainWindow.StyleBatchReview.cs), at
                 // most four at once. (Another build's loaders, on QiniuPersistentFop and
