@@ -180,8 +180,8 @@ public sealed partial class MainWindow : Window
 
         private void Track(Task task)
         {
-            work.Add(task);
-            // Removal happens on a thread-pool continuation, so it locks the set;
+            lock (work) work.Add(task);
+            // Removal happens on a thread-pool continuation, so both it and the add lock the set;
             // ExecuteSynchronously keeps the removal on the thread that finished the task.
             _ = task.ContinueWith(_ => { lock (work) work.Remove(task); return; }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
         }
