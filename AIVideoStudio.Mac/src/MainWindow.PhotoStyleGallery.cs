@@ -377,8 +377,9 @@ public sealed partial class MainWindow : Window
             // UI-bound.
             if (!Dispatcher.UIThread.CheckAccess()) { await Dispatcher.UIThread.InvokeAsync(async () => await DisposeAsync()); return; }
             // Looping covers work that was tracked while awaiting earlier tasks. The token sources
-            // are disposed only after every tracked task has finished.
-            Stop(); while (work.Count > 0) await Task.WhenAll(work.ToArray());
+            // are disposed only after every tracked task has finished; the set is copied under its
+            // lock, as finished loads leave it on a pool thread.
+            Stop(); while (work.Count > 0) { Task[] pending; lock (work) pending = work.ToArray(); await Task.WhenAll(pending); }
             window.Closed -= Closed; window.Content = null; cover.Content = null;
             requests.Clear(); browsing.Dispose(); gate.Dispose();
         }
