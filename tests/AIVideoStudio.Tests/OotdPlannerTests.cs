@@ -32,4 +32,25 @@ public class OotdPlannerTests
                 Assert.NotEqual(id, OotdPlanner.Describe(id));
         }
     }
+
+    /// <summary>
+    /// The first-frame kind follows the choreography the prompt builder picks: a blank format id is
+    /// F02 there, and a fixed-scene recipe hashes scene S00 (here F02-close, then F02-stand).
+    /// </summary>
+    [Fact]
+    public void FirstFrameKindFollowsThePromptBuildersChoreography()
+    {
+        static JsonObject Recipe(string formatId, bool fixedScene) => new()
+        {
+            ["fixed_scene"] = fixedScene,
+            ["looks"] = new JsonArray(new JsonObject
+            {
+                ["persona"] = "通勤女生", ["pose"] = "正面站定",
+                ["video_plan"] = new JsonObject { ["format_id"] = formatId, ["scene_id"] = "S11" },
+            }),
+        };
+
+        Assert.Equal("near", OotdVideoPlanner.FirstFrameKind(Recipe("", false), 1, 10));
+        Assert.Equal("", OotdVideoPlanner.FirstFrameKind(Recipe("F02", true), 1, 10));
+    }
 }

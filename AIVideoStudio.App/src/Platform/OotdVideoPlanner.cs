@@ -552,7 +552,7 @@ public static class OotdVideoPlanner
             }
 
             var videoPlan = look["video_plan"] as JsonObject;
-            var formatId = videoPlan is null ? "F02" : Text(videoPlan, "format_id");
+            var formatId = FormatIdFor(recipe, lookIndex);
 
             if (formatId == "F13")
             {
@@ -564,7 +564,7 @@ public static class OotdVideoPlanner
                 return "";
             }
 
-            var sceneId = videoPlan is null ? "" : Text(videoPlan, "scene_id");
+            var sceneId = (recipe["fixed_scene"]?.GetValue<bool>() ?? false) ? "S00" : videoPlan is null ? "" : Text(videoPlan, "scene_id");
 
             var choreographyId = PickChoreography(formatId, lookIndex, sceneId,
                 Text(look, "persona"), Text(look, "pose"))?.Id ?? "";
@@ -1155,7 +1155,7 @@ public static class OotdVideoPlanner
                     lookFormat = "F02";
                 }
 
-                lookScene = plan is null ? "" : Text(plan, "scene_id");
+                lookScene = (recipe["fixed_scene"]?.GetValue<bool>() ?? false) ? "S00" : plan is null ? "" : Text(plan, "scene_id");
                 lookPose = Text(item, "pose");
                 var picked = seconds == 10 ? PickChoreography(lookFormat, index, lookScene, Text(item, "persona"), lookPose) : null;
                 lookChoreography = picked?.Id ?? "";
