@@ -411,7 +411,7 @@ public static class OotdVideoPlanner
 
         for (var attempt = 0; attempt < 2 && errors.Count > 0; attempt++)
         {
-            var retryText = "上一次输出没通过校验：\n" + string.Join('\n', errors.Select(error => "- " + error))
+            var retryText = userText + "\n\n上一次输出没通过校验：\n" + string.Join('\n', errors.Select(error => "- " + error))
                 + "\n请严格按基础库的镜头表/场景/钩子/动作修正，重新输出完整提示词（不要 markdown，不要解释）。\n上一次：\n" + prompt;
             raw = await OotdPlanner.AuthorPromptAsync(SystemPrompt, retryText, media, message => log?.Invoke(message), cancellationToken).ConfigureAwait(false);
             prompt = StripFence(raw);
