@@ -411,7 +411,7 @@ public static class OotdVideoPlanner
 
         for (var attempt = 0; attempt < 2 && errors.Count > 0; attempt++)
         {
-            var retryText = "上一次输出没通过校验：\n" + string.Join('\n', errors.Select(error => "- " + error))
+            var retryText = userText + "\n\n上一次输出没通过校验：\n" + string.Join('\n', errors.Select(error => "- " + error))
                 + "\n请严格按基础库的镜头表/场景/钩子/动作修正，重新输出完整提示词（不要 markdown，不要解释）。\n上一次：\n" + prompt;
             raw = await OotdPlanner.AuthorPromptAsync(SystemPrompt, retryText, media, message => log?.Invoke(message), cancellationToken).ConfigureAwait(false);
             prompt = StripFence(raw);
@@ -552,7 +552,7 @@ public static class OotdVideoPlanner
             }
 
             var videoPlan = look["video_plan"] as JsonObject;
-            var formatId = videoPlan is null ? "F02" : Text(videoPlan, "format_id");
+            var formatId = FormatIdFor(recipe, lookIndex);
 
             if (formatId == "F13")
             {
@@ -564,7 +564,7 @@ public static class OotdVideoPlanner
                 return "";
             }
 
-            var sceneId = videoPlan is null ? "" : Text(videoPlan, "scene_id");
+            var sceneId = (recipe["fixed_scene"]?.GetValue<bool>() ?? false) ? "S00" : videoPlan is null ? "" : Text(videoPlan, "scene_id");
 
             var choreographyId = PickChoreography(formatId, lookIndex, sceneId,
                 Text(look, "persona"), Text(look, "pose"))?.Id ?? "";
@@ -1155,7 +1155,7 @@ public static class OotdVideoPlanner
                     lookFormat = "F02";
                 }
 
-                lookScene = plan is null ? "" : Text(plan, "scene_id");
+                lookScene = (recipe["fixed_scene"]?.GetValue<bool>() ?? false) ? "S00" : plan is null ? "" : Text(plan, "scene_id");
                 lookPose = Text(item, "pose");
                 var picked = seconds == 10 ? PickChoreography(lookFormat, index, lookScene, Text(item, "persona"), lookPose) : null;
                 lookChoreography = picked?.Id ?? "";
