@@ -259,9 +259,10 @@ internal sealed partial class PrintCenterView : UserControl
             // stops callbacks once the dialog has closed.
             using var modalLife = CancellationTokenSource.CreateLinkedTokenSource(life.Token);
             var work = new List<Task>();
-            // Only the first selected row on the current page is adopted; ids selected on other
-            // pages are not in items.
-            apply.Click += (_, _) => { use = items.FirstOrDefault(d => selected.Contains(S(d, "id"))); dialog().Close(); };
+            // In trash mode every selected row is restored and the page is reloaded. Otherwise only
+            // the first selected row on the current page is adopted; ids selected on other pages
+            // are not in items.
+            apply.Click += (_, _) => { if (mode.SelectedIndex == 1) { Track(async () => { try { foreach (var id in selected.ToArray()) { await Api("designs/" + Uri.EscapeDataString(id) + "/restore", null, HttpMethod.Post); mutated = true; } } catch (Exception failure) { if (!closed) error.Text = failure.Message; return; } await Load(); }); return; } use = items.FirstOrDefault(d => selected.Contains(S(d, "id"))); dialog().Close(); };
             cancel.Click += (_, _) => { selected.Clear(); all.Content = "选择本页"; Load(); };
             all.Click += (_, _) => { foreach (var item in items) selected.Add(S(item, "id")); all.Content = "取消本页"; Refresh(); };
             clear.Click += (_, _) => { selected.Clear(); all.Content = "选择本页"; Refresh(); };
