@@ -422,7 +422,7 @@ internal sealed partial class PrintCenterView : UserControl
     /// Non-numeric text, NaN and infinities all yield the fallback.
     /// </summary>
     private static double N(JsonNode? n, double fallback = 0) =>
-        double.TryParse(n?.ToString(), out var value) && double.IsFinite(value) ? value : fallback;
+        double.TryParse(n?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) && double.IsFinite(value) ? value : fallback;
     private async Task BrandManager()
     {
         if (!canPrintBrands) throw new InvalidOperationException("当前后台尚未启用品牌库。");
