@@ -211,6 +211,7 @@ public static partial class ModelGroomingPreviewRunner
             item.UsageId = authorization.UsageId;
             item.Error = null;
         });
+        job.UsageId = authorization.UsageId;
         var generator = CreateGenerator();
         var watch = System.Diagnostics.Stopwatch.StartNew();
         while (watch.Elapsed < generator.Timeout)
