@@ -103,7 +103,6 @@ public sealed partial class MainWindow
             if (job.Record.OriginalVideoWorkflow is { WorkflowId.Length: > 0 } workflow)
             {
                 var remoteMaterials = new StackPanel { Name = "HistoryWorkflowMaterials", Spacing = 8 };
-                target.Children.Add(remoteMaterials);
                 var loadOriginalMaterials = ActionButton("HistoryLoadOriginalMaterials", "读取原任务完整素材",
                     () => LoadWorkflowMaterials(job, workflow.WorkflowId, remoteMaterials));
                 remoteMaterials.Children.Add(loadOriginalMaterials);
@@ -124,6 +123,8 @@ public sealed partial class MainWindow
                     remoteMaterials.AttachedToVisualTree += async (_, _) =>
                         await Track(LoadWorkflowMaterials(job, workflow.WorkflowId, remoteMaterials));
                 }
+                // Added after the handler above, so a target already on screen still fires it.
+                target.Children.Add(remoteMaterials);
             }
             target.Children.Add(Text("生成结果", 16, "#F2F3F5"));
             var outputs = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
