@@ -162,13 +162,26 @@ public static class GroomingPolicy
                 value,
                 "\\b(?:brows?|eyes?|eyeliner|eyeshadow|lashes?|mascara|liner|blush|cheeks?|lips?)\\b",
                 RegexOptions.IgnoreCase);
-            // Index 0 means the text begins with makeup words; no split is made then and the
-            // fallback below treats the whole text as hair.
-            if (makeupStart.Success && makeupStart.Index > 0)
+            var hairStart = Regex.Match(
+                value,
+                "\\b(hair|bob|ponytail|bun|braid|pixie|fringe|bangs|parted|curls?|waves?|updo)\\b",
+                RegexOptions.IgnoreCase);
+            if (makeupStart.Success && makeupStart.Index > hairStart.Index)
             {
                 return (
                     value[..makeupStart.Index].TrimEnd(' ', ';', ',', '.', ':', '，', '；'),
                     value[makeupStart.Index..]
+                );
+            }
+            // Makeup described first: the hair clause starts after the last separator before the
+            // first hair word, or at that word when the makeup clause has none.
+            if (makeupStart.Success)
+            {
+                var hairClause = value.LastIndexOfAny([';', ',', '.', '，', '；'], hairStart.Index) + 1;
+                hairClause = hairClause > makeupStart.Index ? hairClause : hairStart.Index;
+                return (
+                    value[hairClause..].Trim(),
+                    value[..hairClause].TrimEnd(' ', ';', ',', '.', ':', '，', '；')
                 );
             }
         }
