@@ -19,4 +19,15 @@ public class PromptRulesTests
             + "soft neutral rose-beige blush on the cheekbones; natural matte skin finish.",
             text);
     }
+
+    [Fact]
+    public void ShotWithoutIdentityImageNamesNoIdentityImage()
+    {
+        // Two model images, one scene, no identity image, one product: @image4 is the product.
+        var roles = new ImagePromptMaster.Roles(2, 1, 0, 1);
+
+        var prompt = ImagePromptMaster.BuildForShot(roles, new ImagePose("站立"), 1, 1);
+
+        Assert.DoesNotContain("本次请求里的身份图", prompt);
+    }
 }

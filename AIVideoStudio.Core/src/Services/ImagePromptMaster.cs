@@ -264,7 +264,7 @@ FINAL =
         var prologue = Prologue(roles, originalStyleCount);
         var head = string.IsNullOrWhiteSpace(prologue) ? string.Empty : prologue + "\n\n";
         var prompt = head + master + "\n\n" + ShotBlock(indexN, totalN, pose, styleFirst, styleCount, identityBlock, originalStyleCount,
-            roles.IdentityIsBodyImage);
+            roles.IdentityIsBodyImage, roles.IdentityCount);
         // 给了场景描述就写进提示词（与服装/配饰/身份同级）。
         if (!string.IsNullOrWhiteSpace(sceneBlock))
         {
@@ -621,12 +621,12 @@ FINAL =
     private static string BindingLine(Roles roles, int originalStyleCount)
     {
         var model = Markers(1, roles.BodyCount);
-        var identity = Markers(roles.BodyCount + roles.StyleCount + 1, 1);
+        var identity = Markers(roles.BodyCount + roles.StyleCount + 1, roles.IdentityCount);
         // 多张底片时逐张的配对关系由 ShotBlock 写清; 这里只做全局陈述。
         var scene = roles.StyleCount > 1 ? Markers(roles.BodyCount + 1, roles.StyleCount) : Markers(roles.BodyCount + 1, 1);
         var originalSuffix = originalStyleCount > roles.StyleCount
             ? $"（本批共 {originalStyleCount} 张现场照，本次只带了本张动作口径里点名的那一张）" : string.Empty;
-        var detail = roles.ProductCount > 0 ? $"{Markers(roles.BodyCount + roles.StyleCount + 2, roles.ProductCount)} = 商品细节图（模特图身上那套服装的细节）\n" : string.Empty;
+        var detail = roles.ProductCount > 0 ? $"{Markers(roles.BodyCount + roles.StyleCount + roles.IdentityCount + 1, roles.ProductCount)} = 商品细节图（模特图身上那套服装的细节）\n" : string.Empty;
         return "【角色绑定 —— 按编号读，不要靠位置猜】\n" +
             $"{model} = SOURCE PERSON：人物 / 身体比例 / 整套穿搭（成图穿的就是它这一套）\n" +
             $"{scene} = TARGET PHOTO：本张底片{originalSuffix} —— 背景 / 场景 / 地面 / 机位 / 构图 / 姿势 / 光线 / 色调都取它\n" +
@@ -637,7 +637,7 @@ FINAL =
 
     private static string ShotBlock(
         int index, int total, ImagePose pose, int styleFirst, int styleCount,
-        string? identityBlock = null, int originalStyleCount = 0, bool identityFromBodyImage = false)
+        string? identityBlock = null, int originalStyleCount = 0, bool identityFromBodyImage = false, int identityCount = 1)
     {
         // 本张用第几张底片：按张序轮转。
         var pairedIndex = ImageShotPairing.ReferenceNumber(index, styleCount);
@@ -690,8 +690,9 @@ FINAL =
         }
         // 身份图的定位在模板里写死成 @image3（「脸 / 五官 / 发型：IDENTITY = @image3」）。
         // 多张参考图时身份图被编到更后面，这句话就是假的 —— 写出来让模型知道真正的编号。
+        // 没有身份图时这个编号是产品图或根本不存在，就不写。
         var identityRef = $"@image{styleFirst + styleCount}";
-        if (identityRef != "@image3")
+        if (identityCount > 0 && identityRef != "@image3")
         {
             replicate += "\n本次请求里的身份图（脸 / 五官 / 发型）是 " + identityRef + "（模板里的 @image3 就指它）。";
         }
