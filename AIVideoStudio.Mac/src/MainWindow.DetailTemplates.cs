@@ -72,11 +72,11 @@ namespace AIVideoStudio.Mac
                 Root = page;
                 Root.Name = "DetailProductionPage";
                 ConfigureProductList();
-                // Changing the picker retargets the selected products only when no operation runs;
-                // RefreshTemplatePicker sets SelectedItem too, so it must stay before this handler
-                // is added. Restore runs once, on the first attach, after private templates are
-                // loaded so restored template ids can resolve.
-                RefreshTemplatePicker(); template.SelectionChanged += (_, _) => { if (operation == null && restored) { foreach (var p in products.Where(x => x.Selected.IsChecked == true)) p.TemplateId = SelectedTemplate; SaveSession(); Render(); } }; Root.AttachedToVisualTree += async (_, _) => { RefreshPending(); LoadPrivateTemplates(); RefreshTemplatePicker(); if (!restored) { restored = true; await Restore(); } }; Root.DetachedFromVisualTree += (_, _) => operation?.Cancel();
+                // Changing the picker retargets the selected products only when no operation runs
+                // and the change is the user's: RefreshTemplatePicker clears and reselects the
+                // items, which the handler ignores. Restore runs once, on the first attach, after
+                // private templates are loaded so restored template ids can resolve.
+                RefreshTemplatePicker(); template.SelectionChanged += (_, _) => { if (operation == null && restored && !rebuildingPicker) { foreach (var p in products.Where(x => x.Selected.IsChecked == true)) p.TemplateId = SelectedTemplate; SaveSession(); Render(); } }; Root.AttachedToVisualTree += async (_, _) => { RefreshPending(); LoadPrivateTemplates(); RefreshTemplatePicker(); if (!restored) { restored = true; await Restore(); } }; Root.DetachedFromVisualTree += (_, _) => operation?.Cancel();
                 owner.Closed += (_, _) => Dispose();
                 AIVideoStudio.App.Services.SettingsChanged += SettingsChanged;
                 busyChanged = () =>
@@ -88,6 +88,7 @@ namespace AIVideoStudio.Mac
                 };
             }
 
+            private bool rebuildingPicker;
             /// <summary>
             /// Falls back to the YEP template id while the picker has no selection.
             /// </summary>
@@ -143,6 +144,7 @@ namespace AIVideoStudio.Mac
             private void RefreshTemplatePicker()
             {
                 var previous = SelectedTemplate;
+                rebuildingPicker = true;
                 template.Items.Clear();
                 template.Items.Add(new ComboBoxItem
                 {
@@ -168,6 +170,7 @@ namespace AIVideoStudio.Mac
                 template.SelectedItem = template.Items.OfType<ComboBoxItem>().FirstOrDefault(item =>
                     string.Equals(item.Tag as string, previous, StringComparison.Ordinal)) ??
                     template.Items[0];
+                rebuildingPicker = false;
             }
 
             /// <summary>
