@@ -335,10 +335,13 @@ public sealed partial class MainWindow : Window
             // If the token is cancelled, the dialog is closed on the UI thread, because the
             // registration callback can run on another thread.
             using var registration = token.Token.Register(() => Dispatcher.UIThread.Post(() => { if (dialog.IsVisible) dialog.Close(false); }));
-            await dialog.ShowDialog(owner);
+            var saved = await dialog.ShowDialog<bool>(owner);
             // Bumping the version after the dialog closes makes any in-flight upload fail its
             // Check before it touches logoPath.
             version++;
+            // A saved style goes to the brand settings, which copy the logo out of the temp folder
+            // before it is deleted below.
+            if (saved) try { DetailBrandSettingsSync.SaveLocal(new DetailProductionMediaSettings(logoPath, x.Value, y.Value, (int)Math.Round(height.Value), footer.Text, background.Text, 0, null)); } catch (Exception ex) { status.Text = ex.Message; }
             // Runs on every exit path, whether the dialog was saved or cancelled, so processed
             // logos never outlive the dialog.
             owner.DeleteTemporary(temporary);
