@@ -10,11 +10,12 @@ public sealed partial class StyleOutfitSessionPreparation
 {
     /// <summary>
     /// The digest depends on JsonOptions and property order. Changing either changes every request
-    /// hash and orphans retained folders.
+    /// hash and orphans retained folders. Fields are included, so a tuple of request parts hashes
+    /// its parts rather than an empty object.
     /// </summary>
     internal static string Digest<T>(T value)
     {
-        return TextDigest(JsonSerializer.Serialize(value, StyleOutfitAuthoring.JsonOptions));
+        return TextDigest(JsonSerializer.Serialize(value, new JsonSerializerOptions(StyleOutfitAuthoring.JsonOptions) { IncludeFields = true }));
     }
     /// <summary>
     /// Example: any text gives 64 uppercase hex characters of SHA-256 over its UTF-8 bytes.
