@@ -115,24 +115,25 @@ public sealed partial class StyleOutfitSessionPreparation
                 ValidateBytes(request);
             var cacheScope = Path.Combine(Path.GetFullPath(cacheDirectory), "scope-" + scopeHash);
             // Example: the folder name is the SHA-256 of scopeHash, a newline and requestHash, so
-            // one scope folder can hold only the request named by its marker.
+            // each request of a scope has its own folder, named by its marker.
             var cacheKey = TextDigest(scopeHash + "\n" + requestHash);
             var folder = Path.Combine(cacheScope, cacheKey);
             var markerPath = Path.Combine(cacheScope, requestHash + ".key");
-            if (Directory.Exists(cacheScope) && Path.GetFullPath(Directory.GetParent(cacheScope)!.FullName)
-                .Equals(Path.GetFullPath(cacheDirectory), OperatingSystem.IsWindows()
+            if (!Path.GetFullPath(Directory.GetParent(cacheScope)!.FullName)
+                .Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(cacheDirectory)), OperatingSystem.IsWindows()
                     ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)
-                && !string.Equals(cacheScope, folder)) Directory.Delete(cacheScope, true);
-            else if (!string.Equals(cacheScope, folder) && Directory.GetParent(cacheScope)?.Name == Path.GetFileName(Path.GetFullPath(cacheDirectory)))
+                || string.Equals(cacheScope, folder))
                 throw new StyleOutfitPreparationException("outfit_cache_containment_invalid", "The outfit cache scope escapes its retained author root.", null);
-            // A missing or different marker means the scope folder belongs to another request. The
-            // folder is rebuilt from empty before this request writes to it.
+            // A missing or different marker means the request folder was not written for this
+            // request. That folder, not the scope with the other requests' records, is rebuilt
+            // from empty before this request writes to it.
             if (!File.Exists(markerPath) || File.ReadAllText(markerPath) != cacheKey)
             {
-                if (Directory.Exists(cacheScope)) Directory.Delete(cacheScope, true);
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
                 Directory.CreateDirectory(cacheScope);
-                // WriteNew fails if the file already exists, so the marker is only written into a
-                // freshly created scope.
+                // WriteNew fails if the file already exists, so a different marker is removed
+                // before this request's marker is written.
+                File.Delete(markerPath);
                 WriteNew(markerPath, cacheKey);
             }
             var folderExisted = Directory.Exists(folder);
@@ -209,7 +210,8 @@ public sealed partial class StyleOutfitSessionPreparation
                     var retainedParsed = ParseAndValidate(inputs, retainedRaw, request);
                     if (retainedParsed.Failures.Count == 0 && retainedParsed.Session != null)
                     {
-                        WriteNew(Path.Combine(folder, "completed.json"),
+                        // An attempt accepted by an earlier call already has its completion.
+                        if (!File.Exists(Path.Combine(folder, "completed.json"))) WriteNew(Path.Combine(folder, "completed.json"),
                             JsonSerializer.Serialize(new Completion(CacheFormat, authorVersion, requestHash,
                                 cacheKey, attempt, StyleOutfitValidation.OutfitHash(retainedParsed.Session),
                                 responseProvenance.RawHash, responseProvenance.ReceiptHash, Digest(retainedRequest)),
