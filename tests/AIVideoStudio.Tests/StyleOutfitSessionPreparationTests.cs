@@ -38,6 +38,17 @@ public class StyleOutfitSessionPreparationTests
         Assert.Equal(2, calls[0]);
     }
 
+    [Fact]
+    public async Task AnAnswerWithoutReceiptIsRetainedAndReused()
+    {
+        var (calls, author) = Author(null);
+        await Prepare(Inputs("wool"), author);
+        var again = await Prepare(Inputs("wool"), author);
+
+        Assert.Equal("retained_receipt_not_proof_bearing", File.ReadAllText(again.ReceiptPath));
+        Assert.Equal(1, calls[0]);
+    }
+
     private Task<StyleOutfitPreparedSession> Prepare(StyleOutfitInputs inputs,
         Func<StyleOutfitAuthorRequest, int, CancellationToken, Task<StyleOutfitAuthorResponse>> author) =>
         new StyleOutfitSessionPreparation().PrepareAsync(inputs, "", "", Path.Combine(_dir, "sessions"), Scope, author);

@@ -272,7 +272,7 @@ public sealed partial class StyleOutfitSessionPreparation
                     JsonSerializer.Serialize(attemptRequest, StyleOutfitAuthoring.JsonOptions));
                 if (!File.Exists(responsePath)) WriteNew(responsePath,
                     JsonSerializer.Serialize(new ResponseProvenance(
-                        Digest(attemptRequest), TextDigest(authored.Raw), TextDigest(authored.Receipt)),
+                        Digest(attemptRequest), TextDigest(authored.Raw), TextDigest(authored.Receipt ?? "retained_receipt_not_proof_bearing")),
                         StyleOutfitAuthoring.JsonOptions));
                 if (!File.Exists(Path.Combine(folder, "transport.json"))) WriteNew(Path.Combine(folder, "transport.json"), JsonSerializer.Serialize(
                     attempt == 1 ? request.TransportMedia ?? [] : attemptRequest.TransportMedia ?? [], StyleOutfitAuthoring.JsonOptions));
@@ -280,8 +280,8 @@ public sealed partial class StyleOutfitSessionPreparation
                 // The raw output is kept before validation. A failed attempt can then seed the
                 // repair and be resumed after a restart.
                 if (!File.Exists(rawPath)) WriteNew(rawPath, raw);
-                // A missing receipt is stored as a fixed marker text. The completion hash at the
-                // next step uses the same text, so the two agree.
+                // A missing receipt is stored as a fixed marker text. The response provenance above
+                // and the completion hash at the next step use the same text, so all three agree.
                 if (!File.Exists(receiptPath)) WriteNew(receiptPath, authored.Receipt ?? "retained_receipt_not_proof_bearing");
                 var parsed = ParseAndValidate(inputs, raw, request);
                 if (parsed.Failures.Count == 0)
