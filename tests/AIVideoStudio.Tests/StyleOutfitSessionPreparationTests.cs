@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 using AIVideoStudio.Core.Models;
@@ -47,6 +48,19 @@ public class StyleOutfitSessionPreparationTests
 
         Assert.Equal("retained_receipt_not_proof_bearing", File.ReadAllText(again.ReceiptPath));
         Assert.Equal(1, calls[0]);
+    }
+
+    [Fact]
+    public async Task AnAcceptedRecordIsRestoredFromItsRawPath()
+    {
+        var (_, author) = Author("receipt");
+        var prepared = await Prepare(Inputs("wool"), author);
+        var restore = typeof(StyleOutfitSessionPreparation).GetMethod("RestoreAccepted", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        var restored = (StyleOutfitPreparedSession)restore.Invoke(null, [prepared.RawPath, Scope])!;
+
+        Assert.Equal(prepared.CacheKey, restored.CacheKey);
+        Assert.Equal(prepared.OutfitHash, restored.OutfitHash);
     }
 
     private Task<StyleOutfitPreparedSession> Prepare(StyleOutfitInputs inputs,

@@ -79,9 +79,10 @@ public sealed partial class StyleOutfitSessionPreparation
         var authorVersion = StyleOutfitAuthoring.Version;
         var scopeHash = TextDigest(accountScope);
         // The hash is built from the request without transport media, so it is known before media
-        // preparation. Two callers with equal inputs, evidence, scope and author version get the
-        // same hash and therefore the same gate and folder.
-        var requestHash = TextDigest(scopeHash + "\n" + Digest((authorVersion, inputs, evidenceHash, StyleOutfitAuthoring.Build(inputs, identityPath, savedStyleEvidence))));
+        // preparation. It is the hash RestoreAccepted recomputes from request.json; the scope
+        // enters through the gate key and the cache key. Two callers with equal inputs, evidence,
+        // scope and author version get the same hash and therefore the same gate and folder.
+        var requestHash = Digest((authorVersion, inputs, evidenceHash, StyleOutfitAuthoring.Build(inputs, identityPath, savedStyleEvidence)));
         try
         {
             // Binding the sources throws InvalidDataException or ArgumentException for unusable
@@ -275,7 +276,7 @@ public sealed partial class StyleOutfitSessionPreparation
                         Digest(attemptRequest), TextDigest(authored.Raw), TextDigest(authored.Receipt ?? "retained_receipt_not_proof_bearing")),
                         StyleOutfitAuthoring.JsonOptions));
                 if (!File.Exists(Path.Combine(folder, "transport.json"))) WriteNew(Path.Combine(folder, "transport.json"), JsonSerializer.Serialize(
-                    attempt == 1 ? request.TransportMedia ?? [] : attemptRequest.TransportMedia ?? [], StyleOutfitAuthoring.JsonOptions));
+                    attempt == 1 ? request.TransportMedia : attemptRequest.TransportMedia, StyleOutfitAuthoring.JsonOptions));
                 var raw = authored.Raw;
                 // The raw output is kept before validation. A failed attempt can then seed the
                 // repair and be resumed after a restart.
