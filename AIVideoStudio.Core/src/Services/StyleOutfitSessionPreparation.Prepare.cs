@@ -79,9 +79,10 @@ public sealed partial class StyleOutfitSessionPreparation
         var authorVersion = StyleOutfitAuthoring.Version;
         var scopeHash = TextDigest(accountScope);
         // The hash is built from the request without transport media, so it is known before media
-        // preparation. Two callers with equal inputs, evidence, scope and author version get the
-        // same hash and therefore the same gate and folder.
-        var requestHash = TextDigest(scopeHash + "\n" + Digest((authorVersion, inputs, evidenceHash, StyleOutfitAuthoring.Build(inputs, identityPath, savedStyleEvidence))));
+        // preparation. It is the hash RestoreAccepted recomputes from request.json; the scope
+        // enters through the gate key and the cache key. Two callers with equal inputs, evidence,
+        // scope and author version get the same hash and therefore the same gate and folder.
+        var requestHash = Digest((authorVersion, inputs, evidenceHash, StyleOutfitAuthoring.Build(inputs, identityPath, savedStyleEvidence)));
         try
         {
             // Binding the sources throws InvalidDataException or ArgumentException for unusable
@@ -115,24 +116,25 @@ public sealed partial class StyleOutfitSessionPreparation
                 ValidateBytes(request);
             var cacheScope = Path.Combine(Path.GetFullPath(cacheDirectory), "scope-" + scopeHash);
             // Example: the folder name is the SHA-256 of scopeHash, a newline and requestHash, so
-            // one scope folder can hold only the request named by its marker.
+            // each request of a scope has its own folder, named by its marker.
             var cacheKey = TextDigest(scopeHash + "\n" + requestHash);
             var folder = Path.Combine(cacheScope, cacheKey);
             var markerPath = Path.Combine(cacheScope, requestHash + ".key");
-            if (Directory.Exists(cacheScope) && Path.GetFullPath(Directory.GetParent(cacheScope)!.FullName)
-                .Equals(Path.GetFullPath(cacheDirectory), OperatingSystem.IsWindows()
+            if (!Path.GetFullPath(Directory.GetParent(cacheScope)!.FullName)
+                .Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(cacheDirectory)), OperatingSystem.IsWindows()
                     ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)
-                && !string.Equals(cacheScope, folder)) Directory.Delete(cacheScope, true);
-            else if (!string.Equals(cacheScope, folder) && Directory.GetParent(cacheScope)?.Name == Path.GetFileName(Path.GetFullPath(cacheDirectory)))
+                || string.Equals(cacheScope, folder))
                 throw new StyleOutfitPreparationException("outfit_cache_containment_invalid", "The outfit cache scope escapes its retained author root.", null);
-            // A missing or different marker means the scope folder belongs to another request. The
-            // folder is rebuilt from empty before this request writes to it.
+            // A missing or different marker means the request folder was not written for this
+            // request. That folder, not the scope with the other requests' records, is rebuilt
+            // from empty before this request writes to it.
             if (!File.Exists(markerPath) || File.ReadAllText(markerPath) != cacheKey)
             {
-                if (Directory.Exists(cacheScope)) Directory.Delete(cacheScope, true);
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
                 Directory.CreateDirectory(cacheScope);
-                // WriteNew fails if the file already exists, so the marker is only written into a
-                // freshly created scope.
+                // WriteNew fails if the file already exists, so a different marker is removed
+                // before this request's marker is written.
+                File.Delete(markerPath);
                 WriteNew(markerPath, cacheKey);
             }
             var folderExisted = Directory.Exists(folder);
@@ -209,7 +211,8 @@ public sealed partial class StyleOutfitSessionPreparation
                     var retainedParsed = ParseAndValidate(inputs, retainedRaw, request);
                     if (retainedParsed.Failures.Count == 0 && retainedParsed.Session != null)
                     {
-                        WriteNew(Path.Combine(folder, "completed.json"),
+                        // An attempt accepted by an earlier call already has its completion.
+                        if (!File.Exists(Path.Combine(folder, "completed.json"))) WriteNew(Path.Combine(folder, "completed.json"),
                             JsonSerializer.Serialize(new Completion(CacheFormat, authorVersion, requestHash,
                                 cacheKey, attempt, StyleOutfitValidation.OutfitHash(retainedParsed.Session),
                                 responseProvenance.RawHash, responseProvenance.ReceiptHash, Digest(retainedRequest)),
@@ -270,16 +273,16 @@ public sealed partial class StyleOutfitSessionPreparation
                     JsonSerializer.Serialize(attemptRequest, StyleOutfitAuthoring.JsonOptions));
                 if (!File.Exists(responsePath)) WriteNew(responsePath,
                     JsonSerializer.Serialize(new ResponseProvenance(
-                        Digest(attemptRequest), TextDigest(authored.Raw), TextDigest(authored.Receipt)),
+                        Digest(attemptRequest), TextDigest(authored.Raw), TextDigest(authored.Receipt ?? "retained_receipt_not_proof_bearing")),
                         StyleOutfitAuthoring.JsonOptions));
                 if (!File.Exists(Path.Combine(folder, "transport.json"))) WriteNew(Path.Combine(folder, "transport.json"), JsonSerializer.Serialize(
-                    attempt == 1 ? request.TransportMedia ?? [] : attemptRequest.TransportMedia ?? [], StyleOutfitAuthoring.JsonOptions));
+                    attempt == 1 ? request.TransportMedia : attemptRequest.TransportMedia, StyleOutfitAuthoring.JsonOptions));
                 var raw = authored.Raw;
                 // The raw output is kept before validation. A failed attempt can then seed the
                 // repair and be resumed after a restart.
                 if (!File.Exists(rawPath)) WriteNew(rawPath, raw);
-                // A missing receipt is stored as a fixed marker text. The completion hash at the
-                // next step uses the same text, so the two agree.
+                // A missing receipt is stored as a fixed marker text. The response provenance above
+                // and the completion hash at the next step use the same text, so all three agree.
                 if (!File.Exists(receiptPath)) WriteNew(receiptPath, authored.Receipt ?? "retained_receipt_not_proof_bearing");
                 var parsed = ParseAndValidate(inputs, raw, request);
                 if (parsed.Failures.Count == 0)
