@@ -20,6 +20,9 @@ public class DetailPageTests
     [Fact]
     public void PickerRebuildKeepsTheAppliedPrivateTemplate()
     {
+        // Another test's program code may have made a pool thread Avalonia's UI thread; the page is
+        // built on this one, as Avalonia's own unit tests do.
+        typeof(Avalonia.Threading.Dispatcher).GetMethod("ResetBeforeUnitTests", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, null);
         var viewType = typeof(MainWindow).GetNestedType("DetailProductionView", BindingFlags.NonPublic)!;
         var owner = (MainWindow)RuntimeHelpers.GetUninitializedObject(typeof(MainWindow));
         var view = Activator.CreateInstance(viewType, owner)!;
