@@ -53,4 +53,23 @@ public class OotdPlannerTests
         Assert.Equal("near", OotdVideoPlanner.FirstFrameKind(Recipe("", false), 1, 10));
         Assert.Equal("", OotdVideoPlanner.FirstFrameKind(Recipe("F02", true), 1, 10));
     }
+
+    /// <summary>
+    /// Neighbouring looks end differently: at 15 s an earlier F13 look is played as F02, and the
+    /// variety pass compares against the ending that look really gets.
+    /// </summary>
+    [Fact]
+    public void NeighbouringLooksEndDifferentlyWhenAnEarlierLookIsF13()
+    {
+        static JsonObject Look(string formatId) => new()
+        {
+            ["persona"] = "通勤女生", ["pose"] = "侧身",
+            ["video_plan"] = new JsonObject { ["format_id"] = formatId, ["scene_id"] = "S02" },
+        };
+        var recipe = new JsonObject { ["looks"] = new JsonArray(Look("F13"), Look("F02")) };
+        var pick = typeof(OotdVideoPlanner).GetMethod("PickEndingWithVariety", BindingFlags.Static | BindingFlags.NonPublic)!;
+        string Ending(int look) { var ending = pick.Invoke(null, [recipe, look, 15, "F02", "S02", "侧身", null])!; return (string)ending.GetType().GetProperty("Id")!.GetValue(ending)!; }
+
+        Assert.NotEqual(Ending(1), Ending(2));
+    }
 }

@@ -1155,6 +1155,12 @@ public static class OotdVideoPlanner
                     lookFormat = "F02";
                 }
 
+                // F13 has a shot table only for 10 s; the prompt builder plays it as F02 otherwise.
+                if (lookFormat == "F13" && seconds != 10)
+                {
+                    lookFormat = "F02";
+                }
+
                 lookScene = (recipe["fixed_scene"]?.GetValue<bool>() ?? false) ? "S00" : plan is null ? "" : Text(plan, "scene_id");
                 lookPose = Text(item, "pose");
                 var picked = seconds == 10 ? PickChoreography(lookFormat, index, lookScene, Text(item, "persona"), lookPose) : null;
