@@ -98,7 +98,7 @@ internal sealed partial class PrintCenterView : UserControl
                 Persist(new PendingPrintJob(key, action, "jobs", pending.ToJsonString(), DateTimeOffset.UtcNow));
                 // The record is cleared only after Api returns. A thrown error skips ClearPending,
                 // so the pending record stays on disk.
-                var result = await Api("jobs", pending, E(action, key)); ClearPending(key);
+                var result = await Api("jobs", pending, E(action, J(action, key, name.Text?.Trim() ?? "", S(body, "quote_id")))); ClearPending(key);
                 Busy(false, S(result, "message")); dialogOpen = false;
             }, () => dialogOpen = false, false, false);
         }
@@ -131,7 +131,7 @@ internal sealed partial class PrintCenterView : UserControl
                 // This GET reuses the original action, task id, name and quote_id. A normal
                 // response means the job exists, so reconciliation stops and the user is told to
                 // query it instead.
-                try { await Api("jobs", original, E(j.Action, J(j.Action, id, S(original, "name"), S(original, "quote_id")), HttpMethod.Get.Method)); throw new InvalidOperationException("后台返回现有任务；请点击“查询原任务”。"); }
+                try { await Api("jobs", original, E(j.Action, J(j.Action, id, S(original, "name"), S(F(original, "request_body"), "quote_id")), HttpMethod.Get.Method)); throw new InvalidOperationException("后台返回现有任务；请点击“查询原任务”。"); }
                 catch (CloudPrintRequestException ex) when (notFound = ex.Missing()) { }
                 // The record is removed only after the server has explicitly reported the job as
                 // missing.
@@ -265,12 +265,13 @@ internal sealed partial class PrintCenterView : UserControl
             // quote is rejected. The decoded bytes are only validated and then zeroed.
             await Form("AI 印花工作台", workspace, "确认生成品牌版本", async () => { if (!open) throw new InvalidOperationException("AI工作台已关闭，本次操作已取消。"); if (uploading || analyzing) throw new InvalidOperationException("参考图或报价仍在处理，请稍后再确认。"); Busy(true, "正在提交品牌版本生成…"); if (quoteRevision != Interlocked.Read(ref revision)) throw new InvalidOperationException("输入或参考图已变化，请重新获取报价。"); var request = await CheckPrint(true, references.Select(Guid.Parse).ToArray(), prompt.Text, theme.Text, direction.Text, craft.Text, selectedBrands.Select(Guid.Parse).ToArray(), deform.SelectedItem as string); if (quote.ValueKind != JsonValueKind.Object || S(request, "request_sha256") != S(quote, "request_sha256")) throw new InvalidOperationException("输入已变化，请重新获取本次报价。"); if (consent.IsChecked != true) throw new InvalidOperationException("请确认本次报价。每张印花独立计费；失败赔付50%。"); if (analysisId.Length == 0 && references.Count != 0 && analysisConsent.IsChecked != true) throw new InvalidOperationException("请确认参考图一次性分析费用；仅显示本次报价，不是递送费用。"); byte[] raw; try { raw = Convert.FromBase64String(S(quote, "payment_preauth_authorization")); if (raw.Length > 512) throw new FormatException(); } catch (FormatException) { throw new InvalidOperationException("报价凭证无效，请重新获取本次报价。"); } Array.Clear(raw);
                 // A single job is used when no analysis exists, or when exactly one brand is
-                // chosen on top of an analysis. Other cases go to jobs/batch. The record id and
-                // the request key are separate GUIDs. Only direct jobs clear their record here, so
-                // a batch record survives and is opened by BatchJobs right after the form closes.
+                // chosen on top of an analysis. Other cases go to jobs/batch. The request key is J
+                // of the record id, name and quote, which the reconcile rebuilds. Only direct jobs
+                // clear their record here, so a batch record survives and is opened by BatchJobs
+                // right after the form closes.
                 // A batch body also lists its brands (row from 1, brand_id, brand_name), which
                 // BatchJobs reads back to match the batch's jobs and summary rows.
-                var id = Guid.NewGuid().ToString("N"); var key = Guid.NewGuid().ToString(); var fresh = analysisId.Length == 0; var brandIds = selectedBrands.Select(Guid.Parse).ToArray(); var direct = fresh || brandIds.Length == 1 && !string.IsNullOrWhiteSpace(analysisId); var style = CleanExactMap(this.style, direction.Text, craft.Text); var pending = new JsonObject { [direct ? "job_id" : "batch_id"] = id, ["name"] = name.Text?.Trim(), ["source_intent"] = direct && mode.SelectedIndex == 0 ? "reference_style" : "brand_matrix", ["theme"] = theme.Text is { Length: > 0 } x ? x.Trim() : null, ["style"] = style, ["prompt"] = prompt.Text?.Trim(), ["reference_ids"] = new JsonArray(references.Select(item => (JsonNode?)item).ToArray()), ["request_body"] = request.Deserialize<JsonNode>(), ["max_attempt_count"] = 3 }; if (analysisId.Length != 0) pending["source_parent_job_id"] = analysisId; if (!direct) pending["brands"] = new JsonArray(selectedBrands.Select((brand, row) => (JsonNode)new JsonObject { ["row"] = row + 1, ["brand_id"] = brand, ["brand_name"] = S(brands.FirstOrDefault(item => S(item, "id") == brand), "name") }).ToArray()); var action = "ai-development"; Persist(new PendingPrintJob(id, action, direct ? "jobs" : "jobs/batch", pending.ToJsonString(), DateTimeOffset.UtcNow)); await Api(direct ? "jobs" : "jobs/batch", pending, E(action, key)); if (direct) ClearPending(id); Busy(false, direct ? $"服务器确认提交：{id}" : $"服务器确认提交：批次{id}"); open = false; }, () => { open = false; modal.Cancel(); }, true, false);
+                var id = Guid.NewGuid().ToString("N"); var key = J("ai-development", id, name.Text?.Trim() ?? "", S(request, "quote_id")); var fresh = analysisId.Length == 0; var brandIds = selectedBrands.Select(Guid.Parse).ToArray(); var direct = fresh || brandIds.Length == 1 && !string.IsNullOrWhiteSpace(analysisId); var style = CleanExactMap(this.style, direction.Text, craft.Text); var pending = new JsonObject { [direct ? "job_id" : "batch_id"] = id, ["name"] = name.Text?.Trim(), ["source_intent"] = direct && mode.SelectedIndex == 0 ? "reference_style" : "brand_matrix", ["theme"] = theme.Text is { Length: > 0 } x ? x.Trim() : null, ["style"] = style, ["prompt"] = prompt.Text?.Trim(), ["reference_ids"] = new JsonArray(references.Select(item => (JsonNode?)item).ToArray()), ["request_body"] = request.Deserialize<JsonNode>(), ["max_attempt_count"] = 3 }; if (analysisId.Length != 0) pending["source_parent_job_id"] = analysisId; if (!direct) pending["brands"] = new JsonArray(selectedBrands.Select((brand, row) => (JsonNode)new JsonObject { ["row"] = row + 1, ["brand_id"] = brand, ["brand_name"] = S(brands.FirstOrDefault(item => S(item, "id") == brand), "name") }).ToArray()); var action = "ai-development"; Persist(new PendingPrintJob(id, action, direct ? "jobs" : "jobs/batch", pending.ToJsonString(), DateTimeOffset.UtcNow)); await Api(direct ? "jobs" : "jobs/batch", pending, E(action, key)); if (direct) ClearPending(id); Busy(false, direct ? $"服务器确认提交：{id}" : $"服务器确认提交：批次{id}"); open = false; }, () => { open = false; modal.Cancel(); }, true, false);
         }
         finally { open = false; modal.Cancel(); await DrainModalWork(work); }
         // The journal is reread after the form closes, so an unfinished batch submission goes
@@ -391,7 +392,7 @@ internal sealed partial class PrintCenterView : UserControl
         var reconcile = Act("核对原批次提交（原编号与原报价）", async () =>
         {
             EnsureBrowseStateGuard(); Busy(true, "正在按原批次编号与原报价核对提交结果…");
-            try { await Api("jobs/batch", request, E(original.Action, J(original.Action, original.Id, S(request, "name"), S(request, "quote_id")), HttpMethod.Get.Method)); Busy(false, "后台确认原批次存在；请点击刷新批次进度。"); }
+            try { await Api("jobs/batch", request, E(original.Action, J(original.Action, original.Id, S(request, "name"), S(F(request, "request_body"), "quote_id")), HttpMethod.Get.Method)); Busy(false, "后台确认原批次存在；请点击刷新批次进度。"); }
             catch (CloudPrintRequestException ex) when (ex.Missing()) { ClearPending(original.Id); Busy(false, "后台确认原批次不存在，恢复记录已由用户显式清除；请重新提交。"); await Task.Delay(200); open = false; return; }
         });
         reconcile.Name = "PrintAiBatchReconcile";
