@@ -152,19 +152,16 @@ public static class GroomingPolicy
             value,
             "\\b(brow|eye|eyeliner|eyeshadow|lash|mascara|liner|blush|cheek|lip)",
             RegexOptions.IgnoreCase);
-        var hasHair = Regex.IsMatch(
+        var hairStart = Regex.Match(
             value,
             "\\b(hair|bob|ponytail|bun|braid|pixie|fringe|bangs|parted|curls?|waves?|updo)\\b",
             RegexOptions.IgnoreCase);
+        var hasHair = hairStart.Success;
         if (hasMakeup && hasHair)
         {
             var makeupStart = Regex.Match(
                 value,
                 "\\b(?:brows?|eyes?|eyeliner|eyeshadow|lashes?|mascara|liner|blush|cheeks?|lips?)\\b",
-                RegexOptions.IgnoreCase);
-            var hairStart = Regex.Match(
-                value,
-                "\\b(hair|bob|ponytail|bun|braid|pixie|fringe|bangs|parted|curls?|waves?|updo)\\b",
                 RegexOptions.IgnoreCase);
             if (makeupStart.Success && makeupStart.Index > hairStart.Index)
             {
