@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Reflection;
 using AIVideoStudio.App;
-using AIVideoStudio.App.ViewModels;
 using AIVideoStudio.Core.Models;
 using AIVideoStudio.Core.Services;
 using AIVideoStudio.Mac;
@@ -31,17 +30,12 @@ public class GroomingAndHistoryTests
     [Fact]
     public async Task FailedResumedPreviewReleasesTheAuthorizationItTook()
     {
-        var data = Directory.CreateTempSubdirectory("aivideo-cloud-").FullName;
-        await using var cloud = CloudStandIn.StandInServer.Create(["--data", data, "--urls", "http://127.0.0.1:0", "--test-grants"]);
-        await cloud.StartAsync();
-        var invite = Guid.NewGuid().ToString("N");
-        File.AppendAllLines(Path.Combine(data, "invite-codes.txt"), [invite]);
-        await Services.UpdateAndPersistSettingsAsync(s => s.CloudBaseUrl = cloud.Urls.Single() + "/cloud");
-        Assert.True((await Services.RegisterAsync(new AuthRegistrationRequest("grooming@example.com", "secret-1", "测试", invite))).Success);
+        await using var cloud = await TestCloud.StartAsync(grants: true);
+        await cloud.SignInThroughServicesAsync("grooming@example.com");
         using var plain = new HttpClient();
-        (await plain.PostAsJsonAsync(cloud.Urls.Single() + "/test/grant", new { email = "grooming@example.com", amountCent = 1000 })).EnsureSuccessStatusCode();
+        (await plain.PostAsJsonAsync(cloud.App.Urls.Single() + "/test/grant", new { email = "grooming@example.com", amountCent = 1000 })).EnsureSuccessStatusCode();
         var job = ModelGroomingPreviewJobStore.Create("model-1", "模特", null, null, "", "妆发", "", "", "",
-            Path.Combine(data, "preview.png"));
+            Path.Combine(cloud.Data, "preview.png"));
         ModelGroomingPreviewJobStore.Update(job.JobId, x => x.TaskId = "img-earlier");
         var shared = typeof(Services).GetField("_httpClient", BindingFlags.Static | BindingFlags.NonPublic)!;
         var original = shared.GetValue(null);

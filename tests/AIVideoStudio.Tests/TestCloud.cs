@@ -14,15 +14,16 @@ internal sealed class TestCloud : IAsyncDisposable
     public WebApplication App { get; }
     public string BaseUrl => App.Urls.Single() + "/cloud";
 
-    private TestCloud(string data)
+    private TestCloud(string data, bool grants)
     {
         Data = data;
-        App = CloudStandIn.StandInServer.Create(["--data", data, "--urls", "http://127.0.0.1:0"]);
+        App = CloudStandIn.StandInServer.Create(["--data", data, "--urls", "http://127.0.0.1:0", .. grants ? ["--test-grants"] : Array.Empty<string>()]);
     }
 
-    public static async Task<TestCloud> StartAsync(string? data = null)
+    /// <summary>With grants, the stand-in takes a test's own /test/grant calls (balance for a paid step).</summary>
+    public static async Task<TestCloud> StartAsync(string? data = null, bool grants = false)
     {
-        var cloud = new TestCloud(data ?? Path.Combine(Path.GetTempPath(), "aivideo-cloud-" + Guid.NewGuid().ToString("N")));
+        var cloud = new TestCloud(data ?? Path.Combine(Path.GetTempPath(), "aivideo-cloud-" + Guid.NewGuid().ToString("N")), grants);
         await cloud.App.StartAsync();
         return cloud;
     }
