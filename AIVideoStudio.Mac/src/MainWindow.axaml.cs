@@ -133,8 +133,8 @@ public sealed partial class MainWindow : Window
         {
             bootstrap.Context.Operation.Token.ThrowIfCancellationRequested();
             bootstrap.Context.Validate();
-            // RecordJob runs synchronously on the UI thread, so the record exists before assets
-            // are imported into it.
+            // RegisterClientShootPreparing runs synchronously on the UI thread, so the record
+            // exists before assets are imported into it.
             Avalonia.Threading.Dispatcher.UIThread.Invoke(() => bootstrap.Context.Owner.vm.RegisterClientShootPreparing(record!));
             bootstrap.Context.Validate();
             var checkpoint = bootstrap.Context.Owner.CreationVideoBatchImportCheckpoint;

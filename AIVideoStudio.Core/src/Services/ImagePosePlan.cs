@@ -94,7 +94,7 @@ public static class ImagePosePlan
     /// </summary>
     public static IReadOnlyList<ImagePose> ReplicatePoses(int count)
     {
-        // An empty pose and ReplicatePreserveView = true mark each slot as keeping the reference
+        // An empty pose and Replicate = true mark each slot as keeping the reference
         // image's own pose rather than following a planned one.
         var n = Math.Clamp(count, 1, 30);
         return Enumerable.Range(0, n)
