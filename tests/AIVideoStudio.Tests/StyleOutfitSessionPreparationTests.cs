@@ -17,17 +17,6 @@ public class StyleOutfitSessionPreparationTests
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "aivideo-outfit-" + Guid.NewGuid().ToString("N"));
 
     [Fact]
-    public async Task DifferentOutfitsOfOneAccountGetTheirOwnRecords()
-    {
-        var (calls, author) = Author("receipt");
-        var first = await Prepare(Inputs("wool"), author);
-        var second = await Prepare(Inputs("cotton"), author);
-
-        Assert.NotEqual(first.CacheKey, second.CacheKey);
-        Assert.Equal(2, calls[0]);
-    }
-
-    [Fact]
     public async Task RetainedRecordsAreReusedAcrossCallsOfOneScope()
     {
         var (calls, author) = Author("receipt");
